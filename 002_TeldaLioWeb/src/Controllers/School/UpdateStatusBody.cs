@@ -1,0 +1,2 @@
+namespace TeldaLio.Web.Controllers.School;
+public sealed record UpdateStatusBody(string Status, string FinalGrade);

@@ -1,0 +1,4 @@
+namespace TeldaLio.Web.Services;
+
+/// <summary>Serializable row for account picker search.</summary>
+public sealed record AccountSearchItem(int AccountID, string AccountCode, string AccountName);

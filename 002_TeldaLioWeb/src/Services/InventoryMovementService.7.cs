@@ -1,0 +1,9 @@
+using System.Data.Common;
+using MySqlConnector;
+using TeldaLio.Web.Data;
+
+namespace TeldaLio.Web.Services;
+
+public sealed partial class InventoryMovementService
+{
+}

@@ -1,0 +1,3 @@
+using TeldaLio.Web.Models;
+namespace TeldaLio.Web.Services;
+public sealed record InvoiceValidationResult(bool IsValid, IReadOnlyList<string> Errors);

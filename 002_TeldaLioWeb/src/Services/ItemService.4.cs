@@ -1,0 +1,183 @@
+using TeldaLio.Web.Data;
+using TeldaLio.Web.Models;
+using MySqlConnector;
+
+namespace TeldaLio.Web.Services;
+
+public sealed partial class ItemService
+{
+    /// <summary>
+    /// Loads one item and everything hanging off it over a single open connection; returns null
+    /// when no item row matches id, before any child query runs.
+    /// </summary>
+    public async Task<ItemDetails?> GetDetailsAsync(int id)
+    {
+        await using var connection = (MySqlConnection)_dbConnectionFactory.CreateConnection();
+        await connection.OpenAsync();
+
+        await using var command = new MySqlCommand(ItemsSql.Details, connection);
+        command.Parameters.AddWithValue(ItemsSql.ParamItemId, id);
+        await using var reader = await command.ExecuteReaderAsync();
+        if (!await reader.ReadAsync())
+            return null;
+
+        // The item's id is read back from the row, not copied from the argument.
+        var itemId = DbRows.Int(reader, ItemsSql.ColId);
+        var code = DbRows.Text(reader, ItemsSql.ColCode);
+        var name = DbRows.Text(reader, ItemsSql.ColName);
+        var type = DbRows.Text(reader, ItemsSql.ColType);
+        // Flag columns count as true only when they hold exactly 1; any other value reads as
+        // false.
+        var hideCost = DbRows.Int(reader, ItemsSql.ColHideCost) == 1;
+        // A NULL discount rate stays null instead of becoming 0, so "no rate" and a rate of zero
+        // stay distinct.
+        var discRate = reader.IsDBNull(reader.GetOrdinal(ItemsSql.ColDiscRate))
+            ? (int?)null
+            : DbRows.Int(reader, ItemsSql.ColDiscRate);
+        var creatorId = DbRows.Int(reader, ItemsSql.ColCreatorId);
+        var deleted = DbRows.Int(reader, ItemsSql.ColDeleted) == 1;
+        var macroLink = DbRows.Text(reader, ItemsSql.ColMacroLink);
+        // The header reader must be closed before the next command runs, because a MySqlConnection
+        // allows only one open data reader at a time.
+        await reader.CloseAsync();
+
+        var units = new List<ItemUnitDto>();
+        await using var unitsCommand = new MySqlCommand(ItemsSql.UnitsByItem, connection);
+        unitsCommand.Parameters.AddWithValue(ItemsSql.ParamItemId, id);
+        // This reader sits in a using block, so it is disposed before the barcode query opens its
+        // own reader on the same connection.
+        await using (var r = await unitsCommand.ExecuteReaderAsync())
+        {
+            while (await r.ReadAsync())
+            {
+                units.Add(new ItemUnitDto(
+                    DbRows.Int(r, ItemsSql.ColUnitId),
+                    r.GetInt64(r.GetOrdinal(ItemsSql.ColUnitVersion)),
+                    DbRows.Int(r, ItemsSql.ColId),
+                    DbRows.Int(r, ItemsSql.ColUnitUnitId),
+                    DbRows.Text(r, ItemsSql.ColUnitTitle),
+                    DbRows.Decimal(r, ItemsSql.ColUnitFactor),
+                    DbRows.Text(r, ItemsSql.ColUnitCode),
+                    DbRows.Text(r, ItemsSql.ColUnitBarcodeDisp),
+                    DbRows.Text(r, ItemsSql.ColUnitBarcodeHidden),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitPrice1)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitPrice1),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitWholeSalePrice)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitWholeSalePrice),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitWeight)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitWeight),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitSize)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitSize),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitVolume)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitVolume),
+                    DbRows.Int(r, ItemsSql.ColUnitDirection) == 1,
+                    DbRows.Text(r, ItemsSql.ColUnitDesc),
+                    DbRows.Int(r, ItemsSql.ColUnitIsPublic) == 1,
+                    DbRows.Int(r, ItemsSql.ColUnitIndecator) == 1,
+                    DbRows.Int(r, ItemsSql.ColUnitIof) == 1,
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitWebPrice)) ? null : DbRows.Int(r, ItemsSql.ColUnitWebPrice)));
+            }
+        }
+
+        var barcodes = new List<ItemBarcodeDto>();
+        // Barcodes, unit prices and store levels are only queried when the item has at least one
+        // unit; with no units these lists come back empty and their queries are skipped.
+        if (units.Count > 0)
+        {
+            await using var barcodeCommand = new MySqlCommand(ItemsSql.BarcodesByItem, connection);
+            barcodeCommand.Parameters.AddWithValue(ItemsSql.ParamItemId, id);
+            // This reader is disposed at the end of the if block, before the unit-price query
+            // opens the next one.
+            await using var r = await barcodeCommand.ExecuteReaderAsync();
+            while (await r.ReadAsync())
+            {
+                barcodes.Add(new ItemBarcodeDto(
+                    DbRows.Int(r, ItemsSql.ColBarcodeId),
+                    DbRows.Int(r, ItemsSql.ColUnitId),
+                    DbRows.Text(r, ItemsSql.ColUnitCode),
+                    DbRows.Int(r, ItemsSql.ColBarcodeDirection) == 1,
+                    DbRows.Int(r, ItemsSql.ColDeleted) == 1,
+                    DbRows.Text(r, ItemsSql.ColUnitDesc)));
+            }
+        }
+
+        var unitPrices = new List<ItemUnitPriceDto>();
+        if (units.Count > 0)
+        {
+            await using var priceCommand = new MySqlCommand(ItemsSql.UnitPricesByItem, connection);
+            priceCommand.Parameters.AddWithValue(ItemsSql.ParamItemId, id);
+            await using var r = await priceCommand.ExecuteReaderAsync();
+            while (await r.ReadAsync())
+            {
+                unitPrices.Add(new ItemUnitPriceDto(
+                    r.GetInt64(r.GetOrdinal(ItemsSql.ColUnitPriceId)),
+                    DbRows.Int(r, ItemsSql.ColUnitId),
+                    DbRows.Int(r, ItemsSql.ColUnitPriceTargetId),
+                    DbRows.Text(r, ItemsSql.ColTargetDescription),
+                    DbRows.Int(r, ItemsSql.ColTargetType),
+                    DbRows.Decimal(r, ItemsSql.ColUnitPriceValue),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitPriceFromDate)) ? null : r.GetDateTime(r.GetOrdinal(ItemsSql.ColUnitPriceFromDate)),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitPriceToDate)) ? null : r.GetDateTime(r.GetOrdinal(ItemsSql.ColUnitPriceToDate)),
+                    DbRows.Int(r, ItemsSql.ColUnitDirection) == 1,
+                    DbRows.Text(r, ItemsSql.ColUnitDesc)));
+            }
+        }
+
+        // Account settings are queried whether or not the item has units; if the query returns no
+        // row this stays null, and only the first row is read.
+        ItemAccountSettingsDto? accountSettings = null;
+        await using var settingsCommand = new MySqlCommand(ItemsSql.AccountSettingsByItem, connection);
+        settingsCommand.Parameters.AddWithValue(ItemsSql.ParamItemId, id);
+        await using (var r = await settingsCommand.ExecuteReaderAsync())
+        {
+            if (await r.ReadAsync())
+            {
+                accountSettings = new ItemAccountSettingsDto(
+                    DbRows.Int(r, ItemsSql.ColItemAccSetId),
+                    DbRows.Int(r, ItemsSql.ColId),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColItemAccSetSalesAccId)) ? null : DbRows.Int(r, ItemsSql.ColItemAccSetSalesAccId),
+                    DbRows.Text(r, ItemsSql.ColItemAccSetSalesAccCode),
+                    DbRows.Text(r, ItemsSql.ColItemAccSetSalesAccName),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColItemAccSetSalesReturnAccId)) ? null : DbRows.Int(r, ItemsSql.ColItemAccSetSalesReturnAccId),
+                    DbRows.Text(r, ItemsSql.ColItemAccSetSalesReturnAccCode),
+                    DbRows.Text(r, ItemsSql.ColItemAccSetSalesReturnAccName),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColItemAccSetPurchaseAccId)) ? null : DbRows.Int(r, ItemsSql.ColItemAccSetPurchaseAccId),
+                    DbRows.Text(r, ItemsSql.ColItemAccSetPurchaseAccCode),
+                    DbRows.Text(r, ItemsSql.ColUnitDesc),
+                    DbRows.Int(r, ItemsSql.ColDeleted) == 1,
+                    DbRows.Int(r, ItemsSql.ColItemAccSetPrintCustomer) == 1);
+            }
+        }
+
+        var storeLevels = new List<ItemStoreLevelDto>();
+        if (units.Count > 0)
+        {
+            await using var storeLevelCommand = new MySqlCommand(ItemsSql.StoreLevelsByItem, connection);
+            storeLevelCommand.Parameters.AddWithValue(ItemsSql.ParamItemId, id);
+            await using var r = await storeLevelCommand.ExecuteReaderAsync();
+            while (await r.ReadAsync())
+            {
+                storeLevels.Add(new ItemStoreLevelDto(
+                    DbRows.Int(r, ItemsSql.ColUnitId),
+                    DbRows.Int(r, ItemsSql.ColStoreLevelStoreId),
+                    DbRows.Text(r, ItemsSql.ColStoreName),
+                    DbRows.Decimal(r, ItemsSql.ColStoreLevelMinimumQuantity),
+                    DbRows.Decimal(r, ItemsSql.ColStoreLevelMaximumQuantity),
+                    DbRows.Decimal(r, ItemsSql.ColStoreLevelOrderQuantity)));
+            }
+        }
+
+        // Every list is returned even when empty, so callers get an empty list rather than null
+        // for units, barcodes, unit prices and store levels.
+        return new ItemDetails(
+            itemId,
+            code,
+            name,
+            type,
+            hideCost,
+            discRate,
+            creatorId,
+            deleted,
+            macroLink,
+            units,
+            barcodes,
+            unitPrices,
+            accountSettings,
+            storeLevels);
+    }
+}

@@ -1,0 +1,31 @@
+using TeldaLio.Web.Services.Database;
+using TeldaLio.Web.Services.Gibberish;
+using TeldaLio.Web.Services.Reports;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
+
+namespace TeldaLio.Web.Services.School;
+
+/// <summary>
+/// Student details shown when handing over a report card or certificate; Delivered, DeliveredAt and
+/// ReceiverName carry the handover status, and Balance the outstanding fee.
+/// </summary>
+public sealed record ResultStudentMeta(
+    int StudentID, string StudentCode, string? FullName, string? ExamNumber,
+    string? RegistryNumber, string? Gender, DateTime? BirthDate, string? BirthPlace,
+    string? GradeName, string? SectionName, string? YearName,
+    bool IsTerminalGrade, bool Delivered, DateTime? DeliveredAt, string? ReceiverName,
+    decimal Balance);
+
+/// <summary>
+/// Pairs a student's details with their transcript so both print together in a batch.
+/// </summary>
+public sealed record BulkStudentDocument(ResultStudentMeta Meta, StudentTranscript Transcript);
+
+/// <summary>
+/// Records a handover of one document type for a student, academic year and exam round.
+/// </summary>
+public sealed record SaveDeliveryRequest(
+    int StudentID, int AcademicYearID, string DocumentType, int ExamRound,
+    bool Delivered, string? ReceiverName, string? ReceiverRelation,
+    string? DocumentNumber, string? Notes);

@@ -1,0 +1,375 @@
+#nullable enable
+
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using System.ComponentModel.DataAnnotations;
+using TeldaLio.Persistence.SqlDeployment;
+using TeldaLio.Web.Core.Accounts;
+using TeldaLio.Web.Models;
+using MySqlConnector;
+
+namespace TeldaLio.Web.Services;
+
+/// <summary>
+/// خدمة قراءة الطلاب من قاعدة MariaDB.
+/// </summary>
+public sealed partial class StudentService
+{
+    /// <summary>
+    /// Returns true only when no live student already uses the normalized prefix; a blank or
+    /// unparseable prefix counts as unavailable.
+    /// </summary>
+    public async Task<bool> IsAdmissionNumberPrefixAvailableAsync(
+        string admissionNumberPrefix,
+        CancellationToken cancellationToken = default)
+    {
+        var normalized = StudentNumberingService.NormalizeAdmissionNumberPrefix(admissionNumberPrefix)
+            ?? string.Empty;
+
+        // An empty prefix would otherwise be compared against rows holding no prefix, so it is
+        // rejected before any query runs.
+        if (string.IsNullOrWhiteSpace(normalized))
+        {
+            return false;
+        }
+
+        // The student row's own prefix wins; the admission row is consulted only when the student
+        // column is null or empty, and deleted rows on either side are ignored.
+        const string sql = """
+        SELECT COUNT(1)
+        FROM students_students DIRECT_COL
+        LEFT JOIN student_admissions ADMISSION_COL
+          ON ADMISSION_COL.StudentID = DIRECT_COL.StudentID
+         AND ADMISSION_COL.IsDeleted = 0
+        WHERE DIRECT_COL.IsDeleted = 0
+          AND COALESCE(NULLIF(DIRECT_COL.AdmissionNumberPrefix, ''), ADMISSION_COL.AdmissionNumberPrefix) = @admissionNumberPrefix
+        """;
+
+        await using var connection = await database.OpenConnectionAsync(cancellationToken);
+        await using var command = database.CreateCommand(sql, connection, dbTransaction: null!);
+        database.AddParameter(command, "@admissionNumberPrefix", normalized);
+
+        var count = Convert.ToInt32(
+            await command.ExecuteScalarAsync(cancellationToken),
+            CultureInfo.InvariantCulture);
+
+        // Any matching row, including one belonging to the student being edited, makes the prefix
+        // unavailable.
+        return count <= 0;
+    }
+
+    /// <summary>
+    /// Returns true only when none of the given serials is used by a live student; an empty list,
+    /// or one that normalizes to nothing, counts as unavailable.
+    /// </summary>
+    public async Task<bool> AreAdmissionSerialsAvailableAsync(
+        IReadOnlyCollection<string> admissionSerials,
+        CancellationToken cancellationToken = default)
+    {
+        // Blank entries are dropped and case-insensitive duplicates merged, so each distinct
+        // serial gets exactly one parameter.
+        var normalized = admissionSerials
+            .Select(StudentNumberingService.NormalizeAdmissionSerial)
+            .Where(x => !string.IsNullOrWhiteSpace(x))
+            .Distinct(StringComparer.CurrentCultureIgnoreCase)
+            .ToArray();
+
+        if (normalized.Length == 0)
+        {
+            return false;
+        }
+
+        // One numbered placeholder per serial keeps the values parameterized; with three serials
+        // the clause reads IN (@admissionSerial0, @admissionSerial1, @admissionSerial2).
+        var placeholders = new List<string>();
+
+        for (var i = 0; i < normalized.Length; i++)
+        {
+            placeholders.Add("@admissionSerial" + i);
+        }
+
+        var sql = """
+        SELECT COUNT(1)
+        FROM students_students DIRECT_COL
+        LEFT JOIN student_admissions ADMISSION_COL
+          ON ADMISSION_COL.StudentID = DIRECT_COL.StudentID
+         AND ADMISSION_COL.IsDeleted = 0
+        WHERE DIRECT_COL.IsDeleted = 0
+          AND COALESCE(NULLIF(DIRECT_COL.AdmissionSerial, ''), ADMISSION_COL.AdmissionSerial) IN (
+        """
+        + string.Join(", ", placeholders) + ")";
+
+        await using var connection = await database.OpenConnectionAsync(cancellationToken);
+        await using var command = database.CreateCommand(sql, connection, dbTransaction: null!);
+
+        // Parameter names must match the placeholders built above index for index.
+        for (var i = 0; i < normalized.Length; i++)
+        {
+            database.AddParameter(command, "@admissionSerial" + i, normalized[i]);
+        }
+
+        var count = Convert.ToInt32(
+            await command.ExecuteScalarAsync(cancellationToken),
+            CultureInfo.InvariantCulture);
+
+        return count <= 0;
+    }
+
+
+    /// <summary>
+    /// Updates the student and its linked account in one transaction and returns the reloaded
+    /// profile, or null when the student is missing, numbering is disabled, or a recalculation has
+    /// no admission serial.
+    /// </summary>
+    public async Task<StudentProfile?> UpdateStudentAsync(
+        int id,
+        UpdateStudentRequest request,
+        int? userId = null)
+    {
+        await using var connection = await database.OpenConnectionAsync();
+        DbTransaction? transaction = null;
+        StudentProfile? existing = null;
+
+        try
+        {
+            transaction = await connection.BeginTransactionAsync();
+
+            // This reload runs outside the open transaction, so it sees only committed data.
+            existing = await GetStudentAsync(id);
+
+            if (existing == null)
+            {
+                await transaction.RollbackAsync();
+                return null;
+            }
+
+            var resolvedCurrentAcademicYearId = await ResolveCurrentAcademicYearIdAsync();
+
+            var resolvedAdmissionGradeId = request.CurrentGradeId;
+            var normalizedAdmissionSerial = StudentNumberingService.NormalizeAdmissionSerial(request.AdmissionSerial);
+            var normalizedEnrollmentYear = request.EnrollmentYear;
+            var normalizedAdmissionNumberPrefix = StudentNumberingService.NormalizeAdmissionNumberPrefix(
+                request.AdmissionNumberPrefix);
+
+            // This compares the requested prefix, before it is replaced below by the prefix parsed
+            // from the selected serial.
+            var admissionNumberPrefixChanged = !string.Equals(
+                normalizedAdmissionNumberPrefix,
+                existing.AdmissionNumberPrefix,
+                StringComparison.CurrentCultureIgnoreCase);
+
+            // The serial may hold several admission profiles separated by '|'; a part that fails
+            // to parse becomes an empty pair, and identical pairs are merged.
+            var parsedAdmissionProfiles = normalizedAdmissionSerial
+                .Split(
+                    '|',
+                    StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Select(serial =>
+                {
+                    StudentNumberingService.TryParseAdmissionSerial(serial, out var parsed);
+                    return parsed ?? new StudentNumberingParts(null, null);
+                })
+                .Distinct()
+                .ToArray();
+
+            var parsedAdmission = parsedAdmissionProfiles.FirstOrDefault() ?? new StudentNumberingParts(null, null);
+            // With more than one profile, the caller's index picks one and defaults to the first;
+            // an index outside the array throws.
+            var selectedAdmissionCode = parsedAdmissionProfiles.Length > 1
+                ? parsedAdmissionProfiles[request.SelectedAdmissionProfileIndex ?? 0]
+                : parsedAdmission;
+
+            // The stored prefix always comes from the selected serial part, not from the request
+            // field.
+            normalizedAdmissionNumberPrefix = selectedAdmissionCode.AdmissionNumberPrefix;
+
+            var normalizedEnrollmentNumberPrefix = request.EnrollmentNumberPrefix ?? string.Empty;
+            var normalizedEnrollmentNumberSuffix = selectedAdmissionCode.AdmissionNumberSuffix;
+
+            var admissionNumberSuffixChanged = !string.Equals(
+                normalizedEnrollmentNumberSuffix,
+                existing.EnrollmentSerial,
+                StringComparison.CurrentCultureIgnoreCase);
+
+            var willForceRecalculate =
+                admissionNumberPrefixChanged ||
+                admissionNumberSuffixChanged;
+
+            // The number is rebuilt when none exists yet, when the prefix or suffix changed, or
+            // when the caller explicitly unlocks admission; a null AdmissionLocked does not force
+            // a rebuild.
+            var shouldUpdateEnrollmentNumber =
+                string.IsNullOrWhiteSpace(existing.EnrollmentNumber) ||
+                admissionNumberPrefixChanged ||
+                admissionNumberSuffixChanged ||
+                request.AdmissionLocked == false;
+
+            string? resolvedEnrollmentNumber;
+
+            if (shouldUpdateEnrollmentNumber)
+            {
+                var policy = await numberingService.LoadPolicyAsync(connection, transaction);
+
+                if (!policy.Enabled)
+                {
+                    await transaction.RollbackAsync();
+                    return null;
+                }
+
+                if (string.IsNullOrWhiteSpace(normalizedAdmissionSerial))
+                {
+                    await transaction.RollbackAsync();
+                    return null;
+                }
+
+                // A positive enrollment year fixes the date to 1 September of that year, so 2024
+                // gives 2024-09-01; otherwise today's date is used.
+                var resolvedEnrollmentDate = normalizedEnrollmentYear > 0
+                    ? new DateTime(normalizedEnrollmentYear, 9, 1)
+                    : DateTime.Today;
+
+                resolvedEnrollmentNumber = numberingService.BuildAdmissionNumber(
+                    policy,
+                    resolvedEnrollmentDate,
+                    resolvedAdmissionGradeId,
+                    normalizedEnrollmentNumberPrefix,
+                    normalizedEnrollmentNumberSuffix);
+            }
+            else
+            {
+                resolvedEnrollmentNumber = existing.EnrollmentNumber;
+            }
+
+            // Grade, class and section links are always cleared and archive fields reset, so
+            // saving also unarchives the student; the academic year is kept when none resolves.
+            const string updateSql = """
+                UPDATE students_students
+                SET
+                    StudentCode = @studentCode,
+                    FullNameAr = @fullNameAr,
+                    Phone = @phone,
+                    Address = @address,
+                    Gender = @gender,
+                    BirthDate = @birthDate,
+                    AdmissionSerial = @admissionSerial,
+                    AdmissionNumberPrefix = @admissionNumberPrefix,
+                    AdmissionNumberSuffix = @admissionNumberSuffix,
+                    EnrollmentYear = @enrollmentYear,
+                    EnrollmentNumber = @enrollmentNumber,
+                    EnrollmentNumberPrefix = @enrollmentNumberPrefix,
+                    EnrollmentSerial = @enrollmentSerial,
+                    EnrollmentNumberSuffix = @enrollmentNumberSuffix,
+                    EnrollmentSequence = @enrollmentSequence,
+                    AdmissionGradeId = NULL,
+                    CurrentAcademicYearId = COALESCE(@yearIdResolved, CurrentAcademicYearId),
+                    CurrentGradeId = NULL,
+                    CurrentClassId = NULL,
+                    CurrentSectionId = NULL,
+                    Status = @status,
+                    IsArchived = 0,
+                    ArchivedAt = NULL,
+                    ArchivedByUserID = NULL,
+                    ArchiveReason = NULL,
+                    ExamNumber = @examNumber,
+                    RegistryNumber = @registryNumber,
+                    BirthPlace = @birthPlace,
+                    PhotoPath = @photoPath,
+                    MotherName = @motherName,
+                    NationalIdDocPath = @nationalIdDocPath,
+                    ResidenceDocPath = @residenceDocPath,
+                    PassportDocPath = @passportDocPath,
+                    EducationApprovalDocPath = @educationApprovalDocPath,
+                    AdmissionLocked = @admissionLocked
+                WHERE StudentID = @id;
+                """;
+
+            var mother = ResolveMotherDisplayName(
+                request.MotherName,
+                selectedGuardian: null);
+
+            await using var command = database.CreateCommand(updateSql, connection, transaction);
+
+            database.AddParameter(command, "@studentCode", request.StudentCode ?? string.Empty);
+            database.AddParameter(command, "@fullNameAr", request.FullNameAr);
+            database.AddParameter(command, "@phone", request.Phone ?? string.Empty);
+            database.AddParameter(command, "@address", request.Address ?? string.Empty);
+            database.AddParameter(command, "@gender", request.Gender ?? "Unknown");
+            database.AddParameter(command, "@birthDate", request.BirthDate);
+            database.AddParameter(command, "@admissionSerial", normalizedAdmissionSerial);
+            database.AddParameter(command, "@admissionNumberPrefix", normalizedAdmissionNumberPrefix);
+            // The parsed suffix fills the admission suffix, the enrollment serial and the
+            // enrollment suffix alike.
+            database.AddParameter(command, "@admissionNumberSuffix", normalizedEnrollmentNumberSuffix);
+            database.AddParameter(command, "@enrollmentYear", normalizedEnrollmentYear);
+            database.AddParameter(command, "@enrollmentNumber", resolvedEnrollmentNumber);
+            database.AddParameter(command, "@enrollmentNumberPrefix", normalizedEnrollmentNumberPrefix);
+            database.AddParameter(command, "@enrollmentSerial", normalizedEnrollmentNumberSuffix);
+            database.AddParameter(command, "@enrollmentNumberSuffix", normalizedEnrollmentNumberSuffix);
+            // The suffix is also stored as a number, so "007" becomes 7; a non-numeric suffix
+            // makes int.Parse throw and leaves the transaction uncommitted.
+            database.AddParameter(command, "@enrollmentSequence", normalizedEnrollmentNumberSuffix.Length > 0
+                ? int.Parse(normalizedEnrollmentNumberSuffix, CultureInfo.InvariantCulture)
+                : 0);
+            database.AddParameter(command, "@currentGradeId", null);
+            database.AddParameter(command, "@yearIdResolved", resolvedCurrentAcademicYearId);
+            database.AddParameter(command, "@status", request.Status ?? "نشط");
+            database.AddParameter(command, "@examNumber", request.ExamNumber ?? string.Empty);
+            database.AddParameter(command, "@registryNumber", request.RegistryNumber ?? string.Empty);
+            database.AddParameter(command, "@birthPlace", request.BirthPlace ?? string.Empty);
+            database.AddParameter(command, "@photoPath", request.PhotoPath ?? string.Empty);
+            database.AddParameter(command, "@motherName", mother);
+            database.AddParameter(command, "@nationalIdDocPath", request.NationalIdDocPath ?? string.Empty);
+            database.AddParameter(command, "@residenceDocPath", request.ResidenceDocPath ?? string.Empty);
+            database.AddParameter(command, "@passportDocPath", request.PassportDocPath ?? string.Empty);
+            database.AddParameter(command, "@educationApprovalDocPath", request.EducationApprovalDocPath ?? string.Empty);
+            // Every save stores the record as locked, whatever the request sent.
+            database.AddParameter(command, "@admissionLocked", 1);
+            database.AddParameter(command, "@id", id);
+
+            await command.ExecuteNonQueryAsync();
+
+            // The profile is read back after the update so the account copy reflects the stored
+            // values.
+            var profile = await GetStudentAsync(id);
+
+            if (profile != null)
+            {
+                await ApplyAccountStudentPersonalInfoAsync(connection, transaction, profile);
+            }
+
+            await transaction.CommitAsync();
+
+            return profile;
+        }
+        catch (MySqlException ex) when (
+            ex.SqlState == "45000" &&
+            ex.Message.Contains("permanent admission code is required", StringComparison.OrdinalIgnoreCase))
+        {
+            if (transaction is not null)
+            {
+                await transaction.RollbackAsync();
+            }
+
+            throw new InvalidOperationException(
+                "لا يمكن تجاهل الكود الدائم بعد قفله. لا يمكن تغيير القسم الدراسي أو السنة الحالية بدون تعديل الكود الدائم أولاً.",
+                ex);
+        }
+    }
+
+    /// <summary>
+    /// Returns the last three digits of the absolute value, zero-padded: 7 gives "007" and 12345
+    /// gives "345"; null stays null.
+    /// </summary>
+    private static string? CleanSuffixDigits(int? value)
+    {
+        if (value is null)
+        {
+            return null;
+        }
+
+        var digits = Math.Abs(value.Value).ToString("000", CultureInfo.InvariantCulture);
+        return digits.Length <= 3 ? digits : digits[^3..];
+    }
+
+}
