@@ -11,5 +11,6 @@ public enum LicenseState
     TrialExpired,
     Invalid,
     WrongMachine,
-    Expired
+    Expired,
+    WrongDatabase
 }

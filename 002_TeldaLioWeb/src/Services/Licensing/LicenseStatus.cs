@@ -18,8 +18,8 @@ namespace TeldaLio.Web.Services.Licensing
         string LicenseFilePath,
         string Message)
     {
-        public string SupportName => LicenseConstants.SupportName;
-        public string SupportWhatsApp => LicenseConstants.SupportWhatsApp;
-        public string SupportLink => LicenseConstants.SupportLink;
+        public string SupportName => VendorContact.Name;
+        public string SupportWhatsApp => VendorContact.WhatsApp;
+        public string SupportLink => VendorContact.WhatsAppLink;
     }
 }
