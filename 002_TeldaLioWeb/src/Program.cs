@@ -51,7 +51,7 @@ foreach (var t in singletons.Concat(scoped).Where(t => t != typeof(MelroliaConne
 }
 foreach (var t in hosted) builder.Services.AddSingleton(typeof(IHostedService), t);
 
-builder.Services.AddControllers();
+builder.Services.AddControllers(o => o.Filters.Add<ReferenceLookupGuardFilter>());
 builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
     .AddCookie(o =>
     {

@@ -23,10 +23,14 @@ public sealed class FeatureGateService
     /// </summary>
     private static readonly HashSet<string> CommercialOnlyFeatures = new(StringComparer.OrdinalIgnoreCase)
     {
-        "feature.teachers_custody",   // عهدة المعلم
-        "feature.credentials_orders", // طلب بيانات اعتماد النظام
-        "feature.suppliers",          // الموردون
+        SchoolSuppliesConfigFeature,   // عهدة المعلم
+        SchoolSuppliesInvoiceFeature, // طلب بيانات اعتماد النظام
+        SchoolSuppliesFeature,          // الموردون
     };
+
+    public const string SchoolSuppliesConfigFeature = "feature.teachers_custody";
+    public const string SchoolSuppliesInvoiceFeature = "feature.credentials_orders";
+    public const string SchoolSuppliesFeature = "feature.suppliers";
 
     /// <summary>
     /// هل الميزة من ميزات الهيئات التجارية فقط؟
@@ -51,6 +55,12 @@ public sealed class FeatureGateService
         if (CommercialOnlyFeatures.Contains(featureName) && !profile.IsCommercial)
         {
             return false;
+        }
+
+        // A profile with no module feature (the school) hides nothing.
+        if (profile.ModuleFeature is null)
+        {
+            return true;
         }
 
         // A commercial-only feature is granted to a commercial type only if its profile lists it.

@@ -51,6 +51,11 @@ public static class InstitutionProfileRegistry
     /// </summary>
     public const string DefaultKey = "School";
 
+    public const string School = DefaultKey;
+
+    /// <summary>The module flag that the course-based profiles are gated by.</summary>
+    public const string FeatureModules = "modules";
+
     public static IReadOnlyList<IInstitutionProfile> All => Ordered;
 
     /// <summary>

@@ -12,7 +12,22 @@ public sealed record WizardProfile(
     bool SuppliesDefault,
     IReadOnlyList<WizardClassExample> Classes,
     IReadOnlyList<WizardFeeExample> Fees,
-    string StructureKind = "Classes");
+    string StructureKind = "Classes")
+{
+    /// <summary>
+    /// The forms the profiles declare their wizard in: the school-like ones by kindergarten,
+    /// treasury and staff steps, the course-based ones by activity groups, completion and motivation.
+    /// </summary>
+    public WizardProfile(WizardTerms terms,
+        bool hasKindergarten = false, bool hasTreasury = false, bool hasStaff = false,
+        IReadOnlyList<WizardClassExample>? classExamples = null, IReadOnlyList<WizardFeeExample>? feeExamples = null,
+        string? finalDetailsTitle = null,
+        bool allowActivityGroups = false, bool allowCompletion = false, bool allowMotivation = false,
+        IReadOnlyList<WizardClassExample>? examples = null, string? note = null)
+        : this(terms, hasKindergarten || allowActivityGroups, hasTreasury || allowCompletion, hasStaff || allowMotivation,
+            classExamples ?? examples ?? [], feeExamples ?? [],
+            examples is null ? WizardStructureKind.Classes : WizardStructureKind.Courses) { }
+}
 
 /// <summary>
 /// Each field holds the wording the wizard shows for that concept.

@@ -9,6 +9,9 @@ namespace TeldaLio.Web.Services.Settings;
 /// </summary>
 public static class FormCatalog
 {
+    /// <summary>The main menu's form name: what a system administrator is given as allowed.</summary>
+    public const string MainMenu = "FrmMainMenu";
+
     /// <summary>
     /// The order in which menu groups are listed. GroupOf returns the last element of this array
     /// for any form not found in Map, so unknown forms fall into the final group. New groups used

@@ -65,13 +65,13 @@ public sealed class AccountingOfficeProfile : IInstitutionProfile
     /// </summary>
     public WizardProfile Wizard { get; } = new(
         terms: new WizardTerms(
-            Grade: "نوع الخدمة",
-            Term: "الملف",
-            Course: "خدمة استشارية",
-            Tuition: "أتعاب",
-            Account: "جهة المبيعات",
-            Receipt: "القيود والقوائم والضرائب",
-            Cycle: "الفترة المالية"),
+            Student: "نوع الخدمة",
+            Students: "الملف",
+            Class: "خدمة استشارية",
+            Section: "أتعاب",
+            Year: "جهة المبيعات",
+            Fee: "القيود والقوائم والضرائب",
+            Structure: "الفترة المالية"),
 
         hasKindergarten: false,
         hasTreasury: false,

@@ -96,13 +96,13 @@ public sealed class KindergartenProfile : IInstitutionProfile
     /// </summary>
     public WizardProfile Wizard { get; } = new(
         terms: new WizardTerms(
-            Grade: "الروضة",
-            Term:  "الفترة",
-            Course:  "الركن",
-            Tuition: "الرسوم",
-            Account: "جهة التبرع",
-            Receipt: "التبرع",
-            Cycle:   "المرحلة العمرية"),
+            Student: "الروضة",
+            Students:  "الفترة",
+            Class:  "الركن",
+            Section: "الرسوم",
+            Year: "جهة التبرع",
+            Fee: "التبرع",
+            Structure:   "المرحلة العمرية"),
 
         hasKindergarten: true,
         hasTreasury: true,

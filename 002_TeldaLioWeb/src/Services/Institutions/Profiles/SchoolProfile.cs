@@ -68,13 +68,13 @@ public sealed class SchoolProfile : IInstitutionProfile
     /// </summary>
     public WizardProfile Wizard { get; } = new(
         terms: new WizardTerms(
-            Grade: "الصف",
-            Term: "الفصل الدراسي",
-            Course: "المادة",
-            Tuition: "الرسوم",
-            Account: "الزملاء",
-            Receipt: "الإيصال الرسمي",
-            Cycle: "المرحلة"),
+            Student: "الصف",
+            Students: "الفصل الدراسي",
+            Class: "المادة",
+            Section: "الرسوم",
+            Year: "الزملاء",
+            Fee: "الإيصال الرسمي",
+            Structure: "المرحلة"),
         hasKindergarten: true,
         hasTreasury: true,
         hasStaff: true,
