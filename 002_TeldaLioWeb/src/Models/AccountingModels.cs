@@ -23,3 +23,23 @@ public sealed record JournalValidationResult(bool IsValid, IReadOnlyList<Journal
 }
 public sealed record JournalDeleteResult(string Action, string Message);
 public sealed record ChangeStatusRequest(string? NewStatus);
+
+/// <summary>One account of the chart of accounts, as the account tree lists it.</summary>
+public sealed record AccountListItem(
+    int AccountID, string AccountCode, string AccountName, int? ParentAccountID, string Level, int AccLevel,
+    string AccountType, int DMType, int? AccountCatID, bool IsMainAccount, bool IsSystemAccount,
+    decimal OpeningBalance, string Notes, string CurrencyPolicy, int? CurrencyID, string CurrencyCode,
+    string CurrencyName, bool IsMonetary, bool AllowRevaluation, int ChildCount, int LowLedgerChildCount,
+    decimal? CreditLimit, string Phone, string Email, string Address, string PriceLevel);
+
+/// <summary>An account as the chart-of-accounts form saves it; type and side count only for roots.</summary>
+public sealed record SaveAccountRequest(
+    string AccountName, int? ParentAccountID, string AccountType, int DMType, string? Notes,
+    bool IsMainAccount, decimal? OpeningBalance, string? CurrencyPolicy, int? DefaultCurrencyID,
+    bool IsMonetary, bool AllowRevaluation, decimal? CreditLimit, string? Phone, string? Email,
+    string? Address, string? PriceLevel);
+
+/// <summary>How many digits a root code and each child level add.</summary>
+public sealed record AccountCodeSettings(int RootCodeDigits, int ChildCodeDigits);
+
+public sealed record DeleteAccountResult(string Action, string Message);

@@ -4,10 +4,8 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
-using TeldaLio.Web.Auth;
 using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
-using TeldaLio.Web.Models.Accounting;
 
 namespace TeldaLio.Web.Services;
 

@@ -1,7 +1,6 @@
 using System.Text;
 using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
-using TeldaLio.Web.Services.Common;
 using TeldaLio.Web.Services.Settings;
 using MySqlConnector;
 

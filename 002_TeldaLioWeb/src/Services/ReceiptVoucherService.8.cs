@@ -1,12 +1,11 @@
 using System.Linq;
 using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
-using TeldaLio.Web.Persistence;
 using MySqlConnector;
 
 namespace TeldaLio.Web.Services;
 
-public sealed class ReceiptVoucherService
+public sealed partial class ReceiptVoucherService
 {
     /// <summary>
     /// Runs the whole load in one transaction so that, when lockRows is true, the row locks taken

@@ -1,7 +1,6 @@
 using System.Data.Common;
 using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
-using TeldaLio.Web.Services.Reports;
 using TeldaLio.Web.Services.Settings;
 
 namespace TeldaLio.Web.Services;

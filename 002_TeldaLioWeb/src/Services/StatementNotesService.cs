@@ -43,3 +43,9 @@ public sealed record CrossCheckItem(
     decimal Right,
     decimal Difference,
     string Message);
+
+public sealed class StatementNotesService
+{
+    public Task<StatementNotesDto> GetAsync(DateTime from, DateTime to) => throw new NotImplementedException();
+    public Task SaveNoteAsync(string key, string title, string body, int sortOrder) => throw new NotImplementedException();
+}

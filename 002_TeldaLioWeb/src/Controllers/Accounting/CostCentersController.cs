@@ -1,3 +1,4 @@
+using TeldaLio.Web.Constants;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Forms;
 using TeldaLio.Web.Models;
@@ -12,7 +13,7 @@ namespace TeldaLio.Web.Controllers.Accounting;
 /// </summary>
 [ApiController]
 [Route("api/[controller]")]
-[RequireFeature(nameof(ControlPanelState.CostCenters))]
+[RequireFeature(FeatureNames.CostCenters)]
 public sealed class CostCentersController : ControllerBase
 {
     private readonly CostCenterService _costCenterService;

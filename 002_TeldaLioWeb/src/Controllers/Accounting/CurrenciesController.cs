@@ -1,3 +1,4 @@
+using TeldaLio.Web.Constants;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Forms;
 using TeldaLio.Web.Models;
@@ -13,7 +14,7 @@ namespace TeldaLio.Web.Controllers.Accounting;
 /// </summary>
 [ApiController]
 [Route("api/accounting/currencies")]
-[RequireFeature(nameof(ControlPanelState.Currencies))]
+[RequireFeature(FeatureNames.Currencies)]
 public sealed class CurrenciesController : ControllerBase
 {
     private readonly CurrencyService _currencyService;

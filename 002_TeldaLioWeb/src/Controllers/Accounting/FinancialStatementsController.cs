@@ -1,3 +1,4 @@
+using TeldaLio.Web.Constants;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Forms;
 using TeldaLio.Web.Services;
@@ -12,7 +13,7 @@ namespace TeldaLio.Web.Controllers.Accounting;
 /// </summary>
 [ApiController]
 [Route("api/accounting/financial-statements")]
-[RequireFeature(nameof(ControlPanelState.GeneralReports))]
+[RequireFeature(FeatureNames.GeneralReports)]
 public sealed class FinancialStatementsController : ControllerBase
 {
     private readonly FinancialStatementsService _svc;

@@ -1,3 +1,4 @@
+using TeldaLio.Web.Constants;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Services;
 using Microsoft.AspNetCore.Mvc;
@@ -8,7 +9,7 @@ namespace TeldaLio.Web.Controllers.Accounting;
 /// Every endpoint here is gated by the accounting feature and then by the user's rights on the form
 /// named in FormName, so renaming that constant moves which permission rows apply.
 /// </summary>
-[ApiController, Route("api/accounting/partners"), RequireFeature(FeatureCatalog.Accounting)]
+[ApiController, Route("api/accounting/partners"), RequireFeature(FeatureNames.Accounting)]
 public sealed class PartnersController : ControllerBase
 {
     private readonly PartnersService _partners;

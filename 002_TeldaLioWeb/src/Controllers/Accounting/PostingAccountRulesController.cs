@@ -1,3 +1,4 @@
+using TeldaLio.Web.Constants;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Models;
 using TeldaLio.Web.Services;
@@ -8,7 +9,7 @@ namespace TeldaLio.Web.Controllers.Accounting;
 
 [ApiController]
 [Route("api/accounting/posting-rules")]
-[RequireFeature(FeatureCatalog.Accounting)]
+[RequireFeature(FeatureNames.Accounting)]
 public sealed class PostingAccountRulesController : ControllerBase
 {
     private readonly PostingAccountRuleService _ruleService;
@@ -46,7 +47,7 @@ public sealed class PostingAccountRulesController : ControllerBase
         var rules = await _ruleService.GetRulesAsync(module, q, enabled);
         // Without the student tuition feature, fee-only rules are filtered out after the query, so
         // the filter applies to every module, search text and enabled value the caller passes.
-        if (!await _contextService.IsFeatureEnabledAsync(FeatureCatalog.StudentTuition))
+        if (!await _contextService.IsFeatureEnabledAsync(FeatureNames.EducationFees))
             return Ok(rules.Where(r => !SettingCatalog.FeeOnlyPostingRules.Contains(r.RuleKey)).ToList());
         return Ok(rules);
     }

@@ -1,3 +1,4 @@
+using TeldaLio.Web.Constants;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Services;
 using Microsoft.AspNetCore.Mvc;
@@ -7,7 +8,7 @@ namespace TeldaLio.Web.Controllers.Accounting;
 /// <summary>
 /// ایجاد سریع حساب تفصیلی و حساب کل (ویزارد) + دریافت سند تعادل اولیه (Import)
 /// </summary>
-[ApiController, Route("api/accounting/quick"), RequireFeature(FeatureCatalog.Accounting)]
+[ApiController, Route("api/accounting/quick"), RequireFeature(FeatureNames.Accounting)]
 public sealed class QuickAccountsController : ControllerBase
 {
     private readonly QuickAccountService _quick;

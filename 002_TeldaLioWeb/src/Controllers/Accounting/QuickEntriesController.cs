@@ -1,3 +1,4 @@
+using TeldaLio.Web.Constants;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Services;
 using Microsoft.AspNetCore.Mvc;
@@ -9,7 +10,7 @@ namespace TeldaLio.Web.Controllers.Accounting;
 /// عملیات سریع مالی: دریافت و پرداخت وجه
 /// مسیر پایه: api/accounting/quick/{kind}
 /// </summary>
-[ApiController, Route("api/accounting/quick/{kind}"), RequireFeature(FeatureCatalog.GeneralVouchers)]
+[ApiController, Route("api/accounting/quick/{kind}"), RequireFeature(FeatureNames.GeneralVouchers)]
 public sealed class QuickEntriesController : ControllerBase
 {
     private readonly QuickEntryService _quick;
