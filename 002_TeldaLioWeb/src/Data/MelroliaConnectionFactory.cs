@@ -26,7 +26,7 @@ public sealed class MelroliaConnectionFactory
         _connectionString = BuildConnectionString(configuration);
     }
 
-    public DbConnection CreateConnection() => new MySqlConnection(_connectionString);
+    public MySqlConnection CreateConnection() => new MySqlConnection(_connectionString);
 
     /// <summary>Database name resolved from the connection string.</summary>
     public string DatabaseName =>
