@@ -14,6 +14,12 @@ namespace TeldaLio.Web.Data;
 /// </summary>
 public static class AppSequence
 {
+    /// <summary>Sequence of journal entry references (RegHeadRef).</summary>
+    public const string RegHead = "jour_reghead.RegHeadRef";
+
+    /// <summary>Sequence of imported item serials.</summary>
+    public const string KeyItemSerialSeq = "KeyItemSerialSeq";
+
     /// <summary>Allocate the next value as long.</summary>
     public static async Task<long> NextLongAsync(DbConnection conn, DbTransaction? tx, string seqName)
     {

@@ -403,9 +403,9 @@ VALUES
         // The cash box is resolved strictly, and the result is unwrapped with the null-forgiving
         // operator. Every saved voucher therefore carries a cash account for the balancing line.
         request.CashBoxAccountID = (await AccountingDefaultsService.ApplyCashAsync(
-                conn, null, ctx, request.CashBoxAccountID, storedCash, strict: true))!.Value;
+                conn, null, ctx, request.CashBoxAccountID, storedCash, required: true))!.Value;
         request.CenterID = await AccountingDefaultsService.ApplyCostCenterAsync(
-            conn, null, ctx, request.CenterID, storedCenter, strict: false);
+            conn, null, ctx, request.CenterID, storedCenter, required: false);
 
         foreach (var line in request.Lines ?? new List<AccountingVoucherLineRequest>())
         {
@@ -417,7 +417,7 @@ VALUES
             // previously saved centers survive resolution on edit.
             int? storedForLine = lineCandidate is int lc && storedLineCenters.Contains(lc) ? lc : null;
             line.CostCenterID = await AccountingDefaultsService.ApplyCostCenterAsync(
-                conn, null, ctx, lineCandidate, storedForLine ?? request.CenterID, strict: false);
+                conn, null, ctx, lineCandidate, storedForLine ?? request.CenterID, required: false);
         }
     }
 

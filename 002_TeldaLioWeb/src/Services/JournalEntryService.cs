@@ -570,7 +570,7 @@ public sealed partial class JournalEntryService
     {
         // The accounting context is resolved here only when the caller did not supply one.
         ctx ??= await AccountingDefaultsService.ResolveAsync(conn, tx, userId, AccountingDocKind.General,
-            withFyCenter: true, withCost: true);
+            true, true);
 
         int? existingCenter = null;
         var validIds = new HashSet<int>();

@@ -23,6 +23,13 @@ public static class LedgerDocTypes
     /// <summary>نوع سند تقسیم سود.</summary>
     public const string ProfitDistribution = "PROFIT_DISTRIBUTION";
 
+    /// <summary>The names year-end closing uses for the same types.</summary>
+    public const string YearEndClosing = FiscalYearClosing;
+    public const string YearEndTax = IncomeTaxProvision;
+    public const string YearEndReserve = LegalReserve;
+    public const string YearEndDividend = ProfitDistribution;
+    public const string YearEndOpening = FiscalYearOpening;
+
     /// <summary>لیست SQL رشته‌های ثابت نوع سند: "('A','B')".</summary>
     public static string InList(params string[] types)
     {
@@ -53,8 +60,8 @@ public static class LedgerDocTypes
     /// </summary>
     public static readonly string[] YearEndGenerated =
     {
-        LedgerReportService.DocType_FiscalYearClosing,
         FiscalYearClosing,
+        ProfitDistribution,
         IncomeTaxProvision,
         LegalReserve,
         FiscalYearOpening
@@ -68,4 +75,9 @@ public static class LedgerDocTypes
 
     /// <summary>لیست SQL نوع‌های سند پایان سال: <c>('...','...')</c></summary>
     public static readonly string YearEndGeneratedSql = InList(YearEndGenerated);
+
+    /// <summary>The code of a journal entry dated after @end, other than the year-end ones.</summary>
+    public static readonly string PostingLaterSql =
+        "SELECT RegHeadCode FROM RegHead WHERE RegHeadDate > @end AND COALESCE(SourceDocType, '') NOT IN "
+        + YearEndGeneratedSql + " ORDER BY RegHeadDate LIMIT 1";
 }

@@ -214,7 +214,7 @@ public sealed class StudentRefundService
             // Defaults are resolved on a short-lived connection before the write transaction
             // opens. The cash box result is taken as non-null.
             ctx ??= await AccountingDefaultsService.ResolveAsync(pre, null, userId,
-                AccountingDocKind.General, overrideCash: true, overrideCostCenter: true);
+                AccountingDocKind.General, true, true);
             request.CashBoxAccountID = (await AccountingDefaultsService.ApplyCashAsync(pre, null, ctx, request.CashBoxAccountID))!.Value;
             request.CostCenterID = await AccountingDefaultsService.ApplyCostCenterAsync(pre, null, ctx, request.CostCenterID);
         }
