@@ -80,8 +80,8 @@ public sealed class AccountLedgerService
             opening, periodDebit, periodCredit, currentRaw,
             currCode, withRunning,
             OpeningNatural: opening * sign,
-            CurrentNatural: currentRaw * sign,
-            IsTruncated: truncated, Limit: MaxLines, TotalLines: totalLines);
+            ClosingNatural: currentRaw * sign,
+            Truncated: truncated, MaxLines: MaxLines, TotalLines: totalLines);
     }
 
     private static async Task<LedgerAccountInfo?> GetAccountInfoAsync(DbConnection conn, int accountId)

@@ -10,6 +10,9 @@ namespace TeldaLio.Web.Services;
 /// </summary>
 public static class BaseCurrency
 {
+    /// <summary>Code reported when no base currency setting is found.</summary>
+    public const string Code = "IQD";
+
     /// <summary>
     /// Throws when the setting is absent or names an unknown currency code, because the join then
     /// yields no row.

@@ -14,7 +14,7 @@ namespace TeldaLio.Web.Services;
 /// ستون‌ها بر اساس پیشوند کد حساب تفکیک می‌شوند
 /// </summary>
 // ReSharper disable once ClassNeverInstantiated.Global
-public sealed class EquityChangesService
+public sealed partial class EquityChangesService
 {
     private readonly MelroliaConnectionFactory _db;
 
@@ -288,7 +288,7 @@ SELECT l.ACCOUNT_CODE,
        SUM({openCol} + (l.DEBIT - l.CREDIT)) AS BALANCE
 FROM DAFTAR_MOEN l
 JOIN DAFTAR_KOL k ON k.ID = l.KOL_ID
-WHERE {dateWhere}::statement
+WHERE {dateWhere}
 GROUP BY l.ACCOUNT_CODE";
 
         await using var cmd = conn.CreateCommand(sql);

@@ -9,6 +9,10 @@ public sealed class FinancialStatementsService
 
     public FinancialStatementsService(MelroliaConnectionFactory db) => _db = db;
 
+    /// <summary>Equity accounts and the sign that turns their balance into equity.</summary>
+    public const string EquitySelectSql =
+        "SELECT AccMainID AS AccountNumber, CASE WHEN DMType = 0 THEN 1 ELSE -1 END AS BaseDirection FROM tbl_mg_accmain WHERE AccountType = 'Q'";
+
     public async Task<IncomeStatementDto> GetIncomeStatementAsync(DateTime from, DateTime to, bool comparative = false)
     {
         await using var conn = _db.CreateConnection();

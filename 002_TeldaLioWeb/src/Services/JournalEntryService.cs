@@ -28,6 +28,8 @@ public sealed partial class JournalEntryService
     // ── type/status helpers ──────────────────────────────────────────────────
     private const string RegTypeManual  = "JE";
     private const string DefaultStatus  = "Draft";
+    public const string StatusConfirmed = "Confirmed";
+    public const string StatusFinal     = JournalEntryValidationService.StatusFinal;
 
     /// <summary>
     /// Types missing from this table are shown with a generated label in ReadListItem.
@@ -287,7 +289,7 @@ public sealed partial class JournalEntryService
 
             await tx.CommitAsync();
             await _auditLog.LogAsync("Delete", "JournalEntry", regHeadId.ToString(),
-                code, null, null, detail: $"حذف سند جرنال شماره {regHeadId}");
+                code, null, null, notes: $"حذف سند جرنال شماره {regHeadId}");
             return new JournalDeleteResult("Deleted", "سند با موفقیت حذف شد.");
         }
         catch { await tx.RollbackAsync(); throw; }
@@ -328,7 +330,7 @@ public sealed partial class JournalEntryService
 
         await _auditLog.LogAsync("Update", "JournalEntry", regHeadId.ToString(),
             full.Header.RegHeadCode, null, null,
-            detail: $"سند معکوس: {reversalId} — دلیل: {reason}");
+            notes: $"سند معکوس: {reversalId} — دلیل: {reason}");
         return full.Header;
     }
 
@@ -403,7 +405,7 @@ public sealed partial class JournalEntryService
 
         await _auditLog.LogAsync("Update", "JournalEntry", regHeadId.ToString(),
             entry.Header.RegHeadCode, null, null,
-            detail: $"تغییر وضعیت سند: {current} ← {newStatus}");
+            notes: $"تغییر وضعیت سند: {current} ← {newStatus}");
         return entry.Header;
     }
 
@@ -608,8 +610,7 @@ public sealed partial class JournalEntryService
             int? stored = lineCcInput is int li && validIds.Contains(li) ? li : null;
             // The line is copied with "with" so the caller's request lines are not changed when
             // CostCenterID is set.
-            var newLine = line with { };
-            newLine.CostCenterID = await AccountingDefaultsService.ApplyCostCenterAsync(conn, tx, ctx, lineCcInput, stored ?? headCenter);
+            var newLine = line with { CostCenterID = await AccountingDefaultsService.ApplyCostCenterAsync(conn, tx, ctx, lineCcInput, stored ?? headCenter) };
             newLines.Add(newLine);
         }
         return request with { CenterID = headCenter, Lines = newLines };
@@ -675,13 +676,13 @@ public sealed partial class JournalEntryService
     }
 
     /// <summary>
-    /// Column names must match the aliases in ListSelect and ListSingle. Several string columns are
-    /// read without a null check.
+    /// Column names must match the aliases in ListSelect and ListSingle, one per field of the record.
     /// </summary>
     private static JournalEntryListItem ReadListItem(MySqlDataReader r)
     {
         var type   = r.GetInt32("RegHeadType");
         var status = r.GetString("RegHeadStatus");
+        int? IntOrNull(string c) => r.IsDBNull(r.GetOrdinal(c)) ? null : r.GetInt32(c);
         return new JournalEntryListItem(
             r.GetInt32("RegHeadID"),
             r.GetInt64("RegHeadRef"),
@@ -692,28 +693,28 @@ public sealed partial class JournalEntryService
             status,
             StatusLabels.GetValueOrDefault(status, status),
             r.GetString("RegHeadDescription"),
-            r.IsDBNull(r.GetOrdinal("RegHeadUserID_FK")) ? null : r.GetInt32("RegHeadUserID_FK"),
-            r.GetString("UserName"),
-            r.GetString("EntryUserName"),
-            r.GetDecimal("FirstRowDebitAmount"),
-            r.IsDBNull(r.GetOrdinal("FirstRowCenterID")) ? null : r.GetInt32("FirstRowCenterID"),
-            r.GetString("FirstRowCenterCode"),
-            r.GetString("FirstRowCenterName"),
-            r.GetString("FirstRowAnalyticalAccountID"),
-            r.IsDBNull(r.GetOrdinal("FirstRowAnalyticalTafsiliID")) ? null : r.GetInt32("FirstRowAnalyticalTafsiliID"),
-            r.IsDBNull(r.GetOrdinal("FirstRowAnalyticalAccountName")) ? null : r.GetString("FirstRowAnalyticalAccountName"),
+            IntOrNull("CurrencyID"),
+            r.GetString("CurrencyCode"),
+            r.GetString("CurrencyName"),
+            r.GetDecimal("ExchangeRate"),
+            IntOrNull("BaseCurrencyID"),
+            r.GetString("BaseCurrencyCode"),
+            r.GetString("RateType"),
+            r.GetString("RateSource"),
+            IntOrNull("CenterID"),
+            r.GetString("CenterName"),
             r.GetDecimal("TotalDebitBC"),
             r.GetDecimal("TotalCreditBC"),
             r.GetDecimal("TotalDebitFC"),
             r.GetDecimal("TotalCreditFC"),
             r.GetInt32("LineCount"),
-            r.GetInt32("CurrencyID"),
-            r.GetString("CurrencyName"),
-            r.IsDBNull(r.GetOrdinal("FiscalYearID")) ? null as int? : r.GetInt32("FiscalYearID"),
+            r.GetInt32("RegHeadUserID_FK"),
+            r.GetString("UserName"),
+            IntOrNull("FiscalYearID"),
             r.GetString("FiscalYearName"),
+            r.GetInt32("FiscalYearClosed") == 1,
             r.GetInt32("Deactivated") == 1,
-            r.GetInt32("RegHeadCentralized") == 1,
-            r.GetString("Notes"));
+            r.GetString("SourceDocType"));
     }
 
     private static JournalLineItem ReadLineItem(MySqlDataReader r)
@@ -721,22 +722,22 @@ public sealed partial class JournalEntryService
         return new JournalLineItem(
             r.GetInt32("RegLineID"),
             r.GetInt32("RegLineRegHeadID_FK"),
-            r.GetInt32("RowNo"),
+            r.GetInt32("AccountID"),
             r.GetString("AccountCode"),
             r.GetString("AccountTitle"),
             r.GetInt32("AccountNature"),
-            r.GetString("CatName"),
-            r.IsDBNull(r.GetOrdinal("Acc_CurrencyPairingEntitiesID_FK")) ? null : r.GetInt32("Acc_CurrencyPairingEntitiesID_FK"),
+            r.GetString("CurrencyPolicy"),
+            r.IsDBNull(r.GetOrdinal("DefaultCurrencyID")) ? null : r.GetInt32("DefaultCurrencyID"),
             r.GetString("Description"),
             r.GetString("NoPaper"),
             r.GetDecimal("DebitBC"),
             r.GetDecimal("CreditBC"),
             r.GetDecimal("DebitFC"),
             r.GetDecimal("CreditFC"),
-            r.IsDBNull(r.GetOrdinal("CurrencyID")) ? null as int? : r.GetInt32("CurrencyID"),
-            r.IsDBNull(r.GetOrdinal("CurrencyName")) ? null : r.GetString("CurrencyName"),
+            r.IsDBNull(r.GetOrdinal("CostCenterID")) ? null as int? : r.GetInt32("CostCenterID"),
+            r.GetString("CostCenterName"),
             r.GetString("ExchangeRateKindCode"),
-            r.IsDBNull(r.GetOrdinal("CostCenterID")) ? null as int? : r.GetInt32("CostCenterID"));
+            r.GetInt32("RowNo"));
     }
 
     // ── Search where clause ───────────────────────────────────────────────────

@@ -38,14 +38,14 @@ public sealed class ProfitDistributionReportService(MelroliaConnectionFactory db
             return new PartnerDistributionRow(
                 l.PartnerID, l.PartnerName, l.SharePercent, l.Amount,
                 l.AccountID, l.AccountCode,
-                SettledAmount: s.Debit,
-                OutstandingAmount: Math.Round(l.Amount - s.Debit, 2),
-                BalanceAmount: s.Balance);
+                Paid: s.Debit,
+                Outstanding: Math.Round(l.Amount - s.Debit, 2),
+                TotalDue: s.Balance);
         }).ToList();
 
         return new ProfitDistributionReport(
             year.FiscalYearID, year.Name, year.StartDate, year.EndDate,
-            Steps: BuildWaterfall(appr),
+            Waterfall: BuildWaterfall(appr),
             Partners: rows,
             TaxEntryID: appr.TaxEntryID,
             ClosingEntryID: appr.ClosingEntryID,
@@ -62,7 +62,8 @@ public sealed class ProfitDistributionReportService(MelroliaConnectionFactory db
             DistributedAmount: appr.DistributedAmount,
             RetainedAmount: appr.RetainedAmount,
             CurrencyCode: currencyCode,
-            AvailableYears: years);
+            AvailableYears: years,
+            Message: "");
     }
     /// <summary>
     /// Each step carries a delta and the total after it; subtotal steps have a zero delta and the

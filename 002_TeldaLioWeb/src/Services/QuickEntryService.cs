@@ -13,21 +13,23 @@ public sealed class QuickEntryService
     private readonly AccountingVoucherService _vouchers;
     public const string ExpenseForm = "Accounting.QuickExpenses";
     public const string RevenueForm = "Accounting.QuickRevenues";
+    /// <summary>The kind whose entries receive money.</summary>
+    public const string ReceiptKind = "Revenue";
     public QuickEntryService(MelroliaConnectionFactory db, AccountingVoucherService vouchers)
     {
         _db = db;
         _vouchers = vouchers;
     }
     /// <summary>
-    /// Maps the route segment to the kind, the voucher type number and the page title; any other
-    /// segment, or null, throws.
+    /// Maps the route segment to the kind, the voucher type number and the permission form; any
+    /// other segment, or null, throws.
     /// </summary>
-    public static (string Kind, int ShType, string Title) Resolve(string route)
+    public static (string Kind, int ShType, string Form) Resolve(string route)
     {
         return route?.ToLowerInvariant() switch
         {
-            "expenses" => ("Expense", 1, "هزینه‌های سریع"),
-            "revenues" => ("Revenue", 2, "درآمدهای سریع"),
+            "expenses" => ("Expense", 1, ExpenseForm),
+            "revenues" => (ReceiptKind, 2, RevenueForm),
             _ => throw new ArgumentException(nameof(route)),
         };
     }

@@ -244,7 +244,7 @@ public sealed class StatementsCrossCheckService
         string naFilter = scope.AddOpeningBalanceField ? "p.OpeningBalance" : "p.NisyaKod";
         await using var cmd = conn.CreateCommand($@"
             SELECT COALESCE(SUM({naFilter} * f.BaseDirection), 0)
-            FROM ({BalanceSheetService.EquitySelectSql}) f
+            FROM ({FinancialStatementsService.EquitySelectSql}) f
             JOIN frepc p ON p.AccountNumber = f.AccountNumber
             WHERE {scope.Sql("p.Deleted")} = 0;");
         // Binding the parameters through the scope keeps them in step with whatever placeholders
