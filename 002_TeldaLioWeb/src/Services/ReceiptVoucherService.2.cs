@@ -37,8 +37,8 @@ public sealed partial class ReceiptVoucherService
     {
         // This snapshot is read outside the transaction and is used only for the audit text. If it
         // is null, the log falls back to a message built from the id alone.
-        var before = await GetByIdAsync(shId);
-        await using var conn = adps.CreateConnection();
+        var before = await GetReceiptDetailAsync(shId);
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try
@@ -56,7 +56,7 @@ public sealed partial class ReceiptVoucherService
         var dec = await BaseCurrency.DecimalsAsync(conn);
         try
         {
-            await adpt.LogAsync("DeleteReceipt", "Finance.Receipt", shId.ToString(), before?.Header.ShCode, (object?)null, (object?)null, "ریسیت پنداری حذف گردید",
+            await auditLog.LogAsync("DeleteReceipt", "Finance.Receipt", shId.ToString(), before?.Header.ShCode, (object?)null, (object?)null, "ریسیت پنداری حذف گردید",
                 before is null ? $"حذف رسید (بازگردانی اثر مالی) #{shId}" :
                 $"حذف رسید پنداری {before.Header.ShCode} — دانش‌آموز {before.Header.StudentName} / {before.Header.StudentCode} — مبلغ {BaseCurrency.Format(before.Header.TotalAmountBC, dec)}");
         }
@@ -83,7 +83,7 @@ public sealed partial class ReceiptVoucherService
     /// Passing existing as null makes the shared apply path act as a fresh create.
     /// </summary>
     public Task<int> CreateCoreAsync(DbConnection conn, DbTransaction tx, CreateReceiptRequest req, int userId, int? parentBatchId = null)
-        => ApplyCoreAsync(conn, tx, req, userId, parentBatchId, existing: null);
+        => CreateAsync(conn, tx, req, userId, parentBatchId, existing: null);
 
     // ── کمکی اعتبار مشتری ──────────────────────────────────────────────────
 
@@ -166,13 +166,13 @@ public sealed partial class ReceiptVoucherService
     {
         // The preview uses its own connection with no transaction or locks, so its figures can
         // differ from what is applied later.
-        await using var conn = adps.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
         decimal openCredit = await OpenCreditAsync(conn, tx: null, studentId);
         // The requested credit is clamped to the range 0 to openCredit. Example: requesting 500
         // against 120 of open credit uses 120.
         useCredit = Math.Max(0m, Math.Min(useCredit, openCredit));
-        var rows = await GetOpenInstallmentsAsync(studentId);
+        var rows = await ListUnpaidInstallments(studentId, null);
         var alloc = new List<AllocationPreviewLine>();
         decimal useLeft = useCredit, payLeft = Math.Max(0m, amount), payUsed = 0m;
         // The preview orders installments by due date and then installment number. This is not the
@@ -208,7 +208,7 @@ public sealed partial class ReceiptVoucherService
         reason = (reason ?? "").Trim();
         if (reason.Length == 0) throw new InvalidOperationException("شرح دلیل ابطال الزامی است.");
         if (reason.Length > 500) throw new InvalidOperationException("شرح دلیل ابطال نباید بیشتر از ۵۰۰ حرف باشد.");
-        await using var conn = adps.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try
@@ -223,13 +223,13 @@ public sealed partial class ReceiptVoucherService
             await ReverseEffectsAsync(conn, tx, shId, userId, ReverseMode.Cancel, reason, DateTime.Today);
             // The audit entry is written inside the transaction, so the void and its log commit or
             // roll back together.
-            await adpt.LogAsync(conn, tx, "VoidReceipt", "Finance.Receipt", shId.ToString(), st0.Code,
+            await auditLog.LogAsync(conn, tx, "VoidReceipt", "Finance.Receipt", shId.ToString(), st0.Code,
                 before, new { Status = "VOIDED", Reason = reason }, "ریسیت پنداری حذف گردید",
                 $"ابطال ریسیت مالی {st0.Code} — دانش‌آموز {before.StudentName} — مبلغ {BaseCurrency.Format(before.CashAmount, dec)} — دلیل: {reason}");
             await tx.CommitAsync();
             return;
         }
-        catch (Exception ex) { try { await tx.RollbackAsync(); } catch { } if (ex is InvalidOperationException) await adpt.SafeLogAsync("VoidReceiptFailed", "Finance.Receipt", shId.ToString(), null, null, null, "ریسیت پنداری حذف گردید", "ابطال ناموفق: " + ex.Message); throw; }
+        catch (Exception ex) { try { await tx.RollbackAsync(); } catch { } if (ex is InvalidOperationException) await auditLog.SafeLogAsync("VoidReceiptFailed", "Finance.Receipt", shId.ToString(), null, null, null, "ریسیت پنداری حذف گردید", "ابطال ناموفق: " + ex.Message); throw; }
     }
 
     // ── اصل اثر مالی رسید (برای ابطال و ویرایش) ─────────────────────────
@@ -348,7 +348,7 @@ public sealed partial class ReceiptVoucherService
         // The journal reversal comes last, so any refusal raised above leaves the ledger
         // untouched. Edit passes the reason unchanged, while Cancel prefixes a fixed reversal
         // text.
-        await adpu.ReverseJournalEntryAsync(
+        await posting.ReverseJournalEntryAsync(
             conn, tx, "FIN_RECEIPT", shId, reversalDate, userId,
             mode == ReverseMode.Edit
                 ? reason

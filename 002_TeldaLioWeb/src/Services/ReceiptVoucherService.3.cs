@@ -95,7 +95,7 @@ public sealed partial class ReceiptVoucherService
 
     public async Task<IReadOnlyList<OpenInvoiceForReceipt>> GetOpenInvoicesAsync(int studentId)
     {
-        await using DbConnection conn = adps.CreateConnection();
+        await using DbConnection conn = db.CreateConnection();
         await conn.OpenAsync();
         return await OpenInvoicesCoreAsync(conn, null, studentId, lockRows: false);
     }

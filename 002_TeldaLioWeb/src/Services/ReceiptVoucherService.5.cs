@@ -293,7 +293,7 @@ public sealed partial class ReceiptVoucherService
         // created.
         if (jeLines.Count >=2)
         {
-            await _accountingPosting.CreateJournalEntryAsync(
+            await posting.CreateJournalEntryAsync(
                 conn, tx,
                 voucherId,
                 daa.hnb.LN(),

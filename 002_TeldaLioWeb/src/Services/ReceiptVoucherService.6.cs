@@ -12,7 +12,7 @@ public sealed partial class ReceiptVoucherService
     /// </summary>
     public async Task<ReceiptFull?> GetReceiptDetailAsync(int shId)
     {
-        await using var conn = dataSource.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
 
         await using var rcmd = conn.CreateCommand(daa.hnb.Cfr());
@@ -141,7 +141,7 @@ public sealed partial class ReceiptVoucherService
         string? checkno = null;
         string? checkpicpath = null;
         string? bankname = null;
-        ReceiptStamp? stamp = null;
+        string? stamp = null;
         // This query takes both the receipt id and the student id. It reads columns by position,
         // so the column order of the query must match the ordinals used below.
         await using (var cmd = conn.CreateCommand(daa.hnb.CfW()))

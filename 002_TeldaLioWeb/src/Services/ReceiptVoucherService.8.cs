@@ -13,7 +13,7 @@ public sealed partial class ReceiptVoucherService
     /// </summary>
     public async Task<StudentReceiptSummary> LoadAsync(int studentId, bool lockRows = false)
     {
-        await using var conn = await DbConnectionFactory.OpenAsync();
+        await using var conn = db.CreateConnection(); await conn.OpenAsync();
         var tx = await conn.BeginTransactionAsync();
         try
         {
@@ -35,7 +35,7 @@ public sealed partial class ReceiptVoucherService
         int? attendanceYear,
         ReceiptExportClaimsFilter claimsFilter)
     {
-        await using var conn = await DbConnectionFactory.OpenAsync();
+        await using var conn = db.CreateConnection(); await conn.OpenAsync();
         var list = new List<ReceiptExportRow>();
         // @sid is bound only when a student id is given. @year is always bound and is sent as
         // DBNull when no year is supplied.
@@ -72,7 +72,7 @@ public sealed partial class ReceiptVoucherService
 
     public async Task<List<OpenInvoiceForReceipt>> LoadOpenInvoicesAsync(int studentId)
     {
-        await using var conn = await DbConnectionFactory.OpenAsync();
+        await using var conn = db.CreateConnection(); await conn.OpenAsync();
         int? attendanceYear = null;
         await using (var yCmd = conn.CreateCommand(
                          @"SELECT c.SchoolYear FROM Students s INNER JOIN Class c ON c.ClassID=s.ClassID WHERE s.StudentID=@sid;"))

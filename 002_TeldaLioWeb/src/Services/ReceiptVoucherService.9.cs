@@ -12,7 +12,7 @@ public sealed partial class ReceiptVoucherService
     /// </summary>
     public async Task<StudentReceiptSummary?> GetStudentSummaryAsync(int studentId)
     {
-        await using var conn = _db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
 
         // The invoice and discount totals count only confirmed, non-deleted rows and fall back to
@@ -88,7 +88,7 @@ public sealed partial class ReceiptVoucherService
         {
             // Passing null runs the query on the open connection without a transaction.
             var credit = await OpenCreditAsync(conn, null, studentId);
-            var installments = await GetOpenInstallmentsAsync(studentId);
+            var installments = await ListUnpaidInstallments(studentId, null);
             result = result with { OpenCredit = credit, Installments = installments };
             // Open invoices reuse the same connection, passing false for the last flag.
             var invoices = await OpenInvoicesCoreAsync(conn, null, studentId, false);

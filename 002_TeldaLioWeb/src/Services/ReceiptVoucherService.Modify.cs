@@ -30,7 +30,7 @@ public sealed partial class ReceiptVoucherService
 
         var req = edit.ToCreateRequest();
         Validate(req);
-        await using var conn = _db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try
@@ -38,20 +38,20 @@ public sealed partial class ReceiptVoucherService
             // The row is locked inside the transaction and the stamp is compared, so a second
             // concurrent edit fails here instead of overwriting.
             var locked = await LockForChangeAsync(conn, tx, shId, edit.ConcurrencyStamp, "گردش حساب سند ویرایشی");
-            if (locked.ReceiptType == ReceiptTypeManualLedger) throw new InvalidOperationException("این سند حسابداری دستی است و در مدیریت سند پذیرش ویرایش نمی‌شود.");
+            if (await ReceiptTypeAsync(conn, tx, shId) == ReceiptTypeManualLedger) throw new InvalidOperationException("این سند حسابداری دستی است و در مدیریت سند پذیرش ویرایش نمی‌شود.");
             var before = await SnapshotAsync(conn, tx, shId);
             // The student cannot change during an edit; the snapshot is read before any reversal
             // so this check sees the stored values.
             if (before.StudentID != req.StudentID) throw new InvalidOperationException("جابه‌جایی دانش‌آموز سند در این ویرایش پشتیبانی نمی‌شود. برای جلوگیری از تغییر پایه تعرفه، مقدار قبلی سند تغییر نکرده است؛ ابتدا حواله پایه مبدا/مقصد را ثبت کنید.");
-            await FiscalYearScope.ResolveOpenAsync(conn, tx, locked.ReceiptDate, "تاریخ سند برای ویرایش");
-            req = await ApplyAccountingDefaultsAsync(conn, tx, req, userId, ctx, locked.AdvanceReceiptNumber, locked.MemoReceiptNumber);
+            await FiscalYearScope.ResolveOpenAsync(conn, tx, locked.Date, "تاریخ سند برای ویرایش");
+            req = await ApplyAccountingDefaultsAsync(conn, tx, req, userId, ctx, locked.CashBoxId, locked.CenterId);
 
             // Reversal must run before the new values are applied; otherwise the old and new
             // effects would both stay on the books.
             await ReverseEffectsAsync(conn, tx, shId, userId, ReverseMode.Edit,
-                "ویرایش سند نقدی (خودکار)", locked.ReceiptDate);
+                "ویرایش سند نقدی (خودکار)", locked.Date);
             // The existing id and receipt number are passed in so the voucher number is kept.
-            await ApplyCoreAsync(conn, tx, req, userId, originReceiptId: null, updateSender: (shId, locked.ReceiptNumber));
+            await CreateAsync(conn, tx, req, userId, parentBatchId: null, existing: (shId, locked.Code));
 
             await using (var up = conn.CreateCommand(@"UPDATE StudentHesabs
                 SET LastModifiedBy=@u, LastModifiedDate=NOW()
@@ -68,10 +68,10 @@ public sealed partial class ReceiptVoucherService
             // refusal is audited as blocked.
             if (before.SameValuesAs(after))
                 throw new InvalidOperationException("در مقادیر سند یا تسویه‌ها تغییری ایجاد نشده است.");
-            await _audit.LogAsync(conn, tx, AuditLogService.ActionReceiptEdit, "po40.Sh.Crud.Edit",
-                shId.ToString(), locked.ReceiptNumber,
+            await auditLog.LogAsync(conn, tx, AuditLogService.ActionReceiptEdit, "po40.Sh.Crud.Edit",
+                shId.ToString(), locked.Code,
                 before, after with { Reason = reason },
-                AuditLogService.ModuleFinance, $"سند {locked.ReceiptNumber} {before.StudentName} ویرایش شد؛ نقدی {BaseCurrency.Format(before.CashAmount, lineDp)} → {BaseCurrency.Format(after.CashAmount, lineDp)}؛ دلیل: {reason}");
+                AuditLogService.ModuleFinance, $"سند {locked.Code} {before.StudentName} ویرایش شد؛ نقدی {BaseCurrency.Format(before.CashAmount, lineDp)} → {BaseCurrency.Format(after.CashAmount, lineDp)}؛ دلیل: {reason}");
 
             await tx.CommitAsync();
         }
@@ -83,13 +83,13 @@ public sealed partial class ReceiptVoucherService
             {
                 // Only InvalidOperationException refusals are audited; concurrency and other
                 // failures just propagate.
-                await _audit.SafeLogAsync(AuditLogService.ActionReceiptEditBlocked, "po40.Sh.Crud.Edit",
+                await auditLog.SafeLogAsync(AuditLogService.ActionReceiptEditBlocked, "po40.Sh.Crud.Edit",
                     shId.ToString(), null, null, null,
                     AuditLogService.ModuleFinance, "ویرایش سند متوقف شد؛ " + ex.Message);
             }
             throw;
         }
 
-        return await GetByIdAsync(shId) ?? throw new InvalidOperationException("سند ویرایش‌شده خوانده نشد.");
+        return await GetReceiptDetailAsync(shId) ?? throw new InvalidOperationException("سند ویرایش‌شده خوانده نشد.");
     }
 }

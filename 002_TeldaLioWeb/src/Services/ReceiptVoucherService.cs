@@ -163,7 +163,7 @@ public sealed partial class ReceiptVoucherService
 
         // The receipt is reloaded after commit on a fresh read. The audit write comes after
         // commit, and its failure does not undo or fail the receipt.
-        var receipt = await GetByIdAsync(shId)
+        var receipt = await GetReceiptDetailAsync(shId)
             ?? throw new InvalidOperationException("سند دریافت پس از ثبت بارگذاری نشد.");
         var decimals = await BaseCurrency.DecimalsAsync(conn, null);
         try
@@ -239,7 +239,7 @@ public sealed partial class ReceiptVoucherService
         {
             // Receipts that cannot be reloaded are left out of the result, so the result can be
             // shorter than the request list.
-            var receipt = await GetByIdAsync(id);
+            var receipt = await GetReceiptDetailAsync(id);
             if (receipt is not null)
                 results.Add(receipt);
         }
