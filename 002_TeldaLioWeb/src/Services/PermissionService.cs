@@ -6,7 +6,45 @@ namespace TeldaLio.Web.Services;
 
 public sealed class PermissionService(MelroliaConnectionFactory db, IWebHostEnvironment env, Microsoft.Extensions.Configuration.IConfiguration configuration)
 {
-    private static readonly HashSet<string> AllowedColumns = new(PermissionColumns.All.Select(c => c.Key), StringComparer.OrdinalIgnoreCase);
+    private static readonly HashSet<string> AllowedColumns = new(PermissionColumns.All.Select(c => c.Key).Concat(GrantColumns), StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The grant columns of user_permissions_master, in PermissionSet order.</summary>
+    private static readonly string[] GrantColumns =
+        ["allow_show", "allow_add", "allow_edit", "allow_del", "allow_print", "allow_all", "allow_pay", "allow_lock", "allow_year_change", "allow_main_menu", "allow_validation"];
+
+    /// <summary>The action names callers check by, and the grant column each one reads.</summary>
+    private static readonly Dictionary<string, string> ActionColumns = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["View"] = "allow_show", ["CanView"] = "allow_show", ["Show"] = "allow_show", ["Read"] = "allow_show",
+        ["Add"] = "allow_add", ["CanAdd"] = "allow_add", ["Create"] = "allow_add", ["Insert"] = "allow_add",
+        ["Edit"] = "allow_edit", ["CanEdit"] = "allow_edit", ["Update"] = "allow_edit", ["Save"] = "allow_edit", ["Write"] = "allow_edit",
+        ["Delete"] = "allow_del", ["CanDelete"] = "allow_del", ["Remove"] = "allow_del",
+        ["Print"] = "allow_print", ["CanPrint"] = "allow_print", ["Export"] = "allow_print", ["CanExport"] = "allow_print",
+        ["All"] = "allow_all", ["Pay"] = "allow_pay", ["Lock"] = "allow_lock", ["YearChange"] = "allow_year_change", ["MainMenu"] = "allow_main_menu",
+        ["Validation"] = "allow_validation", ["Review"] = "allow_validation", ["CanReview"] = "allow_validation",
+        ["Approve"] = "allow_validation", ["CanApprove"] = "allow_validation", ["Post"] = "allow_validation", ["CanPost"] = "allow_validation",
+        ["Cancel"] = "allow_validation", ["CanCancel"] = "allow_validation", ["Void"] = "allow_validation", ["CanVoid"] = "allow_validation",
+    };
+
+    public const string View = "allow_show", ActionView = View, PermView = View, ColSee = View;
+    public const string Add = "allow_add", ActionCreate = Add;
+    public const string Edit = "allow_edit", ActionEdit = Edit, PermEdit = Edit, ColEdit = Edit, ColSave = Edit, ColumnEdit = Edit, ColumnCanEdit = Edit, ColumnSave = Edit, RU = Edit;
+    public const string Delete = "allow_del", ActionDelete = Delete, ColDel = Delete, ColumnDelete = Delete, RD = Delete;
+    public const string ColLock = "allow_lock", PermFees = "allow_pay", ActionCredit = "allow_pay", ActionCashSale = "allow_pay", ActionApply = "allow_validation";
+    public const string FormFinanceImport = "FrmFinanceImport", FormFinanceAssign = "FrmFeePlanAssign", FormFeePlans = "FrmFeePlans";
+    public const string FormPrintSettingsSystem = "PrintSettings", FormPrintSettingsUser = "PrintSettings.User", FormPrintSettingsClient = "PrintSettings.Client";
+
+    /// <summary>Role-level actions.</summary>
+    public static class Roles
+    {
+        public const string Data = View, Entry = Edit, Add = PermissionService.Add, Del = Delete, ModifyAll = "allow_all";
+    }
+
+    /// <summary>Generic actions.</summary>
+    public static class Actions
+    {
+        public const string ViewAll = View, Create = Add, Edit = PermissionService.Edit, Delete = PermissionService.Delete;
+    }
     private readonly Dictionary<string, bool> _permissionCache = new(StringComparer.Ordinal);
     private bool? _isSystemAdminCache;
     private int _cachedForUserId;
@@ -163,6 +201,7 @@ public sealed class PermissionService(MelroliaConnectionFactory db, IWebHostEnvi
     public async Task<bool> HasPermissionAsync(int userId, string formName, string permissionColumn)
     {
         if (userId <= 0) return false;
+        permissionColumn = ActionColumns.GetValueOrDefault(permissionColumn, permissionColumn);
         // The column name is interpolated into SQL text, both directly and as the is_minus_allow_
         // suffix. Only names from PermissionColumns may reach the queries.
         if (!AllowedColumns.Contains(permissionColumn))

@@ -189,7 +189,7 @@ public sealed class AuthController : ControllerBase
 
         // امنیت هویت برای ابطال نشستِ دارای‌کوکی: اصلاحیه ثبت-ضد-دور بارِ هاش/رمز/غیرفعال‌سازی،
         // برای رُ کارگزارِ ایست‌مانده در تحمل=امضاءِ نمادِ ۳۰-روزه.
-        claims.Add(new(TeldaLio.Web.Services.Settings.SessionGuard.ClaimType, TeldaLio.Web.Services.Settings.SessionGuard.StampOf(passwordHash)));
+        claims.Add(new(TeldaLio.Web.Services.Settings.SessionGuard.StampClaim, TeldaLio.Web.Services.Settings.SessionGuard.StampOf(passwordHash)));
 
         var identity = new ClaimsIdentity(claims, CookieAuthenticationDefaults.AuthenticationScheme);
         var principal = new ClaimsPrincipal(identity);

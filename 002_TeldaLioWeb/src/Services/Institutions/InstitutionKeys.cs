@@ -94,3 +94,15 @@ public static class T
     public const string Receipt = "receipt";
     public const string NewEmployee = "new_employee";
 }
+
+/// <summary>The wizard's structure kind under which classes are made as courses.</summary>
+public static class InstitutionStructureKind
+{
+    public const string FlatClasses = WizardStructureKind.Courses;
+}
+
+/// <summary>Revenue recognition policies other than accrual.</summary>
+public static class RevenuePolicies
+{
+    public const string Term = "PerTerm";
+}
