@@ -13,4 +13,6 @@ public sealed record SaveUserPermissionRequest(
     bool? CanExport,
     bool? CanReview,
     bool? CanCancel,
-    bool? CanApprove);
+    bool? CanApprove,
+    bool? CanPost = null,
+    bool? CanVoid = null);

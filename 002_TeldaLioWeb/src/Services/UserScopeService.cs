@@ -23,6 +23,16 @@ public sealed record UserScope(
     public bool HasFullAccess   => IsAdmin || IsPrincipal;
 }
 
+/// <summary>The role categories stored in users.role_category.</summary>
+public static class RoleCategoryNames
+{
+    public const string Admin = "admin";
+    public const string Principal = "principal";
+    public const string SchoolAccountant = "school_accountant";
+    public const string Teacher = "teacher";
+    public const string TeacherUnrestricted = "teacher_unrestricted";
+}
+
 public sealed class UserScopeService
 {
     private readonly MelroliaConnectionFactory _db;

@@ -64,6 +64,12 @@ namespace TeldaLio.Web.Services.Settings
             }
         }
 
+        /// <summary>The form the settings controllers log in: a labelled entity, its before and after
+        /// values, and the reason with a description.</summary>
+        public Task SafeLogAsync(string actionName, string entityName, string? entityId, string? entityLabel,
+            object? before, object? after, string reason, string? description, string severity = "Info") =>
+            SafeLogAsync(actionName, entityName, entityId, entityLabel, before, after, severity, $"{reason}: {description}");
+
         /// <summary>Strict-mode write. Throws on failure. Use only when the caller has its own try/catch or genuinely needs to know.</summary>
         public async Task LogAsync(
             string actionName,

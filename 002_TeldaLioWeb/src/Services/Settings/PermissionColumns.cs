@@ -11,6 +11,9 @@ public sealed record PermissionColumnInfo(string Key, string Name, string Hint, 
 /// <summary>Single source of truth for panel permission columns.</summary>
 public static class PermissionColumns
 {
+    /// <summary>The actions the permission matrix itself is guarded by.</summary>
+    public const string View = "View", Update = "Update";
+
     /// <summary>
     /// Core permissions; order here is the order they appear in All.
     /// </summary>

@@ -377,4 +377,13 @@ WHERE XActive = 1 AND XRoleID = @role", conn);
                 throw new InvalidOperationException($@"Cannot grant '{column}' on '{formName}' — you do not hold that permission yourself.");
         }
     }
+
+    /// <summary>The grant names a saved permission row is checked by.</summary>
+    private static class Columns
+    {
+        public const string CanView = "CanView", CanAdd = "CanAdd", CanEdit = "CanEdit", CanDelete = "CanDelete",
+            CanPrint = "CanPrint", CanExport = "CanExport", CanReview = "CanReview", CanCancel = "CanCancel",
+            CanApprove = "CanApprove", CanPost = "CanPost", CanVoid = "CanVoid";
+    }
 }
+
