@@ -76,4 +76,10 @@ public static class PermissionColumns
     /// (case-insensitive match against <see cref="All"/>), or null if unknown.</summary>
     public static string? Canonical(string column) =>
         All.FirstOrDefault(c => string.Equals(c.Key, column, StringComparison.OrdinalIgnoreCase))?.Key;
+
+    /// <summary>The other action names callers check by (PermissionService maps each to its grant column).</summary>
+    public const string Read = "Read", Save = "Save", Delete = "Delete",
+        CanView = "CanView", CanAdd = "CanAdd", CanEdit = "CanEdit", CanDelete = "CanDelete", CanChange = "Update",
+        BtnSaveWithGrants = "Save";
 }
+
