@@ -26,8 +26,8 @@ public sealed partial class AccountingDefaultsService
     /// <summary>Permission columns on <see cref="OverrideForm"/> for changing the defaults.</summary>
     private static class CostCenter
     {
-        public const string PermChangeCashAccount = "allow_edit";
-        public const string PermChangeCostCenter = "allow_edit";
+        public const string PermChangeCashAccount = PermissionCols.CanEdit;
+        public const string PermChangeCostCenter = PermissionCols.CanEdit;
     }
 
     private static class P

@@ -64,7 +64,7 @@ public sealed class FiscalYearClosingController : ControllerBase
             null,
             null,
             new { periodEnd },
-            reason: $"ثبت رسید درآمد فیزیکی تا {periodEnd?.Date ?? DateTime.Today:yyyy/MM/dd}");
+            notes: $"ثبت رسید درآمد فیزیکی تا {periodEnd?.Date ?? DateTime.Today:yyyy/MM/dd}");
 
         // Entries of zero gets its own message; otherwise Skipped is appended only when positive,
         // e.g. 3 entries, 1 skipped gives "3 rows ... ; 1 row was already posted".
@@ -116,7 +116,7 @@ public sealed class FiscalYearClosingController : ControllerBase
             fy.FiscalYearID.ToString(),
             fy.Name,
             fy,
-            reason: $"ایجاد سال مالی بعدی {fy.Name} ({fy.StartDate:yyyy/MM/dd} تا {fy.EndDate:yyyy/MM/dd})");
+            notes: $"ایجاد سال مالی بعدی {fy.Name} ({fy.StartDate:yyyy/MM/dd} تا {fy.EndDate:yyyy/MM/dd})");
         return Ok(new
         {
             fiscalYear = fy,
@@ -169,7 +169,7 @@ public sealed class FiscalYearClosingController : ControllerBase
             id.ToString(),
             null,
             request,
-            reason: $"ثبت اسناد اختتامیه سال مالی {id}");
+            notes: $"ثبت اسناد اختتامیه سال مالی {id}");
         return Ok(result);
     }
 

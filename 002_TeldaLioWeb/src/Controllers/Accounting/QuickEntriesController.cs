@@ -84,10 +84,10 @@ public sealed class QuickEntriesController : ControllerBase
             "QUICK_ENTRY." + r.Key,
             "CREATE",
             id.ToString(),
-            oldData: null,
-            newData: req,
-            module: "ACCOUNTING",
-            description: $"ثبت عملیات مالی {id}");
+            oldValues: null,
+            newValues: req,
+            severity: "ACCOUNTING",
+            notes: $"ثبت عملیات مالی {id}");
         // The message depends only on whether the key is the receipt kind; every other resolved
         // key is reported as a payment.
         return Ok(new { headerId = id, message = r.Key == QuickEntryService.ReceiptKind ? "دریافت وجه با موفقیت ثبت شد" : "پرداخت وجه با موفقیت ثبت شد" });
@@ -105,10 +105,10 @@ public sealed class QuickEntriesController : ControllerBase
             "QUICK_ENTRY." + r.Key,
             "UPDATE",
             id.ToString(),
-            oldData: null,
-            newData: req,
-            module: "ACCOUNTING",
-            description: $"ویرایش جرئات عملیات مالی {id}");
+            oldValues: null,
+            newValues: req,
+            severity: "ACCOUNTING",
+            notes: $"ویرایش جرئات عملیات مالی {id}");
         return Ok(new { headerId = id, message = "سند با موفقیت ویرایش شد" });
     }
 
@@ -124,8 +124,8 @@ public sealed class QuickEntriesController : ControllerBase
             "QUICK_ENTRY." + r.Key,
             "CANCEL",
             id.ToString(),
-            module: "ACCOUNTING",
-            description: "ابطال عملیات مالی با ثبت سند معکوس. علت: " + req.Reason);
+            severity: "ACCOUNTING",
+            notes: "ابطال عملیات مالی با ثبت سند معکوس. علت: " + req.Reason);
         return Ok(new { message = "سند ابطال و سند معکوس ثبت شد" });
     }
 

@@ -25,6 +25,10 @@ namespace TeldaLio.Web.Services.Settings
     /// </summary>
     public sealed class AuditLogService
     {
+        public const string ActionAdd = "Add", ActionEdit = "Edit", ActionDelete = "Delete";
+        public const string ActionReceiptEdit = "ReceiptEdit", ActionReceiptEditBlocked = "ReceiptEditBlocked";
+        public const string ModuleFinance = "Finance";
+
         private readonly MelroliaConnectionFactory _db;
         private readonly IHttpContextAccessor _httpContextAccessor;
 
