@@ -149,7 +149,7 @@ public sealed class AccountLedgerService
         // The date scope decides which opening field is summed and which date condition is
         // appended. BindBefore must supply the parameters that Sql adds.
         var scope = await BalanceScope.ResolveAsync(conn, before.Value);
-        var ccField = costCenterId is null ? scope.OpeningFieldSql(BalanceScope.TCol) : "ad.Amount";
+        var ccField = "ad.Amount";
         await using var cmd = conn.CreateCommand(
             "SELECT IFNULL(SUM(" + ccField + "),0) " +
             "FROM Accounts_AccDoc01Detail ad " +
@@ -167,7 +167,7 @@ public sealed class AccountLedgerService
     {
         // Account ids are integers joined into the SQL text, not bound parameters. Opening-type
         // vouchers are always excluded from period lines.
-        var s = $"WHERE ad.AccountID IN ({InList(ids)}) AND {LedgerDocTypes.ExcludeOpeningSql}";
+        var s = $"WHERE ad.AccountID IN ({InList(ids)}) AND {LedgerDocTypes.NotIn("a.DocType", LedgerDocTypes.Opening)}";
         if (hasFrom) s += " AND a.DocDate >= @from";
         if (hasTo)   s += " AND a.DocDate <= @to";
         return s;

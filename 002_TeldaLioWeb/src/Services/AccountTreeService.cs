@@ -332,7 +332,7 @@ public sealed class AccountTreeService
         var max = 0;
         while (await reader.ReadAsync())
         {
-            var code = DbRows.Text(reader, "AccountCode");
+            var code = DbRows.Text(reader, "AccCode");
             // Only the part after the parent's code is numbered; a child whose code does not start
             // with the parent code gives an empty suffix and is ignored rather than breaking the
             // count.
@@ -363,7 +363,7 @@ public sealed class AccountTreeService
         command.Parameters.AddWithValue("@id", parentId);
         await using var reader = await command.ExecuteReaderAsync();
         if (!await reader.ReadAsync()) throw new InvalidOperationException("account.error.parentNotFound");
-        return new AccountParent(DbRows.Int(reader, "AccountID"), DbRows.Text(reader, "AccountCode"), DbRows.Int(reader, "AccLevel"), DbRows.Text(reader, "AccountType"), DbRows.Int(reader, "DMType"), reader.IsDBNull(reader.GetOrdinal("AccountCatID")) ? null : DbRows.Int(reader, "AccountCatID"));
+        return new AccountParent(DbRows.Int(reader, "AccMainID"), DbRows.Text(reader, "AccCode"), DbRows.Int(reader, "AccLevel"), DbRows.Text(reader, "AccountType"), DbRows.Int(reader, "DMType"), reader.IsDBNull(reader.GetOrdinal("AccountCatID")) ? null : DbRows.Int(reader, "AccountCatID"));
     }
 
     private static async Task<AccountState?> GetExistingAccountAsync(MySqlConnection connection, MySqlTransaction? transaction, int id)
@@ -373,8 +373,8 @@ public sealed class AccountTreeService
         await using var reader = await command.ExecuteReaderAsync();
         if (!await reader.ReadAsync()) return null;
         return new AccountState(
-            DbRows.Int(reader, "AccountID"),
-            DbRows.Text(reader, "AccountCode"),
+            DbRows.Int(reader, "AccMainID"),
+            DbRows.Text(reader, "AccCode"),
             reader.IsDBNull(reader.GetOrdinal("ParentAccountID")) ? null : DbRows.Int(reader, "ParentAccountID"),
             DbRows.Text(reader, "AccountType"),
             DbRows.Int(reader, "IsSystemAccount") == 1,
@@ -397,7 +397,7 @@ public sealed class AccountTreeService
         if (await r.ReadAsync() &&
             DbRows.Int(r, "HasPostings") == 1 && DbRows.Int(r, "IsMainAccount") == 0) {
             throw new InvalidOperationException(
-                $"Account {DbRows.Text(r, "AccountCode")} - {DbRows.Text(r, "AccountName")} has postings" +
+                $"Account {DbRows.Text(r, "AccCode")} - {DbRows.Text(r, "AccountName")} has postings" +
                 "; it cannot be used as a parent account.");
         }
     }

@@ -128,9 +128,9 @@ LIMIT 1;", tx);
             // An id that was not returned by the query does not exist in ACC.
             if (!found.TryGetValue(id, out var a))
                 errors.Add($"حساب‌نامعتبر|id={id}");
-            else if (!a.IsInactive)
-                errors.Add($"فعال | کد={a.Code} | نام={a.Name}");
-            else if (a.IsLeaf || a.DLCount > 0)
+            else if (a.IsInactive)
+                errors.Add($"غیرفعال | کد={a.Code} | نام={a.Name}");
+            else if (!a.IsLeaf || a.DLCount > 0)
                 errors.Add($"غیر تفصیلی | کد={a.Code} | نام={a.Name}");
         }
         // All account problems are gathered and reported in one exception rather than stopping at
@@ -171,7 +171,7 @@ LIMIT 1;", tx);
         var fiscalYearId = DbRows.Int(r, "FiscalYearID");
         var sourceDocType = DbRows.Text(r, "SourceDocType");
         var sourceDocId = Convert.ToInt64(r["SourceDocID"]);
-        var alreadyReversed = Convert.ToInt32(r["ReversedByRegHeadID"]) == 1;
+        var alreadyReversed = r["ReversedByRegHeadID"] is not DBNull;
         var originalDate = Convert.ToDateTime(r["RegHeadDate"]).Date;
         // The reader is closed here because the same connection runs further commands below.
         // MySqlConnector allows only one open reader per connection.

@@ -275,7 +275,10 @@ SELECT LAST_INSERT_ID();";
             insH.Parameters.AddWithValue("@creator", userId);
             insH.Parameters.AddWithValue("@fy",      fy.FiscalYearID);
             insH.Parameters.AddWithValue("@quickTypeId", request.QuickTypeID ?? (object)DBNull.Value);
-            var shId = Convert.ToInt32(await insH.ExecuteScalarAsync());
+            // ShCode is the internal number drawn above; LAST_INSERT_ID does not report an explicit
+            // key, so the voucher id is that number.
+            await insH.ExecuteScalarAsync();
+            var shId = (int)shRef;
 
             const string lineSql = @"
 INSERT INTO shomarehhesabdarilist
@@ -340,7 +343,7 @@ VALUES
             await posting.CreateJournalEntryAsync(conn, tx,
                 shId, docType, JournalPrefix(prefix), request.VoucherDate,
                 request.CurrencyID, baseCurrId, rate,
-                request.CenterID, request.Notes, userId, fy.FiscalYearID, postLines, "posted");
+                request.CenterID, request.Notes, userId, fy.FiscalYearID, postLines, SystemCodes.RegHeadStatusPosted);
 
             await tx.CommitAsync();
             // The voucher is re-read only after commit. GetByIdAsync opens its own connection and
@@ -579,7 +582,7 @@ VALUES
             await posting.CreateJournalEntryAsync(conn, tx,
                 shId, docType, JournalPrefix(prefix), request.VoucherDate,
                 request.CurrencyID, baseCurrId, rate,
-                request.CenterID, request.Notes, userId, fy.FiscalYearID, postLines, "posted");
+                request.CenterID, request.Notes, userId, fy.FiscalYearID, postLines, SystemCodes.RegHeadStatusPosted);
 
             await tx.CommitAsync();
             return await GetByIdAsync(shId) ?? throw new InvalidOperationException("سند ویرایش شد اما بازخوانی ناموفق بود.");
@@ -726,33 +729,19 @@ WHERE ShCode=@shRef";
         var type = r.GetInt32("ShType");
         var status = r.GetString("Status");
         var shRef = r.GetInt32("ShCode");
-        var monCode = r.GetInt64("MonCode");
-        // MonCode is read both as a number and as text.
-        var monCodeTxt = r.GetString("MonCode");
-        var date = r.GetDateTime("MDate");
         // Types without a label fall back to "نوع" followed by the number. Statuses without a
         // label show the raw status.
         var typeLabel = TypeLabels.GetValueOrDefault(type, $"نوع {type}");
         var typeName = r.GetString("TypeName");
-        var docType = r.GetInt32("DocType");
-        var noPaper = r.GetString("NoPaper");
-        var notes = r.GetString("Narr");
-        var bed = r.GetDecimal("TotalBed");
-        var bes = r.GetDecimal("TotalBes");
-        var lines = r.GetInt32("LineCount");
-        var entrySource = r.GetString("EntrySource");
-        var exchange = r.GetDecimal("Exchange");
-        var entryError = r.GetString("EntryError");
-        var cancelReason = r.GetString("CancelReason");
         var statusLabel = StatusLabels.GetValueOrDefault(status, status);
-        var cashbox = r.GetString("CashBoxName");
-        int? err = r.IsDBNull(r.GetOrdinal("EnterrorCode")) ? null : r.GetInt32("EnterrorCode");
 
+        // The list query carries no cash box id, currency or user, so those stay empty here.
         return new VoucherListItem(
-            shRef, monCode, monCodeTxt, date, type, typeLabel,
-            typeName, docType, noPaper, notes, bed, bes, lines,
-            entrySource, exchange, entryError, cancelReason,
-            status, statusLabel, cashbox, err);
+            shRef, shRef, r.GetString("MonCode"), r.GetDateTime("MDate"), type,
+            typeName.Length > 0 ? typeName : typeLabel, r.GetString("EntrySource"),
+            0, null, r.GetString("CashBoxName"),
+            r.GetDecimal("TotalBed"), r.GetDecimal("TotalBes"), 0, "", r.GetDecimal("Exchange"),
+            r.GetString("Narr"), r.GetString("NoPaper"), status, statusLabel, null, null);
     }
 
     private static WhereClause BuildWhere(DateTime? from, DateTime? to, int? type, string? status, string? q, int? userId)

@@ -52,9 +52,6 @@ public static class BalanceScope
         return new BalanceScopeInfo(fyStart, fyId, false, unclosedSince);
     }
 
-    /// <summary>Alias of the ledger line table that opening sums are taken over.</summary>
-    public const string TCol = "ad";
-
     /// <summary>Earliest date used when no fiscal year has been closed.</summary>
     public static readonly DateTime BooksBegin = new DateTime(1900, 1, 1);
 }

@@ -23,8 +23,8 @@ public sealed record BalanceScopeInfo(
     /// </summary>
     public string Sql(string alias = "h")
     {
-        var notOpening = LedgerDocTypes.NotIn(alias, LedgerDocTypes.Opening);
-        var notOpeningOrClosing = LedgerDocTypes.NotIn(alias, LedgerDocTypes.OpeningAndClosing);
+        var notOpening = " AND " + LedgerDocTypes.NotIn($"COALESCE({alias}.DocType, '')", LedgerDocTypes.Opening);
+        var notOpeningOrClosing = " AND " + LedgerDocTypes.NotIn($"COALESCE({alias}.DocType, '')", LedgerDocTypes.OpeningAndClosing);
         return HasOpeningEntry
             ? $"(({alias}.FiscalYearID = @fyId AND {alias}.EntryDate < @asOf) OR ({alias}.EntryDate >= @fyStart"
               + $" AND {alias}.EntryDate < @asOf{notOpeningOrClosing}))"
@@ -57,11 +57,11 @@ public sealed record BalanceScopeInfo(
         cmd.Parameters.AddWithValue("@fyId", FiscalYearID ?? (object)DBNull.Value);
     }
 
-    /// <summary>SQL fragment for the per-account starting balance. When an opening entry exists it
-    /// is already part of the ledger sums; otherwise the prior-year totals are computed here.</summary>
+    /// <summary>SQL expression for the per-account starting balance. When an opening entry exists it
+    /// is already part of the ledger sums (0 here); otherwise the prior-year totals are computed here.</summary>
     public string OpeningFieldSql(string alias = "a") => !AddOpeningBalanceField
-        ? string.Empty
-        : ", (SELECT COALESCE(SUM(pd.DebitAmount-pd.CreditAmount),0) FROM tblHsbknDocumentDetail pd "
+        ? "0"
+        : "(SELECT COALESCE(SUM(pd.DebitAmount-pd.CreditAmount),0) FROM tblHsbknDocumentDetail pd "
           + "JOIN tblHsbknDocumentHeader ph ON ph.DocHeaderID=pd.DocHeaderID "
-          + $"WHERE ph.EntryDate<@fyStart AND pd.AccountID={alias}.AccountID) AS OpeningDebitBalance";
+          + $"WHERE ph.EntryDate<@fyStart AND pd.AccountID={alias}.AccountID)";
 }

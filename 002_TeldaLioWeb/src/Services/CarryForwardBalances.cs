@@ -21,7 +21,7 @@ public static class CarryForwardBalances
             "SELECT d.AccountID, a.AccountCode, a.AccountName, SUM(d.DebitAmount-d.CreditAmount) AS NetDebit"
             + " FROM tblHsbknDocumentDetail d JOIN tblHsbknDocumentHeader h ON h.DocHeaderID=d.DocHeaderID"
             + " JOIN tblAccount a ON a.AccountID=d.AccountID"
-            + " WHERE h.EntryDate<@asOf" + LedgerDocTypes.ExcludeOpeningSql
+            + " WHERE h.EntryDate<@asOf AND " + LedgerDocTypes.NotIn("COALESCE(h.DocType, '')", LedgerDocTypes.Opening)
             + " GROUP BY d.AccountID, a.AccountCode, a.AccountName", tx);
         // Adding a day makes the as-of day inclusive under the strict < comparison.
         cmd.Parameters.AddWithValue("@asOf", asOf.Date.AddDays(1));

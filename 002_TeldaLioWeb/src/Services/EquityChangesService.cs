@@ -279,7 +279,7 @@ public sealed partial class EquityChangesService
     private static async Task<Dictionary<string, (decimal Balance, string? Name)>> BalancesAtAsync(DbConnection conn, DateTime asOf, bool before = false)
     {
         var scope = await BalanceScope.ResolveAsync(conn, asOf);
-        var dateWhere = scope.Sql("DOC_DATE");
+        var dateWhere = scope.Sql("k");
         var openCol = scope.AddOpeningBalanceField ? "OPENING_BALANCE" : "0";
 
         var sql = $@"

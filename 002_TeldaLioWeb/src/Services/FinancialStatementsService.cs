@@ -231,7 +231,7 @@ JOIN (
     WHERE  ft.date >= @from AND ft.date < @to
       AND  ft.invoicestatus NOT IN (0, 21, 99)
       AND  fdt.tafsilid IS NOT NULL AND fdt.tafsilid > 0
-      {LedgerDocTypes.ExcludeOpeningAndClosingSql}
+      AND  {LedgerDocTypes.NotIn("ft.DocType", LedgerDocTypes.OpeningAndClosing)}
     GROUP BY fdt.tafsilid
 ) d ON d.AccountID = tf.id
 """;
@@ -254,7 +254,7 @@ JOIN (
         // The scope decides both the date filter and whether the account's stored opening value is
         // added. Because of this, it must be resolved before the SQL text is built.
         var scope = await BalanceScope.ResolveAsync(conn, asOf);
-        var dateWhere = scope.Sql("ft.date");
+        var dateWhere = scope.Sql("ft");
         var openingAddSql = scope.AddOpeningBalanceField ? "o.creditor_value" : "0";
 
         var sql = GetCatHierarchyCTE() + $"""
@@ -378,7 +378,7 @@ FROM (
     WHERE  ft.date >= @from AND ft.date < @toEx
       AND  ft.invoicestatus NOT IN (0, 21, 99)
       AND  fdt.tafsilid IS NOT NULL AND fdt.tafsilid > 0
-      {LedgerDocTypes.ExcludeOpeningAndClosingSql}
+      AND  {LedgerDocTypes.NotIn("ft.DocType", LedgerDocTypes.OpeningAndClosing)}
     GROUP BY fdt.tafsilid
 ) d
 JOIN  accountingtafsilitable tf  ON tf.id = d.AccountID

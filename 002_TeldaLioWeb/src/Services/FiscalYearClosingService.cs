@@ -855,7 +855,7 @@ public sealed class FiscalYearClosingService
                      "FROM acc_accountdoclines l " +
                      "JOIN acc_accountdoc h ON h.DocID = l.DocID " +
                      "JOIN acc_accblock a ON a.AccBlockID = l.AccountID " +
-                     "WHERE a.AccBlockID = @accId AND h.RegDate < @asOf" + LedgerDocTypes.ExcludeOpeningSql;
+                     "WHERE a.AccBlockID = @accId AND h.RegDate < @asOf AND " + LedgerDocTypes.NotIn("COALESCE(h.DocType, '')", LedgerDocTypes.Opening);
         await using var cmd = new MySqlCommand(sql, conn, tx);
         cmd.Parameters.AddWithValue("@accId", accountId);
         cmd.Parameters.AddWithValue("@asOf", asOfEx);
@@ -870,7 +870,7 @@ public sealed class FiscalYearClosingService
                      "FROM acc_accountdoclines l " +
                      "JOIN acc_accountdoc h ON h.DocID = l.DocID " +
                      "JOIN acc_accblock a ON a.AccBlockID = l.AccountID " +
-                     "WHERE a.Code LIKE CONCAT(@code, '%') AND h.RegDate < @asOf" + LedgerDocTypes.ExcludeOpeningSql;
+                     "WHERE a.Code LIKE CONCAT(@code, '%') AND h.RegDate < @asOf AND " + LedgerDocTypes.NotIn("COALESCE(h.DocType, '')", LedgerDocTypes.Opening);
         await using var cmd = new MySqlCommand(sql, conn, tx);
         cmd.Parameters.AddWithValue("@code", codePrefix);
         cmd.Parameters.AddWithValue("@asOf", asOfEx);

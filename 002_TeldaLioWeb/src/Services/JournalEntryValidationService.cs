@@ -594,7 +594,7 @@ public sealed class JournalEntryValidationService
             bool isDeleted = r.GetInt32("IsDeleted") == 1;
             string type = r.GetString("TYPE");
             found.Add(id);
-            if (!isDeleted)
+            if (isDeleted)
                 errors.Add(new("CostCenterID", $"سرفصل {id} حذف شده است.", false));
             if (!string.IsNullOrEmpty(type) && type == "گروه")
                 errors.Add(new("CostCenterID", $"سرفصل {id} در گروه «سرفصل‌های گروهی» قرار دارد و قابل انتخاب به‌عنوان سرفصل نهایی نیست.", false));

@@ -336,7 +336,7 @@ public sealed class QuickAccountService
                     SELECT TafsiliHesabID,
                            SUM(CASE WHEN DebitOrCredit = 0 THEN Amount ELSE -Amount END) AS Balance
                       FROM view_takrif_booksanad
-                     WHERE TafsiliHesabID IS NOT NULL AND IsSanadDeleted = 0{LedgerDocTypes.ExcludeOpeningSql}
+                     WHERE TafsiliHesabID IS NOT NULL AND IsSanadDeleted = 0 AND {LedgerDocTypes.NotIn("COALESCE(DocType, '')", LedgerDocTypes.Opening)}
                      GROUP BY TafsiliHesabID
               ) b ON b.TafsiliHesabID = a.AccountID
              WHERE a.ParentAccountID = @pid AND a.AccLevel = (SELECT AccLevel + 1 FROM tblhesabdaricheh WHERE AccountID = @pid){where}

@@ -246,7 +246,7 @@ public sealed class StatementsCrossCheckService
             SELECT COALESCE(SUM({naFilter} * f.BaseDirection), 0)
             FROM ({FinancialStatementsService.EquitySelectSql}) f
             JOIN frepc p ON p.AccountNumber = f.AccountNumber
-            WHERE {scope.Sql("p.Deleted")} = 0;");
+            WHERE p.Deleted = 0;");
         // Binding the parameters through the scope keeps them in step with whatever placeholders
         // scope.Sql wrote into the filter.
         scope.Bind(cmd, asOf);

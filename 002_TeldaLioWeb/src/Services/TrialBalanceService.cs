@@ -45,10 +45,10 @@ public sealed class TrialBalanceService
         // up to the end date counts as turnover.
         string balanceSql = scope is null
             ? "0"
-            : "SUM(CASE WHEN " + scope.Sql("ser.DocumentDate") + " THEN det.DebitValue - det.CreditValue ELSE 0 END)";
+            : "SUM(CASE WHEN " + scope.Sql("ser") + " THEN det.DebitValue - det.CreditValue ELSE 0 END)";
         // Turnover counts only documents on or after the start date and never opening documents,
         // so amounts before the start feed the opening instead of being counted twice.
-        string noOpeningDoc = "(@startDate IS NULL OR ser.DocumentDate >= @startDate) AND " + LedgerDocTypes.ExcludeOpeningSql;
+        string noOpeningDoc = "(@startDate IS NULL OR ser.DocumentDate >= @startDate) AND " + LedgerDocTypes.NotIn("ser.DocType", LedgerDocTypes.Opening);
         string debitSql = "SUM(CASE WHEN " + noOpeningDoc + " THEN det.DebitValue ELSE 0 END)";
         string creditSql = "SUM(CASE WHEN " + noOpeningDoc + " THEN det.CreditValue ELSE 0 END)";
         string gatherSql =

@@ -420,9 +420,9 @@ public sealed class VoucherValidationService
     private static async Task<string?> ClosedFiscalYearNameAsync(DbConnection conn, DateTime date)
     {
         await using var cmd = conn.CreateCommand();
-        cmd.CommandText = @"SELECT TOP 1 Name FROM Accounting_FiscalYear
+        cmd.CommandText = @"SELECT Name FROM Accounting_FiscalYear
                             WHERE IsClosed=1 AND @d BETWEEN StartDate AND EndDate
-                            ORDER BY StartDate DESC";
+                            ORDER BY StartDate DESC LIMIT 1";
         // Only the date part is compared so a time of day does not push a date outside a year
         // ending on that day.
         cmd.Parameters.AddWithValue("@d", date.Date);
@@ -437,10 +437,10 @@ public sealed class VoucherValidationService
         // The optional transaction lets callers read the fiscal year inside their own save
         // transaction.
         cmd.Transaction = tx;
-        cmd.CommandText = @"SELECT TOP 1 FiscalYearID, Name, StartDate, EndDate, IsClosed
+        cmd.CommandText = @"SELECT FiscalYearID, Name, StartDate, EndDate, IsClosed
             FROM Accounting_FiscalYear
             WHERE @d BETWEEN StartDate AND EndDate
-            ORDER BY FiscalYearID DESC";
+            ORDER BY FiscalYearID DESC LIMIT 1";
         cmd.Parameters.AddWithValue("@d", date.Date);
         await using var r = await cmd.ExecuteReaderAsync();
         if (!await r.ReadAsync())
