@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using TeldaLio.Web.Models.ViewModels;
 
 namespace TeldaLio.Web.Services;
 

@@ -367,9 +367,10 @@ WHERE NOT EXISTS (
 
             // The audit entry is written before commit, so the counts it records are the final
             // ones for this copy.
-            SchoolAuditLogger.Write(connection, userId, "COPY_ACADEMIC_YEAR_STRUCTURE", "AcademicYear", newYearId, $"Copied structure from {fromYearId}: stages={stageMap.Count}, grades={gradeMap.Count}, classes={classMap.Count}, sections={sectionCount}, assignments={assignmentCount}.");
+            var summary = $"Copied structure from {fromYearId}: stages={stageMap.Count}, grades={gradeMap.Count}, classes={classMap.Count}, sections={sectionCount}, assignments={assignmentCount}.";
+            SchoolAuditLogger.Write(connection, userId, "COPY_ACADEMIC_YEAR_STRUCTURE", "AcademicYear", newYearId, summary, tx);
             await tx.CommitAsync();
-            return new(newYearId, stageMap.Count, gradeMap.Count, classMap.Count, sectionCount, assignmentCount);
+            return new(newYearId, classMap.Count, sectionCount, assignmentCount, summary);
         }
         catch { await tx.RollbackAsync(); throw; }
     }

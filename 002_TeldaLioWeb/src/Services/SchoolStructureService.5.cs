@@ -69,6 +69,7 @@ namespace TeldaLio.Web.Services
             return new DeleteSectionResult("deleted", GradeSectionStructureErrorMessages.SectionDeleted);
         }
 
+#if SCHOOL_STRUCTURE_DUPLICATES // a second DeleteStageAsync; the one built is in SchoolStructureService.2.cs
         /// <summary>
         /// Both branches return true, so the flag does not tell the caller which branch ran. Only
         /// the message differs.
@@ -92,5 +93,6 @@ namespace TeldaLio.Web.Services
             await cmd.ExecuteNonQueryAsync();
             return new DeleteStageResult(true, GradeSectionStructureErrorMessages.StageSoftDeleted);
         }
+#endif
     }
 }

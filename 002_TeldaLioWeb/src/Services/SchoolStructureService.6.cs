@@ -10,6 +10,7 @@ namespace TeldaLio.Web.Services;
 
 public sealed partial class SchoolStructureService
 {
+#if SCHOOL_STRUCTURE_DUPLICATES // a third DeleteStageAsync; the one built is in SchoolStructureService.2.cs
     /// <summary>
     /// A stage that records still refer to is only retired, not removed; only a stage with zero
     /// linked records is removed outright.
@@ -39,6 +40,7 @@ public sealed partial class SchoolStructureService
             return new DeleteStageResult(daa.hnb.bAN(), daa.hnb.CJg());
         }
     }
+#endif
 
     public async Task<AcademicYearListItem> SaveAcademicYearAsync(SaveAcademicYearRequest request, int id, int userId)
     {

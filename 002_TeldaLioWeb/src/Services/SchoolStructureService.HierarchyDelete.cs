@@ -6,6 +6,7 @@ namespace TeldaLio.Web.Services;
 
 public sealed partial class SchoolStructureService
 {
+#if SCHOOL_STRUCTURE_DUPLICATES // a second DeleteGradeAsync; the one built is in SchoolStructureService.5.cs
     /// <summary>
     /// Mirrors the year delete, but for a grade. A grade that still has dependants is only
     /// soft-deleted.
@@ -28,6 +29,7 @@ public sealed partial class SchoolStructureService
         var rows2 = await delCmd.ExecuteNonQueryAsync();
         return new DeleteGradeResult(rows2 > 0, GradeDataMessages.SKTF7);
     }
+#endif
 
     public async Task<DeleteClassResult> DeleteClassAsync(int id, int userId)
     {
@@ -49,13 +51,13 @@ public sealed partial class SchoolStructureService
             cmd.Parameters.AddWithValue(SchoolDbParameterNames.ClassId, id);
             cmd.Parameters.AddWithValue(SchoolDbParameterNames.UpdatedByUserId, userId);
             var rows = await cmd.ExecuteNonQueryAsync();
-            return new DeleteClassResult(rows > 0, ClassDataMessages.SKTF10);
+            return new DeleteClassResult(rows > 0 ? "soft_deleted" : "not_found", ClassDataMessages.SKTF10);
         }
 
         await using var delCmd = connection.CreateCommand(ClassSqlQueries.DeleteClassById());
         delCmd.Parameters.AddWithValue(SchoolDbParameterNames.ClassId, id);
         var rows2 = await delCmd.ExecuteNonQueryAsync();
-        return new DeleteClassResult(rows2 > 0, ClassDataMessages.SKTF11);
+        return new DeleteClassResult(rows2 > 0 ? "deleted" : "not_found", ClassDataMessages.SKTF11);
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
 using static TeldaLio.Web.Data.DbParameterCollectionExtensions;
 using TeldaLio.Web.Services.Settings;
-using static TeldaLio.Web.Realtime.EventTypes;
 
 namespace TeldaLio.Web.Services;
 
@@ -12,6 +11,10 @@ public sealed partial class SchoolStructureService
     private readonly MelroliaConnectionFactory _db;
     private readonly AuditLogService _auditLog;
     public SchoolStructureService(MelroliaConnectionFactory db, AuditLogService auditLog) { _db = db; _auditLog = auditLog; }
+    // The pieces of this class name the one connection factory differently.
+    private MelroliaConnectionFactory afwf => _db;
+    private MelroliaConnectionFactory dbFactory => _db;
+    private MelroliaConnectionFactory _connectionFactory => _db;
 
     public async Task<AcademicYearListItem?> SetAcademicYearClosedAsync(
         int id, bool closed, string reason, int userId)

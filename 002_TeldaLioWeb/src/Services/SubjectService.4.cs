@@ -1,12 +1,7 @@
 using System.Data;
 using System.Data.Common;
 using MySqlConnector;
-using TeldaLio.Core.Exceptions;
-using TeldaLio.Core.Interfaces;
-using TeldaLio.Core.Models;
 using TeldaLio.Web.Data;
-using TeldaLio.Web.DTOs;
-using TeldaLio.Web.Security;
 using TeldaLio.Web.Services.Institutions;
 using TeldaLio.Web.Services.School;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using TeldaLio.Web.Data;
-using TeldaLio.Web.Services.Auth;
 using TeldaLio.Web.Services.Institutions;
 using TeldaLio.Web.Services.School;
 

@@ -1,6 +1,5 @@
 using System.Data.Common;
 using TeldaLio.Web.Data;
-using TeldaLio.Web.Security;
 
 namespace TeldaLio.Web.Services;
 

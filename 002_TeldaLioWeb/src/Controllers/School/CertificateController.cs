@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using CertificateService       = TeldaLio.Web.Services.CertificateService;
 using PermissionService        = TeldaLio.Web.Services.PermissionService;
+using IssueCertificateRequest  = TeldaLio.Web.Services.IssueCertificateRequest;
 
 namespace TeldaLio.Web.Controllers.School;
 

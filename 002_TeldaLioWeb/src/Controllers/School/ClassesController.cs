@@ -1,4 +1,5 @@
 using TeldaLio.Web.Models;
+using TeldaLio.Web.Services;
 using Microsoft.AspNetCore.Mvc;
 
 namespace TeldaLio.Web.Controllers.School;

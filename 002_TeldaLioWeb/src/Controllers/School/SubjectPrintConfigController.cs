@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using TeldaLio.Web.DTOs;
 using TeldaLio.Web.Services;
 using Microsoft.AspNetCore.Mvc;
 

@@ -1,4 +1,3 @@
-using TeldaLio.Web.DTOs;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Services;
 using Microsoft.AspNetCore.Mvc;

@@ -40,3 +40,22 @@ public sealed record SaveDailyNoteRequest(
     int     StudentID, DateOnly NoteDate,
     string? Mood, string? Appetite, int? NapMinutes, string? Toileting,
     string? BehaviorNote, string? HealthNote, string? AchievementNote, string? ParentMessage);
+
+/// <summary>One group of kindergarten skills.</summary>
+public sealed record SkillCategory(int CategoryID, string CategoryName, string CategoryType, string? Icon, int DisplayOrder);
+
+/// <summary>One skill of a category, with the ages it suits.</summary>
+public sealed record SkillItem(int SkillID, int CategoryID, string SkillName, int? MinAge, int? MaxAge, int DisplayOrder);
+
+/// <summary>A child's level (1-4) on one skill at a date.</summary>
+public sealed record StudentSkillAssessment(
+    int AssessmentID, int StudentID, int SkillID, string SkillName, string CategoryName, string? Icon,
+    DateOnly AssessmentDate, int Level, string? Notes);
+
+/// <summary>
+/// A class activity of one day; a null ClassID or SectionID shares it with every class or section.
+/// ActivityID 0 saves a new activity.
+/// </summary>
+public sealed record DailyActivity(
+    int ActivityID, int AcademicYearID, int? ClassID, int? SectionID, DateOnly ActivityDate,
+    string ActivityType, string Title, string? Description, string? Notes, string? Mood);

@@ -2,9 +2,7 @@ using System.Data.Common;
 using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
 using MySqlConnector;
-using TeldaLio.Web.Services.Curriculum;
 using TeldaLio.Web.Services.Institutions;
-using TeldaLio.Web.Services.DeveloperOps;
 
 namespace TeldaLio.Web.Services.School;
 

@@ -1,6 +1,3 @@
-using TeldaLio.Web.Services.Database;
-using TeldaLio.Web.Services.Gibberish;
-using TeldaLio.Web.Services.Reports;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 

@@ -1,9 +1,8 @@
 using System.Buffers;
-using TeldaLio.Web.Grpc;
-using TeldaLio.Web.Models.Shared;
 
 namespace TeldaLio.Web.Services.School;
 
+#if RESULT_SHEET_DUPLICATES // ResultSheetStudent and SubjectStat stand fuller in ResultSummaryReport.cs, the shape ResultFormsService builds
 /// <summary>
 /// Each grade is held twice: as display text in Grades and as a number in GradeValues. Either entry
 /// may be null, and so may Average and Result.
@@ -30,6 +29,7 @@ public sealed record SubjectStat(
     string? Name, int Total, int PassedMales, int PassedFemales,
     int FailedMales, int FailedFemales, decimal PassRate, decimal DifficultyRate
 );
+#endif
 
 /// <summary>
 /// Deferred and Incomplete default to 0, so a caller that leaves them out still builds a valid
@@ -64,6 +64,7 @@ public sealed record ResultSheetData(
     IReadOnlyList<decimal>? MinPassGrades = null
 );
 
+#if RESULT_SHEET_GRPC // the gRPC client this wraps (GrpcMelroliaService) is not in the code, and nothing calls ResultSheetService
 /// <summary>
 /// Every argument is passed to the gRPC client unchanged. The single-student arguments stay null
 /// when they are not used.
@@ -75,3 +76,4 @@ public class ResultSheetService(GrpcMelroliaService grpc)
         bool? singleStudentMode = null, int? singleLgsID = null)
         => grpc.GetResultSheetAsync(sectionID, round, singleStudentMode, singleLgsID);
 }
+#endif

@@ -1,8 +1,5 @@
 using System.Data.Common;
 using TeldaLio.Web.Data;
-using TeldaLio.Web.Services.Integrity;
-using TeldaLio.Web.Services.School.Schedule;
-using TeldaLio.Web.Services.Subscription;
 using MySqlConnector;
 
 namespace TeldaLio.Web.Services.School;
