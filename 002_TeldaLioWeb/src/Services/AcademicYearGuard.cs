@@ -10,7 +10,7 @@ namespace TeldaLio.Web.Services;
 public static class AcademicYearGuard
 {
     /// <summary>اگر سال تحصیلی یافت نشود یا بسته باشد استثنا می‌زند. پرس‌وجو در همان تراکنش tx اجرا می‌شود.</summary>
-    public static async Task EnsureOpenAsync(DbConnection conn, DbTransaction tx, int academicYearId, string action)
+    public static async Task EnsureOpenAsync(DbConnection conn, DbTransaction tx, int academicYearId, string action = "ویرایش")
     {
         // The command is bound to tx so the closed check sees the same transactional state as the
         // write that follows it.

@@ -83,7 +83,7 @@ public static class IraqiGradingEngine
 
         // Each round's result replaces the previous one, so status and subject lists come from the
         // last round only. The grants and budgets are summed across all rounds.
-        return final.Value with
+        return final! with
         {
             FailedBefore = failedBefore,
             DecisionUsed = grants.Sum(g => g.Granted),

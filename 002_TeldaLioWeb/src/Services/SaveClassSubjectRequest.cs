@@ -12,5 +12,5 @@ public sealed record SaveClassSubjectRequest(
     int SubjectID,
     int? StaffID,
     int WeeklyHours,
-    bool IsRequired,
+    bool? IsRequired,
     string? Notes);

@@ -1,7 +1,7 @@
 namespace TeldaLio.Web.Services;
 
 /// <summary>
-/// SubjectCode, StageID, GradeID and Notes may be null; SubjectType defaults to null when omitted.
+/// SubjectCode, StageID, GradeID, IsActive and Notes may be null; SubjectType defaults to null when omitted.
 /// </summary>
 public sealed record SaveSubjectRequest(
     string? SubjectCode,
@@ -10,6 +10,6 @@ public sealed record SaveSubjectRequest(
     int? GradeID,
     decimal MaxGrade,
     decimal MinPassGrade,
-    bool IsActive,
+    bool? IsActive,
     string? Notes,
     string? SubjectType = null);

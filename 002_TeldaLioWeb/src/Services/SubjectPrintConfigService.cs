@@ -18,6 +18,9 @@ public sealed class SubjectPrintConfigService
     /// <summary>All document keys the screen can configure.</summary>
     public static readonly string[] DocKeys = ["report_card", "class_report", "blank_high3", "blank_high2", "blank_high1"];
 
+    /// <summary>The student grade report, the document a request without a key configures.</summary>
+    public const string DocExamSheet = "report_card";
+
     /// <summary>Loads every subject available for <paramref name="gradeId"/> together with its
     /// rule (if any) for <paramref name="docKey"/>.</summary>
     public async Task<IReadOnlyList<SubjectPrintItem>> GetAsync(string docKey, int? gradeId)

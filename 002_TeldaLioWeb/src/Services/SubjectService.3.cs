@@ -9,7 +9,7 @@ public sealed partial class SubjectService
     // Bulk assignment — apply the same subject set to N sections at once.
     // ---------------------------------------------------------------
     public async Task<(int SectionsAffected, int PairsWritten, int WeeklyHoursAssigned)>
-        BulkAssignToSectionsAsync(BulkAssignRequest req, int userId)
+        AssignBulkAsync(BulkAssignRequest req, int userId)
     {
         if (req.SectionIDs == null || req.SectionIDs.Length == 0)
             throw new InvalidOperationException("SectionIDs is required.");
@@ -126,6 +126,7 @@ public sealed partial class SubjectService
         }
     }
 
+#if SUBJECT_BULK_DEFINE_BY_SECTION // written for another BulkDefineSubjectsRequest/Result shape (SectionIDs, Lines, HoursBankID, ...) than the one in BulkSubjectManagementService.cs that SubjectsController sends; the bulk-define job runs through BulkDefineAndApplySubjectsAsync
     // ---------------------------------------------------------------
     // Bulk subject-definition push
     // ------------------------------------------------------------
@@ -420,4 +421,5 @@ public sealed partial class SubjectService
             throw;
         }
     }
+#endif
 }

@@ -12,9 +12,9 @@ public sealed partial class SubjectService
         string? q,
         int? stageId = null,
         int? gradeId = null,
+        bool? isActive = null,
         int page = 1,
-        int pageSize = 20,
-        bool? isActive = null)
+        int pageSize = 20)
     {
         // Page numbers below 1 become 1. Page size is kept between 5 and 100, so 0 becomes 5 and
         // 500 becomes 100.

@@ -11,7 +11,7 @@ public sealed partial class SubjectService
     /// transaction. It returns the class count, the number of subjects created and the number of
     /// assignment attempts.
     /// </summary>
-    public async Task<SeedCurriculumResult> SeedCurriculumAsync(SeedCurriculumRequest req, int userId)
+    public async Task<SeedCurriculumResult> SeedIraqiCurriculumAsync(SeedCurriculumRequest req, int userId)
     {
         int inserted = 0;
         int assigned = 0;

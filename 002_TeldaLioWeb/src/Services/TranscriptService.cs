@@ -51,7 +51,7 @@ public sealed class TranscriptService
     /// exam results match. A null termId means an annual transcript graded by rounds. maxRound caps
     /// which exam rounds are read.
     /// </summary>
-    public async Task<StudentTranscript?> GetStudentTranscriptAsync(int studentId, int yearId, int? termId, int? maxRound = null)
+    public async Task<StudentTranscript?> GetStudentTranscriptAsync(int studentId, int yearId, int? termId = null, int? maxRound = null)
     {
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
@@ -490,9 +490,9 @@ public sealed class TranscriptService
         {
             return new TranscriptSettingItem(
                 DbRows.Int(r, "SettingID"), DbRows.Int(r, "AcademicYearID"),
-                DbRows.Decimal(r, "PassPercent"), DbRows.NullableText(r, "GradeScaleJson"),
-                DbRows.NullableText(r, "HeaderText"), DbRows.NullableText(r, "FooterText"),
-                DbRows.NullableText(r, "SignatureLabel"),
+                DbRows.Decimal(r, "PassPercent"), DbRows.TextOrNull(r, "GradeScaleJson"),
+                DbRows.TextOrNull(r, "HeaderText"), DbRows.TextOrNull(r, "FooterText"),
+                DbRows.TextOrNull(r, "SignatureLabel"),
                 DbRows.Int(r, "ShowRank") == 1, DbRows.Int(r, "ShowPercent") == 1,
                 DbRows.Int(r, "MaxExamRounds"), DbRows.Int(r, "MaxFailedForCompletion"),
                 DbRows.Decimal(r, "DecisionMarks"), DbRows.Int(r, "DecisionRounds"),

@@ -123,6 +123,8 @@ public sealed class AcademicYearsController : ControllerBase
 
 public static class AcademicLookups
 {
+    public const string StageNotFoundMessage = "مقطع یافت نشد.";
+
     /// <summary>
     /// Extra forms whose view right also grants reading the academic-year list.
     /// </summary>

@@ -33,6 +33,21 @@ public sealed partial class KindergartenController : ControllerBase
             throw new UnauthorizedAccessException("غير مصرّح الوصول إلى هذا التلميذ.");
     }
 
+    /// <summary>Ensures the signed-in user can access the section, or every section of the class
+    /// when only a class is given; a user limited to sections must name one of them.</summary>
+    private async Task EnsureSectionAsync(int? sectionId, int? classId)
+    {
+        var uid = Uid();
+        if (await _scope.GetAllowedSectionsOrNullAsync(uid) is null) return;
+        IReadOnlyList<int> ids = sectionId is not null ? [sectionId.Value]
+            : classId is not null ? await _svc.GetClassSectionIdsAsync(classId.Value) : [];
+        if (ids.Count == 0)
+            throw new UnauthorizedAccessException("غير مصرّح الوصول إلى هذه الشعبة.");
+        foreach (var id in ids)
+            if (!await _scope.CanAccessSectionAsync(uid, id))
+                throw new UnauthorizedAccessException("غير مصرّح الوصول إلى هذه الشعبة.");
+    }
+
     private static DateOnly ParseDate(string s)
     {
         if (!DateOnly.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, out var d))

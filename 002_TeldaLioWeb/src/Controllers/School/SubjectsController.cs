@@ -125,7 +125,7 @@ public sealed class SubjectsController : ControllerBase
         [FromQuery] int? gradeId, [FromQuery] int? classId)
     {
         await _permissions.EnsureAsync(Uid(), Form, PermissionCatalog.ViewAction);
-        var subjects = await _subjects.GetSubjectsForScopeAsync(yearId, sectionId, gradeId, classId);
+        var subjects = await _subjects.GetScopedSubjectsAsync(sectionId, classId, yearId, gradeId: gradeId);
         return Ok(subjects);
     }
 

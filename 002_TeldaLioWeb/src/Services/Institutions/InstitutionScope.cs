@@ -20,6 +20,9 @@ public static class InstitutionScope
     public static string Sql(string alias) =>
         $"({alias}.InstitutionType = {CurrentTypeSql} OR {alias}.InstitutionType IS NULL)";
 
+    /// <summary>The alias that the subject-catalogue search scopes: its subject row.</summary>
+    public static string Current() => "s";
+
     /// <summary>
     /// Scopes a row to the current institution type and to the stages its
     /// school level runs.

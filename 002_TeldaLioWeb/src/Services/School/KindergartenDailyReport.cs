@@ -59,3 +59,10 @@ public sealed record StudentSkillAssessment(
 public sealed record DailyActivity(
     int ActivityID, int AcademicYearID, int? ClassID, int? SectionID, DateOnly ActivityDate,
     string ActivityType, string Title, string? Description, string? Notes, string? Mood);
+
+/// <summary>The actions the archive guard names when it refuses a write for an archived child.</summary>
+public static class ArchiveArea
+{
+    public const string Assessment = "skill assessment";
+    public const string DailyNote = "daily note";
+}

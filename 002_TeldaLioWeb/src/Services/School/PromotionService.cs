@@ -92,7 +92,7 @@ public sealed class PromotionService
                 sid, DbRows.Text(r, "FullName"), DbRows.Text(r, "ClassName"), DbRows.Text(r, "SectionName"),
                 DbRows.Text(r, "RollNo"), DbRows.Int(r, "EnrollID"), DbRows.Text(r, "FinalStatusCode"),
                 hasFinal ? final.Item2 : (decimal?)null,
-                !hasFinal || final.Item3.Status == Curriculum.FinalStatus.Passed,
+                !hasFinal || final.Item3.Status == FinalStatus.Passed,
                 DbRows.Int(r, "SourceClassGradeID"), DbRows.Int(r, "TargetYearID") > 0,
                 hasFinal ? final.Item3.Status.ToString() : null,
                 hasFinal ? final.Item3.StatusLabel : null));
@@ -276,7 +276,7 @@ public sealed class PromotionService
                         // final result is let through.
                         if ((targetGrade > sourceStage || (targetGrade == sourceStage && targetSequence > sourceOrder))
                             && finals.TryGetValue(studentId, out var finalResult)
-                            && finalResult.Status != Curriculum.FinalStatus.Passed)
+                            && finalResult.Status != FinalStatus.Passed)
                         {
                             errors.Add($"{studentName}: {finalResult.StatusLabel} ولا يمكن ترفيعها إلى ({targetYearName})");
                             skipped++;
@@ -371,7 +371,7 @@ public sealed class PromotionService
         {
             // Students with a non-passing final result are rejected before a transaction is
             // opened. Students with no result go ahead.
-            if (finals.TryGetValue(studentId, out var finalResult) && finalResult.Status != Curriculum.FinalStatus.Passed)
+            if (finals.TryGetValue(studentId, out var finalResult) && finalResult.Status != FinalStatus.Passed)
             {
                 errors.Add($"الطالبة {studentId}: {finalResult.StatusLabel}");
                 skipped++;

@@ -11,8 +11,8 @@ public sealed record ResultStudentMeta(
     int StudentID, string StudentCode, string? FullName, string? ExamNumber,
     string? RegistryNumber, string? Gender, DateTime? BirthDate, string? BirthPlace,
     string? GradeName, string? SectionName, string? YearName,
-    bool IsTerminalGrade, bool Delivered, DateTime? DeliveredAt, string? ReceiverName,
-    decimal Balance);
+    bool IsTerminalGrade = false, bool Delivered = false, DateTime? DeliveredAt = null, string? ReceiverName = null,
+    decimal Balance = 0m);
 
 /// <summary>
 /// Pairs a student's details with their transcript so both print together in a batch.
@@ -26,3 +26,12 @@ public sealed record SaveDeliveryRequest(
     int StudentID, int AcademicYearID, string DocumentType, int ExamRound,
     bool Delivered, string? ReceiverName, string? ReceiverRelation,
     string? DocumentNumber, string? Notes);
+
+/// <summary>
+/// The document type a blank request falls back to: the same hidden-store entry that
+/// ResultFormsService.SaveDeliveryAsync records a blank type under, so readers see those handovers.
+/// </summary>
+public static class DocumentTypes
+{
+    public static string Result => daa.hnb.cgJ();
+}
