@@ -52,9 +52,9 @@ public sealed class ExamService
             list.Add(new ExamTermItem(
                 DbRows.Int(r, "examtermid"),
                 DbRows.Int(r, "academicyearid"),
+                DbRows.Text(r, "yearname"),
                 DbRows.Text(r, "termcode"),
                 DbRows.Text(r, "termname"),
-                DbRows.Text(r, "start_date"),
                 DbRows.DateVal(r, "start_date"),
                 DbRows.DateVal(r, "end_date"),
                 DbRows.Int(r, "isactive") == 1,
@@ -130,7 +130,7 @@ public sealed class ExamService
         if (teacherStaffId.HasValue) where.Add(MelroliaSql.Exam.GenWhereTeacher);
         // With no filters, whereStr is empty. The base SQL fragments must therefore stand alone
         // without a trailing condition.
-        var whereStr = string.Join(" AND ", where);
+        var whereStr = where.Count == 0 ? "" : " WHERE " + string.Join(" AND ", where);
 
         await using var cntCmd = conn.CreateCommand(MelroliaSql.Exam.GenCountSql + whereStr);
         AddExamParams(cntCmd, termId, yearId, classId, subjectId);
