@@ -181,7 +181,7 @@ SELECT s.id, s.stage_name AS title, CONCAT(s.stage_code,' | ترتیب ',s.stage
        (SELECT COUNT(*) FROM sch_grade g WHERE g.stage_id=s.id AND g.is_deleted=0 AND g.is_visible=1 AND g.is_active=1) AS gradeCount
 FROM sch_stage s INNER JOIN sch_academic_year ay ON ay.id=s.academic_year_id
 WHERE s.is_deleted=0 AND s.is_visible=1 AND s.is_active=1
-""" + InstitutionScope.StageSql("s.is_for_school") + """
+""" + InstitutionScope.StageSql("s") + """
  ORDER BY ay.start_date DESC, s.stage_order, s.stage_name;
 """);
         // LEFT JOIN keeps grades with no stage. Their stage_order is NULL in the ordering.
@@ -191,7 +191,7 @@ SELECT g.id, g.grade_name AS title, CONCAT(g.grade_code,' | ترتیب ',g.grade
        (SELECT COUNT(*) FROM sch_class c WHERE c.grade_id=g.id AND c.is_deleted=0 AND c.is_visible=1 AND c.is_active=1) AS classCount
 FROM sch_grade g LEFT JOIN sch_stage s ON s.id=g.stage_id INNER JOIN sch_academic_year ay ON ay.id=g.academic_year_id
 WHERE g.is_deleted=0 AND g.is_visible=1 AND g.is_active=1
-""" + InstitutionScope.StageSql("s.is_for_school") + """
+""" + InstitutionScope.StageSql("s") + """
  ORDER BY ay.start_date DESC, s.stage_order, g.grade_order, g.grade_name;
 """);
         // GROUP BY c.id collapses the section join into one row per class, so sectionCount is the
@@ -445,11 +445,11 @@ FROM sch_academic_year ay WHERE ay.id=@id;
     private static void FillStageParameters(System.Data.Common.DbCommand command, TeldaLio.Web.Models.SaveStageRequest request)
     {
         command.Parameters.AddWithValue("code", request.StageCode.Trim());
-        command.Parameters.AddWithValue("name", request.StageName.Trim());
-        command.Parameters.AddWithValue("order", request.StageOrder);
+        command.Parameters.AddWithValue("@Name", request.StageName.Trim());
+        command.Parameters.AddWithValue("@SortOrder", request.StageOrder);
         command.Parameters.AddWithValue("school", request.IsForSchool == false ? 0 : 1);
         command.Parameters.AddWithValue("institute", request.IsForInstitute == false ? 0 : 1);
-        command.Parameters.AddWithValue("active", request.IsActive == false ? 0 : 1);
+        command.Parameters.AddWithValue("@Status", request.IsActive == false ? 0 : 1);
     }
 
     /// <summary>
@@ -485,12 +485,12 @@ FROM sch_academic_year ay WHERE ay.id=@id;
 
     private static void FillGradeParameters(System.Data.Common.DbCommand command, TeldaLio.Web.Models.SaveGradeRequest request)
     {
-        command.Parameters.AddWithValue("stage", request.StageID);
-        command.Parameters.AddWithValue("code", request.GradeCode.Trim());
-        command.Parameters.AddWithValue("name", request.GradeName.Trim());
-        command.Parameters.AddWithValue("order", request.GradeOrder);
-        command.Parameters.AddWithValue("active", request.IsActive == false ? 0 : 1);
-        command.Parameters.AddWithValue("terminal", request.IsTerminal == false ? 0 : 1);
+        command.Parameters.AddWithValue("@StageID", request.StageID);
+        command.Parameters.AddWithValue("@GradeTypeKey", request.GradeCode.Trim());
+        command.Parameters.AddWithValue("@Name", request.GradeName.Trim());
+        command.Parameters.AddWithValue("@SortOrder", request.GradeOrder);
+        command.Parameters.AddWithValue("@Status", request.IsActive == false ? 0 : 1);
+        command.Parameters.AddWithValue("@IsGraduationGrade", request.IsTerminal == false ? 0 : 1);
     }
 
     /// <summary>
@@ -526,12 +526,12 @@ FROM sch_academic_year ay WHERE ay.id=@id;
 
     private static void FillSectionParameters(System.Data.Common.DbCommand command, TeldaLio.Web.Models.SaveSectionRequest request)
     {
-        command.Parameters.AddWithValue("class", request.ClassID);
+        command.Parameters.AddWithValue("@ClassID", request.ClassID);
         command.Parameters.AddWithValue("code", request.SectionCode.Trim());
-        command.Parameters.AddWithValue("name", request.SectionName.Trim());
+        command.Parameters.AddWithValue("@Name", request.SectionName.Trim());
         // A missing capacity is stored as NULL, not 0.
         command.Parameters.AddWithValue("capacity", request.Capacity.HasValue ? request.Capacity : DBNull.Value);
-        command.Parameters.AddWithValue("active", request.IsActive == false ? 0 : 1);
+        command.Parameters.AddWithValue("@Status", request.IsActive == false ? 0 : 1);
     }
 
     /// <summary>
@@ -569,13 +569,13 @@ FROM sch_academic_year ay WHERE ay.id=@id;
 
     private static void FillClassParameters(System.Data.Common.DbCommand command, TeldaLio.Web.Models.SaveClassRequest request)
     {
-        command.Parameters.AddWithValue("year", request.AcademicYearID);
+        command.Parameters.AddWithValue("@AcademicYearID", request.AcademicYearID);
         // A grade id of zero or less is treated as no grade and stored as NULL.
-        command.Parameters.AddWithValue("grade", request.GradeID.HasValue && request.GradeID.Value > 0 ? request.GradeID : DBNull.Value);
+        command.Parameters.AddWithValue("@GradeID", request.GradeID.HasValue && request.GradeID.Value > 0 ? request.GradeID : DBNull.Value);
         command.Parameters.AddWithValue("code", request.ClassCode.Trim());
-        command.Parameters.AddWithValue("name", request.ClassName.Trim());
+        command.Parameters.AddWithValue("@Name", request.ClassName.Trim());
         command.Parameters.AddWithValue("capacity", request.Capacity.HasValue ? request.Capacity : DBNull.Value);
-        command.Parameters.AddWithValue("active", request.IsActive == false ? 0 : 1);
+        command.Parameters.AddWithValue("@Status", request.IsActive == false ? 0 : 1);
     }
 
     /// <summary>

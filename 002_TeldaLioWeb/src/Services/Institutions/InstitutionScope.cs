@@ -28,5 +28,5 @@ public static class InstitutionScope
     /// school level runs.
     /// </summary>
     public static string StageSql(string alias) =>
-        $"(COALESCE({Sql(alias)} AND {SchoolLevels.StageWithinLevelSql(alias)}, 1) = 1)";
+        $" AND (COALESCE({Sql(alias)} AND {SchoolLevels.StageWithinLevelSql(alias)}, 1) = 1)";
 }
