@@ -8,9 +8,6 @@ namespace TeldaLio.Web.Controllers.Settings;
 /// <summary>
 /// Endpoints used by the desktop app's Regression Tests step only.
 /// </summary>
-[ApiController]
-[Route("api/regression-tests")]
-[Authorize]
 public sealed partial class RegressionTestsController : ControllerBase
 {
     /// <summary>
