@@ -297,3 +297,11 @@ public sealed class GlobalSearchService
     };
 }
 public sealed record SearchResultItem(string Type, string Icon, string Id, string Title, string Sub, string Url);
+
+/// <summary>
+/// What the caller may see in a search: one flag per category, and the sections it is limited to
+/// (null for no limit, empty for none).
+/// </summary>
+public sealed record SearchAccess(
+    bool Students, bool Guardians, bool Accounts, bool Receipts, bool Journals,
+    bool Staff, bool Subjects, bool Items, bool Invoices, IReadOnlyCollection<int>? AllowedSections);

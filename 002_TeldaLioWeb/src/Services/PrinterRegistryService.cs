@@ -2,7 +2,6 @@ namespace TeldaLio.Web.Services;
 
 using System.Text.Json;
 using TeldaLio.Web.Data;
-using TeldaLio.Web.Middleware;
 using MySqlConnector;
 
 /// <summary>

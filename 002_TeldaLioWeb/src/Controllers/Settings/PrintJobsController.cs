@@ -57,7 +57,7 @@ public sealed class PrintJobsController : ControllerBase
     {
         _permissions.EnsureAuthenticated( HttpContext );
         _queue.Submit( id, UserId() );
-        return Ok( new { status = PrintJobStates.Queued } );
+        return Ok( new { status = PrintJobStatus.Queued } );
     }
 
     [HttpGet( "{id:guid}" )]

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using MySqlConnector;
 using TeldaLio.Web.Data;
-using TeldaLio.Web.Infrastructure;
 using TeldaLio.Web.Models;
 using TeldaLio.Web.Services;
 using TeldaLio.Web.Services.Settings;
