@@ -220,6 +220,10 @@ PrintersJson=VALUES(PrintersJson), DefaultPrinter=VALUES(DefaultPrinter), LastSe
 
     // ══════════════════════════════ تخصیص‌ها ══════════════════════════════
 
+    /// <summary>The normalized global and client scope types, as NormalizeScope returns them.</summary>
+    public static string ScopeGlobal => daa.hnb.aGN();
+    public static string ScopeClient => daa.hnb.aGn();
+
     /// <summary>نوع دامنه ورودی را به شکل استاندارد برمی‌گرداند؛ ناشناخته ⇒ null.</summary>
     public static string? NormalizeScope(string? scope)
     {

@@ -32,7 +32,7 @@ public sealed class ClientDevicesController : ControllerBase
     [AllowAnonymous]
     public async Task<IActionResult> Me()
     {
-        this.Request.Cookies.TryGetValue(ClientDeviceGuard.CookieName, out var presented);
+        this.Request.Cookies.TryGetValue(ClientDeviceService.CookieName, out var presented);
         System.Net.IPAddress? remote = this.HttpContext.Connection.RemoteIpAddress;
         // Loopback counts only while AllowLocalPasswordlessPin is on, and that defaults to true. A
         // null remote address, as with in-process test hosts, is also treated as loopback.
@@ -53,7 +53,7 @@ public sealed class ClientDevicesController : ControllerBase
             // The cookie is HttpOnly and lasts five years. Lax SameSite still sends it on
             // top-level navigation, and IsEssential keeps it from being dropped by a
             // cookie-consent policy.
-            this.Response.Cookies.Append(ClientDeviceGuard.CookieName, issuedToken, new CookieOptions
+            this.Response.Cookies.Append(ClientDeviceService.CookieName, issuedToken, new CookieOptions
             {
                 HttpOnly = true, SameSite = SameSiteMode.Lax, IsEssential = true,
                 Expires = DateTimeOffset.UtcNow.AddYears(5),
@@ -172,7 +172,7 @@ public sealed class ClientDevicesController : ControllerBase
     {
         // Redeeming needs no login. The ticket code, together with any device cookie already
         // presented, is what the service checks.
-        this.Request.Cookies.TryGetValue(ClientDeviceGuard.CookieName, out var presented);
+        this.Request.Cookies.TryGetValue(ClientDeviceService.CookieName, out var presented);
         System.Net.IPAddress? remote = this.HttpContext.Connection.RemoteIpAddress;
         // Loopback is worked out the same way as in Me, so both endpoints trust the same callers
         // as local.
@@ -191,7 +191,7 @@ public sealed class ClientDevicesController : ControllerBase
             // the client sent.
             if (!string.Equals(presented, deviceToken, StringComparison.Ordinal))
             {
-                this.Response.Cookies.Append(ClientDeviceGuard.CookieName, deviceToken, new CookieOptions
+                this.Response.Cookies.Append(ClientDeviceService.CookieName, deviceToken, new CookieOptions
                 {
                     HttpOnly = true, SameSite = SameSiteMode.Lax, IsEssential = true,
                     Expires = DateTimeOffset.UtcNow.AddYears(5),

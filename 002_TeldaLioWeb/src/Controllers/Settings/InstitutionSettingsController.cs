@@ -1,3 +1,4 @@
+using TeldaLio.Web.Constants;
 using TeldaLio.Web.Models;
 using TeldaLio.Web.Services;
 using TeldaLio.Web.Services.Institutions;
@@ -63,7 +64,7 @@ public sealed class InstitutionSettingsController : ControllerBase
     private async Task<IReadOnlyList<SchoolSettingListItem>> WithoutInapplicableAsync(
         IReadOnlyList<SchoolSettingListItem> settings)
     {
-        if (await contextService.IsFeatureEnabledAsync(InstitutionFeatures.Fees)) return settings;
+        if (await contextService.IsFeatureEnabledAsync(FeatureNames.EducationFees)) return settings;
         return settings.Where(s =>
             !Services.Settings.SettingCatalog.IsFeeOnly(s.SettingKey, s.SettingGroup)).ToList();
     }

@@ -26,7 +26,7 @@ public sealed class PrintJobsController : ControllerBase
     {
         _permissions.EnsureAuthenticated( HttpContext );
         int? clientId = await _registry.ClientIdFromKeyAsync(
-            Request.Headers[PrinterRegistryService.ClientHeader].ToString() );
+            Request.Headers[PrintSettingsController.AgentHeader].ToString() );
         if( clientId is null )
             return BadRequest( new { error = "This browser is not a registered print client." } );
         var client = await _registry.GetClientAsync( clientId.Value );

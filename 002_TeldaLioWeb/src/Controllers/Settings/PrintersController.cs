@@ -22,7 +22,7 @@ public sealed class PrintersController : ControllerBase
     public async Task<IActionResult> CurrentClient()
     {
         _permissions.EnsureAuthenticated( HttpContext );
-        int? id   = await _registry.ClientIdFromKeyAsync( Request.Headers[PrinterRegistryService.ClientHeader].ToString() );
+        int? id   = await _registry.ClientIdFromKeyAsync( Request.Headers[PrintSettingsController.AgentHeader].ToString() );
         // A missing or unknown client header is reported as unregistered rather than as an error.
         if( id is null ) return Ok( new { registered = false } );
         var client = await _registry.GetClientAsync( id.Value );
@@ -133,7 +133,7 @@ public sealed class PrintersController : ControllerBase
             // calling browser's own client.
             if( !write )
                 await EnsureAsync( "PrintAssign", "AllowRead" );
-            int? own      = await _registry.ClientIdFromKeyAsync( Request.Headers[PrinterRegistryService.ClientHeader].ToString() );
+            int? own      = await _registry.ClientIdFromKeyAsync( Request.Headers[PrintSettingsController.AgentHeader].ToString() );
             // An explicit clientId overrides the browser's own client; with neither, resolved
             // stays null or zero and the request is rejected below.
             int? resolved = clientId is > 0 ? clientId : own;

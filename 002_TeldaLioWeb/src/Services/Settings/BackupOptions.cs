@@ -7,6 +7,9 @@ namespace TeldaLio.Web.Services.Settings;
 /// </summary>
 public sealed class BackupOptions
 {
+    /// <summary>The configuration section these options are bound from.</summary>
+    public const string SectionName = "Backup";
+
     /// <summary>Path to the mysqldump binary.</summary>
     public string MysqldumpPath { get; set; } = "mysqldump";
 

@@ -50,12 +50,17 @@ public sealed class BackupService
     public const string KeyManual  = "Backup.Keep.Manual";
     public const string KeySafety  = "Backup.Keep.Safety";
 
+    /// <summary>Where the daily schedule is configured: <c>Backup:AutoDailyAt</c> (HH:mm), 02:00 by default.</summary>
+    public const string BackupConfigSection = BackupOptions.SectionName;
+    public const string KeyAutoDailyAt = "AutoDailyAt";
+    public const string DefaultAutoDailyAt = "02:00";
+
     public static string ClassifyLabel(string? rawLabel)
     {
         var l = (rawLabel ?? string.Empty).Trim().ToLowerInvariant();
-        // Labels starting with "before-restore" or "restore" are counted in the daily group, so
-        // they share the daily retention count.
-        if (l.StartsWith("before-restore") || l.StartsWith("restore"))
+        // Labels starting with "before-restore" or "restore" are counted in the daily group with
+        // the automatic daily backups, so they share the daily retention count.
+        if (l.StartsWith("before-restore") || l.StartsWith("restore") || l.StartsWith(KindDaily))
             return KindDaily;
         if (l.StartsWith(KindSession)) return KindSession;
         if (l.StartsWith("login") || l.StartsWith("open") || l.StartsWith("close") ||

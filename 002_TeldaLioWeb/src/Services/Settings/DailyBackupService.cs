@@ -41,7 +41,7 @@ public sealed class DailyBackupService : BackgroundService
                 using var scope = this.scopeFactory.CreateScope();
                 var backup = scope.ServiceProvider.GetRequiredService<BackupService>();
 
-                var file = await backup.CreateBackupAsync(isAutomatic: true);
+                var file = await backup.CreateBackupAsync(BackupService.KindDaily);
                 this.logger.LogInformation("Automatic backup created: {File}", file);
             }
             catch (Exception ex)

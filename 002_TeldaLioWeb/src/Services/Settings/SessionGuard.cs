@@ -106,6 +106,6 @@ public static class SessionGuard
     private static async Task RejectAsync(CookieValidatePrincipalContext ctx)
     {
         ctx.RejectPrincipal();
-        await ctx.HttpContext.SignOutAsync(AdminAuthEndpoints.AdminScheme);
+        await ctx.HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
     }
 }

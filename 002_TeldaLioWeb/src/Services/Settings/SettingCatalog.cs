@@ -140,7 +140,7 @@ public static class SettingCatalog
         => group is not null && Groups.TryGetValue(group, out var g) ? g : StaticStrings.DefaultGroup();
 
     /// <summary>The editor a setting needs and, for a chooser, its permitted values.</summary>
-    public static (string Editor, string[]? Choices) EditorOf(string key)
+    public static (string Kind, string[]? Options) EditorOf(string key)
     {
         // The checks run in a fixed order: choices, then lookup, then switch, then number, then
         // text. A key listed in more than one table gets the first editor that matches. A key
