@@ -16,6 +16,9 @@ public readonly record struct PrintScope(int UserKey, int ClientKey)
     /// </summary>
     public static readonly PrintScope System = new(0, 0);
 
+    /// <summary>The scope names that requests carry, as Name gives them.</summary>
+    public const string SchemaSystem = "system", SchemaUser = "user", SchemaClient = "client";
+
     /// <summary>
     /// UserKey is checked first, so when both keys are set the scope reads as "user".
     /// </summary>

@@ -1,4 +1,61 @@
+using System.Diagnostics;
+using TeldaLio.Web.Data;
+using MySqlConnector;
+
 namespace TeldaLio.Web.Services.Settings;
+
+/// <summary>
+/// Read-only integrity scan of the fee data: each check counts the rows that break one rule and,
+/// when asked, names a few of them. A check whose tables cannot be read is reported as not
+/// evaluated instead of failing the scan. Nothing is repaired here.
+/// </summary>
+public sealed class DataIntegrityService(MelroliaConnectionFactory db)
+{
+    private sealed record Rule(string Code, string Domain, string Title, string Why, string Severity, string Sql);
+
+    /// <summary>Each query returns the offending row count and a short sample of their ids.</summary>
+    private static readonly Rule[] Rules =
+    [
+        new("orphan_installments", "fees", "أقساط بلا عقد", "قسط يشير إلى عقد غير موجود لا يظهر في أي كشف.", IntegrityCheck.SevError,
+            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.InstallmentID), ',', 5) FROM sch_fee_installments i LEFT JOIN sch_contracts c ON c.ContractID = i.ContractID WHERE c.ContractID IS NULL"),
+        new("student_header_mismatch", "fees", "قسط لطالب غير طالب العقد", "الطالب في القسط يخالف الطالب في رأس العقد.", IntegrityCheck.SevError,
+            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.InstallmentID), ',', 5) FROM sch_fee_installments i JOIN sch_contracts c ON c.ContractID = i.ContractID WHERE i.StudentID <> c.StudentID"),
+        new("preserved_due_dates", "fees", "استحقاق قبل تاريخ العقد", "قسط مفتوح احتفظ بتاريخ استحقاق أقدم من عقده.", IntegrityCheck.SevWarning,
+            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.InstallmentID), ',', 5) FROM sch_fee_installments i JOIN sch_contracts c ON c.ContractID = i.ContractID WHERE i.Status <> 'Paid' AND i.DueDate < c.ContractDate"),
+        new("missing_active_carry_over", "fees", "رصيد لم يُرحَّل إلى عقد نشط", "أقساط مفتوحة على عقد غير نشط لا يحملها أي عقد نشط للطالب.", IntegrityCheck.SevWarning,
+            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.InstallmentID), ',', 5) FROM sch_fee_installments i JOIN sch_contracts c ON c.ContractID = i.ContractID WHERE c.Status <> 'Active' AND i.Status <> 'Paid' AND NOT EXISTS (SELECT 1 FROM sch_contracts a WHERE a.StudentID = c.StudentID AND a.Status = 'Active')"),
+        new("duplicate_active_carry_over", "fees", "أكثر من عقد نشط للعام نفسه", "طالب له عقدان نشطان أو أكثر في العام الدراسي نفسه فيُحمَّل الرصيد مرتين.", IntegrityCheck.SevError,
+            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(StudentID), ',', 5) FROM (SELECT StudentID FROM sch_contracts WHERE Status = 'Active' GROUP BY StudentID, AcademicYearID HAVING COUNT(*) > 1) d"),
+    ];
+
+    /// <summary>Runs every check; allowFixes is accepted for callers that ask for a dry run, and no check repairs anything.</summary>
+    public async Task<IntegrityReport> RunAsync(bool includeSamples = true, bool allowFixes = false)
+    {
+        await using var conn = db.CreateConnection();
+        await conn.OpenAsync();
+        var checks = new List<IntegrityCheck>();
+        foreach (var rule in Rules)
+        {
+            var clock = Stopwatch.StartNew();
+            try
+            {
+                await using var cmd = new MySqlCommand(rule.Sql, conn);
+                await using var r = await cmd.ExecuteReaderAsync();
+                await r.ReadAsync();
+                var count = r.GetInt64(0);
+                var sample = includeSamples && count > 0 && !r.IsDBNull(1) ? r.GetString(1) : "";
+                checks.Add(new IntegrityCheck(rule.Code, rule.Domain, rule.Title, rule.Why, count, rule.Severity, count == 0, sample, true, clock.ElapsedMilliseconds));
+            }
+            catch (MySqlException ex)
+            {
+                checks.Add(new IntegrityCheck(rule.Code, rule.Domain, rule.Title, rule.Why, 0, rule.Severity, true, ex.Message, false, clock.ElapsedMilliseconds));
+            }
+        }
+        var failed = checks.Count(c => c.Evaluated && !c.Passed);
+        var critical = checks.Count(c => c.Evaluated && !c.Passed && c.Severity == IntegrityCheck.SevError);
+        return new IntegrityReport(DateTime.Now, checks.Count, failed, critical, critical == 0, checks, checks.Count(c => !c.Evaluated));
+    }
+}
 
 /// <summary>
 /// نتیجه‌ی یک چک یکپارچگی داده.
@@ -13,7 +70,12 @@ public sealed record IntegrityCheck(
     bool Passed,
     string Sample,
     bool Evaluated = true,
-    long Ms = 0);
+    long Ms = 0)
+{
+    /// <summary>A failed check at this severity makes the data unhealthy.</summary>
+    public const string SevError = "error";
+    public const string SevWarning = "warning";
+}
 
 /// <summary>
 /// گزارش کلی اسکن یکپارچگی داده.
