@@ -100,12 +100,13 @@ public sealed class PrintSettingsService
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         var assets = await BrandingAssetsService.ListUrlsAsync(conn);
-        await using var cmd = new MySqlCommand("SELECT CompanyName, LogoUrl, Address, Phone, Email, PrintHeaderAr, PrintFooterAr, DirectorName, Website, FinancialOfficerName FROM CompanyInfo ORDER BY CompanyID LIMIT 1", conn);
+        await using var cmd = new MySqlCommand("SELECT CompanyName, AddressAr, Phone, Email, PrintHeaderAr, PrintFooterAr, DirectorName, Website, FinanceOfficerName FROM CompanyInfo ORDER BY CompanyID LIMIT 1", conn);
         await using var r = await cmd.ExecuteReaderAsync();
+        var logo = assets.GetValueOrDefault("logo") ?? "";
         if (!await r.ReadAsync())
-            return new PrintBrand("", "", "", "", "", "", "", "", Assets: assets);
+            return new PrintBrand("", logo, "", "", "", "", "", "", Assets: assets);
         string S(int i) => r.IsDBNull(i) ? "" : r.GetString(i);
-        return new PrintBrand(S(0), S(1), S(2), S(3), S(4), S(5), S(6), S(7), Assets: assets, Website: S(8), AccountantName: S(9));
+        return new PrintBrand(S(0), logo, S(1), S(2), S(3), S(4), S(5), S(6), Assets: assets, Website: S(7), AccountantName: S(8));
     }
 
     public async Task<IReadOnlyList<PrintSetting>> GetSavedAsync(PrintScope scope)
