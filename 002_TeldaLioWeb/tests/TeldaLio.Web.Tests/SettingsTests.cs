@@ -1,0 +1,106 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace TeldaLio.Web.Tests;
+
+[Collection("app")]
+public sealed class SettingsTests(AppFixture app)
+{
+    [Fact]
+    public async Task Export_writes_the_rows_to_a_workbook_and_refuses_a_body_without_rows()
+    {
+        var client = app.NewClient();
+        var response = await client.PostAsJsonAsync("/api/export", new
+        {
+            title = "Fees", sheet = "Fees:2026", fileName = "fees",
+            rows = new[] { new Dictionary<string, object> { ["name"] = "Ali", ["amount"] = 1500.5 }, new() { ["name"] = "Sara", ["amount"] = 250 } },
+            moneyColumns = new[] { "amount" },
+        });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var bytes = await response.Content.ReadAsByteArrayAsync();
+        Assert.Equal((byte)'P', bytes[0]);
+        Assert.Equal((byte)'K', bytes[1]);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/export", new { title = "x" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task Client_device_from_this_machine_is_the_approved_console_and_keeps_its_token()
+    {
+        var client = app.NewClient();
+        var first = await client.GetFromJsonAsync<JsonElement>("/api/client-devices/me");
+        var second = await client.GetFromJsonAsync<JsonElement>("/api/client-devices/me");
+        Assert.Equal("Allowed", first.GetProperty("state").GetString());
+        Assert.Equal(64, first.GetProperty("deviceToken").GetString()!.Length);
+        Assert.Equal(first.GetProperty("deviceToken").GetString(), second.GetProperty("deviceToken").GetString());
+    }
+
+    [Fact]
+    public async Task Client_devices_are_listed_and_the_console_can_be_neither_blocked_nor_deleted()
+    {
+        var me = await app.NewClient().GetFromJsonAsync<JsonElement>("/api/client-devices/me");
+        var admin = await app.AdminAsync();
+        var list = await admin.GetFromJsonAsync<JsonElement>("/api/client-devices");
+        var console = list.GetProperty("devices").EnumerateArray()
+            .Single(d => d.GetProperty("deviceToken").GetString() == me.GetProperty("deviceToken").GetString());
+        Assert.True(console.GetProperty("isServerConsole").GetBoolean());
+        // The trial licence grants no client seats.
+        Assert.Equal(0, list.GetProperty("status").GetProperty("seatLimit").GetInt32());
+        var id = console.GetProperty("deviceID").GetInt32();
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/client-devices/{id}/block", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.DeleteAsync($"/api/client-devices/{id}")).StatusCode);
+        var pairing = await admin.PostAsJsonAsync("/api/client-devices/pairing-ticket", new { deviceName = "Front desk" });
+        Assert.Equal(HttpStatusCode.BadRequest, pairing.StatusCode);
+        var byToken = await admin.PostAsJsonAsync("/api/client-devices/approve-by-token", new { deviceToken = "12ab" });
+        Assert.Equal(HttpStatusCode.BadRequest, byToken.StatusCode);
+    }
+
+    [Fact]
+    public async Task Backup_is_taken_with_mysqldump_listed_downloaded_and_deleted()
+    {
+        var admin = await app.AdminAsync();
+        var created = await admin.PostAsync("/api/backup/create?label=term-end", null);
+        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
+        var fileName = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("fileName").GetString()!;
+        var list = await admin.GetFromJsonAsync<JsonElement>("/api/backup/list");
+        Assert.Contains(list.EnumerateArray(), b => b.GetProperty("fileName").GetString() == fileName && b.GetProperty("kind").GetString() == "manual");
+        var dump = await admin.GetStringAsync($"/api/backup/download/{fileName}");
+        Assert.Contains("CREATE TABLE `client_devices`", dump);
+        Assert.True((await admin.DeleteAsync($"/api/backup/{fileName}")).IsSuccessStatusCode);
+        Assert.DoesNotContain((await admin.GetFromJsonAsync<JsonElement>("/api/backup/list")).EnumerateArray(), b => b.GetProperty("fileName").GetString() == fileName);
+    }
+
+    [Fact]
+    public async Task Backup_retention_is_saved_and_an_out_of_range_count_is_refused()
+    {
+        var admin = await app.AdminAsync();
+        var saved = await admin.PutAsJsonAsync("/api/backup/retention", new { daily = 7, session = 3, manual = 0, safety = 5 });
+        Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+        Assert.Equal(7, (await admin.GetFromJsonAsync<JsonElement>("/api/backup/retention")).GetProperty("daily").GetInt32());
+        var refused = await admin.PutAsJsonAsync("/api/backup/retention", new { daily = 5000, session = 3, manual = 0, safety = 5 });
+        Assert.False(refused.IsSuccessStatusCode);
+        Assert.Equal(7, (await admin.GetFromJsonAsync<JsonElement>("/api/backup/retention")).GetProperty("daily").GetInt32());
+    }
+
+    [Fact]
+    public async Task Integrity_scan_reports_the_fee_checks_and_the_summary_counts_only()
+    {
+        var admin = await app.AdminAsync();
+        var report = await admin.GetFromJsonAsync<JsonElement>("/api/settings/integrity");
+        var codes = report.GetProperty("checks").EnumerateArray().Select(c => c.GetProperty("code").GetString()).ToList();
+        Assert.Contains("orphan_installments", codes);
+        Assert.Contains("duplicate_active_carry_over", codes);
+        Assert.Equal(codes.Count, report.GetProperty("total").GetInt32());
+        var summary = await admin.GetFromJsonAsync<JsonElement>("/api/settings/integrity/summary");
+        Assert.Equal(report.GetProperty("failed").GetInt32(), summary.GetProperty("checks").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Network_readiness_reports_its_checks_to_the_admin_only()
+    {
+        var admin = await app.AdminAsync();
+        var report = await admin.GetFromJsonAsync<JsonElement>("/api/settings/network");
+        Assert.Equal(report.GetProperty("total").GetInt32(), report.GetProperty("checks").GetArrayLength());
+        Assert.False((await app.NewClient().GetAsync("/api/settings/network")).IsSuccessStatusCode);
+    }
+}
