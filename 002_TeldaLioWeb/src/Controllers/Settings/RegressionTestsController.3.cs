@@ -341,7 +341,7 @@ public sealed partial class RegressionTestsController : ControllerBase
         var existing = Convert.ToInt32(await cmd.ExecuteScalarAsync() ?? 0);
         if (existing == 0)
         {
-            await _demoSeeder.SeedAsync(minimumStudentCount: 1);
+            await _demoSeeder.SeedAsync(_permissions.GetUserId(HttpContext));
         }
     }
 
