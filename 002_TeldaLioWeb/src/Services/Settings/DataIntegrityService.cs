@@ -13,19 +13,26 @@ public sealed class DataIntegrityService(MelroliaConnectionFactory db)
 {
     private sealed record Rule(string Code, string Domain, string Title, string Why, string Severity, string Sql);
 
-    /// <summary>Each query returns the offending row count and a short sample of their ids.</summary>
+    /// <summary>
+    /// Each query returns the offending row count and a short sample of their ids, over the fee
+    /// contracts (FeeContract) and their installments (StudentFeeInstallment); @active and
+    /// @cancelled are the contract states.
+    /// </summary>
+    private const string Open = "i.WaivedAt IS NULL AND i.Amount - i.WaivedAmount - COALESCE((SELECT SUM(r.Amount) FROM StudentFeeInstallmentReceipt r WHERE r.StudentFeeInstallmentID = i.StudentFeeInstallmentID), 0) > 0";
+    private const string ActiveContract = "فعال", CancelledContract = "لغوه";
+
     private static readonly Rule[] Rules =
     [
         new("orphan_installments", "fees", "أقساط بلا عقد", "قسط يشير إلى عقد غير موجود لا يظهر في أي كشف.", IntegrityCheck.SevError,
-            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.InstallmentID), ',', 5) FROM sch_fee_installments i LEFT JOIN sch_contracts c ON c.ContractID = i.ContractID WHERE c.ContractID IS NULL"),
+            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.StudentFeeInstallmentID), ',', 5) FROM StudentFeeInstallment i LEFT JOIN FeeContract c ON c.FeeContractID = i.FeeContractID WHERE c.FeeContractID IS NULL"),
         new("student_header_mismatch", "fees", "قسط لطالب غير طالب العقد", "الطالب في القسط يخالف الطالب في رأس العقد.", IntegrityCheck.SevError,
-            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.InstallmentID), ',', 5) FROM sch_fee_installments i JOIN sch_contracts c ON c.ContractID = i.ContractID WHERE i.StudentID <> c.StudentID"),
+            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.StudentFeeInstallmentID), ',', 5) FROM StudentFeeInstallment i JOIN FeeContract c ON c.FeeContractID = i.FeeContractID WHERE i.StudentID <> c.StudentID"),
         new("preserved_due_dates", "fees", "استحقاق قبل تاريخ العقد", "قسط مفتوح احتفظ بتاريخ استحقاق أقدم من عقده.", IntegrityCheck.SevWarning,
-            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.InstallmentID), ',', 5) FROM sch_fee_installments i JOIN sch_contracts c ON c.ContractID = i.ContractID WHERE i.Status <> 'Paid' AND i.DueDate < c.ContractDate"),
-        new("missing_active_carry_over", "fees", "رصيد لم يُرحَّل إلى عقد نشط", "أقساط مفتوحة على عقد غير نشط لا يحملها أي عقد نشط للطالب.", IntegrityCheck.SevWarning,
-            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.InstallmentID), ',', 5) FROM sch_fee_installments i JOIN sch_contracts c ON c.ContractID = i.ContractID WHERE c.Status <> 'Active' AND i.Status <> 'Paid' AND NOT EXISTS (SELECT 1 FROM sch_contracts a WHERE a.StudentID = c.StudentID AND a.Status = 'Active')"),
+            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.StudentFeeInstallmentID), ',', 5) FROM StudentFeeInstallment i JOIN FeeContract c ON c.FeeContractID = i.FeeContractID WHERE " + Open + " AND i.DueDate < c.ContractDate"),
+        new("missing_active_carry_over", "fees", "رصيد لم يُرحَّل إلى عقد نشط", "أقساط مفتوحة على عقد ملغى لا يحملها أي عقد نشط للطالب.", IntegrityCheck.SevWarning,
+            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.StudentFeeInstallmentID), ',', 5) FROM StudentFeeInstallment i JOIN FeeContract c ON c.FeeContractID = i.FeeContractID WHERE c.MainStatus = @cancelled AND " + Open + " AND NOT EXISTS (SELECT 1 FROM FeeContract a WHERE a.StudentID = c.StudentID AND a.MainStatus = @active)"),
         new("duplicate_active_carry_over", "fees", "أكثر من عقد نشط للعام نفسه", "طالب له عقدان نشطان أو أكثر في العام الدراسي نفسه فيُحمَّل الرصيد مرتين.", IntegrityCheck.SevError,
-            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(StudentID), ',', 5) FROM (SELECT StudentID FROM sch_contracts WHERE Status = 'Active' GROUP BY StudentID, AcademicYearID HAVING COUNT(*) > 1) d"),
+            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(StudentID), ',', 5) FROM (SELECT StudentID FROM FeeContract WHERE MainStatus = @active GROUP BY StudentID, AcademicYearID HAVING COUNT(*) > 1) d"),
     ];
 
     /// <summary>Runs every check; allowFixes is accepted for callers that ask for a dry run, and no check repairs anything.</summary>
@@ -40,6 +47,8 @@ public sealed class DataIntegrityService(MelroliaConnectionFactory db)
             try
             {
                 await using var cmd = new MySqlCommand(rule.Sql, conn);
+                cmd.Parameters.AddWithValue("@active", ActiveContract);
+                cmd.Parameters.AddWithValue("@cancelled", CancelledContract);
                 await using var r = await cmd.ExecuteReaderAsync();
                 await r.ReadAsync();
                 var count = r.GetInt64(0);
