@@ -1,12 +1,13 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
 using TeldaLio.Web.Data;
-using TeldaLio.Web.Services;
 
 namespace TeldaLio.Web.Tests;
 
@@ -64,7 +65,8 @@ public sealed class PrintAgentTests(AppFixture app)
             await conn.OpenAsync();
             await using var cmd = new MySqlCommand(
                 "SELECT MachineName, PrintersJson FROM print_clients WHERE AgentKeyHash = @hash", conn);
-            cmd.Parameters.AddWithValue("@hash", PrinterRegistryService.HashKey(key));
+            // The registry keeps the key's SHA-256, in lower-case hex.
+            cmd.Parameters.AddWithValue("@hash", Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key))).ToLowerInvariant());
             await using var r = await cmd.ExecuteReaderAsync();
             if (await r.ReadAsync()) return (r.GetString(0), r.GetString(1));
         }
