@@ -45,7 +45,7 @@ public sealed class PrintAgentTests(AppFixture app)
 
     private async Task<WebApplicationFactory<Program>> StartApiAsync(int port)
     {
-        await app.EnsureSetupAsync();
+        //await app.EnsureSetupAsync();
         var api = new WebApplicationFactory<Program>();
         api.UseKestrel(port);
         api.StartServer();
@@ -58,7 +58,7 @@ public sealed class PrintAgentTests(AppFixture app)
         var until = DateTime.UtcNow.AddMinutes(1);
         for (; DateTime.UtcNow < until; await Task.Delay(500))
         {
-            Assert.False(agent.Process.HasExited, "the agent stopped: " + agent.Process.StandardError.ReadToEnd());
+            if (agent.Process.HasExited) Assert.Fail("the agent stopped: " + agent.Process.StandardError.ReadToEnd());
             var key = agent.Key();
             if (key == null) continue;
             await using var conn = api.Services.GetRequiredService<MelroliaConnectionFactory>().CreateConnection();
