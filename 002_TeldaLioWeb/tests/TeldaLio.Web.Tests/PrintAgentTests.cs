@@ -18,12 +18,12 @@ namespace TeldaLio.Web.Tests;
 /// key lookup that jobs/next and api/print/jobs need are hidden in daa.hnb.
 /// </summary>
 [Collection("app")]
-public sealed class PrintAgentTests(AppFixture app)
+public sealed class PrintAgentTests
 {
     [Fact]
     public async Task Agent_says_hello_with_its_printers()
     {
-        await using var api = await StartApiAsync(0);
+        await using var api = StartApi(0);
         using var agent = StartAgent(api.CreateClient().BaseAddress!.ToString());
 
         var (machine, printers) = await WaitForHelloAsync(api, agent);
@@ -39,13 +39,13 @@ public sealed class PrintAgentTests(AppFixture app)
         await Task.Delay(TimeSpan.FromSeconds(5));
         Assert.Contains("WebException", await File.ReadAllTextAsync(agent.LogFile));
 
-        await using var api = await StartApiAsync(port);
+        await using var api = StartApi(port);
         await WaitForHelloAsync(api, agent);
     }
 
-    private async Task<WebApplicationFactory<Program>> StartApiAsync(int port)
+    /// <summary>The program on Kestrel, since the agent is another process; the print-agent endpoints need no sign-in.</summary>
+    private static WebApplicationFactory<Program> StartApi(int port)
     {
-        //await app.EnsureSetupAsync();
         var api = new WebApplicationFactory<Program>();
         api.UseKestrel(port);
         api.StartServer();
