@@ -56,11 +56,6 @@ public sealed class MelroliaConnectionFactory
             builder["ConnectionIdleTimeout"] = 180;
         }
 
-        if (!raw.Contains("Multiplexing", StringComparison.OrdinalIgnoreCase))
-        {
-            builder["Multiplexing"] = true;
-        }
-
         // Matches only the spaced spelling; a raw "DefaultCommandTimeout" key is not detected and
         // gets overwritten with 180 seconds.
         if (!raw.Contains("Default Command Timeout", StringComparison.OrdinalIgnoreCase))
