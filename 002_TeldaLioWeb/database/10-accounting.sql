@@ -15,17 +15,21 @@ CREATE TABLE IF NOT EXISTS app_sequences (
 ALTER TABLE app_sequences ADD COLUMN IF NOT EXISTS Prefix VARCHAR(100) NULL;
 
 CREATE TABLE IF NOT EXISTS SchoolSettings (
-    SettingKey VARCHAR(100) NOT NULL PRIMARY KEY,
-    SettingValue TEXT NULL
+    SettingID INT AUTO_INCREMENT PRIMARY KEY,
+    SettingKey VARCHAR(120) NOT NULL UNIQUE,
+    SettingValue TEXT NULL,
+    SettingGroup VARCHAR(60) NULL,
+    Description VARCHAR(500) NULL,
+    IsSystem TINYINT(1) NOT NULL DEFAULT 0
 );
 
 -- ── Currencies and exchange rates ───────────────────────────────────────────────────────────
-CREATE TABLE IF NOT EXISTS tblCurrency (
+CREATE TABLE IF NOT EXISTS currency (
     CurrencyID INT AUTO_INCREMENT PRIMARY KEY,
     CurrencyCode VARCHAR(10) NOT NULL,
     CurrencyName VARCHAR(100) NOT NULL DEFAULT '',
+    decimals INT NOT NULL DEFAULT 0,
     Symbol VARCHAR(20) NOT NULL DEFAULT '',
-    DecimalPlaces INT NOT NULL DEFAULT 2,
     RateToBase DECIMAL(18,8) NOT NULL DEFAULT 1,
     IsBase TINYINT(1) NOT NULL DEFAULT 0,
     IsActive TINYINT(1) NOT NULL DEFAULT 1,
@@ -33,11 +37,16 @@ CREATE TABLE IF NOT EXISTS tblCurrency (
     DisplayOrder INT NOT NULL DEFAULT 0,
     IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
     UpdatedBy INT NULL,
-    UpdatedAt DATETIME NULL
+    UpdatedAt DATETIME NULL,
+    Status VARCHAR(1) AS (IF(IsActive = 1, '1', '0')) VIRTUAL
 );
 -- First setup names currency 1 as the base currency.
-INSERT IGNORE INTO tblCurrency (CurrencyID, CurrencyCode, CurrencyName, Symbol, DecimalPlaces, IsBase)
-VALUES (1, 'IQD', 'دينار عراقي', 'د.ع', 2, 1);
+INSERT IGNORE INTO currency (CurrencyID, CurrencyCode, CurrencyName, Symbol, decimals, IsBase)
+VALUES (1, 'IQD', 'دينار عراقي', 'د.ع', 0, 1);
+CREATE OR REPLACE VIEW tblCurrency AS
+    SELECT CurrencyID, CurrencyCode, CurrencyName, Symbol, decimals AS DecimalPlaces, RateToBase, IsBase, IsActive,
+           IsOperationalEnabled, DisplayOrder, IsDeleted, UpdatedBy, UpdatedAt
+    FROM currency;
 
 CREATE TABLE IF NOT EXISTS acc_exchangerates (
     RateID BIGINT AUTO_INCREMENT PRIMARY KEY,
@@ -58,8 +67,6 @@ CREATE OR REPLACE VIEW acc_currency AS
     SELECT CurrencyID, CurrencyCode, CurrencyName, IsBase FROM tblCurrency;
 CREATE OR REPLACE VIEW ac_currency AS
     SELECT CurrencyID, CurrencyCode, CurrencyName, IsBase, DecimalPlaces AS Decimals FROM tblCurrency;
-CREATE OR REPLACE VIEW Currency AS
-    SELECT CurrencyID, CurrencyCode, CurrencyName, IF(IsActive = 1, '1', '0') AS Status, IsDeleted FROM tblCurrency;
 CREATE OR REPLACE VIEW Currency_Details AS
     SELECT CurrencyID AS ID, CurrencyName AS Name, CurrencyCode AS Code FROM tblCurrency;
 -- The base currency setting is the currency marked as base.
@@ -161,9 +168,9 @@ CREATE TABLE IF NOT EXISTS tbl_mg_accmaincat (
 INSERT IGNORE INTO tbl_mg_accmaincat (AccMainCatID, CatIDNm, CatLevel, CatCode) VALUES
     (1, 'دارایی‌ها', 0, 1), (2, 'بدهی‌ها و حقوق صاحبان سهام', 0, 2), (3, 'هزینه‌ها', 0, 3), (4, 'درآمدها', 0, 4);
 
-CREATE TABLE IF NOT EXISTS tbl_mg_accmain (
-    AccMainID INT AUTO_INCREMENT PRIMARY KEY,
-    AccCode VARCHAR(50) NOT NULL,
+CREATE TABLE IF NOT EXISTS accounts (
+    AccountID INT AUTO_INCREMENT PRIMARY KEY,
+    AccountCode VARCHAR(50) NOT NULL,
     AccLevel INT NOT NULL DEFAULT 1,
     AccountName VARCHAR(200) NOT NULL,
     ParentAccountID INT NULL,
@@ -203,17 +210,27 @@ CREATE TABLE IF NOT EXISTS tbl_mg_accmain (
     ChildCount INT NOT NULL DEFAULT 0,
     LowLedgerChildCount INT NOT NULL DEFAULT 0,
     HasPostings TINYINT(1) NOT NULL DEFAULT 0,
-    AccountID INT AS (AccMainID) VIRTUAL,
-    AccountCode VARCHAR(50) AS (AccCode) VIRTUAL,
+    AccID INT AS (AccountID) VIRTUAL,
+    AcctCode VARCHAR(50) AS (AccountCode) VIRTUAL,
+    id INT AS (AccountID) VIRTUAL,
+    fixedCode VARCHAR(50) AS (AccountCode) VIRTUAL,
+    AccountTitle VARCHAR(200) AS (AccountName) VIRTUAL,
+    IsGroup TINYINT(1) AS (IsMainAccount) VIRTUAL,
     CurrencyID INT AS (DefaultCurrencyID) VIRTUAL,
     Level VARCHAR(10) AS (CAST(AccLevel AS CHAR)) VIRTUAL
 );
+-- The account tree's own name for the chart.
+CREATE OR REPLACE VIEW tbl_mg_accmain AS
+    SELECT AccountID AS AccMainID, AccountCode AS AccCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, Notes, IsMainAccount, IsSystemAccount, IsActive, OpeningBalance, EnteredAt, CurrencyPolicy, DefaultCurrencyID, IsMonetary, AllowRevaluation, CreditLimit, Phone, Email, Address, ContactPerson, PriceLevel, PriceLevelID, PartnerPersonID, CreateUser, ModifyUser, CreatedAt, UpdatedAt, InsertDate, InsertTime, CloseCode, AccGroupID, StatusChangedAt, AccountStatus, MainOK, LedgerSubType, ChildCount, LowLedgerChildCount, HasPostings,
+           AccID AS AccountID, AcctCode AS AccountCode, CurrencyID, Level
+    FROM accounts;
 -- Partners hang their share accounts under account 2328, an equity account at level 0.
 -- Quick accounts file their regulators and branches under 2060002 and 2050000.
-INSERT IGNORE INTO tbl_mg_accmain (AccMainID, AccCode, AccLevel, AccountName, AccountType, DMType, AccountCatID, IsMainAccount, IsSystemAccount)
-VALUES (1, '2328', 0, 'سهم سهامداران', 'حقوق صاحبان سهام', 1, 2, 1, 1),
-       (2, '2060002', 3, 'تنظیم کنندگان', 'حساب‌های تفصیلی', 0, 1, 1, 1),
-       (3, '2050000', 3, 'شعبه‌ها', 'حساب‌های تفصیلی', 1, 2, 1, 1);
+INSERT INTO accounts (AccountCode, AccLevel, AccountName, AccountType, DMType, AccountCatID, IsMainAccount, IsSystemAccount)
+SELECT * FROM (SELECT '2328', 0, 'سهم سهامداران', 'حقوق صاحبان سهام', 1, 2, 1 AS m, 1 AS s UNION ALL
+               SELECT '2060002', 3, 'تنظیم کنندگان', 'حساب‌های تفصیلی', 0, 1, 1, 1 UNION ALL
+               SELECT '2050000', 3, 'شعبه‌ها', 'حساب‌های تفصیلی', 1, 2, 1, 1) seed
+WHERE NOT EXISTS (SELECT 1 FROM accounts);
 
 CREATE TABLE IF NOT EXISTS tbl_mg_generalparams (
     ParamesInCode VARCHAR(100) NOT NULL PRIMARY KEY,
@@ -229,83 +246,79 @@ CREATE OR REPLACE VIEW sys_user AS
 -- One view per name the forms give the chart; each account column appears once so the forms can
 -- write through them.
 CREATE OR REPLACE VIEW acc_accounts AS
-    SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountName, AccountType,
+    SELECT AccountID, AccountCode, AccountName, AccountType,
            IsSystemAccount AS IsSystem, IsActive AS is_active, ParentAccountID AS ParentID
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW clsAccount AS
-    SELECT AccMainID AS AccountID, AccCode AS AccountCode, ParentAccountID AS ParentID, AccLevel, AccountName,
+    SELECT AccountID, AccountCode, ParentAccountID AS ParentID, AccLevel, AccountName,
            AccountType, DMType, AccountCatID, CreateUser AS USER_ID, InsertDate AS INSERT_DATE,
            UpdatedAt AS UPDATE_DATE, InsertTime AS INSERT_TIME, Notes AS Note, CloseCode, AccGroupID AS ACC_GROUP_ID
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW tblhesabdaricheh AS
-    SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountName, ParentAccountID, AccLevel, AccountType,
+    SELECT AccountID, AccountCode, AccountName, ParentAccountID, AccLevel, AccountType,
            DMType, AccountCatID, Phone, Address, ContactPerson, Notes, AccountStatus,
            CreatedAt, UpdatedAt, StatusChangedAt, MainOK AS mainok
-    FROM tbl_mg_accmain;
-CREATE OR REPLACE VIEW accounts AS
-    SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountName AS AccountTitle, ParentAccountID,
-           IsMainAccount AS IsGroup, AccountType, IsActive
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW account AS
-    SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccCode AS Code, AccountName, AccountName AS Name,
+    SELECT AccountID, AccountCode, AccountCode AS Code, AccountName, AccountName AS Name,
            AccountType, AccountType AS Type, DMType AS DmType, IsActive, (1 - IsMainAccount) AS IsPostable,
            OpeningBalance, EnteredAt, AccountCatID, IF(IsMainAccount = 1, 'group', 'regular') AS MetaKey
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW ACC AS
-    SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountName, (1 - IsMainAccount) AS IsLeaf,
+    SELECT AccountID, AccountCode, AccountName, (1 - IsMainAccount) AS IsLeaf,
            (1 - IsActive) AS IsInactive, ChildCount AS DLCount
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW tblAccount AS
-    SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountName, (1 - IsMainAccount) AS IsPostable
-    FROM tbl_mg_accmain;
+    SELECT AccountID, AccountCode, AccountName, (1 - IsMainAccount) AS IsPostable
+    FROM accounts;
 CREATE OR REPLACE VIEW ac_account AS
-    SELECT a.AccMainID AS AccountID, a.AccCode AS AccountCode, a.AccountName, a.DMType AS Nature,
+    SELECT a.AccountID AS AccountID, a.AccountCode, a.AccountName, a.DMType AS Nature,
            a.IsMainAccount AS IsGroup, a.IsActive,
            (a.IsMainAccount = 0 AND (a.AccountName LIKE '%صندوق%' OR a.AccountName LIKE '%بانک%')) AS IsCashBox
-    FROM tbl_mg_accmain a;
+    FROM accounts a;
 CREATE OR REPLACE VIEW cash_accounts AS
-    SELECT AccMainID AS id, AccountName AS account_name FROM tbl_mg_accmain
+    SELECT AccountID AS id, AccountName AS account_name FROM accounts
     WHERE IsMainAccount = 0 AND (AccountName LIKE '%صندوق%' OR AccountName LIKE '%بانک%'
           OR AccountName LIKE '%کوتاه مدت%' OR AccountName LIKE '%کوتاهمدت%');
 CREATE OR REPLACE VIEW ac_accounts AS
-    SELECT AccMainID AS AccountID, ParentAccountID, AccLevel, AccountType, DMType, IsMainAccount AS IsMain,
+    SELECT AccountID, ParentAccountID, AccLevel, AccountType, DMType, IsMainAccount AS IsMain,
            COALESCE(OpeningBalance, 0) AS Opening
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW baseentitiesvalues AS
-    SELECT AccMainID AS AccountEntID, AccCode AS FieldValue, AccountName AS FieldDesc FROM tbl_mg_accmain;
+    SELECT AccountID AS AccountEntID, AccountCode AS FieldValue, AccountName AS FieldDesc FROM accounts;
 CREATE OR REPLACE VIEW Accounts_Main2 AS
-    SELECT AccMainID AS ID, AccCode AS accMainCode, AccountName AS NameArab, AccountName AS Name,
+    SELECT AccountID AS ID, AccountCode AS accMainCode, AccountName AS NameArab, AccountName AS Name,
            AccountType AS GroupCode, DMType AS DMSide, DefaultCurrencyID AS CurrencyID
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW accountingtafsilitable AS
-    SELECT AccMainID AS id, AccCode AS code, AccountName AS name, AccountCatID AS catid,
+    SELECT AccountID AS id, AccountCode AS code, AccountName AS name, AccountCatID AS catid,
            COALESCE(OpeningBalance, 0) AS creditor_value
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW categoriestable AS
     SELECT AccMainCatID AS catid, ParentCatID AS parentid, CatLevel AS level, CatCode AS code, CatIDNm AS name
     FROM tbl_mg_accmaincat;
 CREATE OR REPLACE VIEW acc_categories AS
     SELECT AccMainCatID AS CatCode, CatIDNm AS CatName, ParentCatID AS CatParentCode FROM tbl_mg_accmaincat;
 CREATE OR REPLACE VIEW tafsilfi AS
-    SELECT AccMainID AS CodeTafsil, AccountName AS DocTitle FROM tbl_mg_accmain;
+    SELECT AccountID AS CodeTafsil, AccountName AS DocTitle FROM accounts;
 CREATE OR REPLACE VIEW acc_accblock AS
-    SELECT AccMainID AS AccBlockID, AccCode AS Code, AccountName AS Name FROM tbl_mg_accmain;
+    SELECT AccountID AS AccBlockID, AccountCode AS Code, AccountName AS Name FROM accounts;
 CREATE OR REPLACE VIEW acc_financeaccounts AS
-    SELECT AccMainID AS FinanceAccountsCode_PK, AccCode AS FinanceAccountCode, AccountName AS FinanceAccountName,
+    SELECT AccountID AS FinanceAccountsCode_PK, AccountCode AS FinanceAccountCode, AccountName AS FinanceAccountName,
            COALESCE(AccountCatID, 0) AS FinanceAccounts_CategoryCode_FK, CAST(NULL AS SIGNED) AS FinanceAccountTafsilyCode,
            '' AS FinanceAccountTafsilyTitle, DMType AS FinanceAccountNatureBC,
            DefaultCurrencyID AS FinanceAccountCurrencyID_FK, (1 - IsActive) AS FinanceAccountDeactivated
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW frepc AS
-    SELECT AccMainID AS AccountNumber, AccountCatID AS AccountGroup,
+    SELECT AccountID AS AccountNumber, AccountCatID AS AccountGroup,
            CASE WHEN AccountName LIKE '%صندوق%' OR AccountName LIKE '%بانک%' THEN 4 ELSE 0 END AS AccountType1,
            COALESCE(OpeningBalance, 0) AS OpeningBalance, 0 AS NisyaKod, (1 - IsActive) AS Deleted
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW frgroep AS
     SELECT AccMainCatID AS Number, CASE AccMainCatID WHEN 1 THEN 'A' WHEN 2 THEN 'L' WHEN 3 THEN 'X' ELSE 'R' END AS GroupCode
     FROM tbl_mg_accmaincat;
 CREATE OR REPLACE VIEW DAFTAR_KOGHETOFAHOL AS
-    SELECT AccCode AS ACCOUNT_CODE, AccountName AS ACCOUNT_NAME FROM tbl_mg_accmain;
+    SELECT AccountCode AS ACCOUNT_CODE, AccountName AS ACCOUNT_NAME FROM accounts;
 
 -- Rows elsewhere that name an account; an account they name is only deactivated, not deleted.
 CREATE TABLE IF NOT EXISTS acc_posting_slots (ID INT AUTO_INCREMENT PRIMARY KEY, AccountID INT NULL);
@@ -326,7 +339,7 @@ CREATE TABLE IF NOT EXISTS RegHead (
     RegHeadID INT AUTO_INCREMENT PRIMARY KEY,
     RegHeadRef BIGINT NOT NULL DEFAULT 0,
     RegHeadCode VARCHAR(50) NOT NULL DEFAULT '',
-    RegHeadDate DATETIME NOT NULL,
+    RegHeadDate DATETIME NULL,
     RegHeadType INT NOT NULL DEFAULT 3,
     Status VARCHAR(20) NULL,
     StatusID INT NULL,
@@ -487,9 +500,9 @@ CREATE OR REPLACE VIEW DAFTAR_KOL AS
     FROM RegHead WHERE IsPosted = 1;
 -- The equity accounts' lines.
 CREATE OR REPLACE VIEW DAFTAR_MOEN AS
-    SELECT b.RegBodyID AS ID, b.RegHeadID AS KOL_ID, a.AccCode AS ACCOUNT_CODE, b.DebitBC AS DEBIT, b.CreditBC AS CREDIT,
+    SELECT b.RegBodyID AS ID, b.RegHeadID AS KOL_ID, a.AccountCode AS ACCOUNT_CODE, b.DebitBC AS DEBIT, b.CreditBC AS CREDIT,
            0 AS OPENING_BALANCE
-    FROM RegBody b JOIN tbl_mg_accmain a ON a.AccMainID = b.AccountID
+    FROM RegBody b JOIN accounts a ON a.AccountID = b.AccountID
     WHERE a.AccountType = 'Q' AND b.IsVoided = 0;
 CREATE OR REPLACE VIEW dj AS
     SELECT b.RegBodyID AS ID, b.AccountID AS AccountNumber, b.DebitBC AS Debit, b.CreditBC AS Credit,
@@ -513,19 +526,19 @@ CREATE OR REPLACE VIEW cash_transactions AS
     FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID
     WHERE h.IsPosted = 1 AND b.IsVoided = 0;
 CREATE OR REPLACE VIEW acc_financeentrylines AS
-    SELECT a.AccCode AS DebitAccountTafsilyCode, CAST(NULL AS SIGNED) AS DebitAccountTafsilyCode1,
+    SELECT a.AccountCode AS DebitAccountTafsilyCode, CAST(NULL AS SIGNED) AS DebitAccountTafsilyCode1,
            b.CurrencyID AS DebitAccountCurrencyID_FK, CAST(NULL AS CHAR(50)) AS CreditAccountTafsilyCode,
            CAST(NULL AS SIGNED) AS CreditAccountTafsilyCode1, b.CurrencyID AS CreditAccountCurrencyID_FK,
            b.DebitBC AS Amount, COALESCE(b.DebitFC, 0) AS AmountFC
-    FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID JOIN tbl_mg_accmain a ON a.AccMainID = b.AccountID
+    FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID JOIN accounts a ON a.AccountID = b.AccountID
     WHERE h.IsPosted = 1 AND b.DebitBC > 0
     UNION ALL
-    SELECT NULL, NULL, b.CurrencyID, a.AccCode, NULL, b.CurrencyID, b.CreditBC, COALESCE(b.CreditFC, 0)
-    FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID JOIN tbl_mg_accmain a ON a.AccMainID = b.AccountID
+    SELECT NULL, NULL, b.CurrencyID, a.AccountCode, NULL, b.CurrencyID, b.CreditBC, COALESCE(b.CreditFC, 0)
+    FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID JOIN accounts a ON a.AccountID = b.AccountID
     WHERE h.IsPosted = 1 AND b.CreditBC > 0;
 CREATE OR REPLACE VIEW AccountingAccounts AS
-    SELECT AccMainID AS AccountID, AccCode AS Code, IsMainAccount, IsActive, COALESCE(LedgerSubType, '') AS LedgerSubType
-    FROM tbl_mg_accmain;
+    SELECT AccountID, AccountCode AS Code, IsMainAccount, IsActive, COALESCE(LedgerSubType, '') AS LedgerSubType
+    FROM accounts;
 CREATE OR REPLACE VIEW AccountingCostCenters AS
     SELECT Cost_Center_ID AS CenterID, Is_Active AS IsActive FROM Cost_Centers;
 CREATE TABLE IF NOT EXISTS Settings_CashRegister (
@@ -548,19 +561,20 @@ CREATE TABLE IF NOT EXISTS posting_account_rule_master (
     IsRequired TINYINT(1) NOT NULL DEFAULT 0,
     IsEnabled TINYINT(1) NOT NULL DEFAULT 1,
     SortOrder INT NOT NULL DEFAULT 0,
+    PostingAccountRuleID INT AS (PostingAccountRuleMasterID) VIRTUAL,
     UNIQUE KEY (RuleKey)
 );
 CREATE OR REPLACE VIEW v_posting_account_rule_resolution AS
     SELECT r.PostingAccountRuleMasterID, r.RuleKey, r.ModuleCode, r.CategoryName, r.RuleName,
-           r.DefaultAccountID, COALESCE(da.AccCode, r.DefaultAccountCode) AS DefaultAccountCode, da.AccountName AS DefaultAccountTitle,
+           r.DefaultAccountID, COALESCE(da.AccountCode, r.DefaultAccountCode) AS DefaultAccountCode, da.AccountName AS DefaultAccountTitle,
            r.DefaultCostCenterID, dc.Cost_Center_Code AS DefaultCostCenterCode, dc.Cost_Center_Name AS DefaultCostCenterName,
-           r.OverrideAccountID, oa.AccCode AS OverrideAccountCode, oa.AccountName AS OverrideAccountTitle,
+           r.OverrideAccountID, oa.AccountCode AS OverrideAccountCode, oa.AccountName AS OverrideAccountTitle,
            r.OverrideCostCenterID, oc.Cost_Center_Code AS OverrideCostCenterCode, oc.Cost_Center_Name AS OverrideCostCenterName,
            r.Notes, r.IsRequired, r.IsEnabled, r.SortOrder,
            COALESCE(r.OverrideAccountID, r.DefaultAccountID) AS ResolvedAccountID
     FROM posting_account_rule_master r
-    LEFT JOIN tbl_mg_accmain da ON da.AccMainID = r.DefaultAccountID
-    LEFT JOIN tbl_mg_accmain oa ON oa.AccMainID = r.OverrideAccountID
+    LEFT JOIN accounts da ON da.AccountID = r.DefaultAccountID
+    LEFT JOIN accounts oa ON oa.AccountID = r.OverrideAccountID
     LEFT JOIN Cost_Centers dc ON dc.Cost_Center_ID = r.DefaultCostCenterID
     LEFT JOIN Cost_Centers oc ON oc.Cost_Center_ID = r.OverrideCostCenterID;
 -- The rule an account is resolved by: the override when set, else the default.
@@ -756,7 +770,7 @@ SET @s = CONCAT('CREATE OR REPLACE VIEW melrolia_coredb.FiscalPeriods AS SELECT 
 PREPARE q FROM @s; EXECUTE q; DEALLOCATE PREPARE q;
 SET @s = CONCAT('CREATE OR REPLACE VIEW melrolia_corepg.Rate AS SELECT FromCurrencyID, ToCurrencyID, RateDate, Rate FROM `', @db, '`.acc_exchangerates WHERE ComputationType = ''SPOT''');
 PREPARE q FROM @s; EXECUTE q; DEALLOCATE PREPARE q;
-SET @s = CONCAT('CREATE OR REPLACE VIEW melrolia_schooldb.coa_new AS SELECT AccMainID AS ID, IsMainAccount AS IsTotal, DMType AS AccountType, 1 AS AllowDebit, 1 AS AllowCredit, 1 AS CurrencyType, DefaultCurrencyID AS CurrencyID FROM `', @db, '`.tbl_mg_accmain');
+SET @s = CONCAT('CREATE OR REPLACE VIEW melrolia_schooldb.coa_new AS SELECT AccountID AS ID, IsMainAccount AS IsTotal, DMType AS AccountType, 1 AS AllowDebit, 1 AS AllowCredit, 1 AS CurrencyType, DefaultCurrencyID AS CurrencyID FROM `', @db, '`.accounts');
 PREPARE q FROM @s; EXECUTE q; DEALLOCATE PREPARE q;
-SET @s = CONCAT('CREATE OR REPLACE VIEW melrolia_schooldb.coa_local AS SELECT AccMainID AS ID, CAST(COALESCE(ParentAccountID, AccMainID) AS CHAR) AS level3 FROM `', @db, '`.tbl_mg_accmain');
+SET @s = CONCAT('CREATE OR REPLACE VIEW melrolia_schooldb.coa_local AS SELECT AccountID AS ID, CAST(COALESCE(ParentAccountID, AccountID) AS CHAR) AS level3 FROM `', @db, '`.accounts');
 PREPARE q FROM @s; EXECUTE q; DEALLOCATE PREPARE q;

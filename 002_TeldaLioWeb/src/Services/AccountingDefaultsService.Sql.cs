@@ -50,9 +50,9 @@ public sealed partial class AccountingDefaultsService
         "SELECT Cost_Center_ID, Cost_Center_Name FROM Cost_Centers WHERE Is_Active = 1 AND Cost_Center_Type = 'Head' ORDER BY Cost_Center_ID LIMIT 1";
 
     private const string SqlSystemDefaultCash = """
-        SELECT a.AccMainID, a.AccCode, a.AccountName
+        SELECT a.AccountID, a.AccountCode, a.AccountName
         FROM posting_account_rule_master r
-        JOIN tbl_mg_accmain a ON a.AccMainID = COALESCE(r.OverrideAccountID, r.DefaultAccountID)
+        JOIN accounts a ON a.AccountID = COALESCE(r.OverrideAccountID, r.DefaultAccountID)
         WHERE r.RuleKey = @RuleKey AND r.IsEnabled = 1
         """;
 

@@ -47,7 +47,7 @@ public sealed partial class EquityChangesService
         /// <summary>Posted lines with their heads (dN) and accounts, for the filters below.</summary>
         private const string PostedLines =
             " FROM RegBody b JOIN RegHead dN ON dN.RegHeadID = b.RegHeadID"
-            + " JOIN tbl_mg_accmain a ON a.AccMainID = b.AccountID WHERE dN.IsPosted = 1";
+            + " JOIN accounts a ON a.AccountID = b.AccountID WHERE dN.IsPosted = 1";
 
         /// <summary>Revenue and expense of [@from, @to); the caller appends the doc-type filter.</summary>
         public const string IncomeSql =
@@ -61,7 +61,7 @@ public sealed partial class EquityChangesService
         /// part booked to retained earnings.</summary>
         public const string ClosingTransfersSql =
             "SELECT COALESCE(SUM(b.CreditBC - b.DebitBC), 0) AS `ALL`,"
-            + " COALESCE(SUM(CASE WHEN a.AccCode LIKE '" + MovRetainedPrefix + "%' THEN b.CreditBC - b.DebitBC ELSE 0 END), 0) AS E263"
+            + " COALESCE(SUM(CASE WHEN a.AccountCode LIKE '" + MovRetainedPrefix + "%' THEN b.CreditBC - b.DebitBC ELSE 0 END), 0) AS E263"
             + PostedLines + " AND a.AccountType = 'Q' AND dN.DocType = '" + LedgerDocTypes.FiscalYearClosing + "'"
             + " AND dN.RegHeadDate >= GREATEST(@from, @covStart);";
 
@@ -70,13 +70,13 @@ public sealed partial class EquityChangesService
         public const string RetainedMoveByDocSql =
             "SELECT COALESCE(SUM(CASE WHEN dN.DocType = '" + LedgerDocTypes.LegalReserve + "' THEN b.DebitBC - b.CreditBC ELSE 0 END), 0) AS E9904,"
             + " COALESCE(SUM(CASE WHEN dN.DocType = '" + LedgerDocTypes.ProfitDistribution + "' THEN b.DebitBC - b.CreditBC ELSE 0 END), 0) AS E9905"
-            + PostedLines + " AND a.AccCode LIKE '" + MovRetainedPrefix + "%'"
+            + PostedLines + " AND a.AccountCode LIKE '" + MovRetainedPrefix + "%'"
             + " AND dN.RegHeadDate >= @from AND dN.RegHeadDate < @to;";
 
         /// <summary>Closed fiscal years that cover the whole of [@from, @to).</summary>
         public const string PeriodClosedSql =
             "SELECT COUNT(*) FROM FiscalYear WHERE IsClosed = 1 AND StartDate <= @from AND EndDate >= DATE_SUB(@to, INTERVAL 1 DAY);";
 
-        public const string CurrencySql = "SELECT CurrencyName FROM tblCurrency WHERE IsBase = 1 LIMIT 1;";
+        public const string CurrencySql = "SELECT CurrencyName FROM currency WHERE IsBase = 1 LIMIT 1;";
     }
 }

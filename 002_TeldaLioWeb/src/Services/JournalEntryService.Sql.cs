@@ -27,8 +27,8 @@ public sealed partial class JournalEntryService
                            SUM(RegLineAmountDiscountBC) AS TotalCreditBC, SUM(COALESCE(DebitFC, 0)) AS TotalDebitFC,
                            SUM(COALESCE(CreditFC, 0)) AS TotalCreditFC, COUNT(*) AS LineCount
                     FROM jour_regline GROUP BY RegLineRegHeadID_FK) t ON t.HeadID = h.RegHeadID
-         LEFT JOIN tblCurrency c ON c.CurrencyID = h.CurrencyID
-         LEFT JOIN tblCurrency bc ON bc.CurrencyID = h.BaseCurrencyID
+         LEFT JOIN currency c ON c.CurrencyID = h.CurrencyID
+         LEFT JOIN currency bc ON bc.CurrencyID = h.BaseCurrencyID
          LEFT JOIN Cost_Centers cc ON cc.Cost_Center_ID = h.RegCostCenterID_FK
          LEFT JOIN users u ON u.UserID = h.RegHeadUserID_FK
          LEFT JOIN FiscalYear fy ON fy.FiscalYearID = h.FiscalYearID
@@ -46,7 +46,7 @@ public sealed partial class JournalEntryService
 
     private const string ListLinesByHeadId = """
         SELECT l.RegLineID, l.RegLineRegHeadID_FK, l.RowNo, l.RegLine_FinanceAccountsRelatedID_FK AS AccountID,
-               COALESCE(a.AccCode, '') AS AccountCode, COALESCE(a.AccountName, '') AS AccountTitle,
+               COALESCE(a.AccountCode, '') AS AccountCode, COALESCE(a.AccountName, '') AS AccountTitle,
                COALESCE(a.DMType, 0) AS AccountNature, COALESCE(a.CurrencyPolicy, '') AS CurrencyPolicy,
                a.DefaultCurrencyID, COALESCE(l.Description, '') AS Description, COALESCE(l.NoPaper, '') AS NoPaper,
                l.RegLineAmountTotalBC AS DebitBC, l.RegLineAmountDiscountBC AS CreditBC,
@@ -54,7 +54,7 @@ public sealed partial class JournalEntryService
                l.Acc_CostCenterID_FK AS CostCenterID, COALESCE(cc.Cost_Center_Name, '') AS CostCenterName,
                COALESCE(l.ExchangeRateKindCode, '') AS ExchangeRateKindCode
         FROM jour_regline l
-        LEFT JOIN tbl_mg_accmain a ON a.AccMainID = l.RegLine_FinanceAccountsRelatedID_FK
+        LEFT JOIN accounts a ON a.AccountID = l.RegLine_FinanceAccountsRelatedID_FK
         LEFT JOIN Cost_Centers cc ON cc.Cost_Center_ID = l.Acc_CostCenterID_FK
         WHERE l.RegLineRegHeadID_FK = @id
         ORDER BY l.RowNo
