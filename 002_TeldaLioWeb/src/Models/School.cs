@@ -65,19 +65,3 @@ public sealed record SaveStoreRequest(
     string StoreKeeperName,
     string Phone,
     bool IsDefault);
-
-/// <summary>
-/// Item category
-/// </summary>
-/// <param name="CategoryID">Unique identifier</param>
-/// <param name="CategoryName">Category title</param>
-public sealed record ItemCategory(
-    int CategoryID,
-    string CategoryName);
-
-/// <summary>
-/// Request DTO for storing/updating an item category
-/// </summary>
-/// <param name="CategoryName">Category title</param>
-public sealed record SaveItemCategoryRequest(
-    string CategoryName);

@@ -263,7 +263,7 @@ public sealed partial class AccountingDefaultsService
         // change right gets the permission error even for an account outside the catalog. The
         // stored account and the user's own account still go through this catalog check.
         if (!await IsEligibleCashAccountAsync(conn, tx, req!.Value))
-            throw new InvalidOperationException(AccountingService.NoCashPriceMessage);
+            throw new InvalidOperationException(NoCashPriceMessage);
         return req;
     }
 

@@ -11,6 +11,8 @@ public sealed class CostCenterService
 
     public CostCenterService(MelroliaConnectionFactory db) => _db = db;
 
+    public const string NoCenterPriceMessage = "مرکز هزینهٔ انتخاب‌شده وجود ندارد یا غیرفعال است.";
+
     private static readonly HashSet<string> CenterTypes = new(StringComparer.OrdinalIgnoreCase)
         { "Head", "Finance", "Account", "Forensic", "Administrative", "Other" };
 
@@ -178,14 +180,14 @@ public sealed class CostCenterService
                 deactivate.Parameters.AddWithValue("@id", id);
                 await deactivate.ExecuteNonQueryAsync();
                 await transaction.CommitAsync();
-                return new DeleteCostCenterResult("مرکز هزینه استفاده شده بود و غیرفعال شد.", "Deactivated");
+                return new DeleteCostCenterResult("Deactivated", "مرکز هزینه استفاده شده بود و غیرفعال شد.");
             }
 
             await using var delete = new MySqlCommand("DELETE FROM Cost_Centers WHERE Cost_Center_ID=@id;", connection, transaction);
             delete.Parameters.AddWithValue("@id", id);
             await delete.ExecuteNonQueryAsync();
             await transaction.CommitAsync();
-            return new DeleteCostCenterResult("مرکز هزینه حذف شد.", "Deleted");
+            return new DeleteCostCenterResult("Deleted", "مرکز هزینه حذف شد.");
         }
         catch
         {
@@ -236,10 +238,10 @@ public sealed class CostCenterService
         DbRows.Text(reader, "CenterCode"),
         DbRows.Text(reader, "CenterName"),
         reader.IsDBNull(reader.GetOrdinal("ParentID")) ? null : DbRows.Int(reader, "ParentID"),
-        DbRows.Text(reader, "CenterType"),
-        DbRows.Int(reader, "IsActive") == 1,
-        DbRows.Text(reader, "Notes"),
         DbRows.Text(reader, "ParentName"),
+        DbRows.Int(reader, "IsActive") == 1,
+        DbRows.Text(reader, "CenterType"),
+        DbRows.Text(reader, "Notes"),
         DbRows.Int(reader, "ChildCount"),
         DbRows.Int(reader, "UsageCount"));
 
