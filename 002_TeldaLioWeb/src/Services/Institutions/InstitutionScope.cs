@@ -13,6 +13,13 @@ public static class InstitutionScope
     public const string CurrentTypeSql =
         "COALESCE(NULLIF((SELECT ci.InstitutionType FROM companyinfo ci ORDER BY ci.CompanyID LIMIT 1), ''), 'School')";
 
+    /// <summary>The fee item alias that the fee item list is scoped by.</summary>
+    public const string FeeItem = "fi";
+
+    /// <summary>The company row and its type, as a new row records the institution it belongs to.</summary>
+    public const string LinkedId = "(SELECT ci.CompanyID FROM companyinfo ci ORDER BY ci.CompanyID LIMIT 1)";
+    public const string LinkedCode = CurrentTypeSql;
+
     /// <summary>
     /// A predicate pinning a row to the current institution type. A row
     /// without a type of its own counts for every type.
