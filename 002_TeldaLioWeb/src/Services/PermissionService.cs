@@ -6,11 +6,12 @@ namespace TeldaLio.Web.Services;
 
 public sealed class PermissionService(MelroliaConnectionFactory db, IWebHostEnvironment env, Microsoft.Extensions.Configuration.IConfiguration configuration)
 {
-    private static readonly HashSet<string> AllowedColumns = new(PermissionColumns.All.Select(c => c.Key).Concat(GrantColumns), StringComparer.OrdinalIgnoreCase);
-
     /// <summary>The grant columns of user_permissions_master, in PermissionSet order.</summary>
     private static readonly string[] GrantColumns =
         ["allow_show", "allow_add", "allow_edit", "allow_del", "allow_print", "allow_all", "allow_pay", "allow_lock", "allow_year_change", "allow_main_menu", "allow_validation"];
+
+    /// <summary>Declared after GrantColumns, which static initialisation must have filled first.</summary>
+    private static readonly HashSet<string> AllowedColumns = new(PermissionColumns.All.Select(c => c.Key).Concat(GrantColumns), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The action names callers check by, and the grant column each one reads.</summary>
     private static readonly Dictionary<string, string> ActionColumns = new(StringComparer.OrdinalIgnoreCase)

@@ -178,6 +178,8 @@ public sealed class AuthController : ControllerBase
         var claims = new List<Claim>
         {
             new(ClaimTypes.NameIdentifier, userId.ToString()),
+            // The id under the name that PermissionService, the audit log and the session guard read.
+            new("UserId", userId.ToString()),
             new(ClaimTypes.Name, userName),
             new("FullName", fullName),
             new("RoleID", roleId.ToString())
