@@ -8,38 +8,35 @@ ALTER TABLE users ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NULL;
 ALTER TABLE users ADD COLUMN IF NOT EXISTS CashBoxID INT NULL;
 ALTER TABLE users ADD COLUMN IF NOT EXISTS DefaultCostCenterID INT NULL;
 
-CREATE TABLE IF NOT EXISTS app_sequences (
-    sequence_name VARCHAR(100) NOT NULL PRIMARY KEY,
-    next_val BIGINT NOT NULL DEFAULT 1
-);
+CREATE TABLE IF NOT EXISTS app_sequences (sequence_name VARCHAR(100) NOT NULL PRIMARY KEY);
+ALTER TABLE app_sequences
+  ADD COLUMN IF NOT EXISTS next_val BIGINT NOT NULL DEFAULT 1;
 ALTER TABLE app_sequences ADD COLUMN IF NOT EXISTS Prefix VARCHAR(100) NULL;
 
-CREATE TABLE IF NOT EXISTS SchoolSettings (
-    SettingID INT AUTO_INCREMENT PRIMARY KEY,
-    SettingKey VARCHAR(120) NOT NULL UNIQUE,
-    SettingValue TEXT NULL,
-    SettingGroup VARCHAR(60) NULL,
-    Description VARCHAR(500) NULL,
-    IsSystem TINYINT(1) NOT NULL DEFAULT 0
-);
+CREATE TABLE IF NOT EXISTS SchoolSettings (SettingID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE SchoolSettings
+  ADD COLUMN IF NOT EXISTS SettingKey VARCHAR(120) NOT NULL UNIQUE,
+  ADD COLUMN IF NOT EXISTS SettingValue TEXT NULL,
+  ADD COLUMN IF NOT EXISTS SettingGroup VARCHAR(60) NULL,
+  ADD COLUMN IF NOT EXISTS Description VARCHAR(500) NULL,
+  ADD COLUMN IF NOT EXISTS IsSystem TINYINT(1) NOT NULL DEFAULT 0;
 
 -- ── Currencies and exchange rates ───────────────────────────────────────────────────────────
-CREATE TABLE IF NOT EXISTS currency (
-    CurrencyID INT AUTO_INCREMENT PRIMARY KEY,
-    CurrencyCode VARCHAR(10) NOT NULL,
-    CurrencyName VARCHAR(100) NOT NULL DEFAULT '',
-    decimals INT NOT NULL DEFAULT 0,
-    Symbol VARCHAR(20) NOT NULL DEFAULT '',
-    RateToBase DECIMAL(18,8) NOT NULL DEFAULT 1,
-    IsBase TINYINT(1) NOT NULL DEFAULT 0,
-    IsActive TINYINT(1) NOT NULL DEFAULT 1,
-    IsOperationalEnabled TINYINT(1) NOT NULL DEFAULT 1,
-    DisplayOrder INT NOT NULL DEFAULT 0,
-    IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
-    UpdatedBy INT NULL,
-    UpdatedAt DATETIME NULL,
-    Status VARCHAR(1) AS (IF(IsActive = 1, '1', '0')) VIRTUAL
-);
+CREATE TABLE IF NOT EXISTS currency (CurrencyID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE currency
+  ADD COLUMN IF NOT EXISTS CurrencyCode VARCHAR(10) NOT NULL,
+  ADD COLUMN IF NOT EXISTS CurrencyName VARCHAR(100) NOT NULL DEFAULT '',
+  ADD COLUMN IF NOT EXISTS decimals INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Symbol VARCHAR(20) NOT NULL DEFAULT '',
+  ADD COLUMN IF NOT EXISTS RateToBase DECIMAL(18,8) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS IsBase TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS IsOperationalEnabled TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS DisplayOrder INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL,
+  ADD COLUMN IF NOT EXISTS UpdatedAt DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS Status VARCHAR(1) AS (IF(IsActive = 1, '1', '0')) VIRTUAL;
 -- First setup names currency 1 as the base currency.
 INSERT IGNORE INTO currency (CurrencyID, CurrencyCode, CurrencyName, Symbol, decimals, IsBase)
 VALUES (1, 'IQD', 'دينار عراقي', 'د.ع', 0, 1);
@@ -48,18 +45,17 @@ CREATE OR REPLACE VIEW tblCurrency AS
            IsOperationalEnabled, DisplayOrder, IsDeleted, UpdatedBy, UpdatedAt
     FROM currency;
 
-CREATE TABLE IF NOT EXISTS acc_exchangerates (
-    RateID BIGINT AUTO_INCREMENT PRIMARY KEY,
-    FromCurrencyID INT NOT NULL,
-    ToCurrencyID INT NOT NULL,
-    Rate DECIMAL(18,8) NOT NULL,
-    RateDate DATE NOT NULL,
-    ComputationType VARCHAR(20) NOT NULL DEFAULT 'SPOT',
-    CurrencyEntitiesPairingKind VARCHAR(20) NOT NULL DEFAULT 'SPOT',
-    RateSource VARCHAR(100) NULL,
-    CreatedBy INT NULL,
-    CreatedAt DATETIME NULL DEFAULT CURRENT_TIMESTAMP
-);
+CREATE TABLE IF NOT EXISTS acc_exchangerates (RateID BIGINT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE acc_exchangerates
+  ADD COLUMN IF NOT EXISTS FromCurrencyID INT NOT NULL,
+  ADD COLUMN IF NOT EXISTS ToCurrencyID INT NOT NULL,
+  ADD COLUMN IF NOT EXISTS Rate DECIMAL(18,8) NOT NULL,
+  ADD COLUMN IF NOT EXISTS RateDate DATE NOT NULL,
+  ADD COLUMN IF NOT EXISTS ComputationType VARCHAR(20) NOT NULL DEFAULT 'SPOT',
+  ADD COLUMN IF NOT EXISTS CurrencyEntitiesPairingKind VARCHAR(20) NOT NULL DEFAULT 'SPOT',
+  ADD COLUMN IF NOT EXISTS RateSource VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
+  ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NULL DEFAULT CURRENT_TIMESTAMP;
 
 CREATE OR REPLACE VIEW tbl_mg_currency AS
     SELECT CurrencyID, CurrencyCode, Symbol AS CurrencySymbol, CurrencyName FROM tblCurrency;
@@ -80,20 +76,20 @@ CREATE OR REPLACE VIEW tenant_pref AS
     SELECT 1 AS id, (SELECT CurrencyCode FROM tblCurrency WHERE IsBase = 1 LIMIT 1) AS basemoney;
 
 -- ── Cost centres ────────────────────────────────────────────────────────────────────────────
-CREATE TABLE IF NOT EXISTS Cost_Centers (
-    Cost_Center_ID INT AUTO_INCREMENT PRIMARY KEY,
-    Cost_Center_Code VARCHAR(50) NOT NULL,
-    Cost_Center_Name VARCHAR(200) NOT NULL,
-    Parent_Cost_Center_ID INT NULL,
-    Is_Active TINYINT(1) NOT NULL DEFAULT 1,
-    Cost_Center_Type VARCHAR(30) NOT NULL DEFAULT 'Administrative',
-    Notes TEXT NULL,
-    ID INT AS (Cost_Center_ID) VIRTUAL,
-    CostCenterID INT AS (Cost_Center_ID) VIRTUAL,
-    Title VARCHAR(200) AS (Cost_Center_Name) VIRTUAL,
-    CostCenterCode VARCHAR(50) AS (Cost_Center_Code) VIRTUAL,
-    CostCenterName VARCHAR(200) AS (Cost_Center_Name) VIRTUAL
-);
+CREATE TABLE IF NOT EXISTS Cost_Centers (Cost_Center_ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE Cost_Centers
+  ADD COLUMN IF NOT EXISTS Cost_Center_Code VARCHAR(50) NOT NULL,
+  ADD COLUMN IF NOT EXISTS Cost_Center_Name VARCHAR(200) NOT NULL,
+  ADD COLUMN IF NOT EXISTS Parent_Cost_Center_ID INT NULL,
+  ADD COLUMN IF NOT EXISTS Is_Active TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS Cost_Center_Type VARCHAR(30) NOT NULL DEFAULT 'Administrative',
+  ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
+  ADD COLUMN IF NOT EXISTS ID INT AS (Cost_Center_ID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS CostCenterID INT AS (Cost_Center_ID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS Title VARCHAR(200) AS (Cost_Center_Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS CostCenterCode VARCHAR(50) AS (Cost_Center_Code) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS CostCenterName VARCHAR(200) AS (Cost_Center_Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS Name VARCHAR(200) AS (Cost_Center_Name) VIRTUAL;
 CREATE OR REPLACE VIEW cost_center AS
     SELECT Cost_Center_ID AS CCID, Cost_Center_Code AS CCCode, Cost_Center_Name AS CCName,
            CAST(NULL AS CHAR(100)) AS BranchName, Is_Active AS IsActive, 0 AS SortOrder FROM Cost_Centers;
@@ -112,32 +108,47 @@ CREATE OR REPLACE VIEW CostCenter AS
            IF(EXISTS (SELECT 1 FROM Cost_Centers k WHERE k.Parent_Cost_Center_ID = c.Cost_Center_ID), 'گروه', '') AS TYPE
     FROM Cost_Centers c;
 -- Rows elsewhere that name a cost centre; a centre they name is kept.
-CREATE TABLE IF NOT EXISTS Helpers_Data (ID INT AUTO_INCREMENT PRIMARY KEY, Cost_Center_ID INT NULL);
-CREATE TABLE IF NOT EXISTS Cost_Center_Payments (ID INT AUTO_INCREMENT PRIMARY KEY, Cost_Center_ID INT NULL);
-CREATE TABLE IF NOT EXISTS Cost_Center_Assets (ID INT AUTO_INCREMENT PRIMARY KEY, Cost_Center_ID INT NULL);
-CREATE TABLE IF NOT EXISTS Cost_Center_Receipts (ID INT AUTO_INCREMENT PRIMARY KEY, Cost_Center_ID INT NULL);
-CREATE TABLE IF NOT EXISTS Agents (ID INT AUTO_INCREMENT PRIMARY KEY, Cost_Center_ID INT NULL);
-CREATE TABLE IF NOT EXISTS Support_Tickets (ID INT AUTO_INCREMENT PRIMARY KEY, Cost_Center_ID INT NULL);
-CREATE TABLE IF NOT EXISTS System_Settings (ID INT AUTO_INCREMENT PRIMARY KEY, Cost_Center_ID INT NULL);
-CREATE TABLE IF NOT EXISTS Petty_Cash_Boxes (ID INT AUTO_INCREMENT PRIMARY KEY, Cost_Center_ID INT NULL);
+CREATE TABLE IF NOT EXISTS Helpers_Data (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE Helpers_Data
+  ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
+CREATE TABLE IF NOT EXISTS Cost_Center_Payments (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE Cost_Center_Payments
+  ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
+CREATE TABLE IF NOT EXISTS Cost_Center_Assets (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE Cost_Center_Assets
+  ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
+CREATE TABLE IF NOT EXISTS Cost_Center_Receipts (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE Cost_Center_Receipts
+  ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
+CREATE TABLE IF NOT EXISTS Agents (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE Agents
+  ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
+CREATE TABLE IF NOT EXISTS Support_Tickets (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE Support_Tickets
+  ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
+CREATE TABLE IF NOT EXISTS System_Settings (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE System_Settings
+  ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
+CREATE TABLE IF NOT EXISTS Petty_Cash_Boxes (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE Petty_Cash_Boxes
+  ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
 ALTER TABLE Agents ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
 ALTER TABLE Support_Tickets ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
 ALTER TABLE System_Settings ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
 
 -- ── Fiscal years ────────────────────────────────────────────────────────────────────────────
-CREATE TABLE IF NOT EXISTS FiscalYear (
-    FiscalYearID INT AUTO_INCREMENT PRIMARY KEY,
-    Name VARCHAR(100) NOT NULL,
-    StartDate DATE NOT NULL,
-    EndDate DATE NOT NULL,
-    IsClosed TINYINT(1) NOT NULL DEFAULT 0,
-    IsSoftClosed TINYINT(1) NOT NULL DEFAULT 0,
-    IsReadOnly TINYINT(1) NOT NULL DEFAULT 0,
-    HasOpeningEntry TINYINT(1) NOT NULL DEFAULT 0,
-    PeriodType VARCHAR(20) NULL,
-    ArchivedBackupFile VARCHAR(260) NULL,
-    ClosedPostingReason VARCHAR(500) NULL
-);
+CREATE TABLE IF NOT EXISTS FiscalYear (FiscalYearID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE FiscalYear
+  ADD COLUMN IF NOT EXISTS Name VARCHAR(100) NOT NULL,
+  ADD COLUMN IF NOT EXISTS StartDate DATE NOT NULL,
+  ADD COLUMN IF NOT EXISTS EndDate DATE NOT NULL,
+  ADD COLUMN IF NOT EXISTS IsClosed TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsSoftClosed TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsReadOnly TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS HasOpeningEntry TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS PeriodType VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS ArchivedBackupFile VARCHAR(260) NULL,
+  ADD COLUMN IF NOT EXISTS ClosedPostingReason VARCHAR(500) NULL;
 CREATE OR REPLACE VIEW acc_fiscalyear AS
     SELECT FiscalYearID, Name AS FiscalYearName, StartDate AS FiscalYearDateFrom, EndDate AS FiscalYearDateTo, IsClosed
     FROM FiscalYear;
@@ -158,86 +169,90 @@ CREATE OR REPLACE VIEW treasury_sanad_fy_con AS
 
 -- ── Chart of accounts ───────────────────────────────────────────────────────────────────────
 -- Root categories: 1 assets, 2 liabilities and equity, 3 expenses, 4 revenues.
-CREATE TABLE IF NOT EXISTS tbl_mg_accmaincat (
-    AccMainCatID INT AUTO_INCREMENT PRIMARY KEY,
-    CatIDNm VARCHAR(100) NOT NULL,
-    ParentCatID INT NULL,
-    CatLevel INT NOT NULL DEFAULT 0,
-    CatCode INT NOT NULL DEFAULT 0
-);
+CREATE TABLE IF NOT EXISTS tbl_mg_accmaincat (AccMainCatID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE tbl_mg_accmaincat
+  ADD COLUMN IF NOT EXISTS CatIDNm VARCHAR(100) NOT NULL,
+  ADD COLUMN IF NOT EXISTS ParentCatID INT NULL,
+  ADD COLUMN IF NOT EXISTS CatLevel INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS CatCode INT NOT NULL DEFAULT 0;
 INSERT IGNORE INTO tbl_mg_accmaincat (AccMainCatID, CatIDNm, CatLevel, CatCode) VALUES
     (1, 'دارایی‌ها', 0, 1), (2, 'بدهی‌ها و حقوق صاحبان سهام', 0, 2), (3, 'هزینه‌ها', 0, 3), (4, 'درآمدها', 0, 4);
 
-CREATE TABLE IF NOT EXISTS accounts (
-    AccountID INT AUTO_INCREMENT PRIMARY KEY,
-    AccountCode VARCHAR(50) NOT NULL,
-    AccLevel INT NOT NULL DEFAULT 1,
-    AccountName VARCHAR(200) NOT NULL,
-    ParentAccountID INT NULL,
-    AccountType VARCHAR(40) NOT NULL DEFAULT 'A',
-    DMType INT NOT NULL DEFAULT 0,
-    AccountCatID INT NULL,
-    Notes TEXT NULL,
-    IsMainAccount TINYINT(1) NOT NULL DEFAULT 0,
-    IsSystemAccount TINYINT(1) NOT NULL DEFAULT 0,
-    IsActive TINYINT(1) NOT NULL DEFAULT 1,
-    OpeningBalance DECIMAL(18,4) NULL,
-    EnteredAt DATETIME NULL,
-    CurrencyPolicy VARCHAR(20) NOT NULL DEFAULT 'Free',
-    DefaultCurrencyID INT NULL,
-    IsMonetary TINYINT(1) NOT NULL DEFAULT 0,
-    AllowRevaluation TINYINT(1) NOT NULL DEFAULT 0,
-    CreditLimit DECIMAL(18,4) NULL,
-    Phone VARCHAR(50) NULL,
-    Email VARCHAR(100) NULL,
-    Address VARCHAR(300) NULL,
-    ContactPerson VARCHAR(100) NULL,
-    PriceLevel VARCHAR(50) NULL,
-    PriceLevelID INT NULL,
-    PartnerPersonID INT NULL,
-    CreateUser INT NULL,
-    ModifyUser INT NULL,
-    CreatedAt DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
-    UpdatedAt DATETIME NULL,
-    InsertDate DATE NULL,
-    InsertTime TIME NULL,
-    CloseCode INT NOT NULL DEFAULT 0,
-    AccGroupID INT NOT NULL DEFAULT 1,
-    StatusChangedAt DATETIME NULL,
-    AccountStatus INT NOT NULL DEFAULT 0,
-    MainOK TINYINT(1) NOT NULL DEFAULT 1,
-    LedgerSubType VARCHAR(20) NULL,
-    ChildCount INT NOT NULL DEFAULT 0,
-    LowLedgerChildCount INT NOT NULL DEFAULT 0,
-    HasPostings TINYINT(1) NOT NULL DEFAULT 0,
-    AccID INT AS (AccountID) VIRTUAL,
-    AcctCode VARCHAR(50) AS (AccountCode) VIRTUAL,
-    id INT AS (AccountID) VIRTUAL,
-    fixedCode VARCHAR(50) AS (AccountCode) VIRTUAL,
-    AccountTitle VARCHAR(200) AS (AccountName) VIRTUAL,
-    IsGroup TINYINT(1) AS (IsMainAccount) VIRTUAL,
-    CurrencyID INT AS (DefaultCurrencyID) VIRTUAL,
-    Level VARCHAR(10) AS (CAST(AccLevel AS CHAR)) VIRTUAL
-);
--- The account tree's own name for the chart.
+CREATE TABLE IF NOT EXISTS accounts (AccountID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE accounts
+  ADD COLUMN IF NOT EXISTS AccountCode VARCHAR(50) NOT NULL,
+  ADD COLUMN IF NOT EXISTS AccLevel INT NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS AccountName VARCHAR(200) NOT NULL,
+  ADD COLUMN IF NOT EXISTS ParentAccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS AccountType VARCHAR(40) NOT NULL DEFAULT 'A',
+  ADD COLUMN IF NOT EXISTS DMType INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS AccountCatID INT NULL,
+  ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
+  ADD COLUMN IF NOT EXISTS IsMainAccount TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsSystemAccount TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS OpeningBalance DECIMAL(18,4) NULL,
+  ADD COLUMN IF NOT EXISTS EnteredAt DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS CurrencyPolicy VARCHAR(20) NOT NULL DEFAULT 'Free',
+  ADD COLUMN IF NOT EXISTS DefaultCurrencyID INT NULL,
+  ADD COLUMN IF NOT EXISTS IsMonetary TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS AllowRevaluation TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS CreditLimit DECIMAL(18,4) NULL,
+  ADD COLUMN IF NOT EXISTS Phone VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS Email VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS Address VARCHAR(300) NULL,
+  ADD COLUMN IF NOT EXISTS ContactPerson VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS PriceLevel VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS PriceLevelID INT NULL,
+  ADD COLUMN IF NOT EXISTS PartnerPersonID INT NULL,
+  ADD COLUMN IF NOT EXISTS CreateUser INT NULL,
+  ADD COLUMN IF NOT EXISTS ModifyUser INT NULL,
+  ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
+  ADD COLUMN IF NOT EXISTS UpdatedAt DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS InsertDate DATE NULL,
+  ADD COLUMN IF NOT EXISTS InsertTime TIME NULL,
+  ADD COLUMN IF NOT EXISTS CloseCode INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS AccGroupID INT NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS StatusChangedAt DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS AccountStatus INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS MainOK TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS LedgerSubType VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS ChildCount INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS LowLedgerChildCount INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS HasPostings TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS AccID INT AS (AccountID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS AcctCode VARCHAR(50) AS (AccountCode) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS id INT AS (AccountID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS fixedCode VARCHAR(50) AS (AccountCode) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS AccountTitle VARCHAR(200) AS (AccountName) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS IsGroup TINYINT(1) AS (IsMainAccount) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS CurrencyID INT AS (DefaultCurrencyID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS Level VARCHAR(10) AS (CAST(AccLevel AS CHAR)) VIRTUAL;
+-- The account tree's own name for the chart (a view of accounts; first setup's schema may have
+-- made an empty placeholder table of it, which the view replaces).
+DROP TABLE IF EXISTS tbl_mg_accmain;
 CREATE OR REPLACE VIEW tbl_mg_accmain AS
     SELECT AccountID AS AccMainID, AccountCode AS AccCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, Notes, IsMainAccount, IsSystemAccount, IsActive, OpeningBalance, EnteredAt, CurrencyPolicy, DefaultCurrencyID, IsMonetary, AllowRevaluation, CreditLimit, Phone, Email, Address, ContactPerson, PriceLevel, PriceLevelID, PartnerPersonID, CreateUser, ModifyUser, CreatedAt, UpdatedAt, InsertDate, InsertTime, CloseCode, AccGroupID, StatusChangedAt, AccountStatus, MainOK, LedgerSubType, ChildCount, LowLedgerChildCount, HasPostings,
            AccID AS AccountID, AcctCode AS AccountCode, CurrencyID, Level
     FROM accounts;
--- Partners hang their share accounts under account 2328, an equity account at level 0.
--- Quick accounts file their regulators and branches under 2060002 and 2050000.
-INSERT INTO accounts (AccountCode, AccLevel, AccountName, AccountType, DMType, AccountCatID, IsMainAccount, IsSystemAccount)
-SELECT * FROM (SELECT '2328', 0, 'سهم سهامداران', 'حقوق صاحبان سهام', 1, 2, 1 AS m, 1 AS s UNION ALL
-               SELECT '2060002', 3, 'تنظیم کنندگان', 'حساب‌های تفصیلی', 0, 1, 1, 1 UNION ALL
-               SELECT '2050000', 3, 'شعبه‌ها', 'حساب‌های تفصیلی', 1, 2, 1, 1) seed
+-- Partners hang their share accounts under account 2328, an equity account at level 0; quick
+-- accounts file their regulators and branches under 2060002 and 2050000. These parents stand
+-- outside the tree the chart form numbers (parent 0), so its root codes still start at 1.
+INSERT INTO accounts (AccountCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, IsMainAccount, IsSystemAccount)
+SELECT * FROM (SELECT '2328', 0, 'سهم سهامداران', 0 AS p, 'حقوق صاحبان سهام', 1, 2, 1 AS m, 1 AS s UNION ALL
+               SELECT '2060002', 3, 'تنظیم کنندگان', 0, 'حساب‌های تفصیلی', 0, 1, 1, 1 UNION ALL
+               SELECT '2050000', 3, 'شعبه‌ها', 0, 'حساب‌های تفصیلی', 1, 2, 1, 1) seed
 WHERE NOT EXISTS (SELECT 1 FROM accounts);
 
-CREATE TABLE IF NOT EXISTS tbl_mg_generalparams (
-    ParamesInCode VARCHAR(100) NOT NULL PRIMARY KEY,
-    ParamesInDesc VARCHAR(200) NULL
-);
-CREATE TABLE IF NOT EXISTS tbl_mg_userpricelevels (PriceLevelID INT AUTO_INCREMENT PRIMARY KEY, PriceLevelNameLst VARCHAR(100) NULL);
-CREATE TABLE IF NOT EXISTS tbl_mg_userpersons (PersonID INT AUTO_INCREMENT PRIMARY KEY, PersonNameLst VARCHAR(200) NULL);
+CREATE TABLE IF NOT EXISTS tbl_mg_generalparams (ParamesInCode VARCHAR(100) NOT NULL PRIMARY KEY);
+ALTER TABLE tbl_mg_generalparams
+  ADD COLUMN IF NOT EXISTS ParamesInDesc VARCHAR(200) NULL;
+CREATE TABLE IF NOT EXISTS tbl_mg_userpricelevels (PriceLevelID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE tbl_mg_userpricelevels
+  ADD COLUMN IF NOT EXISTS PriceLevelNameLst VARCHAR(100) NULL;
+CREATE TABLE IF NOT EXISTS tbl_mg_userpersons (PersonID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE tbl_mg_userpersons
+  ADD COLUMN IF NOT EXISTS PersonNameLst VARCHAR(200) NULL;
 CREATE OR REPLACE VIEW tbl_mg_users AS
     SELECT UserID, COALESCE(FullName, UserName) AS UserFName, '' AS UserLName FROM users;
 CREATE OR REPLACE VIEW sys_user AS
@@ -288,7 +303,7 @@ CREATE OR REPLACE VIEW baseentitiesvalues AS
     SELECT AccountID AS AccountEntID, AccountCode AS FieldValue, AccountName AS FieldDesc FROM accounts;
 CREATE OR REPLACE VIEW Accounts_Main2 AS
     SELECT AccountID AS ID, AccountCode AS accMainCode, AccountName AS NameArab, AccountName AS Name,
-           AccountType AS GroupCode, DMType AS DMSide, DefaultCurrencyID AS CurrencyID
+           AccountType AS GroupCode, DMType AS DMSide, DefaultCurrencyID AS CurrencyID, ParentAccountID AS ParentId
     FROM accounts;
 CREATE OR REPLACE VIEW accountingtafsilitable AS
     SELECT AccountID AS id, AccountCode AS code, AccountName AS name, AccountCatID AS catid,
@@ -321,81 +336,103 @@ CREATE OR REPLACE VIEW DAFTAR_KOGHETOFAHOL AS
     SELECT AccountCode AS ACCOUNT_CODE, AccountName AS ACCOUNT_NAME FROM accounts;
 
 -- Rows elsewhere that name an account; an account they name is only deactivated, not deleted.
-CREATE TABLE IF NOT EXISTS acc_posting_slots (ID INT AUTO_INCREMENT PRIMARY KEY, AccountID INT NULL);
-CREATE TABLE IF NOT EXISTS acc_fee_profile_lines (ID INT AUTO_INCREMENT PRIMARY KEY, AccountID INT NULL);
-CREATE TABLE IF NOT EXISTS acc_fee_profile_cash_lines (ID INT AUTO_INCREMENT PRIMARY KEY, AccountID INT NULL);
-CREATE TABLE IF NOT EXISTS acc_printer_buttons (ID INT AUTO_INCREMENT PRIMARY KEY, AccountID INT NULL);
-CREATE TABLE IF NOT EXISTS acc_product_cash_lines (ID INT AUTO_INCREMENT PRIMARY KEY, ProfitAccountID INT NULL);
-CREATE TABLE IF NOT EXISTS acc_device_cash_lines (ID INT AUTO_INCREMENT PRIMARY KEY, ProfitAccountID INT NULL);
-CREATE TABLE IF NOT EXISTS acc_cash_balances (ID INT AUTO_INCREMENT PRIMARY KEY, AccountID INT NULL);
-CREATE TABLE IF NOT EXISTS acc_treasury_drawers (ID INT AUTO_INCREMENT PRIMARY KEY, AccountID INT NULL);
-CREATE TABLE IF NOT EXISTS acc_treasury_totals (ID INT AUTO_INCREMENT PRIMARY KEY, TreasuryAccountID INT NULL);
-CREATE TABLE IF NOT EXISTS Accounts_CostCenters (ID INT AUTO_INCREMENT PRIMARY KEY, AccountID INT NULL, DMType INT NOT NULL DEFAULT 0, State INT NOT NULL DEFAULT 1);
+CREATE TABLE IF NOT EXISTS acc_posting_slots (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE acc_posting_slots
+  ADD COLUMN IF NOT EXISTS AccountID INT NULL;
+CREATE TABLE IF NOT EXISTS acc_fee_profile_lines (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE acc_fee_profile_lines
+  ADD COLUMN IF NOT EXISTS AccountID INT NULL;
+CREATE TABLE IF NOT EXISTS acc_fee_profile_cash_lines (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE acc_fee_profile_cash_lines
+  ADD COLUMN IF NOT EXISTS AccountID INT NULL;
+CREATE TABLE IF NOT EXISTS acc_printer_buttons (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE acc_printer_buttons
+  ADD COLUMN IF NOT EXISTS AccountID INT NULL;
+CREATE TABLE IF NOT EXISTS acc_product_cash_lines (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE acc_product_cash_lines
+  ADD COLUMN IF NOT EXISTS ProfitAccountID INT NULL;
+CREATE TABLE IF NOT EXISTS acc_device_cash_lines (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE acc_device_cash_lines
+  ADD COLUMN IF NOT EXISTS ProfitAccountID INT NULL;
+CREATE TABLE IF NOT EXISTS acc_cash_balances (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE acc_cash_balances
+  ADD COLUMN IF NOT EXISTS AccountID INT NULL;
+CREATE TABLE IF NOT EXISTS acc_treasury_drawers (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE acc_treasury_drawers
+  ADD COLUMN IF NOT EXISTS AccountID INT NULL;
+CREATE TABLE IF NOT EXISTS acc_treasury_totals (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE acc_treasury_totals
+  ADD COLUMN IF NOT EXISTS TreasuryAccountID INT NULL;
+CREATE TABLE IF NOT EXISTS Accounts_CostCenters (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE Accounts_CostCenters
+  ADD COLUMN IF NOT EXISTS AccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS DMType INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS State INT NOT NULL DEFAULT 1;
 
 -- ── The journal ─────────────────────────────────────────────────────────────────────────────
 -- An entry counts in the ledger once posted: a posted or confirmed status, or (written without a
 -- status) a posted status id or posting time.
-CREATE TABLE IF NOT EXISTS RegHead (
-    RegHeadID INT AUTO_INCREMENT PRIMARY KEY,
-    RegHeadRef BIGINT NOT NULL DEFAULT 0,
-    RegHeadCode VARCHAR(50) NOT NULL DEFAULT '',
-    RegHeadDate DATETIME NULL,
-    RegHeadType INT NOT NULL DEFAULT 3,
-    Status VARCHAR(20) NULL,
-    StatusID INT NULL,
-    Notes TEXT NULL,
-    CurrencyID INT NULL,
-    BaseCurrencyID INT NULL,
-    ExchangeRate DECIMAL(18,8) NOT NULL DEFAULT 1,
-    RateDate DATE NULL,
-    RateType VARCHAR(20) NULL,
-    RateSource VARCHAR(100) NULL,
-    ExchangeRateID BIGINT NULL,
-    CostCenterID INT NULL,
-    UserID INT NULL,
-    FiscalYearID INT NULL,
-    SourceDocType VARCHAR(60) NULL,
-    SourceDocID BIGINT NOT NULL DEFAULT 0,
-    ParentDocID INT NOT NULL DEFAULT 0,
-    ReversedByRegHeadID INT NULL,
-    ReversedAt DATETIME NULL,
-    Deactivated TINYINT(1) NOT NULL DEFAULT 0,
-    RegHeadCentralized TINYINT(1) NOT NULL DEFAULT 0,
-    IsSystem TINYINT(1) NOT NULL DEFAULT 0,
-    IsAutomatic TINYINT(1) NULL,
-    PostedAt DATETIME NULL,
-    CreatedAt DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
-    ID INT AS (RegHeadID) VIRTUAL,
-    DocType VARCHAR(60) AS (SourceDocType) VIRTUAL,
-    EntryDate DATETIME AS (RegHeadDate) VIRTUAL,
-    IsPosted TINYINT(1) AS (Status IN ('Posted', 'Confirmed', 'Final')
+CREATE TABLE IF NOT EXISTS RegHead (RegHeadID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE RegHead
+  ADD COLUMN IF NOT EXISTS RegHeadRef BIGINT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS RegHeadCode VARCHAR(50) NOT NULL DEFAULT '',
+  ADD COLUMN IF NOT EXISTS RegHeadDate DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS RegHeadType INT NOT NULL DEFAULT 3,
+  ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS StatusID INT NULL,
+  ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
+  ADD COLUMN IF NOT EXISTS CurrencyID INT NULL,
+  ADD COLUMN IF NOT EXISTS BaseCurrencyID INT NULL,
+  ADD COLUMN IF NOT EXISTS ExchangeRate DECIMAL(18,8) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS RateDate DATE NULL,
+  ADD COLUMN IF NOT EXISTS RateType VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS RateSource VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS ExchangeRateID BIGINT NULL,
+  ADD COLUMN IF NOT EXISTS CostCenterID INT NULL,
+  ADD COLUMN IF NOT EXISTS UserID INT NULL,
+  ADD COLUMN IF NOT EXISTS FiscalYearID INT NULL,
+  ADD COLUMN IF NOT EXISTS SourceDocType VARCHAR(60) NULL,
+  ADD COLUMN IF NOT EXISTS SourceDocID BIGINT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS ParentDocID INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS ReversedByRegHeadID INT NULL,
+  ADD COLUMN IF NOT EXISTS ReversedAt DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS Deactivated TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS RegHeadCentralized TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsSystem TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsAutomatic TINYINT(1) NULL,
+  ADD COLUMN IF NOT EXISTS PostedAt DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
+  ADD COLUMN IF NOT EXISTS ID INT AS (RegHeadID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS DocType VARCHAR(60) AS (SourceDocType) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS EntryDate DATETIME AS (RegHeadDate) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS IsPosted TINYINT(1) AS (Status IN ('Posted', 'Confirmed', 'Final')
         OR (Status IS NULL AND (StatusID = 1 OR PostedAt IS NOT NULL))) VIRTUAL,
-    KEY (RegHeadDate), KEY (SourceDocType, SourceDocID)
-);
+  ADD KEY IF NOT EXISTS (RegHeadDate),
+  ADD KEY IF NOT EXISTS (SourceDocType, SourceDocID);
 
-CREATE TABLE IF NOT EXISTS RegBody (
-    RegBodyID INT AUTO_INCREMENT PRIMARY KEY,
-    RegHeadID INT NOT NULL,
-    AccountID INT NOT NULL,
-    Notes TEXT NULL,
-    NoPaper VARCHAR(100) NULL,
-    CurrencyID INT NULL,
-    BaseCurrencyID INT NULL,
-    ExchangeRate DECIMAL(18,8) NOT NULL DEFAULT 1,
-    DebitBC DECIMAL(18,4) NOT NULL DEFAULT 0,
-    CreditBC DECIMAL(18,4) NOT NULL DEFAULT 0,
-    DebitFC DECIMAL(18,4) NULL,
-    CreditFC DECIMAL(18,4) NULL,
-    KindCode VARCHAR(20) NULL,
-    SourceModule VARCHAR(60) NULL,
-    LineNo INT NOT NULL DEFAULT 1,
-    CostCenterID INT NULL,
-    ContraAccountID INT NULL,
-    FiscalYearID INT NULL,
-    IsVoided TINYINT(1) NOT NULL DEFAULT 0,
-    LineAccountID INT AS (AccountID) VIRTUAL,
-    KEY (RegHeadID), KEY (AccountID)
-);
+CREATE TABLE IF NOT EXISTS RegBody (RegBodyID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE RegBody
+  ADD COLUMN IF NOT EXISTS RegHeadID INT NOT NULL,
+  ADD COLUMN IF NOT EXISTS AccountID INT NOT NULL,
+  ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
+  ADD COLUMN IF NOT EXISTS NoPaper VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS CurrencyID INT NULL,
+  ADD COLUMN IF NOT EXISTS BaseCurrencyID INT NULL,
+  ADD COLUMN IF NOT EXISTS ExchangeRate DECIMAL(18,8) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS DebitBC DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS CreditBC DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS DebitFC DECIMAL(18,4) NULL,
+  ADD COLUMN IF NOT EXISTS CreditFC DECIMAL(18,4) NULL,
+  ADD COLUMN IF NOT EXISTS KindCode VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS SourceModule VARCHAR(60) NULL,
+  ADD COLUMN IF NOT EXISTS LineNo INT NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS CostCenterID INT NULL,
+  ADD COLUMN IF NOT EXISTS ContraAccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS FiscalYearID INT NULL,
+  ADD COLUMN IF NOT EXISTS IsVoided TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS LineAccountID INT AS (AccountID) VIRTUAL,
+  ADD KEY IF NOT EXISTS (RegHeadID),
+  ADD KEY IF NOT EXISTS (AccountID);
 -- A line carries its entry's fiscal year, whatever form wrote it.
 CREATE OR REPLACE TRIGGER RegBody_FiscalYear BEFORE INSERT ON RegBody FOR EACH ROW
     SET NEW.FiscalYearID = COALESCE(NEW.FiscalYearID, (SELECT FiscalYearID FROM RegHead WHERE RegHeadID = NEW.RegHeadID));
@@ -424,14 +461,13 @@ CREATE OR REPLACE VIEW journal_line_base AS
     SELECT RegBodyID AS LineID, RegHeadID AS EntryID, AccountID, CurrencyID, DebitBC AS AmountDebitBase,
            CreditBC AS AmountCreditBase, LineNo, ExchangeRate AS DeclaredRate, ContraAccountID, FiscalYearID, IsVoided
     FROM RegBody;
-CREATE TABLE IF NOT EXISTS journal_line_party (
-    ID INT AUTO_INCREMENT PRIMARY KEY,
-    AccountID INT NOT NULL,
-    FiscalYearID INT NULL,
-    AmountDr DECIMAL(18,4) NOT NULL DEFAULT 0,
-    AmountCr DECIMAL(18,4) NOT NULL DEFAULT 0,
-    IsVoided TINYINT(1) NOT NULL DEFAULT 0
-);
+CREATE TABLE IF NOT EXISTS journal_line_party (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE journal_line_party
+  ADD COLUMN IF NOT EXISTS AccountID INT NOT NULL,
+  ADD COLUMN IF NOT EXISTS FiscalYearID INT NULL,
+  ADD COLUMN IF NOT EXISTS AmountDr DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS AmountCr DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsVoided TINYINT(1) NOT NULL DEFAULT 0;
 CREATE TABLE IF NOT EXISTS opening_balance (
     FiscalYearID INT NOT NULL,
     AccountID INT NOT NULL,
@@ -481,11 +517,18 @@ CREATE OR REPLACE VIEW Accounts_DocTypes AS
     SELECT DISTINCT RegHeadType AS ID, CAST(RegHeadType AS CHAR) AS Code, CAST(RegHeadType AS CHAR) AS Name FROM RegHead;
 CREATE OR REPLACE VIEW Accounts_AccDocType AS
     SELECT DISTINCT RegHeadType AS ID, CAST(RegHeadType AS CHAR) AS Name FROM RegHead;
-CREATE TABLE IF NOT EXISTS Accounts_BankPayments (
-    ID INT AUTO_INCREMENT PRIMARY KEY, AccDoc01ID INT NULL, BranchId INT NULL, YearId INT NULL, DocTypeId INT NULL,
-    Number VARCHAR(50) NULL, ResidType INT NULL, TempGroupID BIGINT NULL
-);
-CREATE TABLE IF NOT EXISTS Accounts_BankTransaction (ID INT AUTO_INCREMENT PRIMARY KEY, Name VARCHAR(100) NULL);
+CREATE TABLE IF NOT EXISTS Accounts_BankPayments (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE Accounts_BankPayments
+  ADD COLUMN IF NOT EXISTS AccDoc01ID INT NULL,
+  ADD COLUMN IF NOT EXISTS BranchId INT NULL,
+  ADD COLUMN IF NOT EXISTS YearId INT NULL,
+  ADD COLUMN IF NOT EXISTS DocTypeId INT NULL,
+  ADD COLUMN IF NOT EXISTS Number VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS ResidType INT NULL,
+  ADD COLUMN IF NOT EXISTS TempGroupID BIGINT NULL;
+CREATE TABLE IF NOT EXISTS Accounts_BankTransaction (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE Accounts_BankTransaction
+  ADD COLUMN IF NOT EXISTS Name VARCHAR(100) NULL;
 CREATE OR REPLACE VIEW factortable AS
     SELECT RegHeadID AS invoiceid, RegHeadDate AS date, RegHeadDate AS EntryDate, FiscalYearID,
            SourceDocType AS DocType, IF(IsPosted = 1, 1, 0) AS invoicestatus
@@ -541,29 +584,29 @@ CREATE OR REPLACE VIEW AccountingAccounts AS
     FROM accounts;
 CREATE OR REPLACE VIEW AccountingCostCenters AS
     SELECT Cost_Center_ID AS CenterID, Is_Active AS IsActive FROM Cost_Centers;
-CREATE TABLE IF NOT EXISTS Settings_CashRegister (
-    ID INT AUTO_INCREMENT PRIMARY KEY, AccountCode VARCHAR(50) NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1
-);
+CREATE TABLE IF NOT EXISTS Settings_CashRegister (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE Settings_CashRegister
+  ADD COLUMN IF NOT EXISTS AccountCode VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1;
 
 -- ── Posting rules ───────────────────────────────────────────────────────────────────────────
-CREATE TABLE IF NOT EXISTS posting_account_rule_master (
-    PostingAccountRuleMasterID INT AUTO_INCREMENT PRIMARY KEY,
-    RuleKey VARCHAR(100) NOT NULL,
-    ModuleCode VARCHAR(50) NOT NULL DEFAULT '',
-    CategoryName VARCHAR(100) NOT NULL DEFAULT '',
-    RuleName VARCHAR(200) NOT NULL DEFAULT '',
-    DefaultAccountID INT NULL,
-    DefaultAccountCode VARCHAR(50) NULL,
-    DefaultCostCenterID INT NULL,
-    OverrideAccountID INT NULL,
-    OverrideCostCenterID INT NULL,
-    Notes TEXT NULL,
-    IsRequired TINYINT(1) NOT NULL DEFAULT 0,
-    IsEnabled TINYINT(1) NOT NULL DEFAULT 1,
-    SortOrder INT NOT NULL DEFAULT 0,
-    PostingAccountRuleID INT AS (PostingAccountRuleMasterID) VIRTUAL,
-    UNIQUE KEY (RuleKey)
-);
+CREATE TABLE IF NOT EXISTS posting_account_rule_master (PostingAccountRuleMasterID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE posting_account_rule_master
+  ADD COLUMN IF NOT EXISTS RuleKey VARCHAR(100) NOT NULL,
+  ADD COLUMN IF NOT EXISTS ModuleCode VARCHAR(50) NOT NULL DEFAULT '',
+  ADD COLUMN IF NOT EXISTS CategoryName VARCHAR(100) NOT NULL DEFAULT '',
+  ADD COLUMN IF NOT EXISTS RuleName VARCHAR(200) NOT NULL DEFAULT '',
+  ADD COLUMN IF NOT EXISTS DefaultAccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS DefaultAccountCode VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS DefaultCostCenterID INT NULL,
+  ADD COLUMN IF NOT EXISTS OverrideAccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS OverrideCostCenterID INT NULL,
+  ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
+  ADD COLUMN IF NOT EXISTS IsRequired TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsEnabled TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS SortOrder INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS PostingAccountRuleID INT AS (PostingAccountRuleMasterID) VIRTUAL,
+  ADD UNIQUE KEY IF NOT EXISTS (RuleKey);
 CREATE OR REPLACE VIEW v_posting_account_rule_resolution AS
     SELECT r.PostingAccountRuleMasterID, r.RuleKey, r.ModuleCode, r.CategoryName, r.RuleName,
            r.DefaultAccountID, COALESCE(da.AccountCode, r.DefaultAccountCode) AS DefaultAccountCode, da.AccountName AS DefaultAccountTitle,
@@ -593,134 +636,144 @@ CREATE OR REPLACE VIEW acc_posting_rule_lines AS
     FROM posting_account_rule_master;
 
 -- ── Partners and year-end appropriation ─────────────────────────────────────────────────────
-CREATE TABLE IF NOT EXISTS clsPartner (
-    PartnerID INT AUTO_INCREMENT PRIMARY KEY,
-    PartnerCode VARCHAR(20) NOT NULL,
-    PartnerName VARCHAR(200) NOT NULL,
-    SharePercent DECIMAL(9,4) NOT NULL DEFAULT 0,
-    AccountID INT NULL,
-    NationalID VARCHAR(50) NULL,
-    Phone VARCHAR(50) NULL,
-    Notes TEXT NULL,
-    IsActive TINYINT(1) NOT NULL DEFAULT 1
-);
+CREATE TABLE IF NOT EXISTS clsPartner (PartnerID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE clsPartner
+  ADD COLUMN IF NOT EXISTS PartnerCode VARCHAR(20) NOT NULL,
+  ADD COLUMN IF NOT EXISTS PartnerName VARCHAR(200) NOT NULL,
+  ADD COLUMN IF NOT EXISTS SharePercent DECIMAL(9,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS AccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS NationalID VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS Phone VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1;
 CREATE OR REPLACE VIEW partners AS
     SELECT PartnerID, PartnerName AS Name, SharePercent AS Share, AccountID FROM clsPartner WHERE IsActive = 1;
-CREATE TABLE IF NOT EXISTS fiscal_year_profit_appropriations (
-    AppropriationID INT AUTO_INCREMENT PRIMARY KEY,
-    FiscalYearID INT NOT NULL,
-    NetProfitBeforeTax DECIMAL(18,4) NOT NULL DEFAULT 0,
-    TaxRate DECIMAL(9,4) NOT NULL DEFAULT 0,
-    TaxAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
-    NetProfitAfterTax DECIMAL(18,4) NOT NULL DEFAULT 0,
-    LegalReserveRate DECIMAL(9,4) NOT NULL DEFAULT 0,
-    LegalReserveAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
-    DistributableProfit DECIMAL(18,4) NOT NULL DEFAULT 0,
-    DistributedAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
-    RetainedEarningsAfter DECIMAL(18,4) NOT NULL DEFAULT 0,
-    RetainedAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
-    TaxEntryID INT NULL, ClosingEntryID INT NULL, ReserveEntryID INT NULL, DistributionEntryID INT NULL, OpeningEntryID INT NULL,
-    Notes TEXT NULL,
-    CreatedBy INT NULL,
-    CreatedAt DATETIME NULL DEFAULT CURRENT_TIMESTAMP
-);
-CREATE TABLE IF NOT EXISTS fiscal_year_profit_distribution_lines (
-    LineID INT AUTO_INCREMENT PRIMARY KEY,
-    AppropriationID INT NOT NULL,
-    FiscalYearID INT NULL,
-    PartnerID INT NULL,
-    PartnerName VARCHAR(200) NULL,
-    SharePercent DECIMAL(9,4) NOT NULL DEFAULT 0,
-    Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
-    DistributionAccountID INT NULL
-);
-CREATE TABLE IF NOT EXISTS opening_entry_lines (
-    ID INT AUTO_INCREMENT PRIMARY KEY, FiscalYearID INT NULL, BaseKey INT NULL,
-    Debit DECIMAL(18,4) NOT NULL DEFAULT 0, Credit DECIMAL(18,4) NOT NULL DEFAULT 0
-);
-CREATE TABLE IF NOT EXISTS closed_periods (ID INT AUTO_INCREMENT PRIMARY KEY, StartDate DATE NULL, EndDate DATE NULL);
-CREATE TABLE IF NOT EXISTS invoicepaymentsplits (
-    ID INT AUTO_INCREMENT PRIMARY KEY, CashNumber INT NULL, Debit DECIMAL(18,4) NOT NULL DEFAULT 0,
-    Credit DECIMAL(18,4) NOT NULL DEFAULT 0, ModDate DATETIME NULL
-);
-CREATE TABLE IF NOT EXISTS hcash (Number INT PRIMARY KEY, Repc INT NULL);
+CREATE TABLE IF NOT EXISTS fiscal_year_profit_appropriations (AppropriationID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE fiscal_year_profit_appropriations
+  ADD COLUMN IF NOT EXISTS FiscalYearID INT NOT NULL,
+  ADD COLUMN IF NOT EXISTS NetProfitBeforeTax DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS TaxRate DECIMAL(9,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS TaxAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS NetProfitAfterTax DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS LegalReserveRate DECIMAL(9,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS LegalReserveAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS DistributableProfit DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS DistributedAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS RetainedEarningsAfter DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS RetainedAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS TaxEntryID INT NULL,
+  ADD COLUMN IF NOT EXISTS ClosingEntryID INT NULL,
+  ADD COLUMN IF NOT EXISTS ReserveEntryID INT NULL,
+  ADD COLUMN IF NOT EXISTS DistributionEntryID INT NULL,
+  ADD COLUMN IF NOT EXISTS OpeningEntryID INT NULL,
+  ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
+  ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
+  ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NULL DEFAULT CURRENT_TIMESTAMP;
+CREATE TABLE IF NOT EXISTS fiscal_year_profit_distribution_lines (LineID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE fiscal_year_profit_distribution_lines
+  ADD COLUMN IF NOT EXISTS AppropriationID INT NOT NULL,
+  ADD COLUMN IF NOT EXISTS FiscalYearID INT NULL,
+  ADD COLUMN IF NOT EXISTS PartnerID INT NULL,
+  ADD COLUMN IF NOT EXISTS PartnerName VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS SharePercent DECIMAL(9,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS DistributionAccountID INT NULL;
+CREATE TABLE IF NOT EXISTS opening_entry_lines (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE opening_entry_lines
+  ADD COLUMN IF NOT EXISTS FiscalYearID INT NULL,
+  ADD COLUMN IF NOT EXISTS BaseKey INT NULL,
+  ADD COLUMN IF NOT EXISTS Debit DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Credit DECIMAL(18,4) NOT NULL DEFAULT 0;
+CREATE TABLE IF NOT EXISTS closed_periods (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE closed_periods
+  ADD COLUMN IF NOT EXISTS StartDate DATE NULL,
+  ADD COLUMN IF NOT EXISTS EndDate DATE NULL;
+CREATE TABLE IF NOT EXISTS invoicepaymentsplits (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE invoicepaymentsplits
+  ADD COLUMN IF NOT EXISTS CashNumber INT NULL,
+  ADD COLUMN IF NOT EXISTS Debit DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Credit DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS ModDate DATETIME NULL;
+CREATE TABLE IF NOT EXISTS hcash (Number INT PRIMARY KEY);
+ALTER TABLE hcash
+  ADD COLUMN IF NOT EXISTS Repc INT NULL;
 
 -- ── Statement notes ─────────────────────────────────────────────────────────────────────────
-CREATE TABLE IF NOT EXISTS statement_notes (
-    NoteKey VARCHAR(60) NOT NULL PRIMARY KEY,
-    Title VARCHAR(200) NOT NULL,
-    Body TEXT NULL,
-    SortOrder INT NOT NULL DEFAULT 500,
-    UpdatedAt DATETIME NULL
-);
+CREATE TABLE IF NOT EXISTS statement_notes (NoteKey VARCHAR(60) NOT NULL PRIMARY KEY);
+ALTER TABLE statement_notes
+  ADD COLUMN IF NOT EXISTS Title VARCHAR(200) NOT NULL,
+  ADD COLUMN IF NOT EXISTS Body TEXT NULL,
+  ADD COLUMN IF NOT EXISTS SortOrder INT NOT NULL DEFAULT 500,
+  ADD COLUMN IF NOT EXISTS UpdatedAt DATETIME NULL;
 
 -- ── Quick accounts and quick entries ────────────────────────────────────────────────────────
-CREATE TABLE IF NOT EXISTS tblhesabdariaccountstafsili (accaccountid INT PRIMARY KEY, sarsary INT NULL);
+CREATE TABLE IF NOT EXISTS tblhesabdariaccountstafsili (accaccountid INT PRIMARY KEY);
+ALTER TABLE tblhesabdariaccountstafsili
+  ADD COLUMN IF NOT EXISTS sarsary INT NULL;
 CREATE OR REPLACE VIEW view_takrif_booksanad AS
     SELECT b.RegBodyID AS ID, b.AccountID AS TafsiliHesabID, IF(b.DebitBC > 0, 0, 1) AS DebitOrCredit,
            IF(b.DebitBC > 0, b.DebitBC, b.CreditBC) AS Amount, IF(h.IsPosted = 1, 0, 1) AS IsSanadDeleted,
            h.SourceDocType AS DocType
     FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID;
-CREATE TABLE IF NOT EXISTS ac_quick_type (
-    TypeID INT AUTO_INCREMENT PRIMARY KEY,
-    Kind VARCHAR(20) NOT NULL,
-    TypeCode VARCHAR(50) NOT NULL,
-    NameAr VARCHAR(120) NOT NULL,
-    AccountID INT NULL,
-    Icon VARCHAR(16) NULL,
-    SortOrder INT NOT NULL DEFAULT 0,
-    IsActive TINYINT(1) NOT NULL DEFAULT 1,
-    IsSystem TINYINT(1) NOT NULL DEFAULT 0
-);
+CREATE TABLE IF NOT EXISTS ac_quick_type (TypeID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE ac_quick_type
+  ADD COLUMN IF NOT EXISTS Kind VARCHAR(20) NOT NULL,
+  ADD COLUMN IF NOT EXISTS TypeCode VARCHAR(50) NOT NULL,
+  ADD COLUMN IF NOT EXISTS NameAr VARCHAR(120) NOT NULL,
+  ADD COLUMN IF NOT EXISTS AccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS Icon VARCHAR(16) NULL,
+  ADD COLUMN IF NOT EXISTS SortOrder INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS IsSystem TINYINT(1) NOT NULL DEFAULT 0;
 
 -- ── Cash and bank vouchers ──────────────────────────────────────────────────────────────────
-CREATE TABLE IF NOT EXISTS shomarehhesabdari (
-    ShCode INT PRIMARY KEY,
-    MonCode VARCHAR(50) NOT NULL,
-    MDate DATE NOT NULL,
-    ShType INT NOT NULL,
-    ISBASECURRENCY INT NULL,
-    EXCHANGE DECIMAL(18,8) NOT NULL DEFAULT 1,
-    BaseCurrencyID INT NULL,
-    DocType VARCHAR(40) NULL,
-    ShNoCash INT NULL,
-    CentercostID INT NULL,
-    Narr TEXT NULL,
-    EnterrorCode INT NULL,
-    EntrySource VARCHAR(40) NULL,
-    InputDate DATE NULL,
-    Status VARCHAR(20) NULL,
-    NoPaper VARCHAR(100) NULL,
-    FISCALYEARID INT NULL,
-    YEARID INT NULL,
-    Enterror INT NULL,
-    EntryError VARCHAR(500) NULL,
-    CancelReason VARCHAR(500) NULL,
-    IsQuickVoucher TINYINT(1) NOT NULL DEFAULT 0,
-    QuickTypeID INT NULL,
-    ReviewStatus VARCHAR(40) NOT NULL DEFAULT 'می‌توان ثبت متمرکز کرد',
-    ReviewedBy INT NULL,
-    ReviewedAt DATETIME NULL,
-    ReviewNotes VARCHAR(500) NULL
-);
+CREATE TABLE IF NOT EXISTS shomarehhesabdari (ShCode INT PRIMARY KEY);
+ALTER TABLE shomarehhesabdari
+  ADD COLUMN IF NOT EXISTS MonCode VARCHAR(50) NOT NULL,
+  ADD COLUMN IF NOT EXISTS MDate DATE NOT NULL,
+  ADD COLUMN IF NOT EXISTS ShType INT NOT NULL,
+  ADD COLUMN IF NOT EXISTS ISBASECURRENCY INT NULL,
+  ADD COLUMN IF NOT EXISTS EXCHANGE DECIMAL(18,8) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS BaseCurrencyID INT NULL,
+  ADD COLUMN IF NOT EXISTS DocType VARCHAR(40) NULL,
+  ADD COLUMN IF NOT EXISTS ShNoCash INT NULL,
+  ADD COLUMN IF NOT EXISTS CentercostID INT NULL,
+  ADD COLUMN IF NOT EXISTS Narr TEXT NULL,
+  ADD COLUMN IF NOT EXISTS EnterrorCode INT NULL,
+  ADD COLUMN IF NOT EXISTS EntrySource VARCHAR(40) NULL,
+  ADD COLUMN IF NOT EXISTS InputDate DATE NULL,
+  ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS NoPaper VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS FISCALYEARID INT NULL,
+  ADD COLUMN IF NOT EXISTS YEARID INT NULL,
+  ADD COLUMN IF NOT EXISTS Enterror INT NULL,
+  ADD COLUMN IF NOT EXISTS EntryError VARCHAR(500) NULL,
+  ADD COLUMN IF NOT EXISTS CancelReason VARCHAR(500) NULL,
+  ADD COLUMN IF NOT EXISTS IsQuickVoucher TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS QuickTypeID INT NULL,
+  ADD COLUMN IF NOT EXISTS ReviewStatus VARCHAR(40) NOT NULL DEFAULT 'می‌توان ثبت متمرکز کرد',
+  ADD COLUMN IF NOT EXISTS ReviewedBy INT NULL,
+  ADD COLUMN IF NOT EXISTS ReviewedAt DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS ReviewNotes VARCHAR(500) NULL;
 -- A reversed voucher can no longer be reviewed.
 CREATE OR REPLACE TRIGGER shomarehhesabdari_Cancelled BEFORE UPDATE ON shomarehhesabdari FOR EACH ROW
     SET NEW.ReviewStatus = IF(NEW.Status = 'reversed', 'ابطال شده', NEW.ReviewStatus);
-CREATE TABLE IF NOT EXISTS shomarehhesabdarilist (
-    NoLine INT AUTO_INCREMENT PRIMARY KEY,
-    Shomareh INT NOT NULL,
-    Bed DECIMAL(18,4) NOT NULL DEFAULT 0,
-    Bes DECIMAL(18,4) NOT NULL DEFAULT 0,
-    VAHED INT NULL,
-    BaseCurrencyID INT NULL,
-    EXCHANGE DECIMAL(18,8) NOT NULL DEFAULT 1,
-    CodeTafzil INT NOT NULL,
-    CentercostID INT NULL,
-    Narr TEXT NULL,
-    KEY (Shomareh)
-);
+CREATE TABLE IF NOT EXISTS shomarehhesabdarilist (NoLine INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE shomarehhesabdarilist
+  ADD COLUMN IF NOT EXISTS Shomareh INT NOT NULL,
+  ADD COLUMN IF NOT EXISTS Bed DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Bes DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS VAHED INT NULL,
+  ADD COLUMN IF NOT EXISTS BaseCurrencyID INT NULL,
+  ADD COLUMN IF NOT EXISTS EXCHANGE DECIMAL(18,8) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS CodeTafzil INT NOT NULL,
+  ADD COLUMN IF NOT EXISTS CentercostID INT NULL,
+  ADD COLUMN IF NOT EXISTS Narr TEXT NULL,
+  ADD KEY IF NOT EXISTS (Shomareh);
 -- Voucher types: 1 payment, 2 receipt.
-CREATE TABLE IF NOT EXISTS shomarehkol_1 (ShCode INT PRIMARY KEY, ShName VARCHAR(100) NOT NULL);
+CREATE TABLE IF NOT EXISTS shomarehkol_1 (ShCode INT PRIMARY KEY);
+ALTER TABLE shomarehkol_1
+  ADD COLUMN IF NOT EXISTS ShName VARCHAR(100) NOT NULL;
 INSERT IGNORE INTO shomarehkol_1 (ShCode, ShName) VALUES (1, 'پرداخت'), (2, 'دریافت');
 -- The journal entry each voucher posted.
 CREATE OR REPLACE VIEW smahhesabdari_recive AS

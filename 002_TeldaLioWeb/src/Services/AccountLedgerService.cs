@@ -100,7 +100,7 @@ public sealed class AccountLedgerService
         if (!await r.ReadAsync()) return null;
         return new LedgerAccountInfo(
             DbRows.Int(r, "ID"), DbRows.Text(r, "accMainCode"), DbRows.Text(r, "NameArab"),
-            DbRows.Text(r, "GroupCode"), DbRows.Int(r, "DMSide"), NullOrEmpty(r, "CurName"), DbRows.Int(r, "CCID"));
+            DbRows.Text(r, "GroupCode"), 0, null, DMType: DbRows.Int(r, "DMSide"));
     }
 
     /// <summary>
@@ -125,26 +125,9 @@ public sealed class AccountLedgerService
     private static async Task<decimal> GetOpeningBalanceAsync(
         DbConnection conn, List<int> ids, DateTime? before, int? costCenterId)
     {
-        // Without a start date there is nothing before the period. The opening figure falls back
-        // to the account's present balance.
-        if (before is null)
-        {
-            // A present balance per cost center is not available here, so a cost center filter
-            // yields zero in this case.
-            if (costCenterId is not null) return 0m;
-
-            // بدون دورهٔ مبدأ = مانده جاری حساب
-            await using var curCmd = conn.CreateCommand(
-                "SELECT IFNULL(Balanse,0) FROM " +
-                "(SELECT ( IFNULL((SELECT Balance FROM VMenzeleDetailTafsili WHERE AccountID IN (" + InList(ids) + ")),0)" +
-                "  +IFNULL((SELECT Balance FROM VMenzeleDetailTafsiliMoaven WHERE AccountID IN (" + InList(ids) + ")),0)" +
-                ")-(" +
-                " IFNULL((SELECT Balance FROM VMenzeleDetailTafsili2 WHERE AccountID IN (" + InList(ids) + ")),0)" +
-                "+IFNULL((SELECT Balance FROM VMenzeleDetailTafsiliMoaven2 WHERE AccountID IN (" + InList(ids) + ")),0)" +
-                ")) Balanse FROM DUAL) q");
-            var cur = await curCmd.ExecuteScalarAsync();
-            return cur is null or DBNull ? 0m : Convert.ToDecimal(cur);
-        }
+        // Without a start date there is nothing before the period: the lines then run from the
+        // first entry, so the opening is zero.
+        if (before is null) return 0m;
 
         // The date scope decides which opening field is summed and which date condition is
         // appended. BindBefore must supply the parameters that Sql adds.
@@ -155,7 +138,7 @@ public sealed class AccountLedgerService
             "FROM Accounts_AccDoc01Detail ad " +
             "INNER JOIN Accounts_AccDoc01 a ON ad.AccDoc01ID=a.ID AND ad.BranchId=a.BranchId AND ad.YearId=a.YearId " +
             "INNER JOIN Accounts_VoucherMaster vm ON vm.Id=a.DocTypeID " +
-            "WHERE ad.AccountID IN (" + InList(ids) + ") " + scope.Sql("a"));
+            "WHERE ad.AccountID IN (" + InList(ids) + ") AND " + scope.Sql("a"));
         // @__cc is bound even when null, because the summed field or scope SQL may reference it.
         cmd.Parameters.AddWithValue("@__cc", costCenterId is null ? DBNull.Value : costCenterId.Value);
         scope.BindBefore(cmd, before.Value);
@@ -214,6 +197,7 @@ public sealed class AccountLedgerService
             "ifnull(c.Name,'') AS CurName, vm.ManualAccountingNumber AS ManualNo, " +
             "ifnull(ad.CostCenterId,0) AS CostCenterId, ifnull(cca.Name,'') AS CCName, " +
             "a.ID AS DocId, a.BranchId, a.YearId, a.ReferenceID, a.IsConfirmed, " +
+            "(SELECT m.accMainCode FROM Accounts_Main2 m WHERE m.ID = ad.AccountID) AS accMainCode, " +
             "bt.Name AS RType, bp.Number AS RNumber, bp.TempGroupID AS RTempGroupId, " +
             "IFNULL((SELECT GROUP_CONCAT(CONCAT(vd.Number,'|',vd.BranchId,'|',vd.YearId) SEPARATOR ',') " +
             " FROM Accounts_AccDoc01 vd WHERE vd.DocTypeId=17 AND vd.ReferenceId=a.ID),'') AS FollowStr " +
@@ -221,7 +205,7 @@ public sealed class AccountLedgerService
             "INNER JOIN Accounts_AccDoc01 a ON ad.AccDoc01ID=a.ID AND ad.BranchId=a.BranchId AND ad.YearId=a.YearId " +
             "LEFT JOIN Accounts_VoucherMaster vm ON vm.Id=a.DocTypeID " +
             "LEFT JOIN Currency_Details c ON c.Id=ad.CurrencyId " +
-            "LEFT JOIN Accounts_Main2 cca ON cca.ID=ad.CostCenterId " +
+            "LEFT JOIN Cost_Centers cca ON cca.ID=ad.CostCenterId " +
             "LEFT JOIN Accounts_DocTypes dt ON dt.ID=a.DocTypeId " +
             "LEFT JOIN Accounts_AccDocType av ON av.ID=a.DocTypeId " +
             "LEFT JOIN Accounts_BankPayments bp ON bp.AccDoc01ID=a.ID AND bp.BranchId=a.BranchId AND bp.YearId=a.YearId AND bp.DocTypeId=a.DocTypeId " +
@@ -240,10 +224,10 @@ public sealed class AccountLedgerService
             long? rtg = r.IsDBNull(r.GetOrdinal("RTempGroupId"))
                 ? null : Convert.ToInt64(r["RTempGroupId"]);
             list.Add(new AccountLedgerLine(
-                DbRows.DateVal(r, "DocDate"), DbRows.Text(r, "Number"), DbRows.Text(r, "VName"),
+                DbRows.DateVal(r, "DocDate"), DbRows.Text(r, "Number"), NullOrEmpty(r, "Tozihat"),
                 DbRows.Decimal(r, "Value"), DbRows.Decimal(r, "ValueM"), 0m,
-                NullOrEmpty(r, "Tozihat"), NullOrEmpty(r, "DocTypeCode"), DbRows.Decimal(r, "ForeignAmount"),
-                NullOrEmpty(r, "CurName"), rtg, NullOrEmpty(r, "DocTypeName"),
+                NullOrEmpty(r, "CCName"), DbRows.Text(r, "CurName"), 0m, NullOrEmpty(r, "DocTypeName"),
+                rtg, NullOrEmpty(r, "DocTypeCode"),
                 withAccount ? DbRows.Text(r, "accMainCode") : null, 0m));
         }
         return list;

@@ -386,6 +386,8 @@ public sealed partial class JournalEntryService
             await using var lr = await lineCmd.ExecuteReaderAsync();
             while (await lr.ReadAsync())
                 cbCheck.Add((lr.GetInt32(0), lr.GetDecimal(1), lr.GetDecimal(2)));
+            // The guard runs its own commands on this connection, so the reader is closed first.
+            await lr.CloseAsync();
             await CashBoxGuard.EnsureAsync(conn, null, cbCheck, "تایید");
         }
 
