@@ -171,9 +171,9 @@ ORDER BY l.NoLine", conn);
 
         // Only the most recent row matching this voucher's source and id is kept.
         await using var rCmd = new MySqlCommand(@"
-SELECT er.SmahHesabdariTableID, sh.ShCode
+SELECT er.SmahHesabdariTableID, er.RegHeadCode
 FROM smahhesabdari_recive AS er
-LEFT JOIN shomarehhesabdari AS sh ON sh.MonCode = er.ReciveID
+LEFT JOIN shomarehhesabdari AS sh ON sh.ShCode = er.ReciveID
 WHERE er.ReciveName=@stype AND er.ReciveID=@shRef
 ORDER BY er.takedate DESC LIMIT 1", conn);
         rCmd.Parameters.AddWithValue("@stype", header.EntrySource);
