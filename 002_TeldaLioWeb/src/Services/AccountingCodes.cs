@@ -37,11 +37,11 @@ public static class VoucherStatuses
     public const string Approved = "approved";
 }
 
-/// <summary>Forms that create general vouchers.</summary>
+/// <summary>Entry sources of the vouchers the general voucher form writes (and may edit).</summary>
 public static class SourceForms
 {
-    public const string GeneralVoucher = "GeneralVoucher";
-    public const string Accounting = "Accounting";
+    public const string GeneralVoucher = "MANUAL_RECEIPT";
+    public const string Accounting = "MANUAL_PAYMENT";
 }
 
 /// <summary>How a refund line is settled in the books.</summary>
