@@ -156,8 +156,6 @@ CREATE OR REPLACE VIEW fiscal_year AS
     SELECT FiscalYearID, Name AS FiscalYearName, StartDate, EndDate, IsReadOnly, IsClosed,
            (CURDATE() BETWEEN StartDate AND EndDate) AS IsCurrent, ArchivedBackupFile, ClosedPostingReason
     FROM FiscalYear;
-CREATE OR REPLACE VIEW tblFiscalYear AS
-    SELECT FiscalYearID, StartDate, EndDate, IsClosed, HasOpeningEntry FROM FiscalYear;
 CREATE OR REPLACE VIEW Accounting_FiscalYear AS
     SELECT FiscalYearID, Name, StartDate, EndDate, IsClosed FROM FiscalYear;
 CREATE OR REPLACE VIEW accounting_fiscalyear_status AS
@@ -287,7 +285,8 @@ CREATE OR REPLACE VIEW tblAccount AS
     SELECT AccountID, AccountCode, AccountName, (1 - IsMainAccount) AS IsPostable
     FROM accounts;
 CREATE OR REPLACE VIEW ac_account AS
-    SELECT a.AccountID AS AccountID, a.AccountCode, a.AccountName, a.DMType AS Nature,
+    SELECT a.AccountID, a.AccountCode, a.AccountName,
+           CASE a.AccountType WHEN 'E' THEN 'Expense' WHEN 'M' THEN 'Revenue' ELSE a.AccountType END AS Nature,
            a.IsMainAccount AS IsGroup, a.IsActive,
            (a.IsMainAccount = 0 AND (a.AccountName LIKE '%صندوق%' OR a.AccountName LIKE '%بانک%')) AS IsCashBox
     FROM accounts a;
@@ -323,11 +322,6 @@ CREATE OR REPLACE VIEW acc_financeaccounts AS
            COALESCE(AccountCatID, 0) AS FinanceAccounts_CategoryCode_FK, CAST(NULL AS SIGNED) AS FinanceAccountTafsilyCode,
            '' AS FinanceAccountTafsilyTitle, DMType AS FinanceAccountNatureBC,
            DefaultCurrencyID AS FinanceAccountCurrencyID_FK, (1 - IsActive) AS FinanceAccountDeactivated
-    FROM accounts;
-CREATE OR REPLACE VIEW frepc AS
-    SELECT AccountID AS AccountNumber, AccountCatID AS AccountGroup,
-           CASE WHEN AccountName LIKE '%صندوق%' OR AccountName LIKE '%بانک%' THEN 4 ELSE 0 END AS AccountType1,
-           COALESCE(OpeningBalance, 0) AS OpeningBalance, 0 AS NisyaKod, (1 - IsActive) AS Deleted
     FROM accounts;
 CREATE OR REPLACE VIEW frgroep AS
     SELECT AccMainCatID AS Number, CASE AccMainCatID WHEN 1 THEN 'A' WHEN 2 THEN 'L' WHEN 3 THEN 'X' ELSE 'R' END AS GroupCode
@@ -437,6 +431,22 @@ ALTER TABLE RegBody
 CREATE OR REPLACE TRIGGER RegBody_FiscalYear BEFORE INSERT ON RegBody FOR EACH ROW
     SET NEW.FiscalYearID = COALESCE(NEW.FiscalYearID, (SELECT FiscalYearID FROM RegHead WHERE RegHeadID = NEW.RegHeadID));
 
+-- A year has an opening entry once an opening document is posted in it.
+CREATE OR REPLACE VIEW tblFiscalYear AS
+    SELECT y.FiscalYearID, y.StartDate, y.EndDate, y.IsClosed,
+           (y.HasOpeningEntry = 1 OR EXISTS (SELECT 1 FROM RegHead h WHERE h.FiscalYearID = y.FiscalYearID
+               AND h.IsPosted = 1 AND h.SourceDocType IN ('ACCOUNT_OPENING', 'FISCAL_YEAR_OPENING'))) AS HasOpeningEntry
+    FROM FiscalYear y;
+
+CREATE OR REPLACE VIEW frepc AS
+    SELECT AccountID AS AccountNumber, AccountCatID AS AccountGroup,
+           CASE WHEN AccountName LIKE '%صندوق%' OR AccountName LIKE '%بانک%' THEN 4 ELSE 0 END AS AccountType1,
+           COALESCE(OpeningBalance, 0) AS OpeningBalance,
+           (SELECT COALESCE(SUM(b.DebitBC - b.CreditBC), 0) FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID
+             WHERE b.AccountID = accounts.AccountID AND h.IsPosted = 1 AND b.IsVoided = 0) AS NisyaKod,
+           (1 - IsActive) AS Deleted
+    FROM accounts;
+
 -- Journal-entry form.
 CREATE OR REPLACE VIEW jour_reghead AS
     SELECT RegHeadID, RegHeadRef, RegHeadCode, RegHeadDate, RegHeadType, Status AS RegHeadStatus,
@@ -541,9 +551,10 @@ CREATE OR REPLACE VIEW factordatatable AS
 CREATE OR REPLACE VIEW DAFTAR_KOL AS
     SELECT RegHeadID AS ID, RegHeadDate AS DOC_DATE, RegHeadDate AS EntryDate, FiscalYearID, SourceDocType AS DocType
     FROM RegHead WHERE IsPosted = 1;
--- The equity accounts' lines.
+-- The equity accounts' lines, on equity's own side: what raises equity (a credit) comes first,
+-- so DEBIT - CREDIT is the equity balance the statement of changes adds the period's result to.
 CREATE OR REPLACE VIEW DAFTAR_MOEN AS
-    SELECT b.RegBodyID AS ID, b.RegHeadID AS KOL_ID, a.AccountCode AS ACCOUNT_CODE, b.DebitBC AS DEBIT, b.CreditBC AS CREDIT,
+    SELECT b.RegBodyID AS ID, b.RegHeadID AS KOL_ID, a.AccountCode AS ACCOUNT_CODE, b.CreditBC AS DEBIT, b.DebitBC AS CREDIT,
            0 AS OPENING_BALANCE
     FROM RegBody b JOIN accounts a ON a.AccountID = b.AccountID
     WHERE a.AccountType = 'Q' AND b.IsVoided = 0;
@@ -782,7 +793,7 @@ CREATE OR REPLACE VIEW smahhesabdari_recive AS
     FROM RegHead;
 CREATE OR REPLACE VIEW ac_voucher AS
     SELECT ShCode AS ShID, MonCode AS ShCode, MDate AS VoucherDate, ShType, QuickTypeID, ShNoCash AS CashBoxAccountID,
-           CentercostID AS CenterID, Narr AS Notes, NoPaper, Enterror AS CreatedBy, CancelReason,
+           CentercostID AS CenterID, Narr AS Notes, NoPaper, EnterrorCode AS CreatedBy, CancelReason,
            IF(Status = 'reversed', 'Cancelled', 'Posted') AS Status,
            (SELECT COALESCE(SUM(l.Bes), 0) FROM shomarehhesabdarilist l WHERE l.Shomareh = ShCode) AS Amount
     FROM shomarehhesabdari;
@@ -806,11 +817,11 @@ CREATE OR REPLACE VIEW v_voucher_review_all AS
            ru.UserName AS confirm_user_name, sh.ReviewedAt AS confirm_date, sh.ReviewNotes AS confirm_desc,
            IF(sh.Status = 'reversed', u.UserName, NULL) AS cancel_user_name, CAST(NULL AS DATETIME) AS cancel_date,
            sh.CancelReason AS cancel_reason,
-           sh.ShNoCash AS cash_box_id, sh.CentercostID AS origin_vi_id, sh.CentercostID AS cr_sa_in, sh.Enterror AS cr_user
+           sh.ShNoCash AS cash_box_id, sh.CentercostID AS origin_vi_id, sh.CentercostID AS cr_sa_in, sh.EnterrorCode AS cr_user
     FROM shomarehhesabdari sh
     LEFT JOIN shomarehkol_1 k ON k.ShCode = sh.ShType
     LEFT JOIN tblCurrency c ON c.CurrencyID = sh.ISBASECURRENCY
-    LEFT JOIN users u ON u.UserID = sh.Enterror
+    LEFT JOIN users u ON u.UserID = sh.EnterrorCode
     LEFT JOIN users ru ON ru.UserID = sh.ReviewedBy;
 
 -- ── The same tables under other databases' names ────────────────────────────────────────────

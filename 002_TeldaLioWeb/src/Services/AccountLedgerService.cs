@@ -125,9 +125,15 @@ public sealed class AccountLedgerService
     private static async Task<decimal> GetOpeningBalanceAsync(
         DbConnection conn, List<int> ids, DateTime? before, int? costCenterId)
     {
-        // Without a start date there is nothing before the period: the lines then run from the
-        // first entry, so the opening is zero.
-        if (before is null) return 0m;
+        // Without a start date the lines run from the first entry, and the opening is the accounts'
+        // stored opening balance (opening entries are not among the lines).
+        if (before is null)
+        {
+            if (costCenterId is not null) return 0m;
+            await using var curCmd = conn.CreateCommand(
+                "SELECT COALESCE(SUM(OpeningBalance), 0) FROM account WHERE AccountID IN (" + InList(ids) + ")");
+            return Convert.ToDecimal(await curCmd.ExecuteScalarAsync() ?? 0m);
+        }
 
         // The date scope decides which opening field is summed and which date condition is
         // appended. BindBefore must supply the parameters that Sql adds.

@@ -49,31 +49,29 @@ public sealed class AccountOpeningService
 
         // OpenDebitBase and OpenCreditBase net the account's non-voided base and party lines for
         // the year and keep only the positive side. Debits of 700 and credits of 400 give 300
-        // debit and 0 credit.
+        // debit and 0 credit. (Scalar subqueries: MariaDB lets no derived table see the outer row.)
         await using var cmd = new MySqlCommand("""
             SELECT AccountID, AccountCode, AccountName, AccountType, IsActive,
                    COALESCE(IsPostable, 1) AS IsPostable, COALESCE(OpeningBalance, 0) AS OpeningBalance,
                    CASE WHEN @fy IS NULL THEN 0
-                        ELSE (SELECT (CASE WHEN SUM(t.D) > SUM(t.C) THEN SUM(t.D) - SUM(t.C) ELSE 0 END)
-                              FROM (SELECT SUM(AmountDebitBase) AS D, SUM(AmountCreditBase) AS C
-                                    FROM journal_line_base WHERE AccountID = a.AccountID
-                                      AND FiscalYearID = @fy AND COALESCE(IsVoided,0) = 0
-                                    UNION ALL
-                                    SELECT SUM(AmountDr), SUM(AmountCr)
-                                    FROM journal_line_party
-                                    WHERE AccountID = a.AccountID
-                                      AND FiscalYearID = @fy AND COALESCE(IsVoided,0) = 0) t)
+                        ELSE GREATEST(0,
+                             (SELECT COALESCE(SUM(AmountDebitBase) - SUM(AmountCreditBase), 0)
+                              FROM journal_line_base WHERE AccountID = a.AccountID
+                                AND FiscalYearID = @fy AND COALESCE(IsVoided,0) = 0)
+                           + (SELECT COALESCE(SUM(AmountDr) - SUM(AmountCr), 0)
+                              FROM journal_line_party
+                              WHERE AccountID = a.AccountID
+                                AND FiscalYearID = @fy AND COALESCE(IsVoided,0) = 0))
                    END AS OpenDebitBase,
                    CASE WHEN @fy IS NULL THEN 0
-                        ELSE (SELECT (CASE WHEN SUM(t.C) > SUM(t.D) THEN SUM(t.C) - SUM(t.D) ELSE 0 END)
-                              FROM (SELECT SUM(AmountDebitBase) AS D, SUM(AmountCreditBase) AS C
-                                    FROM journal_line_base WHERE AccountID = a.AccountID
-                                      AND FiscalYearID = @fy AND COALESCE(IsVoided,0) = 0
-                                    UNION ALL
-                                    SELECT SUM(AmountDr), SUM(AmountCr)
-                                    FROM journal_line_party
-                                    WHERE AccountID = a.AccountID
-                                      AND FiscalYearID = @fy AND COALESCE(IsVoided,0) = 0) t)
+                        ELSE GREATEST(0,
+                             (SELECT COALESCE(SUM(AmountCreditBase) - SUM(AmountDebitBase), 0)
+                              FROM journal_line_base WHERE AccountID = a.AccountID
+                                AND FiscalYearID = @fy AND COALESCE(IsVoided,0) = 0)
+                           + (SELECT COALESCE(SUM(AmountCr) - SUM(AmountDr), 0)
+                              FROM journal_line_party
+                              WHERE AccountID = a.AccountID
+                                AND FiscalYearID = @fy AND COALESCE(IsVoided,0) = 0))
                    END AS OpenCreditBase
             FROM account a
             WHERE IsActive = 1
@@ -225,7 +223,7 @@ public sealed class AccountOpeningService
         await using var del = new MySqlCommand(@"
             DELETE jlb FROM journal_line_base jlb
             JOIN journal_entry e ON e.EntryID = jlb.EntryID
-            WHERE e.FiscalYearID=@fy AND e.SourceType='Opening'", conn, tx);
+            WHERE e.FiscalYearID=@fy AND e.SourceType='" + LedgerDocTypes.AccountOpening + "'", conn, tx);
         del.Parameters.AddWithValue("@fy", fiscalYearId);
         await del.ExecuteNonQueryAsync();
         return 0;
@@ -272,7 +270,9 @@ public sealed class AccountOpeningService
         var bad = new List<string>();
         while (await r.ReadAsync())
         {
-            bad.Add(r.GetString("AccountCode") + " — " + r.GetString("AccountName"));
+            // Only accounts that take no postings are refused.
+            if (Convert.ToInt32(r["IsPostable"]) == 0)
+                bad.Add(r.GetString("AccountCode") + " — " + r.GetString("AccountName"));
         }
         if (bad.Count > 0)
             throw new InvalidOperationException(
@@ -327,16 +327,16 @@ public sealed class AccountOpeningService
         var baseCurrencyId = await GetBaseCurrencyIdAsync(conn, tx);
 
         // Any earlier opening entry for the year is removed before the new one is written, so each
-        // fiscal year keeps at most one entry with SourceType 'Opening'. Lines go first because
+        // fiscal year keeps at most one entry with SourceType ACCOUNT_OPENING. Lines go first because
         // they reference the header through EntryID.
         await using var delLines = new MySqlCommand(@"
             DELETE jlb FROM journal_line_base jlb
             JOIN journal_entry e ON e.EntryID = jlb.EntryID
-            WHERE e.FiscalYearID=@fy AND e.SourceType='Opening'", conn, tx);
+            WHERE e.FiscalYearID=@fy AND e.SourceType='" + LedgerDocTypes.AccountOpening + "'", conn, tx);
         delLines.Parameters.AddWithValue("@fy", fiscalYearId);
         await delLines.ExecuteNonQueryAsync();
         await using var delHead = new MySqlCommand(
-            "DELETE FROM journal_entry WHERE FiscalYearID=@fy AND SourceType='Opening'", conn, tx);
+            "DELETE FROM journal_entry WHERE FiscalYearID=@fy AND SourceType='" + LedgerDocTypes.AccountOpening + "'", conn, tx);
         delHead.Parameters.AddWithValue("@fy", fiscalYearId);
         await delHead.ExecuteNonQueryAsync();
 
@@ -346,7 +346,7 @@ public sealed class AccountOpeningService
             INSERT INTO journal_entry (
                 EntryCode, EntryDate, ReferenceNo, Description, BaseCurrencyID,
                 SourceType, SourceID, PostedByUserID, PostedAt, FiscalYearID)
-            VALUES (@no,@d,@ref,@desc,@baseCur,'Opening',0,@u,NOW(),@fy);
+            VALUES (@no,@d,@ref,@desc,@baseCur,'ACCOUNT_OPENING',0,@u,NOW(),@fy);
             SELECT LAST_INSERT_ID();
             """, conn, tx);
         hCmd.Parameters.AddWithValue("@no", regRef);

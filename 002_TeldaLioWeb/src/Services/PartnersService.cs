@@ -32,11 +32,11 @@ public sealed class PartnersService
         while (await r.ReadAsync())
             list.Add(new PartnerDto(r.GetInt32(0), r.GetString(1), r.GetString(2), r.GetDecimal(3),
                 r.IsDBNull(4) ? null : r.GetInt32(4),
+                r.GetString(9),
                 r.IsDBNull(5) ? null : r.GetString(5),
                 r.IsDBNull(6) ? null : r.GetString(6),
-                r.IsDBNull(7) ? null : r.GetString(7),
                 r.GetBoolean(8),
-                r.GetString(9)));
+                r.IsDBNull(7) ? null : r.GetString(7)));
         return list;
     }
 

@@ -260,7 +260,7 @@ public sealed class QuickAccountService
              WHERE AccountCode LIKE CONCAT(@prefix, '%')
                AND CHAR_LENGTH(AccountCode) = CHAR_LENGTH(@prefix) + 1
                AND CAST(RIGHT(AccountCode, 1) AS UNSIGNED)
-                     BETWEEN 0 AND (CASE LEAST(9999, 10 * (SELECT POW(10, COUNT(*)) - 1 FROM tblhesabdaricheh
+                     BETWEEN 0 AND (CASE WHEN LEAST(9999, 10 * (SELECT POW(10, COUNT(*)) - 1 FROM tblhesabdaricheh
                                            WHERE ParentAccountID = @pid))
                                            >= 999 THEN 9999
                                            ELSE LEAST(9999, 10 * (SELECT POW(10, COUNT(*)) - 1 FROM tblhesabdaricheh
@@ -287,7 +287,7 @@ public sealed class QuickAccountService
              WHERE AccountCode LIKE CONCAT(@prefix, '%')
                AND CHAR_LENGTH(AccountCode) = CHAR_LENGTH(@prefix) + 1
                AND CAST(RIGHT(AccountCode, 1) AS UNSIGNED)
-                     BETWEEN 0 AND (CASE LEAST(9999, 10 * (SELECT POW(10, COUNT(*)) - 1 FROM tblhesabdaricheh
+                     BETWEEN 0 AND (CASE WHEN LEAST(9999, 10 * (SELECT POW(10, COUNT(*)) - 1 FROM tblhesabdaricheh
                                            WHERE ParentAccountID = @pid))
                                            >= 999 THEN 9999
                                            ELSE LEAST(9999, 10 * (SELECT POW(10, COUNT(*)) - 1 FROM tblhesabdaricheh
