@@ -272,9 +272,10 @@ CREATE OR REPLACE VIEW tblhesabdaricheh AS
            DMType, AccountCatID, Phone, Address, ContactPerson, Notes, AccountStatus,
            CreatedAt, UpdatedAt, StatusChangedAt, MainOK AS mainok
     FROM accounts;
+-- Year-end closing knows revenue accounts as type P.
 CREATE OR REPLACE VIEW account AS
     SELECT AccountID, AccountCode, AccountCode AS Code, AccountName, AccountName AS Name,
-           AccountType, AccountType AS Type, DMType AS DmType, IsActive, (1 - IsMainAccount) AS IsPostable,
+           AccountType, IF(AccountType = 'M', 'P', AccountType) AS Type, DMType AS DmType, IsActive, (1 - IsMainAccount) AS IsPostable,
            OpeningBalance, EnteredAt, AccountCatID, IF(IsMainAccount = 1, 'group', 'regular') AS MetaKey
     FROM accounts;
 CREATE OR REPLACE VIEW ACC AS
@@ -637,6 +638,10 @@ CREATE OR REPLACE VIEW postingrules AS
     FROM posting_account_rule_master WHERE IsEnabled = 1;
 CREATE OR REPLACE VIEW ledger_rules AS
     SELECT RuleKey, COALESCE(OverrideAccountID, DefaultAccountID) AS AccountID
+    FROM posting_account_rule_master WHERE IsEnabled = 1;
+CREATE OR REPLACE VIEW SGT_Algorithms AS
+    SELECT PostingAccountRuleMasterID AS AlgorithmID, RuleKey AS AlgorithmKey,
+           COALESCE(OverrideAccountID, DefaultAccountID) AS ACID
     FROM posting_account_rule_master WHERE IsEnabled = 1;
 CREATE OR REPLACE VIEW tblsanadhesabdari AS
     SELECT PostingAccountRuleMasterID AS ID, RuleKey AS SanadType,

@@ -683,7 +683,7 @@ public sealed class FiscalYearClosingService
                      "FROM acc_accountdoclines l " +
                      "JOIN acc_accountdoc h ON h.DocID = l.DocID " +
                      "JOIN Account a ON a.AccountID = l.AccountID " +
-                     "WHERE h.FiscalYearID = @fid" + LedgerDocTypes.NotIn("h.DocType", skip) +
+                     "WHERE h.FiscalYearID = @fid AND " + LedgerDocTypes.NotIn("COALESCE(h.DocType, '')", skip) +
                      " AND a.Type IN ('P', 'E') " +
                      "GROUP BY a.AccountID, a.Code, a.Name, a.Type, a.DmType";
         await using var cmd = new MySqlCommand(sql, conn, tx);
@@ -738,7 +738,7 @@ public sealed class FiscalYearClosingService
         // Year-end documents are matched by this year's id. The opening entry is matched by
         // SourceDocID instead, because its FiscalYearID is the next year. Lines are deleted first,
         // because that delete joins on the heads.
-        string @where = $"ParentDocID = 0 AND ((FiscalYearID = @fid AND DocType IN ({LedgerDocTypes.YearEndGeneratedSql}) AND DocType <> '{LedgerDocTypes.YearEndOpening}') OR (DocType = '{LedgerDocTypes.YearEndOpening}' AND SourceDocID = @fid))";
+        string @where = $"ParentDocID = 0 AND ((FiscalYearID = @fid AND DocType IN {LedgerDocTypes.YearEndGeneratedSql} AND DocType <> '{LedgerDocTypes.YearEndOpening}') OR (DocType = '{LedgerDocTypes.YearEndOpening}' AND SourceDocID = @fid))";
         await using (var del1 = new MySqlCommand("DELETE l FROM acc_accountdoclines l JOIN acc_accountdoc d ON d.DocID = l.DocID WHERE " + @where, conn, tx))
         { del1.Parameters.AddWithValue("@fid", fiscalYearId); await del1.ExecuteNonQueryAsync(); }
         await using (var del2 = new MySqlCommand("DELETE FROM acc_accountdoc WHERE " + @where, conn, tx))
