@@ -12,6 +12,9 @@ CREATE TABLE IF NOT EXISTS app_sequences (
     sequence_name VARCHAR(100) NOT NULL PRIMARY KEY,
     next_val BIGINT NOT NULL DEFAULT 1
 );
+-- columns of app_sequences for a table an earlier file creates
+ALTER TABLE app_sequences
+    ADD COLUMN IF NOT EXISTS next_val BIGINT NOT NULL DEFAULT 1;
 ALTER TABLE app_sequences ADD COLUMN IF NOT EXISTS Prefix VARCHAR(100) NULL;
 
 CREATE TABLE IF NOT EXISTS SchoolSettings (
@@ -59,7 +62,11 @@ CREATE OR REPLACE VIEW acc_currency AS
 CREATE OR REPLACE VIEW ac_currency AS
     SELECT CurrencyID, CurrencyCode, CurrencyName, IsBase, DecimalPlaces AS Decimals FROM tblCurrency;
 CREATE OR REPLACE VIEW Currency AS
-    SELECT CurrencyID, CurrencyCode, CurrencyName, IF(IsActive = 1, '1', '0') AS Status, IsDeleted FROM tblCurrency;
+    SELECT CurrencyID, CurrencyCode, CurrencyName, IF(IsActive = 1, '1', '0') AS Status, IsDeleted, DecimalPlaces AS decimals FROM tblCurrency;
+-- First setup reads the currencies under this name.
+DROP TABLE IF EXISTS Currencies;
+CREATE OR REPLACE VIEW Currencies AS
+    SELECT CurrencyID, CurrencyCode, CurrencyName, IsBase FROM tblCurrency;
 CREATE OR REPLACE VIEW Currency_Details AS
     SELECT CurrencyID AS ID, CurrencyName AS Name, CurrencyCode AS Code FROM tblCurrency;
 -- The base currency setting is the currency marked as base.
@@ -87,6 +94,19 @@ CREATE TABLE IF NOT EXISTS Cost_Centers (
     CostCenterCode VARCHAR(50) AS (Cost_Center_Code) VIRTUAL,
     CostCenterName VARCHAR(200) AS (Cost_Center_Name) VIRTUAL
 );
+-- columns of Cost_Centers for a table an earlier file creates
+ALTER TABLE Cost_Centers
+    ADD COLUMN IF NOT EXISTS Cost_Center_Code VARCHAR(50) NOT NULL,
+    ADD COLUMN IF NOT EXISTS Cost_Center_Name VARCHAR(200) NOT NULL,
+    ADD COLUMN IF NOT EXISTS Parent_Cost_Center_ID INT NULL,
+    ADD COLUMN IF NOT EXISTS Is_Active TINYINT(1) NOT NULL DEFAULT 1,
+    ADD COLUMN IF NOT EXISTS Cost_Center_Type VARCHAR(30) NOT NULL DEFAULT 'Administrative',
+    ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
+    ADD COLUMN IF NOT EXISTS ID INT AS (Cost_Center_ID) VIRTUAL,
+    ADD COLUMN IF NOT EXISTS CostCenterID INT AS (Cost_Center_ID) VIRTUAL,
+    ADD COLUMN IF NOT EXISTS Title VARCHAR(200) AS (Cost_Center_Name) VIRTUAL,
+    ADD COLUMN IF NOT EXISTS CostCenterCode VARCHAR(50) AS (Cost_Center_Code) VIRTUAL,
+    ADD COLUMN IF NOT EXISTS CostCenterName VARCHAR(200) AS (Cost_Center_Name) VIRTUAL;
 CREATE OR REPLACE VIEW cost_center AS
     SELECT Cost_Center_ID AS CCID, Cost_Center_Code AS CCCode, Cost_Center_Name AS CCName,
            CAST(NULL AS CHAR(100)) AS BranchName, Is_Active AS IsActive, 0 AS SortOrder FROM Cost_Centers;
@@ -112,6 +132,9 @@ CREATE TABLE IF NOT EXISTS Cost_Center_Receipts (ID INT AUTO_INCREMENT PRIMARY K
 CREATE TABLE IF NOT EXISTS Agents (ID INT AUTO_INCREMENT PRIMARY KEY, Cost_Center_ID INT NULL);
 CREATE TABLE IF NOT EXISTS Support_Tickets (ID INT AUTO_INCREMENT PRIMARY KEY, Cost_Center_ID INT NULL);
 CREATE TABLE IF NOT EXISTS System_Settings (ID INT AUTO_INCREMENT PRIMARY KEY, Cost_Center_ID INT NULL);
+-- columns of System_Settings for a table an earlier file creates
+ALTER TABLE System_Settings
+    ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
 CREATE TABLE IF NOT EXISTS Petty_Cash_Boxes (ID INT AUTO_INCREMENT PRIMARY KEY, Cost_Center_ID INT NULL);
 ALTER TABLE Agents ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
 ALTER TABLE Support_Tickets ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
@@ -131,6 +154,18 @@ CREATE TABLE IF NOT EXISTS FiscalYear (
     ArchivedBackupFile VARCHAR(260) NULL,
     ClosedPostingReason VARCHAR(500) NULL
 );
+-- columns of FiscalYear for a table an earlier file creates
+ALTER TABLE FiscalYear
+    ADD COLUMN IF NOT EXISTS Name VARCHAR(100) NOT NULL,
+    ADD COLUMN IF NOT EXISTS StartDate DATE NOT NULL,
+    ADD COLUMN IF NOT EXISTS EndDate DATE NOT NULL,
+    ADD COLUMN IF NOT EXISTS IsClosed TINYINT(1) NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS IsSoftClosed TINYINT(1) NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS IsReadOnly TINYINT(1) NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS HasOpeningEntry TINYINT(1) NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS PeriodType VARCHAR(20) NULL,
+    ADD COLUMN IF NOT EXISTS ArchivedBackupFile VARCHAR(260) NULL,
+    ADD COLUMN IF NOT EXISTS ClosedPostingReason VARCHAR(500) NULL;
 CREATE OR REPLACE VIEW acc_fiscalyear AS
     SELECT FiscalYearID, Name AS FiscalYearName, StartDate AS FiscalYearDateFrom, EndDate AS FiscalYearDateTo, IsClosed
     FROM FiscalYear;
@@ -208,6 +243,52 @@ CREATE TABLE IF NOT EXISTS tbl_mg_accmain (
     CurrencyID INT AS (DefaultCurrencyID) VIRTUAL,
     Level VARCHAR(10) AS (CAST(AccLevel AS CHAR)) VIRTUAL
 );
+-- columns of tbl_mg_accmain for a table an earlier file creates
+ALTER TABLE tbl_mg_accmain
+    ADD COLUMN IF NOT EXISTS AccCode VARCHAR(50) NOT NULL,
+    ADD COLUMN IF NOT EXISTS AccLevel INT NOT NULL DEFAULT 1,
+    ADD COLUMN IF NOT EXISTS AccountName VARCHAR(200) NOT NULL,
+    ADD COLUMN IF NOT EXISTS ParentAccountID INT NULL,
+    ADD COLUMN IF NOT EXISTS AccountType VARCHAR(40) NOT NULL DEFAULT 'A',
+    ADD COLUMN IF NOT EXISTS DMType INT NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS AccountCatID INT NULL,
+    ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
+    ADD COLUMN IF NOT EXISTS IsMainAccount TINYINT(1) NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS IsSystemAccount TINYINT(1) NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1,
+    ADD COLUMN IF NOT EXISTS OpeningBalance DECIMAL(18,4) NULL,
+    ADD COLUMN IF NOT EXISTS EnteredAt DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS CurrencyPolicy VARCHAR(20) NOT NULL DEFAULT 'Free',
+    ADD COLUMN IF NOT EXISTS DefaultCurrencyID INT NULL,
+    ADD COLUMN IF NOT EXISTS IsMonetary TINYINT(1) NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS AllowRevaluation TINYINT(1) NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS CreditLimit DECIMAL(18,4) NULL,
+    ADD COLUMN IF NOT EXISTS Phone VARCHAR(50) NULL,
+    ADD COLUMN IF NOT EXISTS Email VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS Address VARCHAR(300) NULL,
+    ADD COLUMN IF NOT EXISTS ContactPerson VARCHAR(100) NULL,
+    ADD COLUMN IF NOT EXISTS PriceLevel VARCHAR(50) NULL,
+    ADD COLUMN IF NOT EXISTS PriceLevelID INT NULL,
+    ADD COLUMN IF NOT EXISTS PartnerPersonID INT NULL,
+    ADD COLUMN IF NOT EXISTS CreateUser INT NULL,
+    ADD COLUMN IF NOT EXISTS ModifyUser INT NULL,
+    ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
+    ADD COLUMN IF NOT EXISTS UpdatedAt DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS InsertDate DATE NULL,
+    ADD COLUMN IF NOT EXISTS InsertTime TIME NULL,
+    ADD COLUMN IF NOT EXISTS CloseCode INT NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS AccGroupID INT NOT NULL DEFAULT 1,
+    ADD COLUMN IF NOT EXISTS StatusChangedAt DATETIME NULL,
+    ADD COLUMN IF NOT EXISTS AccountStatus INT NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS MainOK TINYINT(1) NOT NULL DEFAULT 1,
+    ADD COLUMN IF NOT EXISTS LedgerSubType VARCHAR(20) NULL,
+    ADD COLUMN IF NOT EXISTS ChildCount INT NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS LowLedgerChildCount INT NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS HasPostings TINYINT(1) NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS AccountID INT AS (AccMainID) VIRTUAL,
+    ADD COLUMN IF NOT EXISTS AccountCode VARCHAR(50) AS (AccCode) VIRTUAL,
+    ADD COLUMN IF NOT EXISTS CurrencyID INT AS (DefaultCurrencyID) VIRTUAL,
+    ADD COLUMN IF NOT EXISTS Level VARCHAR(10) AS (CAST(AccLevel AS CHAR)) VIRTUAL;
 -- Partners hang their share accounts under account 2328, an equity account at level 0.
 -- Quick accounts file their regulators and branches under 2060002 and 2050000.
 INSERT IGNORE INTO tbl_mg_accmain (AccMainID, AccCode, AccLevel, AccountName, AccountType, DMType, AccountCatID, IsMainAccount, IsSystemAccount)
@@ -550,6 +631,21 @@ CREATE TABLE IF NOT EXISTS posting_account_rule_master (
     SortOrder INT NOT NULL DEFAULT 0,
     UNIQUE KEY (RuleKey)
 );
+-- columns of posting_account_rule_master for a table an earlier file creates
+ALTER TABLE posting_account_rule_master
+    ADD COLUMN IF NOT EXISTS RuleKey VARCHAR(100) NOT NULL,
+    ADD COLUMN IF NOT EXISTS ModuleCode VARCHAR(50) NOT NULL DEFAULT '',
+    ADD COLUMN IF NOT EXISTS CategoryName VARCHAR(100) NOT NULL DEFAULT '',
+    ADD COLUMN IF NOT EXISTS RuleName VARCHAR(200) NOT NULL DEFAULT '',
+    ADD COLUMN IF NOT EXISTS DefaultAccountID INT NULL,
+    ADD COLUMN IF NOT EXISTS DefaultAccountCode VARCHAR(50) NULL,
+    ADD COLUMN IF NOT EXISTS DefaultCostCenterID INT NULL,
+    ADD COLUMN IF NOT EXISTS OverrideAccountID INT NULL,
+    ADD COLUMN IF NOT EXISTS OverrideCostCenterID INT NULL,
+    ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
+    ADD COLUMN IF NOT EXISTS IsRequired TINYINT(1) NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS IsEnabled TINYINT(1) NOT NULL DEFAULT 1,
+    ADD COLUMN IF NOT EXISTS SortOrder INT NOT NULL DEFAULT 0;
 CREATE OR REPLACE VIEW v_posting_account_rule_resolution AS
     SELECT r.PostingAccountRuleMasterID, r.RuleKey, r.ModuleCode, r.CategoryName, r.RuleName,
            r.DefaultAccountID, COALESCE(da.AccCode, r.DefaultAccountCode) AS DefaultAccountCode, da.AccountName AS DefaultAccountTitle,

@@ -137,6 +137,13 @@ CREATE TABLE IF NOT EXISTS SchoolSettings (
   Description VARCHAR(500) NULL,
   IsSystem TINYINT(1) NOT NULL DEFAULT 0
 );
+-- columns of SchoolSettings for a table an earlier file creates
+ALTER TABLE SchoolSettings
+    ADD COLUMN IF NOT EXISTS SettingKey VARCHAR(120) NOT NULL UNIQUE,
+    ADD COLUMN IF NOT EXISTS SettingValue TEXT NULL,
+    ADD COLUMN IF NOT EXISTS SettingGroup VARCHAR(60) NULL,
+    ADD COLUMN IF NOT EXISTS Description VARCHAR(500) NULL,
+    ADD COLUMN IF NOT EXISTS IsSystem TINYINT(1) NOT NULL DEFAULT 0;
 
 CREATE TABLE IF NOT EXISTS CurrentProfileData (
   CurrentProfileID INT AUTO_INCREMENT PRIMARY KEY,
@@ -158,12 +165,4 @@ CREATE TABLE IF NOT EXISTS sch_system_settings (
   UpdatedAt DATETIME NULL DEFAULT CURRENT_TIMESTAMP
 );
 
--- Money display format: MoneyFormatService reads its one row.
-CREATE TABLE IF NOT EXISTS currency (
-  currencyID INT AUTO_INCREMENT PRIMARY KEY,
-  currencyCode VARCHAR(10) NOT NULL,
-  currencyName VARCHAR(100) NOT NULL,
-  decimals INT NOT NULL DEFAULT 0
-);
-INSERT INTO currency (currencyCode, currencyName, decimals)
-SELECT 'IQD', 'دينار عراقي', 0 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM currency);
+-- Money display format: MoneyFormatService reads the currency view (10-accounting).

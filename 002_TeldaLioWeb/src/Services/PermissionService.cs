@@ -16,9 +16,9 @@ public sealed class PermissionService(MelroliaConnectionFactory db, IWebHostEnvi
     /// <summary>The action names callers check by, and the grant column each one reads.</summary>
     private static readonly Dictionary<string, string> ActionColumns = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["View"] = "allow_show", ["CanView"] = "allow_show", ["Show"] = "allow_show", ["Read"] = "allow_show",
-        ["Add"] = "allow_add", ["CanAdd"] = "allow_add", ["Create"] = "allow_add", ["Insert"] = "allow_add",
-        ["Edit"] = "allow_edit", ["CanEdit"] = "allow_edit", ["Update"] = "allow_edit", ["Save"] = "allow_edit", ["Write"] = "allow_edit",
+        ["View"] = "allow_show", ["CanView"] = "allow_show", ["Show"] = "allow_show", ["Read"] = "allow_show", ["AllowRead"] = "allow_show",
+        ["Add"] = "allow_add", ["CanAdd"] = "allow_add", ["Create"] = "allow_add", ["Insert"] = "allow_add", ["New"] = "allow_add",
+        ["Edit"] = "allow_edit", ["CanEdit"] = "allow_edit", ["Update"] = "allow_edit", ["Save"] = "allow_edit", ["Write"] = "allow_edit", ["InsertOrUpdate"] = "allow_edit",
         ["Delete"] = "allow_del", ["CanDelete"] = "allow_del", ["Remove"] = "allow_del",
         ["Print"] = "allow_print", ["CanPrint"] = "allow_print", ["Export"] = "allow_print", ["CanExport"] = "allow_print",
         ["All"] = "allow_all", ["Pay"] = "allow_pay", ["Lock"] = "allow_lock", ["YearChange"] = "allow_year_change", ["MainMenu"] = "allow_main_menu",
