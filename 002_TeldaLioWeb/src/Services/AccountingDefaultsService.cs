@@ -2,7 +2,6 @@ using System.Data;
 using System.Data.Common;
 using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
-using TeldaLio.Web.Repositories;
 
 namespace TeldaLio.Web.Services;
 

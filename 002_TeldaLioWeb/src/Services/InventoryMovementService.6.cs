@@ -7,7 +7,7 @@ namespace TeldaLio.Web.Services;
 
 public sealed partial class InventoryMovementService
 {
-    public async Task<int> ApplyStockOpeningAsync(StockOpeningSaveRequest request, int userId)
+    public async Task<int> PostOpeningBalancesAsync(StockOpeningRequest request, int userId)
     {
         // An opening document with no lines is refused before a connection is opened.
         if (request.Lines == null || request.Lines.Count == 0)

@@ -9,7 +9,7 @@ namespace TeldaLio.Web.Services;
 /// Stock queries and postings for store balances, movement history, manual adjustments and
 /// write-off sheets. Every public method opens its own connection and disposes it before returning.
 /// </summary>
-public sealed class InventoryMovementService
+public sealed partial class InventoryMovementService
 {
     private readonly MelroliaConnectionFactory _db;
     private readonly InventoryCostingService _costing;

@@ -1,7 +1,6 @@
 using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
 using MySqlConnector;
-using TeldaLio.Web.Helpers;
 
 namespace TeldaLio.Web.Services
 {

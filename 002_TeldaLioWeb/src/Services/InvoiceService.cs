@@ -1,5 +1,4 @@
 using System.Data;
-using TeldaLio.Web.Common;
 using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
 using MySqlConnector;

@@ -1,9 +1,7 @@
 using System.Text.Json;
-using TeldaLio.Core.Helpers;
 using TeldaLio.Web.Models;
 using MySqlConnector;
 
-using static TeldaLio.Core.Models.App;
 
 namespace TeldaLio.Web.Services;
 
