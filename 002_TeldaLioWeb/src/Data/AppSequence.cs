@@ -14,6 +14,11 @@ namespace TeldaLio.Web.Data;
 /// </summary>
 public static class AppSequence
 {
+    /// <summary>Sequence of item unit ids.</summary>
+    public const string ItemUnit = "ItemUnit";
+    /// <summary>Sequence of invoice numbers.</summary>
+    public const string Invoices = "Invoices";
+
     /// <summary>Allocate the next value as long.</summary>
     public static async Task<long> NextLongAsync(DbConnection conn, DbTransaction? tx, string seqName)
     {

@@ -18,4 +18,8 @@ public static class DbParameterCollectionExtensions
 
         throw new NotSupportedException("Unsupported DB parameter collection type: " + collection.GetType().FullName);
     }
+
+    /// <summary>Adds a parameter to the command's own collection.</summary>
+    public static void AddWithValue(this DbCommand command, string parameterName, object? value)
+        => command.Parameters.AddWithValue(parameterName, value);
 }

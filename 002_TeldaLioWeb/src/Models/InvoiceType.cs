@@ -13,5 +13,7 @@ public enum InvoiceType
     SaleReturn = 4,
     OpeningBalance = 5,
     StockWithdrawal = 6,
-    ServiceInvoice = 7
+    ServiceInvoice = 7,
+    Order = 8,
+    OrderReturn = 9
 }

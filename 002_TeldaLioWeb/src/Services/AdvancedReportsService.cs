@@ -42,42 +42,42 @@ public sealed class AdvancedReportsService
         {
             var dt = l.SourceDocType ?? "";
             var typeInt = MapDocType(dt);
-            // TotInvRet only adds lines whose document type maps to 0 (not a sale, purchase or
+            // TotalPaid only adds lines whose document type maps to 0 (not a sale, purchase or
             // return). For customers it adds their credit side, for suppliers their debit side.
             if (typeInt == 0 && (isCustomer ? l.CreditAmount : l.DebitAmount) > 0)
                 totInvRet += isCustomer ? l.CreditAmount : l.DebitAmount;
 
             lines.Add(new StatementLine(
-                FirstId:   (int?)l.SourceDocID ?? 0,
-                FirstCode: string.IsNullOrEmpty(l.DocCode) ? l.EntryCode : l.DocCode,
-                Type:      typeInt,
-                Date:      l.TransDate.ToString("yyyy-MM-dd"),
-                Payment:   l.DebitAmount > 0 ? l.DebitAmount : l.CreditAmount,
-                InvDebit:  l.DebitAmount,
-                InvCredit: l.CreditAmount,
-                Balance:   l.RunningBalance * sign,
-                Price:     0m, Quantity: 0m, Qty: 0, Unit: "",
-                ItemList:  "",
+                InvoiceID:   (int?)l.SourceDocID ?? 0,
+                InvoiceCode: string.IsNullOrEmpty(l.DocCode) ? l.EntryCode : l.DocCode,
+                InvoiceType:      typeInt,
+                InvoiceDate:      l.TransDate.ToString("yyyy-MM-dd"),
+                NetAmount:   l.DebitAmount > 0 ? l.DebitAmount : l.CreditAmount,
+                Debit:  l.DebitAmount,
+                Credit: l.CreditAmount,
+                RunningBalance:   l.RunningBalance * sign,
+                PaidAmount:     0m, Remaining: 0m, PayType: 0, StoreName: "",
+                UserName:  "",
                 Description: l.Description,
                 SourceDocType: dt,
-                JournalNoo: l.EntryCode));
+                EntryCode: l.EntryCode));
         }
 
-        // A negative closing balance gives ClosingDebit 0. ClosingCredit always carries the signed
+        // A negative closing balance gives TotalRemaining 0. ClosingBalance always carries the signed
         // value.
         var closing = ldg.ClosingBalance * sign;
         return new AccountStatementResult(
-            AccID:          accId,
-            AccName:        ldg.Account.AccountName,
+            AccountID:          accId,
+            AccountName:        ldg.Account.AccountName,
             IsCustomer:     isCustomer,
             FromDate:       from.ToString("yyyy-MM-dd"),
             ToDate:         to.ToString("yyyy-MM-dd"),
             OpeningBalance: ldg.OpeningBalance * sign,
-            TotDebit:       ldg.TotalDebit,
-            TotCredit:      ldg.TotalCredit,
-            TotInvRet:      totInvRet,
-            ClosingDebit:  closing > 0 ? closing : 0m,
-            ClosingCredit: closing,
+            TotalDebit:       ldg.TotalDebit,
+            TotalCredit:      ldg.TotalCredit,
+            TotalPaid:      totInvRet,
+            TotalRemaining:  closing > 0 ? closing : 0m,
+            ClosingBalance: closing,
             Lines:         lines,
             Truncated:     ldg.Truncated
         );

@@ -129,9 +129,9 @@ public sealed class InventoryCostingService
         var costMethod = await _costingPolicy.GetCostMethodAsync(conn, tx);
         return costMethod switch
         {
-            InventoryCostingPolicyService.CostMethodWeightedAverage =>
+            InventoryCostingPolicyService.WeightedAverage =>
                 await ComputeWeightedAverageCostAsync(conn, tx, itemUnitId, storeId, qty),
-            InventoryCostingPolicyService.CostMethodLastPurchasePrice =>
+            InventoryCostingPolicyService.LastPurchasePrice =>
                 await ComputeLastPurchasePriceCostAsync(conn, tx, itemUnitId, storeId, qty, itemName),
             _ =>
                 await ComputeFifoCostAsync(conn, tx, itemUnitId, storeId, qty)
@@ -663,7 +663,7 @@ public sealed class InventoryCostingService
             WHERE SettingKey = @key
             LIMIT 1";
         await using var cmd = new MySqlCommand(sql, conn, tx);
-        cmd.Parameters.AddWithValue("@key", TeldaLio.Web.Constants.SettingKeys.ExpiryWarningDays);
+        cmd.Parameters.AddWithValue("@key", InventorySettings.ExpiryWarningDays);
         var val = await cmd.ExecuteScalarAsync() as string;
         return int.TryParse(val, out var n) && n >= 0 ? n : 30;
     }

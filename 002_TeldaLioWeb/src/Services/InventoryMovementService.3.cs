@@ -16,7 +16,7 @@ public sealed partial class InventoryMovementService
       throw new InvalidOperationException("At least one transfer line is required.");
     }
 
-    await using var conn = (MySqlConnection)_connectionFactory.CreateConnection();
+    await using var conn = (MySqlConnection)_db.CreateConnection();
     await conn.OpenAsync();
     await using var tx = await conn.BeginTransactionAsync();
 
@@ -48,7 +48,7 @@ public sealed partial class InventoryMovementService
           line.ItemUnitID,
           line.Qty,
           line.Cost,
-          allowNegative: true);
+          allowNegativeQty: true);
         // Only negative lines remove stock, so only they are checked against availability. The
         // positive amount -Qty is the quantity to issue.
         if (line.Qty < 0m)

@@ -13,7 +13,7 @@ public sealed partial class InventoryMovementService
             throw new InvalidOperationException("آیتم کنترل/کسری حداقل یک سطر لازم دارد.");
         if (string.IsNullOrWhiteSpace(request.Reason))
             throw new InvalidOperationException("علت عدم مصرف/کسری الزامی است.");
-        await using var con = (MySqlConnection)_database.CreateConnection();
+        await using var con = (MySqlConnection)_db.CreateConnection();
         await con.OpenAsync();
         await using var tx = await con.BeginTransactionAsync();
         try
@@ -34,7 +34,7 @@ public sealed partial class InventoryMovementService
                 var l = request.Lines[i];
                 // The cost supplied by the caller must be non-zero here, yet it is replaced below
                 // by the computed issue cost.
-                await StockMovementGuard.EnsureLineAsync(con, tx, i + 1, l.ItemUnitID, l.Qty, l.Cost, allowZeroCost: false);
+                await StockMovementGuard.EnsureLineAsync(con, tx, i + 1, l.ItemUnitID, l.Qty, l.Cost, allowNegativeQty: false);
                 await StockMovementGuard.EnsureAvailableAsync(con, tx, i + 1, l.ItemUnitID, request.StoreID, l.Qty);
             }
             // Each line is repriced at its issue cost for this store and quantity, so stored
@@ -43,7 +43,7 @@ public sealed partial class InventoryMovementService
             foreach (var line in request.Lines)
             {
                 var itemName = await ItemNameAsync(con, tx, line.ItemUnitID);
-                var cost = await _stockBelongingRules.ComputeMovementIssueCostAsync(
+                var cost = await _costing.ComputeMovementIssueCostAsync(
                     con,
                     tx,
                     line.ItemUnitID,

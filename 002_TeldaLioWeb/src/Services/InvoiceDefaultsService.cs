@@ -54,7 +54,7 @@ public sealed class InvoiceDefaultsService
         // The accounting resolver is called with the document kind derived from isPurchase; the
         // two false flags and null are passed as they stand for a form that does not exist yet.
         var ctx = await AccountingDefaultsService.ResolveAsync(conn, null, userId,
-            isPurchase ? AccountingDocKind.Purchase : AccountingDocKind.Sale,
+            isPurchase ? AccountingDocKind.PurchaseInvoice : AccountingDocKind.SalesInvoice,
             false, false);
         int? setting = null;
         await using (var cmd = conn.CreateCommand(SalesInvoiceReadService.StoreDefaultSql))

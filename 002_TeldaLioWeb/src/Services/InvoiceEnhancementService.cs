@@ -15,7 +15,7 @@ public sealed class InvoiceEnhancementService
     { _db = db; _invoices = invoices; }
 
     // ---------------- owner ----------------
-    public async Task<(int OwnerUserID, int? OwnerCenterID)?> GetOwnerAsync(int invoiceId)
+    public async Task<(int InvoiceType, int? AddUserId)?> GetOwnerAsync(int invoiceId)
     {
         // The cast requires the factory to return a MySqlConnection.
         await using var conn = (MySqlConnection)_db.CreateConnection();
@@ -24,7 +24,7 @@ public sealed class InvoiceEnhancementService
         cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
         await using var r = await cmd.ExecuteReaderAsync();
         if (!await r.ReadAsync()) return null;
-        // Null means no row; the center id may be null when the owner has no center.
+        // Null means no row; the creating user may be null.
         return (r.GetInt32(0), r.IsDBNull(1) ? null : r.GetInt32(1));
     }
 

@@ -395,4 +395,77 @@ public sealed class InvoiceInventoryService
             }
         }
     }
+
+    /// <summary>Wording of the invoice form in batch and serial notes.</summary>
+    private static class Invoice
+    {
+        public const string FormLabelAr = "فاتورة";
+    }
+
+    /// <summary>
+    /// Statements of the invoice stock ledger: item_trans holds one receipt (QtyIn) or issue
+    /// (QtyOut) row per invoice line, daiu_batch the batches and item_batches the batch share of an
+    /// invoice line, item_serial_numbers the serials.
+    /// </summary>
+    private static class Sql
+    {
+        private const string ItemTransColumns = """
+            (ItemUnitID, StoreID, QtyIn, QtyOut, UnitCost, CurrencyID, TotalCost, IsSerial, TransType, ItemHeaderID,
+             InvoiceDetailID, ReferenceType, ReferenceID, TransDate, Notes, UserID, CenterID)
+            """;
+
+        public const string InsertItemTrans = "INSERT INTO item_trans " + ItemTransColumns + """
+             VALUES (@itemUnitID, @storeID, @qty, 0, @unitCost, @currencyID, @totalCost, @isSerial, @transType, @itemHeaderID,
+                     @invoicedetailID, @referenceType, @referenceID, @transDate, @notes, @userID, @centerID)
+            """;
+
+        public const string InsertItemTransIssue = "INSERT INTO item_trans " + ItemTransColumns + """
+             VALUES (@itemUnitID, @storeID, 0, @qty, @unitCost, @currencyID, @totalCost, @isSerial, @transType, @itemHeaderID,
+                     @invoicedetailID, @referenceType, @referenceID, @transDate, @notes, @userID, @centerID)
+            """;
+
+        public const string InsertBatch = """
+            INSERT INTO daiu_batch (ItemUnitID, StoreID, BatchNo, ProductionDate, ExpiryDate, CostPerUnit, CreatedAt,
+                                    SourceRefType, SourceRefID, Notes)
+            VALUES (@itemUnitID, @storeID, @batchNo, @productionDate, @expiryDate, @unitCost, @createdAt,
+                    @sourceRefType, @sourceRefID, @notes);
+            SELECT LAST_INSERT_ID();
+            """;
+
+        public const string BatchInfo = "SELECT BatchNo, ExpiryDate, CostPerUnit AS UnitCost FROM daiu_batch WHERE BatchID = @batchID";
+
+        public const string InsertBatchTrans = """
+            INSERT INTO daiu_batch_trans (BatchID, ItemUnitID, StoreID, TransType, Qty, UnitCost, ReferenceType, ReferenceID,
+                                          TransDate, Notes, UserID, CenterID)
+            VALUES (@batchID, @itemUnitID, @storeID, @transType, @qty, @unitCost, @referenceType, @referenceID,
+                    @transDate, @notes, @userID, @centerID)
+            """;
+
+        public const string InsertHeaderBatch = """
+            INSERT INTO item_batches (fk_invoice_id, invoicedetails_id, trans_detail_id, item_unit_id, store_id, batch_id,
+                                      batchno, expdate_ar, entrydate, notes, item_qty, batchcost, batchtotalcost)
+            VALUES (@itemHeaderID, @invoicedetailID, @transDetailID, @itemUnitID, @storeID, @batchID,
+                    @batchNo, @expiryDate, NOW(), @notes, @batchQty, @batchUnitCost, @batchTotalCost)
+            """;
+
+        private const string SerialColumns =
+            "SELECT itemSerialID AS SerialID, serialno AS SerialNo, current_state AS CurrentState, item_unit_id AS ItemUnitID, store_id AS StoreID FROM item_serial_numbers ";
+
+        public const string ResolveSerialById = SerialColumns + "WHERE itemSerialID = @serialID";
+
+        public const string ResolveSerialByText = SerialColumns + "WHERE serialno = @serial AND item_unit_id = @itemUnitID LIMIT 1";
+
+        public const string MarkSerialSold = """
+            UPDATE item_serial_numbers SET current_state = 'Sold', status = 1, invoice_id = @invoiceID,
+                   invoice_details_id = @invoicedetailID
+            WHERE itemSerialID = @serialID
+            """;
+
+        public const string InsertSerialTrans = """
+            INSERT INTO item_serial_trans (SerialID, ItemUnitID, StoreID, TransType, ReferenceType, ReferenceID, TransDate,
+                                           Notes, UserID, CenterID)
+            VALUES (@serialID, @itemUnitID, @storeID, @transType, @referenceType, @referenceID, @transDate,
+                    @notes, @userID, @centerID)
+            """;
+    }
 }

@@ -80,16 +80,16 @@ public sealed class InvoiceService
         // A request that comes from the point-of-sale path already carries its cash box and
         // centre, so defaults are left untouched.
         if (request.Pos is not null) return request;
-        var docKind = request.InvoiceType is InvoiceType.Purchase or InvoiceType.PurchaseReturn ? AccountingDocKind.Purchase : AccountingDocKind.Sales;
+        var docKind = request.InvoiceType is InvoiceType.Purchase or InvoiceType.PurchaseReturn ? AccountingDocKind.PurchaseInvoice : AccountingDocKind.SalesInvoice;
         // A caller-supplied context is reused. Otherwise defaults are resolved for the saving user
         // with screen defaults applied.
-        ctx ??= await AccountingDefaultsService.ResolveAsync(connection, null, userId, docKind, forSelf: true, useScreenDefaults: true);
+        ctx ??= await AccountingDefaultsService.ResolveAsync(connection, null, userId, docKind, canChangeCash: true, canChangeCenter: true);
         // A cash box is auto-filled only when money moves: cash pay type 0, a positive paid
         // amount, or explicit payments. Otherwise an explicit CashBoxID is still checked, but
         // nothing is filled in.
         bool needCash = request.InvoicePayType == 0 || request.PaidAmount is > 0 || request.Payments is { Count: > 0 };
-        int? cash = needCash || request.CashBoxID is > 0 ? await AccountingDefaultsService.ApplyCashAsync(connection, null, ctx, request.CashBoxID, null, autofill: needCash) : request.CashBoxID;
-        int? center = await AccountingDefaultsService.ApplyCostCenterAsync(connection, null, ctx, request.CenterID, null, autofill: false);
+        int? cash = needCash || request.CashBoxID is > 0 ? await AccountingDefaultsService.ApplyCashAsync(connection, null, ctx, request.CashBoxID, null, required: needCash) : request.CashBoxID;
+        int? center = await AccountingDefaultsService.ApplyCostCenterAsync(connection, null, ctx, request.CenterID, null, required: false);
         return request with { CashBoxID = cash, CenterID = center };
     }
 
@@ -431,7 +431,7 @@ VALUES
             invoiceId, invoiceCode, request.InvoiceDate,
             goodsNetTotal, request.TaxAmount, request.TotalDiscount, totalAmount,
             accountId, request.CenterID, userId, fiscalYearId, baseCurrencyId, settlements,
-            actualReturnCost: linkedToParent ? Math.Round(totalReturnCost, 7) : null);
+            inventoryCost: linkedToParent ? Math.Round(totalReturnCost, 7) : null);
         await InvoiceSettlementBuilder.WriteSplitsAsync(connection, tx, invoiceId, settlements, request.Pos?.ShiftID, SourceFormOf(request));
 
         return new InvoiceSaveResult(invoiceId, invoiceCode, totalAmount, goodsNetTotal, regHeadId, regHeadCode);
@@ -902,11 +902,11 @@ FROM item_serial_numbers WHERE invoice_details_id=@DetailId ORDER BY itemSerialI
                         string? batchNo = DbRows.Text(batchReader, "batchno");
                         DateTime? exp = DbRows.Date(batchReader, "expdate_ar");
                         batches.Add(new InvoiceLineBatchDto(
-                            BatchID: DbRows.Int(batchReader, "foid"),
-                            StoreID: DbRows.Int(batchReader, "tostore_id"),
+                            InvoiceDetailBatchID: DbRows.Int(batchReader, "foid"),
+                            BatchID: DbRows.Int(batchReader, "tostore_id"),
                             BatchNo: string.IsNullOrEmpty(batchNo) ? null : batchNo,
                             ExpiryDate: exp.HasValue ? DateOnly.FromDateTime(exp.Value) : null,
-                            Quantity: DbRows.Decimal(batchReader, "item_qty"),
+                            Qty: DbRows.Decimal(batchReader, "item_qty"),
                             UnitCost: DbRows.Decimal(batchReader, "batchcost"),
                             TotalCost: DbRows.Decimal(batchReader, "batchtotalcost")
                         ));
@@ -926,7 +926,7 @@ FROM item_serial_numbers WHERE invoice_details_id=@DetailId ORDER BY itemSerialI
                     while (await serialReader.ReadAsync())
                     {
                         serials.Add(new InvoiceLineSerialDto(
-                            ItemSerialID: DbRows.Int(serialReader, "itemSerialID"),
+                            SerialID: DbRows.Int(serialReader, "itemSerialID"),
                             SerialNo: DbRows.Text(serialReader, "serialno") ?? "",
                             Status: DbRows.Text(serialReader, "status") ?? ""
                         ));

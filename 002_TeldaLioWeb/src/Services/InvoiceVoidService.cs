@@ -122,11 +122,11 @@ public sealed class InvoiceVoidService
             await tx.CommitAsync();
 
             return new VoidResult(
-                InvoiceId: invoiceId,
+                InvoiceID: invoiceId,
                 InvoiceCode: invoiceCode,
-                RegHeadId: regHeadId,
-                RegHeadCode: regHeadCode,
-                MovedLines: movedLines,
+                ReverseEntryID: regHeadId,
+                ReverseEntryCode: regHeadCode,
+                ReversedStockLines: movedLines,
                 Message: regHeadId > 0
                     ? daa.hnb.bqu() + invoiceCode + daa.hnb.bqV() + regHeadCode + daa.hnb.iF()
                     : daa.hnb.bqu() + invoiceCode + daa.hnb.iF());
@@ -429,9 +429,9 @@ public sealed class InvoiceVoidService
             conn, tx);
         cmd.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
         var raw = await cmd.ExecuteScalarAsync();
-        // A missing or null invoice type is treated as wholesale sales when choosing which posting
-        // to reverse.
-        var type = raw == null || raw is DBNull ? (int)InvoiceType.WholesaleSales : Convert.ToInt32(raw);
+        // A missing or null invoice type is treated as a sale when choosing which posting to
+        // reverse.
+        var type = raw == null || raw is DBNull ? (int)InvoiceType.Sale : Convert.ToInt32(raw);
         return InvoiceTypeMeta.SourceDocType((InvoiceType)type);
     }
 

@@ -39,7 +39,7 @@ public sealed class ItemCategoryService
         while (await reader.ReadAsync())
         {
             result.Add(new ItemCategory(
-                CategoryId: DbRows.Int(reader, "category_id"),
+                CategoryID: DbRows.Int(reader, "category_id"),
                 CategoryName: DbRows.Text(reader, "category_name")));
         }
 
@@ -61,7 +61,7 @@ public sealed class ItemCategoryService
         if (await reader.ReadAsync())
         {
             return new ItemCategory(
-                CategoryId: DbRows.Int(reader, "category_id"),
+                CategoryID: DbRows.Int(reader, "category_id"),
                 CategoryName: DbRows.Text(reader, "category_name"));
         }
 

@@ -10,9 +10,9 @@ public sealed partial class ItemService
     /// Loads one item and everything hanging off it over a single open connection; returns null
     /// when no item row matches id, before any child query runs.
     /// </summary>
-    public async Task<ItemDetails?> GetDetailsAsync(int id)
+    public async Task<ItemDetails?> GetItemByIdAsync(int id)
     {
-        await using var connection = (MySqlConnection)_dbConnectionFactory.CreateConnection();
+        await using var connection = (MySqlConnection)_db.CreateConnection();
         await connection.OpenAsync();
 
         await using var command = new MySqlCommand(ItemsSql.Details, connection);

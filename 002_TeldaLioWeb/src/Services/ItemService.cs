@@ -72,16 +72,16 @@ public sealed partial class ItemService
         {
             items.Add(new ItemListItem(
                 ItemID: DbRows.Int(reader, "ItemID"),
-                Name: DbRows.Text(reader, "ItemName"),
-                Code: DbRows.Text(reader, "ItemCode"),
+                ItemName: DbRows.Text(reader, "ItemName"),
+                ItemCode: DbRows.Text(reader, "ItemCode"),
                 CategoryName: DbRows.Text(reader, "CategoryName"),
-                HasExpireDate: DbRows.Int(reader, "HasExpireDate") == 1,
+                UseLatinNameAsDefault: DbRows.Int(reader, "HasExpireDate") == 1,
                 CategoryID: reader.IsDBNull(reader.GetOrdinal("CategoryID")) ? null : DbRows.Int(reader, "CategoryID"),
-                Unit: DbRows.Text(reader, "Unit"),
-                Type: DbRows.Int(reader, "Type"),
+                ItemNameLatin: DbRows.Text(reader, "Unit"),
+                ItemType: DbRows.Int(reader, "Type"),
                 IsActive: DbRows.Int(reader, "IsActive") == 1,
-                Description: DbRows.Text(reader, "DescriptionText"),
-                ExpireNotifyDays: DbRows.Int(reader, "ExpireNotifyDays"),
+                ItemImagePath: DbRows.Text(reader, "DescriptionText"),
+                UnitsCount: DbRows.Int(reader, "ExpireNotifyDays"),
                 TotalStock: DbRows.Decimal(reader, "TotalStock")
             ));
         }
@@ -174,21 +174,21 @@ public sealed partial class ItemService
                     ItemID: DbRows.Int(idsReader2, "ItemID"),
                     ItemName: DbRows.Text(idsReader2, "ItemName"),
                     ItemCode: DbRows.Text(idsReader2, "ItemCode"),
-                    CategoryName: DbRows.Text(idsReader2, "CategoryName"),
-                    HasExpireDate: DbRows.Int(idsReader2, "HasExpireDate") == 1,
+                    ItemNameLatin: DbRows.Text(idsReader2, "CategoryName"),
+                    UseLatinNameAsDefault: DbRows.Int(idsReader2, "HasExpireDate") == 1,
                     UnitID: DbRows.Int(idsReader2, "UnitID"),
                     UnitName: DbRows.Text(idsReader2, "UnitName"),
-                    ConversionFactor: DbRows.Decimal(idsReader2, "ConversionFactor"),
-                    CalcUnitName: DbRows.Text(idsReader2, "CalcUnitName"),
-                    SalesPrice: idsReader2.IsDBNull(idsReader2.GetOrdinal("SalesPrice")) ? null : DbRows.Decimal(idsReader2, "SalesPrice"),
-                    MinSalesPrice: idsReader2.IsDBNull(idsReader2.GetOrdinal("MinSalesPrice")) ? null : DbRows.Decimal(idsReader2, "MinSalesPrice"),
-                    ProfitPct: idsReader2.IsDBNull(idsReader2.GetOrdinal("ProfitPct")) ? null : DbRows.Decimal(idsReader2, "ProfitPct"),
-                    BoxProfitPct: idsReader2.IsDBNull(idsReader2.GetOrdinal("BoxProfitPct")) ? null : DbRows.Decimal(idsReader2, "BoxProfitPct"),
-                    MixProfitPct: idsReader2.IsDBNull(idsReader2.GetOrdinal("MixProfitPct")) ? null : DbRows.Decimal(idsReader2, "MixProfitPct"),
+                    UnitFactory: DbRows.Decimal(idsReader2, "ConversionFactor"),
+                    Barcode: DbRows.Text(idsReader2, "CalcUnitName"),
+                    SalePrice1: idsReader2.IsDBNull(idsReader2.GetOrdinal("SalesPrice")) ? null : DbRows.Decimal(idsReader2, "SalesPrice"),
+                    SalePrice2: idsReader2.IsDBNull(idsReader2.GetOrdinal("MinSalesPrice")) ? null : DbRows.Decimal(idsReader2, "MinSalesPrice"),
+                    SalePrice3: idsReader2.IsDBNull(idsReader2.GetOrdinal("ProfitPct")) ? null : DbRows.Decimal(idsReader2, "ProfitPct"),
+                    SalePrice4: idsReader2.IsDBNull(idsReader2.GetOrdinal("BoxProfitPct")) ? null : DbRows.Decimal(idsReader2, "BoxProfitPct"),
+                    PurPrice: idsReader2.IsDBNull(idsReader2.GetOrdinal("MixProfitPct")) ? null : DbRows.Decimal(idsReader2, "MixProfitPct"),
                     IsDefault: DbRows.Int(idsReader2, "IsDefault") == 1,
-                    ShowInPurchase: DbRows.Int(idsReader2, "ShowInPurchase") == 1,
-                    ShowInSales: DbRows.Int(idsReader2, "ShowInSales") == 1,
-                    ShowInUsage: DbRows.Int(idsReader2, "ShowInUsage") == 1
+                    TrackExpiry: DbRows.Int(idsReader2, "ShowInPurchase") == 1,
+                    RequireBatchNo: DbRows.Int(idsReader2, "ShowInSales") == 1,
+                    RequireSerial: DbRows.Int(idsReader2, "ShowInUsage") == 1
                 );
                 // Indexer assignment, so a repeated ItemUnitID overwrites the earlier row instead
                 // of throwing.
@@ -268,21 +268,21 @@ public sealed partial class ItemService
                 ItemID: DbRows.Int(reader, "ItemID"),
                 ItemName: DbRows.Text(reader, "ItemName"),
                 ItemCode: DbRows.Text(reader, "ItemCode"),
-                CategoryName: DbRows.Text(reader, "CategoryName"),
-                HasExpireDate: DbRows.Int(reader, "HasExpireDate") == 1,
+                ItemNameLatin: DbRows.Text(reader, "CategoryName"),
+                UseLatinNameAsDefault: DbRows.Int(reader, "HasExpireDate") == 1,
                 UnitID: DbRows.Int(reader, "UnitID"),
                 UnitName: DbRows.Text(reader, "UnitName"),
-                ConversionFactor: DbRows.Decimal(reader, "ConversionFactor"),
-                CalcUnitName: DbRows.Text(reader, "CalcUnitName"),
-                SalesPrice: reader.IsDBNull(reader.GetOrdinal("SalesPrice")) ? null : DbRows.Decimal(reader, "SalesPrice"),
-                MinSalesPrice: reader.IsDBNull(reader.GetOrdinal("MinSalesPrice")) ? null : DbRows.Decimal(reader, "MinSalesPrice"),
-                ProfitPct: reader.IsDBNull(reader.GetOrdinal("ProfitPct")) ? null : DbRows.Decimal(reader, "ProfitPct"),
-                BoxProfitPct: reader.IsDBNull(reader.GetOrdinal("BoxProfitPct")) ? null : DbRows.Decimal(reader, "BoxProfitPct"),
-                MixProfitPct: reader.IsDBNull(reader.GetOrdinal("MixProfitPct")) ? null : DbRows.Decimal(reader, "MixProfitPct"),
+                UnitFactory: DbRows.Decimal(reader, "ConversionFactor"),
+                Barcode: DbRows.Text(reader, "CalcUnitName"),
+                SalePrice1: reader.IsDBNull(reader.GetOrdinal("SalesPrice")) ? null : DbRows.Decimal(reader, "SalesPrice"),
+                SalePrice2: reader.IsDBNull(reader.GetOrdinal("MinSalesPrice")) ? null : DbRows.Decimal(reader, "MinSalesPrice"),
+                SalePrice3: reader.IsDBNull(reader.GetOrdinal("ProfitPct")) ? null : DbRows.Decimal(reader, "ProfitPct"),
+                SalePrice4: reader.IsDBNull(reader.GetOrdinal("BoxProfitPct")) ? null : DbRows.Decimal(reader, "BoxProfitPct"),
+                PurPrice: reader.IsDBNull(reader.GetOrdinal("MixProfitPct")) ? null : DbRows.Decimal(reader, "MixProfitPct"),
                 IsDefault: DbRows.Int(reader, "IsDefault") == 1,
-                ShowInPurchase: DbRows.Int(reader, "ShowInPurchase") == 1,
-                ShowInSales: DbRows.Int(reader, "ShowInSales") == 1,
-                ShowInUsage: DbRows.Int(reader, "ShowInUsage") == 1
+                TrackExpiry: DbRows.Int(reader, "ShowInPurchase") == 1,
+                RequireBatchNo: DbRows.Int(reader, "ShowInSales") == 1,
+                RequireSerial: DbRows.Int(reader, "ShowInUsage") == 1
             ));
         }
 
@@ -337,18 +337,18 @@ public sealed partial class ItemService
                 ItemUnitID: DbRows.Int(reader, "ItemUnitID"),
                 UnitID: DbRows.Int(reader, "UnitID"),
                 UnitName: DbRows.Text(reader, "UnitName"),
-                ConversionFactor: DbRows.Decimal(reader, "ConversionFactor"),
-                CalcUnitName: reader.IsDBNull(reader.GetOrdinal("CalcUnitName")) ? null : DbRows.Text(reader, "CalcUnitName"),
-                SalesPrice: reader.IsDBNull(reader.GetOrdinal("SalesPrice")) ? null : DbRows.Decimal(reader, "SalesPrice"),
-                MinSalesPrice: reader.IsDBNull(reader.GetOrdinal("MinSalesPrice")) ? null : DbRows.Decimal(reader, "MinSalesPrice"),
-                ProfitPct: reader.IsDBNull(reader.GetOrdinal("ProfitPct")) ? null : DbRows.Decimal(reader, "ProfitPct"),
-                BoxProfitPct: reader.IsDBNull(reader.GetOrdinal("BoxProfitPct")) ? null : DbRows.Decimal(reader, "BoxProfitPct"),
-                MixProfitPct: reader.IsDBNull(reader.GetOrdinal("MixProfitPct")) ? null : DbRows.Decimal(reader, "MixProfitPct"),
+                UnitFactory: DbRows.Decimal(reader, "ConversionFactor"),
+                Barcode: reader.IsDBNull(reader.GetOrdinal("CalcUnitName")) ? null : DbRows.Text(reader, "CalcUnitName"),
+                SalePrice1: reader.IsDBNull(reader.GetOrdinal("SalesPrice")) ? null : DbRows.Decimal(reader, "SalesPrice"),
+                SalePrice2: reader.IsDBNull(reader.GetOrdinal("MinSalesPrice")) ? null : DbRows.Decimal(reader, "MinSalesPrice"),
+                SalePrice3: reader.IsDBNull(reader.GetOrdinal("ProfitPct")) ? null : DbRows.Decimal(reader, "ProfitPct"),
+                SalePrice4: reader.IsDBNull(reader.GetOrdinal("BoxProfitPct")) ? null : DbRows.Decimal(reader, "BoxProfitPct"),
+                PurPrice: reader.IsDBNull(reader.GetOrdinal("MixProfitPct")) ? null : DbRows.Decimal(reader, "MixProfitPct"),
                 IsDefault: DbRows.Int(reader, "IsDefault") == 1,
-                StockQty: DbRows.Decimal(reader, "StockQty"),
-                ShowInSales: DbRows.Int(reader, "ShowInSales") == 1,
-                ShowInPurchase: DbRows.Int(reader, "ShowInPurchase") == 1,
-                ShowInUsage: DbRows.Int(reader, "ShowInUsage") == 1
+                StockBalance: DbRows.Decimal(reader, "StockQty"),
+                RequireBatchNo: DbRows.Int(reader, "ShowInSales") == 1,
+                TrackExpiry: DbRows.Int(reader, "ShowInPurchase") == 1,
+                RequireSerial: DbRows.Int(reader, "ShowInUsage") == 1
                 ));
         }
 

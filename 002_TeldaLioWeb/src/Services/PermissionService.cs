@@ -272,4 +272,22 @@ public sealed class PermissionService(MelroliaConnectionFactory db, IWebHostEnvi
         }
         return allowed.ToList();
     }
+
+    /// <summary>Permission columns of a screen's rows, by the role they play.</summary>
+    public static class Roles
+    {
+        public const string Entry = "CanView";
+        public const string Add = "CanAdd";
+        public const string ModifyAll = "CanEdit";
+    }
+
+    public const string ColSee = "CanView";
+    public const string ColSave = "CanAdd";
+    public const string ColEdit = "CanEdit";
+    public const string ColDel = "CanDelete";
+    public const string ActionApply = "CanApplyDiscount";
+    public const string ActionCredit = "CanCreditSale";
+    public const string ActionCashSale = "CanCashSale";
+    public const string FormFinanceImport = "FrmFeePlans";
+    public const string FormFinanceAssign = "FrmFeePlanAssign";
 }

@@ -16,6 +16,8 @@ public sealed class PosCatalogService
 {
     private TeldaLio.Web.Data.MelroliaConnectionFactory connectionFactory;
 
+    /// <summary>Rule key of the walk-in customer account that a cash sale without a customer posts to.</summary>
+    public const string WalkInCustomerRuleKey = "POS_WALKIN_CUSTOMER";
     private const int MinPageSize = 20;
     private const int MaxPageSize = 500;
 
@@ -122,17 +124,17 @@ public sealed class PosCatalogService
         // than printed empty.
         string? NullIfEmpty(string c) => r.IsDBNull(r.GetOrdinal(c)) || DbRows.Text(r, c).Length == 0 ? null : DbRows.Text(r, c);
         return new PosReceiptHeaderDto(
-            SchoolName: DbRows.Text(r, daa.hnb.bto()),
+            CompanyName: DbRows.Text(r, daa.hnb.bto()),
             Activity: TeldaLio.Web.Services.Institutions.InstitutionProfileRegistry.ActivityLabel(NullIfEmpty(daa.hnb.Sh()), DbRows.Text(r, daa.hnb.btP()), false),
-            WebSite: NullIfEmpty(daa.hnb.eG()),
+            Website: NullIfEmpty(daa.hnb.eG()),
             Email: NullIfEmpty(daa.hnb.eF()),
-            Nationcode: NullIfEmpty(daa.hnb.ef()),
-            GeoLocation: NullIfEmpty(daa.hnb.btp()),
-            GeoStyle: NullIfEmpty(daa.hnb.btQ()),
-            Lat: NullIfEmpty(daa.hnb.btq()),
-            Lng: NullIfEmpty(daa.hnb.btR()),
+            TaxNumber: NullIfEmpty(daa.hnb.ef()),
+            Phone: NullIfEmpty(daa.hnb.btp()),
+            WelcomeMessage: NullIfEmpty(daa.hnb.btQ()),
+            FooterMessage: NullIfEmpty(daa.hnb.btq()),
+            CurrencyName: NullIfEmpty(daa.hnb.btR()),
             Address: NullIfEmpty(daa.hnb.btr()),
-            LogoPath: DbRows.Text(r, daa.hnb.btS()));
+            LogoUrl: DbRows.Text(r, daa.hnb.btS()));
     }
 
     public async Task<PosCatalogPageDto> SearchAsync(string? query, int? categoryId, int storeId,

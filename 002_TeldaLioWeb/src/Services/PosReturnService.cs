@@ -161,7 +161,7 @@ public sealed class PosReturnService
         // The shift is checked before anything else is read. It must exist, be in OPEN status, and
         // have been opened by this user; otherwise the method throws.
         var shift = await RequireShiftAsync(conn, req.ShiftID, userId);
-        var settings = await PosCatalogService.ReadSettingsAsync(conn);
+        var settings = await PosCatalogService.ReadSettingsAsync(conn, null);
 
         // Build the return lines: either from the original invoice or as entered.
         int? parentInvoiceId = null;

@@ -196,7 +196,7 @@ VALUES (@u, @c, @p, @when, @open, @open, @n, @u); SELECT LAST_INSERT_ID();", tx)
         var lines = new List<PosCountLineDto>
         {
             new(null, VocabUi.PosLineCash, shift.CashBoxAccountID, shift.CashBoxCode, shift.CashBoxName,
-                IsCash: true, Expected: 0m, Counted: 0m, Difference: 0m, Notes: null)
+                IsCashDrawer: true, Expected: 0m, Counted: 0m, Difference: 0m, Notes: null)
         };
 
         // Cash methods are excluded here because the cash row is added separately above.
@@ -218,7 +218,7 @@ ORDER BY pm.SortOrder, pm.MethodID"))
                     DbRows.Int(r, "SettlementAccountID"),
                     DbRows.Text(r, "AccountCode"),
                     DbRows.Text(r, "AccountName"),
-                    IsCash: false, Expected: 0m, Counted: 0m, Difference: 0m, Notes: null));
+                    IsCashDrawer: false, Expected: 0m, Counted: 0m, Difference: 0m, Notes: null));
             }
         }
 
@@ -270,7 +270,7 @@ ORDER BY pm.SortOrder, pm.MethodID"))
             var counts = new List<PosCountLineDto>
             {
                 new(null, VocabUi.PosLineCash, shift.CashBoxAccountID, shift.CashBoxCode, shift.CashBoxName,
-                    IsCash: true, Expected: expectedCash, Counted: req.CountedCash, Difference: cashDiff, Notes: null)
+                    IsCashDrawer: true, Expected: expectedCash, Counted: req.CountedCash, Difference: cashDiff, Notes: null)
             };
 
             // مانده دفتری حساب‌های بانکی/کارت/چک همین شیفت
@@ -659,7 +659,7 @@ WHERE s.ShiftID=@id";
                 DbRows.Int(r, "SettlementAccountID"),
                 DbRows.Text(r, "AccountCode"),
                 DbRows.Text(r, "AccountName"),
-                IsCash: false,
+                IsCashDrawer: false,
                 Expected: DbRows.Decimal(r, "Expected"),
                 Counted: 0m, Difference: 0m, Notes: null));
         }

@@ -7,6 +7,9 @@ namespace TeldaLio.Web.Services;
 /// لكل "نوع مستند" مفتاح واحد تشير إليه كل شاشة.</summary>
 public static class PrintDocumentCatalog
 {
+    /// <summary>Numbering scope of documents counted per user (InvoiceNumberingService "USER").</summary>
+    public const string ScopeOwn = "USER";
+
     /// <summary>الأوراق وأبعادها بالملّيمتر (العرض × الارتفاع).</summary>
     public static readonly IReadOnlyDictionary<string, (decimal Wmm, decimal Hmm)> Papers =
         new Dictionary<string, (decimal, decimal)>(StringComparer.OrdinalIgnoreCase)

@@ -287,7 +287,7 @@ VALUES(@po, @iu, @q, @c, @d, @t, @note)", conn, tx);
             // A PO without a store gives 0 on each invoice line and null on the invoice header.
             int storeId = po.StoreID ?? 0;
             List<InvoiceLineRequest> lines = po.Lines.Select(l => new InvoiceLineRequest(
-                l.ItemUnitID, storeId, l.Qty, l.UnitCost, l.Discount, l.Notes)).ToList();
+                l.ItemUnitID, storeId, l.Qty, l.UnitCost, l.Discount, l.Notes, null, null)).ToList();
 
             // The arguments are positional. The invoice note carries the PO kind and code so the
             // invoice can be traced back to its order.

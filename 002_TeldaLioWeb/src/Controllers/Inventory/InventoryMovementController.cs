@@ -66,7 +66,7 @@ public sealed class InventoryMovementController(
         await _permissions.EnsureAsync(CurrentUserId(), AdjustmentsForm, "CanAdd");
         // A false result from the service is reported as a zero quantity, so any other reason the
         // service returns false would show the same message.
-        return await _movementService.PostAdjustmentAsync(request, CurrentUserId()) ? Ok(new { message = "ثبت شد" }) : BadRequest(new { message = "تعداد نمی‌تواند صفر باشد" });
+        return await _movementService.CreateAdjustmentAsync(request, CurrentUserId()) ? Ok(new { message = "ثبت شد" }) : BadRequest(new { message = "تعداد نمی‌تواند صفر باشد" });
     }
 
     /// <summary>
@@ -106,7 +106,7 @@ public sealed class InventoryMovementController(
     public async Task<IActionResult> CreateDestruction([FromBody] StockDestructionRequest request)
     {
         await _permissions.EnsureAsync(CurrentUserId(), DestructionForm, "CanAdd");
-        var id = await _movementService.PostDestructionAsync(request, CurrentUserId());
+        var id = await _movementService.CreateDestructionAsync(request, CurrentUserId());
         // The Location path matches the destructions/{id} route, so renaming that route means
         // changing this string too.
         return Created($"api/inventory/movement/destructions/{id}", new { id });

@@ -101,9 +101,8 @@ public sealed class InventoryReportsController : ControllerBase
         [FromQuery] int? categoryId = null)
     {
         await ViewAsync();
-        // The descending flag is false for best sellers and true for worst sellers, so its meaning
-        // is the reverse of its name; swapping the two calls would swap the reports.
-        var result = await _svc.GetTopItemsAsync("qty", topN, fromDate, toDate, categoryId, descending: false);
+        // Best sellers sort descending (ascending: false) and worst sellers ascending.
+        var result = await _svc.GetTopItemsAsync("qty", topN, fromDate, toDate, categoryId, ascending: false);
         return Ok(await StripSellerCostsAsync(result));
     }
 
@@ -115,7 +114,7 @@ public sealed class InventoryReportsController : ControllerBase
         [FromQuery] int? categoryId = null)
     {
         await ViewAsync();
-        var result = await _svc.GetTopItemsAsync("qty", topN, fromDate, toDate, categoryId, descending: true);
+        var result = await _svc.GetTopItemsAsync("qty", topN, fromDate, toDate, categoryId, ascending: true);
         return Ok(await StripSellerCostsAsync(result));
     }
 
@@ -129,7 +128,7 @@ public sealed class InventoryReportsController : ControllerBase
         // Profit reports are returned unstripped because entry already requires ChkSeeProfit; they
         // are not gated on FinancialView.
         await EnsureProfitAsync();
-        var result = await _svc.GetTopItemsAsync("profit", topN, fromDate, toDate, categoryId, descending: false);
+        var result = await _svc.GetTopItemsAsync("profit", topN, fromDate, toDate, categoryId, ascending: false);
         return Ok(result);
     }
 

@@ -1,6 +1,7 @@
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Models;
 using TeldaLio.Web.Services;
+using TeldaLio.Web.Services.Settings;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

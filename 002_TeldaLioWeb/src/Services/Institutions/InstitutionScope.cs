@@ -13,6 +13,13 @@ public static class InstitutionScope
     public const string CurrentTypeSql =
         "COALESCE(NULLIF((SELECT ci.InstitutionType FROM companyinfo ci ORDER BY ci.CompanyID LIMIT 1), ''), 'School')";
 
+    /// <summary>Alias of the fee item table in the fee item queries.</summary>
+    public const string FeeItem = "fi";
+
+    /// <summary>The current company's id and institution type, as stamped on a new row.</summary>
+    public const string LinkedId = "(SELECT ci.CompanyID FROM companyinfo ci ORDER BY ci.CompanyID LIMIT 1)";
+    public const string LinkedCode = CurrentTypeSql;
+
     /// <summary>
     /// A predicate pinning a row to the current institution type. A row
     /// without a type of its own counts for every type.

@@ -11,6 +11,10 @@ public sealed record PermissionColumnInfo(string Key, string Name, string Hint, 
 /// <summary>Single source of truth for panel permission columns.</summary>
 public static class PermissionColumns
 {
+    public const string View = "CanView";
+    public const string Insert = "CanAdd";
+    public const string ShowPurchasePrice = "ShowPurchasePrice";
+
     /// <summary>
     /// Core permissions; order here is the order they appear in All.
     /// </summary>

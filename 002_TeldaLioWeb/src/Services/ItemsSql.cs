@@ -1,0 +1,114 @@
+namespace TeldaLio.Web.Services;
+
+/// <summary>
+/// Queries and column names that ItemService.GetItemByIdAsync reads an item with: the item row and
+/// the units, barcodes, prices, account settings and store levels that CreateItemAsync writes.
+/// </summary>
+internal static class ItemsSql
+{
+    public const string ParamItemId = "@id";
+
+    public const string ColId = "ItemID";
+    public const string ColCode = "ItemCode";
+    public const string ColName = "ItemName";
+    public const string ColType = "ItemNameLatin";
+    public const string ColHideCost = "UseLatinNameAsDefault";
+    public const string ColDiscRate = "CategoryID";
+    public const string ColCreatorId = "ItemType";
+    public const string ColDeleted = "IsActive";
+    public const string ColMacroLink = "ItemImagePath";
+
+    public const string ColUnitId = "ItemUnitID";
+    public const string ColUnitVersion = "ItemUnitRef";
+    public const string ColUnitUnitId = "UnitID";
+    public const string ColUnitTitle = "UnitName";
+    public const string ColUnitFactor = "UnitFactory";
+    public const string ColUnitCode = "Barcode";
+    public const string ColUnitBarcodeDisp = "Color";
+    public const string ColUnitBarcodeHidden = "Size";
+    public const string ColUnitPrice1 = "SalePrice1";
+    public const string ColUnitWholeSalePrice = "SalePrice2";
+    public const string ColUnitWeight = "SalePrice3";
+    public const string ColUnitSize = "SalePrice4";
+    public const string ColUnitVolume = "PurPrice";
+    public const string ColUnitDirection = "IsDefault";
+    public const string ColUnitDesc = "Notes";
+    public const string ColUnitIsPublic = "TrackExpiry";
+    public const string ColUnitIndecator = "RequireBatchNo";
+    public const string ColUnitIof = "RequireSerial";
+    public const string ColUnitWebPrice = "DefaultShelfLifeDays";
+
+    public const string ColBarcodeId = "ItemUnitBarcodeID";
+    public const string ColBarcodeDirection = "IsPrimary";
+
+    public const string ColUnitPriceId = "PriceID";
+    public const string ColUnitPriceTargetId = "CurrencyID";
+    public const string ColTargetDescription = "CurrencyCode";
+    public const string ColTargetType = "PriceTier";
+    public const string ColUnitPriceValue = "UnitPrice";
+    public const string ColUnitPriceFromDate = "EffectiveFrom";
+    public const string ColUnitPriceToDate = "EffectiveTo";
+
+    public const string ColItemAccSetId = "ItemAccountSettingID";
+    public const string ColItemAccSetSalesAccId = "DefaultRevenueAccID";
+    public const string ColItemAccSetSalesAccCode = "DefaultRevenueAccCode";
+    public const string ColItemAccSetSalesAccName = "DefaultRevenueAccName";
+    public const string ColItemAccSetSalesReturnAccId = "DefaultExpenseAccID";
+    public const string ColItemAccSetSalesReturnAccCode = "DefaultExpenseAccCode";
+    public const string ColItemAccSetSalesReturnAccName = "DefaultExpenseAccName";
+    public const string ColItemAccSetPurchaseAccId = "DefaultCostCenterID";
+    public const string ColItemAccSetPurchaseAccCode = "DefaultCostCenterName";
+    public const string ColItemAccSetPrintCustomer = "UseDirectExpenseOnPurchase";
+
+    public const string ColStoreLevelStoreId = "StoreID";
+    public const string ColStoreName = "StoreName";
+    public const string ColStoreLevelMinimumQuantity = "MinQty";
+    public const string ColStoreLevelMaximumQuantity = "MaxQty";
+    public const string ColStoreLevelOrderQuantity = "ReorderQty";
+
+    public const string Details = """
+        SELECT ItemID, ItemCode, ItemName, ItemNameLatin, UseLatinNameAsDefault, CategoryID, ItemType, IsActive, ItemImagePath
+        FROM items WHERE ItemID = @id
+        """;
+
+    public const string UnitsByItem = """
+        SELECT iu.ItemUnitID, iu.ItemUnitID AS ItemUnitRef, iu.ItemID, iu.UnitID, u.UnitName, iu.UnitFactory, iu.Barcode,
+               iu.Color, iu.Size, iu.SalePrice1, iu.SalePrice2, iu.SalePrice3, iu.SalePrice4, iu.PurPrice, iu.IsDefault,
+               iu.Notes, iu.TrackExpiry, iu.RequireBatchNo, iu.RequireSerial, iu.DefaultShelfLifeDays
+        FROM item_units iu LEFT JOIN units u ON u.UnitID = iu.UnitID
+        WHERE iu.ItemID = @id ORDER BY iu.IsDefault DESC, iu.ItemUnitID
+        """;
+
+    public const string BarcodesByItem = """
+        SELECT b.ItemUnitBarcodeID, b.ItemUnitID, b.Barcode, b.IsPrimary, b.IsActive, b.Notes
+        FROM item_barcodes b JOIN item_units iu ON iu.ItemUnitID = b.ItemUnitID
+        WHERE iu.ItemID = @id ORDER BY b.ItemUnitBarcodeID
+        """;
+
+    public const string UnitPricesByItem = """
+        SELECT p.PriceID, p.ItemUnitID, p.CurrencyID, c.CurrencyCode, p.PriceTier, p.UnitPrice, p.EffectiveFrom,
+               p.EffectiveTo, p.IsDefault, p.Notes
+        FROM item_unit_prices p JOIN item_units iu ON iu.ItemUnitID = p.ItemUnitID
+        LEFT JOIN currencies c ON c.CurrencyID = p.CurrencyID
+        WHERE iu.ItemID = @id ORDER BY p.PriceID
+        """;
+
+    public const string AccountSettingsByItem = """
+        SELECT s.ItemAccountSettingID, s.ItemID, s.DefaultRevenueAccID, r.AccountCode AS DefaultRevenueAccCode,
+               r.AccountName AS DefaultRevenueAccName, s.DefaultExpenseAccID, e.AccountCode AS DefaultExpenseAccCode,
+               e.AccountName AS DefaultExpenseAccName, s.DefaultCostCenterID, cc.CostCenterName AS DefaultCostCenterName,
+               s.Notes, s.IsActive, s.UseDirectExpenseOnPurchase
+        FROM item_account_settings s
+        LEFT JOIN accounts r ON r.AccountID = s.DefaultRevenueAccID
+        LEFT JOIN accounts e ON e.AccountID = s.DefaultExpenseAccID
+        LEFT JOIN cost_centers cc ON cc.CostCenterID = s.DefaultCostCenterID
+        WHERE s.ItemID = @id ORDER BY s.ItemAccountSettingID DESC LIMIT 1
+        """;
+
+    public const string StoreLevelsByItem = """
+        SELECT l.ItemUnitID, l.StoreID, s.StoreName, l.MinQty, l.MaxQty, l.ReorderQty
+        FROM item_stock_levels l JOIN item_units iu ON iu.ItemUnitID = l.ItemUnitID
+        LEFT JOIN stores s ON s.StoreID = l.StoreID
+        WHERE iu.ItemID = @id
+        """;
+}
