@@ -3,16 +3,16 @@ namespace TeldaLio.Web.Services;
 /// <summary>Permission columns that the POS, invoice-report and barcode screens check.</summary>
 public static class PermissionCols
 {
-    public const string View = "CanView";
-    public const string Add = "CanAdd";
-    public const string Edit = "CanEdit";
-    public const string Delete = "CanDelete";
-    public const string Print = "CanPrint";
-    public const string Review = "CanReview";
-    public const string History = "CanHistory";
-    public const string Admin = "CanAdmin";
-    public const string Register = "CanRegister";
-    public const string Lock = "CanLock";
+    public const string View = "View";
+    public const string Add = "Add";
+    public const string Edit = "Edit";
+    public const string Delete = "Delete";
+    public const string Print = "Print";
+    public const string Review = "Review";
+    public const string History = "Export";
+    public const string Admin = "All";
+    public const string Register = "Post";
+    public const string Lock = "Lock";
 }
 
 /// <summary>Action keys of a screen's permission row.</summary>
@@ -24,7 +24,7 @@ public static class ActionKeys
 /// <summary>Per-screen options of an invoice form, checked as permission columns.</summary>
 public static class ScreenOptions
 {
-    public const string AllowEditDiscount = "AllowEditDiscount";
-    public const string AllowEndedSettlementsEdit = "AllowEndedSettlementsEdit";
-    public const string AllowSaveEmptyBalance = "AllowSaveEmptyBalance";
+    public const string AllowEditDiscount = "Validation";
+    public const string AllowEndedSettlementsEdit = "Pay";
+    public const string AllowSaveEmptyBalance = "All";
 }

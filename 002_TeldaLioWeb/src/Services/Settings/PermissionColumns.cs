@@ -11,9 +11,9 @@ public sealed record PermissionColumnInfo(string Key, string Name, string Hint, 
 /// <summary>Single source of truth for panel permission columns.</summary>
 public static class PermissionColumns
 {
-    public const string View = "CanView";
-    public const string Insert = "CanAdd";
-    public const string ShowPurchasePrice = "ShowPurchasePrice";
+    /// <summary>The actions the permission matrix itself is guarded by.</summary>
+    public const string View = "View", Update = "Update";
+    public const string Insert = "Insert", ShowPurchasePrice = "All";
 
     /// <summary>
     /// Core permissions; order here is the order they appear in All.
