@@ -4,7 +4,9 @@
 -- ---------------------------------------------------------------- units, categories, stores
 CREATE TABLE IF NOT EXISTS units (
     UnitID INT AUTO_INCREMENT PRIMARY KEY,
-    UnitName VARCHAR(100) NOT NULL
+    UnitName VARCHAR(100) NOT NULL,
+    UnitsID INT AS (UnitID) VIRTUAL,
+    UnitsName VARCHAR(100) AS (UnitName) VIRTUAL
 );
 
 CREATE TABLE IF NOT EXISTS item_categories (
@@ -120,7 +122,9 @@ ALTER TABLE currencies ADD COLUMN IF NOT EXISTS CurrencyCode VARCHAR(10) NULL;
 CREATE TABLE IF NOT EXISTS cost_centers (CostCenterID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE cost_centers ADD COLUMN IF NOT EXISTS CostCenterName VARCHAR(200) NULL;
 CREATE TABLE IF NOT EXISTS users (UserID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE users ADD COLUMN IF NOT EXISTS UserName VARCHAR(100) NULL;
 ALTER TABLE users ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NULL;
+ALTER TABLE users ADD COLUMN IF NOT EXISTS DefaultCashBoxID INT NULL;
 ALTER TABLE users ADD COLUMN IF NOT EXISTS id INT AS (UserID) VIRTUAL;
 ALTER TABLE users ADD COLUMN IF NOT EXISTS title VARCHAR(200) AS (FullName) VIRTUAL;
 
@@ -610,14 +614,17 @@ SELECT i.ItemID, i.ItemID AS ID, i.ItemName AS Name, i.ItemCode AS Code, i.ItemC
        i.UseLatinNameAsDefault AS HasExpireDate, i.ItemNameLatin AS Unit, i.CategoryID, i.ItemType AS Type,
        i.IsActive, i.ItemImagePath AS DescriptionText, 0 AS IsRandomWeight,
        (SELECT COUNT(*) FROM item_units u WHERE u.ItemID = i.ItemID) AS ExpireNotifyDays,
-       (SELECT u.UnitID FROM item_units u WHERE u.ItemID = i.ItemID ORDER BY u.IsDefault DESC, u.ItemUnitID LIMIT 1) AS BaseUnitID
+       (SELECT u.UnitID FROM item_units u WHERE u.ItemID = i.ItemID ORDER BY u.IsDefault DESC, u.ItemUnitID LIMIT 1) AS BaseUnitID,
+       (SELECT u.UnitID FROM item_units u WHERE u.ItemID = i.ItemID ORDER BY u.IsDefault DESC, u.ItemUnitID LIMIT 1) AS UnitID,
+       i.ItemName, 0 AS IsSys
 FROM items i;
 CREATE OR REPLACE VIEW itemunit AS
 SELECT u.ItemUnitID, u.ItemID, u.UnitID, u.IsDefault, u.UnitFactory AS ConversionFactor, NULL AS CalcUnitID,
        u.PurPrice AS PurchasePrice, u.SalePrice1 AS SalesPrice, u.SalePrice2 AS MinSalesPrice,
        u.SalePrice3 AS ProfitPct, u.SalePrice4 AS BoxProfitPct, u.PurPrice AS MixProfitPct, 0 AS ManualProfit,
        u.RequireBatchNo AS ShowInSales, u.TrackExpiry AS ShowInPurchase, u.RequireSerial AS ShowInUsage,
-       u.ItemUnitID AS ITEM_UNIT_ID, u.ItemID AS ITEM_ID, u.UnitID AS UNIT_ID, u.ItemUnitID AS ID
+       u.ItemUnitID AS ITEM_UNIT_ID, u.ItemID AS ITEM_ID, u.UnitID AS UNIT_ID, u.ItemUnitID AS ID,
+       (SELECT un.UnitName FROM units un WHERE un.UnitID = u.UnitID) AS UnitName
 FROM item_units u;
 CREATE OR REPLACE VIEW item_unit AS SELECT ItemUnitID AS ID, ItemID FROM item_units;
 SET @v = CONCAT('CREATE OR REPLACE VIEW com.t_itemunit AS SELECT ItemUnitID, ItemID AS ITEM_ID FROM `', DATABASE(), '`.item_units');
@@ -743,3 +750,323 @@ CREATE TABLE IF NOT EXISTS system_data_edit (
     StatusID INT NOT NULL DEFAULT 1
 );
 CREATE OR REPLACE VIEW InvStockLedger AS SELECT 1 AS UnitNo, item_unit_id, store_id FROM stock_ledger;
+
+-- Items, barcodes and stock as the barcode-label screen reads them (StoreType n = store id n).
+CREATE OR REPLACE VIEW tblItemsMaster AS
+SELECT i.ItemID AS tblItemsID, i.ItemName, i.CategoryID, 1 - i.IsActive AS IsDeleted, 0 AS LOWPriority, 1 AS IsSell,
+       (SELECT un.UnitName FROM item_units u JOIN units un ON un.UnitID = u.UnitID
+         WHERE u.ItemID = i.ItemID ORDER BY u.IsDefault DESC, u.ItemUnitID LIMIT 1) AS Unit
+FROM items i;
+CREATE OR REPLACE VIEW tblitemaddinfo AS SELECT ItemID AS tblItemsID, ItemCode FROM items;
+CREATE OR REPLACE VIEW tblCategory AS SELECT category_id AS categoryID, category_name AS name FROM item_categories;
+CREATE OR REPLACE VIEW tblBarcode AS SELECT ItemUnitBarcodeID AS barID, Barcode AS barNum FROM item_barcodes;
+CREATE OR REPLACE VIEW tblItemsBarcodeMapping AS
+SELECT u.ItemID AS tblItemsID, b.ItemUnitBarcodeID AS barID
+FROM item_barcodes b JOIN item_units u ON u.ItemUnitID = b.ItemUnitID;
+CREATE OR REPLACE VIEW tblInventoryItem AS
+SELECT u.ItemID, l.store_id AS StoreType, SUM(l.qty_in - l.qty_out) AS qtyCurrentBalance
+FROM stock_ledger l JOIN item_units u ON u.ItemUnitID = l.item_unit_id
+GROUP BY u.ItemID, l.store_id;
+
+-- ---------------------------------------------------------------- invoices
+CREATE TABLE IF NOT EXISTS invoice_credit_debit (
+    invoiceID INT AUTO_INCREMENT PRIMARY KEY,
+    invoice_num VARCHAR(50) NULL,
+    invoice_code VARCHAR(50) NULL,
+    invoice_ref BIGINT NULL,
+    invoice_scope_key VARCHAR(20) NULL,
+    invoice_paytype INT NOT NULL DEFAULT 0,
+    invoice_type INT NOT NULL,
+    invoice_date_ar DATETIME NULL,
+    currency_id INT NULL,
+    defcurrency_id INT NULL,
+    save_date DATETIME NULL,
+    acc_id INT NULL,
+    center_id INT NULL,
+    CashID INT NULL,
+    sub_total2 DECIMAL(18,4) NOT NULL DEFAULT 0,
+    sub_all_descpercentage3 DECIMAL(18,4) NOT NULL DEFAULT 0,
+    fees DECIMAL(18,4) NOT NULL DEFAULT 0,
+    paid DECIMAL(18,4) NOT NULL DEFAULT 0,
+    remained DECIMAL(18,4) NOT NULL DEFAULT 0,
+    notes VARCHAR(500) NULL,
+    Sts1_user_id INT NULL,
+    branch_id INT NULL,
+    ParentInvoiceID INT NULL,
+    parent_invoice_id INT NULL,
+    shift_id BIGINT NULL,
+    pos_id INT NULL,
+    sale_mode INT NULL,
+    daily_order_no INT NULL,
+    sale_date DATETIME NULL,
+    is_draft TINYINT(1) NOT NULL DEFAULT 0,
+    sts1_status INT NOT NULL DEFAULT 1,
+    sts1_entity_id INT NULL,
+    plan_id INT NULL
+);
+CREATE TABLE IF NOT EXISTS invoice_credit_debit_details (
+    invoicedetails_id INT AUTO_INCREMENT PRIMARY KEY,
+    fk_invoice_id INT NOT NULL,
+    itemsunit_id INT NOT NULL,
+    unitnames_id INT NULL,
+    item_qty DECIMAL(18,4) NOT NULL DEFAULT 0,
+    dep_qty DECIMAL(18,4) NOT NULL DEFAULT 0,
+    cur_price DECIMAL(18,4) NOT NULL DEFAULT 0,
+    item_descpercentage DECIMAL(18,4) NOT NULL DEFAULT 0,
+    totle_cost DECIMAL(18,4) NOT NULL DEFAULT 0,
+    avg_price DECIMAL(18,7) NOT NULL DEFAULT 0,
+    totle_avg DECIMAL(18,4) NOT NULL DEFAULT 0,
+    OriginalUnitCost DECIMAL(18,7) NULL,
+    tostore_id INT NULL,
+    currency_id INT NULL,
+    defcurrency_id INT NULL,
+    Sts2_invoice_details_no INT NULL,
+    notes VARCHAR(500) NULL,
+    item_batches VARCHAR(500) NULL
+);
+CREATE TABLE IF NOT EXISTS invoice_credit_debit_details_returned (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    orginal_invicedetails_id INT NOT NULL,
+    qty DECIMAL(18,4) NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS invoice_sequences (
+    fiscal_year_id INT NOT NULL,
+    invoice_type INT NOT NULL,
+    scope_kind VARCHAR(20) NOT NULL,
+    scope_user_id INT NULL,
+    scope_pos_id INT NULL,
+    year_code VARCHAR(10) NOT NULL,
+    next_no BIGINT NOT NULL DEFAULT 1,
+    UNIQUE KEY uq_invoice_sequences (fiscal_year_id, invoice_type, scope_kind, scope_user_id, scope_pos_id, year_code)
+);
+CREATE TABLE IF NOT EXISTS reghead (
+    RegHeadID INT AUTO_INCREMENT PRIMARY KEY,
+    Ref BIGINT NULL,
+    Code VARCHAR(50) NULL,
+    DocDate DATETIME NULL,
+    RuleDef INT NULL,
+    Notes VARCHAR(500) NULL,
+    BaseCurrency INT NULL,
+    CentreID INT NULL,
+    Status INT NULL,
+    KindRef INT NULL,
+    UID INT NULL,
+    YearRef INT NULL,
+    SourceDocType VARCHAR(50) NULL,
+    SourceDocID INT NULL,
+    Attachment VARCHAR(300) NULL
+);
+CREATE TABLE IF NOT EXISTS regitem (
+    RegItemID INT AUTO_INCREMENT PRIMARY KEY,
+    RegHeadRef INT NOT NULL,
+    AccRef INT NOT NULL,
+    Notes VARCHAR(500) NULL,
+    BaseCurrency INT NULL,
+    Debit DECIMAL(18,4) NOT NULL DEFAULT 0,
+    Credit DECIMAL(18,4) NOT NULL DEFAULT 0,
+    LineNo INT NULL,
+    CentreID INT NULL
+);
+CREATE TABLE IF NOT EXISTS invoicesplit (
+    InvoiceSplitID INT AUTO_INCREMENT PRIMARY KEY
+);
+
+-- The same invoices, journal entries, accounts and items as the invoice screens and reports read them.
+CREATE OR REPLACE VIEW register AS
+SELECT RegHeadID AS registerid, Code AS codefat, SourceDocType AS source_doc_type, SourceDocID AS source_doc_id FROM reghead;
+CREATE OR REPLACE VIEW accounting_tree AS
+SELECT AccountID AS acc_id, AccountName AS acc_name, NULL AS credit_limit, 0 AS RemainingDept FROM accounts;
+CREATE OR REPLACE VIEW acc AS SELECT AccountID AS AccID, AccountName AS AccName FROM accounts;
+CREATE OR REPLACE VIEW accountingstore AS SELECT StoreID, StoreName FROM stores;
+CREATE OR REPLACE VIEW itemsproduct AS
+SELECT ItemUnitID AS itemproduct_id, ItemUnitID AS unit_salls_id, ItemID AS itemcard_id FROM item_units;
+CREATE OR REPLACE VIEW product_units AS SELECT ItemUnitID AS productunit_id, ItemUnitID AS product_name_id FROM item_units;
+CREATE OR REPLACE VIEW product_names AS
+SELECT u.ItemUnitID AS productName_id, i.ItemName AS product_name_ar, un.UnitName AS unitname_ar
+FROM item_units u JOIN items i ON i.ItemID = u.ItemID LEFT JOIN units un ON un.UnitID = u.UnitID;
+CREATE OR REPLACE VIEW itemscard AS
+SELECT i.ItemID AS itemcard_id, i.CategoryID AS itemsclass_id, i.ItemType AS itemtype_id,
+       (SELECT MAX(u.RequireBatchNo) FROM item_units u WHERE u.ItemID = i.ItemID) AS reduce,
+       (SELECT MAX(u.TrackExpiry) FROM item_units u WHERE u.ItemID = i.ItemID) AS AutoBatchSelection,
+       _utf8mb4'None' COLLATE utf8mb4_unicode_ci AS TrackingMode
+FROM items i;
+CREATE OR REPLACE VIEW itemsclases AS SELECT category_id AS catid, category_name AS catname FROM item_categories;
+CREATE OR REPLACE VIEW itemstype AS SELECT DISTINCT ItemType AS itemtype_id, CAST(ItemType AS CHAR) AS itemtype_name FROM items;
+CREATE OR REPLACE VIEW invoiceheader AS
+SELECT h.invoiceID AS InvoiceID, h.invoice_code AS InvoiceCode, h.invoice_type AS InvoiceType,
+       h.invoice_date_ar AS InvoiceDate, h.acc_id AS AccID, NULL AS AccCode,
+       h.sub_total2 - h.sub_all_descpercentage3 + h.fees AS TotalAmount, h.sub_all_descpercentage3 AS TotalDiscount,
+       h.fees AS TaxAmount, h.paid AS PaidAmount, h.remained AS Rimining, h.invoice_paytype AS InvoicePayType,
+       (SELECT MIN(d.tostore_id) FROM invoice_credit_debit_details d WHERE d.fk_invoice_id = h.invoiceID) AS StoreID,
+       h.Sts1_user_id AS UserID
+FROM invoice_credit_debit h WHERE h.sts1_status = 1 AND h.is_draft = 0;
+CREATE OR REPLACE VIEW invoicedetail AS
+SELECT d.fk_invoice_id AS Master_id, u.ItemID, d.item_qty AS Qty, d.totle_cost AS Price, d.cur_price AS UnitPrice
+FROM invoice_credit_debit_details d JOIN item_units u ON u.ItemUnitID = d.itemsunit_id;
+
+-- ---------------------------------------------------------------- POS
+ALTER TABLE accounts ADD COLUMN IF NOT EXISTS AcceptsEntry TINYINT(1) NOT NULL DEFAULT 1;
+ALTER TABLE accounts ADD COLUMN IF NOT EXISTS AccountTypeKey VARCHAR(30) NULL;
+CREATE TABLE IF NOT EXISTS pos_terminals (
+    PosID INT AUTO_INCREMENT PRIMARY KEY,
+    MachineName VARCHAR(100) NOT NULL UNIQUE,
+    DisplayName VARCHAR(150) NULL,
+    CashBoxAccountID INT NULL,
+    UserID INT NULL,
+    LastSeenAt DATETIME NULL
+);
+CREATE TABLE IF NOT EXISTS pos_cash_sources (
+    PosCashSourceID INT AUTO_INCREMENT PRIMARY KEY,
+    CashBoxAccountID INT NOT NULL,
+    IsActive TINYINT(1) NOT NULL DEFAULT 1
+);
+CREATE TABLE IF NOT EXISTS pos_shifts (
+    ShiftID BIGINT AUTO_INCREMENT PRIMARY KEY,
+    UserID INT NOT NULL,
+    MainCashBoxID INT NOT NULL,
+    PosID INT NULL,
+    OpenedAt DATETIME NOT NULL,
+    ClosedAt DATETIME NULL,
+    OpeningCash DECIMAL(18,4) NOT NULL DEFAULT 0,
+    ExpectedCash DECIMAL(18,4) NOT NULL DEFAULT 0,
+    CountedCash DECIMAL(18,4) NULL,
+    CashDifference DECIMAL(18,4) NULL,
+    Status INT NOT NULL DEFAULT 1,
+    Notes VARCHAR(500) NULL,
+    CreatedBy INT NULL,
+    ClosedBy INT NULL,
+    UserName VARCHAR(150) NULL,
+    PosShiftID BIGINT AS (ShiftID) VIRTUAL,
+    OpenedUserID INT AS (UserID) VIRTUAL,
+    CashBoxAccountID INT AS (MainCashBoxID) VIRTUAL
+);
+CREATE TABLE IF NOT EXISTS pos_payment_methods (
+    MethodID INT AUTO_INCREMENT PRIMARY KEY,
+    MethodName VARCHAR(100) NOT NULL,
+    MethodKey VARCHAR(50) NULL,
+    RuleKey VARCHAR(100) NULL,
+    SettlementAccountID INT NULL,
+    IsCash TINYINT(1) NOT NULL DEFAULT 0,
+    SortOrder INT NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS pos_shift_cards (
+    ShiftID BIGINT NOT NULL,
+    MethodID INT NOT NULL
+);
+CREATE TABLE IF NOT EXISTS pos_shift_counts (
+    PosShiftCountID INT AUTO_INCREMENT PRIMARY KEY,
+    ShiftID BIGINT NOT NULL,
+    MethodID INT NULL,
+    SettlementAccountID INT NOT NULL,
+    ExpectedAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    CountedAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    Difference DECIMAL(18,4) NOT NULL DEFAULT 0,
+    Notes VARCHAR(500) NULL,
+    DifferenceEntryID INT NULL
+);
+CREATE TABLE IF NOT EXISTS pos_bills (
+    BillID INT AUTO_INCREMENT PRIMARY KEY,
+    ShiftID BIGINT NOT NULL,
+    NetPrice DECIMAL(18,4) NOT NULL DEFAULT 0,
+    IsTotaling TINYINT(1) NOT NULL DEFAULT 1
+);
+CREATE TABLE IF NOT EXISTS pos_bill_payments (
+    BillPaymentID INT AUTO_INCREMENT PRIMARY KEY,
+    BillID INT NOT NULL,
+    MethodID INT NOT NULL,
+    Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    Side VARCHAR(10) NULL
+);
+CREATE TABLE IF NOT EXISTS pos_account_rules (
+    RuleKey VARCHAR(100) PRIMARY KEY,
+    AccountID INT NOT NULL
+);
+CREATE TABLE IF NOT EXISTS journal_entries (EntryID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE journal_entries ADD COLUMN IF NOT EXISTS EntryCode VARCHAR(50) NULL;
+CREATE TABLE IF NOT EXISTS pos_heldsale (
+    HeldID BIGINT AUTO_INCREMENT PRIMARY KEY,
+    ShiftID BIGINT NOT NULL,
+    UserID INT NOT NULL,
+    Label VARCHAR(100) NULL,
+    PosSaleNo INT NULL,
+    CustomerAccountID INT NULL,
+    StoreID INT NOT NULL,
+    PriceTier INT NOT NULL DEFAULT 1,
+    HeaderDiscount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    LineCount INT NOT NULL DEFAULT 0,
+    Total DECIMAL(18,4) NOT NULL DEFAULT 0,
+    Notes VARCHAR(500) NULL,
+    Created DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+CREATE TABLE IF NOT EXISTS pos_heldsaleline (
+    HeldLineID BIGINT AUTO_INCREMENT PRIMARY KEY,
+    HeldID BIGINT NOT NULL,
+    LineNo INT NOT NULL,
+    ItemUnitID INT NOT NULL,
+    StoreID INT NOT NULL,
+    Quantity DECIMAL(18,4) NOT NULL,
+    UnitPrice DECIMAL(18,4) NOT NULL DEFAULT 0,
+    Discount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    Notes VARCHAR(500) NULL,
+    FOREIGN KEY (HeldID) REFERENCES pos_heldsale (HeldID) ON DELETE CASCADE
+);
+CREATE TABLE IF NOT EXISTS ConditionPay (
+    ConditionPayID INT AUTO_INCREMENT PRIMARY KEY,
+    ConditionName VARCHAR(100) NOT NULL,
+    Kind VARCHAR(20) NULL,
+    IsSys TINYINT(1) NOT NULL DEFAULT 0,
+    IsDefault TINYINT(1) NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS melrolia_settings (
+    SettingKey VARCHAR(100) PRIMARY KEY,
+    SettingValue VARCHAR(500) NULL
+);
+CREATE TABLE IF NOT EXISTS terminal_machines (
+    MachineID INT AUTO_INCREMENT PRIMARY KEY,
+    MachineHostname VARCHAR(150) NULL
+);
+CREATE TABLE IF NOT EXISTS ItemAccounting (
+    ItemAccountingID INT AUTO_INCREMENT PRIMARY KEY,
+    Tablename VARCHAR(50) NULL,
+    ForeignRowID INT NULL
+);
+CREATE TABLE IF NOT EXISTS InvoiceBatch (
+    InvoiceBatchID INT AUTO_INCREMENT PRIMARY KEY,
+    VoucherDetailID INT NOT NULL,
+    BatchID INT NULL,
+    Qty DECIMAL(18,4) NOT NULL DEFAULT 0,
+    BatchNo VARCHAR(100) NULL,
+    ExpiryDate DATE NULL
+);
+
+-- The shifts, users, items, prices, accounts and invoices as the POS sale and return screens read them.
+CREATE OR REPLACE VIEW pos_shift AS
+SELECT ShiftID, PosID, MainCashBoxID AS CashBoxAccountID, UserID, Status FROM pos_shifts;
+CREATE OR REPLACE VIEW pos_defaultaccount AS SELECT RuleKey, AccountID FROM pos_account_rules;
+CREATE OR REPLACE VIEW sec_user AS SELECT UserID, COALESCE(UserName, '') AS LoginName FROM users;
+CREATE OR REPLACE VIEW ic_item AS SELECT ItemID, ItemName FROM items;
+CREATE OR REPLACE VIEW ic_itemunit AS
+SELECT u.ItemUnitID, u.ItemID, COALESCE(un.UnitName, '') AS UnitText
+FROM item_units u LEFT JOIN units un ON un.UnitID = u.UnitID;
+CREATE OR REPLACE VIEW ic_itemprice AS SELECT ItemUnitID, PriceTier AS PriceTierID, UnitPrice AS Price FROM item_unit_prices;
+CREATE OR REPLACE VIEW acc_account AS SELECT AccountID, AccountName FROM accounts;
+CREATE OR REPLACE VIEW dlAccount AS SELECT AccountID, AccountName AS Name FROM accounts;
+CREATE OR REPLACE VIEW in_store AS SELECT StoreID, StoreName FROM stores;
+CREATE OR REPLACE VIEW inv_invoicehead AS SELECT invoiceID AS InvoiceID, daily_order_no AS PosDailyNo FROM invoice_credit_debit;
+CREATE OR REPLACE VIEW inv_invoicedetail AS
+SELECT d.fk_invoice_id AS InvoiceID, u.ItemID, d.itemsunit_id AS ItemUnitID, d.item_qty AS Quantity,
+       d.cur_price AS UnitPrice, d.item_descpercentage AS Discount
+FROM invoice_credit_debit_details d JOIN item_units u ON u.ItemUnitID = d.itemsunit_id;
+CREATE OR REPLACE VIEW dlVoucherHead AS
+SELECT h.invoiceID AS InvoiceID, h.invoiceID AS VoucherID, h.invoice_code AS InvoiceCode, h.invoice_num AS InvoiceNum,
+       h.invoice_date_ar AS InvoiceDate, h.acc_id AS AccountID, h.invoice_type AS VoucherTypeID,
+       1 - h.sts1_status AS VoucherIsVoid, h.is_draft AS IsFinal, IF(h.sale_mode IN (7, 8), 1, 0) AS IsCashInvoice,
+       NULL AS StatusDetailID, COALESCE(h.ParentInvoiceID, h.parent_invoice_id) AS ParentVoucherID,
+       h.shift_id AS PosShiftID
+FROM invoice_credit_debit h;
+CREATE OR REPLACE VIEW dlVoucherDetail AS
+SELECT d.invoicedetails_id AS VoucherDetailID, d.invoicedetails_id AS InvoiceDetailID, d.fk_invoice_id AS VoucherID,
+       d.itemsunit_id AS ItemUnitID, d.item_qty AS QtyIn, 0 AS QtyOut, d.cur_price AS CostPrice,
+       d.item_descpercentage AS Discount, _utf8mb4'' COLLATE utf8mb4_unicode_ci AS CloseStatus, NULL AS Tag,
+       NULL AS AccountID, 0 AS Debit, 0 AS Credit
+FROM invoice_credit_debit_details d;
