@@ -867,8 +867,38 @@ CREATE TABLE IF NOT EXISTS regitem (
     LineNo INT NULL,
     CentreID INT NULL
 );
-CREATE TABLE IF NOT EXISTS invoicesplit (
-    InvoiceSplitID INT AUTO_INCREMENT PRIMARY KEY
+CREATE TABLE IF NOT EXISTS InvoiceSplit (
+    InvoiceSplitID INT AUTO_INCREMENT PRIMARY KEY,
+    InvoiceID INT NOT NULL,
+    PaymentMethodID INT NULL,
+    CashBoxID INT NULL,
+    SettlementAccountID INT NULL,
+    Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    FeeAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    NetAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    Status VARCHAR(20) NULL,
+    SettledAt DATETIME NULL,
+    PosShiftID BIGINT NULL,
+    MethodKind VARCHAR(30) NULL,
+    IsCashDrawer TINYINT(1) NOT NULL DEFAULT 0,
+    MethodName VARCHAR(100) NULL,
+    ReferenceNo VARCHAR(100) NULL,
+    TerminalNo VARCHAR(100) NULL,
+    ChequeNo VARCHAR(100) NULL,
+    ChequeDueDate DATE NULL,
+    SourceForm VARCHAR(50) NULL
+);
+CREATE TABLE IF NOT EXISTS PaymentMethod (
+    ID INT AUTO_INCREMENT PRIMARY KEY,
+    Name VARCHAR(100) NOT NULL,
+    Type VARCHAR(30) NULL,
+    CashBoxID INT NULL,
+    SettlementAccountID INT NULL,
+    CommissionRate DECIMAL(9,4) NULL,
+    CommissionFixed DECIMAL(18,4) NULL,
+    IsCashDrawer TINYINT(1) NOT NULL DEFAULT 0,
+    RequireExternalReference TINYINT(1) NOT NULL DEFAULT 0,
+    IsActive TINYINT(1) NOT NULL DEFAULT 1
 );
 
 -- The same invoices, journal entries, accounts and items as the invoice screens and reports read them.
@@ -1070,3 +1100,61 @@ SELECT d.invoicedetails_id AS VoucherDetailID, d.invoicedetails_id AS InvoiceDet
        d.item_descpercentage AS Discount, _utf8mb4'' COLLATE utf8mb4_unicode_ci AS CloseStatus, NULL AS Tag,
        NULL AS AccountID, 0 AS Debit, 0 AS Credit
 FROM invoice_credit_debit_details d;
+
+-- ---------------------------------------------------------------- purchase orders
+ALTER TABLE accounts ADD COLUMN IF NOT EXISTS AccID INT AS (AccountID) VIRTUAL;
+ALTER TABLE accounts ADD COLUMN IF NOT EXISTS AccName VARCHAR(200) AS (AccountName) VIRTUAL;
+CREATE TABLE IF NOT EXISTS purchaseorders (
+    PoID BIGINT AUTO_INCREMENT PRIMARY KEY,
+    PoCode VARCHAR(50) NOT NULL,
+    PoType INT NOT NULL,
+    PoDate DATETIME NOT NULL,
+    Status INT NOT NULL DEFAULT 1,
+    AccID INT NULL,
+    StoreID INT NULL,
+    FiscalYearID INT NULL,
+    Notes VARCHAR(500) NULL,
+    TotalAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    TotalDiscount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    ConvertedInvoiceID BIGINT NULL,
+    CreatedBy INT NULL,
+    CreatedAt DATETIME NULL
+);
+CREATE TABLE IF NOT EXISTS purchaselines (
+    PoLineID BIGINT AUTO_INCREMENT PRIMARY KEY,
+    PoID BIGINT NOT NULL,
+    ItemUnitID INT NOT NULL,
+    Qty DECIMAL(18,4) NOT NULL,
+    UnitCost DECIMAL(18,4) NOT NULL DEFAULT 0,
+    Discount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    TotalPrice DECIMAL(18,4) NOT NULL DEFAULT 0,
+    Notes VARCHAR(500) NULL
+);
+CREATE TABLE IF NOT EXISTS comboitems (
+    ComboItemID INT AUTO_INCREMENT PRIMARY KEY,
+    LookupTitle VARCHAR(100) NULL
+);
+CREATE OR REPLACE VIEW itemsunits AS SELECT ItemUnitID, ItemID, UnitID FROM item_units;
+CREATE OR REPLACE VIEW invoices AS
+SELECT h.invoiceID AS InvoiceID, h.invoice_code AS InvoiceCode,
+       (SELECT MIN(d.tostore_id) FROM invoice_credit_debit_details d WHERE d.fk_invoice_id = h.invoiceID) AS StoreId
+FROM invoice_credit_debit h;
+
+-- ---------------------------------------------------------------- advanced reports
+-- Invoice journal lines (reghead/regitem) by invoice kind: 1 purchase, 2 sale, 3 purchase return,
+-- 4 sale return.
+CREATE OR REPLACE VIEW melrolia_journal2 AS
+SELECT i.RegItemID AS ID, i.AccRef AS AccountID, h.DocDate AS TransDate, i.Debit, i.Credit, h.RegHeadID AS AccrualID,
+       CASE h.RuleDef WHEN 10 THEN 1 WHEN 8 THEN 2 WHEN 11 THEN 3 WHEN 9 THEN 4 ELSE 0 END AS JournalType
+FROM regitem i JOIN reghead h ON h.RegHeadID = i.RegHeadRef;
+CREATE OR REPLACE VIEW melrolia_journal1 AS
+SELECT r.RegHeadID AS AccrualID, COALESCE(it.ItemName, '') AS ServiceName, d.item_qty AS Quantity, d.totle_cost AS Total
+FROM reghead r
+JOIN invoice_credit_debit_details d ON d.fk_invoice_id = r.SourceDocID
+LEFT JOIN item_units u ON u.ItemUnitID = d.itemsunit_id
+LEFT JOIN items it ON it.ItemID = u.ItemID;
+CREATE OR REPLACE VIEW melrolia_account_numbered AS
+SELECT AccountID AS AccountNoID, AccountName, NULL AS AccountMasterID FROM accounts;
+CREATE OR REPLACE VIEW melrolia_journal_summary AS
+SELECT i.RegItemID AS JournalID, i.AccRef AS AccountID, h.DocDate AS DMDate, NULL AS CreditLimit
+FROM regitem i JOIN reghead h ON h.RegHeadID = i.RegHeadRef;
