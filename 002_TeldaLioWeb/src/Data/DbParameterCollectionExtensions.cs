@@ -19,7 +19,7 @@ public static class DbParameterCollectionExtensions
         throw new NotSupportedException("Unsupported DB parameter collection type: " + collection.GetType().FullName);
     }
 
-    /// <summary>Adds a parameter to the command's own collection.</summary>
-    public static void AddWithValue(this DbCommand command, string parameterName, object? value)
-        => command.Parameters.AddWithValue(parameterName, value);
+    /// <summary>Shorthand for cmd.Parameters.AddWithValue.</summary>
+    public static void AddWithValue(this DbCommand command, string parameterName, object? value) =>
+        command.Parameters.AddWithValue(parameterName, value);
 }

@@ -2,7 +2,6 @@ namespace TeldaLio.Web.Services;
 
 using System.Text.Json;
 using TeldaLio.Web.Data;
-using TeldaLio.Web.Middleware;
 using MySqlConnector;
 
 /// <summary>
@@ -220,6 +219,10 @@ PrintersJson=VALUES(PrintersJson), DefaultPrinter=VALUES(DefaultPrinter), LastSe
     }
 
     // ══════════════════════════════ تخصیص‌ها ══════════════════════════════
+
+    /// <summary>The normalized global and client scope types, as NormalizeScope returns them.</summary>
+    public static string ScopeGlobal => daa.hnb.aGN();
+    public static string ScopeClient => daa.hnb.aGn();
 
     /// <summary>نوع دامنه ورودی را به شکل استاندارد برمی‌گرداند؛ ناشناخته ⇒ null.</summary>
     public static string? NormalizeScope(string? scope)
