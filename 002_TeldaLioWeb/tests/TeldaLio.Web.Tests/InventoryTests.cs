@@ -1,0 +1,159 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using MySqlConnector;
+using TeldaLio.Web.Data;
+
+namespace TeldaLio.Web.Tests;
+
+/// <summary>
+/// Rows the stock jobs need and no job of this program can create over HTTP (the item, unit and
+/// store screens check permissions whose names are hidden text): a store, an item with one unit,
+/// and the account rules that stock postings resolve.
+/// </summary>
+internal static class InventorySeed
+{
+    public static async Task<MySqlConnection> OpenAsync(AppFixture app)
+    {
+        var conn = (MySqlConnection)app.Services.GetRequiredService<MelroliaConnectionFactory>().CreateConnection();
+        await conn.OpenAsync();
+        return conn;
+    }
+
+    public static async Task<object?> ScalarAsync(AppFixture app, string sql, params (string, object)[] ps)
+    {
+        await using var conn = await OpenAsync(app);
+        await using var cmd = new MySqlCommand(sql, conn);
+        foreach (var (n, v) in ps) cmd.Parameters.AddWithValue(n, v);
+        return await cmd.ExecuteScalarAsync();
+    }
+
+    /// <summary>A store among the first three, the ones the stock list reads.</summary>
+    public static async Task<int> StoreAsync(AppFixture app)
+    {
+        var id = await ScalarAsync(app, "SELECT MIN(StoreID) FROM stores");
+        if (id is not DBNull and not null) return Convert.ToInt32(id);
+        return Convert.ToInt32(await ScalarAsync(app, "INSERT INTO stores (StoreName) VALUES ('Main store'); SELECT LAST_INSERT_ID();"));
+    }
+
+    /// <summary>A new item with one default unit; returns its ItemUnitID.</summary>
+    public static async Task<int> ItemUnitAsync(AppFixture app, string name)
+    {
+        var unit = await ScalarAsync(app, "INSERT INTO units (UnitName) VALUES ('Piece'); SELECT LAST_INSERT_ID();");
+        var item = await ScalarAsync(app, "INSERT INTO items (ItemCode, ItemName) VALUES (@c, @n); SELECT LAST_INSERT_ID();",
+            ("@c", name.ToUpperInvariant()), ("@n", name));
+        var itemUnit = Convert.ToInt32(await ScalarAsync(app, "SELECT COALESCE(MAX(ItemUnitID), 0) + 1 FROM item_units"));
+        await ScalarAsync(app, "INSERT INTO item_units (ItemUnitID, ItemID, UnitID, UnitFactory, PurPrice, SalePrice1, IsDefault) VALUES (@iu, @i, @u, 1, 2, 3, 1)",
+            ("@iu", itemUnit), ("@i", item!), ("@u", unit!));
+        await ScalarAsync(app, "INSERT INTO item_barcodes (ItemUnitID, Barcode, IsPrimary) VALUES (@iu, @b, 1)", ("@iu", itemUnit), ("@b", "B" + itemUnit));
+        await EnsureRulesAsync(app);
+        return itemUnit;
+    }
+
+    private static async Task EnsureRulesAsync(AppFixture app)
+    {
+        foreach (var key in new[] { "InventoryAccount", "InventorySurplusAccount", "InventoryShortageAccount", "INV_WRITE_OFF_SHORTAGE",
+                     "INV_WRITE_OFF_SURPLUS", "PURCHASE_RECEIPT_INVENTORY", "PURCHASE_RECEIPT_PAYABLE" })
+            await ScalarAsync(app, "INSERT INTO posting_account_rule_master (RuleKey, DefaultAccountID, IsEnabled) " +
+                "SELECT @k, 1, 1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM posting_account_rule_master WHERE RuleKey = @k)", ("@k", key));
+    }
+}
+
+[Collection("app")]
+public sealed class InventoryTests(AppFixture app)
+{
+    private static object Adjust(int store, int itemUnit, decimal qty) => new
+    {
+        storeID = store, adjustmentDate = "2026-03-01", notes = "count", lines = new[] { new { itemUnitID = itemUnit, qty, cost = 2m, notes = "x" } },
+    };
+
+    private static async Task<decimal> StockListQtyAsync(HttpClient admin, int store, int itemUnit)
+    {
+        // The stock list carries the item unit in its first field.
+        var list = await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/movement/balance?storeId={store}&pageSize=500");
+        return list.GetProperty("balances").EnumerateArray()
+            .Where(b => b.GetProperty("itemID").GetInt32() == itemUnit).Sum(b => b.GetProperty("availableQty").GetDecimal());
+    }
+
+    private static async Task<decimal> ReportQtyAsync(HttpClient admin, int store, int itemUnit)
+    {
+        var rows = await admin.GetFromJsonAsync<JsonElement>($"/api/inv-reports/stock-by-store?storeId={store}");
+        return rows.EnumerateArray().Where(r => r.GetProperty("itemID").GetInt32() == itemUnit).Sum(r => r.GetProperty("qtyOnHand").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Receipt_is_read_by_the_stock_list_and_reports_and_issues_take_it_away()
+    {
+        var admin = await app.AdminAsync();
+        var store = await InventorySeed.StoreAsync(app);
+        var itemUnit = await InventorySeed.ItemUnitAsync(app, "pencil-" + Guid.NewGuid().ToString("N")[..6]);
+
+        var receipt = await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, 10));
+        Assert.True(receipt.IsSuccessStatusCode, await receipt.Content.ReadAsStringAsync());
+        Assert.Equal(10m, await StockListQtyAsync(admin, store, itemUnit));
+        Assert.Equal(10m, await ReportQtyAsync(admin, store, itemUnit));
+
+        var destruction = await admin.PostAsJsonAsync("/api/inventory/movement/destruction", new
+        {
+            storeID = store, destructionDate = "2026-03-05", reason = "broken", lines = new[] { new { itemUnitID = itemUnit, qty = 3m, cost = 0m } },
+        });
+        Assert.Equal(HttpStatusCode.Created, destruction.StatusCode);
+        var id = (await destruction.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt32();
+        var sheet = await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/movement/destructions/{id}");
+        Assert.Equal(store, sheet.GetProperty("storeID").GetInt32());
+
+        Assert.True((await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, -2))).IsSuccessStatusCode);
+        Assert.Equal(5m, await StockListQtyAsync(admin, store, itemUnit));
+        Assert.Equal(5m, await ReportQtyAsync(admin, store, itemUnit));
+    }
+
+    [Fact]
+    public async Task Issues_beyond_the_stock_and_write_offs_without_a_reason_are_refused()
+    {
+        var admin = await app.AdminAsync();
+        var store = await InventorySeed.StoreAsync(app);
+        var itemUnit = await InventorySeed.ItemUnitAsync(app, "eraser-" + Guid.NewGuid().ToString("N")[..6]);
+        Assert.True((await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, 4))).IsSuccessStatusCode);
+
+        Assert.False((await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, -5))).IsSuccessStatusCode);
+        var noReason = await admin.PostAsJsonAsync("/api/inventory/movement/destruction", new
+        {
+            storeID = store, destructionDate = "2026-03-05", reason = " ", lines = new[] { new { itemUnitID = itemUnit, qty = 1m, cost = 0m } },
+        });
+        Assert.False(noReason.IsSuccessStatusCode);
+        Assert.Equal(4m, await StockListQtyAsync(admin, store, itemUnit));
+    }
+
+    [Fact]
+    public async Task Opening_balance_is_listed_and_counted_in_its_store()
+    {
+        var admin = await app.AdminAsync();
+        var store = await InventorySeed.StoreAsync(app);
+        var itemUnit = await InventorySeed.ItemUnitAsync(app, "ruler-" + Guid.NewGuid().ToString("N")[..6]);
+        var opening = await admin.PostAsJsonAsync("/api/inventory/movement/opening", new
+        {
+            storeID = store, openingDate = "2026-01-02", lines = new[] { new { itemUnitID = itemUnit, qty = 6m, cost = 1.5m } },
+        });
+        Assert.Equal(HttpStatusCode.Created, opening.StatusCode);
+        var id = (await opening.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt32();
+        var doc = await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/movement/openings/{id}");
+        Assert.Equal(store, doc.GetProperty("storeID").GetInt32());
+        Assert.Equal(6m, await ReportQtyAsync(admin, store, itemUnit));
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/inventory/movement/openings/999999")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Barcode_labels_list_the_item_with_its_barcodes()
+    {
+        var admin = await app.AdminAsync();
+        var name = "stapler-" + Guid.NewGuid().ToString("N")[..6];
+        var itemUnit = await InventorySeed.ItemUnitAsync(app, name);
+        var page = await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/barcodes/items?q={name}");
+        var item = page.GetProperty("items").EnumerateArray().Single();
+        Assert.Equal("B" + itemUnit, item.GetProperty("barcodes")[0].GetString());
+        Assert.Equal(1, page.GetProperty("total").GetInt32());
+        var byBarcode = await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/barcodes/items?q=B{itemUnit}");
+        Assert.Equal(name, byBarcode.GetProperty("items")[0].GetProperty("name").GetString());
+    }
+}

@@ -1,0 +1,25 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace TeldaLio.Web.Tests;
+
+[Collection("app")]
+public sealed class InvoiceTests(AppFixture app)
+{
+    [Fact]
+    public async Task Invoice_list_settings_and_reports_answer_and_an_unknown_invoice_is_not_found()
+    {
+        var admin = await app.AdminAsync();
+        var list = await admin.GetFromJsonAsync<JsonElement>("/api/invoices?invoiceType=1");
+        Assert.True(list.GetProperty("total").GetInt32() >= 0);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/invoices/999999")).StatusCode);
+        var settings = await admin.GetFromJsonAsync<JsonElement>("/api/invoices/inventory-settings");
+        Assert.Equal(30, settings.GetProperty("expiryWarningDays").GetInt32());
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync("/api/invoices/return-sources")).StatusCode);
+        var sales = await admin.GetAsync("/api/reports/invoices/sales?from=2026-01-01&to=2026-12-31");
+        Assert.True(sales.IsSuccessStatusCode, await sales.Content.ReadAsStringAsync());
+        var aging = await admin.GetAsync("/api/reports/invoices/customer-aging");
+        Assert.True(aging.IsSuccessStatusCode, await aging.Content.ReadAsStringAsync());
+    }
+}
