@@ -126,6 +126,24 @@ public sealed class InventoryTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Reorder_alert_lists_stock_below_its_store_minimum_and_issues_count_as_sold()
+    {
+        var admin = await app.AdminAsync();
+        var store = await InventorySeed.StoreAsync(app);
+        var itemUnit = await InventorySeed.ItemUnitAsync(app, "chalk-" + Guid.NewGuid().ToString("N")[..6]);
+        await InventorySeed.ScalarAsync(app, "INSERT INTO item_stock_levels (ItemUnitID, StoreID, MinQty, MaxQty, ReorderQty) VALUES (@iu, @s, 5, 50, 20)",
+            ("@iu", itemUnit), ("@s", store));
+        Assert.True((await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, 8))).IsSuccessStatusCode);
+        bool Alerted(JsonElement rows) => rows.EnumerateArray().Any(r => r.GetProperty("itemID").GetInt32() == itemUnit);
+        Assert.False(Alerted(await admin.GetFromJsonAsync<JsonElement>($"/api/inv-reports/reorder-alerts?storeId={store}")));
+
+        Assert.True((await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, -4))).IsSuccessStatusCode);
+        Assert.True(Alerted(await admin.GetFromJsonAsync<JsonElement>($"/api/inv-reports/reorder-alerts?storeId={store}")));
+        var sellers = await admin.GetFromJsonAsync<JsonElement>("/api/inv-reports/best-sellers?topN=500");
+        Assert.Equal(4m, sellers.EnumerateArray().Single(r => r.GetProperty("itemID").GetInt32() == itemUnit).GetProperty("totalQtySold").GetDecimal());
+    }
+
+    [Fact]
     public async Task Opening_balance_is_listed_and_counted_in_its_store()
     {
         var admin = await app.AdminAsync();
