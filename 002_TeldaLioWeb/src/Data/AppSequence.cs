@@ -14,11 +14,6 @@ namespace TeldaLio.Web.Data;
 /// </summary>
 public static class AppSequence
 {
-    /// <summary>Sequence of item unit ids.</summary>
-    public const string ItemUnit = "ItemUnit";
-    /// <summary>Sequence of invoice numbers.</summary>
-    public const string Invoices = "Invoices";
-
     /// <summary>Allocate the next value as long.</summary>
     public static async Task<long> NextLongAsync(DbConnection conn, DbTransaction? tx, string seqName)
     {
@@ -76,4 +71,9 @@ ON DUPLICATE KEY UPDATE next_val = LAST_INSERT_ID(next_val + 1);", tx);
         var n = await NextIntAsync(conn, tx, seq);
         return $"{prefix}-{year}-{n:D7}";
     }
+
+    /// <summary>Sequence of item unit ids.</summary>
+    public const string ItemUnit = "ItemUnit";
+    /// <summary>Sequence of invoice numbers.</summary>
+    public const string Invoices = "Invoices";
 }
