@@ -112,39 +112,12 @@ CREATE TABLE IF NOT EXISTS item_stock_levels (
     ReorderQty DECIMAL(18,4) NOT NULL DEFAULT 0
 );
 
--- Tables the item lookups name for accounts, currencies and cost centres (the accounting part adds
--- its own columns).
-CREATE TABLE IF NOT EXISTS accounts (AccountID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE accounts ADD COLUMN IF NOT EXISTS AccountCode VARCHAR(50) NULL;
-ALTER TABLE accounts ADD COLUMN IF NOT EXISTS AccountName VARCHAR(200) NULL;
-CREATE TABLE IF NOT EXISTS currencies (CurrencyID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE currencies ADD COLUMN IF NOT EXISTS CurrencyCode VARCHAR(10) NULL;
-CREATE TABLE IF NOT EXISTS cost_centers (CostCenterID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE cost_centers ADD COLUMN IF NOT EXISTS CostCenterName VARCHAR(200) NULL;
-CREATE TABLE IF NOT EXISTS users (UserID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE users ADD COLUMN IF NOT EXISTS UserName VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS DefaultCashBoxID INT NULL;
+-- The user columns the stock and POS screens read, over the accounting part's users columns.
+ALTER TABLE users ADD COLUMN IF NOT EXISTS DefaultCashBoxID INT AS (CashBoxID) VIRTUAL;
 ALTER TABLE users ADD COLUMN IF NOT EXISTS id INT AS (UserID) VIRTUAL;
 ALTER TABLE users ADD COLUMN IF NOT EXISTS title VARCHAR(200) AS (FullName) VIRTUAL;
 
--- The account rules that stock postings resolve (kept by the posting-rules screen).
-CREATE TABLE IF NOT EXISTS posting_account_rule_master (
-    PostingAccountRuleID INT AUTO_INCREMENT PRIMARY KEY,
-    RuleKey VARCHAR(100) NOT NULL,
-    ModuleCode VARCHAR(50) NULL,
-    CategoryName VARCHAR(100) NULL,
-    RuleName VARCHAR(200) NULL,
-    DefaultAccountID INT NULL,
-    DefaultAccountCode VARCHAR(50) NULL,
-    DefaultCostCenterID INT NULL,
-    OverrideAccountID INT NULL,
-    OverrideCostCenterID INT NULL,
-    Notes VARCHAR(500) NULL,
-    IsRequired TINYINT(1) NOT NULL DEFAULT 0,
-    IsEnabled TINYINT(1) NOT NULL DEFAULT 1,
-    SortOrder INT NOT NULL DEFAULT 0
-);
+-- The account rules that stock postings resolve (posting_account_rule_master of the posting-rules screen).
 CREATE OR REPLACE VIEW VoucherAccountRules AS
 SELECT RuleKey, COALESCE(OverrideAccountID, DefaultAccountID) AS AccountId, DefaultAccountCode AS AccountCode,
        IsEnabled AS IsActive
@@ -839,23 +812,6 @@ CREATE TABLE IF NOT EXISTS invoice_sequences (
     next_no BIGINT NOT NULL DEFAULT 1,
     UNIQUE KEY uq_invoice_sequences (fiscal_year_id, invoice_type, scope_kind, scope_user_id, scope_pos_id, year_code)
 );
-CREATE TABLE IF NOT EXISTS reghead (
-    RegHeadID INT AUTO_INCREMENT PRIMARY KEY,
-    Ref BIGINT NULL,
-    Code VARCHAR(50) NULL,
-    DocDate DATETIME NULL,
-    RuleDef INT NULL,
-    Notes VARCHAR(500) NULL,
-    BaseCurrency INT NULL,
-    CentreID INT NULL,
-    Status INT NULL,
-    KindRef INT NULL,
-    UID INT NULL,
-    YearRef INT NULL,
-    SourceDocType VARCHAR(50) NULL,
-    SourceDocID INT NULL,
-    Attachment VARCHAR(300) NULL
-);
 CREATE TABLE IF NOT EXISTS regitem (
     RegItemID INT AUTO_INCREMENT PRIMARY KEY,
     RegHeadRef INT NOT NULL,
@@ -903,10 +859,15 @@ CREATE TABLE IF NOT EXISTS PaymentMethod (
 
 -- The same invoices, journal entries, accounts and items as the invoice screens and reports read them.
 CREATE OR REPLACE VIEW register AS
-SELECT RegHeadID AS registerid, Code AS codefat, SourceDocType AS source_doc_type, SourceDocID AS source_doc_id FROM reghead;
+SELECT RegHeadID AS registerid, RegHeadCode AS codefat, SourceDocType AS source_doc_type, SourceDocID AS source_doc_id
+FROM RegHead;
 CREATE OR REPLACE VIEW accounting_tree AS
-SELECT AccountID AS acc_id, AccountName AS acc_name, NULL AS credit_limit, 0 AS RemainingDept FROM accounts;
-CREATE OR REPLACE VIEW acc AS SELECT AccountID AS AccID, AccountName AS AccName FROM accounts;
+SELECT AccMainID AS acc_id, AccountName AS acc_name, CreditLimit AS credit_limit, 0 AS RemainingDept FROM tbl_mg_accmain;
+-- The accounting part's ACC view, with the AccID and AccName that the invoice reports read.
+CREATE OR REPLACE VIEW ACC AS
+    SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountName, (1 - IsMainAccount) AS IsLeaf,
+           (1 - IsActive) AS IsInactive, ChildCount AS DLCount, AccMainID AS AccID, AccountName AS AccName
+    FROM tbl_mg_accmain;
 CREATE OR REPLACE VIEW accountingstore AS SELECT StoreID, StoreName FROM stores;
 CREATE OR REPLACE VIEW itemsproduct AS
 SELECT ItemUnitID AS itemproduct_id, ItemUnitID AS unit_salls_id, ItemID AS itemcard_id FROM item_units;
@@ -935,8 +896,6 @@ SELECT d.fk_invoice_id AS Master_id, u.ItemID, d.item_qty AS Qty, d.totle_cost A
 FROM invoice_credit_debit_details d JOIN item_units u ON u.ItemUnitID = d.itemsunit_id;
 
 -- ---------------------------------------------------------------- POS
-ALTER TABLE accounts ADD COLUMN IF NOT EXISTS AcceptsEntry TINYINT(1) NOT NULL DEFAULT 1;
-ALTER TABLE accounts ADD COLUMN IF NOT EXISTS AccountTypeKey VARCHAR(30) NULL;
 CREATE TABLE IF NOT EXISTS pos_terminals (
     PosID INT AUTO_INCREMENT PRIMARY KEY,
     MachineName VARCHAR(100) NOT NULL UNIQUE,
@@ -1079,8 +1038,8 @@ CREATE OR REPLACE VIEW ic_itemunit AS
 SELECT u.ItemUnitID, u.ItemID, COALESCE(un.UnitName, '') AS UnitText
 FROM item_units u LEFT JOIN units un ON un.UnitID = u.UnitID;
 CREATE OR REPLACE VIEW ic_itemprice AS SELECT ItemUnitID, PriceTier AS PriceTierID, UnitPrice AS Price FROM item_unit_prices;
-CREATE OR REPLACE VIEW acc_account AS SELECT AccountID, AccountName FROM accounts;
-CREATE OR REPLACE VIEW dlAccount AS SELECT AccountID, AccountName AS Name FROM accounts;
+CREATE OR REPLACE VIEW acc_account AS SELECT AccMainID AS AccountID, AccountName FROM tbl_mg_accmain;
+CREATE OR REPLACE VIEW dlAccount AS SELECT AccMainID AS AccountID, AccountName AS Name FROM tbl_mg_accmain;
 CREATE OR REPLACE VIEW in_store AS SELECT StoreID, StoreName FROM stores;
 CREATE OR REPLACE VIEW inv_invoicehead AS SELECT invoiceID AS InvoiceID, daily_order_no AS PosDailyNo FROM invoice_credit_debit;
 CREATE OR REPLACE VIEW inv_invoicedetail AS
@@ -1102,8 +1061,6 @@ SELECT d.invoicedetails_id AS VoucherDetailID, d.invoicedetails_id AS InvoiceDet
 FROM invoice_credit_debit_details d;
 
 -- ---------------------------------------------------------------- purchase orders
-ALTER TABLE accounts ADD COLUMN IF NOT EXISTS AccID INT AS (AccountID) VIRTUAL;
-ALTER TABLE accounts ADD COLUMN IF NOT EXISTS AccName VARCHAR(200) AS (AccountName) VIRTUAL;
 CREATE TABLE IF NOT EXISTS purchaseorders (
     PoID BIGINT AUTO_INCREMENT PRIMARY KEY,
     PoCode VARCHAR(50) NOT NULL,
@@ -1141,20 +1098,21 @@ SELECT h.invoiceID AS InvoiceID, h.invoice_code AS InvoiceCode,
 FROM invoice_credit_debit h;
 
 -- ---------------------------------------------------------------- advanced reports
--- Invoice journal lines (reghead/regitem) by invoice kind: 1 purchase, 2 sale, 3 purchase return,
--- 4 sale return.
+-- Journal lines (RegHead / RegBody) by invoice kind: 1 purchase, 2 sale, 3 purchase return, 4 sale
+-- return.
 CREATE OR REPLACE VIEW melrolia_journal2 AS
-SELECT i.RegItemID AS ID, i.AccRef AS AccountID, h.DocDate AS TransDate, i.Debit, i.Credit, h.RegHeadID AS AccrualID,
-       CASE h.RuleDef WHEN 10 THEN 1 WHEN 8 THEN 2 WHEN 11 THEN 3 WHEN 9 THEN 4 ELSE 0 END AS JournalType
-FROM regitem i JOIN reghead h ON h.RegHeadID = i.RegHeadRef;
+SELECT b.RegBodyID AS ID, b.AccountID, h.RegHeadDate AS TransDate, b.DebitBC AS Debit, b.CreditBC AS Credit,
+       h.RegHeadID AS AccrualID,
+       CASE h.RegHeadType WHEN 10 THEN 1 WHEN 8 THEN 2 WHEN 11 THEN 3 WHEN 9 THEN 4 ELSE 0 END AS JournalType
+FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID;
 CREATE OR REPLACE VIEW melrolia_journal1 AS
 SELECT r.RegHeadID AS AccrualID, COALESCE(it.ItemName, '') AS ServiceName, d.item_qty AS Quantity, d.totle_cost AS Total
-FROM reghead r
+FROM RegHead r
 JOIN invoice_credit_debit_details d ON d.fk_invoice_id = r.SourceDocID
 LEFT JOIN item_units u ON u.ItemUnitID = d.itemsunit_id
 LEFT JOIN items it ON it.ItemID = u.ItemID;
 CREATE OR REPLACE VIEW melrolia_account_numbered AS
-SELECT AccountID AS AccountNoID, AccountName, NULL AS AccountMasterID FROM accounts;
+SELECT AccMainID AS AccountNoID, AccountName, ParentAccountID AS AccountMasterID FROM tbl_mg_accmain;
 CREATE OR REPLACE VIEW melrolia_journal_summary AS
-SELECT i.RegItemID AS JournalID, i.AccRef AS AccountID, h.DocDate AS DMDate, NULL AS CreditLimit
-FROM regitem i JOIN reghead h ON h.RegHeadID = i.RegHeadRef;
+SELECT b.RegBodyID AS JournalID, b.AccountID, h.RegHeadDate AS DMDate, a.CreditLimit
+FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID LEFT JOIN tbl_mg_accmain a ON a.AccMainID = b.AccountID;

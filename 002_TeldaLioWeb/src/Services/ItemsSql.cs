@@ -89,7 +89,7 @@ internal static class ItemsSql
         SELECT p.PriceID, p.ItemUnitID, p.CurrencyID, c.CurrencyCode, p.PriceTier, p.UnitPrice, p.EffectiveFrom,
                p.EffectiveTo, p.IsDefault, p.Notes
         FROM item_unit_prices p JOIN item_units iu ON iu.ItemUnitID = p.ItemUnitID
-        LEFT JOIN currencies c ON c.CurrencyID = p.CurrencyID
+        LEFT JOIN tblCurrency c ON c.CurrencyID = p.CurrencyID
         WHERE iu.ItemID = @id ORDER BY p.PriceID
         """;
 
@@ -99,8 +99,8 @@ internal static class ItemsSql
                e.AccountName AS DefaultExpenseAccName, s.DefaultCostCenterID, cc.CostCenterName AS DefaultCostCenterName,
                s.Notes, s.IsActive, s.UseDirectExpenseOnPurchase
         FROM item_account_settings s
-        LEFT JOIN accounts r ON r.AccountID = s.DefaultRevenueAccID
-        LEFT JOIN accounts e ON e.AccountID = s.DefaultExpenseAccID
+        LEFT JOIN account r ON r.AccountID = s.DefaultRevenueAccID
+        LEFT JOIN account e ON e.AccountID = s.DefaultExpenseAccID
         LEFT JOIN cost_centers cc ON cc.CostCenterID = s.DefaultCostCenterID
         WHERE s.ItemID = @id ORDER BY s.ItemAccountSettingID DESC LIMIT 1
         """;
