@@ -4,10 +4,8 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
-using TeldaLio.Web.Auth;
 using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
-using TeldaLio.Web.Models.Accounting;
 
 namespace TeldaLio.Web.Services;
 
@@ -16,7 +14,7 @@ namespace TeldaLio.Web.Services;
 /// ستون‌ها بر اساس پیشوند کد حساب تفکیک می‌شوند
 /// </summary>
 // ReSharper disable once ClassNeverInstantiated.Global
-public sealed class EquityChangesService
+public sealed partial class EquityChangesService
 {
     private readonly MelroliaConnectionFactory _db;
 
@@ -281,7 +279,7 @@ public sealed class EquityChangesService
     private static async Task<Dictionary<string, (decimal Balance, string? Name)>> BalancesAtAsync(DbConnection conn, DateTime asOf, bool before = false)
     {
         var scope = await BalanceScope.ResolveAsync(conn, asOf);
-        var dateWhere = scope.Sql("DOC_DATE");
+        var dateWhere = scope.Sql("k");
         var openCol = scope.AddOpeningBalanceField ? "OPENING_BALANCE" : "0";
 
         var sql = $@"
@@ -290,7 +288,7 @@ SELECT l.ACCOUNT_CODE,
        SUM({openCol} + (l.DEBIT - l.CREDIT)) AS BALANCE
 FROM DAFTAR_MOEN l
 JOIN DAFTAR_KOL k ON k.ID = l.KOL_ID
-WHERE {dateWhere}::statement
+WHERE {dateWhere}
 GROUP BY l.ACCOUNT_CODE";
 
         await using var cmd = conn.CreateCommand(sql);

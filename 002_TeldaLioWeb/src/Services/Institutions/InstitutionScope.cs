@@ -13,10 +13,10 @@ public static class InstitutionScope
     public const string CurrentTypeSql =
         "COALESCE(NULLIF((SELECT ci.InstitutionType FROM companyinfo ci ORDER BY ci.CompanyID LIMIT 1), ''), 'School')";
 
-    /// <summary>Alias of the fee item table in the fee item queries.</summary>
+    /// <summary>The fee item alias that the fee item list is scoped by.</summary>
     public const string FeeItem = "fi";
 
-    /// <summary>The current company's id and institution type, as stamped on a new row.</summary>
+    /// <summary>The company row and its type, as a new row records the institution it belongs to.</summary>
     public const string LinkedId = "(SELECT ci.CompanyID FROM companyinfo ci ORDER BY ci.CompanyID LIMIT 1)";
     public const string LinkedCode = CurrentTypeSql;
 
