@@ -60,7 +60,7 @@ public sealed class ItemCategoriesController : ControllerBase
         await EnsureAsync(aUb());
         var category = await _categoryService.CreateCategoryAsync(request);
         // The Location header is built by appending the new id to a fixed prefix.
-        return Created($"{DGk()}{category.CategoryID}", category);
+        return Created($"{DGk()}{category.CategoryId}", category);
     }
 
     [HttpPut("{id:int}")]
