@@ -22,4 +22,17 @@ public sealed class InvoiceTests(AppFixture app)
         var aging = await admin.GetAsync("/api/reports/invoices/customer-aging");
         Assert.True(aging.IsSuccessStatusCode, await aging.Content.ReadAsStringAsync());
     }
+
+    [Fact]
+    public async Task Invoice_defaults_and_advanced_reports_answer()
+    {
+        var admin = await app.AdminAsync();
+        var defaults = await admin.GetFromJsonAsync<JsonElement>("/api/invoice-defaults?kind=sales");
+        Assert.InRange(defaults.GetProperty("moneyDecimals").GetInt32(), 0, 6);
+        var comparison = await admin.GetFromJsonAsync<JsonElement>(
+            "/api/reports/advanced/period-comparison?p1From=2026-01-01&p1To=2026-06-30&p2From=2026-07-01&p2To=2026-12-31");
+        Assert.Equal("2026-07-01", comparison.GetProperty("p2From").GetString());
+        var aging = await admin.GetFromJsonAsync<JsonElement>("/api/reports/advanced/receivables-aging");
+        Assert.True(aging.GetProperty("isCustomer").GetBoolean());
+    }
 }
