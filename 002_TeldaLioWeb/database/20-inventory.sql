@@ -742,6 +742,9 @@ FROM stock_ledger l JOIN item_units u ON u.ItemUnitID = l.item_unit_id
 GROUP BY u.ItemID, l.store_id;
 
 -- ---------------------------------------------------------------- invoices
+-- The fiscal year as the invoice check reads it.
+ALTER TABLE FiscalYear ADD COLUMN IF NOT EXISTS dbo_id INT AS (FiscalYearID) VIRTUAL;
+ALTER TABLE FiscalYear ADD COLUMN IF NOT EXISTS fy_is_closed TINYINT(1) AS (IsClosed) VIRTUAL;
 CREATE TABLE IF NOT EXISTS invoice_credit_debit (
     invoiceID INT AUTO_INCREMENT PRIMARY KEY,
     invoice_num VARCHAR(50) NULL,
