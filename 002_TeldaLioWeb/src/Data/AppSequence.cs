@@ -77,4 +77,9 @@ ON DUPLICATE KEY UPDATE next_val = LAST_INSERT_ID(next_val + 1);", tx);
         var n = await NextIntAsync(conn, tx, seq);
         return $"{prefix}-{year}-{n:D7}";
     }
+
+    /// <summary>Sequence of item unit ids.</summary>
+    public const string ItemUnit = "ItemUnit";
+    /// <summary>Sequence of invoice numbers.</summary>
+    public const string Invoices = "Invoices";
 }

@@ -13,6 +13,7 @@ public static class PermissionColumns
 {
     /// <summary>The actions the permission matrix itself is guarded by.</summary>
     public const string View = "View", Update = "Update";
+    public const string Insert = "Insert", ShowPurchasePrice = "All";
 
     /// <summary>
     /// Core permissions; order here is the order they appear in All.
