@@ -71,6 +71,21 @@ builder.Services.AddRateLimiter(o =>
 builder.Services.AddSignalR();
 
 var app = builder.Build();
+// The services refuse with exceptions: a missing sign-in or grant, a broken rule, an unknown row.
+app.Use(async (ctx, next) =>
+{
+    try { await next(); }
+    catch (Exception ex) when (!ctx.Response.HasStarted && ex is UnauthorizedAccessException or InvalidOperationException or KeyNotFoundException or ArgumentException)
+    {
+        ctx.Response.StatusCode = ex switch
+        {
+            UnauthorizedAccessException => ctx.User.Identity?.IsAuthenticated == true ? StatusCodes.Status403Forbidden : StatusCodes.Status401Unauthorized,
+            KeyNotFoundException => StatusCodes.Status404NotFound,
+            _ => StatusCodes.Status400BadRequest,
+        };
+        await ctx.Response.WriteAsJsonAsync(new { error = ex.Message });
+    }
+});
 app.UseAuthentication();
 app.UseAuthorization();
 app.UseRateLimiter();
