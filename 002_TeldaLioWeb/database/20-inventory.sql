@@ -300,12 +300,10 @@ CREATE TABLE IF NOT EXISTS journal_lines (
     base_currency_id INT NULL
 );
 
--- Opening balances (movement "opening"); the code names these tables in the inv, com and acct
--- schemas.
-CREATE DATABASE IF NOT EXISTS inv CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;
-CREATE DATABASE IF NOT EXISTS com CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;
-CREATE DATABASE IF NOT EXISTS acct CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;
-CREATE TABLE IF NOT EXISTS inv.ii_header (
+-- Opening balances (movement "opening"). The code names these tables in the inv and acct schemas;
+-- they live here as inv_* and acct_* and the schemas hold views of them (further below), so they
+-- go with this database.
+CREATE TABLE IF NOT EXISTS inv_ii_header (
     IAH_ID INT AUTO_INCREMENT PRIMARY KEY,
     IAHCode VARCHAR(50) NULL,
     IAHType VARCHAR(20) NULL,
@@ -325,7 +323,7 @@ CREATE TABLE IF NOT EXISTS inv.ii_header (
     IAHNeedCorrection TINYINT(1) NOT NULL DEFAULT 0,
     IAHAccDocumentID INT NULL
 );
-CREATE TABLE IF NOT EXISTS inv.ii_item_invoice (
+CREATE TABLE IF NOT EXISTS inv_ii_item_invoice (
     II_ID INT AUTO_INCREMENT PRIMARY KEY,
     IAH_ID INT NOT NULL,
     OItem_ID INT NOT NULL,
@@ -336,7 +334,7 @@ CREATE TABLE IF NOT EXISTS inv.ii_item_invoice (
     Notes VARCHAR(500) NULL,
     AuthCode VARCHAR(50) NULL
 );
-CREATE TABLE IF NOT EXISTS inv.im_item_movement (
+CREATE TABLE IF NOT EXISTS inv_im_item_movement (
     IM_ID INT AUTO_INCREMENT PRIMARY KEY,
     TranType VARCHAR(50) NULL,
     TranID INT NULL,
@@ -354,7 +352,7 @@ CREATE TABLE IF NOT EXISTS inv.im_item_movement (
     CostCenterID INT NULL,
     CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
-CREATE TABLE IF NOT EXISTS acct.acc_document_detail (
+CREATE TABLE IF NOT EXISTS acct_acc_document_detail (
     id INT AUTO_INCREMENT PRIMARY KEY,
     detail_id BIGINT NULL,
     document_type VARCHAR(10) NULL,
@@ -382,7 +380,7 @@ CREATE TABLE IF NOT EXISTS acct.acc_document_detail (
     print_count INT NULL,
     cost_center_id INT NULL
 );
-CREATE TABLE IF NOT EXISTS acct.acc_document_line (
+CREATE TABLE IF NOT EXISTS acct_acc_document_line (
     id INT AUTO_INCREMENT PRIMARY KEY,
     document_id INT NOT NULL,
     line_no INT NOT NULL,
@@ -559,7 +557,7 @@ FROM item_movements d
 UNION ALL
 SELECT 3, o.IM_ID, o.ItemUnitID, o.StoreID, o.qInput, o.qOutput, o.Price, o.Amount, o.DateH,
        NULL, IF(o.qInput > 0, 1, 2), o.TranID, o.CreatedBy, o.CreatedAt, o.Notes
-FROM inv.im_item_movement o
+FROM inv_im_item_movement o
 UNION ALL
 SELECT 4, t.ID, t.ItemUnitID, t.StoreID, GREATEST(t.Qty, 0), GREATEST(-t.Qty, 0), t.UnitPrice, ABS(t.Qty) * t.UnitPrice,
        t.TransDate, NULL, IF(t.Qty > 0, 5, 6), t.FactorID, t.UserID, t.CreatedAt, t.Notes
@@ -600,7 +598,20 @@ SELECT u.ItemUnitID, u.ItemID, u.UnitID, u.IsDefault, u.UnitFactory AS Conversio
        (SELECT un.UnitName FROM units un WHERE un.UnitID = u.UnitID) AS UnitName
 FROM item_units u;
 CREATE OR REPLACE VIEW item_unit AS SELECT ItemUnitID AS ID, ItemID FROM item_units;
+CREATE DATABASE IF NOT EXISTS inv CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;
+CREATE DATABASE IF NOT EXISTS com CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;
+CREATE DATABASE IF NOT EXISTS acct CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;
 SET @v = CONCAT('CREATE OR REPLACE VIEW com.t_itemunit AS SELECT ItemUnitID, ItemID AS ITEM_ID FROM `', DATABASE(), '`.item_units');
+PREPARE v FROM @v; EXECUTE v; DEALLOCATE PREPARE v;
+SET @v = CONCAT('CREATE OR REPLACE VIEW inv.ii_header AS SELECT * FROM `', DATABASE(), '`.inv_ii_header');
+PREPARE v FROM @v; EXECUTE v; DEALLOCATE PREPARE v;
+SET @v = CONCAT('CREATE OR REPLACE VIEW inv.ii_item_invoice AS SELECT * FROM `', DATABASE(), '`.inv_ii_item_invoice');
+PREPARE v FROM @v; EXECUTE v; DEALLOCATE PREPARE v;
+SET @v = CONCAT('CREATE OR REPLACE VIEW inv.im_item_movement AS SELECT * FROM `', DATABASE(), '`.inv_im_item_movement');
+PREPARE v FROM @v; EXECUTE v; DEALLOCATE PREPARE v;
+SET @v = CONCAT('CREATE OR REPLACE VIEW acct.acc_document_detail AS SELECT * FROM `', DATABASE(), '`.acct_acc_document_detail');
+PREPARE v FROM @v; EXECUTE v; DEALLOCATE PREPARE v;
+SET @v = CONCAT('CREATE OR REPLACE VIEW acct.acc_document_line AS SELECT * FROM `', DATABASE(), '`.acct_acc_document_line');
 PREPARE v FROM @v; EXECUTE v; DEALLOCATE PREPARE v;
 CREATE OR REPLACE VIEW tblitems_units AS
 SELECT u.ItemUnitID AS id, i.ItemName AS title, i.CategoryID AS tblCategory_id,
@@ -635,11 +646,11 @@ CREATE OR REPLACE VIEW StartupSessions AS
 SELECT h.IAH_ID AS StartupSessionId, h.IAHCode AS ReceiptRef, h.IAHDate AS ReceiptDate, h.IAHStoreID AS StoreID,
        h.IAHSumAmount AS TotalAmount, h.IAHNotes AS Notes, CAST(h.IAHAccDocumentID AS CHAR) AS DocumentRef,
        h.IAHCreateDate AS CreatedAt, h.IAHISActive AS IsActive, _utf8mb4'افتتاحیه' COLLATE utf8mb4_unicode_ci AS EntryType
-FROM inv.ii_header h WHERE h.IAHType = 'OPEN';
+FROM inv_ii_header h WHERE h.IAHType = 'OPEN';
 CREATE OR REPLACE VIEW StartupSessionDetails AS
 SELECT l.II_ID AS StartupSessionDetailId, l.IAH_ID AS StartupSessionId, l.OItem_ID AS ItemUnitID, l.uQty AS Quantity,
        l.Price, NULL AS ExpirationDate, l.Notes AS Remarks, '' AS BeheaviourTypeColor, 1 AS IsActive
-FROM inv.ii_item_invoice l;
+FROM inv_ii_item_invoice l;
 CREATE TABLE IF NOT EXISTS FinancialDocumentDetails (
     FinancialDocumentDetailId INT AUTO_INCREMENT PRIMARY KEY,
     FinancialDocumentId INT NOT NULL,
