@@ -57,5 +57,7 @@ public sealed class PosTests(AppFixture app)
             lines = new[] { new { itemUnitID = itemUnit, quantity = 1m, unitPrice = 1m, discount = 0m, notes = "" } },
         });
         Assert.False(closed.IsSuccessStatusCode);
+        var shifts = await admin.GetFromJsonAsync<JsonElement>("/api/pos/shifts");
+        Assert.Equal("2", shifts.EnumerateArray().Single(s => s.GetProperty("shiftID").GetInt64() == shift).GetProperty("status").GetString());
     }
 }
