@@ -8,7 +8,7 @@ using MySqlConnector;
 
 namespace TeldaLio.Web.Services;
 
-public sealed class InstitutionSettingsService(MelroliaConnectionFactory db, PermissionService permissions, AuditLogService audit, BackupService backup)
+public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory db, PermissionService permissions, AuditLogService audit, BackupService backup)
 {
     private static readonly string[] GuardedKeys =
     [
@@ -384,23 +384,6 @@ public sealed class InstitutionSettingsService(MelroliaConnectionFactory db, Per
             reader.IsDBNull(reader.GetOrdinal("TikTok")) ? null : DbRows.Text(reader, "TikTok"),
             reader.IsDBNull(reader.GetOrdinal("YouTube")) ? null : DbRows.Text(reader, "YouTube"),
             reader.IsDBNull(reader.GetOrdinal("FooterQrValue")) ? null : DbRows.Text(reader, "FooterQrValue"));
-    }
-
-    /// <summary>
-    /// A blank type and a type unknown to the registry both throw. Otherwise the normalized
-    /// registry key is returned.
-    /// </summary>
-    public static string RequireKnownInstitutionType(string? requested)
-    {
-        if (string.IsNullOrWhiteSpace(requested))
-        {
-            throw new InvalidOperationException("نمط المنشأة مطلوب.");
-        }
-        if (!InstitutionProfileRegistry.IsKnown(requested))
-        {
-            throw new InvalidOperationException($"نمط المنشأة «{requested}» غير معروف في السجل المركزي. تواصل مع الدعم.");
-        }
-        return InstitutionProfileRegistry.Normalize(requested);
     }
 
     /// <summary>
