@@ -35,8 +35,8 @@ void Register(Type t, HashSet<Type> into)
         }
 }
 foreach (var t in hosted) foreach (var c in t.GetConstructors()) foreach (var p in c.GetParameters()) Register(p.ParameterType, singletons);
-// Queues and caches keep their state for the life of the program.
-foreach (var t in types.Where(t => t.IsClass && !t.IsAbstract && (t.Name.EndsWith("Queue") || t.Name.EndsWith("Cache")))) Register(t, singletons);
+// Queues, caches and the local recovery token keep their state for the life of the program.
+foreach (var t in types.Where(t => t.IsClass && !t.IsAbstract && (t.Name.EndsWith("Queue") || t.Name.EndsWith("Cache") || t.Name == "LocalRecoveryTokenService"))) Register(t, singletons);
 foreach (var t in types.Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && !t.IsNested
              && (typeof(ControllerBase).IsAssignableFrom(t) || typeof(Microsoft.AspNetCore.Mvc.Filters.IFilterMetadata).IsAssignableFrom(t)
                  || (t.Name.EndsWith("Service") && !hosted.Contains(t) && t.Namespace?.StartsWith("TeldaLio.Web.Services") == true))))
@@ -66,7 +66,7 @@ builder.Services.AddRateLimiter(o =>
     o.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
     o.AddPolicy("login", ctx => RateLimitPartition.GetFixedWindowLimiter(
         ctx.Connection.RemoteIpAddress?.ToString() ?? "local",
-        _ => new FixedWindowRateLimiterOptions { PermitLimit = 10, Window = TimeSpan.FromMinutes(1) }));
+        _ => new FixedWindowRateLimiterOptions { PermitLimit = 30, Window = TimeSpan.FromMinutes(1) }));
 });
 builder.Services.AddSignalR();
 

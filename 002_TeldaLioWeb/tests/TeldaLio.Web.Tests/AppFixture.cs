@@ -52,11 +52,16 @@ public sealed class AppFixture : WebApplicationFactory<Program>
         return client;
     }
 
+    /// <summary>One signed-in admin client, shared by the tests.</summary>
     public async Task<HttpClient> AdminAsync()
     {
         await EnsureSetupAsync();
-        return await SignInAsync(AdminUser, AdminPassword);
+        await _setupLock.WaitAsync();
+        try { return _admin ??= await SignInAsync(AdminUser, AdminPassword); }
+        finally { _setupLock.Release(); }
     }
+
+    private HttpClient? _admin;
 }
 
 [CollectionDefinition("app")]
