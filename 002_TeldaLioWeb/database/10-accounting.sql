@@ -57,6 +57,10 @@ ALTER TABLE acc_exchangerates
   ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
   ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NULL DEFAULT CURRENT_TIMESTAMP;
 
+-- First setup reads the currencies under this name (an earlier file may have made a table of it).
+DROP TABLE IF EXISTS Currencies;
+CREATE OR REPLACE VIEW Currencies AS
+    SELECT CurrencyID, CurrencyCode, CurrencyName, IsBase FROM currency;
 CREATE OR REPLACE VIEW tbl_mg_currency AS
     SELECT CurrencyID, CurrencyCode, Symbol AS CurrencySymbol, CurrencyName FROM tblCurrency;
 CREATE OR REPLACE VIEW acc_currency AS
