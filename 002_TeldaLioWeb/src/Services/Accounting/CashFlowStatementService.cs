@@ -30,11 +30,14 @@ public sealed class CashFlowStatementService
         var rows = new List<CashFlowAccountRow>();
         if (cash.Count > 0)
         {
+            // Opening documents carry balances brought forward, so they count as opening cash
+            // whatever their date.
+            var openingDoc = "(h.RegHeadDate < @from OR COALESCE(h.SourceDocType, '') IN " + LedgerDocTypes.InList(LedgerDocTypes.Opening) + ")";
             await using var cmd = conn.CreateCommand($"""
                 SELECT b.AccountID,
-                       COALESCE(SUM(CASE WHEN h.RegHeadDate < @from THEN b.DebitBC - b.CreditBC ELSE 0 END), 0) AS Opening,
-                       COALESCE(SUM(CASE WHEN h.RegHeadDate >= @from THEN b.DebitBC ELSE 0 END), 0) AS CashIn,
-                       COALESCE(SUM(CASE WHEN h.RegHeadDate >= @from THEN b.CreditBC ELSE 0 END), 0) AS CashOut
+                       COALESCE(SUM(CASE WHEN {openingDoc} THEN b.DebitBC - b.CreditBC ELSE 0 END), 0) AS Opening,
+                       COALESCE(SUM(CASE WHEN {openingDoc} THEN 0 ELSE b.DebitBC END), 0) AS CashIn,
+                       COALESCE(SUM(CASE WHEN {openingDoc} THEN 0 ELSE b.CreditBC END), 0) AS CashOut
                 FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID
                 WHERE h.IsPosted = 1 AND b.IsVoided = 0 AND h.RegHeadDate < @toEx
                   AND b.AccountID IN ({string.Join(",", cash.Select(c => c.AccountID))})
