@@ -124,6 +124,9 @@ ALTER TABLE Cost_Center_Assets
 CREATE TABLE IF NOT EXISTS Cost_Center_Receipts (ID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE Cost_Center_Receipts
   ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
+CREATE TABLE IF NOT EXISTS Cost_Center_Items (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE Cost_Center_Items
+  ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
 CREATE TABLE IF NOT EXISTS Agents (ID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE Agents
   ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
@@ -260,12 +263,12 @@ CREATE OR REPLACE VIEW acc_accounts AS
            IsSystemAccount AS IsSystem, IsActive AS is_active, ParentAccountID AS ParentID
     FROM tbl_mg_accmain;
 CREATE OR REPLACE VIEW clsAccount AS
-    SELECT AccountID, AccountCode, ParentAccountID AS ParentID, AccLevel, AccountName,
+    SELECT AccMainID AS AccountID, AccCode AS AccountCode, ParentAccountID AS ParentID, AccLevel, AccountName,
            AccountType, DMType, AccountCatID, CreateUser AS USER_ID, InsertDate AS INSERT_DATE,
            UpdatedAt AS UPDATE_DATE, InsertTime AS INSERT_TIME, Notes AS Note, CloseCode, AccGroupID AS ACC_GROUP_ID
     FROM tbl_mg_accmain;
 CREATE OR REPLACE VIEW tblhesabdaricheh AS
-    SELECT AccountID, AccountCode, AccountName, ParentAccountID, AccLevel, AccountType,
+    SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountName, ParentAccountID, AccLevel, AccountType,
            DMType, AccountCatID, Phone, Address, ContactPerson, Notes, AccountStatus,
            CreatedAt, UpdatedAt, StatusChangedAt, MainOK AS mainok
     FROM tbl_mg_accmain;

@@ -215,10 +215,11 @@ LIMIT 1;", tx);
                 reversedLines.Add(new JournalLinePosting
                 {
                     AccountID = DbRows.Int(rl, "AccountID"),
-                    DebitBC = DbRows.Decimal(rl, "DebitBC"),
-                    CreditBC = DbRows.Decimal(rl, "CreditBC"),
-                    DebitFC = rl.IsDBNull(rl.GetOrdinal("DebitFC")) ? null : DbRows.Decimal(rl, "DebitFC"),
-                    CreditFC = rl.IsDBNull(rl.GetOrdinal("CreditFC")) ? null : DbRows.Decimal(rl, "CreditFC"),
+                    // Each side goes to the other, so the reversal cancels the original.
+                    DebitBC = DbRows.Decimal(rl, "CreditBC"),
+                    CreditBC = DbRows.Decimal(rl, "DebitBC"),
+                    DebitFC = rl.IsDBNull(rl.GetOrdinal("CreditFC")) ? null : DbRows.Decimal(rl, "CreditFC"),
+                    CreditFC = rl.IsDBNull(rl.GetOrdinal("DebitFC")) ? null : DbRows.Decimal(rl, "DebitFC"),
                     CostCenterID = rl.IsDBNull(rl.GetOrdinal("CostCenterID")) ? null : DbRows.Int(rl, "CostCenterID"),
                     Notes = rl.IsDBNull(rl.GetOrdinal("Notes")) ? null : DbRows.Text(rl, "Notes")
                 });
