@@ -1,4 +1,3 @@
-using TeldaLio.Data;
 
 namespace TeldaLio.Web.Services;
 

@@ -1,4 +1,3 @@
-using TeldaLio.Web.Accounting;
 using TeldaLio.Web.Data;
 using MySqlConnector;
 

@@ -301,15 +301,25 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
         StudentStatus.Waiting
     };
 
+    private static void AddSearchParameters(DbCommand cmd, string? q, string? normPhoneQ, string? normCodeQ, string[] searchTerms,
+        int? yearId, int? gradeId, int? classId, int? sectionId, string? status, DateTime? enrolledFrom, DateTime? enrolledTo)
+    {
+        var query = new ListQuery(q, yearId, gradeId, classId, sectionId, status, enrolledFrom, enrolledTo);
+        var shape = new ListSearchShape(searchTerms, normCodeQ ?? "", normPhoneQ ?? "");
+        AppendListFilters(cmd, ref query, ref shape);
+        if (shape.normPhoneQ.Length > 0)
+            cmd.Parameters.AddWithValue("@searchnum", "%" + shape.normPhoneQ + "%");
+    }
+
     private static void AppendListFilters(DbCommand cmd, ref ListQuery q, ref ListSearchShape s)
     {
         if (!string.IsNullOrWhiteSpace(q.q))
         {
             for (var i = 0; i < s.searchTerms.Length; i++)
-                cmd.Parameters.AddWithValue($"@s{i}", "%" + NormalizeSearchPhrase(s.searchTerms[i]) + "%");
-            cmd.Parameters.AddWithValue("@q_code", NormalizeSearchPhrase(s.normCodeQ) + "%");
+                cmd.Parameters.AddWithValue($"@searchtok{i}", "%" + NormalizeSearchPhrase(s.searchTerms[i]) + "%");
+            cmd.Parameters.AddWithValue("@searchcode", NormalizeSearchPhrase(s.normCodeQ) + "%");
             if (s.normPhoneQ.Length > 0)
-                cmd.Parameters.AddWithValue("@q_phone", s.normPhoneQ + "%");
+                cmd.Parameters.AddWithValue("@searchphone", s.normPhoneQ + "%");
         }
 
         cmd.Parameters.AddWithValue("@yearId", q.yearId is null ? DBNull.Value : q.yearId);
@@ -317,8 +327,8 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
         cmd.Parameters.AddWithValue("@classId", q.classId is null ? DBNull.Value : q.classId);
         cmd.Parameters.AddWithValue("@sectionId", q.sectionId is null ? DBNull.Value : q.sectionId);
         cmd.Parameters.AddWithValue("@status", string.IsNullOrWhiteSpace(q.status) ? DBNull.Value : q.status);
-        cmd.Parameters.AddWithValue("@enFrom", q.enrolledFrom is null ? DBNull.Value : q.enrolledFrom.Value.Date);
-        cmd.Parameters.AddWithValue("@enTo", q.enrolledTo is null ? DBNull.Value : q.enrolledTo.Value.Date);
+        cmd.Parameters.AddWithValue("@enrolledFrom", q.enrolledFrom is null ? DBNull.Value : q.enrolledFrom.Value.Date);
+        cmd.Parameters.AddWithValue("@enrolledTo", q.enrolledTo is null ? DBNull.Value : q.enrolledTo.Value.Date);
     }
     internal static string NormalizeSearchPhrase(string s) => s.Replace("\u0623", "\u0627").Replace("%", "\u0627").Replace("\u0629", "\u0647");
 }

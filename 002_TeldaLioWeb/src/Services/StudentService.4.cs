@@ -26,6 +26,9 @@ namespace TeldaLio.Web.Services
             string AccountType,
             int DMType,
             int? AccountCatID);
+        private record struct ListQuery(string? q, int? yearId, int? gradeId, int? classId, int? sectionId, string? status,
+            DateTime? enrolledFrom, DateTime? enrolledTo);
+        private record struct ListSearchShape(string[] searchTerms, string normCodeQ, string normPhoneQ);
         internal sealed record StudentAccount(
             int AccountID,
             string AccountCode);

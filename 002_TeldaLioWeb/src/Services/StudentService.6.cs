@@ -1,6 +1,5 @@
 using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
-using TeldaLio.Web.Models.Settings;
 using TeldaLio.Web.Services.Settings;
 using Microsoft.Extensions.Hosting;
 using System;

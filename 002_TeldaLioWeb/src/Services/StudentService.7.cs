@@ -30,13 +30,6 @@ namespace TeldaLio.Web.Services
             return DeleteStudentResult.Deleted;
         }
 
-        private sealed record EnrollmentData(
-            int? AcademicYearID,
-            int? EducationalYearLevelId,
-            int? GradeID,
-            int? ClassID,
-            int? SectionID);
-
         private async Task<EnrollmentData> ResolveEnrollmentAsync(CreateStudentRequest request, DbConnection connection, DbTransaction transaction)
         {
             int? academicYearId = request.AcademicYearID;

@@ -4,8 +4,6 @@ using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using System.ComponentModel.DataAnnotations;
-using TeldaLio.Persistence.SqlDeployment;
-using TeldaLio.Web.Core.Accounts;
 using TeldaLio.Web.Models;
 using MySqlConnector;
 

@@ -1,6 +1,4 @@
 using TeldaLio.Web.Models;
-using TeldaLio.Web.Attributes;
-using TeldaLio.Web.Authorization;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Services;
 using TeldaLio.Web.Services.School.Students;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using TeldaLio.Web.DTOs;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Services;
 using TeldaLio.Web.Services.School;

@@ -2,8 +2,6 @@ using System.Data;
 using System.Data.Common;
 using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
-using TeldaLio.Web.Services.Accounting;
-using TeldaLio.Web.Services.Students;
 using TeldaLio.Web.Services.Institutions;
 using MySqlConnector;
 
