@@ -2,7 +2,17 @@ namespace TeldaLio.Web.Models
 {
     public sealed record DeleteStudentResult(
         string Action,
-        string Message);
+        string Message)
+    {
+        public DeleteStudentResult() : this("", "") { }
+        public bool Ok { get; init; } = true;
+        public int StudentId { get; init; }
+        public string? Username { get; init; }
+        public string? FullName { get; init; }
+        public string? DeleteMode { get; init; }
+        public static DeleteStudentResult NotFound => new("NotFound", "الطالب غير موجود.") { Ok = false };
+        public static DeleteStudentResult Deleted => new("Deleted", "تم حذف الطالب.");
+    }
 
     /// <summary>
     /// HasHistory defaults to false, so callers that omit it report no history.
@@ -12,7 +22,34 @@ namespace TeldaLio.Web.Models
         string Message,
         bool CanHardDelete,
         bool HasFinancialHistory,
-        bool HasHistory = false);
+        bool HasHistory = false)
+    {
+        public StudentDeleteInfo() : this("", "", false, false) { }
+
+        /// <summary>The preflight of one student: its dependent row counts decide whether it may be hard-deleted.</summary>
+        public StudentDeleteInfo(int studentId, string name, string code, bool isArchived,
+            int attendanceCount, int evaluationCount, int feeChargeCount, int feePaymentCount, int totalCount)
+            : this(totalCount == 0 ? "HardDelete" : "Archive",
+                   totalCount == 0 ? $"لا توجد سجلات مرتبطة بـ {name} ({code})." : $"لدى {name} ({code}) {totalCount} سجلاً مرتبطاً.",
+                   isArchived && feeChargeCount + feePaymentCount == 0, feeChargeCount + feePaymentCount > 0, totalCount > 0)
+        {
+            id = studentId; full_name = name; username = code; IsArchived = isArchived;
+            AttendanceCount = attendanceCount; EvaluationCount = evaluationCount;
+            FeeChargeCount = feeChargeCount; FeePaymentCount = feePaymentCount; TotalCount = totalCount;
+        }
+
+        public int id { get; init; }
+        public string username { get; init; } = "";
+        public string? full_name { get; init; }
+        public int is_admin { get; init; }
+        public int is_inspector { get; init; }
+        public bool IsArchived { get; init; }
+        public int AttendanceCount { get; init; }
+        public int EvaluationCount { get; init; }
+        public int FeeChargeCount { get; init; }
+        public int FeePaymentCount { get; init; }
+        public int TotalCount { get; init; }
+    }
 
     /// <summary>
     /// Both targets are nullable; either may be omitted.

@@ -24,7 +24,14 @@ public sealed record UpdateStudentRequest(
     string? NationalIdDocPath = null,
     string? ResidenceDocPath = null,
     string? PassportDocPath = null,
-    string? EducationApprovalDocPath = null);
+    string? EducationApprovalDocPath = null,
+    int? CurrentGradeId = null,
+    string? AdmissionSerial = null,
+    int EnrollmentYear = 0,
+    string? AdmissionNumberPrefix = null,
+    int? SelectedAdmissionProfileIndex = null,
+    string? EnrollmentNumberPrefix = null,
+    bool? AdmissionLocked = null);
 
 /// <summary>
 /// قالب و پیش‌نمایش کدگذاری دانش‌آموز
@@ -34,7 +41,13 @@ public sealed record StudentNumberingPolicy(
     bool AllowManual,
     bool ResetYearly,
     string Preview,
-    string TemplateHelp);
+    string TemplateHelp)
+{
+    public const string TemplateKey = Services.StudentService.NumberTemplateSettingKey;
+    public const string ResetYearlyKey = Services.StudentService.ResetStudentNumberYearlySettingKey;
+    public const string CreateDraftsKey = Services.StudentService.AllowManualNumberSettingKey;
+    public const string DefaultTemplate = Services.StudentService.DefaultStudentNumberTemplate;
+}
 
 /// <summary>
 /// نتیجهٔ عمل واحد ثبت دانش‌آموز + ثبت‌نام + پذیرش اکانت پولی + پرداخت اولیه
@@ -49,4 +62,8 @@ public sealed record CreateStudentResult(
     string Message,
     int? ReceiptID = null,
     string? ReceiptCode = null,
-    decimal? PaidAmount = null);
+    decimal? PaidAmount = null)
+{
+    public bool Success => StudentID > 0;
+    public string? Error { get; init; }
+}

@@ -624,7 +624,7 @@ WHERE Acc_ParentAccountID = @pid AND Acc_DeletedMark = 0;";
             return res is null or DBNull ? null : Convert.ToInt32(res);
         }
 
-        public static async Task<int> InsertGuardianAsync(DbConnection conn, DbTransaction? tx, GuardianDraft g, int? userId)
+        public static async Task<int> InsertGuardianAsync(DbConnection conn, DbTransaction? tx, GuardianDraft g, int? userId = null)
         {
             await using var ins = conn.CreateCommand(@"
 INSERT INTO tbl_GuardianProfiles (FullName, Phone1, Phone2, Phone1Normalized, RelationType, JobTitle, Address, AccountID, Notes, Fuser_ID, f_CDT, f_LDT)

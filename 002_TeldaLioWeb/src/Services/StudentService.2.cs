@@ -11,7 +11,7 @@ public sealed partial class StudentService
 {
     public async Task<DeleteStudentResult> ArchiveStudentAsync(int id, int? archivedBy, string reason)
     {
-        await using var connection = db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
         try
@@ -56,7 +56,7 @@ public sealed partial class StudentService
             await transaction.CommitAsync();
 
             // The audit entry follows commit, so it never records an archive that rolled back.
-            await audit.LogAsync("Archive", "Student", id.ToString(), studentCode, null, null, "StudentArchive",
+            await _auditLog.LogAsync("Archive", "Student", id.ToString(), studentCode, null, null, "StudentArchive",
                 $"بایگانی دانش‌آموز {studentName} ({studentCode}) — دلیل: {archiveReason}؛ نادیده گرفتن {withdrawn} شهریهٔ معوق.");
             return new DeleteStudentResult("دانش‌آموز بایگانی شد",
                 withdrawn > 0 ? $"{withdrawn} شهریهٔ معوق از حساب مالی کسر شد." : "دانش‌آموز از فهرست سایر بخش‌ها حذف شد و در بایگانی قابل مشاهده است.");
@@ -70,7 +70,7 @@ public sealed partial class StudentService
 
     public async Task<DeleteStudentResult> RestoreStudentAsync(int id)
     {
-        await using var connection = db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
         try
@@ -95,7 +95,7 @@ public sealed partial class StudentService
             await command.ExecuteNonQueryAsync();
 
             await transaction.CommitAsync();
-            await audit.LogAsync("Restore", "Student", id.ToString(), studentCode, null, null, "StudentRestore",
+            await _auditLog.LogAsync("Restore", "Student", id.ToString(), studentCode, null, null, "StudentRestore",
                 $"لغو بایگانی و بازگردانی دانش‌آموز {studentName} ({studentCode}) به حالت فعال؛ {restored} شهریهٔ نادیده گرفته‌شده بازگردانده شد.");
             return new DeleteStudentResult("دانش‌آموز از بایگانی بازگردانده شد",
                 restored > 0 ? $"{restored} شهریهٔ نادیده گرفته‌شده بازگردانده شد." : "دانش‌آموز دوباره در فهرست فعال قرار گرفت.");
@@ -109,7 +109,7 @@ public sealed partial class StudentService
 
     public async Task<StudentDeleteInfo> GetStudentDeleteInfoAsync(int id)
     {
-        await using var connection = db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         const string sql = """
             SELECT s.id, s.first_name, s.last_name, s.student_code, s.is_active, s.is_archived,
@@ -141,7 +141,7 @@ public sealed partial class StudentService
 
     public async Task<DeleteStudentResult> HardDeleteStudentAsync(int id, bool deleteAccount, int currentUserId)
     {
-        await using var connection = db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
         try
@@ -220,7 +220,7 @@ public sealed partial class StudentService
             }
             await transaction.CommitAsync();
 
-            await audit.LogAsync("HardDelete", "Student", id.ToString(), studentCode, null, null, "StudentHardDelete",
+            await _auditLog.LogAsync("HardDelete", "Student", id.ToString(), studentCode, null, null, "StudentHardDelete",
                 $"حذف دائمی دانش‌آموز {studentName} ({studentCode}) با حساب کاریری و همهٔ سوابق وابسته {(isAdmin ? "(با تأیید مدیر سیستم)" : "")}");
             return new DeleteStudentResult("دانش‌آموز و همهٔ سوابق وابسته حذف شدند",
                 $"حذف دائمی کامل شد. جزئیات در فهرست ممیزی ثبت شده است.");
@@ -244,7 +244,7 @@ public sealed partial class StudentService
 
     public async Task<bool> TransferStudentAsync(int studentId, int? classId, int? sectionId, int? userId = null)
     {
-        await using var connection = db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
         try
@@ -299,7 +299,7 @@ public sealed partial class StudentService
             // logged.
             await transaction.CommitAsync();
             var label = $"{(oldClass ?? "ثبت‌نام")} ({oldSection ?? "بدون رزومه"}) به {(newClass ?? "بدون کلاس")} ({newSection ?? "—"})";
-            await audit.LogAsync("Transfer", "Student", studentId.ToString(), null, label, null, "StudentTransfer", "جا به جایی");
+            await _auditLog.LogAsync("Transfer", "Student", studentId.ToString(), null, label, null, "StudentTransfer", "جا به جایی");
             return true;
         }
         catch

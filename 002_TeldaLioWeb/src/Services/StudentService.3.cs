@@ -5,7 +5,7 @@ using MySqlConnector;
 
 namespace TeldaLio.Web.Services;
 
-public sealed partial class StudentService(MelroliaConnectionFactory factory)
+public sealed partial class StudentService
 {
     private static readonly System.Text.RegularExpressions.Regex SequenceToken = new(@"\{(?:SEQ|DOC)(?::(\d{1,9}))?\}", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
 
@@ -138,7 +138,7 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
 
     public async Task<StudentNumberingPolicy> GetNumberingPolicyAsync()
     {
-        await using var connection = factory.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         var policy = await ReadNumberingPolicyAsync(connection);
         var sequenceKey = StudentSequenceKey(policy.ResetYearly, DateTime.Today);
@@ -258,7 +258,7 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
 
     public async Task<IReadOnlyList<StudentMovementRow>> GetStudentMovementsAsync(int studentId)
     {
-        await using var conn = factory.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = conn.CreateCommand(
             "SELECT ID_STATS, F_STUS, STDATE, NOTES, SRC_TBL, SRC_ID, FK_YEAR, GRADE_ID, SEC_ID FROM S_T_STUS WHERE ID_STU=@studentId AND ID_CMP=1 ORDER BY STDATE DESC, ID_STATS DESC");
@@ -275,7 +275,7 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
 
     public async Task UpdateStudentPhotoPathAsync(int studentId, string photoPath)
     {
-        await using var connection = factory.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var cmd = connection.CreateCommand(
             "UPDATE S_T_UN SET printpath=@path WHERE ID_STU=@studentId AND ID_CMP=1");
@@ -288,7 +288,7 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
     {
         await using var reader = await command.ExecuteReaderAsync();
         var items = new List<StudentLookupItem>();
-        while (await reader.ReadAsync()) items.Add(new(DbRows.Int(reader, "ID"), DbRows.Text(reader, "NameAr")));
+        while (await reader.ReadAsync()) items.Add(new(DbRows.Int(reader, "ID"), DbRows.Text(reader, "name")));
         return items;
     }
 

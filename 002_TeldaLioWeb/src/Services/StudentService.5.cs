@@ -11,7 +11,7 @@ public sealed partial class StudentService
 	/// </summary>
 	public async Task<StudentDeleteInfo?> GetDeleteInfoByIdAsync(int id)
 	{
-		using var conn = await Db.GetConnectionAsync();
+		using var conn = await OpenConnectionAsync();
 
 		await using var cmd = conn.CreateCommand();
 		cmd.CommandText = @"
@@ -88,7 +88,7 @@ LIMIT 1;";
 			};
 		}
 
-		using var conn = await Db.GetConnectionAsync();
+		using var conn = await OpenConnectionAsync();
 		await using var transaction = await conn.BeginTransactionAsync();
 
 		// Every command is enlisted in the shared transaction. Without that, a later rollback

@@ -17,7 +17,7 @@ namespace TeldaLio.Web.Services
         {
             var info = await GetStudentDeleteInfoAsync(id);
 
-            await using var connection = _connectionStringService.CreateConnection();
+            await using var connection = _db.CreateConnection();
             await connection.OpenAsync();
 
             var isSystemAdmin = await IsSystemAdminAsync(connection, currentUserId);
@@ -70,7 +70,7 @@ WHERE parent_id = @id;
 
                 // A null name means the student row was not found inside the transaction, so
                 // nothing is deleted.
-                if (label.name == null)
+                if (label.NameAr == null)
                 {
                     throw new InvalidOperationException(
                         "هنرجو يافت نشد."
@@ -226,15 +226,15 @@ WHERE account_id=@id;
                 // The audit entry and the result are produced only after the commit succeeds.
                 await tx.CommitAsync();
 
-                await _audit.LogAsync(
+                await _auditLog.LogAsync(
                     "حذف هنرجو",
                     "هنرجوها",
                     id.ToString(),
-                    label.name,
+                    label.NameAr,
                     null,
                     null,
                     "هنرجوها",
-                    $"ثبت {label.absolute} نام {label.name} حذف شد {(deleteAccount ? "+حساب مرتبط حذف شد" : "+حساب حذف نشد")}"
+                    $"ثبت {label.NameEn} نام {label.NameAr} حذف شد {(deleteAccount ? "+حساب مرتبط حذف شد" : "+حساب حذف نشد")}"
                 );
 
                 // The second message reflects the deleteAccount flag, not whether an account was

@@ -10,7 +10,7 @@ namespace TeldaLio.Web.Services
     {
         public async Task<DeleteStudentResult> DeleteAsync(int studentId, int? userId)
         {
-            await _connection.EnsureOpenAsync();
+            await using var _connection = await OpenConnectionAsync();
             await using var transaction = await _connection.BeginTransactionAsync();
 
             int affected;

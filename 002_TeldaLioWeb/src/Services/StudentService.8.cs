@@ -16,7 +16,7 @@ public sealed partial class StudentService
         // At least one target is required, because the class is either given or derived from the
         // section.
         if (!classId.HasValue && !sectionId.HasValue) throw new InvalidOperationException(daa.hnb.Col());
-        await using var connection = _connectionFactory.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var tx = await connection.BeginTransactionAsync();
         try

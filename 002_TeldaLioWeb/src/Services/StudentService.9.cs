@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using System.ComponentModel.DataAnnotations;
+using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
 using MySqlConnector;
 
@@ -44,9 +45,9 @@ public sealed partial class StudentService
           AND COALESCE(NULLIF(DIRECT_COL.AdmissionNumberPrefix, ''), ADMISSION_COL.AdmissionNumberPrefix) = @admissionNumberPrefix
         """;
 
-        await using var connection = await database.OpenConnectionAsync(cancellationToken);
-        await using var command = database.CreateCommand(sql, connection, dbTransaction: null!);
-        database.AddParameter(command, "@admissionNumberPrefix", normalized);
+        await using var connection = await OpenConnectionAsync(cancellationToken);
+        await using var command = connection.CreateCommand(sql);
+        command.Parameters.AddWithValue("@admissionNumberPrefix", normalized);
 
         var count = Convert.ToInt32(
             await command.ExecuteScalarAsync(cancellationToken),
@@ -98,13 +99,13 @@ public sealed partial class StudentService
         """
         + string.Join(", ", placeholders) + ")";
 
-        await using var connection = await database.OpenConnectionAsync(cancellationToken);
-        await using var command = database.CreateCommand(sql, connection, dbTransaction: null!);
+        await using var connection = await OpenConnectionAsync(cancellationToken);
+        await using var command = connection.CreateCommand(sql);
 
         // Parameter names must match the placeholders built above index for index.
         for (var i = 0; i < normalized.Length; i++)
         {
-            database.AddParameter(command, "@admissionSerial" + i, normalized[i]);
+            command.Parameters.AddWithValue("@admissionSerial" + i, normalized[i]);
         }
 
         var count = Convert.ToInt32(
@@ -125,7 +126,7 @@ public sealed partial class StudentService
         UpdateStudentRequest request,
         int? userId = null)
     {
-        await using var connection = await database.OpenConnectionAsync();
+        await using var connection = await OpenConnectionAsync();
         DbTransaction? transaction = null;
         StudentProfile? existing = null;
 
@@ -134,7 +135,7 @@ public sealed partial class StudentService
             transaction = await connection.BeginTransactionAsync();
 
             // This reload runs outside the open transaction, so it sees only committed data.
-            existing = await GetStudentAsync(id);
+            existing = await GetStudentProfileAsync(id);
 
             if (existing == null)
             {
@@ -286,50 +287,50 @@ public sealed partial class StudentService
                 request.MotherName,
                 selectedGuardian: null);
 
-            await using var command = database.CreateCommand(updateSql, connection, transaction);
+            await using var command = connection.CreateCommand(updateSql, transaction);
 
-            database.AddParameter(command, "@studentCode", request.StudentCode ?? string.Empty);
-            database.AddParameter(command, "@fullNameAr", request.FullNameAr);
-            database.AddParameter(command, "@phone", request.Phone ?? string.Empty);
-            database.AddParameter(command, "@address", request.Address ?? string.Empty);
-            database.AddParameter(command, "@gender", request.Gender ?? "Unknown");
-            database.AddParameter(command, "@birthDate", request.BirthDate);
-            database.AddParameter(command, "@admissionSerial", normalizedAdmissionSerial);
-            database.AddParameter(command, "@admissionNumberPrefix", normalizedAdmissionNumberPrefix);
+            command.Parameters.AddWithValue("@studentCode", request.StudentCode ?? string.Empty);
+            command.Parameters.AddWithValue("@fullNameAr", request.FullNameAr);
+            command.Parameters.AddWithValue("@phone", request.Phone ?? string.Empty);
+            command.Parameters.AddWithValue("@address", request.Address ?? string.Empty);
+            command.Parameters.AddWithValue("@gender", request.Gender ?? "Unknown");
+            command.Parameters.AddWithValue("@birthDate", request.BirthDate);
+            command.Parameters.AddWithValue("@admissionSerial", normalizedAdmissionSerial);
+            command.Parameters.AddWithValue("@admissionNumberPrefix", normalizedAdmissionNumberPrefix);
             // The parsed suffix fills the admission suffix, the enrollment serial and the
             // enrollment suffix alike.
-            database.AddParameter(command, "@admissionNumberSuffix", normalizedEnrollmentNumberSuffix);
-            database.AddParameter(command, "@enrollmentYear", normalizedEnrollmentYear);
-            database.AddParameter(command, "@enrollmentNumber", resolvedEnrollmentNumber);
-            database.AddParameter(command, "@enrollmentNumberPrefix", normalizedEnrollmentNumberPrefix);
-            database.AddParameter(command, "@enrollmentSerial", normalizedEnrollmentNumberSuffix);
-            database.AddParameter(command, "@enrollmentNumberSuffix", normalizedEnrollmentNumberSuffix);
+            command.Parameters.AddWithValue("@admissionNumberSuffix", normalizedEnrollmentNumberSuffix);
+            command.Parameters.AddWithValue("@enrollmentYear", normalizedEnrollmentYear);
+            command.Parameters.AddWithValue("@enrollmentNumber", resolvedEnrollmentNumber);
+            command.Parameters.AddWithValue("@enrollmentNumberPrefix", normalizedEnrollmentNumberPrefix);
+            command.Parameters.AddWithValue("@enrollmentSerial", normalizedEnrollmentNumberSuffix);
+            command.Parameters.AddWithValue("@enrollmentNumberSuffix", normalizedEnrollmentNumberSuffix);
             // The suffix is also stored as a number, so "007" becomes 7; a non-numeric suffix
             // makes int.Parse throw and leaves the transaction uncommitted.
-            database.AddParameter(command, "@enrollmentSequence", normalizedEnrollmentNumberSuffix.Length > 0
+            command.Parameters.AddWithValue("@enrollmentSequence", normalizedEnrollmentNumberSuffix.Length > 0
                 ? int.Parse(normalizedEnrollmentNumberSuffix, CultureInfo.InvariantCulture)
                 : 0);
-            database.AddParameter(command, "@currentGradeId", null);
-            database.AddParameter(command, "@yearIdResolved", resolvedCurrentAcademicYearId);
-            database.AddParameter(command, "@status", request.Status ?? "نشط");
-            database.AddParameter(command, "@examNumber", request.ExamNumber ?? string.Empty);
-            database.AddParameter(command, "@registryNumber", request.RegistryNumber ?? string.Empty);
-            database.AddParameter(command, "@birthPlace", request.BirthPlace ?? string.Empty);
-            database.AddParameter(command, "@photoPath", request.PhotoPath ?? string.Empty);
-            database.AddParameter(command, "@motherName", mother);
-            database.AddParameter(command, "@nationalIdDocPath", request.NationalIdDocPath ?? string.Empty);
-            database.AddParameter(command, "@residenceDocPath", request.ResidenceDocPath ?? string.Empty);
-            database.AddParameter(command, "@passportDocPath", request.PassportDocPath ?? string.Empty);
-            database.AddParameter(command, "@educationApprovalDocPath", request.EducationApprovalDocPath ?? string.Empty);
+            command.Parameters.AddWithValue("@currentGradeId", null);
+            command.Parameters.AddWithValue("@yearIdResolved", resolvedCurrentAcademicYearId);
+            command.Parameters.AddWithValue("@status", request.Status ?? "نشط");
+            command.Parameters.AddWithValue("@examNumber", request.ExamNumber ?? string.Empty);
+            command.Parameters.AddWithValue("@registryNumber", request.RegistryNumber ?? string.Empty);
+            command.Parameters.AddWithValue("@birthPlace", request.BirthPlace ?? string.Empty);
+            command.Parameters.AddWithValue("@photoPath", request.PhotoPath ?? string.Empty);
+            command.Parameters.AddWithValue("@motherName", mother);
+            command.Parameters.AddWithValue("@nationalIdDocPath", request.NationalIdDocPath ?? string.Empty);
+            command.Parameters.AddWithValue("@residenceDocPath", request.ResidenceDocPath ?? string.Empty);
+            command.Parameters.AddWithValue("@passportDocPath", request.PassportDocPath ?? string.Empty);
+            command.Parameters.AddWithValue("@educationApprovalDocPath", request.EducationApprovalDocPath ?? string.Empty);
             // Every save stores the record as locked, whatever the request sent.
-            database.AddParameter(command, "@admissionLocked", 1);
-            database.AddParameter(command, "@id", id);
+            command.Parameters.AddWithValue("@admissionLocked", 1);
+            command.Parameters.AddWithValue("@id", id);
 
             await command.ExecuteNonQueryAsync();
 
             // The profile is read back after the update so the account copy reflects the stored
             // values.
-            var profile = await GetStudentAsync(id);
+            var profile = await GetStudentProfileAsync(id);
 
             if (profile != null)
             {

@@ -101,7 +101,7 @@ public sealed partial class StudentService
         await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         // StageSql appends the institution's stage condition to the grade list.
-        await using var command = connection.CreateCommand($"SELECT id, name_ar AS name FROM grades WHERE IsActive = 1{InstitutionScope.StageSql(2)} ORDER BY sort_order, name_ar");
+        await using var command = connection.CreateCommand($"SELECT id, name_ar AS name FROM grades WHERE IsActive = 1 AND {InstitutionScope.StageSql("grades")} ORDER BY sort_order, name_ar");
         return await ReadLookupAsync(command);
     }
 
@@ -383,6 +383,256 @@ public sealed partial class StudentService
         await using var reader = await cmd.ExecuteReaderAsync();
         if (!await reader.ReadAsync()) return (null, null);
         return (reader.IsDBNull(0) ? "" : reader.GetString(0), reader.IsDBNull(1) ? "" : reader.GetString(1));
+    }
+
+    private const string DeleteStudentCommandText = "DELETE FROM students WHERE id = @studentID";
+    private const string ResolveEnrollmentBySectionSql = """
+        SELECT sec.class_id AS ClassID, c.academic_year_id AS AcademicYearID, c.grade_id AS YearLevelId, g.stage_id AS EducationalYearLevelId
+        FROM sections sec JOIN classes c ON c.id = sec.class_id LEFT JOIN grades g ON g.id = c.grade_id
+        WHERE sec.id = @sectionId
+        """;
+    private const string ResolveEnrollmentByClassSql = """
+        SELECT c.academic_year_id AS AcademicYearID, c.grade_id AS YearLevelId, g.stage_id AS EducationalYearLevelId
+        FROM classes c LEFT JOIN grades g ON g.id = c.grade_id
+        WHERE c.id = @classId
+        """;
+    private const string ResolveYearLevelSql = "SELECT stage_id FROM grades WHERE id = @yearLevelId";
+    private const string InvalidSectionSelectionMessage = "الشعبة المحددة غير موجودة.";
+    private const string SectionClassMismatchMessage = "الشعبة المحددة لا تنتمي إلى الصف المحدد.";
+    private const string InvalidClassSelectionMessage = "الصف المحدد غير موجود.";
+
+    private readonly StudentNumberingService numberingService = new();
+
+    private async Task<MySqlConnector.MySqlConnection> OpenConnectionAsync(CancellationToken cancellationToken = default)
+    {
+        var connection = _db.CreateConnection();
+        await connection.OpenAsync(cancellationToken);
+        return connection;
+    }
+
+    /// <summary>
+    /// Registers a student in one transaction: the student row with its ledger account, the primary
+    /// guardian, the enrolment of the chosen year/class/section, then the fee plan or the direct
+    /// annual fee, and an initial receipt when one is paid.
+    /// </summary>
+    public async Task<CreateStudentResult> CreateStudentAsync(CreateStudentRequest request, int userId)
+    {
+        ValidateStudentInput(request.FullNameAr, request.BirthDate, request.Phone, request.GuardianName, request.GuardianPhone, request.StudentCode);
+        await using var connection = await OpenConnectionAsync();
+        await using var transaction = await connection.BeginTransactionAsync();
+        try
+        {
+            var policy = await ReadNumberingPolicyAsync(connection, transaction);
+            var studentCode = string.IsNullOrWhiteSpace(request.StudentCode)
+                ? await GenerateUniqueStudentCodeAsync(connection, transaction, policy)
+                : NormalizeAndValidateStudentCode(request.StudentCode);
+            await EnsureStudentCodeAvailableAsync(connection, transaction, studentCode);
+
+            var fullName = request.FullNameAr.Trim();
+            if (!request.ConfirmDuplicate)
+            {
+                await using var dup = connection.CreateCommand(
+                    "SELECT student_code FROM students WHERE search_key LIKE CONCAT(@name, '%') AND (birth_date <=> @birth OR (@phone <> '' AND phone_normalized = @phone)) LIMIT 1", transaction);
+                dup.Parameters.AddWithValue("@name", NormalizeArabicText(fullName));
+                dup.Parameters.AddWithValue("@birth", request.BirthDate?.Date);
+                dup.Parameters.AddWithValue("@phone", NormalizePhone(request.Phone));
+                if (await dup.ExecuteScalarAsync() is string existingCode)
+                    throw new InvalidOperationException($"يوجد طالب مسجل بالاسم نفسه ({existingCode}). أكد التسجيل إن كان طالباً آخر.");
+            }
+
+            var enrollment = await ResolveEnrollmentAsync(request, connection, transaction);
+            var enrolledAt = request.EnrollmentDate ?? DateTime.Today;
+            int studentId;
+            await using (var insert = connection.CreateCommand("""
+                INSERT INTO students (student_code, full_name_ar, gender, birth_date, phone, address, guardian_phone,
+                    search_key, phone_normalized, guardian_phone_normalized, status, IsArchived,
+                    enrolled_year_id, enrolled_stage_id, enrolled_grade_id, enrolled_class_id, enrolled_section_id, enrolled_at,
+                    PrimaryPhotoPath, ExamNumber, RegistryNumber, BirthPlace, MotherName, NationalID, NationalIdDocPath,
+                    ResidenceDocPath, PassportDocPath, EducationApprovalDocPath, EnrollmentNumber, notes, CreatedBy)
+                VALUES (@code, @name, @gender, @birth, @phone, @address, @gphone, @key, @phoneNorm, @gphoneNorm, @status, 0,
+                    @year, @stage, @grade, @class, @section, @enrolledAt, @photo, @exam, @registry, @birthPlace, @mother,
+                    @nationalId, @nationalIdDoc, @residenceDoc, @passportDoc, @approvalDoc, @code, @notes, @userId);
+                SELECT LAST_INSERT_ID();
+                """, transaction))
+            {
+                insert.Parameters.AddWithValue("@code", studentCode);
+                insert.Parameters.AddWithValue("@name", fullName);
+                insert.Parameters.AddWithValue("@gender", DbValue(request.Gender));
+                insert.Parameters.AddWithValue("@birth", request.BirthDate?.Date);
+                insert.Parameters.AddWithValue("@phone", DbValue(request.Phone));
+                insert.Parameters.AddWithValue("@address", DbValue(request.Address));
+                insert.Parameters.AddWithValue("@gphone", DbValue(request.GuardianPhone));
+                insert.Parameters.AddWithValue("@key", NormalizeArabicText($"{fullName} {studentCode} {request.GuardianName}"));
+                insert.Parameters.AddWithValue("@phoneNorm", DbValue(NormalizePhone(request.Phone)));
+                insert.Parameters.AddWithValue("@gphoneNorm", DbValue(NormalizePhone(request.GuardianPhone)));
+                insert.Parameters.AddWithValue("@status", StudentStatus.Active);
+                insert.Parameters.AddWithValue("@year", enrollment.AcademicYearID);
+                insert.Parameters.AddWithValue("@stage", enrollment.StageID);
+                insert.Parameters.AddWithValue("@grade", enrollment.GradeID);
+                insert.Parameters.AddWithValue("@class", enrollment.ClassID);
+                insert.Parameters.AddWithValue("@section", enrollment.SectionID);
+                insert.Parameters.AddWithValue("@enrolledAt", enrolledAt);
+                insert.Parameters.AddWithValue("@photo", DbValue(request.PhotoPath));
+                insert.Parameters.AddWithValue("@exam", DbValue(request.ExamNumber));
+                insert.Parameters.AddWithValue("@registry", DbValue(request.RegistryNumber));
+                insert.Parameters.AddWithValue("@birthPlace", DbValue(request.BirthPlace));
+                insert.Parameters.AddWithValue("@mother", DbValue(request.MotherName));
+                insert.Parameters.AddWithValue("@nationalId", DbValue(request.NationalID));
+                insert.Parameters.AddWithValue("@nationalIdDoc", DbValue(request.NationalIdDocPath));
+                insert.Parameters.AddWithValue("@residenceDoc", DbValue(request.ResidenceDocPath));
+                insert.Parameters.AddWithValue("@passportDoc", DbValue(request.PassportDocPath));
+                insert.Parameters.AddWithValue("@approvalDoc", DbValue(request.EducationApprovalDocPath));
+                insert.Parameters.AddWithValue("@notes", DbValue(request.Notes));
+                insert.Parameters.AddWithValue("@userId", userId > 0 ? userId : null);
+                studentId = Convert.ToInt32(await insert.ExecuteScalarAsync());
+            }
+
+            var account = await CreateStudentAccountAsync(connection, transaction, studentId, studentCode, fullName, request.Phone, request.Address, request.GuardianName);
+            var guardianId = await ResolveGuardianAsync(_db, connection, transaction, request, userId);
+            if (guardianId is int linkedGuardian)
+                await RelinkPrimaryAsync(connection, transaction, studentId, null, linkedGuardian, request.RelationType);
+
+            int? enrollmentId = null;
+            if (enrollment.AcademicYearID is int yearId)
+            {
+                await SectionCapacityGuard.EnsureRoomAsync(connection, transaction, enrollment.SectionID, studentId, 1);
+                await using var enroll = connection.CreateCommand("""
+                    INSERT INTO student_enrollments (StudentID, AcademicYearID, StageID, GradeID, ClassID, SectionID, IsCurrent, EnteredAt, EnteredBy)
+                    VALUES (@sid, @year, @stage, @grade, @class, @section, 1, @at, @userId);
+                    SELECT LAST_INSERT_ID();
+                    """, transaction);
+                enroll.Parameters.AddWithValue("@sid", studentId);
+                enroll.Parameters.AddWithValue("@year", yearId);
+                enroll.Parameters.AddWithValue("@stage", enrollment.StageID);
+                enroll.Parameters.AddWithValue("@grade", enrollment.GradeID);
+                enroll.Parameters.AddWithValue("@class", enrollment.ClassID);
+                enroll.Parameters.AddWithValue("@section", enrollment.SectionID);
+                enroll.Parameters.AddWithValue("@at", enrolledAt);
+                enroll.Parameters.AddWithValue("@userId", userId > 0 ? userId : null);
+                enrollmentId = Convert.ToInt32(await enroll.ExecuteScalarAsync());
+            }
+
+            var message = "تم تسجيل الطالب.";
+            if (request.FeePlanID is int feePlanId)
+            {
+                var assigned = await _feePlanAssignmentService.AssignAsync(connection, transaction, studentId, feePlanId,
+                    request.FeePlanStartDate ?? enrolledAt, enrollmentId, userId);
+                message += " " + assigned.Message;
+            }
+            else if (request.AnnualFeeAmount is > 0m && enrollmentId is int directEnrollment && enrollment.AcademicYearID is int directYear)
+            {
+                await FeePlanAssignmentService.AssignDirectAsync(connection, transaction, studentId, directEnrollment, directYear,
+                    request.AnnualFeeAmount.Value, request.FeePlanStartDate ?? enrolledAt,
+                    !string.IsNullOrWhiteSpace(request.ExemptionReason), request.ExemptionReason, userId);
+            }
+
+            int? receiptId = null;
+            string? receiptCode = null;
+            if (request.InitialPaymentAmount is > 0m)
+            {
+                var context = await _accountingDefaults.GetContextAsync(userId);
+                var cashBox = request.CashBoxAccountID ?? context.CashAccountID
+                    ?? throw new InvalidOperationException("لم يُحدد صندوق لاستلام الدفعة الأولى.");
+                receiptId = await _receiptVoucherService.CreateAsync(connection, transaction, new CreateReceiptRequest(
+                    DateTime.Today, studentId, cashBox, context.CostCenterID, await BaseCurrency.ResolveIdAsync(connection, transaction), 1m,
+                    "دفعة التسجيل", null, [], request.InitialPaymentAmount, AutoAllocate: true), userId);
+                receiptCode = receiptId.ToString();
+            }
+
+            await transaction.CommitAsync();
+            await GuardianService.ReleasePhoneLocksAsync(connection);
+            await _auditLog.SafeLogAsync("Create", "Student", studentId.ToString(), studentCode, null, new { studentCode, fullName, enrollmentId });
+            if (await _archive.IsAutoArchiveEnabledForStudentAsync(studentId))
+                await _archive.EnsureFolderAsync(studentId);
+            return new CreateStudentResult(studentId, guardianId, enrollmentId, account.AccountID, account.AccountCode, studentCode,
+                message, receiptId, receiptCode, request.InitialPaymentAmount);
+        }
+        catch
+        {
+            await transaction.RollbackAsync();
+            await GuardianService.ReleasePhoneLocksAsync(connection);
+            throw;
+        }
+    }
+
+    /// <summary>One imported row, already mapped to the registration fields.</summary>
+    public sealed record AdmissionInput(
+        string FullName, string Gender, string? BirthDate, string? IssueDate, string? Phone,
+        string? GuardianName, string RelationType, string? GuardianPhone, string? StudentCode, string? NationalID,
+        int AcademicYearID, int ClassID, int? SectionID, bool Enroll, DateTime? EnrollmentDate,
+        string? MotherName, string? ExamNumber, string? RegistryNumber, string? BirthPlace, DateTime? RegistryIssueDate,
+        string? Stage, string? HealthNotes, int? FeePlanID, int? FeePlanAcademicYearID,
+        bool ReceiptMode, decimal InitialPaymentAmount, int? CashBoxAccountID, string? ReceiptNo, string? ReceiptNotes,
+        DateTime? ReceiptDate, bool PendingOnly);
+
+    /// <summary>
+    /// Registers an imported row through CreateStudentAsync; a rule that refuses the row comes back
+    /// as a failed result with its message instead of an exception.
+    /// </summary>
+    public async Task<CreateStudentResult> CreateAsync(AdmissionInput input)
+    {
+        DateTime? birthDate = DateTime.TryParse(input.BirthDate, System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.None, out var parsed) ? parsed : null;
+        var request = new CreateStudentRequest(
+            input.StudentCode ?? "", input.FullName, input.Gender, birthDate, input.Phone, null,
+            input.GuardianName, input.GuardianPhone, input.RelationType,
+            input.AcademicYearID, null, input.Enroll ? input.ClassID : null, input.Enroll ? input.SectionID : null,
+            FeePlanID: input.FeePlanID, EnrollmentDate: input.EnrollmentDate, MotherName: input.MotherName,
+            ExamNumber: input.ExamNumber, RegistryNumber: input.RegistryNumber, BirthPlace: input.BirthPlace,
+            NationalID: input.NationalID, Notes: input.HealthNotes,
+            InitialPaymentAmount: input.ReceiptMode ? input.InitialPaymentAmount : null, CashBoxAccountID: input.CashBoxAccountID);
+        try
+        {
+            return await CreateStudentAsync(request, 0);
+        }
+        catch (InvalidOperationException ex)
+        {
+            return new CreateStudentResult(0, null, null, 0, "", input.StudentCode ?? "", ex.Message) { Error = ex.Message };
+        }
+    }
+
+    /// <summary>The academic year marked active, used when an edit keeps the student's current year.</summary>
+    private async Task<int?> ResolveCurrentAcademicYearIdAsync()
+    {
+        await using var connection = await OpenConnectionAsync();
+        await using var command = connection.CreateCommand("SELECT id FROM academic_years WHERE IsActive = 1 ORDER BY sort_order, id LIMIT 1");
+        return await command.ExecuteScalarAsync() is { } value and not DBNull ? Convert.ToInt32(value) : null;
+    }
+
+    private static string ResolveMotherDisplayName(string? motherName, GuardianService.GuardianDraft? selectedGuardian) =>
+        !string.IsNullOrWhiteSpace(motherName) ? motherName.Trim() : selectedGuardian?.FullName.Trim() ?? string.Empty;
+
+    /// <summary>Copies the edited name, phone and address onto the student's ledger account.</summary>
+    private static async Task ApplyAccountStudentPersonalInfoAsync(DbConnection connection, DbTransaction transaction, StudentProfile profile)
+    {
+        await using var command = connection.CreateCommand(
+            "UPDATE htinstit a JOIN students s ON s.account_id = a.ID_HFS SET a.htinstname = CONCAT('#: ', s.full_name_ar, ' - ', s.student_code), a.F_TL = s.phone, a.F_ADRS = s.address, a.T_MD_TYM = CURRENT_TIMESTAMP WHERE s.id = @id", transaction);
+        command.Parameters.AddWithValue("@id", profile.StudentID);
+        await command.ExecuteNonQueryAsync();
+    }
+
+    private sealed record HardDeleteGuards(bool SeriousFinancial);
+
+    /// <summary>Paid money or posted receipts count as serious financial history.</summary>
+    private static async Task<HardDeleteGuards> GetHardDeleteGuardsAsync(DbConnection connection, DbTransaction transaction, int studentId)
+    {
+        await using var command = connection.CreateCommand(
+            "SELECT (SELECT COUNT(*) FROM dq_fee_payments WHERE student_id = @id) + (SELECT COUNT(*) FROM dq_fee_charges WHERE student_id = @id AND status_code IN ('paid', 'partial'))", transaction);
+        command.Parameters.AddWithValue("@id", studentId);
+        return new HardDeleteGuards(Convert.ToInt32(await command.ExecuteScalarAsync() ?? 0) > 0);
+    }
+
+    /// <summary>Counts of the dependent rows that a hard delete removes, for the audit trail.</summary>
+    private static async Task<IReadOnlyList<string>> GetHardDeleteLinesAsync(DbConnection connection, DbTransaction transaction, int studentId)
+    {
+        var lines = new List<string>();
+        foreach (var table in new[] { "dq_attendance", "dq_evaluations", "dq_fee_charges", "dq_fee_payments", "dq_student_guardians" })
+        {
+            await using var command = connection.CreateCommand($"SELECT COUNT(*) FROM {table} WHERE student_id = @id", transaction);
+            command.Parameters.AddWithValue("@id", studentId);
+            lines.Add($"{table}: {Convert.ToInt32(await command.ExecuteScalarAsync() ?? 0)}");
+        }
+        return lines;
     }
 
     private static async Task<bool> IsArchivedAsync(DbConnection connection, DbTransaction transaction, int studentId)

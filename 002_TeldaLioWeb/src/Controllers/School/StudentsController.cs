@@ -2,6 +2,7 @@ using TeldaLio.Web.Models;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Services;
 using TeldaLio.Web.Services.School.Students;
+using TeldaLio.Web.Resources;
 using Microsoft.AspNetCore.Mvc;
 
 namespace TeldaLio.Web.Controllers.School;

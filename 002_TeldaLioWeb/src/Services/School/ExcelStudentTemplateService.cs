@@ -25,7 +25,10 @@ public sealed record ImportRow(
     string? Address,
     string? EnrollmentDate,
     string? FeePlan,
-    string? Notes);
+    string? Notes,
+    string? IssueDate = null,
+    string? RegistryIssueDate = null,
+    string? HealthNotes = null);
 
 /// <summary>
 /// Import settings with defaults: placement "fixed", duplicates skipped, no fee plan, guardian
