@@ -82,7 +82,7 @@ public sealed class FeePlanService(MelroliaConnectionFactory db, Settings.AuditL
                 "FeePlan",
                 planId.ToString(),
                 newValues: new { request.PlanName, request.AcademicYearID, request.Amount, request.InstallmentCount },
-                summary: $"ایجاد دوره شهریه «{request.PlanName}» با مبلغ {BaseCurrency.Format(request.Amount, await BaseCurrency.DecimalsAsync(connection))} در سال {request.AcademicYearID}.");
+                notes: $"ایجاد دوره شهریه «{request.PlanName}» با مبلغ {BaseCurrency.Format(request.Amount, await BaseCurrency.DecimalsAsync(connection))} در سال {request.AcademicYearID}.");
             // Re-read on a fresh connection after commit so the returned item carries the
             // looked-up names and counts exactly as the list view computes them.
             return await GetFeePlanByIdAsync(planId);
@@ -169,7 +169,7 @@ public sealed class FeePlanService(MelroliaConnectionFactory db, Settings.AuditL
                 "FeePlan",
                 id.ToString(),
                 newValues: new { request.PlanName, request.AcademicYearID, request.Amount, request.InstallmentCount },
-                summary: $"ویرایش دوره شهریه «{request.PlanName}» با مبلغ {BaseCurrency.Format(request.Amount, await BaseCurrency.DecimalsAsync(connection))} در سال {request.AcademicYearID}.");
+                notes: $"ویرایش دوره شهریه «{request.PlanName}» با مبلغ {BaseCurrency.Format(request.Amount, await BaseCurrency.DecimalsAsync(connection))} در سال {request.AcademicYearID}.");
             return await GetFeePlanByIdAsync(id);
         }
         catch
@@ -227,7 +227,7 @@ public sealed class FeePlanService(MelroliaConnectionFactory db, Settings.AuditL
                 "FeePlan_Disabled",
                 "FeePlan",
                 id.ToString(),
-                summary: $"غیرفعال‌سازی دوره شهریه {id}؛ تعداد قراردادهای مرتبط: {contractCount}.");
+                notes: $"غیرفعال‌سازی دوره شهریه {id}؛ تعداد قراردادهای مرتبط: {contractCount}.");
 
             return new DeleteFeePlanResult("disabled",
                 "دوره غیرفعال شد. قراردادهای شهریه و سوابق پرداخت مرتبط حفظ خواهند شد.");

@@ -10,6 +10,8 @@ namespace TeldaLio.Web.Services;
 /// </summary>
 public sealed class FinanceService
 {
+    public const string DutyEditDisabledMessage = "ویرایش مستقیم قسط غیرفعال است؛ برای تغییر مبلغ یا سررسید از زمان‌بندی مجدد قرارداد استفاده کنید.";
+
     private readonly MelroliaConnectionFactory _db;
     private readonly AuditLogService _auditLog;
 
@@ -416,8 +418,8 @@ public sealed class FinanceService
                 DebitAmount: DbRows.Decimal(r, "AmountBC"),
                 CreditAmount: 0m,
                 RunningBalance: 0m,
-                SourceFormTag: DbRows.Text(r, "SourceFormTag"),
-                SourceRecordID: DbRows.Text(r, "SourceRecordID"),
+                Status: DbRows.Text(r, "SourceFormTag"),
+                Reference: DbRows.Text(r, "SourceRecordID"),
                 DiscountAmount: DbRows.Decimal(r, "DiscountAmount"),
                 FineAmount: DbRows.Decimal(r, "FineAmount")));
         }
@@ -448,8 +450,8 @@ public sealed class FinanceService
                 DebitAmount: 0m,
                 CreditAmount: DbRows.Decimal(r, "ReceiptAmount"),
                 RunningBalance: 0m,
-                SourceFormTag: "sr",
-                SourceRecordID: recId,
+                Status: "sr",
+                Reference: recId,
                 DiscountAmount: 0m,
                 FineAmount: 0m));
         }
@@ -481,8 +483,8 @@ public sealed class FinanceService
                 DebitAmount: total > 0 ? total : 0m,
                 CreditAmount: total < 0 ? -total : 0m,
                 RunningBalance: 0m,
-                SourceFormTag: isSales ? "SellingInvoices" : "PurchaseInvoices",
-                SourceRecordID: invNo,
+                Status: isSales ? "SellingInvoices" : "PurchaseInvoices",
+                Reference: invNo,
                 DiscountAmount: 0m,
                 FineAmount: 0m));
         }
@@ -513,8 +515,8 @@ public sealed class FinanceService
                 DebitAmount: DbRows.Decimal(r, "NetRefundAmount"),
                 CreditAmount: 0m,
                 RunningBalance: 0m,
-                SourceFormTag: "sr",
-                SourceRecordID: refId,
+                Status: "sr",
+                Reference: refId,
                 DiscountAmount: 0m,
                 FineAmount: 0m));
         }
@@ -542,8 +544,8 @@ public sealed class FinanceService
                 DebitAmount: 0m,
                 CreditAmount: DbRows.Decimal(r, "CreditAmount"),
                 RunningBalance: 0m,
-                SourceFormTag: "sr",
-                SourceRecordID: recId,
+                Status: "sr",
+                Reference: recId,
                 DiscountAmount: 0m,
                 FineAmount: 0m));
         }

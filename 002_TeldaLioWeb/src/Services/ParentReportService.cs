@@ -34,6 +34,7 @@ namespace TeldaLio.Web.Services
             await using (var cmd = conn.CreateCommand(ParentReportSql.GetStudentClass))
             {
                 cmd.Parameters.AddWithValue(ParentReportSql.AcademicYearIdParameter, academicYearId.Value);
+                cmd.Parameters.AddWithValue(ParentReportSql.StudentIdParameter, studentId);
                 await using var r = await cmd.ExecuteReaderAsync();
                 // With no class row for the year, the whole report is null rather than partly
                 // filled.

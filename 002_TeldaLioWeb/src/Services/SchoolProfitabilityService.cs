@@ -108,11 +108,11 @@ ORDER BY {dim.Name}", null);
                 var paid  = DbRows.Decimal(r, "Collected");
 
                 rows.Add(new CategoryRevenueRow(
-                    CategoryID:     r["CatID"] == DBNull.Value ? (int?)null : Convert.ToInt32(r["CatID"]),
-                    CategoryName:   DbRows.Text(r, "CatName"),
+                    CatID:          r["CatID"] == DBNull.Value ? (int?)null : Convert.ToInt32(r["CatID"]),
+                    CatName:        DbRows.Text(r, "CatName"),
                     Students:       Convert.ToInt32(r["Students"]),
                     Installments:   Convert.ToInt32(r["Installments"]),
-                    AccruedDue:     DbRows.Decimal(r, "AccruedDue"),
+                    Fines:          0m,
                     Discount:       DbRows.Decimal(r, "Discount"),
                     GrossDue:       DbRows.Decimal(r, "GrossDue"),
                     NetDue:         net,
@@ -139,19 +139,19 @@ ORDER BY {dim.Name}", null);
         return new CategoryRevenueReport(
             DimensionLabel:     dim.Label,
             Dimension:          dimension ?? "grade",
-            From:               from,
-            To:                 to,
-            Currency:           currency,
+            FromDate:           from,
+            ToDate:             to,
+            CurrencyCode:       currency,
             Rows:               rows,
-            TotalGrossDue:      rows.Sum(x => x.GrossDue),
+            TotalGross:         rows.Sum(x => x.GrossDue),
             TotalDiscount:      rows.Sum(x => x.Discount),
-            TotalNetDue:        totalNet,
+            TotalNet:           totalNet,
             TotalCollected:     rows.Sum(x => x.Collected),
             TotalRemaining:     rows.Sum(x => x.Remaining),
-            CollectionRate:     totalNet == 0 ? 0m : Math.Round(rows.Sum(x => x.Collected) / totalNet * 100m, 2),
+            OverallCollectionRate: totalNet == 0 ? 0m : Math.Round(rows.Sum(x => x.Collected) / totalNet * 100m, 2),
             CollectedInPeriod:  collectedInPeriod,
-            FeeRevenueInLedger: ledgerFeeRevenue,
-            Reconciliation:     BuildRevenueNote(totalNet, ledgerFeeRevenue));
+            LedgerFeeRevenue:   ledgerFeeRevenue,
+            ReconcileNote:      BuildRevenueNote(totalNet, ledgerFeeRevenue));
     }
 
     /// <summary>
@@ -258,8 +258,8 @@ ORDER BY {dim.Name}", null);
             while (await r.ReadAsync())
             {
                 rows.Add(new AgeingRow(
-                    CategoryID:   r["CatID"] == DBNull.Value ? (int?)null : Convert.ToInt32(r["CatID"]),
-                    CategoryName: DbRows.Text(r, "CatName"),
+                    CatID:        r["CatID"] == DBNull.Value ? (int?)null : Convert.ToInt32(r["CatID"]),
+                    CatName:      DbRows.Text(r, "CatName"),
                     Students:     Convert.ToInt32(r["Students"]),
                     NotDue:       DbRows.Decimal(r, "NotDue"),
                     Days30:       DbRows.Decimal(r, "b30"),
@@ -289,17 +289,17 @@ ORDER BY {dim.Name}", null);
             DimensionLabel:        dim.Label,
             Dimension:             dimension ?? "grade",
             AsOf:                  asOf,
-            Currency:              currency,
+            CurrencyCode:          currency,
             Rows:                  rows,
             TotalNotDue:           rows.Sum(x => x.NotDue),
-            Total30:               rows.Sum(x => x.Days30),
-            Total60:               rows.Sum(x => x.Days60),
-            Total90:               rows.Sum(x => x.Days90),
+            TotalDays30:           rows.Sum(x => x.Days30),
+            TotalDays60:           rows.Sum(x => x.Days60),
+            TotalDays90:           rows.Sum(x => x.Days90),
             TotalOver90:           rows.Sum(x => x.Over90),
-            TotalReceivable:       total,
+            GrandTotal:            total,
             OverduePercent:        total == 0 ? 0m : Math.Round(overdue / total * 100m, 2),
-            LedgerReceivableTotal: ledger,
-            Reconciliation:        note);
+            LedgerReceivable:      ledger,
+            ReconcileNote:         note);
     }
 
     private static async Task<decimal> GetStudentReceivableFromLedgerAsync(DbConnection conn, DateTime asOf)
@@ -428,16 +428,16 @@ WHERE {scope.Sql("m.PeriodMonth")}
                 StageID:       s.StageID,
                 StageName:     s.StageName,
                 Students:      s.Students,
-                Weight:        Weight(s),
-                WeightPercent: Math.Round(share * 100m, 2),
+                DriverValue:   Weight(s),
+                RevenueSharePercent: Math.Round(share * 100m, 2),
                 Revenue:       feeStage,
                 DirectCost:    directCost,
                 IndirectCost:  indirectCost,
                 TotalCost:     totalCost,
                 Margin:        margin,
                 MarginPercent: feeStage == 0 ? 0m : Math.Round(margin / feeStage * 100m, 2),
-                NetDue:        s.NetDue,
-                Collected:     s.Collected));
+                AccruedFees:   s.NetDue,
+                CollectedFees: s.Collected));
         }
 
         // Sorting happens before FixRounding, which looks rows up by position in this list; the
@@ -466,22 +466,22 @@ WHERE {scope.Sql("m.PeriodMonth")}
               "check for a missing cost or revenue allocation elsewhere.";
 
         return new ContributionMarginReport(
-            From:                  from,
-            To:                    to,
-            Currency:              currency,
+            FromDate:              from,
+            ToDate:                to,
+            CurrencyCode:          currency,
             Rows:                  rows,
             TotalRevenue:          totalRevenue,
-            GlFeeRevenue:          feeRevenue,
+            FeeRevenue:            feeRevenue,
             OtherRevenue:          otherRevenue,
             TotalExpense:          totalExpense,
             DirectExpense:         directTotal,
             IndirectExpense:       indirectTotal,
             TotalMargin:           totalMargin,
             NetIncome:             netIncome,
-            ReconciliationAmount:  recon,
-            WeightBasis:           basis,
-            WeightCallout:         callout,
-            Note:                  note);
+            ReconcileDifference:   recon,
+            DriverLabel:           basis,
+            DriverWhy:             callout,
+            ReconcileNote:         note);
     }
 
     private static List<ContributionMarginRow> FixRounding(
@@ -666,10 +666,10 @@ GROUP BY Cat ORDER BY CatName
                 var capacity = Convert.ToInt32(r["Capacity"]);
                 rows.Add(new StatisticsRow(
                     CatID:          r["CatID"] == DBNull.Value ? (int?)null : Convert.ToInt32(r["CatID"]),
-                    CategoryName:   DbRows.Text(r, "CatName"),
+                    CatName:        DbRows.Text(r, "CatName"),
                     Students:       students,
                     Capacity:       capacity,
-                    OccupancyRate:  capacity == 0 ? 0m : Math.Round((decimal)students / capacity * 100m, 1),
+                    OccupancyPercent: capacity == 0 ? 0m : Math.Round((decimal)students / capacity * 100m, 1),
                     AvgNetFee:      0m, DiscountPercent: 0m, CollectionRate: 0m));
             }
         }
@@ -690,14 +690,14 @@ GROUP BY Cat ORDER BY CatName
         return new SchoolStatisticsReport(
             DimensionLabel:          dim.Label,
             Dimension:               dimension ?? "grade",
-            Currency:                currency,
+            CurrencyCode:            currency,
             Rows:                    rows,
             TotalStudents:           totalStudents,
             TotalCapacity:           totalCapacity,
-            OverallOccupancyRate:    totalCapacity == 0 ? 0m : Math.Round((decimal)totalStudents / totalCapacity * 100m, 1),
-            PriorYearStudents:       priorTotal,
+            OverallOccupancy:        totalCapacity == 0 ? 0m : Math.Round((decimal)totalStudents / totalCapacity * 100m, 1),
+            PreviousYearStudents:    priorTotal,
             RetainedStudents:        retained,
-            RetentionRate:           priorTotal == 0 ? 0m : Math.Round((decimal)retained / priorTotal * 100m, 1),
+            RetentionPercent:        priorTotal == 0 ? 0m : Math.Round((decimal)retained / priorTotal * 100m, 1),
             RetentionNote:           priorTotal == 0
                 ? "No prior-year enrol roll on record yet, so retention cannot be measured."
                 : $"Of {priorTotal} prior-year students, {retained} re-enrolled in a later year.");

@@ -562,7 +562,7 @@ public sealed class StudentArchiveService(MelroliaConnectionFactory db)
         return list;
     }
 
-    public async Task<(string AbsolutePath, string MimeType, string FileName, int StudentId)?> ResolveAsync(int fileId)
+    public async Task<(string FullPath, string ContentType, string Name, int StudentId)?> ResolveAsync(int fileId)
     {
         await using var conn = db.CreateConnection();
         await conn.OpenAsync();

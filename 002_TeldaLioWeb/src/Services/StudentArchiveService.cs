@@ -35,3 +35,9 @@ public sealed record ArchiveFileItem(
     string? Notes,
     DateTime CreatedAt,
     string? CreatedByName);
+
+/// <summary>Source document types under which generated documents are archived; each value is its own name.</summary>
+public static class ArchivedDocumentTypes
+{
+    public const string Receipt = "Receipt";
+}

@@ -9,7 +9,7 @@ using TeldaLio.Web.Data;
 /// Runs each bulk lifecycle change in one transaction on its own connection. Enrollment rows, bus
 /// assignments and history rows are written together with the student status.
 /// </summary>
-public sealed class StudentLifecycleService
+public sealed partial class StudentLifecycleService
 {
     private readonly MelroliaConnectionFactory _db;
     private readonly TranscriptService _transcripts;

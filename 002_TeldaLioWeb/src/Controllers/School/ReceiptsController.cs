@@ -166,7 +166,7 @@ public sealed class ReceiptsController(
         // Update checks View on this form plus Edit on the payment-edit form, matching the Edit
         // flag reported by GetPermissions, rather than Add or Edit on this form.
         await EnsureAsync(PermissionColumn.View);
-        await permissions.EnsureAsync(UserId(), PermissionSet.PaymentEditForm, PermissionColumn.Edit);
+        await permissions.EnsureAsync(UserId(), EditFormName, PermissionColumn.Edit);
         if (request is null)
             return BadRequest(new { message = "درخواستی ارسال نشده است." });
         // A non-blank reason is required before the service is called; whitespace alone is
@@ -227,7 +227,7 @@ public sealed class ReceiptsController(
     private async Task<bool> CanEditPaymentAsync()
     {
         return await permissions.HasPermissionAsync(UserId(), FormName, PermissionColumn.View)
-            && await permissions.HasPermissionAsync(UserId(), PermissionSet.PaymentEditForm, PermissionColumn.Edit);
+            && await permissions.HasPermissionAsync(UserId(), EditFormName, PermissionColumn.Edit);
     }
 
     /// <summary>

@@ -64,8 +64,8 @@ public sealed class StudentsImportController : ControllerBase
         return Ok(new
         {
             items = years,
-            selectedYearId = year?.YearId,
-            selectedYearName = year?.YearName,
+            selectedYearId = year?.YearID,
+            selectedYearName = year?.Name,
             stages,
             canExecute,
             maxRows = 2000

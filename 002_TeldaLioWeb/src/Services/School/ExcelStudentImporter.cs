@@ -9,7 +9,11 @@ namespace TeldaLio.Web.Services.School;
 public sealed record ImportRowResult(
     int Row, string Name, string Status, string Placement, string Guardian,
     IReadOnlyList<string> Messages,
-    int? ClassId = null, int? SectionId = null, string? StudentCode = null, int? StudentId = null);
+    int? ClassId = null, int? SectionId = null, string? StudentCode = null, int? StudentId = null)
+{
+    public int RowNum => Row;
+    public string FullName => Name;
+}
 
 public sealed record ImportValidation(
     int Total, int Ok, int Warnings, int Errors, int Duplicates,
@@ -27,4 +31,8 @@ public sealed record ImportResult(int Imported, int Skipped, IReadOnlyList<Impor
     int ArchiveCreated = 0, int ArchiveExisting = 0, int ArchiveFailed = 0,
     IReadOnlyList<ImportRowResult>? Rows = null);
 
-public sealed record ImportError(int Row, string Message);
+public sealed record ImportError(int Row, string Message)
+{
+    /// <summary>A row's error with the student's name in front of the message.</summary>
+    public ImportError(int row, string name, string message) : this(row, string.IsNullOrWhiteSpace(name) ? message : $"{name}: {message}") { }
+}

@@ -45,4 +45,8 @@ public sealed record ImportOptions(
     int? FeePlanId = null,
     DateTime? FeePlanStartDate = null,
     DateTime? DefaultEnrollmentDate = null,
-    bool DeriveGuardian = true);
+    bool DeriveGuardian = true)
+{
+    public const string FeeInvoice = "invoice";
+    public const string FeeAuto = "auto";
+}

@@ -63,7 +63,7 @@ public sealed class StudentDiscountService
     /// anything else reads back as Amount, so a full scholarship stored with 100 shows as Percent.
     /// </summary>
     private static string KindOf(decimal pct, decimal amt) => pct > 0 ? DiscountKinds.Percent : DiscountKinds.Amount;
-    private static string KindLabel(string kind) => kind == DiscountKinds.Percent ? "درصد" : (kind == DiscountKinds.Full ? "بورس کامل" : "مبلغ");
+    private static string KindLabel(string kind) => kind == DiscountKinds.Percent ? "درصد" : (kind == DiscountKinds.FullExempt ? "بورس کامل" : "مبلغ");
     private static string StatusLabel(string st) => st == DiscountStatus.Approved ? "تایید شده" : (st == DiscountStatus.Cancelled ? "لغو شده" : (st == DiscountStatus.Rejected ? "رد شده" : "در انتظار تایید"));
 
     /// <summary>ثبت تخفیف جدید در حالت «در انتظار تایید». هیچ تأثیری روی بدهکاری تا تایید ندارد.</summary>
@@ -114,7 +114,7 @@ public sealed class StudentDiscountService
                 // half away from zero to the base currency's decimals. For example, 12.5% of
                 // 1,000,003 with 0 decimals is 125,000.375, which rounds to 125,000.
                 return Math.Round(netAmount * pct / 100m, decimals, MidpointRounding.AwayFromZero);
-            case DiscountKinds.Full:
+            case DiscountKinds.FullExempt:
                 pct = 100;
                 // A full scholarship takes the whole remaining debt with the percent recorded as
                 // 100. If the remaining debt is zero, the caller's positive-amount check rejects

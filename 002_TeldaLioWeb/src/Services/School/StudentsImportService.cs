@@ -1667,7 +1667,7 @@ public sealed class StudentsImportService
 			failed++;
 			errors.Add(new ImportError(r.RowNum, r.FullName, res.Error));
 		}
-		return new ImportResult(created, failed, skipped, errors);
+		return new ImportResult(created, skipped, errors);
 	}
 
 	/// <summary>
