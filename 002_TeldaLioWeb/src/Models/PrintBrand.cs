@@ -11,4 +11,8 @@ public sealed record PrintBrand(
     string Website = null, IReadOnlyDictionary<string, string> Social = null,
     string QrValue = null, string Activity = null,
     string AccountantName = null,
-    string AssistantName = null);
+    string AssistantName = null)
+{
+    /// <summary>The branding asset key of the director's signature image.</summary>
+    public const string AssetDirectorSignature = "director_signature";
+}

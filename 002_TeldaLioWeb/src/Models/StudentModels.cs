@@ -26,7 +26,16 @@ public sealed record StudentListItem(
     string RegistryNumber   = "",
     string GuardianPhone    = "",
     string RelationType     = "",
-    string Notes            = ""
+    string Notes            = "",
+    // Placement and profile labels the list query reads beside the grid fields.
+    string YearName         = "",
+    string ClassName        = "",
+    string BackgroundName   = "",
+    string ChronicConditionName = "",
+    string ArchiveReason    = "",
+    string ArchiveStatus    = "",
+    string DesiredTitle     = "",
+    string Email            = ""
 );
 
 /// <summary>Minimal student descriptor for referential lookups (SMS recipients, threads, etc.).</summary>

@@ -160,6 +160,7 @@ public sealed partial class StudentService
         var preview = SequenceToken.Replace(value, "000001", 1);
         preview = System.Text.RegularExpressions.Regex.Replace(preview, @"\{(?:COMPANY|المؤسسة)\}", "MELROLIA", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         preview = System.Text.RegularExpressions.Regex.Replace(preview, @"\{(?:BRANCH|الفرع)\}", "BR", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        preview = System.Text.RegularExpressions.Regex.Replace(preview, @"\{YEAR\}", "2026", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         if (preview.Contains('{') || preview.Contains('}'))
             throw new InvalidOperationException("#الطالب تحتوي على عناصر غير مدعومة.");
         if (preview.Length > 50 || preview.Length == 0)
@@ -183,10 +184,10 @@ public sealed partial class StudentService
         ValidateStudentNumberTemplate(template);
         return new StudentNumberingPolicy(
             template,
-            !values.TryGetValue(StudentNumberingPolicy.ResetYearlyKey, out var yearly) || yearly == "1",
-            values.TryGetValue(StudentNumberingPolicy.CreateDraftsKey, out var drafts) && drafts == "1",
-            "000001",
-            StudentNumberingPolicy.DefaultTemplate);
+            AllowManual: values.TryGetValue(StudentNumberingPolicy.CreateDraftsKey, out var drafts) && drafts == "1",
+            ResetYearly: !values.TryGetValue(StudentNumberingPolicy.ResetYearlyKey, out var yearly) || yearly == "1",
+            Preview: "000001",
+            TemplateHelp: StudentNumberingPolicy.DefaultTemplate);
     }
 
     private static async Task<string> GenerateUniqueStudentCodeAsync(
@@ -213,7 +214,8 @@ public sealed partial class StudentService
         var sequenceText = sequence.ToString($"D{width}", System.Globalization.CultureInfo.InvariantCulture);
         var value = SequenceToken.Replace(template, sequenceText, 1)
             .Replace("{COMPANY}", date.ToString("yyyy"), StringComparison.OrdinalIgnoreCase)
-            .Replace("{BRANCH}", date.ToString("yy"), StringComparison.OrdinalIgnoreCase);
+            .Replace("{BRANCH}", date.ToString("yy"), StringComparison.OrdinalIgnoreCase)
+            .Replace("{YEAR}", date.ToString("yyyy"), StringComparison.OrdinalIgnoreCase);
         return NormalizeAndValidateStudentCode(value);
     }
 

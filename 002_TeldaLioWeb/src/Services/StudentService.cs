@@ -101,7 +101,7 @@ public sealed partial class StudentService
         await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         // StageSql appends the institution's stage condition to the grade list.
-        await using var command = connection.CreateCommand($"SELECT id, name_ar AS name FROM grades WHERE IsActive = 1 AND {InstitutionScope.StageSql("grades")} ORDER BY sort_order, name_ar");
+        await using var command = connection.CreateCommand($"SELECT id, name_ar AS name FROM grades WHERE IsActive = 1{InstitutionScope.StageSql("grades")} ORDER BY sort_order, name_ar");
         return await ReadLookupAsync(command);
     }
 
@@ -311,28 +311,29 @@ public sealed partial class StudentService
         while (await reader.ReadAsync())
         {
             students.Add(new StudentListItem(
-                DbRows.Int(reader, "id"),
-                DbRows.Text(reader, "student_code"),
-                DbRows.Text(reader, "full_name_ar"),
-                DbRows.Text(reader, "phone"),
-                DbRows.Text(reader, "guardian_phone"),
-                DbRows.Text(reader, "status"),
-                DbRows.Text(reader, "year_name"),
-                DbRows.Text(reader, "grade_name"),
-                DbRows.Decimal(reader, "BalanceAmount"),
-                DbRows.Text(reader, "class_name"),
-                DbRows.Text(reader, "section_name"),
-                DbRows.Text(reader, "PrimaryPhotoPath"),
-                DbRows.Text(reader, "birth_date"),
-                DbRows.Text(reader, "background_name"),
-                DbRows.Text(reader, "chronic_condition_name"),
-                DbRows.Text(reader, "ArchiveReason"),
-                DbRows.Text(reader, "ArchiveStatus"),
-                DbRows.Text(reader, "desired_title"),
-                DbRows.Text(reader, "gender"),
-                DbRows.Text(reader, "email"),
-                DbRows.Text(reader, "enrolled_at"),
-                DbRows.Text(reader, "notes")));
+                StudentID: DbRows.Int(reader, "id"),
+                StudentCode: DbRows.Text(reader, "student_code"),
+                FullNameAr: DbRows.Text(reader, "full_name_ar"),
+                Phone: DbRows.Text(reader, "phone"),
+                GuardianPhone: DbRows.Text(reader, "guardian_phone"),
+                Status: DbRows.Text(reader, "status"),
+                YearName: DbRows.Text(reader, "year_name"),
+                GradeName: DbRows.Text(reader, "grade_name"),
+                GuardianName: "",
+                Balance: DbRows.Decimal(reader, "BalanceAmount"),
+                ClassName: DbRows.Text(reader, "class_name"),
+                SectionName: DbRows.Text(reader, "section_name"),
+                PhotoPath: DbRows.Text(reader, "PrimaryPhotoPath"),
+                BirthDate: DbRows.Text(reader, "birth_date"),
+                BackgroundName: DbRows.Text(reader, "background_name"),
+                ChronicConditionName: DbRows.Text(reader, "chronic_condition_name"),
+                ArchiveReason: DbRows.Text(reader, "ArchiveReason"),
+                ArchiveStatus: DbRows.Text(reader, "ArchiveStatus"),
+                DesiredTitle: DbRows.Text(reader, "desired_title"),
+                Gender: DbRows.Text(reader, "gender"),
+                Email: DbRows.Text(reader, "email"),
+                EnrollmentDate: DbRows.Text(reader, "enrolled_at"),
+                Notes: DbRows.Text(reader, "notes")));
         }
 
         return (students, total);
@@ -420,6 +421,7 @@ public sealed partial class StudentService
         ValidateStudentInput(request.FullNameAr, request.BirthDate, request.Phone, request.GuardianName, request.GuardianPhone, request.StudentCode);
         await using var connection = await OpenConnectionAsync();
         await using var transaction = await connection.BeginTransactionAsync();
+        CreateStudentResult result;
         try
         {
             var policy = await ReadNumberingPolicyAsync(connection, transaction);
@@ -495,7 +497,6 @@ public sealed partial class StudentService
             int? enrollmentId = null;
             if (enrollment.AcademicYearID is int yearId)
             {
-                await SectionCapacityGuard.EnsureRoomAsync(connection, transaction, enrollment.SectionID, studentId, 1);
                 await using var enroll = connection.CreateCommand("""
                     INSERT INTO student_enrollments (StudentID, AcademicYearID, StageID, GradeID, ClassID, SectionID, IsCurrent, EnteredAt, EnteredBy)
                     VALUES (@sid, @year, @stage, @grade, @class, @section, 1, @at, @userId);
@@ -541,10 +542,7 @@ public sealed partial class StudentService
 
             await transaction.CommitAsync();
             await GuardianService.ReleasePhoneLocksAsync(connection);
-            await _auditLog.SafeLogAsync("Create", "Student", studentId.ToString(), studentCode, null, new { studentCode, fullName, enrollmentId });
-            if (await _archive.IsAutoArchiveEnabledForStudentAsync(studentId))
-                await _archive.EnsureFolderAsync(studentId);
-            return new CreateStudentResult(studentId, guardianId, enrollmentId, account.AccountID, account.AccountCode, studentCode,
+            result = new CreateStudentResult(studentId, guardianId, enrollmentId, account.AccountID, account.AccountCode, studentCode,
                 message, receiptId, receiptCode, request.InitialPaymentAmount);
         }
         catch
@@ -553,6 +551,13 @@ public sealed partial class StudentService
             await GuardianService.ReleasePhoneLocksAsync(connection);
             throw;
         }
+        // The audit entry and the archive folder follow the commit, so neither is written for a
+        // registration that rolled back.
+        await _auditLog.SafeLogAsync("Create", "Student", result.StudentID.ToString(), result.StudentCode, null,
+            new { result.StudentCode, request.FullNameAr, result.EnrollmentID });
+        if (await _archive.IsAutoArchiveEnabledForStudentAsync(result.StudentID))
+            await _archive.EnsureFolderAsync(result.StudentID);
+        return result;
     }
 
     /// <summary>One imported row, already mapped to the registration fields.</summary>
@@ -606,7 +611,7 @@ public sealed partial class StudentService
     private static async Task ApplyAccountStudentPersonalInfoAsync(DbConnection connection, DbTransaction transaction, StudentProfile profile)
     {
         await using var command = connection.CreateCommand(
-            "UPDATE htinstit a JOIN students s ON s.account_id = a.ID_HFS SET a.htinstname = CONCAT('#: ', s.full_name_ar, ' - ', s.student_code), a.F_TL = s.phone, a.F_ADRS = s.address, a.T_MD_TYM = CURRENT_TIMESTAMP WHERE s.id = @id", transaction);
+            "UPDATE htinstit a JOIN students s ON s.account_id = a.ID SET a.htinstname = CONCAT('#: ', s.full_name_ar, ' - ', s.student_code), a.F_TL = s.phone, a.F_ADRS = s.address, a.T_MD_TYM = CURRENT_TIMESTAMP WHERE s.id = @id", transaction);
         command.Parameters.AddWithValue("@id", profile.StudentID);
         await command.ExecuteNonQueryAsync();
     }

@@ -134,14 +134,14 @@ public sealed class StudentStatusReportService(MelroliaConnectionFactory db, Tra
     private async Task<StatusReport> ResultsAsync(DbConnection conn, string kind, string title, int yearId, string yearName,
         int? classId, int? sectionId, string? q, IReadOnlyCollection<int>? allowed)
     {
-        var want = kind == "promotion" ? FinalStatus.Promoted : FinalStatus.Completion;
+        var want = kind == "promotion" ? FinalStatus.Passed : FinalStatus.Completion;
         var evaluated = await transcripts.GetFinalResultsAsync(yearId, classId, sectionId);
         // The completion sheet also takes students whose final status is Deferred; the promotion
         // sheet takes only Promoted. ToDictionary throws if the same StudentId comes back twice
         // from the transcript results.
         var matching = evaluated
             .Where(x => x.Result.Status == want || (want == FinalStatus.Completion && x.Result.Status == FinalStatus.Deferred))
-            .ToDictionary(x => x.StudentId);
+            .ToDictionary(x => x.StudentID);
 
         var rows = new List<Dictionary<string, object?>>();
         // With no matching results the enrollment query is skipped and the sheet is returned with

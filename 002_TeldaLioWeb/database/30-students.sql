@@ -1,0 +1,646 @@
+-- Students and fees: students, guardians, enrolments, fee plans, fee contracts and installments,
+-- receipts, discounts, refunds, distribution, lifecycle history, archive files.
+-- One table holds each thing. Where the code spells the same thing under another table or column
+-- name, the other name is a view of that table or a generated column of it.
+
+-- ---------------------------------------------------------------- academic structure read here
+-- The academics part owns these tables; they are created here with that part's own definition when
+-- its file has not run yet, and the names the student SQL uses are generated columns of them.
+CREATE TABLE IF NOT EXISTS sch_academic_year (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  year_name VARCHAR(100) NOT NULL,
+  start_date DATE NULL,
+  end_date DATE NULL,
+  is_active TINYINT(1) NOT NULL DEFAULT 1,
+  is_closed TINYINT(1) NOT NULL DEFAULT 0,
+  notes VARCHAR(500) NULL,
+  created_by INT NULL,
+  created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  is_deleted TINYINT(1) NOT NULL DEFAULT 0,
+  is_visible TINYINT(1) NOT NULL DEFAULT 1,
+  closed_at DATETIME NULL,
+  closed_by INT NULL
+);
+
+CREATE TABLE IF NOT EXISTS Stages (
+  StageID INT AUTO_INCREMENT PRIMARY KEY,
+  Name VARCHAR(120) NOT NULL
+);
+ALTER TABLE Stages
+  ADD COLUMN IF NOT EXISTS SortOrder INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Status TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS StageName VARCHAR(120) AS (Name) VIRTUAL;
+
+CREATE TABLE IF NOT EXISTS Grades (
+  GradeID INT AUTO_INCREMENT PRIMARY KEY,
+  StageID INT NULL,
+  Name VARCHAR(120) NOT NULL
+);
+ALTER TABLE Grades
+  ADD COLUMN IF NOT EXISTS SortOrder INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Status TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS InstitutionType VARCHAR(40) NULL,
+  ADD COLUMN IF NOT EXISTS ParentType VARCHAR(40) NULL,
+  ADD COLUMN IF NOT EXISTS GradeName VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS id INT AS (GradeID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS name_ar VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS stage_id INT AS (StageID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS SchoolLevelID INT AS (StageID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS sort_order INT AS (SortOrder) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) AS (Status) VIRTUAL;
+
+CREATE TABLE IF NOT EXISTS Classes (
+  ClassID INT AUTO_INCREMENT PRIMARY KEY,
+  AcademicYearID INT NULL,
+  GradeID INT NULL,
+  Name VARCHAR(120) NOT NULL
+);
+ALTER TABLE Classes
+  ADD COLUMN IF NOT EXISTS Capacity INT NULL,
+  ADD COLUMN IF NOT EXISTS SortOrder INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Status TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS ClassName VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS id INT AS (ClassID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS grade_id INT AS (GradeID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS academic_year_id INT AS (AcademicYearID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS sort_order INT AS (SortOrder) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) AS (Status) VIRTUAL;
+
+CREATE TABLE IF NOT EXISTS Sections (
+  SectionID INT AUTO_INCREMENT PRIMARY KEY,
+  ClassID INT NOT NULL,
+  Name VARCHAR(120) NOT NULL
+);
+ALTER TABLE Sections
+  ADD COLUMN IF NOT EXISTS Capacity INT NULL,
+  ADD COLUMN IF NOT EXISTS Status TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS SectionName VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS id INT AS (SectionID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS name_ar VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS class_id INT AS (ClassID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS sort_order INT AS (SectionID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) AS (Status) VIRTUAL;
+
+CREATE OR REPLACE VIEW academic_years AS
+  SELECT id, id AS AcademicYearID, year_name AS name, year_name, year_name AS YearName, year_name AS AcademicYearName,
+         is_active, is_active AS IsActive, is_active AS is_current, is_closed, is_closed AS IsClosed, is_deleted AS IsDeleted,
+         start_date, end_date, id AS sort_order
+  FROM sch_academic_year WHERE is_deleted = 0;
+CREATE OR REPLACE VIEW AcademicYear AS
+  SELECT id AS AcademicYearID, year_name AS AcademicYearName, start_date AS StartDate, end_date AS EndDate,
+         is_active AS IsActive, is_closed AS IsClosed
+  FROM sch_academic_year WHERE is_deleted = 0;
+CREATE OR REPLACE VIEW GradeLevel AS SELECT StageID, Name AS StageName FROM Stages;
+CREATE OR REPLACE VIEW Grade AS SELECT GradeID, Name AS GradeName, StageID AS SchoolLevelID, StageID FROM Grades;
+
+-- ---------------------------------------------------------------- students
+CREATE TABLE IF NOT EXISTS students (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  student_code VARCHAR(50) NOT NULL,
+  full_name_ar VARCHAR(150) NOT NULL,
+  full_name_en VARCHAR(150) NULL,
+  gender VARCHAR(20) NULL,
+  birth_date DATE NULL,
+  phone VARCHAR(30) NULL,
+  email VARCHAR(150) NULL,
+  address VARCHAR(300) NULL,
+  guardian_phone VARCHAR(30) NULL,
+  search_key VARCHAR(600) NULL,
+  phone_normalized VARCHAR(30) NULL,
+  guardian_phone_normalized VARCHAR(30) NULL,
+  status VARCHAR(30) NOT NULL DEFAULT 'Active',
+  IsArchived TINYINT(1) NOT NULL DEFAULT 0,
+  ArchivedAt DATETIME NULL,
+  ArchivedByUserID INT NULL,
+  ArchiveReason VARCHAR(500) NULL,
+  ArchiveStatus VARCHAR(30) NULL,
+  is_active TINYINT(1) NOT NULL DEFAULT 1,
+  is_enrolled TINYINT(1) NOT NULL DEFAULT 1,
+  IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  deleted_at DATETIME NULL,
+  enrolled_year_id INT NULL,
+  enrolled_stage_id INT NULL,
+  enrolled_grade_id INT NULL,
+  enrolled_class_id INT NULL,
+  enrolled_section_id INT NULL,
+  enrolled_at DATETIME NULL,
+  PrimaryPhotoPath VARCHAR(500) NULL,
+  PrimaryPhotoAttachmentId INT NULL,
+  background_id INT NULL,
+  chronic_condition_id INT NULL,
+  desired_title VARCHAR(150) NULL,
+  notes TEXT NULL,
+  ExamNumber VARCHAR(50) NULL,
+  RegistryNumber VARCHAR(50) NULL,
+  BirthPlace VARCHAR(150) NULL,
+  MotherName VARCHAR(150) NULL,
+  NationalID VARCHAR(50) NULL,
+  NationalIdDocPath VARCHAR(500) NULL,
+  ResidenceDocPath VARCHAR(500) NULL,
+  PassportDocPath VARCHAR(500) NULL,
+  EducationApprovalDocPath VARCHAR(500) NULL,
+  AdmissionSerial VARCHAR(100) NULL,
+  AdmissionNumberPrefix VARCHAR(50) NULL,
+  AdmissionNumberSuffix VARCHAR(50) NULL,
+  EnrollmentYear INT NOT NULL DEFAULT 0,
+  EnrollmentNumber VARCHAR(100) NULL,
+  EnrollmentNumberPrefix VARCHAR(50) NULL,
+  EnrollmentSerial VARCHAR(50) NULL,
+  EnrollmentNumberSuffix VARCHAR(50) NULL,
+  EnrollmentSequence INT NOT NULL DEFAULT 0,
+  AdmissionGradeId INT NULL,
+  CurrentAcademicYearId INT NULL,
+  CurrentGradeId INT NULL,
+  CurrentClassId INT NULL,
+  CurrentSectionId INT NULL,
+  AdmissionLocked TINYINT(1) NOT NULL DEFAULT 0,
+  account_id INT NULL,
+  carried_balance DECIMAL(18,4) NOT NULL DEFAULT 0,
+  user_id INT NULL,
+  parent_id INT NULL,
+  CreatedBy INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  UNIQUE KEY uq_student_code (student_code)
+);
+ALTER TABLE students
+  ADD COLUMN IF NOT EXISTS StudentID INT AS (id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS student_id INT AS (id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS StudentCode VARCHAR(50) AS (student_code) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS FullName VARCHAR(150) AS (full_name_ar) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS FullNameAr VARCHAR(150) AS (full_name_ar) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS full_name VARCHAR(150) AS (full_name_ar) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS BirthDate DATE AS (birth_date) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS PhoneNumber VARCHAR(30) AS (phone) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS Mobile VARCHAR(30) AS (phone) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS GuardianMobile VARCHAR(30) AS (guardian_phone) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) AS (is_active) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS AccountID INT AS (account_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS ReceivableAccountID INT AS (account_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS FinancialLedgerAccountID INT AS (account_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS BGL_AccountDetails INT AS (account_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS section_id INT AS (enrolled_section_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS class_id INT AS (enrolled_class_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS SectionID INT AS (enrolled_section_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS ClassID INT AS (enrolled_class_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS GradeID INT AS (enrolled_grade_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS admission_number VARCHAR(50) AS (student_code) VIRTUAL;
+
+-- The same student under the names of the other screens; write paths map onto the real columns.
+CREATE OR REPLACE VIEW Student AS SELECT * FROM students;
+CREATE OR REPLACE VIEW S_T_UN AS
+  SELECT id AS ID_STU, student_code AS StudentCode, 1 AS ID_CMP, account_id AS ID_HFS, PrimaryPhotoPath AS printpath
+  FROM students;
+CREATE OR REPLACE VIEW dq_students AS
+  SELECT id, full_name_ar AS first_name, '' AS last_name, student_code, is_active, IsArchived AS is_archived, is_enrolled,
+         ArchivedAt AS archived_at, ArchivedByUserID AS archived_by, ArchiveReason AS archive_reason,
+         enrolled_class_id AS current_class_id, deleted_at, user_id
+  FROM students;
+CREATE OR REPLACE VIEW students_students AS
+  SELECT id AS StudentID, student_code AS StudentCode, full_name_ar AS FullNameAr, phone AS Phone, address AS Address,
+         gender AS Gender, birth_date AS BirthDate, AdmissionSerial, AdmissionNumberPrefix, AdmissionNumberSuffix,
+         EnrollmentYear, EnrollmentNumber, EnrollmentNumberPrefix, EnrollmentSerial, EnrollmentNumberSuffix, EnrollmentSequence,
+         AdmissionGradeId, CurrentAcademicYearId, CurrentGradeId, CurrentClassId, CurrentSectionId, status AS Status,
+         IsArchived, ArchivedAt, ArchivedByUserID, ArchiveReason, ExamNumber, RegistryNumber, BirthPlace,
+         PrimaryPhotoPath AS PhotoPath, MotherName, NationalIdDocPath, ResidenceDocPath, PassportDocPath,
+         EducationApprovalDocPath, AdmissionLocked, IsDeleted
+  FROM students;
+CREATE TABLE IF NOT EXISTS student_admissions (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  StudentID INT NOT NULL,
+  AdmissionNumberPrefix VARCHAR(50) NULL,
+  AdmissionSerial VARCHAR(100) NULL,
+  IsDeleted TINYINT(1) NOT NULL DEFAULT 0
+);
+CREATE OR REPLACE VIEW students_completion_data AS
+  SELECT id AS StudentID, ExamNumber, RegistryNumber, BirthPlace, PrimaryPhotoPath AS PhotoPath, MotherName,
+         NationalIdDocPath, ResidenceDocPath, PassportDocPath, EducationApprovalDocPath
+  FROM students;
+
+-- ---------------------------------------------------------------- enrolments
+CREATE TABLE IF NOT EXISTS StudentEnrollments (
+  EnrollmentID INT AUTO_INCREMENT PRIMARY KEY,
+  StudentID INT NOT NULL
+);
+ALTER TABLE StudentEnrollments
+  ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL,
+  ADD COLUMN IF NOT EXISTS ClassID INT NULL,
+  ADD COLUMN IF NOT EXISTS SectionID INT NULL,
+  ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NOT NULL DEFAULT 'Active',
+  ADD COLUMN IF NOT EXISTS StageID INT NULL,
+  ADD COLUMN IF NOT EXISTS GradeID INT NULL,
+  ADD COLUMN IF NOT EXISTS FromClassID INT NULL,
+  ADD COLUMN IF NOT EXISTS IsCurrent TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS RollNo INT NULL,
+  ADD COLUMN IF NOT EXISTS EnteredAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ADD COLUMN IF NOT EXISTS EnteredBy INT NULL,
+  ADD COLUMN IF NOT EXISTS UpdatedAt DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL,
+  ADD COLUMN IF NOT EXISTS ClosedAt DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS ID INT AS (EnrollmentID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS StudentEnrollmentID INT AS (EnrollmentID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS student_id INT AS (StudentID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS academic_year_id INT AS (AcademicYearID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS grade_id INT AS (GradeID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS class_id INT AS (ClassID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS section_id INT AS (SectionID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS StatusCode VARCHAR(20) AS (Status) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS EnrollDate DATETIME AS (EnteredAt) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS updated_at DATETIME AS (COALESCE(UpdatedAt, EnteredAt)) VIRTUAL;
+
+CREATE OR REPLACE VIEW student_enrollments AS SELECT * FROM StudentEnrollments;
+CREATE OR REPLACE VIEW Enrollment AS SELECT * FROM StudentEnrollments;
+CREATE OR REPLACE VIEW daily_enrollments AS
+  SELECT e.*, y.year_name FROM StudentEnrollments e LEFT JOIN sch_academic_year y ON y.id = e.AcademicYearID;
+
+CREATE TABLE IF NOT EXISTS student_lifecycle_history (
+  HistoryID INT AUTO_INCREMENT PRIMARY KEY,
+  StudentID INT NOT NULL,
+  ActionType VARCHAR(40) NOT NULL,
+  FromDetails VARCHAR(300) NULL,
+  ToDetails VARCHAR(300) NULL,
+  Remarks VARCHAR(500) NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  CreatedBy INT NULL
+);
+
+-- ---------------------------------------------------------------- guardians
+CREATE TABLE IF NOT EXISTS tbl_GuardianProfiles (
+  GuardianID INT AUTO_INCREMENT PRIMARY KEY,
+  FullName VARCHAR(220) NOT NULL,
+  Phone1 VARCHAR(30) NULL,
+  Phone2 VARCHAR(30) NULL,
+  Phone1Normalized VARCHAR(30) NULL,
+  RelationType VARCHAR(50) NULL,
+  JobTitle VARCHAR(150) NULL,
+  Address VARCHAR(300) NULL,
+  AccountID INT NULL,
+  Notes VARCHAR(1000) NULL,
+  School_Code VARCHAR(50) NULL,
+  Fuser_ID INT NULL,
+  f_CDT DATETIME NULL,
+  f_LDT DATETIME NULL,
+  KEY ix_guardian_phone (Phone1Normalized)
+);
+ALTER TABLE tbl_GuardianProfiles
+  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS FullNameAr VARCHAR(220) AS (FullName) VIRTUAL;
+
+CREATE TABLE IF NOT EXISTS tbl_GuardianToStudent (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  StudentID INT NOT NULL,
+  GuardianID INT NOT NULL,
+  Relation VARCHAR(50) NULL,
+  IsPrimary TINYINT(1) NOT NULL DEFAULT 0,
+  CanMessage TINYINT(1) NOT NULL DEFAULT 1,
+  CanAlert TINYINT(1) NOT NULL DEFAULT 1,
+  GS_Status TINYINT(1) NOT NULL DEFAULT 1,
+  ID_CMP INT NOT NULL DEFAULT 1,
+  FCDT DATETIME NULL,
+  Fuser_ID INT NULL,
+  UNIQUE KEY uq_guardian_student (StudentID, GuardianID)
+);
+
+CREATE OR REPLACE VIEW dq_guardians AS
+  SELECT GuardianID AS id, FullName AS Name, Phone1 AS Phone, Phone1Normalized AS UserPhone, RelationType AS relationType
+  FROM tbl_GuardianProfiles;
+CREATE OR REPLACE VIEW guardians AS SELECT * FROM tbl_GuardianProfiles;
+CREATE OR REPLACE VIEW guardian_phone_numbers AS
+  SELECT GuardianID AS GuardianPhoneNumberID, GuardianID, Phone1 AS PhoneNumber, 'Guardian' AS PhoneType, IsDeleted
+  FROM tbl_GuardianProfiles WHERE Phone1 IS NOT NULL;
+CREATE OR REPLACE VIEW S_T_UTH_N AS
+  SELECT ID AS ID_N_STL, StudentID AS ID_STU_N, GuardianID AS ID_STL, Relation AS F_STL, IsPrimary AS BOOL,
+         FCDT AS F_ENT_TYM, ID_CMP
+  FROM tbl_GuardianToStudent;
+CREATE OR REPLACE VIEW dq_student_guardians AS
+  SELECT ID AS id, StudentID AS studentID, GuardianID AS guardianID, Relation AS relationType, StudentID AS student_id
+  FROM tbl_GuardianToStudent;
+CREATE OR REPLACE VIEW student_guardians AS
+  SELECT ID, StudentID, GuardianID, Relation AS RelationType, IsPrimary, GS_Status AS IsActive FROM tbl_GuardianToStudent;
+
+-- ---------------------------------------------------------------- fee items, plans, contracts, installments
+CREATE TABLE IF NOT EXISTS fin_fee_item (
+  FeeItemID INT AUTO_INCREMENT PRIMARY KEY,
+  FeeCode VARCHAR(30) NULL,
+  FeeName VARCHAR(150) NOT NULL,
+  DefaultAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1,
+  UpdatedByUserID INT NULL
+);
+CREATE OR REPLACE VIEW FeeItem AS SELECT * FROM fin_fee_item;
+
+CREATE TABLE IF NOT EXISTS FeePlan (
+  FeePlanID INT AUTO_INCREMENT PRIMARY KEY,
+  AcademicYearID INT NOT NULL,
+  StartDate DATE NULL,
+  StageID INT NULL,
+  GradeID INT NULL,
+  PlanName VARCHAR(150) NOT NULL,
+  IsDefault TINYINT(1) NOT NULL DEFAULT 0,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1,
+  IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  DuePolicyRuleID INT NULL,
+  CreatedBy INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+CREATE TABLE IF NOT EXISTS FeePlanLine (
+  FeePlanLineID INT AUTO_INCREMENT PRIMARY KEY,
+  FeePlanID INT NOT NULL,
+  FeeItemID INT NULL,
+  Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  InstallmentCount INT NOT NULL DEFAULT 1,
+  DuePolicy VARCHAR(30) NULL,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1
+);
+CREATE OR REPLACE VIEW FeePlanInstallment AS SELECT FeePlanLineID AS FeePlanInstallmentID, FeePlanID FROM FeePlanLine;
+
+CREATE TABLE IF NOT EXISTS FeeContracts (
+  ContractID INT AUTO_INCREMENT PRIMARY KEY,
+  StudentID INT NOT NULL,
+  PlanID INT NULL,
+  EnrollmentID INT NULL,
+  AcademicYearID INT NULL,
+  ContractNo VARCHAR(50) NULL,
+  OriginalAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ExemptionAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  NetAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  Balance DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PaidAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ScheduledTotal DECIMAL(18,4) NULL,
+  RegistrationStatus VARCHAR(50) NULL,
+  MainStatus VARCHAR(30) NOT NULL DEFAULT 'فعال',
+  RevenuePolicy VARCHAR(30) NULL,
+  Active TINYINT(1) NOT NULL DEFAULT 1,
+  IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  IssueDate DATETIME NULL,
+  AppliedFeePackageID INT NULL,
+  SourceFormTag VARCHAR(50) NULL,
+  AdjustmentPolicy VARCHAR(30) NULL,
+  ProgramID INT NULL,
+  CostRoleID INT NULL,
+  PayerProviderID INT NULL,
+  LastReviewedAt DATETIME NULL,
+  LastReviewedByUserID INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  CreatedBy INT NULL
+);
+ALTER TABLE FeeContracts
+  ADD COLUMN IF NOT EXISTS FeeContractID INT AS (ContractID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS AccrualMode VARCHAR(30) AS (RevenuePolicy) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS ContractDate DATE AS (CAST(IssueDate AS DATE)) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS FeePlanID INT AS (PlanID) VIRTUAL;
+
+CREATE OR REPLACE VIEW FeeContract AS
+  SELECT ContractID AS FeeContractID, StudentID, AcademicYearID, EnrollmentID, RevenuePolicy AS AccrualMode, MainStatus,
+         NetAmount AS TotalAmount, PaidAmount, ScheduledTotal, PlanID AS AppliedFeePlanID, AppliedFeePackageID,
+         LastReviewedAt, LastReviewedByUserID, IssueDate, IsDeleted
+  FROM FeeContracts;
+
+CREATE TABLE IF NOT EXISTS FeeInstallments (
+  InstallmentID INT AUTO_INCREMENT PRIMARY KEY,
+  StudentID INT NOT NULL,
+  ContractID INT NULL,
+  FeeItemID INT NULL,
+  InstallmentNo INT NOT NULL DEFAULT 1,
+  DueDate DATE NOT NULL,
+  OriginalAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  DiscountAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PayableAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PaidAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  SpentAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  RemainingAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  FineAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  WaivedAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  Status VARCHAR(30) NOT NULL DEFAULT 'Unpaid',
+  InstallmentStatus VARCHAR(100) NULL,
+  ExemptionStatus VARCHAR(300) NULL,
+  status_code VARCHAR(20) NOT NULL DEFAULT 'unpaid',
+  reversed_at DATETIME NULL,
+  reversed_by INT NULL,
+  WaivedAt DATETIME NULL,
+  WaiveReason VARCHAR(300) NULL,
+  WaivedByUserID INT NULL,
+  Notes VARCHAR(1000) NULL,
+  IsCounted TINYINT(1) NOT NULL DEFAULT 0,
+  IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  IsDownPayment TINYINT(1) NOT NULL DEFAULT 0,
+  ScheduleID INT NOT NULL DEFAULT 0,
+  SourceFormTag VARCHAR(50) NULL,
+  JournalEntryID INT NULL,
+  ReceiptID INT NULL,
+  AddedByUserID INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  CreatedBy INT NULL,
+  UpdatedAt DATETIME NULL,
+  UpdatedByUserId INT NULL
+);
+
+CREATE OR REPLACE VIEW studentinstallments AS
+  SELECT InstallmentID AS Id, InstallmentID, ContractID, StudentID, FeeItemID, InstallmentNo AS Order_,
+         InstallmentNo AS InstallmentOrder, CONCAT('قسط ', InstallmentNo) AS InstallmentLabel, DueDate,
+         PayableAmount AS Amount, OriginalAmount AS BaseAmount, PayableAmount AS AdjustedAmount, DiscountAmount,
+         FineAmount, PayableAmount AS NetDue, PaidAmount, SpentAmount, RemainingAmount, Status, Status AS InstallmentState,
+         IsCounted, IsDeleted, JournalEntryID, ReceiptID, SourceFormTag, IsDownPayment, ScheduleID, UpdatedAt, UpdatedByUserId
+  FROM FeeInstallments;
+CREATE OR REPLACE VIEW StudentFeeInstallment AS
+  SELECT InstallmentID AS StudentFeeInstallmentID, StudentID, ContractID AS FeeContractID, FeeItemID AS StudentFeeItemID,
+         InstallmentNo, DueDate, PayableAmount AS Amount, WaivedAmount, WaivedAt, WaiveReason, WaivedByUserID, Notes, AddedByUserID
+  FROM FeeInstallments;
+CREATE OR REPLACE VIEW dq_fee_charges AS
+  SELECT InstallmentID AS id, StudentID AS student_id, status_code, reversed_at, reversed_by FROM FeeInstallments;
+
+CREATE TABLE IF NOT EXISTS FeeContractExemptions (
+  ExemptionID INT AUTO_INCREMENT PRIMARY KEY,
+  StudentID INT NOT NULL,
+  ContractID INT NOT NULL,
+  ExemptionAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ApprovalStatus VARCHAR(100) NULL,
+  Reason VARCHAR(500) NULL,
+  RequestDate DATETIME NULL,
+  CreatedAt DATETIME NULL,
+  CreatedBy INT NULL
+);
+CREATE OR REPLACE VIEW StudentFeeExemptionApplication AS SELECT ExemptionID, ContractID AS FeeContractID FROM FeeContractExemptions;
+
+-- Payments against installments: one row per receipt line allocated to an installment.
+CREATE TABLE IF NOT EXISTS StudentReceipts (
+  ReceiptID INT AUTO_INCREMENT PRIMARY KEY,
+  StudentID INT NOT NULL,
+  ReceiptDate DATE NOT NULL,
+  ReferenceNumber VARCHAR(50) NULL,
+  ReceiptAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PaymentMethod VARCHAR(50) NULL,
+  OpenCredit TINYINT(1) NOT NULL DEFAULT 0,
+  ReceiptState VARCHAR(30) NOT NULL DEFAULT 'Posted',
+  Annulled TINYINT(1) NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS StudentFeeInstallmentReceipt (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  StudentFeeInstallmentID INT NOT NULL,
+  ReceiptID INT NULL,
+  Amount DECIMAL(18,4) NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS StudentFeeInstallmentAdvanceApplication (
+  ID INT AUTO_INCREMENT PRIMARY KEY, StudentFeeInstallmentID INT NOT NULL, Amount DECIMAL(18,4) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS StudentFeeRefund (
+  ID INT AUTO_INCREMENT PRIMARY KEY, StudentFeeInstallmentID INT NOT NULL, Amount DECIMAL(18,4) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS StudentFeeInstallmentDueDatePin (
+  ID INT AUTO_INCREMENT PRIMARY KEY, StudentFeeInstallmentID INT NOT NULL);
+CREATE TABLE IF NOT EXISTS StudentFeePayment (
+  ID INT AUTO_INCREMENT PRIMARY KEY, FeeContractID INT NULL, StudentFeeContractID INT NULL,
+  Amount DECIMAL(18,4) NOT NULL DEFAULT 0, IsVoided TINYINT(1) NOT NULL DEFAULT 0);
+CREATE OR REPLACE VIEW dq_fee_payments AS SELECT ReceiptID AS id, StudentID AS student_id, NULL AS order_id FROM StudentReceipts;
+CREATE TABLE IF NOT EXISTS tuitiontransactions (
+  Id INT AUTO_INCREMENT PRIMARY KEY, StudentInstallmentId INT NOT NULL, Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  Discount DECIMAL(18,4) NOT NULL DEFAULT 0, IsCancelled TINYINT(1) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS sessions (Id INT AUTO_INCREMENT PRIMARY KEY, StudentInstallmentID INT NULL);
+CREATE TABLE IF NOT EXISTS studentsessions (
+  Id INT AUTO_INCREMENT PRIMARY KEY, SessionId INT NOT NULL, Cost DECIMAL(18,4) NOT NULL DEFAULT 0, RemovedAt DATETIME NULL);
+
+-- A student's outstanding balance: payable less paid on the installments that are not withdrawn.
+CREATE OR REPLACE VIEW vStudentBalance AS
+  SELECT s.id AS StudentID, s.full_name_ar AS StudentName, s.IsArchived,
+         COALESCE((SELECT SUM(i.PayableAmount - i.PaidAmount) FROM FeeInstallments i
+                   WHERE i.StudentID = s.id AND i.IsDeleted = 0 AND i.status_code <> 'withdrawn' AND i.WaivedAt IS NULL), 0) AS Balance
+  FROM students s;
+
+-- ---------------------------------------------------------------- SQL Server spellings the fee-plan assignment uses
+-- GETDATE() and SCOPE_IDENTITY() are functions of this database, and the Dbo.* names are views
+-- in a database named dbo.
+DROP FUNCTION IF EXISTS GETDATE;
+CREATE FUNCTION GETDATE() RETURNS DATETIME NOT DETERMINISTIC RETURN NOW();
+DROP FUNCTION IF EXISTS SCOPE_IDENTITY;
+CREATE FUNCTION SCOPE_IDENTITY() RETURNS BIGINT NOT DETERMINISTIC RETURN LAST_INSERT_ID();
+DROP FUNCTION IF EXISTS getCurrentUser;
+CREATE FUNCTION getCurrentUser() RETURNS VARCHAR(100) NOT DETERMINISTIC RETURN CURRENT_USER();
+
+CREATE DATABASE IF NOT EXISTS dbo;
+CREATE OR REPLACE VIEW dbo.FeeContracts AS SELECT * FROM FeeContracts;
+CREATE OR REPLACE VIEW dbo.FeeInstallments AS SELECT * FROM FeeInstallments;
+CREATE OR REPLACE VIEW dbo.FeeContractExemptions AS SELECT * FROM FeeContractExemptions;
+CREATE OR REPLACE VIEW dbo.Enrollment AS SELECT * FROM StudentEnrollments;
+CREATE OR REPLACE VIEW dbo.FeePlans AS
+  SELECT FeePlanID, AcademicYearID, PlanName AS PlanNumber, GradeID, StageID, IsDeleted, IsActive AS Active FROM FeePlan;
+CREATE OR REPLACE VIEW dbo.FeeInstallmentPlans AS
+  SELECT FeePlanLineID, FeePlanID, FeeItemID, Amount, InstallmentCount, DuePolicy, IsActive AS Active FROM FeePlanLine;
+CREATE OR REPLACE VIEW dbo.Fee AS SELECT FeeItemID, FeeName, IsActive AS Active FROM fin_fee_item;
+CREATE OR REPLACE VIEW dbo.Student AS SELECT * FROM students;
+DROP FUNCTION IF EXISTS dbo.UfnGetOrCreateEnrollment;
+DELIMITER //
+CREATE FUNCTION dbo.UfnGetOrCreateEnrollment(p_student INT, p_year INT) RETURNS INT NOT DETERMINISTIC MODIFIES SQL DATA
+BEGIN
+  DECLARE v INT;
+  SELECT MAX(EnrollmentID) INTO v FROM Enrollment WHERE StudentID = p_student AND AcademicYearID = p_year;
+  IF v IS NULL THEN
+    INSERT INTO Enrollment (StudentID, AcademicYearID, StageID, GradeID, ClassID, SectionID)
+      SELECT id, p_year, enrolled_stage_id, enrolled_grade_id, enrolled_class_id, enrolled_section_id FROM Student WHERE id = p_student;
+    SET v = LAST_INSERT_ID();
+  END IF;
+  RETURN v;
+END//
+DELIMITER ;
+
+-- ---------------------------------------------------------------- numbering settings and sequences
+-- Student numbering reads AppSetting; the settings screen writes SchoolSettings (the settings part's
+-- table, created here with its definition when that file has not run yet).
+CREATE TABLE IF NOT EXISTS SchoolSettings (
+  SettingID INT AUTO_INCREMENT PRIMARY KEY,
+  SettingKey VARCHAR(120) NOT NULL UNIQUE,
+  SettingValue TEXT NULL,
+  SettingGroup VARCHAR(60) NULL,
+  Description VARCHAR(500) NULL,
+  IsSystem TINYINT(1) NOT NULL DEFAULT 0
+);
+CREATE OR REPLACE VIEW AppSetting AS
+  SELECT CASE SettingKey WHEN 'student_number_template' THEN 'School.StudentNumber.Template' ELSE SettingKey END AS SettingKey,
+         SettingValue AS RawValue
+  FROM SchoolSettings;
+CREATE TABLE IF NOT EXISTS app_sequences (
+  sequence_name VARCHAR(100) PRIMARY KEY,
+  next_val BIGINT NOT NULL DEFAULT 0
+);
+CREATE OR REPLACE VIEW AppSequence AS SELECT sequence_name AS SequenceKey, next_val + 1 AS NextValue FROM app_sequences;
+
+-- ---------------------------------------------------------------- student ledger accounts
+-- Each registered student gets an account under the seeded "الطلاب" (students) group account;
+-- ID_HFS is the group an account belongs to.
+CREATE TABLE IF NOT EXISTS htinstit (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  AC_CD VARCHAR(30) NOT NULL,
+  htinstname VARCHAR(250) NOT NULL,
+  AccLevel INT NOT NULL DEFAULT 1,
+  AccountType VARCHAR(2) NOT NULL DEFAULT 'B',
+  DMType INT NOT NULL DEFAULT 1,
+  ID_HFS INT NULL,
+  ID_YPTP INT NULL,
+  ID_CMP INT NOT NULL DEFAULT 1,
+  isMain VARCHAR(1) NULL,
+  operstat INT NULL,
+  USER_NCRT VARCHAR(100) NULL,
+  userEn VARCHAR(50) NULL,
+  ST_NO VARCHAR(60) NULL,
+  F_TL VARCHAR(30) NULL,
+  F_ADRS VARCHAR(300) NULL,
+  F_CNP VARCHAR(220) NULL,
+  F_ENT_TYM DATETIME NULL,
+  T_MD_TYM DATETIME NULL
+);
+INSERT INTO htinstit (ID, AC_CD, htinstname, AccLevel, AccountType, DMType, ID_HFS, isMain)
+  SELECT 1, '1103', 'الطلاب', 2, 'A', 0, 1, '1' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM htinstit WHERE ID = 1);
+CREATE OR REPLACE VIEW SCH_StudentHead AS SELECT id AS StudentID, account_id AS StudentHeadID FROM students;
+
+-- ---------------------------------------------------------------- student archive
+-- Archive settings live in the key/value setting table that first setup also writes.
+CREATE TABLE IF NOT EXISTS setting (
+  key_name VARCHAR(150) PRIMARY KEY,
+  value TEXT NULL,
+  updated_by INT NULL
+);
+CREATE TABLE IF NOT EXISTS ArchiveFile (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  student_id INT NOT NULL,
+  storage_category VARCHAR(100) NULL,
+  document_type VARCHAR(100) NULL,
+  file_name VARCHAR(300) NOT NULL,
+  relative_path VARCHAR(1000) NOT NULL,
+  source_doc_type VARCHAR(50) NULL,
+  source_doc_id BIGINT NULL,
+  file_size BIGINT NOT NULL DEFAULT 0,
+  notes VARCHAR(1000) NULL,
+  is_cancelled TINYINT(1) NOT NULL DEFAULT 0,
+  cancel_reason VARCHAR(500) NULL,
+  created_by_user_id INT NULL,
+  created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  KEY ix_archive_student (student_id)
+);
+
+-- ---------------------------------------------------------------- what the student list and profile read beside the student row
+CREATE OR REPLACE VIEW vw_account_balances AS
+  SELECT 'student' AS AccountType, StudentID AS OwnerId, Balance AS BalanceAmount FROM vStudentBalance;
+CREATE TABLE IF NOT EXISTS student_backgrounds (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(150) NOT NULL);
+CREATE TABLE IF NOT EXISTS chronic_conditions (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(150) NOT NULL);
+CREATE TABLE IF NOT EXISTS attachments (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  url VARCHAR(1000) NOT NULL,
+  subject_type VARCHAR(50) NULL,
+  subject_local_ids VARCHAR(500) COLLATE utf8mb4_general_ci NULL,
+  is_primary TINYINT(1) NOT NULL DEFAULT 0,
+  IsArchived TINYINT(1) NOT NULL DEFAULT 0,
+  created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+CREATE TABLE IF NOT EXISTS person_tags (id INT AUTO_INCREMENT PRIMARY KEY, NormalizedName VARCHAR(150) NOT NULL, name VARCHAR(150) NULL);
+CREATE TABLE IF NOT EXISTS debt_invoices (id INT AUTO_INCREMENT PRIMARY KEY, invoice_no VARCHAR(50) NOT NULL, issue_date DATE NOT NULL);
+CREATE TABLE IF NOT EXISTS debt_invoice_objects (
+  id INT AUTO_INCREMENT PRIMARY KEY, debt_invoice_id INT NOT NULL, subject_local_id INT NOT NULL, amount DECIMAL(18,4) NOT NULL DEFAULT 0);
+-- A student's receivables are the fee installments, with the status words the profile filters on.
+CREATE OR REPLACE VIEW receivables AS
+  SELECT InstallmentID AS id, StudentID AS social_id, ContractID AS contract_id, InstallmentNo AS installment_no, DueDate AS due_date,
+         PayableAmount AS amount, PaidAmount AS paid_amount, PayableAmount - PaidAmount AS remaining_amount,
+         CASE WHEN status_code = 'withdrawn' OR WaivedAt IS NOT NULL THEN 'ملغى'
+              WHEN PaidAmount >= PayableAmount THEN 'مسدد' ELSE 'مستحق' END AS status
+  FROM FeeInstallments WHERE IsDeleted = 0;

@@ -1,0 +1,22 @@
+namespace TeldaLio.Web.Controllers.School;
+
+// The permission actions that the student, receipt and refund controllers name beside the
+// academics ones; actions are the names PermissionService maps to its grant columns.
+
+internal static partial class PermissionColumn
+{
+    public const string Add = "Add", Del = "Delete", Void = "Void";
+}
+
+internal static partial class ActionKeys
+{
+    public const string View = "View", Add = "Add", Edit = "Edit", Delete = "Delete";
+}
+
+internal static partial class Col
+{
+    internal static class Ac
+    {
+        public const string View = "View", Rec = "Add", Del = "Delete";
+    }
+}
