@@ -187,7 +187,13 @@ ALTER TABLE students
   ADD COLUMN IF NOT EXISTS SectionID INT AS (enrolled_section_id) VIRTUAL,
   ADD COLUMN IF NOT EXISTS ClassID INT AS (enrolled_class_id) VIRTUAL,
   ADD COLUMN IF NOT EXISTS GradeID INT AS (enrolled_grade_id) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS admission_number VARCHAR(50) AS (student_code) VIRTUAL;
+  ADD COLUMN IF NOT EXISTS admission_number VARCHAR(50) AS (student_code) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS FullNameEn VARCHAR(150) AS (full_name_en) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS NationalCode VARCHAR(50) AS (NationalID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS Active TINYINT(1) AS (is_active) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS AcademicYear_id INT AS (enrolled_year_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS Grade_id INT AS (enrolled_grade_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS Section_id INT AS (enrolled_section_id) VIRTUAL;
 
 -- The same student under the names of the other screens; write paths map onto the real columns.
 CREATE OR REPLACE VIEW Student AS SELECT * FROM students;
@@ -644,3 +650,52 @@ CREATE OR REPLACE VIEW receivables AS
          CASE WHEN status_code = 'withdrawn' OR WaivedAt IS NOT NULL THEN 'ملغى'
               WHEN PaidAmount >= PayableAmount THEN 'مسدد' ELSE 'مستحق' END AS status
   FROM FeeInstallments WHERE IsDeleted = 0;
+
+-- ---------------------------------------------------------------- movements and the records a hard delete clears
+-- A student's movements: each enrolment, then each lifecycle change.
+CREATE OR REPLACE VIEW S_T_STUS AS
+  SELECT e.EnrollmentID AS ID_STATS, e.StudentID AS ID_STU, 1 AS ID_CMP, 'Enrolled' AS F_STUS, e.EnteredAt AS STDATE,
+         NULL AS NOTES, 'StudentEnrollments' AS SRC_TBL, e.EnrollmentID AS SRC_ID, e.AcademicYearID AS FK_YEAR,
+         e.GradeID AS GRADE_ID, e.SectionID AS SEC_ID
+  FROM StudentEnrollments e
+  UNION ALL
+  SELECT h.HistoryID, h.StudentID, 1, h.ActionType, h.CreatedAt, h.Remarks, 'student_lifecycle_history', h.HistoryID, NULL, NULL, NULL
+  FROM student_lifecycle_history h;
+
+CREATE TABLE IF NOT EXISTS dq_attendance (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_evaluations (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_behavior_alerts (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_behavior_records (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_student_class_members (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_direct_sale_items (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_order_headers (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_financial_actions (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_payment_allocations (id INT AUTO_INCREMENT PRIMARY KEY, order_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_student_scholarships (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_bus_routes (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_transport_passes (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_transport_pickups (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_student_cards (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE OR REPLACE VIEW dq_student_attachments AS SELECT id, student_id FROM ArchiveFile;
+CREATE TABLE IF NOT EXISTS dq_student_referral_records (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_admissions_feedback (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_lms_notifications (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_lms_meeting_attendance (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_lms_recognitions (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_lms_portal_event_logs (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_guardian_comment_visits (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_guardian_messages (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_message_recipients (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_messaging (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_portal_announcement_recipients (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_security_sessions (id INT AUTO_INCREMENT PRIMARY KEY, user_id INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dq_users (id INT AUTO_INCREMENT PRIMARY KEY, user_id INT NULL, user_type_code VARCHAR(20) NULL);
+
+-- Bus assignments end when a student leaves (the transport part's table, created here with that
+-- part's definition when its file has not run yet).
+CREATE TABLE IF NOT EXISTS tbl_PassengerAssignment (
+  AssignmentID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, RouteID INT NOT NULL, StopID INT NULL,
+  AcademicYearID INT NULL, Direction VARCHAR(20) NOT NULL DEFAULT 'both', MonthlyFee DECIMAL(18,4) NOT NULL DEFAULT 0,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1, Notes VARCHAR(500) NULL, TransportReferenceNo VARCHAR(50) NULL,
+  CreatedByUserID INT NULL, UpdatedByUserID INT NULL, StartedAt DATETIME NULL, EndedAt DATETIME NULL, EndedByUserID INT NULL,
+  EndedReason VARCHAR(200) NULL, TransferReason VARCHAR(200) NULL);

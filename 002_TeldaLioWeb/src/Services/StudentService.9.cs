@@ -328,8 +328,7 @@ public sealed partial class StudentService
 
             await command.ExecuteNonQueryAsync();
 
-            // The profile is read back after the update so the account copy reflects the stored
-            // values.
+            // The profile is read back after the update to confirm the student still exists.
             var profile = await GetStudentProfileAsync(id);
 
             if (profile != null)
@@ -339,7 +338,9 @@ public sealed partial class StudentService
 
             await transaction.CommitAsync();
 
-            return profile;
+            // Read again after the commit: the read above runs on its own connection and cannot see
+            // the uncommitted update.
+            return await GetStudentProfileAsync(id);
         }
         catch (MySqlException ex) when (
             ex.SqlState == "45000" &&
