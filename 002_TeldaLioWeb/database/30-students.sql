@@ -87,6 +87,7 @@ ALTER TABLE Sections
 
 CREATE OR REPLACE VIEW academic_years AS
   SELECT id, id AS AcademicYearID, year_name AS name, year_name, year_name AS YearName, year_name AS AcademicYearName,
+         year_name AS NameAr, year_name AS Name_Ar,
          is_active, is_active AS IsActive, is_active AS is_current, is_closed, is_closed AS IsClosed, is_deleted AS IsDeleted,
          start_date, end_date, id AS sort_order
   FROM sch_academic_year WHERE is_deleted = 0;
@@ -580,7 +581,7 @@ CREATE TABLE IF NOT EXISTS htinstit (
   AC_CD VARCHAR(30) NOT NULL,
   htinstname VARCHAR(250) NOT NULL,
   AccLevel INT NOT NULL DEFAULT 1,
-  AccountType VARCHAR(2) NOT NULL DEFAULT 'B',
+  AccountType VARCHAR(20) NOT NULL DEFAULT 'B',
   DMType INT NOT NULL DEFAULT 1,
   ID_HFS INT NULL,
   ID_YPTP INT NULL,
@@ -594,7 +595,8 @@ CREATE TABLE IF NOT EXISTS htinstit (
   F_ADRS VARCHAR(300) NULL,
   F_CNP VARCHAR(220) NULL,
   F_ENT_TYM DATETIME NULL,
-  T_MD_TYM DATETIME NULL
+  T_MD_TYM DATETIME NULL,
+  Acc_DeletedMark TINYINT(1) NOT NULL DEFAULT 0
 );
 INSERT INTO htinstit (ID, AC_CD, htinstname, AccLevel, AccountType, DMType, ID_HFS, isMain)
   SELECT 1, '1103', 'الطلاب', 2, 'A', 0, 1, '1' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM htinstit WHERE ID = 1);
@@ -699,3 +701,58 @@ CREATE TABLE IF NOT EXISTS tbl_PassengerAssignment (
   IsActive TINYINT(1) NOT NULL DEFAULT 1, Notes VARCHAR(500) NULL, TransportReferenceNo VARCHAR(50) NULL,
   CreatedByUserID INT NULL, UpdatedByUserID INT NULL, StartedAt DATETIME NULL, EndedAt DATETIME NULL, EndedByUserID INT NULL,
   EndedReason VARCHAR(200) NULL, TransferReason VARCHAR(200) NULL);
+
+-- ---------------------------------------------------------------- the student profile's tabs
+CREATE OR REPLACE VIEW studentinstallmentplan AS
+  SELECT InstallmentID AS StudentInstallmentID, StudentID, ContractID AS GroupID, PayableAmount + DiscountAmount AS BillAmount,
+         PaidAmount, DiscountAmount, PayableAmount - PaidAmount AS CurrentBalance, Status, CreatedAt, DueDate, IsDeleted
+  FROM FeeInstallments;
+CREATE OR REPLACE VIEW billinggroups AS
+  SELECT c.ContractID AS GroupID, COALESCE(p.PlanName, CONCAT('عقد ', c.ContractID)) AS GroupName
+  FROM FeeContracts c LEFT JOIN FeePlan p ON p.FeePlanID = c.PlanID;
+CREATE OR REPLACE VIEW FinancialTransactions AS
+  SELECT ReceiptID AS TransactionID, StudentID, ReceiptAmount AS AmountPaid, ReceiptDate AS CreatedAt, PaymentMethod,
+         ReferenceNumber AS GroupName, Annulled AS IsDeleted
+  FROM StudentReceipts;
+CREATE OR REPLACE VIEW student_accounts AS
+  SELECT id AS StudentAccountID, id AS StudentID, account_id AS AccountID, 1 AS IsActive, CreatedAt
+  FROM students WHERE account_id IS NOT NULL;
+CREATE OR REPLACE VIEW financial_accounts AS
+  SELECT ID AS AccountID, AC_CD AS AccountCode, htinstname AS AccountName, 0 AS IsDeleted FROM htinstit;
+CREATE OR REPLACE VIEW class_sections AS SELECT SectionID, ClassID, Name AS Name_Ar FROM Sections;
+ALTER TABLE Classes ADD COLUMN IF NOT EXISTS Name_Ar VARCHAR(120) AS (Name) VIRTUAL;
+ALTER TABLE Grades ADD COLUMN IF NOT EXISTS Name_Ar VARCHAR(120) AS (Name) VIRTUAL;
+ALTER TABLE users
+  ADD COLUMN IF NOT EXISTS FullName VARCHAR(150) NULL,
+  ADD COLUMN IF NOT EXISTS FullNameAr VARCHAR(150) AS (FullName) VIRTUAL;
+CREATE TABLE IF NOT EXISTS students_attendance (
+  AttendanceID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, SectionID INT NULL, AttendanceDate DATE NULL,
+  Status VARCHAR(20) NULL, CreatedBy INT NULL, CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP, IsDeleted TINYINT(1) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS student_activity (
+  ActivityID INT AUTO_INCREMENT PRIMARY KEY, Title VARCHAR(200) NOT NULL, ActivityDate DATE NULL, ClassID INT NULL, SectionID INT NULL,
+  CreatedBy INT NULL, CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP, IsActive TINYINT(1) NOT NULL DEFAULT 1);
+CREATE TABLE IF NOT EXISTS student_activity_items (
+  ID INT AUTO_INCREMENT PRIMARY KEY, ActivityID INT NOT NULL, StudentID INT NOT NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1);
+
+-- ---------------------------------------------------------------- guardian accounts and linked pupils
+-- Guardian ledger accounts are rows of the same account table as the students' accounts.
+CREATE OR REPLACE VIEW tbl_Acc_Accounts AS
+  SELECT ID AS AccountID, AC_CD AS Acc_AccountCode, htinstname AS Acc_AccountName, AccLevel AS Acc_Level,
+         ID_HFS AS Acc_ParentAccountID, ID_YPTP AS Acc_AccountCatID, AccountType AS Acc_AccountType, DMType AS Acc_DocumentModeType,
+         isMain AS Acc_IsMain, F_TL AS Acc_Mobile, F_ADRS AS Acc_Address, F_CNP AS Acc_HolderName,
+         F_ENT_TYM AS f_CDT, T_MD_TYM AS f_LDT, Acc_DeletedMark
+  FROM htinstit;
+CREATE TABLE IF NOT EXISTS tbl_Acc_Permissions (ID INT AUTO_INCREMENT PRIMARY KEY, Acc_AccountID INT NOT NULL, Acc_DocCode INT NOT NULL);
+CREATE TABLE IF NOT EXISTS tbl_Acc_Balances (
+  ID INT AUTO_INCREMENT PRIMARY KEY, AccountID INT NOT NULL, Balances_Year INT NOT NULL,
+  Bal_Carry DECIMAL(18,4) NOT NULL DEFAULT 0, Bal_Debit DECIMAL(18,4) NOT NULL DEFAULT 0, Bal_Credit DECIMAL(18,4) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS tbl_Acc_Transactions (ID INT AUTO_INCREMENT PRIMARY KEY, AccountID INT NOT NULL, Trans_DeletedMark TINYINT(1) NOT NULL DEFAULT 0);
+CREATE OR REPLACE VIEW tbl_Students AS
+  SELECT id AS StudentID, '' AS Lname, full_name_ar AS Name, '' AS Fname, student_code AS SCode, account_id AS AccountID,
+         enrolled_section_id AS Sec_ID, enrolled_class_id AS Cls_ID
+  FROM students;
+CREATE OR REPLACE VIEW tbl_Sections AS SELECT SectionID, Name AS SName, ClassID FROM Sections;
+CREATE OR REPLACE VIEW tbl_Classes AS SELECT ClassID, Name AS CName, GradeID FROM Classes;
+CREATE OR REPLACE VIEW tbl_StudentGrade AS
+  SELECT e.StudentID, g.Name AS Grd_Name, e.IsCurrent AS SG_Status, e.IsDeleted AS SG_DeletedMark
+  FROM StudentEnrollments e LEFT JOIN Grades g ON g.GradeID = e.GradeID;

@@ -30,6 +30,7 @@ CREATE OR REPLACE VIEW AcademicYears AS
 CREATE OR REPLACE VIEW academic_years AS
   SELECT id, id AS AcademicYearID, id AS academic_year_id, id AS year_id, id AS YearID,
          year_name AS name, year_name, year_name AS YearName, year_name AS NameAr, year_name AS AcademicYearName,
+         year_name AS Name_Ar, is_deleted AS IsDeleted,
          is_active, is_active AS IsActive, is_active AS is_current, is_closed, is_closed AS IsClosed,
          start_date, end_date, id AS sort_order
   FROM sch_academic_year WHERE is_deleted = 0;
