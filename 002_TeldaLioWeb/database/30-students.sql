@@ -96,7 +96,7 @@ CREATE OR REPLACE VIEW AcademicYear AS
          is_active AS IsActive, is_closed AS IsClosed
   FROM sch_academic_year WHERE is_deleted = 0;
 CREATE OR REPLACE VIEW GradeLevel AS SELECT StageID, Name AS StageName FROM Stages;
-CREATE OR REPLACE VIEW Grade AS SELECT GradeID, Name AS GradeName, StageID AS SchoolLevelID, StageID FROM Grades;
+CREATE OR REPLACE VIEW Grade AS SELECT GradeID, Name AS GradeName, StageID AS SchoolLevelID, StageID AS GradeLevelID, StageID FROM Grades;
 
 -- ---------------------------------------------------------------- students
 CREATE TABLE IF NOT EXISTS students (
@@ -110,6 +110,7 @@ CREATE TABLE IF NOT EXISTS students (
   email VARCHAR(150) NULL,
   address VARCHAR(300) NULL,
   guardian_phone VARCHAR(30) NULL,
+  guardian_name VARCHAR(220) NULL,
   search_key VARCHAR(600) NULL,
   phone_normalized VARCHAR(30) NULL,
   guardian_phone_normalized VARCHAR(30) NULL,
@@ -178,6 +179,7 @@ ALTER TABLE students
   ADD COLUMN IF NOT EXISTS PhoneNumber VARCHAR(30) AS (phone) VIRTUAL,
   ADD COLUMN IF NOT EXISTS Mobile VARCHAR(30) AS (phone) VIRTUAL,
   ADD COLUMN IF NOT EXISTS GuardianMobile VARCHAR(30) AS (guardian_phone) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS GuardianName VARCHAR(220) AS (guardian_name) VIRTUAL,
   ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) AS (is_active) VIRTUAL,
   ADD COLUMN IF NOT EXISTS AccountID INT AS (account_id) VIRTUAL,
   ADD COLUMN IF NOT EXISTS ReceivableAccountID INT AS (account_id) VIRTUAL,
@@ -339,6 +341,11 @@ CREATE TABLE IF NOT EXISTS fin_fee_item (
   IsActive TINYINT(1) NOT NULL DEFAULT 1,
   UpdatedByUserID INT NULL
 );
+ALTER TABLE fin_fee_item
+  ADD COLUMN IF NOT EXISTS FeeCode VARCHAR(30) NULL,
+  ADD COLUMN IF NOT EXISTS FeeName VARCHAR(150) NOT NULL DEFAULT '',
+  ADD COLUMN IF NOT EXISTS DefaultAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1;
 CREATE OR REPLACE VIEW FeeItem AS SELECT * FROM fin_fee_item;
 
 CREATE TABLE IF NOT EXISTS FeePlan (
@@ -355,6 +362,18 @@ CREATE TABLE IF NOT EXISTS FeePlan (
   CreatedBy INT NULL,
   CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
+ALTER TABLE FeePlan
+  ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL,
+  ADD COLUMN IF NOT EXISTS StartDate DATE NULL,
+  ADD COLUMN IF NOT EXISTS StageID INT NULL,
+  ADD COLUMN IF NOT EXISTS GradeID INT NULL,
+  ADD COLUMN IF NOT EXISTS PlanName VARCHAR(150) NOT NULL DEFAULT '',
+  ADD COLUMN IF NOT EXISTS IsDefault TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS DuePolicyRuleID INT NULL,
+  ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
+  ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
 CREATE TABLE IF NOT EXISTS FeePlanLine (
   FeePlanLineID INT AUTO_INCREMENT PRIMARY KEY,
   FeePlanID INT NOT NULL,
@@ -364,6 +383,13 @@ CREATE TABLE IF NOT EXISTS FeePlanLine (
   DuePolicy VARCHAR(30) NULL,
   IsActive TINYINT(1) NOT NULL DEFAULT 1
 );
+ALTER TABLE FeePlanLine
+  ADD COLUMN IF NOT EXISTS FeePlanID INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS FeeItemID INT NULL,
+  ADD COLUMN IF NOT EXISTS Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS InstallmentCount INT NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS DuePolicy VARCHAR(30) NULL,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1;
 CREATE OR REPLACE VIEW FeePlanInstallment AS SELECT FeePlanLineID AS FeePlanInstallmentID, FeePlanID FROM FeePlanLine;
 
 CREATE TABLE IF NOT EXISTS FeeContracts (
@@ -385,7 +411,6 @@ CREATE TABLE IF NOT EXISTS FeeContracts (
   Active TINYINT(1) NOT NULL DEFAULT 1,
   IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
   IssueDate DATETIME NULL,
-  AppliedFeePackageID INT NULL,
   SourceFormTag VARCHAR(50) NULL,
   AdjustmentPolicy VARCHAR(30) NULL,
   ProgramID INT NULL,
@@ -404,9 +429,20 @@ ALTER TABLE FeeContracts
 
 CREATE OR REPLACE VIEW FeeContract AS
   SELECT ContractID AS FeeContractID, StudentID, AcademicYearID, EnrollmentID, RevenuePolicy AS AccrualMode, MainStatus,
-         NetAmount AS TotalAmount, PaidAmount, ScheduledTotal, PlanID AS AppliedFeePlanID, AppliedFeePackageID,
-         LastReviewedAt, LastReviewedByUserID, IssueDate, IsDeleted
+         NetAmount AS TotalAmount, PaidAmount, NetAmount - PaidAmount AS RemainingAmount, 1 AS PackageCount, ScheduledTotal,
+         PlanID AS AppliedFeePlanID, PlanID AS AppliedFeePackageID, LastReviewedAt, LastReviewedByUserID, IssueDate, IsDeleted
   FROM FeeContracts;
+-- A contract's plan is its fee package, and the plan's due policy its payment term.
+CREATE OR REPLACE VIEW FeePackage AS
+  SELECT FeePlanID AS FeePackageID, PlanName, FeePlanID AS PolicyTermID, AcademicYearID, GradeID, StageID, IsActive FROM FeePlan;
+CREATE OR REPLACE VIEW FeePackageItem AS SELECT FeePlanLineID AS FeePackageItemID, FeePlanID AS FeePackageID, FeePlanLineID AS SortOrder FROM FeePlanLine;
+CREATE OR REPLACE VIEW FeeTerm AS
+  SELECT p.FeePlanID AS FeeTermID,
+         COALESCE((SELECT l.DuePolicy FROM FeePlanLine l WHERE l.FeePlanID = p.FeePlanID ORDER BY l.FeePlanLineID LIMIT 1), 'MONTHLY') AS Title
+  FROM FeePlan p;
+CREATE TABLE IF NOT EXISTS AccountingEntry (AccountingEntryID INT AUTO_INCREMENT PRIMARY KEY, ReversedByEntryID INT NULL);
+CREATE TABLE IF NOT EXISTS FeeRevenueRelease (
+  ID INT AUTO_INCREMENT PRIMARY KEY, ReleaseEntryID INT NOT NULL, SourceKind VARCHAR(60) NOT NULL, SourceID INT NOT NULL);
 
 CREATE TABLE IF NOT EXISTS FeeInstallments (
   InstallmentID INT AUTO_INCREMENT PRIMARY KEY,
@@ -756,3 +792,63 @@ CREATE OR REPLACE VIEW tbl_Classes AS SELECT ClassID, Name AS CName, GradeID FRO
 CREATE OR REPLACE VIEW tbl_StudentGrade AS
   SELECT e.StudentID, g.Name AS Grd_Name, e.IsCurrent AS SG_Status, e.IsDeleted AS SG_DeletedMark
   FROM StudentEnrollments e LEFT JOIN Grades g ON g.GradeID = e.GradeID;
+
+-- The fee plan screen counts a plan's contracts and its (not cancelled) installments under these names.
+CREATE OR REPLACE VIEW TuitionContract AS SELECT ContractID, PlanID AS FeePlanID, StudentID, AcademicYearID FROM FeeContracts;
+CREATE OR REPLACE VIEW TuitionFeeInvoice AS
+  SELECT i.InstallmentID, c.PlanID AS FeePlanID, i.StudentID,
+         CASE WHEN i.status_code = 'withdrawn' OR i.WaivedAt IS NOT NULL OR i.IsDeleted = 1 THEN 'Cancelled' ELSE i.Status END AS Status
+  FROM FeeInstallments i JOIN FeeContracts c ON c.ContractID = i.ContractID;
+
+-- The revenue policy row that first setup writes (the foundation's table); the accrual reads its id
+-- under another name.
+CREATE TABLE IF NOT EXISTS SGT_FeeRevenuePolicy (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  Policy VARCHAR(30) NOT NULL,
+  CreatedBy INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+ALTER TABLE SGT_FeeRevenuePolicy ADD COLUMN IF NOT EXISTS FeeRevPolID INT AS (ID) VIRTUAL;
+
+-- ---------------------------------------------------------------- the student statement's other sources
+CREATE TABLE IF NOT EXISTS StudentGroups (GroupID INT AUTO_INCREMENT PRIMARY KEY, FullName VARCHAR(150) NOT NULL);
+CREATE TABLE IF NOT EXISTS Programs (ProgramID INT AUTO_INCREMENT PRIMARY KEY, ProgramName VARCHAR(150) NOT NULL);
+CREATE TABLE IF NOT EXISTS FundingProviders (ProviderID INT AUTO_INCREMENT PRIMARY KEY, FullName VARCHAR(150) NOT NULL);
+CREATE TABLE IF NOT EXISTS roles (RoleID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE roles
+  ADD COLUMN IF NOT EXISTS RoleName VARCHAR(100) NOT NULL DEFAULT '',
+  ADD COLUMN IF NOT EXISTS RoleNameFa VARCHAR(100) AS (RoleName) VIRTUAL;
+CREATE TABLE IF NOT EXISTS SellingInvoices (
+  ID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NULL, InvoiceNo VARCHAR(50) NOT NULL, IssueDate DATE NOT NULL,
+  TotalAmount DECIMAL(18,4) NOT NULL DEFAULT 0, Direction VARCHAR(20) NOT NULL DEFAULT 'Sales');
+ALTER TABLE students ADD COLUMN IF NOT EXISTS GroupID INT NULL, ADD COLUMN IF NOT EXISTS DefaultCurrencyCode VARCHAR(10) NULL;
+
+-- ---------------------------------------------------------------- student refunds
+CREATE TABLE IF NOT EXISTS SchoolStudentRefunds (
+  ShID INT AUTO_INCREMENT PRIMARY KEY,
+  ShNo BIGINT NULL, ShCode VARCHAR(50) NULL, RefNo VARCHAR(50) NULL, RefundDate DATE NOT NULL,
+  StudentID INT NULL, CurrencyID INT NULL, ExchangeRate DECIMAL(18,6) NOT NULL DEFAULT 1, BaseCurrencyID INT NULL,
+  TotalAmountFC DECIMAL(18,4) NOT NULL DEFAULT 0, TotalAmountBC DECIMAL(18,4) NOT NULL DEFAULT 0,
+  CashBoxAccountID INT NULL, CostCenterID INT NULL, FiscalYearID INT NULL,
+  RefundReasonCode VARCHAR(50) NULL, RefundReasonText VARCHAR(500) NULL, Notes VARCHAR(1000) NULL,
+  IsCancelled TINYINT(1) NOT NULL DEFAULT 0, CancelReason VARCHAR(500) NULL, CancelledAt DATETIME NULL, CancelledBy INT NULL,
+  ApprovedAt DATETIME NULL, ApprovedBy INT NULL, EntryNumber VARCHAR(50) NULL,
+  SourceTable VARCHAR(60) NULL, CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP, CreatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS SchoolStudentRefundLines (
+  SHLID INT AUTO_INCREMENT PRIMARY KEY, ShID INT NOT NULL, StudentID INT NULL, InstallmentID INT NULL,
+  OriginalReceiptID INT NULL, OriginalAllocationID INT NULL, RefundAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  RefundReasonCode VARCHAR(50) NULL, RefundReasonText VARCHAR(500) NULL, TreatmentMode VARCHAR(30) NULL,
+  CreatedBy INT NULL, CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE IF NOT EXISTS SchoolStudentRefundAccounts (
+  ID INT AUTO_INCREMENT PRIMARY KEY, ShID INT NOT NULL, AccountID INT NOT NULL, CurrencyID INT NULL, BaseCurrencyID INT NULL,
+  ExchangeRate DECIMAL(18,6) NOT NULL DEFAULT 1, AmountFC DECIMAL(18,4) NOT NULL DEFAULT 0, AmountBC DECIMAL(18,4) NOT NULL DEFAULT 0,
+  Notes VARCHAR(500) NULL);
+-- The student statement lists each refund with its net amount.
+CREATE OR REPLACE VIEW StudentRefunds AS
+  SELECT ShID AS RefundID, StudentID, RefundDate, TotalAmountBC AS NetRefundAmount,
+         CASE WHEN RefundReasonCode = 'Withdrawal' THEN 'Full' ELSE 'Partial' END AS RefundType
+  FROM SchoolStudentRefunds WHERE IsCancelled = 0;
+-- The statement names the base currency as first setup records it on the company row.
+CREATE TABLE IF NOT EXISTS CompanyInfo (CompanyID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE CompanyInfo ADD COLUMN IF NOT EXISTS BaseCurrencyName VARCHAR(100) NULL;
+CREATE OR REPLACE VIEW BaseCurrency AS SELECT BaseCurrencyName AS Code FROM CompanyInfo WHERE BaseCurrencyName IS NOT NULL;

@@ -23,6 +23,7 @@ ALTER TABLE sch_academic_year ADD COLUMN IF NOT EXISTS year_title VARCHAR(100) A
 
 CREATE OR REPLACE VIEW AcademicYears AS
   SELECT id AS AcademicYearID, year_name AS Name, year_title AS YearName, start_date AS StartDate, end_date AS EndDate,
+         start_date AS DateFrom, end_date AS DateTo,
          is_active AS IsActive, is_active AS IsCurrent, is_closed AS IsClosed, closed_at AS ClosedAt, closed_by AS ClosedBy,
          is_deleted AS IsDeleted
   FROM sch_academic_year;

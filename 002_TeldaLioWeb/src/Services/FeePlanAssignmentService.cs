@@ -339,7 +339,7 @@ SELECT COUNT(1) FROM Dbo.FeeContracts
         // Uses the lowest-numbered active fee item. It throws when none is active, because the
         // installment row needs one.
         await using var feeCmd = conn.CreateCommand(@"
-SELECT TOP(1) FeeItemID FROM Dbo.Fee WHERE Active = 1 ORDER BY FeeItemID;", tx);
+SELECT FeeItemID FROM Dbo.Fee WHERE Active = 1 ORDER BY FeeItemID LIMIT 1;", tx);
         var feeItemId = await feeCmd.ExecuteScalarAsync() switch
         {
             null or DBNull => throw new InvalidOperationException("در حوزه فعال هیچ قلم درآمدی تعریف نشده است."),
@@ -421,12 +421,11 @@ VALUES
     private static async Task LockEnrollmentAsync(DbConnection conn, DbTransaction tx,
         int enrollmentId)
     {
-        // UPDLOCK with HOLDLOCK keeps the row (or key range) locked until the transaction ends,
-        // not just for this statement. It only serializes when called inside the caller's
-        // transaction.
+        // FOR UPDATE keeps the row locked until the transaction ends, not just for this
+        // statement. It only serializes when called inside the caller's transaction.
         await using var lockCmd = conn.CreateCommand(@"
-SELECT EnrollmentID FROM dbo.Enrollment WITH (UPDLOCK, HOLDLOCK)
- WHERE EnrollmentID = @eid;", tx);
+SELECT EnrollmentID FROM dbo.Enrollment
+ WHERE EnrollmentID = @eid FOR UPDATE;", tx);
         lockCmd.AddWithValue("@eid", enrollmentId);
         await lockCmd.ExecuteScalarAsync();
     }

@@ -380,8 +380,8 @@ public sealed class FinanceService
 
         return new StudentAccountInfo(
             DbRows.Int(r, "StudentID"),
-            DbRows.Text(r, "StudentCode"),
             DbRows.Text(r, "FullName"),
+            DbRows.Text(r, "StudentCode"),
             NullOrEmpty(r, "Mobile"),
             NullOrEmpty(r, "GroupName"),
             NullOrEmpty(r, "ProgramName"),

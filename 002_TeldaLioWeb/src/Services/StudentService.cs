@@ -446,12 +446,12 @@ public sealed partial class StudentService
             var enrolledAt = request.EnrollmentDate ?? DateTime.Today;
             int studentId;
             await using (var insert = connection.CreateCommand("""
-                INSERT INTO students (student_code, full_name_ar, gender, birth_date, phone, address, guardian_phone,
+                INSERT INTO students (student_code, full_name_ar, gender, birth_date, phone, address, guardian_phone, guardian_name,
                     search_key, phone_normalized, guardian_phone_normalized, status, IsArchived,
                     enrolled_year_id, enrolled_stage_id, enrolled_grade_id, enrolled_class_id, enrolled_section_id, enrolled_at,
                     PrimaryPhotoPath, ExamNumber, RegistryNumber, BirthPlace, MotherName, NationalID, NationalIdDocPath,
                     ResidenceDocPath, PassportDocPath, EducationApprovalDocPath, EnrollmentNumber, notes, CreatedBy)
-                VALUES (@code, @name, @gender, @birth, @phone, @address, @gphone, @key, @phoneNorm, @gphoneNorm, @status, 0,
+                VALUES (@code, @name, @gender, @birth, @phone, @address, @gphone, @gname, @key, @phoneNorm, @gphoneNorm, @status, 0,
                     @year, @stage, @grade, @class, @section, @enrolledAt, @photo, @exam, @registry, @birthPlace, @mother,
                     @nationalId, @nationalIdDoc, @residenceDoc, @passportDoc, @approvalDoc, @code, @notes, @userId);
                 SELECT LAST_INSERT_ID();
@@ -464,6 +464,7 @@ public sealed partial class StudentService
                 insert.Parameters.AddWithValue("@phone", DbValue(request.Phone));
                 insert.Parameters.AddWithValue("@address", DbValue(request.Address));
                 insert.Parameters.AddWithValue("@gphone", DbValue(request.GuardianPhone));
+                insert.Parameters.AddWithValue("@gname", DbValue(request.GuardianName));
                 insert.Parameters.AddWithValue("@key", NormalizeArabicText($"{fullName} {studentCode} {request.GuardianName}"));
                 insert.Parameters.AddWithValue("@phoneNorm", DbValue(NormalizePhone(request.Phone)));
                 insert.Parameters.AddWithValue("@gphoneNorm", DbValue(NormalizePhone(request.GuardianPhone)));
