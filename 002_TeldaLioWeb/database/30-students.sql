@@ -852,3 +852,34 @@ CREATE OR REPLACE VIEW StudentRefunds AS
 CREATE TABLE IF NOT EXISTS CompanyInfo (CompanyID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE CompanyInfo ADD COLUMN IF NOT EXISTS BaseCurrencyName VARCHAR(100) NULL;
 CREATE OR REPLACE VIEW BaseCurrency AS SELECT BaseCurrencyName AS Code FROM CompanyInfo WHERE BaseCurrencyName IS NOT NULL;
+
+-- ---------------------------------------------------------------- the fees report's names
+-- Each fee installment is an invoice of the fees report; withdrawn and waived installments are left
+-- out. Its enrolment comes from the contract.
+CREATE OR REPLACE VIEW fee_invoices AS
+  SELECT i.InstallmentID AS InvoiceID, CONCAT(c.ContractID, '-', i.InstallmentNo) AS InvoiceNo,
+         CONCAT(c.ContractID, '-', i.InstallmentNo) AS InvoiceNumber, i.StudentID, c.EnrollmentID,
+         c.AcademicYearID, i.CreatedAt AS IssueDate, i.DueDate,
+         i.PayableAmount + i.DiscountAmount AS AmountDue, i.PayableAmount + i.DiscountAmount AS AmountBeforeDiscount,
+         i.DiscountAmount AS DiscountTotal, i.PaidAmount AS TotalPaid, i.PayableAmount - i.PaidAmount AS AmountRemaining,
+         i.Status
+  FROM FeeInstallments i JOIN FeeContracts c ON c.ContractID = i.ContractID
+  WHERE i.IsDeleted = 0 AND i.status_code <> 'withdrawn' AND i.WaivedAt IS NULL;
+CREATE OR REPLACE VIEW fee_invoice_items AS
+  SELECT InstallmentID AS InvoiceID, FeeItemID, 1 AS Quantity, PayableAmount + DiscountAmount AS UnitPrice, DiscountAmount
+  FROM FeeInstallments;
+CREATE OR REPLACE VIEW fee_items AS
+  SELECT FeeItemID, FeeName AS ItemName, FeeCode AS ItemCode, 'Tuition' AS Category FROM fin_fee_item;
+CREATE OR REPLACE VIEW fee_payment_vouchers AS
+  SELECT ReceiptID AS VoucherID, StudentID, ReceiptDate, ReceiptAmount AS Amount FROM StudentReceipts WHERE Annulled = 0;
+CREATE OR REPLACE VIEW fee_payment_details AS
+  SELECT StudentFeeInstallmentReceiptID AS DetailID, StudentFeeInstallmentID AS InvoiceID, ReceiptID AS VoucherID, Amount AS AmountApplied
+  FROM StudentFeeInstallmentReceipt;
+CREATE OR REPLACE VIEW sis_students AS SELECT * FROM students;
+CREATE OR REPLACE VIEW sis_enrollment_history AS SELECT * FROM StudentEnrollments;
+CREATE OR REPLACE VIEW sis_enrollments AS SELECT e.*, e.Status AS EnrollmentStatus FROM StudentEnrollments e;
+CREATE OR REPLACE VIEW sch_enrollments AS SELECT e.*, e.Status AS EnrollmentStatus FROM StudentEnrollments e;
+CREATE OR REPLACE VIEW sis_grades AS SELECT GradeID, Name AS GradeName, SortOrder AS GradeOrder, StageID FROM Grades;
+CREATE OR REPLACE VIEW sis_sections AS SELECT SectionID, Name AS SectionName, ClassID FROM Sections;
+CREATE OR REPLACE VIEW sis_stages AS SELECT StageID, Name AS StageName FROM Stages;
+CREATE OR REPLACE VIEW sis_academic_years AS SELECT id AS AcademicYearID, year_name AS YearName FROM sch_academic_year;
