@@ -883,3 +883,6 @@ CREATE OR REPLACE VIEW sis_grades AS SELECT GradeID, Name AS GradeName, SortOrde
 CREATE OR REPLACE VIEW sis_sections AS SELECT SectionID, Name AS SectionName, ClassID FROM Sections;
 CREATE OR REPLACE VIEW sis_stages AS SELECT StageID, Name AS StageName FROM Stages;
 CREATE OR REPLACE VIEW sis_academic_years AS SELECT id AS AcademicYearID, year_name AS YearName FROM sch_academic_year;
+CREATE OR REPLACE VIEW ClassInfo AS
+  SELECT c.ClassID, c.AcademicYearID, c.GradeID, g.StageID, c.Name AS ClassName FROM Classes c LEFT JOIN Grades g ON g.GradeID = c.GradeID;
+CREATE TABLE IF NOT EXISTS FeeDuePolicyRule (FeeDuePolicyRuleID INT AUTO_INCREMENT PRIMARY KEY, RuleName VARCHAR(100) NOT NULL);

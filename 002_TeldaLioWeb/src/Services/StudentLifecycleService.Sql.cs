@@ -101,7 +101,7 @@ public sealed partial class StudentLifecycleService
         // Promotion
         public static string NextYearSql() => "SELECT IsClosed, name AS YearName FROM academic_years WHERE id = @NextAcademicYearID";
         public static string PromoteTargetSql() => """
-            SELECT c.name AS ClassName, c.academic_year_id AS AcademicYearID, c.previous_class_id AS PreviousClassID,
+            SELECT c.name AS ClassName, c.academic_year_id AS AcademicYearID, NULL AS PreviousClassID,
                    (SELECT sec.class_id FROM sections sec WHERE sec.id = @SectionID) AS SectionClassID
             FROM classes c WHERE c.id = @ClassID
             """;
