@@ -886,3 +886,57 @@ CREATE OR REPLACE VIEW sis_academic_years AS SELECT id AS AcademicYearID, year_n
 CREATE OR REPLACE VIEW ClassInfo AS
   SELECT c.ClassID, c.AcademicYearID, c.GradeID, g.StageID, c.Name AS ClassName FROM Classes c LEFT JOIN Grades g ON g.GradeID = c.GradeID;
 CREATE TABLE IF NOT EXISTS FeeDuePolicyRule (FeeDuePolicyRuleID INT AUTO_INCREMENT PRIMARY KEY, RuleName VARCHAR(100) NOT NULL);
+
+-- ---------------------------------------------------------------- student discounts
+-- A discount raises an installment's (and its contract's) discount; the payable and net amounts
+-- follow it, whichever screen writes the discount.
+ALTER TABLE FeeContracts
+  ADD COLUMN IF NOT EXISTS DiscountAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS ImportBatchStatus VARCHAR(30) NULL;
+DROP TRIGGER IF EXISTS trg_fee_installment_discount;
+DROP TRIGGER IF EXISTS trg_fee_contract_discount;
+DELIMITER //
+CREATE TRIGGER trg_fee_installment_discount BEFORE UPDATE ON FeeInstallments FOR EACH ROW
+BEGIN
+  IF NEW.DiscountAmount <> OLD.DiscountAmount AND NEW.PayableAmount = OLD.PayableAmount THEN
+    SET NEW.PayableAmount = OLD.PayableAmount - (NEW.DiscountAmount - OLD.DiscountAmount);
+  END IF;
+END//
+CREATE TRIGGER trg_fee_contract_discount BEFORE UPDATE ON FeeContracts FOR EACH ROW
+BEGIN
+  IF NEW.DiscountAmount <> OLD.DiscountAmount AND NEW.NetAmount = OLD.NetAmount THEN
+    SET NEW.NetAmount = OLD.NetAmount - (NEW.DiscountAmount - OLD.DiscountAmount),
+        NEW.Balance = OLD.Balance - (NEW.DiscountAmount - OLD.DiscountAmount);
+  END IF;
+END//
+DELIMITER ;
+
+CREATE OR REPLACE VIEW SCH_FeeContract AS
+  SELECT ContractID AS FeeContractID, StudentID, AcademicYearID AS FiscalYearID, ContractNo, OriginalAmount AS TotalAmount,
+         DiscountAmount, Active AS IsActive, ImportBatchStatus, RevenuePolicy AS PostingMode
+  FROM FeeContracts;
+CREATE OR REPLACE VIEW SCH_FeeInstallment AS
+  SELECT InstallmentID AS FeeInstallmentID, ContractID AS FeeContractID, StudentID, OriginalAmount AS TotalAmount,
+         DiscountAmount, PaidAmount, UPPER(Status) AS Status, 1 - IsDeleted AS IsActive, DueDate
+  FROM FeeInstallments;
+CREATE TABLE IF NOT EXISTS SCH_StudentDiscount (
+  DiscountID INT AUTO_INCREMENT PRIMARY KEY,
+  StudentID INT NOT NULL, FeeContractID INT NOT NULL, FeeInstallmentID INT NULL,
+  Reason VARCHAR(40) NOT NULL, Amount DECIMAL(18,4) NOT NULL DEFAULT 0, Percent DECIMAL(9,4) NULL, Notes VARCHAR(500) NULL,
+  Status VARCHAR(20) NOT NULL DEFAULT 'PENDING', AppliedAmount DECIMAL(18,4) NULL, JournalID INT NULL,
+  RequestedByUserID INT NULL, RequestedDate DATE NULL, ApprovedByUserID INT NULL, ApprovedDate DATE NULL,
+  RejectedBy INT NULL, RejectedAt DATETIME NULL, RejectReason VARCHAR(500) NULL);
+CREATE TABLE IF NOT EXISTS SCH_FeeInstallmentDiscount (
+  ID INT AUTO_INCREMENT PRIMARY KEY, DiscountID INT NOT NULL, FeeInstallmentID INT NOT NULL, AppliedAmount DECIMAL(18,4) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS SCH_FundingApplication (
+  ID INT AUTO_INCREMENT PRIMARY KEY, DiscountID INT NULL, FeeInstallmentID INT NOT NULL,
+  AppliedAmount DECIMAL(18,4) NOT NULL DEFAULT 0, Status VARCHAR(20) NOT NULL DEFAULT 'APPLIED');
+CREATE OR REPLACE VIEW PRS_Student AS
+  SELECT id AS StudentID, full_name_ar AS FirstName, '' AS LastName, student_code AS StudentCode, account_id AS ReceivableAccountID,
+         1 - is_active AS DeActive
+  FROM students;
+CREATE OR REPLACE VIEW SYS_User AS SELECT UserID, FullName FROM users;
+CREATE OR REPLACE VIEW SYS_Setting AS SELECT SettingKey, SettingValue FROM SchoolSettings;
+CREATE OR REPLACE VIEW SCH_Guardian AS SELECT GuardianID, FullName AS FirstName, '' AS LastName FROM tbl_GuardianProfiles;
+CREATE OR REPLACE VIEW SCH_StudentGuardian AS
+  SELECT GuardianID, StudentID, 0 AS IsSpecial, 1 - GS_Status AS DeActive FROM tbl_GuardianToStudent;
