@@ -7,7 +7,7 @@ namespace TeldaLio.Web.Services;
 
 public sealed partial class InventoryMovementService
 {
-    public async Task<int> ApplyStockOpeningAsync(StockOpeningSaveRequest request, int userId)
+    public async Task<int> PostOpeningBalancesAsync(StockOpeningRequest request, int userId)
     {
         // An opening document with no lines is refused before a connection is opened.
         if (request.Lines == null || request.Lines.Count == 0)
@@ -15,7 +15,7 @@ public sealed partial class InventoryMovementService
             throw new InvalidOperationException("خطوط حواله درست از فاکتور‌های تایید شده خرید خالی است");
         }
 
-        await using var cn = (MySqlConnection)_connectionFactory.CreateConnection();
+        await using var cn = (MySqlConnection)_db.CreateConnection();
         await cn.OpenAsync();
         await using var tx = await cn.BeginTransactionAsync();
         try

@@ -83,7 +83,7 @@ internal static class SetupSql
     public const string FindClassByName =
         "SELECT id FROM sch_class WHERE academic_year_id = @ayId AND class_name = @name AND is_deleted = 0 LIMIT 1";
     public const string SelectGradeIdByCode = "SELECT id FROM sch_grade WHERE grade_code = @code AND is_deleted = 0 ORDER BY id LIMIT 1";
-    public const string SelectGradeIdByName = "SELECT g.id FROM sch_grade g WHERE g.grade_name = @name AND g.is_deleted = 0 AND ";
+    public const string SelectGradeIdByName = "SELECT g.id FROM sch_grade g WHERE g.grade_name = @name AND g.is_deleted = 0";
     public const string GradeScopeOrder = " ORDER BY g.id LIMIT 1";
     public const string InsertClass =
         "INSERT INTO sch_class (academic_year_id, grade_id, class_code, class_name, capacity, created_by) VALUES (@ayId, @gradeId, @code, @name, @capacity, @createdby); " +
