@@ -20,3 +20,11 @@ internal static partial class Col
         public const string View = "View", Rec = "Add", Del = "Delete";
     }
 }
+
+/// <summary>The modules that gate the student profile's tabs.</summary>
+internal static partial class InstitutionFeatures
+{
+    public const string StudentInstallments = "StudentInstallments";
+    public const string StudentReceipts = TeldaLio.Web.Constants.FeatureNames.StudentReceipts;
+    public const string Attendance = TeldaLio.Web.Constants.FeatureNames.Attendance;
+}
