@@ -152,8 +152,8 @@ public sealed class StudentArchiveController : ControllerBase
         // Both ArchiveCategories entries and the raw "ID"/"IDCard" names count as ID-card uploads,
         // which receipts staff may also make. Any other category needs students edit or add
         // rights.
-        if (ar == AcademicLookups.ArchiveCategories[0]
-            || ar == AcademicLookups.ArchiveCategories[5]
+        if (ar == StudentArchiveService.ArabicSubFolders[0]
+            || ar == StudentArchiveService.ArabicSubFolders[5]
             || string.Equals(category, "ID", StringComparison.OrdinalIgnoreCase)
             || string.Equals(category, "IDCard", StringComparison.OrdinalIgnoreCase))
         {
