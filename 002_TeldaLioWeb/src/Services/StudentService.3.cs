@@ -5,7 +5,7 @@ using MySqlConnector;
 
 namespace TeldaLio.Web.Services;
 
-public sealed partial class StudentService(MelroliaConnectionFactory factory)
+public sealed partial class StudentService
 {
     private static readonly System.Text.RegularExpressions.Regex SequenceToken = new(@"\{(?:SEQ|DOC)(?::(\d{1,9}))?\}", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
 
@@ -138,7 +138,7 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
 
     public async Task<StudentNumberingPolicy> GetNumberingPolicyAsync()
     {
-        await using var connection = factory.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         var policy = await ReadNumberingPolicyAsync(connection);
         var sequenceKey = StudentSequenceKey(policy.ResetYearly, DateTime.Today);
@@ -160,6 +160,7 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
         var preview = SequenceToken.Replace(value, "000001", 1);
         preview = System.Text.RegularExpressions.Regex.Replace(preview, @"\{(?:COMPANY|المؤسسة)\}", "MELROLIA", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         preview = System.Text.RegularExpressions.Regex.Replace(preview, @"\{(?:BRANCH|الفرع)\}", "BR", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        preview = System.Text.RegularExpressions.Regex.Replace(preview, @"\{YEAR\}", "2026", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         if (preview.Contains('{') || preview.Contains('}'))
             throw new InvalidOperationException("#الطالب تحتوي على عناصر غير مدعومة.");
         if (preview.Length > 50 || preview.Length == 0)
@@ -183,10 +184,10 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
         ValidateStudentNumberTemplate(template);
         return new StudentNumberingPolicy(
             template,
-            !values.TryGetValue(StudentNumberingPolicy.ResetYearlyKey, out var yearly) || yearly == "1",
-            values.TryGetValue(StudentNumberingPolicy.CreateDraftsKey, out var drafts) && drafts == "1",
-            "000001",
-            StudentNumberingPolicy.DefaultTemplate);
+            AllowManual: values.TryGetValue(StudentNumberingPolicy.CreateDraftsKey, out var drafts) && drafts == "1",
+            ResetYearly: !values.TryGetValue(StudentNumberingPolicy.ResetYearlyKey, out var yearly) || yearly == "1",
+            Preview: "000001",
+            TemplateHelp: StudentNumberingPolicy.DefaultTemplate);
     }
 
     private static async Task<string> GenerateUniqueStudentCodeAsync(
@@ -213,7 +214,8 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
         var sequenceText = sequence.ToString($"D{width}", System.Globalization.CultureInfo.InvariantCulture);
         var value = SequenceToken.Replace(template, sequenceText, 1)
             .Replace("{COMPANY}", date.ToString("yyyy"), StringComparison.OrdinalIgnoreCase)
-            .Replace("{BRANCH}", date.ToString("yy"), StringComparison.OrdinalIgnoreCase);
+            .Replace("{BRANCH}", date.ToString("yy"), StringComparison.OrdinalIgnoreCase)
+            .Replace("{YEAR}", date.ToString("yyyy"), StringComparison.OrdinalIgnoreCase);
         return NormalizeAndValidateStudentCode(value);
     }
 
@@ -258,7 +260,7 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
 
     public async Task<IReadOnlyList<StudentMovementRow>> GetStudentMovementsAsync(int studentId)
     {
-        await using var conn = factory.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = conn.CreateCommand(
             "SELECT ID_STATS, F_STUS, STDATE, NOTES, SRC_TBL, SRC_ID, FK_YEAR, GRADE_ID, SEC_ID FROM S_T_STUS WHERE ID_STU=@studentId AND ID_CMP=1 ORDER BY STDATE DESC, ID_STATS DESC");
@@ -275,7 +277,7 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
 
     public async Task UpdateStudentPhotoPathAsync(int studentId, string photoPath)
     {
-        await using var connection = factory.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var cmd = connection.CreateCommand(
             "UPDATE S_T_UN SET printpath=@path WHERE ID_STU=@studentId AND ID_CMP=1");
@@ -288,7 +290,7 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
     {
         await using var reader = await command.ExecuteReaderAsync();
         var items = new List<StudentLookupItem>();
-        while (await reader.ReadAsync()) items.Add(new(DbRows.Int(reader, "ID"), DbRows.Text(reader, "NameAr")));
+        while (await reader.ReadAsync()) items.Add(new(DbRows.Int(reader, "ID"), DbRows.Text(reader, "name")));
         return items;
     }
 
@@ -301,15 +303,25 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
         StudentStatus.Waiting
     };
 
+    private static void AddSearchParameters(DbCommand cmd, string? q, string? normPhoneQ, string? normCodeQ, string[] searchTerms,
+        int? yearId, int? gradeId, int? classId, int? sectionId, string? status, DateTime? enrolledFrom, DateTime? enrolledTo)
+    {
+        var query = new ListQuery(q, yearId, gradeId, classId, sectionId, status, enrolledFrom, enrolledTo);
+        var shape = new ListSearchShape(searchTerms, normCodeQ ?? "", normPhoneQ ?? "");
+        AppendListFilters(cmd, ref query, ref shape);
+        if (shape.normPhoneQ.Length > 0)
+            cmd.Parameters.AddWithValue("@searchnum", "%" + shape.normPhoneQ + "%");
+    }
+
     private static void AppendListFilters(DbCommand cmd, ref ListQuery q, ref ListSearchShape s)
     {
         if (!string.IsNullOrWhiteSpace(q.q))
         {
             for (var i = 0; i < s.searchTerms.Length; i++)
-                cmd.Parameters.AddWithValue($"@s{i}", "%" + NormalizeSearchPhrase(s.searchTerms[i]) + "%");
-            cmd.Parameters.AddWithValue("@q_code", NormalizeSearchPhrase(s.normCodeQ) + "%");
+                cmd.Parameters.AddWithValue($"@searchtok{i}", "%" + NormalizeSearchPhrase(s.searchTerms[i]) + "%");
+            cmd.Parameters.AddWithValue("@searchcode", NormalizeSearchPhrase(s.normCodeQ) + "%");
             if (s.normPhoneQ.Length > 0)
-                cmd.Parameters.AddWithValue("@q_phone", s.normPhoneQ + "%");
+                cmd.Parameters.AddWithValue("@searchphone", s.normPhoneQ + "%");
         }
 
         cmd.Parameters.AddWithValue("@yearId", q.yearId is null ? DBNull.Value : q.yearId);
@@ -317,8 +329,8 @@ public sealed partial class StudentService(MelroliaConnectionFactory factory)
         cmd.Parameters.AddWithValue("@classId", q.classId is null ? DBNull.Value : q.classId);
         cmd.Parameters.AddWithValue("@sectionId", q.sectionId is null ? DBNull.Value : q.sectionId);
         cmd.Parameters.AddWithValue("@status", string.IsNullOrWhiteSpace(q.status) ? DBNull.Value : q.status);
-        cmd.Parameters.AddWithValue("@enFrom", q.enrolledFrom is null ? DBNull.Value : q.enrolledFrom.Value.Date);
-        cmd.Parameters.AddWithValue("@enTo", q.enrolledTo is null ? DBNull.Value : q.enrolledTo.Value.Date);
+        cmd.Parameters.AddWithValue("@enrolledFrom", q.enrolledFrom is null ? DBNull.Value : q.enrolledFrom.Value.Date);
+        cmd.Parameters.AddWithValue("@enrolledTo", q.enrolledTo is null ? DBNull.Value : q.enrolledTo.Value.Date);
     }
     internal static string NormalizeSearchPhrase(string s) => s.Replace("\u0623", "\u0627").Replace("%", "\u0627").Replace("\u0629", "\u0647");
 }
