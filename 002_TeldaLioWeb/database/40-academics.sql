@@ -54,7 +54,9 @@ ALTER TABLE Stages
   ADD COLUMN IF NOT EXISTS DeletedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS InstitutionType VARCHAR(40) NULL,
   ADD COLUMN IF NOT EXISTS ParentType VARCHAR(40) NULL,
-  ADD COLUMN IF NOT EXISTS StageName VARCHAR(120) AS (Name) VIRTUAL;
+  ADD COLUMN IF NOT EXISTS StageName VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS StageNumber INT AS (SortOrder) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) AS (Status) VIRTUAL;
 
 CREATE OR REPLACE VIEW sch_stage AS
   SELECT StageID AS id, AcademicYearID AS academic_year_id, StageCode AS stage_code, Name AS stage_name,
@@ -199,3 +201,106 @@ CREATE OR REPLACE VIEW vw_school_classes AS
   FROM Classes c
   LEFT JOIN Grades g ON g.GradeID = c.GradeID
   LEFT JOIN sch_academic_year ay ON ay.id = c.AcademicYearID;
+
+-- ---------------------------------------------------------------- subjects
+CREATE TABLE IF NOT EXISTS subjects (
+  SubjectID INT AUTO_INCREMENT PRIMARY KEY,
+  SubjectCode VARCHAR(60) NULL,
+  SubjectName VARCHAR(200) NULL
+);
+ALTER TABLE subjects
+  ADD COLUMN IF NOT EXISTS StageID INT NULL,
+  ADD COLUMN IF NOT EXISTS GradeID INT NULL,
+  ADD COLUMN IF NOT EXISTS MaxGrade DECIMAL(10,2) NOT NULL DEFAULT 100,
+  ADD COLUMN IF NOT EXISTS MinPassGrade DECIMAL(10,2) NOT NULL DEFAULT 50,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS Notes VARCHAR(500) NULL,
+  ADD COLUMN IF NOT EXISTS SubjectType VARCHAR(30) NULL,
+  ADD COLUMN IF NOT EXISTS StageVisible TINYINT(1) NULL,
+  ADD COLUMN IF NOT EXISTS PrimaryVisible TINYINT(1) NULL,
+  ADD COLUMN IF NOT EXISTS MiddleVisible TINYINT(1) NULL,
+  ADD COLUMN IF NOT EXISTS SecondaryVisible TINYINT(1) NULL,
+  ADD COLUMN IF NOT EXISTS CreditHours INT NOT NULL DEFAULT 3,
+  ADD COLUMN IF NOT EXISTS DisplayNameAr VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS CategoryId INT NULL,
+  ADD COLUMN IF NOT EXISTS SortOrder INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS CreatedBy INT NULL;
+
+-- A subject on a study plan: the whole grade (no class or section), one class, or one section.
+CREATE TABLE IF NOT EXISTS class_subjects (
+  ClassSubjectID INT AUTO_INCREMENT PRIMARY KEY,
+  AcademicYearID INT NOT NULL,
+  SubjectID INT NOT NULL
+);
+ALTER TABLE class_subjects
+  ADD COLUMN IF NOT EXISTS StageID INT NULL,
+  ADD COLUMN IF NOT EXISTS GradeID INT NULL,
+  ADD COLUMN IF NOT EXISTS ClassID INT NULL,
+  ADD COLUMN IF NOT EXISTS SectionID INT NULL,
+  ADD COLUMN IF NOT EXISTS StaffID INT NULL,
+  ADD COLUMN IF NOT EXISTS TeacherStaffID INT NULL,
+  ADD COLUMN IF NOT EXISTS WeeklyHours TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS QuarterlyPeriods INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS SemesterPeriods INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS AnnualPeriods INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsRequired TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS DisplayOrder INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Notes VARCHAR(500) NULL,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsVisible TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS CreatedByUserID INT NULL,
+  ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL,
+  ADD UNIQUE KEY IF NOT EXISTS uq_class_subjects_section (AcademicYearID, SectionID, SubjectID);
+
+CREATE OR REPLACE VIEW section_subjects AS
+  SELECT ClassSubjectID, AcademicYearID, GradeID, ClassID, SectionID, SubjectID, StaffID, WeeklyHours, IsRequired,
+         CreatedByUserID AS CreatedBy, UpdatedBy
+  FROM class_subjects;
+
+CREATE OR REPLACE VIEW sch_subject_assignment AS
+  SELECT ClassSubjectID AS id, AcademicYearID AS academic_year_id, StageID AS stage_id, GradeID AS grade_id, ClassID AS class_id,
+         SubjectID AS subject_id, WeeklyHours AS weekly_periods, QuarterlyPeriods AS quarterly_periods,
+         SemesterPeriods AS semester_periods, AnnualPeriods AS annual_periods, IsRequired AS is_required,
+         DisplayOrder AS display_order, Notes AS notes, IsActive AS is_active, IsDeleted AS is_deleted, IsVisible AS is_visible
+  FROM class_subjects;
+
+-- A section as the bulk assignment looks it up: its id, its class's grade and its year.
+CREATE OR REPLACE VIEW academic_classes AS
+  SELECT se.SectionID AS CourseID, c.GradeID AS ParentCourseID, c.AcademicYearID AS ClassID
+  FROM Sections se JOIN Classes c ON c.ClassID = se.ClassID;
+
+-- Which enrolled students a class subject reaches: those of its section, else of its class, else
+-- of its grade, in its year.
+CREATE OR REPLACE VIEW students_class_link AS
+  SELECT EnrollmentID AS ScopeID, StudentID, AcademicYearID, LOWER(Status) AS Status FROM StudentEnrollments;
+
+CREATE OR REPLACE VIEW parent_academic_scope AS
+  SELECT e.EnrollmentID AS ScopeID, cs.ClassSubjectID, cs.IsActive
+  FROM class_subjects cs
+  JOIN StudentEnrollments e ON e.AcademicYearID = cs.AcademicYearID
+  LEFT JOIN Classes c ON c.ClassID = e.ClassID
+  WHERE cs.SectionID = e.SectionID
+     OR (cs.SectionID IS NULL AND cs.ClassID = e.ClassID)
+     OR (cs.SectionID IS NULL AND cs.ClassID IS NULL AND cs.GradeID = c.GradeID);
+
+-- The curriculum seed reads a stage's tracks (departments) and writes their subject plans.
+CREATE TABLE IF NOT EXISTS departments (
+  DeptID INT AUTO_INCREMENT PRIMARY KEY,
+  StageID INT NOT NULL,
+  Title VARCHAR(120) NOT NULL,
+  StageNumber INT NOT NULL DEFAULT 0,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1
+);
+CREATE TABLE IF NOT EXISTS gradeassignments (
+  ClassId INT NOT NULL,
+  SubjectID INT NOT NULL,
+  WeeklyPeriods INT NULL,
+  ReminderDay INT NULL,
+  ScheduledDate DATE NULL,
+  AssignedBy INT NULL,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1,
+  CreatedAt DATETIME NULL,
+  PRIMARY KEY (ClassId, SubjectID)
+);

@@ -243,7 +243,7 @@ WHERE SubjectID=@id",
         await using var cmd = conn.CreateCommand($@"
 SELECT cs.ClassSubjectID, cs.AcademicYearID, cs.ClassID, c.ClassName,
        cs.SectionID, sec.SectionName, cs.GradeID, g.GradeName,
-       cs.SubjectID, sub.SubjectName, cs.StaffID,
+       cs.SubjectID, sub.SubjectCode, sub.SubjectName, cs.StaffID, stf.FullName AS StaffName,
        cs.WeeklyHours, cs.IsRequired, cs.Notes, sub.MaxGrade,
        (SELECT COUNT(*) FROM parent_academic_scope pas
         INNER JOIN students_class_link scl ON scl.ScopeID = pas.ScopeID
@@ -254,6 +254,7 @@ LEFT JOIN classes c ON c.ClassID = cs.ClassID
 LEFT JOIN sections sec ON sec.SectionID = cs.SectionID
 LEFT JOIN grades g ON g.GradeID = cs.GradeID
 LEFT JOIN subjects sub ON sub.SubjectID = cs.SubjectID
+LEFT JOIN staff stf ON stf.StaffID = cs.StaffID
 {string.Join("\n", conditions)}
 ORDER BY cs.ClassSubjectID");
         cmd.AddWithValue("@yid", yearId);
