@@ -252,7 +252,7 @@ ALTER TABLE class_subjects
   ADD COLUMN IF NOT EXISTS IsVisible TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS CreatedByUserID INT NULL,
   ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL,
-  ADD UNIQUE KEY IF NOT EXISTS uq_class_subjects_section (AcademicYearID, SectionID, SubjectID);
+  ADD UNIQUE KEY IF NOT EXISTS uq_class_subjects_section (AcademicYearID, ClassID, SectionID, SubjectID);
 
 CREATE OR REPLACE VIEW section_subjects AS
   SELECT ClassSubjectID, AcademicYearID, GradeID, ClassID, SectionID, SubjectID, StaffID, WeeklyHours, IsRequired,
@@ -304,3 +304,239 @@ CREATE TABLE IF NOT EXISTS gradeassignments (
   CreatedAt DATETIME NULL,
   PRIMARY KEY (ClassId, SubjectID)
 );
+
+-- A grade's curriculum: the subjects defined for it or put on its study plan (NULL: every grade).
+CREATE OR REPLACE VIEW Curriculum AS
+  SELECT SubjectID, GradeID AS GradeLevelID FROM subjects WHERE IsDeleted = 0
+  UNION SELECT SubjectID, GradeID FROM class_subjects WHERE IsDeleted = 0;
+
+-- Which subjects a printed document shows for a grade (no row: shown), in what order and caption.
+CREATE TABLE IF NOT EXISTS SubjectPrintConfig (
+  SubjectPrintConfigID INT AUTO_INCREMENT PRIMARY KEY,
+  DocKey VARCHAR(40) NOT NULL,
+  GradeID INT NULL,
+  SubjectID INT NOT NULL,
+  IsVisible TINYINT(1) NOT NULL DEFAULT 1,
+  SortOrder INT NULL,
+  CaptionAr VARCHAR(200) NULL,
+  UpdatedBy INT NULL,
+  UpdatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP
+);
+
+-- ---------------------------------------------------------------- exams
+CREATE TABLE IF NOT EXISTS exam_terms (
+  ExamTermID INT AUTO_INCREMENT PRIMARY KEY,
+  AcademicYearID INT NOT NULL,
+  TermCode VARCHAR(30) NOT NULL,
+  TermName VARCHAR(120) NOT NULL,
+  StartDate DATE NULL,
+  EndDate DATE NULL,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1,
+  IsLocked TINYINT(1) NOT NULL DEFAULT 0,
+  Notes VARCHAR(500) NULL,
+  CreatedBy INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+CREATE TABLE IF NOT EXISTS exams (
+  ExamID INT AUTO_INCREMENT PRIMARY KEY,
+  ExamTermID INT NOT NULL,
+  AcademicYearID INT NOT NULL,
+  ClassID INT NULL,
+  SectionID INT NULL,
+  SubjectID INT NULL,
+  GradeID INT NULL,
+  ExamCode VARCHAR(60) NOT NULL,
+  ExamName VARCHAR(200) NOT NULL,
+  ExamRound INT NOT NULL DEFAULT 1,
+  ExamKind VARCHAR(30) NULL,
+  ExamDate DATE NULL,
+  StartTime TIME NULL,
+  DurationMinutes INT NOT NULL DEFAULT 0,
+  MaxGrade DECIMAL(10,2) NOT NULL DEFAULT 100,
+  MinPassGrade DECIMAL(10,2) NOT NULL DEFAULT 50,
+  IsLocked TINYINT(1) NOT NULL DEFAULT 0,
+  Notes VARCHAR(500) NULL,
+  CreatedBy INT NULL,
+  UpdatedBy INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+-- The sections an exam covers.
+CREATE TABLE IF NOT EXISTS exam_sections (
+  exam_id INT NOT NULL,
+  section_id INT NOT NULL,
+  PRIMARY KEY (exam_id, section_id)
+);
+
+CREATE TABLE IF NOT EXISTS exam_grades (
+  ExamGradeID INT AUTO_INCREMENT PRIMARY KEY,
+  ExamID INT NOT NULL,
+  StudentID INT NOT NULL,
+  Score DECIMAL(10,2) NULL,
+  IsAbsent TINYINT(1) NOT NULL DEFAULT 0,
+  IsExcused TINYINT(1) NOT NULL DEFAULT 0,
+  Notes VARCHAR(500) NULL,
+  EnteredBy INT NULL,
+  EnteredAt DATETIME NULL,
+  UNIQUE KEY uq_exam_grades (ExamID, StudentID)
+);
+
+-- Exams and marks as the transcripts and result sheets read them.
+CREATE OR REPLACE VIEW terms AS SELECT ExamTermID AS TermID, TermName AS TermNameAr, AcademicYearID FROM exam_terms;
+
+CREATE OR REPLACE VIEW exam_instances AS
+  SELECT e.ExamID, e.AcademicYearID, e.ExamTermID AS TermID, e.SubjectID, e.ClassID, e.SectionID, e.ExamName, e.ExamCode,
+         t.TermName, e.ExamKind, e.ExamDate, e.ExamRound, e.MaxGrade, e.MinPassGrade
+  FROM exams e JOIN exam_terms t ON t.ExamTermID = e.ExamTermID;
+
+CREATE OR REPLACE VIEW exam_results AS
+  SELECT g.ExamGradeID AS ResultID, g.ExamID, g.StudentID, e.SubjectID, g.Score, e.MaxGrade AS ManualMaxGrade,
+         e.MinPassGrade, g.IsAbsent, g.IsExcused, e.ExamRound, 1 AS IsAccounted
+  FROM exam_grades g JOIN exams e ON e.ExamID = g.ExamID;
+
+-- ---------------------------------------------------------------- timetable
+-- Staff (issue 7 fills it); the timetable reads its teachers' names and daily caps.
+CREATE TABLE IF NOT EXISTS staff (StaffID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE staff
+  ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NOT NULL DEFAULT '',
+  ADD COLUMN IF NOT EXISTS StaffType VARCHAR(30) NOT NULL DEFAULT 'STAFF',
+  ADD COLUMN IF NOT EXISTS Specialization VARCHAR(150) NULL,
+  ADD COLUMN IF NOT EXISTS SubjectID INT NULL,
+  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS TimetableMaxPeriodsPerDay INT NULL;
+
+CREATE TABLE IF NOT EXISTS school_periods (
+  Id INT AUTO_INCREMENT PRIMARY KEY,
+  PeriodCode VARCHAR(30) NOT NULL,
+  PeriodName VARCHAR(100) NOT NULL,
+  StartTime TIME NULL,
+  EndTime TIME NULL,
+  PeriodOrder INT NOT NULL DEFAULT 0,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS school_rooms (
+  Id INT AUTO_INCREMENT PRIMARY KEY,
+  RoomCode VARCHAR(30) NOT NULL,
+  RoomName VARCHAR(100) NOT NULL,
+  Capacity INT NULL,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1
+);
+
+-- One lesson of the week: a section's subject with its teacher and room, on a day and period.
+CREATE TABLE IF NOT EXISTS school_schedule (
+  Id INT AUTO_INCREMENT PRIMARY KEY,
+  AcademicYearID INT NOT NULL,
+  ClassID INT NULL,
+  SectionID INT NULL,
+  SubjectID INT NULL,
+  StaffID INT NULL,
+  RoomID INT NULL,
+  DayOfWeekNo INT NOT NULL,
+  PeriodID INT NOT NULL,
+  IsLocked TINYINT(1) NOT NULL DEFAULT 0,
+  RepeatWeeks INT NOT NULL DEFAULT 1,
+  IsConfirmed TINYINT(1) NOT NULL DEFAULT 0,
+  IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  CreatedByUserID INT NULL
+);
+
+CREATE TABLE IF NOT EXISTS org_schools (Id INT AUTO_INCREMENT PRIMARY KEY, SchoolName VARCHAR(200) NOT NULL DEFAULT '');
+CREATE TABLE IF NOT EXISTS school_classes (ClassID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE school_classes
+  ADD COLUMN IF NOT EXISTS ClassName VARCHAR(120) NULL,
+  ADD COLUMN IF NOT EXISTS Id INT AS (ClassID) VIRTUAL;
+
+-- The schedule list and entry check name sections, subjects, teachers and years this way.
+CREATE OR REPLACE VIEW school_sections AS SELECT SectionID AS ID, Name AS SectionName, SchoolID, ClassID FROM Sections;
+CREATE OR REPLACE VIEW school_subjects AS SELECT SubjectID AS ID, SubjectName, SubjectCode FROM subjects;
+CREATE OR REPLACE VIEW school_staff AS SELECT StaffID AS ID_Staff, FullName AS StaffName FROM staff;
+CREATE OR REPLACE VIEW school_years AS SELECT id AS Id, year_name AS Name, NULL AS ClassID, NULL AS SectionID FROM sch_academic_year;
+
+-- The timetable generator's names.
+CREATE OR REPLACE VIEW tblPeriods AS
+  SELECT Id AS period_id, PeriodOrder AS display_order, PeriodName AS period_name, 1 - IsActive AS is_deleted FROM school_periods;
+CREATE OR REPLACE VIEW tblRooms AS SELECT Id AS room_id, RoomName AS room_number, 1 - IsActive AS is_deleted FROM school_rooms;
+CREATE OR REPLACE VIEW tblSchool_timetable AS
+  SELECT Id AS timetable_id, AcademicYearID AS academic_year_id, ClassID AS class_id, SectionID AS section_id,
+         SubjectID AS subject_id, StaffID AS staff_id, RoomID AS room_id, DayOfWeekNo AS day_of_week_no, PeriodID AS period_id,
+         IsLocked AS is_locked, RepeatWeeks AS repeat_weeks, IsConfirmed AS is_confirmed, IsDeleted AS is_deleted,
+         CreatedByUserID AS entered_by_user_id
+  FROM school_schedule;
+CREATE OR REPLACE VIEW tblSchool_section_subject AS
+  SELECT SectionID AS school_section_id, SubjectID AS subject_id, StaffID AS staff_id, WeeklyHours AS weekly_periods,
+         AcademicYearID AS academic_year_id, IsDeleted AS is_deleted, DisplayOrder AS display_order
+  FROM class_subjects WHERE SectionID IS NOT NULL;
+CREATE OR REPLACE VIEW tblSchool_sections AS
+  SELECT SectionID AS school_section_id, ClassID AS class_id, Name AS section_name, Name AS section_arabic_name,
+         IsDeleted AS is_deleted, SectionID AS division_no
+  FROM Sections;
+CREATE OR REPLACE VIEW tblAll_classes AS SELECT ClassID AS class_id, Name AS class_arabic_name, IsDeleted AS is_deleted FROM Classes;
+CREATE OR REPLACE VIEW tblSubjects AS SELECT SubjectID AS subject_id, SubjectName AS subject_name FROM subjects;
+CREATE OR REPLACE VIEW tblStaff AS SELECT StaffID AS staff_id, FullName AS staff_name FROM staff;
+
+-- The timetable rules' names: a section is a "Grade" there, its study plan lines "GradeSubject".
+ALTER TABLE subjects
+  ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL,
+  ADD COLUMN IF NOT EXISTS SectionGradeID INT NULL,
+  ADD COLUMN IF NOT EXISTS TimetableMaxPerDay INT NULL,
+  ADD COLUMN IF NOT EXISTS TimetableTimePreference VARCHAR(20) NOT NULL DEFAULT 'Any';
+ALTER TABLE sch_academic_year
+  ADD COLUMN IF NOT EXISTS TimetableStatus VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS TimetableApprovalNotes VARCHAR(500) NULL,
+  ADD COLUMN IF NOT EXISTS TimetableApprovedAt DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS TimetableApprovedByUser INT NULL,
+  ADD COLUMN IF NOT EXISTS InactivityReason VARCHAR(500) NULL;
+
+CREATE OR REPLACE VIEW Period AS SELECT Id AS PeriodID, PeriodName, PeriodOrder, StartTime, EndTime FROM school_periods WHERE IsActive = 1;
+CREATE OR REPLACE VIEW Room AS SELECT Id AS RoomID, RoomName FROM school_rooms;
+CREATE OR REPLACE VIEW Subject AS
+  SELECT SubjectID, SubjectCode, SubjectName, AcademicYearID, SectionGradeID, MaxGrade, MinPassGrade, SubjectType,
+         TimetableMaxPerDay, TimetableTimePreference, IsDeleted
+  FROM subjects;
+CREATE OR REPLACE VIEW Stage AS
+  SELECT s.StageID, s.Name AS StageName, s.StageCode, s.SortOrder AS StageOrder, s.IsDeleted, y.AcademicYearID
+  FROM Stages s
+  JOIN (SELECT DISTINCT g.StageID, c.AcademicYearID FROM Classes c JOIN Grades g ON g.GradeID = c.GradeID
+        UNION SELECT StageID, AcademicYearID FROM Stages WHERE AcademicYearID IS NOT NULL) y ON y.StageID = s.StageID;
+CREATE OR REPLACE VIEW Grade AS
+  SELECT se.SectionID AS GradeID, g.StageID, g.GradeTypeKey AS GradeCode, g.Name AS GradeName, g.SortOrder AS GradeOrder,
+         se.SectionCode, se.IsDeleted, NULL AS GradeRoomID, NULL AS ClassroomTeacher
+  FROM Sections se JOIN Classes c ON c.ClassID = se.ClassID JOIN Grades g ON g.GradeID = c.GradeID;
+CREATE OR REPLACE VIEW TimetableLine AS
+  SELECT Id AS TimetableLineID, SectionID AS GradeID, SubjectID, StaffID, RoomID, DayOfWeekNo, PeriodID, IsDeleted
+  FROM school_schedule;
+CREATE OR REPLACE VIEW AcademicYear AS
+  SELECT id AS AcademicYearID, TimetableStatus, TimetableApprovalNotes, TimetableApprovedAt, TimetableApprovedByUser,
+         IF(is_active = 1, 'Active', 'Inactive') AS AcademicYearStatus, InactivityReason
+  FROM sch_academic_year;
+
+CREATE TABLE IF NOT EXISTS GradeSubject (
+  GradeID INT NOT NULL,
+  SubjectID INT NOT NULL,
+  StaffID INT NULL,
+  WeeklyPeriods INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (GradeID, SubjectID)
+);
+CREATE TABLE IF NOT EXISTS StageSchoolDay (StageID INT NOT NULL, DayOfWeekNo INT NOT NULL, PeriodsCount INT NOT NULL, PRIMARY KEY (StageID, DayOfWeekNo));
+CREATE TABLE IF NOT EXISTS StaffUnavailable (
+  StaffUnavailableID INT AUTO_INCREMENT PRIMARY KEY,
+  StaffID INT NOT NULL, DayOfWeekNo INT NOT NULL, PeriodID INT NULL, Reason VARCHAR(200) NULL
+);
+CREATE TABLE IF NOT EXISTS StaffPosition (
+  StaffPositionID INT AUTO_INCREMENT PRIMARY KEY,
+  PositionName VARCHAR(100) NOT NULL, WeeklyPeriods VARCHAR(10) NULL, IsDeleted TINYINT(1) NOT NULL DEFAULT 0
+);
+
+-- A section's label from its stage, grade and section code, as SectionNames.Label joins them.
+DROP FUNCTION IF EXISTS SectionLabel;
+DELIMITER //
+CREATE FUNCTION SectionLabel(stage VARCHAR(200), grade VARCHAR(200), section VARCHAR(200)) RETURNS VARCHAR(600) DETERMINISTIC
+BEGIN
+  DECLARE g VARCHAR(200) DEFAULT TRIM(COALESCE(stage, ''));
+  DECLARE c VARCHAR(200) DEFAULT TRIM(COALESCE(grade, ''));
+  IF g <> '' AND c <> '' AND LEFT(c, CHAR_LENGTH(g)) = g THEN SET c = ''; END IF;
+  RETURN CONCAT(g, c, TRIM(COALESCE(section, '')));
+END//
+DELIMITER ;
