@@ -390,10 +390,6 @@ CREATE OR REPLACE VIEW exam_instances AS
          t.TermName, e.ExamKind, e.ExamDate, e.ExamRound, e.MaxGrade, e.MinPassGrade
   FROM exams e JOIN exam_terms t ON t.ExamTermID = e.ExamTermID;
 
-CREATE OR REPLACE VIEW exam_results AS
-  SELECT g.ExamGradeID AS ResultID, g.ExamID, g.StudentID, e.SubjectID, g.Score, e.MaxGrade AS ManualMaxGrade,
-         e.MinPassGrade, g.IsAbsent, g.IsExcused, e.ExamRound, 1 AS IsAccounted
-  FROM exam_grades g JOIN exams e ON e.ExamID = g.ExamID;
 
 -- ---------------------------------------------------------------- timetable
 -- Staff (issue 7 fills it); the timetable reads its teachers' names and daily caps.
@@ -540,3 +536,213 @@ BEGIN
   RETURN CONCAT(g, c, TRIM(COALESCE(section, '')));
 END//
 DELIMITER ;
+
+-- ---------------------------------------------------------------- students as the academic jobs read them
+-- (issue 5 owns students; these are the columns the transcripts, university, kindergarten and
+-- analytics queries name.)
+CREATE TABLE IF NOT EXISTS students (StudentID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE students
+  ADD COLUMN IF NOT EXISTS StudentCode VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NOT NULL DEFAULT '',
+  ADD COLUMN IF NOT EXISTS FullNameAr VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS FullNameEn VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS NationalCode VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS IsArchived TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Active TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ADD COLUMN IF NOT EXISTS AcademicYear_id INT NULL,
+  ADD COLUMN IF NOT EXISTS Grade_id INT NULL,
+  ADD COLUMN IF NOT EXISTS Section_id INT NULL,
+  ADD COLUMN IF NOT EXISTS ID INT AS (StudentID) VIRTUAL;
+
+CREATE OR REPLACE VIEW enrollments AS
+  SELECT EnrollmentID, StudentID, AcademicYearID, ClassID, SectionID, Status FROM StudentEnrollments;
+CREATE OR REPLACE VIEW student_class_enrollments AS
+  SELECT EnrollmentID, StudentID, AcademicYearID, ClassID, SectionID, Status FROM StudentEnrollments;
+-- A student's grade and section in a year.
+CREATE OR REPLACE VIEW `grade year section` AS
+  SELECT e.StudentID, e.AcademicYearID, c.GradeID, e.SectionID
+  FROM StudentEnrollments e LEFT JOIN Classes c ON c.ClassID = e.ClassID WHERE e.Status = 'Active';
+CREATE OR REPLACE VIEW grade_levels AS SELECT GradeID AS GradeLevelID, Name AS GradeName FROM Grades;
+ALTER TABLE Grades ADD COLUMN IF NOT EXISTS ID INT AS (GradeID) VIRTUAL;
+ALTER TABLE Sections ADD COLUMN IF NOT EXISTS ID INT AS (SectionID) VIRTUAL;
+
+-- ---------------------------------------------------------------- transcripts
+CREATE OR REPLACE VIEW exam_results AS
+  SELECT g.ExamGradeID AS ResultID, g.ExamID, g.StudentID, e.SubjectID, g.Score, e.MaxGrade AS ManualMaxGrade,
+         e.MinPassGrade, g.IsAbsent, g.IsExcused, e.ExamRound, 1 AS IsAccounted,
+         NULL AS ManualTotalScore, NULL AS ManualTotalMaxGrade
+  FROM exam_grades g JOIN exams e ON e.ExamID = g.ExamID;
+
+-- Per-year transcript and grading settings (a year with no row uses the built-in defaults).
+CREATE TABLE IF NOT EXISTS academic_year_settings (
+  SettingID INT AUTO_INCREMENT PRIMARY KEY,
+  AcademicYearID INT NOT NULL UNIQUE,
+  PassPercent DECIMAL(6,2) NOT NULL DEFAULT 50,
+  GradeScaleJson TEXT NULL,
+  HeaderText VARCHAR(500) NULL,
+  FooterText VARCHAR(500) NULL,
+  SignatureLabel VARCHAR(200) NULL,
+  ShowRank TINYINT(1) NOT NULL DEFAULT 1,
+  ShowPercent TINYINT(1) NOT NULL DEFAULT 1,
+  ModifiedBy INT NULL,
+  ModifiedAt DATETIME NULL,
+  MaxExamRounds INT NOT NULL DEFAULT 2,
+  MaxFailedForCompletion INT NOT NULL DEFAULT 3,
+  DecisionMarks DECIMAL(6,2) NOT NULL DEFAULT 5,
+  DecisionRounds INT NOT NULL DEFAULT 1,
+  MaxDecisionPerSubject DECIMAL(6,2) NOT NULL DEFAULT 5,
+  Round2Mode VARCHAR(20) NOT NULL DEFAULT 'WithCoursework',
+  RoundFinalGrade TINYINT(1) NULL
+);
+CREATE TABLE IF NOT EXISTS configurations (ConfigKey VARCHAR(100) PRIMARY KEY);
+ALTER TABLE configurations ADD COLUMN IF NOT EXISTS ConfigValue TEXT NULL;
+
+-- ---------------------------------------------------------------- class comparison
+-- The comparison names the year, its classes, sections and members in Persian; its results
+-- chain (exam uploads and their marks) has tables of its own.
+CREATE OR REPLACE VIEW `دوره_تحصیلی` AS SELECT id AS `شناسه`, year_name AS `اسم`, year_name AS `نام` FROM sch_academic_year;
+CREATE OR REPLACE VIEW `ترم` AS SELECT ExamTermID AS `شناسه`, TermName AS `عنوان` FROM exam_terms;
+CREATE OR REPLACE VIEW `دوره_پایه` AS SELECT ClassID AS `شناسه`, Name AS `نام`, AcademicYearID AS `دوره_تحصیلی_شناسه` FROM Classes;
+CREATE OR REPLACE VIEW `بخش_حوزه` AS SELECT SectionID AS `شناسه`, Name AS `نام`, ClassID AS `دوره_پایه_شناسه` FROM Sections;
+CREATE OR REPLACE VIEW `بخش_مقطع` AS SELECT SectionID AS `شناسه`, Name AS `نام`, ClassID AS `دوره_پایه_شناسه` FROM Sections;
+CREATE OR REPLACE VIEW `عضویت_حوزه` AS
+  SELECT e.StudentID AS `شناسه`, s.FullName AS `نام_خانوادگی`, '' AS `نام_اختصاص`, e.SectionID AS `بخش_مقطع_شناسه`
+  FROM StudentEnrollments e JOIN students s ON s.StudentID = e.StudentID WHERE e.Status = 'Active';
+CREATE TABLE IF NOT EXISTS `آزمون` (`شناسه` INT AUTO_INCREMENT PRIMARY KEY, `ترم_شناسه` INT NULL, `از` DECIMAL(10,2) NULL, `مرتب_سازی` INT NULL, `آزمون_محور` TINYINT(1) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS `بارگذاری_آزمون` (`شناسه` INT AUTO_INCREMENT PRIMARY KEY, `آزمون_شناسه` INT NOT NULL);
+CREATE TABLE IF NOT EXISTS `م` (`شناسه` INT AUTO_INCREMENT PRIMARY KEY, `دارد` VARCHAR(200) NULL);
+CREATE TABLE IF NOT EXISTS `اطلاعات_بارگزاری_امتحان` (
+  `شناسه` INT AUTO_INCREMENT PRIMARY KEY, `عنوان` VARCHAR(200) NULL, `حد_اعلا` DECIMAL(10,2) NULL, `بارگذاری_آزمون_شناسه` INT NOT NULL,
+  `درس_مجازی_شناسه` INT NULL, `واقعی_شناسه` INT NULL, `ترتیب` INT NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS `نتیجه_آزمون_ها` (
+  `شناسه` INT AUTO_INCREMENT PRIMARY KEY, `عضویت_حوزه_شناسه` INT NOT NULL, `مجازی_شناسه` INT NOT NULL, `درصد` DECIMAL(10,2) NULL,
+  `نمره` DECIMAL(10,2) NULL, `وضعیت` VARCHAR(30) NULL, `وضعیت_نهایی_جدول_اصلی` TINYINT(1) NOT NULL DEFAULT 0,
+  `تصدیق_نمرات` INT NOT NULL DEFAULT -1, `ایجاد_از_غیبت` TINYINT(1) NOT NULL DEFAULT 0);
+
+-- ---------------------------------------------------------------- university
+CREATE TABLE IF NOT EXISTS courseregistrations (
+  CourseRegID INT AUTO_INCREMENT PRIMARY KEY,
+  StudentID INT NOT NULL,
+  AcademicYearID INT NOT NULL,
+  SubjectID INT NOT NULL,
+  SectionID INT NULL,
+  SemesterNo INT NOT NULL DEFAULT 1,
+  CreditHours INT NOT NULL DEFAULT 3,
+  RegistrationType VARCHAR(30) NULL,
+  Score DECIMAL(10,2) NULL,
+  LetterGrade VARCHAR(5) NULL,
+  GradePoints DECIMAL(4,2) NULL,
+  IsPassed TINYINT(1) NULL,
+  Notes VARCHAR(500) NULL,
+  IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  DeletedAt DATETIME NULL,
+  CreatedBy INT NULL,
+  UpdatedBy INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+CREATE OR REPLACE VIEW courses AS SELECT CourseRegID, AcademicYearID, StudentID, SubjectID FROM courseregistrations;
+CREATE TABLE IF NOT EXISTS gpa_scale (
+  GpaScaleID INT AUTO_INCREMENT PRIMARY KEY,
+  MinScore DECIMAL(6,2) NOT NULL,
+  LetterGrade VARCHAR(5) NOT NULL,
+  GradePoints DECIMAL(4,2) NOT NULL,
+  IsPassing TINYINT(1) NOT NULL DEFAULT 1
+);
+CREATE TABLE IF NOT EXISTS graduation_requirements (
+  ReqID INT AUTO_INCREMENT PRIMARY KEY,
+  StageID INT NOT NULL,
+  ProgramName VARCHAR(200) NOT NULL,
+  TotalCreditsRequired INT NOT NULL,
+  MinimumGPA DECIMAL(4,2) NOT NULL,
+  MaxYears INT NULL,
+  Notes VARCHAR(500) NULL,
+  CreatedBy INT NULL
+);
+-- A student as the GPA pages name them, with the grade of the latest year they are enrolled in.
+CREATE OR REPLACE VIEW schoolers AS
+  SELECT s.StudentID AS SchoolerID, s.FullName AS SchoolerFirstName, '' AS SchoolerLastName,
+         (SELECT c.GradeID FROM StudentEnrollments e JOIN Classes c ON c.ClassID = e.ClassID
+           WHERE e.StudentID = s.StudentID ORDER BY e.AcademicYearID DESC LIMIT 1) AS GradeID
+  FROM students s;
+-- The subjects a student may register for each semester: those on their section's, class's or
+-- grade's study plan in the year.
+CREATE OR REPLACE VIEW vw_registration_view AS
+  SELECT DISTINCT e.StudentID, e.AcademicYearID, sem.SemesterNo, sub.SubjectID, sub.SubjectName, sub.SubjectCode,
+         se.Name AS Stages, sub.CreditHours, sub.SubjectType,
+         EXISTS (SELECT 1 FROM courseregistrations r WHERE r.StudentID = e.StudentID AND r.AcademicYearID = e.AcademicYearID
+                  AND r.SubjectID = sub.SubjectID AND r.SemesterNo = sem.SemesterNo AND r.IsDeleted = 0) AS IsAlreadyRegistered
+  FROM StudentEnrollments e
+  LEFT JOIN Classes c ON c.ClassID = e.ClassID
+  LEFT JOIN Sections se ON se.SectionID = e.SectionID
+  JOIN class_subjects cs ON cs.AcademicYearID = e.AcademicYearID
+   AND (cs.SectionID = e.SectionID OR (cs.SectionID IS NULL AND (cs.ClassID = e.ClassID OR (cs.ClassID IS NULL AND cs.GradeID = c.GradeID))))
+  JOIN subjects sub ON sub.SubjectID = cs.SubjectID
+  CROSS JOIN (SELECT 1 AS SemesterNo UNION SELECT 2) sem;
+
+-- ---------------------------------------------------------------- kindergarten
+CREATE TABLE IF NOT EXISTS skill_categories (
+  CategoryID INT AUTO_INCREMENT PRIMARY KEY, CategoryName VARCHAR(120) NOT NULL, CategoryType VARCHAR(40) NOT NULL DEFAULT '',
+  Icon VARCHAR(40) NULL, DisplayOrder INT NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS skills (
+  SkillID INT AUTO_INCREMENT PRIMARY KEY, CategoryID INT NOT NULL, SkillName VARCHAR(200) NOT NULL,
+  MinAge INT NULL, MaxAge INT NULL, DisplayOrder INT NOT NULL DEFAULT 0, IsActive TINYINT(1) NOT NULL DEFAULT 1);
+CREATE TABLE IF NOT EXISTS student_skill_assessments (
+  AssessmentID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, SkillID INT NOT NULL, assessment_date DATE NOT NULL,
+  proficiency_level INT NOT NULL, `Level` INT NULL, Notes VARCHAR(500) NULL, created_by INT NULL);
+CREATE TABLE IF NOT EXISTS kindergarten_activities (
+  ActivityID INT AUTO_INCREMENT PRIMARY KEY, AcademicYearID INT NOT NULL, ClassID INT NULL, SectionID INT NULL,
+  activity_date DATE NOT NULL, activity_type VARCHAR(40) NOT NULL DEFAULT '', title VARCHAR(200) NOT NULL,
+  description TEXT NULL, notes TEXT NULL, mood_overall VARCHAR(40) NULL, created_by INT NULL);
+CREATE TABLE IF NOT EXISTS student_daily_notes (
+  NoteID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, note_date DATE NOT NULL, notes TEXT NULL,
+  BehaviorNote VARCHAR(500) NULL, AppetiteLevel INT NULL, MealsEaten VARCHAR(200) NULL, snack_items VARCHAR(200) NULL,
+  NapMinutes INT NULL, ToiletingNotes VARCHAR(500) NULL, HealthNote VARCHAR(500) NULL, MentalReadiness VARCHAR(200) NULL,
+  parent_message TEXT NULL, sent_to_parent TINYINT(1) NOT NULL DEFAULT 0, sent_at DATETIME NULL, created_by INT NULL,
+  UNIQUE KEY uq_student_daily_note (StudentID, note_date));
+-- A section that teaches another class besides its own.
+CREATE TABLE IF NOT EXISTS section_class_assignments (SectionID INT NOT NULL, ClassID INT NOT NULL, PRIMARY KEY (SectionID, ClassID));
+
+-- Saves one child's note for a day: the day's row is created or replaced field by field.
+DROP PROCEDURE IF EXISTS sp_upsert_student_daily_note;
+DELIMITER //
+CREATE PROCEDURE sp_upsert_student_daily_note(IN p_student INT, IN p_date DATE, IN p_mood VARCHAR(200), IN p_appetite VARCHAR(200),
+  IN p_nap INT, IN p_toilet VARCHAR(500), IN p_behavior VARCHAR(500), IN p_health VARCHAR(500), IN p_achievement TEXT,
+  IN p_parent TEXT, IN p_by INT)
+BEGIN
+  INSERT INTO student_daily_notes (StudentID, note_date, MentalReadiness, MealsEaten, NapMinutes, ToiletingNotes, BehaviorNote,
+                                   HealthNote, notes, parent_message, created_by)
+  VALUES (p_student, p_date, p_mood, p_appetite, p_nap, p_toilet, p_behavior, p_health, p_achievement, p_parent, p_by)
+  ON DUPLICATE KEY UPDATE NoteID = LAST_INSERT_ID(NoteID), MentalReadiness = p_mood, MealsEaten = p_appetite, NapMinutes = p_nap,
+    ToiletingNotes = p_toilet, BehaviorNote = p_behavior, HealthNote = p_health, notes = p_achievement, parent_message = p_parent;
+END//
+DELIMITER ;
+
+-- ---------------------------------------------------------------- analytics
+-- Marks as the analytics page averages them per grade.
+CREATE OR REPLACE VIEW student_results AS
+  SELECT g.StudentID AS Student_ID, e.GradeID AS Grade_id, g.Score, e.MinPassGrade AS PassThreshold, e.AcademicYearID
+  FROM exam_grades g JOIN exams e ON e.ExamID = g.ExamID;
+-- Fee and attendance figures it reads (issues 5 and 7 keep them).
+CREATE TABLE IF NOT EXISTS fee_payments (id INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE fee_payments ADD COLUMN IF NOT EXISTS PaymentDate DATE NULL, ADD COLUMN IF NOT EXISTS PaidAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NULL;
+CREATE TABLE IF NOT EXISTS other_income_invoices (id INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE other_income_invoices ADD COLUMN IF NOT EXISTS PaidDate DATE NULL, ADD COLUMN IF NOT EXISTS PaidAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NULL;
+CREATE TABLE IF NOT EXISTS tuition_installments (id INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE tuition_installments ADD COLUMN IF NOT EXISTS PaymentDate DATE NULL, ADD COLUMN IF NOT EXISTS AmountPaid DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NULL;
+CREATE TABLE IF NOT EXISTS student_tuitions (id INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE student_tuitions ADD COLUMN IF NOT EXISTS Student_id INT NULL, ADD COLUMN IF NOT EXISTS DueAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS PaidAmount DECIMAL(18,4) NULL;
+CREATE TABLE IF NOT EXISTS fee_structures (id INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE fee_structures ADD COLUMN IF NOT EXISTS AcademicYear_id INT NULL, ADD COLUMN IF NOT EXISTS AmountDue DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1;
+CREATE TABLE IF NOT EXISTS daily_roll_call (ID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE daily_roll_call ADD COLUMN IF NOT EXISTS AcademicYear_id INT NULL;
+CREATE TABLE IF NOT EXISTS student_attendance (id INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE student_attendance ADD COLUMN IF NOT EXISTS Student_id INT NULL, ADD COLUMN IF NOT EXISTS RollCall_id INT NULL,
+  ADD COLUMN IF NOT EXISTS AttendanceDate DATE NULL, ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NULL;
+CREATE TABLE IF NOT EXISTS school_info (id INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE school_info ADD COLUMN IF NOT EXISTS CurrencyName VARCHAR(40) NULL;
