@@ -119,7 +119,8 @@ ALTER TABLE Classes
   ADD COLUMN IF NOT EXISTS UpdatedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL,
   ADD COLUMN IF NOT EXISTS ClassName VARCHAR(120) AS (Name) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS GradeLevelID INT AS (GradeID) VIRTUAL;
+  ADD COLUMN IF NOT EXISTS GradeLevelID INT AS (GradeID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) AS (Status) VIRTUAL;
 
 CREATE OR REPLACE VIEW sch_class AS
   SELECT ClassID AS id, AcademicYearID AS academic_year_id, GradeID AS grade_id, ClassCode AS class_code, Name AS class_name,
@@ -697,31 +698,33 @@ CREATE TABLE IF NOT EXISTS kindergarten_activities (
 CREATE TABLE IF NOT EXISTS student_daily_notes (
   NoteID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, note_date DATE NOT NULL, notes TEXT NULL,
   BehaviorNote VARCHAR(500) NULL, AppetiteLevel INT NULL, MealsEaten VARCHAR(200) NULL, snack_items VARCHAR(200) NULL,
-  NapMinutes INT NULL, ToiletingNotes VARCHAR(500) NULL, HealthNote VARCHAR(500) NULL, MentalReadiness VARCHAR(200) NULL,
+  ToiletingNotes VARCHAR(500) NULL, MentalReadiness TEXT NULL,
   parent_message TEXT NULL, sent_to_parent TINYINT(1) NOT NULL DEFAULT 0, sent_at DATETIME NULL, created_by INT NULL,
   UNIQUE KEY uq_student_daily_note (StudentID, note_date));
 -- A section that teaches another class besides its own.
 CREATE TABLE IF NOT EXISTS section_class_assignments (SectionID INT NOT NULL, ClassID INT NOT NULL, PRIMARY KEY (SectionID, ClassID));
 
--- Saves one child's note for a day: the day's row is created or replaced field by field.
+-- Saves one child's note for a day: the day's row is created or replaced. Each value goes to the
+-- column KindergartenService.ReadNote reads that field back from.
 DROP PROCEDURE IF EXISTS sp_upsert_student_daily_note;
 DELIMITER //
 CREATE PROCEDURE sp_upsert_student_daily_note(IN p_student INT, IN p_date DATE, IN p_mood VARCHAR(200), IN p_appetite VARCHAR(200),
   IN p_nap INT, IN p_toilet VARCHAR(500), IN p_behavior VARCHAR(500), IN p_health VARCHAR(500), IN p_achievement TEXT,
   IN p_parent TEXT, IN p_by INT)
 BEGIN
-  INSERT INTO student_daily_notes (StudentID, note_date, MentalReadiness, MealsEaten, NapMinutes, ToiletingNotes, BehaviorNote,
-                                   HealthNote, notes, parent_message, created_by)
+  INSERT INTO student_daily_notes (StudentID, note_date, notes, BehaviorNote, AppetiteLevel, MealsEaten, snack_items,
+                                   ToiletingNotes, MentalReadiness, parent_message, created_by)
   VALUES (p_student, p_date, p_mood, p_appetite, p_nap, p_toilet, p_behavior, p_health, p_achievement, p_parent, p_by)
-  ON DUPLICATE KEY UPDATE NoteID = LAST_INSERT_ID(NoteID), MentalReadiness = p_mood, MealsEaten = p_appetite, NapMinutes = p_nap,
-    ToiletingNotes = p_toilet, BehaviorNote = p_behavior, HealthNote = p_health, notes = p_achievement, parent_message = p_parent;
+  ON DUPLICATE KEY UPDATE NoteID = LAST_INSERT_ID(NoteID), notes = p_mood, BehaviorNote = p_appetite, AppetiteLevel = p_nap,
+    MealsEaten = p_toilet, snack_items = p_behavior, ToiletingNotes = p_health, MentalReadiness = p_achievement,
+    parent_message = p_parent;
 END//
 DELIMITER ;
 
 -- ---------------------------------------------------------------- analytics
 -- Marks as the analytics page averages them per grade.
 CREATE OR REPLACE VIEW student_results AS
-  SELECT g.StudentID AS Student_ID, e.GradeID AS Grade_id, g.Score, e.MinPassGrade AS PassThreshold, e.AcademicYearID
+  SELECT g.StudentID AS Student_ID, e.GradeID AS Grade_id, g.Score, e.MinPassGrade AS PassThreshold, e.AcademicYearID AS AcademicYear_id
   FROM exam_grades g JOIN exams e ON e.ExamID = g.ExamID;
 -- Fee and attendance figures it reads (issues 5 and 7 keep them).
 CREATE TABLE IF NOT EXISTS fee_payments (id INT AUTO_INCREMENT PRIMARY KEY);

@@ -123,7 +123,9 @@ public sealed class ClassComparisonService
                 eligID, eligName, createdAt, notes, susp, pass, dateCreated));
         }
 
-        // Resolve per student
+        // Resolve per student; the results reader is closed first, since the settings read runs on
+        // the same connection.
+        await r2.CloseAsync();
         var opts = await TranscriptService.GetOrDefaultSettingAsync(cn, yearId);
         var gradingOpts = opts.ToOptions();
         var stSubjects = new Dictionary<int, List<SubjectOutcome>>();

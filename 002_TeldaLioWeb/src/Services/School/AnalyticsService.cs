@@ -169,7 +169,7 @@ public sealed class AnalyticsService
 
     private static async Task<IReadOnlyList<GradePerf>> GradePerformanceAsync(DbConnection conn, int? yearId)
     {
-        string filter = yearId is not null ? "AND s.AcademicYear_id = @YearId" : "";
+        string filter = yearId is not null ? "AND sr.AcademicYear_id = @YearId" : "";
 
         await using var cmd = conn.CreateCommand(@"
             SELECT g.Name AS GradeName,
