@@ -1,0 +1,275 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace TeldaLio.Web.Tests;
+
+[Collection("app")]
+public sealed class AcademicsTests(AppFixture app)
+{
+    private static string Tag() => Guid.NewGuid().ToString("N")[..6];
+
+    private static async Task<JsonElement> Ok(HttpResponseMessage response)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, text);
+        return JsonDocument.Parse(text).RootElement;
+    }
+
+    private static async Task<JsonElement> Post(HttpClient c, string url, object body) => await Ok(await c.PostAsJsonAsync(url, body));
+    private static async Task<JsonElement> Get(HttpClient c, string url) => await Ok(await c.GetAsync(url));
+
+    private sealed record Structure(int Year, int Stage, int Grade, int Class, int Section1, int Section2);
+
+    /// <summary>A year (not active, so the setup's year stays current) with one stage, grade and
+    /// class and two sections.</summary>
+    private static async Task<Structure> NewStructureAsync(HttpClient c, string tag)
+    {
+        var year = await Post(c, "/api/structure/academic-years", new { yearName = $"Y-{tag}", startDate = "2030-09-01", endDate = "2031-06-30", isActive = false, isClosed = false, notes = "" });
+        var yearId = year.GetProperty("academicYearID").GetInt32();
+        var stage = await Post(c, "/api/structure/stages", new { stageCode = "P" + tag, stageName = $"Primary {tag}", stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true });
+        var stageId = stage.GetProperty("stageID").GetInt32();
+        var grade = await Post(c, "/api/structure/grades", new { stageID = stageId, gradeCode = "G" + tag, gradeName = $"Fourth {tag}", gradeOrder = 4, isActive = true });
+        var gradeId = grade.GetProperty("gradeID").GetInt32();
+        var cls = await Post(c, "/api/structure/classes", new { academicYearID = yearId, gradeID = gradeId, classCode = "C" + tag, className = $"4A {tag}", capacity = 30, isActive = true });
+        var classId = cls.GetProperty("classID").GetInt32();
+        var s1 = await Post(c, "/api/structure/sections", new { classID = classId, sectionCode = "S1", sectionName = $"S1 {tag}", capacity = 15, isActive = true });
+        var s2 = await Post(c, "/api/structure/sections", new { classID = classId, sectionCode = "S2", sectionName = $"S2 {tag}", capacity = 15, isActive = true });
+        return new(yearId, stageId, gradeId, classId, s1.GetProperty("sectionID").GetInt32(), s2.GetProperty("sectionID").GetInt32());
+    }
+
+    [Fact]
+    public async Task Structure_is_built_year_to_sections_and_listed_and_summarised()
+    {
+        var c = await app.AdminAsync();
+        var tag = Tag();
+        var s = await NewStructureAsync(c, tag);
+
+        var years = await Get(c, "/api/structure/academic-years");
+        Assert.Contains(years.EnumerateArray(), y => y.GetProperty("academicYearID").GetInt32() == s.Year);
+        var classes = await Get(c, $"/api/structure/classes?yearId={s.Year}");
+        Assert.Contains(classes.EnumerateArray(), x => x.GetProperty("classID").GetInt32() == s.Class);
+        var sections = await Get(c, $"/api/structure/sections?classId={s.Class}");
+        Assert.Equal(2, sections.GetArrayLength());
+        var summary = await Get(c, "/api/structure");
+        Assert.Contains(summary.GetProperty("sections").EnumerateArray(), x => x.GetProperty("id").GetInt32() == s.Section1);
+        Assert.Contains((await Get(c, "/api/structure/grades")).EnumerateArray(), g => g.GetProperty("gradeID").GetInt32() == s.Grade);
+        Assert.Contains((await Get(c, "/api/structure/stages")).EnumerateArray(), g => g.GetProperty("stageID").GetInt32() == s.Stage);
+
+        // A grade needs a stage.
+        Assert.False((await c.PostAsJsonAsync("/api/structure/grades", new { stageID = 0, gradeCode = "X", gradeName = "X", gradeOrder = 1, isActive = true })).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task Closed_year_refuses_new_classes_until_reopened_and_needs_a_reason()
+    {
+        var c = await app.AdminAsync();
+        var s = await NewStructureAsync(c, Tag());
+        Assert.False((await c.PostAsJsonAsync($"/api/structure/academic-years/{s.Year}/close", new { reason = "x" })).IsSuccessStatusCode);
+        var closed = await Post(c, $"/api/structure/academic-years/{s.Year}/close", new { reason = "year ended" });
+        Assert.True(closed.GetProperty("isClosed").GetBoolean());
+
+        var newClass = new { academicYearID = s.Year, gradeID = s.Grade, classCode = "Z", className = "Closed Z", capacity = 10, isActive = true };
+        Assert.False((await c.PostAsJsonAsync("/api/structure/classes", newClass)).IsSuccessStatusCode);
+        Assert.False((await c.PostAsJsonAsync($"/api/structure/academic-years/{s.Year}/close", new { reason = "again" })).IsSuccessStatusCode);
+
+        await Post(c, $"/api/structure/academic-years/{s.Year}/reopen", new { reason = "entered too early" });
+        await Post(c, "/api/structure/classes", newClass);
+    }
+
+    [Fact]
+    public async Task Copying_a_year_copies_its_classes_and_sections()
+    {
+        var c = await app.AdminAsync();
+        var tag = Tag();
+        var s = await NewStructureAsync(c, tag);
+        var copy = await Post(c, $"/api/structure/academic-years/{s.Year}/copy", new
+        {
+            newYear = new { yearName = $"Y2-{tag}", startDate = "2031-09-01", endDate = "2032-06-30", isActive = false, isClosed = false, notes = "" },
+            copySubjectAssignments = true,
+        });
+        Assert.Equal(1, copy.GetProperty("classesCopied").GetInt32());
+        Assert.Equal(2, copy.GetProperty("sectionsCopied").GetInt32());
+        var newYear = copy.GetProperty("newYearID").GetInt32();
+        var classes = await Get(c, $"/api/structure/classes?yearId={newYear}");
+        Assert.Single(classes.EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Deleting_keeps_rows_that_others_still_use_and_removes_the_rest()
+    {
+        var c = await app.AdminAsync();
+        var s = await NewStructureAsync(c, Tag());
+        var grade = await Ok(await c.DeleteAsync($"/api/structure/grades/{s.Grade}"));
+        Assert.Equal("soft_deleted", grade.GetProperty("action").GetString());
+        var cls = await Ok(await c.DeleteAsync($"/api/structure/classes/{s.Class}"));
+        Assert.Equal("soft_deleted", cls.GetProperty("action").GetString());
+        var section = await Ok(await c.DeleteAsync($"/api/structure/sections/{s.Section2}"));
+        Assert.Equal("deleted", section.GetProperty("action").GetString());
+        Assert.DoesNotContain((await Get(c, $"/api/structure/sections?classId={s.Class}")).EnumerateArray(),
+            x => x.GetProperty("sectionID").GetInt32() == s.Section2);
+        Assert.False((await c.DeleteAsync("/api/structure/academic-years/999999")).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task Subjects_defined_for_a_grade_reach_its_study_plan_and_sections()
+    {
+        var c = await app.AdminAsync();
+        var tag = Tag();
+        var s = await NewStructureAsync(c, tag);
+        var defined = await Post(c, "/api/school/subjects/bulk-define", new
+        {
+            academicYearID = s.Year, targetGradeIDs = new[] { s.Grade },
+            subjects = new[] { new { subjectCode = "AR" + tag, subjectName = "Arabic", weeklyPeriods = 5 }, new { subjectCode = "SC" + tag, subjectName = "Science", weeklyPeriods = 3 } },
+        });
+        Assert.Equal(2, defined.GetProperty("subjectsCreatedOrUpdated").GetInt32());
+        Assert.Equal(2, defined.GetProperty("sectionAssignmentsUpdated").GetInt32());
+        var rows = await Get(c, $"/api/school/subjects/class-assignments?yearId={s.Year}&sectionId={s.Section1}");
+        Assert.Equal(2, rows.GetArrayLength());
+        var arabic = rows.EnumerateArray().Single(r => r.GetProperty("subjectName").GetString() == "Arabic");
+        Assert.Equal(5, arabic.GetProperty("weeklyHours").GetInt32());
+
+        // A subject on a plan cannot be deleted; its assignment can be removed.
+        var subjectId = arabic.GetProperty("subjectID").GetInt32();
+        Assert.False((await c.DeleteAsync($"/api/school/subjects/{subjectId}")).IsSuccessStatusCode);
+        Assert.True((await Ok(await c.DeleteAsync($"/api/school/subjects/class-assignments/{arabic.GetProperty("classSubjectID").GetInt32()}"))).GetBoolean());
+        Assert.False((await c.PostAsJsonAsync("/api/school/subjects/bulk-define", new { academicYearID = s.Year, targetGradeIDs = Array.Empty<int>(), subjects = Array.Empty<object>() })).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task Subjects_assigned_in_bulk_feed_the_timetable_demand()
+    {
+        var c = await app.AdminAsync();
+        var tag = Tag();
+        var s = await NewStructureAsync(c, tag);
+        await Post(c, "/api/school/subjects/bulk-define", new
+        {
+            academicYearID = s.Year, targetGradeIDs = new[] { s.Grade }, applyToStudyPlans = false, applyToAllSections = false,
+            subjects = new[] { new { subjectCode = "MA" + tag, subjectName = $"Maths {tag}", weeklyPeriods = 4 } },
+        });
+        var subject = (await Get(c, $"/api/school/subject-print?docKey=report_card&gradeId={s.Grade}")).GetProperty("items")
+            .EnumerateArray().Single(i => i.GetProperty("subjectName").GetString() == $"Maths {tag}").GetProperty("subjectID").GetInt32();
+        var bulk = await Post(c, "/api/school/subjects/class-assignments/bulk", new
+        {
+            academicYearID = s.Year, sectionIDs = new[] { s.Section1, s.Section2 },
+            lines = new[] { new { subjectID = subject, staffID = 7001, weeklyHours = 4 } },
+        });
+        Assert.Equal(2, bulk.GetProperty("created").GetInt32());
+        var demand = await Get(c, $"/api/school/schedule/generate/demand?yearId={s.Year}");
+        Assert.Equal(8, demand.GetProperty("lessons").GetInt32());
+        Assert.Equal(2, demand.GetProperty("sections").GetInt32());
+    }
+
+    [Fact]
+    public async Task Subject_print_rules_are_saved_per_document_and_grade()
+    {
+        var c = await app.AdminAsync();
+        var tag = Tag();
+        var s = await NewStructureAsync(c, tag);
+        await Post(c, "/api/school/subjects/bulk-define", new
+        {
+            academicYearID = s.Year, targetGradeIDs = new[] { s.Grade },
+            subjects = new[] { new { subjectCode = "HI" + tag, subjectName = $"History {tag}", weeklyPeriods = 2 } },
+        });
+        var url = $"/api/school/subject-print?docKey=class_report&gradeId={s.Grade}";
+        var subject = (await Get(c, url)).GetProperty("items").EnumerateArray().Single(i => i.GetProperty("subjectName").GetString() == $"History {tag}").GetProperty("subjectID").GetInt32();
+        var save = await c.PutAsJsonAsync("/api/school/subject-print", new { docKey = "class_report", gradeID = s.Grade, rows = new[] { new { subjectID = subject, isVisible = false, sortOrder = (int?)null, captionAr = (string?)null } } });
+        await Ok(save);
+        var item = (await Get(c, url)).GetProperty("items").EnumerateArray().Single(i => i.GetProperty("subjectID").GetInt32() == subject);
+        Assert.False(item.GetProperty("isVisible").GetBoolean());
+        Assert.True(item.GetProperty("hasRule").GetBoolean());
+        var unknown = await c.PutAsJsonAsync("/api/school/subject-print", new { docKey = "nope", gradeID = s.Grade, rows = Array.Empty<object>() });
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, unknown.StatusCode);
+    }
+
+    [Fact]
+    public async Task Periods_and_rooms_are_kept_and_a_period_needs_a_code()
+    {
+        var c = await app.AdminAsync();
+        var tag = Tag();
+        var period = await Post(c, "/api/school/schedule/periods", new { periodID = (int?)null, periodCode = "P" + tag, periodName = $"First {tag}", startTime = "08:00", endTime = "08:45", periodOrder = 1, isActive = true });
+        var room = await Post(c, "/api/school/schedule/rooms", new { roomID = (int?)null, roomCode = "R" + tag, roomName = $"Lab {tag}", capacity = 20, isActive = true });
+        Assert.Contains((await Get(c, "/api/school/schedule/periods")).EnumerateArray(), p => p.GetProperty("Id").GetInt32() == period.GetProperty("id").GetInt32());
+        Assert.Contains((await Get(c, "/api/school/schedule/rooms")).EnumerateArray(), r => r.GetProperty("RoomName").GetString() == $"Lab {tag}");
+        var noCode = await c.PostAsJsonAsync("/api/school/schedule/periods", new { periodID = (int?)null, periodCode = "", periodName = "x", startTime = "09:00", endTime = "09:45", periodOrder = 2, isActive = true });
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, noCode.StatusCode);
+        await Ok(await c.DeleteAsync($"/api/school/schedule/rooms/{room.GetProperty("id").GetInt32()}"));
+    }
+
+    [Fact]
+    public async Task Timetable_rules_keep_stage_days_subject_caps_and_a_study_plan()
+    {
+        var c = await app.AdminAsync();
+        var tag = Tag();
+        var s = await NewStructureAsync(c, tag);
+        await Post(c, "/api/school/subjects/bulk-define", new
+        {
+            academicYearID = s.Year, targetGradeIDs = new[] { s.Grade }, applyToAllSections = false,
+            subjects = new[] { new { subjectCode = "GE" + tag, subjectName = $"Geo {tag}", weeklyPeriods = 2 } },
+        });
+        await Post(c, "/api/school/schedule/rules/stage-days", new { stageID = s.Stage, days = new[] { new { dayOfWeekNo = 0, periodsCount = 1 } } });
+        var rules = await Get(c, $"/api/school/schedule/rules?yearId={s.Year}");
+        var stage = rules.GetProperty("stages").EnumerateArray().Single(x => x.GetProperty("stageID").GetInt32() == s.Stage);
+        Assert.Single(stage.GetProperty("days").EnumerateArray());
+        var subject = rules.GetProperty("subjects").EnumerateArray().Single(x => x.GetProperty("subjectName").GetString() == $"Geo {tag}").GetProperty("subjectID").GetInt32();
+        await Post(c, $"/api/school/schedule/rules/subjects/{subject}", new { maxPerDay = 1, timePreference = "Morning" });
+        Assert.False((await c.PostAsJsonAsync($"/api/school/schedule/rules/subjects/{subject}", new { maxPerDay = 1, timePreference = "Noon" })).IsSuccessStatusCode);
+
+        await Post(c, $"/api/school/schedule/rules/study-plan/{s.Section1}", new { lines = new[] { new { subjectID = subject, subjectName = $"Geo {tag}", weeklyPeriods = 1 } } });
+        Assert.Single((await Get(c, $"/api/school/schedule/rules/study-plan?gradeId={s.Section1}")).EnumerateArray());
+        var copied = await Post(c, $"/api/school/schedule/rules/study-plan/copy-from-sections?yearId={s.Year}", new { });
+        Assert.Equal(1, copied.GetProperty("copied").GetInt32());
+    }
+
+    [Fact]
+    public async Task University_scale_and_graduation_requirements_are_kept()
+    {
+        var c = await app.AdminAsync();
+        var tag = Tag();
+        await Ok(await c.PostAsJsonAsync("/api/university/gpa-scale", new[]
+        {
+            new { scaleID = 0, minScore = 90m, letterGrade = "A", gradePoints = 4m, isPassing = true },
+            new { scaleID = 0, minScore = 0m, letterGrade = "F", gradePoints = 0m, isPassing = false },
+        }));
+        Assert.Equal(2, (await Get(c, "/api/university/gpa-scale")).GetArrayLength());
+        await Post(c, "/api/university/graduation-requirements", new { reqID = 0, stageID = 1, programName = $"BSc {tag}", totalCreditsRequired = 120, minimumGPA = 2m, maxYears = 6, notes = (string?)null });
+        Assert.Contains((await Get(c, "/api/university/graduation-requirements")).EnumerateArray(), r => r.GetProperty("programName").GetString() == $"BSc {tag}");
+    }
+
+    [Fact]
+    public async Task Kindergarten_activities_are_saved_listed_and_deleted_and_need_a_title()
+    {
+        var c = await app.AdminAsync();
+        var s = await NewStructureAsync(c, Tag());
+        var activity = new { activityID = 0, academicYearID = s.Year, classID = s.Class, sectionID = (int?)null, activityDate = "2030-10-05", activityType = "art", title = "Painting", description = "colours", notes = (string?)null, mood = "happy" };
+        var id = (await Post(c, "/api/kindergarten/activities", activity)).GetProperty("id").GetInt32();
+        var list = await Get(c, $"/api/kindergarten/activities?yearId={s.Year}&date=2030-10-05&classId={s.Class}");
+        Assert.Equal("Painting", list.EnumerateArray().Single().GetProperty("title").GetString());
+        Assert.False((await c.PostAsJsonAsync("/api/kindergarten/activities", activity with { title = " " })).IsSuccessStatusCode);
+        await Ok(await c.DeleteAsync($"/api/kindergarten/activities/{id}"));
+        Assert.Equal(0, (await Get(c, $"/api/kindergarten/activities?yearId={s.Year}&date=2030-10-05")).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Class_comparison_and_analytics_answer_for_a_year()
+    {
+        var c = await app.AdminAsync();
+        var s = await NewStructureAsync(c, Tag());
+        var comparison = await Get(c, $"/api/school/class-comparison?yearId={s.Year}");
+        Assert.Equal(2, comparison.GetProperty("sections").GetArrayLength());
+        var analytics = await Get(c, $"/api/school/analytics?yearId={s.Year}");
+        Assert.True(analytics.TryGetProperty("gradePerformance", out _));
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await c.GetAsync("/api/school/class-comparison?yearId=999999")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Transcript_settings_are_saved_per_year()
+    {
+        var c = await app.AdminAsync();
+        var s = await NewStructureAsync(c, Tag());
+        var before = await Get(c, $"/api/school/transcripts/settings?yearId={s.Year}");
+        Assert.Equal(0, before.GetProperty("settingID").GetInt32());
+        await Post(c, "/api/school/transcripts/settings", new { academicYearID = s.Year, passPercent = 60m, gradeScaleJson = "[{\"min\":60,\"label\":\"pass\"},{\"min\":0,\"label\":\"fail\"}]", headerText = "H", footerText = "F", signatureLabel = "Head", showRank = true, showPercent = true, maxExamRounds = 2, maxFailedForCompletion = 3, decisionMarks = 5m, decisionRounds = 1, maxDecisionPerSubject = 5m, round2Mode = "WithCoursework", roundFinalGrade = false });
+        var after = await Get(c, $"/api/school/transcripts/settings?yearId={s.Year}");
+        Assert.Equal(60m, after.GetProperty("passPercent").GetDecimal());
+    }
+}
