@@ -749,3 +749,8 @@ ALTER TABLE student_attendance ADD COLUMN IF NOT EXISTS Student_id INT NULL, ADD
   ADD COLUMN IF NOT EXISTS AttendanceDate DATE NULL, ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NULL;
 CREATE TABLE IF NOT EXISTS school_info (id INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE school_info ADD COLUMN IF NOT EXISTS CurrencyName VARCHAR(40) NULL;
+
+-- The sections a teacher teaches (the user scope of a teacher): their section subject assignments.
+CREATE OR REPLACE VIEW section_teachers AS
+  SELECT DISTINCT SectionID AS section_id, StaffID AS teacher_staff_id FROM class_subjects
+  WHERE SectionID IS NOT NULL AND StaffID IS NOT NULL AND IsDeleted = 0;

@@ -83,13 +83,13 @@ internal static partial class MelroliaSql
         public const string GradesStudentNameExpr = "st.FullName AS national_id, ";
         public const string GradesSelectFrom =
             "eg.Score AS gradeobtained, COALESCE(eg.IsAbsent,0) AS isabsent, e.MaxGrade AS exammax, e.MinPassGrade AS exampass, " +
-            "(eg.Score >= e.MinPassGrade) AS exempt, eg.Notes AS notes, COALESCE(u.user_name,'') AS catalog_language, " +
+            "(eg.Score >= e.MinPassGrade) AS exempt, eg.Notes AS notes, COALESCE(u.UserName,'') AS catalog_language, " +
             "COALESCE(eg.IsExcused,0) AS is_excused " +
             "FROM exams e JOIN StudentEnrollments s ON s.AcademicYearID=e.AcademicYearID AND s.Status='Active'";
         public const string GradesSelectMid = " JOIN exam_sections esc ON esc.exam_id=e.ExamID AND esc.section_id=s.SectionID";
         public const string GradesSelectTail =
             " JOIN students st ON st.StudentID=s.StudentID LEFT JOIN exam_grades eg ON eg.ExamID=e.ExamID AND eg.StudentID=s.StudentID " +
-            "LEFT JOIN user_user u ON u._infoid=eg.EnteredBy WHERE e.ExamID=@examId ORDER BY st.FullName, s.StudentID";
+            "LEFT JOIN users u ON u.UserID=eg.EnteredBy WHERE e.ExamID=@examId ORDER BY st.FullName, s.StudentID";
 
         public const string GradesLockedCheck =
             "SELECT IsLocked AS locked, MaxGrade AS max_grade, AcademicYearID AS academicyearid, ClassID AS gradecourseid, " +
