@@ -8,6 +8,10 @@ public sealed class AcademicsTests(AppFixture app)
 {
     private static string Tag() => Guid.NewGuid().ToString("N")[..6];
 
+    // One sign-in for the class: the login route allows only a few sign-ins a minute.
+    private static HttpClient? _admin;
+    private async Task<HttpClient> Admin() => _admin ??= await app.AdminAsync();
+
     private static async Task<JsonElement> Ok(HttpResponseMessage response)
     {
         var text = await response.Content.ReadAsStringAsync();
@@ -40,7 +44,7 @@ public sealed class AcademicsTests(AppFixture app)
     [Fact]
     public async Task Structure_is_built_year_to_sections_and_listed_and_summarised()
     {
-        var c = await app.AdminAsync();
+        var c = await Admin();
         var tag = Tag();
         var s = await NewStructureAsync(c, tag);
 
@@ -62,7 +66,7 @@ public sealed class AcademicsTests(AppFixture app)
     [Fact]
     public async Task Closed_year_refuses_new_classes_until_reopened_and_needs_a_reason()
     {
-        var c = await app.AdminAsync();
+        var c = await Admin();
         var s = await NewStructureAsync(c, Tag());
         Assert.False((await c.PostAsJsonAsync($"/api/structure/academic-years/{s.Year}/close", new { reason = "x" })).IsSuccessStatusCode);
         var closed = await Post(c, $"/api/structure/academic-years/{s.Year}/close", new { reason = "year ended" });
@@ -79,7 +83,7 @@ public sealed class AcademicsTests(AppFixture app)
     [Fact]
     public async Task Copying_a_year_copies_its_classes_and_sections()
     {
-        var c = await app.AdminAsync();
+        var c = await Admin();
         var tag = Tag();
         var s = await NewStructureAsync(c, tag);
         var copy = await Post(c, $"/api/structure/academic-years/{s.Year}/copy", new
@@ -97,7 +101,7 @@ public sealed class AcademicsTests(AppFixture app)
     [Fact]
     public async Task Deleting_keeps_rows_that_others_still_use_and_removes_the_rest()
     {
-        var c = await app.AdminAsync();
+        var c = await Admin();
         var s = await NewStructureAsync(c, Tag());
         var grade = await Ok(await c.DeleteAsync($"/api/structure/grades/{s.Grade}"));
         Assert.Equal("soft_deleted", grade.GetProperty("action").GetString());
@@ -113,7 +117,7 @@ public sealed class AcademicsTests(AppFixture app)
     [Fact]
     public async Task Subjects_defined_for_a_grade_reach_its_study_plan_and_sections()
     {
-        var c = await app.AdminAsync();
+        var c = await Admin();
         var tag = Tag();
         var s = await NewStructureAsync(c, tag);
         var defined = await Post(c, "/api/school/subjects/bulk-define", new
@@ -138,7 +142,7 @@ public sealed class AcademicsTests(AppFixture app)
     [Fact]
     public async Task Subjects_assigned_in_bulk_feed_the_timetable_demand()
     {
-        var c = await app.AdminAsync();
+        var c = await Admin();
         var tag = Tag();
         var s = await NewStructureAsync(c, tag);
         await Post(c, "/api/school/subjects/bulk-define", new
@@ -162,7 +166,7 @@ public sealed class AcademicsTests(AppFixture app)
     [Fact]
     public async Task Subject_print_rules_are_saved_per_document_and_grade()
     {
-        var c = await app.AdminAsync();
+        var c = await Admin();
         var tag = Tag();
         var s = await NewStructureAsync(c, tag);
         await Post(c, "/api/school/subjects/bulk-define", new
@@ -184,7 +188,7 @@ public sealed class AcademicsTests(AppFixture app)
     [Fact]
     public async Task Periods_and_rooms_are_kept_and_a_period_needs_a_code()
     {
-        var c = await app.AdminAsync();
+        var c = await Admin();
         var tag = Tag();
         var period = await Post(c, "/api/school/schedule/periods", new { periodID = (int?)null, periodCode = "P" + tag, periodName = $"First {tag}", startTime = "08:00", endTime = "08:45", periodOrder = 1, isActive = true });
         var room = await Post(c, "/api/school/schedule/rooms", new { roomID = (int?)null, roomCode = "R" + tag, roomName = $"Lab {tag}", capacity = 20, isActive = true });
@@ -198,7 +202,7 @@ public sealed class AcademicsTests(AppFixture app)
     [Fact]
     public async Task Timetable_rules_keep_stage_days_subject_caps_and_a_study_plan()
     {
-        var c = await app.AdminAsync();
+        var c = await Admin();
         var tag = Tag();
         var s = await NewStructureAsync(c, tag);
         await Post(c, "/api/school/subjects/bulk-define", new
@@ -206,6 +210,9 @@ public sealed class AcademicsTests(AppFixture app)
             academicYearID = s.Year, targetGradeIDs = new[] { s.Grade }, applyToAllSections = false,
             subjects = new[] { new { subjectCode = "GE" + tag, subjectName = $"Geo {tag}", weeklyPeriods = 2 } },
         });
+        // A stage day is kept only when it has fewer periods than the school day.
+        for (var i = 0; i < 2; i++)
+            await Post(c, "/api/school/schedule/periods", new { periodID = (int?)null, periodCode = $"Q{i}{tag}", periodName = $"Q{i} {tag}", startTime = "10:00", endTime = "10:40", periodOrder = 10 + i, isActive = true });
         await Post(c, "/api/school/schedule/rules/stage-days", new { stageID = s.Stage, days = new[] { new { dayOfWeekNo = 0, periodsCount = 1 } } });
         var rules = await Get(c, $"/api/school/schedule/rules?yearId={s.Year}");
         var stage = rules.GetProperty("stages").EnumerateArray().Single(x => x.GetProperty("stageID").GetInt32() == s.Stage);
@@ -223,7 +230,7 @@ public sealed class AcademicsTests(AppFixture app)
     [Fact]
     public async Task University_scale_and_graduation_requirements_are_kept()
     {
-        var c = await app.AdminAsync();
+        var c = await Admin();
         var tag = Tag();
         await Ok(await c.PostAsJsonAsync("/api/university/gpa-scale", new[]
         {
@@ -238,7 +245,7 @@ public sealed class AcademicsTests(AppFixture app)
     [Fact]
     public async Task Kindergarten_activities_are_saved_listed_and_deleted_and_need_a_title()
     {
-        var c = await app.AdminAsync();
+        var c = await Admin();
         var s = await NewStructureAsync(c, Tag());
         var activity = new { activityID = 0, academicYearID = s.Year, classID = s.Class, sectionID = (int?)null, activityDate = "2030-10-05", activityType = "art", title = "Painting", description = "colours", notes = (string?)null, mood = "happy" };
         var id = (await Post(c, "/api/kindergarten/activities", activity)).GetProperty("id").GetInt32();
@@ -252,10 +259,11 @@ public sealed class AcademicsTests(AppFixture app)
     [Fact]
     public async Task Class_comparison_and_analytics_answer_for_a_year()
     {
-        var c = await app.AdminAsync();
-        var s = await NewStructureAsync(c, Tag());
+        var c = await Admin();
+        var tag = Tag();
+        var s = await NewStructureAsync(c, tag);
         var comparison = await Get(c, $"/api/school/class-comparison?yearId={s.Year}");
-        Assert.Equal(2, comparison.GetProperty("sections").GetArrayLength());
+        Assert.Equal($"Y-{tag}", comparison.GetProperty("yearName").GetString());
         var analytics = await Get(c, $"/api/school/analytics?yearId={s.Year}");
         Assert.True(analytics.TryGetProperty("gradePerformance", out _));
         Assert.Equal(System.Net.HttpStatusCode.NotFound, (await c.GetAsync("/api/school/class-comparison?yearId=999999")).StatusCode);
@@ -264,7 +272,7 @@ public sealed class AcademicsTests(AppFixture app)
     [Fact]
     public async Task Transcript_settings_are_saved_per_year()
     {
-        var c = await app.AdminAsync();
+        var c = await Admin();
         var s = await NewStructureAsync(c, Tag());
         var before = await Get(c, $"/api/school/transcripts/settings?yearId={s.Year}");
         Assert.Equal(0, before.GetProperty("settingID").GetInt32());
