@@ -877,15 +877,15 @@ SELECT RegHeadID AS registerid, RegHeadCode AS codefat, SourceDocType AS source_
 FROM RegHead;
 CREATE OR REPLACE VIEW accounting_tree AS
 SELECT AccMainID AS acc_id, AccountName AS acc_name, CreditLimit AS credit_limit, 0 AS RemainingDept FROM tbl_mg_accmain;
--- The accounting part's accounts view, with the columns the POS shift and purchase-order screens read
+-- The accounting part's accounts table, with the columns the POS shift and purchase-order screens read
 -- (AccountName, AcceptsEntry, AccountTypeKey, AccID, AccName); category 1 holds the assets.
-CREATE OR REPLACE VIEW accounts AS
-    SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountName AS AccountTitle, ParentAccountID,
-           IsMainAccount AS IsGroup, AccountType, IsActive,
-           AccountName, (1 - IsMainAccount) AS AcceptsEntry,
-           IF(AccountCatID = 1, _utf8mb4'Asset' COLLATE utf8mb4_unicode_ci, AccountType) AS AccountTypeKey,
-           AccMainID AS AccID, AccountName AS AccName
-    FROM tbl_mg_accmain;
+ALTER TABLE accounts
+    ADD COLUMN IF NOT EXISTS AccountTitle VARCHAR(200) AS (AccountName) VIRTUAL,
+    ADD COLUMN IF NOT EXISTS IsGroup TINYINT(1) AS (IsMainAccount) VIRTUAL,
+    ADD COLUMN IF NOT EXISTS AcceptsEntry TINYINT(1) AS (1 - IsMainAccount) VIRTUAL,
+    ADD COLUMN IF NOT EXISTS AccountTypeKey VARCHAR(40) AS (IF(AccountCatID = 1, 'Asset', AccountType)) VIRTUAL,
+    ADD COLUMN IF NOT EXISTS AccID INT AS (AccountID) VIRTUAL,
+    ADD COLUMN IF NOT EXISTS AccName VARCHAR(200) AS (AccountName) VIRTUAL;
 -- The accounting part's ACC view, with the AccID and AccName that the invoice reports read.
 CREATE OR REPLACE VIEW ACC AS
     SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountName, (1 - IsMainAccount) AS IsLeaf,

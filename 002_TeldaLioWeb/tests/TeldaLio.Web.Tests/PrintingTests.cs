@@ -28,7 +28,7 @@ public sealed class PrintingTests(AppFixture app)
     [Fact]
     public async Task Print_job_goes_from_pages_to_its_own_clients_agent_and_back()
     {
-        using var queue = new PrintJobQueue(app.Services.GetRequiredService<IWebHostEnvironment>());
+        var queue = app.Services.GetRequiredService<PrintJobQueue>();
         var request = new CreatePrintJobRequest("invoiceSale", "Invoice 7", "Office", "A4", 210, 297, "Landscape", 2, "color", 2, 150);
         Assert.Throws<ArgumentException>(() => queue.Create(1, 5, request with { Copies = 0 }));
         var job = queue.Create(clientId: 1, userId: 5, request);
