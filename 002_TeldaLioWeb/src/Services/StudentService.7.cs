@@ -10,7 +10,7 @@ namespace TeldaLio.Web.Services
     {
         public async Task<DeleteStudentResult> DeleteAsync(int studentId, int? userId)
         {
-            await _connection.EnsureOpenAsync();
+            await using var _connection = await OpenConnectionAsync();
             await using var transaction = await _connection.BeginTransactionAsync();
 
             int affected;
@@ -29,13 +29,6 @@ namespace TeldaLio.Web.Services
             await transaction.CommitAsync();
             return DeleteStudentResult.Deleted;
         }
-
-        private sealed record EnrollmentData(
-            int? AcademicYearID,
-            int? EducationalYearLevelId,
-            int? GradeID,
-            int? ClassID,
-            int? SectionID);
 
         private async Task<EnrollmentData> ResolveEnrollmentAsync(CreateStudentRequest request, DbConnection connection, DbTransaction transaction)
         {
