@@ -183,9 +183,9 @@ ALTER TABLE tbl_mg_accmaincat
 INSERT IGNORE INTO tbl_mg_accmaincat (AccMainCatID, CatIDNm, CatLevel, CatCode) VALUES
     (1, 'دارایی‌ها', 0, 1), (2, 'بدهی‌ها و حقوق صاحبان سهام', 0, 2), (3, 'هزینه‌ها', 0, 3), (4, 'درآمدها', 0, 4);
 
-CREATE TABLE IF NOT EXISTS tbl_mg_accmain (AccMainID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE tbl_mg_accmain
-  ADD COLUMN IF NOT EXISTS AccCode VARCHAR(50) NOT NULL,
+CREATE TABLE IF NOT EXISTS accounts (AccountID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE accounts
+  ADD COLUMN IF NOT EXISTS AccountCode VARCHAR(50) NOT NULL,
   ADD COLUMN IF NOT EXISTS AccLevel INT NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS AccountName VARCHAR(200) NOT NULL,
   ADD COLUMN IF NOT EXISTS ParentAccountID INT NULL,
@@ -225,22 +225,29 @@ ALTER TABLE tbl_mg_accmain
   ADD COLUMN IF NOT EXISTS ChildCount INT NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS LowLedgerChildCount INT NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS HasPostings TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS AccountID INT AS (AccMainID) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS AccountCode VARCHAR(50) AS (AccCode) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS id INT AS (AccMainID) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS fixedCode VARCHAR(50) AS (AccCode) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS AccID INT AS (AccountID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS AcctCode VARCHAR(50) AS (AccountCode) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS id INT AS (AccountID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS fixedCode VARCHAR(50) AS (AccountCode) VIRTUAL,
   ADD COLUMN IF NOT EXISTS AccountTitle VARCHAR(200) AS (AccountName) VIRTUAL,
   ADD COLUMN IF NOT EXISTS IsGroup TINYINT(1) AS (IsMainAccount) VIRTUAL,
   ADD COLUMN IF NOT EXISTS CurrencyID INT AS (DefaultCurrencyID) VIRTUAL,
   ADD COLUMN IF NOT EXISTS Level VARCHAR(10) AS (CAST(AccLevel AS CHAR)) VIRTUAL;
+-- The account tree's own name for the chart (a view of accounts; first setup's schema may have
+-- made an empty placeholder table of it, which the view replaces).
+DROP TABLE IF EXISTS tbl_mg_accmain;
+CREATE OR REPLACE VIEW tbl_mg_accmain AS
+    SELECT AccountID AS AccMainID, AccountCode AS AccCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, Notes, IsMainAccount, IsSystemAccount, IsActive, OpeningBalance, EnteredAt, CurrencyPolicy, DefaultCurrencyID, IsMonetary, AllowRevaluation, CreditLimit, Phone, Email, Address, ContactPerson, PriceLevel, PriceLevelID, PartnerPersonID, CreateUser, ModifyUser, CreatedAt, UpdatedAt, InsertDate, InsertTime, CloseCode, AccGroupID, StatusChangedAt, AccountStatus, MainOK, LedgerSubType, ChildCount, LowLedgerChildCount, HasPostings,
+           AccID AS AccountID, AcctCode AS AccountCode, CurrencyID, Level
+    FROM accounts;
 -- Partners hang their share accounts under account 2328, an equity account at level 0; quick
 -- accounts file their regulators and branches under 2060002 and 2050000. These parents stand
 -- outside the tree the chart form numbers (parent 0), so its root codes still start at 1.
-INSERT INTO tbl_mg_accmain (AccCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, IsMainAccount, IsSystemAccount)
+INSERT INTO accounts (AccountCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, IsMainAccount, IsSystemAccount)
 SELECT * FROM (SELECT '2328', 0, 'سهم سهامداران', 0 AS p, 'حقوق صاحبان سهام', 1, 2, 1 AS m, 1 AS s UNION ALL
                SELECT '2060002', 3, 'تنظیم کنندگان', 0, 'حساب‌های تفصیلی', 0, 1, 1, 1 UNION ALL
                SELECT '2050000', 3, 'شعبه‌ها', 0, 'حساب‌های تفصیلی', 1, 2, 1, 1) seed
-WHERE NOT EXISTS (SELECT 1 FROM tbl_mg_accmain);
+WHERE NOT EXISTS (SELECT 1 FROM accounts);
 
 CREATE TABLE IF NOT EXISTS tbl_mg_generalparams (ParamesInCode VARCHAR(100) NOT NULL PRIMARY KEY);
 ALTER TABLE tbl_mg_generalparams
@@ -261,79 +268,74 @@ CREATE OR REPLACE VIEW sys_user AS
 CREATE OR REPLACE VIEW acc_accounts AS
     SELECT AccountID, AccountCode, AccountName, AccountType,
            IsSystemAccount AS IsSystem, IsActive AS is_active, ParentAccountID AS ParentID
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW clsAccount AS
-    SELECT AccMainID AS AccountID, AccCode AS AccountCode, ParentAccountID AS ParentID, AccLevel, AccountName,
+    SELECT AccountID, AccountCode, ParentAccountID AS ParentID, AccLevel, AccountName,
            AccountType, DMType, AccountCatID, CreateUser AS USER_ID, InsertDate AS INSERT_DATE,
            UpdatedAt AS UPDATE_DATE, InsertTime AS INSERT_TIME, Notes AS Note, CloseCode, AccGroupID AS ACC_GROUP_ID
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW tblhesabdaricheh AS
-    SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountName, ParentAccountID, AccLevel, AccountType,
+    SELECT AccountID, AccountCode, AccountName, ParentAccountID, AccLevel, AccountType,
            DMType, AccountCatID, Phone, Address, ContactPerson, Notes, AccountStatus,
            CreatedAt, UpdatedAt, StatusChangedAt, MainOK AS mainok
-    FROM tbl_mg_accmain;
--- The posting-rules screen and the rule resolver read the chart as accounts.
-CREATE OR REPLACE VIEW accounts AS
-    SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountName AS AccountTitle, ParentAccountID,
-           IsMainAccount AS IsGroup, AccountType, IsActive, AccountName, id, fixedCode
-    FROM tbl_mg_accmain;
+    FROM accounts;
 -- Year-end closing knows revenue accounts as type P.
 CREATE OR REPLACE VIEW account AS
     SELECT AccountID, AccountCode, AccountCode AS Code, AccountName, AccountName AS Name,
            AccountType, IF(AccountType = 'M', 'P', AccountType) AS Type, DMType AS DmType, IsActive, (1 - IsMainAccount) AS IsPostable,
            OpeningBalance, EnteredAt, AccountCatID, IF(IsMainAccount = 1, 'group', 'regular') AS MetaKey
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW ACC AS
     SELECT AccountID, AccountCode, AccountName, (1 - IsMainAccount) AS IsLeaf,
            (1 - IsActive) AS IsInactive, ChildCount AS DLCount
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW tblAccount AS
     SELECT AccountID, AccountCode, AccountName, (1 - IsMainAccount) AS IsPostable
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW ac_account AS
     SELECT a.AccountID, a.AccountCode, a.AccountName,
            CASE a.AccountType WHEN 'E' THEN 'Expense' WHEN 'M' THEN 'Revenue' ELSE a.AccountType END AS Nature,
            a.IsMainAccount AS IsGroup, a.IsActive,
            (a.IsMainAccount = 0 AND (a.AccountName LIKE '%صندوق%' OR a.AccountName LIKE '%بانک%')) AS IsCashBox
-    FROM tbl_mg_accmain a;
+    FROM accounts a;
 CREATE OR REPLACE VIEW cash_accounts AS
-    SELECT AccountID AS id, AccountName AS account_name FROM tbl_mg_accmain
+    SELECT AccountID AS id, AccountName AS account_name FROM accounts
     WHERE IsMainAccount = 0 AND (AccountName LIKE '%صندوق%' OR AccountName LIKE '%بانک%'
           OR AccountName LIKE '%کوتاه مدت%' OR AccountName LIKE '%کوتاهمدت%');
 CREATE OR REPLACE VIEW ac_accounts AS
     SELECT AccountID, ParentAccountID, AccLevel, AccountType, DMType, IsMainAccount AS IsMain,
            COALESCE(OpeningBalance, 0) AS Opening
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW baseentitiesvalues AS
-    SELECT AccountID AS AccountEntID, AccountCode AS FieldValue, AccountName AS FieldDesc FROM tbl_mg_accmain;
+    SELECT AccountID AS AccountEntID, AccountCode AS FieldValue, AccountName AS FieldDesc FROM accounts;
 CREATE OR REPLACE VIEW Accounts_Main2 AS
     SELECT AccountID AS ID, AccountCode AS accMainCode, AccountName AS NameArab, AccountName AS Name,
            AccountType AS GroupCode, DMType AS DMSide, DefaultCurrencyID AS CurrencyID, ParentAccountID AS ParentId
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW accountingtafsilitable AS
     SELECT AccountID AS id, AccountCode AS code, AccountName AS name, AccountCatID AS catid,
            COALESCE(OpeningBalance, 0) AS creditor_value
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW categoriestable AS
     SELECT AccMainCatID AS catid, ParentCatID AS parentid, CatLevel AS level, CatCode AS code, CatIDNm AS name
     FROM tbl_mg_accmaincat;
 CREATE OR REPLACE VIEW acc_categories AS
     SELECT AccMainCatID AS CatCode, CatIDNm AS CatName, ParentCatID AS CatParentCode FROM tbl_mg_accmaincat;
 CREATE OR REPLACE VIEW tafsilfi AS
-    SELECT AccountID AS CodeTafsil, AccountName AS DocTitle FROM tbl_mg_accmain;
+    SELECT AccountID AS CodeTafsil, AccountName AS DocTitle FROM accounts;
 CREATE OR REPLACE VIEW acc_accblock AS
-    SELECT AccountID AS AccBlockID, AccountCode AS Code, AccountName AS Name FROM tbl_mg_accmain;
+    SELECT AccountID AS AccBlockID, AccountCode AS Code, AccountName AS Name FROM accounts;
 CREATE OR REPLACE VIEW acc_financeaccounts AS
     SELECT AccountID AS FinanceAccountsCode_PK, AccountCode AS FinanceAccountCode, AccountName AS FinanceAccountName,
            COALESCE(AccountCatID, 0) AS FinanceAccounts_CategoryCode_FK, CAST(NULL AS SIGNED) AS FinanceAccountTafsilyCode,
            '' AS FinanceAccountTafsilyTitle, DMType AS FinanceAccountNatureBC,
            DefaultCurrencyID AS FinanceAccountCurrencyID_FK, (1 - IsActive) AS FinanceAccountDeactivated
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW frgroep AS
     SELECT AccMainCatID AS Number, CASE AccMainCatID WHEN 1 THEN 'A' WHEN 2 THEN 'L' WHEN 3 THEN 'X' ELSE 'R' END AS GroupCode
     FROM tbl_mg_accmaincat;
 CREATE OR REPLACE VIEW DAFTAR_KOGHETOFAHOL AS
-    SELECT AccountCode AS ACCOUNT_CODE, AccountName AS ACCOUNT_NAME FROM tbl_mg_accmain;
+    SELECT AccountCode AS ACCOUNT_CODE, AccountName AS ACCOUNT_NAME FROM accounts;
 
 -- Rows elsewhere that name an account; an account they name is only deactivated, not deleted.
 CREATE TABLE IF NOT EXISTS acc_posting_slots (ID INT AUTO_INCREMENT PRIMARY KEY);
@@ -449,9 +451,9 @@ CREATE OR REPLACE VIEW frepc AS
            CASE WHEN AccountName LIKE '%صندوق%' OR AccountName LIKE '%بانک%' THEN 4 ELSE 0 END AS AccountType1,
            COALESCE(OpeningBalance, 0) AS OpeningBalance,
            (SELECT COALESCE(SUM(b.DebitBC - b.CreditBC), 0) FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID
-             WHERE b.AccountID = tbl_mg_accmain.AccMainID AND h.IsPosted = 1 AND b.IsVoided = 0) AS NisyaKod,
+             WHERE b.AccountID = accounts.AccountID AND h.IsPosted = 1 AND b.IsVoided = 0) AS NisyaKod,
            (1 - IsActive) AS Deleted
-    FROM tbl_mg_accmain;
+    FROM accounts;
 
 -- Journal-entry form.
 CREATE OR REPLACE VIEW jour_reghead AS
@@ -562,7 +564,7 @@ CREATE OR REPLACE VIEW DAFTAR_KOL AS
 CREATE OR REPLACE VIEW DAFTAR_MOEN AS
     SELECT b.RegBodyID AS ID, b.RegHeadID AS KOL_ID, a.AccountCode AS ACCOUNT_CODE, b.CreditBC AS DEBIT, b.DebitBC AS CREDIT,
            0 AS OPENING_BALANCE
-    FROM RegBody b JOIN tbl_mg_accmain a ON a.AccountID = b.AccountID
+    FROM RegBody b JOIN accounts a ON a.AccountID = b.AccountID
     WHERE a.AccountType = 'Q' AND b.IsVoided = 0;
 CREATE OR REPLACE VIEW dj AS
     SELECT b.RegBodyID AS ID, b.AccountID AS AccountNumber, b.DebitBC AS Debit, b.CreditBC AS Credit,
@@ -590,15 +592,15 @@ CREATE OR REPLACE VIEW acc_financeentrylines AS
            b.CurrencyID AS DebitAccountCurrencyID_FK, CAST(NULL AS CHAR(50)) AS CreditAccountTafsilyCode,
            CAST(NULL AS SIGNED) AS CreditAccountTafsilyCode1, b.CurrencyID AS CreditAccountCurrencyID_FK,
            b.DebitBC AS Amount, COALESCE(b.DebitFC, 0) AS AmountFC
-    FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID JOIN tbl_mg_accmain a ON a.AccountID = b.AccountID
+    FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID JOIN accounts a ON a.AccountID = b.AccountID
     WHERE h.IsPosted = 1 AND b.DebitBC > 0
     UNION ALL
     SELECT NULL, NULL, b.CurrencyID, a.AccountCode, NULL, b.CurrencyID, b.CreditBC, COALESCE(b.CreditFC, 0)
-    FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID JOIN tbl_mg_accmain a ON a.AccountID = b.AccountID
+    FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID JOIN accounts a ON a.AccountID = b.AccountID
     WHERE h.IsPosted = 1 AND b.CreditBC > 0;
 CREATE OR REPLACE VIEW AccountingAccounts AS
     SELECT AccountID, AccountCode AS Code, IsMainAccount, IsActive, COALESCE(LedgerSubType, '') AS LedgerSubType
-    FROM tbl_mg_accmain;
+    FROM accounts;
 CREATE OR REPLACE VIEW AccountingCostCenters AS
     SELECT Cost_Center_ID AS CenterID, Is_Active AS IsActive FROM Cost_Centers;
 CREATE TABLE IF NOT EXISTS Settings_CashRegister (ID INT AUTO_INCREMENT PRIMARY KEY);
@@ -633,8 +635,8 @@ CREATE OR REPLACE VIEW v_posting_account_rule_resolution AS
            r.Notes, r.IsRequired, r.IsEnabled, r.SortOrder,
            COALESCE(r.OverrideAccountID, r.DefaultAccountID) AS ResolvedAccountID
     FROM posting_account_rule_master r
-    LEFT JOIN tbl_mg_accmain da ON da.AccountID = r.DefaultAccountID
-    LEFT JOIN tbl_mg_accmain oa ON oa.AccountID = r.OverrideAccountID
+    LEFT JOIN accounts da ON da.AccountID = r.DefaultAccountID
+    LEFT JOIN accounts oa ON oa.AccountID = r.OverrideAccountID
     LEFT JOIN Cost_Centers dc ON dc.Cost_Center_ID = r.DefaultCostCenterID
     LEFT JOIN Cost_Centers oc ON oc.Cost_Center_ID = r.OverrideCostCenterID;
 -- The rule an account is resolved by: the override when set, else the default.
@@ -844,7 +846,7 @@ SET @s = CONCAT('CREATE OR REPLACE VIEW melrolia_coredb.FiscalPeriods AS SELECT 
 PREPARE q FROM @s; EXECUTE q; DEALLOCATE PREPARE q;
 SET @s = CONCAT('CREATE OR REPLACE VIEW melrolia_corepg.Rate AS SELECT FromCurrencyID, ToCurrencyID, RateDate, Rate FROM `', @db, '`.acc_exchangerates WHERE ComputationType = ''SPOT''');
 PREPARE q FROM @s; EXECUTE q; DEALLOCATE PREPARE q;
-SET @s = CONCAT('CREATE OR REPLACE VIEW melrolia_schooldb.coa_new AS SELECT AccountID AS ID, IsMainAccount AS IsTotal, DMType AS AccountType, 1 AS AllowDebit, 1 AS AllowCredit, 1 AS CurrencyType, DefaultCurrencyID AS CurrencyID FROM `', @db, '`.tbl_mg_accmain');
+SET @s = CONCAT('CREATE OR REPLACE VIEW melrolia_schooldb.coa_new AS SELECT AccountID AS ID, IsMainAccount AS IsTotal, DMType AS AccountType, 1 AS AllowDebit, 1 AS AllowCredit, 1 AS CurrencyType, DefaultCurrencyID AS CurrencyID FROM `', @db, '`.accounts');
 PREPARE q FROM @s; EXECUTE q; DEALLOCATE PREPARE q;
-SET @s = CONCAT('CREATE OR REPLACE VIEW melrolia_schooldb.coa_local AS SELECT AccountID AS ID, CAST(COALESCE(ParentAccountID, AccountID) AS CHAR) AS level3 FROM `', @db, '`.tbl_mg_accmain');
+SET @s = CONCAT('CREATE OR REPLACE VIEW melrolia_schooldb.coa_local AS SELECT AccountID AS ID, CAST(COALESCE(ParentAccountID, AccountID) AS CHAR) AS level3 FROM `', @db, '`.accounts');
 PREPARE q FROM @s; EXECUTE q; DEALLOCATE PREPARE q;

@@ -71,18 +71,18 @@ public static class AccountTreeFlags
 internal static class AccountOpeningSql
 {
     private const string Refresh = """
-        UPDATE tbl_mg_accmain a
+        UPDATE accounts a
         LEFT JOIN (SELECT ParentAccountID AS ID, COUNT(*) AS Children, SUM(IsMainAccount = 0) AS Leaves
-                   FROM tbl_mg_accmain WHERE ParentAccountID IS NOT NULL GROUP BY ParentAccountID) c ON c.ID = a.AccMainID
-        LEFT JOIN (SELECT AccountID AS ID, COUNT(*) AS LineCount FROM RegBody GROUP BY AccountID) p ON p.ID = a.AccMainID
+                   FROM accounts WHERE ParentAccountID IS NOT NULL GROUP BY ParentAccountID) c ON c.ID = a.AccountID
+        LEFT JOIN (SELECT AccountID AS ID, COUNT(*) AS LineCount FROM RegBody GROUP BY AccountID) p ON p.ID = a.AccountID
         SET a.ChildCount = COALESCE(c.Children, 0),
             a.LowLedgerChildCount = COALESCE(c.Leaves, 0),
             a.HasPostings = COALESCE(p.LineCount, 0) > 0
         """;
 
-    public const string RefreshFlagsTargeted = Refresh + " WHERE a.AccMainID = @id";
+    public const string RefreshFlagsTargeted = Refresh + " WHERE a.AccountID = @id";
 
     public const string RefreshFlagsAll = Refresh;
 
-    public const string ParentOf = "SELECT ParentAccountID FROM tbl_mg_accmain WHERE AccMainID = @id";
+    public const string ParentOf = "SELECT ParentAccountID FROM accounts WHERE AccountID = @id";
 }

@@ -52,7 +52,7 @@ public sealed partial class AccountingDefaultsService
     private const string SqlSystemDefaultCash = """
         SELECT a.AccountID, a.AccountCode, a.AccountName
         FROM posting_account_rule_master r
-        JOIN tbl_mg_accmain a ON a.AccMainID = COALESCE(r.OverrideAccountID, r.DefaultAccountID)
+        JOIN accounts a ON a.AccountID = COALESCE(r.OverrideAccountID, r.DefaultAccountID)
         WHERE r.RuleKey = @RuleKey AND r.IsEnabled = 1
         """;
 

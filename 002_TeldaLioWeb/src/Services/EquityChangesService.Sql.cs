@@ -47,7 +47,7 @@ public sealed partial class EquityChangesService
         /// <summary>Posted lines with their heads (dN) and accounts, for the filters below.</summary>
         private const string PostedLines =
             " FROM RegBody b JOIN RegHead dN ON dN.RegHeadID = b.RegHeadID"
-            + " JOIN tbl_mg_accmain a ON a.AccMainID = b.AccountID WHERE dN.IsPosted = 1";
+            + " JOIN accounts a ON a.AccountID = b.AccountID WHERE dN.IsPosted = 1";
 
         /// <summary>Revenue and expense of [@from, @to); the caller appends the doc-type filter.</summary>
         public const string IncomeSql =

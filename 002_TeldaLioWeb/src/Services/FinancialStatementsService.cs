@@ -11,7 +11,7 @@ public sealed class FinancialStatementsService
 
     /// <summary>Equity accounts and the sign that turns their balance into equity.</summary>
     public const string EquitySelectSql =
-        "SELECT AccountID AS AccountNumber, CASE WHEN DMType = 0 THEN 1 ELSE -1 END AS BaseDirection FROM tbl_mg_accmain WHERE AccountType = 'Q'";
+        "SELECT AccountID AS AccountNumber, CASE WHEN DMType = 0 THEN 1 ELSE -1 END AS BaseDirection FROM accounts WHERE AccountType = 'Q'";
 
     public async Task<IncomeStatementDto> GetIncomeStatementAsync(DateTime from, DateTime to, bool comparative = false)
     {

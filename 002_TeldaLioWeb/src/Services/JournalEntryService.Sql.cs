@@ -54,7 +54,7 @@ public sealed partial class JournalEntryService
                l.Acc_CostCenterID_FK AS CostCenterID, COALESCE(cc.Cost_Center_Name, '') AS CostCenterName,
                COALESCE(l.ExchangeRateKindCode, '') AS ExchangeRateKindCode
         FROM jour_regline l
-        LEFT JOIN tbl_mg_accmain a ON a.AccMainID = l.RegLine_FinanceAccountsRelatedID_FK
+        LEFT JOIN accounts a ON a.AccountID = l.RegLine_FinanceAccountsRelatedID_FK
         LEFT JOIN Cost_Centers cc ON cc.Cost_Center_ID = l.Acc_CostCenterID_FK
         WHERE l.RegLineRegHeadID_FK = @id
         ORDER BY l.RowNo

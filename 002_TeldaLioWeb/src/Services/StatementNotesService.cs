@@ -121,7 +121,7 @@ public sealed class StatementNotesService
         await using var cmd = conn.CreateCommand("""
             SELECT a.AccountCatID AS Cat, a.AccountCode, a.AccountName,
                    SUM(CASE WHEN a.AccountCatID IN (1, 2) OR h.RegHeadDate >= @from THEN b.DebitBC - b.CreditBC ELSE 0 END) AS Net
-            FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID JOIN tbl_mg_accmain a ON a.AccMainID = b.AccountID
+            FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID JOIN accounts a ON a.AccountID = b.AccountID
             WHERE h.IsPosted = 1 AND b.IsVoided = 0 AND h.RegHeadDate < @toEx AND a.AccountCatID IN (1, 2, 3, 4)
             GROUP BY a.AccountCatID, a.AccountCode, a.AccountName
             """);
