@@ -818,7 +818,7 @@ CREATE OR REPLACE VIEW treasury_sanad_head AS
     FROM shomarehhesabdari;
 CREATE OR REPLACE VIEW v_voucher_review_all AS
     SELECT sh.ShCode AS sh_id, CAST(sh.ShCode AS SIGNED) AS sh_factor_number, sh.MonCode AS sh_factor_desc,
-           CAST(sh.MDate AS DATETIME) AS sh_date, sh.ShType AS sh_type, COALESCE(k.ShName, '') AS tedad_sh_type,
+           CAST(sh.MDate AS DATETIME) AS sh_date, sh.ShType AS sh_type, COALESCE(cb.AccountName, '') AS tedad_sh_type,
            'OperationsVoucher' AS menba, COALESCE(sh.ShNoCash, 0) AS tedad_menba, sh.ReviewStatus AS status,
            (SELECT SUM(l.Bed) FROM shomarehhesabdarilist l WHERE l.Shomareh = sh.ShCode) AS rec_bed,
            (SELECT SUM(l.Bes) FROM shomarehhesabdarilist l WHERE l.Shomareh = sh.ShCode) AS rec_bes,
@@ -831,7 +831,7 @@ CREATE OR REPLACE VIEW v_voucher_review_all AS
            sh.CancelReason AS cancel_reason,
            sh.ShNoCash AS cash_box_id, sh.CentercostID AS origin_vi_id, sh.CentercostID AS cr_sa_in, sh.EnterrorCode AS cr_user
     FROM shomarehhesabdari sh
-    LEFT JOIN shomarehkol_1 k ON k.ShCode = sh.ShType
+    LEFT JOIN accounts cb ON cb.AccountID = sh.ShNoCash
     LEFT JOIN tblCurrency c ON c.CurrencyID = sh.ISBASECURRENCY
     LEFT JOIN users u ON u.UserID = sh.EnterrorCode
     LEFT JOIN users ru ON ru.UserID = sh.ReviewedBy;
