@@ -96,6 +96,13 @@ CREATE OR REPLACE VIEW AcademicYear AS
          is_active AS IsActive, is_closed AS IsClosed
   FROM sch_academic_year WHERE is_deleted = 0;
 CREATE OR REPLACE VIEW GradeLevel AS SELECT StageID, Name AS StageName FROM Stages;
+-- Fee plans read years and grades through their own views: part 4 redefines AcademicYear (timetable columns)
+-- and Grade (one row per section), so the fee code keeps the shape it was written for here.
+CREATE OR REPLACE VIEW FeeAcademicYear AS
+  SELECT id AS AcademicYearID, year_name AS AcademicYearName, start_date AS StartDate, end_date AS EndDate,
+         is_active AS IsActive, is_closed AS IsClosed
+  FROM sch_academic_year WHERE is_deleted = 0;
+CREATE OR REPLACE VIEW FeeGrade AS SELECT GradeID, Name AS GradeName, StageID AS SchoolLevelID, StageID AS GradeLevelID, StageID FROM Grades;
 CREATE OR REPLACE VIEW Grade AS SELECT GradeID, Name AS GradeName, StageID AS SchoolLevelID, StageID AS GradeLevelID, StageID FROM Grades;
 
 -- ---------------------------------------------------------------- students

@@ -176,7 +176,7 @@ public sealed class FeePlanAssignmentService
             if (plan.StageID is { } planStage && plan.GradeID is null && enrollGradeId is { } enrollGradeForStage)
             {
                 await using var schoolLevelCmd = conn.CreateCommand(
-                    "SELECT SchoolLevelID FROM Grade WHERE GradeID = @g;", tx);
+                    "SELECT SchoolLevelID FROM FeeGrade WHERE GradeID = @g;", tx);
                 schoolLevelCmd.AddWithValue("@g", enrollGradeForStage);
                 if (await schoolLevelCmd.ExecuteScalarAsync() is var slv
                     && slv is not null and not DBNull

@@ -15,12 +15,12 @@ public sealed class FeePlanService(MelroliaConnectionFactory db, Settings.AuditL
             """
             SELECT FeePlanID,
                    AcademicYearID,
-                   (SELECT AcademicYearName FROM AcademicYear WHERE AcademicYearID=f.AcademicYearID LIMIT 1) AS AcademicYearName,
+                   (SELECT AcademicYearName FROM FeeAcademicYear WHERE AcademicYearID=f.AcademicYearID LIMIT 1) AS AcademicYearName,
             StartDate,
                    StageID,
                    (SELECT StageName FROM GradeLevel WHERE StageID=f.StageID LIMIT 1) AS StageName,
                    GradeID,
-                   (SELECT GradeName FROM Grade WHERE GradeID=f.GradeID LIMIT 1) AS GradeName,
+                   (SELECT GradeName FROM FeeGrade WHERE GradeID=f.GradeID LIMIT 1) AS GradeName,
                    PlanName,
                    IsDefault,
                    IsActive,
@@ -247,12 +247,12 @@ public sealed class FeePlanService(MelroliaConnectionFactory db, Settings.AuditL
             """
             SELECT FeePlanID,
                    AcademicYearID,
-                   (SELECT AcademicYearName FROM AcademicYear WHERE AcademicYearID=f.AcademicYearID LIMIT 1) AS AcademicYearName,
+                   (SELECT AcademicYearName FROM FeeAcademicYear WHERE AcademicYearID=f.AcademicYearID LIMIT 1) AS AcademicYearName,
             StartDate,
                    StageID,
                    (SELECT StageName FROM GradeLevel WHERE StageID=f.StageID LIMIT 1) AS StageName,
                    GradeID,
-                   (SELECT GradeName FROM Grade WHERE GradeID=f.GradeID LIMIT 1) AS GradeName,
+                   (SELECT GradeName FROM FeeGrade WHERE GradeID=f.GradeID LIMIT 1) AS GradeName,
                    PlanName,
                    IsDefault,
                    IsActive,
@@ -350,7 +350,7 @@ public sealed class FeePlanService(MelroliaConnectionFactory db, Settings.AuditL
     {
         if (request.GradeID.HasValue)
         {
-            await using var command = connection.CreateCommand("SELECT GradeLevelID FROM Grade WHERE GradeID=@grade;", transaction);
+            await using var command = connection.CreateCommand("SELECT GradeLevelID FROM FeeGrade WHERE GradeID=@grade;", transaction);
             command.Parameters.AddWithValue("@grade", request.GradeID);
             // A grade row whose GradeLevelID is NULL is rejected the same way as a missing grade.
             if (await command.ExecuteScalarAsync() is null or DBNull)
@@ -383,7 +383,7 @@ public sealed class FeePlanService(MelroliaConnectionFactory db, Settings.AuditL
     private static async Task EnsureYearNotClosedAsync(DbConnection connection, DbTransaction transaction, int academicYearId)
     {
         await using var command = connection.CreateCommand(
-            "SELECT AcademicYearName,IsClosed FROM AcademicYear WHERE AcademicYearID=@id LIMIT 1;",
+            "SELECT AcademicYearName,IsClosed FROM FeeAcademicYear WHERE AcademicYearID=@id LIMIT 1;",
             transaction);
         command.Parameters.AddWithValue("@id", academicYearId);
         await using var reader = await command.ExecuteReaderAsync();
@@ -401,7 +401,7 @@ public sealed class FeePlanService(MelroliaConnectionFactory db, Settings.AuditL
     private static async Task EnsureStartDateWithinYearAsync(DbConnection connection, DbTransaction transaction, int academicYearId, DateTime startDate)
     {
         await using var command = connection.CreateCommand(
-            "SELECT AcademicYearName,StartDate,EndDate FROM AcademicYear WHERE AcademicYearID=@id LIMIT 1;",
+            "SELECT AcademicYearName,StartDate,EndDate FROM FeeAcademicYear WHERE AcademicYearID=@id LIMIT 1;",
             transaction);
         command.Parameters.AddWithValue("@id", academicYearId);
         await using var reader = await command.ExecuteReaderAsync();
