@@ -1,4 +1,3 @@
-using TeldaLio.Core.Interfaces;
 using MySqlConnector;
 
 namespace TeldaLio.Web.Services;

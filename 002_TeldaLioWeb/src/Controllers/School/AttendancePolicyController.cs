@@ -1,4 +1,3 @@
-using TeldaLio.Core.ValueObjects;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Services;
 using TeldaLio.Web.Services.Devices;

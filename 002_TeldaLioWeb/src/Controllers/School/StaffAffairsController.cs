@@ -1,5 +1,4 @@
 using TeldaLio.Web.Filters;
-using TeldaLio.Web.Repositories;
 using TeldaLio.Web.Services;
 using TeldaLio.Web.Services.Devices;
 using TeldaLio.Web.Services.Payroll;

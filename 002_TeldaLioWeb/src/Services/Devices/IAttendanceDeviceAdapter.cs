@@ -12,6 +12,10 @@ public enum DeviceErrorKind
     /// <summary>Device responded with a non-OK status.</summary>
     Rejected,
     BadResponse,
+    /// <summary>The record already exists on the device.</summary>
+    Duplicate,
+    Timeout,
+    ProtocolError,
 }
 
 /// <summary>Typed signals from <c>WatchAsync</c>.</summary>

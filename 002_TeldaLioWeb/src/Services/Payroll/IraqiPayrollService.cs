@@ -1,7 +1,5 @@
 using System.Data.Common;
 using TeldaLio.Web.Data;
-using TeldaLio.Web.Hr;
-using TeldaLio.Web.Services.Documents;
 using TeldaLio.Web.Services.Devices;
 
 namespace TeldaLio.Web.Services.Payroll;

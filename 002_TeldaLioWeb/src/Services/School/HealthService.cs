@@ -29,4 +29,12 @@ public sealed record SaveVisitRequest(
     string? Treatment, decimal? Temperature, string? BloodPressure,
     bool SentHome, bool ParentNotified, string? RecordedBy, string? Notes);
 
+/// <summary>
+/// VaccID is null or zero for a new row; the dates are plain strings like the visit's.
+/// </summary>
+public sealed record SaveVaccRequest(
+    int? VaccID,
+    int StudentID, string VaccineName, string VaccDate, int DoseNumber,
+    string? GivenBy, string? NextDoseDate, string? Notes);
+
 #endregion Request Types

@@ -1,3 +1,7 @@
+using TransportationRouteRow = TeldaLio.Web.Services.School.RouteRow;
+using TransportationStopRow = TeldaLio.Web.Services.School.StopRow;
+using StudentAssignmentRow = TeldaLio.Web.Services.School.AssignmentRow;
+
 namespace TeldaLio.Web.Services.School;
 
 /// <summary>

@@ -1,7 +1,4 @@
 using ClosedXML.Excel;
-using TeldaLio.Web.Attributes;
-using TeldaLio.Web.Authentication;
-using TeldaLio.Web.Configuration;
 using TeldaLio.Web.Data;
 using TeldaLio.Web.Models;
 using MySqlConnector;

@@ -42,3 +42,8 @@ public sealed record RouteRow(
     int BusAfternoonLoad = 0,
     bool BusIsActive = true,
     string? PlateNumber = null);
+
+/// <summary>One change in a student's bus assignment (assigned, moved, ended), newest first.</summary>
+public sealed record StudentAssignmentEventRow(
+    int AssignmentID, int StudentID, string RouteName, string Direction,
+    string EventType, string? Reason, DateTime EventAt);

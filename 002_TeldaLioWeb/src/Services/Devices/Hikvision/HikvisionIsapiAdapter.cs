@@ -72,11 +72,11 @@ public sealed partial class HikvisionIsapiAdapter : IAttendanceDeviceAdapter, ID
             throw new DeviceException(DeviceErrorKind.BadResponse,
                 "This doesn't look like a Hikvision terminal — /ISAPI/System/deviceInfo returned no identity.");
         return new DeviceIdentity(
-            Serial:   XmlValue(doc, "serialNumber"),
-            Model:    XmlValue(doc, "model"),
-            DeviceId: XmlValue(doc, "deviceID"),
-            Firmware: JoinFirmware(XmlValue(doc, "firmwareVersion"), XmlValue(doc, "firmwareReleasedDate")),
-            Type:     XmlValue(doc, "deviceType"));
+            DeviceName: XmlValue(doc, "deviceName") ?? XmlValue(doc, "deviceID"),
+            Model:      XmlValue(doc, "model"),
+            SerialNo:   XmlValue(doc, "serialNumber"),
+            Firmware:   JoinFirmware(XmlValue(doc, "firmwareVersion"), XmlValue(doc, "firmwareReleasedDate")),
+            MacAddress: XmlValue(doc, "macAddress"));
     }
 
     public async Task<DeviceClock> GetClockAsync(CancellationToken ct)
@@ -162,11 +162,11 @@ public sealed partial class HikvisionIsapiAdapter : IAttendanceDeviceAdapter, ID
         return new RawDeviceEvent(
             string.IsNullOrWhiteSpace(raw) ? null : raw.Trim(),
             DateTime.SpecifyKind(new DateTime(wall.Ticks - wall.Ticks % TimeSpan.TicksPerSecond), DateTimeKind.Unspecified),
-            TryInt(n["serialNo"]) ?? 0,
+            TryInt(n["major"]) ?? 0,
             TryInt(n["minor"]) ?? 0,
             n["currentVerifyMode"]?.ToString(),
             n["attendanceStatus"]?.ToString(),
-            TryLong(n["cardReaderNo"]),
+            TryLong(n["serialNo"]),
             Clip(n["name"]?.ToString(), 100),
             Clip(n["cardNo"]?.ToString(), 32));
     }
@@ -242,7 +242,7 @@ public sealed partial class HikvisionIsapiAdapter : IAttendanceDeviceAdapter, ID
             if ((part.ContentType ?? "").Contains("json", StringComparison.OrdinalIgnoreCase) || part.Body.Length == 0)
                 return DeviceSignal.Heartbeat;
             var text = Encoding.UTF8.GetString(part.Body);
-            return text.Contains("AcsEvent", StringComparison.OrdinalIgnoreCase) ? DeviceSignal.Event : DeviceSignal.Heartbeat;
+            return text.Contains("AcsEvent", StringComparison.OrdinalIgnoreCase) ? DeviceSignal.AccessEvent : DeviceSignal.Heartbeat;
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
@@ -457,6 +457,35 @@ public sealed partial class HikvisionIsapiAdapter : IAttendanceDeviceAdapter, ID
         }
         throw new DeviceException(DeviceErrorKind.Rejected,
             "The terminal accepted the template but never reported it as stored. Delete it on the terminal and try a different finger.");
+    }
+
+    /// <summary>
+    /// Asks the terminal to take a face picture of whoever stands in front of it, polling until the
+    /// picture (in the answer, or at an address on the terminal) is there, for up to a minute.
+    /// </summary>
+    public async Task<byte[]> CaptureFaceAsync(CancellationToken ct)
+    {
+        using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        wait.CancelAfter(CaptureWait);
+        try
+        {
+            for (var first = true; ; first = false)
+            {
+                var cap = ParseFaceCapture(await SendForBytesAsync(HttpMethod.Post, "ISAPI/AccessControl/CaptureFaceData",
+                    FaceCaptureBody(binary: first), wait.Token, CaptureWait));
+                if (cap.Jpeg is not null) return cap.Jpeg;
+                if (cap.Url is not null) return await DownloadDevicePictureAsync(cap.Url, wait.Token);
+                if (cap.Error is not null)
+                    throw new DeviceException(DeviceErrorKind.Rejected, "The terminal could not take a usable face picture (" + cap.Error + ").");
+                if (cap.Over)
+                    throw new DeviceException(DeviceErrorKind.Rejected, "The terminal ended the capture without a face picture.");
+                await Task.Delay(1000, wait.Token);
+            }
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            throw new DeviceException(DeviceErrorKind.Rejected, "The terminal waited a minute without a face in front of it.");
+        }
     }
 
     /// <summary>Request body for a face capture; <paramref name="binary"/> asks for the picture in the response itself.</summary>
