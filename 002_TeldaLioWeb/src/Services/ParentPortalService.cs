@@ -1,5 +1,3 @@
-using TeldaLio.Web.Services.Db;
-using TeldaLio.Web.Services.Identity;
 
 namespace TeldaLio.Web.Services;
 

@@ -11,6 +11,8 @@ public sealed record StaffCardRow(int StaffID, string StaffCode, string FullName
 public sealed class StaffCardService
 {
     public const string QrPrefix = "DQ-STAFF:";
+    /// <summary>The staff status a card may punch with (compared ignoring case).</summary>
+    public const string StatusActive = "Active";
     private static readonly Regex QrPattern =
         new(@"^DQ-STAFF:(\d+):([a-zA-Z0-9_-]{16,64})$", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 

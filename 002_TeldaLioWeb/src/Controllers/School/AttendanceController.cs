@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Mvc;
 using TeldaLio.Web.Data;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Services;
+using TeldaLio.Web.Services.Institutions;
 
 namespace TeldaLio.Web.Controllers.School;
 

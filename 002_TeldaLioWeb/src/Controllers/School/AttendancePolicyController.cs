@@ -111,7 +111,7 @@ public sealed class AttendancePolicyController : ControllerBase
         // Whether money settings may change is passed to the service, so that limit is enforced on
         // the server, not by the client.
         var saved = await _policy.SaveSettingsAsync(
-            values, Uid(), canChangeMoneyObjects: await CanEditMoneyAsync());
+            values, Uid(), canEditMoney: await CanEditMoneyAsync());
 
         await _audit.SafeLogAsync(
             "school", "clsAttends", null, null,
@@ -187,7 +187,7 @@ public sealed class AttendancePolicyController : ControllerBase
     public async Task<IActionResult> Assignments([Microsoft.AspNetCore.Mvc.FromQuery] bool all = false)
     {
         await _permissions.EnsureAsync(Uid(), Form, PermissionService.View);
-        var rows = await _policy.ListAssignmentsAsync(activeOnly: !all);
+        var rows = await _policy.ListAssignmentsAsync(currentOnly: !all);
         return Ok(rows);
     }
 
@@ -340,7 +340,7 @@ public sealed class AttendancePolicyController : ControllerBase
                 // closed again so the rebuilt records regain their closed state.
                 var closed = await _policy.ClosedDaysAsync(f, t);
                 foreach (var day in closed)
-                    await _closer.CloseDayAsync(day, Uid(), viaPolicy: true);
+                    await _closer.CloseDayAsync(day, Uid(), force: true);
                 await _ingestor.RederiveAsync(f, t, null, Uid());
                 reclosed += closed.Count;
             }
@@ -464,7 +464,7 @@ public sealed class AttendancePolicyController : ControllerBase
     public async Task<IActionResult> CloseDay([FromBody] CloseDayRequest req)
     {
         await _permissions.EnsureAsync(Uid(), Form, PermissionService.Edit);
-        var r = await _closer.CloseDayAsync(req.Date, Uid(), viaPolicy: true);
+        var r = await _closer.CloseDayAsync(req.Date, Uid(), force: true);
 
         await _audit.SafeLogAsync(
             "close", "sch_breath", req.Date.ToString("yyyy-MM-dd"), req.Date.ToString("yyyy-MM-dd"),
@@ -564,7 +564,7 @@ public sealed class AttendancePolicyController : ControllerBase
         // Reclosing runs after all rederives, for every closed day in the range and not only for
         // the given staff.
         foreach (var day in await _policy.ClosedDaysAsync(f, t))
-            await _closer.CloseDayAsync(day, Uid(), viaPolicy: true);
+            await _closer.CloseDayAsync(day, Uid(), force: true);
 
         return total;
     }

@@ -172,7 +172,7 @@ public sealed class StaffController : ControllerBase
         if (req.Rotate)
         {
             await audit.SafeLogAsync("Updated", "StaffQrCodes", string.Join(",", ids),
-                description: $"qr-rotate count={ids.Count}");
+                notes: $"qr-rotate count={ids.Count}");
         }
         // The keys are turned into strings so the JSON response is an object keyed by staff id.
         return Ok(new { tokens = tokens.ToDictionary(kv => kv.Key.ToString(), kv => kv.Value) });
@@ -188,7 +188,7 @@ public sealed class StaffController : ControllerBase
         await _permissions.EnsureAsync(Uid(), PunchForm, PermissionService.Actions.Create);
         // An academic year id of zero or below is rejected before the QR code is resolved.
         if (req.AcademicYearID <= 0) return BadRequest(new { message = "سال تحصیلی مشخص نیست." });
-        var staff = await cards.ResolveAsync(req.Code, activeOnly: true);
+        var staff = await cards.ResolveAsync(req.Code);
         if (staff is null) return BadRequest(new { message = "کد QR معتبر نیست یا هنرمند فعال یافت نشد." });
         // This status check runs even after an active-only lookup, and the compare ignores case,
         // so any casing of the active status passes.
@@ -242,7 +242,7 @@ public sealed class StaffController : ControllerBase
         // A private cache lasts one day (86400 s) and is not stored by shared caches, so a
         // replaced photo can still appear stale for up to a day.
         Response.Headers.CacheControl = "private, max-age=86400";
-        return PhysicalFile(resolved.Value.full, resolved.Value.mimeType);
+        return PhysicalFile(resolved.Value.path, resolved.Value.contentType);
     }
 
     /// <summary>

@@ -36,6 +36,12 @@ public sealed record ShiftInfo(
 
 public static class AttendanceCalendar
 {
+    /// <summary>Day statuses as staff_attendance_day and the entered sheet store them.</summary>
+    public const string StatusPresent = "present";
+    public const string StatusLeave = "leave";
+    public const string StatusMission = "mission";
+    public const string StatusExcusedAbsence = "excused";
+
     private const string ShiftCols =
         "s.ShiftID, s.ShiftName, s.StartTime, s.EndTime, s.WorkDays, s.IsFlexible, s.GraceMinutes, s.EarlyGraceMinutes";
 

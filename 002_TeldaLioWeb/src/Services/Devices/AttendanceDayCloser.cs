@@ -116,7 +116,7 @@ public sealed class AttendanceDayCloser
                 "خارج از تقویم سال تحصیلی");
             return new DayCloseResult(date, true, "خارج از تقویم سال تحصیلی", 0, 0, 0, cfg.AbsenceMode);
         }
-        if (year.Value.IsFrozen)
+        if (year.Value.Closed)
         {
             await RecordAsync(conn, date, cfg.AbsenceMode, 0, 0, userId,
                 "سال تحصیلی مسدود است");

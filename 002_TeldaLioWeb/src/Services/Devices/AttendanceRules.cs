@@ -11,6 +11,12 @@ public sealed record AttendanceRules(
     /// <summary>
     /// Rules come from the shared settings, so they change whenever those settings change.
     /// </summary>
+    public static class Keys
+    {
+        public const string DuplicateWindowSeconds = GQ.AttSettingPrefix + "DuplicatePunchSeconds";
+        public const string MinOutGapMinutes = GQ.AttSettingPrefix + "MinOutGapMinutes";
+    }
+
     public static async Task<AttendanceRules> LoadAsync(DbConnection conn)
         => (await AttendanceSettings.LoadAsync(conn)).Rules;
 }

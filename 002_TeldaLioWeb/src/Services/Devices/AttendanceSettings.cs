@@ -159,6 +159,11 @@ public sealed record AttendanceSettings(
             Str(daa.hnb.BLQ(), daa.hnb.BLq(), new[] { daa.hnb.BLq(), daa.hnb.BLR() }));
     }
 
+    /// <summary>Absence modes of the day close: mark absent, queue for review, or mark nothing.</summary>
+    public const string AbsenceModeAbsent = "absent";
+    public const string AbsenceModePending = "pending";
+    public const string AbsenceModeHoliday = "none";
+
     /// <summary>A day is closed once it is in the past, or today after the day-close time.</summary>
     public bool IsDayClosed(DateTime date, DateTime now)
     {

@@ -7,4 +7,8 @@ namespace TeldaLio.Web.Services.Devices;
 /// <summary>نتیجه بستن یک روز.</summary>
 public sealed record DayCloseResult(
     DateTime Date, bool Closed, string Note,
-    int Derived, int Absent, int Pending, string Mode);
+    int Derived, int Absent, int Pending, string Mode)
+{
+    public const string ModeAbsent = AttendanceSettings.AbsenceModeAbsent;
+    public const string ModePending = AttendanceSettings.AbsenceModePending;
+}

@@ -288,6 +288,63 @@ public sealed class DeviceEnrollmentService
     }
 
     /// <summary>
+    /// The push job the device worker runs on each pass: roster rows marked 'new' are written to
+    /// the reader as users (enabled while the staff member is working) with their card and face,
+    /// 'mediaPending' rows get their card and face again, and 'deleting' rows are removed from the
+    /// reader and from the roster. A row the reader refuses keeps its state with the error; an
+    /// unreachable reader ends the pass. Returns how many rows still wait.
+    /// </summary>
+    public async Task<int> DrainPendingAsync(int deviceId, IAttendanceDeviceAdapter adapter, CancellationToken ct)
+    {
+        await using var conn = _db.CreateConnection();
+        await conn.OpenAsync(ct);
+        var rows = new List<(int Id, int StaffId, string Emp, string Sync, string? Card, string? Name, string? Status, string? Photo)>();
+        await using (var q = conn.CreateCommand(
+            "SELECT ds.SD_Id, ds.SD_Staff, ds.SD_EmployeeNo, ds.SD_Sync, ds.SD_CardNo, s.STF_FullName, s.STF_Status, s.PhotoPath "
+            + "FROM device_staff ds LEFT JOIN staff s ON s.STF_Id = ds.SD_Staff "
+            + "WHERE ds.SD_Device = @d AND ds.SD_Sync IN ('new', 'mediaPending', 'deleting') ORDER BY ds.SD_Id"))
+        {
+            q.Parameters.AddWithValue("@d", deviceId);
+            await using var r = await q.ExecuteReaderAsync(ct);
+            while (await r.ReadAsync(ct))
+                rows.Add((r.Int("SD_Id"), r.Int("SD_Staff"), r.Text("SD_EmployeeNo"), r.Text("SD_Sync"), r.TextOrNull("SD_CardNo"),
+                    r.TextOrNull("STF_FullName"), r.TextOrNull("STF_Status"), r.TextOrNull("PhotoPath")));
+        }
+
+        foreach (var row in rows)
+        {
+            try
+            {
+                if (row.Sync == "deleting" || row.Status is null || row.Status == AttendanceWorkflowService.Left)
+                {
+                    await adapter.DeleteUserAsync(row.Emp, ct);
+                    await ExecAsync(conn, "DELETE FROM device_remote_staff_user WHERE RSD_Device=@d AND RSD_Employee=@e",
+                        ("@d", deviceId), ("@e", row.Emp));
+                    await ExecAsync(conn, "DELETE FROM device_staff WHERE SD_Id=@id", ("@id", row.Id));
+                    continue;
+                }
+                if (row.Sync == "new")
+                    await adapter.UpsertUserAsync(new DeviceUserSpec(row.Emp, row.Name ?? row.Emp,
+                        row.Status == AttendanceWorkflowService.Working), ct);
+                var hasFace = await _files.LoadDeviceFaceAsync(row.StaffId, row.Photo) is not null;
+                var media = (row.Card is null ? 0 : 1) | (hasFace ? 2 : 0);
+                if (media != 0)
+                    await RepushMediaAsync(conn, adapter, row.Id, row.StaffId, row.Emp, media, row.Card!, row.Photo!, ct);
+                await ExecAsync(conn, "UPDATE device_staff SET SD_Sync='synced', SD_SyncedAt=NOW(6) WHERE SD_Id=@id", ("@id", row.Id));
+            }
+            catch (DeviceException ex) when (ex.Kind is not (DeviceErrorKind.Unreachable or DeviceErrorKind.AuthFailed or DeviceErrorKind.Locked))
+            {
+                await ExecAsync(conn, "UPDATE device_staff SET SD_SyncError=@e WHERE SD_Id=@id",
+                    ("@e", ex.Message.Length > 300 ? ex.Message[..300] : ex.Message), ("@id", row.Id));
+            }
+        }
+
+        await using var left = conn.CreateCommand("SELECT COUNT(*) FROM device_staff WHERE SD_Device=@d AND SD_Sync <> 'synced'");
+        left.Parameters.AddWithValue("@d", deviceId);
+        return Convert.ToInt32(await left.ExecuteScalarAsync(ct));
+    }
+
+    /// <summary>
     /// Reads the users the device holds and matches each record to the roster
     /// row its employee-no belongs to.
     /// </summary>
@@ -649,7 +706,7 @@ public sealed class DeviceEnrollmentService
             }
             catch (DeviceException ex) when (ex.BlocksCredentials)
             {
-                await _registry.SetErrorAsync(deviceId, ex.Message, blocksCredentials: true);
+                await _registry.SetErrorAsync(deviceId, ex.Message, authBlocked: true);
                 throw;
             }
         }

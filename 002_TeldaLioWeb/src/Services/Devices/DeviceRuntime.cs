@@ -7,6 +7,12 @@ namespace TeldaLio.Web.Services.Devices;
 /// </summary>
 public sealed class DeviceRuntime
 {
+    public const string Disabled = "disabled";
+    public const string Unauthorised = "unauthorised";
+    public const string Unconfigured = "unconfigured";
+    public const string Connecting = "connecting";
+    public const string Connected = "connected";
+
     /// <summary>
     /// Starts as "idle" until a sync reports otherwise.
     /// </summary>

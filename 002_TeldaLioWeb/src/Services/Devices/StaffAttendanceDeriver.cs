@@ -188,7 +188,7 @@ public static class StaffAttendanceDeriver
     /// year when it contains the date, else the preferred year itself, else the current
     /// year from the resolver. Null when no year is found.
     /// </summary>
-    public static async Task<(int YearId, bool Closed)?> ResolveYearAsync(DbConnection conn, DateTime date, int? preferred)
+    public static async Task<(int YearId, bool Closed)?> ResolveYearAsync(DbConnection conn, DateTime date, int? preferred = null)
     {
         // The preferred year is used as it stands only when its range contains the date. Otherwise
         // it is still used as the fallback below, without any date check, so a day outside it

@@ -1,3 +1,4 @@
+using TeldaLio.Web.Services.Institutions;
 using TeldaLio.Web.Data;
 
 namespace TeldaLio.Web.Services.Payroll;
