@@ -1,5 +1,4 @@
 namespace TeldaLio.Web.Repositories { internal static class ScratchRepo { } }
-namespace TeldaLio.Web.Services.Payroll { public sealed class StaffAffairsService { } }
 namespace TeldaLio.Web.Services { public sealed class PrintSettingsService { } }
 namespace TeldaLio.Web.Controllers.School {
 public sealed record TestNotifyBody(string Channel, string Recipient);

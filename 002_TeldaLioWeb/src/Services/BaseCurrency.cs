@@ -10,6 +10,9 @@ namespace TeldaLio.Web.Services;
 /// </summary>
 public static class BaseCurrency
 {
+    /// <summary>The label printed after amounts in messages (the Iraqi dinar).</summary>
+    public const string Symbol = "IQD";
+
     /// <summary>
     /// Throws when the setting is absent or names an unknown currency code, because the join then
     /// yields no row.

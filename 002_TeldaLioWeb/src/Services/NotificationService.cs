@@ -281,4 +281,46 @@ public sealed class NotificationService
         if (!await r.ReadAsync()) return ("", "");
         return (DbRows.Text(r, "first_name"), DbRows.Text(r, "guardian_phone"));
     }
+
+    /// <summary>Keys of sms_settings.</summary>
+    private static class Keys
+    {
+        public const string AbsenceNotifyEnabled = "absence_notify_enabled";
+        public const string AbsenceScreenEnabled = "absence_screen_enabled";
+        public const string AbsenceMinDays = "absence_min_days";
+        public const string AbsenceTemplate = "absence_template";
+        public const string AbsenceChannel = "absence_whatsapp";
+        public const string OverdueNotifyEnabled = "overdue_notify_enabled";
+        public const string OverdueTemplate = "overdue_template";
+        public const string OverdueChannel = "overdue_whatsapp";
+        public const string ExamEnabled = "exam_notify_enabled";
+        public const string ExamScreenEnabled = "exam_screen_enabled";
+        public const string ExamTemplate = "exam_template";
+        public const string ExamChannel = "exam_whatsapp";
+    }
+
+    /// <summary>notification_log.notification_type values.</summary>
+    public static class NotificationTypes
+    {
+        public const string AbsenceAlert = "absence_alert";
+        public const string OverdueReminder = "overdue_reminder";
+        public const string ExamPublished = "exam_published";
+        public const string Custom = "custom";
+    }
+
+    /// <summary>notification_log.status values.</summary>
+    public static class NotificationStatus
+    {
+        public const string Sent = "sent";
+        public const string Failed = "failed";
+        public const string Skipped = "skipped";
+    }
+
+    /// <summary>Message texts used when no template is saved.</summary>
+    private static class NotificationTemplates
+    {
+        public const string Default = "{first_name} has been absent {absences} day(s) in the last 30 days.";
+        public const string OverdueDefault = "An instalment of {first_name} is overdue: {amount} remains.";
+        public const string ExamDefault = "The results of {exam_name} for {first_name} are published.";
+    }
 }

@@ -190,8 +190,7 @@ public sealed class StaffAffairsController : ControllerBase
                 $@"تعریف مالی پیش‌پرداخت {id}",
                 null,
                 new { PersonSide = personSide, Amount = amount, Date = date.ToString(LedgerDocDates.Display), StaffId = staffId },
-                comment: Messages.AdvanceCancelled,
-                changesSummaryFa: $"برگشت مقابل پیش‌پرداخت #{personSide} ({amount:N0} ریال) پرسنل {staffId} — {date.ToString(LedgerDocDates.Display)}");
+                notes: Messages.AdvanceCancelled + " " + $"برگشت مقابل پیش‌پرداخت #{personSide} ({amount:N0} ریال) پرسنل {staffId} — {date.ToString(LedgerDocDates.Display)}");
             // The reply shows the reversal date in the LedgerDocDates.Display format, the same
             // format used in the audit entry.
             return Ok(new { message = string.Format(Messages.AdvanceReverseFormat, date.ToString(LedgerDocDates.Display)) });

@@ -7,6 +7,19 @@ public static class HrBellService
 {
     public sealed record BellItem(string type, string level, string title, string message, long count);
 
+    /// <summary>The forms the HR bell counts for, and the column that grants them whole.</summary>
+    private static class Permissions
+    {
+        public const string PayrollView = "FrmPayroll";
+        public const string StaffAttendance = "School.StaffAttendanceLive";
+        public const string StaffView = "School.Staff";
+
+        public static class Scopes
+        {
+            public const string All = "allow_all";
+        }
+    }
+
     /// <summary>حسابات الجرس الخاصة بالموارد البشرية (المنفصلة عن التنبيهات الأكاديمية mobile/alerts).</summary>
     public static async Task<List<BellItem>> ItemsAsync(
         TeldaLio.Web.Data.MelroliaConnectionFactory db,

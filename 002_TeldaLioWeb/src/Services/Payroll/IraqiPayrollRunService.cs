@@ -653,11 +653,11 @@ public sealed class IraqiPayrollRunService
             // The reversal entry is dated at the end of the run's month, not today, matching the
             // original entry date.
             await _postingService.ReverseJournalEntryAsync(conn, tx,
-                voucherType: PayrollVoucherType,
-                voucherNo: runId,
+                sourceDocType: PayrollVoucherType,
+                sourceDocId: runId,
                 reversalDate: new DateTime(y, m, 1).AddMonths(1).AddDays(-1),
                 userId: userId,
-                reasonNote: "عكس ترحيل مسير رواتب — " + (reason ?? "بدون سبب مذكور"));
+                notes: "عكس ترحيل مسير رواتب — " + (reason ?? "بدون سبب مذكور"));
             // عكس تسوية سلف الموظفين عند إلغاء الترحيل
             await RevertAdvanceInstallmentsAsync(conn, tx, runId, userId);
             // EntryID is left in place. PreviewJournalAsync shows the stored entry whenever

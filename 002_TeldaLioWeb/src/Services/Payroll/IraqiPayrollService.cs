@@ -67,12 +67,12 @@ public sealed class IraqiPayrollService
             .Select(c => c.Slip).ToList();
 
         return new PayrollPreview(
-            Year: year, Month: month, WorkingDaysPerMonth: cfg.WorkingDaysPerMonth,
+            Year: year, Month: month, WorkingDays: cfg.WorkingDaysPerMonth,
             StaffCount: slips.Count,
             TotalEarnings: slips.Sum(p => p.TotalEarnings),
             TotalDeductions: slips.Sum(p => p.TotalDeductions),
             TotalNet: slips.Sum(p => p.NetSalary),
-            Slips: slips, Warnings: warnings);
+            Payslips: slips, Warnings: warnings);
     }
 
     /// <summary>

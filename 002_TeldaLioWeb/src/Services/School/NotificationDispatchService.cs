@@ -12,6 +12,10 @@ namespace TeldaLio.Web.Services.School
     /// </summary>
     public sealed class NotificationDispatchService
     {
+        public const string ChannelEmail = "email";
+        public const string ChannelSms = "sms";
+        public const string ChannelWhatsApp = "whatsapp";
+
         private readonly MelroliaConnectionFactory _db;
         private readonly ILogger<NotificationDispatchService> _log;
 

@@ -244,7 +244,7 @@ public sealed class TransportationService
         }
         await tx.CommitAsync();
         await _audit.LogAsync(req.BusID is > 0 ? AuditActions.UpdateBus : AuditActions.CreateBus,
-            "Transportation", id.ToString(), code, request: req);
+            "Transportation", id.ToString(), code, newValues: req);
         return id;
     }
 
@@ -428,7 +428,7 @@ public sealed class TransportationService
         }
         await tx.CommitAsync();
         await _audit.LogAsync(req.RouteID is > 0 ? AuditActions.UpdateRoute : AuditActions.CreateRoute,
-            "Transportation", id.ToString(), name, request: req);
+            "Transportation", id.ToString(), name, newValues: req);
         return id;
     }
 
@@ -805,7 +805,7 @@ public sealed class TransportationService
         var reference = await AssignmentRefAsync(conn, tx, id);
         await tx.CommitAsync();
         await _audit.LogAsync(req.AssignmentID is > 0 ? AuditActions.UpdateAssignment : AuditActions.CreateAssignment,
-            "Transportation", id.ToString(), reference, request: req);
+            "Transportation", id.ToString(), reference, newValues: req);
         return id;
     }
 
@@ -947,7 +947,7 @@ public sealed class TransportationService
             throw new InvalidOperationException("القيد غير موجود أو منتهٍ.");
         // The reference is read after the update, on the same connection with no transaction.
         await _audit.LogAsync(AuditActions.EndAssignment, "Transportation", assignmentId.ToString(),
-            await AssignmentRefAsync(conn, null, assignmentId), reason: reason);
+            await AssignmentRefAsync(conn, null, assignmentId), notes: reason);
     }
 
     /// <summary>

@@ -1,13 +1,12 @@
-using System.Globalization;
-
 namespace TeldaLio.Web.Services.Settings;
 
 /// <summary>Permission columns the device pages check.</summary>
 public static class AppPermissions
 {
-    public const string View = PermissionService.View;
-    public const string Edit = PermissionService.Edit;
-    public const string Delete = PermissionService.Delete;
+    public const string View = PermissionSchema.AllowView;
+    public const string Edit = PermissionSchema.AllowEdit;
+    public const string Delete = PermissionSchema.AllowDelete;
+    public const string Create = PermissionSchema.AllowAdd;
 }
 
 /// <summary>Form names checked outside their own pages.</summary>
@@ -25,5 +24,6 @@ public static class Persian
     public const string Other = "Other";
     public const string Date = "yyyy/MM/dd";
     public const string DateTime = "yyyy/MM/dd HH:mm:ss";
-    public static readonly CultureInfo Fa = CultureInfo.GetCultureInfo("fa-IR");
+    /// <summary>Whole numbers with group separators.</summary>
+    public const string Fa = "N0";
 }

@@ -25,6 +25,14 @@ namespace TeldaLio.Web.Services.Settings
     /// </summary>
     public sealed class AuditLogService
     {
+        public const string ActionDelete = "Delete";
+
+        /// <summary>Entity names of audit rows.</summary>
+        public static class EntityTypes
+        {
+            public const string Advance = "StaffAdvance";
+        }
+
         private readonly MelroliaConnectionFactory _db;
         private readonly IHttpContextAccessor _httpContextAccessor;
 

@@ -1,0 +1,43 @@
+using TeldaLio.Web.Services;
+
+namespace TeldaLio.Web.Controllers.School;
+
+/// <summary>Reply texts of the transportation endpoints.</summary>
+public static partial class FixedLiterals
+{
+    public const string BusSaved = "Bus saved.";
+    public const string BusDeleted = "Bus deleted.";
+    public const string RouteSaved = "Route saved.";
+    public const string RouteDeleted = "Route deleted.";
+    public const string StopSaved = "Stop saved.";
+    public const string StopDeleted = "Stop deleted.";
+    public const string AssignmentSaved = "Subscription saved.";
+    public const string AssignmentMoved = "Subscription moved.";
+    public const string AssignmentEnded = "Subscription ended.";
+    public const string AssignmentDeleted = "Subscription cancelled.";
+    /// <summary>The end reason a deleted subscription is stored with.</summary>
+    public const string SoftDelete = "Cancelled (deleted)";
+}
+
+/// <summary>Filter values of the transportation lists.</summary>
+internal static class Fx
+{
+    /// <summary>Active and ended subscriptions together.</summary>
+    public const string All = "all";
+}
+
+/// <summary>Permission columns of the Transportation form.</summary>
+internal static class Ru
+{
+    public const string View = PermissionSchema.AllowView;
+    public const string Create = PermissionSchema.AllowAdd;
+    public const string Edit = PermissionSchema.AllowEdit;
+    public const string Delete = PermissionSchema.AllowDelete;
+}
+
+/// <summary>School forms other pages check.</summary>
+internal static class SchoolCols
+{
+    /// <summary>The receipts form (ReceiptsController).</summary>
+    public const string PaymentReceipts = "FrmReceipts";
+}
