@@ -318,7 +318,7 @@ public sealed class StaffAffairsService
             var id = Convert.ToInt32(await ScalarAsync(conn, tx, """
                 INSERT INTO StaffAdvance (StaffID, GivenDate, Amount, InstallmentAmount, RemainingAmount, Status, Reason,
                                           PaymentAccountID, CreatedBy, CreatedDate)
-                VALUES (@s, @d, @a, @i, @a, 'Open', @r, @cash, @u, UTC_TIMESTAMP());
+                VALUES (@s, @d, @a, @i, @a, 'Given', @r, @cash, @u, UTC_TIMESTAMP());
                 SELECT LAST_INSERT_ID();
                 """, ("@s", req.StaffID), ("@d", date), ("@a", req.Amount), ("@i", req.InstallmentAmount),
                 ("@r", req.Reason?.Trim() ?? ""), ("@cash", cash), ("@u", userId)));

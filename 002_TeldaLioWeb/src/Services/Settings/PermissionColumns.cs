@@ -76,4 +76,10 @@ public static class PermissionColumns
     /// (case-insensitive match against <see cref="All"/>), or null if unknown.</summary>
     public static string? Canonical(string column) =>
         All.FirstOrDefault(c => string.Equals(c.Key, column, StringComparison.OrdinalIgnoreCase))?.Key;
+
+    /// <summary>Grant columns the staff-affairs page checks, by what its buttons do.</summary>
+    public const string Read = PermissionService.View;
+    public const string Save = PermissionService.Add;
+    public const string BtnSaveWithGrants = PermissionService.Edit;
+    public const string Delete = PermissionService.Delete;
 }

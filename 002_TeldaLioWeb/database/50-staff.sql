@@ -1,0 +1,453 @@
+-- Staff, HR, payroll and attendance (part 5).
+-- Tables other parts also name are created only if missing and get their columns with
+-- ADD COLUMN IF NOT EXISTS. Where the code reads one table under several column or table names,
+-- generated columns and views join them to the table that is written.
+
+-- ───────────────────────── staff
+CREATE TABLE IF NOT EXISTS staff (StaffID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE staff
+  ADD COLUMN IF NOT EXISTS StaffCode VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NOT NULL DEFAULT '',
+  ADD COLUMN IF NOT EXISTS StaffType VARCHAR(30) NOT NULL DEFAULT 'STAFF',
+  ADD COLUMN IF NOT EXISTS Phone VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS Email VARCHAR(150) NULL,
+  ADD COLUMN IF NOT EXISTS DepartmentName VARCHAR(150) NULL,
+  ADD COLUMN IF NOT EXISTS JobTitle VARCHAR(150) NULL,
+  ADD COLUMN IF NOT EXISTS Qualification VARCHAR(150) NULL,
+  ADD COLUMN IF NOT EXISTS HireDate DATE NULL,
+  ADD COLUMN IF NOT EXISTS SalaryAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS AccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS PayrollStaffID VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS PayrollStaffCode VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS PayrollUnitCode VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS CostCenterID INT NULL,
+  ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NOT NULL DEFAULT 'ACTIVE',
+  ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
+  ADD COLUMN IF NOT EXISTS SpecialtySubjectID INT NULL,
+  ADD COLUMN IF NOT EXISTS BirthDate DATE NULL,
+  ADD COLUMN IF NOT EXISTS Gender VARCHAR(10) NULL,
+  ADD COLUMN IF NOT EXISTS SchoolStartDate DATE NULL,
+  ADD COLUMN IF NOT EXISTS Address VARCHAR(300) NULL,
+  ADD COLUMN IF NOT EXISTS LeftDate DATE NULL,
+  ADD COLUMN IF NOT EXISTS ContractEndDate DATE NULL,
+  ADD COLUMN IF NOT EXISTS BankName VARCHAR(150) NULL,
+  ADD COLUMN IF NOT EXISTS IBAN VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS BankAccountNo VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS HikvisionEmployeeNo VARCHAR(32) NULL,
+  ADD COLUMN IF NOT EXISTS QrToken VARCHAR(64) NULL,
+  ADD COLUMN IF NOT EXISTS PhotoPath VARCHAR(300) NULL,
+  ADD COLUMN IF NOT EXISTS UserID INT NULL,
+  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
+  ADD COLUMN IF NOT EXISTS CreatedDate DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ADD COLUMN IF NOT EXISTS ModifiedBy INT NULL,
+  ADD COLUMN IF NOT EXISTS ModifiedDate DATETIME NULL,
+  -- service card (payroll)
+  ADD COLUMN IF NOT EXISTS NationalID VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS ProfessionalGrade VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS GradeNo INT NULL,
+  ADD COLUMN IF NOT EXISTS StepNo INT NULL,
+  ADD COLUMN IF NOT EXISTS CertCode VARCHAR(30) NULL,
+  ADD COLUMN IF NOT EXISTS ServiceYears DECIMAL(6,2) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS MaritalStatus VARCHAR(5) NULL,
+  ADD COLUMN IF NOT EXISTS ChildrenCount INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS PositionAllowance DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS ProfessionalAllowancePercent DECIMAL(9,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS ServiceStartDate DATE NULL,
+  ADD COLUMN IF NOT EXISTS LastIncrementDate DATE NULL,
+  ADD COLUMN IF NOT EXISTS LastPromotionDate DATE NULL,
+  ADD COLUMN IF NOT EXISTS IsPayrollActive TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS ChangedByUserId INT NULL,
+  -- board grouping
+  ADD COLUMN IF NOT EXISTS team_id INT NULL,
+  ADD COLUMN IF NOT EXISTS position_id INT NULL,
+  ADD COLUMN IF NOT EXISTS shift_name VARCHAR(100) NULL;
+-- The same row under the names the device, board, report and legacy payroll code read.
+ALTER TABLE staff
+  ADD COLUMN IF NOT EXISTS id INT AS (StaffID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS STF_Id INT AS (StaffID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS F_Id INT AS (StaffID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS STF_FullName VARCHAR(200) AS (FullName) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS F_FullName VARCHAR(200) AS (FullName) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS STF_Status VARCHAR(20) AS (Status) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS STF_CardCode VARCHAR(32) AS (NULL) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS STF_Photo INT AS (PhotoPath IS NOT NULL) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS STF_FingerCount INT AS (0) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS STF_Finger VARCHAR(10) AS (NULL) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS STF_Job INT AS (1) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS first_name VARCHAR(200) AS (FullName) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS last_name VARCHAR(10) AS ('') VIRTUAL,
+  ADD COLUMN IF NOT EXISTS FirstName VARCHAR(200) AS (FullName) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS LastName VARCHAR(10) AS ('') VIRTUAL,
+  ADD COLUMN IF NOT EXISTS national_code VARCHAR(50) AS (NationalID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS employee_no VARCHAR(32) AS (HikvisionEmployeeNo) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS Job VARCHAR(150) AS (JobTitle) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS ArchivedAt DATE AS (CASE WHEN Status = 'LEFT' THEN LeftDate END) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS SuspendDate DATE AS (CASE WHEN Status = 'SUSPENDED' THEN ModifiedDate END) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS ArabicFirstName VARCHAR(200) AS (FullName) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS ArabicFatherName VARCHAR(10) AS (NULL) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS ArabicGrandfatherName VARCHAR(10) AS (NULL) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS ArabicSurname VARCHAR(10) AS (NULL) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS SalaryDegree INT AS (GradeNo) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS SalaryStage INT AS (StepNo) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS IsActive INT AS (Status = 'ACTIVE') VIRTUAL,
+  ADD COLUMN IF NOT EXISTS EmployeeCode VARCHAR(50) AS (StaffCode) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS Position VARCHAR(150) AS (JobTitle) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS Department VARCHAR(150) AS (DepartmentName) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS DefaultBaseSalary DECIMAL(18,4) AS (SalaryAmount) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS DefaultOvertimeType VARCHAR(10) AS (NULL) VIRTUAL;
+
+-- The staff list a few readers name differently.
+CREATE OR REPLACE VIEW staff_members AS SELECT StaffID, FullName, HireDate, LeftDate FROM staff;
+CREATE OR REPLACE VIEW dqStaff AS
+  SELECT StaffID, StaffCode, FullName, StaffType, DepartmentName AS Department, Phone, SpecialtySubjectID AS SpecialtyID,
+         Email, HireDate, LeftDate AS LeaveDate, ContractEndDate AS ContractEnd, Notes, Status = 'ACTIVE' AS IsActive
+  FROM staff;
+CREATE TABLE IF NOT EXISTS dqSubcollection (SpecialtyID INT PRIMARY KEY, SpecialtyName VARCHAR(150) NOT NULL);
+CREATE TABLE IF NOT EXISTS dqStaffAssignment (StaffID INT NOT NULL, SubjectID INT NOT NULL, GradeLevel INT NOT NULL, CurrentFlag TINYINT(1) NOT NULL DEFAULT 1);
+CREATE TABLE IF NOT EXISTS dqStudySubject (SubjectID INT PRIMARY KEY, Tier INT NOT NULL DEFAULT 0, SubjectName VARCHAR(150) NOT NULL, PeriodsPerWeek INT NOT NULL DEFAULT 0, SpecialtyID INT NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1);
+CREATE TABLE IF NOT EXISTS dqGradeLevel (GradeLevel INT PRIMARY KEY, GradeName VARCHAR(100) NOT NULL, YearID INT NOT NULL);
+CREATE TABLE IF NOT EXISTS dqAcademicYear (YearID INT PRIMARY KEY, YearName VARCHAR(100) NOT NULL);
+CREATE TABLE IF NOT EXISTS dqSystemSetting (SettingKey VARCHAR(100) PRIMARY KEY, SettingValue VARCHAR(500) NOT NULL DEFAULT '');
+
+CREATE TABLE IF NOT EXISTS staff_subject (
+  TeacherSubjectID INT AUTO_INCREMENT PRIMARY KEY, StaffID INT NOT NULL, SubjectID INT NOT NULL,
+  AcademicYearID INT NULL, GradeID INT NULL, ClassID INT NULL, SectionID INT NULL,
+  IsPrimary TINYINT(1) NOT NULL DEFAULT 0, CreatedBy INT NULL, ModifiedBy INT NULL);
+CREATE TABLE IF NOT EXISTS staff_teams (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(100) NOT NULL);
+CREATE TABLE IF NOT EXISTS staff_positions (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(100) NOT NULL);
+CREATE TABLE IF NOT EXISTS roles (RoleID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE roles
+  ADD COLUMN IF NOT EXISTS TR_Id INT NULL,
+  ADD COLUMN IF NOT EXISTS TR_Name VARCHAR(100) NULL;
+-- The staff job the device roster joins on (staff.STF_Job is 1).
+INSERT INTO roles (TR_Id, TR_Name) SELECT 1, 'Staff' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM roles WHERE TR_Id = 1);
+
+-- Tables of other parts that the staff pages read (created only when absent).
+CREATE TABLE IF NOT EXISTS cost_centers (CostCenterID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE cost_centers ADD COLUMN IF NOT EXISTS CostCenterLabel VARCHAR(150) NULL;
+CREATE TABLE IF NOT EXISTS subjects (SubjectID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE subjects ADD COLUMN IF NOT EXISTS SubjectName VARCHAR(150) NULL, ADD COLUMN IF NOT EXISTS SubjectCode VARCHAR(50) NULL;
+CREATE TABLE IF NOT EXISTS class_sections (SectionID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE class_sections ADD COLUMN IF NOT EXISTS SupervisorStaffID INT NULL, ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0;
+CREATE TABLE IF NOT EXISTS documentlines (DocumentLineID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE documentlines
+  ADD COLUMN IF NOT EXISTS AccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS DebitAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS CreditAmount DECIMAL(18,4) NOT NULL DEFAULT 0;
+CREATE TABLE IF NOT EXISTS school_classes (ClassID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE school_classes ADD COLUMN IF NOT EXISTS GradeID INT NULL, ADD COLUMN IF NOT EXISTS ClassName VARCHAR(100) NULL;
+CREATE TABLE IF NOT EXISTS ref_sections (SectionID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE ref_sections ADD COLUMN IF NOT EXISTS SectionCode VARCHAR(50) NULL;
+CREATE TABLE IF NOT EXISTS grades (GradeID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE grades ADD COLUMN IF NOT EXISTS GradeName VARCHAR(100) NULL, ADD COLUMN IF NOT EXISTS ClassName VARCHAR(100) NULL;
+CREATE TABLE IF NOT EXISTS class_subjects (ClassSubjectID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE class_subjects
+  ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL, ADD COLUMN IF NOT EXISTS SubjectID INT NULL,
+  ADD COLUMN IF NOT EXISTS ClassID INT NULL, ADD COLUMN IF NOT EXISTS SectionID INT NULL,
+  ADD COLUMN IF NOT EXISTS TeacherStaffID INT NULL;
+
+-- Ledger accounts: a staff member gets an account under the parent of their type (11 staff,
+-- 4457 teachers, 31285 drivers and owners).
+CREATE TABLE IF NOT EXISTS accounts (AccountID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE accounts
+  ADD COLUMN IF NOT EXISTS AccountCode VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS AccLevel INT NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS AccName VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS ParentAccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS AccountType VARCHAR(30) NULL,
+  ADD COLUMN IF NOT EXISTS DMType INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS AccountCatID INT NULL,
+  ADD COLUMN IF NOT EXISTS effect_of_account_on_balance INT NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS can_be_used_in_documents TINYINT(1) NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS frozen_status TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS Notes VARCHAR(500) NULL,
+  ADD COLUMN IF NOT EXISTS MobileNo VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS PhoneNo VARCHAR(300) NULL,
+  ADD COLUMN IF NOT EXISTS ContactName VARCHAR(200) NULL;
+ALTER TABLE accounts
+  ADD COLUMN IF NOT EXISTS AcctCode VARCHAR(50) AS (AccountCode) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS NameEn VARCHAR(200) AS (AccName) VIRTUAL;
+INSERT IGNORE INTO accounts (AccountID, AccountCode, AccLevel, AccName, AccountType, DMType, can_be_used_in_documents) VALUES
+  (11, '2111', 3, 'Staff payables', 'Liability', 2, 0),
+  (4457, '2112', 3, 'Teacher payables', 'Liability', 2, 0),
+  (31285, '2113', 3, 'Driver and owner payables', 'Liability', 2, 0);
+-- Direct children of each account with their code length, as staff account numbering reads them.
+CREATE OR REPLACE VIEW accounts_hesabdari_tree AS
+  SELECT c.ParentAccountID AS parentaccountid, c.AccountID AS childaccountid, 1 AS level,
+         CHAR_LENGTH(c.AccountCode) - CHAR_LENGTH(p.AccountCode) AS child_accounts_total_code_length
+  FROM accounts c JOIN accounts p ON p.AccountID = c.ParentAccountID;
+
+-- ───────────────────────── attendance devices
+CREATE TABLE IF NOT EXISTS sch_devices (
+  DeviceID INT AUTO_INCREMENT PRIMARY KEY,
+  DeviceName VARCHAR(100) NOT NULL, Location VARCHAR(150) NULL, Vendor VARCHAR(30) NOT NULL DEFAULT 'Hikvision',
+  Host VARCHAR(100) NOT NULL, Port INT NOT NULL, UseHttps TINYINT(1) NOT NULL DEFAULT 0,
+  UserName VARCHAR(64) NOT NULL, PasswordEnc TEXT NULL,
+  Model VARCHAR(100) NULL, SerialNo VARCHAR(100) NULL, Firmware VARCHAR(100) NULL, MacAddress VARCHAR(50) NULL,
+  IsEnabled TINYINT(1) NOT NULL DEFAULT 1, AutoSyncClock TINYINT(1) NOT NULL DEFAULT 1, PollMinutes INT NOT NULL DEFAULT 5,
+  AcceptMinors VARCHAR(200) NULL,
+  LastSeenAt DATETIME NULL, LastEventTime DATETIME NULL, LastSyncAt DATETIME NULL,
+  LastError VARCHAR(500) NULL, LastErrorAt DATETIME NULL, AuthBlocked TINYINT(1) NOT NULL DEFAULT 0,
+  Notes VARCHAR(500) NULL, CreatedBy INT NULL, CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  ModifiedBy INT NULL, ModifiedAt DATETIME NULL);
+CREATE OR REPLACE VIEW devices AS SELECT DeviceID AS D_Id, IsEnabled AS D_Driver FROM sch_devices;
+CREATE OR REPLACE VIEW hikvision_devices AS SELECT DeviceID, DeviceName FROM sch_devices;
+
+-- Who is enrolled on which device under which employee number, and how far the push got.
+CREATE TABLE IF NOT EXISTS device_staff (
+  SD_Id INT AUTO_INCREMENT PRIMARY KEY,
+  SD_Device INT NOT NULL, SD_Staff INT NOT NULL, SD_EmployeeNo VARCHAR(32) NOT NULL,
+  SD_Sync VARCHAR(20) NOT NULL DEFAULT 'new', SD_SyncError VARCHAR(300) NULL,
+  SD_SyncedAt DATETIME(6) NULL, SD_PushedAt DATETIME(6) NULL,
+  SD_PushCards INT NULL, SD_PushHasFace INT NULL, SD_CardNo VARCHAR(32) NULL, SD_AttendanceCode VARCHAR(32) NULL,
+  SD_Fingerprint INT NULL, SD_User INT NULL, RSD_UserType VARCHAR(20) NULL,
+  UNIQUE KEY ux_device_staff_emp (SD_Device, SD_EmployeeNo),
+  UNIQUE KEY ux_device_staff_staff (SD_Device, SD_Staff));
+CREATE OR REPLACE VIEW hikvision_users AS
+  SELECT SD_Staff AS StaffID, SD_EmployeeNo AS EmployeeNo, SD_Device AS DeviceID,
+         CASE WHEN SD_PushHasFace = 1 THEN 'uploaded' END AS FaceDataStatus
+  FROM device_staff;
+
+-- What the device itself reported holding.
+CREATE TABLE IF NOT EXISTS device_remote_staff_user (
+  RSD_Id INT AUTO_INCREMENT PRIMARY KEY,
+  RSD_Device INT NOT NULL, RSD_Staff INT NULL, RSD_Employee VARCHAR(32) NOT NULL, RSD_Name VARCHAR(100) NULL,
+  RSD_HasFace TINYINT(1) NOT NULL DEFAULT 0, RSD_FingerCount INT NOT NULL DEFAULT 0, RSD_CardCount INT NOT NULL DEFAULT 0,
+  RSD_Enabled TINYINT(1) NOT NULL DEFAULT 1, RSD_Status VARCHAR(20) NOT NULL DEFAULT 'read',
+  RSD_SeenAt DATETIME(6) NULL, RSD_Error VARCHAR(300) NULL,
+  RSD_UserType VARCHAR(20) AS (RSD_Status) VIRTUAL);
+
+-- Raw punches (manufacturer_id 55) share `attendance` with the student rows other pages read.
+CREATE TABLE IF NOT EXISTS attendance (id BIGINT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE attendance
+  ADD COLUMN IF NOT EXISTS StaffID INT NULL,
+  ADD COLUMN IF NOT EXISTS device_id VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS punch_at DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS manufacturer_id INT NULL,
+  ADD COLUMN IF NOT EXISTS MessageType INT NULL,
+  ADD COLUMN IF NOT EXISTS last_employee_no VARCHAR(32) NULL,
+  ADD COLUMN IF NOT EXISTS major_code INT NULL,
+  ADD COLUMN IF NOT EXISTS minor_code INT NULL,
+  ADD COLUMN IF NOT EXISTS device_name VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS camera_ip VARCHAR(64) NULL,
+  ADD COLUMN IF NOT EXISTS attendance_note VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS source VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS matched_by_employee_no TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS major_event_type VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS list_name VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS match_reason VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS received_at DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS student_id INT NULL,
+  ADD COLUMN IF NOT EXISTS academic_year_id INT NULL,
+  ADD COLUMN IF NOT EXISTS status VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS attendance_date DATE NULL,
+  ADD COLUMN IF NOT EXISTS AttDate DATE NULL;
+ALTER TABLE attendance ADD UNIQUE KEY IF NOT EXISTS ux_attendance_punch (device_id, last_employee_no, punch_at, major_code, minor_code);
+ALTER TABLE attendance ADD KEY IF NOT EXISTS ix_attendance_staff (StaffID, punch_at);
+CREATE OR REPLACE VIEW staff_attendance_events AS
+  SELECT id, StaffID AS last_staff_id, last_employee_no, major_code, minor_code, device_name, camera_ip,
+         punch_at AS event_time, attendance_note, source, matched_by_employee_no, major_event_type, list_name,
+         match_reason, received_at, device_id
+  FROM attendance WHERE manufacturer_id = 55;
+CREATE OR REPLACE VIEW staff_unmatched_events AS
+  SELECT StaffID AS last_staff_id, last_employee_no, MAX(device_name) AS device_name, MAX(camera_ip) AS camera_ip,
+         COUNT(*) AS cnt, MIN(punch_at) AS first_at, MAX(punch_at) AS last_at
+  FROM attendance
+  WHERE manufacturer_id = 55 AND StaffID IS NULL AND last_employee_no IS NOT NULL AND MessageType IN (0, 1)
+  GROUP BY device_id, last_employee_no, StaffID;
+
+-- ───────────────────────── staff days
+-- The day worked out from the punches (the deriver owns it).
+CREATE TABLE IF NOT EXISTS staff_attendance_day (
+  staff_id INT NOT NULL, att_date DATE NOT NULL, AcademicYearID INT NULL,
+  status VARCHAR(20) NOT NULL DEFAULT 'present', check_in DATETIME NULL, check_out DATETIME NULL, event_count INT NOT NULL DEFAULT 0,
+  shift_id INT NULL, late_minutes INT NOT NULL DEFAULT 0, early_leave_minutes INT NOT NULL DEFAULT 0,
+  excused_minutes INT NOT NULL DEFAULT 0, worked_minutes INT NULL, punch_source VARCHAR(20) NULL,
+  missing_checkout TINYINT(1) NOT NULL DEFAULT 0, updated_by INT NULL,
+  updated_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
+  StaffID INT AS (staff_id) VIRTUAL,
+  PRIMARY KEY (staff_id, att_date));
+-- The status entered by hand (day sheet, day close, absence review).
+CREATE TABLE IF NOT EXISTS staff_attendance (
+  StaffID INT NOT NULL, att_date DATE NOT NULL, AcademicYearID INT NULL,
+  att_status VARCHAR(20) NULL, notes VARCHAR(500) NULL, shift_id INT NULL, close_source VARCHAR(20) NULL,
+  updated_by INT NULL, updated_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
+  PRIMARY KEY (StaffID, att_date));
+CREATE TABLE IF NOT EXISTS staff_attendance_audit_log (
+  id INT AUTO_INCREMENT PRIMARY KEY, StaffID INT NOT NULL, att_date DATE NOT NULL, action VARCHAR(30) NOT NULL,
+  updated_by INT NULL, created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE IF NOT EXISTS attendance_manual_month_lock (
+  att_year INT NOT NULL, att_month INT NOT NULL, key_num INT AS (att_year * 12 + att_month) PERSISTENT,
+  PRIMARY KEY (att_year, att_month));
+CREATE TABLE IF NOT EXISTS attendance_edit_window (id INT AUTO_INCREMENT PRIMARY KEY, date_from DATE NOT NULL, date_to DATE NOT NULL);
+CREATE TABLE IF NOT EXISTS staff_payroll_sheet_staging (
+  id INT AUTO_INCREMENT PRIMARY KEY, sheet_key_year INT NOT NULL, sheet_key_month INT NOT NULL, status VARCHAR(20) NOT NULL);
+CREATE TABLE IF NOT EXISTS attendance_day_close (
+  close_date DATE PRIMARY KEY, closed_at DATETIME NOT NULL, mode VARCHAR(20) NOT NULL,
+  absent_count INT NOT NULL DEFAULT 0, pending_count INT NOT NULL DEFAULT 0, closed_by INT NULL, notes VARCHAR(500) NULL);
+CREATE TABLE IF NOT EXISTS attendance_absence_review (
+  ReviewID INT AUTO_INCREMENT PRIMARY KEY, StaffID INT NOT NULL, AbsenceDate DATE NOT NULL,
+  Status VARCHAR(20) NOT NULL DEFAULT 'pending', DecisionNote VARCHAR(500) NULL, DecidedBy INT NULL, DecidedAt DATETIME NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP, UNIQUE KEY ux_review_day (StaffID, AbsenceDate));
+
+-- Shifts as AttendanceCalendar reads them; assignments, holidays, hourly permissions.
+CREATE TABLE IF NOT EXISTS Shifts (
+  ShiftID INT AUTO_INCREMENT PRIMARY KEY, ShiftName VARCHAR(100) NOT NULL, StartTime TIME NOT NULL, EndTime TIME NOT NULL,
+  WorkDays VARCHAR(20) NOT NULL DEFAULT '', IsFlexible TINYINT(1) NOT NULL DEFAULT 0, GraceMinutes INT NULL, EarlyGraceMinutes INT NULL,
+  IsDefault TINYINT(1) NOT NULL DEFAULT 0, IsActive TINYINT(1) NOT NULL DEFAULT 1, Holiday TINYINT(1) NOT NULL DEFAULT 0,
+  Notes VARCHAR(500) NULL, UpdatedBy INT NULL, UpdatedAt DATETIME NULL);
+CREATE TABLE IF NOT EXISTS StaffShifts (
+  AssignmentID INT AUTO_INCREMENT PRIMARY KEY, StaffID INT NOT NULL, ShiftID INT NOT NULL,
+  EffectiveDateTimeStamp DATE NOT NULL, EndDate DATE NULL, Notes VARCHAR(500) NULL, CreatedBy INT NULL, CreatedAt DATETIME NULL);
+CREATE TABLE IF NOT EXISTS Holidays (
+  HolidayID INT AUTO_INCREMENT PRIMARY KEY, Title VARCHAR(150) NOT NULL, FromDate DATE NOT NULL, ToDate DATE NOT NULL,
+  HolidayType VARCHAR(20) NOT NULL DEFAULT 'Official', Recurring TINYINT(1) NOT NULL DEFAULT 0, Notes VARCHAR(500) NULL, UpdatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS permission_slips (
+  PermissionID INT AUTO_INCREMENT PRIMARY KEY, StaffID INT NOT NULL, slip_date DATE NOT NULL, slip_from TIME NOT NULL, slip_to TIME NOT NULL,
+  Reason VARCHAR(500) NULL, CreatedBy INT NULL, CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
+
+-- ───────────────────────── leaves and advances
+CREATE TABLE IF NOT EXISTS staff_leave_types (
+  LeaveTypeID INT AUTO_INCREMENT PRIMARY KEY, LeaveCode VARCHAR(20) NOT NULL UNIQUE, LeaveName VARCHAR(100) NOT NULL,
+  IsPaid TINYINT(1) NOT NULL DEFAULT 1, AnnualBalance INT NOT NULL DEFAULT 0);
+-- A leave needs a type; these are the kinds the payroll tells apart (paid or not).
+INSERT IGNORE INTO staff_leave_types (LeaveCode, LeaveName, IsPaid, AnnualBalance) VALUES
+  ('ANNUAL', 'Annual leave', 1, 30), ('SICK', 'Sick leave', 1, 0), ('UNPAID', 'Unpaid leave', 0, 0);
+CREATE TABLE IF NOT EXISTS staff_leaves (
+  LeaveID INT AUTO_INCREMENT PRIMARY KEY, StaffID INT NOT NULL, LeaveTypeID INT NOT NULL, LeaveType VARCHAR(100) NOT NULL,
+  DateFrom DATE NOT NULL, DateTo DATE NOT NULL, DaysCount INT NOT NULL, Status VARCHAR(20) NOT NULL DEFAULT 'Approved',
+  Reason VARCHAR(500) NOT NULL DEFAULT '', CreatedBy INT NULL, CreatedAt DATETIME NULL);
+CREATE TABLE IF NOT EXISTS StaffAdvance (
+  AdvanceID INT AUTO_INCREMENT PRIMARY KEY, StaffID INT NOT NULL, GivenDate DATE NOT NULL,
+  Amount DECIMAL(18,4) NOT NULL, InstallmentAmount DECIMAL(18,4) NOT NULL, RemainingAmount DECIMAL(18,4) NOT NULL,
+  Status VARCHAR(20) NOT NULL DEFAULT 'Given', Reason VARCHAR(500) NOT NULL DEFAULT '', PaymentAccountID INT NULL,
+  RegHeadID INT NULL, CreatedBy INT NULL, CreatedDate DATETIME NULL, UpdatedBy INT NULL, UpdatedDate DATETIME NULL,
+  AmountGranted DECIMAL(18,4) AS (Amount) VIRTUAL);
+
+-- ───────────────────────── payroll (national scale)
+CREATE TABLE IF NOT EXISTS salary_scale (
+  GradeNo INT NOT NULL, StepNo INT NOT NULL, Nominal DECIMAL(18,4) NOT NULL DEFAULT 0, TableCode VARCHAR(20) NULL,
+  MaritalStatus VARCHAR(5) NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1, PRIMARY KEY (GradeNo, StepNo));
+CREATE TABLE IF NOT EXISTS salary_formula (Id INT AUTO_INCREMENT PRIMARY KEY, Code INT NOT NULL);
+CREATE TABLE IF NOT EXISTS certificate_types (
+  Code VARCHAR(30) PRIMARY KEY, Title VARCHAR(100) NOT NULL, Percent DECIMAL(9,4) NOT NULL DEFAULT 0,
+  MasterGrade INT NULL, FormulaId INT NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1);
+CREATE TABLE IF NOT EXISTS staff_service_card_setting (
+  SettingKey VARCHAR(100) PRIMARY KEY, SettingValue VARCHAR(100) NOT NULL, ChangedByUserId INT NULL);
+-- The payroll reads the settings the service-card page saves.
+CREATE OR REPLACE VIEW hr_payroll_settings AS
+  SELECT SettingKey AS setting_key, SettingValue AS setting_value FROM staff_service_card_setting;
+CREATE TABLE IF NOT EXISTS PayrollAccountRule (RuleKey VARCHAR(50) PRIMARY KEY, AccountID INT NULL);
+-- One table for the monthly runs, under the names of the national-scale and the legacy payroll.
+CREATE TABLE IF NOT EXISTS PayrollRun (PayrollRunID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE PayrollRun
+  ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL,
+  ADD COLUMN IF NOT EXISTS PayrollRunTitle VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS RunYear INT NULL,
+  ADD COLUMN IF NOT EXISTS RunMonth INT NULL,
+  ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NOT NULL DEFAULT 'Draft',
+  ADD COLUMN IF NOT EXISTS WorkingDaysPerMonth INT NOT NULL DEFAULT 30,
+  ADD COLUMN IF NOT EXISTS ExpenseAccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS Remarks TEXT NULL,
+  ADD COLUMN IF NOT EXISTS Warnings TEXT NULL,
+  ADD COLUMN IF NOT EXISTS TotalLines INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS TotalEarnings DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS TotalDeductions DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS NetToPay DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS EntryID INT NULL,
+  ADD COLUMN IF NOT EXISTS PostedDate DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS PostedBy INT NULL,
+  ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
+  ADD COLUMN IF NOT EXISTS CreatedDate DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL,
+  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0;
+CREATE TABLE IF NOT EXISTS PayrollRunLine (
+  PayrollRunLineID INT AUTO_INCREMENT PRIMARY KEY, PayrollRunID INT NOT NULL, StaffID INT NOT NULL, AccountID INT NULL,
+  WorkingDays INT NOT NULL DEFAULT 0, AttendedDays INT NOT NULL DEFAULT 0, AbsentDays INT NOT NULL DEFAULT 0, HalfDays INT NOT NULL DEFAULT 0,
+  NominalSalary DECIMAL(18,4) NOT NULL DEFAULT 0, AllowancesTotal DECIMAL(18,4) NOT NULL DEFAULT 0,
+  TotalEarnings DECIMAL(18,4) NOT NULL DEFAULT 0, AbsenceDeduction DECIMAL(18,4) NOT NULL DEFAULT 0,
+  LateMinutes INT NOT NULL DEFAULT 0, LateDeduction DECIMAL(18,4) NOT NULL DEFAULT 0,
+  TotalDeductions DECIMAL(18,4) NOT NULL DEFAULT 0, NetSalary DECIMAL(18,4) NOT NULL DEFAULT 0,
+  CONSTRAINT fk_payroll_line_run FOREIGN KEY (PayrollRunID) REFERENCES PayrollRun (PayrollRunID) ON DELETE CASCADE);
+CREATE TABLE IF NOT EXISTS PayrollRunItem (
+  PayrollRunItemID INT AUTO_INCREMENT PRIMARY KEY, PayrollRunLineID INT NOT NULL, Kind VARCHAR(20) NOT NULL,
+  RuleKey VARCHAR(50) NOT NULL, ItemName VARCHAR(150) NOT NULL, Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  AccountID INT NULL, SortOrder INT NOT NULL DEFAULT 0,
+  CONSTRAINT fk_payroll_item_line FOREIGN KEY (PayrollRunLineID) REFERENCES PayrollRunLine (PayrollRunLineID) ON DELETE CASCADE);
+-- The month rule and the bank file read the runs and their lines under these names.
+CREATE OR REPLACE VIEW tblPayrollRun AS
+  SELECT PayrollRunID AS RunID, PayrollRunTitle AS Title, RunYear AS AccountingYear, RunMonth AS AccountingMonth,
+         Status, IsDeleted
+  FROM PayrollRun;
+CREATE OR REPLACE VIEW tblPayrollRunItem AS
+  SELECT l.PayrollRunID AS RunID, l.StaffID, s.StaffCode AS StaffCodeSnapshot, s.FullName AS FullNameSnapshot,
+         s.BankName AS BankNameSnapshot, s.IBAN AS IBANSnapshot, s.BankAccountNo AS AccountNoSnapshot, l.NetSalary AS NetPayable
+  FROM PayrollRunLine l JOIN staff s ON s.StaffID = l.StaffID;
+
+-- Salary components (earnings and deductions a staff member carries every month).
+CREATE TABLE IF NOT EXISTS salary_components (
+  ComponentID INT AUTO_INCREMENT PRIMARY KEY, ComponentCode VARCHAR(30) NOT NULL, ComponentName VARCHAR(100) NOT NULL,
+  ComponentType VARCHAR(20) NOT NULL, AccountID INT NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1, SortOrder INT NOT NULL DEFAULT 0,
+  Notes VARCHAR(500) NULL, CreatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS staff_salary_components (
+  StaffSalCompID INT AUTO_INCREMENT PRIMARY KEY, StaffID INT NOT NULL, ComponentID INT NOT NULL,
+  Amount DECIMAL(18,4) NOT NULL DEFAULT 0, EffectiveFrom DATE NULL, Notes VARCHAR(500) NULL, CreatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS staff_bank_accounts (
+  StaffBankAccountID INT AUTO_INCREMENT PRIMARY KEY, StaffID INT NOT NULL, AccountID INT NULL, CurrencyID INT NULL,
+  IsDefault TINYINT(1) NOT NULL DEFAULT 1, IsActive TINYINT(1) NOT NULL DEFAULT 1);
+CREATE TABLE IF NOT EXISTS staffattendance (
+  StaffID INT NOT NULL, AcademicYearID INT NULL, AttendanceDate DATE NOT NULL, Status VARCHAR(30) NOT NULL,
+  Notes VARCHAR(500) NULL, PunchInAt DATETIME NULL, PunchOutAt DATETIME NULL, PunchSubject VARCHAR(100) NULL, CreatedBy INT NULL,
+  PRIMARY KEY (StaffID, AttendanceDate));
+CREATE TABLE IF NOT EXISTS staff_excuses (id INT AUTO_INCREMENT PRIMARY KEY, status VARCHAR(30) NOT NULL);
+CREATE TABLE IF NOT EXISTS extra_works (id INT AUTO_INCREMENT PRIMARY KEY, status VARCHAR(30) NOT NULL);
+CREATE TABLE IF NOT EXISTS employee_requests (id INT AUTO_INCREMENT PRIMARY KEY, status VARCHAR(30) NOT NULL);
+
+-- Settings store of the device rules (SettingKey unique).
+CREATE TABLE IF NOT EXISTS tblSetting (SettingKey VARCHAR(100) PRIMARY KEY);
+ALTER TABLE tblSetting
+  ADD COLUMN IF NOT EXISTS SettingValue TEXT NULL,
+  ADD COLUMN IF NOT EXISTS ValueType VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
+  ADD COLUMN IF NOT EXISTS ModifiedBy INT NULL;
+
+-- ───────────────────────── views over the days
+-- The day board: every active staff member for every day of the last years, with the derived day.
+CREATE OR REPLACE VIEW attendance_board_day AS
+  SELECT s.StaffID AS staff_id, dd.on_date,
+         d.check_in AS in_at, d.check_out AS out_at, COALESCE(d.worked_minutes, 0) AS worked_min,
+         (SELECT MAX(ds.SD_Sync) FROM device_staff ds WHERE ds.SD_Staff = s.StaffID) AS device_status,
+         EXISTS (SELECT 1 FROM staff_leaves l WHERE l.StaffID = s.StaffID AND dd.on_date BETWEEN l.DateFrom AND l.DateTo) AS on_leave,
+         EXISTS (SELECT 1 FROM device_staff ds WHERE ds.SD_Staff = s.StaffID) AS has_punch,
+         COALESCE(d.late_minutes, 0) AS late_min, COALESCE(d.early_leave_minutes, 0) AS early_min,
+         COALESCE(d.excused_minutes, 0) AS late_grace_min, COALESCE(d.missing_checkout, 0) AS missing_checkout,
+         EXISTS (SELECT 1 FROM attendance_absence_review r WHERE r.StaffID = s.StaffID AND r.AbsenceDate = dd.on_date AND r.Status = 'pending') AS pending_absence,
+         a.att_status AS technical_note
+  FROM staff s
+  CROSS JOIN (SELECT CURDATE() - INTERVAL seq DAY AS on_date FROM seq_0_to_1500) dd
+  LEFT JOIN staff_attendance_day d ON d.staff_id = s.StaffID AND d.att_date = dd.on_date
+  LEFT JOIN staff_attendance a ON a.StaffID = s.StaffID AND a.att_date = dd.on_date
+  WHERE s.Status = 'ACTIVE';
+-- The report's view of the same days: derived day first, entered status where there is none.
+CREATE OR REPLACE VIEW staff_attendance_daily AS
+  SELECT d.staff_id AS StaffID, d.att_date AS `Date`, COALESCE(a.att_status, d.status) AS `Status`,
+         CASE WHEN a.att_status IS NOT NULL THEN 'entered' ELSE 'device' END AS StatusSource,
+         d.check_in AS `In`, d.check_out AS `Out`, d.late_minutes AS LateMinutes, d.early_leave_minutes AS EarlyMinutes,
+         d.excused_minutes AS ExcusedMinutes, d.worked_minutes AS WorkedMinutes, d.missing_checkout AS IsMissing, a.notes AS Notes
+  FROM staff_attendance_day d LEFT JOIN staff_attendance a ON a.StaffID = d.staff_id AND a.att_date = d.att_date
+  UNION ALL
+  SELECT a.StaffID, a.att_date, a.att_status, 'entered', NULL, NULL, 0, 0, 0, NULL, 0, a.notes
+  FROM staff_attendance a
+  WHERE a.att_status IS NOT NULL
+    AND NOT EXISTS (SELECT 1 FROM staff_attendance_day d WHERE d.staff_id = a.StaffID AND d.att_date = a.att_date);
+-- Staff with a working schedule: their own shift, or everyone while a default shift exists.
+CREATE OR REPLACE VIEW staff_attendance_schedule AS
+  SELECT s.StaffID FROM staff s
+  WHERE EXISTS (SELECT 1 FROM StaffShifts ss WHERE ss.StaffID = s.StaffID)
+     OR EXISTS (SELECT 1 FROM Shifts sh WHERE sh.IsDefault = 1 AND sh.IsActive = 1 AND sh.Holiday = 0);
+-- Days whose check-out is still missing, as the report counts unmatched punches.
+CREATE OR REPLACE VIEW staff_day_punches AS
+  SELECT staff_id AS StaffID, att_date AS `Date`, NULL AS MatchGroup, 0 AS KindCode
+  FROM staff_attendance_day WHERE missing_checkout = 1;
