@@ -77,9 +77,9 @@ public static class PermissionColumns
     public static string? Canonical(string column) =>
         All.FirstOrDefault(c => string.Equals(c.Key, column, StringComparison.OrdinalIgnoreCase))?.Key;
 
-    /// <summary>Grant columns the staff-affairs page checks, by what its buttons do.</summary>
-    public const string Read = PermissionService.View;
-    public const string Save = PermissionService.Add;
-    public const string BtnSaveWithGrants = PermissionService.Edit;
-    public const string Delete = PermissionService.Delete;
+    /// <summary>The other action names callers check by (PermissionService maps each to its grant column).</summary>
+    public const string Read = "Read", Save = "Save", Delete = "Delete",
+        CanView = "CanView", CanAdd = "CanAdd", CanEdit = "CanEdit", CanDelete = "CanDelete", CanChange = "Update",
+        BtnSaveWithGrants = "Save";
 }
+
