@@ -238,10 +238,12 @@ class Handler(BaseHTTPRequestHandler):
         seen = len(t.events)
 
         def part(ctype, data):
-            self.wfile.write(b"--MIME_boundary\r\nContent-Type: " + ctype.encode() +
-                             b"\r\nContent-Length: " + str(len(data)).encode() + b"\r\n\r\n" + data + b"\r\n")
+            # Each part is closed by the next boundary at once, so a reader sees it without waiting.
+            self.wfile.write(b"Content-Type: " + ctype.encode() + b"\r\nContent-Length: " + str(len(data)).encode() +
+                             b"\r\n\r\n" + data + b"\r\n--MIME_boundary\r\n")
             self.wfile.flush()
         try:
+            self.wfile.write(b"--MIME_boundary\r\n")
             part("application/json", json.dumps({"ipAddress": "127.0.0.1", "eventType": "heartBeat"}).encode())
             while True:
                 with t.lock:

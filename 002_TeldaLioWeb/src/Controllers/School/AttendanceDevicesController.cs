@@ -108,7 +108,7 @@ public sealed class AttendanceDevicesController : ControllerBase
             if (!DeviceRegistryService.IsValidHost(host)) return BadRequest(new { message = "نشانی دستگاه معتبر نیست" });
             // A port outside 1 to 65535 or missing falls back to 80, and a blank user name falls
             // back to the default admin account.
-            conn = new DeviceConnection(req.DeviceID ?? 0, "اتصال آزمایشی", host,
+            conn = new DeviceConnection(req.DeviceID ?? 0, "Hikvision", host,
                 req.Port is > 0 and <= 65535 ? req.Port : 80, req.UseHttps,
                 string.IsNullOrWhiteSpace(req.UserName) ? "admin" : req.UserName!.Trim(), req.Password);
         }
