@@ -81,8 +81,9 @@ internal static class GQ
     // ── column names ──
     public const string Id = "AssignmentID";
     public const string StaffID = "StaffID";
-    public const string StaffName = "StaffName";
-    public const string ACnum = "StaffCode";
+    /// <summary>The two staff columns of a row, in the order the rows take them (code, then name).</summary>
+    public const string StaffName = "StaffCode";
+    public const string ACnum = "FullName";
     public const string FromDate = "FromDate";
     public const string ToDate = "ToDate";
     public const string GraceMinutes = "GraceMinutes";
@@ -135,7 +136,7 @@ internal static class GQ
         VALUES (@who, @shift, @from, @to, @name, @uby, NOW())
         """;
     public const string AssignmentListSelect = """
-        SELECT ss.AssignmentID, ss.StaffID, st.FullName AS StaffName, st.StaffCode, ss.ShiftID, s.ShiftName,
+        SELECT ss.AssignmentID, ss.StaffID, st.StaffCode, st.FullName, ss.ShiftID, s.ShiftName,
                ss.EffectiveDateTimeStamp AS FromDate, ss.EndDate AS ToDate, ss.Notes
         FROM StaffShifts ss
         JOIN staff st ON st.StaffID = ss.StaffID
@@ -189,7 +190,7 @@ internal static class GQ
 
     // ── time permissions ──
     public const string PermissionRangeSelect = """
-        SELECT p.PermissionID, p.StaffID, st.FullName AS StaffName, st.StaffCode, p.slip_date AS PermDate,
+        SELECT p.PermissionID, p.StaffID, st.StaffCode, st.FullName, p.slip_date AS PermDate,
                p.slip_from AS FromTime, p.slip_to AS ToTime, p.Reason, DATE_FORMAT(p.CreatedAt, '%Y-%m-%d %H:%i') AS CreatedAt,
                p.CreatedAt AS UpdatedAt
         FROM permission_slips p JOIN staff st ON st.StaffID = p.StaffID
@@ -209,7 +210,7 @@ internal static class GQ
     public const string StatusApproved = "approved";
     public const string StatusRejected = "rejected";
     public const string ReviewListSelect = """
-        SELECT r.ReviewID, r.StaffID, st.FullName AS StaffName, st.StaffCode, st.JobTitle AS Comment, r.AbsenceDate,
+        SELECT r.ReviewID, r.StaffID, st.StaffCode, st.FullName, st.JobTitle AS Comment, r.AbsenceDate,
                r.Status AS CreatedAt, r.DecisionNote
         FROM attendance_absence_review r JOIN staff st ON st.StaffID = r.StaffID
         WHERE r.Status IN ('pending', 'conflict')

@@ -171,7 +171,10 @@ public sealed class DeviceEventIngestor
         return (day, type, message);
     }
 
-    /// <summary>Re-derives [from, to] (never past today) for one staff member or for everyone with punches or days there; returns the days written.</summary>
+    /// <summary>
+    /// Re-derives the days of [from, to] (never past today) that have punches or a stored day, for one
+    /// staff member or for everyone; returns the days written.
+    /// </summary>
     public async Task<int> RederiveAsync(DateTime from, DateTime to, int? staffId, int? userId)
         => (await RederiveDetailedAsync(from, to, staffId, userId)).Derived;
 
@@ -182,28 +185,30 @@ public sealed class DeviceEventIngestor
         to = (to.Date > DateTime.Today ? DateTime.Today : to.Date);
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
-        var cfg = await AttendanceSettings.LoadAsync(conn);
 
-        var staff = new List<int>();
-        if (staffId is { } one) staff.Add(one);
-        else
+        var days = new List<(int StaffId, DateTime Date)>();
+        await using (var cmd = conn.CreateCommand("""
+            SELECT StaffID, DATE(punch_at) AS d FROM attendance
+            WHERE manufacturer_id=@m AND StaffID IS NOT NULL AND (@s IS NULL OR StaffID=@s) AND punch_at >= @f AND punch_at < @t
+            UNION
+            SELECT staff_id, att_date FROM staff_attendance_day WHERE (@s IS NULL OR staff_id=@s) AND att_date BETWEEN @f AND @t
+            ORDER BY 2, 1
+            """))
         {
-            await using var cmd = conn.CreateCommand("""
-                SELECT StaffID FROM attendance WHERE manufacturer_id=@m AND StaffID IS NOT NULL AND punch_at >= @f AND punch_at < @t
-                UNION SELECT staff_id FROM staff_attendance_day WHERE att_date BETWEEN @f AND @t
-                """);
             cmd.Parameters.AddWithValue("@m", StaffPunch);
+            cmd.Parameters.AddWithValue("@s", staffId);
             cmd.Parameters.AddWithValue("@f", from);
             cmd.Parameters.AddWithValue("@t", to.AddDays(1));
             await using var r = await cmd.ExecuteReaderAsync();
-            while (await r.ReadAsync()) staff.Add(r.GetInt32(0));
+            while (await r.ReadAsync()) days.Add((r.GetInt32(0), r.GetDateTime(1)));
         }
+        if (days.Count == 0) return (0, 0);
 
+        var cfg = await AttendanceSettings.LoadAsync(conn);
         int derived = 0, skipped = 0;
-        foreach (var sid in staff)
-            for (var d = from; d <= to; d = d.AddDays(1))
-                if ((await StaffAttendanceDeriver.DeriveAsync(conn, sid, d, cfg, userId)).Applied) derived++;
-                else skipped++;
+        foreach (var (sid, d) in days)
+            if ((await StaffAttendanceDeriver.DeriveAsync(conn, sid, d, cfg, userId)).Applied) derived++;
+            else skipped++;
         return (derived, skipped);
     }
 
