@@ -128,19 +128,11 @@ CREATE TABLE IF NOT EXISTS cost_centers (CostCenterID INT AUTO_INCREMENT PRIMARY
 ALTER TABLE cost_centers ADD COLUMN IF NOT EXISTS CostCenterLabel VARCHAR(150) NULL;
 CREATE TABLE IF NOT EXISTS subjects (SubjectID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE subjects ADD COLUMN IF NOT EXISTS SubjectName VARCHAR(150) NULL, ADD COLUMN IF NOT EXISTS SubjectCode VARCHAR(50) NULL;
-CREATE TABLE IF NOT EXISTS class_sections (SectionID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE class_sections ADD COLUMN IF NOT EXISTS SupervisorStaffID INT NULL, ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0;
 CREATE TABLE IF NOT EXISTS documentlines (DocumentLineID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE documentlines
   ADD COLUMN IF NOT EXISTS AccountID INT NULL,
   ADD COLUMN IF NOT EXISTS DebitAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS CreditAmount DECIMAL(18,4) NOT NULL DEFAULT 0;
-CREATE TABLE IF NOT EXISTS school_classes (ClassID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE school_classes ADD COLUMN IF NOT EXISTS GradeID INT NULL, ADD COLUMN IF NOT EXISTS ClassName VARCHAR(100) NULL;
-CREATE TABLE IF NOT EXISTS ref_sections (SectionID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE ref_sections ADD COLUMN IF NOT EXISTS SectionCode VARCHAR(50) NULL;
-CREATE TABLE IF NOT EXISTS grades (GradeID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE grades ADD COLUMN IF NOT EXISTS GradeName VARCHAR(100) NULL, ADD COLUMN IF NOT EXISTS ClassName VARCHAR(100) NULL;
 CREATE TABLE IF NOT EXISTS class_subjects (ClassSubjectID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE class_subjects
   ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL, ADD COLUMN IF NOT EXISTS SubjectID INT NULL,
@@ -334,6 +326,9 @@ CREATE TABLE IF NOT EXISTS salary_formula (Id INT AUTO_INCREMENT PRIMARY KEY, Co
 CREATE TABLE IF NOT EXISTS certificate_types (
   Code VARCHAR(30) PRIMARY KEY, Title VARCHAR(100) NOT NULL, Percent DECIMAL(9,4) NOT NULL DEFAULT 0,
   MasterGrade INT NULL, FormulaId INT NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1);
+-- The certificate kinds a service card names; the payroll page sets only their allowance percent.
+INSERT IGNORE INTO certificate_types (Code, Title, Percent) VALUES
+  ('PHD', 'Doctorate', 0), ('MSC', 'Master', 0), ('BSC', 'Bachelor', 0), ('DIP', 'Diploma', 0), ('SEC', 'Secondary', 0);
 CREATE TABLE IF NOT EXISTS staff_service_card_setting (
   SettingKey VARCHAR(100) PRIMARY KEY, SettingValue VARCHAR(100) NOT NULL, ChangedByUserId INT NULL);
 -- The payroll reads the settings the service-card page saves.
@@ -412,6 +407,197 @@ ALTER TABLE tblSetting
   ADD COLUMN IF NOT EXISTS ValueType VARCHAR(20) NULL,
   ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
   ADD COLUMN IF NOT EXISTS ModifiedBy INT NULL;
+
+-- ───────────────────────── other parts' tables, under the names these pages read
+ALTER TABLE users ADD COLUMN IF NOT EXISTS UserName VARCHAR(100) NULL, ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NULL;
+CREATE OR REPLACE VIEW tbl_User AS SELECT UserID, FullName FROM users;
+-- Academic years as the staff-day deriver reads them (date range and closed flag) beside the
+-- columns the academics pages read.
+CREATE OR REPLACE VIEW AcademicYears AS
+  SELECT id AS AcademicYearID, year_name AS Name, year_title AS YearName, start_date AS StartDate, end_date AS EndDate,
+         is_active AS IsActive, is_active AS IsCurrent, is_closed AS IsClosed, closed_at AS ClosedAt, closed_by AS ClosedBy,
+         is_deleted AS IsDeleted, start_date AS date_from, end_date AS date_to, is_closed
+  FROM sch_academic_year;
+CREATE OR REPLACE VIEW tbl_SchoolAcademicYear AS SELECT id AS AcademicYearID, year_name AS Name FROM sch_academic_year;
+-- A class with the school stage code its grade's stage carries (transport is for the primary stage).
+CREATE OR REPLACE VIEW tbl_SchoolClass AS
+  SELECT c.ClassID, c.Name AS ClassName, st.ParentType AS StageID
+  FROM Classes c LEFT JOIN Grades g ON g.GradeID = c.GradeID LEFT JOIN Stages st ON st.StageID = g.StageID;
+ALTER TABLE Classes
+  ADD COLUMN IF NOT EXISTS class_id INT AS (ClassID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS class_name VARCHAR(120) AS (Name) VIRTUAL;
+ALTER TABLE Sections
+  ADD COLUMN IF NOT EXISTS section_id INT AS (SectionID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS section_name VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS class_id INT AS (ClassID) VIRTUAL;
+
+-- Base currency (first setup stores it on CompanyInfo) and current academic year as the payroll and
+-- advances read them.
+CREATE TABLE IF NOT EXISTS CompanyInfo (CompanyID INT PRIMARY KEY);
+ALTER TABLE CompanyInfo ADD COLUMN IF NOT EXISTS BaseCurrencyID INT NULL;
+CREATE OR REPLACE VIEW general_prefs AS
+  SELECT 'base_currency_id' AS setting_key, CAST(BaseCurrencyID AS CHAR) AS setting_value FROM CompanyInfo WHERE BaseCurrencyID IS NOT NULL
+  UNION ALL
+  SELECT 'current_academic_year_id', CAST(MAX(id) AS CHAR) FROM sch_academic_year WHERE is_active = 1 AND is_deleted = 0 HAVING MAX(id) IS NOT NULL;
+
+-- Classes and sections (academics) under the names the staff, letter and health pages read.
+ALTER TABLE Sections ADD COLUMN IF NOT EXISTS SortOrder INT DEFAULT 0;
+CREATE OR REPLACE VIEW school_classes AS
+  SELECT ClassID, GradeID, Name AS ClassName, ClassID AS class_id, Name AS class_name, SortOrder AS sort_order FROM Classes;
+CREATE OR REPLACE VIEW class_sections AS
+  SELECT SectionID, SectionID AS section_id, Name AS section_name, SortOrder AS sort_order, NULL AS SupervisorStaffID, IsDeleted
+  FROM Sections;
+CREATE OR REPLACE VIEW ref_sections AS SELECT SectionID, SectionCode FROM Sections;
+ALTER TABLE Grades ADD COLUMN IF NOT EXISTS ClassName VARCHAR(120) AS (Name) VIRTUAL;
+-- Active enrolments as student attendance reads them.
+CREATE OR REPLACE VIEW enrollments AS
+  SELECT StudentID AS student_id, AcademicYearID AS academic_year_id, ClassID AS class_id, SectionID AS section_id, Status AS status
+  FROM StudentEnrollments;
+
+-- Students (the students part owns the table): the names the attendance, health, notification and
+-- transport pages read, over the columns it writes.
+CREATE TABLE IF NOT EXISTS students (id INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE students
+  ADD COLUMN IF NOT EXISTS student_code VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS full_name_ar VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS gender VARCHAR(10) NULL,
+  ADD COLUMN IF NOT EXISTS birth_date DATE NULL,
+  ADD COLUMN IF NOT EXISTS guardian_phone VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS status VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS enrolled_year_id INT NULL,
+  ADD COLUMN IF NOT EXISTS enrolled_grade_id INT NULL,
+  ADD COLUMN IF NOT EXISTS enrolled_class_id INT NULL,
+  ADD COLUMN IF NOT EXISTS enrolled_section_id INT NULL,
+  ADD COLUMN IF NOT EXISTS AccountID INT NULL;
+ALTER TABLE students
+  ADD COLUMN IF NOT EXISTS StudentID INT AS (id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS student_id INT AS (id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS full_name VARCHAR(200) AS (full_name_ar) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS FirstName VARCHAR(200) AS (full_name_ar) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS LastName VARCHAR(10) AS ('') VIRTUAL,
+  ADD COLUMN IF NOT EXISTS first_name VARCHAR(200) AS (full_name_ar) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS last_name VARCHAR(10) AS ('') VIRTUAL,
+  ADD COLUMN IF NOT EXISTS admission_number VARCHAR(50) AS (student_code) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS mobile_number VARCHAR(50) AS (guardian_phone) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS GradeID INT AS (enrolled_grade_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS academic_year_id INT AS (enrolled_year_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS class_id INT AS (enrolled_class_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS section_id INT AS (enrolled_section_id) VIRTUAL;
+CREATE OR REPLACE VIEW student AS SELECT id, full_name_ar AS full_name FROM students;
+CREATE OR REPLACE VIEW tbl_SchoolStudent AS
+  SELECT id AS StudentID, full_name_ar AS FullNameArabic, student_code AS StudentNumber, enrolled_class_id AS CurrentClassID,
+         NULL AS PrimaryGuardianID, birth_date AS BirthDate, gender AS Gender, COALESCE(status, 'Active') <> 'Withdrawn' AS IsActive,
+         NULL AS ConsentStatus
+  FROM students;
+CREATE OR REPLACE VIEW tbl_SchoolGuardian AS
+  SELECT NULL AS GuardianID, NULL AS FullName, NULL AS PrimaryPhone, NULL AS SecondaryPhone, NULL AS WhatsAppPhone FROM DUAL WHERE 1 = 0;
+CREATE OR REPLACE VIEW tbl_Staff AS SELECT StaffID, FullName FROM staff;
+
+-- ───────────────────────── student attendance (sessions and lines)
+CREATE TABLE IF NOT EXISTS attendance_sessions (
+  attendance_session_id INT AUTO_INCREMENT PRIMARY KEY, academic_year_id INT NOT NULL, class_id INT NULL, section_id INT NULL,
+  subject_id INT NULL, attendance_date DATE NOT NULL, class_teacher_id INT NOT NULL,
+  created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE IF NOT EXISTS attendance_lines (
+  attendance_line_id INT AUTO_INCREMENT PRIMARY KEY, attendance_session_id INT NOT NULL, student_id INT NOT NULL,
+  attendance_status VARCHAR(20) NOT NULL, notes VARCHAR(300) NULL,
+  UNIQUE KEY ux_attendance_line (attendance_session_id, student_id),
+  CONSTRAINT fk_attendance_line_session FOREIGN KEY (attendance_session_id) REFERENCES attendance_sessions (attendance_session_id) ON DELETE CASCADE);
+-- The user who took a session, as the session list names the teacher.
+CREATE OR REPLACE VIEW class_teachers AS SELECT UserID AS class_teacher_id, COALESCE(FullName, UserName) AS full_name FROM users;
+ALTER TABLE subjects
+  ADD COLUMN IF NOT EXISTS subject_id INT AS (SubjectID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS subject_name VARCHAR(150) AS (SubjectName) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS subject_code VARCHAR(50) AS (SubjectCode) VIRTUAL;
+CREATE TABLE IF NOT EXISTS studentattendance (
+  id INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, AttendanceDate DATE NOT NULL, AttendanceType VARCHAR(20) NOT NULL,
+  AttendanceNote VARCHAR(300) NULL, RecordedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
+
+-- ───────────────────────── transportation
+CREATE TABLE IF NOT EXISTS tbl_SchoolBus (
+  BusID INT AUTO_INCREMENT PRIMARY KEY, BusCode VARCHAR(30) NOT NULL, PlateNumber VARCHAR(30) NOT NULL,
+  DriverName VARCHAR(100) NULL, DriverPhone VARCHAR(30) NULL, DriverStaffID INT NULL, Capacity INT NOT NULL DEFAULT 0,
+  BusModel VARCHAR(60) NULL, BusYear INT NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1, IsArchived TINYINT(1) NOT NULL DEFAULT 0,
+  Notes VARCHAR(500) NULL);
+CREATE TABLE IF NOT EXISTS tbl_SchoolTransportationRoute (
+  RouteID INT AUTO_INCREMENT PRIMARY KEY, BusID INT NOT NULL, Name VARCHAR(100) NOT NULL,
+  TripDepartureTime VARCHAR(10) NULL, TripArrivalTime VARCHAR(10) NULL, Direction VARCHAR(20) NOT NULL DEFAULT 'both',
+  Fee DECIMAL(18,4) NOT NULL DEFAULT 0, IsActive TINYINT(1) NOT NULL DEFAULT 1, AcademicYearID INT NULL, Notes VARCHAR(500) NULL);
+CREATE TABLE IF NOT EXISTS tbl_SchoolTransportationStop (
+  StopID INT AUTO_INCREMENT PRIMARY KEY, RouteID INT NOT NULL, StopName VARCHAR(100) NOT NULL, StopOrder INT NOT NULL DEFAULT 0,
+  Neighborhood VARCHAR(100) NULL, EstimatedTime VARCHAR(10) NULL);
+CREATE TABLE IF NOT EXISTS tbl_PassengerAssignment (
+  AssignmentID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, RouteID INT NOT NULL, StopID INT NULL,
+  AcademicYearID INT NULL, Direction VARCHAR(20) NOT NULL DEFAULT 'both', MonthlyFee DECIMAL(18,4) NOT NULL DEFAULT 0,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1, Notes VARCHAR(500) NULL, TransportReferenceNo VARCHAR(50) NULL,
+  CreatedByUserID INT NULL, UpdatedByUserID INT NULL, StartedAt DATETIME NULL, EndedAt DATETIME NULL, EndedByUserID INT NULL,
+  EndedReason VARCHAR(200) NULL, TransferReason VARCHAR(200) NULL);
+
+-- ───────────────────────── student health
+CREATE TABLE IF NOT EXISTS la_student_health (
+  HealthID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL UNIQUE, BloodType VARCHAR(5) NULL, Allergies VARCHAR(500) NULL,
+  ChronicConditions VARCHAR(500) NULL, Medications VARCHAR(500) NULL, Disabilities VARCHAR(500) NULL,
+  EmergencyContact VARCHAR(100) NULL, EmergencyPhone VARCHAR(30) NULL, DoctorName VARCHAR(100) NULL, DoctorPhone VARCHAR(30) NULL,
+  InsuranceNumber VARCHAR(50) NULL, Notes VARCHAR(500) NULL, UpdatedDate DATETIME NULL);
+CREATE TABLE IF NOT EXISTS la_clinic_visits (
+  VisitID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, VisitDate DATE NOT NULL, Complaint VARCHAR(500) NULL,
+  Diagnosis VARCHAR(500) NULL, Treatment VARCHAR(500) NULL, Temperature DECIMAL(4,1) NULL, BloodPressure VARCHAR(20) NULL,
+  SentHome TINYINT(1) NOT NULL DEFAULT 0, ParentNotified TINYINT(1) NOT NULL DEFAULT 0, RecordedBy VARCHAR(100) NULL,
+  Notes VARCHAR(500) NULL, CreatedDate DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE IF NOT EXISTS la_vaccinations (
+  VaccID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, VaccineName VARCHAR(100) NOT NULL, VaccDate DATE NOT NULL,
+  DoseNumber INT NOT NULL DEFAULT 1, GivenBy VARCHAR(100) NULL, NextDoseDate DATE NULL, Notes VARCHAR(500) NULL,
+  CreatedDate DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
+
+-- ───────────────────────── notifications
+CREATE TABLE IF NOT EXISTS notification_settings (setting_key VARCHAR(100) PRIMARY KEY, setting_value VARCHAR(1000) NULL);
+CREATE TABLE IF NOT EXISTS notification (
+  id INT AUTO_INCREMENT PRIMARY KEY, channel VARCHAR(20) NOT NULL, recipient VARCHAR(200) NOT NULL, student_id INT NULL,
+  subject VARCHAR(300) NULL, body TEXT NOT NULL, status VARCHAR(20) NOT NULL, error_message TEXT NULL, provider_ref VARCHAR(100) NULL,
+  sent_at DATETIME NULL, trigger_type VARCHAR(50) NULL, created_by INT NULL, created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  deleted_at DATETIME NULL);
+CREATE TABLE IF NOT EXISTS sms_settings (setting_key VARCHAR(100) PRIMARY KEY, setting_value VARCHAR(1000) NOT NULL DEFAULT '');
+CREATE TABLE IF NOT EXISTS notification_log (
+  id INT AUTO_INCREMENT PRIMARY KEY, notification_type VARCHAR(50) NOT NULL, student_id INT NULL, phone_number VARCHAR(50) NOT NULL,
+  message_text TEXT NOT NULL, status VARCHAR(20) NOT NULL, sent_at DATETIME NULL, error_message TEXT NULL, reference_id INT NULL,
+  created_by INT NULL, created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
+
+-- ───────────────────────── official letters
+CREATE TABLE IF NOT EXISTS schools (id INT PRIMARY KEY);
+ALTER TABLE schools
+  ADD COLUMN IF NOT EXISTS title VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS letterhead_header_ar_big VARCHAR(300) NULL,
+  ADD COLUMN IF NOT EXISTS letterhead_header_ar_small VARCHAR(300) NULL;
+CREATE TABLE IF NOT EXISTS app_settings (setting_key VARCHAR(100) PRIMARY KEY);
+ALTER TABLE app_settings ADD COLUMN IF NOT EXISTS setting_value TEXT NULL;
+CREATE TABLE IF NOT EXISTS letter_templates (
+  tpl_id INT AUTO_INCREMENT PRIMARY KEY, tpl_code VARCHAR(50) NOT NULL, tpl_name VARCHAR(150) NOT NULL, category VARCHAR(50) NOT NULL,
+  default_subject VARCHAR(300) NULL, default_recipient VARCHAR(300) NULL, default_body TEXT NULL, design_key VARCHAR(30) NULL,
+  short_code VARCHAR(20) NULL, sort_order INT NOT NULL DEFAULT 0, is_active TINYINT(1) NOT NULL DEFAULT 1, updated_by INT NULL);
+CREATE TABLE IF NOT EXISTS letters (
+  letterID INT AUTO_INCREMENT PRIMARY KEY, letterNo VARCHAR(50) NULL, seqNo INT NULL, shamsi_year INT NULL, letterDate DATE NOT NULL,
+  tpl_id INT NULL, category VARCHAR(50) NOT NULL DEFAULT '', subject VARCHAR(300) NOT NULL DEFAULT '', recipient VARCHAR(300) NULL,
+  body_text TEXT NULL, body_html MEDIUMTEXT NULL, list_mode VARCHAR(20) NULL, target_kind VARCHAR(20) NULL,
+  status VARCHAR(20) NOT NULL DEFAULT 'pending', has_paper_attachment TINYINT(1) NOT NULL DEFAULT 0,
+  paper_attachment_note VARCHAR(300) NULL, copy_to VARCHAR(500) NULL, notes VARCHAR(500) NULL, issued_type VARCHAR(20) NULL,
+  created_by INT NULL, updated_by INT NULL, created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE IF NOT EXISTS letter_recipients (
+  id INT AUTO_INCREMENT PRIMARY KEY, letterID INT NOT NULL, target_kind VARCHAR(20) NOT NULL, entity_id INT NULL, seq_no INT NOT NULL,
+  member_name VARCHAR(200) NOT NULL, detail1 VARCHAR(200) NULL, detail2 VARCHAR(200) NULL);
+CREATE TABLE IF NOT EXISTS letter_sequences (
+  shamsi_year INT NOT NULL, term_code VARCHAR(20) NOT NULL DEFAULT '', last_seq INT NOT NULL DEFAULT 0, PRIMARY KEY (shamsi_year, term_code));
+CREATE TABLE IF NOT EXISTS letter_inc_temporary (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(200) NOT NULL, phone VARCHAR(50) NULL);
+-- Members as the letter recipients search reads them: staff and students of the school.
+CREATE OR REPLACE VIEW members AS
+  SELECT StaffID AS memberID, FullName AS name, '' AS family, '' AS fatherName, NationalID AS tazkira,
+         FullName AS name_ere, '' AS family_ere, '' AS fatherName_ere, 'staff' AS member_type,
+         CASE WHEN Status = 'LEFT' THEN 1 ELSE 0 END AS status, NULL AS student_status
+  FROM staff
+  UNION ALL
+  SELECT 1000000 + id, full_name_ar, '', '', NULL, full_name_ar, '', '', 'student', 0, status FROM students;
+CREATE OR REPLACE VIEW class_year_students AS
+  SELECT 1000000 + StudentID AS memberID, ClassID AS class_id, SectionID AS section_id, AcademicYearID AS class_year_id
+  FROM StudentEnrollments;
 
 -- ───────────────────────── views over the days
 -- The day board: every active staff member for every day of the last years, with the derived day.

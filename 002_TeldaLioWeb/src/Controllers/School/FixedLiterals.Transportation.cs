@@ -1,9 +1,7 @@
-using TeldaLio.Web.Services;
-
 namespace TeldaLio.Web.Controllers.School;
 
 /// <summary>Reply texts of the transportation endpoints.</summary>
-public static partial class FixedLiterals
+internal static partial class FixedLiterals
 {
     public const string BusSaved = "Bus saved.";
     public const string BusDeleted = "Bus deleted.";
@@ -26,13 +24,10 @@ internal static class Fx
     public const string All = "all";
 }
 
-/// <summary>Permission columns of the Transportation form.</summary>
-internal static class Ru
+/// <summary>The create right of the Transportation form, beside the view, edit and delete ones.</summary>
+internal static partial class Ru
 {
-    public const string View = PermissionSchema.AllowView;
-    public const string Create = PermissionSchema.AllowAdd;
-    public const string Edit = PermissionSchema.AllowEdit;
-    public const string Delete = PermissionSchema.AllowDelete;
+    public const string Create = "Create";
 }
 
 /// <summary>School forms other pages check.</summary>

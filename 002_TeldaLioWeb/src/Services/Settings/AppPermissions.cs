@@ -3,10 +3,10 @@ namespace TeldaLio.Web.Services.Settings;
 /// <summary>Permission columns the device pages check.</summary>
 public static class AppPermissions
 {
-    public const string View = PermissionSchema.AllowView;
-    public const string Edit = PermissionSchema.AllowEdit;
-    public const string Delete = PermissionSchema.AllowDelete;
-    public const string Create = PermissionSchema.AllowAdd;
+    public const string View = PermissionService.View;
+    public const string Edit = PermissionService.Edit;
+    public const string Delete = PermissionService.Delete;
+    public const string Create = PermissionService.Add;
 }
 
 /// <summary>Form names checked outside their own pages.</summary>

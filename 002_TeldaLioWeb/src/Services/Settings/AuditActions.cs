@@ -1,13 +1,12 @@
 namespace TeldaLio.Web.Services.Settings;
 
 /// <summary>Action names written to audit_logs.</summary>
-public static class AuditActions
+public static partial class AuditActions
 {
     public const string Create = nameof(Create);
     public const string Update = nameof(Update);
     public const string Delete = nameof(Delete);
     public const string SettingsChanged = nameof(SettingsChanged);
-    public const string MoneyFormatChanged = nameof(MoneyFormatChanged);
     public const string Other = nameof(Other);
     public const string CreateBus = nameof(CreateBus);
     public const string UpdateBus = nameof(UpdateBus);

@@ -1,7 +1,7 @@
-namespace TeldaLio.Web.Services;
+namespace TeldaLio.Web.Controllers.School;
 
 /// <summary>Reply texts of the staff-affairs pages.</summary>
-public static partial class Messages
+internal static partial class Messages
 {
     public const string AttendanceSaved = "Attendance saved.";
     public const string AttendanceSavedSettledFormat = "Attendance saved; {0} pending absence(s) settled.";
@@ -14,7 +14,7 @@ public static partial class Messages
 }
 
 /// <summary>How ledger document dates are shown.</summary>
-public static class LedgerDocDates
+internal static class LedgerDocDates
 {
     public const string Display = "yyyy/MM/dd";
 }
