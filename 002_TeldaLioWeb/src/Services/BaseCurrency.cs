@@ -12,6 +12,8 @@ public static class BaseCurrency
 {
     /// <summary>The label printed after amounts in messages (the Iraqi dinar).</summary>
     public const string Symbol = "IQD";
+    /// <summary>Code reported when no base currency setting is found.</summary>
+    public const string Code = "IQD";
 
     /// <summary>
     /// Throws when the setting is absent or names an unknown currency code, because the join then

@@ -1,3 +1,4 @@
+using TeldaLio.Web.Constants;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Services;
 using Microsoft.AspNetCore.Mvc;
@@ -9,7 +10,7 @@ namespace TeldaLio.Web.Controllers.Accounting;
 /// عملیات سریع مالی: دریافت و پرداخت وجه
 /// مسیر پایه: api/accounting/quick/{kind}
 /// </summary>
-[ApiController, Route("api/accounting/quick/{kind}"), RequireFeature(FeatureCatalog.GeneralVouchers)]
+[ApiController, Route("api/accounting/quick/{kind}"), RequireFeature(FeatureNames.GeneralVouchers)]
 public sealed class QuickEntriesController : ControllerBase
 {
     private readonly QuickEntryService _quick;
@@ -83,10 +84,10 @@ public sealed class QuickEntriesController : ControllerBase
             "QUICK_ENTRY." + r.Key,
             "CREATE",
             id.ToString(),
-            oldData: null,
-            newData: req,
-            module: "ACCOUNTING",
-            description: $"ثبت عملیات مالی {id}");
+            oldValues: null,
+            newValues: req,
+            severity: "ACCOUNTING",
+            notes: $"ثبت عملیات مالی {id}");
         // The message depends only on whether the key is the receipt kind; every other resolved
         // key is reported as a payment.
         return Ok(new { headerId = id, message = r.Key == QuickEntryService.ReceiptKind ? "دریافت وجه با موفقیت ثبت شد" : "پرداخت وجه با موفقیت ثبت شد" });
@@ -104,10 +105,10 @@ public sealed class QuickEntriesController : ControllerBase
             "QUICK_ENTRY." + r.Key,
             "UPDATE",
             id.ToString(),
-            oldData: null,
-            newData: req,
-            module: "ACCOUNTING",
-            description: $"ویرایش جرئات عملیات مالی {id}");
+            oldValues: null,
+            newValues: req,
+            severity: "ACCOUNTING",
+            notes: $"ویرایش جرئات عملیات مالی {id}");
         return Ok(new { headerId = id, message = "سند با موفقیت ویرایش شد" });
     }
 
@@ -123,8 +124,8 @@ public sealed class QuickEntriesController : ControllerBase
             "QUICK_ENTRY." + r.Key,
             "CANCEL",
             id.ToString(),
-            module: "ACCOUNTING",
-            description: "ابطال عملیات مالی با ثبت سند معکوس. علت: " + req.Reason);
+            severity: "ACCOUNTING",
+            notes: "ابطال عملیات مالی با ثبت سند معکوس. علت: " + req.Reason);
         return Ok(new { message = "سند ابطال و سند معکوس ثبت شد" });
     }
 

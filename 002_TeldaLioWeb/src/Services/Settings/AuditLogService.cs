@@ -25,8 +25,9 @@ namespace TeldaLio.Web.Services.Settings
     /// </summary>
     public sealed class AuditLogService
     {
-        public const string ActionDelete = "Delete";
-
+        public const string ActionAdd = "Add", ActionEdit = "Edit", ActionDelete = "Delete";
+        public const string ActionReceiptEdit = "ReceiptEdit", ActionReceiptEditBlocked = "ReceiptEditBlocked";
+        public const string ModuleFinance = "Finance";
         /// <summary>Entity names of audit rows.</summary>
         public static class EntityTypes
         {
