@@ -139,32 +139,46 @@ ALTER TABLE class_subjects
   ADD COLUMN IF NOT EXISTS ClassID INT NULL, ADD COLUMN IF NOT EXISTS SectionID INT NULL,
   ADD COLUMN IF NOT EXISTS TeacherStaffID INT NULL;
 
--- Ledger accounts: a staff member gets an account under the parent of their type (11 staff,
--- 4457 teachers, 31285 drivers and owners).
-CREATE TABLE IF NOT EXISTS accounts (AccountID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE accounts
-  ADD COLUMN IF NOT EXISTS AccountCode VARCHAR(50) NULL,
+-- Ledger accounts: the accounting part keeps the chart in tbl_mg_accmain and reads it as the
+-- `accounts` view. A staff member gets an account under the parent of their type (11 staff,
+-- 4457 teachers, 31285 drivers and owners), written through that view: the view below keeps the
+-- accounting part's columns and adds the ones staff account creation and the payroll pages name.
+CREATE TABLE IF NOT EXISTS tbl_mg_accmain (AccMainID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE tbl_mg_accmain
+  ADD COLUMN IF NOT EXISTS AccCode VARCHAR(50) NOT NULL DEFAULT '',
+  ADD COLUMN IF NOT EXISTS AccountName VARCHAR(200) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS AccLevel INT NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS AccName VARCHAR(200) NULL,
   ADD COLUMN IF NOT EXISTS ParentAccountID INT NULL,
-  ADD COLUMN IF NOT EXISTS AccountType VARCHAR(30) NULL,
+  ADD COLUMN IF NOT EXISTS AccountType VARCHAR(40) NOT NULL DEFAULT 'A',
   ADD COLUMN IF NOT EXISTS DMType INT NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS AccountCatID INT NULL,
+  ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
+  ADD COLUMN IF NOT EXISTS IsMainAccount TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS effect_of_account_on_balance INT NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS can_be_used_in_documents TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS frozen_status TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS Notes VARCHAR(500) NULL,
   ADD COLUMN IF NOT EXISTS MobileNo VARCHAR(50) NULL,
   ADD COLUMN IF NOT EXISTS PhoneNo VARCHAR(300) NULL,
-  ADD COLUMN IF NOT EXISTS ContactName VARCHAR(200) NULL;
-ALTER TABLE accounts
-  ADD COLUMN IF NOT EXISTS AcctCode VARCHAR(50) AS (AccountCode) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS NameEn VARCHAR(200) AS (AccName) VIRTUAL;
-INSERT IGNORE INTO accounts (AccountID, AccountCode, AccLevel, AccName, AccountType, DMType, can_be_used_in_documents) VALUES
-  (11, '2111', 3, 'Staff payables', 'Liability', 2, 0),
-  (4457, '2112', 3, 'Teacher payables', 'Liability', 2, 0),
-  (31285, '2113', 3, 'Driver and owner payables', 'Liability', 2, 0);
+  ADD COLUMN IF NOT EXISTS ContactName VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS AccountTitle VARCHAR(200) AS (AccountName) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS AcctCode VARCHAR(50) AS (AccCode) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS NameEn VARCHAR(200) AS (AccountName) VIRTUAL;
+CREATE OR REPLACE VIEW accounts AS
+  SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountTitle, ParentAccountID,
+         IsMainAccount AS IsGroup, AccountType, IsActive,
+         AccLevel, AccountName AS AccName, DMType, AccountCatID, effect_of_account_on_balance,
+         can_be_used_in_documents, frozen_status, status, Notes, MobileNo, PhoneNo, ContactName, AcctCode, NameEn
+  FROM tbl_mg_accmain;
+INSERT IGNORE INTO tbl_mg_accmain (AccMainID, AccCode, AccLevel, AccountName, AccountType, DMType, AccountCatID, IsMainAccount, can_be_used_in_documents) VALUES
+  (11, '2111', 3, 'Staff payables', 'Liability', 1, 2, 1, 0),
+  (4457, '2112', 3, 'Teacher payables', 'Liability', 1, 2, 1, 0),
+  (31285, '2113', 3, 'Driver and owner payables', 'Liability', 1, 2, 1, 0);
+-- The payroll runs name the ledger's entries and accounts as JournalEntryHead and AccountHead; the
+-- posting service writes them to RegHead and tbl_mg_accmain (accounting part).
+CREATE OR REPLACE VIEW JournalEntryHead AS SELECT RegHeadID AS EntryID, RegHeadCode AS EntryNo FROM RegHead;
+CREATE OR REPLACE VIEW AccountHead AS SELECT AccMainID AS AccountID, AccountName, AccCode AS AccountCode FROM tbl_mg_accmain;
 -- Direct children of each account with their code length, as staff account numbering reads them.
 CREATE OR REPLACE VIEW accounts_hesabdari_tree AS
   SELECT c.ParentAccountID AS parentaccountid, c.AccountID AS childaccountid, 1 AS level,
@@ -436,7 +450,11 @@ ALTER TABLE Sections
 CREATE TABLE IF NOT EXISTS CompanyInfo (CompanyID INT PRIMARY KEY);
 ALTER TABLE CompanyInfo ADD COLUMN IF NOT EXISTS BaseCurrencyID INT NULL;
 CREATE OR REPLACE VIEW general_prefs AS
-  SELECT 'base_currency_id' AS setting_key, CAST(BaseCurrencyID AS CHAR) AS setting_value FROM CompanyInfo WHERE BaseCurrencyID IS NOT NULL
+  SELECT 'base_currency_id' AS setting_key,
+         CAST(COALESCE((SELECT MAX(BaseCurrencyID) FROM CompanyInfo),
+                       (SELECT MIN(CurrencyID) FROM tblCurrency WHERE IsBase = 1)) AS CHAR) AS setting_value
+  FROM DUAL
+  HAVING setting_value IS NOT NULL
   UNION ALL
   SELECT 'current_academic_year_id', CAST(MAX(id) AS CHAR) FROM sch_academic_year WHERE is_active = 1 AND is_deleted = 0 HAVING MAX(id) IS NOT NULL;
 
@@ -568,12 +586,16 @@ ALTER TABLE schools
   ADD COLUMN IF NOT EXISTS title VARCHAR(200) NULL,
   ADD COLUMN IF NOT EXISTS letterhead_header_ar_big VARCHAR(300) NULL,
   ADD COLUMN IF NOT EXISTS letterhead_header_ar_small VARCHAR(300) NULL;
-CREATE TABLE IF NOT EXISTS app_settings (setting_key VARCHAR(100) PRIMARY KEY);
-ALTER TABLE app_settings ADD COLUMN IF NOT EXISTS setting_value TEXT NULL;
+-- The letterhead settings as the letters read them: the accounting part's settings view under
+-- the letters' column names as well.
+CREATE OR REPLACE VIEW app_settings AS
+  SELECT SettingKey, SettingValue, SettingKey AS setting_key, SettingValue AS setting_value FROM SchoolSettings;
 CREATE TABLE IF NOT EXISTS letter_templates (
   tpl_id INT AUTO_INCREMENT PRIMARY KEY, tpl_code VARCHAR(50) NOT NULL, tpl_name VARCHAR(150) NOT NULL, category VARCHAR(50) NOT NULL,
-  default_subject VARCHAR(300) NULL, default_recipient VARCHAR(300) NULL, default_body TEXT NULL, design_key VARCHAR(30) NULL,
-  short_code VARCHAR(20) NULL, sort_order INT NOT NULL DEFAULT 0, is_active TINYINT(1) NOT NULL DEFAULT 1, updated_by INT NULL);
+  default_subject VARCHAR(300) NULL, default_recipient VARCHAR(300) NULL, default_body TEXT NOT NULL DEFAULT '', design_key VARCHAR(30) NULL,
+  short_code VARCHAR(20) NULL, sort_order INT NOT NULL DEFAULT 0, active TINYINT(1) NOT NULL DEFAULT 1, notes VARCHAR(500) NULL,
+  target_kind VARCHAR(20) NOT NULL DEFAULT '', is_builtin TINYINT(1) NOT NULL DEFAULT 0, InstitutionType VARCHAR(30) NULL,
+  updated_by INT NULL);
 CREATE TABLE IF NOT EXISTS letters (
   letterID INT AUTO_INCREMENT PRIMARY KEY, letterNo VARCHAR(50) NULL, seqNo INT NULL, shamsi_year INT NULL, letterDate DATE NOT NULL,
   tpl_id INT NULL, category VARCHAR(50) NOT NULL DEFAULT '', subject VARCHAR(300) NOT NULL DEFAULT '', recipient VARCHAR(300) NULL,

@@ -74,10 +74,10 @@ internal static class AccountOpeningSql
         UPDATE tbl_mg_accmain a
         LEFT JOIN (SELECT ParentAccountID AS ID, COUNT(*) AS Children, SUM(IsMainAccount = 0) AS Leaves
                    FROM tbl_mg_accmain WHERE ParentAccountID IS NOT NULL GROUP BY ParentAccountID) c ON c.ID = a.AccMainID
-        LEFT JOIN (SELECT AccountID AS ID, COUNT(*) AS Lines FROM RegBody GROUP BY AccountID) p ON p.ID = a.AccMainID
+        LEFT JOIN (SELECT AccountID AS ID, COUNT(*) AS PostedLines FROM RegBody GROUP BY AccountID) p ON p.ID = a.AccMainID
         SET a.ChildCount = COALESCE(c.Children, 0),
             a.LowLedgerChildCount = COALESCE(c.Leaves, 0),
-            a.HasPostings = COALESCE(p.Lines, 0) > 0
+            a.HasPostings = COALESCE(p.PostedLines, 0) > 0
         """;
 
     public const string RefreshFlagsTargeted = Refresh + " WHERE a.AccMainID = @id";

@@ -102,8 +102,8 @@ public sealed class OfficialLetterService
         await conn.OpenAsync();
         var sql = "SELECT tpl_id, tpl_code, tpl_name, category, default_subject, default_recipient, " +
                   "default_body, active, notes, target_kind, sort_order, is_builtin, " +
-                  "short_code FROM letter_templates WHERE 1=1" +
-                  InstitutionScope.Sql("school_id");
+                  "short_code FROM letter_templates WHERE 1=1 AND " +
+                  InstitutionScope.Sql("letter_templates");
         if (!string.IsNullOrWhiteSpace(category)) sql += " AND category=@cat";
         if (activeOnly) sql += " AND active=1";
         sql += " ORDER BY sort_order, tpl_name";

@@ -16,7 +16,7 @@ public static class PayrollMonthRule
         // commit; without a transaction the check and the deletes below can interleave with a
         // concurrent run for the same month.
         var sql =
-            "SELECT RunID,Status FROM tblPayrollRun WHERE AccountingYear=@y AND AccountingMonth=@m AND ISNULL(IsDeleted,0)=0"
+            "SELECT RunID,Status FROM tblPayrollRun WHERE AccountingYear=@y AND AccountingMonth=@m AND IFNULL(IsDeleted,0)=0"
             + (tx == null ? "" : " FOR UPDATE");
         await using var cmd = tx == null ? conn.CreateCommand(sql) : conn.CreateCommand(sql, tx);
         cmd.Parameters.AddWithValue("@y", year);

@@ -1,0 +1,216 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+
+namespace TeldaLio.Web.Tests;
+
+[Collection("app")]
+public sealed class AttendanceTests(AppFixture app)
+{
+    private const string Devices = "/api/school/attendance-devices";
+    private static Task<HttpClient>? _admin;
+
+    /// <summary>One signed-in admin client for the staff and attendance tests: sign-in is limited to
+    /// ten a minute.</summary>
+    internal static Task<HttpClient> Admin(AppFixture app) => _admin ??= app.AdminAsync();
+
+    [Fact]
+    public async Task Device_connection_is_tested_and_registered_once_per_address()
+    {
+        var client = await Admin(app);
+        using var device = StandIn.Device("pw-1");
+        var test = await PostJson(client, $"{Devices}/test", DeviceBody(device, "pw-1"));
+        Assert.True(test.GetProperty("success").GetBoolean(), test.ToString());
+        Assert.Equal(device.Serial, test.GetProperty("identity").GetProperty("serialNo").GetString());
+        Assert.All(test.GetProperty("steps").EnumerateArray(), s => Assert.True(s.GetProperty("ok").GetBoolean(), s.ToString()));
+
+        var wrong = await PostJson(client, $"{Devices}/test", DeviceBody(device, "not-it"));
+        Assert.False(wrong.GetProperty("success").GetBoolean());
+
+        var id = await RegisterAsync(client, device);
+        var listed = await client.GetFromJsonAsync<JsonElement>(Devices);
+        Assert.Contains(listed.EnumerateArray(), d => d.GetProperty("deviceID").GetInt32() == id);
+        Assert.False((await client.PostAsJsonAsync(Devices, DeviceBody(device, "pw-1"))).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task Enrolled_staff_reach_the_device_and_their_punches_come_back_as_attendance()
+    {
+        var client = await Admin(app);
+        using var device = StandIn.Device("pw-2");
+        var staffId = await StaffTests.AddStaffAsync(client, "Punching Teacher");
+        var deviceId = await RegisterAsync(client, device);
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Devices}/{deviceId}/staff/enroll", new { staffIds = new[] { 0 } })).StatusCode);
+        var enrolled = await PostJson(client, $"{Devices}/{deviceId}/staff/enroll", new { staffIds = new[] { staffId } });
+        Assert.Equal(1, enrolled.GetProperty("added").GetInt32());
+
+        var user = await Eventually(async () => (await device.StateAsync()).GetProperty("users").EnumerateArray()
+            .FirstOrDefault(u => u.GetProperty("employeeNo").GetString() == staffId.ToString()));
+        Assert.Equal("Punching Teacher", user.GetProperty("name").GetString());
+
+        await device.PostAsync("stub/punch", new { employeeNo = staffId.ToString() });
+        var punch = await Eventually(async () => (await client.GetFromJsonAsync<JsonElement>(
+                $"/api/school/staff-attendance-live/punches?staffId={staffId}")).GetProperty("data").EnumerateArray().FirstOrDefault());
+        Assert.Equal(5, punch.GetProperty("major").GetInt32());
+        Assert.Equal(75, punch.GetProperty("minor").GetInt32());
+
+        // Reading the device's log again from the start of the day keeps one row per punch.
+        await client.PostAsJsonAsync($"{Devices}/{deviceId}/import-history", new { from = DateTime.Today });
+        await client.PostAsync($"{Devices}/{deviceId}/sync", null);
+        await Task.Delay(3000);
+        var again = await client.GetFromJsonAsync<JsonElement>($"/api/school/staff-attendance-live/punches?staffId={staffId}");
+        Assert.Equal(1, again.GetProperty("total").GetInt32());
+    }
+
+    [Fact]
+    public async Task Card_and_face_are_captured_at_the_device_for_an_enrolled_staff_member()
+    {
+        var client = await Admin(app);
+        using var device = StandIn.Device("pw-3");
+        var staffId = await StaffTests.AddStaffAsync(client, "Card Holder");
+        var deviceId = await RegisterAsync(client, device);
+        await PostJson(client, $"{Devices}/{deviceId}/staff/enroll", new { staffIds = new[] { staffId } });
+        await Eventually(async () => (await client.GetFromJsonAsync<JsonElement>($"{Devices}/{deviceId}/staff")).GetProperty("staff").EnumerateArray()
+            .FirstOrDefault(r => r.GetProperty("staffID").GetInt32() == staffId && r.GetRawText().Contains("\"synced\"")));   // the push has finished
+
+        var card = "C" + Random.Shared.Next(100000, 999999);
+        await device.PostAsync("stub/present", new { kind = "card", data = card });
+        var captured = await PostJson(client, $"{Devices}/{deviceId}/staff/{staffId}/capture-card", null);
+        Assert.Equal(card, captured.GetProperty("cardNo").GetString());
+
+        await device.PostAsync("stub/present", new { kind = "face", data = Convert.ToBase64String(StaffTests.Jpeg) });
+        var face = await PostJson(client, $"{Devices}/{deviceId}/staff/{staffId}/capture-face", new { savePhoto = false });
+        Assert.StartsWith("data:image/jpeg;base64,", face.GetProperty("photoDataUrl").GetString());
+
+        var state = await device.StateAsync();
+        Assert.Equal(staffId.ToString(), state.GetProperty("cards").GetProperty(card).GetString());
+        Assert.Contains(state.GetProperty("faces").EnumerateArray(), f => f.GetString() == staffId.ToString());
+        Assert.False((await client.PostAsJsonAsync($"{Devices}/{deviceId}/staff/{staffId}/card", new { cardNo = "not a card!" })).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task Shifts_are_assigned_and_holidays_and_hour_permissions_kept()
+    {
+        var client = await Admin(app);
+        const string policy = "/api/school/attendance-policy";
+        var staffId = await StaffTests.AddStaffAsync(client, "Shift Worker");
+        var name = "Morning " + Guid.NewGuid().ToString("N")[..6];
+        var shift = await PostJson(client, $"{policy}/shifts", new
+        {
+            shiftName = name, startTime = "08:00", endTime = "14:00", workDays = new[] { 0, 1, 2, 3, 4 },
+            isFlexible = false, graceMinutes = 10, earlyGraceMinutes = 5, isDefault = false,
+        });
+        var shiftId = shift.GetProperty("id").GetInt32();
+        Assert.False((await client.PostAsJsonAsync($"{policy}/shifts", new { shiftName = "Night", startTime = "22:00", endTime = "06:00", workDays = new[] { 1 } })).IsSuccessStatusCode);
+
+        await PostJson(client, $"{policy}/assignments", new { staffIds = new[] { staffId }, shiftID = shiftId, fromDate = DateTime.Today.AddDays(-3), toDate = (DateTime?)null, notes = "gate" });
+        var assignments = await client.GetFromJsonAsync<JsonElement>($"{policy}/assignments?all=true");
+        Assert.Contains(assignments.EnumerateArray(), a => a.GetProperty("staffID").GetInt32() == staffId && a.GetProperty("shiftName").GetString() == name);
+
+        var holiday = await PostJson(client, $"{policy}/holidays", new { holidayName = name + " day", fromDate = DateTime.Today.AddDays(10), toDate = DateTime.Today.AddDays(11), holidayType = "Official", isRecurring = false });
+        var holidays = await client.GetFromJsonAsync<JsonElement>($"{policy}/holidays");
+        Assert.Contains(holidays.EnumerateArray(), h => h.GetProperty("holidayID").GetInt32() == holiday.GetProperty("id").GetInt32());
+
+        await PostJson(client, $"{policy}/time-permissions", new { staffID = staffId, permDate = DateTime.Today, fromTime = "09:00", toTime = "10:30", reason = "clinic" });
+        var permissions = await client.GetFromJsonAsync<JsonElement>($"{policy}/time-permissions?staffId={staffId}");
+        Assert.Equal("09:00", permissions.EnumerateArray().Single().GetProperty("fromTime").GetString());
+        Assert.False((await client.PostAsJsonAsync($"{policy}/time-permissions", new { staffID = staffId, permDate = DateTime.Today, fromTime = "11:00", toTime = "10:00", reason = "x" })).IsSuccessStatusCode);
+    }
+
+    private static object DeviceBody(StandIn device, string password) => new
+    {
+        deviceName = "Gate " + device.Port, location = "Main gate", host = "127.0.0.1", port = device.Port, useHttps = false,
+        userName = StandIn.User, password, isEnabled = true, autoSyncClock = true, pollMinutes = 1,
+    };
+
+    private static async Task<int> RegisterAsync(HttpClient client, StandIn device)
+        => (await PostJson(client, Devices, DeviceBody(device, device.Password))).GetProperty("deviceID").GetInt32();
+
+    internal static async Task<JsonElement> PostJson(HttpClient client, string url, object? body)
+    {
+        var response = await client.PostAsJsonAsync(url, body);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, text);
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    /// <summary>Polls until the probe yields a value (the device worker runs in the background).</summary>
+    internal static async Task<JsonElement> Eventually(Func<Task<JsonElement>> probe)
+    {
+        for (var i = 0; i < 90; i++)
+        {
+            var value = await probe();
+            if (value.ValueKind != JsonValueKind.Undefined) return value;
+            await Task.Delay(1000);
+        }
+        throw new TimeoutException("nothing arrived in 90 s");
+    }
+}
+
+/// <summary>Starts a stand-in from the repository's stubs/ folder on free local ports.</summary>
+internal sealed class StandIn : IDisposable
+{
+    public const string User = "admin";
+    private readonly Process _process;
+    private readonly HttpClient _http;
+
+    private StandIn(Process process, int port, int port2, string password)
+    {
+        _process = process; Port = port; Port2 = port2; Password = password;
+        _http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{(port2 > 0 ? port2 : port)}/") };
+    }
+
+    public int Port { get; }
+    public string Serial => $"DS-K1T{Port}STANDIN";
+    public int Port2 { get; }
+    public string Password { get; }
+
+    public static StandIn Device(string password)
+    {
+        var port = FreePort();
+        return Start(["stubs/AttendanceDevice/device.py", "--port", port.ToString(), "--user", User, "--password", password, "--serial", $"DS-K1T{port}STANDIN"], port, 0, password);
+    }
+
+    public static StandIn Gateway()
+    {
+        int smtp = FreePort(), http = FreePort();
+        return Start(["stubs/MessageGateway/gateway.py", "--smtp-port", smtp.ToString(), "--http-port", http.ToString()], smtp, http, "");
+    }
+
+    public async Task<JsonElement> StateAsync() => await _http.GetFromJsonAsync<JsonElement>(Port2 > 0 ? "messages" : "stub/state");
+
+    /// <summary>Posts JSON with a length (the stand-ins read no chunked bodies).</summary>
+    public Task PostAsync(string path, object body)
+        => _http.PostAsync(path, new StringContent(JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json"));
+
+    private static StandIn Start(string[] args, int port, int port2, string password)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+        var start = new ProcessStartInfo("python3") { WorkingDirectory = root, RedirectStandardOutput = true };
+        foreach (var a in args) start.ArgumentList.Add(a);
+        var process = Process.Start(start)!;
+        process.StandardOutput.ReadLine();   // the line it prints once it listens
+        return new StandIn(process, port, port2, password);
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public void Dispose()
+    {
+        _http.Dispose();
+        _process.Kill(entireProcessTree: true);
+        _process.WaitForExit();
+        _process.Dispose();
+    }
+}

@@ -1,0 +1,262 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using static TeldaLio.Web.Tests.AttendanceTests;
+
+namespace TeldaLio.Web.Tests;
+
+/// <summary>Staff records, cards, staff affairs (day sheet, leaves, advances), the Iraqi payroll
+/// settings and service cards, staff load, transport, letters and notifications.</summary>
+[Collection("app")]
+public sealed class StaffTests(AppFixture app)
+{
+    private const string Staff = "/api/school/staff", Affairs = "/api/school/staff-affairs", Payroll = "/api/school/iraqi-payroll";
+
+    /// <summary>The smallest JPEG (start and end markers around a JFIF header).</summary>
+    internal static readonly byte[] Jpeg = [0xFF, 0xD8, 0xFF, 0xE0, 0, 0x10, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0, 1, 1, 0, 0, 1, 0, 1, 0, 0, 0xFF, 0xD9];
+
+    private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
+
+    internal static object StaffBody(string code, string name, decimal salary = 750000) => new
+    {
+        staffCode = code, fullName = name, staffType = "TEACHER", phone = "07701234567", departmentName = "Science",
+        jobTitle = "Teacher", qualification = "BSc", hireDate = "2026-09-01", salaryAmount = salary, status = "ACTIVE",
+    };
+
+    internal static async Task<int> AddStaffAsync(HttpClient client, string name)
+        => (await PostJson(client, Staff, StaffBody(Unique("S-"), name))).GetProperty("staffID").GetInt32();
+
+    [Fact]
+    public async Task Staff_member_is_added_with_a_ledger_account_found_and_edited_and_a_taken_code_refused()
+    {
+        var client = await Admin(app);
+        var (code, name) = (Unique("T-"), Unique("Huda "));
+        var created = await PostJson(client, Staff, StaffBody(code, name));
+        var id = created.GetProperty("staffID").GetInt32();
+        Assert.True(created.GetProperty("accountID").GetInt32() > 0);
+
+        var edited = await client.PutAsJsonAsync($"{Staff}/{id}", StaffBody(code, name + " Salman", 800000));
+        Assert.True(edited.IsSuccessStatusCode, await edited.Content.ReadAsStringAsync());
+        var found = await client.GetFromJsonAsync<JsonElement>($"{Staff}?q={name[5..]}");
+        var row = Assert.Single(found.GetProperty("items").EnumerateArray());
+        Assert.Equal(name + " Salman", row.GetProperty("fullName").GetString());
+        Assert.Equal(800000m, row.GetProperty("salaryAmount").GetDecimal());
+
+        Assert.False((await client.PostAsJsonAsync(Staff, StaffBody(code, "Someone Else"))).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task Staff_member_without_history_is_deleted_after_the_dependency_check()
+    {
+        var client = await Admin(app);
+        var id = await AddStaffAsync(client, "Leaving Clerk");
+        var info = await client.GetFromJsonAsync<JsonElement>($"{Staff}/{id}/delete-info");
+        Assert.True(info.GetProperty("canHardDelete").GetBoolean());
+        Assert.True((await client.DeleteAsync($"{Staff}/{id}")).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"{Staff}/{id}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Photo_is_stored_and_served_and_an_empty_upload_refused()
+    {
+        var client = await Admin(app);
+        var id = await AddStaffAsync(client, "Photo Teacher");
+        using var form = new MultipartFormDataContent();
+        var file = new ByteArrayContent(Jpeg);
+        file.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
+        form.Add(file, "photo", "face.jpg");
+        var saved = await PostForm(client, $"{Staff}/{id}/photo", form);
+        var served = await client.GetAsync(saved.GetProperty("path").GetString());
+        Assert.Equal(Jpeg, await served.Content.ReadAsByteArrayAsync());
+
+        using var empty = new MultipartFormDataContent { { new StringContent("x"), "note" } };
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"{Staff}/{id}/photo", empty)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Card_tokens_are_kept_until_rotated_and_an_unknown_card_cannot_punch()
+    {
+        var client = await Admin(app);
+        var id = await AddStaffAsync(client, "Card Teacher");
+        string Token(JsonElement e) => e.GetProperty("tokens").GetProperty(id.ToString()).GetString()!;
+        var first = Token(await PostJson(client, $"{Staff}/qr-tokens", new { staffIds = new[] { id }, rotate = false }));
+        Assert.Equal(first, Token(await PostJson(client, $"{Staff}/qr-tokens", new { staffIds = new[] { id, id }, rotate = false })));
+        Assert.NotEqual(first, Token(await PostJson(client, $"{Staff}/qr-tokens", new { staffIds = new[] { id }, rotate = true })));
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Staff}/qr-tokens", new { staffIds = new[] { 0 } })).StatusCode);
+        var punch = await client.PostAsJsonAsync($"{Staff}/punch", new { code = $"DQ-STAFF:{id}:{first}", academicYearID = 1 });
+        Assert.Equal(HttpStatusCode.BadRequest, punch.StatusCode);
+    }
+
+    [Fact]
+    public async Task Day_sheet_records_a_status_and_refuses_an_unknown_one()
+    {
+        var client = await Admin(app);
+        var id = await AddStaffAsync(client, "Sheet Teacher");
+        const string date = "2026-10-04";
+        var saved = await PostJson(client, $"{Affairs}/day-sheet", new { date, entries = new[] { new { staffID = id, status = "absent", notes = "no call" } } });
+        Assert.Equal(0, saved.GetProperty("settledCount").GetInt32());
+        var sheet = await client.GetFromJsonAsync<JsonElement>($"{Affairs}/day-sheet?date={date}");
+        var row = sheet.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("staffID").GetInt32() == id);
+        Assert.True(row.GetProperty("isRecorded").GetBoolean());
+        Assert.Equal("absent", row.GetProperty("status").GetString());
+
+        var wrong = await client.PostAsJsonAsync($"{Affairs}/day-sheet", new { date, entries = new[] { new { staffID = id, status = "dancing", notes = "" } } });
+        Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
+    }
+
+    [Fact]
+    public async Task Leave_is_kept_within_the_yearly_balance_without_overlap_and_deleted()
+    {
+        var client = await Admin(app);
+        var id = await AddStaffAsync(client, "Leave Teacher");
+        var annual = (await client.GetFromJsonAsync<JsonElement>($"{Affairs}/leave-types")).EnumerateArray()
+            .First(t => t.GetProperty("annualBalance").GetInt32() > 0);
+        object Leave(int from, int to) => new
+        {
+            staffID = id, leaveTypeID = annual.GetProperty("leaveTypeID").GetInt32(), reason = "family",
+            fromDate = DateTime.Today.AddDays(from).ToString("yyyy-MM-dd"), toDate = DateTime.Today.AddDays(to).ToString("yyyy-MM-dd"),
+        };
+        var leaveId = (await PostJson(client, $"{Affairs}/leaves", Leave(20, 22))).GetProperty("id").GetInt32();
+        var listed = Assert.Single((await client.GetFromJsonAsync<JsonElement>($"{Affairs}/leaves?staffId={id}")).EnumerateArray());
+        Assert.Equal(3, listed.GetProperty("daysCount").GetInt32());
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Affairs}/leaves", Leave(21, 23))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Affairs}/leaves", Leave(40, 30))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Affairs}/leaves", Leave(30, 30 + annual.GetProperty("annualBalance").GetInt32()))).StatusCode);
+
+        Assert.True((await client.DeleteAsync($"{Affairs}/leaves/{leaveId}")).IsSuccessStatusCode);
+        Assert.Empty((await client.GetFromJsonAsync<JsonElement>($"{Affairs}/leaves?staffId={id}")).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Advance_of_no_amount_is_refused()
+    {
+        var client = await Admin(app);
+        var id = await AddStaffAsync(client, "Advance Teacher");
+        var response = await client.PostAsJsonAsync($"{Affairs}/advances", new { staffID = id, advanceDate = DateTime.Today.ToString("yyyy-MM-dd"), amount = 0, installmentAmount = 0, reason = "rent" });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Empty((await client.GetFromJsonAsync<JsonElement>($"{Affairs}/advances?staffId={id}")).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Payroll_settings_scale_and_service_card_lead_to_a_step_increment()
+    {
+        var client = await Admin(app);
+        Assert.True((await client.PutAsJsonAsync($"{Payroll}/settings", new Dictionary<string, string> { ["payroll.childAllowance"] = "12000" })).IsSuccessStatusCode);
+        Assert.Equal(12000m, (await client.GetFromJsonAsync<JsonElement>($"{Payroll}/settings")).GetProperty("childAllowance").GetDecimal());
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsJsonAsync($"{Payroll}/settings", new Dictionary<string, string> { ["payroll.childAllowance"] = "-1" })).StatusCode);
+
+        await Put(client, $"{Payroll}/scale", new { gradeNo = 7, stepNo = 1, nominalSalary = 296000 });
+        await Put(client, $"{Payroll}/scale", new { gradeNo = 7, stepNo = 2, nominalSalary = 303000 });
+        await Put(client, $"{Payroll}/certificates", new { certCode = "BSC", allowancePercent = 45 });
+        var id = await AddStaffAsync(client, "Graded Teacher");
+        object Card(string marital) => new
+        {
+            staffID = id, gradeNo = 7, stepNo = 1, certCode = "BSC", maritalStatus = marital, childrenCount = 2, positionAllowance = 0,
+            professionalAllowancePercent = 0, serviceStartDate = "2020-01-01", lastIncrementDate = "2025-01-01", lastPromotionDate = "2020-01-01", isPayrollActive = true,
+        };
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsJsonAsync($"{Payroll}/service-cards", Card("x"))).StatusCode);
+        await Put(client, $"{Payroll}/service-cards", Card("m"));
+
+        var due = await client.GetFromJsonAsync<JsonElement>($"{Payroll}/service-due?asOf={DateTime.Today:yyyy-MM-dd}");
+        Assert.Contains(due.EnumerateArray(), d => d.GetProperty("staffId").GetInt32() == id);
+        await PostJson(client, $"{Payroll}/service-action", new { staffId = id, kind = "stepUp", effectiveDate = DateTime.Today });
+        var card = (await client.GetFromJsonAsync<JsonElement>($"{Payroll}/service-cards")).EnumerateArray().Single(c => c.GetProperty("staffID").GetInt32() == id);
+        Assert.Equal(2, card.GetProperty("stepNo").GetInt32());
+        Assert.Equal(303000m, card.GetProperty("nominalFromScale").GetDecimal());
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Payroll}/service-action", new { staffId = id, kind = "fly" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task Staff_load_lists_the_staff_with_their_hours()
+    {
+        var client = await Admin(app);
+        var id = await AddStaffAsync(client, "Loaded Teacher");
+        var load = await client.GetFromJsonAsync<JsonElement>("/api/school/staff-load");
+        var row = load.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("staffID").GetInt32() == id);
+        Assert.Equal(0, row.GetProperty("scheduledHours").GetInt32());
+        Assert.NotEmpty((await client.GetFromJsonAsync<JsonElement>("/api/school/staff-load/types")).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Bus_route_and_stop_are_kept_and_a_bus_without_plate_refused()
+    {
+        var client = await Admin(app);
+        const string transport = "/api/transportation";
+        var code = Unique("B-");
+        var bus = (await PostJson(client, $"{transport}/buses", new { busCode = code, plateNumber = code, driverName = "Kareem", driverPhone = "0771", capacity = 30, isActive = true })).GetProperty("busId").GetInt32();
+        var route = (await PostJson(client, $"{transport}/routes", new { busID = bus, routeName = code + " north", direction = "Both", departureTime = "07:00", arrivalTime = "07:45", monthlyFee = 25000, isActive = true })).GetProperty("routeId").GetInt32();
+        await PostJson(client, $"{transport}/stops", new { routeID = route, stopName = "Square", stopOrder = 1, neighborhood = "Mansour", estimatedTime = "07:10" });
+
+        var stop = Assert.Single((await client.GetFromJsonAsync<JsonElement>($"{transport}/stops/{route}")).EnumerateArray());
+        Assert.Equal("Square", stop.GetProperty("stopName").GetString());
+        var routes = await client.GetFromJsonAsync<JsonElement>($"{transport}/routes?busId={bus}");
+        Assert.Equal(route, Assert.Single(routes.EnumerateArray()).GetProperty("routeID").GetInt32());
+        Assert.Contains((await client.GetFromJsonAsync<JsonElement>($"{transport}/buses")).EnumerateArray(), b => b.GetProperty("busCode").GetString() == code);
+        var sheet = await client.GetFromJsonAsync<JsonElement>($"{transport}/driver-sheet?busId={bus}&direction=Pickup");
+        Assert.Empty(sheet.GetProperty("groups").EnumerateArray());
+        Assert.False((await client.PostAsJsonAsync($"{transport}/buses", new { busCode = Unique("B-"), driverName = "X", capacity = 10, isActive = true })).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task Letter_is_drafted_then_issued_with_a_number_and_an_unknown_status_refused()
+    {
+        var client = await Admin(app);
+        var staffId = await AddStaffAsync(client, "Certified Teacher");
+        var subject = Unique("Work certificate ");
+        var letter = await PostJson(client, "/api/letters", new
+        {
+            category = "outgoing", letterDate = DateTime.Today, subject, recipient = "Ministry", bodyText = "Works here.", targetKind = "staff",
+            status = "pending", recipients = new[] { new { entityType = "staff", entityID = staffId, seqNo = 1, name = "Certified Teacher" } },
+        });
+        var id = letter.GetProperty("letterID").GetInt32();
+        Assert.Equal(JsonValueKind.Null, letter.GetProperty("letterNo").ValueKind);
+
+        await PostJson(client, $"/api/letters/{id}/status", new { status = "issued" });
+        var issued = await client.GetFromJsonAsync<JsonElement>($"/api/letters/{id}");
+        Assert.Equal("issued", issued.GetProperty("status").GetString());
+        Assert.EndsWith($"/{DateTime.Today.Year}", issued.GetProperty("letterNo").GetString());
+        Assert.False((await client.PostAsJsonAsync($"/api/letters/{id}/status", new { status = "lost" })).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task Notifications_go_out_through_the_mail_and_message_gateways_and_are_logged()
+    {
+        var client = await Admin(app);
+        using var gateway = StandIn.Gateway();
+        await PostJson(client, "/api/notifications/settings", new Dictionary<string, string>
+        {
+            ["email_provider"] = "smtp", ["smtp_host"] = "127.0.0.1", ["smtp_port"] = gateway.Port.ToString(), ["smtp_from_email"] = "office@school.test",
+            ["whatsapp_provider"] = "clickmebd", ["whatsapp_api_host"] = $"127.0.0.1:{gateway.Port2}", ["wa_twilio_account_sid"] = "school-1", ["wa_twilio_auth_token"] = "token-1",
+        });
+        var mail = Unique("parent") + "@home.test";
+        foreach (var (channel, to) in new[] { ("email", mail), ("whatsapp", "+9647700000002") })
+        {
+            var sent = await PostJson(client, "/api/notifications/test", new { channel, recipient = to });
+            Assert.True(sent.GetProperty("success").GetBoolean(), sent.ToString());
+        }
+        Assert.False((await PostJson(client, "/api/notifications/test", new { channel = "pigeon", recipient = "x" })).GetProperty("success").GetBoolean());
+
+        var received = (await gateway.StateAsync()).EnumerateArray().ToList();
+        Assert.Contains(received, m => m.GetProperty("channel").GetString() == "email" && m.GetProperty("to")[0].GetString() == mail);
+        Assert.Contains(received, m => m.GetProperty("channel").GetString() == "whatsapp" && m.GetProperty("instance").GetString() == "school-1");
+        var log = await client.GetFromJsonAsync<JsonElement>("/api/notifications/log?channel=email");
+        Assert.Contains(log.EnumerateArray(), l => l.GetProperty("recipient").GetString() == mail && l.GetProperty("status").GetString() == "sent");
+    }
+
+    private static async Task Put(HttpClient client, string url, object body)
+    {
+        var response = await client.PutAsJsonAsync(url, body);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+    }
+
+    private static async Task<JsonElement> PostForm(HttpClient client, string url, HttpContent form)
+    {
+        var response = await client.PostAsync(url, form);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, text);
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+}
