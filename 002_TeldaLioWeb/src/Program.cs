@@ -35,8 +35,8 @@ void Register(Type t, HashSet<Type> into)
         }
 }
 foreach (var t in hosted) foreach (var c in t.GetConstructors()) foreach (var p in c.GetParameters()) Register(p.ParameterType, singletons);
-// Queues and caches keep their state for the life of the program.
-foreach (var t in types.Where(t => t.IsClass && !t.IsAbstract && (t.Name.EndsWith("Queue") || t.Name.EndsWith("Cache")))) Register(t, singletons);
+// Queues, caches and the local recovery token keep their state for the life of the program.
+foreach (var t in types.Where(t => t.IsClass && !t.IsAbstract && (t.Name.EndsWith("Queue") || t.Name.EndsWith("Cache") || t.Name == "LocalRecoveryTokenService"))) Register(t, singletons);
 foreach (var t in types.Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && !t.IsNested
              && (typeof(ControllerBase).IsAssignableFrom(t) || typeof(Microsoft.AspNetCore.Mvc.Filters.IFilterMetadata).IsAssignableFrom(t)
                  || (t.Name.EndsWith("Service") && !hosted.Contains(t) && t.Namespace?.StartsWith("TeldaLio.Web.Services") == true))))
@@ -66,11 +66,26 @@ builder.Services.AddRateLimiter(o =>
     o.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
     o.AddPolicy("login", ctx => RateLimitPartition.GetFixedWindowLimiter(
         ctx.Connection.RemoteIpAddress?.ToString() ?? "local",
-        _ => new FixedWindowRateLimiterOptions { PermitLimit = 10, Window = TimeSpan.FromMinutes(1) }));
+        _ => new FixedWindowRateLimiterOptions { PermitLimit = 30, Window = TimeSpan.FromMinutes(1) }));
 });
 builder.Services.AddSignalR();
 
 var app = builder.Build();
+// The services refuse with exceptions: a missing sign-in or grant, a broken rule, an unknown row.
+app.Use(async (ctx, next) =>
+{
+    try { await next(); }
+    catch (Exception ex) when (!ctx.Response.HasStarted && ex is UnauthorizedAccessException or InvalidOperationException or KeyNotFoundException or ArgumentException)
+    {
+        ctx.Response.StatusCode = ex switch
+        {
+            UnauthorizedAccessException => ctx.User.Identity?.IsAuthenticated == true ? StatusCodes.Status403Forbidden : StatusCodes.Status401Unauthorized,
+            KeyNotFoundException => StatusCodes.Status404NotFound,
+            _ => StatusCodes.Status400BadRequest,
+        };
+        await ctx.Response.WriteAsJsonAsync(new { error = ex.Message });
+    }
+});
 app.UseAuthentication();
 app.UseAuthorization();
 app.UseRateLimiter();

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using TeldaLio.Web.DTOs;
 using TeldaLio.Web.Filters;
 using TeldaLio.Web.Services;
 using TeldaLio.Web.Services.School;
@@ -65,8 +64,8 @@ public sealed class StudentsImportController : ControllerBase
         return Ok(new
         {
             items = years,
-            selectedYearId = year?.YearId,
-            selectedYearName = year?.YearName,
+            selectedYearId = year?.YearID,
+            selectedYearName = year?.Name,
             stages,
             canExecute,
             maxRows = 2000

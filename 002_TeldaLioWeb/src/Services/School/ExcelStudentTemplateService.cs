@@ -25,7 +25,10 @@ public sealed record ImportRow(
     string? Address,
     string? EnrollmentDate,
     string? FeePlan,
-    string? Notes);
+    string? Notes,
+    string? IssueDate = null,
+    string? RegistryIssueDate = null,
+    string? HealthNotes = null);
 
 /// <summary>
 /// Import settings with defaults: placement "fixed", duplicates skipped, no fee plan, guardian
@@ -42,4 +45,8 @@ public sealed record ImportOptions(
     int? FeePlanId = null,
     DateTime? FeePlanStartDate = null,
     DateTime? DefaultEnrollmentDate = null,
-    bool DeriveGuardian = true);
+    bool DeriveGuardian = true)
+{
+    public const string FeeInvoice = "invoice";
+    public const string FeeAuto = "auto";
+}
