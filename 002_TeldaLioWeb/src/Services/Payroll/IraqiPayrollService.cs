@@ -1,7 +1,5 @@
 using System.Data.Common;
 using TeldaLio.Web.Data;
-using TeldaLio.Web.Hr;
-using TeldaLio.Web.Services.Documents;
 using TeldaLio.Web.Services.Devices;
 
 namespace TeldaLio.Web.Services.Payroll;
@@ -69,12 +67,12 @@ public sealed class IraqiPayrollService
             .Select(c => c.Slip).ToList();
 
         return new PayrollPreview(
-            Year: year, Month: month, WorkingDaysPerMonth: cfg.WorkingDaysPerMonth,
+            Year: year, Month: month, WorkingDays: cfg.WorkingDaysPerMonth,
             StaffCount: slips.Count,
             TotalEarnings: slips.Sum(p => p.TotalEarnings),
             TotalDeductions: slips.Sum(p => p.TotalDeductions),
             TotalNet: slips.Sum(p => p.NetSalary),
-            Slips: slips, Warnings: warnings);
+            Payslips: slips, Warnings: warnings);
     }
 
     /// <summary>
