@@ -10,6 +10,8 @@ namespace TeldaLio.Web.Services;
 /// </summary>
 public static class BaseCurrency
 {
+    /// <summary>The label printed after amounts in messages (the Iraqi dinar).</summary>
+    public const string Symbol = "IQD";
     /// <summary>Code reported when no base currency setting is found.</summary>
     public const string Code = "IQD";
 

@@ -28,6 +28,11 @@ namespace TeldaLio.Web.Services.Settings
         public const string ActionAdd = "Add", ActionEdit = "Edit", ActionDelete = "Delete";
         public const string ActionReceiptEdit = "ReceiptEdit", ActionReceiptEditBlocked = "ReceiptEditBlocked";
         public const string ModuleFinance = "Finance";
+        /// <summary>Entity names of audit rows.</summary>
+        public static class EntityTypes
+        {
+            public const string Advance = "StaffAdvance";
+        }
 
         private readonly MelroliaConnectionFactory _db;
         private readonly IHttpContextAccessor _httpContextAccessor;
