@@ -97,7 +97,7 @@ public sealed class DashboardService
             // so the caller never waits for a recompute, and any exception from that refresh is
             // not observed here.
             if (_cache.SchoolAge.TotalSeconds > _cache.EffectiveTtlSeconds(ttl))
-                _ = _cache.RefreshInBackground(_scopes);
+                _cache.RefreshInBackground(_scopes);
             return cached;
         }
 
@@ -115,7 +115,7 @@ public sealed class DashboardService
         if (ttl > 0 && _cache.Business is { } cached)
         {
             if (_cache.BusinessAge.TotalSeconds > _cache.EffectiveTtlSeconds(ttl))
-                _ = _cache.RefreshInBackground(_scopes);
+                _cache.RefreshInBackground(_scopes);
             return cached;
         }
 
