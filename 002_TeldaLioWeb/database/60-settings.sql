@@ -166,3 +166,6 @@ CREATE TABLE IF NOT EXISTS sch_system_settings (
 );
 
 -- Money display format: MoneyFormatService reads the currency view (10-accounting).
+
+-- The institution-profiles wizard reads each grade's Arabic name beside its code.
+ALTER TABLE Grades ADD COLUMN IF NOT EXISTS GradeNameAr VARCHAR(120) AS (Name) VIRTUAL;

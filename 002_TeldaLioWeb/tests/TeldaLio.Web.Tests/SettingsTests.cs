@@ -103,4 +103,70 @@ public sealed class SettingsTests(AppFixture app)
         Assert.Equal(report.GetProperty("total").GetInt32(), report.GetProperty("checks").GetArrayLength());
         Assert.False((await app.NewClient().GetAsync("/api/settings/network")).IsSuccessStatusCode);
     }
+
+    [Fact]
+    public async Task Company_info_is_saved_and_read_back_and_an_unknown_school_level_is_refused()
+    {
+        var admin = await app.AdminAsync();
+        var saved = await admin.PutAsJsonAsync("/api/settings/company-info", new
+        {
+            companyName = "Al-Noor School", address = "Basra", phone = "07700000001", email = "office@school.test",
+            taxNumber = "TX-61", directorName = "Huda Kareem", baseCurrencyID = 1, institutionType = "School",
+        });
+        Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+        var info = await admin.GetFromJsonAsync<JsonElement>("/api/settings/company-info");
+        Assert.Equal("TX-61", info.GetProperty("taxNumber").GetString());
+        Assert.Equal("Huda Kareem", (await admin.GetFromJsonAsync<JsonElement>("/api/settings/branding")).GetProperty("directorName").GetString());
+        var profiles = await app.NewClient().GetFromJsonAsync<JsonElement>("/api/settings/institution-profiles");
+        Assert.Contains(profiles.EnumerateArray(), p => p.GetProperty("key").GetString() == "kindergarten");
+        var level = await admin.PutAsJsonAsync("/api/settings/school-level", new { level = "Grade13" });
+        Assert.Equal(HttpStatusCode.BadRequest, level.StatusCode);
+    }
+
+    [Fact]
+    public async Task Branding_asset_takes_a_png_and_refuses_other_files_and_unknown_keys()
+    {
+        var admin = await app.AdminAsync();
+        byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3, 4];
+        HttpContent File(byte[] bytes, string type)
+        {
+            var body = new ByteArrayContent(bytes);
+            body.Headers.ContentType = new(type);
+            return new MultipartFormDataContent { { body, "file", "a.png" } };
+        }
+        var uploaded = await admin.PostAsync("/api/settings/branding-assets/logo_emblem", File(png, "image/png"));
+        Assert.True(uploaded.IsSuccessStatusCode, await uploaded.Content.ReadAsStringAsync());
+        var assets = await admin.GetFromJsonAsync<JsonElement>("/api/settings/branding-assets");
+        Assert.Equal(12, assets.EnumerateArray().Single(a => a.GetProperty("key").GetString() == "logo_emblem").GetProperty("asset").GetProperty("bytes").GetInt32());
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync("/api/settings/branding-assets/logo_emblem", File("text"u8.ToArray(), "text/plain"))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync("/api/settings/branding-assets/nokey", File(png, "image/png"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task Print_setting_is_saved_for_the_system_and_an_unknown_document_is_refused()
+    {
+        var admin = await app.AdminAsync();
+        var saved = await admin.PostAsJsonAsync("/api/print-settings?scope=system", new
+        {
+            documentType = "generalDocuments", paperSize = "A5", copies = 2, templateName = "default", showLogo = true, orientation = "Portrait",
+        });
+        Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+        Assert.Equal("A5", (await saved.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("paperSize").GetString());
+        Assert.Contains("generalDocuments", await admin.GetStringAsync("/api/print-settings/saved?scope=system"));
+        var unknown = await admin.PostAsJsonAsync("/api/print-settings?scope=system", new { documentType = "noSuchDoc", copies = 1 });
+        Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+    }
+
+    [Fact]
+    public async Task Print_job_and_printer_assignments_refuse_an_unregistered_browser_and_an_unknown_scope()
+    {
+        var admin = await app.AdminAsync();
+        var job = await admin.PostAsJsonAsync("/api/print/jobs", new CreatePrintJobRequestBody("generalDocuments", "Receipt", "Office", "A4", 210, 297, "Portrait", 1, "mono", 1, 150));
+        Assert.Equal(HttpStatusCode.BadRequest, job.StatusCode);
+        Assert.Contains("not a registered print client", await job.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync("/api/print/assignments?scope=galaxy")).StatusCode);
+    }
+
+    private sealed record CreatePrintJobRequestBody(string DocType, string Title, string PrinterName, string PaperName, decimal WidthMm,
+        decimal HeightMm, string Orientation, int Copies, string ColorMode, int PageCount, int Dpi);
 }
