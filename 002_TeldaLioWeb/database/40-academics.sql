@@ -456,10 +456,8 @@ CREATE TABLE IF NOT EXISTS school_schedule (
 );
 
 CREATE TABLE IF NOT EXISTS org_schools (Id INT AUTO_INCREMENT PRIMARY KEY, SchoolName VARCHAR(200) NOT NULL DEFAULT '');
-CREATE TABLE IF NOT EXISTS school_classes (ClassID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE school_classes
-  ADD COLUMN IF NOT EXISTS ClassName VARCHAR(120) NULL,
-  ADD COLUMN IF NOT EXISTS Id INT AS (ClassID) VIRTUAL;
+CREATE OR REPLACE VIEW school_classes AS
+  SELECT ClassID, GradeID, Name AS ClassName, ClassID AS Id, ClassID AS class_id, Name AS class_name, SortOrder AS sort_order FROM Classes;
 
 -- The schedule list and entry check name sections, subjects, teachers and years this way.
 CREATE OR REPLACE VIEW school_sections AS SELECT SectionID AS ID, Name AS SectionName, SchoolID, ClassID FROM Sections;

@@ -139,22 +139,10 @@ ALTER TABLE class_subjects
   ADD COLUMN IF NOT EXISTS ClassID INT NULL, ADD COLUMN IF NOT EXISTS SectionID INT NULL,
   ADD COLUMN IF NOT EXISTS TeacherStaffID INT NULL;
 
--- Ledger accounts: the accounting part keeps the chart in tbl_mg_accmain and reads it as the
--- `accounts` view. A staff member gets an account under the parent of their type (11 staff,
--- 4457 teachers, 31285 drivers and owners), written through that view: the view below keeps the
--- accounting part's columns and adds the ones staff account creation and the payroll pages name.
-CREATE TABLE IF NOT EXISTS tbl_mg_accmain (AccMainID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE tbl_mg_accmain
-  ADD COLUMN IF NOT EXISTS AccCode VARCHAR(50) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS AccountName VARCHAR(200) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS AccLevel INT NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS ParentAccountID INT NULL,
-  ADD COLUMN IF NOT EXISTS AccountType VARCHAR(40) NOT NULL DEFAULT 'A',
-  ADD COLUMN IF NOT EXISTS DMType INT NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS AccountCatID INT NULL,
-  ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
-  ADD COLUMN IF NOT EXISTS IsMainAccount TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1,
+-- Ledger accounts: the accounting part keeps the chart in the accounts table. A staff member gets an
+-- account under the parent of their type (11 staff, 4457 teachers, 31285 drivers and owners); the
+-- columns staff account creation and the payroll pages name are added to that table.
+ALTER TABLE accounts
   ADD COLUMN IF NOT EXISTS effect_of_account_on_balance INT NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS can_be_used_in_documents TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS frozen_status TINYINT(1) NOT NULL DEFAULT 0,
@@ -162,16 +150,8 @@ ALTER TABLE tbl_mg_accmain
   ADD COLUMN IF NOT EXISTS MobileNo VARCHAR(50) NULL,
   ADD COLUMN IF NOT EXISTS PhoneNo VARCHAR(300) NULL,
   ADD COLUMN IF NOT EXISTS ContactName VARCHAR(200) NULL,
-  ADD COLUMN IF NOT EXISTS AccountTitle VARCHAR(200) AS (AccountName) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS AcctCode VARCHAR(50) AS (AccCode) VIRTUAL,
   ADD COLUMN IF NOT EXISTS NameEn VARCHAR(200) AS (AccountName) VIRTUAL;
-CREATE OR REPLACE VIEW accounts AS
-  SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountTitle, ParentAccountID,
-         IsMainAccount AS IsGroup, AccountType, IsActive,
-         AccLevel, AccountName AS AccName, DMType, AccountCatID, effect_of_account_on_balance,
-         can_be_used_in_documents, frozen_status, status, Notes, MobileNo, PhoneNo, ContactName, AcctCode, NameEn
-  FROM tbl_mg_accmain;
-INSERT IGNORE INTO tbl_mg_accmain (AccMainID, AccCode, AccLevel, AccountName, AccountType, DMType, AccountCatID, IsMainAccount, can_be_used_in_documents) VALUES
+INSERT IGNORE INTO accounts (AccountID, AccountCode, AccLevel, AccountName, AccountType, DMType, AccountCatID, IsMainAccount, can_be_used_in_documents) VALUES
   (11, '2111', 3, 'Staff payables', 'Liability', 1, 2, 1, 0),
   (4457, '2112', 3, 'Teacher payables', 'Liability', 1, 2, 1, 0),
   (31285, '2113', 3, 'Driver and owner payables', 'Liability', 1, 2, 1, 0);
@@ -461,9 +441,9 @@ CREATE OR REPLACE VIEW general_prefs AS
 -- Classes and sections (academics) under the names the staff, letter and health pages read.
 ALTER TABLE Sections ADD COLUMN IF NOT EXISTS SortOrder INT DEFAULT 0;
 CREATE OR REPLACE VIEW school_classes AS
-  SELECT ClassID, GradeID, Name AS ClassName, ClassID AS class_id, Name AS class_name, SortOrder AS sort_order FROM Classes;
+  SELECT ClassID, GradeID, Name AS ClassName, ClassID AS Id, ClassID AS class_id, Name AS class_name, SortOrder AS sort_order FROM Classes;
 CREATE OR REPLACE VIEW class_sections AS
-  SELECT SectionID, SectionID AS section_id, Name AS section_name, SortOrder AS sort_order, NULL AS SupervisorStaffID, IsDeleted
+  SELECT SectionID, ClassID, Name AS Name_Ar, SectionID AS section_id, Name AS section_name, SortOrder AS sort_order, NULL AS SupervisorStaffID, IsDeleted
   FROM Sections;
 CREATE OR REPLACE VIEW ref_sections AS SELECT SectionID, SectionCode FROM Sections;
 ALTER TABLE Grades ADD COLUMN IF NOT EXISTS ClassName VARCHAR(120) AS (Name) VIRTUAL;
@@ -501,7 +481,8 @@ ALTER TABLE students
   ADD COLUMN IF NOT EXISTS academic_year_id INT AS (enrolled_year_id) VIRTUAL,
   ADD COLUMN IF NOT EXISTS class_id INT AS (enrolled_class_id) VIRTUAL,
   ADD COLUMN IF NOT EXISTS section_id INT AS (enrolled_section_id) VIRTUAL;
-CREATE OR REPLACE VIEW student AS SELECT id, full_name_ar AS full_name FROM students;
+-- The students part's Student view (all of students) carries full_name.
+ALTER TABLE students ADD COLUMN IF NOT EXISTS full_name VARCHAR(150) AS (full_name_ar) VIRTUAL;
 CREATE OR REPLACE VIEW tbl_SchoolStudent AS
   SELECT id AS StudentID, full_name_ar AS FullNameArabic, student_code AS StudentNumber, enrolled_class_id AS CurrentClassID,
          NULL AS PrimaryGuardianID, birth_date AS BirthDate, gender AS Gender, COALESCE(status, 'Active') <> 'Withdrawn' AS IsActive,
