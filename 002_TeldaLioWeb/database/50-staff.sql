@@ -151,10 +151,28 @@ ALTER TABLE accounts
   ADD COLUMN IF NOT EXISTS PhoneNo VARCHAR(300) NULL,
   ADD COLUMN IF NOT EXISTS ContactName VARCHAR(200) NULL,
   ADD COLUMN IF NOT EXISTS NameEn VARCHAR(200) AS (AccountName) VIRTUAL;
-INSERT IGNORE INTO accounts (AccountID, AccountCode, AccLevel, AccountName, AccountType, DMType, AccountCatID, IsMainAccount, can_be_used_in_documents) VALUES
-  (11, '2111', 3, 'Staff payables', 'Liability', 1, 2, 1, 0),
-  (4457, '2112', 3, 'Teacher payables', 'Liability', 1, 2, 1, 0),
-  (31285, '2113', 3, 'Driver and owner payables', 'Liability', 1, 2, 1, 0);
+-- Staff account creation names the account AccName, the chart AccountName: one is kept from the other.
+ALTER TABLE accounts MODIFY COLUMN AccountName VARCHAR(200) NOT NULL DEFAULT '';
+ALTER TABLE accounts DROP COLUMN IF EXISTS AccName;
+ALTER TABLE accounts ADD COLUMN AccName VARCHAR(200) NULL;
+DROP TRIGGER IF EXISTS accounts_name_insert;
+DROP TRIGGER IF EXISTS accounts_name_update;
+DELIMITER //
+CREATE TRIGGER accounts_name_insert BEFORE INSERT ON accounts FOR EACH ROW
+BEGIN
+  IF COALESCE(NEW.AccountName, '') = '' THEN SET NEW.AccountName = COALESCE(NEW.AccName, ''); END IF;
+  SET NEW.AccName = NEW.AccountName;
+END//
+CREATE TRIGGER accounts_name_update BEFORE UPDATE ON accounts FOR EACH ROW
+BEGIN
+  IF NOT (NEW.AccName <=> OLD.AccName) AND NEW.AccountName <=> OLD.AccountName THEN SET NEW.AccountName = NEW.AccName; END IF;
+  SET NEW.AccName = NEW.AccountName;
+END//
+DELIMITER ;
+INSERT IGNORE INTO accounts (AccountID, AccountCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, IsMainAccount, can_be_used_in_documents) VALUES
+  (11, '2111', 3, 'Staff payables', 0, 'Liability', 1, 2, 1, 0),
+  (4457, '2112', 3, 'Teacher payables', 0, 'Liability', 1, 2, 1, 0),
+  (31285, '2113', 3, 'Driver and owner payables', 0, 'Liability', 1, 2, 1, 0);
 -- The payroll runs name the ledger's entries and accounts as JournalEntryHead and AccountHead; the
 -- posting service writes them to RegHead and tbl_mg_accmain (accounting part).
 CREATE OR REPLACE VIEW JournalEntryHead AS SELECT RegHeadID AS EntryID, RegHeadCode AS EntryNo FROM RegHead;
