@@ -139,13 +139,11 @@ ALTER TABLE class_subjects
   ADD COLUMN IF NOT EXISTS ClassID INT NULL, ADD COLUMN IF NOT EXISTS SectionID INT NULL,
   ADD COLUMN IF NOT EXISTS TeacherStaffID INT NULL;
 
--- Ledger accounts: the accounting part keeps the chart in tbl_mg_accmain and reads it as the
--- `accounts` view. A staff member gets an account under the parent of their type (11 staff,
--- 4457 teachers, 31285 drivers and owners), written through that view: the view below keeps the
--- accounting part's columns and adds the ones staff account creation and the payroll pages name.
-CREATE TABLE IF NOT EXISTS tbl_mg_accmain (AccMainID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE tbl_mg_accmain
-  ADD COLUMN IF NOT EXISTS AccCode VARCHAR(50) NOT NULL DEFAULT '',
+-- Ledger accounts: the accounting part's chart table `accounts`. A staff member gets an account
+-- under the parent of their type (11 staff, 4457 teachers, 31285 drivers and owners).
+CREATE TABLE IF NOT EXISTS accounts (AccountID INT AUTO_INCREMENT PRIMARY KEY);
+ALTER TABLE accounts
+  ADD COLUMN IF NOT EXISTS AccountCode VARCHAR(50) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS AccountName VARCHAR(200) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS AccLevel INT NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS ParentAccountID INT NULL,
@@ -154,7 +152,6 @@ ALTER TABLE tbl_mg_accmain
   ADD COLUMN IF NOT EXISTS AccountCatID INT NULL,
   ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
   ADD COLUMN IF NOT EXISTS IsMainAccount TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS effect_of_account_on_balance INT NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS can_be_used_in_documents TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS frozen_status TINYINT(1) NOT NULL DEFAULT 0,
@@ -162,23 +159,16 @@ ALTER TABLE tbl_mg_accmain
   ADD COLUMN IF NOT EXISTS MobileNo VARCHAR(50) NULL,
   ADD COLUMN IF NOT EXISTS PhoneNo VARCHAR(300) NULL,
   ADD COLUMN IF NOT EXISTS ContactName VARCHAR(200) NULL,
-  ADD COLUMN IF NOT EXISTS AccountTitle VARCHAR(200) AS (AccountName) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS AcctCode VARCHAR(50) AS (AccCode) VIRTUAL,
   ADD COLUMN IF NOT EXISTS NameEn VARCHAR(200) AS (AccountName) VIRTUAL;
-CREATE OR REPLACE VIEW accounts AS
-  SELECT AccMainID AS AccountID, AccCode AS AccountCode, AccountTitle, ParentAccountID,
-         IsMainAccount AS IsGroup, AccountType, IsActive,
-         AccLevel, AccountName AS AccName, DMType, AccountCatID, effect_of_account_on_balance,
-         can_be_used_in_documents, frozen_status, status, Notes, MobileNo, PhoneNo, ContactName, AcctCode, NameEn
-  FROM tbl_mg_accmain;
-INSERT IGNORE INTO tbl_mg_accmain (AccMainID, AccCode, AccLevel, AccountName, AccountType, DMType, AccountCatID, IsMainAccount, can_be_used_in_documents) VALUES
-  (11, '2111', 3, 'Staff payables', 'Liability', 1, 2, 1, 0),
-  (4457, '2112', 3, 'Teacher payables', 'Liability', 1, 2, 1, 0),
-  (31285, '2113', 3, 'Driver and owner payables', 'Liability', 1, 2, 1, 0);
+ALTER TABLE accounts ADD COLUMN IF NOT EXISTS AcctCode VARCHAR(50) AS (AccountCode) VIRTUAL;
+INSERT IGNORE INTO accounts (AccountID, AccountCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, IsMainAccount, can_be_used_in_documents) VALUES
+  (11, '2111', 3, 'Staff payables', 0, 'Liability', 1, 2, 1, 0),
+  (4457, '2112', 3, 'Teacher payables', 0, 'Liability', 1, 2, 1, 0),
+  (31285, '2113', 3, 'Driver and owner payables', 0, 'Liability', 1, 2, 1, 0);
 -- The payroll runs name the ledger's entries and accounts as JournalEntryHead and AccountHead; the
--- posting service writes them to RegHead and tbl_mg_accmain (accounting part).
+-- posting service writes them to RegHead and accounts (accounting part).
 CREATE OR REPLACE VIEW JournalEntryHead AS SELECT RegHeadID AS EntryID, RegHeadCode AS EntryNo FROM RegHead;
-CREATE OR REPLACE VIEW AccountHead AS SELECT AccMainID AS AccountID, AccountName, AccCode AS AccountCode FROM tbl_mg_accmain;
+CREATE OR REPLACE VIEW AccountHead AS SELECT AccountID, AccountName, AccountCode FROM accounts;
 -- Direct children of each account with their code length, as staff account numbering reads them.
 CREATE OR REPLACE VIEW accounts_hesabdari_tree AS
   SELECT c.ParentAccountID AS parentaccountid, c.AccountID AS childaccountid, 1 AS level,
@@ -429,6 +419,7 @@ CREATE OR REPLACE VIEW tbl_User AS SELECT UserID, FullName FROM users;
 -- columns the academics pages read.
 CREATE OR REPLACE VIEW AcademicYears AS
   SELECT id AS AcademicYearID, year_name AS Name, year_title AS YearName, start_date AS StartDate, end_date AS EndDate,
+         start_date AS DateFrom, end_date AS DateTo,
          is_active AS IsActive, is_active AS IsCurrent, is_closed AS IsClosed, closed_at AS ClosedAt, closed_by AS ClosedBy,
          is_deleted AS IsDeleted, start_date AS date_from, end_date AS date_to, is_closed
   FROM sch_academic_year;
@@ -460,16 +451,22 @@ CREATE OR REPLACE VIEW general_prefs AS
 
 -- Classes and sections (academics) under the names the staff, letter and health pages read.
 ALTER TABLE Sections ADD COLUMN IF NOT EXISTS SortOrder INT DEFAULT 0;
+-- The classes are written to Classes; school_classes (an empty table in the academics file) becomes
+-- a view of them, with the academics part's Id beside the names read here.
+DROP TABLE IF EXISTS school_classes;
 CREATE OR REPLACE VIEW school_classes AS
-  SELECT ClassID, GradeID, Name AS ClassName, ClassID AS class_id, Name AS class_name, SortOrder AS sort_order FROM Classes;
+  SELECT ClassID, ClassID AS Id, GradeID, Name AS ClassName, ClassID AS class_id, Name AS class_name, SortOrder AS sort_order
+  FROM Classes;
 CREATE OR REPLACE VIEW class_sections AS
-  SELECT SectionID, SectionID AS section_id, Name AS section_name, SortOrder AS sort_order, NULL AS SupervisorStaffID, IsDeleted
+  SELECT SectionID, ClassID, Name AS Name_Ar, SectionID AS section_id, Name AS section_name, SortOrder AS sort_order,
+         NULL AS SupervisorStaffID, IsDeleted
   FROM Sections;
 CREATE OR REPLACE VIEW ref_sections AS SELECT SectionID, SectionCode FROM Sections;
 ALTER TABLE Grades ADD COLUMN IF NOT EXISTS ClassName VARCHAR(120) AS (Name) VIRTUAL;
 -- Active enrolments as student attendance reads them.
 CREATE OR REPLACE VIEW enrollments AS
-  SELECT StudentID AS student_id, AcademicYearID AS academic_year_id, ClassID AS class_id, SectionID AS section_id, Status AS status
+  SELECT EnrollmentID, StudentID, AcademicYearID, ClassID, SectionID, Status,
+         StudentID AS student_id, AcademicYearID AS academic_year_id, ClassID AS class_id, SectionID AS section_id
   FROM StudentEnrollments;
 
 -- Students (the students part owns the table): the names the attendance, health, notification and
@@ -501,7 +498,6 @@ ALTER TABLE students
   ADD COLUMN IF NOT EXISTS academic_year_id INT AS (enrolled_year_id) VIRTUAL,
   ADD COLUMN IF NOT EXISTS class_id INT AS (enrolled_class_id) VIRTUAL,
   ADD COLUMN IF NOT EXISTS section_id INT AS (enrolled_section_id) VIRTUAL;
-CREATE OR REPLACE VIEW student AS SELECT id, full_name_ar AS full_name FROM students;
 CREATE OR REPLACE VIEW tbl_SchoolStudent AS
   SELECT id AS StudentID, full_name_ar AS FullNameArabic, student_code AS StudentNumber, enrolled_class_id AS CurrentClassID,
          NULL AS PrimaryGuardianID, birth_date AS BirthDate, gender AS Gender, COALESCE(status, 'Active') <> 'Withdrawn' AS IsActive,

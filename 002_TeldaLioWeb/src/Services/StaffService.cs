@@ -317,7 +317,7 @@ WHERE StaffID=@id", tx);
                 // The account name is rebuilt on every update, e.g. a teacher with code TH-0012
                 // becomes "معلم - <full name> - TH-0012".
                 var accountName = $"{additions} - {req.FullName.Trim()} - {staffCode}";
-                await using var renameAccount = conn.CreateCommand("UPDATE accounts SET AccName=@name WHERE AccountID=@a", tx);
+                await using var renameAccount = conn.CreateCommand("UPDATE accounts SET AccountName=@name WHERE AccountID=@a", tx);
                 renameAccount.Parameters.AddWithValue("@name", accountName);
                 renameAccount.Parameters.AddWithValue("@a", accId.Value);
                 await renameAccount.ExecuteNonQueryAsync();
@@ -625,7 +625,7 @@ INSERT INTO accounts
 (
   AccountCode,
  AccLevel,
- AccName,
+ AccountName,
  ParentAccountID,
  AccountType,
  DMType,
