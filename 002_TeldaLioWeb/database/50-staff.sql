@@ -426,7 +426,7 @@ CREATE OR REPLACE VIEW AcademicYears AS
 CREATE OR REPLACE VIEW tbl_SchoolAcademicYear AS SELECT id AS AcademicYearID, year_name AS Name FROM sch_academic_year;
 -- A class with the school stage code its grade's stage carries (transport is for the primary stage).
 CREATE OR REPLACE VIEW tbl_SchoolClass AS
-  SELECT c.ClassID, c.Name AS ClassName, st.ParentType AS StageID
+  SELECT c.ClassID, c.Name AS ClassName, st.StageCode AS StageID
   FROM Classes c LEFT JOIN Grades g ON g.GradeID = c.GradeID LEFT JOIN Stages st ON st.StageID = g.StageID;
 ALTER TABLE Classes
   ADD COLUMN IF NOT EXISTS class_id INT AS (ClassID) VIRTUAL,

@@ -27,6 +27,18 @@ public sealed class StaffTests(AppFixture app)
     internal static async Task<int> AddStaffAsync(HttpClient client, string name)
         => (await PostJson(client, Staff, StaffBody(Unique("S-"), name))).GetProperty("staffID").GetInt32();
 
+    /// <summary>A student registered through the students part, without a class.</summary>
+    private static async Task<int> AddStudentAsync(HttpClient client)
+    {
+        var year = (await client.GetFromJsonAsync<JsonElement>("/api/students/lookups/years"))[0].GetProperty("id").GetInt32();
+        var phone = "0781" + Random.Shared.Next(1000000, 9999999);
+        return (await PostJson(client, "/api/students", new
+        {
+            studentCode = "", fullNameAr = Unique("Pupil "), gender = "Male", birthDate = "2015-03-01", phone, address = "Baghdad",
+            guardianName = Unique("Guardian "), guardianPhone = "0770" + phone[^7..], relationType = "Father", academicYearID = year,
+        })).GetProperty("studentID").GetInt32();
+    }
+
     [Fact]
     public async Task Staff_member_is_added_with_a_ledger_account_found_and_edited_and_a_taken_code_refused()
     {
@@ -198,6 +210,30 @@ public sealed class StaffTests(AppFixture app)
         var sheet = await client.GetFromJsonAsync<JsonElement>($"{transport}/driver-sheet?busId={bus}&direction=Pickup");
         Assert.Empty(sheet.GetProperty("groups").EnumerateArray());
         Assert.False((await client.PostAsJsonAsync($"{transport}/buses", new { busCode = Unique("B-"), driverName = "X", capacity = 10, isActive = true })).IsSuccessStatusCode);
+
+        // Only a pupil of a primary-stage class rides; one without a class is refused.
+        var student = await AddStudentAsync(client);
+        Assert.False((await client.PostAsJsonAsync($"{transport}/assignments", new { studentID = student, routeID = route, direction = "both", isActive = true })).IsSuccessStatusCode);
+        Assert.Empty((await client.GetFromJsonAsync<JsonElement>($"{transport}/assignments?routeId={route}")).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Health_profile_visit_and_vaccination_are_kept_for_a_student_and_an_unknown_student_refused()
+    {
+        var client = await Admin(app);
+        var student = await AddStudentAsync(client);
+        await PostJson(client, "/api/health/profile", new { studentID = student, bloodType = "O+", allergies = "Peanuts", emergencyContact = "Guardian", emergencyPhone = "0770" });
+        Assert.Equal("Peanuts", (await client.GetFromJsonAsync<JsonElement>($"/api/health/profile/{student}")).GetProperty("allergies").GetString());
+
+        await PostJson(client, "/api/health/visits", new { studentID = student, visitDate = DateTime.Today.ToString("yyyy-MM-dd"), complaint = "Headache", temperature = 37.5, sentHome = false, parentNotified = true });
+        var visit = Assert.Single((await client.GetFromJsonAsync<JsonElement>($"/api/health/visits?studentId={student}")).EnumerateArray());
+        Assert.Equal("Headache", visit.GetProperty("complaint").GetString());
+
+        var next = DateTime.Today.AddDays(10).ToString("yyyy-MM-dd");
+        await PostJson(client, "/api/health/vaccinations", new { studentID = student, vaccineName = "MMR", vaccDate = DateTime.Today.ToString("yyyy-MM-dd"), doseNumber = 1, nextDoseDate = next });
+        Assert.Equal(next, Assert.Single((await client.GetFromJsonAsync<JsonElement>($"/api/health/vaccinations?studentId={student}")).EnumerateArray()).GetProperty("nextDoseDate").GetString());
+
+        Assert.False((await client.PostAsJsonAsync("/api/health/visits", new { studentID = int.MaxValue, visitDate = "2026-10-05", sentHome = false, parentNotified = false })).IsSuccessStatusCode);
     }
 
     [Fact]
