@@ -27,17 +27,20 @@ public sealed class StaffTests(AppFixture app)
     internal static async Task<int> AddStaffAsync(HttpClient client, string name)
         => (await PostJson(client, Staff, StaffBody(Unique("S-"), name))).GetProperty("staffID").GetInt32();
 
-    /// <summary>A student registered through the students part, without a class.</summary>
-    private static async Task<int> AddStudentAsync(HttpClient client)
+    /// <summary>A student registered through the students part, in the given class or in none.</summary>
+    private static async Task<int> AddStudentAsync(HttpClient client, int? gradeID = null, int? classID = null)
     {
-        var year = (await client.GetFromJsonAsync<JsonElement>("/api/students/lookups/years"))[0].GetProperty("id").GetInt32();
         var phone = "0781" + Random.Shared.Next(1000000, 9999999);
         return (await PostJson(client, "/api/students", new
         {
             studentCode = "", fullNameAr = Unique("Pupil "), gender = "Male", birthDate = "2015-03-01", phone, address = "Baghdad",
-            guardianName = Unique("Guardian "), guardianPhone = "0770" + phone[^7..], relationType = "Father", academicYearID = year,
+            guardianName = Unique("Guardian "), guardianPhone = "0770" + phone[^7..], relationType = "Father",
+            academicYearID = await YearAsync(client), gradeID, classID,
         })).GetProperty("studentID").GetInt32();
     }
+
+    private static async Task<int> YearAsync(HttpClient client)
+        => (await client.GetFromJsonAsync<JsonElement>("/api/students/lookups/years"))[0].GetProperty("id").GetInt32();
 
     [Fact]
     public async Task Staff_member_is_added_with_a_ledger_account_found_and_edited_and_a_taken_code_refused()
@@ -215,6 +218,28 @@ public sealed class StaffTests(AppFixture app)
         var student = await AddStudentAsync(client);
         Assert.False((await client.PostAsJsonAsync($"{transport}/assignments", new { studentID = student, routeID = route, direction = "both", isActive = true })).IsSuccessStatusCode);
         Assert.Empty((await client.GetFromJsonAsync<JsonElement>($"{transport}/assignments?routeId={route}")).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Class_attendance_is_taken_and_reported_and_an_unknown_status_refused()
+    {
+        var client = await Admin(app);
+        var (tag, year) = (Guid.NewGuid().ToString("N")[..6], await YearAsync(client));
+        var stage = (await PostJson(client, "/api/structure/stages", new { stageCode = "P" + tag, stageName = "Primary " + tag, stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true })).GetProperty("stageID").GetInt32();
+        var grade = (await PostJson(client, "/api/structure/grades", new { stageID = stage, gradeCode = "G" + tag, gradeName = "First " + tag, gradeOrder = 1, isActive = true })).GetProperty("gradeID").GetInt32();
+        var cls = (await PostJson(client, "/api/structure/classes", new { academicYearID = year, gradeID = grade, classCode = "C" + tag, className = "1A " + tag, capacity = 30, isActive = true })).GetProperty("classID").GetInt32();
+        var student = await AddStudentAsync(client, grade, cls);
+        const string attendance = "/api/school/attendance";
+        var roster = await client.GetFromJsonAsync<JsonElement>($"{attendance}/enrolled-students?yearId={year}&classId={cls}");
+        Assert.Equal(student, Assert.Single(roster.EnumerateArray()).GetProperty("studentID").GetInt32());
+
+        object Session(string status) => new { academicYearID = year, classID = cls, attendanceDate = "2026-10-05", lines = new[] { new { studentID = student, attendanceStatus = status, notes = "sick" } } };
+        Assert.False((await client.PostAsJsonAsync($"{attendance}/sessions", Session("absent"))).IsSuccessStatusCode);
+        await PostJson(client, $"{attendance}/sessions", Session("Absent"));
+        var report = await client.GetFromJsonAsync<JsonElement>($"{attendance}/student-report?studentId={student}&yearId={year}");
+        Assert.Equal("Absent", Assert.Single(report.GetProperty("details").EnumerateArray()).GetProperty("attendance_status").GetString());
+        var month = await client.GetFromJsonAsync<JsonElement>($"{attendance}/monthly-report?yearId={year}&classId={cls}&year=2026&month=10");
+        Assert.Equal(1, Assert.Single(month.GetProperty("students").EnumerateArray()).GetProperty("absent").GetInt32());
     }
 
     [Fact]
