@@ -499,12 +499,20 @@ ALTER TABLE students
   ADD COLUMN IF NOT EXISTS class_id INT AS (enrolled_class_id) VIRTUAL,
   ADD COLUMN IF NOT EXISTS section_id INT AS (enrolled_section_id) VIRTUAL;
 CREATE OR REPLACE VIEW tbl_SchoolStudent AS
-  SELECT id AS StudentID, full_name_ar AS FullNameArabic, student_code AS StudentNumber, enrolled_class_id AS CurrentClassID,
-         NULL AS PrimaryGuardianID, birth_date AS BirthDate, gender AS Gender, COALESCE(status, 'Active') <> 'Withdrawn' AS IsActive,
+  SELECT s.id AS StudentID, s.full_name_ar AS FullNameArabic, s.student_code AS StudentNumber, s.enrolled_class_id AS CurrentClassID,
+         (SELECT MIN(gs.GuardianID) FROM tbl_GuardianToStudent gs WHERE gs.StudentID = s.id AND gs.IsPrimary = 1) AS PrimaryGuardianID,
+         s.birth_date AS BirthDate, s.gender AS Gender, COALESCE(s.status, 'Active') <> 'Withdrawn' AS IsActive,
          NULL AS ConsentStatus
-  FROM students;
+  FROM students s;
 CREATE OR REPLACE VIEW tbl_SchoolGuardian AS
-  SELECT NULL AS GuardianID, NULL AS FullName, NULL AS PrimaryPhone, NULL AS SecondaryPhone, NULL AS WhatsAppPhone FROM DUAL WHERE 1 = 0;
+  SELECT GuardianID, FullName, Phone1 AS PrimaryPhone, Phone2 AS SecondaryPhone, Phone1 AS WhatsAppPhone FROM tbl_GuardianProfiles;
+-- The students with dues and their installments as the installment reminders read them.
+CREATE OR REPLACE VIEW school_Students AS
+  SELECT id AS StudentID, student_code AS StudentCode, full_name_ar AS StudentName, guardian_name AS FatherName,
+         guardian_phone AS FatherPhone, CAST(NULL AS CHAR(30)) AS ParentPhone
+  FROM students;
+CREATE OR REPLACE VIEW school_Installments AS
+  SELECT InstallmentID, StudentID, PayableAmount AS Amount, PaidAmount, DueDate, Status FROM FeeInstallments WHERE IsDeleted = 0;
 CREATE OR REPLACE VIEW tbl_Staff AS SELECT StaffID, FullName FROM staff;
 
 -- ───────────────────────── student attendance (sessions and lines)
