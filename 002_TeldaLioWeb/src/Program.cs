@@ -24,7 +24,7 @@ var singletons = new HashSet<Type>();
 var scoped = new HashSet<Type>();
 void Register(Type t, HashSet<Type> into)
 {
-    if (t.Assembly != typeof(Program).Assembly || singletons.Contains(t) || !into.Add(t)) return;
+    if (t.Assembly != typeof(Program).Assembly || hosted.Contains(t) || singletons.Contains(t) || !into.Add(t)) return;
     foreach (var c in t.GetConstructors())
         foreach (var p in c.GetParameters())
         {
@@ -35,8 +35,9 @@ void Register(Type t, HashSet<Type> into)
         }
 }
 foreach (var t in hosted) foreach (var c in t.GetConstructors()) foreach (var p in c.GetParameters()) Register(p.ParameterType, singletons);
-// Queues, caches and the local recovery token keep their state for the life of the program.
-foreach (var t in types.Where(t => t.IsClass && !t.IsAbstract && (t.Name.EndsWith("Queue") || t.Name.EndsWith("Cache") || t.Name == "LocalRecoveryTokenService"))) Register(t, singletons);
+// Queues, caches and the local recovery token keep their state for the life of the program;
+// the database start-up service takes the installer from the root provider.
+foreach (var t in types.Where(t => t.IsClass && !t.IsAbstract && (t.Name.EndsWith("Queue") || t.Name.EndsWith("Cache") || t.Name == "LocalRecoveryTokenService" || t.Name == "DatabaseInstallerService"))) Register(t, singletons);
 foreach (var t in types.Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && !t.IsNested
              && (typeof(ControllerBase).IsAssignableFrom(t) || typeof(Microsoft.AspNetCore.Mvc.Filters.IFilterMetadata).IsAssignableFrom(t)
                  || (t.Name.EndsWith("Service") && !hosted.Contains(t) && t.Namespace?.StartsWith("TeldaLio.Web.Services") == true))))
@@ -51,7 +52,12 @@ foreach (var t in singletons.Concat(scoped).Where(t => t != typeof(MelroliaConne
     foreach (var i in t.GetInterfaces().Where(i => i.Assembly == t.Assembly))
         builder.Services.Add(new ServiceDescriptor(i, sp => sp.GetRequiredService(t), singletons.Contains(t) ? ServiceLifetime.Singleton : ServiceLifetime.Scoped));
 }
-foreach (var t in hosted) builder.Services.AddSingleton(typeof(IHostedService), t);
+// One instance of each background service, which is both the hosted worker and what its callers (Kick) reach.
+foreach (var t in hosted)
+{
+    builder.Services.AddSingleton(t);
+    builder.Services.AddSingleton(sp => (IHostedService)sp.GetRequiredService(t));
+}
 
 builder.Services.AddControllers(o => o.Filters.Add<ReferenceLookupGuardFilter>());
 builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
