@@ -2,15 +2,7 @@
 -- journal (RegHead / RegBody) that every form posts to and every report reads. The forms spell
 -- these tables under many names; each such name is a view of the table here, its columns aliased.
 
--- ── The user columns the accounting forms read ──────────────────────────────────────────────
-ALTER TABLE users ADD COLUMN IF NOT EXISTS UserName VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS CashBoxID INT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS DefaultCostCenterID INT NULL;
 
-CREATE TABLE IF NOT EXISTS app_sequences (sequence_name VARCHAR(100) NOT NULL PRIMARY KEY);
-ALTER TABLE app_sequences
-  ADD COLUMN IF NOT EXISTS next_val BIGINT NOT NULL DEFAULT 1;
 ALTER TABLE app_sequences ADD COLUMN IF NOT EXISTS Prefix VARCHAR(100) NULL;
 
 CREATE TABLE IF NOT EXISTS SchoolSettings (SettingID INT AUTO_INCREMENT PRIMARY KEY);
@@ -73,24 +65,15 @@ CREATE OR REPLACE VIEW Currency_Details AS
 CREATE OR REPLACE VIEW tblSettings AS
     SELECT 'BaseCurrencyCode' AS SettingKey, CurrencyCode AS SettingValue FROM tblCurrency WHERE IsBase = 1
     UNION ALL SELECT SettingKey, SettingValue FROM SchoolSettings WHERE SettingKey <> 'BaseCurrencyCode';
-CREATE OR REPLACE VIEW app_settings AS SELECT SettingKey, SettingValue FROM SchoolSettings;
 CREATE OR REPLACE VIEW Public_Settings AS
     SELECT 'AccountsMainInfo' AS GroupName, 'BaseCurrencyId' AS `Key`, CurrencyCode AS Value FROM tblCurrency WHERE IsBase = 1;
 CREATE OR REPLACE VIEW tenant_pref AS
     SELECT 1 AS id, (SELECT CurrencyCode FROM tblCurrency WHERE IsBase = 1 LIMIT 1) AS basemoney;
 
--- ── Cost centres ────────────────────────────────────────────────────────────────────────────
-CREATE TABLE IF NOT EXISTS Cost_Centers (Cost_Center_ID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE Cost_Centers
-  ADD COLUMN IF NOT EXISTS Cost_Center_Code VARCHAR(50) NOT NULL,
-  ADD COLUMN IF NOT EXISTS Cost_Center_Name VARCHAR(200) NOT NULL,
   ADD COLUMN IF NOT EXISTS Parent_Cost_Center_ID INT NULL,
-  ADD COLUMN IF NOT EXISTS Is_Active TINYINT(1) NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS Cost_Center_Type VARCHAR(30) NOT NULL DEFAULT 'Administrative',
   ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
-  ADD COLUMN IF NOT EXISTS ID INT AS (Cost_Center_ID) VIRTUAL,
   ADD COLUMN IF NOT EXISTS CostCenterID INT AS (Cost_Center_ID) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS Title VARCHAR(200) AS (Cost_Center_Name) VIRTUAL,
   ADD COLUMN IF NOT EXISTS CostCenterCode VARCHAR(50) AS (Cost_Center_Code) VIRTUAL,
   ADD COLUMN IF NOT EXISTS CostCenterName VARCHAR(200) AS (Cost_Center_Name) VIRTUAL,
   ADD COLUMN IF NOT EXISTS Name VARCHAR(200) AS (Cost_Center_Name) VIRTUAL;
@@ -133,22 +116,13 @@ ALTER TABLE Agents
 CREATE TABLE IF NOT EXISTS Support_Tickets (ID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE Support_Tickets
   ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
-CREATE TABLE IF NOT EXISTS System_Settings (ID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE System_Settings
   ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
 CREATE TABLE IF NOT EXISTS Petty_Cash_Boxes (ID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE Petty_Cash_Boxes
   ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
-ALTER TABLE Agents ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
-ALTER TABLE Support_Tickets ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
-ALTER TABLE System_Settings ADD COLUMN IF NOT EXISTS Cost_Center_ID INT NULL;
 
--- ── Fiscal years ────────────────────────────────────────────────────────────────────────────
-CREATE TABLE IF NOT EXISTS FiscalYear (FiscalYearID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE FiscalYear
-  ADD COLUMN IF NOT EXISTS Name VARCHAR(100) NOT NULL,
-  ADD COLUMN IF NOT EXISTS StartDate DATE NOT NULL,
-  ADD COLUMN IF NOT EXISTS EndDate DATE NOT NULL,
   ADD COLUMN IF NOT EXISTS IsClosed TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsSoftClosed TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsReadOnly TINYINT(1) NOT NULL DEFAULT 0,
@@ -260,8 +234,6 @@ ALTER TABLE tbl_mg_userpersons
   ADD COLUMN IF NOT EXISTS PersonNameLst VARCHAR(200) NULL;
 CREATE OR REPLACE VIEW tbl_mg_users AS
     SELECT UserID, COALESCE(FullName, UserName) AS UserFName, '' AS UserLName FROM users;
-CREATE OR REPLACE VIEW sys_user AS
-    SELECT UserID, COALESCE(FullName, UserName) AS FullName, CashBoxID AS CashBoxAccountID FROM users;
 
 -- One view per name the forms give the chart; each account column appears once so the forms can
 -- write through them.
@@ -284,10 +256,6 @@ CREATE OR REPLACE VIEW account AS
     SELECT AccountID, AccountCode, AccountCode AS Code, AccountName, AccountName AS Name,
            AccountType, IF(AccountType = 'M', 'P', AccountType) AS Type, DMType AS DmType, IsActive, (1 - IsMainAccount) AS IsPostable,
            OpeningBalance, EnteredAt, AccountCatID, IF(IsMainAccount = 1, 'group', 'regular') AS MetaKey
-    FROM accounts;
-CREATE OR REPLACE VIEW ACC AS
-    SELECT AccountID, AccountCode, AccountName, (1 - IsMainAccount) AS IsLeaf,
-           (1 - IsActive) AS IsInactive, ChildCount AS DLCount
     FROM accounts;
 CREATE OR REPLACE VIEW tblAccount AS
     SELECT AccountID, AccountCode, AccountName, (1 - IsMainAccount) AS IsPostable
@@ -608,21 +576,15 @@ ALTER TABLE Settings_CashRegister
   ADD COLUMN IF NOT EXISTS AccountCode VARCHAR(50) NULL,
   ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1;
 
--- ── Posting rules ───────────────────────────────────────────────────────────────────────────
-CREATE TABLE IF NOT EXISTS posting_account_rule_master (PostingAccountRuleMasterID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE posting_account_rule_master
-  ADD COLUMN IF NOT EXISTS RuleKey VARCHAR(100) NOT NULL,
   ADD COLUMN IF NOT EXISTS ModuleCode VARCHAR(50) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS CategoryName VARCHAR(100) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS RuleName VARCHAR(200) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS DefaultAccountID INT NULL,
   ADD COLUMN IF NOT EXISTS DefaultAccountCode VARCHAR(50) NULL,
   ADD COLUMN IF NOT EXISTS DefaultCostCenterID INT NULL,
-  ADD COLUMN IF NOT EXISTS OverrideAccountID INT NULL,
   ADD COLUMN IF NOT EXISTS OverrideCostCenterID INT NULL,
   ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
   ADD COLUMN IF NOT EXISTS IsRequired TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS IsEnabled TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS SortOrder INT NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS PostingAccountRuleID INT AS (PostingAccountRuleMasterID) VIRTUAL,
   ADD UNIQUE KEY IF NOT EXISTS (RuleKey);

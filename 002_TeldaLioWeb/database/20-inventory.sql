@@ -114,7 +114,6 @@ CREATE TABLE IF NOT EXISTS item_stock_levels (
 
 -- The user columns the stock and POS screens read, over the accounting part's users columns.
 ALTER TABLE users ADD COLUMN IF NOT EXISTS DefaultCashBoxID INT AS (CashBoxID) VIRTUAL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS id INT AS (UserID) VIRTUAL;
 ALTER TABLE users ADD COLUMN IF NOT EXISTS title VARCHAR(200) AS (FullName) VIRTUAL;
 
 -- The account rules that stock postings resolve (posting_account_rule_master of the posting-rules screen).
@@ -877,14 +876,9 @@ SELECT RegHeadID AS registerid, RegHeadCode AS codefat, SourceDocType AS source_
 FROM RegHead;
 CREATE OR REPLACE VIEW accounting_tree AS
 SELECT AccMainID AS acc_id, AccountName AS acc_name, CreditLimit AS credit_limit, 0 AS RemainingDept FROM tbl_mg_accmain;
--- The accounting part's accounts table, with the columns the POS shift and purchase-order screens read
--- (AccountName, AcceptsEntry, AccountTypeKey, AccID, AccName); category 1 holds the assets.
 ALTER TABLE accounts
-    ADD COLUMN IF NOT EXISTS AccountTitle VARCHAR(200) AS (AccountName) VIRTUAL,
-    ADD COLUMN IF NOT EXISTS IsGroup TINYINT(1) AS (IsMainAccount) VIRTUAL,
     ADD COLUMN IF NOT EXISTS AcceptsEntry TINYINT(1) AS (1 - IsMainAccount) VIRTUAL,
     ADD COLUMN IF NOT EXISTS AccountTypeKey VARCHAR(40) AS (IF(AccountCatID = 1, 'Asset', AccountType)) VIRTUAL,
-    ADD COLUMN IF NOT EXISTS AccID INT AS (AccountID) VIRTUAL,
     ADD COLUMN IF NOT EXISTS AccName VARCHAR(200) AS (AccountName) VIRTUAL;
 -- The accounting part's ACC view, with the AccID and AccName that the invoice reports read.
 CREATE OR REPLACE VIEW ACC AS

@@ -3,24 +3,6 @@
 -- One table holds each thing. Where the code spells the same thing under another table or column
 -- name, the other name is a view of that table or a generated column of it.
 
--- ---------------------------------------------------------------- academic structure read here
--- The academics part owns these tables; they are created here with that part's own definition when
--- its file has not run yet, and the names the student SQL uses are generated columns of them.
-CREATE TABLE IF NOT EXISTS sch_academic_year (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  year_name VARCHAR(100) NOT NULL,
-  start_date DATE NULL,
-  end_date DATE NULL,
-  is_active TINYINT(1) NOT NULL DEFAULT 1,
-  is_closed TINYINT(1) NOT NULL DEFAULT 0,
-  notes VARCHAR(500) NULL,
-  created_by INT NULL,
-  created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-  is_deleted TINYINT(1) NOT NULL DEFAULT 0,
-  is_visible TINYINT(1) NOT NULL DEFAULT 1,
-  closed_at DATETIME NULL,
-  closed_by INT NULL
-);
 
 CREATE TABLE IF NOT EXISTS Stages (
   StageID INT AUTO_INCREMENT PRIMARY KEY,
@@ -85,16 +67,6 @@ ALTER TABLE Sections
   ADD COLUMN IF NOT EXISTS sort_order INT AS (SectionID) VIRTUAL,
   ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) AS (Status) VIRTUAL;
 
-CREATE OR REPLACE VIEW academic_years AS
-  SELECT id, id AS AcademicYearID, year_name AS name, year_name, year_name AS YearName, year_name AS AcademicYearName,
-         year_name AS NameAr, year_name AS Name_Ar,
-         is_active, is_active AS IsActive, is_active AS is_current, is_closed, is_closed AS IsClosed, is_deleted AS IsDeleted,
-         start_date, end_date, id AS sort_order
-  FROM sch_academic_year WHERE is_deleted = 0;
-CREATE OR REPLACE VIEW AcademicYear AS
-  SELECT id AS AcademicYearID, year_name AS AcademicYearName, start_date AS StartDate, end_date AS EndDate,
-         is_active AS IsActive, is_closed AS IsClosed
-  FROM sch_academic_year WHERE is_deleted = 0;
 CREATE OR REPLACE VIEW GradeLevel AS SELECT StageID, Name AS StageName FROM Stages;
 -- Fee plans read years and grades through their own views: part 4 redefines AcademicYear (timetable columns)
 -- and Grade (one row per section), so the fee code keeps the shape it was written for here.
@@ -103,7 +75,6 @@ CREATE OR REPLACE VIEW FeeAcademicYear AS
          is_active AS IsActive, is_closed AS IsClosed
   FROM sch_academic_year WHERE is_deleted = 0;
 CREATE OR REPLACE VIEW FeeGrade AS SELECT GradeID, Name AS GradeName, StageID AS SchoolLevelID, StageID AS GradeLevelID, StageID FROM Grades;
-CREATE OR REPLACE VIEW Grade AS SELECT GradeID, Name AS GradeName, StageID AS SchoolLevelID, StageID AS GradeLevelID, StageID FROM Grades;
 
 -- ---------------------------------------------------------------- students
 CREATE TABLE IF NOT EXISTS students (
@@ -176,7 +147,7 @@ CREATE TABLE IF NOT EXISTS students (
   UNIQUE KEY uq_student_code (student_code)
 );
 ALTER TABLE students
-  ADD COLUMN IF NOT EXISTS StudentID INT AS (id) VIRTUAL,
+ADD COLUMN IF NOT EXISTS StudentID INT AS (id) VIRTUAL,
   ADD COLUMN IF NOT EXISTS student_id INT AS (id) VIRTUAL,
   ADD COLUMN IF NOT EXISTS StudentCode VARCHAR(50) AS (student_code) VIRTUAL,
   ADD COLUMN IF NOT EXISTS FullName VARCHAR(150) AS (full_name_ar) VIRTUAL,
@@ -202,8 +173,7 @@ ALTER TABLE students
   ADD COLUMN IF NOT EXISTS NationalCode VARCHAR(50) AS (NationalID) VIRTUAL,
   ADD COLUMN IF NOT EXISTS Active TINYINT(1) AS (is_active) VIRTUAL,
   ADD COLUMN IF NOT EXISTS AcademicYear_id INT AS (enrolled_year_id) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS Grade_id INT AS (enrolled_grade_id) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS Section_id INT AS (enrolled_section_id) VIRTUAL;
+  ADD COLUMN IF NOT EXISTS Grade_id INT AS (enrolled_grade_id) VIRTUAL;
 
 -- The same student under the names of the other screens; write paths map onto the real columns.
 CREATE OR REPLACE VIEW Student AS SELECT * FROM students;
@@ -339,63 +309,16 @@ CREATE OR REPLACE VIEW dq_student_guardians AS
 CREATE OR REPLACE VIEW student_guardians AS
   SELECT ID, StudentID, GuardianID, Relation AS RelationType, IsPrimary, GS_Status AS IsActive FROM tbl_GuardianToStudent;
 
--- ---------------------------------------------------------------- fee items, plans, contracts, installments
-CREATE TABLE IF NOT EXISTS fin_fee_item (
-  FeeItemID INT AUTO_INCREMENT PRIMARY KEY,
-  FeeCode VARCHAR(30) NULL,
-  FeeName VARCHAR(150) NOT NULL,
-  DefaultAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
-  IsActive TINYINT(1) NOT NULL DEFAULT 1,
-  UpdatedByUserID INT NULL
-);
-ALTER TABLE fin_fee_item
-  ADD COLUMN IF NOT EXISTS FeeCode VARCHAR(30) NULL,
-  ADD COLUMN IF NOT EXISTS FeeName VARCHAR(150) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS DefaultAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1;
 CREATE OR REPLACE VIEW FeeItem AS SELECT * FROM fin_fee_item;
 
-CREATE TABLE IF NOT EXISTS FeePlan (
-  FeePlanID INT AUTO_INCREMENT PRIMARY KEY,
-  AcademicYearID INT NOT NULL,
-  StartDate DATE NULL,
-  StageID INT NULL,
-  GradeID INT NULL,
-  PlanName VARCHAR(150) NOT NULL,
-  IsDefault TINYINT(1) NOT NULL DEFAULT 0,
-  IsActive TINYINT(1) NOT NULL DEFAULT 1,
-  IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
-  DuePolicyRuleID INT NULL,
-  CreatedBy INT NULL,
-  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
-);
 ALTER TABLE FeePlan
-  ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL,
   ADD COLUMN IF NOT EXISTS StartDate DATE NULL,
   ADD COLUMN IF NOT EXISTS StageID INT NULL,
   ADD COLUMN IF NOT EXISTS GradeID INT NULL,
-  ADD COLUMN IF NOT EXISTS PlanName VARCHAR(150) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS IsDefault TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS DuePolicyRuleID INT NULL,
-  ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
   ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS FeePlanLine (
-  FeePlanLineID INT AUTO_INCREMENT PRIMARY KEY,
-  FeePlanID INT NOT NULL,
-  FeeItemID INT NULL,
-  Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
-  InstallmentCount INT NOT NULL DEFAULT 1,
-  DuePolicy VARCHAR(30) NULL,
-  IsActive TINYINT(1) NOT NULL DEFAULT 1
-);
 ALTER TABLE FeePlanLine
-  ADD COLUMN IF NOT EXISTS FeePlanID INT NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS FeeItemID INT NULL,
-  ADD COLUMN IF NOT EXISTS Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS InstallmentCount INT NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS DuePolicy VARCHAR(30) NULL,
   ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1;
 CREATE OR REPLACE VIEW FeePlanInstallment AS SELECT FeePlanLineID AS FeePlanInstallmentID, FeePlanID FROM FeePlanLine;
 
@@ -595,25 +518,10 @@ BEGIN
 END//
 DELIMITER ;
 
--- ---------------------------------------------------------------- numbering settings and sequences
--- Student numbering reads AppSetting; the settings screen writes SchoolSettings (the settings part's
--- table, created here with its definition when that file has not run yet).
-CREATE TABLE IF NOT EXISTS SchoolSettings (
-  SettingID INT AUTO_INCREMENT PRIMARY KEY,
-  SettingKey VARCHAR(120) NOT NULL UNIQUE,
-  SettingValue TEXT NULL,
-  SettingGroup VARCHAR(60) NULL,
-  Description VARCHAR(500) NULL,
-  IsSystem TINYINT(1) NOT NULL DEFAULT 0
-);
 CREATE OR REPLACE VIEW AppSetting AS
   SELECT CASE SettingKey WHEN 'student_number_template' THEN 'School.StudentNumber.Template' ELSE SettingKey END AS SettingKey,
          SettingValue AS RawValue
   FROM SchoolSettings;
-CREATE TABLE IF NOT EXISTS app_sequences (
-  sequence_name VARCHAR(100) PRIMARY KEY,
-  next_val BIGINT NOT NULL DEFAULT 0
-);
 CREATE OR REPLACE VIEW AppSequence AS SELECT sequence_name AS SequenceKey, next_val + 1 AS NextValue FROM app_sequences;
 
 -- ---------------------------------------------------------------- student ledger accounts
@@ -645,13 +553,6 @@ INSERT INTO htinstit (ID, AC_CD, htinstname, AccLevel, AccountType, DMType, ID_H
   SELECT 1, '1103', 'الطلاب', 2, 'A', 0, 1, '1' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM htinstit WHERE ID = 1);
 CREATE OR REPLACE VIEW SCH_StudentHead AS SELECT id AS StudentID, account_id AS StudentHeadID FROM students;
 
--- ---------------------------------------------------------------- student archive
--- Archive settings live in the key/value setting table that first setup also writes.
-CREATE TABLE IF NOT EXISTS setting (
-  key_name VARCHAR(150) PRIMARY KEY,
-  value TEXT NULL,
-  updated_by INT NULL
-);
 CREATE TABLE IF NOT EXISTS ArchiveFile (
   id INT AUTO_INCREMENT PRIMARY KEY,
   student_id INT NOT NULL,
@@ -762,11 +663,8 @@ CREATE OR REPLACE VIEW student_accounts AS
   FROM students WHERE account_id IS NOT NULL;
 CREATE OR REPLACE VIEW financial_accounts AS
   SELECT ID AS AccountID, AC_CD AS AccountCode, htinstname AS AccountName, 0 AS IsDeleted FROM htinstit;
-CREATE OR REPLACE VIEW class_sections AS SELECT SectionID, ClassID, Name AS Name_Ar FROM Sections;
 ALTER TABLE Classes ADD COLUMN IF NOT EXISTS Name_Ar VARCHAR(120) AS (Name) VIRTUAL;
-ALTER TABLE Grades ADD COLUMN IF NOT EXISTS Name_Ar VARCHAR(120) AS (Name) VIRTUAL;
 ALTER TABLE users
-  ADD COLUMN IF NOT EXISTS FullName VARCHAR(150) NULL,
   ADD COLUMN IF NOT EXISTS FullNameAr VARCHAR(150) AS (FullName) VIRTUAL;
 CREATE TABLE IF NOT EXISTS students_attendance (
   AttendanceID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, SectionID INT NULL, AttendanceDate DATE NULL,
@@ -807,23 +705,13 @@ CREATE OR REPLACE VIEW TuitionFeeInvoice AS
          CASE WHEN i.status_code = 'withdrawn' OR i.WaivedAt IS NOT NULL OR i.IsDeleted = 1 THEN 'Cancelled' ELSE i.Status END AS Status
   FROM FeeInstallments i JOIN FeeContracts c ON c.ContractID = i.ContractID;
 
--- The revenue policy row that first setup writes (the foundation's table); the accrual reads its id
--- under another name.
-CREATE TABLE IF NOT EXISTS SGT_FeeRevenuePolicy (
-  ID INT AUTO_INCREMENT PRIMARY KEY,
-  Policy VARCHAR(30) NOT NULL,
-  CreatedBy INT NULL,
-  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
-);
 ALTER TABLE SGT_FeeRevenuePolicy ADD COLUMN IF NOT EXISTS FeeRevPolID INT AS (ID) VIRTUAL;
 
 -- ---------------------------------------------------------------- the student statement's other sources
 CREATE TABLE IF NOT EXISTS StudentGroups (GroupID INT AUTO_INCREMENT PRIMARY KEY, FullName VARCHAR(150) NOT NULL);
 CREATE TABLE IF NOT EXISTS Programs (ProgramID INT AUTO_INCREMENT PRIMARY KEY, ProgramName VARCHAR(150) NOT NULL);
 CREATE TABLE IF NOT EXISTS FundingProviders (ProviderID INT AUTO_INCREMENT PRIMARY KEY, FullName VARCHAR(150) NOT NULL);
-CREATE TABLE IF NOT EXISTS roles (RoleID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE roles
-  ADD COLUMN IF NOT EXISTS RoleName VARCHAR(100) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS RoleNameFa VARCHAR(100) AS (RoleName) VIRTUAL;
 CREATE TABLE IF NOT EXISTS SellingInvoices (
   ID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NULL, InvoiceNo VARCHAR(50) NOT NULL, IssueDate DATE NOT NULL,
@@ -855,9 +743,6 @@ CREATE OR REPLACE VIEW StudentRefunds AS
   SELECT ShID AS RefundID, StudentID, RefundDate, TotalAmountBC AS NetRefundAmount,
          CASE WHEN RefundReasonCode = 'Withdrawal' THEN 'Full' ELSE 'Partial' END AS RefundType
   FROM SchoolStudentRefunds WHERE IsCancelled = 0;
--- The statement names the base currency as first setup records it on the company row.
-CREATE TABLE IF NOT EXISTS CompanyInfo (CompanyID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE CompanyInfo ADD COLUMN IF NOT EXISTS BaseCurrencyName VARCHAR(100) NULL;
 CREATE OR REPLACE VIEW BaseCurrency AS SELECT BaseCurrencyName AS Code FROM CompanyInfo WHERE BaseCurrencyName IS NOT NULL;
 
 -- ---------------------------------------------------------------- the fees report's names

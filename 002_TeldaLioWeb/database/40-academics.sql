@@ -3,44 +3,8 @@
 -- One table holds each thing. Where the code spells the same thing under another table or column
 -- name, the other name is a view of that table (or a generated column of it).
 
--- ---------------------------------------------------------------- academic years
-CREATE TABLE IF NOT EXISTS sch_academic_year (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  year_name VARCHAR(100) NOT NULL,
-  start_date DATE NULL,
-  end_date DATE NULL,
-  is_active TINYINT(1) NOT NULL DEFAULT 1,
-  is_closed TINYINT(1) NOT NULL DEFAULT 0,
-  notes VARCHAR(500) NULL,
-  created_by INT NULL,
-  created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-  is_deleted TINYINT(1) NOT NULL DEFAULT 0,
-  is_visible TINYINT(1) NOT NULL DEFAULT 1,
-  closed_at DATETIME NULL,
-  closed_by INT NULL
-);
--- columns of sch_academic_year for a table an earlier file creates
-ALTER TABLE sch_academic_year
-    ADD COLUMN IF NOT EXISTS year_name VARCHAR(100) NOT NULL,
-    ADD COLUMN IF NOT EXISTS start_date DATE NULL,
-    ADD COLUMN IF NOT EXISTS end_date DATE NULL,
-    ADD COLUMN IF NOT EXISTS is_active TINYINT(1) NOT NULL DEFAULT 1,
-    ADD COLUMN IF NOT EXISTS is_closed TINYINT(1) NOT NULL DEFAULT 0,
-    ADD COLUMN IF NOT EXISTS notes VARCHAR(500) NULL,
-    ADD COLUMN IF NOT EXISTS created_by INT NULL,
-    ADD COLUMN IF NOT EXISTS created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-    ADD COLUMN IF NOT EXISTS is_deleted TINYINT(1) NOT NULL DEFAULT 0,
-    ADD COLUMN IF NOT EXISTS is_visible TINYINT(1) NOT NULL DEFAULT 1,
-    ADD COLUMN IF NOT EXISTS closed_at DATETIME NULL,
-    ADD COLUMN IF NOT EXISTS closed_by INT NULL;
 ALTER TABLE sch_academic_year ADD COLUMN IF NOT EXISTS year_title VARCHAR(100) AS (year_name) VIRTUAL;
 
-CREATE OR REPLACE VIEW AcademicYears AS
-  SELECT id AS AcademicYearID, year_name AS Name, year_title AS YearName, start_date AS StartDate, end_date AS EndDate,
-         start_date AS DateFrom, end_date AS DateTo,
-         is_active AS IsActive, is_active AS IsCurrent, is_closed AS IsClosed, closed_at AS ClosedAt, closed_by AS ClosedBy,
-         is_deleted AS IsDeleted
-  FROM sch_academic_year;
 
 CREATE OR REPLACE VIEW academic_years AS
   SELECT id, id AS AcademicYearID, id AS academic_year_id, id AS year_id, id AS YearID,
@@ -50,27 +14,18 @@ CREATE OR REPLACE VIEW academic_years AS
          start_date, end_date, id AS sort_order
   FROM sch_academic_year WHERE is_deleted = 0;
 
--- ---------------------------------------------------------------- stages
-CREATE TABLE IF NOT EXISTS Stages (
-  StageID INT AUTO_INCREMENT PRIMARY KEY,
-  Name VARCHAR(120) NOT NULL
-);
 ALTER TABLE Stages
-  ADD COLUMN IF NOT EXISTS SortOrder INT DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsHighSchoolDiplomaOption TINYINT(1) DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsBuiltIn TINYINT(1) DEFAULT 0,
   ADD COLUMN IF NOT EXISTS FormerName VARCHAR(120) NULL,
-  ADD COLUMN IF NOT EXISTS Status TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL,
   ADD COLUMN IF NOT EXISTS StageCode VARCHAR(30) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS IsForSchool TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS IsForInstitute TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsVisible TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS DeletedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS InstitutionType VARCHAR(40) NULL,
   ADD COLUMN IF NOT EXISTS ParentType VARCHAR(40) NULL,
-  ADD COLUMN IF NOT EXISTS StageName VARCHAR(120) AS (Name) VIRTUAL,
   ADD COLUMN IF NOT EXISTS StageNumber INT AS (SortOrder) VIRTUAL,
   ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) AS (Status) VIRTUAL;
 
@@ -82,26 +37,16 @@ CREATE OR REPLACE VIEW sch_stage AS
 
 CREATE OR REPLACE VIEW SchoolStages AS SELECT StageID, StageName, StageCode FROM Stages;
 
--- ---------------------------------------------------------------- grades
-CREATE TABLE IF NOT EXISTS Grades (
-  GradeID INT AUTO_INCREMENT PRIMARY KEY,
-  StageID INT NULL,
-  Name VARCHAR(120) NOT NULL
-);
 ALTER TABLE Grades
-  ADD COLUMN IF NOT EXISTS GradeTypeKey VARCHAR(30) NOT NULL DEFAULT '',
+ADD COLUMN IF NOT EXISTS GradeTypeKey VARCHAR(30) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS GradeLevelNo INT NULL,
   ADD COLUMN IF NOT EXISTS IsGraduationGrade TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS SortOrder INT DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS Status TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL,
-  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsVisible TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
   ADD COLUMN IF NOT EXISTS UpdatedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL,
-  ADD COLUMN IF NOT EXISTS GradeName VARCHAR(120) AS (Name) VIRTUAL,
   ADD COLUMN IF NOT EXISTS GradeCode VARCHAR(30) AS (GradeTypeKey) VIRTUAL;
 
 CREATE OR REPLACE VIEW sch_grade AS
@@ -113,59 +58,36 @@ CREATE OR REPLACE VIEW school_grades AS SELECT GradeID AS id, StageID AS stage_i
 
 CREATE OR REPLACE VIEW SchoolGrades AS SELECT GradeID, StageID, GradeName, GradeCode, SortOrder FROM Grades;
 
--- ---------------------------------------------------------------- classes
-CREATE TABLE IF NOT EXISTS Classes (
-  ClassID INT AUTO_INCREMENT PRIMARY KEY,
-  AcademicYearID INT NULL,
-  GradeID INT NULL,
-  Name VARCHAR(120) NOT NULL
-);
 ALTER TABLE Classes
-  ADD COLUMN IF NOT EXISTS ClassCode VARCHAR(30) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS Capacity INT NULL,
+ADD COLUMN IF NOT EXISTS ClassCode VARCHAR(30) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS CustomClassTypeID INT NULL,
-  ADD COLUMN IF NOT EXISTS SortOrder INT DEFAULT 0,
   ADD COLUMN IF NOT EXISTS StudentCount INT DEFAULT 0,
   ADD COLUMN IF NOT EXISTS RoomNumber VARCHAR(30) NULL,
-  ADD COLUMN IF NOT EXISTS Status TINYINT(1) NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsVisible TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
   ADD COLUMN IF NOT EXISTS UpdatedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL,
-  ADD COLUMN IF NOT EXISTS ClassName VARCHAR(120) AS (Name) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS GradeLevelID INT AS (GradeID) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) AS (Status) VIRTUAL;
+  ADD COLUMN IF NOT EXISTS GradeLevelID INT AS (GradeID) VIRTUAL;
 
 CREATE OR REPLACE VIEW sch_class AS
   SELECT ClassID AS id, AcademicYearID AS academic_year_id, GradeID AS grade_id, ClassCode AS class_code, Name AS class_name,
          Capacity AS capacity, Status AS is_active, IsDeleted AS is_deleted, IsVisible AS is_visible
   FROM Classes;
 
--- ---------------------------------------------------------------- sections
-CREATE TABLE IF NOT EXISTS Sections (
-  SectionID INT AUTO_INCREMENT PRIMARY KEY,
-  ClassID INT NOT NULL,
-  Name VARCHAR(120) NOT NULL
-);
 ALTER TABLE Sections
-  ADD COLUMN IF NOT EXISTS GradeID INT NULL,
+ADD COLUMN IF NOT EXISTS GradeID INT NULL,
   ADD COLUMN IF NOT EXISTS SectionCode VARCHAR(30) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS Capacity INT NULL,
   ADD COLUMN IF NOT EXISTS SchoolID INT DEFAULT 0,
   ADD COLUMN IF NOT EXISTS RoomNumber VARCHAR(30) NULL,
   ADD COLUMN IF NOT EXISTS RoomCode VARCHAR(30) NULL,
   ADD COLUMN IF NOT EXISTS FloorNumber INT DEFAULT 0,
   ADD COLUMN IF NOT EXISTS GenderType VARCHAR(20) NULL,
-  ADD COLUMN IF NOT EXISTS Status TINYINT(1) NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsVisible TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
   ADD COLUMN IF NOT EXISTS UpdatedAt DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL,
-  ADD COLUMN IF NOT EXISTS SectionName VARCHAR(120) AS (Name) VIRTUAL;
+  ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL;
 
 CREATE OR REPLACE VIEW sch_section AS
   SELECT SectionID AS id, ClassID AS class_id, SectionCode AS section_code, Name AS section_name, Capacity AS capacity,
@@ -174,16 +96,6 @@ CREATE OR REPLACE VIEW sch_section AS
 
 CREATE OR REPLACE VIEW school_grade_sections AS SELECT SectionID AS id, ClassID AS class_id, Name AS name FROM Sections;
 
--- ---------------------------------------------------------------- enrolments (a student's class and section in a year)
-CREATE TABLE IF NOT EXISTS StudentEnrollments (
-  EnrollmentID INT AUTO_INCREMENT PRIMARY KEY,
-  StudentID INT NOT NULL
-);
-ALTER TABLE StudentEnrollments
-  ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL,
-  ADD COLUMN IF NOT EXISTS ClassID INT NULL,
-  ADD COLUMN IF NOT EXISTS SectionID INT NULL,
-  ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NOT NULL DEFAULT 'Active';
 
 CREATE OR REPLACE VIEW sch_enrollment AS
   SELECT EnrollmentID AS id, StudentID AS student_id, AcademicYearID AS academic_year_id, ClassID AS class_id,
@@ -456,8 +368,6 @@ CREATE TABLE IF NOT EXISTS school_schedule (
 );
 
 CREATE TABLE IF NOT EXISTS org_schools (Id INT AUTO_INCREMENT PRIMARY KEY, SchoolName VARCHAR(200) NOT NULL DEFAULT '');
-CREATE OR REPLACE VIEW school_classes AS
-  SELECT ClassID, GradeID, Name AS ClassName, ClassID AS Id, ClassID AS class_id, Name AS class_name, SortOrder AS sort_order FROM Classes;
 
 -- The schedule list and entry check name sections, subjects, teachers and years this way.
 CREATE OR REPLACE VIEW school_sections AS SELECT SectionID AS ID, Name AS SectionName, SchoolID, ClassID FROM Sections;
@@ -552,26 +462,7 @@ BEGIN
 END//
 DELIMITER ;
 
--- ---------------------------------------------------------------- students as the academic jobs read them
--- (issue 5 owns students; these are the columns the transcripts, university, kindergarten and
--- analytics queries name.)
-CREATE TABLE IF NOT EXISTS students (StudentID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE students
-  ADD COLUMN IF NOT EXISTS StudentCode VARCHAR(50) NULL,
-  ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS FullNameAr VARCHAR(200) NULL,
-  ADD COLUMN IF NOT EXISTS FullNameEn VARCHAR(200) NULL,
-  ADD COLUMN IF NOT EXISTS NationalCode VARCHAR(50) NULL,
-  ADD COLUMN IF NOT EXISTS IsArchived TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS Active TINYINT(1) NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-  ADD COLUMN IF NOT EXISTS AcademicYear_id INT NULL,
-  ADD COLUMN IF NOT EXISTS Grade_id INT NULL,
-  ADD COLUMN IF NOT EXISTS Section_id INT NULL,
-  ADD COLUMN IF NOT EXISTS ID INT AS (StudentID) VIRTUAL;
 
-CREATE OR REPLACE VIEW enrollments AS
-  SELECT EnrollmentID, StudentID, AcademicYearID, ClassID, SectionID, Status FROM StudentEnrollments;
 CREATE OR REPLACE VIEW student_class_enrollments AS
   SELECT EnrollmentID, StudentID, AcademicYearID, ClassID, SectionID, Status FROM StudentEnrollments;
 -- A student's grade and section in a year.
@@ -579,8 +470,6 @@ CREATE OR REPLACE VIEW `grade year section` AS
   SELECT e.StudentID, e.AcademicYearID, c.GradeID, e.SectionID
   FROM StudentEnrollments e LEFT JOIN Classes c ON c.ClassID = e.ClassID WHERE e.Status = 'Active';
 CREATE OR REPLACE VIEW grade_levels AS SELECT GradeID AS GradeLevelID, Name AS GradeName FROM Grades;
-ALTER TABLE Grades ADD COLUMN IF NOT EXISTS ID INT AS (GradeID) VIRTUAL;
-ALTER TABLE Sections ADD COLUMN IF NOT EXISTS ID INT AS (SectionID) VIRTUAL;
 
 -- ---------------------------------------------------------------- transcripts
 CREATE OR REPLACE VIEW exam_results AS

@@ -3,12 +3,8 @@
 -- ADD COLUMN IF NOT EXISTS. Where the code reads one table under several column or table names,
 -- generated columns and views join them to the table that is written.
 
--- ───────────────────────── staff
-CREATE TABLE IF NOT EXISTS staff (StaffID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE staff
-  ADD COLUMN IF NOT EXISTS StaffCode VARCHAR(50) NULL,
-  ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS StaffType VARCHAR(30) NOT NULL DEFAULT 'STAFF',
+ADD COLUMN IF NOT EXISTS StaffCode VARCHAR(50) NULL,
   ADD COLUMN IF NOT EXISTS Phone VARCHAR(50) NULL,
   ADD COLUMN IF NOT EXISTS Email VARCHAR(150) NULL,
   ADD COLUMN IF NOT EXISTS DepartmentName VARCHAR(150) NULL,
@@ -37,12 +33,10 @@ ALTER TABLE staff
   ADD COLUMN IF NOT EXISTS QrToken VARCHAR(64) NULL,
   ADD COLUMN IF NOT EXISTS PhotoPath VARCHAR(300) NULL,
   ADD COLUMN IF NOT EXISTS UserID INT NULL,
-  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
   ADD COLUMN IF NOT EXISTS CreatedDate DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
   ADD COLUMN IF NOT EXISTS ModifiedBy INT NULL,
   ADD COLUMN IF NOT EXISTS ModifiedDate DATETIME NULL,
-  -- service card (payroll)
   ADD COLUMN IF NOT EXISTS NationalID VARCHAR(50) NULL,
   ADD COLUMN IF NOT EXISTS ProfessionalGrade VARCHAR(50) NULL,
   ADD COLUMN IF NOT EXISTS GradeNo INT NULL,
@@ -58,7 +52,6 @@ ALTER TABLE staff
   ADD COLUMN IF NOT EXISTS LastPromotionDate DATE NULL,
   ADD COLUMN IF NOT EXISTS IsPayrollActive TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS ChangedByUserId INT NULL,
-  -- board grouping
   ADD COLUMN IF NOT EXISTS team_id INT NULL,
   ADD COLUMN IF NOT EXISTS position_id INT NULL,
   ADD COLUMN IF NOT EXISTS shift_name VARCHAR(100) NULL;
@@ -116,42 +109,20 @@ CREATE TABLE IF NOT EXISTS staff_subject (
   IsPrimary TINYINT(1) NOT NULL DEFAULT 0, CreatedBy INT NULL, ModifiedBy INT NULL);
 CREATE TABLE IF NOT EXISTS staff_teams (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(100) NOT NULL);
 CREATE TABLE IF NOT EXISTS staff_positions (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(100) NOT NULL);
-CREATE TABLE IF NOT EXISTS roles (RoleID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE roles
   ADD COLUMN IF NOT EXISTS TR_Id INT NULL,
   ADD COLUMN IF NOT EXISTS TR_Name VARCHAR(100) NULL;
 -- The staff job the device roster joins on (staff.STF_Job is 1).
 INSERT INTO roles (TR_Id, TR_Name) SELECT 1, 'Staff' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM roles WHERE TR_Id = 1);
 
--- Tables of other parts that the staff pages read (created only when absent).
-CREATE TABLE IF NOT EXISTS cost_centers (CostCenterID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE cost_centers ADD COLUMN IF NOT EXISTS CostCenterLabel VARCHAR(150) NULL;
-CREATE TABLE IF NOT EXISTS subjects (SubjectID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE subjects ADD COLUMN IF NOT EXISTS SubjectName VARCHAR(150) NULL, ADD COLUMN IF NOT EXISTS SubjectCode VARCHAR(50) NULL;
 CREATE TABLE IF NOT EXISTS documentlines (DocumentLineID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE documentlines
   ADD COLUMN IF NOT EXISTS AccountID INT NULL,
   ADD COLUMN IF NOT EXISTS DebitAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS CreditAmount DECIMAL(18,4) NOT NULL DEFAULT 0;
-CREATE TABLE IF NOT EXISTS class_subjects (ClassSubjectID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE class_subjects
-  ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL, ADD COLUMN IF NOT EXISTS SubjectID INT NULL,
-  ADD COLUMN IF NOT EXISTS ClassID INT NULL, ADD COLUMN IF NOT EXISTS SectionID INT NULL,
-  ADD COLUMN IF NOT EXISTS TeacherStaffID INT NULL;
 
--- Ledger accounts: the accounting part's chart table `accounts`. A staff member gets an account
--- under the parent of their type (11 staff, 4457 teachers, 31285 drivers and owners).
-CREATE TABLE IF NOT EXISTS accounts (AccountID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE accounts
-  ADD COLUMN IF NOT EXISTS AccountCode VARCHAR(50) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS AccountName VARCHAR(200) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS AccLevel INT NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS ParentAccountID INT NULL,
-  ADD COLUMN IF NOT EXISTS AccountType VARCHAR(40) NOT NULL DEFAULT 'A',
-  ADD COLUMN IF NOT EXISTS DMType INT NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS AccountCatID INT NULL,
-  ADD COLUMN IF NOT EXISTS Notes TEXT NULL,
-  ADD COLUMN IF NOT EXISTS IsMainAccount TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS effect_of_account_on_balance INT NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS can_be_used_in_documents TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS frozen_status TINYINT(1) NOT NULL DEFAULT 0,
@@ -160,7 +131,6 @@ ALTER TABLE accounts
   ADD COLUMN IF NOT EXISTS PhoneNo VARCHAR(300) NULL,
   ADD COLUMN IF NOT EXISTS ContactName VARCHAR(200) NULL,
   ADD COLUMN IF NOT EXISTS NameEn VARCHAR(200) AS (AccountName) VIRTUAL;
-ALTER TABLE accounts ADD COLUMN IF NOT EXISTS AcctCode VARCHAR(50) AS (AccountCode) VIRTUAL;
 INSERT IGNORE INTO accounts (AccountID, AccountCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, IsMainAccount, can_be_used_in_documents) VALUES
   (11, '2111', 3, 'Staff payables', 0, 'Liability', 1, 2, 1, 0),
   (4457, '2112', 3, 'Teacher payables', 0, 'Liability', 1, 2, 1, 0),
@@ -412,8 +382,6 @@ ALTER TABLE tblSetting
   ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
   ADD COLUMN IF NOT EXISTS ModifiedBy INT NULL;
 
--- ───────────────────────── other parts' tables, under the names these pages read
-ALTER TABLE users ADD COLUMN IF NOT EXISTS UserName VARCHAR(100) NULL, ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NULL;
 CREATE OR REPLACE VIEW tbl_User AS SELECT UserID, FullName FROM users;
 -- Academic years as the staff-day deriver reads them (date range and closed flag) beside the
 -- columns the academics pages read.
@@ -432,14 +400,9 @@ ALTER TABLE Classes
   ADD COLUMN IF NOT EXISTS class_id INT AS (ClassID) VIRTUAL,
   ADD COLUMN IF NOT EXISTS class_name VARCHAR(120) AS (Name) VIRTUAL;
 ALTER TABLE Sections
-  ADD COLUMN IF NOT EXISTS section_id INT AS (SectionID) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS section_name VARCHAR(120) AS (Name) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS class_id INT AS (ClassID) VIRTUAL;
+ADD COLUMN IF NOT EXISTS section_id INT AS (SectionID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS section_name VARCHAR(120) AS (Name) VIRTUAL;
 
--- Base currency (first setup stores it on CompanyInfo) and current academic year as the payroll and
--- advances read them.
-CREATE TABLE IF NOT EXISTS CompanyInfo (CompanyID INT PRIMARY KEY);
-ALTER TABLE CompanyInfo ADD COLUMN IF NOT EXISTS BaseCurrencyID INT NULL;
 CREATE OR REPLACE VIEW general_prefs AS
   SELECT 'base_currency_id' AS setting_key,
          CAST(COALESCE((SELECT MAX(BaseCurrencyID) FROM CompanyInfo),
@@ -469,35 +432,13 @@ CREATE OR REPLACE VIEW enrollments AS
          StudentID AS student_id, AcademicYearID AS academic_year_id, ClassID AS class_id, SectionID AS section_id
   FROM StudentEnrollments;
 
--- Students (the students part owns the table): the names the attendance, health, notification and
--- transport pages read, over the columns it writes.
-CREATE TABLE IF NOT EXISTS students (id INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE students
-  ADD COLUMN IF NOT EXISTS student_code VARCHAR(50) NULL,
-  ADD COLUMN IF NOT EXISTS full_name_ar VARCHAR(200) NULL,
-  ADD COLUMN IF NOT EXISTS gender VARCHAR(10) NULL,
-  ADD COLUMN IF NOT EXISTS birth_date DATE NULL,
-  ADD COLUMN IF NOT EXISTS guardian_phone VARCHAR(50) NULL,
-  ADD COLUMN IF NOT EXISTS status VARCHAR(20) NULL,
-  ADD COLUMN IF NOT EXISTS enrolled_year_id INT NULL,
-  ADD COLUMN IF NOT EXISTS enrolled_grade_id INT NULL,
-  ADD COLUMN IF NOT EXISTS enrolled_class_id INT NULL,
-  ADD COLUMN IF NOT EXISTS enrolled_section_id INT NULL,
-  ADD COLUMN IF NOT EXISTS AccountID INT NULL;
-ALTER TABLE students
-  ADD COLUMN IF NOT EXISTS StudentID INT AS (id) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS student_id INT AS (id) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS full_name VARCHAR(200) AS (full_name_ar) VIRTUAL,
   ADD COLUMN IF NOT EXISTS FirstName VARCHAR(200) AS (full_name_ar) VIRTUAL,
   ADD COLUMN IF NOT EXISTS LastName VARCHAR(10) AS ('') VIRTUAL,
   ADD COLUMN IF NOT EXISTS first_name VARCHAR(200) AS (full_name_ar) VIRTUAL,
   ADD COLUMN IF NOT EXISTS last_name VARCHAR(10) AS ('') VIRTUAL,
-  ADD COLUMN IF NOT EXISTS admission_number VARCHAR(50) AS (student_code) VIRTUAL,
   ADD COLUMN IF NOT EXISTS mobile_number VARCHAR(50) AS (guardian_phone) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS GradeID INT AS (enrolled_grade_id) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS academic_year_id INT AS (enrolled_year_id) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS class_id INT AS (enrolled_class_id) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS section_id INT AS (enrolled_section_id) VIRTUAL;
+  ADD COLUMN IF NOT EXISTS academic_year_id INT AS (enrolled_year_id) VIRTUAL;
 CREATE OR REPLACE VIEW tbl_SchoolStudent AS
   SELECT s.id AS StudentID, s.full_name_ar AS FullNameArabic, s.student_code AS StudentNumber, s.enrolled_class_id AS CurrentClassID,
          (SELECT MIN(gs.GuardianID) FROM tbl_GuardianToStudent gs WHERE gs.StudentID = s.id AND gs.IsPrimary = 1) AS PrimaryGuardianID,
@@ -548,12 +489,6 @@ CREATE TABLE IF NOT EXISTS tbl_SchoolTransportationRoute (
 CREATE TABLE IF NOT EXISTS tbl_SchoolTransportationStop (
   StopID INT AUTO_INCREMENT PRIMARY KEY, RouteID INT NOT NULL, StopName VARCHAR(100) NOT NULL, StopOrder INT NOT NULL DEFAULT 0,
   Neighborhood VARCHAR(100) NULL, EstimatedTime VARCHAR(10) NULL);
-CREATE TABLE IF NOT EXISTS tbl_PassengerAssignment (
-  AssignmentID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, RouteID INT NOT NULL, StopID INT NULL,
-  AcademicYearID INT NULL, Direction VARCHAR(20) NOT NULL DEFAULT 'both', MonthlyFee DECIMAL(18,4) NOT NULL DEFAULT 0,
-  IsActive TINYINT(1) NOT NULL DEFAULT 1, Notes VARCHAR(500) NULL, TransportReferenceNo VARCHAR(50) NULL,
-  CreatedByUserID INT NULL, UpdatedByUserID INT NULL, StartedAt DATETIME NULL, EndedAt DATETIME NULL, EndedByUserID INT NULL,
-  EndedReason VARCHAR(200) NULL, TransferReason VARCHAR(200) NULL);
 
 -- ───────────────────────── student health
 CREATE TABLE IF NOT EXISTS la_student_health (
