@@ -768,3 +768,70 @@ ALTER TABLE school_info ADD COLUMN IF NOT EXISTS CurrencyName VARCHAR(40) NULL;
 CREATE OR REPLACE VIEW section_teachers AS
   SELECT DISTINCT SectionID AS section_id, StaffID AS teacher_staff_id FROM class_subjects
   WHERE SectionID IS NOT NULL AND StaffID IS NOT NULL AND IsDeleted = 0;
+
+-- ---------------------------------------------------------------- session 2: class comparison, school forms, promotion
+-- The comparison's term filter reads the term's own id from the term view as well.
+CREATE OR REPLACE VIEW `ترم` AS SELECT ExamTermID AS `شناسه`, TermName AS `عنوان`, ExamTermID AS `ترم_شناسه` FROM exam_terms;
+
+-- School info form: the academic year as fiscal_years, every active grade in every year, staff,
+-- approved leaves (status 4) in the year they start, and leave types as settings items of group 't'.
+CREATE OR REPLACE VIEW fiscal_years AS SELECT AcademicYearID AS fiscal_year_id, Name AS fiscal_year_name FROM AcademicYears;
+CREATE OR REPLACE VIEW grade_levels AS
+  SELECT GradeID AS GradeLevelID, Name AS GradeName, GradeID AS grade_level_id, Name AS grade_name, SortOrder AS grade_level_order FROM Grades;
+CREATE OR REPLACE VIEW grade_level_years AS
+  SELECT g.GradeID AS grade_level_id, y.AcademicYearID AS fiscal_year_id, (g.Status = 1 AND g.IsDeleted = 0) AS grade_is_active
+  FROM Grades g CROSS JOIN AcademicYears y;
+ALTER TABLE Sections
+  ADD COLUMN IF NOT EXISTS grade_level_id INT NULL,
+  ADD COLUMN IF NOT EXISTS fiscal_year_id INT NULL,
+  ADD COLUMN IF NOT EXISTS section_sex VARCHAR(10) NULL,
+  ADD COLUMN IF NOT EXISTS reference INT NULL;
+ALTER TABLE subjects ADD COLUMN IF NOT EXISTS item_name VARCHAR(150) AS (SubjectName) VIRTUAL;
+CREATE OR REPLACE VIEW staffs AS
+  SELECT StaffID AS staff_id, FullName AS staff_name, StaffType AS staff_type, JobTitle AS staff_job, Qualification AS staff_qualification,
+         SpecialtySubjectID AS staff_specialty_subject_id, Phone AS staff_phone, BirthDate AS staff_birth_date, HireDate AS staff_first_appointment,
+         SchoolStartDate AS staff_school_start_date, COALESCE(PhotoPath, '') AS staff_pic, Address AS staff_address,
+         (IsDeleted = 0 AND COALESCE(Status, 'Active') = 'Active') AS staff_is_active
+  FROM Staff;
+CREATE OR REPLACE VIEW staff_leave AS
+  SELECT l.StaffID AS staff_id, l.DateFrom AS leave_date_from, l.DateTo AS leave_date_to, l.DaysCount AS leave_days, l.LeaveTypeID AS leave_type_id,
+         IF(l.Status = 'Approved', 4, 0) AS leave_status,
+         (SELECT y.AcademicYearID FROM AcademicYears y WHERE l.DateFrom BETWEEN y.StartDate AND y.EndDate LIMIT 1) AS fiscal_year_id
+  FROM staff_leaves l;
+CREATE OR REPLACE VIEW system_settings_items AS SELECT LeaveTypeID AS item_id, 't' AS item_group, LeaveName AS item_name FROM staff_leave_types;
+
+-- Promotion: classes, sections and grades by NameAr and StatusCode, a section's year, stages as
+-- curriculum stages, and the promotion history with the marks and statuses it reads.
+ALTER TABLE Classes
+  ADD COLUMN IF NOT EXISTS NameAr VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS StatusCode VARCHAR(10) AS (IF(Status = 1 AND IsDeleted = 0, 'active', 'inactive')) VIRTUAL;
+ALTER TABLE Sections
+  ADD COLUMN IF NOT EXISTS NameAr VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS StatusCode VARCHAR(10) AS (IF(Status = 1 AND IsDeleted = 0, 'active', 'inactive')) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL;
+CREATE OR REPLACE TRIGGER Sections_AcademicYear BEFORE INSERT ON Sections FOR EACH ROW
+  SET NEW.AcademicYearID = COALESCE(NEW.AcademicYearID, (SELECT c.AcademicYearID FROM Classes c WHERE c.ClassID = NEW.ClassID));
+ALTER TABLE Grades
+  ADD COLUMN IF NOT EXISTS NameAr VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS CurriculumStageID INT AS (StageID) VIRTUAL;
+CREATE OR REPLACE VIEW curriculum_stages AS SELECT StageID AS ID, SortOrder, InstitutionType, ParentType FROM Stages;
+CREATE TABLE IF NOT EXISTS student_promotions (
+  ID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, AcademicYearID INT NULL, SourceEnrollmentID INT NULL,
+  FromGradeID INT NULL, ToGradeID INT NULL, FromSectionID INT NULL, ToSectionID INT NULL, TransitionCode VARCHAR(20) NOT NULL,
+  Reason VARCHAR(500) NULL, CreatedBy INT NULL, CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE IF NOT EXISTS student_versions (
+  ID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, Purpose VARCHAR(20) NOT NULL, AcademicYearID INT NULL,
+  AdmissionID INT NULL, DeletedAt DATETIME NULL);
+CREATE TABLE IF NOT EXISTS student_marks (
+  ID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, AcademicYearID INT NOT NULL, FinalStatusCode VARCHAR(20) NULL);
+CREATE TABLE IF NOT EXISTS final_statuses (Code VARCHAR(20) PRIMARY KEY, NameAr VARCHAR(100) NOT NULL);
+CREATE TABLE IF NOT EXISTS iraqi_final_marks (
+  ID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, AcademicYearID INT NOT NULL, StatusCode VARCHAR(20) NULL,
+  StatusLabel VARCHAR(100) NULL, UpdatedAt DATETIME NULL);
+-- Promotion and graduation close an enrolment with EndedAt/EndedBy; graduation also ends bus rides.
+ALTER TABLE StudentEnrollments
+  ADD COLUMN IF NOT EXISTS EndedAt DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS EndedBy INT NULL;
+CREATE OR REPLACE VIEW student_enrollments AS SELECT * FROM StudentEnrollments;
+CREATE OR REPLACE VIEW transport_assignments AS
+  SELECT AssignmentID AS ID, StudentID, IsActive, EndedAt AS EndDate, UpdatedByUserID AS UpdatedBy FROM tbl_PassengerAssignment;

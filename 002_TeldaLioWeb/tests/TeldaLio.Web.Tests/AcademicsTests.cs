@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 
@@ -266,6 +267,7 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal($"Y-{tag}", comparison.GetProperty("yearName").GetString());
         var analytics = await Get(c, $"/api/school/analytics?yearId={s.Year}");
         Assert.True(analytics.TryGetProperty("gradePerformance", out _));
+        await Get(c, $"/api/school/class-comparison?yearId={s.Year}&gradeId={s.Grade}&termId=1");
         Assert.Equal(System.Net.HttpStatusCode.NotFound, (await c.GetAsync("/api/school/class-comparison?yearId=999999")).StatusCode);
     }
 
@@ -279,5 +281,84 @@ public sealed class AcademicsTests(AppFixture app)
         await Post(c, "/api/school/transcripts/settings", new { academicYearID = s.Year, passPercent = 60m, gradeScaleJson = "[{\"min\":60,\"label\":\"pass\"},{\"min\":0,\"label\":\"fail\"}]", headerText = "H", footerText = "F", signatureLabel = "Head", showRank = true, showPercent = true, maxExamRounds = 2, maxFailedForCompletion = 3, decisionMarks = 5m, decisionRounds = 1, maxDecisionPerSubject = 5m, round2Mode = "WithCoursework", roundFinalGrade = false });
         var after = await Get(c, $"/api/school/transcripts/settings?yearId={s.Year}");
         Assert.Equal(60m, after.GetProperty("passPercent").GetDecimal());
+    }
+
+    private static async Task<int> PupilAsync(HttpClient c, Structure s, int section, string tag)
+    {
+        var phone = "0781" + Random.Shared.Next(1000000, 9999999);
+        return (await Ok(await c.PostAsJsonAsync("/api/students", new
+        {
+            studentCode = "", fullNameAr = $"Pupil {tag} {phone[^4..]}", gender = "Male", birthDate = "2015-03-01", phone, address = "Baghdad",
+            guardianName = $"Guardian {phone}", guardianPhone = "0770" + phone[^7..], relationType = "Father",
+            academicYearID = s.Year, gradeID = s.Grade, classID = s.Class, sectionID = section,
+        }))).GetProperty("studentID").GetInt32();
+    }
+
+    /// <summary>A term and an Arabic exam for the class, marked for two pupils of section 1.</summary>
+    private static async Task<(Structure S, int Exam, int Good, int Weak)> MarkedExamAsync(HttpClient c, string tag)
+    {
+        var s = await NewStructureAsync(c, tag);
+        await Post(c, "/api/school/subjects/bulk-define", new
+        {
+            academicYearID = s.Year, targetGradeIDs = new[] { s.Grade },
+            subjects = new[] { new { subjectCode = "AR" + tag, subjectName = $"Arabic {tag}", weeklyPeriods = 5 } },
+        });
+        var subject = (await Get(c, $"/api/school/subjects/class-assignments?yearId={s.Year}&sectionId={s.Section1}"))[0].GetProperty("subjectID").GetInt32();
+        var (good, weak) = (await PupilAsync(c, s, s.Section1, tag), await PupilAsync(c, s, s.Section1, tag));
+        var term = await Post(c, "/api/school/exams/terms", new { academicYearID = s.Year, termCode = "T1", termName = "First term", startDate = "2030-09-15", endDate = "2031-01-15", isActive = true, notes = (string?)null });
+        var exam = await Post(c, "/api/school/exams", new
+        {
+            examTermID = term.GetProperty("examTermID").GetInt32(), academicYearID = s.Year, classID = s.Class, sectionID = (int?)null, subjectID = subject,
+            examCode = "AR1", examName = "Arabic monthly", examDate = "2030-10-10", startTime = "08:30:00", durationMinutes = 60, maxGrade = 40, minPassGrade = 20, notes = (string?)null,
+        });
+        var examId = exam.GetProperty("examID").GetInt32();
+        Assert.True((await Post(c, $"/api/school/exams/{examId}/grades", new { grades = new[] { new { studentID = good, score = 36m, isAbsent = false, notes = "" }, new { studentID = weak, score = 8m, isAbsent = false, notes = "" } } })).GetBoolean());
+        return (s, examId, good, weak);
+    }
+
+    [Fact]
+    public async Task Exam_marks_are_entered_within_range_and_a_locked_exam_refuses_marks_and_deletion()
+    {
+        var c = await Admin();
+        var (s, exam, good, weak) = await MarkedExamAsync(c, Tag());
+        var marks = await Get(c, $"/api/school/exams/{exam}/grades");
+        Assert.Equal(36m, marks.EnumerateArray().Single(m => m.GetProperty("studentID").GetInt32() == good).GetProperty("score").GetDecimal());
+        Assert.False(marks.EnumerateArray().Single(m => m.GetProperty("studentID").GetInt32() == weak).GetProperty("isPassed").GetBoolean());
+        Assert.Equal(1, (await Get(c, $"/api/school/exams?yearId={s.Year}")).GetProperty("total").GetInt32());
+        Assert.False((await c.PostAsJsonAsync($"/api/school/exams/{exam}/grades", new { grades = new[] { new { studentID = good, score = 41m, isAbsent = false, notes = "" } } })).IsSuccessStatusCode);
+
+        await Post(c, $"/api/school/exams/{exam}/lock", new { @lock = true });
+        Assert.False((await c.PostAsJsonAsync($"/api/school/exams/{exam}/grades", new { grades = new[] { new { studentID = good, score = 30m, isAbsent = false, notes = "" } } })).IsSuccessStatusCode);
+        Assert.False((await c.DeleteAsync($"/api/school/exams/{exam}")).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task Transcripts_rank_a_class_by_its_marks_and_promotion_lists_its_final_results()
+    {
+        var c = await Admin();
+        var (s, _, good, weak) = await MarkedExamAsync(c, Tag());
+        var transcript = await Get(c, $"/api/school/transcripts/{good}?yearId={s.Year}");
+        Assert.Equal(90m, transcript.GetProperty("grandPercentage").GetDecimal());
+        var rows = (await Get(c, $"/api/school/transcripts/class?classId={s.Class}&yearId={s.Year}")).GetProperty("rows");
+        Assert.Equal(good, rows[0].GetProperty("studentID").GetInt32());
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync($"/api/school/transcripts/class?yearId={s.Year}")).StatusCode);
+
+        var candidates = await Get(c, $"/api/school/promotion/candidates?yearId={s.Year}&classId={s.Class}");
+        Assert.Equal("Passed", candidates.EnumerateArray().Single(x => x.GetProperty("studentID").GetInt32() == good).GetProperty("finalStatus").GetString());
+        Assert.NotEqual("Passed", candidates.EnumerateArray().Single(x => x.GetProperty("studentID").GetInt32() == weak).GetProperty("finalStatus").GetString());
+        Assert.False((await c.PostAsJsonAsync("/api/school/promotion/execute", new { sourceYearID = s.Year, targetYearID = s.Year, studentIDs = new[] { good } })).IsSuccessStatusCode);
+        var graduated = await Post(c, "/api/school/promotion/graduate", new { yearId = s.Year, studentIDs = new[] { weak } });
+        Assert.Equal(0, graduated.GetProperty("promoted").GetInt32());
+    }
+
+    [Fact]
+    public async Task School_info_form_lists_the_years_grades()
+    {
+        var c = await Admin();
+        var tag = Tag();
+        var s = await NewStructureAsync(c, tag);
+        var form = await Get(c, $"/api/school/forms/school-info?yearId={s.Year}");
+        Assert.Equal($"Y-{tag}", form.GetProperty("yearName").GetString());
+        Assert.Contains(form.GetProperty("grades").EnumerateArray(), g => g.GetProperty("gradeName").GetString() == $"Fourth {tag}");
     }
 }
