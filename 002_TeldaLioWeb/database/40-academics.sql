@@ -5,6 +5,13 @@
 
 ALTER TABLE sch_academic_year ADD COLUMN IF NOT EXISTS year_title VARCHAR(100) AS (year_name) VIRTUAL;
 
+-- Academic years as the academics pages and the staff-day deriver (date range, closed flag) read them.
+CREATE OR REPLACE VIEW AcademicYears AS
+  SELECT id AS AcademicYearID, year_name AS Name, year_title AS YearName, start_date AS StartDate, end_date AS EndDate,
+         start_date AS DateFrom, end_date AS DateTo,
+         is_active AS IsActive, is_active AS IsCurrent, is_closed AS IsClosed, closed_at AS ClosedAt, closed_by AS ClosedBy,
+         is_deleted AS IsDeleted, start_date AS date_from, end_date AS date_to, is_closed
+  FROM sch_academic_year;
 
 CREATE OR REPLACE VIEW academic_years AS
   SELECT id, id AS AcademicYearID, id AS academic_year_id, id AS year_id, id AS YearID,
@@ -662,8 +669,8 @@ CREATE OR REPLACE VIEW section_teachers AS
 -- The comparison's term filter reads the term's own id from the term view as well.
 CREATE OR REPLACE VIEW `ترم` AS SELECT ExamTermID AS `شناسه`, TermName AS `عنوان`, ExamTermID AS `ترم_شناسه` FROM exam_terms;
 
--- School info form: the academic year as fiscal_years, every active grade in every year, staff,
--- approved leaves (status 4) in the year they start, and leave types as settings items of group 't'.
+-- School info form: the academic year as fiscal_years and every active grade in every year (its
+-- staff views stand in 50-staff.sql, after the staff tables).
 CREATE OR REPLACE VIEW fiscal_years AS SELECT AcademicYearID AS fiscal_year_id, Name AS fiscal_year_name FROM AcademicYears;
 CREATE OR REPLACE VIEW grade_levels AS
   SELECT GradeID AS GradeLevelID, Name AS GradeName, GradeID AS grade_level_id, Name AS grade_name, SortOrder AS grade_level_order FROM Grades;
@@ -676,41 +683,6 @@ ALTER TABLE Sections
   ADD COLUMN IF NOT EXISTS section_sex VARCHAR(10) NULL,
   ADD COLUMN IF NOT EXISTS reference INT NULL;
 ALTER TABLE subjects ADD COLUMN IF NOT EXISTS item_name VARCHAR(150) AS (SubjectName) VIRTUAL;
--- The staff columns and leave tables it reads are the staff part's (50), declared alike here so the views load first.
-CREATE TABLE IF NOT EXISTS staff (StaffID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE staff
-  ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS StaffType VARCHAR(30) NOT NULL DEFAULT 'STAFF',
-  ADD COLUMN IF NOT EXISTS Phone VARCHAR(50) NULL,
-  ADD COLUMN IF NOT EXISTS JobTitle VARCHAR(150) NULL,
-  ADD COLUMN IF NOT EXISTS Qualification VARCHAR(150) NULL,
-  ADD COLUMN IF NOT EXISTS HireDate DATE NULL,
-  ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NOT NULL DEFAULT 'ACTIVE',
-  ADD COLUMN IF NOT EXISTS SpecialtySubjectID INT NULL,
-  ADD COLUMN IF NOT EXISTS BirthDate DATE NULL,
-  ADD COLUMN IF NOT EXISTS SchoolStartDate DATE NULL,
-  ADD COLUMN IF NOT EXISTS Address VARCHAR(300) NULL,
-  ADD COLUMN IF NOT EXISTS PhotoPath VARCHAR(300) NULL,
-  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0;
-CREATE TABLE IF NOT EXISTS staff_leave_types (
-  LeaveTypeID INT AUTO_INCREMENT PRIMARY KEY, LeaveCode VARCHAR(20) NOT NULL UNIQUE, LeaveName VARCHAR(100) NOT NULL,
-  IsPaid TINYINT(1) NOT NULL DEFAULT 1, AnnualBalance INT NOT NULL DEFAULT 0);
-CREATE TABLE IF NOT EXISTS staff_leaves (
-  LeaveID INT AUTO_INCREMENT PRIMARY KEY, StaffID INT NOT NULL, LeaveTypeID INT NOT NULL, LeaveType VARCHAR(100) NOT NULL,
-  DateFrom DATE NOT NULL, DateTo DATE NOT NULL, DaysCount INT NOT NULL, Status VARCHAR(20) NOT NULL DEFAULT 'Approved',
-  Reason VARCHAR(500) NOT NULL DEFAULT '', CreatedBy INT NULL, CreatedAt DATETIME NULL);
-CREATE OR REPLACE VIEW staffs AS
-  SELECT StaffID AS staff_id, FullName AS staff_name, StaffType AS staff_type, JobTitle AS staff_job, Qualification AS staff_qualification,
-         SpecialtySubjectID AS staff_specialty_subject_id, Phone AS staff_phone, BirthDate AS staff_birth_date, HireDate AS staff_first_appointment,
-         SchoolStartDate AS staff_school_start_date, COALESCE(PhotoPath, '') AS staff_pic, Address AS staff_address,
-         (IsDeleted = 0 AND COALESCE(Status, 'Active') = 'Active') AS staff_is_active
-  FROM Staff;
-CREATE OR REPLACE VIEW staff_leave AS
-  SELECT l.StaffID AS staff_id, l.DateFrom AS leave_date_from, l.DateTo AS leave_date_to, l.DaysCount AS leave_days, l.LeaveTypeID AS leave_type_id,
-         IF(l.Status = 'Approved', 4, 0) AS leave_status,
-         (SELECT y.AcademicYearID FROM AcademicYears y WHERE l.DateFrom BETWEEN y.StartDate AND y.EndDate LIMIT 1) AS fiscal_year_id
-  FROM staff_leaves l;
-CREATE OR REPLACE VIEW system_settings_items AS SELECT LeaveTypeID AS item_id, 't' AS item_group, LeaveName AS item_name FROM staff_leave_types;
 
 -- Promotion: classes, sections and grades by NameAr and StatusCode, a section's year, stages as
 -- curriculum stages, and the promotion history with the marks and statuses it reads.

@@ -383,14 +383,6 @@ ALTER TABLE tblSetting
   ADD COLUMN IF NOT EXISTS ModifiedBy INT NULL;
 
 CREATE OR REPLACE VIEW tbl_User AS SELECT UserID, FullName FROM users;
--- Academic years as the staff-day deriver reads them (date range and closed flag) beside the
--- columns the academics pages read.
-CREATE OR REPLACE VIEW AcademicYears AS
-  SELECT id AS AcademicYearID, year_name AS Name, year_title AS YearName, start_date AS StartDate, end_date AS EndDate,
-         start_date AS DateFrom, end_date AS DateTo,
-         is_active AS IsActive, is_active AS IsCurrent, is_closed AS IsClosed, closed_at AS ClosedAt, closed_by AS ClosedBy,
-         is_deleted AS IsDeleted, start_date AS date_from, end_date AS date_to, is_closed
-  FROM sch_academic_year;
 CREATE OR REPLACE VIEW tbl_SchoolAcademicYear AS SELECT id AS AcademicYearID, year_name AS Name FROM sch_academic_year;
 -- A class with the school stage code its grade's stage carries (transport is for the primary stage).
 CREATE OR REPLACE VIEW tbl_SchoolClass AS
@@ -598,3 +590,18 @@ CREATE OR REPLACE VIEW staff_attendance_schedule AS
 CREATE OR REPLACE VIEW staff_day_punches AS
   SELECT staff_id AS StaffID, att_date AS `Date`, NULL AS MatchGroup, 0 AS KindCode
   FROM staff_attendance_day WHERE missing_checkout = 1;
+
+-- The school info form (academics) reads staff, approved leaves (status 4) in the year they start,
+-- and leave types as settings items of group 't'.
+CREATE OR REPLACE VIEW staffs AS
+  SELECT StaffID AS staff_id, FullName AS staff_name, StaffType AS staff_type, JobTitle AS staff_job, Qualification AS staff_qualification,
+         SpecialtySubjectID AS staff_specialty_subject_id, Phone AS staff_phone, BirthDate AS staff_birth_date, HireDate AS staff_first_appointment,
+         SchoolStartDate AS staff_school_start_date, COALESCE(PhotoPath, '') AS staff_pic, Address AS staff_address,
+         (IsDeleted = 0 AND COALESCE(Status, 'Active') = 'Active') AS staff_is_active
+  FROM Staff;
+CREATE OR REPLACE VIEW staff_leave AS
+  SELECT l.StaffID AS staff_id, l.DateFrom AS leave_date_from, l.DateTo AS leave_date_to, l.DaysCount AS leave_days, l.LeaveTypeID AS leave_type_id,
+         IF(l.Status = 'Approved', 4, 0) AS leave_status,
+         (SELECT y.AcademicYearID FROM AcademicYears y WHERE l.DateFrom BETWEEN y.StartDate AND y.EndDate LIMIT 1) AS fiscal_year_id
+  FROM staff_leaves l;
+CREATE OR REPLACE VIEW system_settings_items AS SELECT LeaveTypeID AS item_id, 't' AS item_group, LeaveName AS item_name FROM staff_leave_types;
