@@ -37,7 +37,7 @@ public sealed partial class ReceiptVoucherService
     {
         // This snapshot is read outside the transaction and is used only for the audit text. If it
         // is null, the log falls back to a message built from the id alone.
-        var before = await GetReceiptDetailAsync(shId);
+        var before = await GetByIdAsync(shId);
         await using var conn = db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
@@ -172,7 +172,7 @@ public sealed partial class ReceiptVoucherService
         // The requested credit is clamped to the range 0 to openCredit. Example: requesting 500
         // against 120 of open credit uses 120.
         useCredit = Math.Max(0m, Math.Min(useCredit, openCredit));
-        var rows = await ListUnpaidInstallments(studentId, null);
+        var rows = await GetOpenInstallmentsAsync(studentId, null);
         var alloc = new List<AllocationPreviewLine>();
         decimal useLeft = useCredit, payLeft = Math.Max(0m, amount), payUsed = 0m;
         // The preview orders installments by due date and then installment number. This is not the

@@ -10,7 +10,7 @@ public sealed partial class ReceiptVoucherService
     /// Every later query reuses the same open connection, so each reader is closed before the next
     /// command runs.
     /// </summary>
-    public async Task<ReceiptFull?> GetReceiptDetailAsync(int shId)
+    public async Task<ReceiptFull?> GetByIdAsync(int shId)
     {
         await using var conn = db.CreateConnection();
         await conn.OpenAsync();

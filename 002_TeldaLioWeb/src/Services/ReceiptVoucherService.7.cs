@@ -9,7 +9,7 @@ public sealed partial class ReceiptVoucherService
     /// <summary>Unpaid installments of a student, oldest first, with each row's
     /// remaining balance. When editingShId is set, that voucher's OWN earlier
     /// settlements are added back — they are about to be replaced on edit.</summary>
-    public async Task<IReadOnlyList<InstallmentForReceipt>> ListUnpaidInstallments(int studentId, int? editingShId)
+    public async Task<IReadOnlyList<InstallmentForReceipt>> GetOpenInstallmentsAsync(int studentId, int? editingShId)
     {
         await using var conn = db.CreateConnection();
         await conn.OpenAsync();

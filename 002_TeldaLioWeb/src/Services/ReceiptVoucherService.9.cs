@@ -10,7 +10,7 @@ public sealed partial class ReceiptVoucherService
     /// Returns null when no student matches; otherwise one summary with the credit, instalments and
     /// open invoices attached.
     /// </summary>
-    public async Task<StudentReceiptSummary?> GetStudentSummaryAsync(int studentId)
+    public async Task<StudentReceiptSummary?> StudentSummaryAsync(int studentId)
     {
         await using var conn = db.CreateConnection();
         await conn.OpenAsync();
@@ -88,7 +88,7 @@ public sealed partial class ReceiptVoucherService
         {
             // Passing null runs the query on the open connection without a transaction.
             var credit = await OpenCreditAsync(conn, null, studentId);
-            var installments = await ListUnpaidInstallments(studentId, null);
+            var installments = await GetOpenInstallmentsAsync(studentId, null);
             result = result with { OpenCredit = credit, Installments = installments };
             // Open invoices reuse the same connection, passing false for the last flag.
             var invoices = await OpenInvoicesCoreAsync(conn, null, studentId, false);

@@ -16,7 +16,7 @@ public sealed partial class ReceiptVoucherService
     /// The old effects are reversed first and then applied again from the edited
     /// form values.
     /// </summary>
-    public async Task<ReceiptFull?> UpdateAsync(int shId, EditReceiptRequest edit, int userId, UserAccountingContext ctx)
+    public async Task<ReceiptFull?> EditAsync(int shId, EditReceiptRequest edit, int userId, UserAccountingContext ctx)
     {
         // Reason is trimmed before the checks, so whitespace alone counts as empty, and the
         // 500-character limit applies to the trimmed text, which is also what gets audited.
@@ -90,6 +90,6 @@ public sealed partial class ReceiptVoucherService
             throw;
         }
 
-        return await GetReceiptDetailAsync(shId) ?? throw new InvalidOperationException("سند ویرایش‌شده خوانده نشد.");
+        return await GetByIdAsync(shId) ?? throw new InvalidOperationException("سند ویرایش‌شده خوانده نشد.");
     }
 }

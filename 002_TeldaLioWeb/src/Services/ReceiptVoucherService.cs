@@ -141,7 +141,7 @@ public sealed partial class ReceiptVoucherService
     }
 
     // ─────────────────── create ───────────────────
-    public async Task<ReceiptFull> CreateAsync(CreateReceiptRequest req, int userId, UserAccountingContext? ctx = null)
+    public async Task<ReceiptFull> CreateAsync(CreateReceiptRequest req, int userId, UserAccountingContext? accounting = null)
     {
         Validate(req);
         await using var conn = db.CreateConnection();
@@ -150,7 +150,7 @@ public sealed partial class ReceiptVoucherService
         int shId;
         try
         {
-            req = await ApplyAccountingDefaultsAsync(conn, tx, req, userId, ctx, null, null);
+            req = await ApplyAccountingDefaultsAsync(conn, tx, req, userId, accounting, null, null);
             shId = await CreateCoreAsync(conn, tx, req, userId, null);
             await tx.CommitAsync();
         }
@@ -163,7 +163,7 @@ public sealed partial class ReceiptVoucherService
 
         // The receipt is reloaded after commit on a fresh read. The audit write comes after
         // commit, and its failure does not undo or fail the receipt.
-        var receipt = await GetReceiptDetailAsync(shId)
+        var receipt = await GetByIdAsync(shId)
             ?? throw new InvalidOperationException("سند دریافت پس از ثبت بارگذاری نشد.");
         var decimals = await BaseCurrency.DecimalsAsync(conn, null);
         try
@@ -175,7 +175,7 @@ public sealed partial class ReceiptVoucherService
         return receipt;
     }
 
-    public async Task<IReadOnlyList<ReceiptFull>> CreateBatchAsync(IReadOnlyList<CreateReceiptRequest> requests, int userId, UserAccountingContext? ctx = null)
+    public async Task<IReadOnlyList<ReceiptFull>> CreateBatchAsync(IReadOnlyList<CreateReceiptRequest> requests, int userId, UserAccountingContext? accounting = null)
     {
         // A batch must hold between 1 and 50 requests. All of them are validated before any
         // connection is opened.
@@ -196,7 +196,7 @@ public sealed partial class ReceiptVoucherService
         {
             var applied = new List<CreateReceiptRequest>(requests.Count);
             foreach (var request in requests)
-                applied.Add(await ApplyAccountingDefaultsAsync(conn, tx, request, userId, ctx, null, null));
+                applied.Add(await ApplyAccountingDefaultsAsync(conn, tx, request, userId, accounting, null, null));
             requests = applied;
 
             // The batch header takes its date, cash box, currency and rate from the first request
@@ -239,7 +239,7 @@ public sealed partial class ReceiptVoucherService
         {
             // Receipts that cannot be reloaded are left out of the result, so the result can be
             // shorter than the request list.
-            var receipt = await GetReceiptDetailAsync(id);
+            var receipt = await GetByIdAsync(id);
             if (receipt is not null)
                 results.Add(receipt);
         }
