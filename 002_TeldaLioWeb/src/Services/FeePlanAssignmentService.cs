@@ -17,14 +17,6 @@ namespace TeldaLio.Web.Services;
 // installments never drifts from the parent contract amount.
 // ============================================================================
 
-public sealed record FeePlanPreview(
-    int PlanId,
-    string PlanName,
-    decimal Amount,
-    int InstallmentCount,
-    string DuePolicy,
-    IReadOnlyList<(int Index, DateTime DueDate, decimal Amount)> Installments);
-
 public sealed record FeePlanAssignResult(
     int ContractId,
     int InstallmentCount,

@@ -12,4 +12,4 @@ public sealed record FeePlanPreview(
     decimal TotalAmount,
     int InstallmentCount,
     string DuePolicy,
-    IReadOnlyList<(int No, DateTime DueDate, decimal Amount)> Installments);
+    IReadOnlyList<(int InstallmentNo, DateTime DueDate, decimal Amount)> Installments);
