@@ -150,7 +150,7 @@ public sealed partial class StudentService
             if (studentCode is null)
                 throw new InvalidOperationException("دانش‌آموز یافت نشد.");
 
-            var isAdmin = await IsSystemAdminAsync(connection, currentUserId);
+            var isAdmin = await IsSystemAdminAsync(connection, currentUserId, transaction);
             var archived = await IsArchivedAsync(connection, transaction, id);
             var guards = await GetHardDeleteGuardsAsync(connection, transaction, id);
 
@@ -232,13 +232,12 @@ public sealed partial class StudentService
         }
     }
 
-    private static async Task<bool> IsSystemAdminAsync(DbConnection connection, int userId)
+    private static async Task<bool> IsSystemAdminAsync(DbConnection connection, int userId, DbTransaction? transaction = null)
     {
-        await using var command = connection.CreateCommand("SELECT COUNT(*) FROM dq_users WHERE id = @id AND user_type_code = 'admin'");
+        await using var command = connection.CreateCommand("SELECT COUNT(*) FROM dq_users WHERE id = @id AND user_type_code = 'admin'", transaction);
         command.Parameters.AddWithValue("@id", userId);
         var result = await command.ExecuteScalarAsync();
-        // A missing row gives COUNT 0, so the user is treated as not an admin. This runs on the
-        // connection without the transaction.
+        // A missing row gives COUNT 0, so the user is treated as not an admin.
         return Convert.ToInt32(result ?? 0) > 0;
     }
 
