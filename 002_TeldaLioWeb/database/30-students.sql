@@ -947,3 +947,31 @@ CREATE OR REPLACE VIEW SYS_Setting AS SELECT SettingKey, SettingValue FROM Schoo
 CREATE OR REPLACE VIEW SCH_Guardian AS SELECT GuardianID, FullName AS FirstName, '' AS LastName FROM tbl_GuardianProfiles;
 CREATE OR REPLACE VIEW SCH_StudentGuardian AS
   SELECT GuardianID, StudentID, 0 AS IsSpecial, 1 - GS_Status AS DeActive FROM tbl_GuardianToStudent;
+
+-- ---------------------------------------------------------------- fee items as FeeItemService writes and lists them
+ALTER TABLE fin_fee_item
+  ADD COLUMN IF NOT EXISTS FeeType VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS RevenueAccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS DeferredRevenueAccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS ReceivableAccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS DiscountAccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS FineRevenueAccountID INT NULL,
+  ADD COLUMN IF NOT EXISTS UpdatedAt DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS InstitutionID INT NULL,
+  ADD COLUMN IF NOT EXISTS OrgCode VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS InstitutionType VARCHAR(50) NULL;
+CREATE OR REPLACE VIEW FeeItem AS SELECT * FROM fin_fee_item;
+CREATE OR REPLACE VIEW fin_chart_account AS
+  SELECT AccountID, AccountCode, AccountName, 1 - IsMainAccount AS IsPosting FROM accounts;
+CREATE TABLE IF NOT EXISTS fin_invoice_line (LineID INT AUTO_INCREMENT PRIMARY KEY, FeeItemID INT NULL);
+CREATE TABLE IF NOT EXISTS fin_posting_rule (RuleID INT AUTO_INCREMENT PRIMARY KEY, FeeItemID INT NULL);
+-- The code names no default accounts for a fee item: the item keeps the accounts it was given.
+DROP PROCEDURE IF EXISTS sp_fee_item_init_default_accounts;
+CREATE PROCEDURE sp_fee_item_init_default_accounts(IN p_id INT)
+  UPDATE fin_fee_item SET UpdatedAt = NOW() WHERE FeeItemID = p_id;
+
+-- ---------------------------------------------------------------- the fund head whose base currency the fee accrual reads
+CREATE TABLE IF NOT EXISTS PRF_FundHead (
+  FundHeadID INT AUTO_INCREMENT PRIMARY KEY, BaseCurrencyId INT NULL, IsDeleted TINYINT(1) NOT NULL DEFAULT 0);
+CREATE OR REPLACE VIEW ACC_FiscalYears AS
+  SELECT FiscalYearID AS FiscalYearId, StartDate, EndDate, 0 AS IsDeleted FROM FiscalYear;

@@ -27,7 +27,7 @@ public sealed class FeeItemService(MelroliaConnectionFactory db)
             LEFT JOIN fin_chart_account ac ON ac.AccountID = fi.ReceivableAccountID
             LEFT JOIN fin_chart_account adis ON adis.AccountID = fi.DiscountAccountID
             LEFT JOIN fin_chart_account af ON af.AccountID = fi.FineRevenueAccountID
-            WHERE 1
+            WHERE 1 AND
             """ + InstitutionScope.Sql(InstitutionScope.FeeItem) + """
               AND (@q IS NULL OR fi.FeeCode LIKE CONCAT('%',@q,'%') OR fi.FeeName LIKE CONCAT('%',@q,'%'))
               AND (@active IS NULL OR fi.IsActive=@active)

@@ -129,4 +129,60 @@ public sealed class StudentsTests(AppFixture app)
         var report = await admin.GetAsync("/api/fees-report/student-balances");
         Assert.True(report.IsSuccessStatusCode, await report.Content.ReadAsStringAsync());
     }
+    [Fact]
+    public async Task Fee_items_are_saved_listed_edited_and_deleted_and_a_plan_previews_its_installments()
+    {
+        var admin = await app.AdminAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        object Item(string code, decimal amount) => new { feeCode = code, feeName = "رسوم " + code, feeType = "شهریه", defaultAmount = amount, isActive = true };
+        var created = await admin.PostAsJsonAsync("/api/school/fee-items", Item("T" + tag, 900000));
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("feeItemID").GetInt32();
+        Assert.False((await admin.PostAsJsonAsync("/api/school/fee-items", Item("T" + tag, 1))).IsSuccessStatusCode);
+        var edited = await admin.PutAsJsonAsync($"/api/school/fee-items/{id}", Item("T" + tag, 750000));
+        Assert.Equal(750000m, (await edited.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("defaultAmount").GetDecimal());
+        var list = await admin.GetFromJsonAsync<JsonElement>($"/api/school/fee-items?q=T{tag}");
+        Assert.Single(list.EnumerateArray());
+
+        var stage = await (await admin.PostAsJsonAsync("/api/structure/stages", new { stageCode = "F" + tag, stageName = "Stage " + tag, stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var grade = await (await admin.PostAsJsonAsync("/api/structure/grades", new { stageID = stage.GetProperty("stageID").GetInt32(), gradeCode = "F" + tag, gradeName = "Grade " + tag, gradeOrder = 1, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var plan = await admin.PostAsJsonAsync("/api/finance/fee-plans", new
+        {
+            academicYearID = await YearAsync(admin), startDate = "2026-09-01", stageID = stage.GetProperty("stageID").GetInt32(), gradeID = grade.GetProperty("gradeID").GetInt32(),
+            planName = Unique("رسوم"), amount = 900000, installmentCount = 3, duePolicy = "MONTHLY", isDefault = false, isActive = true,
+        });
+        Assert.True(plan.IsSuccessStatusCode, await plan.Content.ReadAsStringAsync());
+        var planId = (await plan.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("feePlanID").GetInt32();
+        var preview = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/fee-plans/assignment/preview?studentId=0&feePlanId={planId}&startDate=2026-09-15");
+        Assert.Equal(900000m, preview.GetProperty("totalAmount").GetDecimal());
+        Assert.Equal([1, 2, 3], preview.GetProperty("installments").EnumerateArray().Select(i => i.GetProperty("installmentNo").GetInt32()));
+
+        Assert.True((await admin.DeleteAsync($"/api/school/fee-items/{id}")).IsSuccessStatusCode);
+        Assert.Empty((await admin.GetFromJsonAsync<JsonElement>($"/api/school/fee-items?q=T{tag}")).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task An_archived_student_is_deleted_for_good_and_discount_approval_checks_the_row_not_an_unknown_grant()
+    {
+        var admin = await app.AdminAsync();
+        var created = await admin.PostAsJsonAsync("/api/students", Student(Unique("نور حسين"), await YearAsync(admin), "07816" + Random.Shared.Next(100000, 999999)));
+        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("studentID").GetInt32();
+        Assert.True((await admin.DeleteAsync($"/api/students/{id}?reason={Uri.EscapeDataString("انتقل إلى مدرسة أخرى")}")).IsSuccessStatusCode);
+        var hard = await admin.DeleteAsync($"/api/students/{id}/hard");
+        Assert.True(hard.IsSuccessStatusCode, await hard.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/api/students/{id}")).StatusCode);
+
+        var approve = await admin.PostAsJsonAsync("/api/school/discounts/99999999/approve", new { });
+        Assert.DoesNotContain("confirm", await approve.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Receipts_are_voided_only_with_a_reason_never_deleted_and_list_their_cash_boxes()
+    {
+        var admin = await app.AdminAsync();
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/finance/receipts/1/void", new { reason = " " })).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await admin.DeleteAsync("/api/finance/receipts/1")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync("/api/finance/receipts/monthly-summary?year=2026&month=13")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/finance/receipts/cash-accounts")).StatusCode);
+    }
 }
