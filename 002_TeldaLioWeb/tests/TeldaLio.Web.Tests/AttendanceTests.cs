@@ -35,34 +35,32 @@ public sealed class AttendanceTests(AppFixture app)
         Assert.False((await client.PostAsJsonAsync(Devices, DeviceBody(device, "pw-1"))).IsSuccessStatusCode);
     }
 
-    [Fact(Skip = "The device worker waits for the startup gate, which stays shut: DatabaseInstallerService reads its version file under a hidden path (daa.hnb).")]
-    public async Task Enrolled_staff_reach_the_device_and_their_punches_come_back_as_attendance()
+    /// <summary>The routes that reach the device themselves, without the device worker (which waits for the
+    /// start-up gate, shut by the hidden version check): read and set its clock, read its event log.</summary>
+    [Fact]
+    public async Task Device_clock_is_set_and_its_punches_are_read_back_from_its_log()
     {
         var client = await Admin(app);
-        using var device = StandIn.Device("pw-2");
+        using var device = StandIn.Device("pw-2", clockAheadSeconds: 600);
         var staffId = await StaffTests.AddStaffAsync(client, "Punching Teacher");
         var deviceId = await RegisterAsync(client, device);
-
-        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Devices}/{deviceId}/staff/enroll", new { staffIds = new[] { 0 } })).StatusCode);
-        var enrolled = await PostJson(client, $"{Devices}/{deviceId}/staff/enroll", new { staffIds = new[] { staffId } });
-        Assert.Equal(1, enrolled.GetProperty("added").GetInt32());
-
-        var user = await Eventually(async () => (await device.StateAsync()).GetProperty("users").EnumerateArray()
-            .FirstOrDefault(u => u.GetProperty("employeeNo").GetString() == staffId.ToString()));
+        await PostJson(client, $"{Devices}/{deviceId}/staff/enroll", new { staffIds = new[] { staffId } });
+        var card = "C" + Random.Shared.Next(100000, 999999);
+        await PostJson(client, $"{Devices}/{deviceId}/staff/{staffId}/card", new { cardNo = card });
+        var user = (await device.StateAsync()).GetProperty("users").EnumerateArray().Single(u => u.GetProperty("employeeNo").GetString() == staffId.ToString());
         Assert.Equal("Punching Teacher", user.GetProperty("name").GetString());
 
         await device.PostAsync("stub/punch", new { employeeNo = staffId.ToString() });
-        var punch = await Eventually(async () => (await client.GetFromJsonAsync<JsonElement>(
-                $"/api/school/staff-attendance-live/punches?staffId={staffId}")).GetProperty("data").EnumerateArray().FirstOrDefault());
-        Assert.Equal(5, punch.GetProperty("major").GetInt32());
-        Assert.Equal(75, punch.GetProperty("minor").GetInt32());
+        var test = await PostJson(client, $"{Devices}/test", new { deviceID = deviceId, host = "127.0.0.1" });
+        Assert.InRange(test.GetProperty("clockDriftSeconds").GetDouble(), 590, 610);
+        var log = test.GetProperty("steps").EnumerateArray().Single(s => s.TryGetProperty("breakdown", out _)).GetProperty("breakdown");
+        Assert.Contains(log.EnumerateArray(), e => e.GetProperty("major").GetInt32() == 5 && e.GetProperty("minor").GetInt32() == 75
+            && e.GetProperty("hasStaff").GetInt32() == 1 && e.GetProperty("recorded").GetBoolean());
 
-        // Reading the device's log again from the start of the day keeps one row per punch.
-        await client.PostAsJsonAsync($"{Devices}/{deviceId}/import-history", new { from = DateTime.Today });
-        await client.PostAsync($"{Devices}/{deviceId}/sync", null);
-        await Task.Delay(3000);
-        var again = await client.GetFromJsonAsync<JsonElement>($"/api/school/staff-attendance-live/punches?staffId={staffId}");
-        Assert.Equal(1, again.GetProperty("total").GetInt32());
+        await PostJson(client, $"{Devices}/{deviceId}/clock", null);
+        var clock = DateTime.Parse((await device.StateAsync()).GetProperty("clock").GetString()!);
+        Assert.InRange((clock - DateTime.Now).TotalSeconds, -5, 5);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Devices}/{deviceId}/import-history", new { from = DateTime.Today.AddDays(1) })).StatusCode);
     }
 
     [Fact]
@@ -169,10 +167,11 @@ internal sealed class StandIn : IDisposable
     public int Port2 { get; }
     public string Password { get; }
 
-    public static StandIn Device(string password)
+    public static StandIn Device(string password, int clockAheadSeconds = 0)
     {
         var port = FreePort();
-        return Start(["stubs/AttendanceDevice/device.py", "--port", port.ToString(), "--user", User, "--password", password, "--serial", $"DS-K1T{port}STANDIN"], port, 0, password);
+        return Start(["stubs/AttendanceDevice/device.py", "--port", port.ToString(), "--user", User, "--password", password, "--serial", $"DS-K1T{port}STANDIN",
+            "--clock-offset", clockAheadSeconds.ToString()], port, 0, password);
     }
 
     public static StandIn Gateway()
