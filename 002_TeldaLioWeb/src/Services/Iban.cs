@@ -8,8 +8,8 @@ namespace TeldaLio.Web.Services;
 /// </summary>
 public static class Iban
 {
-    // IQ + 2 check digits + 4-letter bank code + 19 digits = 23 chars.
-    private static readonly Regex IraqiShape = new(@"^IQ\d{2}[A-Z]{4}\d{19}$", RegexOptions.Compiled);
+    // IQ + 2 check digits + 4-letter bank code + 15 digits = 23 chars.
+    private static readonly Regex IraqiShape = new(@"^IQ\d{2}[A-Z]{4}\d{15}$", RegexOptions.Compiled);
 
     /// <summary>Uppercase + strip spaces/dashes so users can paste the friendly grouped form.
     /// Returns null for blank input.</summary>

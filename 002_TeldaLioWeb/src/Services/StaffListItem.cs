@@ -38,4 +38,7 @@ public sealed record StaffListItem(
     DateTime? ContractEndDate = null,
     string? BankName = null,
     string? IBAN = null,
-    string? BankAccountNo = null);
+    string? BankAccountNo = null,
+    string? HikvisionEmployeeNo = null,
+    string? HikvisionFaceStatus = null,
+    string? HikvisionDeviceName = null);

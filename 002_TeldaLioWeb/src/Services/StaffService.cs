@@ -106,13 +106,13 @@ ORDER BY s.FullName LIMIT @take OFFSET @skip");
             r.IsDBNull(r.GetOrdinal("Gender")) ? null : DbRows.Text(r, "Gender"),
             r.IsDBNull(r.GetOrdinal("SchoolStartDate")) ? null : DbRows.DateVal(r, "SchoolStartDate"),
             r.IsDBNull(r.GetOrdinal("Address")) ? null : DbRows.Text(r, "Address"),
-            r.IsDBNull(r.GetOrdinal("BankName")) ? null : DbRows.Text(r, "BankName"),
-            r.IsDBNull(r.GetOrdinal("IBAN")) ? null : DbRows.Text(r, "IBAN"),
-            r.IsDBNull(r.GetOrdinal("LeftDate")) ? null : DbRows.DateVal(r, "LeftDate"),
-            r.IsDBNull(r.GetOrdinal("ContractEndDate")) ? null : DbRows.DateVal(r, "ContractEndDate"),
-            DbRows.TextOrNull(r, "HikvisionEmployeeNo"),
-            DbRows.TextOrNull(r, "HikvisionFaceStatus"),
-            DbRows.TextOrNull(r, "HikvisionDeviceName")));
+            BankName: r.IsDBNull(r.GetOrdinal("BankName")) ? null : DbRows.Text(r, "BankName"),
+            IBAN: r.IsDBNull(r.GetOrdinal("IBAN")) ? null : DbRows.Text(r, "IBAN"),
+            LeftDate: r.IsDBNull(r.GetOrdinal("LeftDate")) ? null : DbRows.DateVal(r, "LeftDate"),
+            ContractEndDate: r.IsDBNull(r.GetOrdinal("ContractEndDate")) ? null : DbRows.DateVal(r, "ContractEndDate"),
+            HikvisionEmployeeNo: DbRows.TextOrNull(r, "HikvisionEmployeeNo"),
+            HikvisionFaceStatus: DbRows.TextOrNull(r, "HikvisionFaceStatus"),
+            HikvisionDeviceName: DbRows.TextOrNull(r, "HikvisionDeviceName")));
 
         return (items, total);
     }
@@ -164,13 +164,13 @@ WHERE s.StaffID = @id LIMIT 1");
             r.IsDBNull(r.GetOrdinal("Gender")) ? null : DbRows.Text(r, "Gender"),
             r.IsDBNull(r.GetOrdinal("SchoolStartDate")) ? null : DbRows.DateVal(r, "SchoolStartDate"),
             r.IsDBNull(r.GetOrdinal("Address")) ? null : DbRows.Text(r, "Address"),
-            r.IsDBNull(r.GetOrdinal("BankName")) ? null : DbRows.Text(r, "BankName"),
-            r.IsDBNull(r.GetOrdinal("IBAN")) ? null : DbRows.Text(r, "IBAN"),
-            r.IsDBNull(r.GetOrdinal("LeftDate")) ? null : DbRows.DateVal(r, "LeftDate"),
-            r.IsDBNull(r.GetOrdinal("ContractEndDate")) ? null : DbRows.DateVal(r, "ContractEndDate"),
-            DbRows.TextOrNull(r, "HikvisionEmployeeNo"),
-            DbRows.TextOrNull(r, "HikvisionFaceStatus"),
-            DbRows.TextOrNull(r, "HikvisionDeviceName"));
+            BankName: r.IsDBNull(r.GetOrdinal("BankName")) ? null : DbRows.Text(r, "BankName"),
+            IBAN: r.IsDBNull(r.GetOrdinal("IBAN")) ? null : DbRows.Text(r, "IBAN"),
+            LeftDate: r.IsDBNull(r.GetOrdinal("LeftDate")) ? null : DbRows.DateVal(r, "LeftDate"),
+            ContractEndDate: r.IsDBNull(r.GetOrdinal("ContractEndDate")) ? null : DbRows.DateVal(r, "ContractEndDate"),
+            HikvisionEmployeeNo: DbRows.TextOrNull(r, "HikvisionEmployeeNo"),
+            HikvisionFaceStatus: DbRows.TextOrNull(r, "HikvisionFaceStatus"),
+            HikvisionDeviceName: DbRows.TextOrNull(r, "HikvisionDeviceName"));
     }
 
     public async Task<StaffListItem?> CreateAsync(SaveStaffRequest req, int userId)

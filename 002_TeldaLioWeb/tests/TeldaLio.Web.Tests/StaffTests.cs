@@ -51,12 +51,15 @@ public sealed class StaffTests(AppFixture app)
         var id = created.GetProperty("staffID").GetInt32();
         Assert.True(created.GetProperty("accountID").GetInt32() > 0);
 
-        var edited = await client.PutAsJsonAsync($"{Staff}/{id}", StaffBody(code, name + " Salman", 800000));
+        object Edit(string iban) => new { staffCode = code, fullName = name + " Salman", staffType = "TEACHER", salaryAmount = 800000, status = "ACTIVE", bankName = "Rafidain", iban, bankAccountNo = "778" };
+        var edited = await client.PutAsJsonAsync($"{Staff}/{id}", Edit("IQ98 NBIQ 8501 2345 6789 012"));
         Assert.True(edited.IsSuccessStatusCode, await edited.Content.ReadAsStringAsync());
         var found = await client.GetFromJsonAsync<JsonElement>($"{Staff}?q={name[5..]}");
         var row = Assert.Single(found.GetProperty("items").EnumerateArray());
         Assert.Equal(name + " Salman", row.GetProperty("fullName").GetString());
         Assert.Equal(800000m, row.GetProperty("salaryAmount").GetDecimal());
+        Assert.Equal(("Rafidain", "IQ98NBIQ850123456789012"), (row.GetProperty("bankName").GetString(), row.GetProperty("iban").GetString()));
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsJsonAsync($"{Staff}/{id}", Edit("IQ99 NBIQ 8501 2345 6789 012"))).StatusCode);
 
         Assert.False((await client.PostAsJsonAsync(Staff, StaffBody(code, "Someone Else"))).IsSuccessStatusCode);
     }
