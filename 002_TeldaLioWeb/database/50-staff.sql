@@ -663,3 +663,9 @@ CREATE OR REPLACE VIEW staff_attendance_schedule AS
 CREATE OR REPLACE VIEW staff_day_punches AS
   SELECT staff_id AS StaffID, att_date AS `Date`, NULL AS MatchGroup, 0 AS KindCode
   FROM staff_attendance_day WHERE missing_checkout = 1;
+-- Today's student attendance (api/attendance/today) reads the lines that the QR scan and the class sessions write.
+DROP TABLE IF EXISTS studentattendance;
+CREATE OR REPLACE VIEW studentattendance AS
+  SELECT l.student_id AS StudentID, s.attendance_date AS AttendanceDate, l.attendance_status AS AttendanceType,
+         l.notes AS AttendanceNote, s.created_at AS RecordedAt
+  FROM attendance_lines l JOIN attendance_sessions s ON s.attendance_session_id = l.attendance_session_id;

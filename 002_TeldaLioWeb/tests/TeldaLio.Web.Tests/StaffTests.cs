@@ -243,6 +243,13 @@ public sealed class StaffTests(AppFixture app)
         Assert.Equal("Absent", Assert.Single(report.GetProperty("details").EnumerateArray()).GetProperty("attendance_status").GetString());
         var month = await client.GetFromJsonAsync<JsonElement>($"{attendance}/monthly-report?yearId={year}&classId={cls}&year=2026&month=10");
         Assert.Equal(1, Assert.Single(month.GetProperty("students").EnumerateArray()).GetProperty("absent").GetInt32());
+
+        // The QR scan at the gate records today's attendance, which the day's list shows.
+        var qr = await client.GetFromJsonAsync<JsonElement>($"/api/attendance/qr-data/{student}");
+        Assert.True((await PostJson(client, "/api/attendance/qr-scan", new { studentID = qr.GetProperty("student_id").GetInt32(), status = "Late" })).GetProperty("success").GetBoolean());
+        Assert.Contains((await client.GetFromJsonAsync<JsonElement>("/api/attendance/today")).EnumerateArray(),
+            a => a.GetProperty("StudentID").GetInt32() == student && a.GetProperty("AttendanceType").GetString() == "Late");
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/attendance/qr-scan", new { studentID = int.MaxValue })).StatusCode);
     }
 
     [Fact]

@@ -199,7 +199,7 @@ public sealed class AttendanceController : ControllerBase
 
         return Ok(new
         {
-            success = false,
+            success = true,
             name,
             class_name = className,
             status = status,
