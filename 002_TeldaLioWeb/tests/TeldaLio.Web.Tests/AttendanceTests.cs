@@ -119,6 +119,24 @@ public sealed class AttendanceTests(AppFixture app)
         Assert.False((await client.PostAsJsonAsync($"{policy}/time-permissions", new { staffID = staffId, permDate = DateTime.Today, fromTime = "11:00", toTime = "10:00", reason = "x" })).IsSuccessStatusCode);
     }
 
+    [Fact]
+    public async Task Day_board_shows_the_staff_under_the_day_shift_and_a_bad_date_is_refused()
+    {
+        var client = await Admin(app);
+        const string live = "/api/school/staff-attendance-live";
+        var staffId = await StaffTests.AddStaffAsync(client, "Board Teacher");
+        await PostJson(client, "/api/school/attendance-policy/shifts", new
+        {
+            shiftName = "Board " + Guid.NewGuid().ToString("N")[..6], startTime = "07:30", endTime = "13:30", workDays = new[] { 0, 1, 2, 3, 4, 5, 6 },
+            isFlexible = false, graceMinutes = 5, earlyGraceMinutes = 5, isDefault = false,
+        });
+        var board = (await client.GetFromJsonAsync<JsonElement>($"{live}/day?date={DateTime.Today:yyyy-MM-dd}")).GetProperty("board");
+        Assert.Matches(@"^\d\d:\d\d$", board.GetProperty("shift").GetProperty("start").GetString());
+        Assert.Contains(board.GetProperty("staff").EnumerateArray(), s => s.GetProperty("staffID").GetInt32() == staffId);
+        Assert.Equal(0, (await client.GetFromJsonAsync<JsonElement>($"{live}/punches?staffId={staffId}")).GetProperty("total").GetInt32());
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"{live}/day?date=2026-13-45")).StatusCode);
+    }
+
     private static object DeviceBody(StandIn device, string password) => new
     {
         deviceName = "Gate " + device.Port, location = "Main gate", host = "127.0.0.1", port = device.Port, useHttps = false,

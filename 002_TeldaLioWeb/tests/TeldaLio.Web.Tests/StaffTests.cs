@@ -185,6 +185,9 @@ public sealed class StaffTests(AppFixture app)
         Assert.Equal(2, card.GetProperty("stepNo").GetInt32());
         Assert.Equal(303000m, card.GetProperty("nominalFromScale").GetDecimal());
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Payroll}/service-action", new { staffId = id, kind = "fly" })).StatusCode);
+        // Preview and run stop on the hidden attendance-settings SQL; their checks and the run lookups answer.
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"{Payroll}/preview?year=2026&month=13")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"{Payroll}/runs/{int.MaxValue}/bank-transfer")).StatusCode);
     }
 
     [Fact]

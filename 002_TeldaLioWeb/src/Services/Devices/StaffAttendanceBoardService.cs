@@ -70,8 +70,8 @@ public sealed class StaffAttendanceBoardService
             shift = shift is null ? null : new
             {
                 name = shift.ShiftName,
-                start = shift.Start.ToString("HH:mm"),
-                end = shift.End.ToString("HH:mm"),
+                start = shift.Start.ToString(@"hh\:mm"),
+                end = shift.End.ToString(@"hh\:mm"),
             },
             counts = new
             {
