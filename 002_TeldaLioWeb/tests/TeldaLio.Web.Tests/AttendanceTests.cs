@@ -108,6 +108,9 @@ public sealed class AttendanceTests(AppFixture app)
         await PostJson(client, $"{policy}/assignments", new { staffIds = new[] { staffId }, shiftID = shiftId, fromDate = DateTime.Today.AddDays(-3), toDate = (DateTime?)null, notes = "gate" });
         var assignments = await client.GetFromJsonAsync<JsonElement>($"{policy}/assignments?all=true");
         Assert.Contains(assignments.EnumerateArray(), a => a.GetProperty("staffID").GetInt32() == staffId && a.GetProperty("shiftName").GetString() == name);
+        var sheet = await client.GetFromJsonAsync<JsonElement>($"{policy}/reports/timesheet?staffId={staffId}&from={DateTime.Today:yyyy-MM-dd}&to={DateTime.Today:yyyy-MM-dd}");
+        Assert.Equal(name, Assert.Single(sheet.GetProperty("days").EnumerateArray()).GetProperty("shiftName").GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"{policy}/reports/timesheet?staffId={staffId}&from=2026-01-01&to=2026-12-31")).StatusCode);
 
         var holiday = await PostJson(client, $"{policy}/holidays", new { holidayName = name + " day", fromDate = DateTime.Today.AddDays(10), toDate = DateTime.Today.AddDays(11), holidayType = "Official", isRecurring = false });
         var holidays = await client.GetFromJsonAsync<JsonElement>($"{policy}/holidays");

@@ -90,7 +90,7 @@ WHERE ss.EffectiveDateTimeStamp <= @t AND (ss.EndDate IS NULL OR ss.EndDate >= @
         cmd.Parameters.AddWithValue("@t", to.Date);
         await using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
-            rows.Add((r.GetInt32(0), r.GetDateTime(1), r.IsDBNull(2) ? null : r.GetDateTime(2), Read(r, 4)));
+            rows.Add((r.GetInt32(0), r.GetDateTime(1), r.IsDBNull(2) ? null : r.GetDateTime(2), Read(r, 3)));
         return (def, rows);
     }
 
