@@ -464,9 +464,11 @@ ALTER TABLE subjects
   ADD COLUMN IF NOT EXISTS subject_id INT AS (SubjectID) VIRTUAL,
   ADD COLUMN IF NOT EXISTS subject_name VARCHAR(150) AS (SubjectName) VIRTUAL,
   ADD COLUMN IF NOT EXISTS subject_code VARCHAR(50) AS (SubjectCode) VIRTUAL;
-CREATE TABLE IF NOT EXISTS studentattendance (
-  id INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, AttendanceDate DATE NOT NULL, AttendanceType VARCHAR(20) NOT NULL,
-  AttendanceNote VARCHAR(300) NULL, RecordedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
+-- Today's student attendance (api/attendance/today) reads the lines that the QR scan and the class sessions write.
+CREATE OR REPLACE VIEW studentattendance AS
+  SELECT l.student_id AS StudentID, s.attendance_date AS AttendanceDate, l.attendance_status AS AttendanceType,
+         l.notes AS AttendanceNote, s.created_at AS RecordedAt
+  FROM attendance_lines l JOIN attendance_sessions s ON s.attendance_session_id = l.attendance_session_id;
 
 -- ───────────────────────── transportation
 CREATE TABLE IF NOT EXISTS tbl_SchoolBus (

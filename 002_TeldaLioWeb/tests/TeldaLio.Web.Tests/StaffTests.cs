@@ -51,12 +51,15 @@ public sealed class StaffTests(AppFixture app)
         var id = created.GetProperty("staffID").GetInt32();
         Assert.True(created.GetProperty("accountID").GetInt32() > 0);
 
-        var edited = await client.PutAsJsonAsync($"{Staff}/{id}", StaffBody(code, name + " Salman", 800000));
+        object Edit(string iban) => new { staffCode = code, fullName = name + " Salman", staffType = "TEACHER", salaryAmount = 800000, status = "ACTIVE", bankName = "Rafidain", iban, bankAccountNo = "778" };
+        var edited = await client.PutAsJsonAsync($"{Staff}/{id}", Edit("IQ98 NBIQ 8501 2345 6789 012"));
         Assert.True(edited.IsSuccessStatusCode, await edited.Content.ReadAsStringAsync());
         var found = await client.GetFromJsonAsync<JsonElement>($"{Staff}?q={name[5..]}");
         var row = Assert.Single(found.GetProperty("items").EnumerateArray());
         Assert.Equal(name + " Salman", row.GetProperty("fullName").GetString());
         Assert.Equal(800000m, row.GetProperty("salaryAmount").GetDecimal());
+        Assert.Equal(("Rafidain", "IQ98NBIQ850123456789012"), (row.GetProperty("bankName").GetString(), row.GetProperty("iban").GetString()));
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsJsonAsync($"{Staff}/{id}", Edit("IQ99 NBIQ 8501 2345 6789 012"))).StatusCode);
 
         Assert.False((await client.PostAsJsonAsync(Staff, StaffBody(code, "Someone Else"))).IsSuccessStatusCode);
     }
@@ -182,6 +185,9 @@ public sealed class StaffTests(AppFixture app)
         Assert.Equal(2, card.GetProperty("stepNo").GetInt32());
         Assert.Equal(303000m, card.GetProperty("nominalFromScale").GetDecimal());
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Payroll}/service-action", new { staffId = id, kind = "fly" })).StatusCode);
+        // Preview and run stop on the hidden attendance-settings SQL; their checks and the run lookups answer.
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"{Payroll}/preview?year=2026&month=13")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"{Payroll}/runs/{int.MaxValue}/bank-transfer")).StatusCode);
     }
 
     [Fact]
@@ -240,6 +246,13 @@ public sealed class StaffTests(AppFixture app)
         Assert.Equal("Absent", Assert.Single(report.GetProperty("details").EnumerateArray()).GetProperty("attendance_status").GetString());
         var month = await client.GetFromJsonAsync<JsonElement>($"{attendance}/monthly-report?yearId={year}&classId={cls}&year=2026&month=10");
         Assert.Equal(1, Assert.Single(month.GetProperty("students").EnumerateArray()).GetProperty("absent").GetInt32());
+
+        // The QR scan at the gate records today's attendance, which the day's list shows.
+        var qr = await client.GetFromJsonAsync<JsonElement>($"/api/attendance/qr-data/{student}");
+        Assert.True((await PostJson(client, "/api/attendance/qr-scan", new { studentID = qr.GetProperty("student_id").GetInt32(), status = "Late" })).GetProperty("success").GetBoolean());
+        Assert.Contains((await client.GetFromJsonAsync<JsonElement>("/api/attendance/today")).EnumerateArray(),
+            a => a.GetProperty("StudentID").GetInt32() == student && a.GetProperty("AttendanceType").GetString() == "Late");
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/attendance/qr-scan", new { studentID = int.MaxValue })).StatusCode);
     }
 
     [Fact]
