@@ -169,3 +169,72 @@ CREATE TABLE IF NOT EXISTS sch_system_settings (
 
 -- The institution-profiles wizard reads each grade's Arabic name beside its code.
 ALTER TABLE Grades ADD COLUMN IF NOT EXISTS GradeNameAr VARCHAR(120) AS (Name) VIRTUAL;
+
+-- ── Demo data (DemoDataSeedService): the sample set's own tables, cleared through the DEMO- prefix ──
+CREATE TABLE IF NOT EXISTS sch_fiscal_years (FiscalYearID INT AUTO_INCREMENT PRIMARY KEY, FiscalYearName VARCHAR(100) NOT NULL,
+  StartDate DATE NOT NULL, EndDate DATE NOT NULL, IsClosed TINYINT(1) NOT NULL DEFAULT 0, IsCurrent TINYINT(1) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS sch_academic_years (AcademicYearID INT AUTO_INCREMENT PRIMARY KEY, AcademicYearName VARCHAR(100) NOT NULL,
+  StartDate DATE NOT NULL, EndDate DATE NOT NULL, IsCurrent TINYINT(1) NOT NULL DEFAULT 0, CreatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS sch_grades (GradeID INT AUTO_INCREMENT PRIMARY KEY, GradeCode VARCHAR(20) NOT NULL UNIQUE,
+  GradeName VARCHAR(120) NOT NULL, StageID INT NOT NULL);
+-- The seed looks up these twelve grades by code (primary, middle, preparatory stages).
+INSERT IGNORE INTO sch_grades (GradeCode, GradeName, StageID) VALUES
+  ('G01', 'الأول الابتدائي', 1), ('G02', 'الثاني الابتدائي', 1), ('G03', 'الثالث الابتدائي', 1),
+  ('G04', 'الرابع الابتدائي', 1), ('G05', 'الخامس الابتدائي', 1), ('G06', 'السادس الابتدائي', 1),
+  ('G07', 'الأول المتوسط', 2), ('G08', 'الثاني المتوسط', 2), ('G09', 'الثالث المتوسط', 2),
+  ('G10', 'الرابع الإعدادي', 3), ('G11', 'الخامس الإعدادي', 3), ('G12', 'السادس الإعدادي', 3);
+CREATE TABLE IF NOT EXISTS sch_classes (ClassID INT AUTO_INCREMENT PRIMARY KEY, ClassCode VARCHAR(50) NOT NULL UNIQUE,
+  ClassName VARCHAR(200) NOT NULL, GradeID INT NOT NULL, AcademicYearID INT NOT NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1, CreatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS sch_sections (SectionID INT AUTO_INCREMENT PRIMARY KEY, SectionCode VARCHAR(50) NOT NULL UNIQUE,
+  SectionName VARCHAR(200) NOT NULL, ClassID INT NOT NULL, CreatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS sch_subjects (SubjectID INT AUTO_INCREMENT PRIMARY KEY, SubjectCode VARCHAR(20) NOT NULL UNIQUE,
+  SubjectName VARCHAR(200) NOT NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1, CreatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS sch_staff (StaffID INT AUTO_INCREMENT PRIMARY KEY, StaffCode VARCHAR(50) NOT NULL UNIQUE,
+  FullName VARCHAR(200) NOT NULL, StaffType VARCHAR(40) NULL, Phone VARCHAR(30) NULL, Status VARCHAR(20) NULL,
+  Specialization VARCHAR(120) NULL, JobTitle VARCHAR(120) NULL, AccountID INT NULL, CreatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS sch_students (StudentID INT AUTO_INCREMENT PRIMARY KEY, StudentCode VARCHAR(50) NOT NULL UNIQUE,
+  FullName VARCHAR(200) NOT NULL, FullNameNormalized VARCHAR(200) NULL, BirthCertificateCodeNormalized VARCHAR(100) NULL,
+  Gender VARCHAR(20) NULL, DateOfBirth DATE NULL, Address VARCHAR(300) NULL, AccountID INT NULL, CreatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS sch_guardians (GuardianID INT AUTO_INCREMENT PRIMARY KEY, GuardianCode VARCHAR(50) NOT NULL,
+  GuardianName VARCHAR(200) NOT NULL, Phone VARCHAR(30) NULL, RelationType VARCHAR(30) NULL, Occupation VARCHAR(100) NULL,
+  Address VARCHAR(300) NULL, StudentID INT NULL, CreatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS sch_student_academic (StudentID INT NOT NULL, AcademicYearID INT NOT NULL, ClassID INT NOT NULL,
+  SectionID INT NULL, EnrollmentDate DATE NULL, CreatedBy INT NULL, PRIMARY KEY (StudentID, AcademicYearID));
+CREATE TABLE IF NOT EXISTS sch_expense_items (FeeItemID INT AUTO_INCREMENT PRIMARY KEY, FeeItemCode VARCHAR(20) NOT NULL,
+  FeeItemName VARCHAR(200) NOT NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1, CreatedBy INT NULL);
+CREATE OR REPLACE VIEW sch_currencies AS SELECT CurrencyID, IsBase FROM currencies;
+-- The sample set's chart: IHNO code, IHLinkID parent, IHType account type, IHAdditionType debit/credit side.
+CREATE TABLE IF NOT EXISTS sch_books (IHID INT AUTO_INCREMENT PRIMARY KEY, IHNO VARCHAR(50) NOT NULL, IHLevel INT NOT NULL DEFAULT 0,
+  IHName VARCHAR(300) NOT NULL, IHLinkID INT NULL, IHType VARCHAR(40) NOT NULL DEFAULT '1', IHAdditionType INT NOT NULL DEFAULT 0,
+  CatID INT NULL, Notes TEXT NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1, DisableLayers TINYINT(1) NOT NULL DEFAULT 0,
+  IsSystem TINYINT(1) NOT NULL DEFAULT 0, IsParty TINYINT(1) NOT NULL DEFAULT 0, NumberOfLayers INT NOT NULL DEFAULT 0,
+  DepNo INT NOT NULL DEFAULT 0, CenterNo INT NOT NULL DEFAULT 0, IsLoanable TINYINT(1) NOT NULL DEFAULT 0);
+-- The parents the seed opens student (1211) and staff (2311-2314) accounts under.
+INSERT INTO sch_books (IHNO, IHLevel, IHName, IHType, IHAdditionType, IsSystem)
+  SELECT v.c, 2, v.n, v.t, v.d, 1 FROM (SELECT '1211' c, 'Student receivables' n, '1' t, 0 d UNION ALL SELECT '2311', 'Teacher payables', '2', 1
+    UNION ALL SELECT '2312', 'Administrative staff payables', '2', 1 UNION ALL SELECT '2313', 'Driver payables', '2', 1
+    UNION ALL SELECT '2314', 'Other staff payables', '2', 1) v
+  WHERE NOT EXISTS (SELECT 1 FROM sch_books b WHERE b.IHNO = v.c);
+CREATE TABLE IF NOT EXISTS sch_contracts (ContractID INT AUTO_INCREMENT PRIMARY KEY, ContractCode VARCHAR(50) NOT NULL, StudentID INT NOT NULL,
+  GradeID INT NULL, AcademicYearID INT NULL, CurrencyID INT NULL, TotalAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  RevenuePolicyCode VARCHAR(30) NULL, ContractDate DATE NULL, Status VARCHAR(20) NULL, CreatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS sch_regs (RegID INT AUTO_INCREMENT PRIMARY KEY, RegNo BIGINT NULL, ReceiptNumber VARCHAR(50) NULL,
+  ReferenceNo VARCHAR(50) NULL, RegType VARCHAR(30) NULL, RegDate DATE NULL, CenterID INT NULL, Narration VARCHAR(500) NULL,
+  CurrencyID INT NULL, FiscalYearID INT NULL, ContractID INT NULL, CreatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS sch_entries (EntryID INT AUTO_INCREMENT PRIMARY KEY, RegID INT NOT NULL, IHID INT NOT NULL, CenterID INT NULL,
+  Narration VARCHAR(500) NULL, CurrencyID INT NULL, Debit DECIMAL(18,4) NOT NULL DEFAULT 0, Credit DECIMAL(18,4) NOT NULL DEFAULT 0, EntryNo INT NULL);
+CREATE TABLE IF NOT EXISTS sch_fee_installments (InstallmentID INT AUTO_INCREMENT PRIMARY KEY, ContractID INT NULL, StudentID INT NOT NULL,
+  FeeItemID INT NULL, InstallmentTermNo INT NULL, DueDate DATE NULL, Amount DECIMAL(18,4) NOT NULL DEFAULT 0, Status VARCHAR(20) NULL, CreatedBy INT NULL);
+CREATE TABLE IF NOT EXISTS sch_fee_contract_schedule (ScheduleID INT AUTO_INCREMENT PRIMARY KEY, ContractID INT NOT NULL,
+  RevenueAccrualRegID INT NULL, RevenueReversalRegID INT NULL);
+CREATE TABLE IF NOT EXISTS sch_receipt_installment_allocations (AllocationID INT AUTO_INCREMENT PRIMARY KEY, ReceiptRegID INT NOT NULL, FeeInstallmentID INT NOT NULL);
+CREATE TABLE IF NOT EXISTS sch_receipt_invoice_installments (AllocationID INT AUTO_INCREMENT PRIMARY KEY, FeeInstallmentID INT NOT NULL);
+CREATE TABLE IF NOT EXISTS sch_receipt_voucher_invoice_allocations (AllocationID INT AUTO_INCREMENT PRIMARY KEY, ReceiptRegID INT NOT NULL);
+CREATE TABLE IF NOT EXISTS sch_receipt_voucher_allocations (AllocationID INT AUTO_INCREMENT PRIMARY KEY, ReceiptRegID INT NOT NULL, PartyAccountID INT NULL);
+CREATE TABLE IF NOT EXISTS sch_payment_allocations (AllocationID INT AUTO_INCREMENT PRIMARY KEY, PaymentHeadID INT NOT NULL);
+CREATE TABLE IF NOT EXISTS sch_reg_lines_fees (RegLineFeesID INT AUTO_INCREMENT PRIMARY KEY, RegID INT NOT NULL);
+CREATE TABLE IF NOT EXISTS sch_reg_lines_parties (RegLinePartyID INT AUTO_INCREMENT PRIMARY KEY, RegLineFeesID INT NOT NULL);
+CREATE TABLE IF NOT EXISTS sch_invoices (InvoiceID INT AUTO_INCREMENT PRIMARY KEY, ContractID INT NULL);
+CREATE TABLE IF NOT EXISTS sch_invoice_lines (InvoiceLineID INT AUTO_INCREMENT PRIMARY KEY, InvoiceID INT NOT NULL);
+CREATE TABLE IF NOT EXISTS sch_timetable_periods (PeriodID INT AUTO_INCREMENT PRIMARY KEY, StaffID INT NULL);
+CREATE TABLE IF NOT EXISTS sch_audit_log (AuditID INT AUTO_INCREMENT PRIMARY KEY, UserID INT NULL);

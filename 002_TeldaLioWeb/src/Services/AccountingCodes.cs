@@ -71,6 +71,15 @@ public static class StudentRefundReason
 public static class AccountingRuleCodes
 {
     public const string StudentRefundRevenue = "STUDENT_REFUND_REVENUE";
+    /// <summary>The students' receivable account, as the fee contract accrual resolves it.</summary>
+    public const string StudentReceivableAccount = "ACReceivables";
+}
+
+/// <summary>An account resolved by its posting rule (override before default), or by its code.</summary>
+public static class AccountSql
+{
+    public const string CanonicalRule = "SELECT AccountID FROM ledger_rules WHERE RuleKey = @key LIMIT 1";
+    public const string IdByCode = "SELECT IHID FROM sch_books WHERE IHNO = @c LIMIT 1";
 }
 
 /// <summary>Setting keys that year-end closing reads, and the period type of a new year.</summary>

@@ -809,7 +809,7 @@ public sealed class DemoDataSeedService
         var revenueAccountId = await GetAccountIdByRuleOrCodeAsync(
             conn,
             tx,
-            AccountingRuleKeys.StudentReceivableAccount,
+            AccountingRuleCodes.StudentReceivableAccount,
             "1215");
         var revenuePolicy = await FeeContractAccrualService.GetRevenuePolicyAsync(conn, tx);
         var postAccruals = FeeContractAccrualService.RequiresAccrualEntry(revenuePolicy);

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using MySqlConnector;
 
 namespace TeldaLio.Web.Tests;
 
@@ -165,6 +166,23 @@ public sealed class SettingsTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, job.StatusCode);
         Assert.Contains("not a registered print client", await job.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync("/api/print/assignments?scope=galaxy")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Demo_seed_is_refused_while_demo_students_stand_and_clear_removes_them()
+    {
+        var admin = await app.AdminAsync();
+        await using (var conn = await InventorySeed.OpenAsync(app))
+        await using (var cmd = new MySqlCommand("INSERT INTO sch_students (StudentCode, FullName) VALUES ('DEMO-9001', 'Demo student')", conn))
+            await cmd.ExecuteNonQueryAsync();
+        var seed = await admin.PostAsync("/api/settings/demo-data/seed", null);
+        Assert.Equal(HttpStatusCode.BadRequest, seed.StatusCode);
+        Assert.Contains("(1 ", await seed.Content.ReadAsStringAsync());
+        var clear = await admin.PostAsync("/api/settings/demo-data/clear", null);
+        Assert.True((await clear.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("success").GetBoolean());
+        var status = await admin.GetFromJsonAsync<JsonElement>("/api/settings/demo-data/status");
+        Assert.False(status.GetProperty("status").GetProperty("isSeeded").GetBoolean());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.NewClient().GetAsync("/api/settings/demo-data/status")).StatusCode);
     }
 
     private sealed record CreatePrintJobRequestBody(string DocType, string Title, string PrinterName, string PaperName, decimal WidthMm,
