@@ -238,3 +238,11 @@ CREATE TABLE IF NOT EXISTS sch_invoices (InvoiceID INT AUTO_INCREMENT PRIMARY KE
 CREATE TABLE IF NOT EXISTS sch_invoice_lines (InvoiceLineID INT AUTO_INCREMENT PRIMARY KEY, InvoiceID INT NOT NULL);
 CREATE TABLE IF NOT EXISTS sch_timetable_periods (PeriodID INT AUTO_INCREMENT PRIMARY KEY, StaffID INT NULL);
 CREATE TABLE IF NOT EXISTS sch_audit_log (AuditID INT AUTO_INCREMENT PRIMARY KEY, UserID INT NULL);
+
+-- Institution settings: the operations that HasOperationsAsync counts before a type or level change
+-- (invoice kinds 1 purchase, 2 sale; an invoice whose status is not 1 is deleted).
+CREATE OR REPLACE VIEW SalesInvoices AS
+    SELECT invoiceID AS InvoiceID, sts1_status <> 1 AS Deleted FROM invoice_credit_debit WHERE invoice_type = 2;
+CREATE OR REPLACE VIEW PurchaseInvoices AS
+    SELECT invoiceID AS InvoiceID, sts1_status <> 1 AS Deleted FROM invoice_credit_debit WHERE invoice_type = 1;
+ALTER TABLE students ADD COLUMN IF NOT EXISTS Deleted TINYINT(1) AS (IsDeleted) VIRTUAL;

@@ -26,7 +26,7 @@ public sealed class PermissionService(MelroliaConnectionFactory db, IWebHostEnvi
         ["Approve"] = "allow_validation", ["CanApprove"] = "allow_validation", ["Post"] = "allow_validation", ["CanPost"] = "allow_validation",
         ["Cancel"] = "allow_validation", ["CanCancel"] = "allow_validation", ["Void"] = "allow_validation", ["CanVoid"] = "allow_validation",
         ["FinancialView"] = "allow_all", ["ChkSeeProfit"] = "allow_all", ["IsAssociated"] = "allow_edit", ["InsFlag"] = "allow_add",
-        ["Process"] = "allow_validation", ["Register"] = "allow_show",
+        ["Process"] = "allow_validation", ["Register"] = "allow_show", ["ApproveHistoricalProcessing"] = "allow_validation",
     };
 
     public const string View = "allow_show", ActionView = View, PermView = View, ColSee = View;

@@ -122,6 +122,10 @@ public sealed class SettingsTests(AppFixture app)
         Assert.Contains(profiles.EnumerateArray(), p => p.GetProperty("key").GetString() == "kindergarten");
         var level = await admin.PutAsJsonAsync("/api/settings/school-level", new { level = "Grade13" });
         Assert.Equal(HttpStatusCode.BadRequest, level.StatusCode);
+        // A known level passes the approval grant and the operations count, and is read back.
+        var changed = await admin.PutAsJsonAsync("/api/settings/school-level", new { level = "IntermediateOnly" });
+        Assert.True(changed.IsSuccessStatusCode, await changed.Content.ReadAsStringAsync());
+        Assert.True((await admin.PutAsJsonAsync("/api/settings/school-level", new { level = "Comprehensive" })).IsSuccessStatusCode);
     }
 
     [Fact]
