@@ -30,7 +30,7 @@ public sealed class NotificationsController : ControllerBase
     /// the bell and the summary only agree while both are kept in step.
     /// </summary>
     private const string HighBalanceSql = """
-        SELECT COUNT(*) cnt
+        SELECT COUNT(*) cnt, CAST(100000 AS DECIMAL(18,4)) threshold
         FROM (
             SELECT StudentID, SUM(RemainingAmount) bal
             FROM sch_student_installments

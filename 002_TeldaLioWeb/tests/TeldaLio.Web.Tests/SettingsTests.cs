@@ -189,6 +189,17 @@ public sealed class SettingsTests(AppFixture app)
         Assert.Equal(HttpStatusCode.Unauthorized, (await app.NewClient().GetAsync("/api/settings/demo-data/status")).StatusCode);
     }
 
+    [Fact]
+    public async Task Notifications_bell_and_summary_count_for_a_signed_in_user_only()
+    {
+        var admin = await app.AdminAsync();
+        var bell = await admin.GetAsync("/api/notifications");
+        Assert.True(bell.IsSuccessStatusCode, await bell.Content.ReadAsStringAsync());
+        var summary = await admin.GetFromJsonAsync<JsonElement>("/api/notifications/summary");
+        Assert.True(summary.GetProperty("debtors").GetInt64() >= 0);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.NewClient().GetAsync("/api/notifications/summary")).StatusCode);
+    }
+
     private sealed record CreatePrintJobRequestBody(string DocType, string Title, string PrinterName, string PaperName, decimal WidthMm,
         decimal HeightMm, string Orientation, int Copies, string ColorMode, int PageCount, int Dpi);
 }
