@@ -3,43 +3,14 @@
 -- One table holds each thing. Where the code spells the same thing under another table or column
 -- name, the other name is a view of that table (or a generated column of it).
 
--- ---------------------------------------------------------------- academic years
-CREATE TABLE IF NOT EXISTS sch_academic_year (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  year_name VARCHAR(100) NOT NULL,
-  start_date DATE NULL,
-  end_date DATE NULL,
-  is_active TINYINT(1) NOT NULL DEFAULT 1,
-  is_closed TINYINT(1) NOT NULL DEFAULT 0,
-  notes VARCHAR(500) NULL,
-  created_by INT NULL,
-  created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-  is_deleted TINYINT(1) NOT NULL DEFAULT 0,
-  is_visible TINYINT(1) NOT NULL DEFAULT 1,
-  closed_at DATETIME NULL,
-  closed_by INT NULL
-);
--- columns of sch_academic_year for a table an earlier file creates
-ALTER TABLE sch_academic_year
-    ADD COLUMN IF NOT EXISTS year_name VARCHAR(100) NOT NULL,
-    ADD COLUMN IF NOT EXISTS start_date DATE NULL,
-    ADD COLUMN IF NOT EXISTS end_date DATE NULL,
-    ADD COLUMN IF NOT EXISTS is_active TINYINT(1) NOT NULL DEFAULT 1,
-    ADD COLUMN IF NOT EXISTS is_closed TINYINT(1) NOT NULL DEFAULT 0,
-    ADD COLUMN IF NOT EXISTS notes VARCHAR(500) NULL,
-    ADD COLUMN IF NOT EXISTS created_by INT NULL,
-    ADD COLUMN IF NOT EXISTS created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-    ADD COLUMN IF NOT EXISTS is_deleted TINYINT(1) NOT NULL DEFAULT 0,
-    ADD COLUMN IF NOT EXISTS is_visible TINYINT(1) NOT NULL DEFAULT 1,
-    ADD COLUMN IF NOT EXISTS closed_at DATETIME NULL,
-    ADD COLUMN IF NOT EXISTS closed_by INT NULL;
 ALTER TABLE sch_academic_year ADD COLUMN IF NOT EXISTS year_title VARCHAR(100) AS (year_name) VIRTUAL;
 
+-- Academic years as the academics pages and the staff-day deriver (date range, closed flag) read them.
 CREATE OR REPLACE VIEW AcademicYears AS
   SELECT id AS AcademicYearID, year_name AS Name, year_title AS YearName, start_date AS StartDate, end_date AS EndDate,
          start_date AS DateFrom, end_date AS DateTo,
          is_active AS IsActive, is_active AS IsCurrent, is_closed AS IsClosed, closed_at AS ClosedAt, closed_by AS ClosedBy,
-         is_deleted AS IsDeleted
+         is_deleted AS IsDeleted, start_date AS date_from, end_date AS date_to, is_closed
   FROM sch_academic_year;
 
 CREATE OR REPLACE VIEW academic_years AS
@@ -50,27 +21,18 @@ CREATE OR REPLACE VIEW academic_years AS
          start_date, end_date, id AS sort_order
   FROM sch_academic_year WHERE is_deleted = 0;
 
--- ---------------------------------------------------------------- stages
-CREATE TABLE IF NOT EXISTS Stages (
-  StageID INT AUTO_INCREMENT PRIMARY KEY,
-  Name VARCHAR(120) NOT NULL
-);
 ALTER TABLE Stages
-  ADD COLUMN IF NOT EXISTS SortOrder INT DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsHighSchoolDiplomaOption TINYINT(1) DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsBuiltIn TINYINT(1) DEFAULT 0,
   ADD COLUMN IF NOT EXISTS FormerName VARCHAR(120) NULL,
-  ADD COLUMN IF NOT EXISTS Status TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL,
   ADD COLUMN IF NOT EXISTS StageCode VARCHAR(30) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS IsForSchool TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS IsForInstitute TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsVisible TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS DeletedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS InstitutionType VARCHAR(40) NULL,
   ADD COLUMN IF NOT EXISTS ParentType VARCHAR(40) NULL,
-  ADD COLUMN IF NOT EXISTS StageName VARCHAR(120) AS (Name) VIRTUAL,
   ADD COLUMN IF NOT EXISTS StageNumber INT AS (SortOrder) VIRTUAL,
   ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) AS (Status) VIRTUAL;
 
@@ -82,26 +44,16 @@ CREATE OR REPLACE VIEW sch_stage AS
 
 CREATE OR REPLACE VIEW SchoolStages AS SELECT StageID, StageName, StageCode FROM Stages;
 
--- ---------------------------------------------------------------- grades
-CREATE TABLE IF NOT EXISTS Grades (
-  GradeID INT AUTO_INCREMENT PRIMARY KEY,
-  StageID INT NULL,
-  Name VARCHAR(120) NOT NULL
-);
 ALTER TABLE Grades
-  ADD COLUMN IF NOT EXISTS GradeTypeKey VARCHAR(30) NOT NULL DEFAULT '',
+ADD COLUMN IF NOT EXISTS GradeTypeKey VARCHAR(30) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS GradeLevelNo INT NULL,
   ADD COLUMN IF NOT EXISTS IsGraduationGrade TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS SortOrder INT DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS Status TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL,
-  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsVisible TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
   ADD COLUMN IF NOT EXISTS UpdatedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL,
-  ADD COLUMN IF NOT EXISTS GradeName VARCHAR(120) AS (Name) VIRTUAL,
   ADD COLUMN IF NOT EXISTS GradeCode VARCHAR(30) AS (GradeTypeKey) VIRTUAL;
 
 CREATE OR REPLACE VIEW sch_grade AS
@@ -113,59 +65,36 @@ CREATE OR REPLACE VIEW school_grades AS SELECT GradeID AS id, StageID AS stage_i
 
 CREATE OR REPLACE VIEW SchoolGrades AS SELECT GradeID, StageID, GradeName, GradeCode, SortOrder FROM Grades;
 
--- ---------------------------------------------------------------- classes
-CREATE TABLE IF NOT EXISTS Classes (
-  ClassID INT AUTO_INCREMENT PRIMARY KEY,
-  AcademicYearID INT NULL,
-  GradeID INT NULL,
-  Name VARCHAR(120) NOT NULL
-);
 ALTER TABLE Classes
-  ADD COLUMN IF NOT EXISTS ClassCode VARCHAR(30) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS Capacity INT NULL,
+ADD COLUMN IF NOT EXISTS ClassCode VARCHAR(30) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS CustomClassTypeID INT NULL,
-  ADD COLUMN IF NOT EXISTS SortOrder INT DEFAULT 0,
   ADD COLUMN IF NOT EXISTS StudentCount INT DEFAULT 0,
   ADD COLUMN IF NOT EXISTS RoomNumber VARCHAR(30) NULL,
-  ADD COLUMN IF NOT EXISTS Status TINYINT(1) NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsVisible TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
   ADD COLUMN IF NOT EXISTS UpdatedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL,
-  ADD COLUMN IF NOT EXISTS ClassName VARCHAR(120) AS (Name) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS GradeLevelID INT AS (GradeID) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) AS (Status) VIRTUAL;
+  ADD COLUMN IF NOT EXISTS GradeLevelID INT AS (GradeID) VIRTUAL;
 
 CREATE OR REPLACE VIEW sch_class AS
   SELECT ClassID AS id, AcademicYearID AS academic_year_id, GradeID AS grade_id, ClassCode AS class_code, Name AS class_name,
          Capacity AS capacity, Status AS is_active, IsDeleted AS is_deleted, IsVisible AS is_visible
   FROM Classes;
 
--- ---------------------------------------------------------------- sections
-CREATE TABLE IF NOT EXISTS Sections (
-  SectionID INT AUTO_INCREMENT PRIMARY KEY,
-  ClassID INT NOT NULL,
-  Name VARCHAR(120) NOT NULL
-);
 ALTER TABLE Sections
-  ADD COLUMN IF NOT EXISTS GradeID INT NULL,
+ADD COLUMN IF NOT EXISTS GradeID INT NULL,
   ADD COLUMN IF NOT EXISTS SectionCode VARCHAR(30) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS Capacity INT NULL,
   ADD COLUMN IF NOT EXISTS SchoolID INT DEFAULT 0,
   ADD COLUMN IF NOT EXISTS RoomNumber VARCHAR(30) NULL,
   ADD COLUMN IF NOT EXISTS RoomCode VARCHAR(30) NULL,
   ADD COLUMN IF NOT EXISTS FloorNumber INT DEFAULT 0,
   ADD COLUMN IF NOT EXISTS GenderType VARCHAR(20) NULL,
-  ADD COLUMN IF NOT EXISTS Status TINYINT(1) NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsVisible TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NULL,
   ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
   ADD COLUMN IF NOT EXISTS UpdatedAt DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL,
-  ADD COLUMN IF NOT EXISTS SectionName VARCHAR(120) AS (Name) VIRTUAL;
+  ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL;
 
 CREATE OR REPLACE VIEW sch_section AS
   SELECT SectionID AS id, ClassID AS class_id, SectionCode AS section_code, Name AS section_name, Capacity AS capacity,
@@ -174,16 +103,6 @@ CREATE OR REPLACE VIEW sch_section AS
 
 CREATE OR REPLACE VIEW school_grade_sections AS SELECT SectionID AS id, ClassID AS class_id, Name AS name FROM Sections;
 
--- ---------------------------------------------------------------- enrolments (a student's class and section in a year)
-CREATE TABLE IF NOT EXISTS StudentEnrollments (
-  EnrollmentID INT AUTO_INCREMENT PRIMARY KEY,
-  StudentID INT NOT NULL
-);
-ALTER TABLE StudentEnrollments
-  ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL,
-  ADD COLUMN IF NOT EXISTS ClassID INT NULL,
-  ADD COLUMN IF NOT EXISTS SectionID INT NULL,
-  ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NOT NULL DEFAULT 'Active';
 
 CREATE OR REPLACE VIEW sch_enrollment AS
   SELECT EnrollmentID AS id, StudentID AS student_id, AcademicYearID AS academic_year_id, ClassID AS class_id,
@@ -456,8 +375,6 @@ CREATE TABLE IF NOT EXISTS school_schedule (
 );
 
 CREATE TABLE IF NOT EXISTS org_schools (Id INT AUTO_INCREMENT PRIMARY KEY, SchoolName VARCHAR(200) NOT NULL DEFAULT '');
-CREATE OR REPLACE VIEW school_classes AS
-  SELECT ClassID, GradeID, Name AS ClassName, ClassID AS Id, ClassID AS class_id, Name AS class_name, SortOrder AS sort_order FROM Classes;
 
 -- The schedule list and entry check name sections, subjects, teachers and years this way.
 CREATE OR REPLACE VIEW school_sections AS SELECT SectionID AS ID, Name AS SectionName, SchoolID, ClassID FROM Sections;
@@ -552,26 +469,7 @@ BEGIN
 END//
 DELIMITER ;
 
--- ---------------------------------------------------------------- students as the academic jobs read them
--- (issue 5 owns students; these are the columns the transcripts, university, kindergarten and
--- analytics queries name.)
-CREATE TABLE IF NOT EXISTS students (StudentID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE students
-  ADD COLUMN IF NOT EXISTS StudentCode VARCHAR(50) NULL,
-  ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NOT NULL DEFAULT '',
-  ADD COLUMN IF NOT EXISTS FullNameAr VARCHAR(200) NULL,
-  ADD COLUMN IF NOT EXISTS FullNameEn VARCHAR(200) NULL,
-  ADD COLUMN IF NOT EXISTS NationalCode VARCHAR(50) NULL,
-  ADD COLUMN IF NOT EXISTS IsArchived TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS Active TINYINT(1) NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-  ADD COLUMN IF NOT EXISTS AcademicYear_id INT NULL,
-  ADD COLUMN IF NOT EXISTS Grade_id INT NULL,
-  ADD COLUMN IF NOT EXISTS Section_id INT NULL,
-  ADD COLUMN IF NOT EXISTS ID INT AS (StudentID) VIRTUAL;
 
-CREATE OR REPLACE VIEW enrollments AS
-  SELECT EnrollmentID, StudentID, AcademicYearID, ClassID, SectionID, Status FROM StudentEnrollments;
 CREATE OR REPLACE VIEW student_class_enrollments AS
   SELECT EnrollmentID, StudentID, AcademicYearID, ClassID, SectionID, Status FROM StudentEnrollments;
 -- A student's grade and section in a year.
@@ -579,8 +477,6 @@ CREATE OR REPLACE VIEW `grade year section` AS
   SELECT e.StudentID, e.AcademicYearID, c.GradeID, e.SectionID
   FROM StudentEnrollments e LEFT JOIN Classes c ON c.ClassID = e.ClassID WHERE e.Status = 'Active';
 CREATE OR REPLACE VIEW grade_levels AS SELECT GradeID AS GradeLevelID, Name AS GradeName FROM Grades;
-ALTER TABLE Grades ADD COLUMN IF NOT EXISTS ID INT AS (GradeID) VIRTUAL;
-ALTER TABLE Sections ADD COLUMN IF NOT EXISTS ID INT AS (SectionID) VIRTUAL;
 
 -- ---------------------------------------------------------------- transcripts
 CREATE OR REPLACE VIEW exam_results AS
@@ -768,3 +664,58 @@ ALTER TABLE school_info ADD COLUMN IF NOT EXISTS CurrencyName VARCHAR(40) NULL;
 CREATE OR REPLACE VIEW section_teachers AS
   SELECT DISTINCT SectionID AS section_id, StaffID AS teacher_staff_id FROM class_subjects
   WHERE SectionID IS NOT NULL AND StaffID IS NOT NULL AND IsDeleted = 0;
+
+-- ---------------------------------------------------------------- session 2: class comparison, school forms, promotion
+-- The comparison's term filter reads the term's own id from the term view as well.
+CREATE OR REPLACE VIEW `ترم` AS SELECT ExamTermID AS `شناسه`, TermName AS `عنوان`, ExamTermID AS `ترم_شناسه` FROM exam_terms;
+
+-- School info form: the academic year as fiscal_years and every active grade in every year (its
+-- staff views stand in 50-staff.sql, after the staff tables).
+CREATE OR REPLACE VIEW fiscal_years AS SELECT AcademicYearID AS fiscal_year_id, Name AS fiscal_year_name FROM AcademicYears;
+CREATE OR REPLACE VIEW grade_levels AS
+  SELECT GradeID AS GradeLevelID, Name AS GradeName, GradeID AS grade_level_id, Name AS grade_name, SortOrder AS grade_level_order FROM Grades;
+CREATE OR REPLACE VIEW grade_level_years AS
+  SELECT g.GradeID AS grade_level_id, y.AcademicYearID AS fiscal_year_id, (g.Status = 1 AND g.IsDeleted = 0) AS grade_is_active
+  FROM Grades g CROSS JOIN AcademicYears y;
+ALTER TABLE Sections
+  ADD COLUMN IF NOT EXISTS grade_level_id INT NULL,
+  ADD COLUMN IF NOT EXISTS fiscal_year_id INT NULL,
+  ADD COLUMN IF NOT EXISTS section_sex VARCHAR(10) NULL,
+  ADD COLUMN IF NOT EXISTS reference INT NULL;
+ALTER TABLE subjects ADD COLUMN IF NOT EXISTS item_name VARCHAR(150) AS (SubjectName) VIRTUAL;
+
+-- Promotion: classes, sections and grades by NameAr and StatusCode, a section's year, stages as
+-- curriculum stages, and the promotion history with the marks and statuses it reads.
+ALTER TABLE Classes
+  ADD COLUMN IF NOT EXISTS NameAr VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS StatusCode VARCHAR(10) AS (IF(Status = 1 AND IsDeleted = 0, 'active', 'inactive')) VIRTUAL;
+ALTER TABLE Sections
+  ADD COLUMN IF NOT EXISTS NameAr VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS StatusCode VARCHAR(10) AS (IF(Status = 1 AND IsDeleted = 0, 'active', 'inactive')) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL;
+CREATE OR REPLACE TRIGGER Sections_AcademicYear BEFORE INSERT ON Sections FOR EACH ROW
+  SET NEW.AcademicYearID = COALESCE(NEW.AcademicYearID, (SELECT c.AcademicYearID FROM Classes c WHERE c.ClassID = NEW.ClassID));
+ALTER TABLE Grades
+  ADD COLUMN IF NOT EXISTS NameAr VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS CurriculumStageID INT AS (StageID) VIRTUAL;
+CREATE OR REPLACE VIEW curriculum_stages AS SELECT StageID AS ID, SortOrder, InstitutionType, ParentType FROM Stages;
+CREATE TABLE IF NOT EXISTS student_promotions (
+  ID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, AcademicYearID INT NULL, SourceEnrollmentID INT NULL,
+  FromGradeID INT NULL, ToGradeID INT NULL, FromSectionID INT NULL, ToSectionID INT NULL, TransitionCode VARCHAR(20) NOT NULL,
+  Reason VARCHAR(500) NULL, CreatedBy INT NULL, CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE IF NOT EXISTS student_versions (
+  ID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, Purpose VARCHAR(20) NOT NULL, AcademicYearID INT NULL,
+  AdmissionID INT NULL, DeletedAt DATETIME NULL);
+CREATE TABLE IF NOT EXISTS student_marks (
+  ID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, AcademicYearID INT NOT NULL, FinalStatusCode VARCHAR(20) NULL);
+CREATE TABLE IF NOT EXISTS final_statuses (Code VARCHAR(20) PRIMARY KEY, NameAr VARCHAR(100) NOT NULL);
+CREATE TABLE IF NOT EXISTS iraqi_final_marks (
+  ID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, AcademicYearID INT NOT NULL, StatusCode VARCHAR(20) NULL,
+  StatusLabel VARCHAR(100) NULL, UpdatedAt DATETIME NULL);
+-- Promotion and graduation close an enrolment with EndedAt/EndedBy; graduation also ends bus rides.
+ALTER TABLE StudentEnrollments
+  ADD COLUMN IF NOT EXISTS EndedAt DATETIME NULL,
+  ADD COLUMN IF NOT EXISTS EndedBy INT NULL;
+CREATE OR REPLACE VIEW student_enrollments AS SELECT * FROM StudentEnrollments;
+CREATE OR REPLACE VIEW transport_assignments AS
+  SELECT AssignmentID AS ID, StudentID, IsActive, EndedAt AS EndDate, UpdatedByUserID AS UpdatedBy FROM tbl_PassengerAssignment;
