@@ -235,10 +235,15 @@ ALTER TABLE StudentEnrollments
   ADD COLUMN IF NOT EXISTS grade_id INT AS (GradeID) VIRTUAL,
   ADD COLUMN IF NOT EXISTS class_id INT AS (ClassID) VIRTUAL,
   ADD COLUMN IF NOT EXISTS section_id INT AS (SectionID) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS StatusCode VARCHAR(20) AS (Status) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS StatusCode VARCHAR(20) NULL,
   ADD COLUMN IF NOT EXISTS EnrollDate DATETIME AS (EnteredAt) VIRTUAL,
   ADD COLUMN IF NOT EXISTS updated_at DATETIME AS (COALESCE(UpdatedAt, EnteredAt)) VIRTUAL;
 
+-- Status and StatusCode are one value that the lifecycle writes under the first name and promotion under the second.
+CREATE OR REPLACE TRIGGER StudentEnrollments_StatusCode_New BEFORE INSERT ON StudentEnrollments FOR EACH ROW
+  SET NEW.StatusCode = NEW.Status;
+CREATE OR REPLACE TRIGGER StudentEnrollments_StatusCode BEFORE UPDATE ON StudentEnrollments FOR EACH ROW
+  SET NEW.Status = IF(NEW.StatusCode <=> OLD.StatusCode, NEW.Status, NEW.StatusCode), NEW.StatusCode = NEW.Status;
 CREATE OR REPLACE VIEW student_enrollments AS SELECT * FROM StudentEnrollments;
 CREATE OR REPLACE VIEW Enrollment AS SELECT * FROM StudentEnrollments;
 CREATE OR REPLACE VIEW daily_enrollments AS

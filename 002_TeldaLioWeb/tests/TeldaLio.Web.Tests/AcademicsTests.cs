@@ -347,8 +347,9 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal("Passed", candidates.EnumerateArray().Single(x => x.GetProperty("studentID").GetInt32() == good).GetProperty("finalStatus").GetString());
         Assert.NotEqual("Passed", candidates.EnumerateArray().Single(x => x.GetProperty("studentID").GetInt32() == weak).GetProperty("finalStatus").GetString());
         Assert.False((await c.PostAsJsonAsync("/api/school/promotion/execute", new { sourceYearID = s.Year, targetYearID = s.Year, studentIDs = new[] { good } })).IsSuccessStatusCode);
-        var graduated = await Post(c, "/api/school/promotion/graduate", new { yearId = s.Year, studentIDs = new[] { weak } });
-        Assert.Equal(0, graduated.GetProperty("promoted").GetInt32());
+        // The pupil who passed graduates (its enrolment closes as completed); the one who did not is refused.
+        var graduated = await Post(c, "/api/school/promotion/graduate", new { yearId = s.Year, studentIDs = new[] { weak, good } });
+        Assert.Equal(1, graduated.GetProperty("promoted").GetInt32());
     }
 
     [Fact]
