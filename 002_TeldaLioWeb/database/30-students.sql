@@ -860,3 +860,24 @@ CREATE TABLE IF NOT EXISTS PRF_FundHead (
   FundHeadID INT AUTO_INCREMENT PRIMARY KEY, BaseCurrencyId INT NULL, IsDeleted TINYINT(1) NOT NULL DEFAULT 0);
 CREATE OR REPLACE VIEW ACC_FiscalYears AS
   SELECT FiscalYearID AS FiscalYearId, StartDate, EndDate, 0 AS IsDeleted FROM FiscalYear;
+
+-- ---------------------------------------------------------------- student ledger accounts are rows of the chart
+-- Registration opens the student's account in htinstit, the fee accrual and receipts post to it in
+-- accounts: one account table under two names, so htinstit is a view of accounts (ID_HFS the parent).
+ALTER TABLE accounts
+  ADD COLUMN IF NOT EXISTS ID_CMP INT NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS isMain VARCHAR(1) NULL,
+  ADD COLUMN IF NOT EXISTS operstat INT NULL,
+  ADD COLUMN IF NOT EXISTS USER_NCRT VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS userEn VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS ST_NO VARCHAR(60) NULL,
+  ADD COLUMN IF NOT EXISTS Acc_DeletedMark TINYINT(1) NOT NULL DEFAULT 0;
+DROP TABLE IF EXISTS htinstit;
+CREATE OR REPLACE VIEW htinstit AS
+  SELECT AccountID AS ID, AccountCode AS AC_CD, AccountName AS htinstname, AccLevel, AccountType, DMType,
+         ParentAccountID AS ID_HFS, AccountCatID AS ID_YPTP, ID_CMP, isMain, operstat, USER_NCRT, userEn, ST_NO,
+         Phone AS F_TL, Address AS F_ADRS, ContactPerson AS F_CNP, CreatedAt AS F_ENT_TYM, UpdatedAt AS T_MD_TYM,
+         Acc_DeletedMark
+  FROM accounts;
+INSERT INTO accounts (AccountCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, IsMainAccount)
+  SELECT '1103', 2, 'الطلاب', 0, 'A', 0, 1, 1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM accounts WHERE AccountCode = '1103');

@@ -114,12 +114,12 @@ public sealed partial class StudentService
     private static async Task<AccountParent?> GetStudentAccountParentAsync(DbConnection connection, DbTransaction transaction)
     {
         await using var command = connection.CreateCommand(
-            "SELECT ID_HFS,AC_CD,AccLevel,AccountType,DMType,ID_YPTP FROM htinstit WHERE ID_CMP=1 AND operstat IS NULL AND htinstname='الطلاب' AND AccLevel=2 LIMIT 1",
+            "SELECT ID,AC_CD,AccLevel,AccountType,DMType,ID_YPTP FROM htinstit WHERE ID_CMP=1 AND operstat IS NULL AND htinstname='الطلاب' AND AccLevel=2 LIMIT 1",
             transaction);
         await using var reader = await command.ExecuteReaderAsync();
         if (!await reader.ReadAsync()) return null;
         return new AccountParent(
-            DbRows.Int(reader, "ID_HFS"), DbRows.Text(reader, "AC_CD"), DbRows.Int(reader, "AccLevel"),
+            DbRows.Int(reader, "ID"), DbRows.Text(reader, "AC_CD"), DbRows.Int(reader, "AccLevel"),
             DbRows.Text(reader, "AccountType"), DbRows.Int(reader, "DMType"),
             reader.IsDBNull(reader.GetOrdinal("ID_YPTP")) ? null : DbRows.Int(reader, "ID_YPTP"));
     }
@@ -127,7 +127,7 @@ public sealed partial class StudentService
     private static async Task<string> GenerateChildAccountCodeAsync(DbConnection connection, DbTransaction transaction, AccountParent parent)
     {
         await using var command = connection.CreateCommand(
-            "SELECT COUNT(*)+1 FROM htinstit WHERE ID_CMP=1 AND operstat IS NULL AND AC_CD LIKE CONCAT(@pattern,'%') AND ID_HFS<>@parentId FOR UPDATE",
+            "SELECT COUNT(*)+1 FROM htinstit WHERE ID_CMP=1 AND operstat IS NULL AND AC_CD LIKE CONCAT(@pattern,'%') AND ID<>@parentId FOR UPDATE",
             transaction);
         command.Parameters.AddWithValue("@pattern", parent.AccountCode);
         command.Parameters.AddWithValue("@parentId", parent.AccountID);

@@ -185,4 +185,37 @@ public sealed class StudentsTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync("/api/finance/receipts/monthly-summary?year=2026&month=13")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/finance/receipts/cash-accounts")).StatusCode);
     }
+
+    [Fact]
+    public async Task A_fee_plan_assigned_to_registered_students_posts_to_their_own_numbered_accounts()
+    {
+        var admin = await app.AdminAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var year = await YearAsync(admin);
+        var students = new List<JsonElement>();
+        for (var n = 0; n < 2; n++)
+            students.Add(await (await admin.PostAsJsonAsync("/api/students", Student(Unique("حسن جواد"), year, "07817" + Random.Shared.Next(100000, 999999)))).Content.ReadFromJsonAsync<JsonElement>());
+        Assert.NotEqual(students[0].GetProperty("accountCode").GetString(), students[1].GetProperty("accountCode").GetString());
+
+        var root = await (await admin.PostAsJsonAsync("/api/accounts", new { accountName = "Receivables " + tag, accountType = "A", dmType = 0, isMainAccount = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var leaf = await (await admin.PostAsJsonAsync("/api/accounts", new { accountName = "Pupils " + tag, parentAccountID = root.GetProperty("accountID").GetInt32(), accountType = "A", dmType = 0, isMainAccount = false })).Content.ReadFromJsonAsync<JsonElement>();
+        await admin.PostAsJsonAsync("/api/accounting/posting-rules", new { ruleKey = "ACReceivables", moduleCode = "SCH", categoryName = "School", ruleName = "Receivables", defaultAccountID = leaf.GetProperty("accountID").GetInt32(), isRequired = false, isEnabled = true, sortOrder = 1 });
+        await admin.PostAsJsonAsync("/api/school/fee-items", new { feeCode = "A" + tag, feeName = "رسوم " + tag, feeType = "شهریه", defaultAmount = 600000, isActive = true });
+        var stage = await (await admin.PostAsJsonAsync("/api/structure/stages", new { stageCode = "A" + tag, stageName = "Stage " + tag, stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var grade = await (await admin.PostAsJsonAsync("/api/structure/grades", new { stageID = stage.GetProperty("stageID").GetInt32(), gradeCode = "A" + tag, gradeName = "Grade " + tag, gradeOrder = 1, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var plan = await (await admin.PostAsJsonAsync("/api/finance/fee-plans", new
+        {
+            academicYearID = year, startDate = "2026-09-01", stageID = stage.GetProperty("stageID").GetInt32(), gradeID = grade.GetProperty("gradeID").GetInt32(),
+            planName = Unique("رسوم"), amount = 600000, installmentCount = 2, duePolicy = "MONTHLY", isDefault = false, isActive = true,
+        })).Content.ReadFromJsonAsync<JsonElement>();
+        foreach (var s in students)
+        {
+            var assigned = await admin.PostAsJsonAsync("/api/finance/fee-plans/assignment", new { studentId = s.GetProperty("studentID").GetInt32(), feePlanId = plan.GetProperty("feePlanID").GetInt32(), enrollmentId = s.GetProperty("enrollmentID").GetInt32(), startDate = "2026-09-15" });
+            Assert.True(assigned.IsSuccessStatusCode, await assigned.Content.ReadAsStringAsync());
+            Assert.Equal(2, (await assigned.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("installmentCount").GetInt32());
+        }
+        var installments = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/installments?studentId={students[0].GetProperty("studentID").GetInt32()}");
+        Assert.Equal(600000m, installments.EnumerateArray().Sum(i => i.GetProperty("NetDue").GetDecimal()));
+        Assert.False((await admin.PostAsJsonAsync("/api/finance/fee-plans/assignment", new { studentId = students[0].GetProperty("studentID").GetInt32(), feePlanId = 99999999, startDate = "2026-09-15" })).IsSuccessStatusCode);
+    }
 }
