@@ -881,3 +881,65 @@ CREATE OR REPLACE VIEW htinstit AS
   FROM accounts;
 INSERT INTO accounts (AccountCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, IsMainAccount)
   SELECT '1103', 2, 'الطلاب', 0, 'A', 0, 1, 1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM accounts WHERE AccountCode = '1103');
+
+-- ---------------------------------------------------------------- school receipt vouchers
+-- The receipt header; the list's filters name its columns as a receipt row (Date, CashAmount, ...).
+CREATE TABLE IF NOT EXISTS ac_shvouchers (
+  ShID INT AUTO_INCREMENT PRIMARY KEY, SHCode VARCHAR(50) NOT NULL DEFAULT '', SHDate DATE NOT NULL,
+  SHType INT NOT NULL DEFAULT 2, ChangeSHType INT NOT NULL DEFAULT 2, CustomerID INT NULL, BatchID INT NULL,
+  AmountDC DECIMAL(18,4) NOT NULL DEFAULT 0, AmountBC DECIMAL(18,4) NULL, AmountFC DECIMAL(18,4) NULL, ExchangeRate DECIMAL(18,6) NULL,
+  CashBoxAccID INT NULL, SH_IncomeCenterID INT NULL, SH_IsLocked TINYINT(1) NOT NULL DEFAULT 0,
+  Status VARCHAR(20) NOT NULL DEFAULT 'Active', SH_Status VARCHAR(20) NOT NULL DEFAULT 'ACTIVE', RowVersion INT NOT NULL DEFAULT 0,
+  FollowupCode VARCHAR(50) NULL, ExternalReference VARCHAR(100) NULL, Description VARCHAR(1000) NULL,
+  CreatedBy INT NULL, CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Date DATE AS (SHDate) VIRTUAL, LastUpdateUserID INT AS (CreatedBy) VIRTUAL, CashBoxAccountID INT AS (CashBoxAccID) VIRTUAL,
+  CenterID INT AS (SH_IncomeCenterID) VIRTUAL, StatusID INT AS (IF(SH_IsLocked <> 0, 2, 1)) VIRTUAL,
+  CashAmount DECIMAL(18,4) AS (AmountDC) VIRTUAL, ReceiptSerial VARCHAR(50) AS (SHCode) VIRTUAL,
+  PaperNo VARCHAR(100) AS (ExternalReference) VIRTUAL, Notes VARCHAR(1000) AS (Description) VIRTUAL);
+CREATE TABLE IF NOT EXISTS ac_shvoucherlines (
+  ShLineID INT AUTO_INCREMENT PRIMARY KEY, ShID INT NOT NULL, StudentID INT NULL, AccountID INT NULL,
+  Amount DECIMAL(18,4) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS sch_receipt_allocations (
+  AllocationID INT AUTO_INCREMENT PRIMARY KEY, ShID INT NOT NULL, InstallmentID INT NULL, Amount DECIMAL(18,4) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS sch_receipt_invoice_allocations (
+  AllocationID INT AUTO_INCREMENT PRIMARY KEY, ShID INT NOT NULL, InvoiceID INT NOT NULL, Amount DECIMAL(18,4) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS student_credits (
+  sm_student_credit INT AUTO_INCREMENT PRIMARY KEY, sm_student INT NOT NULL, credit_date DATE NOT NULL,
+  amount DECIMAL(18,4) NOT NULL DEFAULT 0, remaining_amount DECIMAL(18,4) NOT NULL DEFAULT 0, is_deleted TINYINT(1) NOT NULL DEFAULT 0);
+-- Student invoices that receipts may also settle.
+CREATE TABLE IF NOT EXISTS Invoice (
+  InvoiceID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, PaymentTitle VARCHAR(200) NULL, DatCreateDat DATE NOT NULL,
+  MonTotalPrice DECIMAL(18,4) NOT NULL DEFAULT 0, bit_InvoiceStatus TINYINT(1) NOT NULL DEFAULT 0);
+CREATE OR REPLACE VIEW Customer AS SELECT id AS CustomerID, full_name_ar AS FullName FROM students;
+-- The installments that plans write in FeeInstallments, under the receipt's names; a contract is their header.
+CREATE OR REPLACE VIEW sch_student_installments AS
+  SELECT InstallmentID AS id, InstallmentID, ContractID AS HeaderID, ContractID AS FeeContractID, StudentID, FeeItemID,
+         CONCAT('قسط ', InstallmentNo) AS SetName, InstallmentNo AS SetNo, DueDate, PayableAmount AS Amount, PayableAmount AS NetAmount,
+         0 AS DefermentAmount, 0 AS CreditAmount, PaidAmount, RemainingAmount, Status,
+         IF(IsDeleted = 1, COALESCE(UpdatedAt, CreatedAt), NULL) AS RemovalDate, 0 AS IsPassTerm
+  FROM FeeInstallments;
+CREATE OR REPLACE VIEW sch_student_installment_headers AS
+  SELECT ContractID AS id, StudentID, CreatedAt AS SaveDate, IF(IsDeleted = 1, CreatedAt, NULL) AS RemovalDate FROM FeeContracts;
+-- The student summary's names of students, their contracts (invoices), discounts, grades and sections.
+CREATE OR REPLACE VIEW studioalstudents AS
+  SELECT s.id AS StudentId, s.student_code AS StudentCode, '' AS StudentLastName, s.full_name_ar AS StudentFirstName,
+         s.enrolled_grade_id AS StudentGradeId, s.enrolled_section_id AS StudentGradeSection,
+         COALESCE((SELECT SUM(c.OriginalAmount) FROM FeeContracts c WHERE c.StudentID = s.id AND c.IsDeleted = 0), 0) AS PentPaymentAmount,
+         COALESCE((SELECT SUM(c.NetAmount - c.PaidAmount) FROM FeeContracts c WHERE c.StudentID = s.id AND c.IsDeleted = 0), 0) AS LeasePaymentAmount,
+         COALESCE((SELECT SUM(c.ExemptionAmount) FROM FeeContracts c WHERE c.StudentID = s.id AND c.IsDeleted = 0), 0) AS TotalDiscountAmount,
+         COALESCE((SELECT SUM(c.PaidAmount) FROM FeeContracts c WHERE c.StudentID = s.id AND c.IsDeleted = 0), 0) AS TotalPaidAmount
+  FROM students s;
+CREATE OR REPLACE VIEW studioinvoice AS
+  SELECT ContractID AS InvoiceNumber, StudentID, OriginalAmount AS InitialPrice, 1 AS InvoiceIsConfirmed, IsDeleted AS InvoiceIsDeleted
+  FROM FeeContracts;
+CREATE OR REPLACE VIEW studiongeneraldiscount AS
+  SELECT DiscountID, StudentID, COALESCE(AppliedAmount, Amount) AS Amount, Status = 'APPROVED' AS IsConfirmed, 0 AS IsDeleted
+  FROM SCH_StudentDiscount;
+CREATE OR REPLACE VIEW studiogradetbl AS SELECT GradeID AS GradeId, Name AS GradeTitle FROM Grades;
+CREATE OR REPLACE VIEW studiogradesectiontbl AS SELECT SectionID AS SectionId, Name AS SectionTitle FROM Sections;
+
+-- ---------------------------------------------------------------- names refunds and profitability read the fiscal years and currencies under
+CREATE OR REPLACE VIEW FiscalYears AS
+  SELECT FiscalYearID, Name AS FiscalYearName, StartDate, EndDate, IsClosed FROM FiscalYear;
+CREATE OR REPLACE VIEW acc_currencies AS SELECT CurrencyID, CurrencyCode, CurrencyName, IsBase FROM tblcurrency;
+CREATE OR REPLACE VIEW CostCenters AS SELECT Cost_Center_ID AS CostCenterID, Cost_Center_Name AS CostCenterName FROM Cost_Centers;

@@ -618,7 +618,7 @@ public sealed class FeeContractActionsService
                AND NOT EXISTS (SELECT 1 FROM StudentFeeInstallmentAdvanceApplication a WHERE a.StudentFeeInstallmentID=i.StudentFeeInstallmentID)) AS UnpaidCount,
             (SELECT COUNT(*) FROM AccountingEntry ae JOIN FeeRevenueRelease fr ON fr.ReleaseEntryID=ae.AccountingEntryID
              WHERE fr.SourceKind='قرارداد د شاګرد' AND fr.SourceID=fc.FeeContractID AND ae.ReversedByEntryID IS NULL) AS ReleaseCount
-            FROM FeeContract fc JOIN FeePackage p ON p.FeePackageID=fc.AppliedFeePackageID JOIN AcademicYear y ON y.AcademicYearID=fc.AcademicYearID
+            FROM FeeContract fc JOIN FeePackage p ON p.FeePackageID=fc.AppliedFeePackageID JOIN FeeAcademicYear y ON y.AcademicYearID=fc.AcademicYearID
             JOIN FeeTerm pol ON pol.FeeTermID=p.PolicyTermID WHERE fc.StudentID=@sid ORDER BY fc.FeeContractID DESC");
         q.Parameters.AddWithValue("@sid", studentId);
         var list = new List<ContractRow>();

@@ -24,9 +24,8 @@ public sealed partial class ReceiptVoucherService
     }
 
     /// <summary>
-    /// Returns two separate clauses: receipt conditions on r and student conditions on ii. Either
-    /// is an empty string when no filter applies, so the caller must check before adding WHERE or
-    /// AND.
+    /// Returns two separate clauses: the school receipt headers (h) with the receipt conditions,
+    /// and the student conditions on the voucher lines (li), each led by AND, empty when none applies.
     /// </summary>
     private static (string where, string perm) BuildWhere(ReceiptSearchFilter f)
     {
@@ -34,59 +33,59 @@ public sealed partial class ReceiptVoucherService
         var perm = new List<string>();
         if (f.StudentId.HasValue)
         {
-            perm.Add("ii.StudentID=@sid");
+            perm.Add("li.StudentID=@sid");
         }
         if (f.From.HasValue)
         {
-            conds.Add("r.Date >= @from");
+            conds.Add("h.Date >= @from");
         }
         if (f.To.HasValue)
         {
-            conds.Add("r.Date <= @to");
+            conds.Add("h.Date <= @to");
         }
         if (f.UserId.HasValue)
         {
-            conds.Add("r.LastUpdateUserID=@uid");
+            conds.Add("h.LastUpdateUserID=@uid");
         }
         if (f.CashBoxAccountId.HasValue)
         {
-            conds.Add("r.CashBoxAccountID=@cb");
+            conds.Add("h.CashBoxAccountID=@cb");
         }
         if (f.CenterId.HasValue)
         {
-            conds.Add("r.CenterID=@cid");
+            conds.Add("h.CenterID=@cid");
         }
         // Any other Status value, including null, adds no status condition. Draft means every
         // StatusID except 2.
         if (string.Equals(f.Status, "Confirmed", StringComparison.OrdinalIgnoreCase))
         {
-            conds.Add("r.StatusID=2");
+            conds.Add("h.StatusID=2");
         }
         else if (string.Equals(f.Status, "Draft", StringComparison.OrdinalIgnoreCase))
         {
-            conds.Add("r.StatusID<>2");
+            conds.Add("h.StatusID<>2");
         }
         if (f.MinAmount.HasValue)
         {
-            conds.Add("r.CashAmount>=@mna");
+            conds.Add("h.CashAmount>=@mna");
         }
         if (f.MaxAmount.HasValue)
         {
-            conds.Add("r.CashAmount<=@mxa");
+            conds.Add("h.CashAmount<=@mxa");
         }
         if (f.GradeId.HasValue || f.SectionId.HasValue)
         {
             // WHERE 1=1 lets the optional grade and section tests be appended with AND. When both
             // are given, a student must match both.
-            perm.Add("ii.StudentID IN (SELECT se.StudentID FROM tblstudentenrollments se JOIN tblstudentgrades sgg ON sgg.StudentGradeID=se.StudentGradeID JOIN tblschoolsections sec ON sec.ClassID=se.ClassID WHERE 1=1"
+            perm.Add("li.StudentID IN (SELECT se.StudentID FROM tblstudentenrollments se JOIN tblstudentgrades sgg ON sgg.StudentGradeID=se.StudentGradeID JOIN tblschoolsections sec ON sec.ClassID=se.ClassID WHERE 1=1"
                 + (f.GradeId.HasValue ? " AND sgg.GradeID=@gid" : "")
                 + (f.SectionId.HasValue ? " AND se.ClassID=@sid2" : "") + ")");
         }
         if (!string.IsNullOrWhiteSpace(f.Q))
         {
-            conds.Add("(r.ReceiptSerial LIKE @q OR r.PaperNo LIKE @q OR r.Notes LIKE @q)");
+            conds.Add("(h.ReceiptSerial LIKE @q OR h.PaperNo LIKE @q OR h.Notes LIKE @q)");
         }
-        return (string.Join(" AND ", conds), string.Join(" AND ", perm));
+        return ("h.ChangeSHType=@cur" + string.Concat(conds.Select(c => " AND " + c)), string.Concat(perm.Select(c => " AND " + c)));
     }
 
     private static void AddWP(DbCommand cmd, ReceiptSearchFilter f)

@@ -85,7 +85,7 @@ public sealed partial class ReceiptVoucherService
         await conn.OpenAsync();
         await using var cmd = conn.CreateCommand(
             "SELECT SHDate, COUNT(*) AS Cnt, COALESCE(SUM(AmountDC),0) AS Total FROM " + DbTables.ShVoucher +
-            " WHERE SHType=@t AND ChangeSHType=@cst AND SHDate>=@s AND SHDate<@e AND " + ReceiptScope.Active() +
+            " sh WHERE SHType=@t AND ChangeSHType=@cst AND SHDate>=@s AND SHDate<@e AND " + ReceiptScope.Active() +
             " AND (YEAR(SHDate) >= 1000) GROUP BY SHDate ORDER BY SHDate DESC");
         cmd.Parameters.AddWithValue("@t", VoucherShType);
         cmd.Parameters.AddWithValue("@cst", ACVoucherHeadType.SchoolReceipt);

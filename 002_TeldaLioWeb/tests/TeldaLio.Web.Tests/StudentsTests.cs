@@ -186,10 +186,9 @@ public sealed class StudentsTests(AppFixture app)
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/finance/receipts/cash-accounts")).StatusCode);
     }
 
-    [Fact]
-    public async Task A_fee_plan_assigned_to_registered_students_posts_to_their_own_numbered_accounts()
+    /// <summary>Two registered students given one new two-installment plan of 600000.</summary>
+    private static async Task<List<JsonElement>> AssignedStudentsAsync(HttpClient admin)
     {
-        var admin = await app.AdminAsync();
         var tag = Guid.NewGuid().ToString("N")[..6];
         var year = await YearAsync(admin);
         var students = new List<JsonElement>();
@@ -214,8 +213,39 @@ public sealed class StudentsTests(AppFixture app)
             Assert.True(assigned.IsSuccessStatusCode, await assigned.Content.ReadAsStringAsync());
             Assert.Equal(2, (await assigned.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("installmentCount").GetInt32());
         }
+        return students;
+    }
+
+    [Fact]
+    public async Task A_fee_plan_assigned_to_registered_students_posts_to_their_own_numbered_accounts()
+    {
+        var admin = await app.AdminAsync();
+        var students = await AssignedStudentsAsync(admin);
         var installments = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/installments?studentId={students[0].GetProperty("studentID").GetInt32()}");
         Assert.Equal(600000m, installments.EnumerateArray().Sum(i => i.GetProperty("NetDue").GetDecimal()));
+        var contracts = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/contracts?studentId={students[0].GetProperty("studentID").GetInt32()}");
+        Assert.Equal(600000m, contracts.EnumerateArray().Single().GetProperty("totalAmount").GetDecimal());
+        var refunds = await admin.GetAsync($"/api/school/student-refunds?studentId={students[0].GetProperty("studentID").GetInt32()}");
+        Assert.True(refunds.IsSuccessStatusCode, await refunds.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/school/student-refunds/99999999")).StatusCode);
         Assert.False((await admin.PostAsJsonAsync("/api/finance/fee-plans/assignment", new { studentId = students[0].GetProperty("studentID").GetInt32(), feePlanId = 99999999, startDate = "2026-09-15" })).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task Receipts_list_by_filter_and_show_a_students_open_installments_summary_and_allocation()
+    {
+        var admin = await app.AdminAsync();
+        var id = (await AssignedStudentsAsync(admin))[0].GetProperty("studentID").GetInt32();
+        var list = await admin.GetAsync($"/api/finance/receipts?studentId={id}&from=2026-01-01&to=2026-12-31&q=RV&status=Confirmed");
+        Assert.True(list.IsSuccessStatusCode, await list.Content.ReadAsStringAsync());
+        Assert.Equal(0, (await list.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("totalCount").GetInt32());
+        var open = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/receipts/student-installments/{id}");
+        Assert.Equal(600000m, open.EnumerateArray().Sum(i => i.GetProperty("remainingAmount").GetDecimal()));
+        var summary = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/receipts/student-summary/{id}");
+        Assert.Equal(2, summary.GetProperty("installments").GetArrayLength());
+        var preview = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/receipts/allocation-preview?studentId={id}&amount=450000&useCredit=0");
+        Assert.Equal([300000m, 150000m], preview.GetProperty("lines").EnumerateArray().Select(l => l.GetProperty("allocated").GetDecimal()));
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/finance/receipts/monthly-summary?year=2026&month=9")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/finance/receipts/99999999/void", new { reason = "خطأ في الإدخال" })).StatusCode);
     }
 }
