@@ -850,7 +850,9 @@ CREATE OR REPLACE VIEW fin_chart_account AS
   SELECT AccountID, AccountCode, AccountName, 1 - IsMainAccount AS IsPosting FROM accounts;
 CREATE TABLE IF NOT EXISTS fin_invoice_line (LineID INT AUTO_INCREMENT PRIMARY KEY, FeeItemID INT NULL);
 CREATE TABLE IF NOT EXISTS fin_posting_rule (RuleID INT AUTO_INCREMENT PRIMARY KEY, FeeItemID INT NULL);
--- The code names no default accounts for a fee item: the item keeps the accounts it was given.
+-- Fee item save and first setup call this after inserting an item; setup says "a new fee gets its
+-- category's default accounts", but no file keeps default accounts per category (nor a category on
+-- fin_fee_item), so it fills nothing: the item keeps the accounts it was given, only UpdatedAt is stamped.
 DROP PROCEDURE IF EXISTS sp_fee_item_init_default_accounts;
 CREATE PROCEDURE sp_fee_item_init_default_accounts(IN p_id INT)
   UPDATE fin_fee_item SET UpdatedAt = NOW() WHERE FeeItemID = p_id;

@@ -248,4 +248,31 @@ public sealed class StudentsTests(AppFixture app)
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/finance/receipts/monthly-summary?year=2026&month=9")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/finance/receipts/99999999/void", new { reason = "خطأ في الإدخال" })).StatusCode);
     }
+
+    [Fact]
+    public async Task Guardians_are_created_once_per_name_and_phone_and_the_parent_report_covers_a_pupil_with_a_class()
+    {
+        var admin = await app.AdminAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var phone = "0770" + Random.Shared.Next(1000000, 9999999);
+        object Guardian(string name, string phone1) => new { fullName = name, phone1, phone2 = "", relationType = "أم", jobTitle = "معلمة", address = "بغداد", notes = "" };
+        var created = await admin.PostAsJsonAsync("/api/guardians", Guardian("سعاد " + tag, phone));
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        Assert.Equal(HttpStatusCode.Created, (await admin.PostAsJsonAsync("/api/guardians", Guardian("كريم " + tag, "0780" + phone[4..]))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/guardians", Guardian("سعاد " + tag, phone))).StatusCode);
+
+        var year = await YearAsync(admin);
+        var stage = await (await admin.PostAsJsonAsync("/api/structure/stages", new { stageCode = "R" + tag, stageName = "Stage " + tag, stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var grade = await (await admin.PostAsJsonAsync("/api/structure/grades", new { stageID = stage.GetProperty("stageID").GetInt32(), gradeCode = "R" + tag, gradeName = "Grade " + tag, gradeOrder = 1, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var cls = await (await admin.PostAsJsonAsync("/api/structure/classes", new { academicYearID = year, gradeID = grade.GetProperty("gradeID").GetInt32(), classCode = "R" + tag, className = "Class " + tag, capacity = 30, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var pupil = await (await admin.PostAsJsonAsync("/api/students", new
+        {
+            studentCode = "", fullNameAr = Unique("ليلى عمر"), gender = "Female", birthDate = "2015-03-01", phone = "07818" + Random.Shared.Next(100000, 999999),
+            address = "بغداد", guardianName = Unique("ولي"), guardianPhone = "0771" + Random.Shared.Next(1000000, 9999999), relationType = "أب",
+            academicYearID = year, gradeID = grade.GetProperty("gradeID").GetInt32(), classID = cls.GetProperty("classID").GetInt32(),
+        })).Content.ReadFromJsonAsync<JsonElement>();
+        var report = await admin.GetAsync($"/api/school/parent-report/{pupil.GetProperty("studentID").GetInt32()}");
+        Assert.True(report.IsSuccessStatusCode, await report.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/school/parent-report/99999999")).StatusCode);
+    }
 }
