@@ -855,7 +855,9 @@ CREATE OR REPLACE VIEW fin_chart_account AS
   SELECT AccountID, AccountCode, AccountName, 1 - IsMainAccount AS IsPosting FROM accounts;
 CREATE TABLE IF NOT EXISTS fin_invoice_line (LineID INT AUTO_INCREMENT PRIMARY KEY, FeeItemID INT NULL);
 CREATE TABLE IF NOT EXISTS fin_posting_rule (RuleID INT AUTO_INCREMENT PRIMARY KEY, FeeItemID INT NULL);
--- The code names no default accounts for a fee item: the item keeps the accounts it was given.
+-- Fee item save and first setup call this after inserting an item; setup says "a new fee gets its
+-- category's default accounts", but no file keeps default accounts per category (nor a category on
+-- fin_fee_item), so it fills nothing: the item keeps the accounts it was given, only UpdatedAt is stamped.
 DROP PROCEDURE IF EXISTS sp_fee_item_init_default_accounts;
 CREATE PROCEDURE sp_fee_item_init_default_accounts(IN p_id INT)
   UPDATE fin_fee_item SET UpdatedAt = NOW() WHERE FeeItemID = p_id;
@@ -865,3 +867,86 @@ CREATE TABLE IF NOT EXISTS PRF_FundHead (
   FundHeadID INT AUTO_INCREMENT PRIMARY KEY, BaseCurrencyId INT NULL, IsDeleted TINYINT(1) NOT NULL DEFAULT 0);
 CREATE OR REPLACE VIEW ACC_FiscalYears AS
   SELECT FiscalYearID AS FiscalYearId, StartDate, EndDate, 0 AS IsDeleted FROM FiscalYear;
+
+-- ---------------------------------------------------------------- student ledger accounts are rows of the chart
+-- Registration opens the student's account in htinstit, the fee accrual and receipts post to it in
+-- accounts: one account table under two names, so htinstit is a view of accounts (ID_HFS the parent).
+ALTER TABLE accounts
+  ADD COLUMN IF NOT EXISTS ID_CMP INT NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS isMain VARCHAR(1) NULL,
+  ADD COLUMN IF NOT EXISTS operstat INT NULL,
+  ADD COLUMN IF NOT EXISTS USER_NCRT VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS userEn VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS ST_NO VARCHAR(60) NULL,
+  ADD COLUMN IF NOT EXISTS Acc_DeletedMark TINYINT(1) NOT NULL DEFAULT 0;
+DROP TABLE IF EXISTS htinstit;
+CREATE OR REPLACE VIEW htinstit AS
+  SELECT AccountID AS ID, AccountCode AS AC_CD, AccountName AS htinstname, AccLevel, AccountType, DMType,
+         ParentAccountID AS ID_HFS, AccountCatID AS ID_YPTP, ID_CMP, isMain, operstat, USER_NCRT, userEn, ST_NO,
+         Phone AS F_TL, Address AS F_ADRS, ContactPerson AS F_CNP, CreatedAt AS F_ENT_TYM, UpdatedAt AS T_MD_TYM,
+         Acc_DeletedMark
+  FROM accounts;
+INSERT INTO accounts (AccountCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, IsMainAccount)
+  SELECT '1103', 2, 'الطلاب', 0, 'A', 0, 1, 1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM accounts WHERE AccountCode = '1103');
+
+-- ---------------------------------------------------------------- school receipt vouchers
+-- The receipt header; the list's filters name its columns as a receipt row (Date, CashAmount, ...).
+CREATE TABLE IF NOT EXISTS ac_shvouchers (
+  ShID INT AUTO_INCREMENT PRIMARY KEY, SHCode VARCHAR(50) NOT NULL DEFAULT '', SHDate DATE NOT NULL,
+  SHType INT NOT NULL DEFAULT 2, ChangeSHType INT NOT NULL DEFAULT 2, CustomerID INT NULL, BatchID INT NULL,
+  AmountDC DECIMAL(18,4) NOT NULL DEFAULT 0, AmountBC DECIMAL(18,4) NULL, AmountFC DECIMAL(18,4) NULL, ExchangeRate DECIMAL(18,6) NULL,
+  CashBoxAccID INT NULL, SH_IncomeCenterID INT NULL, SH_IsLocked TINYINT(1) NOT NULL DEFAULT 0,
+  Status VARCHAR(20) NOT NULL DEFAULT 'Active', SH_Status VARCHAR(20) NOT NULL DEFAULT 'ACTIVE', RowVersion INT NOT NULL DEFAULT 0,
+  FollowupCode VARCHAR(50) NULL, ExternalReference VARCHAR(100) NULL, Description VARCHAR(1000) NULL,
+  CreatedBy INT NULL, CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Date DATE AS (SHDate) VIRTUAL, LastUpdateUserID INT AS (CreatedBy) VIRTUAL, CashBoxAccountID INT AS (CashBoxAccID) VIRTUAL,
+  CenterID INT AS (SH_IncomeCenterID) VIRTUAL, StatusID INT AS (IF(SH_IsLocked <> 0, 2, 1)) VIRTUAL,
+  CashAmount DECIMAL(18,4) AS (AmountDC) VIRTUAL, ReceiptSerial VARCHAR(50) AS (SHCode) VIRTUAL,
+  PaperNo VARCHAR(100) AS (ExternalReference) VIRTUAL, Notes VARCHAR(1000) AS (Description) VIRTUAL);
+CREATE TABLE IF NOT EXISTS ac_shvoucherlines (
+  ShLineID INT AUTO_INCREMENT PRIMARY KEY, ShID INT NOT NULL, StudentID INT NULL, AccountID INT NULL,
+  Amount DECIMAL(18,4) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS sch_receipt_allocations (
+  AllocationID INT AUTO_INCREMENT PRIMARY KEY, ShID INT NOT NULL, InstallmentID INT NULL, Amount DECIMAL(18,4) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS sch_receipt_invoice_allocations (
+  AllocationID INT AUTO_INCREMENT PRIMARY KEY, ShID INT NOT NULL, InvoiceID INT NOT NULL, Amount DECIMAL(18,4) NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS student_credits (
+  sm_student_credit INT AUTO_INCREMENT PRIMARY KEY, sm_student INT NOT NULL, credit_date DATE NOT NULL,
+  amount DECIMAL(18,4) NOT NULL DEFAULT 0, remaining_amount DECIMAL(18,4) NOT NULL DEFAULT 0, is_deleted TINYINT(1) NOT NULL DEFAULT 0);
+-- Student invoices that receipts may also settle.
+CREATE TABLE IF NOT EXISTS Invoice (
+  InvoiceID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, PaymentTitle VARCHAR(200) NULL, DatCreateDat DATE NOT NULL,
+  MonTotalPrice DECIMAL(18,4) NOT NULL DEFAULT 0, bit_InvoiceStatus TINYINT(1) NOT NULL DEFAULT 0);
+CREATE OR REPLACE VIEW Customer AS SELECT id AS CustomerID, full_name_ar AS FullName FROM students;
+-- The installments that plans write in FeeInstallments, under the receipt's names; a contract is their header.
+CREATE OR REPLACE VIEW sch_student_installments AS
+  SELECT InstallmentID AS id, InstallmentID, ContractID AS HeaderID, ContractID AS FeeContractID, StudentID, FeeItemID,
+         CONCAT('قسط ', InstallmentNo) AS SetName, InstallmentNo AS SetNo, DueDate, PayableAmount AS Amount, PayableAmount AS NetAmount,
+         0 AS DefermentAmount, 0 AS CreditAmount, PaidAmount, RemainingAmount, Status,
+         IF(IsDeleted = 1, COALESCE(UpdatedAt, CreatedAt), NULL) AS RemovalDate, 0 AS IsPassTerm
+  FROM FeeInstallments;
+CREATE OR REPLACE VIEW sch_student_installment_headers AS
+  SELECT ContractID AS id, StudentID, CreatedAt AS SaveDate, IF(IsDeleted = 1, CreatedAt, NULL) AS RemovalDate FROM FeeContracts;
+-- The student summary's names of students, their contracts (invoices), discounts, grades and sections.
+CREATE OR REPLACE VIEW studioalstudents AS
+  SELECT s.id AS StudentId, s.student_code AS StudentCode, '' AS StudentLastName, s.full_name_ar AS StudentFirstName,
+         s.enrolled_grade_id AS StudentGradeId, s.enrolled_section_id AS StudentGradeSection,
+         COALESCE((SELECT SUM(c.OriginalAmount) FROM FeeContracts c WHERE c.StudentID = s.id AND c.IsDeleted = 0), 0) AS PentPaymentAmount,
+         COALESCE((SELECT SUM(c.NetAmount - c.PaidAmount) FROM FeeContracts c WHERE c.StudentID = s.id AND c.IsDeleted = 0), 0) AS LeasePaymentAmount,
+         COALESCE((SELECT SUM(c.ExemptionAmount) FROM FeeContracts c WHERE c.StudentID = s.id AND c.IsDeleted = 0), 0) AS TotalDiscountAmount,
+         COALESCE((SELECT SUM(c.PaidAmount) FROM FeeContracts c WHERE c.StudentID = s.id AND c.IsDeleted = 0), 0) AS TotalPaidAmount
+  FROM students s;
+CREATE OR REPLACE VIEW studioinvoice AS
+  SELECT ContractID AS InvoiceNumber, StudentID, OriginalAmount AS InitialPrice, 1 AS InvoiceIsConfirmed, IsDeleted AS InvoiceIsDeleted
+  FROM FeeContracts;
+CREATE OR REPLACE VIEW studiongeneraldiscount AS
+  SELECT DiscountID, StudentID, COALESCE(AppliedAmount, Amount) AS Amount, Status = 'APPROVED' AS IsConfirmed, 0 AS IsDeleted
+  FROM SCH_StudentDiscount;
+CREATE OR REPLACE VIEW studiogradetbl AS SELECT GradeID AS GradeId, Name AS GradeTitle FROM Grades;
+CREATE OR REPLACE VIEW studiogradesectiontbl AS SELECT SectionID AS SectionId, Name AS SectionTitle FROM Sections;
+
+-- ---------------------------------------------------------------- names refunds and profitability read the fiscal years and currencies under
+CREATE OR REPLACE VIEW FiscalYears AS
+  SELECT FiscalYearID, Name AS FiscalYearName, StartDate, EndDate, IsClosed FROM FiscalYear;
+CREATE OR REPLACE VIEW acc_currencies AS SELECT CurrencyID, CurrencyCode, CurrencyName, IsBase FROM tblcurrency;
+CREATE OR REPLACE VIEW CostCenters AS SELECT Cost_Center_ID AS CostCenterID, Cost_Center_Name AS CostCenterName FROM Cost_Centers;

@@ -185,4 +185,94 @@ public sealed class StudentsTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync("/api/finance/receipts/monthly-summary?year=2026&month=13")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/finance/receipts/cash-accounts")).StatusCode);
     }
+
+    /// <summary>Two registered students given one new two-installment plan of 600000.</summary>
+    private static async Task<List<JsonElement>> AssignedStudentsAsync(HttpClient admin)
+    {
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var year = await YearAsync(admin);
+        var students = new List<JsonElement>();
+        for (var n = 0; n < 2; n++)
+            students.Add(await (await admin.PostAsJsonAsync("/api/students", Student(Unique("حسن جواد"), year, "07817" + Random.Shared.Next(100000, 999999)))).Content.ReadFromJsonAsync<JsonElement>());
+        Assert.NotEqual(students[0].GetProperty("accountCode").GetString(), students[1].GetProperty("accountCode").GetString());
+
+        var root = await (await admin.PostAsJsonAsync("/api/accounts", new { accountName = "Receivables " + tag, accountType = "A", dmType = 0, isMainAccount = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var leaf = await (await admin.PostAsJsonAsync("/api/accounts", new { accountName = "Pupils " + tag, parentAccountID = root.GetProperty("accountID").GetInt32(), accountType = "A", dmType = 0, isMainAccount = false })).Content.ReadFromJsonAsync<JsonElement>();
+        await admin.PostAsJsonAsync("/api/accounting/posting-rules", new { ruleKey = "ACReceivables", moduleCode = "SCH", categoryName = "School", ruleName = "Receivables", defaultAccountID = leaf.GetProperty("accountID").GetInt32(), isRequired = false, isEnabled = true, sortOrder = 1 });
+        await admin.PostAsJsonAsync("/api/school/fee-items", new { feeCode = "A" + tag, feeName = "رسوم " + tag, feeType = "شهریه", defaultAmount = 600000, isActive = true });
+        var stage = await (await admin.PostAsJsonAsync("/api/structure/stages", new { stageCode = "A" + tag, stageName = "Stage " + tag, stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var grade = await (await admin.PostAsJsonAsync("/api/structure/grades", new { stageID = stage.GetProperty("stageID").GetInt32(), gradeCode = "A" + tag, gradeName = "Grade " + tag, gradeOrder = 1, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var plan = await (await admin.PostAsJsonAsync("/api/finance/fee-plans", new
+        {
+            academicYearID = year, startDate = "2026-09-01", stageID = stage.GetProperty("stageID").GetInt32(), gradeID = grade.GetProperty("gradeID").GetInt32(),
+            planName = Unique("رسوم"), amount = 600000, installmentCount = 2, duePolicy = "MONTHLY", isDefault = false, isActive = true,
+        })).Content.ReadFromJsonAsync<JsonElement>();
+        foreach (var s in students)
+        {
+            var assigned = await admin.PostAsJsonAsync("/api/finance/fee-plans/assignment", new { studentId = s.GetProperty("studentID").GetInt32(), feePlanId = plan.GetProperty("feePlanID").GetInt32(), enrollmentId = s.GetProperty("enrollmentID").GetInt32(), startDate = "2026-09-15" });
+            Assert.True(assigned.IsSuccessStatusCode, await assigned.Content.ReadAsStringAsync());
+            Assert.Equal(2, (await assigned.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("installmentCount").GetInt32());
+        }
+        return students;
+    }
+
+    [Fact]
+    public async Task A_fee_plan_assigned_to_registered_students_posts_to_their_own_numbered_accounts()
+    {
+        var admin = await app.AdminAsync();
+        var students = await AssignedStudentsAsync(admin);
+        var installments = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/installments?studentId={students[0].GetProperty("studentID").GetInt32()}");
+        Assert.Equal(600000m, installments.EnumerateArray().Sum(i => i.GetProperty("NetDue").GetDecimal()));
+        var contracts = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/contracts?studentId={students[0].GetProperty("studentID").GetInt32()}");
+        Assert.Equal(600000m, contracts.EnumerateArray().Single().GetProperty("totalAmount").GetDecimal());
+        var refunds = await admin.GetAsync($"/api/school/student-refunds?studentId={students[0].GetProperty("studentID").GetInt32()}");
+        Assert.True(refunds.IsSuccessStatusCode, await refunds.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/school/student-refunds/99999999")).StatusCode);
+        Assert.False((await admin.PostAsJsonAsync("/api/finance/fee-plans/assignment", new { studentId = students[0].GetProperty("studentID").GetInt32(), feePlanId = 99999999, startDate = "2026-09-15" })).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task Receipts_list_by_filter_and_show_a_students_open_installments_summary_and_allocation()
+    {
+        var admin = await app.AdminAsync();
+        var id = (await AssignedStudentsAsync(admin))[0].GetProperty("studentID").GetInt32();
+        var list = await admin.GetAsync($"/api/finance/receipts?studentId={id}&from=2026-01-01&to=2026-12-31&q=RV&status=Confirmed");
+        Assert.True(list.IsSuccessStatusCode, await list.Content.ReadAsStringAsync());
+        Assert.Equal(0, (await list.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("totalCount").GetInt32());
+        var open = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/receipts/student-installments/{id}");
+        Assert.Equal(600000m, open.EnumerateArray().Sum(i => i.GetProperty("remainingAmount").GetDecimal()));
+        var summary = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/receipts/student-summary/{id}");
+        Assert.Equal(2, summary.GetProperty("installments").GetArrayLength());
+        var preview = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/receipts/allocation-preview?studentId={id}&amount=450000&useCredit=0");
+        Assert.Equal([300000m, 150000m], preview.GetProperty("lines").EnumerateArray().Select(l => l.GetProperty("allocated").GetDecimal()));
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/finance/receipts/monthly-summary?year=2026&month=9")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/finance/receipts/99999999/void", new { reason = "خطأ في الإدخال" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task Guardians_are_created_once_per_name_and_phone_and_the_parent_report_covers_a_pupil_with_a_class()
+    {
+        var admin = await app.AdminAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var phone = "0770" + Random.Shared.Next(1000000, 9999999);
+        object Guardian(string name, string phone1) => new { fullName = name, phone1, phone2 = "", relationType = "أم", jobTitle = "معلمة", address = "بغداد", notes = "" };
+        var created = await admin.PostAsJsonAsync("/api/guardians", Guardian("سعاد " + tag, phone));
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        Assert.Equal(HttpStatusCode.Created, (await admin.PostAsJsonAsync("/api/guardians", Guardian("كريم " + tag, "0780" + phone[4..]))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/guardians", Guardian("سعاد " + tag, phone))).StatusCode);
+
+        var year = await YearAsync(admin);
+        var stage = await (await admin.PostAsJsonAsync("/api/structure/stages", new { stageCode = "R" + tag, stageName = "Stage " + tag, stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var grade = await (await admin.PostAsJsonAsync("/api/structure/grades", new { stageID = stage.GetProperty("stageID").GetInt32(), gradeCode = "R" + tag, gradeName = "Grade " + tag, gradeOrder = 1, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var cls = await (await admin.PostAsJsonAsync("/api/structure/classes", new { academicYearID = year, gradeID = grade.GetProperty("gradeID").GetInt32(), classCode = "R" + tag, className = "Class " + tag, capacity = 30, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var pupil = await (await admin.PostAsJsonAsync("/api/students", new
+        {
+            studentCode = "", fullNameAr = Unique("ليلى عمر"), gender = "Female", birthDate = "2015-03-01", phone = "07818" + Random.Shared.Next(100000, 999999),
+            address = "بغداد", guardianName = Unique("ولي"), guardianPhone = "0771" + Random.Shared.Next(1000000, 9999999), relationType = "أب",
+            academicYearID = year, gradeID = grade.GetProperty("gradeID").GetInt32(), classID = cls.GetProperty("classID").GetInt32(),
+        })).Content.ReadFromJsonAsync<JsonElement>();
+        var report = await admin.GetAsync($"/api/school/parent-report/{pupil.GetProperty("studentID").GetInt32()}");
+        Assert.True(report.IsSuccessStatusCode, await report.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/school/parent-report/99999999")).StatusCode);
+    }
 }
