@@ -530,32 +530,26 @@ CREATE OR REPLACE VIEW AppSetting AS
 CREATE OR REPLACE VIEW AppSequence AS SELECT sequence_name AS SequenceKey, next_val + 1 AS NextValue FROM app_sequences;
 
 -- ---------------------------------------------------------------- student ledger accounts
--- Each registered student gets an account under the seeded "الطلاب" (students) group account;
--- ID_HFS is the group an account belongs to.
-CREATE TABLE IF NOT EXISTS htinstit (
-  ID INT AUTO_INCREMENT PRIMARY KEY,
-  AC_CD VARCHAR(30) NOT NULL,
-  htinstname VARCHAR(250) NOT NULL,
-  AccLevel INT NOT NULL DEFAULT 1,
-  AccountType VARCHAR(20) NOT NULL DEFAULT 'B',
-  DMType INT NOT NULL DEFAULT 1,
-  ID_HFS INT NULL,
-  ID_YPTP INT NULL,
-  ID_CMP INT NOT NULL DEFAULT 1,
-  isMain VARCHAR(1) NULL,
-  operstat INT NULL,
-  USER_NCRT VARCHAR(100) NULL,
-  userEn VARCHAR(50) NULL,
-  ST_NO VARCHAR(60) NULL,
-  F_TL VARCHAR(30) NULL,
-  F_ADRS VARCHAR(300) NULL,
-  F_CNP VARCHAR(220) NULL,
-  F_ENT_TYM DATETIME NULL,
-  T_MD_TYM DATETIME NULL,
-  Acc_DeletedMark TINYINT(1) NOT NULL DEFAULT 0
-);
-INSERT INTO htinstit (ID, AC_CD, htinstname, AccLevel, AccountType, DMType, ID_HFS, isMain)
-  SELECT 1, '1103', 'الطلاب', 2, 'A', 0, 1, '1' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM htinstit WHERE ID = 1);
+-- Each registered student gets an account under the seeded "الطلاب" (students) group account.
+-- Registration opens the student's account in htinstit, the fee accrual and receipts post to it in
+-- accounts: one account table under two names, so htinstit is a view of accounts (ID_HFS the parent).
+ALTER TABLE accounts
+  ADD COLUMN IF NOT EXISTS ID_CMP INT NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS isMain VARCHAR(1) NULL,
+  ADD COLUMN IF NOT EXISTS operstat INT NULL,
+  ADD COLUMN IF NOT EXISTS USER_NCRT VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS userEn VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS ST_NO VARCHAR(60) NULL,
+  ADD COLUMN IF NOT EXISTS Acc_DeletedMark TINYINT(1) NOT NULL DEFAULT 0;
+CREATE OR REPLACE VIEW htinstit AS
+  SELECT AccountID AS ID, AccountCode AS AC_CD, AccountName AS htinstname, AccLevel, AccountType, DMType,
+         ParentAccountID AS ID_HFS, AccountCatID AS ID_YPTP, ID_CMP, isMain, operstat, USER_NCRT, userEn, ST_NO,
+         Phone AS F_TL, Address AS F_ADRS, ContactPerson AS F_CNP, CreatedAt AS F_ENT_TYM, UpdatedAt AS T_MD_TYM,
+         Acc_DeletedMark
+  FROM accounts;
+INSERT INTO accounts (AccountCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, IsMainAccount)
+  SELECT '1103', 2, 'الطلاب', 0, 'A', 0, 1, 1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM accounts WHERE AccountCode = '1103');
+
 CREATE OR REPLACE VIEW SCH_StudentHead AS SELECT id AS StudentID, account_id AS StudentHeadID FROM students;
 
 CREATE TABLE IF NOT EXISTS ArchiveFile (
@@ -868,27 +862,6 @@ CREATE TABLE IF NOT EXISTS PRF_FundHead (
 CREATE OR REPLACE VIEW ACC_FiscalYears AS
   SELECT FiscalYearID AS FiscalYearId, StartDate, EndDate, 0 AS IsDeleted FROM FiscalYear;
 
--- ---------------------------------------------------------------- student ledger accounts are rows of the chart
--- Registration opens the student's account in htinstit, the fee accrual and receipts post to it in
--- accounts: one account table under two names, so htinstit is a view of accounts (ID_HFS the parent).
-ALTER TABLE accounts
-  ADD COLUMN IF NOT EXISTS ID_CMP INT NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS isMain VARCHAR(1) NULL,
-  ADD COLUMN IF NOT EXISTS operstat INT NULL,
-  ADD COLUMN IF NOT EXISTS USER_NCRT VARCHAR(100) NULL,
-  ADD COLUMN IF NOT EXISTS userEn VARCHAR(50) NULL,
-  ADD COLUMN IF NOT EXISTS ST_NO VARCHAR(60) NULL,
-  ADD COLUMN IF NOT EXISTS Acc_DeletedMark TINYINT(1) NOT NULL DEFAULT 0;
-DROP TABLE IF EXISTS htinstit;
-CREATE OR REPLACE VIEW htinstit AS
-  SELECT AccountID AS ID, AccountCode AS AC_CD, AccountName AS htinstname, AccLevel, AccountType, DMType,
-         ParentAccountID AS ID_HFS, AccountCatID AS ID_YPTP, ID_CMP, isMain, operstat, USER_NCRT, userEn, ST_NO,
-         Phone AS F_TL, Address AS F_ADRS, ContactPerson AS F_CNP, CreatedAt AS F_ENT_TYM, UpdatedAt AS T_MD_TYM,
-         Acc_DeletedMark
-  FROM accounts;
-INSERT INTO accounts (AccountCode, AccLevel, AccountName, ParentAccountID, AccountType, DMType, AccountCatID, IsMainAccount)
-  SELECT '1103', 2, 'الطلاب', 0, 'A', 0, 1, 1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM accounts WHERE AccountCode = '1103');
-
 -- ---------------------------------------------------------------- school receipt vouchers
 -- The receipt header; the list's filters name its columns as a receipt row (Date, CashAmount, ...).
 CREATE TABLE IF NOT EXISTS ac_shvouchers (
@@ -918,13 +891,14 @@ CREATE TABLE IF NOT EXISTS Invoice (
   InvoiceID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, PaymentTitle VARCHAR(200) NULL, DatCreateDat DATE NOT NULL,
   MonTotalPrice DECIMAL(18,4) NOT NULL DEFAULT 0, bit_InvoiceStatus TINYINT(1) NOT NULL DEFAULT 0);
 CREATE OR REPLACE VIEW Customer AS SELECT id AS CustomerID, full_name_ar AS FullName FROM students;
--- The installments that plans write in FeeInstallments, under the receipt's names; a contract is their header.
+-- The installments that plans write in FeeInstallments, under the receipt's and the notifications' names
+-- (deleted ones left out); a contract is their header.
 CREATE OR REPLACE VIEW sch_student_installments AS
   SELECT InstallmentID AS id, InstallmentID, ContractID AS HeaderID, ContractID AS FeeContractID, StudentID, FeeItemID,
          CONCAT('قسط ', InstallmentNo) AS SetName, InstallmentNo AS SetNo, DueDate, PayableAmount AS Amount, PayableAmount AS NetAmount,
          0 AS DefermentAmount, 0 AS CreditAmount, PaidAmount, RemainingAmount, Status,
-         IF(IsDeleted = 1, COALESCE(UpdatedAt, CreatedAt), NULL) AS RemovalDate, 0 AS IsPassTerm
-  FROM FeeInstallments;
+         NULL AS RemovalDate, 0 AS IsPassTerm
+  FROM FeeInstallments WHERE IsDeleted = 0;
 CREATE OR REPLACE VIEW sch_student_installment_headers AS
   SELECT ContractID AS id, StudentID, CreatedAt AS SaveDate, IF(IsDeleted = 1, CreatedAt, NULL) AS RemovalDate FROM FeeContracts;
 -- The student summary's names of students, their contracts (invoices), discounts, grades and sections.

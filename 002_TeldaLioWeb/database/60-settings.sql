@@ -223,9 +223,7 @@ CREATE OR REPLACE VIEW PurchaseInvoices AS
     SELECT invoiceID AS InvoiceID, sts1_status <> 1 AS Deleted FROM invoice_credit_debit WHERE invoice_type = 1;
 ALTER TABLE students ADD COLUMN IF NOT EXISTS Deleted TINYINT(1) AS (IsDeleted) VIRTUAL;
 
--- Notifications bell and summary: students' open installments, new admission applications and pending
--- balance transfers (no job of this program writes the last two yet).
-CREATE OR REPLACE VIEW sch_student_installments AS
-    SELECT InstallmentID AS id, StudentID, RemainingAmount, Status FROM FeeInstallments WHERE IsDeleted = 0;
+-- Notifications bell and summary: students' open installments (sch_student_installments, 30-students.sql),
+-- new admission applications and pending balance transfers (no job of this program writes the last two yet).
 CREATE TABLE IF NOT EXISTS sch_admissions (AdmissionID INT AUTO_INCREMENT PRIMARY KEY, Status VARCHAR(20) NOT NULL DEFAULT 'New');
 CREATE TABLE IF NOT EXISTS sch_balance_transfers (TransferID INT AUTO_INCREMENT PRIMARY KEY, Status VARCHAR(20) NOT NULL DEFAULT 'Pending');

@@ -196,8 +196,9 @@ public sealed class StudentsTests(AppFixture app)
             students.Add(await (await admin.PostAsJsonAsync("/api/students", Student(Unique("حسن جواد"), year, "07817" + Random.Shared.Next(100000, 999999)))).Content.ReadFromJsonAsync<JsonElement>());
         Assert.NotEqual(students[0].GetProperty("accountCode").GetString(), students[1].GetProperty("accountCode").GetString());
 
-        var root = await (await admin.PostAsJsonAsync("/api/accounts", new { accountName = "Receivables " + tag, accountType = "A", dmType = 0, isMainAccount = true })).Content.ReadFromJsonAsync<JsonElement>();
-        var leaf = await (await admin.PostAsJsonAsync("/api/accounts", new { accountName = "Pupils " + tag, parentAccountID = root.GetProperty("accountID").GetInt32(), accountType = "A", dmType = 0, isMainAccount = false })).Content.ReadFromJsonAsync<JsonElement>();
+        // The receivable leaf hangs under the seeded students group (1103), clear of the codes other tests' charts take.
+        var group = (await admin.GetFromJsonAsync<JsonElement>("/api/accounts?type=A")).EnumerateArray().First(a => a.GetProperty("accountCode").GetString() == "1103");
+        var leaf = await (await admin.PostAsJsonAsync("/api/accounts", new { accountName = "Pupils " + tag, parentAccountID = group.GetProperty("accountID").GetInt32(), accountType = "A", dmType = 0, isMainAccount = false })).Content.ReadFromJsonAsync<JsonElement>();
         await admin.PostAsJsonAsync("/api/accounting/posting-rules", new { ruleKey = "ACReceivables", moduleCode = "SCH", categoryName = "School", ruleName = "Receivables", defaultAccountID = leaf.GetProperty("accountID").GetInt32(), isRequired = false, isEnabled = true, sortOrder = 1 });
         await admin.PostAsJsonAsync("/api/school/fee-items", new { feeCode = "A" + tag, feeName = "رسوم " + tag, feeType = "شهریه", defaultAmount = 600000, isActive = true });
         var stage = await (await admin.PostAsJsonAsync("/api/structure/stages", new { stageCode = "A" + tag, stageName = "Stage " + tag, stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
