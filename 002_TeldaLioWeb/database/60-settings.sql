@@ -229,3 +229,9 @@ CREATE OR REPLACE VIEW sch_student_installments AS
     SELECT InstallmentID AS id, StudentID, RemainingAmount, Status FROM FeeInstallments WHERE IsDeleted = 0;
 CREATE TABLE IF NOT EXISTS sch_admissions (AdmissionID INT AUTO_INCREMENT PRIMARY KEY, Status VARCHAR(20) NOT NULL DEFAULT 'New');
 CREATE TABLE IF NOT EXISTS sch_balance_transfers (TransferID INT AUTO_INCREMENT PRIMARY KEY, Status VARCHAR(20) NOT NULL DEFAULT 'Pending');
+
+-- Regression tests: the registry of tests and their findings, and the test intakes (cohorts) of a year and grade.
+CREATE TABLE IF NOT EXISTS regression_tests (TestID INT PRIMARY KEY, Name VARCHAR(200) NULL, Status VARCHAR(50) NULL,
+  Passed TINYINT(1) NULL);
+CREATE TABLE IF NOT EXISTS regression_test_cohorts (CandidateID INT AUTO_INCREMENT PRIMARY KEY, CohortID INT NULL,
+  AcademicYearID INT NOT NULL, GradeID INT NOT NULL, CandidateCount INT NULL);

@@ -22,4 +22,11 @@ public static class DbParameterCollectionExtensions
     /// <summary>Shorthand for cmd.Parameters.AddWithValue.</summary>
     public static void AddWithValue(this DbCommand command, string parameterName, object? value) =>
         command.Parameters.AddWithValue(parameterName, value);
+
+    /// <summary>The same shorthand, returning the command so that calls chain.</summary>
+    public static T Set<T>(this T command, string parameterName, object? value) where T : DbCommand
+    {
+        command.AddWithValue(parameterName, value);
+        return command;
+    }
 }

@@ -28,6 +28,12 @@ public sealed class MelroliaConnectionFactory
 
     public MySqlConnection CreateConnection() => new MySqlConnection(_connectionString);
 
+    /// <summary>A new connection, already open.</summary>
+    public async Task<MySqlConnection> OpenAsync()
+    {
+        var conn = CreateConnection(); await conn.OpenAsync(); return conn;
+    }
+
     /// <summary>Database name resolved from the connection string.</summary>
     public string DatabaseName =>
         new MySqlConnectionStringBuilder(_connectionString).Database ?? "";

@@ -48,19 +48,19 @@ public sealed partial class RegressionTestsController : ControllerBase
                 activeYear, activeGrade, activeClass, activeSection);
             s1Id = sId;
 
-            // An explicit allocation of exactly the first instalment's amount. RateToBase 1.0 with
+            // An explicit allocation of exactly the first instalment's amount. ExchangeRate 1.0 with
             // the base currency keeps base-currency figures equal to the entered amounts.
             var req = new CreateReceiptRequest(
                 ReceiptDate: DateTime.Today,
                 StudentID: s1Id,
-                ReceiverAccID: cashAcc,
-                CreditCardAccountID: null,
+                CashBoxAccountID: cashAcc,
+                CenterID: null,
                 CurrencyID: baseCurr,
-                RateToBase: 1.0m,
-                Description: "تسویه خودکار",
-                CustomNote: "تست عملکرد تسویه خودکار",
+                ExchangeRate: 1.0m,
+                Notes: "تسویه خودکار",
+                NoPaper: "تست عملکرد تسویه خودکار",
                 Allocations: [new ReceiptAllocationRequest(insts[0], 650000m)],
-                CashAllocatedOverride: null
+                Amount: null
             );
 
             var receipt = await _receiptService.CreateAsync(req, userId: 1);
@@ -111,15 +111,15 @@ public sealed partial class RegressionTestsController : ControllerBase
             var req = new CreateReceiptRequest(
                 ReceiptDate: DateTime.Today,
                 StudentID: s2Id,
-                ReceiverAccID: cashAcc,
-                CreditCardAccountID: null,
+                CashBoxAccountID: cashAcc,
+                CenterID: null,
                 CurrencyID: baseCurr,
-                RateToBase: 1.0m,
-                Description: "رها کردن وجه اضافی",
-                CustomNote: "تست عملکرد رها کردن مابه‌التفاوت",
+                ExchangeRate: 1.0m,
+                Notes: "رها کردن وجه اضافی",
+                NoPaper: "تست عملکرد رها کردن مابه‌التفاوت",
                 Allocations: [],
-                CashAllocatedOverride: 1000000m,
-                AbandonOverpayment: true
+                Amount: 1000000m,
+                AutoAllocate: true
             );
 
             var receipt = await _receiptService.CreateAsync(req, userId: 1);
@@ -188,14 +188,14 @@ public sealed partial class RegressionTestsController : ControllerBase
             var req = new CreateReceiptRequest(
                 ReceiptDate: DateTime.Today,
                 StudentID: s3Id,
-                ReceiverAccID: cashAcc,
-                CreditCardAccountID: null,
+                CashBoxAccountID: cashAcc,
+                CenterID: null,
                 CurrencyID: baseCurr,
-                RateToBase: 1.0m,
-                Description: "حفظ تاریخ سررسید",
-                CustomNote: "تست حفظ تاریخ سررسید سیستمی",
+                ExchangeRate: 1.0m,
+                Notes: "حفظ تاریخ سررسید",
+                NoPaper: "تست حفظ تاریخ سررسید سیستمی",
                 Allocations: [new ReceiptAllocationRequest(insts[0], 800000m)],
-                CashAllocatedOverride: null
+                Amount: null
             );
 
             var receipt = await _receiptService.CreateAsync(req, userId: 1);
@@ -251,14 +251,14 @@ public sealed partial class RegressionTestsController : ControllerBase
             await _receiptService.CreateAsync(new CreateReceiptRequest(
                 ReceiptDate: DateTime.Today,
                 StudentID: sId,
-                ReceiverAccID: cashAcc,
-                CreditCardAccountID: null,
+                CashBoxAccountID: cashAcc,
+                CenterID: null,
                 CurrencyID: baseCurr,
-                RateToBase: 1.0m,
-                Description: "پرداخت ۲۵۰ هزار",
-                CustomNote: "تست قسط خودکار ترم اول",
+                ExchangeRate: 1.0m,
+                Notes: "پرداخت ۲۵۰ هزار",
+                NoPaper: "تست قسط خودکار ترم اول",
                 Allocations: [new ReceiptAllocationRequest(insts[0], 250000m)],
-                CashAllocatedOverride: null
+                Amount: null
             ), userId: 1);
 
             decimal rem4 = await GetInstallmentRemainingAmountAsync(insts[0]);
@@ -266,14 +266,14 @@ public sealed partial class RegressionTestsController : ControllerBase
             await _receiptService.CreateAsync(new CreateReceiptRequest(
                 ReceiptDate: DateTime.Today,
                 StudentID: sId,
-                ReceiverAccID: cashAcc,
-                CreditCardAccountID: null,
+                CashBoxAccountID: cashAcc,
+                CenterID: null,
                 CurrencyID: baseCurr,
-                RateToBase: 1.0m,
-                Description: "پرداخت ۳۰۰ هزار",
-                CustomNote: "تست قسط خودکار ترم اول",
+                ExchangeRate: 1.0m,
+                Notes: "پرداخت ۳۰۰ هزار",
+                NoPaper: "تست قسط خودکار ترم اول",
                 Allocations: [new ReceiptAllocationRequest(insts[0], 300000m)],
-                CashAllocatedOverride: null
+                Amount: null
             ), userId: 1);
 
             decimal rem1 = await GetInstallmentRemainingAmountAsync(insts[0]);
@@ -281,14 +281,14 @@ public sealed partial class RegressionTestsController : ControllerBase
             await _receiptService.CreateAsync(new CreateReceiptRequest(
                 ReceiptDate: DateTime.Today,
                 StudentID: sId,
-                ReceiverAccID: cashAcc,
-                CreditCardAccountID: null,
+                CashBoxAccountID: cashAcc,
+                CenterID: null,
                 CurrencyID: baseCurr,
-                RateToBase: 1.0m,
-                Description: "پرداخت ۲۰۰ هزار",
-                CustomNote: "تست قسط خودکار ترم اول",
+                ExchangeRate: 1.0m,
+                Notes: "پرداخت ۲۰۰ هزار",
+                NoPaper: "تست قسط خودکار ترم اول",
                 Allocations: [new ReceiptAllocationRequest(insts[0], 200000m)],
-                CashAllocatedOverride: null
+                Amount: null
             ), userId: 1);
 
             decimal paid1 = await GetInstallmentRemainingAmountAsync(insts[0]);
@@ -328,14 +328,14 @@ public sealed partial class RegressionTestsController : ControllerBase
             await _receiptService.CreateAsync(new CreateReceiptRequest(
                 ReceiptDate: DateTime.Today,
                 StudentID: sId,
-                ReceiverAccID: cashAcc,
-                CreditCardAccountID: null,
+                CashBoxAccountID: cashAcc,
+                CenterID: null,
                 CurrencyID: baseCurr,
-                RateToBase: 1.0m,
-                Description: "پرداخت ۱۰ میلیون",
-                CustomNote: "تست تسویه تجمیعی اقساط",
+                ExchangeRate: 1.0m,
+                Notes: "پرداخت ۱۰ میلیون",
+                NoPaper: "تست تسویه تجمیعی اقساط",
                 Allocations: [new ReceiptAllocationRequest(insts[2], 800000m)],
-                CashAllocatedOverride: null
+                Amount: null
             ), userId: 1);
 
             decimal inst1RemFinal = await GetInstallmentRemainingAmountAsync(insts[0]);
@@ -380,14 +380,14 @@ public sealed partial class RegressionTestsController : ControllerBase
                 await _receiptService.CreateAsync(new CreateReceiptRequest(
                     ReceiptDate: DateTime.Today,
                     StudentID: sId,
-                    ReceiverAccID: cashAcc,
-                    CreditCardAccountID: null,
+                    CashBoxAccountID: cashAcc,
+                    CenterID: null,
                     CurrencyID: baseCurr,
-                    RateToBase: 1.0m,
-                    Description: "تست وجه اضافی خطا",
-                    CustomNote: "تست عدم ثبت سند هنگام بروز خطای تخصیص",
+                    ExchangeRate: 1.0m,
+                    Notes: "تست وجه اضافی خطا",
+                    NoPaper: "تست عدم ثبت سند هنگام بروز خطای تخصیص",
                     Allocations: [new ReceiptAllocationRequest(insts[0], 500000m)],
-                    CashAllocatedOverride: null
+                    Amount: null
                 ), userId: 1);
             }
             catch (InvalidOperationException)
@@ -400,14 +400,14 @@ public sealed partial class RegressionTestsController : ControllerBase
             await _receiptService.CreateAsync(new CreateReceiptRequest(
                 ReceiptDate: DateTime.Today,
                 StudentID: sId,
-                ReceiverAccID: cashAcc,
-                CreditCardAccountID: null,
+                CashBoxAccountID: cashAcc,
+                CenterID: null,
                 CurrencyID: baseCurr,
-                RateToBase: 1.0m,
-                Description: "تست وجه اضافی تایید",
-                CustomNote: "تست کسر وجه اضافی با پرچم رهایی",
+                ExchangeRate: 1.0m,
+                Notes: "تست وجه اضافی تایید",
+                NoPaper: "تست کسر وجه اضافی با پرچم رهایی",
                 Allocations: [new ReceiptAllocationRequest(insts[0], 400000m)],
-                CashAllocatedOverride: 500000m
+                Amount: 500000m
             ), userId: 1);
 
             decimal inst1RemFinal = 0;
@@ -465,14 +465,14 @@ WHERE a.type = 3 AND b.TafsiliAccID = @sid AND b.AjeName <> 2 AND a.TypePardakht
             var receipt = await _receiptService.CreateAsync(new CreateReceiptRequest(
                 ReceiptDate: DateTime.Today,
                 StudentID: sId,
-                ReceiverAccID: cashAcc,
-                CreditCardAccountID: null,
+                CashBoxAccountID: cashAcc,
+                CenterID: null,
                 CurrencyID: baseCurr,
-                RateToBase: 1.0m,
-                Description: "سند برای حذف",
-                CustomNote: "تست حذف سند دریافت و بازگردانی بدهی",
+                ExchangeRate: 1.0m,
+                Notes: "سند برای حذف",
+                NoPaper: "تست حذف سند دریافت و بازگردانی بدهی",
                 Allocations: [new ReceiptAllocationRequest(insts[0], 500000m)],
-                CashAllocatedOverride: null
+                Amount: null
             ), userId: 1);
 
             decimal inst1RemAfterPay = await GetInstallmentRemainingAmountAsync(insts[0]);
@@ -519,15 +519,15 @@ WHERE a.type = 3 AND b.TafsiliAccID = @sid AND b.AjeName <> 2 AND a.TypePardakht
             var receipt = await _receiptService.CreateAsync(new CreateReceiptRequest(
                 ReceiptDate: DateTime.Today,
                 StudentID: sId,
-                ReceiverAccID: cashAcc,
-                CreditCardAccountID: null,
+                CashBoxAccountID: cashAcc,
+                CenterID: null,
                 CurrencyID: baseCurr,
-                RateToBase: 1.0m,
-                Description: "پرداخت قبل از لغو",
-                CustomNote: "تست لغو قرارداد و حفظ سند مالی سابق",
+                ExchangeRate: 1.0m,
+                Notes: "پرداخت قبل از لغو",
+                NoPaper: "تست لغو قرارداد و حفظ سند مالی سابق",
                 Allocations: [],
-                CashAllocatedOverride: 1000000m,
-                AbandonOverpayment: true
+                Amount: 1000000m,
+                AutoAllocate: true
             ), userId: 1);
 
             // Four new instalments of 500,000 sum to exactly the 2,000,000 remaining, with due
@@ -584,15 +584,15 @@ WHERE a.type = 3 AND b.TafsiliAccID = @sid AND b.AjeName <> 2 AND a.TypePardakht
             var receipt = await _receiptService.CreateAsync(new CreateReceiptRequest(
                 ReceiptDate: DateTime.Today,
                 StudentID: sId,
-                ReceiverAccID: cashAcc,
-                CreditCardAccountID: null,
+                CashBoxAccountID: cashAcc,
+                CenterID: null,
                 CurrencyID: baseCurr,
-                RateToBase: 1.0m,
-                Description: "پرداخت برای بررسی تاریخچه مالی",
-                CustomNote: "تست نمایش کامل تخصیص‌های سند مبدا",
+                ExchangeRate: 1.0m,
+                Notes: "پرداخت برای بررسی تاریخچه مالی",
+                NoPaper: "تست نمایش کامل تخصیص‌های سند مبدا",
                 Allocations: [],
-                CashAllocatedOverride: 1000000m,
-                AbandonOverpayment: true
+                Amount: 1000000m,
+                AutoAllocate: true
             ), userId: 1);
 
             var voucherDetail = await _receiptService.GetByIdAsync(receipt.Header.ShID);

@@ -53,6 +53,20 @@ public static class InstitutionProfileRegistry
 
     public const string School = DefaultKey;
 
+    // The regression tests name six profiles by older keys; each stands for the registry's nearest profile.
+    /// <summary>The profile that blank or unknown types fall back to, with the base terminology: the default.</summary>
+    public const string General = DefaultKey;
+    /// <summary>The ordinary school, with the school catalogue: the school profile.</summary>
+    public const string GeneralSchool = School;
+    /// <summary>Preschool and kindergarten are the one kindergarten profile.</summary>
+    public const string Preschool = InstitutionTypeKeys.Kindergarten;
+    public const string Kindergarten = InstitutionTypeKeys.Kindergarten;
+    /// <summary>Private tuition: the tutoring centre.</summary>
+    public const string Tuition = "tutoring_center";
+    /// <summary>The business that keeps project work and no attendance: the only non-teaching
+    /// profile, the accounting office.</summary>
+    public const string Publishing = InstitutionTypeKeys.AccountingOffice;
+
     /// <summary>The module flag that the course-based profiles are gated by.</summary>
     public const string FeatureModules = "modules";
 
