@@ -235,3 +235,5 @@ CREATE TABLE IF NOT EXISTS regression_tests (TestID INT PRIMARY KEY, Name VARCHA
   Passed TINYINT(1) NULL);
 CREATE TABLE IF NOT EXISTS regression_test_cohorts (CandidateID INT AUTO_INCREMENT PRIMARY KEY, CohortID INT NULL,
   AcademicYearID INT NOT NULL, GradeID INT NOT NULL, CandidateCount INT NULL);
+-- The regression tests' student listing reads the student code as the student number.
+ALTER TABLE students ADD COLUMN IF NOT EXISTS StudentNumber VARCHAR(50) AS (student_code) VIRTUAL;

@@ -200,6 +200,23 @@ public sealed class SettingsTests(AppFixture app)
         Assert.Equal(HttpStatusCode.Unauthorized, (await app.NewClient().GetAsync("/api/notifications/summary")).StatusCode);
     }
 
+    [Fact]
+    public async Task Regression_tests_list_their_registry_and_find_a_student_by_id_within_the_allowed_statuses()
+    {
+        var admin = await app.AdminAsync();
+        await using var conn = await InventorySeed.OpenAsync(app);
+        await using var cmd = new MySqlCommand("INSERT INTO students (student_code, full_name_ar, status) VALUES ('RT-7001', 'Huda Salim', 'Active'); SELECT LAST_INSERT_ID()", conn);
+        var id = Convert.ToInt32(await cmd.ExecuteScalarAsync());
+
+        var registry = await admin.GetFromJsonAsync<JsonElement>("/api/regression-tests");
+        Assert.Equal(JsonValueKind.Array, registry.GetProperty("tests").ValueKind);
+        var found = await admin.GetFromJsonAsync<JsonElement>($"/api/regression-tests/list-students?id={id}");
+        Assert.Equal("RT-7001", found.GetProperty("student").GetProperty("number").GetString());
+        var invalid = await admin.GetFromJsonAsync<JsonElement>("/api/regression-tests/list-students?id=abc");
+        Assert.Equal("INVALID_STUDENT_ID", invalid.GetProperty("error_code").GetString());
+        Assert.Equal(HttpStatusCode.Forbidden, (await admin.GetAsync("/api/regression-tests/list-students?status=graduated")).StatusCode);
+    }
+
     private sealed record CreatePrintJobRequestBody(string DocType, string Title, string PrinterName, string PaperName, decimal WidthMm,
         decimal HeightMm, string Orientation, int Copies, string ColorMode, int PageCount, int Dpi);
 }

@@ -143,7 +143,7 @@ public sealed partial class RegressionTestsController : ControllerBase
                     success = true,
                     student = new
                     {
-                        id = reader.GetDecimal(0),
+                        id = Convert.ToDecimal(reader.GetValue(0)),
                         name = $"{reader.GetString(1)} {reader.GetString(2)}",
                         number = reader.GetString(3),
                         status = reader.GetString(4),
@@ -181,7 +181,7 @@ public sealed partial class RegressionTestsController : ControllerBase
                     success = true,
                     student = new
                     {
-                        id = readerCreate.GetDecimal(0),
+                        id = Convert.ToDecimal(readerCreate.GetValue(0)),
                         name = $"{readerCreate.GetString(1)} {readerCreate.GetString(2)}",
                         number = readerCreate.GetString(3),
                         status = readerCreate.GetString(4),
@@ -263,7 +263,7 @@ public sealed partial class RegressionTestsController : ControllerBase
                         success = true,
                         student = new
                         {
-                            id = readerStatus.GetDecimal(0),
+                            id = Convert.ToDecimal(readerStatus.GetValue(0)),
                             name = $"{readerStatus.GetString(1)} {readerStatus.GetString(2)}",
                             number = readerStatus.GetString(3),
                             status = readerStatus.GetString(4),
@@ -323,7 +323,7 @@ public sealed partial class RegressionTestsController : ControllerBase
                 success = true,
                 student = new
                 {
-                    id = nameReader.GetDecimal(0),
+                    id = Convert.ToDecimal(nameReader.GetValue(0)),
                     name = $"{nameReader.GetString(1)} {nameReader.GetString(2)}",
                     number = nameReader.GetString(3),
                     status = nameReader.GetString(4),
