@@ -897,7 +897,8 @@ CREATE OR REPLACE VIEW sch_student_installments AS
   SELECT InstallmentID AS id, InstallmentID, ContractID AS HeaderID, ContractID AS FeeContractID, StudentID, FeeItemID,
          CONCAT('قسط ', InstallmentNo) AS SetName, InstallmentNo AS SetNo, DueDate, PayableAmount AS Amount, PayableAmount AS NetAmount,
          0 AS DefermentAmount, 0 AS CreditAmount, PaidAmount, RemainingAmount, Status,
-         NULL AS RemovalDate, 0 AS IsPassTerm
+         NULL AS RemovalDate, 0 AS IsPassTerm,
+         OriginalAmount AS InstallmentAmount, DiscountAmount, IF(WaivedAt IS NULL, Status, 'WAIVED') AS PaymentStatus
   FROM FeeInstallments WHERE IsDeleted = 0;
 CREATE OR REPLACE VIEW sch_student_installment_headers AS
   SELECT ContractID AS id, StudentID, CreatedAt AS SaveDate, IF(IsDeleted = 1, CreatedAt, NULL) AS RemovalDate FROM FeeContracts;

@@ -235,3 +235,30 @@ CREATE TABLE IF NOT EXISTS regression_test_cohorts (CandidateID INT AUTO_INCREME
   AcademicYearID INT NOT NULL, GradeID INT NOT NULL, CandidateCount INT NULL);
 -- The regression tests' student listing reads the student code as the student number.
 ALTER TABLE students ADD COLUMN IF NOT EXISTS StudentNumber VARCHAR(50) AS (student_code) VIRTUAL;
+
+-- School profitability reports (SchoolProfitabilityService): the contracts, stages, fee items and
+-- ledger under the names the reports read; the demo-seed tables get the columns they join on.
+CREATE OR REPLACE VIEW sch_student_fee_contracts AS
+  SELECT ContractID AS FeeContractID, StudentID, EnrollmentID, AcademicYearID,
+         COALESCE(ContractDate, DATE(IssueDate), DATE(CreatedAt)) AS ContractDate,
+         IF(IsDeleted = 0 AND Active = 1, 'Active', 'Cancelled') AS Status
+  FROM FeeContracts;
+CREATE OR REPLACE VIEW sch_stages AS SELECT StageID, COALESCE(StageName, Name) AS StageName FROM Stages;
+CREATE OR REPLACE VIEW sch_fee_items AS
+  SELECT FeeItemID, FeeName, COALESCE(FeeType, FeeCode) AS CategoryCode FROM fin_fee_item;
+ALTER TABLE sch_classes ADD COLUMN IF NOT EXISTS SectionID INT NULL;
+ALTER TABLE sch_academic_years ADD COLUMN IF NOT EXISTS YearID INT AS (AcademicYearID) VIRTUAL;
+CREATE OR REPLACE VIEW acc_vouchers AS
+  SELECT RegHeadID AS VoucherID, RegHeadDate AS VoucherDate, COALESCE(SourceDocType, DocType) AS DocType,
+         IF(IsPosted = 1, 'POSTED', 'DRAFT') AS Status, FiscalYearID
+  FROM RegHead;
+CREATE OR REPLACE VIEW acc_voucher_lines AS
+  SELECT RegBodyID AS LineID, RegHeadID AS VoucherID, AccountID, DebitBC AS DebitAmount, CreditBC AS CreditAmount,
+         CostCenterID
+  FROM RegBody WHERE IsVoided = 0;
+CREATE OR REPLACE VIEW acc_account_balances_monthly AS
+  SELECT b.AccountID, DATE_FORMAT(h.RegHeadDate, '%Y-%m-01') AS PeriodMonth, h.FiscalYearID,
+         SUM(b.DebitBC) AS DebitAmount, SUM(b.CreditBC) AS CreditAmount
+  FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID
+  WHERE b.IsVoided = 0 AND h.IsPosted = 1
+  GROUP BY b.AccountID, DATE_FORMAT(h.RegHeadDate, '%Y-%m-01'), h.FiscalYearID;

@@ -276,4 +276,17 @@ public sealed class StudentsTests(AppFixture app)
         Assert.True(report.IsSuccessStatusCode, await report.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/school/parent-report/99999999")).StatusCode);
     }
+
+    [Fact]
+    public async Task School_statistics_report_runs_over_assigned_students_and_falls_back_to_grade_for_an_unknown_dimension()
+    {
+        var admin = await app.AdminAsync();
+        await AssignedStudentsAsync(admin);
+        var stats = await admin.GetAsync("/api/school/reports/statistics?dimension=stage");
+        Assert.True(stats.IsSuccessStatusCode, await stats.Content.ReadAsStringAsync());
+        Assert.Equal("By stage", (await stats.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("dimensionLabel").GetString());
+        var unknown = await admin.GetFromJsonAsync<JsonElement>("/api/school/reports/statistics?dimension=nonsense");
+        Assert.Equal("By grade", unknown.GetProperty("dimensionLabel").GetString());
+        Assert.Equal("nonsense", unknown.GetProperty("dimension").GetString());
+    }
 }
