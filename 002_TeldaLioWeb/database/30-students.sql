@@ -924,3 +924,80 @@ CREATE OR REPLACE VIEW FiscalYears AS
   SELECT FiscalYearID, Name AS FiscalYearName, StartDate, EndDate, IsClosed FROM FiscalYear;
 CREATE OR REPLACE VIEW acc_currencies AS SELECT CurrencyID, CurrencyCode, CurrencyName, IsBase FROM tblcurrency;
 CREATE OR REPLACE VIEW CostCenters AS SELECT Cost_Center_ID AS CostCenterID, Cost_Center_Name AS CostCenterName FROM Cost_Centers;
+
+-- School item distribution (api/school/distribution, SchoolDistributionService).
+-- Names the service gives to existing tables become views of them:
+CREATE OR REPLACE VIEW schoolstudent AS SELECT id AS StudentID, student_code AS StudentCode, full_name_ar AS StudentName,
+    NationalID AS NationalCode, COALESCE(CurrentGradeId, enrolled_grade_id) AS GradeID,
+    COALESCE(CurrentSectionId, enrolled_section_id) AS SectionID, COALESCE(CurrentClassId, enrolled_class_id) AS ClassID,
+    COALESCE(IsArchived, 0) AS IsArchived FROM students;
+CREATE OR REPLACE VIEW schoolgrade AS SELECT GradeID, COALESCE(GradeName, Name) AS GradeName FROM Grades;
+CREATE OR REPLACE VIEW schoolsection AS SELECT SectionID, COALESCE(SectionName, Name) AS SectionName FROM Sections;
+CREATE OR REPLACE VIEW schoolstore AS SELECT StoreID, StoreName FROM stores;
+CREATE OR REPLACE VIEW schemaitemunit AS SELECT iu.ItemUnitID, iu.ItemID, u.UnitName,
+    COALESCE(iu.RequireSerial, 0) AS IsSerialTracked, COALESCE(iu.RequireBatchNo, 0) AS IsBatchTracked
+    FROM item_units iu LEFT JOIN units u ON u.UnitID = iu.UnitID;
+CREATE OR REPLACE VIEW itemmaster AS SELECT ItemID, ItemCode, ItemName FROM items;
+CREATE OR REPLACE VIEW chartofaccounts AS SELECT AccountID, AccountName FROM accounts;
+CREATE OR REPLACE VIEW schoolacademicyear AS SELECT id AS AcademicYearID, year_name AS YearName FROM sch_academic_year;
+-- The distribution's own tables:
+CREATE TABLE IF NOT EXISTS schoolitemdistributionplan (
+    DistributionPlanID INT AUTO_INCREMENT PRIMARY KEY,
+    PlanName VARCHAR(200) NOT NULL,
+    AcademicYearID INT NOT NULL DEFAULT 0,
+    PlanType VARCHAR(30) NULL,
+    DistributionMode VARCHAR(20) NOT NULL,
+    MaxDistributions INT NOT NULL DEFAULT 1,
+    AlertOnExceed TINYINT NOT NULL DEFAULT 0,
+    RevenueAccID INT NULL,
+    DefaultStoreID INT NULL,
+    DefaultCashBoxID INT NULL,
+    AppliesTo VARCHAR(30) NULL,
+    GradeIDs VARCHAR(500) NULL,
+    SectionIDs VARCHAR(500) NULL,
+    Notes VARCHAR(1000) NULL,
+    IsActive TINYINT NOT NULL DEFAULT 1,
+    CreatedBy INT NULL,
+    UpdatedBy INT NULL,
+    CreateDate DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+CREATE TABLE IF NOT EXISTS schoolitemdistributionplanitem (
+    DistributionPlanItemID INT AUTO_INCREMENT PRIMARY KEY,
+    DistributionPlanID INT NOT NULL,
+    ItemUnitID INT NOT NULL,
+    QtyPerStudent DECIMAL(18,4) NOT NULL DEFAULT 0,
+    UnitPrice DECIMAL(18,4) NOT NULL DEFAULT 0,
+    DisplayName VARCHAR(200) NULL,
+    StoreID INT NULL,
+    LineNo INT NOT NULL DEFAULT 0,
+    KEY (DistributionPlanID)
+);
+CREATE TABLE IF NOT EXISTS itemdistribution (
+    DistributionID INT AUTO_INCREMENT PRIMARY KEY,
+    DistributionPlanID INT NOT NULL,
+    StudentID INT NOT NULL,
+    AcademicYearID INT NULL,
+    DistributionDate DATE NOT NULL,
+    DistributionNo INT NOT NULL DEFAULT 1,
+    ReceiptHeaderID INT NULL,
+    ReceiptCode VARCHAR(50) NULL,
+    TotalAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    DistributionMode VARCHAR(20) NULL,
+    AutoReceiptStatus VARCHAR(20) NULL,
+    ReceivedBy VARCHAR(200) NULL,
+    Notes VARCHAR(1000) NULL,
+    CreatedBy INT NULL,
+    CreateDate DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    KEY (DistributionPlanID, StudentID)
+);
+CREATE TABLE IF NOT EXISTS itemdistributionline (
+    ItemDistributionLineID INT AUTO_INCREMENT PRIMARY KEY,
+    ItemDistributionID INT NOT NULL,
+    PlanItemID INT NULL,
+    ItemUnitID INT NOT NULL,
+    QtyPrepared DECIMAL(18,4) NOT NULL DEFAULT 0,
+    QtyDistributed DECIMAL(18,4) NOT NULL DEFAULT 0,
+    UnitPrice DECIMAL(18,4) NOT NULL DEFAULT 0,
+    LineAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    KEY (ItemDistributionID)
+);

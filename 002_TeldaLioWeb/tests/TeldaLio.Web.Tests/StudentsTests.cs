@@ -276,4 +276,28 @@ public sealed class StudentsTests(AppFixture app)
         Assert.True(report.IsSuccessStatusCode, await report.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/school/parent-report/99999999")).StatusCode);
     }
+
+    [Fact]
+    public async Task A_distribution_plan_with_two_items_is_saved_listed_and_read_and_an_itemless_plan_is_refused()
+    {
+        var admin = await app.AdminAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var store = await InventorySeed.StoreAsync(app);
+        var year = await YearAsync(admin);
+        var units = new[] { await InventorySeed.ItemUnitAsync(app, "shirt" + tag), await InventorySeed.ItemUnitAsync(app, "book" + tag) };
+        object Plan(string name, object[] items) => new
+        {
+            planName = name, academicYearID = year, planType = "Uniform", distributionMode = "Sale", maxDistributions = 1,
+            alertOnExceed = true, defaultStoreID = store, appliesTo = "All", isActive = true, items,
+        };
+        var created = await admin.PostAsJsonAsync("/api/school/distribution/plans", Plan("Uniform " + tag, units.Select((u, n) => (object)new { itemUnitID = u, qtyPerStudent = 2 - n, unitPrice = 1000m * (n + 1), lineNo = n + 1 }).ToArray()));
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("planID").GetInt32();
+        var list = await admin.GetFromJsonAsync<JsonElement>("/api/school/distribution/plans");
+        Assert.Contains(list.EnumerateArray(), p => p.GetProperty("planID").GetInt32() == id && p.GetProperty("defaultStoreID").GetInt32() == store);
+        var plan = await admin.GetFromJsonAsync<JsonElement>($"/api/school/distribution/plans/{id}");
+        Assert.Equal(units, plan.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("itemUnitID").GetInt32()));
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync($"/api/school/distribution/plans/{id}/report")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/school/distribution/plans", Plan("Empty " + tag, []))).StatusCode);
+    }
 }
