@@ -499,10 +499,7 @@ public sealed class AttendancePolicyService
         }
     }
 
-    private async Task<DbConnection> OpenAsync()
-    {
-        var conn = _db.CreateConnection(); await conn.OpenAsync(); return conn;
-    }
+    private async Task<DbConnection> OpenAsync() => await _db.OpenAsync();
 
     private static async Task Exec(DbConnection conn, DbTransaction? tx, string sql, params (string, object?)[] args)
     {
