@@ -1002,3 +1002,50 @@ CREATE TABLE IF NOT EXISTS itemdistributionline (
     LineAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
     KEY (ItemDistributionID)
 );
+
+-- ---------------------------------------------------------------- student records (status report, class move, archive folder)
+-- The status report (StudentStatusReportService) reads these names of students, classes and sections.
+ALTER TABLE students
+  ADD COLUMN IF NOT EXISTS student_fullname VARCHAR(150) AS (full_name_ar) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS student_birth_date VARCHAR(10) AS (DATE_FORMAT(birth_date, '%Y-%m-%d')) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS student_gender VARCHAR(20) AS (gender) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS archive_folder_relative_path VARCHAR(1000) NULL;
+ALTER TABLE Classes
+  ADD COLUMN IF NOT EXISTS class_ar_name VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS class_grade INT AS (GradeID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS class_sequence INT AS (SortOrder) VIRTUAL;
+ALTER TABLE Sections ADD COLUMN IF NOT EXISTS section_ar_name VARCHAR(120) AS (Name) VIRTUAL;
+-- The status report's enrolment events are the enrolments themselves.
+CREATE OR REPLACE VIEW enrollment_events AS
+  SELECT StudentID AS student_id, AcademicYearID AS year_id, ClassID AS class_id, SectionID AS section_id,
+         EnteredAt AS enroll_start_date, ClosedAt AS enroll_end_date, NULL AS enroll_notes
+  FROM StudentEnrollments WHERE IsDeleted = 0;
+-- Pupils transferred in from another school; the status report's "transferred" sheet reads it.
+CREATE TABLE IF NOT EXISTS students_transfer (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  student_id INT NOT NULL,
+  transfer_date DATE NULL,
+  from_source VARCHAR(200) NULL,
+  from_id VARCHAR(50) NULL,
+  transfer_reason VARCHAR(500) NULL
+);
+-- StudentService.TransferStudentAsync names a class, its grade ("department") and stage ("section").
+CREATE OR REPLACE VIEW dq_school_classes AS SELECT ClassID AS id, Name AS name, GradeID AS department_id FROM Classes;
+CREATE OR REPLACE VIEW dq_school_departments AS SELECT GradeID AS id, StageID AS section_id, Name AS name FROM Grades;
+CREATE OR REPLACE VIEW dq_school_sections AS SELECT StageID AS id, Name AS name FROM Stages;
+-- StudentArchiveService reads the student's folder context through these names.
+CREATE OR REPLACE VIEW Student AS SELECT s.*, s.NationalID AS national_id, s.full_name_ar AS name FROM students s;
+ALTER TABLE StudentEnrollments ADD COLUMN IF NOT EXISTS enrolled_on DATETIME AS (EnteredAt) VIRTUAL;
+CREATE OR REPLACE VIEW Enrollment AS SELECT * FROM StudentEnrollments;
+CREATE OR REPLACE VIEW academic_year AS SELECT id, year_name AS name FROM sch_academic_year;
+CREATE OR REPLACE VIEW course_grade AS
+  SELECT g.GradeID AS grade_id, st.Name AS stage, g.Name AS grade, NULL AS section
+  FROM Grades g LEFT JOIN Stages st ON st.StageID = g.StageID;
+-- The transfer preview (FeeContractActionsService.TransferImpactAsync) reads a plan's total: the sum of its active lines.
+ALTER TABLE FeePlan ADD COLUMN IF NOT EXISTS TotalAmount DECIMAL(18,4) NOT NULL DEFAULT 0;
+CREATE OR REPLACE TRIGGER FeePlanLine_Total_New AFTER INSERT ON FeePlanLine FOR EACH ROW
+  UPDATE FeePlan SET TotalAmount = (SELECT COALESCE(SUM(Amount), 0) FROM FeePlanLine WHERE FeePlanID = NEW.FeePlanID AND IsActive = 1) WHERE FeePlanID = NEW.FeePlanID;
+CREATE OR REPLACE TRIGGER FeePlanLine_Total AFTER UPDATE ON FeePlanLine FOR EACH ROW
+  UPDATE FeePlan SET TotalAmount = (SELECT COALESCE(SUM(Amount), 0) FROM FeePlanLine WHERE FeePlanID = NEW.FeePlanID AND IsActive = 1) WHERE FeePlanID = NEW.FeePlanID;
+CREATE OR REPLACE TRIGGER FeePlanLine_Total_Gone AFTER DELETE ON FeePlanLine FOR EACH ROW
+  UPDATE FeePlan SET TotalAmount = (SELECT COALESCE(SUM(Amount), 0) FROM FeePlanLine WHERE FeePlanID = OLD.FeePlanID AND IsActive = 1) WHERE FeePlanID = OLD.FeePlanID;

@@ -430,14 +430,16 @@ CREATE OR REPLACE VIEW Stage AS
         UNION SELECT StageID, AcademicYearID FROM Stages WHERE AcademicYearID IS NOT NULL) y ON y.StageID = s.StageID;
 CREATE OR REPLACE VIEW Grade AS
   SELECT se.SectionID AS GradeID, g.StageID, g.GradeTypeKey AS GradeCode, g.Name AS GradeName, g.SortOrder AS GradeOrder,
-         se.SectionCode, se.IsDeleted, NULL AS GradeRoomID, NULL AS ClassroomTeacher
+         se.SectionCode, se.IsDeleted, NULL AS GradeRoomID, NULL AS ClassroomTeacher,
+         c.GradeID AS id, c.AcademicYearID AS academic_year_id
   FROM Sections se JOIN Classes c ON c.ClassID = se.ClassID JOIN Grades g ON g.GradeID = c.GradeID;
 CREATE OR REPLACE VIEW TimetableLine AS
   SELECT Id AS TimetableLineID, SectionID AS GradeID, SubjectID, StaffID, RoomID, DayOfWeekNo, PeriodID, IsDeleted
   FROM school_schedule;
 CREATE OR REPLACE VIEW AcademicYear AS
   SELECT id AS AcademicYearID, TimetableStatus, TimetableApprovalNotes, TimetableApprovedAt, TimetableApprovedByUser,
-         IF(is_active = 1, 'Active', 'Inactive') AS AcademicYearStatus, InactivityReason
+         IF(is_active = 1, 'Active', 'Inactive') AS AcademicYearStatus, InactivityReason,
+         start_date AS StartDate, end_date AS EndDate
   FROM sch_academic_year;
 
 CREATE TABLE IF NOT EXISTS GradeSubject (

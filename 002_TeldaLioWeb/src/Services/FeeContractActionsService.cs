@@ -447,7 +447,7 @@ public sealed class FeeContractActionsService
             impacts.Add(new TransferFeeImpact(
                 sid, r.IsDBNull(0) ? "" : r.GetString(0),
                 contractId, oldPlanId, oldPlanName,
-                r.GetDecimal(6), r.GetDecimal(7), r.GetDecimal(8),
+                r.IsDBNull(6) ? 0m : r.GetDecimal(6), r.GetDecimal(7), r.GetDecimal(8),
                 mismatch, left, total,
                 mismatch ? plans : new List<PlanOption>()));
         }

@@ -117,8 +117,8 @@ public sealed partial class StudentService
             items.Add(new StudentClassLookupItem(
                 DbRows.Int(reader, "id"),
                 DbRows.Text(reader, "name"),
-                DbRows.Int(reader, "grade_id"),
-                reader.IsDBNull(reader.GetOrdinal("academic_year_id")) ? null : DbRows.Int(reader, "academic_year_id"),
+                DbRows.Int(reader, "academic_year_id"),
+                reader.IsDBNull(reader.GetOrdinal("grade_id")) ? null : DbRows.Int(reader, "grade_id"),
                 reader.IsDBNull(reader.GetOrdinal("sort_order")) ? null : DbRows.Int(reader, "sort_order")));
         }
 
