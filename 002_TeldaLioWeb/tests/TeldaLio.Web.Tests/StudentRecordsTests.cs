@@ -1,0 +1,182 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace TeldaLio.Web.Tests;
+
+[Collection("app")]
+public sealed class StudentRecordsTests(AppFixture app)
+{
+    private sealed record School(int Year, int Stage, int Grade1, int Grade2, int Class1, int Class2, int Section1, int Section2);
+
+    private static async Task<JsonElement> Ok(HttpResponseMessage response)
+    {
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    private static int Id(JsonElement e, string name) => e.GetProperty(name).GetInt32();
+
+    /// <summary>Two grades of one stage in the setup's year, a class and a section for each.</summary>
+    private static async Task<School> SchoolAsync(HttpClient c, string tag)
+    {
+        var year = Id((await c.GetFromJsonAsync<JsonElement>("/api/students/lookups/years")).EnumerateArray().First(), "id");
+        var stage = Id(await Ok(await c.PostAsJsonAsync("/api/structure/stages", new { stageCode = "K" + tag, stageName = "Stage " + tag, stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true })), "stageID");
+        var ids = new List<int>();
+        for (var n = 1; n <= 2; n++)
+        {
+            var grade = Id(await Ok(await c.PostAsJsonAsync("/api/structure/grades", new { stageID = stage, gradeCode = $"K{n}{tag}", gradeName = $"Grade {n} {tag}", gradeOrder = n, isActive = true })), "gradeID");
+            var cls = Id(await Ok(await c.PostAsJsonAsync("/api/structure/classes", new { academicYearID = year, gradeID = grade, classCode = $"K{n}{tag}", className = $"{n}A {tag}", capacity = 30, isActive = true })), "classID");
+            var sec = Id(await Ok(await c.PostAsJsonAsync("/api/structure/sections", new { classID = cls, sectionCode = "S1", sectionName = $"{n}A-S1 {tag}", capacity = 30, isActive = true })), "sectionID");
+            ids.AddRange([grade, cls, sec]);
+        }
+        return new(year, stage, ids[0], ids[3], ids[1], ids[4], ids[2], ids[5]);
+    }
+
+    private static async Task<JsonElement> PupilAsync(HttpClient c, School s, string name, string gender = "Male")
+    {
+        var phone = "0782" + Random.Shared.Next(1000000, 9999999);
+        return await Ok(await c.PostAsJsonAsync("/api/students", new
+        {
+            studentCode = "", fullNameAr = name, gender, birthDate = "2015-03-01", phone, address = "بغداد",
+            guardianName = "ولي " + phone, guardianPhone = "0771" + phone[^7..], relationType = "أب",
+            academicYearID = s.Year, gradeID = s.Grade1, classID = s.Class1, sectionID = s.Section1,
+        }));
+    }
+
+    [Fact]
+    public async Task Lookups_rights_card_and_numbering_answer_and_the_status_report_lists_a_years_pupils()
+    {
+        var c = await app.AdminAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var s = await SchoolAsync(c, tag);
+        await PupilAsync(c, s, $"مريم {tag}", "Female");
+        await PupilAsync(c, s, $"علي {tag}");
+
+        var classes = await c.GetFromJsonAsync<JsonElement>("/api/students/lookups/classes");
+        var cls = classes.EnumerateArray().Single(x => Id(x, "id") == s.Class2);
+        Assert.Equal((s.Year, s.Grade2), (Id(cls, "academicYearID"), Id(cls, "gradeID")));
+        Assert.Contains((await c.GetFromJsonAsync<JsonElement>("/api/students/lookups/grades")).EnumerateArray(), g => Id(g, "id") == s.Grade2);
+        var sections = await c.GetFromJsonAsync<JsonElement>($"/api/students/lookups/sections?classId={s.Class1}");
+        Assert.Equal([s.Section1], sections.EnumerateArray().Select(x => Id(x, "id")));
+
+        Assert.True((await c.GetFromJsonAsync<JsonElement>("/api/students/permissions")).GetProperty("canAdd").GetBoolean());
+        Assert.True((await c.GetFromJsonAsync<JsonElement>("/api/students/card-permissions")).GetProperty("canView").GetBoolean());
+        Assert.Equal(JsonValueKind.String, (await c.GetFromJsonAsync<JsonElement>("/api/students/card-identity")).GetProperty("paper").ValueKind);
+        Assert.StartsWith("STU-", (await c.GetFromJsonAsync<JsonElement>("/api/students/numbering-policy")).GetProperty("preview").GetString());
+
+        var created = await Ok(await c.GetAsync($"/api/students/status-report?kind=created&yearId={s.Year}&classId={s.Class1}&q={tag}"));
+        Assert.Equal(2, created.GetProperty("rows").GetArrayLength());
+        Assert.Contains(created.GetProperty("rows").EnumerateArray(), r => r.GetProperty("birth_date").GetString() == "2015-03-01");
+        var summary = await Ok(await c.GetAsync($"/api/students/status-report?kind=class_summary&yearId={s.Year}&sectionId={s.Section1}&q=x"));
+        Assert.Equal(2, summary.GetProperty("rows").EnumerateArray().Single().GetProperty("total").GetInt32());
+        Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/api/students/status-report?kind=transferred&yearId={s.Year}&q={tag}")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync($"/api/students/status-report?kind=nonsense&yearId={s.Year}&q=x")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_pupil_moves_to_another_class_its_movements_and_delete_info_read_back_and_unknowns_are_refused()
+    {
+        var c = await app.AdminAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var s = await SchoolAsync(c, tag);
+        var id = Id(await PupilAsync(c, s, $"حسين {tag}"), "studentID");
+
+        await Ok(await c.PutAsJsonAsync($"/api/students/{id}/transfer", new { classID = s.Class2, sectionID = s.Section2 }));
+        var student = await c.GetFromJsonAsync<JsonElement>($"/api/students/{id}");
+        Assert.Equal(s.Class2, Id(student.GetProperty("student"), "enrolled_class_id"));
+        Assert.Equal(HttpStatusCode.NotFound, (await c.PutAsJsonAsync($"/api/students/{id}/transfer", new { classID = 99999999, sectionID = (int?)null })).StatusCode);
+
+        var moves = await c.GetFromJsonAsync<JsonElement>($"/api/students/{id}/movements");
+        Assert.Equal("Enrolled", moves.EnumerateArray().Single().GetProperty("movementType").GetString());
+        var info = await c.GetFromJsonAsync<JsonElement>($"/api/students/{id}/delete-info");
+        Assert.Equal("HardDelete", info.GetProperty("recommendation").GetString());
+        Assert.False(info.GetProperty("canHardDelete").GetBoolean());
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync("/api/students/99999999/delete-info")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Transfer_preview_offers_the_target_grades_plan_profile_tabs_page_and_graduation_is_logged()
+    {
+        var c = await app.AdminAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var s = await SchoolAsync(c, tag);
+        var planned = await PupilAsync(c, s, $"كريم {tag}");
+        var plain = Id(await PupilAsync(c, s, $"سلمى {tag}", "Female"), "studentID");
+        var id = Id(planned, "studentID");
+        await Ok(await c.PostAsJsonAsync("/api/school/fee-items", new { feeCode = "R" + tag, feeName = "رسوم " + tag, feeType = "شهریه", defaultAmount = 900000, isActive = true }));
+        async Task<int> Plan(int grade, decimal amount) => Id(await Ok(await c.PostAsJsonAsync("/api/finance/fee-plans", new
+        {
+            academicYearID = s.Year, startDate = "2026-09-01", stageID = s.Stage, gradeID = grade, planName = $"Plan {grade} {tag}",
+            amount, installmentCount = 3, duePolicy = "MONTHLY", isDefault = false, isActive = true,
+        })), "feePlanID");
+        var plan1 = await Plan(s.Grade1, 900000);
+        var plan2 = await Plan(s.Grade2, 1200000);
+        await Ok(await c.PostAsJsonAsync("/api/finance/fee-plans/assignment", new { studentId = id, feePlanId = plan1, enrollmentId = Id(planned, "enrollmentID"), startDate = "2026-09-15" }));
+
+        var impact = await Ok(await c.GetAsync($"/api/student-lifecycle/transfer/fee-impact?studentIds={id},{plain},x&classId={s.Class2}"));
+        var mine = impact.EnumerateArray().Single(r => Id(r, "studentID") == id);
+        Assert.Equal(900000m, mine.GetProperty("oldTotal").GetDecimal());
+        Assert.True(mine.GetProperty("mismatch").GetBoolean());
+        var offered = mine.GetProperty("plans").EnumerateArray().Single();
+        Assert.Equal((plan2, 1200000m), (Id(offered, "feePlanID"), offered.GetProperty("amount").GetDecimal()));
+        Assert.False(impact.EnumerateArray().Single(r => Id(r, "studentID") == plain).GetProperty("mismatch").GetBoolean());
+
+        var tab = await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=Installments&pageSize=2"));
+        Assert.Equal((3, 2), (tab.GetProperty("totalCount").GetInt32(), tab.GetProperty("items").GetArrayLength()));
+        await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=receipts"));
+        await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=activity"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync($"/api/student-profile/{id}/details?tab=grades")).StatusCode);
+
+        await Ok(await c.PostAsJsonAsync("/api/student-lifecycle/graduate", new { studentIDs = new[] { plain }, request = new { balancePolicy = "Keep", remarks = "تخرج " + tag } }));
+        var history = await c.GetFromJsonAsync<JsonElement>($"/api/student-lifecycle/history?studentId={plain}");
+        Assert.Equal("Graduate", history.EnumerateArray().Single().GetProperty("actionType").GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/student-lifecycle/graduate", new { studentIDs = Array.Empty<int>(), request = new { balancePolicy = "Keep" } })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/student-lifecycle/transfer", new { studentIDs = Array.Empty<int>(), classID = s.Class2, sectionID = s.Section2 })).StatusCode);
+        var wrongYear = await c.PostAsJsonAsync("/api/student-lifecycle/promote", new { studentIDs = new[] { id }, request = new { nextAcademicYearID = 99999999, nextClassID = s.Class2, nextSectionID = s.Section2, balanceTransferPolicy = "carry" } });
+        Assert.Equal(HttpStatusCode.BadRequest, wrongYear.StatusCode);
+    }
+
+    [Fact]
+    public async Task The_archive_makes_a_pupils_folder_keeps_its_documents_newest_first_and_serves_them_back()
+    {
+        var c = await app.AdminAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var s = await SchoolAsync(c, tag);
+        // First setup is the only route that sets the archive root; the fixture's setup gave none.
+        var root = Path.Combine(Path.GetTempPath(), "teldalio-archive");
+        await InventorySeed.ScalarAsync(app, "INSERT INTO setting (key_name, value) VALUES ('School.ArchiveRoot', @r) ON DUPLICATE KEY UPDATE value = @r", ("@r", root));
+        Assert.True((await c.GetFromJsonAsync<JsonElement>("/api/student-archive/status")).GetProperty("writable").GetBoolean());
+
+        // Registration made the pupil's folder already.
+        var id = Id(await PupilAsync(c, s, $"زهراء {tag}", "Female"), "studentID");
+        Assert.Equal("FolderReused", (await Ok(await c.PostAsync($"/api/student-archive/students/{id}/folder", null))).GetProperty("status").GetString());
+        var folder = await c.GetFromJsonAsync<JsonElement>($"/api/student-archive/students/{id}/folder");
+        Assert.True(folder.GetProperty("exists").GetBoolean());
+        Assert.Contains($"Grade 1 {tag}", folder.GetProperty("relativePath").GetString());
+
+        async Task<HttpResponseMessage> Upload(string query, string name, byte[] bytes)
+        {
+            var form = new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", name } };
+            return await c.PostAsync($"/api/student-archive/students/{id}/documents?{query}", form);
+        }
+        var pdf = "%PDF-1.4 decision"u8.ToArray();
+        var first = await Ok(await Upload("category=admission&kind=document&notes=n1", "decision.pdf", pdf));
+        Assert.Equal("القرارات", first.GetProperty("category").GetString());
+        await Task.Delay(1100); // the list orders by the second it was saved
+        await Ok(await Upload("category=personal_documents&kind=image", "card.png", [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]));
+        Assert.Equal(HttpStatusCode.BadRequest, (await Upload("category=admission&kind=document", "list.csv", "a,b"u8.ToArray())).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Upload("category=nonsense&kind=document", "x.pdf", pdf)).StatusCode);
+
+        var docs = await c.GetFromJsonAsync<JsonElement>($"/api/student-archive/students/{id}/documents");
+        Assert.Equal(["card.png", "decision.pdf"], docs.EnumerateArray().Select(d => d.GetProperty("fileName").GetString()));
+        Assert.Equal("card.png", (await c.GetFromJsonAsync<JsonElement>($"/api/student-archive/students/{id}/latest")).GetProperty("fileName").GetString());
+        Assert.Equal(pdf, await c.GetByteArrayAsync($"/api/student-archive/documents/{Id(first, "fileID")}?download=true"));
+        Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/api/student-archive/documents/99999999")).StatusCode);
+
+        Assert.True((await Ok(await c.PostAsJsonAsync($"/api/student-archive/students/{id}/toggle-archive", new { }))).GetProperty("disabled").GetBoolean());
+        Assert.True((await c.GetFromJsonAsync<JsonElement>($"/api/student-archive/students/{id}/folder")).GetProperty("studentArchiveDisabled").GetBoolean());
+        Assert.False((await Ok(await c.PostAsJsonAsync($"/api/student-archive/students/{id}/toggle-archive", new { disabled = false }))).GetProperty("disabled").GetBoolean());
+        await InventorySeed.ScalarAsync(app, "DELETE FROM setting WHERE key_name = 'School.ArchiveRoot'");
+    }
+}
