@@ -59,7 +59,12 @@ foreach (var t in hosted)
     builder.Services.AddSingleton(sp => (IHostedService)sp.GetRequiredService(t));
 }
 
-builder.Services.AddControllers(o => o.Filters.Add<ReferenceLookupGuardFilter>());
+// A query value the action leaves out arrives as null, which the actions handle ("kind ?? \"all\"").
+builder.Services.AddControllers(o =>
+{
+    o.Filters.Add<ReferenceLookupGuardFilter>();
+    o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
+});
 builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
     .AddCookie(o =>
     {
