@@ -1002,3 +1002,32 @@ CREATE TABLE IF NOT EXISTS itemdistributionline (
     LineAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
     KEY (ItemDistributionID)
 );
+
+-- ---------------------------------------------------------------- discounts, refunds, guardians, contracts (issue 5, helper D)
+-- StudentDiscountService reads a contract's ImportBatchStatus as a string: a contract outside any import batch reads ''.
+CREATE OR REPLACE VIEW SCH_FeeContract AS
+  SELECT ContractID AS FeeContractID, StudentID, AcademicYearID AS FiscalYearID, ContractNo, OriginalAmount AS TotalAmount,
+         DiscountAmount, Active AS IsActive, COALESCE(ImportBatchStatus, '') AS ImportBatchStatus, RevenuePolicy AS PostingMode
+  FROM FeeContracts;
+-- Reschedule writes an installment through StudentFeeInstallment (Amount is PayableAmount); discounts and
+-- the installment list read its original amount (SCH_FeeInstallment.TotalAmount, BaseAmount): it starts as the payable.
+DROP TRIGGER IF EXISTS trg_fee_installment_original;
+CREATE TRIGGER trg_fee_installment_original BEFORE INSERT ON FeeInstallments FOR EACH ROW
+  SET NEW.OriginalAmount = IF(NEW.OriginalAmount = 0, NEW.PayableAmount, NEW.OriginalAmount);
+-- Refund validation (VoucherValidationService) and creation (StudentRefundService) read the plans' installments:
+-- a waived or deleted installment is final; what is refundable is what was paid less refunds not cancelled.
+CREATE OR REPLACE VIEW StudentPayment_Schedule AS
+  SELECT InstallmentID, StudentID, PayableAmount AS NetAmount, IF(WaivedAt IS NULL AND IsDeleted = 0, 0, 1) AS IsFinalized, Status
+  FROM FeeInstallments;
+CREATE OR REPLACE VIEW SchoolStudentRefundable AS
+  SELECT i.InstallmentID, i.StudentID,
+         i.PaidAmount - COALESCE((SELECT SUM(l.RefundAmount) FROM SchoolStudentRefundLines l JOIN SchoolStudentRefunds x ON x.ShID = l.ShID
+                                  WHERE l.InstallmentID = i.InstallmentID AND x.IsCancelled = 0), 0) AS RefundableAmount
+  FROM FeeInstallments i WHERE i.IsDeleted = 0 AND i.WaivedAt IS NULL;
+-- Refunds post discount lines to the school's discount head: the account the discount posting rule names.
+CREATE OR REPLACE VIEW SchoolOptions AS
+  SELECT 1 AS SchoolOptionID,
+         (SELECT ACID FROM SGT_Algorithms WHERE AlgorithmKey = '300-تخفیفات-کاهنده-فروش' ORDER BY AlgorithmID LIMIT 1) AS HeadAccountID,
+         (SELECT CurrencyID FROM tblcurrency WHERE IsBase = 1 LIMIT 1) AS SmallestCurrencyID;
+CREATE OR REPLACE VIEW SchoolAccountingHeads AS
+  SELECT AccountID AS AH_AccountingHeadID, AccountCode AS AP_Code, 1 AS ID_University, IsActive, 0 AS IsLocked FROM accounts;

@@ -337,7 +337,7 @@ public sealed class StudentDiscountService
             new() { AccountID = creditAccount, DebitBC = 0, CreditBC = amount, Notes = desc },
         };
         return await _postingService.CreateJournalEntryAsync(conn, tx, discountId, EntrySource, "SCH_StudentDiscount", DateTime.Today, baseCur, baseCur,
-            1m, null, desc, userId, year, lines, "AUTO");
+            1m, null, desc, userId, year, lines);
     }
 
     /// <summary>رد تخفیف؛ هیچ تأثیر مالی ندارد، فقط وضعیت و دلیل ثبت می‌شود.</summary>
