@@ -1031,3 +1031,12 @@ CREATE OR REPLACE VIEW SchoolOptions AS
          (SELECT CurrencyID FROM tblcurrency WHERE IsBase = 1 LIMIT 1) AS SmallestCurrencyID;
 CREATE OR REPLACE VIEW SchoolAccountingHeads AS
   SELECT AccountID AS AH_AccountingHeadID, AccountCode AS AP_Code, 1 AS ID_University, IsActive, 0 AS IsLocked FROM accounts;
+-- Receipts (ReceiptVoucherService) read the dated rates and each currency's default rate under their own names, and keep batches.
+CREATE OR REPLACE VIEW ac_exchange_rates AS
+  SELECT RateID, FromCurrencyID, ToCurrencyID, Rate, RateDate, ComputationType AS RateType, COALESCE(RateSource, '') AS Source
+  FROM acc_exchangerates;
+CREATE OR REPLACE VIEW ac_currencies AS SELECT CurrencyID, RateToBase AS DefaultRate FROM currency;
+CREATE TABLE IF NOT EXISTS sch_receipt_batches (
+  BatchID INT AUTO_INCREMENT PRIMARY KEY, BatchCode VARCHAR(50) NOT NULL, BatchDate DATE NOT NULL, CashBoxAccID INT NULL,
+  CurrencyID INT NULL, ExchangeRate DECIMAL(18,6) NULL, TotalAmount DECIMAL(18,4) NOT NULL DEFAULT 0, Description VARCHAR(500) NULL,
+  CreatedBy INT NULL, CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
