@@ -1002,3 +1002,67 @@ CREATE TABLE IF NOT EXISTS itemdistributionline (
     LineAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
     KEY (ItemDistributionID)
 );
+
+-- ---------------------------------------------------------------- private institute (PrivateInstituteService)
+-- The course catalogue's own fields; the course codes are looked up as sis_courses, and enrolments
+-- join the catalogue as ActivityRecordTypes.
+ALTER TABLE CoursesCatalog
+  ADD COLUMN IF NOT EXISTS Level VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS DurationHours DECIMAL(9,2) NULL,
+  ADD COLUMN IF NOT EXISTS SessionCount INT NULL,
+  ADD COLUMN IF NOT EXISTS PricePerSession DECIMAL(18,4) NULL,
+  ADD COLUMN IF NOT EXISTS PricePackage DECIMAL(18,4) NULL,
+  ADD COLUMN IF NOT EXISTS Description TEXT NULL,
+  ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1;
+CREATE OR REPLACE VIEW sis_courses AS SELECT CourseID AS id, CourseCode AS code, 0 AS Is_Deleted FROM CoursesCatalog;
+CREATE OR REPLACE VIEW ActivityRecordTypes AS
+  SELECT CourseID AS RecordTypeID, CourseName AS RecordTitle, CourseCode AS RecordCode, SessionCount FROM CoursesCatalog;
+-- A learner's course enrolment, its sessions and its payment rows.
+CREATE TABLE IF NOT EXISTS LearningEnrollments (
+  LearningEnrollmentID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, RecordCategoryKey VARCHAR(30) NOT NULL,
+  RecordTypeID INT NOT NULL, AcademicYearID INT NULL, TeacherID INT NULL, TraineeID INT NULL, EnrollDate DATE NOT NULL,
+  StartDate DATE NULL, EndDate DATE NULL, PricingType VARCHAR(20) NOT NULL, TotalSessions INT NULL,
+  SessionCount INT AS (TotalSessions) VIRTUAL, TotalAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  RemainingAmount DECIMAL(18,4) NOT NULL DEFAULT 0, PaidAmount DECIMAL(18,4) AS (TotalAmount - RemainingAmount) VIRTUAL,
+  EnrollmentStatus VARCHAR(20) NOT NULL DEFAULT 'Enrolled', CompletedSessions INT NOT NULL DEFAULT 0,
+  HoursCompleted DECIMAL(9,2) NOT NULL DEFAULT 0, CompletionPct DECIMAL(9,2) NOT NULL DEFAULT 0, CompletionDate DATE NULL,
+  FinalGrade VARCHAR(50) NULL, Notes VARCHAR(1000) NULL, CreatedBy INT NULL, DateAdded DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE IF NOT EXISTS ActivityParticipationSessions (
+  SessionID INT AUTO_INCREMENT PRIMARY KEY, EnrollID INT NOT NULL, CourseID INT NOT NULL, SessionNo INT NOT NULL,
+  SessionDate DATE NOT NULL, StartTime VARCHAR(10) NULL, EndTime VARCHAR(10) NULL, TopicCovered VARCHAR(500) NULL,
+  AttendanceStatus VARCHAR(20) NOT NULL, SessionFee DECIMAL(18,4) NOT NULL DEFAULT 0, IsPaid TINYINT(1) NOT NULL DEFAULT 0,
+  PerformanceNote VARCHAR(1000) NULL, RecordedBy INT NULL);
+CREATE TABLE IF NOT EXISTS StudentActivityPayments (
+  PaymentID INT AUTO_INCREMENT PRIMARY KEY, EnrollID INT NOT NULL, StudentID INT NOT NULL, PaymentDate DATE NOT NULL,
+  Amount DECIMAL(18,4) NOT NULL, PaymentType VARCHAR(20) NOT NULL, ReceiptCode VARCHAR(50) NULL, Notes VARCHAR(1000) NULL,
+  RecordedBy INT NULL);
+ALTER TABLE students ADD COLUMN IF NOT EXISTS StudentName VARCHAR(300) AS (full_name_ar) VIRTUAL;
+-- The course's fee contract hangs off a school-wide enrolment row that carries the course and the
+-- enrolment's registration number; that row is written with its own EnrollDate (EnteredAt when none).
+ALTER TABLE StudentEnrollments
+  ADD COLUMN IF NOT EXISTS CourseID INT NULL,
+  ADD COLUMN IF NOT EXISTS RegistrationNo VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS EnrollmentStatus VARCHAR(20) NULL,
+  ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
+  DROP COLUMN IF EXISTS EnrollDate;
+ALTER TABLE StudentEnrollments ADD COLUMN IF NOT EXISTS EnrollDate DATETIME NULL;
+CREATE OR REPLACE TRIGGER StudentEnrollments_EnrollDate BEFORE INSERT ON StudentEnrollments FOR EACH ROW
+  SET NEW.EnrollDate = COALESCE(NEW.EnrollDate, NEW.EnteredAt);
+-- The contract and its installment are the fee contracts and installments the receipts and statements read.
+ALTER TABLE FeeContracts
+  ADD COLUMN IF NOT EXISTS TrainingTypeID VARCHAR(30) NULL,
+  ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL;
+ALTER TABLE FeeInstallments ADD COLUMN IF NOT EXISTS IsAccrual TINYINT(1) NOT NULL DEFAULT 0;
+CREATE OR REPLACE VIEW StudentFeeContracts AS
+  SELECT ContractID AS FeeContractID, StudentID, EnrollmentID, AcademicYearID, TrainingTypeID, NetAmount AS TotalFee,
+         IssueDate AS AgreedDate, RevenuePolicy, CreatedBy, UpdatedBy
+  FROM FeeContracts;
+CREATE OR REPLACE VIEW StudentTuitionInstallments AS
+  SELECT InstallmentID, StudentID, ContractID, FeeItemID, DueDate, PayableAmount AS FeeAmount, IsAccrual, CreatedBy,
+         UpdatedByUserId AS UpdatedBy, DiscountAmount AS DiscountApplied, WaivedAmount AS CreditsApplied,
+         PaidAmount AS PaidTotal, Status AS InstallmentStatus
+  FROM FeeInstallments;
+CREATE OR REPLACE FUNCTION FeeContractPaidAmount(p_contract INT) RETURNS DECIMAL(18,4) READS SQL DATA
+  RETURN (SELECT IFNULL(SUM(PaidAmount), 0) FROM FeeInstallments WHERE ContractID = p_contract);
+-- The course fee item is the fee item whose code is CourseFee.
+CREATE OR REPLACE VIEW FeeItems AS SELECT FeeItemID, FeeCode AS FeeItemKey FROM fin_fee_item;

@@ -607,3 +607,42 @@ CREATE OR REPLACE VIEW staff_leave AS
          (SELECT y.AcademicYearID FROM AcademicYears y WHERE l.DateFrom BETWEEN y.StartDate AND y.EndDate LIMIT 1) AS fiscal_year_id
   FROM staff_leaves l;
 CREATE OR REPLACE VIEW system_settings_items AS SELECT LeaveTypeID AS item_id, 't' AS item_group, LeaveName AS item_name FROM staff_leave_types;
+
+-- ───────────────────────── legacy payroll (api/school/payroll, PayrollRunService)
+-- Its runs and lines are the same rows, under the legacy names; the columns it writes are its own.
+ALTER TABLE PayrollRun
+  ADD COLUMN IF NOT EXISTS PayrollMonth INT AS (RunMonth) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS PayrollYear INT AS (RunYear) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS RunTitle VARCHAR(200) AS (PayrollRunTitle) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS TotalGross DECIMAL(18,4) AS (TotalEarnings) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS TotalNet DECIMAL(18,4) AS (NetToPay) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS Notes TEXT AS (Remarks) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS StaffCount INT AS (TotalLines) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS PostedByUserId INT NULL,
+  ADD COLUMN IF NOT EXISTS LastModifiedByUserID INT NULL,
+  ADD COLUMN IF NOT EXISTS LastModifiedDate DATETIME NULL;
+ALTER TABLE PayrollRunLine
+  ADD COLUMN IF NOT EXISTS ManualAdjustment DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS Notes VARCHAR(500) NULL;
+CREATE OR REPLACE VIEW payrolllines AS
+  SELECT PayrollRunLineID AS PayrollLineID, PayrollRunID, StaffID, NULL AS DepartmentID, WorkingDays,
+         AttendedDays AS PresentDays, AbsentDays, HalfDays, NominalSalary AS BaseSalary, AllowancesTotal AS AccrualsTotal,
+         TotalEarnings AS GrossSalary, AbsenceDeduction AS AbsentDeductionTotal, TotalDeductions AS DeductionsTotal,
+         ManualAdjustment, NetSalary, Notes, AccountID
+  FROM PayrollRunLine;
+ALTER TABLE staff ADD COLUMN IF NOT EXISTS PaymentMethod INT NULL;
+-- The run list shows its academic year's dates (AcademicYear as part 4 declares it, with the dates).
+CREATE OR REPLACE VIEW AcademicYear AS
+  SELECT id AS AcademicYearID, TimetableStatus, TimetableApprovalNotes, TimetableApprovedAt, TimetableApprovedByUser,
+         IF(is_active = 1, 'Active', 'Inactive') AS AcademicYearStatus, InactivityReason, start_date AS FromDate, end_date AS ToDate
+  FROM sch_academic_year;
+-- The retired accrual engine's log, read by the legacy-run check; nothing writes it now.
+CREATE TABLE IF NOT EXISTS postinglog (
+  PostingLogID INT AUTO_INCREMENT PRIMARY KEY, SourceType VARCHAR(50) NOT NULL, SourceID INT NOT NULL, ActionType VARCHAR(30) NOT NULL);
+-- Unposting a run looks for later posted payroll entries in journalentry under these names.
+ALTER TABLE JournalEntry
+  ADD COLUMN IF NOT EXISTS SourceType VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS SourceID INT NULL,
+  ADD COLUMN IF NOT EXISTS Status VARCHAR(30) NULL,
+  ADD COLUMN IF NOT EXISTS FiscalYear INT NULL,
+  ADD COLUMN IF NOT EXISTS PeriodLabel INT NULL;

@@ -163,7 +163,7 @@ SELECT
     s.DefaultOvertimeType,
     s.EmployeeCode,
     COUNT(CASE WHEN sa.Status = 'Present'          THEN 1 END) AS Attended,
-    COUNT(CASE WHEN sa.Status = 'Leave'             THEN 1 END) AS Leave,
+    COUNT(CASE WHEN sa.Status = 'Leave'             THEN 1 END) AS `Leave`,
     COUNT(CASE WHEN sa.Status = 'OfficialBusiness'  THEN 1 END) AS OM,
     COUNT(CASE WHEN sa.Status = 'Absent'            THEN 1 END) AS Absent,
     COUNT(sa.AttendanceDate) AS Recorded

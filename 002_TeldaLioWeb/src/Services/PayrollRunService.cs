@@ -37,7 +37,7 @@ public sealed class PayrollRunService
         string whereClause = yearId.HasValue ? " WHERE pr.AcademicYearID = @YearId" : "";
         await using var cmd = conn.CreateCommand(@"
 SELECT pr.PayrollRunID, pr.AcademicYearID,
-       CONCAT(y.FromDate.day, '/', y.FromDate.month, '/', y.FromDate.year, ' - ', y.ToDate.day, '/', y.ToDate.month, '/', y.ToDate.year) AS YearTitle,
+       CONCAT(DAY(y.FromDate), '/', MONTH(y.FromDate), '/', YEAR(y.FromDate), ' - ', DAY(y.ToDate), '/', MONTH(y.ToDate), '/', YEAR(y.ToDate)) AS YearTitle,
        pr.PayrollMonth, pr.PayrollYear, pr.RunTitle, pr.Status,
        pr.TotalGross, pr.TotalDeductions, pr.TotalNet, pr.Notes,
        pr.PostedByUserId, pr.PostedDate, pr.CreatedDate,
@@ -81,7 +81,7 @@ ORDER BY pr.PayrollYear DESC, pr.PayrollMonth DESC, pr.PayrollRunID DESC;");
         PayrollRunItem header;
         await using (var hCmd = conn.CreateCommand(@"
 SELECT pr.PayrollRunID, pr.AcademicYearID,
-       CONCAT(y.FromDate.day, '/', y.FromDate.month, '/', y.FromDate.year, ' - ', y.ToDate.day, '/', y.ToDate.month, '/', y.ToDate.year) AS YearTitle,
+       CONCAT(DAY(y.FromDate), '/', MONTH(y.FromDate), '/', YEAR(y.FromDate), ' - ', DAY(y.ToDate), '/', MONTH(y.ToDate), '/', YEAR(y.ToDate)) AS YearTitle,
        pr.PayrollMonth, pr.PayrollYear, pr.RunTitle, pr.Status,
        pr.TotalGross, pr.TotalDeductions, pr.TotalNet, pr.Notes,
        pr.PostedByUserId, pr.PostedDate, pr.CreatedDate,

@@ -60,12 +60,12 @@ FROM CoursesCatalog" + where + " ORDER BY CourseName", null);
     private static CourseRow ReadCourse(DbDataReader r) => new(
         DbRows.Int(r, "CourseID"), DbRows.Text(r, "CourseName"),
         r.IsDBNull(r.GetOrdinal("CourseCode")) ? null : DbRows.Text(r, "CourseCode"),
-        r.IsDBNull(r.GetOrdinal("Level")) ? null : DbRows.Text(r, "Level"),
+        r.IsDBNull(r.GetOrdinal("Description")) ? null : DbRows.Text(r, "Description"),
         r.IsDBNull(r.GetOrdinal("DurationHours")) ? null : DbRows.Decimal(r, "DurationHours"),
         r.IsDBNull(r.GetOrdinal("SessionCount")) ? null : DbRows.Int(r, "SessionCount"),
         r.IsDBNull(r.GetOrdinal("PricePerSession")) ? null : DbRows.Decimal(r, "PricePerSession"),
         r.IsDBNull(r.GetOrdinal("PricePackage")) ? null : DbRows.Decimal(r, "PricePackage"),
-        r.IsDBNull(r.GetOrdinal("Description")) ? null : DbRows.Text(r, "Description"),
+        r.IsDBNull(r.GetOrdinal("Level")) ? null : DbRows.Text(r, "Level"),
         DbRows.Int(r, "IsActive") == 1);
 
     public async Task<int> SaveCourseAsync(SaveCourseRequest req, int userId)
