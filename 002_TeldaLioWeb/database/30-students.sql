@@ -1151,3 +1151,21 @@ CREATE OR REPLACE FUNCTION FeeContractPaidAmount(p_contract INT) RETURNS DECIMAL
   RETURN (SELECT IFNULL(SUM(PaidAmount), 0) FROM FeeInstallments WHERE ContractID = p_contract);
 -- The course fee item is the fee item whose code is CourseFee.
 CREATE OR REPLACE VIEW FeeItems AS SELECT FeeItemID, FeeCode AS FeeItemKey FROM fin_fee_item;
+
+-- ---------------------------------------------------------------- receipts: the student's finance row
+-- ReceiptVoucherService reads a student's cost centre here (none when the row is missing) and, on void,
+-- copies the totals of the receipt's int_item_mounting row into it; nothing else writes either table.
+CREATE TABLE IF NOT EXISTS fin_students (
+    sm_student INT PRIMARY KEY,
+    cost_center_id INT NULL,
+    total_debit DECIMAL(18,4) NOT NULL DEFAULT 0,
+    total_credit DECIMAL(18,4) NOT NULL DEFAULT 0,
+    balance DECIMAL(18,4) NOT NULL DEFAULT 0,
+    is_deleted TINYINT(1) NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS int_item_mounting (
+    sh_file INT PRIMARY KEY,
+    brdr_sdebt DECIMAL(18,4) NOT NULL DEFAULT 0,
+    brdr_scredit DECIMAL(18,4) NOT NULL DEFAULT 0,
+    sdebtor_credit DECIMAL(18,4) NOT NULL DEFAULT 0
+);

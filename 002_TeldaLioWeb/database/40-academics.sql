@@ -8,7 +8,7 @@ ALTER TABLE sch_academic_year ADD COLUMN IF NOT EXISTS year_title VARCHAR(100) A
 -- Academic years as the academics pages and the staff-day deriver (date range, closed flag) read them.
 CREATE OR REPLACE VIEW AcademicYears AS
   SELECT id AS AcademicYearID, year_name AS Name, year_title AS YearName, start_date AS StartDate, end_date AS EndDate,
-         start_date AS DateFrom, end_date AS DateTo,
+         start_date AS DateFrom, end_date AS DateTo, start_date AS YearStart, end_date AS YearEnd,
          is_active AS IsActive, is_active AS IsCurrent, is_closed AS IsClosed, closed_at AS ClosedAt, closed_by AS ClosedBy,
          is_deleted AS IsDeleted, start_date AS date_from, end_date AS date_to, is_closed
   FROM sch_academic_year;
@@ -439,7 +439,7 @@ CREATE OR REPLACE VIEW TimetableLine AS
 CREATE OR REPLACE VIEW AcademicYear AS
   SELECT id AS AcademicYearID, TimetableStatus, TimetableApprovalNotes, TimetableApprovedAt, TimetableApprovedByUser,
          IF(is_active = 1, 'Active', 'Inactive') AS AcademicYearStatus, InactivityReason,
-         start_date AS StartDate, end_date AS EndDate
+         start_date AS StartDate, end_date AS EndDate, start_date AS FromDate, end_date AS ToDate
   FROM sch_academic_year;
 
 CREATE TABLE IF NOT EXISTS GradeSubject (

@@ -631,11 +631,6 @@ CREATE OR REPLACE VIEW payrolllines AS
          ManualAdjustment, NetSalary, Notes, AccountID
   FROM PayrollRunLine;
 ALTER TABLE staff ADD COLUMN IF NOT EXISTS PaymentMethod INT NULL;
--- The run list shows its academic year's dates (AcademicYear as part 4 declares it, with the dates).
-CREATE OR REPLACE VIEW AcademicYear AS
-  SELECT id AS AcademicYearID, TimetableStatus, TimetableApprovalNotes, TimetableApprovedAt, TimetableApprovedByUser,
-         IF(is_active = 1, 'Active', 'Inactive') AS AcademicYearStatus, InactivityReason, start_date AS FromDate, end_date AS ToDate
-  FROM sch_academic_year;
 -- The retired accrual engine's log, read by the legacy-run check; nothing writes it now.
 CREATE TABLE IF NOT EXISTS postinglog (
   PostingLogID INT AUTO_INCREMENT PRIMARY KEY, SourceType VARCHAR(50) NOT NULL, SourceID INT NOT NULL, ActionType VARCHAR(30) NOT NULL);
