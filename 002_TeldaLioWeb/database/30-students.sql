@@ -1002,3 +1002,27 @@ CREATE TABLE IF NOT EXISTS itemdistributionline (
     LineAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
     KEY (ItemDistributionID)
 );
+
+-- ---------------------------------------------------------------- school profitability reports
+-- revenue-by-category's cash collected: the receipts' installment allocations, keyed by the receipt's journal
+-- (posted with the receipt as its source, reversed under FIN_RECEIPT when the receipt is voided).
+CREATE OR REPLACE VIEW acc_payment_allocations AS
+  SELECT a.AllocationID, h.RegHeadID AS ReceiptVoucherID, a.InstallmentID, a.Amount AS AppliedAmount,
+         IF(h.ReversedByRegHeadID IS NULL, 'APPLIED', 'REVERSED') AS AllocationStatus
+  FROM sch_receipt_allocations a JOIN RegHead h ON h.SourceDocType = 'FIN_RECEIPT' AND h.SourceDocID = a.ShID;
+-- contribution-margin: the staff the staff pages write are the employees; no job keeps a teacher's own grade or
+-- position account, so teachers stand in their own table (the report's direct cost stays 0 until one is set).
+CREATE OR REPLACE VIEW hr_employees AS SELECT StaffID AS EmployeeID, NULL AS PosGradeID FROM staff;
+CREATE TABLE IF NOT EXISTS sch_teachers (TeacherID INT AUTO_INCREMENT PRIMARY KEY, EmployeeID INT NULL,
+  PosAccountID INT NULL, PrimaryGradeID INT NULL);
+-- contribution-margin's teaching hours: each academic year's timetable and its lessons (school_schedule, 40-academics).
+CREATE OR REPLACE VIEW sch_timetables AS
+  SELECT id AS TimetableID, IF(is_active = 1 AND is_deleted = 0, 'Active', 'Inactive') AS Status FROM sch_academic_year;
+CREATE OR REPLACE VIEW sch_timetable_slots AS
+  SELECT Id AS SlotID, AcademicYearID AS TimetableID, ClassID, IF(IsDeleted = 0, 'Active', 'Deleted') AS Status FROM school_schedule;
+-- The receipt list's grade and section filter: a student's enrolment (its "class" is the section) and grade,
+-- and the sections, as registration and the structure pages write them.
+CREATE OR REPLACE VIEW tblstudentenrollments AS
+  SELECT EnrollmentID, StudentID, EnrollmentID AS StudentGradeID, SectionID AS ClassID FROM StudentEnrollments WHERE IsDeleted = 0;
+CREATE OR REPLACE VIEW tblstudentgrades AS SELECT EnrollmentID AS StudentGradeID, StudentID, GradeID FROM StudentEnrollments;
+CREATE OR REPLACE VIEW tblschoolsections AS SELECT SectionID AS ClassID, ClassID AS ParentClassID, Name AS SectionName FROM Sections;

@@ -258,7 +258,8 @@ CREATE OR REPLACE VIEW acc_voucher_lines AS
   FROM RegBody WHERE IsVoided = 0;
 CREATE OR REPLACE VIEW acc_account_balances_monthly AS
   SELECT b.AccountID, DATE_FORMAT(h.RegHeadDate, '%Y-%m-01') AS PeriodMonth, h.FiscalYearID,
+         CAST(DATE_FORMAT(h.RegHeadDate, '%Y-%m-01') AS DATE) AS EntryDate, h.DocType,
          SUM(b.DebitBC) AS DebitAmount, SUM(b.CreditBC) AS CreditAmount
   FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID
   WHERE b.IsVoided = 0 AND h.IsPosted = 1
-  GROUP BY b.AccountID, DATE_FORMAT(h.RegHeadDate, '%Y-%m-01'), h.FiscalYearID;
+  GROUP BY b.AccountID, DATE_FORMAT(h.RegHeadDate, '%Y-%m-01'), h.FiscalYearID, h.DocType;

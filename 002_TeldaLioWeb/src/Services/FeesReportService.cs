@@ -178,7 +178,6 @@ LEFT  JOIN (
     SELECT InvoiceID, SUM(AmountApplied) AS PaidAmount
     FROM fee_payment_details GROUP BY InvoiceID
 ) pd ON pd.InvoiceID = i.InvoiceID
-LEFT  JOIN sis_enrollment_history eh ON eh.AcademicYearID = @YearId
 LEFT  JOIN sis_students s ON s.StudentID = i.StudentID
 WHERE (@YearId IS NULL OR i.EnrollmentID IN (SELECT EnrollmentID FROM sis_enrollment_history WHERE AcademicYearID = @YearId))
 GROUP BY fi.FeeItemID, fi.ItemName, fi.ItemCode, fi.Category
@@ -365,15 +364,15 @@ ORDER BY SUM(i.AmountRemaining) DESC, s.FullName";
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
-        var where = new List<string> { "s.IsDeleted = 0" };
+        var where = new List<string>();
         var cmd = conn.CreateCommand();
         // Each optional filter adds its clause and its parameter together. A clause is only
         // present when its parameter is present.
-        if (f.AcademicYearID is int yrId) { where.Add("e.AcademicYearID = @YearID"); cmd.Parameters.AddWithValue("@YearID", yrId); }
+        if (f.AcademicYearID is int yrId) { where.Add("t.AcademicYearID = @YearID"); cmd.Parameters.AddWithValue("@YearID", yrId); }
         if (f.StageID is int stId) { where.Add("g.StageID = @StageID"); cmd.Parameters.AddWithValue("@StageID", stId); }
-        if (f.GradeID is int grId) { where.Add("e.GradeID = @GradeID"); cmd.Parameters.AddWithValue("@GradeID", grId); }
-        if (f.SectionID is int secId) { where.Add("e.SectionID = @SectionID"); cmd.Parameters.AddWithValue("@SectionID", secId); }
-        if (!string.IsNullOrWhiteSpace(f.Query)) { where.Add("(s.FullName LIKE @q OR s.StudentCode LIKE @q)"); cmd.Parameters.AddWithValue("@q", "%" + f.Query.Trim() + "%"); }
+        if (f.GradeID is int grId) { where.Add("t.GradeID = @GradeID"); cmd.Parameters.AddWithValue("@GradeID", grId); }
+        if (f.SectionID is int secId) { where.Add("t.SectionID = @SectionID"); cmd.Parameters.AddWithValue("@SectionID", secId); }
+        if (!string.IsNullOrWhiteSpace(f.Query)) { where.Add("(t.FullName LIKE @q OR t.StudentCode LIKE @q)"); cmd.Parameters.AddWithValue("@q", "%" + f.Query.Trim() + "%"); }
 
         // Report type is trimmed and compared in lower case. Null, blank, or an unknown value
         // falls to the default branch, which keeps students with at least one invoice or a
@@ -461,16 +460,16 @@ ORDER BY g.GradeOrder, ss.SectionName, t.FullName";
                 reader.GetInt32(reader.GetOrdinal("StudentID")),
                 reader.GetString(reader.GetOrdinal("StudentCode")),
                 reader.GetString(reader.GetOrdinal("StudentName")),
-                reader.GetString(reader.GetOrdinal("YearName")),
-                reader.GetString(reader.GetOrdinal("StageName")),
-                reader.GetString(reader.GetOrdinal("GradeName")),
-                reader.GetString(reader.GetOrdinal("SectionName")),
-                reader.GetString(reader.GetOrdinal("LastUpdatedDate")),
-                reader.GetString(reader.GetOrdinal("LastUpdatedDate")),
+                DbRows.Text(reader, "StageName"),
+                DbRows.Text(reader, "GradeName"),
+                DbRows.Text(reader, "SectionName"),
+                DbRows.Text(reader, "YearName"),
+                DbRows.Text(reader, "LastUpdatedDate"),
+                DbRows.Text(reader, "LastUpdatedDate"),
                 totalDue, discount, net, paid, remaining, overdueAmt,
                 Convert.ToInt32(reader.GetValue(reader.GetOrdinal("NumberOfInvoices")) ?? 0),
                 latestDue,
-                reader.GetDecimal(reader.GetOrdinal("PerformanceTotal")),
+                DbRows.Decimal(reader, "PerformanceTotal"),
                 reader.GetString(reader.GetOrdinal("LastPaymentStatus")),
                 lastPay));
         }

@@ -203,7 +203,7 @@ WHERE p.AllocationStatus <> 'REVERSED'
 SELECT COALESCE(SUM(l.CreditAmount),0) - COALESCE(SUM(l.DebitAmount),0)
 FROM acc_voucher_lines l
 JOIN acc_vouchers v ON v.VoucherID = l.VoucherID
-WHERE {LedgerDocTypes.ExcludeOpeningAndClosingSql}
+WHERE {LedgerDocTypes.NotIn("v.DocType", LedgerDocTypes.OpeningAndClosing)}
   AND v.DocType IN {SchoolFeeDocTypesSql}
   AND v.Status IN ('POSTED','reconciled','closed')
   AND v.VoucherDate >= @pFrom AND v.VoucherDate < @pTo
@@ -325,12 +325,12 @@ ORDER BY {dim.Name}", null);
 ),0)
 FROM acc_account_balances_monthly m
 JOIN acc_accounts a ON a.AccountID = m.AccountID
-WHERE {scope.Sql("m.PeriodMonth")}
+WHERE {scope.Sql("m")}
   AND a.AccountCode = '1-050'", null);
 
-        // The scope binds its own parameters, including @pDate, which are used by scope.Sql and
-        // the movement subquery.
+        // The scope binds the parameters of scope.Sql; @pDate, the movement subquery's cut, is bound here.
         scope.Bind(cmd, asOf);
+        cmd.Parameters.AddWithValue("@pDate", asOf.Date);
 
         var v = await cmd.ExecuteScalarAsync();
         return v is null or DBNull ? 0m : Convert.ToDecimal(v);
@@ -573,7 +573,7 @@ JOIN sch_teachers th ON th.PosAccountID = l.CostCenterID
 LEFT JOIN hr_employees hr ON hr.EmployeeID = th.EmployeeID
 LEFT JOIN sch_grades g   ON g.GradeID = COALESCE(hr.PosGradeID, th.PrimaryGradeID)
 WHERE a.AccountCode LIKE '5-200%'
-  AND " + LedgerDocTypes.ExcludeOpeningAndClosingSql + @"
+  AND " + LedgerDocTypes.NotIn("v.DocType", LedgerDocTypes.OpeningAndClosing) + @"
   AND v.Status IN ('POSTED','reconciled','closed')
   AND v.VoucherDate >= @pFrom AND v.VoucherDate < @pTo
 GROUP BY g.StageID", null);
@@ -648,7 +648,7 @@ FROM (
     LEFT JOIN sch_sections sec ON sec.SectionID = e.SectionID
     WHERE e.EnrollmentStatus = 'active'
     UNION ALL
-    SELECT {dim.Id} AS Cat, NULL AS CatName, 'capacity' AS type
+    SELECT {dim.Id.Replace("e.", "c.")} AS Cat, NULL AS CatName, 'capacity' AS type
     FROM sch_classes c
     JOIN sch_grades  g ON g.GradeID = c.GradeID
     JOIN sch_stages  st ON st.StageID = g.StageID
