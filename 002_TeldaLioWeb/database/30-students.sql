@@ -1012,10 +1012,28 @@ CREATE OR REPLACE VIEW acc_payment_allocations AS
   FROM sch_receipt_allocations a JOIN RegHead h ON h.SourceDocType = 'FIN_RECEIPT' AND h.SourceDocID = a.ShID;
 -- contribution-margin: the staff the staff pages write are the employees; no job keeps a teacher's own grade or
 -- position account, so teachers stand in their own table (the report's direct cost stays 0 until one is set).
+CREATE TABLE IF NOT EXISTS staff (StaffID INT AUTO_INCREMENT PRIMARY KEY);
 CREATE OR REPLACE VIEW hr_employees AS SELECT StaffID AS EmployeeID, NULL AS PosGradeID FROM staff;
 CREATE TABLE IF NOT EXISTS sch_teachers (TeacherID INT AUTO_INCREMENT PRIMARY KEY, EmployeeID INT NULL,
   PosAccountID INT NULL, PrimaryGradeID INT NULL);
 -- contribution-margin's teaching hours: each academic year's timetable and its lessons (school_schedule, 40-academics).
+-- The lessons are declared here as in 40-academics.sql (whose own declaration then finds them), since a view needs its table.
+CREATE TABLE IF NOT EXISTS school_schedule (
+  Id INT AUTO_INCREMENT PRIMARY KEY,
+  AcademicYearID INT NOT NULL,
+  ClassID INT NULL,
+  SectionID INT NULL,
+  SubjectID INT NULL,
+  StaffID INT NULL,
+  RoomID INT NULL,
+  DayOfWeekNo INT NOT NULL,
+  PeriodID INT NOT NULL,
+  IsLocked TINYINT(1) NOT NULL DEFAULT 0,
+  RepeatWeeks INT NOT NULL DEFAULT 1,
+  IsConfirmed TINYINT(1) NOT NULL DEFAULT 0,
+  IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
+  CreatedByUserID INT NULL
+);
 CREATE OR REPLACE VIEW sch_timetables AS
   SELECT id AS TimetableID, IF(is_active = 1 AND is_deleted = 0, 'Active', 'Inactive') AS Status FROM sch_academic_year;
 CREATE OR REPLACE VIEW sch_timetable_slots AS

@@ -547,7 +547,7 @@ ORDER BY st.StageName
         while (await r.ReadAsync())
         {
             list.Add(new StageWeight(
-                StageID:   Convert.ToInt32(r["StageID"]),
+                StageID:   DbRows.Int(r, "StageID"),   // contracts whose enrolment has no stage group under 0
                 StageName: DbRows.Text(r, "StageName"),
                 Students:  Convert.ToInt32(r["Students"]),
                 NetDue:    DbRows.Decimal(r, "NetDue"),

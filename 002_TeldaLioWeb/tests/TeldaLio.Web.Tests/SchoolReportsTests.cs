@@ -94,7 +94,7 @@ public sealed class SchoolReportsTests(AppFixture app)
 
         var today = DateTime.Today.ToString("yyyy-MM-dd");
         var revenue = await admin.GetFromJsonAsync<JsonElement>($"/api/school/reports/revenue-by-category?dimension=section&from=2026-01-01&to={today}");
-        var section = revenue.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("catID").GetInt32() == s.Section2);
+        var section = revenue.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("catID").ToString() == s.Section2.ToString());
         Assert.Equal((1, 600000m, 600000m), (section.GetProperty("students").GetInt32(), section.GetProperty("netDue").GetDecimal(), section.GetProperty("remaining").GetDecimal()));
 
         foreach (var url in new[] { "receivables-ageing?dimension=section&asOf=2026-11-30", "contribution-margin?from=2026-01-01", "statistics?dimension=section", "statistics?dimension=class" })
