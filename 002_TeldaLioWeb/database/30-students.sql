@@ -802,9 +802,10 @@ BEGIN
 END//
 DELIMITER ;
 
+-- StudentDiscountService reads a contract's ImportBatchStatus as a string: a contract outside any import batch reads ''.
 CREATE OR REPLACE VIEW SCH_FeeContract AS
   SELECT ContractID AS FeeContractID, StudentID, AcademicYearID AS FiscalYearID, ContractNo, OriginalAmount AS TotalAmount,
-         DiscountAmount, Active AS IsActive, ImportBatchStatus, RevenuePolicy AS PostingMode
+         DiscountAmount, Active AS IsActive, COALESCE(ImportBatchStatus, '') AS ImportBatchStatus, RevenuePolicy AS PostingMode
   FROM FeeContracts;
 CREATE OR REPLACE VIEW SCH_FeeInstallment AS
   SELECT InstallmentID AS FeeInstallmentID, ContractID AS FeeContractID, StudentID, OriginalAmount AS TotalAmount,
@@ -1051,11 +1052,6 @@ CREATE OR REPLACE TRIGGER FeePlanLine_Total_Gone AFTER DELETE ON FeePlanLine FOR
   UPDATE FeePlan SET TotalAmount = (SELECT COALESCE(SUM(Amount), 0) FROM FeePlanLine WHERE FeePlanID = OLD.FeePlanID AND IsActive = 1) WHERE FeePlanID = OLD.FeePlanID;
 
 -- ---------------------------------------------------------------- discounts, refunds, guardians, contracts (issue 5, helper D)
--- StudentDiscountService reads a contract's ImportBatchStatus as a string: a contract outside any import batch reads ''.
-CREATE OR REPLACE VIEW SCH_FeeContract AS
-  SELECT ContractID AS FeeContractID, StudentID, AcademicYearID AS FiscalYearID, ContractNo, OriginalAmount AS TotalAmount,
-         DiscountAmount, Active AS IsActive, COALESCE(ImportBatchStatus, '') AS ImportBatchStatus, RevenuePolicy AS PostingMode
-  FROM FeeContracts;
 -- Reschedule writes an installment through StudentFeeInstallment (Amount is PayableAmount); discounts and
 -- the installment list read its original amount (SCH_FeeInstallment.TotalAmount, BaseAmount): it starts as the payable.
 DROP TRIGGER IF EXISTS trg_fee_installment_original;
@@ -1184,7 +1180,7 @@ CREATE OR REPLACE VIEW hr_employees AS SELECT StaffID AS EmployeeID, NULL AS Pos
 CREATE TABLE IF NOT EXISTS sch_teachers (TeacherID INT AUTO_INCREMENT PRIMARY KEY, EmployeeID INT NULL,
   PosAccountID INT NULL, PrimaryGradeID INT NULL);
 -- contribution-margin's teaching hours: each academic year's timetable and its lessons (school_schedule, 40-academics).
--- The lessons are declared here as in 40-academics.sql (whose own declaration then finds them), since a view needs its table.
+-- One lesson of the week: a section's subject with its teacher and room, on a day and period.
 CREATE TABLE IF NOT EXISTS school_schedule (
   Id INT AUTO_INCREMENT PRIMARY KEY,
   AcademicYearID INT NOT NULL,

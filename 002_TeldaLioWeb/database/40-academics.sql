@@ -328,8 +328,7 @@ CREATE OR REPLACE VIEW exam_instances AS
 
 
 -- ---------------------------------------------------------------- timetable
--- Staff (issue 7 fills it); the timetable reads its teachers' names and daily caps.
-CREATE TABLE IF NOT EXISTS staff (StaffID INT AUTO_INCREMENT PRIMARY KEY);
+-- Staff (issue 7 fills it; declared in 30-students.sql); the timetable reads its teachers' names and daily caps.
 ALTER TABLE staff
   ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS StaffType VARCHAR(30) NOT NULL DEFAULT 'STAFF',
@@ -356,23 +355,7 @@ CREATE TABLE IF NOT EXISTS school_rooms (
   IsActive TINYINT(1) NOT NULL DEFAULT 1
 );
 
--- One lesson of the week: a section's subject with its teacher and room, on a day and period.
-CREATE TABLE IF NOT EXISTS school_schedule (
-  Id INT AUTO_INCREMENT PRIMARY KEY,
-  AcademicYearID INT NOT NULL,
-  ClassID INT NULL,
-  SectionID INT NULL,
-  SubjectID INT NULL,
-  StaffID INT NULL,
-  RoomID INT NULL,
-  DayOfWeekNo INT NOT NULL,
-  PeriodID INT NOT NULL,
-  IsLocked TINYINT(1) NOT NULL DEFAULT 0,
-  RepeatWeeks INT NOT NULL DEFAULT 1,
-  IsConfirmed TINYINT(1) NOT NULL DEFAULT 0,
-  IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
-  CreatedByUserID INT NULL
-);
+-- One lesson of the week (school_schedule) is declared in 30-students.sql, whose profitability views read it.
 
 CREATE TABLE IF NOT EXISTS org_schools (Id INT AUTO_INCREMENT PRIMARY KEY, SchoolName VARCHAR(200) NOT NULL DEFAULT '');
 
@@ -478,7 +461,8 @@ CREATE OR REPLACE VIEW student_class_enrollments AS
 CREATE OR REPLACE VIEW `grade year section` AS
   SELECT e.StudentID, e.AcademicYearID, c.GradeID, e.SectionID
   FROM StudentEnrollments e LEFT JOIN Classes c ON c.ClassID = e.ClassID WHERE e.Status = 'Active';
-CREATE OR REPLACE VIEW grade_levels AS SELECT GradeID AS GradeLevelID, Name AS GradeName FROM Grades;
+CREATE OR REPLACE VIEW grade_levels AS
+  SELECT GradeID AS GradeLevelID, Name AS GradeName, GradeID AS grade_level_id, Name AS grade_name, SortOrder AS grade_level_order FROM Grades;
 
 -- ---------------------------------------------------------------- transcripts
 CREATE OR REPLACE VIEW exam_results AS
@@ -674,8 +658,6 @@ CREATE OR REPLACE VIEW `ترم` AS SELECT ExamTermID AS `شناسه`, TermName A
 -- School info form: the academic year as fiscal_years and every active grade in every year (its
 -- staff views stand in 50-staff.sql, after the staff tables).
 CREATE OR REPLACE VIEW fiscal_years AS SELECT AcademicYearID AS fiscal_year_id, Name AS fiscal_year_name FROM AcademicYears;
-CREATE OR REPLACE VIEW grade_levels AS
-  SELECT GradeID AS GradeLevelID, Name AS GradeName, GradeID AS grade_level_id, Name AS grade_name, SortOrder AS grade_level_order FROM Grades;
 CREATE OR REPLACE VIEW grade_level_years AS
   SELECT g.GradeID AS grade_level_id, y.AcademicYearID AS fiscal_year_id, (g.Status = 1 AND g.IsDeleted = 0) AS grade_is_active
   FROM Grades g CROSS JOIN AcademicYears y;
