@@ -9,7 +9,7 @@ public sealed class AccountingTests(AppFixture app)
 {
     private static readonly string Tag = Guid.NewGuid().ToString("N")[..6];
 
-    private static async Task<JsonElement> JsonAsync(HttpResponseMessage r)
+    internal static async Task<JsonElement> JsonAsync(HttpResponseMessage r)
     {
         var body = await r.Content.ReadAsStringAsync();
         Assert.True(r.IsSuccessStatusCode, body);

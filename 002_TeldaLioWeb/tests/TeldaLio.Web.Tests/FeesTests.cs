@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using static TeldaLio.Web.Tests.AccountingTests;
 
 namespace TeldaLio.Web.Tests;
 
@@ -9,13 +10,6 @@ namespace TeldaLio.Web.Tests;
 public sealed class FeesTests(AppFixture app)
 {
     private static readonly string Tag = Guid.NewGuid().ToString("N")[..6];
-
-    private static async Task<JsonElement> JsonAsync(HttpResponseMessage r)
-    {
-        var body = await r.Content.ReadAsStringAsync();
-        Assert.True(r.IsSuccessStatusCode, body);
-        return JsonDocument.Parse(body).RootElement;
-    }
 
     private static async Task<int> YearAsync(HttpClient admin) =>
         (await admin.GetFromJsonAsync<JsonElement>("/api/students/lookups/years")).EnumerateArray().First().GetProperty("id").GetInt32();
