@@ -78,7 +78,7 @@ private readonly MelroliaConnectionFactory db;
                     reader.IsDBNull(reader.GetOrdinal("AccountID")) ? null : DbRows.Int(reader, "AccountID"),
                     DbRows.Text(reader, "Acc_AccountCode"),
                     DbRows.Text(reader, "f_CDT"),
-                    DbRows.Text(reader, "School_Code"),
+                    DbRows.Text(reader, "Notes"),
                     DbRows.Decimal(reader, "BalCarry"),
                     DbRows.Int(reader, "LinkedStudentsCount")));
             }
@@ -124,7 +124,7 @@ WHERE g.GuardianID = @id;";
                 reader.IsDBNull(reader.GetOrdinal("AccountID")) ? null : DbRows.Int(reader, "AccountID"),
                 DbRows.Text(reader, "Acc_AccountCode"),
                 DbRows.Text(reader, "f_CDT"),
-                DbRows.Text(reader, "School_Code"),
+                DbRows.Text(reader, "Notes"),
                 DbRows.Decimal(reader, "BalCarry"),
                 DbRows.Int(reader, "LinkedStudentsCount"));
         }

@@ -128,9 +128,9 @@ public sealed class SchoolDistributionService
             while (await r.ReadAsync())
             {
                 items.Add(new DistributionPlanItemDto(
-                    DbRows.Int(r, "DistributionPlanItemID"), DbRows.Int(r, "ItemID"),
-                    DbRows.Text(r, "ItemCode"), DbRows.Text(r, "ItemName"),
-                    r.IsDBNull(r.GetOrdinal("UnitName")) ? null : DbRows.Text(r, "UnitName"),
+                    DbRows.Int(r, "DistributionPlanItemID"), DbRows.Int(r, "ItemUnitID"),
+                    DbRows.Text(r, "ItemName"),
+                    r.IsDBNull(r.GetOrdinal("UnitName")) ? null : DbRows.Text(r, "UnitName"), null,
                     DbRows.Decimal(r, "QtyPerStudent"), DbRows.Decimal(r, "UnitPrice"),
                     r.IsDBNull(r.GetOrdinal("DisplayName")) ? null : DbRows.Text(r, "DisplayName"),
                     r.IsDBNull(r.GetOrdinal("StoreID")) ? null : DbRows.Int(r, "StoreID"),

@@ -270,8 +270,7 @@ public sealed partial class StudentService
         while (await r.ReadAsync())
             list.Add(new StudentMovementRow(DbRows.Int(r, "ID_STATS"), DbRows.Text(r, "F_STUS"),
                 DbRows.DateVal(r, "STDATE"), r.IsDBNull(r.GetOrdinal("NOTES")) ? null : DbRows.Text(r, "NOTES"),
-                DbRows.Text(r, "SRC_TBL"), DbRows.Text(r, "SRC_ID"), DbRows.Text(r, "FK_YEAR"),
-                DbRows.Text(r, "GRADE_ID"), DbRows.Text(r, "SEC_ID")));
+                null, DbRows.Text(r, "GRADE_ID"), null, DbRows.Text(r, "SEC_ID"), null));
         return list;
     }
 

@@ -89,6 +89,7 @@ public sealed class StudentRecordsTests(AppFixture app)
 
         var moves = await c.GetFromJsonAsync<JsonElement>($"/api/students/{id}/movements");
         Assert.Equal("Enrolled", moves.EnumerateArray().Single().GetProperty("movementType").GetString());
+        Assert.Equal(s.Grade1.ToString(), moves.EnumerateArray().Single().GetProperty("toGrade").GetString());
         var info = await c.GetFromJsonAsync<JsonElement>($"/api/students/{id}/delete-info");
         Assert.Equal("HardDelete", info.GetProperty("recommendation").GetString());
         Assert.False(info.GetProperty("canHardDelete").GetBoolean());

@@ -52,7 +52,7 @@ public sealed class StudentDiscountService
                     kind, KindLabel(kind), DbRows.Decimal(r, "Percent"), DbRows.Decimal(r, "Amount"), reasonCode,
                     DiscountReasons.Labels.TryGetValue(reasonCode, out var rl) ? rl : reasonCode, DbRows.Text(r, "Notes"),
                     st, StatusLabel(st), DbRows.DateVal(r, "RequestedDate"), r.IsDBNull(r.GetOrdinal("ApprovedDate")) ? null : DbRows.DateVal(r, "ApprovedDate"),
-                    DbRows.Text(r, "RejectReason"), r.IsDBNull(r.GetOrdinal("FeeInstallmentID")) ? null : DbRows.Int(r, "FeeInstallmentID"), DbRows.Text(r, "ApprovedByName")));
+                    DbRows.Text(r, "ApprovedByName"), null, null));
             }
             return (list, total);
         }
