@@ -161,7 +161,7 @@ SELECT
     s.StaffID,
     s.FullName,
     s.DefaultOvertimeType,
-    s.EmployeeCode,
+    s.EmployeeCode, s.StaffType,
     COUNT(CASE WHEN sa.Status = 'Present'          THEN 1 END) AS Attended,
     COUNT(CASE WHEN sa.Status = 'Leave'             THEN 1 END) AS `Leave`,
     COUNT(CASE WHEN sa.Status = 'OfficialBusiness'  THEN 1 END) AS OM,
@@ -173,7 +173,7 @@ LEFT JOIN staffattendance sa
     AND sa.AcademicYearID = @yr
     AND sa.AttendanceDate BETWEEN @from AND @to
 WHERE s.IsActive = 1
-GROUP BY s.StaffID, s.FullName, s.DefaultOvertimeType, s.EmployeeCode
+GROUP BY s.StaffID, s.FullName, s.DefaultOvertimeType, s.EmployeeCode, s.StaffType
 ORDER BY s.FullName;");
 
             cmd.Parameters.AddWithValue("@yr",   yearId);
@@ -186,13 +186,13 @@ ORDER BY s.FullName;");
             {
                 list.Add(new StaffAttendanceSummary(
                     DbRows.Int(r, "StaffID"),
-                    DbRows.Text(r, "FullName"),
-                    DbRows.Text(r, "DefaultOvertimeType"),
                     DbRows.Text(r, "EmployeeCode"),
+                    DbRows.Text(r, "FullName"),
+                    DbRows.Text(r, "StaffType"),
                     DbRows.Int(r, "Attended"),
+                    DbRows.Int(r, "Absent"),
                     DbRows.Int(r, "Leave"),
                     DbRows.Int(r, "OM"),
-                    DbRows.Int(r, "Absent"),
                     DbRows.Int(r, "Recorded")));
             }
             return list;

@@ -41,7 +41,7 @@ SELECT pr.PayrollRunID, pr.AcademicYearID,
        pr.PayrollMonth, pr.PayrollYear, pr.RunTitle, pr.Status,
        pr.TotalGross, pr.TotalDeductions, pr.TotalNet, pr.Notes,
        pr.PostedByUserId, pr.PostedDate, pr.CreatedDate,
-       pr.StaffCount
+       pr.StaffCount, pr.WorkingDaysPerMonth
 FROM payrollrun pr
 LEFT JOIN academicyear y ON y.AcademicYearID = pr.AcademicYearID
 " + whereClause + @"
@@ -59,7 +59,7 @@ ORDER BY pr.PayrollYear DESC, pr.PayrollMonth DESC, pr.PayrollRunID DESC;");
                 DbRows.Text(r, "RunTitle"),
                 DbRows.Int(r, "PayrollMonth"),
                 DbRows.Int(r, "PayrollYear"),
-                DbRows.Int(r, "StaffCount"),
+                DbRows.Int(r, "WorkingDaysPerMonth"),
                 DbRows.Text(r, "Status"),
                 DbRows.Decimal(r, "TotalGross"),
                 DbRows.Decimal(r, "TotalDeductions"),
@@ -68,7 +68,7 @@ ORDER BY pr.PayrollYear DESC, pr.PayrollMonth DESC, pr.PayrollRunID DESC;");
                 r.IsDBNull(r.GetOrdinal("PostedByUserId")) ? null : DbRows.Int(r, "PostedByUserId"),
                 r.IsDBNull(r.GetOrdinal("PostedDate")) ? null : DbRows.DateVal(r, "PostedDate"),
                 DbRows.DateVal(r, "CreatedDate"),
-                DbRows.Int(r, "AcademicYearID")));
+                DbRows.Int(r, "StaffCount")));
         }
         return list;
     }
@@ -85,7 +85,7 @@ SELECT pr.PayrollRunID, pr.AcademicYearID,
        pr.PayrollMonth, pr.PayrollYear, pr.RunTitle, pr.Status,
        pr.TotalGross, pr.TotalDeductions, pr.TotalNet, pr.Notes,
        pr.PostedByUserId, pr.PostedDate, pr.CreatedDate,
-       pr.StaffCount
+       pr.StaffCount, pr.WorkingDaysPerMonth
 FROM payrollrun pr
 LEFT JOIN academicyear y ON y.AcademicYearID = pr.AcademicYearID
 WHERE pr.PayrollRunID = @RunId;"))
@@ -101,7 +101,7 @@ WHERE pr.PayrollRunID = @RunId;"))
                 DbRows.Text(hr, "RunTitle"),
                 DbRows.Int(hr, "PayrollMonth"),
                 DbRows.Int(hr, "PayrollYear"),
-                DbRows.Int(hr, "StaffCount"),
+                DbRows.Int(hr, "WorkingDaysPerMonth"),
                 DbRows.Text(hr, "Status"),
                 DbRows.Decimal(hr, "TotalGross"),
                 DbRows.Decimal(hr, "TotalDeductions"),
@@ -110,11 +110,11 @@ WHERE pr.PayrollRunID = @RunId;"))
                 hr.IsDBNull(hr.GetOrdinal("PostedByUserId")) ? null : DbRows.Int(hr, "PostedByUserId"),
                 hr.IsDBNull(hr.GetOrdinal("PostedDate")) ? null : DbRows.DateVal(hr, "PostedDate"),
                 DbRows.DateVal(hr, "CreatedDate"),
-                0);
+                DbRows.Int(hr, "StaffCount"));
         }
 
         await using var lCmd = conn.CreateCommand(@"
-SELECT l.PayrollLineID, l.PayrollRunID, l.StaffID, s.FullName, s.EmployeeCode, s.Phone,
+SELECT l.PayrollLineID, l.PayrollRunID, l.StaffID, s.FullName, s.EmployeeCode, s.Phone, s.StaffType,
        l.DepartmentID, s.JobTitle, s.PaymentMethod, l.BaseSalary, l.AccrualsTotal, l.GrossSalary,
        l.WorkingDays, l.PresentDays, l.AbsentDays, l.HalfDays, l.Notes,
        l.AbsentDeductionTotal, l.DeductionsTotal, l.ManualAdjustment, l.NetSalary, l.AccountID
@@ -129,10 +129,10 @@ WHERE l.PayrollRunID = @RunId ORDER BY s.FullName;");
                 DbRows.Int(lr, "PayrollLineID"),
                 DbRows.Int(lr, "PayrollRunID"),
                 DbRows.Int(lr, "StaffID"),
-                DbRows.Text(lr, "FullName"),
                 DbRows.Text(lr, "EmployeeCode"),
-                DbRows.Text(lr, "Phone"),
-                lr.IsDBNull(lr.GetOrdinal("DepartmentID")) ? null : DbRows.Int(lr, "DepartmentID"),
+                DbRows.Text(lr, "FullName"),
+                DbRows.Text(lr, "StaffType"),
+                lr.IsDBNull(lr.GetOrdinal("AccountID")) ? null : DbRows.Int(lr, "AccountID"),
                 DbRows.Text(lr, "JobTitle"),
                 DbRows.Text(lr, "PaymentMethod"),
                 DbRows.Int(lr, "WorkingDays"),

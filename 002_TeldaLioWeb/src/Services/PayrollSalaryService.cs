@@ -139,7 +139,7 @@ public sealed class PayrollSalaryService
             $"""
             SELECT st.StaffID, st.FullName, st.Position, st.Department, st.DefaultBaseSalary,
                    sb.AccountID, a.AcctCode, a.NameEn AS AccountName,
-                   sb.CurrencyID, st.Phone, st.Email
+                   sb.CurrencyID, st.Phone, st.Email, st.StaffCode, st.StaffType, st.Status, st.CostCenterID
             FROM staff st
             LEFT JOIN staff_bank_accounts sb ON sb.StaffID = st.StaffID AND sb.IsDefault = 1 AND sb.IsActive = 1
             LEFT JOIN accounts a ON a.AccountID = sb.AccountID
@@ -154,16 +154,16 @@ public sealed class PayrollSalaryService
         while (await sr.ReadAsync())
             staffList.Add((
                 DbRows.Int(sr, "StaffID"),
+                DbRows.Text(sr, "StaffCode"),
                 DbRows.Text(sr, "FullName"),
-                DbRows.Text(sr, "Position"),
-                DbRows.Text(sr, "Department"),
+                DbRows.Text(sr, "StaffType"),
                 DbRows.Decimal(sr, "DefaultBaseSalary"),
                 sr.IsDBNull(sr.GetOrdinal("AccountID")) ? null : DbRows.Int(sr, "AccountID"),
                 DbRows.Text(sr, "AcctCode"),
                 DbRows.Text(sr, "AccountName"),
-                sr.IsDBNull(sr.GetOrdinal("CurrencyID")) ? null : DbRows.Int(sr, "CurrencyID"),
+                sr.IsDBNull(sr.GetOrdinal("CostCenterID")) ? null : DbRows.Int(sr, "CostCenterID"),
                 DbRows.Text(sr, "Phone"),
-                DbRows.Text(sr, "Email")));
+                DbRows.Text(sr, "Status")));
         // The first reader has to be closed before the second command runs on the same connection,
         // because a connection allows only one open reader.
         await sr.CloseAsync();

@@ -38,7 +38,7 @@ public sealed class SchoolReportControllersTests(AppFixture app)
         await PostJson(client, $"{Payroll}/staff-salary-components", new { staffID = staffId, componentID = Id(housing), amount = 50000, effectiveFrom = "2026-09-01", notes = "rent" });
         Assert.Contains("negative", await Error(await client.PostAsJsonAsync($"{Payroll}/staff-salary-components", new { staffID = staffId, componentID = Id(tax), amount = -1, effectiveFrom = "2026-09-01", notes = "" })));
         var staff = (await Get(client, $"{Payroll}/staff-salaries?status=ACTIVE")).EnumerateArray().Single(s => s.GetProperty("staffID").GetInt32() == staffId);
-        Assert.Equal(750000m, staff.GetProperty("baseSalary").GetDecimal());
+        Assert.Equal((750000m, "TEACHER"), (staff.GetProperty("baseSalary").GetDecimal(), staff.GetProperty("staffType").GetString()));
         var assigned = Assert.Single(staff.GetProperty("components").EnumerateArray());
         Assert.Equal((housing, 50000m), (assigned.GetProperty("componentCode").GetString(), assigned.GetProperty("amount").GetDecimal()));
 
@@ -65,7 +65,7 @@ public sealed class SchoolReportControllersTests(AppFixture app)
         Assert.Equal(("Present", "Leave", 1, 1), (row.GetProperty("days").GetProperty("2026-11-03").GetString(), row.GetProperty("days").GetProperty("2026-11-04").GetString(),
             row.GetProperty("attended").GetInt32(), row.GetProperty("leave").GetInt32()));
         var summary = (await Get(client, $"{Payroll}/staff-attendance/month-summary?yearId={year}&month=11&year=2026")).EnumerateArray().Single(r => r.GetProperty("staffID").GetInt32() == b);
-        Assert.Equal(1, summary.GetProperty("totalDays").GetInt32());
+        Assert.Equal((1, 1), (summary.GetProperty("totalDays").GetInt32(), summary.GetProperty("leaveDays").GetInt32()));
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"{Payroll}/staff-attendance/month-summary?yearId={year}&month=13&year=2026")).StatusCode);
     }
 
@@ -74,8 +74,8 @@ public sealed class SchoolReportControllersTests(AppFixture app)
     private async Task<int> LegacyRunAsync(string status, int staffId)
     {
         var id = Convert.ToInt32(await InventorySeed.ScalarAsync(app, """
-            INSERT INTO PayrollRun (AcademicYearID, PayrollRunTitle, RunYear, RunMonth, Status, TotalEarnings, NetToPay, TotalLines, CreatedDate)
-            VALUES (1, 'Legacy run', 2025, 1, @s, 750000, 750000, 1, NOW()); SELECT LAST_INSERT_ID();
+            INSERT INTO PayrollRun (AcademicYearID, PayrollRunTitle, RunYear, RunMonth, Status, TotalEarnings, NetToPay, TotalLines, WorkingDaysPerMonth, CreatedDate)
+            VALUES (1, 'Legacy run', 2025, 1, @s, 750000, 750000, 1, 26, NOW()); SELECT LAST_INSERT_ID();
             """, ("@s", status)));
         await InventorySeed.ScalarAsync(app, """
             INSERT INTO PayrollRunLine (PayrollRunID, StaffID, WorkingDays, AttendedDays, NominalSalary, TotalEarnings, NetSalary)
@@ -90,9 +90,10 @@ public sealed class SchoolReportControllersTests(AppFixture app)
         var client = await Admin(app);
         var staffId = await StaffTests.AddStaffAsync(client, Unique("Paid "));
         var draft = await LegacyRunAsync("ڕەشنووس", staffId);
-        Assert.Contains((await Get(client, $"{Payroll}/runs")).EnumerateArray(), r => r.GetProperty("runID").GetInt32() == draft);
+        Assert.Contains((await Get(client, $"{Payroll}/runs")).EnumerateArray(), r => r.GetProperty("runID").GetInt32() == draft && r.GetProperty("workingDays").GetInt32() == 26);
         var line = Assert.Single((await Get(client, $"{Payroll}/runs/{draft}")).GetProperty("lines").EnumerateArray());
         var lineId = line.GetProperty("lineID").GetInt32();
+        Assert.Equal("TEACHER", line.GetProperty("staffType").GetString());
 
         Assert.True((await client.PatchAsJsonAsync($"{Payroll}/runs/{draft}/lines/{lineId}", new { manualAdjustment = -1000, notes = "late" })).IsSuccessStatusCode);
         line = (await Get(client, $"{Payroll}/runs/{draft}")).GetProperty("lines")[0];
@@ -166,7 +167,7 @@ public sealed class SchoolReportControllersTests(AppFixture app)
         await PostJson(client, $"{Institute}/enrollments", Enrol(english, "Package", 130000, enrol));
         Assert.Equal(190000m, await Billed());
         Assert.Equal(2, (await Get(client, $"{Institute}/student/{student}/courses")).GetArrayLength());
-        Assert.Single((await Get(client, $"{Institute}/enrollments?studentId={student}&courseId={math}&status=Enrolled")).EnumerateArray());
+        Assert.Equal(60000m, Assert.Single((await Get(client, $"{Institute}/enrollments?studentId={student}&courseId={math}&status=Enrolled")).EnumerateArray()).GetProperty("balance").GetDecimal());
 
         object Session(int no, string attendance, decimal fee) => new { sessionID = 0, enrollID = enrol, courseID = 0, sessionNo = no, sessionDate = "2026-09-1" + no, attendance, sessionFee = fee, topicCovered = "Unit " + no };
         var first = (await PostJson(client, $"{Institute}/sessions", Session(1, "Present", 0))).GetProperty("sessionId").GetInt32();
@@ -182,6 +183,6 @@ public sealed class SchoolReportControllersTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PatchAsJsonAsync($"{Institute}/enrollments/{enrol}/status", new { status = "Done", finalGrade = "A" })).StatusCode);
         Assert.True((await client.PatchAsJsonAsync($"{Institute}/enrollments/{enrol}/status", new { status = "Completed", finalGrade = "A" })).IsSuccessStatusCode);
         var cert = await Get(client, $"{Institute}/enrollments/{enrol}/certificate");
-        Assert.Equal(("A", DateTime.Today.ToString("yyyy-MM-dd")), (cert.GetProperty("finalGrade").GetString(), cert.GetProperty("completionDate").GetString()));
+        Assert.Equal((student, "A", DateTime.Today.ToString("yyyy-MM-dd")), (cert.GetProperty("studentID").GetInt32(), cert.GetProperty("finalGrade").GetString(), cert.GetProperty("completionDate").GetString()));
     }
 }

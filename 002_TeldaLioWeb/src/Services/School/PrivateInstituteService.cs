@@ -160,7 +160,7 @@ SELECT e.LearningEnrollmentID AS EnrollID, e.StudentID, s.StudentName, s.Student
        e.RecordTypeID AS CourseID, c.RecordTitle AS CourseName, c.RecordCode AS CourseCode,
        e.EnrollDate, e.PricingType, e.TraineeID AS TrackingID,
        e.SessionCount, e.TotalAmount, e.RemainingAmount, e.PaidAmount,
-       e.EnrollmentStatus AS Status, e.HoursCompleted, e.FinalGrade, e.Notes
+       e.EnrollmentStatus AS Status, e.HoursCompleted, e.FinalGrade, e.Notes, e.CompletedSessions, e.CompletionPct
 FROM LearningEnrollments e
 JOIN Students s ON s.StudentID = e.StudentID
 JOIN ActivityRecordTypes c ON c.RecordTypeID = e.RecordTypeID
@@ -190,10 +190,10 @@ WHERE e.RecordCategoryKey = 'Course'";
                 r.IsDBNull(r.GetOrdinal("CourseCode")) ? null : DbRows.Text(r, "CourseCode"),
                 DateOnly.FromDateTime(DbRows.DateVal(r, "EnrollDate")),
                 DbRows.Text(r, "PricingType"),
-                r.IsDBNull(r.GetOrdinal("TrackingID")) ? null : DbRows.Int(r, "TrackingID"),
-                DbRows.Int(r, "SessionCount"), DbRows.Decimal(r, "TotalAmount"),
-                DbRows.Decimal(r, "RemainingAmount"), DbRows.Decimal(r, "PaidAmount"),
-                DbRows.Text(r, "Status"), DbRows.Decimal(r, "HoursCompleted"),
+                r.IsDBNull(r.GetOrdinal("SessionCount")) ? null : DbRows.Int(r, "SessionCount"),
+                DbRows.Int(r, "CompletedSessions"), DbRows.Decimal(r, "TotalAmount"),
+                DbRows.Decimal(r, "PaidAmount"), DbRows.Decimal(r, "RemainingAmount"),
+                DbRows.Text(r, "Status"), DbRows.Decimal(r, "CompletionPct"),
                 r.IsDBNull(r.GetOrdinal("FinalGrade")) ? null : DbRows.Text(r, "FinalGrade"),
                 r.IsDBNull(r.GetOrdinal("Notes")) ? null : DbRows.Text(r, "Notes")));
         return list;
@@ -693,7 +693,7 @@ FROM StudentActivityPayments WHERE EnrollID=@id ORDER BY PaymentDate DESC, Payme
         await conn.OpenAsync();
         await using var cmd = conn.CreateCommand(@"
 SELECT e.LearningEnrollmentID AS EnrollID, s.StudentName, c.RecordTitle AS CourseName, c.RecordCode AS CourseCode,
-       e.CompletionDate, e.FinalGrade, e.SessionCount, e.TotalAmount
+       e.CompletionDate, e.FinalGrade, e.SessionCount, e.TotalAmount, e.StudentID, e.CompletedSessions, e.CompletionPct
 FROM LearningEnrollments e
 JOIN Students s ON s.StudentID = e.StudentID
 JOIN ActivityRecordTypes c ON c.RecordTypeID = e.RecordTypeID
@@ -702,11 +702,11 @@ WHERE e.LearningEnrollmentID=@id AND e.RecordCategoryKey='Course'", null);
         await using var r = await cmd.ExecuteReaderAsync();
         if (!await r.ReadAsync()) return null;
         return new CourseCompletionCert(
-            DbRows.Int(r, "EnrollID"), DbRows.Text(r, "StudentName"), DbRows.Text(r, "CourseName"),
+            DbRows.Int(r, "StudentID"), DbRows.Text(r, "StudentName"), DbRows.Text(r, "CourseName"),
             r.IsDBNull(r.GetOrdinal("CourseCode")) ? null : DbRows.Text(r, "CourseCode"),
             DateOnly.FromDateTime(DbRows.DateVal(r, "CompletionDate")),
             r.IsDBNull(r.GetOrdinal("FinalGrade")) ? null : DbRows.Text(r, "FinalGrade"),
-            DbRows.Int(r, "SessionCount"), DbRows.Decimal(r, "TotalAmount"));
+            DbRows.Int(r, "CompletedSessions"), DbRows.Decimal(r, "CompletionPct"));
     }
 
     /// <summary>Courses one learner has taken — for the learner's own profile tab.</summary>
