@@ -772,7 +772,7 @@ public sealed class SchoolDistributionService
         var sectionFilter = sectionId.HasValue ? " AND s.SectionID=@SectionID" : "";
 
         cmd.CommandText = $"""
-            SELECT s.StudentID, s.StudentCode, s.StudentName, s.ClassID, sg.GradeName, ss.SectionName,
+            SELECT s.StudentID, s.StudentCode, s.StudentName, s.ClassID, sg.GradeName, ss.SectionName, s.GradeID, s.SectionID,
                    (SELECT COUNT(1) FROM itemdistribution di WHERE di.DistributionPlanID=@PlanID AND di.StudentID=s.StudentID) AS DistCount,
                    (SELECT dp.MaxDistributions FROM schoolitemdistributionplan dp WHERE dp.DistributionPlanID=@PlanID) AS MaxDistributions
             FROM schoolstudent s
@@ -796,7 +796,7 @@ public sealed class SchoolDistributionService
                 r.IsDBNull(r.GetOrdinal("ClassID")) ? null : DbRows.Int(r, "ClassID"),
                 DbRows.Text(r, "GradeName"),
                 DbRows.Text(r, "SectionName"),
-                DbRows.Int(r, "DistCount"), DbRows.Int(r, "MaxDistributions"),
+                DbRows.Int(r, "GradeID"), DbRows.Int(r, "SectionID"),
                 dc,
                 plan.AlertOnExceed && dc >= plan.MaxDistributions));
         }
