@@ -514,11 +514,9 @@ CREATE TABLE IF NOT EXISTS notification_log (
   created_by INT NULL, created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP);
 
 -- ───────────────────────── official letters
-CREATE TABLE IF NOT EXISTS schools (id INT PRIMARY KEY);
-ALTER TABLE schools
-  ADD COLUMN IF NOT EXISTS title VARCHAR(200) NULL,
-  ADD COLUMN IF NOT EXISTS letterhead_header_ar_big VARCHAR(300) NULL,
-  ADD COLUMN IF NOT EXISTS letterhead_header_ar_small VARCHAR(300) NULL;
+-- The school's title is the institution's name that first setup writes; no job keeps the two Arabic header lines.
+CREATE OR REPLACE VIEW schools AS
+  SELECT CompanyID AS id, CompanyName AS title, '' AS letterhead_header_ar_big, '' AS letterhead_header_ar_small FROM CompanyInfo;
 -- The letterhead settings as the letters read them: the accounting part's settings view under
 -- the letters' column names as well.
 CREATE OR REPLACE VIEW app_settings AS

@@ -62,7 +62,8 @@ public sealed class StudentRecordsTests(AppFixture app)
 
         Assert.True((await c.GetFromJsonAsync<JsonElement>("/api/students/permissions")).GetProperty("canAdd").GetBoolean());
         Assert.True((await c.GetFromJsonAsync<JsonElement>("/api/students/card-permissions")).GetProperty("canView").GetBoolean());
-        Assert.Equal(JsonValueKind.String, (await c.GetFromJsonAsync<JsonElement>("/api/students/card-identity")).GetProperty("paper").ValueKind);
+        var card = await c.GetFromJsonAsync<JsonElement>("/api/students/card-identity");
+        Assert.Equal((JsonValueKind.String, "Al-Noor School"), (card.GetProperty("paper").ValueKind, card.GetProperty("schoolName").GetString()));
         Assert.StartsWith("STU-", (await c.GetFromJsonAsync<JsonElement>("/api/students/numbering-policy")).GetProperty("preview").GetString());
 
         var created = await Ok(await c.GetAsync($"/api/students/status-report?kind=created&yearId={s.Year}&classId={s.Class1}&q={tag}"));
