@@ -236,12 +236,13 @@ ALTER TABLE StudentEnrollments
   ADD COLUMN IF NOT EXISTS class_id INT AS (ClassID) VIRTUAL,
   ADD COLUMN IF NOT EXISTS section_id INT AS (SectionID) VIRTUAL,
   ADD COLUMN IF NOT EXISTS StatusCode VARCHAR(20) NULL,
-  ADD COLUMN IF NOT EXISTS EnrollDate DATETIME AS (EnteredAt) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS EnrollDate DATETIME NULL,
   ADD COLUMN IF NOT EXISTS updated_at DATETIME AS (COALESCE(UpdatedAt, EnteredAt)) VIRTUAL;
 
 -- Status and StatusCode are one value that the lifecycle writes under the first name and promotion under the second.
+-- EnrollDate is the date a course enrolment writes, else EnteredAt.
 CREATE OR REPLACE TRIGGER StudentEnrollments_StatusCode_New BEFORE INSERT ON StudentEnrollments FOR EACH ROW
-  SET NEW.StatusCode = NEW.Status;
+  SET NEW.StatusCode = NEW.Status, NEW.EnrollDate = COALESCE(NEW.EnrollDate, NEW.EnteredAt);
 CREATE OR REPLACE TRIGGER StudentEnrollments_StatusCode BEFORE UPDATE ON StudentEnrollments FOR EACH ROW
   SET NEW.Status = IF(NEW.StatusCode <=> OLD.StatusCode, NEW.Status, NEW.StatusCode), NEW.StatusCode = NEW.Status;
 CREATE OR REPLACE VIEW student_enrollments AS SELECT * FROM StudentEnrollments;
@@ -1054,8 +1055,7 @@ CREATE OR REPLACE TRIGGER FeePlanLine_Total_Gone AFTER DELETE ON FeePlanLine FOR
 -- ---------------------------------------------------------------- discounts, refunds, guardians, contracts (issue 5, helper D)
 -- Reschedule writes an installment through StudentFeeInstallment (Amount is PayableAmount); discounts and
 -- the installment list read its original amount (SCH_FeeInstallment.TotalAmount, BaseAmount): it starts as the payable.
-DROP TRIGGER IF EXISTS trg_fee_installment_original;
-CREATE TRIGGER trg_fee_installment_original BEFORE INSERT ON FeeInstallments FOR EACH ROW
+CREATE OR REPLACE TRIGGER trg_fee_installment_original BEFORE INSERT ON FeeInstallments FOR EACH ROW
   SET NEW.OriginalAmount = IF(NEW.OriginalAmount = 0, NEW.PayableAmount, NEW.OriginalAmount);
 -- Refund validation (VoucherValidationService) and creation (StudentRefundService) read the plans' installments:
 -- a waived or deleted installment is final; what is refundable is what was paid less refunds not cancelled.
@@ -1119,16 +1119,12 @@ CREATE TABLE IF NOT EXISTS StudentActivityPayments (
   RecordedBy INT NULL);
 ALTER TABLE students ADD COLUMN IF NOT EXISTS StudentName VARCHAR(300) AS (full_name_ar) VIRTUAL;
 -- The course's fee contract hangs off a school-wide enrolment row that carries the course and the
--- enrolment's registration number; that row is written with its own EnrollDate (EnteredAt when none).
+-- enrolment's registration number.
 ALTER TABLE StudentEnrollments
   ADD COLUMN IF NOT EXISTS CourseID INT NULL,
   ADD COLUMN IF NOT EXISTS RegistrationNo VARCHAR(50) NULL,
   ADD COLUMN IF NOT EXISTS EnrollmentStatus VARCHAR(20) NULL,
-  ADD COLUMN IF NOT EXISTS CreatedBy INT NULL,
-  DROP COLUMN IF EXISTS EnrollDate;
-ALTER TABLE StudentEnrollments ADD COLUMN IF NOT EXISTS EnrollDate DATETIME NULL;
-CREATE OR REPLACE TRIGGER StudentEnrollments_EnrollDate BEFORE INSERT ON StudentEnrollments FOR EACH ROW
-  SET NEW.EnrollDate = COALESCE(NEW.EnrollDate, NEW.EnteredAt);
+  ADD COLUMN IF NOT EXISTS CreatedBy INT NULL;
 -- The contract and its installment are the fee contracts and installments the receipts and statements read.
 ALTER TABLE FeeContracts
   ADD COLUMN IF NOT EXISTS TrainingTypeID VARCHAR(30) NULL,
