@@ -254,7 +254,7 @@ CREATE OR REPLACE VIEW tblhesabdaricheh AS
 -- Year-end closing knows revenue accounts as type P.
 CREATE OR REPLACE VIEW account AS
     SELECT AccountID, AccountCode, AccountCode AS Code, AccountName, AccountName AS Name,
-           AccountType, IF(AccountType = 'M', 'P', AccountType) AS Type, DMType AS DmType, IsActive, (1 - IsMainAccount) AS IsPostable,
+           AccountType, IF(AccountType = 'M', 'P', AccountType) AS Type, DMType AS DmType, AccLevel, IsActive, (1 - IsMainAccount) AS IsPostable,
            OpeningBalance, EnteredAt, AccountCatID, IF(IsMainAccount = 1, 'group', 'regular') AS MetaKey
     FROM accounts;
 CREATE OR REPLACE VIEW tblAccount AS
@@ -406,6 +406,23 @@ ALTER TABLE RegBody
 -- A line carries its entry's fiscal year, whatever form wrote it.
 CREATE OR REPLACE TRIGGER RegBody_FiscalYear BEFORE INSERT ON RegBody FOR EACH ROW
     SET NEW.FiscalYearID = COALESCE(NEW.FiscalYearID, (SELECT FiscalYearID FROM RegHead WHERE RegHeadID = NEW.RegHeadID));
+-- An entry written without a status (opening, year-end) is posted: its status says so.
+CREATE OR REPLACE TRIGGER RegHead_Status BEFORE INSERT ON RegHead FOR EACH ROW
+    SET NEW.Status = COALESCE(NEW.Status, IF(NEW.StatusID = 1 OR NEW.PostedAt IS NOT NULL, 'Posted', NULL));
+-- An account's HasPostings follows its journal lines (the chart's guards read it).
+CREATE OR REPLACE TRIGGER RegBody_HasPostings AFTER INSERT ON RegBody FOR EACH ROW
+    UPDATE accounts SET HasPostings = 1 WHERE AccountID = NEW.AccountID;
+CREATE OR REPLACE TRIGGER RegBody_HasPostingsGone AFTER DELETE ON RegBody FOR EACH ROW
+    UPDATE accounts SET HasPostings = EXISTS (SELECT 1 FROM RegBody WHERE AccountID = OLD.AccountID)
+    WHERE AccountID = OLD.AccountID;
+-- A year's closing entry marks the year as the closing list reads it, until the entry is deleted.
+CREATE OR REPLACE TRIGGER RegHead_ClosingMark AFTER INSERT ON RegHead FOR EACH ROW
+    INSERT IGNORE INTO app_sequences (sequence_name, Prefix)
+    SELECT CONCAT('fiscalyear.closed.by.periodclose.', NEW.FiscalYearID), CONCAT('fiscalyear.closed.by.periodclose.', NEW.FiscalYearID)
+    FROM DUAL WHERE NEW.SourceDocType = 'FISCAL_YEAR_CLOSING';
+CREATE OR REPLACE TRIGGER RegHead_ClosingUnmark AFTER DELETE ON RegHead FOR EACH ROW
+    DELETE FROM app_sequences
+    WHERE OLD.SourceDocType = 'FISCAL_YEAR_CLOSING' AND sequence_name = CONCAT('fiscalyear.closed.by.periodclose.', OLD.FiscalYearID);
 
 -- A year has an opening entry once an opening document is posted in it.
 CREATE OR REPLACE VIEW tblFiscalYear AS
@@ -710,6 +727,19 @@ ALTER TABLE ac_quick_type
   ADD COLUMN IF NOT EXISTS SortOrder INT NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS IsSystem TINYINT(1) NOT NULL DEFAULT 0;
+
+-- Quick import of other equipment and materials: the items, categories, units and item units it writes.
+CREATE TABLE IF NOT EXISTS تجهیزات_دسته (id INT AUTO_INCREMENT PRIMARY KEY, نام VARCHAR(150) NOT NULL);
+CREATE TABLE IF NOT EXISTS واحدها (id INT AUTO_INCREMENT PRIMARY KEY, نام_واحد VARCHAR(100) NOT NULL);
+CREATE TABLE IF NOT EXISTS تجهیزات (id INT AUTO_INCREMENT PRIMARY KEY, نام VARCHAR(200) NOT NULL, دسته_id INT NULL);
+CREATE TABLE IF NOT EXISTS تجهیزات_واحدها (
+    شمارۀ_سریال_ BIGINT PRIMARY KEY,
+    تجهیزات_id INT NOT NULL,
+    واحدها_id INT NOT NULL,
+    توضیحات VARCHAR(500) NULL,
+    موجودی_اولیه DECIMAL(18,4) NOT NULL DEFAULT 0,
+    حداقل_موجودی DECIMAL(18,4) NOT NULL DEFAULT 0
+);
 
 -- ── Cash and bank vouchers ──────────────────────────────────────────────────────────────────
 CREATE TABLE IF NOT EXISTS shomarehhesabdari (ShCode INT PRIMARY KEY);

@@ -828,7 +828,7 @@ CREATE OR REPLACE VIEW PRS_Student AS
   SELECT id AS StudentID, full_name_ar AS FirstName, '' AS LastName, student_code AS StudentCode, account_id AS ReceivableAccountID,
          1 - is_active AS DeActive
   FROM students;
-CREATE OR REPLACE VIEW SYS_User AS SELECT UserID, FullName FROM users;
+CREATE OR REPLACE VIEW SYS_User AS SELECT UserID, FullName, CashBoxID AS CashBoxAccountID FROM users;
 CREATE OR REPLACE VIEW SYS_Setting AS SELECT SettingKey, SettingValue FROM SchoolSettings;
 CREATE OR REPLACE VIEW SCH_Guardian AS SELECT GuardianID, FullName AS FirstName, '' AS LastName FROM tbl_GuardianProfiles;
 CREATE OR REPLACE VIEW SCH_StudentGuardian AS

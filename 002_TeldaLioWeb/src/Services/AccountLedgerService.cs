@@ -144,8 +144,8 @@ public sealed class AccountLedgerService
             "FROM Accounts_AccDoc01Detail ad " +
             "INNER JOIN Accounts_AccDoc01 a ON ad.AccDoc01ID=a.ID AND ad.BranchId=a.BranchId AND ad.YearId=a.YearId " +
             "INNER JOIN Accounts_VoucherMaster vm ON vm.Id=a.DocTypeID " +
-            "WHERE ad.AccountID IN (" + InList(ids) + ") AND " + scope.Sql("a"));
-        // @__cc is bound even when null, because the summed field or scope SQL may reference it.
+            "WHERE ad.AccountID IN (" + InList(ids) + ") AND (@__cc IS NULL OR ad.CostCenterId = @__cc) AND " + scope.Sql("a"));
+        // @__cc is bound even when null; NULL keeps every cost centre.
         cmd.Parameters.AddWithValue("@__cc", costCenterId is null ? DBNull.Value : costCenterId.Value);
         scope.BindBefore(cmd, before.Value);
         var val = await cmd.ExecuteScalarAsync();
@@ -156,7 +156,8 @@ public sealed class AccountLedgerService
     {
         // Account ids are integers joined into the SQL text, not bound parameters. Opening-type
         // vouchers are always excluded from period lines.
-        var s = $"WHERE ad.AccountID IN ({InList(ids)}) AND {LedgerDocTypes.NotIn("a.DocType", LedgerDocTypes.Opening)}";
+        var s = $"WHERE ad.AccountID IN ({InList(ids)}) AND {LedgerDocTypes.NotIn("a.DocType", LedgerDocTypes.Opening)}"
+            + " AND (@__cc IS NULL OR ad.CostCenterId = @__cc)";
         if (hasFrom) s += " AND a.DocDate >= @from";
         if (hasTo)   s += " AND a.DocDate <= @to";
         return s;
@@ -165,7 +166,7 @@ public sealed class AccountLedgerService
     private static void BindLinesParams(
         DbCommand cmd, DateTime? from, DateTime? to, int? costCenterId)
     {
-        // @__cc is bound, but the lines filter shown never references it. @from and @to are added
+        // @__cc is bound even when null (no cost-centre filter). @from and @to are added
         // only when their clauses exist, keeping parameters and placeholders in step.
         cmd.Parameters.AddWithValue("@__cc", costCenterId is null ? DBNull.Value : costCenterId.Value);
         if (from.HasValue) cmd.Parameters.AddWithValue("@from", from.Value);

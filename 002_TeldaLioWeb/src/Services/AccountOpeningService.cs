@@ -31,9 +31,7 @@ public sealed class AccountOpeningService
                 r.GetString(r.GetOrdinal("FiscalYearName")),
                 r.GetDateTime(r.GetOrdinal("StartDate")),
                 r.GetDateTime(r.GetOrdinal("EndDate")),
-                r.GetBoolean(r.GetOrdinal("IsReadOnly")),
-                Convert.ToInt32(r["IsClosed"]) == 1,
-                Convert.ToInt32(r["IsCurrent"]) == 1));
+                Convert.ToInt32(r["IsClosed"]) == 1));
         }
         return list;
     }
@@ -51,7 +49,7 @@ public sealed class AccountOpeningService
         // the year and keep only the positive side. Debits of 700 and credits of 400 give 300
         // debit and 0 credit. (Scalar subqueries: MariaDB lets no derived table see the outer row.)
         await using var cmd = new MySqlCommand("""
-            SELECT AccountID, AccountCode, AccountName, AccountType, IsActive,
+            SELECT AccountID, AccountCode, AccountName, AccountType, DmType, AccLevel, IsActive,
                    COALESCE(IsPostable, 1) AS IsPostable, COALESCE(OpeningBalance, 0) AS OpeningBalance,
                    CASE WHEN @fy IS NULL THEN 0
                         ELSE GREATEST(0,
@@ -93,12 +91,12 @@ public sealed class AccountOpeningService
                 r.GetString(r.GetOrdinal("AccountCode")),
                 r.GetString(r.GetOrdinal("AccountName")),
                 r.GetString(r.GetOrdinal("AccountType")),
-                Convert.ToInt32(r["IsActive"]),
-                Convert.ToInt32(r["IsPostable"] == DBNull.Value ? 1 : r["IsPostable"]),
+                Convert.ToInt32(r["DmType"]),
+                Convert.ToInt32(r["AccLevel"]),
                 net,
                 dr,
                 cr,
-                Convert.ToInt32(r["OpenDebitBase"]) == 1));
+                Convert.ToInt32(r["IsPostable"]) == 0));
         }
         return list;
     }

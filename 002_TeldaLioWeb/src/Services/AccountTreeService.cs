@@ -102,6 +102,7 @@ public sealed class AccountTreeService
             // account is read back only after commit, on a new connection, so the committed row is
             // what is returned.
             var id = Convert.ToInt32(await insert.ExecuteScalarAsync());
+            await AccountTreeFlags.RefreshAsync(connection, transaction, request.ParentAccountID);
             await transaction.CommitAsync();
             return await GetAccountByIdAsync(id);
         }

@@ -77,7 +77,7 @@ SELECT
   (SELECT COALESCE(SUM(l.Bed),0) FROM shomarehhesabdarilist AS l WHERE l.Shomareh = sh.ShCode) AS TotalBed,
   (SELECT COALESCE(SUM(l.Bes),0) FROM shomarehhesabdarilist AS l WHERE l.Shomareh = sh.ShCode) AS TotalBes,
   COALESCE(sh.NoPaper,'') AS NoPaper, COALESCE(sh.Narr,'') AS Narr,
-  COALESCE((SELECT sk.ShName FROM shomarehkol_1 AS sk WHERE sk.ShCode = sh.ShNoCash LIMIT 1),'') AS CashBoxName,
+  COALESCE((SELECT sk.AccountName FROM accounts AS sk WHERE sk.AccountID = sh.ShNoCash LIMIT 1),'') AS CashBoxName,
   sh.EnterrorCode,
   COALESCE(sh.EntrySource,'') AS EntrySource,
   COALESCE(sh.EXCHANGE,1) AS Exchange,
@@ -119,7 +119,7 @@ SELECT
   (SELECT COALESCE(SUM(l.Bed),0) FROM shomarehhesabdarilist AS l WHERE l.Shomareh = sh.ShCode) AS TotalBed,
   (SELECT COALESCE(SUM(l.Bes),0) FROM shomarehhesabdarilist AS l WHERE l.Shomareh = sh.ShCode) AS TotalBes,
   COALESCE(sh.NoPaper,'') AS NoPaper, COALESCE(sh.Narr,'') AS Narr,
-  COALESCE((SELECT sk.ShName FROM shomarehkol_1 AS sk WHERE sk.ShCode = sh.ShNoCash LIMIT 1),'') AS CashBoxName,
+  COALESCE((SELECT sk.AccountName FROM accounts AS sk WHERE sk.AccountID = sh.ShNoCash LIMIT 1),'') AS CashBoxName,
   sh.EnterrorCode,
   COALESCE(sh.EntrySource,'') AS EntrySource,
   COALESCE(sh.EXCHANGE,1) AS Exchange,
@@ -256,7 +256,7 @@ VALUES
   (@monRef, @monCode, @mDate, @shType, @isBase, @exch, @baseCurrId,
    @docType, @cash, @center, @narr,
    @creator, @docType, CURDATE(),
-   'posted', @noPaper, @fy, 0, 0, @quickTypeId);
+   'posted', @noPaper, @fy, 0, @quickTypeId IS NOT NULL, @quickTypeId);
 SELECT LAST_INSERT_ID();";
 
             await using var insH = new MySqlCommand(insSql, conn, tx);

@@ -16,7 +16,8 @@ public sealed record BalanceScopeInfo(
     DateTime UnclosedSince)
 {
     /// <summary>
-    /// With an opening entry: rows of this fiscal year, or rows from fyStart on that are neither
+    /// With an opening entry: rows of this fiscal year (its opening documents whatever their date,
+    /// since period lines leave them out), or rows from fyStart on that are neither
     /// opening nor closing documents. Without one: all non-opening rows before the cut, limited to
     /// earlier dates or this fiscal year; &lt;=&gt; keeps rows with a NULL year id when
     /// FiscalYearID is null.
@@ -26,7 +27,8 @@ public sealed record BalanceScopeInfo(
         var notOpening = " AND " + LedgerDocTypes.NotIn($"COALESCE({alias}.DocType, '')", LedgerDocTypes.Opening);
         var notOpeningOrClosing = " AND " + LedgerDocTypes.NotIn($"COALESCE({alias}.DocType, '')", LedgerDocTypes.OpeningAndClosing);
         return HasOpeningEntry
-            ? $"(({alias}.FiscalYearID = @fyId AND {alias}.EntryDate < @asOf) OR ({alias}.EntryDate >= @fyStart"
+            ? $"(({alias}.FiscalYearID = @fyId AND ({alias}.EntryDate < @asOf OR COALESCE({alias}.DocType, '') IN {LedgerDocTypes.InList(LedgerDocTypes.Opening)}))"
+              + $" OR ({alias}.EntryDate >= @fyStart"
               + $" AND {alias}.EntryDate < @asOf{notOpeningOrClosing}))"
             : $"({alias}.EntryDate < @asOf{notOpening} AND ({alias}.EntryDate < @fyStart"
               + $" OR {alias}.FiscalYearID <=> @fyId))";

@@ -36,7 +36,7 @@ public sealed class FiscalYearClosingService
         try
         {
             await conn.OpenAsync();
-            using MySqlCommand cmd = new MySqlCommand("SELECT FiscalYearID, Name, StartDate, EndDate, IsClosed, CASE WHEN EXISTS (SELECT 1 FROM app_sequences q WHERE q.Prefix = 'fiscalyear.closed.by.periodclose.{0}') THEN 1 ELSE 0 END AS ClosedByPeriodClose FROM FiscalYear ORDER BY StartDate DESC", conn);
+            using MySqlCommand cmd = new MySqlCommand("SELECT FiscalYearID, Name, StartDate, EndDate, IsClosed, CASE WHEN EXISTS (SELECT 1 FROM app_sequences q WHERE q.Prefix = CONCAT('fiscalyear.closed.by.periodclose.', FiscalYearID)) THEN 1 ELSE 0 END AS ClosedByPeriodClose FROM FiscalYear ORDER BY StartDate DESC", conn);
             using var r = await cmd.ExecuteReaderAsync();
             var list = new List<FiscalYearClosingSummary>();
             while (await r.ReadAsync())

@@ -496,16 +496,16 @@ public sealed partial class JournalEntryService
                 r.GetInt32("AccountID"),
                 r.GetString("FinanceAccountCode"),
                 r.GetString("FinanceAccountName"),
-                r.GetInt32("CatCode"),
-                r.GetString("CatName"),
-                r.IsDBNull(r.GetOrdinal("FinanceAccountTafsilyCode")) ? null : r.GetInt32("FinanceAccountTafsilyCode"),
-                r.GetString("Tafsily"),
-                r.GetInt32("Nature") == 1,
+                r.GetInt32("Nature"),
+                null,
                 r.IsDBNull(r.GetOrdinal("CurrencyID")) ? null : r.GetInt32("CurrencyID"),
-                r.GetString("CurrencyName"),
+                r.IsDBNull(r.GetOrdinal("CurrencyName")) ? null : r.GetString("CurrencyName"),
+                false,
+                r.GetInt32("CatCode"),
+                r.IsDBNull(r.GetOrdinal("CatName")) ? null : r.GetString("CatName"),
                 r.GetDecimal("BalanceBC"),
-                r.IsDBNull(r.GetOrdinal("RawTafsilyCode")) ? null : r.GetInt32("RawTafsilyCode"),
-                r.GetString("FinanceAccountCode")));
+                r.IsDBNull(r.GetOrdinal("FinanceAccountTafsilyCode")) ? null : r.GetInt32("FinanceAccountTafsilyCode"),
+                r.GetString("Tafsily")));
         }
         return list;
     }

@@ -23,7 +23,7 @@ public sealed class PartnersService
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT p.PartnerID, p.PartnerCode, p.PartnerName, p.SharePercent, p.AccountID, " +
-            "p.NationalID, p.Phone, p.Notes, p.IsActive, COALESCE(a.AccountName,'') " +
+            "p.NationalID, p.Phone, p.Notes, p.IsActive, COALESCE(a.AccountCode,'') " +
             "FROM clsPartner p LEFT JOIN clsAccount a ON a.AccountID = p.AccountID " +
             (includeInactive ? "" : "WHERE p.IsActive = 1 ") +
             "ORDER BY p.PartnerName;", conn);

@@ -258,7 +258,7 @@ public sealed class QuickAccountService
         await using var cmd = new MySqlCommand("""
             SELECT COUNT(*) + 1 FROM tblhesabdaricheh
              WHERE AccountCode LIKE CONCAT(@prefix, '%')
-               AND CHAR_LENGTH(AccountCode) = CHAR_LENGTH(@prefix) + 1
+               AND CHAR_LENGTH(AccountCode) = CHAR_LENGTH(@prefix) + 4
                AND CAST(RIGHT(AccountCode, 1) AS UNSIGNED)
                      BETWEEN 0 AND (CASE WHEN LEAST(9999, 10 * (SELECT POW(10, COUNT(*)) - 1 FROM tblhesabdaricheh
                                            WHERE ParentAccountID = @pid))
@@ -285,7 +285,7 @@ public sealed class QuickAccountService
         await using var cmd = new MySqlCommand("""
             SELECT COUNT(*) + 1 FROM tblhesabdaricheh
              WHERE AccountCode LIKE CONCAT(@prefix, '%')
-               AND CHAR_LENGTH(AccountCode) = CHAR_LENGTH(@prefix) + 1
+               AND CHAR_LENGTH(AccountCode) = CHAR_LENGTH(@prefix) + 4
                AND CAST(RIGHT(AccountCode, 1) AS UNSIGNED)
                      BETWEEN 0 AND (CASE WHEN LEAST(9999, 10 * (SELECT POW(10, COUNT(*)) - 1 FROM tblhesabdaricheh
                                            WHERE ParentAccountID = @pid))
@@ -329,7 +329,7 @@ public sealed class QuickAccountService
         await using var cmd = new MySqlCommand($"""
             SELECT a.AccountID, a.AccountCode, a.AccountName,
                    COALESCE(a.Phone, '') AS Phone,
-                   COALESCE(a.ContactPerson, '') AS ContactPerson,
+                   COALESCE(a.Address, '') AS Address,
                    COALESCE(b.Balance, 0) AS Net
               FROM tblhesabdaricheh a
               LEFT JOIN (

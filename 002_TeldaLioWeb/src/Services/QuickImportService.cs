@@ -62,7 +62,7 @@ public sealed class QuickImportService
         if (t.Key == null)
             throw new InvalidOperationException("کلید نامعتبر است.");
         using var wb = new XLWorkbook();
-        var ws = wb.Worksheets.Add(t.Label);
+        var ws = wb.Worksheets.Add(t.Label[..Math.Min(31, t.Label.Length)]);
         // The sheet is set right-to-left because the headers and hints are Persian.
         ws.RightToLeft = true;
         for (int i = 0; i < t.Cols.Length; i++)

@@ -269,7 +269,7 @@ public sealed class VoucherReviewService
         if (!string.IsNullOrWhiteSpace(status)) parts.Add("status = @status");
         if (studentId.HasValue) parts.Add("people_id = @stu");
         if (accountId.HasValue) parts.Add("moein_id = @acc");
-        if (cashBoxId.HasValue) parts.Add("so_id = @cb");
+        if (cashBoxId.HasValue) parts.Add("cash_box_id = @cb");
         // One parameter is used twice. A voucher matches if the centre is either its origin or the
         // value in cr_sa_in.
         if (centerId.HasValue) parts.Add("(origin_vi_id = @ctr OR cr_sa_in = @ctr)");
