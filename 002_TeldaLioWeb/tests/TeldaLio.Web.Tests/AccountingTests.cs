@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using ClosedXML.Excel;
 
 namespace TeldaLio.Web.Tests;
 
@@ -69,6 +70,11 @@ public sealed class AccountingTests(AppFixture app)
         Assert.Equal(root.Code.Length + 1, child.Code.Length);
         var list = await JsonAsync(await c.GetAsync($"/api/accounts?q={Tag}"));
         Assert.Contains(list.EnumerateArray(), a => a.GetProperty("accountID").GetInt32() == child.Id);
+        Assert.Equal(1, list.EnumerateArray().Single(a => a.GetProperty("accountID").GetInt32() == root.Id).GetProperty("childCount").GetInt32());
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PutAsJsonAsync($"/api/accounts/{root.Id}", new
+        {
+            accountName = "Root " + Tag, accountType = "A", dmType = 0, isMainAccount = false,
+        })).StatusCode);
         var edited = await JsonAsync(await c.PutAsJsonAsync($"/api/accounts/{child.Id}", new
         {
             accountName = "Renamed " + Tag, parentAccountID = root.Id, accountType = "A", dmType = 0, isMainAccount = false, phone = "0770",
@@ -131,6 +137,18 @@ public sealed class AccountingTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, unbalanced.StatusCode);
         var final = await JsonAsync(await c.PostAsJsonAsync("/api/accounting/journal-entries", Entry("Final", "2026-03-02", (cash, 100, 0), (equity, 0, 100))));
         var id = final.GetProperty("header").GetProperty("regHeadID").GetInt32();
+        // An account with postings takes no children and keeps its type.
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/accounts", new
+        {
+            accountName = "Sub " + Tag, parentAccountID = cash, accountType = "A", dmType = 0, isMainAccount = false,
+        })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PutAsJsonAsync($"/api/accounts/{equity}", new
+        {
+            accountName = "Capital " + Tag, accountType = "A", dmType = 0, isMainAccount = false,
+        })).StatusCode);
+        var lookup = (await JsonAsync(await c.GetAsync($"/api/accounting/journal-entries/accounts?q=Capital {Tag}"))).EnumerateArray()
+            .Single(a => a.GetProperty("accountID").GetInt32() == equity);
+        Assert.Equal(1, lookup.GetProperty("dmType").GetInt32());
         Assert.Equal(HttpStatusCode.BadRequest, (await c.DeleteAsync($"/api/accounting/journal-entries/{id}")).StatusCode);
         var draft = await JsonAsync(await c.PostAsJsonAsync("/api/accounting/journal-entries", Entry("Draft", "2026-03-02", (cash, 5, 0), (equity, 0, 5))));
         Assert.Equal(HttpStatusCode.OK, (await c.DeleteAsync($"/api/accounting/journal-entries/{draft.GetProperty("header").GetProperty("regHeadID").GetInt32()}")).StatusCode);
@@ -154,7 +172,16 @@ public sealed class AccountingTests(AppFixture app)
         Assert.Equal(600000m, ledger.GetProperty("closingBalance").GetDecimal());
 
         var id = payment.GetProperty("header").GetProperty("shID").GetInt32();
+        Assert.Equal($"صندوق {Tag}", (await JsonAsync(await c.GetAsync($"/api/accounting/vouchers/{id}"))).GetProperty("header").GetProperty("cashBoxName").GetString());
         Assert.Equal(HttpStatusCode.OK, (await c.PostAsJsonAsync($"/api/accounting/voucher-review/{id}/review", new { notes = "ok" })).StatusCode);
+        var reviewed = await JsonAsync(await c.GetAsync($"/api/accounting/voucher-review?cashBoxId={cash}"));
+        Assert.Contains(reviewed.GetProperty("items").EnumerateArray(), v => v.GetProperty("shID").GetInt32() == id);
+        var other = await JsonAsync(await c.PostAsJsonAsync("/api/costcenters", new
+        {
+            centerCode = "O" + Tag, centerName = "Other " + Tag, parentID = (int?)null, isActive = true, centerType = "Head", notes = "",
+        }));
+        var byCentre = await JsonAsync(await c.GetAsync($"/api/accounting/ledger?accountId={cash}&costCenterId={other.GetProperty("centerID").GetInt32()}"));
+        Assert.Empty(byCentre.GetProperty("lines").EnumerateArray());
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync($"/api/accounting/voucher-review/{id}/review", new { notes = "again" })).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await c.PostAsJsonAsync($"/api/accounting/voucher-review/{id}/cancel", new { reason = "wrong amount" })).StatusCode);
         Assert.Equal(1000000m, (await JsonAsync(await c.GetAsync($"/api/accounting/ledger?accountId={cash}"))).GetProperty("closingBalance").GetDecimal());
@@ -171,6 +198,8 @@ public sealed class AccountingTests(AppFixture app)
             typeID = type.GetProperty("typeId").GetInt32(), entryDate = "2026-05-11", amount = 250000, cashBoxAccountID = cash, centerID = center, description = "fee",
         }));
         var id = entry.GetProperty("headerId").GetInt32();
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.DeleteAsync($"/api/accounting/vouchers/{id}")).StatusCode);
+        await JsonAsync(await c.GetAsync("/api/accounting/quick/revenues/setup"));
         Assert.Equal(250000m, (await JsonAsync(await c.GetAsync($"/api/accounting/ledger?accountId={revenue}"))).GetProperty("totalCredit").GetDecimal());
         Assert.Equal(HttpStatusCode.OK, (await c.PostAsJsonAsync($"/api/accounting/quick/revenues/entries/{id}/cancel", new { reason = "duplicate" })).StatusCode);
         Assert.Equal(0m, (await JsonAsync(await c.GetAsync($"/api/accounting/ledger?accountId={revenue}"))).GetProperty("closingBalance").GetDecimal());
@@ -183,10 +212,25 @@ public sealed class AccountingTests(AppFixture app)
         var quick = await JsonAsync(await c.PostAsJsonAsync("/api/accounting/quick", new { kind = "shobe", name = "Branch " + Tag }));
         Assert.StartsWith("2050000", quick.GetProperty("accountCode").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/accounting/quick", new { kind = "shobe", name = "x" })).StatusCode);
+        var first = await JsonAsync(await c.PostAsJsonAsync("/api/accounting/quick", new { kind = "tanzim", name = "Reg A " + Tag, address = "Street " + Tag }));
+        var second = await JsonAsync(await c.PostAsJsonAsync("/api/accounting/quick", new { kind = "tanzim", name = "Reg B " + Tag }));
+        Assert.NotEqual(first.GetProperty("accountCode").GetString(), second.GetProperty("accountCode").GetString());
+        var regulators = await JsonAsync(await c.GetAsync($"/api/accounting/quick/tanzim?search=Reg A {Tag}"));
+        Assert.Equal("Street " + Tag, regulators.EnumerateArray().Single().GetProperty("address").GetString());
+        foreach (var key in new[] { "specimens", "items" })
+            Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/api/accounting/quick/template/{key}")).StatusCode);
+        using var book = new XLWorkbook();
+        var sheet = book.Worksheets.Add("items");
+        sheet.Cell(1, 1).Value = "نام کالا";
+        sheet.Cell(2, 1).Value = "Microscope " + Tag;
+        using var xlsx = new MemoryStream();
+        book.SaveAs(xlsx);
+        var form = new MultipartFormDataContent { { new ByteArrayContent(xlsx.ToArray()), "file", "items.xlsx" } };
+        Assert.Equal(1, (await JsonAsync(await c.PostAsync("/api/accounting/quick/import/items", form))).GetProperty("imported").GetInt32());
         var partner = await JsonAsync(await c.PostAsJsonAsync("/api/accounting/partners", new { partnerName = "Partner " + Tag, sharePercent = 10, isActive = true }));
         var partners = await JsonAsync(await c.GetAsync("/api/accounting/partners"));
         var saved = partners.GetProperty("partners").EnumerateArray().Single(p => p.GetProperty("partnerID").GetInt32() == partner.GetProperty("partnerId").GetInt32());
-        Assert.True(saved.GetProperty("accountID").GetInt32() > 0);
+        Assert.StartsWith("2328", saved.GetProperty("accountCode").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/accounting/partners", new { partnerName = "Over", sharePercent = 150, isActive = true })).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await c.DeleteAsync($"/api/accounting/partners/{partner.GetProperty("partnerId").GetInt32()}")).StatusCode);
     }
@@ -217,8 +261,18 @@ public sealed class AccountingTests(AppFixture app)
             openingDate = "2026-01-01", notes = "opening " + Tag,
             lines = new[] { new { accountID = cash, netAmount = 300000m }, new { accountID = equity, netAmount = -300000m } },
         }));
-        Assert.True(saved.GetProperty("journalEntryId").GetInt32() > 0);
+        var entryId = saved.GetProperty("journalEntryId").GetInt32();
         Assert.Equal(300000m, (await JsonAsync(await c.GetAsync($"/api/accounting/ledger?accountId={cash}"))).GetProperty("openingBalance").GetDecimal());
+        Assert.Equal(300000m, (await JsonAsync(await c.GetAsync($"/api/accounting/ledger?accountId={cash}&from=2026-01-01&to=2026-12-31"))).GetProperty("openingBalance").GetDecimal());
+        var tb = await JsonAsync(await c.GetAsync("/api/accounting/trialbalance?from=2026-01-01&to=2026-12-31"));
+        Assert.Equal(300000m, tb.EnumerateArray().Single(r => r.GetProperty("accountID").GetInt32() == cash).GetProperty("openingDebit").GetDecimal());
+        Assert.Equal("Posted", (await JsonAsync(await c.GetAsync($"/api/accounting/journal-entries/{entryId}"))).GetProperty("header").GetProperty("regHeadStatus").GetString());
+        await JsonAsync(await c.GetAsync("/api/accounting/journal-entries"));
+        var sheet = (await JsonAsync(await c.GetAsync("/api/accounting/opening/accounts"))).EnumerateArray().ToList();
+        var box = sheet.Single(a => a.GetProperty("accountID").GetInt32() == cash);
+        Assert.Equal((0, false), (box.GetProperty("dmType").GetInt32(), box.GetProperty("isHeader").GetBoolean()));
+        Assert.True(box.GetProperty("accLevel").GetInt32() > 1);
+        Assert.True(sheet.Single(a => a.GetProperty("accountID").GetInt32() == _cashGroup).GetProperty("isHeader").GetBoolean());
         var unbalanced = await c.PostAsJsonAsync("/api/accounting/opening", new
         {
             openingDate = "2026-01-01", lines = new[] { new { accountID = cash, netAmount = 500000m } },
@@ -264,5 +318,30 @@ public sealed class AccountingTests(AppFixture app)
             l => l.GetProperty("accountID").GetInt32() == revenue && l.GetProperty("drAmount").GetDecimal() == 45000m);
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync($"/api/accounting/closing/{id}/execute", new { notes = "close" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync($"/api/accounting/closing/{id}/reopen", new { reason = "not closed" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_closed_past_year_is_closed_on_the_opening_sheet_and_shows_its_closing_entry()
+    {
+        var (c, cash, revenue, _, equity, _) = await ChartAsync();
+        await InventorySeed.ScalarAsync(app, "INSERT INTO FiscalYear (Name, StartDate, EndDate) SELECT '2025', '2025-01-01', '2025-12-31' FROM DUAL "
+            + "WHERE NOT EXISTS (SELECT 1 FROM FiscalYear WHERE Name = '2025')");
+        var year = (await JsonAsync(await c.GetAsync("/api/accounting/closing/fiscal-years"))).EnumerateArray()
+            .Single(y => y.GetProperty("name").GetString() == "2025");
+        var id = year.GetProperty("fiscalYearID").GetInt32();
+        if (!year.GetProperty("isClosed").GetBoolean())
+        {
+            await JsonAsync(await c.PostAsJsonAsync("/api/accounting/journal-entries", Entry("Final", "2025-06-01", (cash, 45000, 0), (revenue, 0, 45000))));
+            await c.PostAsJsonAsync("/api/accounting/posting-rules", new
+            {
+                ruleKey = "CLS_RETAINED_EARNINGS", moduleCode = "ACC", categoryName = "Closing", ruleName = "Retained earnings",
+                defaultAccountID = equity, isRequired = false, isEnabled = true, sortOrder = 1,
+            });
+            await JsonAsync(await c.PostAsJsonAsync($"/api/accounting/closing/{id}/execute", new { notes = "close " + Tag }));
+        }
+        var closed = (await JsonAsync(await c.GetAsync("/api/accounting/closing/fiscal-years"))).EnumerateArray().Single(y => y.GetProperty("fiscalYearID").GetInt32() == id);
+        Assert.True(closed.GetProperty("hasClosingEntry").GetBoolean());
+        var sheetYear = (await JsonAsync(await c.GetAsync("/api/accounting/opening/fiscal-years"))).EnumerateArray().Single(y => y.GetProperty("fiscalYearID").GetInt32() == id);
+        Assert.True(sheetYear.GetProperty("isClosed").GetBoolean());
     }
 }
