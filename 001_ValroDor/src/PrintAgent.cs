@@ -378,7 +378,7 @@ namespace ValroDor
                     g.TranslateTransform(-e.PageSettings.HardMarginX, -e.PageSettings.HardMarginY);
                     var rect = new Rectangle(0, 0, e.PageBounds.Width, e.PageBounds.Height);
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                    if (colorMode == "gray" || colorMode == "bw")
+                    if (colorMode == "mono" || colorMode == "gray" || colorMode == "bw")
                     {
                         using (var ia = new ImageAttributes())
                         {
