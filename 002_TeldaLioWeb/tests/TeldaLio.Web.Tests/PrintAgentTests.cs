@@ -43,6 +43,44 @@ public sealed class PrintAgentTests
         await WaitForHelloAsync(api, agent);
     }
 
+    [Fact]
+    public async Task Server_alone_remembers_it_and_starts_a_detached_agent()
+    {
+        await using var api = StartApi(0);
+        var url = api.CreateClient().BaseAddress!.ToString();
+        using var agent = StartAgent(url, detached: true);
+
+        await WaitForHelloAsync(api, agent);
+        Assert.Equal(url, agent.Key("Server"));
+    }
+
+    /// <summary>The server's four agent routes answered here, since its hello read-back is hidden text.</summary>
+    [Fact]
+    public async Task Agent_greys_a_mono_job()
+    {
+        var port = FreePort();
+        using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        using var agent = StartAgent($"http://127.0.0.1:{port}");
+        const string id = "0b9e4a52-5c1e-4d8e-9f55-3f1d2b7a6c10";
+        var job = $$"""{"id":"{{id}}","title":"t","printerName":"PDF","paperName":"A4","widthMm":210,"heightMm":297,"orientation":"Portrait","copies":1,"colorMode":"mono","pageCount":1}""";
+        // One red pixel.
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGO4IycHAALyARlzRAvLAAAAAElFTkSuQmCC");
+
+        string? result = null;
+        while (result == null)
+        {
+            var ctx = await server.GetContextAsync().WaitAsync(TimeSpan.FromMinutes(1));
+            var path = ctx.Request.Url!.AbsolutePath;
+            if (path.EndsWith("/result")) result = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+            ctx.Response.Close(path.EndsWith("/jobs/next") ? Encoding.UTF8.GetBytes(job) : path.Contains("/pages/") ? png : [], false);
+        }
+        Assert.Contains("\"ok\":true", result);
+        var ps = await File.ReadAllTextAsync(Path.Combine(agent.Home, id + ".out"));
+        Assert.Contains("/DeviceGray", ps);
+        Assert.DoesNotContain("/DeviceRGB", ps);
+    }
+
     /// <summary>The program on Kestrel, since the agent is another process; the print-agent endpoints need no sign-in.</summary>
     private static WebApplicationFactory<Program> StartApi(int port)
     {
@@ -82,7 +120,9 @@ public sealed class PrintAgentTests
         return port;
     }
 
-    private static Agent StartAgent(string server)
+    /// <summary>`--agent --server=URL`, or with <paramref name="detached"/> `--server=URL` alone, its display kept open.
+    /// Printed jobs go to files in the agent's home.</summary>
+    private static Agent StartAgent(string server, bool detached = false)
     {
         var root = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "001_ValroDor"))) root = Path.GetDirectoryName(root)!;
@@ -95,10 +135,14 @@ public sealed class PrintAgentTests
         }
 
         var home = Directory.CreateTempSubdirectory("valrodor-").FullName;
-        var start = new ProcessStartInfo("xvfb-run",
-            ["-a", "mono", Path.Combine(project, "bin", "Debug", "net48", "ValroDor.exe"), "--agent", "--server=" + server])
+        var exe = Path.Combine(project, "bin", "Debug", "net48", "ValroDor.exe");
+        // Its own session, so that the detached agent is ended with it.
+        var start = new ProcessStartInfo("setsid", detached
+            ? ["xvfb-run", "-a", "sh", "-c", $"mono {exe} --server={server} && sleep 600"]
+            : ["xvfb-run", "-a", "mono", exe, "--agent", "--server=" + server])
         { RedirectStandardError = true };
         start.Environment["HOME"] = home;
+        start.Environment["MELROLIA_AGENT_PRINT_TO_DIR"] = home;
         start.Environment.Remove("XDG_DATA_HOME");
         return new Agent(Process.Start(start)!, home);
     }
@@ -107,19 +151,19 @@ public sealed class PrintAgentTests
     {
         public string LogFile => Path.Combine(Home, ".local", "share", "Melrolia", "print-agent.log");
 
-        /// <summary>The key that the agent keeps in HKCU, which Mono stores under ~/.mono/registry.</summary>
-        public string? Key()
+        /// <summary>The key (or remembered server) that the agent keeps in HKCU, which Mono stores under ~/.mono/registry.</summary>
+        public string? Key(string name = "Key")
         {
             var file = Path.Combine(Home, ".mono", "registry", "CurrentUser", "software", "melrolia software solution",
                 "melrolia school erp", "printagent", "values.xml");
-            try { return XDocument.Load(file).Root!.Elements("value").FirstOrDefault(v => (string?)v.Attribute("name") == "Key")?.Value; }
+            try { return XDocument.Load(file).Root!.Elements("value").FirstOrDefault(v => (string?)v.Attribute("name") == name)?.Value; }
             catch (IOException) { return null; }
             catch (System.Xml.XmlException) { return null; }
         }
 
         public void Dispose()
         {
-            Process.Kill(entireProcessTree: true);
+            Process.Start("kill", ["-KILL", "--", "-" + Process.Id])!.WaitForExit();
             Process.WaitForExit();
             Process.Dispose();
             Directory.Delete(Home, true);
