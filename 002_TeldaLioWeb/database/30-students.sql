@@ -1006,21 +1006,23 @@ CREATE TABLE IF NOT EXISTS itemdistributionline (
 );
 
 -- ---------------------------------------------------------------- student records (status report, class move, archive folder)
--- The status report (StudentStatusReportService) reads these names of students, classes and sections.
+-- The status report (StudentStatusReportService) reads these names of students, classes and sections; it counts
+-- genders by their short codes.
 ALTER TABLE students
   ADD COLUMN IF NOT EXISTS student_fullname VARCHAR(150) AS (full_name_ar) VIRTUAL,
   ADD COLUMN IF NOT EXISTS student_birth_date VARCHAR(10) AS (DATE_FORMAT(birth_date, '%Y-%m-%d')) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS student_gender VARCHAR(20) AS (gender) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS student_gender VARCHAR(20) AS (CASE gender WHEN 'Male' THEN 'M' WHEN 'Female' THEN 'F' ELSE gender END) VIRTUAL,
   ADD COLUMN IF NOT EXISTS archive_folder_relative_path VARCHAR(1000) NULL;
 ALTER TABLE Classes
   ADD COLUMN IF NOT EXISTS class_ar_name VARCHAR(120) AS (Name) VIRTUAL,
   ADD COLUMN IF NOT EXISTS class_grade INT AS (GradeID) VIRTUAL,
   ADD COLUMN IF NOT EXISTS class_sequence INT AS (SortOrder) VIRTUAL;
 ALTER TABLE Sections ADD COLUMN IF NOT EXISTS section_ar_name VARCHAR(120) AS (Name) VIRTUAL;
--- The status report's enrolment events are the enrolments themselves.
+-- The status report's enrolment events are the enrolments themselves; one ends when the pupil withdraws.
 CREATE OR REPLACE VIEW enrollment_events AS
   SELECT StudentID AS student_id, AcademicYearID AS year_id, ClassID AS class_id, SectionID AS section_id,
-         EnteredAt AS enroll_start_date, ClosedAt AS enroll_end_date, NULL AS enroll_notes
+         EnteredAt AS enroll_start_date, IF(Status = 'Withdrawn', COALESCE(ClosedAt, UpdatedAt), NULL) AS enroll_end_date,
+         NULL AS enroll_notes
   FROM StudentEnrollments WHERE IsDeleted = 0;
 -- Pupils transferred in from another school; the status report's "transferred" sheet reads it.
 CREATE TABLE IF NOT EXISTS students_transfer (

@@ -365,7 +365,11 @@ public sealed class FinanceService
                                     s.DefaultCurrencyCode,
                                     g.FullName AS GroupName,
                                     CASE WHEN fc.ProgramID IS NOT NULL THEN p.ProgramName ELSE r.RoleNameFa END AS ProgramName,
-                                    prov.FullName AS PayerName
+                                    prov.FullName AS PayerName,
+                                    (SELECT Name FROM Grades WHERE GradeID = s.enrolled_grade_id) AS GradeName,
+                                    (SELECT Name FROM Classes WHERE ClassID = s.enrolled_class_id) AS ClassName,
+                                    (SELECT Name FROM Sections WHERE SectionID = s.enrolled_section_id) AS SectionName,
+                                    (SELECT year_name FROM sch_academic_year WHERE id = s.enrolled_year_id) AS YearName
                              FROM Students s
                              LEFT JOIN StudentGroups g ON g.GroupID = s.GroupID
                              LEFT JOIN FeeContracts fc ON fc.ContractID = (SELECT MAX(ContractID) FROM FeeContracts WHERE StudentID=s.StudentID)
@@ -382,12 +386,12 @@ public sealed class FinanceService
             DbRows.Int(r, "StudentID"),
             DbRows.Text(r, "FullName"),
             DbRows.Text(r, "StudentCode"),
-            NullOrEmpty(r, "Mobile"),
-            NullOrEmpty(r, "GroupName"),
-            NullOrEmpty(r, "ProgramName"),
-            NullOrEmpty(r, "PayerName"),
+            NullOrEmpty(r, "GradeName"),
+            NullOrEmpty(r, "ClassName"),
+            NullOrEmpty(r, "SectionName"),
+            NullOrEmpty(r, "YearName"),
             NullOrEmpty(r, "GuardianName"),
-            NullOrEmpty(r, "DefaultCurrencyCode"));
+            NullOrEmpty(r, "Mobile"));
     }
 
     private static async Task<List<StudentStatementLine>> GetInstallmentLinesAsync(System.Data.Common.DbConnection conn, int studentId)

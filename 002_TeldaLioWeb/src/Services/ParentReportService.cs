@@ -51,10 +51,10 @@ namespace TeldaLio.Web.Services
                 await using var r = await cmd.ExecuteReaderAsync();
                 // A student not found in that class also yields no report.
                 if (!await r.ReadAsync()) return null;
-                info = new StudentInfo(r.Int(ParentReportSql.StudentId), r.Text(ParentReportSql.FullNameCamel),
-                    r.Text(ParentReportSql.PhoneSnake), r.Text(ParentReportSql.FathersNameCamel),
-                    r.Text(ParentReportSql.NationalCode), r.Text(ParentReportSql.BirthCertificateNumberCamel),
-                    r.Text(ParentReportSql.Address), classCode, r.Text(ParentReportSql.GradeName), r.Text(ParentReportSql.ClassName), r.Text(ParentReportSql.Male), r.DateVal(ParentReportSql.BirthDate));
+                info = new StudentInfo(r.Int(ParentReportSql.StudentId), r.Text(ParentReportSql.StudentCode),
+                    r.Text(ParentReportSql.FullNameCamel), r.Text(ParentReportSql.PhoneSnake), r.Text(ParentReportSql.Status),
+                    r.Text(ParentReportSql.GradeName), r.Text(ParentReportSql.SectionName), r.Text(ParentReportSql.YearName),
+                    r.Text(ParentReportSql.GuardianName), r.Text(ParentReportSql.GuardianPhone), r.Text(ParentReportSql.RelationType), r.DateVal(ParentReportSql.EnrollmentDate));
             }
 
             AttendanceSummary att;

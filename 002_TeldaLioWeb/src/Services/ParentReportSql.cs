@@ -21,27 +21,31 @@ internal static class ParentReportSql
     public const string SchoolClassCode = "SchoolClassCode";
 
     public const string GetStudentInformation = """
-        SELECT s.id AS StudentId, s.full_name_ar AS FullName, s.phone AS phone_number, s.MotherName AS FathersName,
-               s.NationalID AS NationalCode, s.RegistryNumber AS BirthCertificateNumber, s.address AS Address,
-               g.name_ar AS GradeName, c.name AS ClassName, s.gender AS Male, s.birth_date AS BirthDate
+        SELECT s.id AS StudentId, s.student_code AS StudentCode, s.full_name_ar AS FullName, s.phone AS phone_number,
+               s.status AS Status, g.name_ar AS GradeName, sec.name_ar AS SectionName, y.year_name AS YearName,
+               s.guardian_name AS GuardianName, s.guardian_phone AS GuardianPhone,
+               (SELECT Relation FROM tbl_GuardianToStudent WHERE StudentID = s.id ORDER BY IsPrimary DESC, ID LIMIT 1) AS RelationType,
+               e.EnteredAt AS EnrollmentDate
         FROM students s
         JOIN student_enrollments e ON e.StudentID = s.id AND e.ClassID = @ClassId
-        LEFT JOIN classes c ON c.id = e.ClassID
         LEFT JOIN grades g ON g.id = e.GradeID
+        LEFT JOIN sections sec ON sec.id = e.SectionID
+        LEFT JOIN sch_academic_year y ON y.id = e.AcademicYearID
         WHERE s.id = @StudentId
         ORDER BY e.ID DESC LIMIT 1
         """;
     public const string StudentId = "StudentId";
+    public const string StudentCode = "StudentCode";
     public const string FullNameCamel = "FullName";
     public const string PhoneSnake = "phone_number";
-    public const string FathersNameCamel = "FathersName";
-    public const string NationalCode = "NationalCode";
-    public const string BirthCertificateNumberCamel = "BirthCertificateNumber";
-    public const string Address = "Address";
+    public const string Status = "Status";
     public const string GradeName = "GradeName";
-    public const string ClassName = "ClassName";
-    public const string Male = "Male";
-    public const string BirthDate = "BirthDate";
+    public const string SectionName = "SectionName";
+    public const string YearName = "YearName";
+    public const string GuardianName = "GuardianName";
+    public const string GuardianPhone = "GuardianPhone";
+    public const string RelationType = "RelationType";
+    public const string EnrollmentDate = "EnrollmentDate";
 
     public const string GetAttendanceSummary = """
         SELECT COUNT(*) AS Total,

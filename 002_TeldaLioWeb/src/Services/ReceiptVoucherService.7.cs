@@ -59,7 +59,7 @@ public sealed partial class ReceiptVoucherService
             // back lets those amounts be settled again. For example, a remainder of 50 with 30
             // settled here gives 80.
             var remaining = rd.Decimal("rem") + ownPaid;
-            list.Add(new InstallmentForReceipt(id, rd.Text(SchemaSql.SsId),
+            list.Add(new InstallmentForReceipt(id, rd.Text(SchemaSql.SsSet),
                 rd.Int(SchemaSql.SsSetNo), rd.DateVal(SchemaSql.SsDueDate),
                 rd.Decimal(SchemaSql.SsAmount), rd.Decimal(SchemaSql.SsDefermentAmount),
                 rd.Decimal(SchemaSql.SsCreditAmount), rd.Decimal("paid") - ownPaid, remaining,

@@ -62,24 +62,22 @@ public sealed partial class ReceiptVoucherService
             if (await reader.ReadAsync())
             {
                 var id = DbRows.Int(reader, "StudentId");
-                // Credit, instalments and open invoices start as 0, empty and null and are filled
-                // in after the reader closes. Grade and section come from LEFT JOINs, so their
-                // titles stay null when the student has none.
+                // Credit, instalments and open invoices start as 0, empty and null, and what is due now
+                // is counted from the instalments, after the reader closes. Grade and section come
+                // from LEFT JOINs, so either title may be missing.
                 result = new StudentReceiptSummary(
                     id,
+                    $"{DbRows.Text(reader, "StudentFirstName")} {DbRows.Text(reader, "StudentLastName")}".Trim(),
                     DbRows.Text(reader, "StudentCode"),
-                    DbRows.Text(reader, "StudentLastName"),
-                    DbRows.Text(reader, "StudentFirstName"),
-                    reader.IsDBNull(reader.GetOrdinal("GradeTitle")) ? null : DbRows.Text(reader, "GradeTitle"),
-                    reader.IsDBNull(reader.GetOrdinal("SectionTitle")) ? null : DbRows.Text(reader, "SectionTitle"),
+                    string.Join(" - ", new[] { "GradeTitle", "SectionTitle" }.Where(c => !reader.IsDBNull(reader.GetOrdinal(c))).Select(c => DbRows.Text(reader, c))),
+                    "",
+                    "",
                     DbRows.Decimal(reader, "BaseAmount"),
-                    DbRows.Decimal(reader, "DebtAmount"),
-                    DbRows.Decimal(reader, "TotalDiscountAmount"),
-                    DbRows.Decimal(reader, "BaseFeeTotal"),
-                    DbRows.Decimal(reader, "ReceiptDiscountTotal"),
+                    DbRows.Decimal(reader, "TotalDiscountAmount") + DbRows.Decimal(reader, "ReceiptDiscountTotal"),
+                    0m,
                     DbRows.Decimal(reader, "TotalPaidAmount"),
-                    DbRows.Int(reader, "BaseFeeInvoiceId"),
-                    0, Array.Empty<InstallmentForReceipt>(), null);
+                    DbRows.Decimal(reader, "DebtAmount"),
+                    0m, 0, 0, Array.Empty<InstallmentForReceipt>(), null);
             }
         }
 
@@ -89,7 +87,8 @@ public sealed partial class ReceiptVoucherService
             // Passing null runs the query on the open connection without a transaction.
             var credit = await OpenCreditAsync(conn, null, studentId);
             var installments = await GetOpenInstallmentsAsync(studentId, null);
-            result = result with { OpenCredit = credit, Installments = installments };
+            var due = installments.Where(i => i.DueDate <= DateTime.Today).ToList();
+            result = result with { OpenCredit = credit, Installments = installments, DueNow = due.Sum(i => i.RemainingAmount), DueInstallments = due.Count };
             // Open invoices reuse the same connection, passing false for the last flag.
             var invoices = await OpenInvoicesCoreAsync(conn, null, studentId, false);
             result = result with { OpenInvoices = invoices };

@@ -283,7 +283,7 @@ public sealed class StudentProfileQueryService
         await connection.OpenAsync();
 
         await using var countCmd = connection.CreateCommand(
-            "select count(1) from (SELECT * from students_attendance st LEFT JOIN class_sections c ON c.SectionID=st.SectionID LEFT JOIN classes cs on cs.ClassID=c.ClassID LEFT JOIN users u ON u.UserID=st.CreatedBy WHERE st.StudentID=@StudentID AND st.IsDeleted = 0)a;");
+            "select count(1) from (SELECT 1 from students_attendance st LEFT JOIN class_sections c ON c.SectionID=st.SectionID LEFT JOIN classes cs on cs.ClassID=c.ClassID LEFT JOIN users u ON u.UserID=st.CreatedBy WHERE st.StudentID=@StudentID AND st.IsDeleted = 0)a;");
         countCmd.Parameters.AddWithValue("@StudentID", studentId);
         var totalCount = Convert.ToInt32(await countCmd.ExecuteScalarAsync() ?? 0);
 

@@ -293,6 +293,16 @@ public sealed partial class StudentService
             var affected = await cmd.ExecuteNonQueryAsync();
             if (affected == 0)
                 return false;
+            // The section and the current enrolment move with the class.
+            await using (var move = connection.CreateCommand(
+                "UPDATE students s LEFT JOIN StudentEnrollments e ON e.StudentID = s.id AND e.IsCurrent = 1 SET s.enrolled_section_id = @sid, e.ClassID = @cid, e.SectionID = @sid WHERE s.id = @id",
+                transaction))
+            {
+                move.Parameters.AddWithValue("@id", studentId);
+                move.Parameters.AddWithValue("@cid", classId ?? (object)DBNull.Value);
+                move.Parameters.AddWithValue("@sid", sectionId ?? (object)DBNull.Value);
+                await move.ExecuteNonQueryAsync();
+            }
 
             // The audit entry is written only after commit, so a rolled-back transfer is never
             // logged.

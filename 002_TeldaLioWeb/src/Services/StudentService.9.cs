@@ -312,7 +312,7 @@ public sealed partial class StudentService
                 : 0);
             command.Parameters.AddWithValue("@currentGradeId", null);
             command.Parameters.AddWithValue("@yearIdResolved", resolvedCurrentAcademicYearId);
-            command.Parameters.AddWithValue("@status", request.Status ?? "نشط");
+            command.Parameters.AddWithValue("@status", request.Status ?? StudentStatus.Active);
             command.Parameters.AddWithValue("@examNumber", request.ExamNumber ?? string.Empty);
             command.Parameters.AddWithValue("@registryNumber", request.RegistryNumber ?? string.Empty);
             command.Parameters.AddWithValue("@birthPlace", request.BirthPlace ?? string.Empty);
@@ -327,6 +327,13 @@ public sealed partial class StudentService
             command.Parameters.AddWithValue("@id", id);
 
             await command.ExecuteNonQueryAsync();
+            // The search text the create path keeps follows the new name and code.
+            await using (var key = connection.CreateCommand("UPDATE students SET search_key = @key WHERE id = @id", transaction))
+            {
+                key.Parameters.AddWithValue("@key", NormalizeArabicText($"{request.FullNameAr} {request.StudentCode} {((Dictionary<string, object?>)existing.Student)["guardian_name"]}"));
+                key.Parameters.AddWithValue("@id", id);
+                await key.ExecuteNonQueryAsync();
+            }
 
             // The profile is read back after the update to confirm the student still exists.
             var profile = await GetStudentProfileAsync(id);

@@ -51,7 +51,7 @@ public sealed class StudentRecordsTests(AppFixture app)
         var tag = Guid.NewGuid().ToString("N")[..6];
         var s = await SchoolAsync(c, tag);
         await PupilAsync(c, s, $"مريم {tag}", "Female");
-        await PupilAsync(c, s, $"علي {tag}");
+        var ali = Id(await PupilAsync(c, s, $"علي {tag}"), "studentID");
 
         var classes = await c.GetFromJsonAsync<JsonElement>("/api/students/lookups/classes");
         var cls = classes.EnumerateArray().Single(x => Id(x, "id") == s.Class2);
@@ -69,8 +69,12 @@ public sealed class StudentRecordsTests(AppFixture app)
         var created = await Ok(await c.GetAsync($"/api/students/status-report?kind=created&yearId={s.Year}&classId={s.Class1}&q={tag}"));
         Assert.Equal(2, created.GetProperty("rows").GetArrayLength());
         Assert.Contains(created.GetProperty("rows").EnumerateArray(), r => r.GetProperty("birth_date").GetString() == "2015-03-01");
-        var summary = await Ok(await c.GetAsync($"/api/students/status-report?kind=class_summary&yearId={s.Year}&sectionId={s.Section1}&q=x"));
-        Assert.Equal(2, summary.GetProperty("rows").EnumerateArray().Single().GetProperty("total").GetInt32());
+        var summary = await Ok(await c.GetAsync($"/api/students/status-report?yearId={s.Year}&sectionId={s.Section1}&q=x"));
+        var counts = summary.GetProperty("rows").EnumerateArray().Single();
+        Assert.Equal((1, 1, 2), (counts.GetProperty("males").GetInt32(), counts.GetProperty("females").GetInt32(), counts.GetProperty("total").GetInt32()));
+        await Ok(await c.PostAsJsonAsync("/api/student-lifecycle/action", new { studentIDs = new[] { ali }, request = new { actionType = "Withdraw", remarks = "ترك" } }));
+        var dropped = await Ok(await c.GetAsync($"/api/students/status-report?kind=dropped&yearId={s.Year}&q={tag}"));
+        Assert.Equal($"علي {tag}", dropped.GetProperty("rows").EnumerateArray().Single().GetProperty("full_name").GetString());
         Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/api/students/status-report?kind=transferred&yearId={s.Year}&q={tag}")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync($"/api/students/status-report?kind=nonsense&yearId={s.Year}&q=x")).StatusCode);
     }
@@ -85,7 +89,9 @@ public sealed class StudentRecordsTests(AppFixture app)
 
         await Ok(await c.PutAsJsonAsync($"/api/students/{id}/transfer", new { classID = s.Class2, sectionID = s.Section2 }));
         var student = await c.GetFromJsonAsync<JsonElement>($"/api/students/{id}");
-        Assert.Equal(s.Class2, Id(student.GetProperty("student"), "enrolled_class_id"));
+        Assert.Equal((s.Class2, s.Section2), (Id(student.GetProperty("student"), "enrolled_class_id"), Id(student.GetProperty("student"), "enrolled_section_id")));
+        var inClass2 = await c.GetFromJsonAsync<JsonElement>($"/api/students?classId={s.Class2}");
+        Assert.Equal([id], inClass2.GetProperty("items").EnumerateArray().Select(x => Id(x, "studentID")));
         Assert.Equal(HttpStatusCode.NotFound, (await c.PutAsJsonAsync($"/api/students/{id}/transfer", new { classID = 99999999, sectionID = (int?)null })).StatusCode);
 
         var moves = await c.GetFromJsonAsync<JsonElement>($"/api/students/{id}/movements");
@@ -127,6 +133,15 @@ public sealed class StudentRecordsTests(AppFixture app)
         var tab = await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=Installments&pageSize=2"));
         Assert.Equal((3, 2), (tab.GetProperty("totalCount").GetInt32(), tab.GetProperty("items").GetArrayLength()));
         await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=receipts"));
+        await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=attendance"));
+        var header = (await c.GetFromJsonAsync<JsonElement>($"/api/finance/student-account/{id}")).GetProperty("info");
+        Assert.Equal(($"Grade 1 {tag}", $"1A {tag}", $"1A-S1 {tag}"), (header.GetProperty("gradeName").GetString(), header.GetProperty("className").GetString(), header.GetProperty("sectionName").GetString()));
+        var due = await c.GetFromJsonAsync<JsonElement>($"/api/finance/receipts/student-summary/{id}");
+        Assert.Equal(($"كريم {tag}", 900000m, 0m, 0m, 900000m), (due.GetProperty("studentName").GetString(), due.GetProperty("totalFees").GetDecimal(),
+            due.GetProperty("totalDiscount").GetDecimal(), due.GetProperty("paid").GetDecimal(), due.GetProperty("remaining").GetDecimal()));
+        var parent = (await c.GetFromJsonAsync<JsonElement>($"/api/school/parent-report/{id}")).GetProperty("student");
+        Assert.Equal((planned.GetProperty("studentCode").GetString(), $"كريم {tag}", $"Grade 1 {tag}", $"1A-S1 {tag}", "أب"), (parent.GetProperty("studentCode").GetString(),
+            parent.GetProperty("fullNameAr").GetString(), parent.GetProperty("gradeName").GetString(), parent.GetProperty("sectionName").GetString(), parent.GetProperty("relationType").GetString()));
         await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=activity"));
         Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync($"/api/student-profile/{id}/details?tab=grades")).StatusCode);
 
@@ -146,12 +161,13 @@ public sealed class StudentRecordsTests(AppFixture app)
         var tag = Guid.NewGuid().ToString("N")[..6];
         var s = await SchoolAsync(c, tag);
         // First setup is the only route that sets the archive root; the fixture's setup gave none.
-        var root = Path.Combine(Path.GetTempPath(), "teldalio-archive");
+        var root = Path.Combine(Path.GetTempPath(), "teldalio-archive-" + tag);
         await InventorySeed.ScalarAsync(app, "INSERT INTO setting (key_name, value) VALUES ('School.ArchiveRoot', @r) ON DUPLICATE KEY UPDATE value = @r", ("@r", root));
-        Assert.True((await c.GetFromJsonAsync<JsonElement>("/api/student-archive/status")).GetProperty("writable").GetBoolean());
+        Assert.False((await c.GetFromJsonAsync<JsonElement>("/api/student-archive/status")).GetProperty("writable").GetBoolean());
 
-        // Registration made the pupil's folder already.
+        // Registration made the pupil's folder already, and the archive root with it.
         var id = Id(await PupilAsync(c, s, $"زهراء {tag}", "Female"), "studentID");
+        Assert.True((await c.GetFromJsonAsync<JsonElement>("/api/student-archive/status")).GetProperty("writable").GetBoolean());
         Assert.Equal("FolderReused", (await Ok(await c.PostAsync($"/api/student-archive/students/{id}/folder", null))).GetProperty("status").GetString());
         var folder = await c.GetFromJsonAsync<JsonElement>($"/api/student-archive/students/{id}/folder");
         Assert.True(folder.GetProperty("exists").GetBoolean());
@@ -170,9 +186,11 @@ public sealed class StudentRecordsTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, (await Upload("category=admission&kind=document", "list.csv", "a,b"u8.ToArray())).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Upload("category=nonsense&kind=document", "x.pdf", pdf)).StatusCode);
 
+        await Task.Delay(1100);
+        Assert.Equal("مستندات عامة", (await Ok(await Upload("", "other.pdf", pdf))).GetProperty("category").GetString());
         var docs = await c.GetFromJsonAsync<JsonElement>($"/api/student-archive/students/{id}/documents");
-        Assert.Equal(["card.png", "decision.pdf"], docs.EnumerateArray().Select(d => d.GetProperty("fileName").GetString()));
-        Assert.Equal("card.png", (await c.GetFromJsonAsync<JsonElement>($"/api/student-archive/students/{id}/latest")).GetProperty("fileName").GetString());
+        Assert.Equal(["other.pdf", "card.png", "decision.pdf"], docs.EnumerateArray().Select(d => d.GetProperty("fileName").GetString()));
+        Assert.Equal("other.pdf", (await c.GetFromJsonAsync<JsonElement>($"/api/student-archive/students/{id}/latest")).GetProperty("fileName").GetString());
         Assert.Equal(pdf, await c.GetByteArrayAsync($"/api/student-archive/documents/{Id(first, "fileID")}?download=true"));
         Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/api/student-archive/documents/99999999")).StatusCode);
 
@@ -180,5 +198,6 @@ public sealed class StudentRecordsTests(AppFixture app)
         Assert.True((await c.GetFromJsonAsync<JsonElement>($"/api/student-archive/students/{id}/folder")).GetProperty("studentArchiveDisabled").GetBoolean());
         Assert.False((await Ok(await c.PostAsJsonAsync($"/api/student-archive/students/{id}/toggle-archive", new { disabled = false }))).GetProperty("disabled").GetBoolean());
         await InventorySeed.ScalarAsync(app, "DELETE FROM setting WHERE key_name = 'School.ArchiveRoot'");
+        Directory.Delete(root, true);
     }
 }

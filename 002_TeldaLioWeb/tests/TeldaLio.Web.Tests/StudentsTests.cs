@@ -45,11 +45,13 @@ public sealed class StudentsTests(AppFixture app)
 
         var edited = await admin.PutAsJsonAsync($"/api/students/{id}", new
         {
-            studentCode = code, fullNameAr = name + " الجبوري", gender = "Male", phone = "07700000000", status = "Active",
+            studentCode = code, fullNameAr = name + " الجبوري", gender = "Male", phone = "07700000000",
         });
         Assert.True(edited.IsSuccessStatusCode, await edited.Content.ReadAsStringAsync());
         var after = await edited.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.Equal(name + " الجبوري", after.GetProperty("student").GetProperty("full_name_ar").GetString());
+        Assert.Equal((name + " الجبوري", "Active"), (after.GetProperty("student").GetProperty("full_name_ar").GetString(), after.GetProperty("student").GetProperty("status").GetString()));
+        var renamed = await admin.GetFromJsonAsync<JsonElement>($"/api/students?q={Uri.EscapeDataString(name + " الجبوري")}");
+        Assert.Contains(renamed.GetProperty("items").EnumerateArray(), s => s.GetProperty("studentID").GetInt32() == id);
 
         var guardians = await admin.GetFromJsonAsync<JsonElement>($"/api/guardians/{result.GetProperty("guardianID").GetInt32()}/students");
         Assert.Contains(guardians.EnumerateArray(), s => s.GetProperty("StudentID").GetInt32() == id);

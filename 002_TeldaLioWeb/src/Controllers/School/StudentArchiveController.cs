@@ -140,8 +140,8 @@ public sealed class StudentArchiveController : ControllerBase
     [HttpPost("students/{id:int}/documents")]
     [RequestSizeLimit(40_000_000)]
     public async Task<IActionResult> Upload(int id, IFormFile file,
-        [FromQuery] string category = "Other",
-        [FromQuery] string kind = "Original",
+        [FromQuery] string category = "مستندات عامة",
+        [FromQuery] string kind = "document",
         [FromQuery] string? sourceDocType = null,
         [FromQuery] long? sourceDocId = null,
         [FromQuery] string? fileName = null,

@@ -129,9 +129,9 @@ public sealed class StudentsController : ControllerBase
     {
         await EnsureAsync(ActionKeys.View);
         var grant = await _userScope.GetAllowedSectionsOrNullAsync(CurrentUserId());
-        // A missing kind falls back to "all". The section grant is passed through so that the
+        // A missing kind falls back to the whole year by class. The section grant is passed through so that the
         // report service itself limits rows, because this action has no per-student check.
-        var report = await reports.GetAsync(kind ?? "all", yearId, classId, sectionId, q, grant);
+        var report = await reports.GetAsync(kind ?? "class_summary", yearId, classId, sectionId, q, grant);
         return Ok(report);
     }
 

@@ -91,7 +91,8 @@ public sealed class StudentStatusReportService(MelroliaConnectionFactory db, Tra
         int? classId, int? sectionId, string? q, IReadOnlyCollection<int>? allowed)
     {
         var (filter, ps) = EnrollmentFilter(classId, sectionId, q, allowed);
-        // "created" dates a row by when enrollment started, "dropped" by when it ended.
+        // "created" dates a row by when enrollment started, "dropped" by when it ended; a row
+        // without that date is not on the sheet.
         var dateExpr = kind == "created" ? "ee.enroll_start_date" : "ee.enroll_end_date";
         await using var cmd = conn.CreateCommand($"""
             SELECT s.student_fullname, s.student_birth_date, c.class_ar_name, sec.section_ar_name, s.student_gender,
@@ -100,7 +101,7 @@ public sealed class StudentStatusReportService(MelroliaConnectionFactory db, Tra
             INNER JOIN enrollment_events ee ON ee.student_id = s.student_id AND ee.year_id = @y
             INNER JOIN classes c ON c.class_id = ee.class_id
             INNER JOIN sections sec ON sec.section_id = ee.section_id
-            WHERE 1=1 {filter}
+            WHERE {dateExpr} IS NOT NULL {filter}
             ORDER BY sec.section_ar_name, s.student_fullname;
             """);
         Bind(cmd, ps, yearId);
