@@ -196,7 +196,7 @@ public sealed class FeeContractActionsService
             // Entries are reversed before the installments are marked waived, because once they
             // are marked, the WaivedAt IS NULL filter would no longer select them.
             foreach (var head in heads)
-                await _posting.ReverseByHeadIdAsync(conn, tx, head, DateTime.Today, userId, $"د قرارداد لغوه — پلان #{contractId}: {reason.Trim()}");
+                await _posting.ReverseJournalEntryAsync(conn, tx, "SCH_INSTALLMENT", head, DateTime.Today, userId, $"د قرارداد لغوه — پلان #{contractId}: {reason.Trim()}");
 
             await using (var del = conn.CreateCommand(@"UPDATE StudentFeeInstallment SET WaivedByUserID=@uid, WaivedAt=NOW(), WaiveReason=@reason
                 WHERE FeeContractID=@cid AND WaivedAt IS NULL

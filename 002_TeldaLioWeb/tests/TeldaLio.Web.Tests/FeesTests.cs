@@ -74,11 +74,12 @@ public sealed class FeesTests(AppFixture app)
         (await admin.GetFromJsonAsync<JsonElement>($"/api/finance/installments?studentId={student}")).EnumerateArray().OrderBy(i => i.GetProperty("InstallmentOrder").GetInt32()).ToList();
 
     [Fact]
-    public async Task A_contracts_remainder_is_rescheduled_only_in_full_and_installments_and_plans_with_contracts_are_not_edited_directly()
+    public async Task A_contracts_remainder_is_rescheduled_only_in_full_an_unpaid_contract_is_cancelled_and_installments_and_plans_with_contracts_are_not_edited_directly()
     {
         var admin = await app.AdminAsync();
         var year = await YearAsync(admin);
-        var (student, contract, planId) = (await OnAPlanAsync(admin, await StudentAsync(admin, year)))[0];
+        var assigned = await OnAPlanAsync(admin, await StudentAsync(admin, year), await StudentAsync(admin, year));
+        var (student, contract, planId) = assigned[0];
         Assert.True((await JsonAsync(await admin.GetAsync("/api/finance/permissions"))).GetProperty("canEdit").GetBoolean());
 
         object Schedule(params decimal[] amounts) => new { newInstallments = amounts.Select((a, n) => new { amount = a, dueDate = $"2027-0{n + 1}-15", notes = "" }), reason = "طلب ولي الأمر" };
@@ -94,6 +95,8 @@ public sealed class FeesTests(AppFixture app)
         Assert.Equal(HttpStatusCode.Conflict, (await admin.PutAsJsonAsync($"/api/finance/installments/{installments[0].GetProperty("InstallmentID").GetInt32()}", new { originalAmount = 1, dueDate = "2027-01-01", notes = "" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/finance/contracts/{contract}/cancel", new { reason = " " })).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsJsonAsync("/api/finance/contracts/99999999/cancel", new { reason = "انسحاب" })).StatusCode);
+        var cancelled = await JsonAsync(await admin.PostAsJsonAsync($"/api/finance/contracts/{assigned[1].Contract}/cancel", new { reason = "انسحاب" }));
+        Assert.Equal(2, cancelled.GetProperty("result").GetProperty("reversedEntries").GetInt32());
 
         var plan = (await admin.GetFromJsonAsync<JsonElement>("/api/finance/fee-plans")).EnumerateArray().Single(p => p.GetProperty("feePlanID").GetInt32() == planId);
         var edit = await admin.PutAsJsonAsync($"/api/finance/fee-plans/{planId}", new { academicYearID = year, startDate = "2026-09-01", stageID = plan.GetProperty("stageID").GetInt32(), gradeID = plan.GetProperty("gradeID").GetInt32(), planName = "x", amount = 1, installmentCount = 1, duePolicy = "MONTHLY", isActive = true });
