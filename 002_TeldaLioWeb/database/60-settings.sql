@@ -151,18 +151,13 @@ CREATE TABLE IF NOT EXISTS sch_fiscal_years (FiscalYearID INT AUTO_INCREMENT PRI
   StartDate DATE NOT NULL, EndDate DATE NOT NULL, IsClosed TINYINT(1) NOT NULL DEFAULT 0, IsCurrent TINYINT(1) NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS sch_academic_years (AcademicYearID INT AUTO_INCREMENT PRIMARY KEY, AcademicYearName VARCHAR(100) NOT NULL,
   StartDate DATE NOT NULL, EndDate DATE NOT NULL, IsCurrent TINYINT(1) NOT NULL DEFAULT 0, CreatedBy INT NULL);
-CREATE TABLE IF NOT EXISTS sch_grades (GradeID INT AUTO_INCREMENT PRIMARY KEY, GradeCode VARCHAR(20) NOT NULL UNIQUE,
-  GradeName VARCHAR(120) NOT NULL, StageID INT NOT NULL);
--- The seed looks up these twelve grades by code (primary, middle, preparatory stages).
-INSERT IGNORE INTO sch_grades (GradeCode, GradeName, StageID) VALUES
-  ('G01', 'الأول الابتدائي', 1), ('G02', 'الثاني الابتدائي', 1), ('G03', 'الثالث الابتدائي', 1),
-  ('G04', 'الرابع الابتدائي', 1), ('G05', 'الخامس الابتدائي', 1), ('G06', 'السادس الابتدائي', 1),
-  ('G07', 'الأول المتوسط', 2), ('G08', 'الثاني المتوسط', 2), ('G09', 'الثالث المتوسط', 2),
-  ('G10', 'الرابع الإعدادي', 3), ('G11', 'الخامس الإعدادي', 3), ('G12', 'السادس الإعدادي', 3);
-CREATE TABLE IF NOT EXISTS sch_classes (ClassID INT AUTO_INCREMENT PRIMARY KEY, ClassCode VARCHAR(50) NOT NULL UNIQUE,
-  ClassName VARCHAR(200) NOT NULL, GradeID INT NOT NULL, AcademicYearID INT NOT NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1, CreatedBy INT NULL);
-CREATE TABLE IF NOT EXISTS sch_sections (SectionID INT AUTO_INCREMENT PRIMARY KEY, SectionCode VARCHAR(50) NOT NULL UNIQUE,
-  SectionName VARCHAR(200) NOT NULL, ClassID INT NOT NULL, CreatedBy INT NULL);
+-- Its grades, classes and sections are the school's structure: the seed looks its twelve grades up by code
+-- (G01-G12, the grade code the structure keeps) and writes its classes and sections through these views.
+CREATE OR REPLACE VIEW sch_grades AS SELECT GradeID, GradeTypeKey AS GradeCode, Name AS GradeName, StageID FROM Grades;
+CREATE OR REPLACE VIEW sch_classes AS
+  SELECT ClassID, ClassCode, Name AS ClassName, GradeID, AcademicYearID, Status AS IsActive, CreatedBy, NULL AS SectionID
+  FROM Classes;
+CREATE OR REPLACE VIEW sch_sections AS SELECT SectionID, SectionCode, Name AS SectionName, ClassID, CreatedBy FROM Sections;
 CREATE TABLE IF NOT EXISTS sch_subjects (SubjectID INT AUTO_INCREMENT PRIMARY KEY, SubjectCode VARCHAR(20) NOT NULL UNIQUE,
   SubjectName VARCHAR(200) NOT NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1, CreatedBy INT NULL);
 CREATE TABLE IF NOT EXISTS sch_staff (StaffID INT AUTO_INCREMENT PRIMARY KEY, StaffCode VARCHAR(50) NOT NULL UNIQUE,
@@ -237,7 +232,8 @@ CREATE TABLE IF NOT EXISTS regression_test_cohorts (CandidateID INT AUTO_INCREME
 ALTER TABLE students ADD COLUMN IF NOT EXISTS StudentNumber VARCHAR(50) AS (student_code) VIRTUAL;
 
 -- School profitability reports (SchoolProfitabilityService): the contracts, stages, fee items and
--- ledger under the names the reports read; the demo-seed tables get the columns they join on.
+-- ledger under the names the reports read. A fee item's category is its fee type's number in the fee
+-- item screen's list of types (0 for another type).
 CREATE OR REPLACE VIEW sch_student_fee_contracts AS
   SELECT ContractID AS FeeContractID, StudentID, EnrollmentID, AcademicYearID,
          COALESCE(ContractDate, DATE(IssueDate), DATE(CreatedAt)) AS ContractDate,
@@ -245,8 +241,9 @@ CREATE OR REPLACE VIEW sch_student_fee_contracts AS
   FROM FeeContracts;
 CREATE OR REPLACE VIEW sch_stages AS SELECT StageID, COALESCE(StageName, Name) AS StageName FROM Stages;
 CREATE OR REPLACE VIEW sch_fee_items AS
-  SELECT FeeItemID, FeeName, COALESCE(FeeType, FeeCode) AS CategoryCode FROM fin_fee_item;
-ALTER TABLE sch_classes ADD COLUMN IF NOT EXISTS SectionID INT NULL;
+  SELECT FeeItemID, FeeName,
+         FIELD(FeeType, 'شهریه', 'ثبت‌نام', 'کتاب', 'بارکی', 'تکمیل ظرفیت', 'باش مدرسه', 'جریمه غیبت', 'جریمه دیر آمد', 'سایر') AS CategoryCode
+  FROM fin_fee_item;
 ALTER TABLE sch_academic_years ADD COLUMN IF NOT EXISTS YearID INT AS (AcademicYearID) VIRTUAL;
 CREATE OR REPLACE VIEW acc_vouchers AS
   SELECT RegHeadID AS VoucherID, RegHeadDate AS VoucherDate, COALESCE(SourceDocType, DocType) AS DocType,

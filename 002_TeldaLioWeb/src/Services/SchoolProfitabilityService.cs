@@ -246,7 +246,7 @@ SELECT {dim.Id} AS CatID, {dim.Name} AS CatName,
        COALESCE(SUM(i.NetAmount - i.PaidAmount),0) AS Total
 
 {CategoryJoins}
-WHERE i.PaymentStatus <> 'WAIVED' AND i.Status = 'Active' AND fc.Status = 'Active'
+WHERE i.PaymentStatus <> 'WAIVED' AND fc.Status = 'Active'
   AND (i.NetAmount - i.PaidAmount) > 0.01
 GROUP BY {dim.Id}, {dim.Name}
 ORDER BY {dim.Name}", null);
@@ -634,7 +634,8 @@ GROUP BY g.StageID", null);
         var currency = await GetCurrencyAsync(conn);
 
         // Student and capacity rows are counted in one pass through UNION ALL, so a category with
-        // classes but no active enrolments still appears with 0 students.
+        // classes but no active enrolments still appears with 0 students. A student's fee category
+        // is that of the first fee item on the enrolment's contracts; a class has none.
         await using DbCommand sizeCmd = conn.CreateCommand($@"
 SELECT Cat AS CatID, MAX(CatName) AS CatName,
        SUM(CASE WHEN type = 'student' THEN 1 ELSE 0 END) AS Students,
@@ -646,6 +647,8 @@ FROM (
     JOIN sch_grades  g ON g.GradeID = COALESCE(e.GradeID, c.GradeID)
     JOIN sch_stages  st ON st.StageID = g.StageID
     LEFT JOIN sch_sections sec ON sec.SectionID = e.SectionID
+    LEFT JOIN sch_fee_items fi ON fi.FeeItemID = (SELECT MIN(i.FeeItemID) FROM sch_student_fee_contracts fc
+        JOIN sch_student_installments i ON i.FeeContractID = fc.FeeContractID WHERE fc.EnrollmentID = e.EnrollmentID)
     WHERE e.EnrollmentStatus = 'active'
     UNION ALL
     SELECT {dim.Id.Replace("e.", "c.")} AS Cat, NULL AS CatName, 'capacity' AS type
@@ -653,6 +656,7 @@ FROM (
     JOIN sch_grades  g ON g.GradeID = c.GradeID
     JOIN sch_stages  st ON st.StageID = g.StageID
     LEFT JOIN sch_sections sec ON sec.SectionID = c.SectionID
+    LEFT JOIN sch_fee_items fi ON FALSE
 ) u
 GROUP BY Cat ORDER BY CatName
 ", null);

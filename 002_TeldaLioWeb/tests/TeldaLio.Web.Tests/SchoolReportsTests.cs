@@ -97,7 +97,15 @@ public sealed class SchoolReportsTests(AppFixture app)
         var section = revenue.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("catID").ToString() == s.Section2.ToString());
         Assert.Equal((1, 600000m, 600000m), (section.GetProperty("students").GetInt32(), section.GetProperty("netDue").GetDecimal(), section.GetProperty("remaining").GetDecimal()));
 
-        foreach (var url in new[] { "receivables-ageing?dimension=section&asOf=2026-11-30", "contribution-margin?from=2026-01-01", "statistics?dimension=section", "statistics?dimension=class" })
+        var byGrade = await admin.GetFromJsonAsync<JsonElement>($"/api/school/reports/revenue-by-category?from=2026-01-01&to={today}");
+        Assert.StartsWith("Grade ", byGrade.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("catID").ToString() == s.Grade.ToString()).GetProperty("catName").GetString());
+        var ageing = await admin.GetFromJsonAsync<JsonElement>("/api/school/reports/receivables-ageing?dimension=section&asOf=2026-11-30");
+        var aged = ageing.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("catID").ToString() == s.Section2.ToString());
+        Assert.Equal((300000m, 300000m, 600000m), (aged.GetProperty("days60").GetDecimal(), aged.GetProperty("days90").GetDecimal(), aged.GetProperty("total").GetDecimal()));
+        var stats = await admin.GetFromJsonAsync<JsonElement>("/api/school/reports/statistics");
+        Assert.Equal(2, stats.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("catID").ToString() == s.Grade.ToString()).GetProperty("students").GetInt32());
+
+        foreach (var url in new[] { "contribution-margin?from=2026-01-01", "statistics?dimension=section", "statistics?dimension=class", "statistics?dimension=feeCategory" })
         {
             var report = await admin.GetAsync("/api/school/reports/" + url);
             Assert.True(report.IsSuccessStatusCode, url + ": " + await report.Content.ReadAsStringAsync());
