@@ -90,6 +90,7 @@ public sealed class UsersManagementController : ControllerBase
         // not allowed to grant, even with Edit permission on the users form.
         await _guard.EnsureCanSaveUserAsync(CurrentUserId(), id, request);
         var result = await _usersService.UpdateUserAsync(id, request, CurrentUserId());
+        if (result == null) return NotFound(new { message = "کاربر پیدا نشد" });
 
         // "before" is null because the previous state is not loaded, so the audit entry records
         // only the values that were sent.
