@@ -34,8 +34,8 @@ SELECT u.UserID,
        u.DefaultBankAccountId,
        CONCAT(b.BankName, IF(TRIM(COALESCE(b.BranchName,'')) = '', '', CONCAT(' - ', b.BranchName))) AS BankAccountTitle,
        u.StaffId,
-       IFNULL(u.LastForcedLogoutAt, 0) AS LastForcedLogoutAt,
-       IFNULL(u.ForceChangePassword, 0) AS ForceChangePassword
+       (SELECT COUNT(*) FROM vouchers v WHERE v.CreatedBy = u.UserID) AS VoucherCount,
+       u.IsSystem
 FROM users u
 LEFT JOIN roles r ON r.RoleID = u.RoleID
 LEFT JOIN cash_boxes cb ON cb.ID = u.CashBoxID
@@ -52,8 +52,8 @@ await using var reader = await cmd.ExecuteReaderAsync();
 var users = new List<UserListItem>();
 while (await reader.ReadAsync())
 {
-// IsActive and ForceChangePassword count as true only when equal to 1. LastForcedLogoutAt becomes
-// true for any positive value, and a NULL value is read as 0.
+// IsActive and IsSystem count as true only when equal to 1. A user who created vouchers has a
+// financial history (DeleteUserAsync keeps such users).
 users.Add(new UserListItem(
 DbRows.Int(reader, "UserID"),
 DbRows.Text(reader, "UserName"),
@@ -67,8 +67,8 @@ reader.IsDBNull(reader.GetOrdinal("DefaultCostCenterID")) ? null : DbRows.Int(re
 DbRows.Text(reader, "CostCenterTitle"),
 reader.IsDBNull(reader.GetOrdinal("DefaultBankAccountId")) ? null : DbRows.Int(reader, "DefaultBankAccountId"),
 DbRows.Text(reader, "BankAccountTitle"),
-DbRows.Int(reader, "LastForcedLogoutAt") > 0,
-DbRows.Int(reader, "ForceChangePassword") == 1
+DbRows.Int(reader, "VoucherCount") > 0,
+DbRows.Int(reader, "IsSystem") == 1
 ));
 }
 return users;
@@ -84,8 +84,8 @@ SELECT u.UserID, u.UserName, u.FullName, u.IsActive, u.RoleID, r.RoleName,
        u.DefaultBankAccountId,
        CONCAT(b.BankName, IF(TRIM(COALESCE(b.BranchName,'')) = '', '', CONCAT(' - ', b.BranchName))) AS BankAccountTitle,
        u.StaffId,
-       IFNULL(u.LastForcedLogoutAt, 0) AS LastForcedLogoutAt,
-       IFNULL(u.ForceChangePassword, 0) AS ForceChangePassword
+       (SELECT COUNT(*) FROM vouchers v WHERE v.CreatedBy = u.UserID) AS VoucherCount,
+       u.IsSystem
 FROM users u
 LEFT JOIN roles r ON r.RoleID = u.RoleID
 LEFT JOIN cash_boxes cb ON cb.ID = u.CashBoxID
@@ -111,8 +111,8 @@ reader.IsDBNull(reader.GetOrdinal("DefaultCostCenterID")) ? null : DbRows.Int(re
 DbRows.Text(reader, "CostCenterTitle"),
 reader.IsDBNull(reader.GetOrdinal("DefaultBankAccountId")) ? null : DbRows.Int(reader, "DefaultBankAccountId"),
 DbRows.Text(reader, "BankAccountTitle"),
-DbRows.Int(reader, "LastForcedLogoutAt") > 0,
-DbRows.Int(reader, "ForceChangePassword") == 1
+DbRows.Int(reader, "VoucherCount") > 0,
+DbRows.Int(reader, "IsSystem") == 1
 );
 }
 
@@ -536,7 +536,7 @@ if (string.IsNullOrEmpty(currentHash) || !BCrypt.Net.BCrypt.Verify(req.CurrentPa
 // hashes of the same password never match.
 if (BCrypt.Net.BCrypt.Verify(req.NewPassword, currentHash)) throw new InvalidOperationException("رمز جدید نباید با رمز فعلی یکسان باشد.");
 var newHash = BCrypt.Net.BCrypt.HashPassword(req.NewPassword);
-const string updSql = "UPDATE users SET PasswordHash = @ph WHERE UserID = @id";
+const string updSql = "UPDATE users SET PasswordHash = @ph, MustChangePassword = 0 WHERE UserID = @id";
 await using var cmd = new MySqlCommand(updSql, conn);
 cmd.Parameters.AddWithValue("@ph", newHash);
 cmd.Parameters.AddWithValue("@id", userId);
@@ -560,10 +560,9 @@ var uname = await gc.ExecuteScalarAsync();
 // The UPDATE then affects no rows, and false is returned.
 ValidatePasswordStrength(newPassword, Convert.ToString(uname));
 var newHash = BCrypt.Net.BCrypt.HashPassword(newPassword);
-const string updSql = "UPDATE users SET PasswordHash = @ph, ForceChangePassword = @fcp WHERE UserID = @id";
+const string updSql = "UPDATE users SET PasswordHash = @ph, MustChangePassword = @fcp WHERE UserID = @id";
 await using var cmd = new MySqlCommand(updSql, conn);
-// With forceChange true, ForceChangePassword is set to 1 for the user. SearchUsersAsync and
-// GetUserByIdAsync read that column as a boolean.
+// With forceChange true, MustChangePassword is set to 1 for the user; sign-in reads it.
 cmd.Parameters.AddWithValue("@fcp", forceChange ? 1 : 0);
 cmd.Parameters.AddWithValue("@ph", newHash);
 cmd.Parameters.AddWithValue("@id", targetUserId);
