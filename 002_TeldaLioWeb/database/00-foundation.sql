@@ -30,7 +30,6 @@ ALTER TABLE users
   ADD COLUMN IF NOT EXISTS DefaultBankAccountId INT NULL,
   ADD COLUMN IF NOT EXISTS StaffId INT NULL,
   ADD COLUMN IF NOT EXISTS MustChangePassword TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS ForceChangePassword TINYINT(1) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS PasswordChangePolicy TINYINT(1) NULL,
   ADD COLUMN IF NOT EXISTS LastForcedLogoutAt BIGINT NULL,
   ADD COLUMN IF NOT EXISTS CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
@@ -80,19 +79,14 @@ CREATE TABLE IF NOT EXISTS role_permissions (
   UNIQUE KEY ux_role_permissions (RoleID, form_name)
 );
 
--- A user's permission rows: the grants of the user's role per form (no per-user override columns
--- are written, so each override reads NULL).
-CREATE OR REPLACE VIEW user_permissions AS
-  SELECT rp.ID AS id, u.UserID AS user_id, rp.form_name,
-         CAST(rp.can_view AS SIGNED) AS cv, CAST(rp.can_add AS SIGNED) AS ca, CAST(rp.can_edit AS SIGNED) AS ce,
-         CAST(rp.can_delete AS SIGNED) AS cd, CAST(rp.can_print AS SIGNED) AS cp, CAST(rp.can_export AS SIGNED) AS cx,
-         CAST(rp.can_review AS SIGNED) AS cr, CAST(rp.can_cancel AS SIGNED) AS cl, CAST(rp.can_approve AS SIGNED) AS cap,
-         CAST(NULL AS SIGNED) AS can_view_vouchers, CAST(NULL AS SIGNED) AS can_add_vouchers,
-         CAST(NULL AS SIGNED) AS can_edit_vouchers, CAST(NULL AS SIGNED) AS can_delete_vouchers,
-         CAST(NULL AS SIGNED) AS can_print_vouchers, CAST(NULL AS SIGNED) AS can_export_vouchers,
-         CAST(NULL AS SIGNED) AS can_review_vouchers, CAST(NULL AS SIGNED) AS can_cancel_vouchers,
-         CAST(NULL AS SIGNED) AS can_approve_vouchers
-  FROM users u JOIN role_permissions rp ON rp.RoleID = u.RoleID;
+-- The session guard's names: the account, its role's grants, and the class grant every role's
+-- sessions hold (a user without a role is in role 0).
+CREATE OR REPLACE VIEW dbo_users AS
+  SELECT UserID AS Id, COALESCE(RoleID, 0) AS Role, PasswordHash, PasswordChangePolicy, MustChangePassword, IsActive FROM users;
+CREATE OR REPLACE VIEW dbo_panelCoursePermissions AS
+  SELECT RoleID AS Role, form_name AS FormName FROM role_permissions;
+CREATE OR REPLACE VIEW dbo_panelClassPermissions AS
+  SELECT DISTINCT Role, 1 AS CanShowImplementerToStudent FROM dbo_users;
 
 -- Menu entries; a new role gets a row in role_permissions for each menu form.
 CREATE TABLE IF NOT EXISTS menus (
@@ -105,6 +99,9 @@ CREATE TABLE IF NOT EXISTS menus (
 CREATE TABLE IF NOT EXISTS form_permissions (
   UserId INT NOT NULL,
   FormName VARCHAR(150) NOT NULL,
+  -- The user's own grants from the users screen (NULL: as the role has it).
+  can_view TINYINT NULL, can_add TINYINT NULL, can_edit TINYINT NULL, can_delete TINYINT NULL, can_print TINYINT NULL,
+  can_export TINYINT NULL, can_review TINYINT NULL, can_cancel TINYINT NULL, can_approve TINYINT NULL,
   CanCommentOnBlog TINYINT NULL,
   CanRateBlog TINYINT NULL,
   CanSubmitFeedback TINYINT NULL,
@@ -166,9 +163,33 @@ CREATE TABLE IF NOT EXISTS role_form_permissions (
   PRIMARY KEY (RoleId, FormName)
 );
 
--- The grants that the permission checks read: one row per user and form, from the user's role
--- (role_permissions for the allow_ columns, role_form_permissions for the matrix columns) and the
--- user's own matrix row, whose 0 over a role's 1 is a minus (is_minus_allow_<column> = 1).
+-- A user's permission rows: the grants of the user's role per form (cv…cap), the user's own grants
+-- as the overrides (NULL: as the role has it), and the grants that result (can_view…can_void).
+CREATE OR REPLACE VIEW user_permissions AS
+  SELECT rp.ID AS id, u.UserID AS user_id, k.form_name,
+         CAST(COALESCE(rp.can_view, 0) AS SIGNED) AS cv, CAST(COALESCE(rp.can_add, 0) AS SIGNED) AS ca,
+         CAST(COALESCE(rp.can_edit, 0) AS SIGNED) AS ce, CAST(COALESCE(rp.can_delete, 0) AS SIGNED) AS cd,
+         CAST(COALESCE(rp.can_print, 0) AS SIGNED) AS cp, CAST(COALESCE(rp.can_export, 0) AS SIGNED) AS cx,
+         CAST(COALESCE(rp.can_review, 0) AS SIGNED) AS cr, CAST(COALESCE(rp.can_cancel, 0) AS SIGNED) AS cl,
+         CAST(COALESCE(rp.can_approve, 0) AS SIGNED) AS cap,
+         fp.can_view AS can_view_vouchers, fp.can_add AS can_add_vouchers, fp.can_edit AS can_edit_vouchers,
+         fp.can_delete AS can_delete_vouchers, fp.can_print AS can_print_vouchers, fp.can_export AS can_export_vouchers,
+         fp.can_review AS can_review_vouchers, fp.can_cancel AS can_cancel_vouchers, fp.can_approve AS can_approve_vouchers,
+         COALESCE(fp.can_view, rp.can_view) AS can_view, COALESCE(fp.can_add, rp.can_add) AS can_add,
+         COALESCE(fp.can_edit, rp.can_edit) AS can_edit, COALESCE(fp.can_delete, rp.can_delete) AS can_delete,
+         COALESCE(fp.can_print, rp.can_print) AS can_print, COALESCE(fp.can_export, rp.can_export) AS can_export,
+         COALESCE(fp.can_review, rp.can_review) AS can_review, COALESCE(fp.can_cancel, rp.can_cancel) AS can_cancel,
+         COALESCE(fp.can_approve, rp.can_approve) AS can_approve, rp.can_post, rp.can_void
+  FROM (SELECT u.UserID, rp.form_name FROM users u JOIN role_permissions rp ON rp.RoleID = u.RoleID
+        UNION SELECT UserId, FormName FROM form_permissions WHERE COALESCE(can_view, can_add, can_edit, can_delete,
+          can_print, can_export, can_review, can_cancel, can_approve) IS NOT NULL) k
+  JOIN users u ON u.UserID = k.UserID
+  LEFT JOIN role_permissions rp ON rp.RoleID = u.RoleID AND rp.form_name = k.form_name
+  LEFT JOIN form_permissions fp ON fp.UserId = u.UserID AND fp.FormName = k.form_name;
+
+-- The grants that the permission checks read: one row per user and form, from the user's role and
+-- own grants (user_permissions for the allow_ columns, role_form_permissions for the matrix columns)
+-- and the user's own matrix row, whose 0 over a role's 1 is a minus (is_minus_allow_<column> = 1).
 CREATE OR REPLACE VIEW user_permissions_master AS
 SELECT k.userid, k.id_form,
   CAST(COALESCE(rp.can_view, 0) AS SIGNED) AS allow_show,
@@ -251,7 +272,7 @@ FROM (
   UNION SELECT fp.UserId, fp.FormName FROM form_permissions fp
 ) k
 JOIN users u ON u.UserID = k.userid
-LEFT JOIN role_permissions rp ON rp.RoleID = u.RoleID AND rp.form_name = k.id_form
+LEFT JOIN user_permissions rp ON rp.user_id = k.userid AND rp.form_name = k.id_form
 LEFT JOIN role_form_permissions rfp ON rfp.RoleId = u.RoleID AND rfp.FormName = k.id_form
 LEFT JOIN form_permissions fp ON fp.UserId = k.userid AND fp.FormName = k.id_form;
 

@@ -324,8 +324,8 @@ public sealed class UserPermissionMatrixService
             foreach (var kv in p.Values)
             {
                 // Normalise every submitted token through the allow-list and
-                // store the canonical key.
-                var canon = PermissionColumns.Canonical(kv.Key);
+                // store the canonical key; the users screen's own grants keep theirs.
+                var canon = PermissionColumns.Canonical(kv.Key) ?? UserGrantColumns.FirstOrDefault(g => g == kv.Key);
                 // A null value is kept here, because for users null means defer to the role.
                 if (canon != null) set[canon] = kv.Value;
             }
@@ -341,10 +341,14 @@ public sealed class UserPermissionMatrixService
         return written;
     }
 
+    /// <summary>The users screen's grant columns of a user's row (UsersManagementService).</summary>
+    private static readonly string[] UserGrantColumns =
+        ["can_view", "can_add", "can_edit", "can_delete", "can_print", "can_export", "can_review", "can_cancel", "can_approve"];
+
     private static async Task UpsertAsync(MySqlConnection conn, MySqlTransaction tx, int userId,
                                           string form, Dictionary<string, bool?> set)
     {
-        var allKeys = PermissionColumns.All.Select(c => c.Key).ToArray();
+        var allKeys = PermissionColumns.All.Select(c => c.Key).Union(set.Keys).ToArray();
         var colList = string.Join(", ", allKeys.Select(c => $"`{c}`"));
         // A new row gets every column, and columns left out of the patch are inserted as NULL,
         // meaning use the role.
