@@ -121,16 +121,11 @@ ALTER TABLE CompanyInfo
   ADD COLUMN IF NOT EXISTS LogoContent LONGBLOB NULL;
 
 
-CREATE TABLE IF NOT EXISTS CurrentProfileData (
-  CurrentProfileID INT AUTO_INCREMENT PRIMARY KEY,
-  CompanyName VARCHAR(200) NULL,
-  Country VARCHAR(100) NULL,
-  Currency VARCHAR(20) NULL,
-  Language VARCHAR(20) NULL,
-  InstitutionType VARCHAR(50) NULL,
-  LogoType VARCHAR(50) NULL,
-  CurrentAcademicYearID INT NULL
-);
+-- The institution profile: the company row that first setup and company-info write (no country is kept).
+CREATE OR REPLACE VIEW CurrentProfileData AS
+  SELECT CompanyID AS CurrentProfileID, CompanyName, CAST(NULL AS CHAR(100)) AS Country, BaseCurrencyName AS Currency,
+         DefaultLanguage AS Language, InstitutionType, LogoType, DefaultAcademicYearID AS CurrentAcademicYearID
+  FROM CompanyInfo;
 CREATE TABLE IF NOT EXISTS InstitutionTypeProfiles (ProfileKey VARCHAR(50) PRIMARY KEY, DefaultLogoType VARCHAR(50) NULL);
 
 -- Demo data marker.
@@ -141,7 +136,19 @@ CREATE TABLE IF NOT EXISTS sch_system_settings (
   UpdatedAt DATETIME NULL DEFAULT CURRENT_TIMESTAMP
 );
 
--- Money display format: MoneyFormatService reads the currency view (10-accounting).
+-- Money display format: MoneyFormatService reads the currency view (10-accounting). Before lowering the
+-- decimals it counts the stored amounts finer than the new decimals (tjoin gives 1 for such an amount):
+-- fee installments and their payments, payroll lines and items, course packages, the salary scale.
+DROP FUNCTION IF EXISTS tjoin;
+CREATE FUNCTION tjoin(amount DECIMAL(38,10), decimals INT) RETURNS INT DETERMINISTIC RETURN amount <> TRUNCATE(amount, decimals);
+CREATE OR REPLACE VIEW payments AS SELECT PaidAmount AS amount FROM FeeInstallments;
+CREATE OR REPLACE VIEW fees AS SELECT PayableAmount AS amount FROM FeeInstallments;
+CREATE OR REPLACE VIEW teacher_payroll AS SELECT NetSalary AS amount FROM PayrollRunLine;
+CREATE OR REPLACE VIEW teacher_adjustments AS SELECT Amount AS amount FROM PayrollRunItem;
+CREATE OR REPLACE VIEW package_payments AS SELECT PaidAmount AS amountPaid FROM LearningEnrollments;
+CREATE OR REPLACE VIEW teacher_badge_history AS SELECT Nominal AS rateAtLevel FROM salary_scale;
+-- No job records changes of amounts by an administrator.
+CREATE TABLE IF NOT EXISTS admin_amount_changes (old_amount DECIMAL(18,4) NULL, new_amount DECIMAL(18,4) NULL);
 
 -- The institution-profiles wizard reads each grade's Arabic name beside its code.
 ALTER TABLE Grades ADD COLUMN IF NOT EXISTS GradeNameAr VARCHAR(120) AS (Name) VIRTUAL;

@@ -35,6 +35,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
                 cp.Country,
                 cp.Currency,
                 cp.Language,
+                cp.CurrentAcademicYearID,
                 CASE
                     WHEN tp.ProfileKey IS NULL THEN 'other'
                     WHEN cp.InstitutionType = tp.ProfileKey THEN cp.InstitutionType
