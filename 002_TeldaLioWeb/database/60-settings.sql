@@ -240,6 +240,12 @@ CREATE TABLE IF NOT EXISTS regression_tests (TestID INT PRIMARY KEY, Name VARCHA
   Passed TINYINT(1) NULL);
 CREATE TABLE IF NOT EXISTS regression_test_cohorts (CandidateID INT AUTO_INCREMENT PRIMARY KEY, CohortID INT NULL,
   AcademicYearID INT NOT NULL, GradeID INT NOT NULL, CandidateCount INT NULL);
+-- The run looks for the demo seed's people (sch_students) before seeding, and for an active grade,
+-- class and section.
+CREATE OR REPLACE VIEW persons AS SELECT StudentID AS id, FullName AS name FROM sch_students;
+ALTER TABLE grades ADD COLUMN IF NOT EXISTS is_active TINYINT(1) AS (IsActive) VIRTUAL;
+ALTER TABLE classes ADD COLUMN IF NOT EXISTS is_active TINYINT(1) AS (IsActive) VIRTUAL;
+ALTER TABLE sections ADD COLUMN IF NOT EXISTS is_active TINYINT(1) AS (IsActive) VIRTUAL;
 -- The regression tests' student listing reads the student code as the student number.
 ALTER TABLE students ADD COLUMN IF NOT EXISTS StudentNumber VARCHAR(50) AS (student_code) VIRTUAL;
 
