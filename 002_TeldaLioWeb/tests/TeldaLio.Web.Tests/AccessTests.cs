@@ -127,11 +127,15 @@ public sealed class AccessTests(AppFixture app)
         Assert.Equal(1, (await Ok(await admin.GetAsync($"{Users}?q={name}"))).GetArrayLength());
 
         await Ok(await admin.PutAsJsonAsync($"{Users}/{id}", Body("Second Name", null)));
+        var ghost = new { userName = Unique("ghost"), fullName = "Nobody", roleID = roleId, isActive = true };
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.PutAsJsonAsync($"{Users}/999999", ghost)).StatusCode);
         Assert.Equal("Second Name", (await Ok(await admin.GetAsync($"{Users}/{id}"))).GetProperty("fullName").GetString());
         await Ok(await admin.PostAsJsonAsync($"{Users}/{id}/reset-password", new { newPassword = "Reset#2026x" }));
         var user = await app.SignInAsync(name, "Reset#2026x");
+        Assert.True((await Ok(await user.GetAsync("/api/auth/check"))).GetProperty("mustChangePassword").GetBoolean());
         await Ok(await user.PostAsJsonAsync("/api/users-management/change-password", new { currentPassword = "Reset#2026x", newPassword = "Mine#2026yz" }));
-        await app.SignInAsync(name, "Mine#2026yz");
+        user = await app.SignInAsync(name, "Mine#2026yz");
+        Assert.False((await Ok(await user.GetAsync("/api/auth/check"))).GetProperty("mustChangePassword").GetBoolean());
 
         await Ok(await admin.PutAsJsonAsync($"{Users}/{id}/staff-link", new { staffId = 7 }));
         Assert.Equal(7, (await Ok(await user.GetAsync("/api/users-management/my-scope"))).GetProperty("staffId").GetInt32());
@@ -147,19 +151,38 @@ public sealed class AccessTests(AppFixture app)
         await Ok(await admin.DeleteAsync($"{Users}/{id}"));
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"{Users}/{id}")).StatusCode);
         await Ok(await admin.DeleteAsync($"{Roles}/{roleId}"));
-        Assert.DoesNotContain((await Ok(await admin.GetAsync(Roles))).EnumerateArray(), r => r.GetProperty("roleID").GetInt32() == roleId);
+        var roles = (await Ok(await admin.GetAsync(Roles))).EnumerateArray().ToList();
+        Assert.DoesNotContain(roles, r => r.GetProperty("roleID").GetInt32() == roleId);
+        Assert.DoesNotContain(roles, r => r.GetProperty("roleName").GetString() == "");
     }
 
     [Fact]
-    public async Task A_user_reaches_a_form_only_once_the_role_is_granted_it()
+    public async Task A_user_reaches_a_form_only_once_the_role_or_the_user_is_granted_it()
     {
         var admin = await app.AdminAsync();
-        var (roleId, _, name) = await NewUserAsync(admin);
+        var (roleId, userId, name) = await NewUserAsync(admin);
         var user = await app.SignInAsync(name, Password);
         Assert.False((await user.GetAsync(Users)).IsSuccessStatusCode);
         await Ok(await admin.PostAsJsonAsync($"{Roles}/{roleId}/permissions", Grant("System.Users")));
         Assert.Equal(HttpStatusCode.OK, (await user.GetAsync(Users)).StatusCode);
         Assert.False((await user.GetAsync(Roles)).IsSuccessStatusCode);
+        await Ok(await admin.PostAsJsonAsync($"{Users}/{userId}/permissions", new { formName = "System.Roles", canView = true }));
+        Assert.Equal(HttpStatusCode.OK, (await user.GetAsync(Roles)).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_session_ends_when_the_password_is_reset_or_the_user_deactivated()
+    {
+        var admin = await app.AdminAsync();
+        var (roleId, userId, name) = await NewUserAsync(admin);
+        var user = await app.SignInAsync(name, Password);
+        await Ok(await admin.PostAsJsonAsync($"{Users}/{userId}/reset-password", new { newPassword = "Reset#2026x" }));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await user.GetAsync("/api/auth/check")).StatusCode);
+        user = await app.SignInAsync(name, "Reset#2026x");
+        await Ok(await user.GetAsync("/api/auth/check"));
+        await Ok(await admin.PutAsJsonAsync($"{Users}/{userId}", new { userName = name, fullName = "Gone", roleID = roleId, isActive = false }));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await user.GetAsync("/api/auth/check")).StatusCode);
+        await Ok(await admin.GetAsync("/api/auth/check"));
     }
 
     [Fact]

@@ -129,6 +129,27 @@ public sealed class SettingsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Institution_profile_reads_the_company_that_setup_wrote()
+    {
+        var profile = await (await app.AdminAsync()).GetFromJsonAsync<JsonElement>("/api/settings/institution/profile");
+        Assert.Equal("Al-Noor School", profile.GetProperty("companyName").GetString());
+    }
+
+    [Fact]
+    public async Task Money_format_asks_before_lowering_the_decimals_below_a_stored_amount()
+    {
+        var admin = await app.AdminAsync();
+        var before = (await admin.GetFromJsonAsync<JsonElement>("/api/settings/money-format")).GetProperty("decimals").GetInt32();
+        Assert.True((await admin.PutAsJsonAsync("/api/school/iraqi-payroll/scale", new { gradeNo = 20, stepNo = 30, nominalSalary = 1250.75m })).IsSuccessStatusCode);
+        Assert.True((await admin.PutAsJsonAsync("/api/settings/money-format", new { decimals = 2 })).IsSuccessStatusCode);
+        var asked = await admin.PutAsJsonAsync("/api/settings/money-format", new { decimals = 1 });
+        Assert.Equal(HttpStatusCode.Conflict, asked.StatusCode);
+        Assert.True((await asked.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("finerAmounts").GetInt64() > 0);
+        var saved = await admin.PutAsJsonAsync("/api/settings/money-format", new { decimals = before, confirm = true });
+        Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task Branding_asset_takes_a_png_and_refuses_other_files_and_unknown_keys()
     {
         var admin = await app.AdminAsync();
