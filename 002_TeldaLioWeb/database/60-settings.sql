@@ -126,7 +126,8 @@ CREATE OR REPLACE VIEW CurrentProfileData AS
   SELECT CompanyID AS CurrentProfileID, CompanyName, CAST(NULL AS CHAR(100)) AS Country, BaseCurrencyName AS Currency,
          DefaultLanguage AS Language, InstitutionType, LogoType, DefaultAcademicYearID AS CurrentAcademicYearID
   FROM CompanyInfo;
-CREATE TABLE IF NOT EXISTS InstitutionTypeProfiles (ProfileKey VARCHAR(50) PRIMARY KEY, DefaultLogoType VARCHAR(50) NULL);
+-- The type profile the profile's type matches: the type that setup or company-info wrote.
+CREATE OR REPLACE VIEW InstitutionTypeProfiles AS SELECT DISTINCT InstitutionType AS ProfileKey, LogoType AS DefaultLogoType FROM CompanyInfo;
 
 -- Demo data marker.
 CREATE TABLE IF NOT EXISTS sch_system_settings (

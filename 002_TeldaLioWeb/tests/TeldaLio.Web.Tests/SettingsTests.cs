@@ -133,6 +133,7 @@ public sealed class SettingsTests(AppFixture app)
     {
         var profile = await (await app.AdminAsync()).GetFromJsonAsync<JsonElement>("/api/settings/institution/profile");
         Assert.Equal("Al-Noor School", profile.GetProperty("companyName").GetString());
+        Assert.NotEqual("other", profile.GetProperty("activity").GetString());
     }
 
     [Fact]
