@@ -68,8 +68,10 @@ SELECT s.StaffID, s.StaffCode, s.FullName, s.StaffType,
         COALESCE(s.HikvisionEmployeeNo, (SELECT hu.EmployeeNo FROM hikvision_users hu WHERE hu.StaffID = s.StaffID LIMIT 1)) AS HikvisionEmployeeNo,
         (SELECT hd.DeviceName FROM hikvision_users hu JOIN hikvision_devices hd ON hd.DeviceID = hu.DeviceID WHERE hu.StaffID = s.StaffID LIMIT 1) AS HikvisionDeviceName,
         (SELECT hu.FaceDataStatus FROM hikvision_users hu WHERE hu.StaffID = s.StaffID LIMIT 1) AS HikvisionFaceStatus,
-       (SELECT COUNT(*) FROM class_sections cs WHERE cs.SupervisorStaffID = s.StaffID AND cs.IsDeleted=0) AS IsClassTeacher
+       (SELECT COUNT(*) FROM class_sections cs WHERE cs.SupervisorStaffID = s.StaffID AND cs.IsDeleted=0) AS IsClassTeacher,
+       a.AccountCode, a.AccountName, (SELECT COUNT(*) FROM staff_subject ts WHERE ts.StaffID = s.StaffID) AS SubjectsCount
 FROM staff s
+LEFT JOIN accounts a ON a.AccountID = s.AccountID
 LEFT JOIN cost_centers cc ON cc.CostCenterID = s.CostCenterID
 LEFT JOIN subjects sub ON sub.SubjectID = s.SpecialtySubjectID
 WHERE {whereStr}
@@ -93,14 +95,14 @@ ORDER BY s.FullName LIMIT @take OFFSET @skip");
             r.IsDBNull(r.GetOrdinal("HireDate")) ? null : DbRows.DateVal(r, "HireDate"),
             DbRows.Decimal(r, "SalaryAmount"),
             r.IsDBNull(r.GetOrdinal("AccountID")) ? null : DbRows.Int(r, "AccountID"),
-            DbRows.Text(r, "PayrollStaffID"),
-            DbRows.Text(r, "PayrollUnitCode"),
+            DbRows.Text(r, "AccountCode"),
+            DbRows.Text(r, "AccountName"),
             r.IsDBNull(r.GetOrdinal("CostCenterID")) ? null : DbRows.Int(r, "CostCenterID"),
             DbRows.Text(r, "CostCenterLabel"),
             DbRows.Text(r, "Status"),
             StatusNames.GetValueOrDefault(DbRows.Text(r, "Status"), DbRows.Text(r, "Status")),
             r.IsDBNull(r.GetOrdinal("Notes")) ? null : DbRows.Text(r, "Notes"),
-            DbRows.Int(r, "IsClassTeacher"),
+            DbRows.Int(r, "SubjectsCount"),
             r.IsDBNull(r.GetOrdinal("SpecialtySubjectID")) ? null : DbRows.Int(r, "SpecialtySubjectID"),
             r.IsDBNull(r.GetOrdinal("BirthDate")) ? null : DbRows.DateVal(r, "BirthDate"),
             r.IsDBNull(r.GetOrdinal("Gender")) ? null : DbRows.Text(r, "Gender"),
@@ -108,6 +110,7 @@ ORDER BY s.FullName LIMIT @take OFFSET @skip");
             r.IsDBNull(r.GetOrdinal("Address")) ? null : DbRows.Text(r, "Address"),
             BankName: r.IsDBNull(r.GetOrdinal("BankName")) ? null : DbRows.Text(r, "BankName"),
             IBAN: r.IsDBNull(r.GetOrdinal("IBAN")) ? null : DbRows.Text(r, "IBAN"),
+            BankAccountNo: DbRows.TextOrNull(r, "BankAccountNo"),
             LeftDate: r.IsDBNull(r.GetOrdinal("LeftDate")) ? null : DbRows.DateVal(r, "LeftDate"),
             ContractEndDate: r.IsDBNull(r.GetOrdinal("ContractEndDate")) ? null : DbRows.DateVal(r, "ContractEndDate"),
             HikvisionEmployeeNo: DbRows.TextOrNull(r, "HikvisionEmployeeNo"),
@@ -131,8 +134,10 @@ SELECT s.StaffID, s.StaffCode, s.FullName, s.StaffType,
         COALESCE(s.HikvisionEmployeeNo, (SELECT hu.EmployeeNo FROM hikvision_users hu WHERE hu.StaffID = s.StaffID LIMIT 1)) AS HikvisionEmployeeNo,
         (SELECT hd.DeviceName FROM hikvision_users hu JOIN hikvision_devices hd ON hd.DeviceID = hu.DeviceID WHERE hu.StaffID = s.StaffID LIMIT 1) AS HikvisionDeviceName,
         (SELECT hu.FaceDataStatus FROM hikvision_users hu WHERE hu.StaffID = s.StaffID LIMIT 1) AS HikvisionFaceStatus,
-       (SELECT COUNT(*) FROM class_sections cs WHERE cs.SupervisorStaffID = s.StaffID AND cs.IsDeleted=0) AS IsClassTeacher
+       (SELECT COUNT(*) FROM class_sections cs WHERE cs.SupervisorStaffID = s.StaffID AND cs.IsDeleted=0) AS IsClassTeacher,
+       a.AccountCode, a.AccountName, (SELECT COUNT(*) FROM staff_subject ts WHERE ts.StaffID = s.StaffID) AS SubjectsCount
 FROM staff s
+LEFT JOIN accounts a ON a.AccountID = s.AccountID
 LEFT JOIN cost_centers cc ON cc.CostCenterID = s.CostCenterID
 LEFT JOIN subjects sub ON sub.SubjectID = s.SpecialtySubjectID
 WHERE s.StaffID = @id LIMIT 1");
@@ -151,14 +156,14 @@ WHERE s.StaffID = @id LIMIT 1");
             r.IsDBNull(r.GetOrdinal("HireDate")) ? null : DbRows.DateVal(r, "HireDate"),
             DbRows.Decimal(r, "SalaryAmount"),
             r.IsDBNull(r.GetOrdinal("AccountID")) ? null : DbRows.Int(r, "AccountID"),
-            DbRows.Text(r, "PayrollStaffID"),
-            DbRows.Text(r, "PayrollUnitCode"),
+            DbRows.Text(r, "AccountCode"),
+            DbRows.Text(r, "AccountName"),
             r.IsDBNull(r.GetOrdinal("CostCenterID")) ? null : DbRows.Int(r, "CostCenterID"),
             DbRows.Text(r, "CostCenterLabel"),
             DbRows.Text(r, "Status"),
             StatusNames.GetValueOrDefault(DbRows.Text(r, "Status"), DbRows.Text(r, "Status")),
             r.IsDBNull(r.GetOrdinal("Notes")) ? null : DbRows.Text(r, "Notes"),
-            DbRows.Int(r, "IsClassTeacher"),
+            DbRows.Int(r, "SubjectsCount"),
             r.IsDBNull(r.GetOrdinal("SpecialtySubjectID")) ? null : DbRows.Int(r, "SpecialtySubjectID"),
             r.IsDBNull(r.GetOrdinal("BirthDate")) ? null : DbRows.DateVal(r, "BirthDate"),
             r.IsDBNull(r.GetOrdinal("Gender")) ? null : DbRows.Text(r, "Gender"),
@@ -166,6 +171,7 @@ WHERE s.StaffID = @id LIMIT 1");
             r.IsDBNull(r.GetOrdinal("Address")) ? null : DbRows.Text(r, "Address"),
             BankName: r.IsDBNull(r.GetOrdinal("BankName")) ? null : DbRows.Text(r, "BankName"),
             IBAN: r.IsDBNull(r.GetOrdinal("IBAN")) ? null : DbRows.Text(r, "IBAN"),
+            BankAccountNo: DbRows.TextOrNull(r, "BankAccountNo"),
             LeftDate: r.IsDBNull(r.GetOrdinal("LeftDate")) ? null : DbRows.DateVal(r, "LeftDate"),
             ContractEndDate: r.IsDBNull(r.GetOrdinal("ContractEndDate")) ? null : DbRows.DateVal(r, "ContractEndDate"),
             HikvisionEmployeeNo: DbRows.TextOrNull(r, "HikvisionEmployeeNo"),
