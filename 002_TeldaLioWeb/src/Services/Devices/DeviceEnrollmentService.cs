@@ -90,7 +90,7 @@ public sealed class DeviceEnrollmentService
         await using var cmd = conn.CreateCommand(
             "SELECT ds.SD_Id, ds.SD_Staff, ds.SD_Sync, ds.SD_SyncError, ds.SD_SyncedAt, "
             + "  ds.SD_EmployeeNo, ds.RSD_UserType, ds.SD_PushCards, ds.SD_PushHasFace, ds.SD_CardNo, ds.SD_AttendanceCode, "
-            + "  s.STF_FullName, st.TR_Name, s.STF_Finger, s.STF_Photo, "
+            + "  s.STF_FullName, st.TR_Name, s.STF_Finger, s.STF_Photo, s.StaffCode, s.StaffType, s.STF_Status, s.JobTitle, s.PhotoPath, "
             + "  rsu.RSD_Id, rsu.RSD_Employee, rsu.RSD_Name, rsu.RSD_HasFace, rsu.RSD_FingerCount, rsu.RSD_CardCount, "
             + "  rsu.RSD_Enabled, rsu.RSD_SeenAt, rsu.RSD_Status, rsu.RSD_Error "
             + "FROM device_staff ds "
@@ -106,13 +106,13 @@ public sealed class DeviceEnrollmentService
         while (await r.ReadAsync())
         {
             list.Add(new StaffDeviceStatus(
-                r.Int("SD_Staff"), r.Text("STF_FullName"), r.Text("TR_Name"),
-                r.Text("SD_Sync"), r.Text("SD_EmployeeNo"),
-                r.TextOrNull("SD_SyncError"), r.TextOrNull("RSD_UserType"),
-                r.TextOrNull("SD_CardNo"), r.TextOrNull("SD_AttendanceCode"), r.TextOrNull("STF_Finger"),
-                r.Date("SD_SyncedAt"), r.Int("SD_PushCards") != 0,
-                r.Int("SD_PushHasFace"), r.Int("STF_Photo"),
-                r.TextOrNull("RSD_Id"), r.Int("RSD_HasFace") != 0));
+                r.Int("SD_Staff"), r.Text("StaffCode"), r.Text("STF_FullName"),
+                r.Text("StaffType"), r.Text("STF_Status"),
+                r.TextOrNull("JobTitle"), r.TextOrNull("PhotoPath"),
+                r.TextOrNull("SD_EmployeeNo"), r.TextOrNull("SD_Sync"), r.TextOrNull("SD_SyncError"),
+                r.Date("SD_SyncedAt"), r.Int("RSD_HasFace") != 0,
+                r.Int("RSD_FingerCount"), r.Int("RSD_CardCount"),
+                r.TextOrNull("SD_CardNo"), r.Int("RSD_Enabled") != 0));
         }
         return list;
     }
