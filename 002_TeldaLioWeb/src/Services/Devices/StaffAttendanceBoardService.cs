@@ -25,7 +25,8 @@ public sealed class StaffAttendanceBoardService
           + "       st.name AS team, pos.name AS position, s.shift_name AS staff_shift, "
           + "       d.in_at, d.out_at, d.worked_min, d.device_status, "
           + "       d.on_leave, d.has_punch, d.late_min, d.early_min, d.late_grace_min, "
-          + "       d.missing_checkout, d.pending_absence, d.technical_note "
+          + "       d.missing_checkout, d.pending_absence, d.technical_note, "
+          + "       s.StaffCode, s.StaffType, s.JobTitle, s.PhotoPath, d.status, d.status_source, d.punch_count, d.punch_source "
           + "FROM attendance_board_day d "
           + "JOIN staff s ON s.id = d.staff_id "
           + "LEFT JOIN staff_teams st ON st.id = s.team_id "
@@ -38,16 +39,16 @@ public sealed class StaffAttendanceBoardService
             while (await r.ReadAsync())
             {
                 staff.Add(new BoardStaffRow(
-                    r.Int("staff_id"), r.Text("first_name"), r.Text("last_name"),
-                    r.Text("national_code"), r.TextOrNull("employee_no"),
-                    r.TextOrNull("team"), r.TextOrNull("position"),
-                    r.TextOrNull("staff_shift"),
+                    r.Int("staff_id"), r.Text("StaffCode"), r.Text("first_name"),
+                    r.Text("StaffType"), r.Text("JobTitle"),
+                    r.TextOrNull("PhotoPath"), r.TextOrNull("status")!,
+                    r.Text("status_source"),
                     r.Date("in_at"), r.Date("out_at"),
-                    r.Int("worked_min"), r.TextOrNull("device_status"),
+                    r.Int("punch_count"), r.Text("punch_source"),
                     r.Int("on_leave") != 0, r.Int("has_punch") != 0,
                     r.Int("late_min"), r.Int("early_min"), r.Int("late_grace_min"),
                     r.Int("missing_checkout") != 0, r.Int("pending_absence") != 0,
-                    r.TextOrNull("technical_note")));
+                    r.TextOrNull("staff_shift")));
             }
         }
 
