@@ -563,7 +563,9 @@ CREATE OR REPLACE VIEW attendance_board_day AS
          COALESCE(d.late_minutes, 0) AS late_min, COALESCE(d.early_leave_minutes, 0) AS early_min,
          COALESCE(d.excused_minutes, 0) AS late_grace_min, COALESCE(d.missing_checkout, 0) AS missing_checkout,
          EXISTS (SELECT 1 FROM attendance_absence_review r WHERE r.StaffID = s.StaffID AND r.AbsenceDate = dd.on_date AND r.Status = 'pending') AS pending_absence,
-         a.att_status AS technical_note
+         a.att_status AS technical_note, COALESCE(a.att_status, d.status) AS status,
+         CASE WHEN a.att_status IS NOT NULL THEN 'entered' ELSE 'device' END AS status_source,
+         COALESCE(d.event_count, 0) AS punch_count, d.punch_source
   FROM staff s
   CROSS JOIN (SELECT CURDATE() - INTERVAL seq DAY AS on_date FROM seq_0_to_1500) dd
   LEFT JOIN staff_attendance_day d ON d.staff_id = s.StaffID AND d.att_date = dd.on_date
