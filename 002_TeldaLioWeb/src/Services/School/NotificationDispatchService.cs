@@ -503,13 +503,13 @@ namespace TeldaLio.Web.Services.School
                 list.Add(new NotificationLogRow(
                     r.Int("id"), r.Text("channel"), r.Text("recipient"),
                     r.IsDBNull(r.GetOrdinal("student_id")) ? null : r.Int("student_id"),
-                    r.IsDBNull(r.GetOrdinal("student_name")) ? null : r.Text("student_name"),
+                    r.IsDBNull(r.GetOrdinal("subject")) ? null : r.Text("subject"),
                     r.Text("body"), r.Text("status"),
                     r.IsDBNull(r.GetOrdinal("error_message")) ? null : r.Text("error_message"),
                     r.IsDBNull(r.GetOrdinal("sent_at")) ? null : r.DateVal("sent_at").ToString("yyyy-MM-dd HH:mm"),
                     r.IsDBNull(r.GetOrdinal("trigger_type")) ? null : r.Text("trigger_type"),
                     r.DateVal("created_at").ToString("yyyy-MM-dd HH:mm"),
-                    r.IsDBNull(r.GetOrdinal("provider_ref")) ? null : r.Text("provider_ref")));
+                    r.IsDBNull(r.GetOrdinal("student_name")) ? null : r.Text("student_name")));
             return list;
         }
     }
