@@ -18,7 +18,7 @@ public sealed class StaffServiceCardService
         // activeOnly only chooses between a fixed filter fragment and an empty string, so no
         // caller text reaches the SQL.
         var where = activeOnly ? " WHERE s.IsPayrollActive=1 " : string.Empty;
-        await using var cmd = conn.CreateCommand($@"SELECT s.StaffId, s.FullName, s.NationalID,
+        await using var cmd = conn.CreateCommand($@"SELECT s.StaffId, s.StaffCode, s.StaffType, s.FullName, s.NationalID,
  s.ProfessionalGrade, s.JobTitle, s.GradeNo, s.StepNo, s.CertCode, c.Title AS CertTitle,
  s.ServiceYears, s.MaritalStatus, s.ChildrenCount, s.PositionAllowance,
  s.ProfessionalAllowancePercent, s.ServiceStartDate,
@@ -26,11 +26,13 @@ public sealed class StaffServiceCardService
  g.Nominal AS GradeNominal,
  c.Percent AS CertPercent,
  c.MasterGrade AS CertGrade,
- f.Code AS CertFormulaCode
+ f.Code AS CertFormulaCode,
+ s.SalaryAmount, s.AccountID, a.AccountCode
 FROM staff s
  LEFT JOIN salary_scale g  ON g.GradeNo=s.GradeNo AND g.StepNo=s.StepNo
  LEFT JOIN certificate_types c ON c.Code=s.CertCode
- LEFT JOIN salary_formula f ON f.Id=c.FormulaId{where}ORDER BY s.StaffId");
+ LEFT JOIN salary_formula f ON f.Id=c.FormulaId
+ LEFT JOIN accounts a ON a.AccountID=s.AccountID{where} ORDER BY s.StaffId");
         var list = new List<StaffServiceCard>();
         await using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
@@ -51,15 +53,15 @@ FROM staff s
 
             list.Add(new StaffServiceCard(
                 DbRows.Int(r, "StaffId"),
+                DbRows.Text(r, "StaffCode"),
                 DbRows.Text(r, "FullName"),
-                DbRows.Text(r, "NationalID"),
-                OptText(r, "ProfessionalGrade"),
                 DbRows.Text(r, "JobTitle"),
+                DbRows.Text(r, "StaffType"),
                 OptInt(r, "GradeNo"),
                 OptInt(r, "StepNo"),
                 OptText(r, "CertCode"),
                 OptText(r, "CertTitle"),
-                DbRows.Decimal(r, "ServiceYears"),
+                certPct,
                 OptText(r, "MaritalStatus"),
                 DbRows.Int(r, "ChildrenCount"),
                 DbRows.Decimal(r, "PositionAllowance"),
@@ -67,11 +69,11 @@ FROM staff s
                 OptDate(r, "ServiceStartDate"),
                 OptDate(r, "LastIncrementDate"),
                 OptDate(r, "LastPromotionDate"),
-                certPct,
+                DbRows.Decimal(r, "SalaryAmount"),
                 nominal,
                 isActive,
-                OptInt(r, "CertGrade"),
-                OptText(r, "CertFormulaCode"),
+                OptInt(r, "AccountID"),
+                OptText(r, "AccountCode"),
                 isActive && (nominal > 0 || certPct > 0),
                 blocking));
         }
