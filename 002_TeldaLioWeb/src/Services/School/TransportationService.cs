@@ -149,7 +149,11 @@ public sealed class TransportationService
                        AND (x.Direction IN ('afternoon','both'))
                        AND (rr.AcademicYearID=@y OR rr.AcademicYearID IS NULL AND @cy IS NOT NULL AND @y=@cy)) AS AfternoonLoad,
                    (SELECT COUNT(*) FROM tbl_SchoolTransportationRoute rr WHERE rr.BusID=b.BusID
-                     AND (rr.AcademicYearID=@y OR rr.AcademicYearID IS NULL AND @cy IS NOT NULL AND @y=@cy)) AS RouteCount
+                     AND (rr.AcademicYearID=@y OR rr.AcademicYearID IS NULL AND @cy IS NOT NULL AND @y=@cy)) AS RouteCount,
+                   (SELECT COUNT(*) FROM tbl_PassengerAssignment x
+                     JOIN tbl_SchoolTransportationRoute rr ON rr.RouteID=x.RouteID
+                     WHERE rr.BusID=b.BusID AND x.IsActive=1
+                       AND (rr.AcademicYearID=@y OR rr.AcademicYearID IS NULL AND @cy IS NOT NULL AND @y=@cy)) AS AssignedStudents
             FROM tbl_SchoolBus b
             LEFT JOIN tbl_Staff d ON d.StaffID=b.DriverStaffID
             WHERE 1=1" + (active.HasValue ? " AND b.IsActive=@a" : "") + " ORDER BY b.BusCode");
@@ -168,9 +172,8 @@ public sealed class TransportationService
                 r.IsDBNull(r.GetOrdinal("BusYear")) ? null : DbRows.Int(r, "BusYear"),
                 DbRows.Int(r, "IsActive") == 1,
                 r.IsDBNull(r.GetOrdinal("Notes")) ? null : DbRows.Text(r, "Notes"),
-                DbRows.Int(r, "MorningLoad"), DbRows.Int(r, "AfternoonLoad"),
-                DbRows.Int(r, "RouteCount"),
-                DbRows.Int(r, "DriverStaffID")));
+                DbRows.Int(r, "RouteCount"), DbRows.Int(r, "AssignedStudents"),
+                DbRows.Int(r, "MorningLoad"), DbRows.Int(r, "AfternoonLoad")));
         return list;
     }
 
@@ -310,7 +313,8 @@ public sealed class TransportationService
                      AND (x.Direction IN ('morning','both'))) AS MorningLoad,
                    (SELECT COUNT(*) FROM tbl_PassengerAssignment x WHERE x.RouteID=r.RouteID AND x.IsActive=1
                      AND (x.Direction IN ('afternoon','both'))) AS AfternoonLoad,
-                   (SELECT COUNT(*) FROM tbl_SchoolTransportationStop s WHERE s.RouteID=r.RouteID) AS StopCount
+                   (SELECT COUNT(*) FROM tbl_SchoolTransportationStop s WHERE s.RouteID=r.RouteID) AS StopCount,
+                   (SELECT COUNT(*) FROM tbl_PassengerAssignment x WHERE x.RouteID=r.RouteID AND x.IsActive=1) AS AssignedStudents
             FROM tbl_SchoolTransportationRoute r
             JOIN tbl_SchoolBus b ON b.BusID=r.BusID
             WHERE (r.AcademicYearID=@y OR r.AcademicYearID IS NULL AND @cy IS NOT NULL AND @y=@cy)"
@@ -324,15 +328,15 @@ public sealed class TransportationService
         await using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             list.Add(new RouteRow(
-                DbRows.Int(r, "RouteID"), DbRows.Int(r, "BusID"), DbRows.Text(r, "Name"),
-                DbRows.Text(r, "Direction"), DbRows.Text(r, "BusCode"),
+                DbRows.Int(r, "RouteID"), DbRows.Int(r, "BusID"), DbRows.Text(r, "BusCode"),
+                DbRows.Text(r, "Name"), DbRows.Text(r, "Direction"),
                 r.IsDBNull(r.GetOrdinal("TripDepartureTime")) ? null : DbRows.Text(r, "TripDepartureTime"),
                 r.IsDBNull(r.GetOrdinal("TripArrivalTime")) ? null : DbRows.Text(r, "TripArrivalTime"),
                 DbRows.Decimal(r, "Fee"), DbRows.Int(r, "IsActive") == 1,
                 r.IsDBNull(r.GetOrdinal("Notes")) ? null : DbRows.Text(r, "Notes"),
-                DbRows.Int(r, "MorningLoad"), DbRows.Int(r, "AfternoonLoad"),
-                DbRows.Int(r, "StopCount"), DbRows.Int(r, "Capacity"), DbRows.Int(r, "BusActive"),
-                DbRows.Int(r, "BusArchived") == 1,
+                DbRows.Int(r, "StopCount"), DbRows.Int(r, "AssignedStudents"),
+                DbRows.Int(r, "Capacity"), DbRows.Int(r, "MorningLoad"), DbRows.Int(r, "AfternoonLoad"),
+                DbRows.Int(r, "BusActive") == 1,
                 DbRows.Text(r, "PlateNumber")));
         return list;
     }
@@ -629,9 +633,8 @@ public sealed class TransportationService
         while (await r.ReadAsync())
             list.Add(new AssignmentRow(
                 DbRows.Int(r, "AssignmentID"), DbRows.Int(r, "StudentID"),
-                DbRows.Text(r, "StudentName"), DbRows.Text(r, "StudentNumber"),
-                r.IsDBNull(r.GetOrdinal("ClassName")) ? null : DbRows.Text(r, "ClassName"),
-                r.IsDBNull(r.GetOrdinal("GuardianName")) ? null : DbRows.Text(r, "GuardianName"),
+                DbRows.Text(r, "StudentNumber"), DbRows.Text(r, "StudentName"),
+                r.IsDBNull(r.GetOrdinal("ClassName")) ? null : DbRows.Text(r, "ClassName"), null,
                 DbRows.Int(r, "RouteID"), DbRows.Text(r, "RouteName"), DbRows.Text(r, "BusCode"),
                 r.IsDBNull(r.GetOrdinal("StopID")) ? null : DbRows.Int(r, "StopID"),
                 r.IsDBNull(r.GetOrdinal("StopName")) ? null : DbRows.Text(r, "StopName"),
@@ -640,7 +643,7 @@ public sealed class TransportationService
                 r.IsDBNull(r.GetOrdinal("Notes")) ? null : DbRows.Text(r, "Notes"),
                 r.IsDBNull(r.GetOrdinal("AcademicYearID")) ? null : DbRows.Int(r, "AcademicYearID"),
                 DbRows.Int(r, "BusID"),
-                r.IsDBNull(r.GetOrdinal("StartedAt")) ? null : r.GetDateTime(r.GetOrdinal("StartedAt")),
+                r.IsDBNull(r.GetOrdinal("EndedAt")) ? null : r.GetDateTime(r.GetOrdinal("EndedAt")),
                 r.IsDBNull(r.GetOrdinal("EndedReason")) ? null : DbRows.Text(r, "EndedReason")));
         return list;
     }
@@ -1056,11 +1059,10 @@ public sealed class TransportationService
                     r.IsDBNull(r.GetOrdinal("StopName")) ? null : DbRows.Text(r, "StopName"),
                     r.IsDBNull(r.GetOrdinal("Neighborhood")) ? null : DbRows.Text(r, "Neighborhood"),
                     r.IsDBNull(r.GetOrdinal("EstimatedTime")) ? null : DbRows.Text(r, "EstimatedTime"),
-                    DbRows.Text(r, "StudentName"), DbRows.Text(r, "StudentNumber"),
-                    r.IsDBNull(r.GetOrdinal("ClassName")) ? null : DbRows.Text(r, "ClassName"),
-                    r.IsDBNull(r.GetOrdinal("GuardianName")) ? null : DbRows.Text(r, "GuardianName"),
+                    DbRows.Text(r, "StudentNumber"), DbRows.Text(r, "StudentName"),
+                    r.IsDBNull(r.GetOrdinal("ClassName")) ? null : DbRows.Text(r, "ClassName"), null,
                     DbRows.Text(r, "Direction"),
-                    r.IsDBNull(r.GetOrdinal("AssignmentNotes")) ? null : DbRows.Text(r, "AssignmentNotes"),
+                    r.IsDBNull(r.GetOrdinal("GuardianName")) ? null : DbRows.Text(r, "GuardianName"),
                     includePhones && !r.IsDBNull(r.GetOrdinal("Phone")) ? DbRows.Text(r, "Phone") : null));
             }
         }
