@@ -191,9 +191,9 @@ public sealed class OfficialLetterService
         while (await r.ReadAsync())
             list.Add(new LetterListItem(
                 r.GetInt32(0), r.IsDBNull(1) ? null : r.GetString(1),
-                r.GetDateTime(2), r.GetString(3), r.GetString(4),
-                r.IsDBNull(5) ? null : r.GetString(5),
+                r.GetDateTime(2), r.GetString(3),
                 r.IsDBNull(6) ? null : r.GetString(6),
+                r.GetString(4), r.IsDBNull(5) ? null : r.GetString(5),
                 r.GetString(7), r.GetInt32(8) == 1,
                 r.GetInt32(9)));
         return list;
@@ -229,14 +229,14 @@ public sealed class OfficialLetterService
                     r.IsDBNull(7) ? null : r.GetString(7),
                     r.IsDBNull(8) ? null : r.GetString(8),
                     r.IsDBNull(9) ? null : r.GetString(9),
-                    r.GetString(10), r.GetString(11), r.GetString(12),
+                    r.GetString(18), r.GetString(11), r.GetString(12),
                     r.GetInt32(13) == 1,
                     r.IsDBNull(14) ? null : r.GetString(14),
                     r.IsDBNull(15) ? null : r.GetString(15),
                     r.IsDBNull(16) ? null : r.GetString(16),
                     Array.Empty<LetterRecipientDto>(),
                     r.IsDBNull(17) ? null : r.GetString(17),
-                    r.IsDBNull(18) ? "none" : r.GetString(18));
+                    r.IsDBNull(10) ? "none" : r.GetString(10));
             }
             var list = new List<LetterRecipientDto>();
             await using (var cmd = new MySqlCommand(
