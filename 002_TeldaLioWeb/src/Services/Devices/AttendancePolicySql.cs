@@ -191,7 +191,7 @@ internal static class GQ
     // ── time permissions ──
     public const string PermissionRangeSelect = """
         SELECT p.PermissionID, p.StaffID, st.StaffCode, st.FullName, p.slip_date AS PermDate,
-               p.slip_from AS FromTime, p.slip_to AS ToTime, p.Reason, DATE_FORMAT(p.CreatedAt, '%Y-%m-%d %H:%i') AS CreatedAt,
+               p.slip_from AS FromTime, p.slip_to AS ToTime, p.Reason, 'approved' AS CreatedAt,
                p.CreatedAt AS UpdatedAt
         FROM permission_slips p JOIN staff st ON st.StaffID = p.StaffID
         WHERE p.slip_date BETWEEN @from AND @to AND (@who IS NULL OR p.StaffID = @who)
