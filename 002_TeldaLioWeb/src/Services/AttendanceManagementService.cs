@@ -104,11 +104,11 @@ SELECT s.attendance_session_id, s.academic_year_id, y.name AS year_name,
                     DbRows.Text(r, "subject_name"),
                     DbRows.DateVal(r, "attendance_date"),
                     DbRows.Text(r, "teacher_name"),
-                    DbRows.Int(r, "total_sessions"),
                     DbRows.Int(r, "present_count"),
                     DbRows.Int(r, "absent_count"),
                     DbRows.Int(r, "late_count"),
-                    DbRows.Int(r, "excused")));
+                    DbRows.Int(r, "excused"),
+                    DbRows.Int(r, "total_sessions")));
             }
             return (items, total);
         }
@@ -133,8 +133,8 @@ SELECT l.attendance_line_id, st.student_id, st.full_name, st.admission_number,
             list.Add(new AttendanceLineItem(
                 DbRows.Int(r, "attendance_line_id"),
                 DbRows.Int(r, "student_id"),
-                DbRows.Text(r, "full_name"),
                 DbRows.Text(r, "admission_number"),
+                DbRows.Text(r, "full_name"),
                 DbRows.Text(r, "attendance_status"),
                 r.IsDBNull(r.GetOrdinal("notes")) ? null : DbRows.Text(r, "notes")));
         }
@@ -534,7 +534,7 @@ SELECT DISTINCT st.student_id
             // Line id 0 and status "Present" are defaults for a new, unsaved sheet. The roster
             // comes from Active enrollments only, matching what SaveAttendanceAsync accepts.
             list.Add(new AttendanceLineItem(0, DbRows.Int(r, "student_id"),
-                DbRows.Text(r, "full_name"), DbRows.Text(r, "admission_number"),
+                DbRows.Text(r, "admission_number"), DbRows.Text(r, "full_name"),
                 "Present", null));
         }
         return list;
@@ -591,15 +591,15 @@ SELECT st.student_id, st.full_name, st.admission_number, c.class_name, sec.secti
         {
             list.Add(new StudentAbsenceSummary(
                 DbRows.Int(r, "student_id"),
-                DbRows.Text(r, "full_name"),
                 DbRows.Text(r, "admission_number"),
+                DbRows.Text(r, "full_name"),
                 DbRows.Text(r, "class_name"),
                 DbRows.Text(r, "section_name"),
-                DbRows.Int(r, "total_sessions"),
                 DbRows.Int(r, "present_count"),
                 DbRows.Int(r, "absent_count"),
                 DbRows.Int(r, "late_count"),
-                DbRows.Int(r, "excused_count")));
+                DbRows.Int(r, "excused_count"),
+                DbRows.Int(r, "total_sessions")));
         }
         return list;
     }
@@ -750,7 +750,7 @@ SELECT s.student_id, s.full_name, s.admission_number, ses.class_id, c.class_name
         var rawRows = new List<(int StudentId, string Name, string ClassName, string SectionName, int Day, string Status)>();
         while (await sr.ReadAsync())
         {
-            rawRows.Add((DbRows.Int(sr, "student_id"), DbRows.Text(sr, "admission_number"),
+            rawRows.Add((DbRows.Int(sr, "student_id"), DbRows.Text(sr, "full_name"),
                 DbRows.Text(sr, "class_label"), DbRows.Text(sr, "section_name"),
                 sr.GetInt32(sr.GetOrdinal("day")), StatusFromRank(sr.IsDBNull(sr.GetOrdinal("status_rank")) ? 5 : Convert.ToInt32(sr.GetValue(sr.GetOrdinal("status_rank"))))));
         }

@@ -22,7 +22,7 @@ public sealed class StudentHealthService
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = conn.CreateCommand("""
-            SELECT h.HealthID, s.StudentID, s.FirstName, s.LastName,
+            SELECT h.HealthID, s.StudentID, s.FirstName, s.LastName, s.StudentCode,
                 h.BloodType, h.Allergies, h.ChronicConditions, h.Medications,
                 h.Disabilities, h.EmergencyContact, h.EmergencyPhone,
                 h.DoctorName, h.DoctorPhone, h.InsuranceNumber, h.Notes, h.UpdatedDate
@@ -40,7 +40,7 @@ public sealed class StudentHealthService
         return new StudentHealthProfile(
             found ? DbRows.Int(r, "HealthID") : null,
             studentId,
-            DbRows.Text(r, "FirstName"), DbRows.Text(r, "LastName"),
+            DbRows.Text(r, "FirstName"), DbRows.Text(r, "StudentCode"),
             found ? DbRows.Text(r, "BloodType") : "?",
             found && !r.IsDBNull(r.GetOrdinal("Allergies")) ? DbRows.Text(r, "Allergies") : null,
             found && !r.IsDBNull(r.GetOrdinal("ChronicConditions")) ? DbRows.Text(r, "ChronicConditions") : null,
@@ -115,7 +115,7 @@ public sealed class StudentHealthService
         await using var cmd = conn.CreateCommand($"""
             SELECT v.VisitID, v.StudentID,
                 COALESCE(s.FirstName,'') AS FirstName,
-                COALESCE(s.LastName,'') AS LastName,
+                COALESCE(s.LastName,'') AS LastName, s.StudentCode,
                 v.VisitDate, v.Complaint, v.Diagnosis, v.Treatment,
                 v.Temperature, v.BloodPressure,
                 v.SentHome, v.ParentNotified, v.RecordedBy, v.Notes, v.CreatedDate
@@ -135,7 +135,7 @@ public sealed class StudentHealthService
             list.Add(new HealthVisitRow(
                 DbRows.Int(r, "VisitID"), DbRows.Int(r, "StudentID"),
                 studentId.HasValue ? null : DbRows.Text(r, "FirstName"),
-                studentId.HasValue ? null : DbRows.Text(r, "LastName"),
+                studentId.HasValue ? null : DbRows.Text(r, "StudentCode"),
                 DateOnly.FromDateTime(DbRows.DateVal(r, "VisitDate")).ToString("yyyy-MM-dd"),
                 r.IsDBNull(r.GetOrdinal("Complaint")) ? null : DbRows.Text(r, "Complaint"),
                 r.IsDBNull(r.GetOrdinal("Diagnosis")) ? null : DbRows.Text(r, "Diagnosis"),
