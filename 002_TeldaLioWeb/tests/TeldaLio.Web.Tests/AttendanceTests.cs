@@ -49,6 +49,9 @@ public sealed class AttendanceTests(AppFixture app)
         await PostJson(client, $"{Devices}/{deviceId}/staff/{staffId}/card", new { cardNo = card });
         var user = (await device.StateAsync()).GetProperty("users").EnumerateArray().Single(u => u.GetProperty("employeeNo").GetString() == staffId.ToString());
         Assert.Equal("Punching Teacher", user.GetProperty("name").GetString());
+        var enrolled = (await client.GetFromJsonAsync<JsonElement>($"{Devices}/{deviceId}/staff")).GetProperty("staff").EnumerateArray().Single(r => r.GetProperty("staffID").GetInt32() == staffId);
+        Assert.Equal(("Punching Teacher", "TEACHER", staffId.ToString(), card), (enrolled.GetProperty("fullName").GetString(), enrolled.GetProperty("staffType").GetString(),
+            enrolled.GetProperty("employeeNo").GetString(), enrolled.GetProperty("cardNo").GetString()));
 
         await device.PostAsync("stub/punch", new { employeeNo = staffId.ToString() });
         var test = await PostJson(client, $"{Devices}/test", new { deviceID = deviceId, host = "127.0.0.1" });
@@ -118,7 +121,8 @@ public sealed class AttendanceTests(AppFixture app)
 
         await PostJson(client, $"{policy}/time-permissions", new { staffID = staffId, permDate = DateTime.Today, fromTime = "09:00", toTime = "10:30", reason = "clinic" });
         var permissions = await client.GetFromJsonAsync<JsonElement>($"{policy}/time-permissions?staffId={staffId}");
-        Assert.Equal("09:00", permissions.EnumerateArray().Single().GetProperty("fromTime").GetString());
+        var permission = permissions.EnumerateArray().Single();
+        Assert.Equal(("09:00", "approved"), (permission.GetProperty("fromTime").GetString(), permission.GetProperty("status").GetString()));
         Assert.False((await client.PostAsJsonAsync($"{policy}/time-permissions", new { staffID = staffId, permDate = DateTime.Today, fromTime = "11:00", toTime = "10:00", reason = "x" })).IsSuccessStatusCode);
     }
 
@@ -135,7 +139,9 @@ public sealed class AttendanceTests(AppFixture app)
         });
         var board = (await client.GetFromJsonAsync<JsonElement>($"{live}/day?date={DateTime.Today:yyyy-MM-dd}")).GetProperty("board");
         Assert.Matches(@"^\d\d:\d\d$", board.GetProperty("shift").GetProperty("start").GetString());
-        Assert.Contains(board.GetProperty("staff").EnumerateArray(), s => s.GetProperty("staffID").GetInt32() == staffId);
+        var row = board.GetProperty("staff").EnumerateArray().Single(s => s.GetProperty("staffID").GetInt32() == staffId);
+        Assert.Equal(("Board Teacher", "TEACHER"), (row.GetProperty("fullName").GetString(), row.GetProperty("staffType").GetString()));
+        Assert.StartsWith("S-", row.GetProperty("staffCode").GetString());
         Assert.Equal(0, (await client.GetFromJsonAsync<JsonElement>($"{live}/punches?staffId={staffId}")).GetProperty("total").GetInt32());
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"{live}/day?date=2026-13-45")).StatusCode);
     }

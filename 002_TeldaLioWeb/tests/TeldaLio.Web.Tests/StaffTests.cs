@@ -50,6 +50,8 @@ public sealed class StaffTests(AppFixture app)
         var created = await PostJson(client, Staff, StaffBody(code, name));
         var id = created.GetProperty("staffID").GetInt32();
         Assert.True(created.GetProperty("accountID").GetInt32() > 0);
+        Assert.Contains(name, created.GetProperty("accountName").GetString());
+        Assert.StartsWith("2112", created.GetProperty("accountCode").GetString());
 
         object Edit(string iban) => new { staffCode = code, fullName = name + " Salman", staffType = "TEACHER", salaryAmount = 800000, status = "ACTIVE", bankName = "Rafidain", iban, bankAccountNo = "778" };
         var edited = await client.PutAsJsonAsync($"{Staff}/{id}", Edit("IQ98 NBIQ 8501 2345 6789 012"));
@@ -181,7 +183,8 @@ public sealed class StaffTests(AppFixture app)
         var due = await client.GetFromJsonAsync<JsonElement>($"{Payroll}/service-due?asOf={DateTime.Today:yyyy-MM-dd}");
         Assert.Contains(due.EnumerateArray(), d => d.GetProperty("staffId").GetInt32() == id);
         await PostJson(client, $"{Payroll}/service-action", new { staffId = id, kind = "stepUp", effectiveDate = DateTime.Today });
-        var card = (await client.GetFromJsonAsync<JsonElement>($"{Payroll}/service-cards")).EnumerateArray().Single(c => c.GetProperty("staffID").GetInt32() == id);
+        var card = (await client.GetFromJsonAsync<JsonElement>($"{Payroll}/service-cards?activeOnly=false")).EnumerateArray().Single(c => c.GetProperty("staffID").GetInt32() == id);
+        Assert.Equal(("Graded Teacher", 45m, 750000m), (card.GetProperty("fullName").GetString(), card.GetProperty("certPercent").GetDecimal(), card.GetProperty("salaryAmount").GetDecimal()));
         Assert.Equal(2, card.GetProperty("stepNo").GetInt32());
         Assert.Equal(303000m, card.GetProperty("nominalFromScale").GetDecimal());
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Payroll}/service-action", new { staffId = id, kind = "fly" })).StatusCode);
@@ -214,8 +217,11 @@ public sealed class StaffTests(AppFixture app)
         var stop = Assert.Single((await client.GetFromJsonAsync<JsonElement>($"{transport}/stops/{route}")).EnumerateArray());
         Assert.Equal("Square", stop.GetProperty("stopName").GetString());
         var routes = await client.GetFromJsonAsync<JsonElement>($"{transport}/routes?busId={bus}");
-        Assert.Equal(route, Assert.Single(routes.EnumerateArray()).GetProperty("routeID").GetInt32());
-        Assert.Contains((await client.GetFromJsonAsync<JsonElement>($"{transport}/buses")).EnumerateArray(), b => b.GetProperty("busCode").GetString() == code);
+        var listed = Assert.Single(routes.EnumerateArray());
+        Assert.Equal((route, code, code + " north", "both", 30), (listed.GetProperty("routeID").GetInt32(), listed.GetProperty("busCode").GetString(),
+            listed.GetProperty("routeName").GetString(), listed.GetProperty("direction").GetString(), listed.GetProperty("busCapacity").GetInt32()));
+        var busRow = (await client.GetFromJsonAsync<JsonElement>($"{transport}/buses")).EnumerateArray().Single(b => b.GetProperty("busCode").GetString() == code);
+        Assert.Equal(1, busRow.GetProperty("routeCount").GetInt32());
         var sheet = await client.GetFromJsonAsync<JsonElement>($"{transport}/driver-sheet?busId={bus}&direction=Pickup");
         Assert.Empty(sheet.GetProperty("groups").EnumerateArray());
         Assert.False((await client.PostAsJsonAsync($"{transport}/buses", new { busCode = Unique("B-"), driverName = "X", capacity = 10, isActive = true })).IsSuccessStatusCode);
@@ -237,15 +243,20 @@ public sealed class StaffTests(AppFixture app)
         var student = await AddStudentAsync(client, grade, cls);
         const string attendance = "/api/school/attendance";
         var roster = await client.GetFromJsonAsync<JsonElement>($"{attendance}/enrolled-students?yearId={year}&classId={cls}");
-        Assert.Equal(student, Assert.Single(roster.EnumerateArray()).GetProperty("studentID").GetInt32());
+        var pupil = Assert.Single(roster.EnumerateArray());
+        Assert.Equal(student, pupil.GetProperty("studentID").GetInt32());
+        Assert.StartsWith("Pupil ", pupil.GetProperty("studentName").GetString());
+        Assert.StartsWith("STU-", pupil.GetProperty("studentCode").GetString());
 
         object Session(string status) => new { academicYearID = year, classID = cls, attendanceDate = "2026-10-05", lines = new[] { new { studentID = student, attendanceStatus = status, notes = "sick" } } };
         Assert.False((await client.PostAsJsonAsync($"{attendance}/sessions", Session("absent"))).IsSuccessStatusCode);
-        await PostJson(client, $"{attendance}/sessions", Session("Absent"));
+        var session = await PostJson(client, $"{attendance}/sessions", Session("Absent"));
+        Assert.Equal((0, 1, 1), (session.GetProperty("presentCount").GetInt32(), session.GetProperty("absentCount").GetInt32(), session.GetProperty("totalCount").GetInt32()));
         var report = await client.GetFromJsonAsync<JsonElement>($"{attendance}/student-report?studentId={student}&yearId={year}");
         Assert.Equal("Absent", Assert.Single(report.GetProperty("details").EnumerateArray()).GetProperty("attendance_status").GetString());
         var month = await client.GetFromJsonAsync<JsonElement>($"{attendance}/monthly-report?yearId={year}&classId={cls}&year=2026&month=10");
-        Assert.Equal(1, Assert.Single(month.GetProperty("students").EnumerateArray()).GetProperty("absent").GetInt32());
+        var monthRow = Assert.Single(month.GetProperty("students").EnumerateArray());
+        Assert.Equal((pupil.GetProperty("studentName").GetString(), 1), (monthRow.GetProperty("studentName").GetString(), monthRow.GetProperty("absent").GetInt32()));
 
         // The QR scan at the gate records today's attendance, which the day's list shows.
         var qr = await client.GetFromJsonAsync<JsonElement>($"/api/attendance/qr-data/{student}");
@@ -261,7 +272,9 @@ public sealed class StaffTests(AppFixture app)
         var client = await Admin(app);
         var student = await AddStudentAsync(client);
         await PostJson(client, "/api/health/profile", new { studentID = student, bloodType = "O+", allergies = "Peanuts", emergencyContact = "Guardian", emergencyPhone = "0770" });
-        Assert.Equal("Peanuts", (await client.GetFromJsonAsync<JsonElement>($"/api/health/profile/{student}")).GetProperty("allergies").GetString());
+        var profile = await client.GetFromJsonAsync<JsonElement>($"/api/health/profile/{student}");
+        Assert.Equal("Peanuts", profile.GetProperty("allergies").GetString());
+        Assert.StartsWith("STU-", profile.GetProperty("studentCode").GetString());
 
         await PostJson(client, "/api/health/visits", new { studentID = student, visitDate = DateTime.Today.ToString("yyyy-MM-dd"), complaint = "Headache", temperature = 37.5, sentHome = false, parentNotified = true });
         var visit = Assert.Single((await client.GetFromJsonAsync<JsonElement>($"/api/health/visits?studentId={student}")).EnumerateArray());
@@ -287,6 +300,9 @@ public sealed class StaffTests(AppFixture app)
         });
         var id = letter.GetProperty("letterID").GetInt32();
         Assert.Equal(JsonValueKind.Null, letter.GetProperty("letterNo").ValueKind);
+        Assert.Equal("classic", letter.GetProperty("designKey").GetString());
+        var row = (await client.GetFromJsonAsync<JsonElement>("/api/letters")).EnumerateArray().Single(l => l.GetProperty("letterID").GetInt32() == id);
+        Assert.Equal((subject, "Ministry"), (row.GetProperty("subject").GetString(), row.GetProperty("recipient").GetString()));
 
         await PostJson(client, $"/api/letters/{id}/status", new { status = "issued" });
         var issued = await client.GetFromJsonAsync<JsonElement>($"/api/letters/{id}");
@@ -312,12 +328,16 @@ public sealed class StaffTests(AppFixture app)
             Assert.True(sent.GetProperty("success").GetBoolean(), sent.ToString());
         }
         Assert.False((await PostJson(client, "/api/notifications/test", new { channel = "pigeon", recipient = "x" })).GetProperty("success").GetBoolean());
+        var subject = Unique("Absence ");
+        await PostJson(client, "/api/notifications/send", new { channel = "email", recipient = mail, subject, body = "Absent today", triggerType = "manual" });
 
         var received = (await gateway.StateAsync()).EnumerateArray().ToList();
         Assert.Contains(received, m => m.GetProperty("channel").GetString() == "email" && m.GetProperty("to")[0].GetString() == mail);
         Assert.Contains(received, m => m.GetProperty("channel").GetString() == "whatsapp" && m.GetProperty("instance").GetString() == "school-1");
         var log = await client.GetFromJsonAsync<JsonElement>("/api/notifications/log?channel=email");
         Assert.Contains(log.EnumerateArray(), l => l.GetProperty("recipient").GetString() == mail && l.GetProperty("status").GetString() == "sent");
+        Assert.Contains(log.EnumerateArray(), l => l.GetProperty("subject").GetString() == subject && l.GetProperty("sentAt").ValueKind == JsonValueKind.String);
+        Assert.All((await client.GetFromJsonAsync<JsonElement>("/api/notifications/log?channel=whatsapp")).EnumerateArray(), l => Assert.Equal(JsonValueKind.Null, l.GetProperty("studentName").ValueKind));
     }
 
     private static async Task Put(HttpClient client, string url, object body)
