@@ -64,7 +64,7 @@ public sealed partial class InventoryMovementService
         // shows 0.
         await using var listCmd = new MySqlCommand($"""
             SELECT sos.StartupSessionId, ifnull(sos.ReceiptRef, '') AS ReceiptRef, sos.ReceiptDate, sos.StoreID,
-                   s.NAME AS StoreName, sos.TotalAmount, COALESCE(e.NET_PAID, 0) AS NetPaid, sos.Notes, sos.DocumentRef, sos.CreatedAt
+                   s.NAME AS StoreName, sos.TotalQty, sos.TotalAmount, COALESCE(e.NET_PAID, 0) AS NetPaid, sos.Notes, sos.DocumentRef, sos.CreatedByName, sos.CreatedAt
             FROM StartupSessions sos
             INNER JOIN STORE s ON s.STORE_ID = sos.StoreID
             LEFT JOIN (
@@ -105,10 +105,10 @@ public sealed partial class InventoryMovementService
                 lr.GetDateTime(lr.GetOrdinal("ReceiptDate")),
                 DbRows.Int(lr, "StoreID"),
                 DbRows.Text(lr, "StoreName"),
+                DbRows.Decimal(lr, "TotalQty"),
                 DbRows.Decimal(lr, "TotalAmount"),
-                DbRows.Decimal(lr, "NetPaid"),
                 lr.IsDBNull(lr.GetOrdinal("Notes")) ? null : DbRows.Text(lr, "Notes"),
-                lr.IsDBNull(lr.GetOrdinal("DocumentRef")) ? null : DbRows.Text(lr, "DocumentRef"),
+                DbRows.Text(lr, "CreatedByName"),
                 lr.GetDateTime(lr.GetOrdinal("CreatedAt"))));
         }
 
@@ -126,7 +126,7 @@ public sealed partial class InventoryMovementService
 
         await using var hCmd = new MySqlCommand("""
             SELECT sos.StartupSessionId, ifnull(sos.ReceiptRef, '') AS ReceiptRef, sos.ReceiptDate, sos.StoreID,
-                   s.NAME AS StoreName, sos.TotalAmount, COALESCE(e.NET_PAID, 0) AS NetPaid, sos.Notes, sos.DocumentRef, sos.CreatedAt
+                   s.NAME AS StoreName, sos.TotalQty, sos.TotalAmount, COALESCE(e.NET_PAID, 0) AS NetPaid, sos.Notes, sos.DocumentRef, sos.CreatedByName, sos.CreatedAt
             FROM StartupSessions sos
             INNER JOIN STORE s ON s.STORE_ID = sos.StoreID
             LEFT JOIN (
@@ -154,10 +154,10 @@ public sealed partial class InventoryMovementService
             hr.GetDateTime(hr.GetOrdinal("ReceiptDate")),
             DbRows.Int(hr, "StoreID"),
             DbRows.Text(hr, "StoreName"),
+            DbRows.Decimal(hr, "TotalQty"),
             DbRows.Decimal(hr, "TotalAmount"),
-            DbRows.Decimal(hr, "NetPaid"),
             hr.IsDBNull(hr.GetOrdinal("Notes")) ? null : DbRows.Text(hr, "Notes"),
-            hr.IsDBNull(hr.GetOrdinal("DocumentRef")) ? null : DbRows.Text(hr, "DocumentRef"),
+            DbRows.Text(hr, "CreatedByName"),
             Array.Empty<StockOpeningDetailLine>());
 
         // The header reader must be closed before the line query runs, because one MySqlConnection
@@ -166,7 +166,7 @@ public sealed partial class InventoryMovementService
 
         await using var lCmd = new MySqlCommand("""
             SELECT ssd.StartupSessionDetailId, ssd.ItemUnitID, p.NAMEE1 AS ProductName, ssd.BeheaviourTypeColor AS BatchTypeColor,
-                   u.NAME AS UnitName, ssd.Quantity, ssd.Price, ssd.ExpirationDate, ssd.Remarks
+                   p.ItemCode, u.NAME AS UnitName, ssd.Quantity, ssd.Price, ssd.ExpirationDate, ssd.Remarks
             FROM StartupSessionDetails ssd
             INNER JOIN ITEMUNIT iu ON iu.ITEM_UNIT_ID = ssd.ItemUnitID
             INNER JOIN products p ON p.PRODUCT_ID = iu.ITEM_ID
@@ -184,8 +184,8 @@ public sealed partial class InventoryMovementService
                 DbRows.Int(lr2, "StartupSessionDetailId"),
                 DbRows.Int(lr2, "ItemUnitID"),
                 DbRows.Text(lr2, "ProductName"),
-                lr2.IsDBNull(lr2.GetOrdinal("UnitName")) ? null : DbRows.Text(lr2, "UnitName"),
-                DbRows.Text(lr2, "BatchTypeColor"),
+                DbRows.Text(lr2, "ItemCode"),
+                DbRows.Text(lr2, "UnitName"),
                 DbRows.Decimal(lr2, "Quantity"),
                 DbRows.Decimal(lr2, "Price")));
         }

@@ -44,19 +44,19 @@ public sealed partial class InventoryMovementService
             "(CASE WHEN store_id = 1 THEN s_issue_detail_id " +
             "      WHEN store_id = 2 THEN t_issue_detail_id " +
             "      WHEN store_id = 3 THEN r_issue_detail_id " +
-            "      ELSE 0 END) AS item_unit_id, " +
+            "      ELSE item_unit_id END) AS item_unit_id, " +
             "store_id, " +
             "SUM(qty_in) - SUM(qty_out) AS Balance " +
             "FROM t_issue_detail_store " +
             "WHERE (CASE WHEN store_id = 1 THEN s_issue_detail_id " +
             "            WHEN store_id = 2 THEN t_issue_detail_id " +
             "            WHEN store_id = 3 THEN r_issue_detail_id " +
-            "            ELSE 0 END) > 0 " +
+            "            ELSE item_unit_id END) > 0 " +
             "GROUP BY store_id, " +
             "(CASE WHEN store_id = 1 THEN s_issue_detail_id " +
             "      WHEN store_id = 2 THEN t_issue_detail_id " +
             "      WHEN store_id = 3 THEN r_issue_detail_id " +
-            "      ELSE 0 END) " +
+            "      ELSE item_unit_id END) " +
             "HAVING (SUM(qty_in) - SUM(qty_out)) <> 0";
 
         // Each null filter turns its condition into TRUE, so one SQL text covers every combination
@@ -95,8 +95,8 @@ public sealed partial class InventoryMovementService
         // whole table. An item that is absent from that snapshot gets a null average.
         var sql =
             "SELECT " +
-            "  tu.id AS item_unit_id, " +
-            "  tu.title AS item_name, " +
+            "  tu.id AS item_unit_id, tu.item_id, " +
+            "  tu.title AS item_name, tu.code AS item_code, " +
             "  COALESCE(c.title, '') AS category_name, " +
             "  iis.store_id, " +
             "  COALESCE(s.title, '') AS store_name, " +
@@ -131,13 +131,13 @@ public sealed partial class InventoryMovementService
         while (await reader.ReadAsync())
         {
             balances.Add(new StockBalanceItem(
-                DbRows.Int(reader, "item_unit_id"),
+                DbRows.Int(reader, "item_id"),
                 DbRows.Text(reader, "item_name"),
-                DbRows.Text(reader, "category_name"),
+                DbRows.Text(reader, "item_code"),
+                DbRows.Int(reader, "item_unit_id"),
+                DbRows.Text(reader, "unit_title"),
                 DbRows.Int(reader, "store_id"),
                 DbRows.Text(reader, "store_name"),
-                DbRows.Int(reader, "min_qty"),
-                DbRows.Text(reader, "unit_title"),
                 DbRows.Decimal(reader, "Balance"),
                 reader.IsDBNull(reader.GetOrdinal("Average_Avail")) ? null : DbRows.Decimal(reader, "Average_Avail")));
         }
@@ -205,7 +205,6 @@ public sealed partial class InventoryMovementService
             "  i.from_store_id, i.to_store_id, i.id AS issue_id, i.raw_id, " +
             "  CASE WHEN iis.qty_in > 0 THEN 'IN' ELSE 'OUT' END AS movement_type, " +
             "  CASE WHEN iis.qty_in > 0 THEN iis.qty_in ELSE iis.qty_out END AS qty, " +
-            "  iis.create_date, " +
             "  u1.title AS created_user_name, " +
             "  COALESCE(u2.title, '') AS updated_user_name " +
             "  FROM t_issue_detail_store iis " +
@@ -241,21 +240,21 @@ public sealed partial class InventoryMovementService
                 DbRows.Text(reader, "category_name"),
                 DbRows.Int(reader, "store_id"),
                 DbRows.Text(reader, "store_name"),
-                DbRows.Decimal(reader, "qty_in"),
-                reader.IsDBNull(reader.GetOrdinal("qty_out")) ? null : DbRows.Decimal(reader, "qty_out"),
-                reader.IsDBNull(reader.GetOrdinal("tblissues_id")) ? null : DbRows.Int(reader, "tblissues_id"),
-                DbRows.Text(reader, "issue_id"),
+                DbRows.Decimal(reader, "qty"),
                 reader.IsDBNull(reader.GetOrdinal("price")) ? null : DbRows.Decimal(reader, "price"),
+                null,
+                null,
+                null,
                 reader.IsDBNull(reader.GetOrdinal("total_amount")) ? null : DbRows.Decimal(reader, "total_amount"),
-                DbRows.Int(reader, "from_store_id"),
+                DbRows.Int(reader, "movement_type_id"),
                 DbRows.Int(reader, "to_store_id"),
-                reader.IsDBNull(reader.GetOrdinal("id_ref")) ? null : DbRows.Int(reader, "id_ref"),
+                reader.IsDBNull(reader.GetOrdinal("tblissues_id")) ? null : DbRows.Int(reader, "tblissues_id"),
                 DbRows.Text(reader, "raw_id"),
                 DbRows.Int(reader, "movement_type_id"),
-                reader.GetInt64(reader.GetOrdinal("movement_type")),
-                reader.IsDBNull(reader.GetOrdinal("total_amount_manual")) ? null : DbRows.Int(reader, "total_amount_manual"),
+                DbRows.Long(reader, "ref_type"),
+                reader.IsDBNull(reader.GetOrdinal("id_ref")) ? null : DbRows.Int(reader, "id_ref"),
                 reader.GetDateTime(reader.GetOrdinal("trans_date")),
-                DbRows.Text(reader, "create_date"),
+                DbRows.TextOrNull(reader, "notes"),
                 DbRows.Text(reader, "created_user_name")));
         }
 
@@ -387,9 +386,10 @@ public sealed partial class InventoryMovementService
         // id keeps the lines in the order they were entered.
         const string linesSql =
             "SELECT t.id, tu.id AS item_unit_id, tu.title AS item_name, c.title AS category_name, " +
-            "t.qty_out AS qty, COALESCE(t.price, 0) AS unit_price, COALESCE(t.total_amount, 0) AS total, t.create_date AS create_date " +
+            "t.qty_out AS qty, COALESCE(t.price, 0) AS unit_price, COALESCE(t.total_amount, 0) AS total, t.create_date AS create_date, u.title AS unit_name, t.notes " +
             "FROM t_issue_detail_store t " +
             "LEFT JOIN tblitems_units tu ON tu.id = t.item_unit_id " +
+            "LEFT JOIN tblunits u ON u.id = tu.tblunits_id " +
             "LEFT JOIN tblcategories c ON c.id = tu.tblCategory_id " +
             "WHERE t.tblissues_id = @id AND COALESCE(t.movement_type_id, 0) = 4 AND COALESCE(t.qty_out, 0) > 0 " +
             "ORDER BY t.id ASC";
@@ -406,10 +406,10 @@ public sealed partial class InventoryMovementService
                 DbRows.Int(lr, "item_unit_id"),
                 DbRows.Text(lr, "item_name"),
                 lr.IsDBNull(lr.GetOrdinal("category_name")) ? null : DbRows.Text(lr, "category_name"),
-                DbRows.Text(lr, "create_date"),
+                DbRows.Text(lr, "unit_name"),
                 DbRows.Decimal(lr, "qty"),
                 DbRows.Decimal(lr, "unit_price"),
-                lr.IsDBNull(lr.GetOrdinal("create_date")) ? null : DbRows.Text(lr, "create_date")));
+                lr.IsDBNull(lr.GetOrdinal("notes")) ? null : DbRows.Text(lr, "notes")));
         }
 
         // The header is built with an empty line array and copied here with the lines filled in.
