@@ -69,7 +69,8 @@ WHERE dt.InventoryItemId=@iu AND d.inventory_date_local<@f2 {storeFilter} AND d.
         await using var cmd = conn.CreateCommand($@"
 SELECT d.retail_document_id, d.inventory_date_local AS doc_date, dt.InventoryItemHavaleTypeId AS type_id,
        dt.InventoryItemHavaleCount_L AS qty_in,
-       dt.InventoryTurnOverStoreId AS store_id, s.InventoryTurnOverStoreName AS store_name, d.document_number
+       dt.InventoryTurnOverStoreId AS store_id, s.InventoryTurnOverStoreName AS store_name, d.document_number,
+       dt.InventoryItemPrice_L AS unit_cost, dt.InventoryItemAmount_L AS total_cost
 FROM inv_fiscal_documents d
 INNER JOIN inv_fiscal_document_transactions dt ON dt.retail_document_id=d.retail_document_id AND dt.RetLinkId=1
 LEFT JOIN inv_fiscal_stores s ON s.InventoryTurnOverStoreId=dt.InventoryTurnOverStoreId
@@ -89,10 +90,6 @@ ORDER BY d.inventory_date_local, d.retail_document_id;");
         {
             var typeId = DbRows.Int(r, "type_id");
             var qtyIn  = DbRows.Decimal(r, "qty_in");
-            // Document number and store id can be NULL from the database, and 0 stands in for them
-            // in the row.
-            var docNo  = r.IsDBNull(r.GetOrdinal("document_number")) ? 0 : DbRows.Decimal(r, "document_number");
-            var rowStoreId = r.IsDBNull(r.GetOrdinal("store_id")) ? 0 : DbRows.Decimal(r, "store_id");
             decimal qtyIn2 = 0, qtyOut2 = 0;
             // The single quantity column is routed to "in" for type 1 and to "out" for every other
             // type. Example: opening 6, then type 1 qty 5 gives 11, then type 2 qty 3 gives 8.
@@ -102,10 +99,10 @@ ORDER BY d.inventory_date_local, d.retail_document_id;");
             rows.Add(new ItemMovementRow(
                 DbRows.DateVal(r, "doc_date").ToString("yyyy-MM-dd"),
                 typeId == 1 ? "ورود" : "خروج",
-                r.IsDBNull(r.GetOrdinal("store_name")) ? null : DbRows.Text(r, "store_name"),
+                DbRows.Text(r, "document_number"),
                 qtyIn2, qtyOut2, running,
-                docNo,
-                rowStoreId
+                DbRows.Decimal(r, "unit_cost"),
+                DbRows.Decimal(r, "total_cost")
             ));
         }
         // The last running value is the closing balance. With no rows in range it equals the
@@ -138,8 +135,8 @@ SELECT fid.item_unit_id, fid.item_name_fa, fid.item_name_en, fid.unit_name_fa,
        COALESCE(fid.InventoryItemLastPrice_Unit_L, 0) AS unit_cost,
        COALESCE(fid.InventoryItemCountInStore_L,0)*COALESCE(fid.InventoryItemLastPrice_Unit_L,0) AS total_cost,
        fid.InventoryItemMinCount_L AS min_stock,
-       fid.InventoryItemJozCountFactor AS factor,
-       fid.InventoryItemSaleLastPrice_Unit_L AS sale_price
+       fid.InventoryItemMaxCount_L AS max_stock,
+       fid.InventoryItemReorderCount_L AS reorder_qty
 FROM inv_fiscal_inventory fid
 LEFT JOIN inv_fiscal_stores s ON s.InventoryTurnOverStoreId=fid.InventoryTurnOverStoreId
 LEFT JOIN inv_fiscal_item_category_map m ON m.inventory_item_id=fid.item_unit_id
@@ -162,8 +159,8 @@ ORDER BY category_name, fid.item_name_fa;");
                 DbRows.Int(r, "store_id"), DbRows.Text(r, "store_name"),
                 qty, cost, qty * cost,
                 r.IsDBNull(r.GetOrdinal("min_stock")) ? null : DbRows.Decimal(r, "min_stock"),
-                r.IsDBNull(r.GetOrdinal("factor")) ? null : DbRows.Decimal(r, "factor"),
-                r.IsDBNull(r.GetOrdinal("sale_price")) ? null : DbRows.Decimal(r, "sale_price")
+                r.IsDBNull(r.GetOrdinal("max_stock")) ? null : DbRows.Decimal(r, "max_stock"),
+                r.IsDBNull(r.GetOrdinal("reorder_qty")) ? null : DbRows.Decimal(r, "reorder_qty")
             ));
         }
         return list;
@@ -243,7 +240,7 @@ SELECT fid.item_unit_id, fid.item_name_fa, fid.item_name_en, fid.unit_name_fa,
        COALESCE(ic.category_name,'—') AS category_name,
        COALESCE(fid.InventoryItemCountInStore_L, 0) AS qty_on_hand,
        fid.InventoryItemMinCount_L AS min_stock,
-       fid.InventoryItemSaleLastPrice_Unit_L AS sale_price
+       fid.InventoryItemReorderCount_L AS reorder_qty
 FROM inv_fiscal_inventory fid
 LEFT JOIN inv_fiscal_stores s ON s.InventoryTurnOverStoreId=fid.InventoryTurnOverStoreId
 LEFT JOIN inv_fiscal_item_category_map m ON m.inventory_item_id=fid.item_unit_id
@@ -260,8 +257,8 @@ ORDER BY qty_on_hand, fid.item_name_fa;");
         {
             var qty = DbRows.Decimal(r, "qty_on_hand");
             var minStock = DbRows.Decimal(r, "min_stock");
-            // target falls back to the minimum only when sale_price is NULL.
-            var target = r.IsDBNull(r.GetOrdinal("sale_price")) ? minStock : DbRows.Decimal(r, "sale_price");
+            // target falls back to the minimum only when reorder_qty is NULL.
+            var target = r.IsDBNull(r.GetOrdinal("reorder_qty")) ? minStock : DbRows.Decimal(r, "reorder_qty");
             // Status order matters: zero or negative stock wins first, then at or below half of
             // target, otherwise low. Example: target 10, qty 5 gives the middle label, and qty 6
             // gives the last one.
@@ -276,8 +273,7 @@ ORDER BY qty_on_hand, fid.item_name_fa;");
     }
 
     /// <summary>
-    /// Ranks outgoing movements, meaning every type except 1, per item by quantity, sales or
-    /// profit.
+    /// Ranks sales (type 2) per item by quantity, sales or profit.
     /// </summary>
     public async Task<IReadOnlyList<BestSellerRow>> GetTopItemsAsync(string sortBy, int topN, string? fromDate, string? toDate, int? categoryId, bool ascending = false)
     {
@@ -309,7 +305,7 @@ INNER JOIN inv_fiscal_document_transactions dt ON dt.retail_document_id=d.retail
 INNER JOIN inv_fiscal_inventory fid ON fid.item_unit_id=dt.InventoryItemId AND fid.InventoryTurnOverStoreId=dt.InventoryTurnOverStoreId
 LEFT JOIN inv_fiscal_item_category_map m ON m.inventory_item_id=fid.item_unit_id
 LEFT JOIN inv_fiscal_categories ic ON ic.fiscal_category_id=m.fiscal_category_id
-WHERE dt.InventoryItemHavaleTypeId<>1 AND d.rec_status=1 AND dt.rec_status=1 {dateClause} {categoryFilter}
+WHERE dt.InventoryItemHavaleTypeId=2 AND d.rec_status=1 AND dt.rec_status=1 {dateClause} {categoryFilter}
 GROUP BY fid.item_unit_id, fid.item_name_fa, fid.item_name_en, fid.unit_name_fa, ic.category_name
 ORDER BY {orderColumn} {direction}
 LIMIT @top;");
@@ -342,7 +338,7 @@ LIMIT @top;");
     }
 
     /// <summary>
-    /// Same outgoing-movement aggregation as GetTopItemsAsync, without a row limit, with an
+    /// Same sales aggregation as GetTopItemsAsync, without a row limit, with an
     /// optional name search, always ordered by profit descending.
     /// </summary>
     public async Task<IReadOnlyList<ItemProfitRow>> GetItemProfitAsync(string? fromDate, string? toDate, int? categoryId, string? q)
@@ -367,7 +363,7 @@ INNER JOIN inv_fiscal_document_transactions dt ON dt.retail_document_id=d.retail
 INNER JOIN inv_fiscal_inventory fid ON fid.item_unit_id=dt.InventoryItemId AND fid.InventoryTurnOverStoreId=dt.InventoryTurnOverStoreId
 LEFT JOIN inv_fiscal_item_category_map m ON m.inventory_item_id=fid.item_unit_id
 LEFT JOIN inv_fiscal_categories ic ON ic.fiscal_category_id=m.fiscal_category_id
-WHERE dt.InventoryItemHavaleTypeId<>1 AND d.rec_status=1 AND dt.rec_status=1 {dateClause} {categoryFilter} {searchFilter}
+WHERE dt.InventoryItemHavaleTypeId=2 AND d.rec_status=1 AND dt.rec_status=1 {dateClause} {categoryFilter} {searchFilter}
 GROUP BY fid.item_unit_id, fid.item_name_fa, fid.item_name_en, fid.unit_name_fa, ic.category_name
 ORDER BY profit DESC;");
         if (!string.IsNullOrWhiteSpace(fromDate)) cmd.Parameters.AddWithValue("@f1", fromDate);
@@ -392,7 +388,7 @@ ORDER BY profit DESC;");
     }
 
     /// <summary>
-    /// Groups outgoing movements by category. Uncategorised movements fall into one group with id 0
+    /// Groups sales by category. Uncategorised sales fall into one group with id 0
     /// and the dash name.
     /// </summary>
     public async Task<IReadOnlyList<CategoryProfitRow>> GetCategoryProfitAsync(string? fromDate, string? toDate)
@@ -415,7 +411,7 @@ INNER JOIN inv_fiscal_document_transactions dt ON dt.retail_document_id=d.retail
 INNER JOIN inv_fiscal_inventory fid ON fid.item_unit_id=dt.InventoryItemId AND fid.InventoryTurnOverStoreId=dt.InventoryTurnOverStoreId
 LEFT JOIN inv_fiscal_item_category_map m ON m.inventory_item_id=fid.item_unit_id
 LEFT JOIN inv_fiscal_categories ic ON ic.fiscal_category_id=m.fiscal_category_id
-WHERE dt.InventoryItemHavaleTypeId<>1 AND d.rec_status=1 AND dt.rec_status=1" + dateClause + @"
+WHERE dt.InventoryItemHavaleTypeId=2 AND d.rec_status=1 AND dt.rec_status=1" + dateClause + @"
 GROUP BY ic.fiscal_category_id, ic.category_name
 ORDER BY profit DESC;");
         if (!string.IsNullOrWhiteSpace(fromDate)) cmd.Parameters.AddWithValue("@f1", fromDate);
