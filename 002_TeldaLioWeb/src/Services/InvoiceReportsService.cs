@@ -27,7 +27,7 @@ public sealed class InvoiceReportsService
             LEFT JOIN acc ON acc.AccID = ih.AccID
             LEFT JOIN accountingstore st ON st.StoreID = ih.StoreID
             LEFT JOIN `users` u ON u.UserID = ih.UserID
-            WHERE ih.InvoiceType = 1 AND ih.InvoiceDate >= @from AND ih.InvoiceDate < @to
+            WHERE ih.InvoiceType = 2 AND ih.InvoiceDate >= @from AND ih.InvoiceDate < @to
             {(f.AccId is not null ? " AND ih.AccID = @acc" : "")}
             {(f.StoreId is not null ? " AND ih.StoreID = @store" : "")}
             {(f.PayType is not null ? " AND ih.InvoicePayType = @pt" : "")}
@@ -48,7 +48,7 @@ public sealed class InvoiceReportsService
             LEFT JOIN acc ON acc.AccID = ih.AccID
             LEFT JOIN accountingstore st ON st.StoreID = ih.StoreID
             LEFT JOIN `users` u ON u.UserID = ih.UserID
-            WHERE ih.InvoiceType = 2 AND ih.InvoiceDate >= @from AND ih.InvoiceDate < @to
+            WHERE ih.InvoiceType = 1 AND ih.InvoiceDate >= @from AND ih.InvoiceDate < @to
             {(f.AccId is not null ? " AND ih.AccID = @acc" : "")}
             {(f.StoreId is not null ? " AND ih.StoreID = @store" : "")}
             {(f.PayType is not null ? " AND ih.InvoicePayType = @pt" : "")}
@@ -66,7 +66,7 @@ public sealed class InvoiceReportsService
             JOIN invoiceheader ih ON ih.InvoiceID = id.Master_id
             JOIN item it ON it.ItemID = id.ItemID
             LEFT JOIN units un ON un.UnitsID = it.UnitID
-            WHERE ih.InvoiceType = 1 AND ih.InvoiceDate >= @from AND ih.InvoiceDate < @to
+            WHERE ih.InvoiceType = 2 AND ih.InvoiceDate >= @from AND ih.InvoiceDate < @to
             {(f.StoreId is not null ? " AND ih.StoreID = @store" : "")}
             {(f.AccId is not null ? " AND ih.AccID = @acc" : "")}
             GROUP BY it.ItemCode, it.ItemName, un.UnitsName
@@ -101,7 +101,7 @@ public sealed class InvoiceReportsService
             JOIN invoiceheader ih ON ih.InvoiceID = id.Master_id
             JOIN item it ON it.ItemID = id.ItemID
             LEFT JOIN units un ON un.UnitsID = it.UnitID
-            WHERE ih.InvoiceType = 2 AND ih.InvoiceDate >= @from AND ih.InvoiceDate < @to
+            WHERE ih.InvoiceType = 1 AND ih.InvoiceDate >= @from AND ih.InvoiceDate < @to
             {(f.StoreId is not null ? " AND ih.StoreID = @store" : "")}
             {(f.AccId is not null ? " AND ih.AccID = @acc" : "")}
             GROUP BY it.ItemCode, it.ItemName, un.UnitsName
@@ -136,6 +136,7 @@ public sealed class InvoiceReportsService
         // only rows of the second type.
         var sql = $@"SELECT ih.AccID, COALESCE(a.AccName, ih.AccCode, '') AS AccName,
                    MAX(CASE WHEN ih.InvoiceType = {invType} THEN DATEDIFF(@dt, ih.InvoiceDate) ELSE 0 END) AS DaysOverdue,
+                   SUM(ih.InvoiceType = {invType}) AS InvoiceCount,
                    SUM(CASE WHEN DATEDIFF(@dt, ih.InvoiceDate) <= 30 THEN ih.Rimining ELSE 0 END) AS Days0_30,
                    SUM(CASE WHEN DATEDIFF(@dt, ih.InvoiceDate) BETWEEN 31 AND 60 THEN ih.Rimining ELSE 0 END) AS Days31_60,
                    SUM(CASE WHEN DATEDIFF(@dt, ih.InvoiceDate) BETWEEN 61 AND 90 THEN ih.Rimining ELSE 0 END) AS Days61_90,
@@ -156,10 +157,10 @@ public sealed class InvoiceReportsService
         var list = new List<AgingRow>();
         while (await r.ReadAsync())
             list.Add(new AgingRow(
-                r.GetString("AccName"), Convert.ToInt32(r["DaysOverdue"]),
+                r.GetString("AccName"), Convert.ToInt32(r["InvoiceCount"]), Convert.ToDecimal(r["Total"]),
                 Convert.ToDecimal(r["Days0_30"]), Convert.ToDecimal(r["Days31_60"]),
                 Convert.ToDecimal(r["Days61_90"]), Convert.ToDecimal(r["Days91_120"]),
-                Convert.ToDecimal(r["Days120Plus"]), Convert.ToDecimal(r["Total"])));
+                Convert.ToDecimal(r["Days120Plus"])));
         return list;
     }
 

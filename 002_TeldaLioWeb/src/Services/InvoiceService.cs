@@ -704,8 +704,8 @@ LIMIT @Offset,@Limit";
                 DbRows.Date(reader, "invoice_date_ar"),
                 DbRows.Text(reader, "acc_name"),
                 DbRows.Decimal(reader, "sub_total2"),
-                DbRows.Decimal(reader, "sub_all_descpercentage3"),
                 DbRows.Decimal(reader, "paid"),
+                DbRows.Decimal(reader, "remained"),
                 DbRows.Int(reader, "invoice_paytype"),
                 DbRows.Text(reader, "ParentInvoiceLabel"),
                 DbRows.Text(reader, "invoice_scope_key"),
@@ -773,10 +773,10 @@ WHERE h.invoiceID=@Id AND h.sts1_status=1 LIMIT 1";
                     DbRows.Int(reader, "invoice_paytype"),
                     reader.IsDBNull(reader.GetOrdinal("currency_id")) ? null : DbRows.Int(reader, "currency_id"),
                     DbRows.Decimal(reader, "sub_total2"),
-                    DbRows.Decimal(reader, "fees"),
-                    DbRows.Decimal(reader, "remained"),
                     DbRows.Decimal(reader, "sub_all_descpercentage3"),
+                    DbRows.Decimal(reader, "fees"),
                     DbRows.Decimal(reader, "paid"),
+                    DbRows.Decimal(reader, "remained"),
                     DbRows.Text(reader, "notes"),
                     null,
                     null,
@@ -824,7 +824,7 @@ ORDER BY r.registerid DESC LIMIT 1";
 
         const string detailSql = @"
 SELECT d.invoicedetails_id,d.itemsunit_id,
-       u.product_name_ar product_name, ic.catname cat_name,
+       u.product_name_ar product_name, u.product_code, ic.catname cat_name,
        it.itemtype_name type_name,
        ifnull(d.unitnames_id,0) unit_id,ifnull(u.unitname_ar,'') unit_name,
        d.item_qty,d.cur_price,d.item_descpercentage,d.totle_cost,
@@ -856,10 +856,10 @@ WHERE d.fk_invoice_id=@Id ORDER BY d.Sts2_invoice_details_no";
                     DbRows.Int(reader, "invoicedetails_id"),
                     DbRows.Int(reader, "itemsunit_id"),
                     DbRows.Text(reader, "product_name"),
-                    DbRows.Text(reader, "cat_name"),
-                    DbRows.Text(reader, "type_name"),
-                    DbRows.Int(reader, "unit_id"),
+                    DbRows.Text(reader, "product_code"),
                     DbRows.Text(reader, "unit_name"),
+                    DbRows.Int(reader, "tostore_id"),
+                    DbRows.Text(reader, "store_name"),
                     DbRows.Decimal(reader, "item_qty"),
                     DbRows.Decimal(reader, "cur_price"),
                     DbRows.Decimal(reader, "item_descpercentage"),
@@ -869,9 +869,9 @@ WHERE d.fk_invoice_id=@Id ORDER BY d.Sts2_invoice_details_no";
                     DbRows.Text(reader, "notes"),
                     null,
                     null,
-                    DbRows.Int(reader, "AutoBatchSelection") == 1,
+                    DbRows.Int(reader, "reduce") == 1,
                     DbRows.Int(reader, "has_serials") == 1,
-                    DbRows.Int(reader, "reduce") == 1
+                    DbRows.Int(reader, "AutoBatchSelection") == 1
                 ));
             }
         }
