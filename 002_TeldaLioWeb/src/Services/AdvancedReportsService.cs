@@ -186,7 +186,7 @@ LIMIT 50;";
         await using var r = await cmd.ExecuteReaderAsync();
         var list = new List<ItemPeriodRow>();
         while (await r.ReadAsync())
-            list.Add(new ItemPeriodRow(r.GetString(0), D(r,1), D(r,2), D(r,3)));
+            list.Add(new ItemPeriodRow(r.GetString(0), D(r,1), D(r,2), D(r,4)));
         return list;
     }
 
@@ -212,7 +212,7 @@ LIMIT 50;";
         // The only values interpolated into this SQL are the two integer codes above. The row
         // limit is passed as a parameter.
         var sql = $@"
-SELECT j.AccountID, COALESCE(a.AccountName,'') AS AccName, a.AccountMasterID,
+SELECT j.AccountID, COALESCE(a.AccountName,'') AS AccName, a.AccountMasterID, a.TotalPaid, a.TotalRemaining,
   COALESCE(SUM(CASE WHEN j.JournalType={mainType}   THEN j.Debit  - j.Credit ELSE 0 END),0)
   + COALESCE(SUM(CASE WHEN j.JournalType<>{mainType} THEN j.Credit - j.Debit  ELSE 0 END),0) AS Gross,
   COALESCE(SUM(CASE WHEN j.JournalType={mainType}   THEN j.Debit  + j.Credit ELSE 0 END),0) AS TotalDr,
@@ -244,7 +244,7 @@ LIMIT @limit;";
             list.Add(new TopAccountRow(rank++,
                 r.GetInt32("AccountID"), r.GetString("AccName"),
                 r.IsDBNull(r.GetOrdinal("AccountMasterID")) ? 0 : r.GetInt32("AccountMasterID"),
-                gross, D(r,"TotalDr"), D(r,"TotalCr"), ret, net,
+                gross, D(r,"TotalPaid"), D(r,"TotalRemaining"), ret, net,
                 gross > 0 ? net / gross * 100m : 0m));
         }
         return list;

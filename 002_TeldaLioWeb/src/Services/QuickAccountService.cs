@@ -20,6 +20,8 @@ public sealed class QuickAccountService
             "حساب_والد_تنظیم_کننده", "2060002", "حساب‌های تفصیلی", 0, "تنظیم کننده"),
         ["shobe"] = new QuickKindDef("shobe", "شعبه", "شعبه‌ها",
             "حساب_والد_شعبه", "2050000", "حساب‌های تفصیلی", 1, "شعبه"),
+        ["عملاء POS"] = new QuickKindDef("عملاء POS", "عملاء POS", "عملاء POS",
+            "حساب_والد_عملاء_POS", "", "حساب‌های تفصیلی", 0, "عملاء POS"),
     };
 
     private readonly MelroliaConnectionFactory _db;
