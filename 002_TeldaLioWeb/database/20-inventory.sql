@@ -578,7 +578,7 @@ CREATE OR REPLACE VIEW category AS SELECT category_id AS CategoryID, category_na
 CREATE OR REPLACE VIEW tblcategories AS SELECT category_id AS id, category_name AS title FROM item_categories;
 CREATE OR REPLACE VIEW store AS SELECT StoreID AS ID, StoreID AS STORE_ID, StoreName AS Name FROM stores;
 CREATE OR REPLACE VIEW tblstores AS SELECT StoreID AS id, StoreName AS title FROM stores;
-CREATE OR REPLACE VIEW products AS SELECT ItemID AS PRODUCT_ID, ItemName AS NAMEE1 FROM items;
+CREATE OR REPLACE VIEW products AS SELECT ItemID AS PRODUCT_ID, ItemName AS NAMEE1, ItemCode FROM items;
 CREATE OR REPLACE VIEW item AS
 SELECT i.ItemID, i.ItemID AS ID, i.ItemName AS Name, i.ItemCode AS Code, i.ItemCode,
        i.UseLatinNameAsDefault AS HasExpireDate, i.ItemNameLatin AS Unit, i.CategoryID, i.ItemType AS Type,
@@ -613,7 +613,7 @@ PREPARE v FROM @v; EXECUTE v; DEALLOCATE PREPARE v;
 SET @v = CONCAT('CREATE OR REPLACE VIEW acct.acc_document_line AS SELECT * FROM `', DATABASE(), '`.acct_acc_document_line');
 PREPARE v FROM @v; EXECUTE v; DEALLOCATE PREPARE v;
 CREATE OR REPLACE VIEW tblitems_units AS
-SELECT u.ItemUnitID AS id, i.ItemName AS title, i.CategoryID AS tblCategory_id,
+SELECT u.ItemUnitID AS id, i.ItemName AS title, i.CategoryID AS tblCategory_id, u.ItemID AS item_id, i.ItemCode AS code,
        (SELECT MIN(l.MinQty) FROM item_stock_levels l WHERE l.ItemUnitID = u.ItemUnitID) AS min_qty,
        u.UnitID AS tblunits_id
 FROM item_units u JOIN items i ON i.ItemID = u.ItemID;
@@ -632,8 +632,8 @@ CREATE OR REPLACE VIEW t_issue_detail_store AS
 SELECT l.src_id * 10 + l.src AS id, l.item_unit_id, l.store_id, l.qty_in, l.qty_out,
        l.item_unit_id AS s_issue_detail_id, l.item_unit_id AS t_issue_detail_id, l.item_unit_id AS r_issue_detail_id,
        l.issue_id AS tblissues_id, l.unit_cost AS price, l.amount AS total_amount, NULL AS id_ref,
-       l.movement_type_id, l.src AS movement_type, NULL AS total_amount_manual, l.move_date AS trans_date,
-       l.created_at AS create_date, l.move_date AS m_created, l.user_id AS created_user_id, NULL AS updated_user_id
+       l.movement_type_id, l.src AS ref_type, NULL AS total_amount_manual, l.move_date AS trans_date,
+       l.created_at AS create_date, l.move_date AS m_created, l.user_id AS created_user_id, NULL AS updated_user_id, l.notes
 FROM stock_ledger l;
 CREATE OR REPLACE VIEW m_average_in_store AS
 SELECT item_unit_id, IF(SUM(qty_in) = 0, NULL, SUM(IF(qty_in > 0, amount, 0)) / SUM(qty_in)) AS Average_Avail,
@@ -643,8 +643,8 @@ FROM stock_ledger GROUP BY item_unit_id;
 -- Opening balances as the opening list reads them.
 CREATE OR REPLACE VIEW StartupSessions AS
 SELECT h.IAH_ID AS StartupSessionId, h.IAHCode AS ReceiptRef, h.IAHDate AS ReceiptDate, h.IAHStoreID AS StoreID,
-       h.IAHSumAmount AS TotalAmount, h.IAHNotes AS Notes, CAST(h.IAHAccDocumentID AS CHAR) AS DocumentRef,
-       h.IAHCreateDate AS CreatedAt, h.IAHISActive AS IsActive, _utf8mb4'افتتاحیه' COLLATE utf8mb4_unicode_ci AS EntryType
+       h.IAHTotalQty AS TotalQty, h.IAHSumAmount AS TotalAmount, h.IAHNotes AS Notes, CAST(h.IAHAccDocumentID AS CHAR) AS DocumentRef,
+       (SELECT u.FullName FROM users u WHERE u.UserID = h.IAHCreateByUserID) AS CreatedByName, h.IAHCreateDate AS CreatedAt, h.IAHISActive AS IsActive, _utf8mb4'افتتاحیه' COLLATE utf8mb4_unicode_ci AS EntryType
 FROM inv_ii_header h WHERE h.IAHType = 'OPEN';
 CREATE OR REPLACE VIEW StartupSessionDetails AS
 SELECT l.II_ID AS StartupSessionDetailId, l.IAH_ID AS StartupSessionId, l.OItem_ID AS ItemUnitID, l.uQty AS Quantity,
@@ -667,27 +667,33 @@ CREATE OR REPLACE VIEW inv_fiscal_item_category_map AS
 SELECT u.ItemUnitID AS inventory_item_id, i.CategoryID AS fiscal_category_id
 FROM item_units u JOIN items i ON i.ItemID = u.ItemID WHERE i.CategoryID IS NOT NULL;
 CREATE OR REPLACE VIEW inv_fiscal_documents AS
-SELECT CONCAT(src, _utf8mb4'-', src_id) COLLATE utf8mb4_unicode_ci AS retail_document_id, move_date AS inventory_date_local, src_id AS document_number,
+SELECT CONCAT(src, _utf8mb4'-', src_id) COLLATE utf8mb4_unicode_ci AS retail_document_id, move_date AS inventory_date_local, doc_no AS document_number,
        1 AS rec_status
 FROM stock_ledger;
 CREATE OR REPLACE VIEW inv_fiscal_document_transactions AS
 SELECT CONCAT(src, _utf8mb4'-', src_id) COLLATE utf8mb4_unicode_ci AS retail_document_id, 1 AS RetLinkId, item_unit_id AS InventoryItemId,
-       store_id AS InventoryTurnOverStoreId, IF(qty_in > 0, 1, 2) AS InventoryItemHavaleTypeId,
-       IF(qty_in > 0, qty_in, qty_out) AS InventoryItemHavaleCount_L, 1 AS rec_status
+       store_id AS InventoryTurnOverStoreId, IF(qty_in > 0, 1, IF(src = 5 AND movement_type_id = 2, 2, 3)) AS InventoryItemHavaleTypeId,
+       IF(qty_in > 0, qty_in, qty_out) AS InventoryItemHavaleCount_L, unit_cost AS InventoryItemPrice_L,
+       amount AS InventoryItemAmount_L, 1 AS rec_status
 FROM stock_ledger;
 CREATE OR REPLACE VIEW inv_fiscal_inventory AS
-SELECT l.item_unit_id, l.store_id AS InventoryTurnOverStoreId, i.ItemName AS item_name_fa,
-       i.ItemNameLatin AS item_name_en, un.UnitName AS unit_name_fa, i.IsActive AS is_active,
+-- The reports read item_name_fa as the item's code and item_name_en as its name.
+SELECT l.item_unit_id, l.store_id AS InventoryTurnOverStoreId, i.ItemCode AS item_name_fa,
+       i.ItemName AS item_name_en, un.UnitName AS unit_name_fa, i.IsActive AS is_active,
        SUM(l.qty_in - l.qty_out) AS InventoryItemCountInStore_L,
        IF(SUM(l.qty_in) = 0, 0, SUM(IF(l.qty_in > 0, l.amount, 0)) / SUM(l.qty_in)) AS InventoryItemLastPrice_Unit_L,
        (SELECT s.MinQty FROM item_stock_levels s WHERE s.ItemUnitID = l.item_unit_id AND s.StoreID = l.store_id LIMIT 1)
            AS InventoryItemMinCount_L,
+       (SELECT s.MaxQty FROM item_stock_levels s WHERE s.ItemUnitID = l.item_unit_id AND s.StoreID = l.store_id LIMIT 1)
+           AS InventoryItemMaxCount_L,
+       (SELECT s.ReorderQty FROM item_stock_levels s WHERE s.ItemUnitID = l.item_unit_id AND s.StoreID = l.store_id LIMIT 1)
+           AS InventoryItemReorderCount_L,
        u.UnitFactory AS InventoryItemJozCountFactor, u.SalePrice1 AS InventoryItemSaleLastPrice_Unit_L
 FROM stock_ledger l
 JOIN item_units u ON u.ItemUnitID = l.item_unit_id
 JOIN items i ON i.ItemID = u.ItemID
 LEFT JOIN units un ON un.UnitID = u.UnitID
-GROUP BY l.item_unit_id, l.store_id, i.ItemName, i.ItemNameLatin, un.UnitName, i.IsActive, u.UnitFactory, u.SalePrice1;
+GROUP BY l.item_unit_id, l.store_id, i.ItemCode, i.ItemName, un.UnitName, i.IsActive, u.UnitFactory, u.SalePrice1;
 
 -- Book quantity and value per item unit and store, and the receipt layers and issues that FIFO
 -- costing reads.
@@ -890,7 +896,7 @@ CREATE OR REPLACE VIEW itemsproduct AS
 SELECT ItemUnitID AS itemproduct_id, ItemUnitID AS unit_salls_id, ItemID AS itemcard_id FROM item_units;
 CREATE OR REPLACE VIEW product_units AS SELECT ItemUnitID AS productunit_id, ItemUnitID AS product_name_id FROM item_units;
 CREATE OR REPLACE VIEW product_names AS
-SELECT u.ItemUnitID AS productName_id, i.ItemName AS product_name_ar, un.UnitName AS unitname_ar
+SELECT u.ItemUnitID AS productName_id, i.ItemName AS product_name_ar, un.UnitName AS unitname_ar, i.ItemCode AS product_code
 FROM item_units u JOIN items i ON i.ItemID = u.ItemID LEFT JOIN units un ON un.UnitID = u.UnitID;
 CREATE OR REPLACE VIEW itemscard AS
 SELECT i.ItemID AS itemcard_id, i.CategoryID AS itemsclass_id, i.ItemType AS itemtype_id,
@@ -974,7 +980,13 @@ CREATE TABLE IF NOT EXISTS pos_bills (
     BillID INT AUTO_INCREMENT PRIMARY KEY,
     ShiftID BIGINT NOT NULL,
     NetPrice DECIMAL(18,4) NOT NULL DEFAULT 0,
-    IsTotaling TINYINT(1) NOT NULL DEFAULT 1
+    IsTotaling TINYINT(1) NOT NULL DEFAULT 1,
+    PaySum DECIMAL(18,4) NOT NULL DEFAULT 0,
+    PayCount INT NOT NULL DEFAULT 0,
+    ChangeSum DECIMAL(18,4) NOT NULL DEFAULT 0,
+    PaidDirect DECIMAL(18,4) NOT NULL DEFAULT 0,
+    PaidCard DECIMAL(18,4) NOT NULL DEFAULT 0,
+    PaidCheque INT NOT NULL DEFAULT 0
 );
 CREATE TABLE IF NOT EXISTS pos_bill_payments (
     BillPaymentID INT AUTO_INCREMENT PRIMARY KEY,
@@ -1119,7 +1131,7 @@ FROM invoice_credit_debit h;
 -- return.
 CREATE OR REPLACE VIEW melrolia_journal2 AS
 SELECT b.RegBodyID AS ID, b.AccountID, h.RegHeadDate AS TransDate, b.DebitBC AS Debit, b.CreditBC AS Credit,
-       h.RegHeadID AS AccrualID,
+       IF(b.RegBodyID = (SELECT MIN(x.RegBodyID) FROM RegBody x WHERE x.RegHeadID = b.RegHeadID), h.RegHeadID, NULL) AS AccrualID,
        CASE h.RegHeadType WHEN 10 THEN 1 WHEN 8 THEN 2 WHEN 11 THEN 3 WHEN 9 THEN 4 ELSE 0 END AS JournalType
 FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID;
 CREATE OR REPLACE VIEW melrolia_journal1 AS
@@ -1128,8 +1140,13 @@ FROM RegHead r
 JOIN invoice_credit_debit_details d ON d.fk_invoice_id = r.SourceDocID
 LEFT JOIN item_units u ON u.ItemUnitID = d.itemsunit_id
 LEFT JOIN items it ON it.ItemID = u.ItemID;
+-- The accounts that invoices name (customers and suppliers); the top-accounts and ageing readers
+-- take AccountMasterID as the account's invoice count.
 CREATE OR REPLACE VIEW melrolia_account_numbered AS
-SELECT AccMainID AS AccountNoID, AccountName, ParentAccountID AS AccountMasterID FROM tbl_mg_accmain;
+SELECT a.AccMainID AS AccountNoID, a.AccountName, COUNT(*) AS AccountMasterID, SUM(h.paid) AS TotalPaid,
+       SUM(h.remained) AS TotalRemaining
+FROM tbl_mg_accmain a JOIN invoice_credit_debit h ON h.acc_id = a.AccMainID AND h.sts1_status = 1 AND h.is_draft = 0
+GROUP BY a.AccMainID, a.AccountName;
 CREATE OR REPLACE VIEW melrolia_journal_summary AS
 SELECT b.RegBodyID AS JournalID, b.AccountID, h.RegHeadDate AS DMDate, a.CreditLimit
 FROM RegBody b JOIN RegHead h ON h.RegHeadID = b.RegHeadID LEFT JOIN tbl_mg_accmain a ON a.AccMainID = b.AccountID;

@@ -415,8 +415,7 @@ public sealed class PosReturnService
         await using var r = await cmd.ExecuteReaderAsync();
         if (!await r.ReadAsync())
             throw new InvalidOperationException("شیفت باز یافت نشد.");
-        // The status comparison is exact and case-sensitive against OPEN.
-        if (DbRows.Text(r, "Status") != "OPEN")
+        if (DbRows.Text(r, "Status") != VocabUi.ShiftOpen)
             throw new InvalidOperationException("شیفت بسته است؛ برای بازگشت شیفت را دوباره بگشایید.");
         if (DbRows.Int(r, "OpenedUserID") != userId)
             throw new InvalidOperationException("شیفت متعلق به کاربر دیگری است.");

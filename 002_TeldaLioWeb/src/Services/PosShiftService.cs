@@ -779,7 +779,9 @@ VALUES (@m, @dn, @c, @u)
 ON DUPLICATE KEY UPDATE DisplayName=VALUES(DisplayName), CashBoxAccountID=VALUES(CashBoxAccountID),
        UserID=VALUES(UserID), LastSeenAt=CURRENT_TIMESTAMP",
             6 => "SELECT PosID FROM pos_terminals WHERE MachineName=@m",
-            7 => @"SELECT COUNT(*) BillCount, COALESCE(SUM(b.NetPrice),0) BillSum
+            7 => @"SELECT COUNT(*) BillCount, COALESCE(SUM(b.NetPrice),0) BillSum, COALESCE(SUM(b.PaySum),0) PaySum,
+       COALESCE(SUM(b.PayCount),0) PayCount, COALESCE(SUM(b.ChangeSum),0) ChangeSum, COALESCE(SUM(b.PaidDirect),0) PaidDirect,
+       COALESCE(SUM(b.PaidCard),0) PaidCard, COALESCE(SUM(b.PaidCheque),0) PaidCheque
 FROM pos_bills b WHERE b.ShiftID=@s AND b.IsTotaling=1",
             8 => @"SELECT m.MethodID, m.MethodName, m.RuleKey, m.SettlementAccountID, s.AccountCode, s.AccountName,
        COALESCE(SUM(p.Amount),0) - COALESCE(SUM(IF(p.Side='PAY', -p.Amount, 0)),0) Expected
