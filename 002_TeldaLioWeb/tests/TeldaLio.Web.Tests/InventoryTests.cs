@@ -29,7 +29,7 @@ internal static class InventorySeed
         return await cmd.ExecuteScalarAsync();
     }
 
-    /// <summary>A store among the first three, the ones the stock list reads.</summary>
+    /// <summary>The first store.</summary>
     public static async Task<int> StoreAsync(AppFixture app)
     {
         var id = await ScalarAsync(app, "SELECT MIN(StoreID) FROM stores");
@@ -70,10 +70,10 @@ public sealed class InventoryTests(AppFixture app)
 
     private static async Task<decimal> StockListQtyAsync(HttpClient admin, int store, int itemUnit)
     {
-        // The stock list carries the item unit in its first field.
         var list = await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/movement/balance?storeId={store}&pageSize=500");
-        return list.GetProperty("balances").EnumerateArray()
-            .Where(b => b.GetProperty("itemID").GetInt32() == itemUnit).Sum(b => b.GetProperty("availableQty").GetDecimal());
+        var rows = list.GetProperty("balances").EnumerateArray().Where(b => b.GetProperty("itemUnitID").GetInt32() == itemUnit).ToList();
+        Assert.All(rows, b => Assert.Equal((store, "Piece"), (b.GetProperty("storeID").GetInt32(), b.GetProperty("unitName").GetString())));
+        return rows.Sum(b => b.GetProperty("availableQty").GetDecimal());
     }
 
     private static async Task<decimal> ReportQtyAsync(HttpClient admin, int store, int itemUnit)
@@ -102,6 +102,10 @@ public sealed class InventoryTests(AppFixture app)
         var id = (await destruction.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt32();
         var sheet = await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/movement/destructions/{id}");
         Assert.Equal(store, sheet.GetProperty("storeID").GetInt32());
+        Assert.Equal("Piece", sheet.GetProperty("lines")[0].GetProperty("unitName").GetString());
+        Assert.EndsWith("broken", sheet.GetProperty("lines")[0].GetProperty("notes").GetString());
+        var moves = await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/movement/transactions?itemUnitId={itemUnit}");
+        Assert.Equal(new[] { 3m, 10m }, moves.GetProperty("transactions").EnumerateArray().Select(t => t.GetProperty("quantity").GetDecimal()).Order());
 
         Assert.True((await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, -2))).IsSuccessStatusCode);
         Assert.Equal(5m, await StockListQtyAsync(admin, store, itemUnit));
@@ -126,7 +130,7 @@ public sealed class InventoryTests(AppFixture app)
     }
 
     [Fact]
-    public async Task Reorder_alert_lists_stock_below_its_store_minimum_and_issues_count_as_sold()
+    public async Task Reorder_alert_lists_stock_below_its_store_minimum_and_issues_are_not_sold()
     {
         var admin = await app.AdminAsync();
         var store = await InventorySeed.StoreAsync(app);
@@ -138,17 +142,28 @@ public sealed class InventoryTests(AppFixture app)
         Assert.False(Alerted(await admin.GetFromJsonAsync<JsonElement>($"/api/inv-reports/reorder-alerts?storeId={store}")));
 
         Assert.True((await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, -4))).IsSuccessStatusCode);
-        Assert.True(Alerted(await admin.GetFromJsonAsync<JsonElement>($"/api/inv-reports/reorder-alerts?storeId={store}")));
+        var alert = (await admin.GetFromJsonAsync<JsonElement>($"/api/inv-reports/reorder-alerts?storeId={store}")).EnumerateArray()
+            .Single(r => r.GetProperty("itemID").GetInt32() == itemUnit);
+        Assert.Equal(20m, alert.GetProperty("reorderQty").GetDecimal());
+        var count = (await admin.GetFromJsonAsync<JsonElement>($"/api/inv-reports/stock-count?storeId={store}")).EnumerateArray()
+            .Single(r => r.GetProperty("itemID").GetInt32() == itemUnit);
+        Assert.Equal((50m, 20m), (count.GetProperty("maxQty").GetDecimal(), count.GetProperty("reorderQty").GetDecimal()));
+        Assert.StartsWith("chalk-", count.GetProperty("itemName").GetString());
+        var movement = await admin.GetFromJsonAsync<JsonElement>($"/api/inv-reports/item-movement?itemUnitId={itemUnit}&storeId={store}");
+        Assert.Equal((2m, 16m), (movement.GetProperty("rows")[0].GetProperty("unitCost").GetDecimal(), movement.GetProperty("rows")[0].GetProperty("totalCost").GetDecimal()));
         var sellers = await admin.GetFromJsonAsync<JsonElement>("/api/inv-reports/best-sellers?topN=500");
-        Assert.Equal(4m, sellers.EnumerateArray().Single(r => r.GetProperty("itemID").GetInt32() == itemUnit).GetProperty("totalQtySold").GetDecimal());
+        Assert.DoesNotContain(sellers.EnumerateArray(), r => r.GetProperty("itemID").GetInt32() == itemUnit);
     }
 
     [Fact]
     public async Task Opening_balance_is_listed_and_counted_in_its_store()
     {
         var admin = await app.AdminAsync();
-        var store = await InventorySeed.StoreAsync(app);
-        var itemUnit = await InventorySeed.ItemUnitAsync(app, "ruler-" + Guid.NewGuid().ToString("N")[..6]);
+        var store = 0;
+        while (store < 4)
+            store = Convert.ToInt32(await InventorySeed.ScalarAsync(app, "INSERT INTO stores (StoreName) VALUES ('Branch store'); SELECT LAST_INSERT_ID();"));
+        var name = "ruler-" + Guid.NewGuid().ToString("N")[..6];
+        var itemUnit = await InventorySeed.ItemUnitAsync(app, name);
         var opening = await admin.PostAsJsonAsync("/api/inventory/movement/opening", new
         {
             storeID = store, openingDate = "2026-01-02", lines = new[] { new { itemUnitID = itemUnit, qty = 6m, cost = 1.5m } },
@@ -157,7 +172,15 @@ public sealed class InventoryTests(AppFixture app)
         var id = (await opening.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt32();
         var doc = await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/movement/openings/{id}");
         Assert.Equal(store, doc.GetProperty("storeID").GetInt32());
+        var admins = await InventorySeed.ScalarAsync(app, "SELECT FullName FROM users WHERE UserName = @u", ("@u", AppFixture.AdminUser));
+        Assert.Equal((6m, 9m, admins), (doc.GetProperty("totalQty").GetDecimal(), doc.GetProperty("totalCost").GetDecimal(), (object?)doc.GetProperty("createdByName").GetString()));
+        var listed = (await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/movement/openings?storeId={store}")).GetProperty("openings")[0];
+        Assert.Equal((6m, 9m), (listed.GetProperty("totalQty").GetDecimal(), listed.GetProperty("totalCost").GetDecimal()));
+        Assert.Equal((name.ToUpperInvariant(), "Piece"), (doc.GetProperty("lines")[0].GetProperty("itemCode").GetString(), doc.GetProperty("lines")[0].GetProperty("unitName").GetString()));
+        Assert.Equal(6m, await StockListQtyAsync(admin, store, itemUnit));
         Assert.Equal(6m, await ReportQtyAsync(admin, store, itemUnit));
+        var byStore = (await admin.GetFromJsonAsync<JsonElement>($"/api/inv-reports/stock-by-store?itemUnitId={itemUnit}"))[0];
+        Assert.Equal((name, name.ToUpperInvariant()), (byStore.GetProperty("itemName").GetString(), byStore.GetProperty("itemCode").GetString()));
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/inventory/movement/openings/999999")).StatusCode);
     }
 

@@ -23,6 +23,57 @@ public sealed class InvoiceTests(AppFixture app)
         Assert.True(aging.IsSuccessStatusCode, await aging.Content.ReadAsStringAsync());
     }
 
+    /// <summary>A sale of 3 notebooks at 13 on credit to a new customer, with its journal entry.</summary>
+    private async Task<(int Invoice, int Customer, string Item)> SaleAsync()
+    {
+        var item = "notebook-" + Guid.NewGuid().ToString("N")[..6];
+        var itemUnit = await InventorySeed.ItemUnitAsync(app, item);
+        var store = await InventorySeed.StoreAsync(app);
+        var customer = Convert.ToInt32(await InventorySeed.ScalarAsync(app,
+            "INSERT INTO accounts (AccountCode, AccountName, AccLevel) VALUES (@c, @c, 4); SELECT LAST_INSERT_ID();", ("@c", "C-" + item)));
+        var invoice = Convert.ToInt32(await InventorySeed.ScalarAsync(app, """
+            INSERT INTO invoice_credit_debit (invoice_num, invoice_code, invoice_type, invoice_date_ar, acc_id, sub_total2, paid, remained, Sts1_user_id)
+            VALUES (@c, @c, 2, '2026-03-10', @a, 39, 0, 39, 1); SELECT LAST_INSERT_ID();
+            """, ("@c", "PI-" + item), ("@a", customer)));
+        await InventorySeed.ScalarAsync(app, """
+            INSERT INTO invoice_credit_debit_details (fk_invoice_id, itemsunit_id, item_qty, dep_qty, cur_price, totle_cost, tostore_id, Sts2_invoice_details_no)
+            VALUES (@i, @iu, 3, 3, 13, 39, @s, 1);
+            INSERT INTO RegHead (RegHeadRef, RegHeadCode, RegHeadDate, RegHeadType, SourceDocType, SourceDocID) VALUES (@i, @c, '2026-03-10', 8, 'Pharm_Sale', @i);
+            INSERT INTO RegBody (RegHeadID, AccountID, DebitBC, CreditBC) VALUES (LAST_INSERT_ID(), @a, 39, 0), (LAST_INSERT_ID(), 1, 0, 39);
+            """, ("@i", invoice), ("@iu", itemUnit), ("@s", store), ("@c", "RH-" + item), ("@a", customer));
+        return (invoice, customer, item);
+    }
+
+    [Fact]
+    public async Task Sale_invoice_is_read_back_and_reported_as_a_sale()
+    {
+        var admin = await app.AdminAsync();
+        var (invoice, customer, item) = await SaleAsync();
+        var doc = await admin.GetFromJsonAsync<JsonElement>($"/api/invoices/{invoice}");
+        Assert.Equal((0m, 0m, 39m), (doc.GetProperty("taxAmount").GetDecimal(), doc.GetProperty("paidAmount").GetDecimal(), doc.GetProperty("rimining").GetDecimal()));
+        var line = doc.GetProperty("lines")[0];
+        Assert.Equal((item.ToUpperInvariant(), "Piece", 39m), (line.GetProperty("itemCode").GetString(), line.GetProperty("unitName").GetString(), line.GetProperty("total").GetDecimal()));
+        var listed = (await admin.GetFromJsonAsync<JsonElement>($"/api/invoices?invoiceType=2&accId={customer}")).GetProperty("items")[0];
+        Assert.Equal((0m, 39m), (listed.GetProperty("paidAmount").GetDecimal(), listed.GetProperty("rimining").GetDecimal()));
+
+        bool Lists(JsonElement rows) => rows.EnumerateArray().Any(r => r.GetProperty("invoiceID").GetInt32() == invoice);
+        Assert.True(Lists(await admin.GetFromJsonAsync<JsonElement>("/api/reports/invoices/sales?from=2026-01-01&to=2026-12-31")));
+        Assert.False(Lists(await admin.GetFromJsonAsync<JsonElement>("/api/reports/invoices/purchases?from=2026-01-01&to=2026-12-31")));
+        var aging = (await admin.GetFromJsonAsync<JsonElement>("/api/reports/invoices/customer-aging?asOf=2026-04-01")).EnumerateArray()
+            .Single(r => r.GetProperty("accName").GetString() == "C-" + item);
+        Assert.Equal((1, 39m, 39m, 0m), (aging.GetProperty("invoiceCount").GetInt32(), aging.GetProperty("total").GetDecimal(),
+            aging.GetProperty("d30").GetDecimal(), aging.GetProperty("d120Plus").GetDecimal()));
+
+        var top = await admin.GetFromJsonAsync<JsonElement>("/api/reports/advanced/top-customers?from=2026-01-01&to=2026-12-31&limit=500");
+        Assert.DoesNotContain(top.EnumerateArray(), r => r.GetProperty("accountID").GetInt32() == 1);
+        var mine = top.EnumerateArray().Single(r => r.GetProperty("accountID").GetInt32() == customer);
+        Assert.Equal((1, 0m, 39m), (mine.GetProperty("invoiceCount").GetInt32(), mine.GetProperty("totalPaid").GetDecimal(), mine.GetProperty("totalRemaining").GetDecimal()));
+        var comparison = await admin.GetFromJsonAsync<JsonElement>(
+            "/api/reports/advanced/period-comparison?p1From=2026-01-01&p1To=2026-06-30&p2From=2026-07-01&p2To=2026-12-31");
+        var row = comparison.GetProperty("itemComparison").EnumerateArray().Single(r => r.GetProperty("itemName").GetString() == item);
+        Assert.Equal((3m, 39m, 0m), (row.GetProperty("p1Qty").GetDecimal(), row.GetProperty("p1Amount").GetDecimal(), row.GetProperty("p2Amount").GetDecimal()));
+    }
+
     [Fact]
     public async Task Invoice_defaults_and_advanced_reports_answer()
     {

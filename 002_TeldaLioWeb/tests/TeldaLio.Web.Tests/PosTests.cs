@@ -41,6 +41,19 @@ public sealed class PosTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Open_shift_reports_its_totals_takes_returns_and_lists_pos_customers()
+    {
+        var admin = await app.AdminAsync();
+        var shift = await OpenShiftAsync();
+        var report = await admin.GetFromJsonAsync<JsonElement>($"/api/pos/shifts/{shift}/report");
+        Assert.Equal(0, report.GetProperty("totals").GetProperty("invoiceCount").GetInt32());
+        var store = await InventorySeed.StoreAsync(app);
+        var ret = await admin.PostAsJsonAsync("/api/pos/returns", new { shiftID = shift, storeID = store, parentInvoiceID = 1, lines = new[] { new { itemUnitID = 1, quantity = 1m } } });
+        Assert.DoesNotContain("شیفت بسته است", await ret.Content.ReadAsStringAsync());
+        Assert.True((await admin.GetAsync("/api/pos/catalog/customers")).IsSuccessStatusCode);
+    }
+
+    [Fact]
     public async Task Empty_cart_or_closed_shift_cannot_be_held()
     {
         var admin = await app.AdminAsync();
