@@ -1128,7 +1128,7 @@ FROM invoice_credit_debit h;
 
 -- ---------------------------------------------------------------- advanced reports
 -- Journal lines (RegHead / RegBody) by invoice kind: 1 purchase, 2 sale, 3 purchase return, 4 sale
--- return.
+-- return. Only an entry's first line carries AccrualID, so the item comparison joins each item line once.
 CREATE OR REPLACE VIEW melrolia_journal2 AS
 SELECT b.RegBodyID AS ID, b.AccountID, h.RegHeadDate AS TransDate, b.DebitBC AS Debit, b.CreditBC AS Credit,
        IF(b.RegBodyID = (SELECT MIN(x.RegBodyID) FROM RegBody x WHERE x.RegHeadID = b.RegHeadID), h.RegHeadID, NULL) AS AccrualID,
