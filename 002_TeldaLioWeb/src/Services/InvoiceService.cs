@@ -829,7 +829,7 @@ SELECT d.invoicedetails_id,d.itemsunit_id,
        ifnull(d.unitnames_id,0) unit_id,ifnull(u.unitname_ar,'') unit_name,
        d.item_qty,d.cur_price,d.item_descpercentage,d.totle_cost,
        ifnull(d.avg_price,0) avg_price,ifnull(d.totle_avg,0) totle_avg,
-       ifnull(d.tostore_id,0) tostore_id,ifnull(sl.acc_name,'') store_name,
+       ifnull(d.tostore_id,0) tostore_id,ifnull(sl.StoreName,'') store_name,
        ifnull(d.notes,'') notes,d.item_batches,
        (d.dep_qty - ifnull((SELECT SUM(r.qty) FROM invoice_credit_debit_details_returned r
                              WHERE r.orginal_invicedetails_id=d.invoicedetails_id),0)) returnable_qty,
@@ -842,7 +842,7 @@ LEFT JOIN product_names u ON pu.product_name_id=u.productName_id
 LEFT JOIN itemscard i ON i.itemcard_id=p.itemcard_id
 LEFT JOIN itemsclases ic ON i.itemsclass_id=ic.catid
 LEFT JOIN itemstype it ON i.itemtype_id=it.itemtype_id
-LEFT JOIN accounting_tree sl ON d.tostore_id=sl.acc_id
+LEFT JOIN accountingstore sl ON d.tostore_id=sl.StoreID
 WHERE d.fk_invoice_id=@Id ORDER BY d.Sts2_invoice_details_no";
 
         List<InvoiceLineDto> lines = new();

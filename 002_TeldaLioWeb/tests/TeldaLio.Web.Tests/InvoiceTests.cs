@@ -24,7 +24,7 @@ public sealed class InvoiceTests(AppFixture app)
     }
 
     /// <summary>A sale of 3 notebooks at 13 on credit to a new customer, with its journal entry.</summary>
-    private async Task<(int Invoice, int Customer, string Item)> SaleAsync()
+    private async Task<(int Invoice, int Customer, string Item, int Store)> SaleAsync()
     {
         var item = "notebook-" + Guid.NewGuid().ToString("N")[..6];
         var itemUnit = await InventorySeed.ItemUnitAsync(app, item);
@@ -41,18 +41,19 @@ public sealed class InvoiceTests(AppFixture app)
             INSERT INTO RegHead (RegHeadRef, RegHeadCode, RegHeadDate, RegHeadType, SourceDocType, SourceDocID) VALUES (@i, @c, '2026-03-10', 8, 'Pharm_Sale', @i);
             INSERT INTO RegBody (RegHeadID, AccountID, DebitBC, CreditBC) VALUES (LAST_INSERT_ID(), @a, 39, 0), (LAST_INSERT_ID(), 1, 0, 39);
             """, ("@i", invoice), ("@iu", itemUnit), ("@s", store), ("@c", "RH-" + item), ("@a", customer));
-        return (invoice, customer, item);
+        return (invoice, customer, item, store);
     }
 
     [Fact]
     public async Task Sale_invoice_is_read_back_and_reported_as_a_sale()
     {
         var admin = await app.AdminAsync();
-        var (invoice, customer, item) = await SaleAsync();
+        var (invoice, customer, item, store) = await SaleAsync();
         var doc = await admin.GetFromJsonAsync<JsonElement>($"/api/invoices/{invoice}");
         Assert.Equal((0m, 0m, 39m), (doc.GetProperty("taxAmount").GetDecimal(), doc.GetProperty("paidAmount").GetDecimal(), doc.GetProperty("rimining").GetDecimal()));
         var line = doc.GetProperty("lines")[0];
         Assert.Equal((item.ToUpperInvariant(), "Piece", 39m), (line.GetProperty("itemCode").GetString(), line.GetProperty("unitName").GetString(), line.GetProperty("total").GetDecimal()));
+        Assert.Equal(await InventorySeed.ScalarAsync(app, "SELECT StoreName FROM stores WHERE StoreID = @s", ("@s", store)), line.GetProperty("storeName").GetString());
         var listed = (await admin.GetFromJsonAsync<JsonElement>($"/api/invoices?invoiceType=2&accId={customer}")).GetProperty("items")[0];
         Assert.Equal((0m, 39m), (listed.GetProperty("paidAmount").GetDecimal(), listed.GetProperty("rimining").GetDecimal()));
 
