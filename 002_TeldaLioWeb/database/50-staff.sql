@@ -469,6 +469,13 @@ CREATE OR REPLACE VIEW studentattendance AS
   SELECT l.student_id AS StudentID, s.attendance_date AS AttendanceDate, l.attendance_status AS AttendanceType,
          l.notes AS AttendanceNote, s.created_at AS RecordedAt
   FROM attendance_lines l JOIN attendance_sessions s ON s.attendance_session_id = l.attendance_session_id;
+-- The student profile's attendance tab reads the same lines, with the session's class and section.
+CREATE OR REPLACE VIEW students_attendance AS
+  SELECT l.attendance_line_id AS AttendanceID, l.student_id AS StudentID, s.section_id AS SectionID,
+         s.attendance_date AS AttendanceDate, l.attendance_status AS StatusText, l.notes AS Note,
+         c.Name AS ClassName, sc.Name AS SectionName, s.class_teacher_id AS CreatedBy, s.created_at AS CreatedAt, 0 AS IsDeleted
+  FROM attendance_lines l JOIN attendance_sessions s ON s.attendance_session_id = l.attendance_session_id
+  LEFT JOIN Classes c ON c.ClassID = s.class_id LEFT JOIN Sections sc ON sc.SectionID = s.section_id;
 
 -- ───────────────────────── transportation
 CREATE TABLE IF NOT EXISTS tbl_SchoolBus (

@@ -38,7 +38,7 @@ public sealed class InvoiceTests(AppFixture app)
         await InventorySeed.ScalarAsync(app, """
             INSERT INTO invoice_credit_debit_details (fk_invoice_id, itemsunit_id, item_qty, dep_qty, cur_price, totle_cost, tostore_id, Sts2_invoice_details_no)
             VALUES (@i, @iu, 3, 3, 13, 39, @s, 1);
-            INSERT INTO RegHead (RegHeadRef, RegHeadCode, RegHeadDate, RegHeadType, SourceDocType, SourceDocID) VALUES (@i, @c, '2026-03-10', 8, 'Pharm_Sale', @i);
+            INSERT INTO RegHead (RegHeadRef, RegHeadCode, RegHeadDate, RegHeadType, Status, SourceDocType, SourceDocID) VALUES (@i, @c, '2026-03-10', 8, 'Posted', 'Pharm_Sale', @i);
             INSERT INTO RegBody (RegHeadID, AccountID, DebitBC, CreditBC) VALUES (LAST_INSERT_ID(), @a, 39, 0), (LAST_INSERT_ID(), 1, 0, 39);
             """, ("@i", invoice), ("@iu", itemUnit), ("@s", store), ("@c", "RH-" + item), ("@a", customer));
         return (invoice, customer, item, store);

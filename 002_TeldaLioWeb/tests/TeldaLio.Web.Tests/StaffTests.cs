@@ -257,6 +257,10 @@ public sealed class StaffTests(AppFixture app)
         var month = await client.GetFromJsonAsync<JsonElement>($"{attendance}/monthly-report?yearId={year}&classId={cls}&year=2026&month=10");
         var monthRow = Assert.Single(month.GetProperty("students").EnumerateArray());
         Assert.Equal((pupil.GetProperty("studentName").GetString(), 1), (monthRow.GetProperty("studentName").GetString(), monthRow.GetProperty("absent").GetInt32()));
+        // The pupil's profile lists the same line under its class.
+        var tab = await client.GetFromJsonAsync<JsonElement>($"/api/student-profile/{student}/details?tab=attendance");
+        var line = Assert.Single(tab.GetProperty("items").EnumerateArray());
+        Assert.Equal(("Absent", "sick", "1A " + tag), (line.GetProperty("status").GetString(), line.GetProperty("note").GetString(), line.GetProperty("className").GetString()));
 
         // The QR scan at the gate records today's attendance, which the day's list shows.
         var qr = await client.GetFromJsonAsync<JsonElement>($"/api/attendance/qr-data/{student}");
