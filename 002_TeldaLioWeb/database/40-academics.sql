@@ -111,13 +111,13 @@ CREATE OR REPLACE VIEW sch_enrollment AS
 
 -- ---------------------------------------------------------------- structure listings
 CREATE OR REPLACE VIEW vw_StagesComplete AS
-  SELECT s.StageID, s.Name, s.SortOrder, s.IsHighSchoolDiplomaOption, s.IsBuiltIn, s.FormerName, s.Status,
+  SELECT s.StageID, s.StageCode, s.Name, s.SortOrder, s.IsForSchool, s.IsForInstitute, s.IsHighSchoolDiplomaOption, s.IsBuiltIn, s.FormerName, s.Status,
          s.InstitutionType, s.ParentType,
          (SELECT COUNT(*) FROM Grades g WHERE g.StageID = s.StageID AND g.IsDeleted = 0) AS GradeCount
   FROM Stages s WHERE s.IsDeleted = 0;
 
 CREATE OR REPLACE VIEW vw_ClassesComplete AS
-  SELECT c.ClassID, c.SortOrder, st.Name AS StageName, c.GradeID, g.Name AS GradeName, c.Name, g.GradeTypeKey,
+  SELECT c.ClassID, c.SortOrder, st.Name AS StageName, c.GradeID, g.Name AS GradeName, c.Name, g.GradeTypeKey, c.ClassCode, c.Capacity,
          c.AcademicYearID, ay.year_name AS AcademicYearName, c.Status,
          (SELECT COUNT(*) FROM Sections se WHERE se.ClassID = c.ClassID AND se.IsDeleted = 0) AS SectionCount,
          (SELECT COUNT(*) FROM StudentEnrollments e WHERE e.ClassID = c.ClassID AND e.Status = 'Active') AS StudentCount

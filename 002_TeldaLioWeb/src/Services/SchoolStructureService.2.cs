@@ -444,11 +444,11 @@ FROM sch_academic_year ay WHERE ay.id=@id;
 
     private static void FillStageParameters(System.Data.Common.DbCommand command, TeldaLio.Web.Models.SaveStageRequest request)
     {
-        command.Parameters.AddWithValue("code", request.StageCode.Trim());
+        command.Parameters.AddWithValue("@StageCode", request.StageCode.Trim());
         command.Parameters.AddWithValue("@Name", request.StageName.Trim());
         command.Parameters.AddWithValue("@SortOrder", request.StageOrder);
-        command.Parameters.AddWithValue("school", request.IsForSchool == false ? 0 : 1);
-        command.Parameters.AddWithValue("institute", request.IsForInstitute == false ? 0 : 1);
+        command.Parameters.AddWithValue("@IsForSchool", request.IsForSchool == false ? 0 : 1);
+        command.Parameters.AddWithValue("@IsForInstitute", request.IsForInstitute == false ? 0 : 1);
         command.Parameters.AddWithValue("@Status", request.IsActive == false ? 0 : 1);
     }
 
@@ -504,11 +504,11 @@ FROM sch_academic_year ay WHERE ay.id=@id;
 
     private static async Task<TeldaLio.Web.Models.GradeListItem> GetGradeByIdAsync(DbConnection connection, int id)
     {
-        await using var command = connection.CreateCommand("SELECT g.id,g.stage_id,g.academic_year_id,g.grade_code,g.grade_name,s.stage_name,g.grade_order,g.is_active,(SELECT COUNT(*) FROM sch_class c WHERE c.grade_id=g.id AND c.is_deleted=0 AND c.is_visible=1 AND c.is_active=1) AS class_count,g.is_terminal FROM sch_grade g LEFT JOIN sch_stage s ON s.id=g.stage_id WHERE g.id=@id;");
+        await using var command = connection.CreateCommand("SELECT g.id,g.stage_id,g.academic_year_id,g.grade_code,g.grade_name,s.stage_name,g.grade_order,g.is_active,(SELECT COUNT(*) FROM sch_class c WHERE c.grade_id=g.id AND c.is_deleted=0 AND c.is_visible=1 AND c.is_active=1) AS class_count,(SELECT COUNT(*) FROM sch_enrollment e INNER JOIN sch_class c ON c.id=e.class_id WHERE c.grade_id=g.id) AS enrollment_count,g.is_terminal FROM sch_grade g LEFT JOIN sch_stage s ON s.id=g.stage_id WHERE g.id=@id;");
         command.Parameters.AddWithValue("id", id);
         await using var reader = await command.ExecuteReaderAsync();
         if (!await reader.ReadAsync()) throw new InvalidOperationException("مرحله ذخیره شد ولی خوانده نشد.");
-        return new(DbRows.Int(reader, "id"), DbRows.Int(reader, "stage_id"), DbRows.Text(reader, "grade_code"), DbRows.Text(reader, "grade_name"), DbRows.Text(reader, "stage_name"), DbRows.Int(reader, "grade_order"), DbRows.Int(reader, "is_active") == 1, DbRows.Int(reader, "class_count"), DbRows.Int(reader, "academic_year_id"), DbRows.Int(reader, "is_terminal") == 1);
+        return new(DbRows.Int(reader, "id"), DbRows.Int(reader, "stage_id"), DbRows.Text(reader, "stage_name"), DbRows.Text(reader, "grade_code"), DbRows.Text(reader, "grade_name"), DbRows.Int(reader, "grade_order"), DbRows.Int(reader, "is_active") == 1, DbRows.Int(reader, "class_count"), DbRows.Int(reader, "enrollment_count"), DbRows.Int(reader, "is_terminal") == 1);
     }
 
     /// <summary>
@@ -527,10 +527,10 @@ FROM sch_academic_year ay WHERE ay.id=@id;
     private static void FillSectionParameters(System.Data.Common.DbCommand command, TeldaLio.Web.Models.SaveSectionRequest request)
     {
         command.Parameters.AddWithValue("@ClassID", request.ClassID);
-        command.Parameters.AddWithValue("code", request.SectionCode.Trim());
+        command.Parameters.AddWithValue("@SectionCode", request.SectionCode.Trim());
         command.Parameters.AddWithValue("@Name", request.SectionName.Trim());
         // A missing capacity is stored as NULL, not 0.
-        command.Parameters.AddWithValue("capacity", request.Capacity.HasValue ? request.Capacity : DBNull.Value);
+        command.Parameters.AddWithValue("@Capacity", request.Capacity.HasValue ? request.Capacity : DBNull.Value);
         command.Parameters.AddWithValue("@Status", request.IsActive == false ? 0 : 1);
     }
 
@@ -546,12 +546,12 @@ FROM sch_academic_year ay WHERE ay.id=@id;
     private static async Task<TeldaLio.Web.Models.SectionListItem> GetSectionByIdAsync(DbConnection connection, int id)
     {
         // The enrollment count here includes only visible rows with status 'Active'.
-        await using var command = connection.CreateCommand("SELECT sec.id,c.id AS class_id,c.academic_year_id,g.stage_id,sec.section_code,sec.section_name,sec.capacity,sec.is_active,s.stage_name,g.grade_name,c.class_name,(SELECT COUNT(*) FROM sch_enrollment e WHERE e.section_id=sec.id AND e.is_deleted=0 AND e.is_visible=1 AND e.status='Active') AS enrollment_count FROM sch_section sec INNER JOIN sch_class c ON c.id=sec.class_id LEFT JOIN sch_grade g ON g.id=c.grade_id LEFT JOIN sch_stage s ON s.id=g.stage_id WHERE sec.id=@id;");
+        await using var command = connection.CreateCommand("SELECT sec.id,c.id AS class_id,c.academic_year_id,g.stage_id,sec.section_code,sec.section_name,sec.capacity,sec.is_active,s.stage_name,g.grade_name,c.class_name,(SELECT COUNT(*) FROM sch_enrollment e WHERE e.section_id=sec.id AND e.is_deleted=0 AND e.is_visible=1 AND e.status='Active') AS enrollment_count,ay.year_name,(SELECT COUNT(*) FROM attendance_sessions a WHERE a.section_id=sec.id) AS attendance_count FROM sch_section sec INNER JOIN sch_class c ON c.id=sec.class_id LEFT JOIN sch_grade g ON g.id=c.grade_id LEFT JOIN sch_stage s ON s.id=g.stage_id LEFT JOIN sch_academic_year ay ON ay.id=c.academic_year_id WHERE sec.id=@id;");
         command.Parameters.AddWithValue("id", id);
         await using var reader = await command.ExecuteReaderAsync();
         if (!await reader.ReadAsync()) throw new InvalidOperationException("گروه ذخیره شد ولی خوانده نشد.");
         // The final argument is always 0 here.
-        return new(DbRows.Int(reader, "id"), DbRows.Int(reader, "class_id"), DbRows.Text(reader, "section_code"), DbRows.Text(reader, "section_name"), DbRows.Text(reader, "stage_name"), DbRows.Text(reader, "grade_name"), DbRows.Text(reader, "class_name"), reader.IsDBNull(reader.GetOrdinal("capacity"))?null:DbRows.Int(reader, "capacity"), DbRows.Int(reader, "is_active") == 1, DbRows.Int(reader, "enrollment_count"), DbRows.Int(reader, "academic_year_id"), 0);
+        return new(DbRows.Int(reader, "id"), DbRows.Int(reader, "class_id"), DbRows.Text(reader, "class_name"), DbRows.Text(reader, "year_name"), DbRows.Text(reader, "grade_name"), DbRows.Text(reader, "section_code"), DbRows.Text(reader, "section_name"), reader.IsDBNull(reader.GetOrdinal("capacity"))?null:DbRows.Int(reader, "capacity"), DbRows.Int(reader, "is_active") == 1, DbRows.Int(reader, "enrollment_count"), DbRows.Int(reader, "attendance_count"), 0);
     }
 
     /// <summary>
@@ -572,9 +572,9 @@ FROM sch_academic_year ay WHERE ay.id=@id;
         command.Parameters.AddWithValue("@AcademicYearID", request.AcademicYearID);
         // A grade id of zero or less is treated as no grade and stored as NULL.
         command.Parameters.AddWithValue("@GradeID", request.GradeID.HasValue && request.GradeID.Value > 0 ? request.GradeID : DBNull.Value);
-        command.Parameters.AddWithValue("code", request.ClassCode.Trim());
+        command.Parameters.AddWithValue("@ClassCode", request.ClassCode.Trim());
         command.Parameters.AddWithValue("@Name", request.ClassName.Trim());
-        command.Parameters.AddWithValue("capacity", request.Capacity.HasValue ? request.Capacity : DBNull.Value);
+        command.Parameters.AddWithValue("@Capacity", request.Capacity.HasValue ? request.Capacity : DBNull.Value);
         command.Parameters.AddWithValue("@Status", request.IsActive == false ? 0 : 1);
     }
 

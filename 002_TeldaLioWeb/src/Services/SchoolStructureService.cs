@@ -80,7 +80,8 @@ WHERE `AcademicYearID` = @id;"))
         var sql = """
                 SELECT g.`GradeID`, g.`StageID`, s.`Name` AS StageName, g.`Name`, g.`GradeTypeKey`,
                     g.`GradeLevelNo`, g.`IsGraduationGrade`, g.`SortOrder`, g.`Status`,
-                    (SELECT COUNT(*) FROM `Classes` c WHERE c.`GradeID` = g.`GradeID`) AS ClassCount
+                    (SELECT COUNT(*) FROM `Classes` c WHERE c.`GradeID` = g.`GradeID`) AS ClassCount,
+                    (SELECT COUNT(*) FROM `StudentEnrollments` e INNER JOIN `Classes` c ON c.`ClassID` = e.`ClassID` WHERE c.`GradeID` = g.`GradeID`) AS EnrollmentCount
                 FROM `Grades` g
                 INNER JOIN `Stages` s ON s.`StageID` = g.`StageID`
                 WHERE 1=1
@@ -96,13 +97,13 @@ WHERE `AcademicYearID` = @id;"))
             grades.Add(new GradeListItem(
                 DbRows.Int(reader, "GradeID"),
                 DbRows.Int(reader, "StageID"),
-                DbRows.Text(reader, "Name"),
-                DbRows.Text(reader, "GradeTypeKey"),
                 DbRows.Text(reader, "StageName"),
-                DbRows.Int(reader, "GradeLevelNo"),
-                DbRows.Int(reader, "Status") == 1,
+                DbRows.Text(reader, "GradeTypeKey"),
+                DbRows.Text(reader, "Name"),
                 DbRows.Int(reader, "SortOrder"),
+                DbRows.Int(reader, "Status") == 1,
                 DbRows.Int(reader, "ClassCount"),
+                DbRows.Int(reader, "EnrollmentCount"),
                 DbRows.Int(reader, "IsGraduationGrade") == 1));
         }
 
@@ -162,7 +163,7 @@ WHERE `AcademicYearID` = @id;"))
         await connection.OpenAsync();
 
         await using var command = connection.CreateCommand("""
-                SELECT `ClassID`, `Name`, `GradeTypeKey`, `StageName`, `GradeName`, `Status`
+                SELECT `ClassID`, `ClassCode`, `Name`, `AcademicYearName`, `GradeName`, `Status`
                 FROM `vw_ClassesComplete`
                 ORDER BY `SortOrder`, `Name`;
                 """);
@@ -172,9 +173,9 @@ WHERE `AcademicYearID` = @id;"))
         {
             classes.Add(new ClassLookupItem(
                 DbRows.Int(reader, "ClassID"),
+                DbRows.Text(reader, "ClassCode"),
                 DbRows.Text(reader, "Name"),
-                DbRows.Text(reader, "GradeTypeKey"),
-                DbRows.Text(reader, "StageName"),
+                DbRows.Text(reader, "AcademicYearName"),
                 DbRows.Text(reader, "GradeName"),
                 DbRows.Int(reader, "Status") == 1));
         }
@@ -188,8 +189,8 @@ WHERE `AcademicYearID` = @id;"))
         await connection.OpenAsync();
 
         var sql = """
-                SELECT `ClassID`, `SortOrder`, `StageName`, `GradeID`, `GradeName`, `Name`, `GradeTypeKey`,
-                       `AcademicYearID`, `Status`, `SectionCount`, `StudentCount`
+                SELECT `ClassID`, `AcademicYearID`, `AcademicYearName`, `GradeID`, `GradeName`, `ClassCode`, `Name`,
+                       `Capacity`, `Status`, `SectionCount`, `StudentCount`
                 FROM `vw_ClassesComplete`
                 WHERE (@GradeID IS NULL OR `GradeID` = @GradeID)
                   AND (@AcademicYearID IS NULL OR `AcademicYearID` <=> @AcademicYearID)
@@ -205,13 +206,13 @@ WHERE `AcademicYearID` = @id;"))
         {
             classes.Add(new ClassListItem(
                 DbRows.Int(reader, "ClassID"),
-                DbRows.Int(reader, "SortOrder"),
-                DbRows.Text(reader, "StageName"),
+                DbRows.Int(reader, "AcademicYearID"),
+                DbRows.Text(reader, "AcademicYearName"),
                 reader.IsDBNull(reader.GetOrdinal("GradeID")) ? null : DbRows.Int(reader, "GradeID"),
                 DbRows.Text(reader, "GradeName"),
+                DbRows.Text(reader, "ClassCode"),
                 DbRows.Text(reader, "Name"),
-                DbRows.Text(reader, "GradeTypeKey"),
-                reader.IsDBNull(reader.GetOrdinal("AcademicYearID")) ? null : DbRows.Int(reader, "AcademicYearID"),
+                reader.IsDBNull(reader.GetOrdinal("Capacity")) ? null : DbRows.Int(reader, "Capacity"),
                 DbRows.Int(reader, "Status") == 1,
                 DbRows.Int(reader, "SectionCount"),
                 DbRows.Int(reader, "StudentCount")));
@@ -231,8 +232,8 @@ WHERE `AcademicYearID` = @id;"))
 
         await using var command = connection.CreateCommand("""
                 INSERT INTO `Classes`
-                (`AcademicYearID`, `GradeID`, `Name`, `CustomClassTypeID`, `SortOrder`, `StudentCount`, `RoomNumber`, `Status`, `CreatedAt`, `CreatedBy`)
-                VALUES (@AcademicYearID, @GradeID, @Name, @CustomClassTypeID, @SortOrder, @StudentCount, @RoomNumber, @Status, NOW(), @UserID);
+                (`AcademicYearID`, `GradeID`, `ClassCode`, `Capacity`, `Name`, `CustomClassTypeID`, `SortOrder`, `StudentCount`, `RoomNumber`, `Status`, `CreatedAt`, `CreatedBy`)
+                VALUES (@AcademicYearID, @GradeID, @ClassCode, @Capacity, @Name, @CustomClassTypeID, @SortOrder, @StudentCount, @RoomNumber, @Status, NOW(), @UserID);
                 SELECT LAST_INSERT_ID();
                 """);
         FillClassParameters(command, request);
@@ -262,6 +263,7 @@ WHERE `AcademicYearID` = @id;"))
         await using var command = connection.CreateCommand("""
                 UPDATE `Classes`
                 SET `AcademicYearID` = @AcademicYearID, `GradeID` = @GradeID, `Name` = @Name,
+                    `ClassCode` = @ClassCode, `Capacity` = @Capacity,
                     `CustomClassTypeID` = @CustomClassTypeID, `SortOrder` = @SortOrder,
                     `StudentCount` = @StudentCount, `RoomNumber` = @RoomNumber,
                     `Status` = @Status, `UpdatedAt` = NOW(), `UpdatedBy` = @UserID
@@ -287,12 +289,11 @@ WHERE `AcademicYearID` = @id;"))
         var sql = $"""
                 SELECT
                     se.`SectionID`, se.`ClassID`,
-                    COALESCE(g.`GradeTypeKey`, sg.`GradeTypeKey`) AS GradeTypeKey,
-                    COALESCE(st.`Name`, sst.`Name`) AS StageName,
+                    c.`Name` AS ClassName, ay.`Name` AS YearName,
                     COALESCE(g.`Name`, sg.`Name`) AS GradeName,
-                    c.`Name` AS ClassName, se.`Name`, c.`AcademicYearID`, se.`Status`,
+                    se.`SectionCode`, se.`Name`, se.`Capacity`, se.`Status`,
                     {studentCountField} AS StudentCount,
-                    se.`SchoolID`, se.`FloorNumber`
+                    (SELECT COUNT(*) FROM `attendance_sessions` a WHERE a.`section_id` = se.`SectionID`) AS AttendanceSessionCount
                 FROM `Sections` se
                 INNER JOIN `Classes` c ON c.`ClassID` = se.`ClassID`
                 LEFT JOIN `AcademicYears` ay ON ay.`AcademicYearID` = c.`AcademicYearID`
@@ -317,16 +318,15 @@ WHERE `AcademicYearID` = @id;"))
             sections.Add(new SectionListItem(
                 DbRows.Int(reader, "SectionID"),
                 DbRows.Int(reader, "ClassID"),
-                DbRows.Text(reader, "GradeTypeKey"),
-                DbRows.Text(reader, "StageName"),
-                DbRows.Text(reader, "GradeName"),
                 DbRows.Text(reader, "ClassName"),
+                DbRows.Text(reader, "YearName"),
+                DbRows.Text(reader, "GradeName"),
+                DbRows.Text(reader, "SectionCode"),
                 DbRows.Text(reader, "Name"),
-                reader.IsDBNull(reader.GetOrdinal("AcademicYearID")) ? null : DbRows.Int(reader, "AcademicYearID"),
+                reader.IsDBNull(reader.GetOrdinal("Capacity")) ? null : DbRows.Int(reader, "Capacity"),
                 DbRows.Int(reader, "Status") == 1,
                 DbRows.Int(reader, "StudentCount"),
-                DbRows.Int(reader, "SchoolID"),
-                DbRows.Int(reader, "FloorNumber")));
+                DbRows.Int(reader, "AttendanceSessionCount")));
         }
 
         return sections;
@@ -348,10 +348,10 @@ WHERE `AcademicYearID` = @id;"))
 
         await using var command = connection.CreateCommand("""
                 INSERT INTO `Sections`
-                (`ClassID`, `SchoolID`, `Name`, `RoomNumber`, `RoomCode`, `FloorNumber`, `GenderType`,
+                (`ClassID`, `SchoolID`, `SectionCode`, `Capacity`, `Name`, `RoomNumber`, `RoomCode`, `FloorNumber`, `GenderType`,
                  `Status`, `CreatedAt`, `CreatedBy`)
                 VALUES
-                (@ClassID, @SchoolID, @Name, @RoomNumber, @RoomCode, @FloorNumber, @GenderType,
+                (@ClassID, @SchoolID, @SectionCode, @Capacity, @Name, @RoomNumber, @RoomCode, @FloorNumber, @GenderType,
                  @Status, NOW(), @UserID);
                 SELECT LAST_INSERT_ID();
                 """);
@@ -384,6 +384,7 @@ WHERE `AcademicYearID` = @id;"))
         await using var command = connection.CreateCommand("""
                 UPDATE `Sections`
                 SET `ClassID` = @ClassID, `SchoolID` = @SchoolID, `Name` = @Name, `RoomNumber` = @RoomNumber,
+                    `SectionCode` = @SectionCode, `Capacity` = @Capacity,
                     `RoomCode` = @RoomCode, `FloorNumber` = @FloorNumber, `GenderType` = @GenderType,
                     `Status` = @Status, `UpdatedAt` = NOW(), `UpdatedBy` = @UserID
                 WHERE `SectionID` = @SectionID;
@@ -402,7 +403,7 @@ WHERE `AcademicYearID` = @id;"))
         await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var command = connection.CreateCommand("""
-                SELECT `StageID`, `Name`, `SortOrder`, `IsHighSchoolDiplomaOption`, `IsBuiltIn`, `FormerName`, `Status`, `GradeCount`
+                SELECT `StageID`, `StageCode`, `Name`, `SortOrder`, `IsForSchool`, `IsForInstitute`, `Status`, `GradeCount`
                 FROM `vw_StagesComplete` s
                 WHERE 1=1
                 """ + Institutions.InstitutionScope.StageSql("s") + """
@@ -414,11 +415,11 @@ WHERE `AcademicYearID` = @id;"))
         {
             stages.Add(new StageListItem(
                 DbRows.Int(reader, "StageID"),
+                DbRows.Text(reader, "StageCode"),
                 DbRows.Text(reader, "Name"),
-                DbRows.Text(reader, "FormerName"),
                 DbRows.Int(reader, "SortOrder"),
-                DbRows.Int(reader, "IsHighSchoolDiplomaOption") == 1,
-                DbRows.Int(reader, "IsBuiltIn") == 1,
+                DbRows.Int(reader, "IsForSchool") == 1,
+                DbRows.Int(reader, "IsForInstitute") == 1,
                 DbRows.Int(reader, "Status") == 1,
                 DbRows.Int(reader, "GradeCount")));
         }
@@ -431,8 +432,8 @@ WHERE `AcademicYearID` = @id;"))
         await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var command = connection.CreateCommand("""
-                INSERT INTO `Stages` (`Name`, `SortOrder`, `IsHighSchoolDiplomaOption`, `FormerName`, `Status`)
-                VALUES (@Name, @SortOrder, @IsHighSchoolDiplomaOption, @FormerName, @Status);
+                INSERT INTO `Stages` (`Name`, `SortOrder`, `IsForSchool`, `IsForInstitute`, `StageCode`, `Status`)
+                VALUES (@Name, @SortOrder, @IsForSchool, @IsForInstitute, @StageCode, @Status);
                 SELECT LAST_INSERT_ID();
                 """);
         // The stage columns are filled from the request. The INSERT does not reference @UserID.
@@ -450,8 +451,8 @@ WHERE `AcademicYearID` = @id;"))
         await using var command = connection.CreateCommand("""
                 UPDATE `Stages`
                 SET `Name` = @Name, `SortOrder` = @SortOrder,
-                    `IsHighSchoolDiplomaOption` = @IsHighSchoolDiplomaOption,
-                    `FormerName` = @FormerName, `Status` = @Status
+                    `IsForSchool` = @IsForSchool, `IsForInstitute` = @IsForInstitute,
+                    `StageCode` = @StageCode, `Status` = @Status
                 WHERE `StageID` = @StageID;
                 """);
         command.Parameters.AddWithValue("@StageID", id);

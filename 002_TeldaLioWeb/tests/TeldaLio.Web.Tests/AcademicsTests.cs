@@ -51,14 +51,17 @@ public sealed class AcademicsTests(AppFixture app)
 
         var years = await Get(c, "/api/structure/academic-years");
         Assert.Contains(years.EnumerateArray(), y => y.GetProperty("academicYearID").GetInt32() == s.Year);
-        var classes = await Get(c, $"/api/structure/classes?yearId={s.Year}");
-        Assert.Contains(classes.EnumerateArray(), x => x.GetProperty("classID").GetInt32() == s.Class);
+        var cls = (await Get(c, $"/api/structure/classes?yearId={s.Year}")).EnumerateArray().Single(x => x.GetProperty("classID").GetInt32() == s.Class);
+        Assert.Equal(($"Y-{tag}", "C" + tag, 30), (cls.GetProperty("yearName").GetString(), cls.GetProperty("classCode").GetString(), cls.GetProperty("capacity").GetInt32()));
         var sections = await Get(c, $"/api/structure/sections?classId={s.Class}");
         Assert.Equal(2, sections.GetArrayLength());
+        Assert.Equal(("S1", 15, $"4A {tag}"), (sections[0].GetProperty("sectionCode").GetString(), sections[0].GetProperty("capacity").GetInt32(), sections[0].GetProperty("className").GetString()));
         var summary = await Get(c, "/api/structure");
         Assert.Contains(summary.GetProperty("sections").EnumerateArray(), x => x.GetProperty("id").GetInt32() == s.Section1);
-        Assert.Contains((await Get(c, "/api/structure/grades")).EnumerateArray(), g => g.GetProperty("gradeID").GetInt32() == s.Grade);
-        Assert.Contains((await Get(c, "/api/structure/stages")).EnumerateArray(), g => g.GetProperty("stageID").GetInt32() == s.Stage);
+        var grade = (await Get(c, "/api/structure/grades")).EnumerateArray().Single(g => g.GetProperty("gradeID").GetInt32() == s.Grade);
+        Assert.Equal(($"Fourth {tag}", $"Primary {tag}", 4, 1), (grade.GetProperty("gradeName").GetString(), grade.GetProperty("stageName").GetString(), grade.GetProperty("gradeOrder").GetInt32(), grade.GetProperty("classCount").GetInt32()));
+        var stage = (await Get(c, "/api/structure/stages")).EnumerateArray().Single(g => g.GetProperty("stageID").GetInt32() == s.Stage);
+        Assert.Equal(("P" + tag, $"Primary {tag}", true), (stage.GetProperty("stageCode").GetString(), stage.GetProperty("stageName").GetString(), stage.GetProperty("isForSchool").GetBoolean()));
 
         // A grade needs a stage.
         Assert.False((await c.PostAsJsonAsync("/api/structure/grades", new { stageID = 0, gradeCode = "X", gradeName = "X", gradeOrder = 1, isActive = true })).IsSuccessStatusCode);
