@@ -179,7 +179,7 @@ ORDER BY ay.is_active DESC, ay.start_date DESC, ay.id DESC;
         var stages = await SchoolDashboardService.QueryObjectsAsync(connection, """
 SELECT s.id, s.stage_name AS title, CONCAT(s.stage_code,' | ترتیب ',s.stage_order) AS subtitle, ay.year_name,
        (SELECT COUNT(*) FROM sch_grade g WHERE g.stage_id=s.id AND g.is_deleted=0 AND g.is_visible=1 AND g.is_active=1) AS gradeCount
-FROM sch_stage s INNER JOIN sch_academic_year ay ON ay.id=s.academic_year_id
+FROM sch_stage s LEFT JOIN sch_academic_year ay ON ay.id=s.academic_year_id
 WHERE s.is_deleted=0 AND s.is_visible=1 AND s.is_active=1
 """ + InstitutionScope.StageSql("s") + """
  ORDER BY ay.start_date DESC, s.stage_order, s.stage_name;
@@ -189,7 +189,7 @@ WHERE s.is_deleted=0 AND s.is_visible=1 AND s.is_active=1
 SELECT g.id, g.grade_name AS title, CONCAT(g.grade_code,' | ترتیب ',g.grade_order,IF(g.is_terminal=1,' | واحد پایانی','')) AS subtitle,
        s.stage_name, ay.year_name,
        (SELECT COUNT(*) FROM sch_class c WHERE c.grade_id=g.id AND c.is_deleted=0 AND c.is_visible=1 AND c.is_active=1) AS classCount
-FROM sch_grade g LEFT JOIN sch_stage s ON s.id=g.stage_id INNER JOIN sch_academic_year ay ON ay.id=g.academic_year_id
+FROM sch_grade g LEFT JOIN sch_stage s ON s.id=g.stage_id LEFT JOIN sch_academic_year ay ON ay.id=g.academic_year_id
 WHERE g.is_deleted=0 AND g.is_visible=1 AND g.is_active=1
 """ + InstitutionScope.StageSql("s") + """
  ORDER BY ay.start_date DESC, s.stage_order, g.grade_order, g.grade_name;

@@ -58,6 +58,8 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal(("S1", 15, $"4A {tag}"), (sections[0].GetProperty("sectionCode").GetString(), sections[0].GetProperty("capacity").GetInt32(), sections[0].GetProperty("className").GetString()));
         var summary = await Get(c, "/api/structure");
         Assert.Contains(summary.GetProperty("sections").EnumerateArray(), x => x.GetProperty("id").GetInt32() == s.Section1);
+        Assert.Contains(summary.GetProperty("stages").EnumerateArray(), x => x.GetProperty("id").GetInt32() == s.Stage);
+        Assert.Contains(summary.GetProperty("grades").EnumerateArray(), x => x.GetProperty("id").GetInt32() == s.Grade);
         var grade = (await Get(c, "/api/structure/grades")).EnumerateArray().Single(g => g.GetProperty("gradeID").GetInt32() == s.Grade);
         Assert.Equal(($"Fourth {tag}", $"Primary {tag}", 4, 1), (grade.GetProperty("gradeName").GetString(), grade.GetProperty("stageName").GetString(), grade.GetProperty("gradeOrder").GetInt32(), grade.GetProperty("classCount").GetInt32()));
         var stage = (await Get(c, "/api/structure/stages")).EnumerateArray().Single(g => g.GetProperty("stageID").GetInt32() == s.Stage);
