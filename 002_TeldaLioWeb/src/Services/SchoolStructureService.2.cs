@@ -304,9 +304,8 @@ SELECT LAST_INSERT_ID();
                 foreach (var row in rows)
                 {
                     await using var insert = connection.CreateCommand("INSERT INTO sch_class (academic_year_id,grade_id,class_code,class_name,capacity) VALUES (@year,@grade,@code,@name,@capacity); SELECT LAST_INSERT_ID();", tx);
-                    // The same rule applies here: a class whose grade was not copied gets a NULL
-                    // grade.
-                    insert.Parameters.AddWithValue("year", newYearId); insert.Parameters.AddWithValue("grade", row.GradeId.HasValue&&gradeMap.TryGetValue(row.GradeId.Value,out var newGrade)?newGrade:DBNull.Value); insert.Parameters.AddWithValue("code", row.Code); insert.Parameters.AddWithValue("name", row.Name); insert.Parameters.AddWithValue("capacity", (object?)row.Capacity ?? DBNull.Value);
+                    // A class whose grade was not copied (grades serve every year) keeps its grade.
+                    insert.Parameters.AddWithValue("year", newYearId); insert.Parameters.AddWithValue("grade", row.GradeId.HasValue&&gradeMap.TryGetValue(row.GradeId.Value,out var newGrade)?newGrade:(object?)row.GradeId??DBNull.Value); insert.Parameters.AddWithValue("code", row.Code); insert.Parameters.AddWithValue("name", row.Name); insert.Parameters.AddWithValue("capacity", (object?)row.Capacity ?? DBNull.Value);
                     classMap[row.Id] = Convert.ToInt32(await insert.ExecuteScalarAsync());
                 }
             }
@@ -356,9 +355,9 @@ WHERE NOT EXISTS (
     AND COALESCE(existing.class_id,0)=COALESCE(@class,0) AND existing.subject_id=@subject
 );
 """, tx);
-                    // Each scope id is swapped for its copy in the new year. Where the old parent
-                    // was not copied, or was NULL, the new row gets NULL for that scope.
-                    insert.Parameters.AddWithValue("year", newYearId); insert.Parameters.AddWithValue("stage", row.StageId.HasValue&&stageMap.TryGetValue(row.StageId.Value,out var newStage)?newStage:DBNull.Value); insert.Parameters.AddWithValue("grade", row.GradeId.HasValue&&gradeMap.TryGetValue(row.GradeId.Value,out var newGrade)?newGrade:DBNull.Value); insert.Parameters.AddWithValue("class", row.ClassId.HasValue&&classMap.TryGetValue(row.ClassId.Value,out var newClass)?newClass:DBNull.Value); insert.Parameters.AddWithValue("subject", row.SubjectId); insert.Parameters.AddWithValue("w", row.Weekly); insert.Parameters.AddWithValue("q", row.Quarterly); insert.Parameters.AddWithValue("s", row.Semester); insert.Parameters.AddWithValue("a", row.Annual); insert.Parameters.AddWithValue("r", row.Required?1:0); insert.Parameters.AddWithValue("order", row.Order);
+                    // Each scope id is swapped for its copy in the new year. A stage or grade that
+                    // was not copied keeps its id; a class that was not copied, or NULL, gives NULL.
+                    insert.Parameters.AddWithValue("year", newYearId); insert.Parameters.AddWithValue("stage", row.StageId.HasValue&&stageMap.TryGetValue(row.StageId.Value,out var newStage)?newStage:(object?)row.StageId??DBNull.Value); insert.Parameters.AddWithValue("grade", row.GradeId.HasValue&&gradeMap.TryGetValue(row.GradeId.Value,out var newGrade)?newGrade:(object?)row.GradeId??DBNull.Value); insert.Parameters.AddWithValue("class", row.ClassId.HasValue&&classMap.TryGetValue(row.ClassId.Value,out var newClass)?newClass:DBNull.Value); insert.Parameters.AddWithValue("subject", row.SubjectId); insert.Parameters.AddWithValue("w", row.Weekly); insert.Parameters.AddWithValue("q", row.Quarterly); insert.Parameters.AddWithValue("s", row.Semester); insert.Parameters.AddWithValue("a", row.Annual); insert.Parameters.AddWithValue("r", row.Required?1:0); insert.Parameters.AddWithValue("order", row.Order);
                     // The insert affects 0 rows when the guard skips it, so this adds only rows
                     // actually written.
                     assignmentCount += await insert.ExecuteNonQueryAsync();

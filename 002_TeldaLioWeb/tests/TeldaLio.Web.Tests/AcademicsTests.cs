@@ -101,7 +101,7 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal(2, copy.GetProperty("sectionsCopied").GetInt32());
         var newYear = copy.GetProperty("newYearID").GetInt32();
         var classes = await Get(c, $"/api/structure/classes?yearId={newYear}");
-        Assert.Single(classes.EnumerateArray());
+        Assert.Equal(s.Grade, classes.EnumerateArray().Single().GetProperty("gradeID").GetInt32());
     }
 
     [Fact]
