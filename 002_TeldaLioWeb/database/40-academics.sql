@@ -202,9 +202,9 @@ CREATE OR REPLACE VIEW sch_subject_assignment AS
          DisplayOrder AS display_order, Notes AS notes, IsActive AS is_active, IsDeleted AS is_deleted, IsVisible AS is_visible
   FROM class_subjects;
 
--- A section as the bulk assignment looks it up: its id, its class's grade and its year.
+-- A section as the bulk assignment looks it up: its id, its class, its class's grade and its year.
 CREATE OR REPLACE VIEW academic_classes AS
-  SELECT se.SectionID AS CourseID, c.GradeID AS ParentCourseID, c.AcademicYearID AS ClassID
+  SELECT se.SectionID AS CourseID, se.ClassID AS CourseClassID, c.GradeID AS ParentCourseID, c.AcademicYearID AS ClassID
   FROM Sections se JOIN Classes c ON c.ClassID = se.ClassID;
 
 -- Which enrolled students a class subject reaches: those of its section, else of its class, else

@@ -58,7 +58,7 @@ public sealed partial class SubjectService
                 // rows carry both.
                 int? classId = null, gradeId = null, sectionClassId = null;
                 await using (var q = conn.CreateCommand(
-                    "SELECT CourseID AS ClassID, ParentCourseID AS GradeID, ClassID AS SectionClassID FROM academic_classes WHERE CourseID=@c LIMIT 1", tx))
+                    "SELECT CourseClassID AS ClassID, ParentCourseID AS GradeID, ClassID AS SectionClassID FROM academic_classes WHERE CourseID=@c LIMIT 1", tx))
                 {
                     q.Parameters.AddWithValue("@c", sid);
                     await using var r = await q.ExecuteReaderAsync();
@@ -190,7 +190,7 @@ public sealed partial class SubjectService
                 int? gradeId = null;
                 int? sectionClassId = null;
                 await using (var q = conn.CreateCommand(
-                    "SELECT CourseID AS ClassID, ParentCourseID AS GradeID, ClassID AS SectionClassID FROM academic_classes WHERE CourseID=@c LIMIT 1", tx))
+                    "SELECT CourseClassID AS ClassID, ParentCourseID AS GradeID, ClassID AS SectionClassID FROM academic_classes WHERE CourseID=@c LIMIT 1", tx))
                 {
                     q.Parameters.AddWithValue("@c", sid);
                     await using var r = await q.ExecuteReaderAsync();

@@ -164,6 +164,7 @@ public sealed class AcademicsTests(AppFixture app)
             lines = new[] { new { subjectID = subject, staffID = 7001, weeklyHours = 4 } },
         });
         Assert.Equal(2, bulk.GetProperty("created").GetInt32());
+        Assert.Equal(s.Class, (await Get(c, $"/api/school/subjects/class-assignments?yearId={s.Year}&sectionId={s.Section2}")).EnumerateArray().Single().GetProperty("classID").GetInt32());
         var demand = await Get(c, $"/api/school/schedule/generate/demand?yearId={s.Year}");
         Assert.Equal(8, demand.GetProperty("lessons").GetInt32());
         Assert.Equal(2, demand.GetProperty("sections").GetInt32());
