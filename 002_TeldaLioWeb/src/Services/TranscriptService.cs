@@ -57,7 +57,7 @@ public sealed class TranscriptService
         await conn.OpenAsync();
 
         string studentNameAr = "";
-        string studentNameEn = "";
+        string studentCode = "";
         string gradeName = "";
         string sectionName = "";
         string yearName = "";
@@ -66,10 +66,11 @@ public sealed class TranscriptService
 
         // Get student info
         await using (var cmd = conn.CreateCommand("""
-            SELECT s.FullNameAr, s.FullNameEn, gl.GradeName, c.ClassName, en.ClassID, ay.YearName
+            SELECT s.FullNameAr, s.StudentCode, gl.GradeName, COALESCE(se.SectionName, c.ClassName) AS ClassName, en.ClassID, ay.YearName
             FROM students s
             JOIN enrollments en ON en.StudentID = s.StudentID AND en.AcademicYearID = @yearId AND en.Status IN ('Active','Registered')
             JOIN classes c ON c.ClassID = en.ClassID
+            LEFT JOIN sections se ON se.SectionID = en.SectionID
             LEFT JOIN grade_levels gl ON gl.GradeLevelID = c.GradeLevelID
             JOIN academic_years ay ON ay.YearID = @yearId
             WHERE s.StudentID = @sid AND s.IsArchived = 0
@@ -82,7 +83,7 @@ public sealed class TranscriptService
             // for this year. No transcript is built.
             if (!await r.ReadAsync()) return null;
             studentNameAr = DbRows.Text(r, "FullNameAr");
-            studentNameEn = DbRows.Text(r, "FullNameEn");
+            studentCode = DbRows.Text(r, "StudentCode");
             gradeName = DbRows.Text(r, "GradeName");
             sectionName = DbRows.Text(r, "ClassName");
             yearName = DbRows.Text(r, "YearName");
@@ -151,7 +152,7 @@ public sealed class TranscriptService
         }
 
         return new StudentTranscript(
-            studentId, studentNameAr, studentNameEn, yearId, yearName, gradeName,
+            studentId, studentCode, studentNameAr, yearId, yearName, gradeName,
             sectionName, termId.HasValue ? termName : null, subjects,
             totals.TotalScore, totals.TotalMax, totals.Percentage, totals.IsPassed, totals.Label,
             rank, totalStudentsInSection, iraqiFinal,

@@ -342,9 +342,12 @@ public sealed class AcademicsTests(AppFixture app)
     public async Task Transcripts_rank_a_class_by_its_marks_and_promotion_lists_its_final_results()
     {
         var c = await Admin();
-        var (s, _, good, weak) = await MarkedExamAsync(c, Tag());
+        var tag = Tag();
+        var (s, _, good, weak) = await MarkedExamAsync(c, tag);
         var transcript = await Get(c, $"/api/school/transcripts/{good}?yearId={s.Year}");
         Assert.Equal(90m, transcript.GetProperty("grandPercentage").GetDecimal());
+        Assert.StartsWith($"Pupil {tag}", transcript.GetProperty("fullNameAr").GetString());
+        Assert.Equal($"S1 {tag}", transcript.GetProperty("sectionName").GetString());
         var rows = (await Get(c, $"/api/school/transcripts/class?classId={s.Class}&yearId={s.Year}")).GetProperty("rows");
         Assert.Equal(good, rows[0].GetProperty("studentID").GetInt32());
         Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync($"/api/school/transcripts/class?yearId={s.Year}")).StatusCode);
