@@ -66,7 +66,7 @@ public sealed class TranscriptService
 
         // Get student info
         await using (var cmd = conn.CreateCommand("""
-            SELECT s.FullNameAr, s.StudentCode, gl.GradeName, COALESCE(se.SectionName, c.ClassName) AS ClassName, en.ClassID, ay.YearName
+            SELECT s.FullNameAr, s.StudentCode, gl.GradeName, COALESCE(se.SectionName, c.ClassName) AS ClassName, en.SectionID, ay.YearName
             FROM students s
             JOIN enrollments en ON en.StudentID = s.StudentID AND en.AcademicYearID = @yearId AND en.Status IN ('Active','Registered')
             JOIN classes c ON c.ClassID = en.ClassID
@@ -87,7 +87,7 @@ public sealed class TranscriptService
             gradeName = DbRows.Text(r, "GradeName");
             sectionName = DbRows.Text(r, "ClassName");
             yearName = DbRows.Text(r, "YearName");
-            currentSectionId = r.IsDBNull(r.GetOrdinal("ClassID")) ? null : DbRows.Int(r, "ClassID");
+            currentSectionId = r.IsDBNull(r.GetOrdinal("SectionID")) ? null : DbRows.Int(r, "SectionID");
         }
 
         // Optionally fetch term name
@@ -142,7 +142,7 @@ public sealed class TranscriptService
         // Compute rank within section
         int rank = 0;
         int totalStudentsInSection = 0;
-        // Rank is computed only when the enrollment has a class. Otherwise rank and section size
+        // Rank is computed only when the enrollment has a section. Otherwise rank and section size
         // stay 0.
         if (currentSectionId.HasValue)
         {
@@ -189,11 +189,12 @@ public sealed class TranscriptService
         // This only supplies the header names. It takes the first active matching class, and the
         // names stay empty if none matches.
         await using (var cmd = conn.CreateCommand("""
-            SELECT gl.GradeName, c.ClassName, ay.YearName
+            SELECT gl.GradeName, COALESCE(se.SectionName, c.ClassName) AS ClassName, ay.YearName
             FROM classes c
             LEFT JOIN grade_levels gl ON gl.GradeLevelID = c.GradeLevelID
+            LEFT JOIN sections se ON se.SectionID = @sectionId
             JOIN academic_years ay ON ay.YearID = @yearId
-            WHERE (@classId IS NULL OR c.ClassID = @classId) AND (@sectionId IS NULL OR c.ClassID = @sectionId) AND (@gradeId IS NULL OR c.GradeLevelID = @gradeId) AND c.IsActive = 1
+            WHERE (@classId IS NULL OR c.ClassID = @classId) AND (@sectionId IS NULL OR c.ClassID = se.ClassID) AND (@gradeId IS NULL OR c.GradeLevelID = @gradeId) AND c.IsActive = 1
             LIMIT 1
             """))
         {
@@ -263,7 +264,7 @@ public sealed class TranscriptService
             return (
                 StudentID: kvp.Key,
                 ArabicName: kvp.Value.Ar,
-                EnglishName: kvp.Value.En,
+                StudentCode: kvp.Value.Code,
                 Subjects: (IReadOnlyList<ClassTranscriptCell>)cells,
                 TotalScore: totals.TotalScore,
                 TotalMax: totals.TotalMax,
@@ -279,7 +280,7 @@ public sealed class TranscriptService
         // Competition ranking: ties share a rank, next rank skips (1,2,2,4).
         var ranks = GradingCalculator.CompetitionRanks(students.Select(x => x.Percentage).ToList());
         var rows = students.Select((x, i) => new ClassTranscriptRow(
-            ranks[i], x.StudentID, x.ArabicName, x.EnglishName, x.Subjects,
+            ranks[i], x.StudentID, x.StudentCode, x.ArabicName, x.Subjects,
             x.TotalScore, x.TotalMax, x.Percentage,
             x.IsPassed, x.Label,
             x.IraqiFinal?.Status.ToString(), x.IraqiFinal?.StatusLabel,
@@ -316,20 +317,19 @@ public sealed class TranscriptService
     /// students who have no results yet. Their rows carry null result columns, which er.ResultID IS
     /// NULL lets through.
     /// </summary>
-    private static async Task<(Dictionary<int, (string Ar, string En, List<RawExamResult> Subjects)> studentRaw, LinkedList<string> subjectSet)>
+    private static async Task<(Dictionary<int, (string Ar, string Code, List<RawExamResult> Subjects)> studentRaw, LinkedList<string> subjectSet)>
         LoadClassRawAsync(DbConnection conn, int yearId, int? classId, int? sectionId, int? gradeId, int? termId, int? maxRound = null)
     {
-        // classId and sectionId both filter on ClassID. When both are given, they must be the same
-        // class for any row to match.
+        // classId filters on the class, sectionId on the enrolment's section.
         var classFilter = classId.HasValue ? "AND c.ClassID = @classId" : "";
-        var sectionFilter = sectionId.HasValue ? "AND c.ClassID = @sectionId" : "";
+        var sectionFilter = sectionId.HasValue ? "AND en.SectionID = @sectionId" : "";
         var gradeFilter = gradeId.HasValue ? "AND c.GradeLevelID = @gradeId" : "";
         var termFilter = termId.HasValue ? "AND ei.TermID = @termId" : "";
         var roundFilter = maxRound.HasValue ? " AND er.ExamRound <= @maxRound" : "";
 
         // Students are listed when their enrollment is in scope or any mark is present.
         await using var cmd = conn.CreateCommand($"""
-            SELECT s.StudentID, s.FullNameAr, s.FullNameEn,
+            SELECT s.StudentID, s.FullNameAr, s.StudentCode,
                    sub.SubjectID, sub.SubjectName, sub.SubjectType,
                    er.Score, er.ManualMaxGrade, er.MinPassGrade, er.IsAbsent, er.ExamRound, ei.ExamDate,
                    ei.ExamName, ei.TermName, ei.ExamKind, er.IsExcused
@@ -358,7 +358,7 @@ public sealed class TranscriptService
 
         // Rows arrive ordered by student, so each student's list is filled in subject-then-round
         // order.
-        var studentRaw = new Dictionary<int, (string Ar, string En, List<RawExamResult> Subjects)>();
+        var studentRaw = new Dictionary<int, (string Ar, string Code, List<RawExamResult> Subjects)>();
         var subjectSet = new LinkedList<string>();
         var subjectSeen = new HashSet<string>();
         await using (var r = await cmd.ExecuteReaderAsync())
@@ -368,7 +368,7 @@ public sealed class TranscriptService
                 var sid = DbRows.Int(r, "StudentID");
                 var subjName = DbRows.Text(r, "SubjectName");
                 if (!studentRaw.ContainsKey(sid))
-                    studentRaw[sid] = (DbRows.Text(r, "FullNameAr"), DbRows.Text(r, "FullNameEn"), new List<RawExamResult>());
+                    studentRaw[sid] = (DbRows.Text(r, "FullNameAr"), DbRows.Text(r, "StudentCode"), new List<RawExamResult>());
                 studentRaw[sid].Subjects.Add(new RawExamResult(
                     DbRows.Int(r, "SubjectID"), subjName,
                     r.IsDBNull(r.GetOrdinal("Score")) ? (decimal?)null : DbRows.Decimal(r, "Score"),

@@ -350,6 +350,9 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal($"S1 {tag}", transcript.GetProperty("sectionName").GetString());
         var rows = (await Get(c, $"/api/school/transcripts/class?classId={s.Class}&yearId={s.Year}")).GetProperty("rows");
         Assert.Equal(good, rows[0].GetProperty("studentID").GetInt32());
+        var bySection = (await Get(c, $"/api/school/transcripts/class?sectionId={s.Section1}&yearId={s.Year}")).GetProperty("rows");
+        Assert.Equal(2, bySection.GetArrayLength());
+        Assert.StartsWith($"Pupil {tag}", bySection[0].GetProperty("fullNameAr").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync($"/api/school/transcripts/class?yearId={s.Year}")).StatusCode);
 
         var candidates = await Get(c, $"/api/school/promotion/candidates?yearId={s.Year}&classId={s.Class}");
