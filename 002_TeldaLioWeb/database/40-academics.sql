@@ -489,7 +489,7 @@ CREATE TABLE IF NOT EXISTS academic_year_settings (
   DecisionMarks DECIMAL(6,2) NOT NULL DEFAULT 5,
   DecisionRounds INT NOT NULL DEFAULT 1,
   MaxDecisionPerSubject DECIMAL(6,2) NOT NULL DEFAULT 5,
-  Round2Mode VARCHAR(20) NOT NULL DEFAULT 'WithCoursework',
+  Round2Mode VARCHAR(20) NULL DEFAULT 'WithCoursework',
   RoundFinalGrade TINYINT(1) NULL
 );
 CREATE TABLE IF NOT EXISTS configurations (ConfigKey VARCHAR(100) PRIMARY KEY);

@@ -284,9 +284,11 @@ public sealed class AcademicsTests(AppFixture app)
         var s = await NewStructureAsync(c, Tag());
         var before = await Get(c, $"/api/school/transcripts/settings?yearId={s.Year}");
         Assert.Equal(0, before.GetProperty("settingID").GetInt32());
-        await Post(c, "/api/school/transcripts/settings", new { academicYearID = s.Year, passPercent = 60m, gradeScaleJson = "[{\"min\":60,\"label\":\"pass\"},{\"min\":0,\"label\":\"fail\"}]", headerText = "H", footerText = "F", signatureLabel = "Head", showRank = true, showPercent = true, maxExamRounds = 2, maxFailedForCompletion = 3, decisionMarks = 5m, decisionRounds = 1, maxDecisionPerSubject = 5m, round2Mode = "WithCoursework", roundFinalGrade = false });
+        await Post(c, "/api/school/transcripts/settings", new { academicYearID = s.Year, passPercent = 60m, gradeScaleJson = "[{\"min\":60,\"label\":\"pass\"},{\"min\":0,\"label\":\"fail\"}]", headerText = "H", footerText = "F", signatureLabel = "Head", showRank = true, showPercent = true, maxExamRounds = 2, maxFailedForCompletion = 3, decisionMarks = 5m, decisionRounds = 1, maxDecisionPerSubject = 5m, roundFinalGrade = false });
         var after = await Get(c, $"/api/school/transcripts/settings?yearId={s.Year}");
         Assert.Equal(60m, after.GetProperty("passPercent").GetDecimal());
+        // Without a round-2 mode the default one is read back.
+        Assert.Equal("WithCoursework", after.GetProperty("round2Mode").GetString());
     }
 
     private static async Task<int> PupilAsync(HttpClient c, Structure s, int section, string tag)
