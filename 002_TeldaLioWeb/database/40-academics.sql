@@ -496,26 +496,33 @@ CREATE TABLE IF NOT EXISTS configurations (ConfigKey VARCHAR(100) PRIMARY KEY);
 ALTER TABLE configurations ADD COLUMN IF NOT EXISTS ConfigValue TEXT NULL;
 
 -- ---------------------------------------------------------------- class comparison
--- The comparison names the year, its classes, sections and members in Persian; its results
--- chain (exam uploads and their marks) has tables of its own.
+-- The comparison names the year, its classes, sections and members in Persian.
 CREATE OR REPLACE VIEW `دوره_تحصیلی` AS SELECT id AS `شناسه`, year_name AS `اسم`, year_name AS `نام` FROM sch_academic_year;
-CREATE OR REPLACE VIEW `ترم` AS SELECT ExamTermID AS `شناسه`, TermName AS `عنوان` FROM exam_terms;
-CREATE OR REPLACE VIEW `دوره_پایه` AS SELECT ClassID AS `شناسه`, Name AS `نام`, AcademicYearID AS `دوره_تحصیلی_شناسه` FROM Classes;
+CREATE OR REPLACE VIEW `ترم` AS SELECT ExamTermID AS `شناسه`, TermName AS `عنوان`, ExamTermID AS `ترم_شناسه` FROM exam_terms;
+CREATE OR REPLACE VIEW `دوره_پایه` AS
+  SELECT c.ClassID AS `شناسه`, c.Name AS `نام`, c.AcademicYearID AS `دوره_تحصیلی_شناسه`, g.Name AS `پایه`, c.GradeID AS `پایه_شناسه`
+  FROM Classes c LEFT JOIN Grades g ON g.GradeID = c.GradeID;
 CREATE OR REPLACE VIEW `بخش_حوزه` AS SELECT SectionID AS `شناسه`, Name AS `نام`, ClassID AS `دوره_پایه_شناسه` FROM Sections;
 CREATE OR REPLACE VIEW `بخش_مقطع` AS SELECT SectionID AS `شناسه`, Name AS `نام`, ClassID AS `دوره_پایه_شناسه` FROM Sections;
 CREATE OR REPLACE VIEW `عضویت_حوزه` AS
   SELECT e.StudentID AS `شناسه`, s.FullName AS `نام_خانوادگی`, '' AS `نام_اختصاص`, e.SectionID AS `بخش_مقطع_شناسه`
   FROM StudentEnrollments e JOIN students s ON s.StudentID = e.StudentID WHERE e.Status = 'Active';
-CREATE TABLE IF NOT EXISTS `آزمون` (`شناسه` INT AUTO_INCREMENT PRIMARY KEY, `ترم_شناسه` INT NULL, `از` DECIMAL(10,2) NULL, `مرتب_سازی` INT NULL, `آزمون_محور` TINYINT(1) NOT NULL DEFAULT 0);
-CREATE TABLE IF NOT EXISTS `بارگذاری_آزمون` (`شناسه` INT AUTO_INCREMENT PRIMARY KEY, `آزمون_شناسه` INT NOT NULL);
-CREATE TABLE IF NOT EXISTS `م` (`شناسه` INT AUTO_INCREMENT PRIMARY KEY, `دارد` VARCHAR(200) NULL);
-CREATE TABLE IF NOT EXISTS `اطلاعات_بارگزاری_امتحان` (
-  `شناسه` INT AUTO_INCREMENT PRIMARY KEY, `عنوان` VARCHAR(200) NULL, `حد_اعلا` DECIMAL(10,2) NULL, `بارگذاری_آزمون_شناسه` INT NOT NULL,
-  `درس_مجازی_شناسه` INT NULL, `واقعی_شناسه` INT NULL, `ترتیب` INT NOT NULL DEFAULT 0);
-CREATE TABLE IF NOT EXISTS `نتیجه_آزمون_ها` (
-  `شناسه` INT AUTO_INCREMENT PRIMARY KEY, `عضویت_حوزه_شناسه` INT NOT NULL, `مجازی_شناسه` INT NOT NULL, `درصد` DECIMAL(10,2) NULL,
-  `نمره` DECIMAL(10,2) NULL, `وضعیت` VARCHAR(30) NULL, `وضعیت_نهایی_جدول_اصلی` TINYINT(1) NOT NULL DEFAULT 0,
-  `تصدیق_نمرات` INT NOT NULL DEFAULT -1, `ایجاد_از_غیبت` TINYINT(1) NOT NULL DEFAULT 0);
+-- The results chain is the exams and their marks: each exam is its own upload, each mark a result
+-- (as a percentage of the exam's maximum, with the pass mark on the same scale).
+CREATE OR REPLACE VIEW `آزمون` AS SELECT ExamID AS `شناسه`, ExamTermID AS `ترم_شناسه`, 100 AS `از`, 2 AS `مرتب_سازی`, 1 AS `آزمون_محور` FROM exams;
+CREATE OR REPLACE VIEW `بارگذاری_آزمون` AS SELECT ExamID AS `شناسه`, ExamID AS `آزمون_شناسه` FROM exams;
+CREATE OR REPLACE VIEW `م` AS SELECT SubjectID AS `شناسه`, SubjectName AS `دارد` FROM subjects;
+CREATE OR REPLACE VIEW `اطلاعات_بارگزاری_امتحان` AS
+  SELECT ExamID AS `شناسه`, ExamName AS `عنوان`, MaxGrade AS `حد_اعلا`, ExamID AS `بارگذاری_آزمون_شناسه`,
+         SubjectID AS `درس_مجازی_شناسه`, NULL AS `واقعی_شناسه`, ExamRound AS `ترتیب`
+  FROM exams;
+CREATE OR REPLACE VIEW `نتیجه_آزمون_ها` AS
+  SELECT g.ExamGradeID AS `شناسه`, g.StudentID AS `عضویت_حوزه_شناسه`, g.ExamID AS `مجازی_شناسه`,
+         IF(g.IsAbsent = 1, NULL, g.Score * 100 / e.MaxGrade) AS `درصد`, NULL AS `نمره`, e.ExamKind AS `وضعیت`,
+         g.IsExcused AS `وضعیت_نهایی_جدول_اصلی`, -1 AS `تصدیق_نمرات`, 0 AS `ایجاد_از_غیبت`,
+         e.MinPassGrade * 100 / e.MaxGrade AS `درصد_مقسم`, COALESCE(sub.SubjectType, 'Required') AS `فیلد_آزاد`,
+         e.ExamDate AS `تاریخ`, g.IsAbsent AS `غایب`
+  FROM exam_grades g JOIN exams e ON e.ExamID = g.ExamID LEFT JOIN subjects sub ON sub.SubjectID = e.SubjectID;
 
 -- ---------------------------------------------------------------- university
 CREATE TABLE IF NOT EXISTS courseregistrations (

@@ -36,7 +36,7 @@ public sealed class ClassComparisonService
 
         // Sections in scope
         var sectionFilter = gradeId.HasValue
-            ? "AND g.شناسه = @g"
+            ? "AND g.پایه_شناسه = @g"
             : string.Empty;
         // With a term given, results from exams where آزمون_محور = 0 are kept as well as those of
         // that term.
@@ -48,7 +48,7 @@ public sealed class ClassComparisonService
         var sectionInfo = new Dictionary<int, (string Name, string GradeName, string YearName)>();
         var studentSection = new Dictionary<int, (int SectionID, string FullName)>();
         await using (var c = cn.CreateCommand($@"
-            SELECT ش.شناسه, ش.نام, g.نام AS sectionName, y.نام AS yearName,
+            SELECT ش.شناسه, ش.نام, g.نام AS sectionName, g.پایه AS gradeName,
                    ع.شناسه AS stId, CONCAT(ع.نام_خانوادگی, ' ', ع.نام_اختصاص) AS fullName
             FROM بخش_حوزه ش
             INNER JOIN دوره_پایه g ON g.شناسه = ش.دوره_پایه_شناسه
@@ -64,7 +64,7 @@ public sealed class ClassComparisonService
                 var id = DbRows.Int(r, "شناسه");
                 // Each section appears once per member row, and TryAdd keeps the first copy.
                 sectionInfo.TryAdd(id, (DbRows.Text(r, "نام"),
-                    DbRows.Text(r, "sectionName"), DbRows.Text(r, "yearName")));
+                    DbRows.Text(r, "sectionName"), DbRows.Text(r, "gradeName")));
                 // The LEFT JOIN gives one row per section even with no members; in that row stId
                 // is null and only the section is recorded.
                 if (!r.IsDBNull(r.GetOrdinal("stId")))
@@ -75,14 +75,15 @@ public sealed class ClassComparisonService
         // Load results
         var sql = $@"
             SELECT ع.شناسه AS stId, ع.بخش_مقطع_شناسه AS secId,
-                   م.دارد AS lessonID, م.دارد AS lessonName,
+                   م.شناسه AS lessonID, م.دارد AS lessonName,
                    ن.درصد, ن.نمره,
                    IF(ن.نمره IS NOT NULL, ن.نمره,
                       (COALESCE(re.از,0) * IF(re.مرتب_سازی=2, ن.درصد, ن.نمره) / 100
                        * IF(re.مرتب_سازی=2, 100, IFNULL(جز.حد_اعلا,100)) / 100))
                         AS finalPct,
                    ن.وضعیت, ن.وضعیت_نهایی_جدول_اصلی,
-                   جز.شناسه AS eligID, جز.عنوان AS eligName
+                   جز.شناسه AS eligID, جز.عنوان AS eligName,
+                   جز.ترتیب, ن.درصد_مقسم, ن.فیلد_آزاد, ن.تاریخ, ن.غایب
             FROM `نتیجه_آزمون_ها` ن
             INNER JOIN عضویت_حوزه ع ON ن.`عضویت_حوزه_شناسه` = ع.شناسه AND `تصدیق_نمرات` = -1 AND `ایجاد_از_غیبت` = 0
             INNER JOIN اطلاعات_بارگزاری_امتحان جز ON ن.مجازی_شناسه = جز.شناسه
@@ -110,17 +111,17 @@ public sealed class ClassComparisonService
             var lname = DbRows.Text(r2, "lessonName");
             decimal? pctVal = r2.IsDBNull(r2.GetOrdinal("درصد")) ? null : DbRows.Decimal(r2, "درصد");
             decimal finalPct = DbRows.Decimal(r2, "finalPct");
-            decimal rawPct = DbRows.Decimal(r2, "درصد");
-            bool raw = DbRows.Int(r2, "واقعی_شناسه") == 1;
-            int eligID = DbRows.Int(r2, "eligID");
+            decimal passPct = DbRows.Decimal(r2, "درصد_مقسم");
+            bool absent = DbRows.Int(r2, "غایب") == 1;
+            int round = DbRows.Int(r2, "ترتیب");
             string eligName = DbRows.Text(r2, "eligName");
-            string createdAt = DbRows.Text(r2, "درصد_مقسم");
             string notes = DbRows.Text(r2, "فیلد_آزاد");
             var susp = r2.IsDBNull(r2.GetOrdinal("وضعیت")) ? null : DbRows.Text(r2, "وضعیت");
             var pass = DbRows.Int(r2, "وضعیت_نهایی_جدول_اصلی") == 1;
             DateTime? dateCreated = r2.IsDBNull(r2.GetOrdinal("تاریخ")) ? null : DbRows.DateVal(r2, "تاریخ");
-            list.Add(new RawExamResult(lid, lname, pctVal, finalPct, rawPct, raw,
-                eligID, eligName, createdAt, notes, susp, pass, dateCreated));
+            // Marks are read as percentages, so each result is out of 100 with its pass mark scaled alike.
+            list.Add(new RawExamResult(lid, lname, pctVal, 100m, passPct, absent,
+                round, eligName, "", notes, susp, pass, dateCreated));
         }
 
         // Resolve per student; the results reader is closed first, since the settings read runs on

@@ -268,9 +268,13 @@ public sealed class AcademicsTests(AppFixture app)
     {
         var c = await Admin();
         var tag = Tag();
-        var s = await NewStructureAsync(c, tag);
+        var (s, _, good, _) = await MarkedExamAsync(c, tag);
         var comparison = await Get(c, $"/api/school/class-comparison?yearId={s.Year}");
         Assert.Equal($"Y-{tag}", comparison.GetProperty("yearName").GetString());
+        // 36 and 8 of 40: 90 % and 20 %, one of two passes.
+        var section = comparison.GetProperty("sections").EnumerateArray().Single();
+        Assert.Equal(($"Fourth {tag}", 55m, 50m), (section.GetProperty("gradeName").GetString(), section.GetProperty("avgPct").GetDecimal(), section.GetProperty("passRate").GetDecimal()));
+        Assert.Equal(good, comparison.GetProperty("topStudents")[0].GetProperty("studentID").GetInt32());
         var analytics = await Get(c, $"/api/school/analytics?yearId={s.Year}");
         Assert.True(analytics.TryGetProperty("gradePerformance", out _));
         await Get(c, $"/api/school/class-comparison?yearId={s.Year}&gradeId={s.Grade}&termId=1");
