@@ -689,7 +689,7 @@ CREATE OR REPLACE TRIGGER Sections_AcademicYear BEFORE INSERT ON Sections FOR EA
 ALTER TABLE Grades
   ADD COLUMN IF NOT EXISTS NameAr VARCHAR(120) AS (Name) VIRTUAL,
   ADD COLUMN IF NOT EXISTS CurriculumStageID INT AS (StageID) VIRTUAL;
-CREATE OR REPLACE VIEW curriculum_stages AS SELECT StageID AS ID, SortOrder, InstitutionType, ParentType FROM Stages;
+CREATE OR REPLACE VIEW curriculum_stages AS SELECT StageID AS ID, Name AS NameAr, SortOrder, InstitutionType, ParentType FROM Stages;
 CREATE TABLE IF NOT EXISTS student_promotions (
   ID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, AcademicYearID INT NULL, SourceEnrollmentID INT NULL,
   FromGradeID INT NULL, ToGradeID INT NULL, FromSectionID INT NULL, ToSectionID INT NULL, TransitionCode VARCHAR(20) NOT NULL,

@@ -371,6 +371,23 @@ public sealed class AcademicsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Promotion_offers_the_next_grades_and_moves_a_passed_pupil_into_another_year()
+    {
+        var c = await Admin();
+        var tag = Tag();
+        var (s, _, good, weak) = await MarkedExamAsync(c, tag);
+        var next = (await Post(c, "/api/structure/grades", new { stageID = s.Stage, gradeCode = "N" + tag, gradeName = $"Fifth {tag}", gradeOrder = 5, isActive = true })).GetProperty("gradeID").GetInt32();
+        var options = await Get(c, $"/api/school/promotion/grades?currentGradeId={s.Grade}");
+        Assert.Contains(options.EnumerateArray(), o => o.GetProperty("gradeID").GetInt32() == next && o.GetProperty("stageName").GetString() == $"Primary {tag}");
+        var target = (await Post(c, "/api/structure/academic-years", new { yearName = $"N-{tag}", startDate = "2031-09-01", endDate = "2032-06-30", isActive = false, isClosed = false, notes = "" })).GetProperty("academicYearID").GetInt32();
+
+        var candidate = (await Get(c, $"/api/school/promotion/candidates?yearId={s.Year}&classId={s.Class}&targetYearId={target}")).EnumerateArray().Single(x => x.GetProperty("studentID").GetInt32() == good);
+        Assert.Equal(($"Fourth {tag}", $"4A {tag}", $"S1 {tag}", false), (candidate.GetProperty("gradeName").GetString(), candidate.GetProperty("className").GetString(), candidate.GetProperty("sectionName").GetString(), candidate.GetProperty("alreadyEnrolledNextYear").GetBoolean()));
+        var result = await Post(c, "/api/school/promotion/execute", new { sourceYearID = s.Year, targetYearID = target, targetGradeID = next, studentIDs = new[] { good, weak } });
+        Assert.Equal((1, 1), (result.GetProperty("promoted").GetInt32(), result.GetProperty("skipped").GetInt32()));
+    }
+
+    [Fact]
     public async Task School_info_form_lists_the_years_grades()
     {
         var c = await Admin();

@@ -55,11 +55,15 @@ public sealed class PromotionService
                        LIMIT 1
                    ), fs.NameAr) AS FinalStatusLabel,
                    COALESCE(sec.GradeID, cl.GradeID, 0) AS SourceClassGradeID,
-                   @targetYearId AS TargetYearID
+                   @targetYearId AS TargetYearID, g.NameAr AS GradeName,
+                   (SELECT COUNT(*) FROM attendance_lines al JOIN attendance_sessions ats ON ats.attendance_session_id=al.attendance_session_id
+                    WHERE al.student_id=s.ID AND ats.academic_year_id=e.AcademicYearID AND al.attendance_status='Absent') AS AbsenceDays,
+                   EXISTS(SELECT 1 FROM student_enrollments ne WHERE ne.StudentID=s.ID AND ne.AcademicYearID=@targetYearId) AS NextYearEnrolled
             FROM student_enrollments e
             JOIN students s ON s.ID=e.StudentID
             LEFT JOIN classes cl ON cl.ID=e.ClassID
             LEFT JOIN sections sec ON sec.ID=e.SectionID
+            LEFT JOIN grades g ON g.ID=COALESCE(sec.GradeID,cl.GradeID)
             LEFT JOIN student_versions sv ON sv.StudentID=s.ID AND sv.Purpose='class' AND sv.AcademicYearID=e.AcademicYearID AND sv.DeletedAt IS NULL
             LEFT JOIN student_admissions sa ON sa.ID=sv.AdmissionID
             LEFT JOIN student_promotions r ON r.StudentID=s.ID AND r.AcademicYearID=@targetYearId
@@ -89,11 +93,11 @@ public sealed class PromotionService
             var sid = DbRows.Int(r, "ID");
             var hasFinal = finals.TryGetValue(sid, out var final);
             list.Add(new PromotionCandidate(
-                sid, DbRows.Text(r, "FullName"), DbRows.Text(r, "ClassName"), DbRows.Text(r, "SectionName"),
-                DbRows.Text(r, "RollNo"), DbRows.Int(r, "EnrollID"), DbRows.Text(r, "FinalStatusCode"),
+                sid, DbRows.Text(r, "FullName"), DbRows.Text(r, "GradeName"), DbRows.Text(r, "ClassName"),
+                DbRows.Text(r, "SectionName"), DbRows.Int(r, "EnrollID"), DbRows.Text(r, "FinalStatusCode"),
                 hasFinal ? final.Item2 : (decimal?)null,
                 !hasFinal || final.Item3.Status == FinalStatus.Passed,
-                DbRows.Int(r, "SourceClassGradeID"), DbRows.Int(r, "TargetYearID") > 0,
+                DbRows.Int(r, "AbsenceDays"), DbRows.Int(r, "NextYearEnrolled") > 0,
                 hasFinal ? final.Item3.Status.ToString() : null,
                 hasFinal ? final.Item3.StatusLabel : null));
         }
@@ -149,13 +153,15 @@ public sealed class PromotionService
         if (targetGradeId is { } tgId && tgId > 0)
         {
             await using var targetGradeCmd = conn.CreateCommand("""
-                SELECT g.AcademicYearID, y.NameAr, COALESCE(cs.SortOrder, 0) AS StageOrder, g.SortOrder
+                SELECT COALESCE(g.AcademicYearID, y.ID) AS AcademicYearID, y.NameAr, COALESCE(cs.SortOrder, 0) AS StageOrder, g.SortOrder
                 FROM grades g
-                JOIN academic_years y ON y.ID=g.AcademicYearID
+                JOIN academic_years y ON y.ID=COALESCE(g.AcademicYearID, @targetYearId)
                 LEFT JOIN curriculum_stages cs ON cs.ID=g.CurriculumStageID
                 WHERE g.ID=@tgId
                 """ + InstitutionScope.StageSql("cs") + " LIMIT 1");
             targetGradeCmd.Parameters.AddWithValue("@tgId", tgId);
+            // Grades kept for every year (no year of their own) take the request's target year.
+            targetGradeCmd.Parameters.AddWithValue("@targetYearId", req.TargetYearID);
             await using var tr = await targetGradeCmd.ExecuteReaderAsync();
             if (!await tr.ReadAsync())
                 throw new InvalidOperationException("الصف المحدد غير موجود أو مؤرشف");
@@ -539,14 +545,14 @@ public sealed class PromotionService
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = conn.CreateCommand(
-            "SELECT grade.ID, grade.NameAr, grade.AcademicYearID, y.NameAr AS AcademicYearName FROM grades grade JOIN academic_years y ON y.ID=grade.AcademicYearID LEFT JOIN curriculum_stages cs ON cs.ID=grade.CurriculumStageID WHERE (grade.SortOrder > (SELECT cur.SortOrder FROM grades cur WHERE cur.ID=@cur) OR grade.ID=@cur)" + InstitutionScope.StageSql("cs") + " ORDER BY grade.SortOrder");
+            "SELECT grade.ID, grade.NameAr, grade.SortOrder, cs.NameAr AS StageName, grade.AcademicYearID, y.NameAr AS AcademicYearName FROM grades grade LEFT JOIN academic_years y ON y.ID=grade.AcademicYearID LEFT JOIN curriculum_stages cs ON cs.ID=grade.CurriculumStageID WHERE (grade.SortOrder > (SELECT cur.SortOrder FROM grades cur WHERE cur.ID=@cur) OR grade.ID=@cur)" + InstitutionScope.StageSql("cs") + " ORDER BY grade.SortOrder");
         cmd.Parameters.AddWithValue("@cur", currentGradeId);
         await using var r = await cmd.ExecuteReaderAsync();
         var all = new List<GradeOption>();
         while (await r.ReadAsync())
             all.Add(new GradeOption(
                 DbRows.Int(r, "ID"), DbRows.Text(r, "NameAr"),
-                DbRows.Int(r, "AcademicYearID"), DbRows.Text(r, "AcademicYearName")));
+                DbRows.Int(r, "SortOrder"), DbRows.Text(r, "StageName")));
         return all;
     }
 }
