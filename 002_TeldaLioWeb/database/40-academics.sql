@@ -360,10 +360,15 @@ CREATE TABLE IF NOT EXISTS school_rooms (
 CREATE TABLE IF NOT EXISTS org_schools (Id INT AUTO_INCREMENT PRIMARY KEY, SchoolName VARCHAR(200) NOT NULL DEFAULT '');
 
 -- The schedule list and entry check name sections, subjects, teachers and years this way.
-CREATE OR REPLACE VIEW school_sections AS SELECT SectionID AS ID, Name AS SectionName, SchoolID, ClassID FROM Sections;
+-- A section saved by the structure pages names no school: it is the institution's one school (1).
+CREATE OR REPLACE VIEW school_sections AS SELECT SectionID AS ID, Name AS SectionName, COALESCE(SchoolID, 1) AS SchoolID, ClassID FROM Sections;
 CREATE OR REPLACE VIEW school_subjects AS SELECT SubjectID AS ID, SubjectName, SubjectCode FROM subjects;
 CREATE OR REPLACE VIEW school_staff AS SELECT StaffID AS ID_Staff, FullName AS StaffName FROM staff;
-CREATE OR REPLACE VIEW school_years AS SELECT id AS Id, year_name AS Name, NULL AS ClassID, NULL AS SectionID FROM sch_academic_year;
+-- A year's school is that of its sections (the entry check reads it through the year's first section).
+CREATE OR REPLACE VIEW school_years AS
+  SELECT y.id AS Id, y.year_name AS Name, NULL AS ClassID,
+         (SELECT MIN(se.SectionID) FROM Sections se JOIN Classes c ON c.ClassID = se.ClassID WHERE c.AcademicYearID = y.id) AS SectionID
+  FROM sch_academic_year y;
 
 -- The timetable generator's names.
 CREATE OR REPLACE VIEW tblPeriods AS

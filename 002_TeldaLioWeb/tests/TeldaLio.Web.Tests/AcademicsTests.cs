@@ -204,6 +204,11 @@ public sealed class AcademicsTests(AppFixture app)
         var noCode = await c.PostAsJsonAsync("/api/school/schedule/periods", new { periodID = (int?)null, periodCode = "", periodName = "x", startTime = "09:00", endTime = "09:45", periodOrder = 2, isActive = true });
         Assert.Equal(System.Net.HttpStatusCode.BadRequest, noCode.StatusCode);
         await Ok(await c.DeleteAsync($"/api/school/schedule/rooms/{room.GetProperty("id").GetInt32()}"));
+
+        // Saving a lesson finds its year (it then stops at the rule book's hidden SQL).
+        var s = await NewStructureAsync(c, tag);
+        var entry = await c.PostAsJsonAsync("/api/school/schedule", new { scheduleID = (int?)null, academicYearID = s.Year, sectionID = s.Section1, subjectID = 1, staffID = (int?)null, roomID = (int?)null, dayOfWeekNo = 1, periodID = period.GetProperty("id").GetInt32() });
+        Assert.DoesNotContain("سال تحصیلی پیدا نشد", await entry.Content.ReadAsStringAsync());
     }
 
     [Fact]

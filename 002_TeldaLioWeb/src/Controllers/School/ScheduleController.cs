@@ -290,7 +290,7 @@ public sealed class ScheduleController : ControllerBase
                 JOIN school_sections s2 ON s2.ID = y2.SectionID
                 WHERE y2.Id = @yid;", tx))
             {
-                pc.Parameters.AddWithValue("@yid", req.PeriodID);
+                pc.Parameters.AddWithValue("@yid", req.AcademicYearID);
                 var schoolId = await pc.ExecuteScalarAsync();
                 if (schoolId == null || schoolId is DBNull)
                     throw new InvalidOperationException("سال تحصیلی پیدا نشد.");
