@@ -233,8 +233,10 @@ public sealed class AcademicsTests(AppFixture app)
         await Post(c, $"/api/school/schedule/rules/subjects/{subject}", new { maxPerDay = 1, timePreference = "Morning" });
         Assert.False((await c.PostAsJsonAsync($"/api/school/schedule/rules/subjects/{subject}", new { maxPerDay = 1, timePreference = "Noon" })).IsSuccessStatusCode);
 
-        await Post(c, $"/api/school/schedule/rules/study-plan/{s.Section1}", new { lines = new[] { new { subjectID = subject, subjectName = $"Geo {tag}", weeklyPeriods = 1 } } });
+        await Post(c, $"/api/school/schedule/rules/study-plan/{s.Section1}", new { lines = new[] { new { subjectID = subject, subjectName = $"Geo {tag}", weeklyPeriods = 3 } } });
         Assert.Single((await Get(c, $"/api/school/schedule/rules/study-plan?gradeId={s.Section1}")).EnumerateArray());
+        var plan = (await Get(c, $"/api/school/schedule/rules/study-plan/grades?yearId={s.Year}")).EnumerateArray().Single(g => g.GetProperty("gradeID").GetInt32() == s.Section1);
+        Assert.Equal((1, 3), (plan.GetProperty("planLines").GetInt32(), plan.GetProperty("planPeriods").GetInt32()));
         var copied = await Post(c, $"/api/school/schedule/rules/study-plan/copy-from-sections?yearId={s.Year}", new { });
         Assert.Equal(1, copied.GetProperty("copied").GetInt32());
     }

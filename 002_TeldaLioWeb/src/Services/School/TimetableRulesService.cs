@@ -198,7 +198,7 @@ public sealed class TimetableRulesService
         await using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
             list.Add(new StudyPlanGrade(r.GetInt32(0), r.GetString(1),
-                Convert.ToInt32(r.GetValue(2)), Convert.ToInt32(r.GetValue(3)), Convert.ToInt32(r.GetValue(4))));
+                Convert.ToInt32(r.GetValue(2)), Convert.ToInt32(r.GetValue(4)), Convert.ToInt32(r.GetValue(5))));
         return list;
     }
 
