@@ -335,7 +335,12 @@ ALTER TABLE staff
   ADD COLUMN IF NOT EXISTS Specialization VARCHAR(150) NULL,
   ADD COLUMN IF NOT EXISTS SubjectID INT NULL,
   ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS TimetableMaxPeriodsPerDay INT NULL;
+  ADD COLUMN IF NOT EXISTS TimetableMaxPeriodsPerDay INT NULL,
+  ADD COLUMN IF NOT EXISTS StaffCode VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS Phone VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS Email VARCHAR(150) NULL,
+  ADD COLUMN IF NOT EXISTS JobTitle VARCHAR(150) NULL,
+  ADD COLUMN IF NOT EXISTS UserID INT NULL;
 
 CREATE TABLE IF NOT EXISTS school_periods (
   Id INT AUTO_INCREMENT PRIMARY KEY,
@@ -715,3 +720,37 @@ ALTER TABLE StudentEnrollments
 CREATE OR REPLACE VIEW student_enrollments AS SELECT * FROM StudentEnrollments;
 CREATE OR REPLACE VIEW transport_assignments AS
   SELECT AssignmentID AS ID, StudentID, IsActive, EndedAt AS EndDate, UpdatedByUserID AS UpdatedBy FROM tbl_PassengerAssignment;
+
+-- ---------------------------------------------------------------- teacher dashboard
+-- The teacher dashboard reads staff (and the user each is linked to), their subject assignments,
+-- sections, timetable and pupils under icc_* names.
+CREATE OR REPLACE VIEW icc_staff_user_map AS SELECT StaffID AS staff_id, UserID AS user_entry_id FROM staff WHERE UserID IS NOT NULL;
+CREATE OR REPLACE VIEW icc_staff AS
+  SELECT StaffID AS staffCode, FullName AS staffNameAra, StaffCode AS staffNo, JobTitle AS staffPosition, StaffType AS staffType,
+         Phone AS staffPhone, Email AS staffEmail, Specialization AS staffSpecialization
+  FROM staff WHERE IsDeleted = 0;
+CREATE OR REPLACE VIEW icc_subjects AS SELECT SubjectID AS subjectCode, SubjectCode AS engSubj, SubjectName AS subjectName FROM subjects;
+CREATE OR REPLACE VIEW icc_section_staff AS
+  SELECT ClassSubjectID AS section_assgID, AcademicYearID AS year_id, SubjectID AS subject_id, ClassID AS class_id,
+         SectionID AS section_id, StaffID AS staff_id, IsRequired AS is_required, WeeklyHours AS weekly_hours, GradeID AS grade_id
+  FROM class_subjects WHERE StaffID IS NOT NULL;
+CREATE OR REPLACE VIEW icc_section AS
+  SELECT se.SectionID AS section_id, se.Name AS section_name, c.Name AS className, g.Name AS gradeName
+  FROM Sections se JOIN Classes c ON c.ClassID = se.ClassID LEFT JOIN Grades g ON g.GradeID = c.GradeID;
+CREATE OR REPLACE VIEW icc_section_staff_timetable AS
+  SELECT s.Id AS sst_section_staff_timetableID, NULL AS section_staff_assgID, p.PeriodOrder AS timetable_id,
+         s.DayOfWeekNo AS week_day_code, s.SubjectID AS subject_id, s.StaffID AS staff_id, p.StartTime AS startTime,
+         p.EndTime AS endTime, NULL AS sst_to_date, sub.SubjectName AS subjectName, c.Name AS className,
+         se.Name AS sectionName, r.RoomName AS roomName
+  FROM school_schedule s JOIN school_periods p ON p.Id = s.PeriodID
+  LEFT JOIN subjects sub ON sub.SubjectID = s.SubjectID
+  LEFT JOIN Sections se ON se.SectionID = s.SectionID
+  LEFT JOIN Classes c ON c.ClassID = COALESCE(s.ClassID, se.ClassID)
+  LEFT JOIN school_rooms r ON r.Id = s.RoomID
+  WHERE s.IsDeleted = 0;
+CREATE OR REPLACE VIEW icc_section_student AS
+  SELECT e.EnrollmentID AS enrollment_id, e.StudentID AS student_id, e.AcademicYearID AS student_year, e.ClassID AS class_id,
+         e.SectionID AS section_id, se.Name AS section_name
+  FROM StudentEnrollments e LEFT JOIN Sections se ON se.SectionID = e.SectionID WHERE e.Status = 'Active';
+CREATE OR REPLACE VIEW icc_student AS
+  SELECT id AS studentCode, full_name_ar AS full_name, full_name_en AS full_name_eng, student_code FROM students;

@@ -395,6 +395,25 @@ public sealed class AcademicsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Teacher_dashboard_shows_a_teachers_assignments_and_pupils()
+    {
+        var c = await Admin();
+        var tag = Tag();
+        var (s, _, good, weak) = await MarkedExamAsync(c, tag);
+        var staff = await StaffTests.AddStaffAsync(c, $"Teacher {tag}");
+        var subject = (await Get(c, $"/api/school/subjects/class-assignments?yearId={s.Year}&sectionId={s.Section1}"))[0].GetProperty("subjectID").GetInt32();
+        await Post(c, "/api/school/subjects/class-assignments/bulk", new { academicYearID = s.Year, sectionIDs = new[] { s.Section1 }, lines = new[] { new { subjectID = subject, staffID = staff, weeklyHours = 5 } } });
+
+        Assert.Contains((await Get(c, "/api/teacher/teachers")).EnumerateArray(), t => t.GetProperty("staffID").GetInt32() == staff);
+        var board = await Get(c, $"/api/teacher/dashboard?yearId={s.Year}&staffId={staff}");
+        var lesson = board.GetProperty("assignments").EnumerateArray().Single();
+        Assert.Equal(($"4A {tag}", $"S1 {tag}", $"Arabic {tag}", 5), (lesson.GetProperty("className").GetString(), lesson.GetProperty("sectionName").GetString(), lesson.GetProperty("subjectName").GetString(), lesson.GetProperty("weeklyHours").GetInt32()));
+        Assert.Equal(2, board.GetProperty("stats").GetProperty("studentCount").GetInt32());
+        var pupils = await Get(c, $"/api/teacher/class-students?yearId={s.Year}&classId={s.Class}&staffId={staff}");
+        Assert.Equal(new[] { good, weak }.Order(), pupils.EnumerateArray().Select(p => p.GetProperty("studentID").GetInt32()).Order());
+    }
+
+    [Fact]
     public async Task School_info_form_lists_the_years_grades()
     {
         var c = await Admin();

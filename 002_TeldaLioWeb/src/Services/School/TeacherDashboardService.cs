@@ -32,7 +32,7 @@ LIMIT 1");
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = conn.CreateCommand(@"
-SELECT staffCode, staffNameAra, staffNameEng, staffPosition
+SELECT staffCode, staffNameAra, staffNo, staffPosition
 FROM icc_staff
 ORDER BY staffNameAra");
         var list = new List<TeacherOption>();
@@ -42,7 +42,7 @@ ORDER BY staffNameAra");
             list.Add(new TeacherOption(
                 r.Int("staffCode"),
                 r.Text("staffNameAra"),
-                r.Text("staffNameEng"),
+                r.Text("staffNo"),
                 r.Text("staffPosition")
             ));
         }
@@ -71,7 +71,7 @@ ORDER BY staffNameAra");
 
         StaffInfo? staff;
         await using (var cmd = conn.CreateCommand(@"
-SELECT s.staffCode, s.staffNameAra, s.staffNameEng, s.staffPosition, s.staffPhone, s.staffEmail, s.staffAddress
+SELECT s.staffCode, s.staffNameAra, s.staffNo, s.staffType, s.staffPhone, s.staffEmail, s.staffSpecialization
 FROM icc_staff s
 WHERE s.staffCode = @staffId
 LIMIT 1"))
@@ -83,11 +83,11 @@ LIMIT 1"))
             staff = new StaffInfo(
                 r.Int("staffCode"),
                 r.Text("staffNameAra"),
-                r.Text("staffNameEng"),
-                r.Text("staffPosition"),
-                r.IsDBNull(r.GetOrdinal("staffPhone")) ? null : r.Text("staffPhone"),
+                r.Text("staffNo"),
+                r.Text("staffType"),
                 r.IsDBNull(r.GetOrdinal("staffEmail")) ? null : r.Text("staffEmail"),
-                r.IsDBNull(r.GetOrdinal("staffAddress")) ? null : r.Text("staffAddress")
+                r.IsDBNull(r.GetOrdinal("staffPhone")) ? null : r.Text("staffPhone"),
+                r.IsDBNull(r.GetOrdinal("staffSpecialization")) ? null : r.Text("staffSpecialization")
             );
         }
 
@@ -96,12 +96,12 @@ LIMIT 1"))
         // columns are then read through Text.
         await using (var cmd = conn.CreateCommand(@"
 SELECT ss.section_assgID, ss.year_id, ss.subject_id, subj.engSubj, subj.subjectName,
-       ss.class_id, ss.is_class_teacher,
-       class.className, class.className_ara,
+       ss.class_id, ss.is_required, ss.weekly_hours, ss.grade_id,
+       class.className, class.gradeName,
        sec.section_id, sec.section_name
 FROM icc_section_staff ss
 LEFT JOIN icc_subjects subj ON subj.subjectCode = ss.subject_id
-LEFT JOIN icc_section class ON class.section_id = ss.class_id
+LEFT JOIN icc_section class ON class.section_id = ss.section_id
 LEFT JOIN icc_section sec ON sec.section_id = ss.section_id
 WHERE ss.staff_id = @staffId AND ss.year_id = @yearId
 ORDER BY ss.section_id, subj.subjectName"))
@@ -114,16 +114,16 @@ ORDER BY ss.section_id, subj.subjectName"))
             {
                 assignments.Add(new TeacherAssignment(
                     r.Int("section_assgID"),
+                    r.Text("gradeName"),
+                    r.Text("className"),
+                    r.Text("section_name"),
                     r.Text("engSubj"),
                     r.Text("subjectName"),
-                    r.Text("className"),
-                    r.Text("className_ara"),
-                    r.Text("section_name"),
-                    r.Int("class_id"),
-                    r.Int("is_class_teacher") == 1,
-                    r.IsDBNull(r.GetOrdinal("subject_id")) ? null : r.Int("subject_id"),
+                    r.Int("weekly_hours"),
+                    r.Int("is_required") == 1,
+                    r.IsDBNull(r.GetOrdinal("class_id")) ? null : r.Int("class_id"),
                     r.IsDBNull(r.GetOrdinal("section_id")) ? null : r.Int("section_id"),
-                    r.IsDBNull(r.GetOrdinal("year_id")) ? null : r.Int("year_id")
+                    r.IsDBNull(r.GetOrdinal("grade_id")) ? null : r.Int("grade_id")
                 ));
             }
         }
@@ -144,7 +144,7 @@ ORDER BY ss.section_id, subj.subjectName"))
         {
             await using var cmd = conn.CreateCommand(@"
 SELECT sst_section_staff_timetableID, section_staff_assgID, timetable_id, week_day_code,
-       subject_id, staff_id, startTime, endTime, sst_to_date
+       subject_id, staff_id, startTime, endTime, sst_to_date, subjectName, className, sectionName, roomName
 FROM icc_section_staff_timetable
 WHERE staff_id = @staffId
   AND (sst_to_date IS NULL OR sst_to_date >= NOW())
@@ -157,14 +157,14 @@ ORDER BY week_day_code, startTime");
             {
                 list.Add(new TimetableEntry(
                     r.Int("sst_section_staff_timetableID"),
-                    r.Int("section_staff_assgID"),
+                    r.Int("week_day_code"),
                     r.Int("timetable_id"),
-                    r.IsDBNull(r.GetOrdinal("subject_id")) ? null : r.Text("subject_id"),
-                    r.IsDBNull(r.GetOrdinal("staff_id")) ? null : r.Text("staff_id"),
-                    r.Text("week_day_code"),
-                    r.Text("startTime"),
-                    r.Text("endTime"),
-                    r.Text("sst_to_date")
+                    r.IsDBNull(r.GetOrdinal("startTime")) ? null : r.Text("startTime"),
+                    r.IsDBNull(r.GetOrdinal("endTime")) ? null : r.Text("endTime"),
+                    r.Text("subjectName"),
+                    r.Text("className"),
+                    r.Text("sectionName"),
+                    r.Text("roomName")
                 ));
             }
             return list;
@@ -176,8 +176,8 @@ ORDER BY week_day_code, startTime");
     }
 
     /// <summary>
-    /// Counts for the dashboard in one round trip. Assignment, subject and class counts are limited
-    /// to the year. The timetable count uses the same current-date rule as GetTimetableAsync.
+    /// Counts for the dashboard in one round trip, limited to the year: subjects, classes, pupils
+    /// taught and weekly hours.
     /// </summary>
     private static async Task<TeacherStats> GetTeacherStatsAsync(DbConnection conn, int staffId, int yearId)
     {
@@ -186,17 +186,20 @@ SELECT
   (SELECT COUNT(DISTINCT section_assgID) FROM icc_section_staff WHERE staff_id = @staffId AND year_id = @yearId) as assignment_count,
   (SELECT COUNT(DISTINCT subject_id) FROM icc_section_staff WHERE staff_id = @staffId AND year_id = @yearId) as subject_count,
   (SELECT COUNT(DISTINCT class_id) FROM icc_section_staff WHERE staff_id = @staffId AND year_id = @yearId) as class_count,
-  (SELECT COUNT(*) FROM icc_section_staff_timetable WHERE staff_id = @staffId AND (sst_to_date IS NULL OR sst_to_date >= NOW())) as timetable_count");
+  (SELECT COUNT(*) FROM icc_section_staff_timetable WHERE staff_id = @staffId AND (sst_to_date IS NULL OR sst_to_date >= NOW())) as timetable_count,
+  (SELECT COUNT(DISTINCT se.student_id) FROM icc_section_student se JOIN icc_section_staff ss ON ss.class_id = se.class_id AND (ss.section_id IS NULL OR ss.section_id = se.section_id)
+   WHERE ss.staff_id = @staffId AND ss.year_id = @yearId AND se.student_year = @yearId) as student_count,
+  (SELECT COALESCE(SUM(weekly_hours), 0) FROM icc_section_staff WHERE staff_id = @staffId AND year_id = @yearId) as weekly_hours");
         cmd.Parameters.AddWithValue("@staffId", staffId);
         cmd.Parameters.AddWithValue("@yearId", yearId);
         await using var r = await cmd.ExecuteReaderAsync();
         // A SELECT with only scalar subqueries returns one row, so this fallback is defensive.
         if (!await r.ReadAsync()) return new TeacherStats(0, 0, 0, 0);
         return new TeacherStats(
-            r.Int("assignment_count"),
             r.Int("subject_count"),
             r.Int("class_count"),
-            r.Int("timetable_count")
+            r.Int("student_count"),
+            r.Int("weekly_hours")
         );
     }
 
@@ -261,7 +264,7 @@ WHERE staff_id = @staffId AND year_id = @yearId AND class_id = @classId"))
                 : "AND se.section_id IN (" + string.Join(",", nonNullSections) + ")";
 
         await using var cmd = conn.CreateCommand(@"
-SELECT stud.studentCode, se.student_id
+SELECT se.enrollment_id, se.student_id, stud.full_name, stud.student_code, se.section_name
 FROM icc_section_student se
 JOIN icc_student stud ON stud.studentCode = se.student_id
 WHERE se.student_year = @yearId AND se.class_id = @classId " + sectionFilter + @"
@@ -279,11 +282,11 @@ ORDER BY stud.full_name_eng");
         while (await r2.ReadAsync())
         {
             list.Add(new TeacherClassStudent(
-                r2.Int("studentCode"),
+                r2.Int("enrollment_id"),
                 r2.Int("student_id"),
-                r2.Text("full_name_eng"),
-                r2.Text("student_scientific_number"),
-                r2.Text("studentPhone")
+                r2.Text("full_name"),
+                r2.Text("student_code"),
+                r2.Text("section_name")
             ));
         }
         return list;
