@@ -97,10 +97,19 @@ CREATE OR REPLACE VIEW dqStaff AS
          Email, HireDate, LeftDate AS LeaveDate, ContractEndDate AS ContractEnd, Notes, Status = 'ACTIVE' AS IsActive
   FROM staff;
 CREATE TABLE IF NOT EXISTS dqSubcollection (SpecialtyID INT PRIMARY KEY, SpecialtyName VARCHAR(150) NOT NULL);
-CREATE TABLE IF NOT EXISTS dqStaffAssignment (StaffID INT NOT NULL, SubjectID INT NOT NULL, GradeLevel INT NOT NULL, CurrentFlag TINYINT(1) NOT NULL DEFAULT 1);
-CREATE TABLE IF NOT EXISTS dqStudySubject (SubjectID INT PRIMARY KEY, Tier INT NOT NULL DEFAULT 0, SubjectName VARCHAR(150) NOT NULL, PeriodsPerWeek INT NOT NULL DEFAULT 0, SpecialtyID INT NULL, IsActive TINYINT(1) NOT NULL DEFAULT 1);
-CREATE TABLE IF NOT EXISTS dqGradeLevel (GradeLevel INT PRIMARY KEY, GradeName VARCHAR(100) NOT NULL, YearID INT NOT NULL);
-CREATE TABLE IF NOT EXISTS dqAcademicYear (YearID INT PRIMARY KEY, YearName VARCHAR(100) NOT NULL);
+-- The staff load reads the subject assignments (per section, a section standing for a grade level
+-- in a year, with its lessons on the timetable), the subjects and the years under dq* names.
+CREATE OR REPLACE VIEW dqStaffAssignment AS
+  SELECT cs.StaffID, cs.SubjectID, cs.SectionID AS GradeLevel, cs.IsActive AS CurrentFlag, cs.WeeklyHours,
+         (SELECT COUNT(*) FROM school_schedule ss WHERE ss.StaffID = cs.StaffID AND ss.SubjectID = cs.SubjectID
+            AND ss.SectionID = cs.SectionID AND ss.IsDeleted = 0) AS ScheduledHours
+  FROM class_subjects cs WHERE cs.StaffID IS NOT NULL AND cs.SectionID IS NOT NULL;
+CREATE OR REPLACE VIEW dqStudySubject AS
+  SELECT SubjectID, 0 AS Tier, SubjectName, 0 AS PeriodsPerWeek, NULL AS SpecialtyID, IsActive AND NOT IsDeleted AS IsActive FROM subjects;
+CREATE OR REPLACE VIEW dqGradeLevel AS
+  SELECT se.SectionID AS GradeLevel, g.Name AS GradeName, c.AcademicYearID AS YearID, c.GradeID, se.Name AS SectionName
+  FROM Sections se JOIN Classes c ON c.ClassID = se.ClassID LEFT JOIN Grades g ON g.GradeID = c.GradeID;
+CREATE OR REPLACE VIEW dqAcademicYear AS SELECT id AS YearID, year_name AS YearName FROM sch_academic_year;
 CREATE TABLE IF NOT EXISTS dqSystemSetting (SettingKey VARCHAR(100) PRIMARY KEY, SettingValue VARCHAR(500) NOT NULL DEFAULT '');
 
 CREATE TABLE IF NOT EXISTS staff_subject (

@@ -395,7 +395,7 @@ public sealed class AcademicsTests(AppFixture app)
     }
 
     [Fact]
-    public async Task Teacher_dashboard_shows_a_teachers_assignments_and_pupils()
+    public async Task Teacher_dashboard_and_staff_load_show_a_teachers_assignments()
     {
         var c = await Admin();
         var tag = Tag();
@@ -411,6 +411,11 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal(2, board.GetProperty("stats").GetProperty("studentCount").GetInt32());
         var pupils = await Get(c, $"/api/teacher/class-students?yearId={s.Year}&classId={s.Class}&staffId={staff}");
         Assert.Equal(new[] { good, weak }.Order(), pupils.EnumerateArray().Select(p => p.GetProperty("studentID").GetInt32()).Order());
+
+        // The staff load counts the same assignment in its year.
+        var load = await Get(c, $"/api/school/staff-load?yearId={s.Year}");
+        Assert.Equal($"Y-{tag}", load.GetProperty("yearName").GetString());
+        Assert.Equal(5, load.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("staffID").GetInt32() == staff).GetProperty("plannedHours").GetInt32());
     }
 
     [Fact]

@@ -120,7 +120,7 @@ public sealed class StaffLoadService(MelroliaConnectionFactory db)
         var lines = new Dictionary<int, List<StaffLoadLine>>();
         cmd = conn.CreateCommand("""
             SELECT sta.StaffID, sb.Tier, sta.SubjectID, sb.SubjectName, sta.GradeLevel,
-                   gl.GradeName, sb.PeriodsPerWeek, sb.SpecialtyID
+                   gl.GradeName, sb.PeriodsPerWeek, sb.SpecialtyID, gl.GradeID, gl.SectionName, sta.WeeklyHours, sta.ScheduledHours
               FROM dqStaffAssignment sta
               JOIN dqStudySubject sb ON sb.SubjectID = sta.SubjectID
               JOIN dqGradeLevel gl ON gl.GradeLevel = sta.GradeLevel
@@ -135,9 +135,9 @@ public sealed class StaffLoadService(MelroliaConnectionFactory db)
                 {
                     var staffId = I(r, "StaffID");
                     if (!lines.TryGetValue(staffId, out var list)) lines[staffId] = list = [];
-                    list.Add(new StaffLoadLine(I(r, "Tier"), S(r, "SubjectName"), I(r, "GradeLevel"),
-                        S(r, "GradeName"), I(r, "SubjectID"), S(r, "SpecialtyName"),
-                        I(r, "PeriodsPerWeek"), I(r, "SpecialtyID")));
+                    list.Add(new StaffLoadLine(I(r, "SubjectID"), S(r, "SubjectName"), I(r, "GradeID"),
+                        S(r, "GradeName"), I(r, "GradeLevel"), S(r, "SectionName"),
+                        I(r, "WeeklyHours"), I(r, "ScheduledHours")));
                 }
         }
 
