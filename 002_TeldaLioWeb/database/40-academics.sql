@@ -601,6 +601,12 @@ CREATE TABLE IF NOT EXISTS skill_categories (
 CREATE TABLE IF NOT EXISTS skills (
   SkillID INT AUTO_INCREMENT PRIMARY KEY, CategoryID INT NOT NULL, SkillName VARCHAR(200) NOT NULL,
   MinAge INT NULL, MaxAge INT NULL, DisplayOrder INT NOT NULL DEFAULT 0, IsActive TINYINT(1) NOT NULL DEFAULT 1);
+-- No page edits the skill catalogue, so the schema ships the plainest one an assessment needs.
+INSERT INTO skill_categories (CategoryID, CategoryName, CategoryType, DisplayOrder)
+SELECT 1, 'المهارات الحركية', 'motor', 1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM skill_categories WHERE CategoryID = 1);
+INSERT INTO skills (SkillID, CategoryID, SkillName, MinAge, MaxAge, DisplayOrder)
+SELECT n.id, 1, n.name, 3, 6, n.id FROM (SELECT 1 AS id, 'يمسك القلم بشكل صحيح' AS name UNION ALL SELECT 2, 'يقفز على قدم واحدة'
+  UNION ALL SELECT 3, 'يرمي الكرة ويلتقطها') n WHERE NOT EXISTS (SELECT 1 FROM skills WHERE SkillID = n.id);
 CREATE TABLE IF NOT EXISTS student_skill_assessments (
   AssessmentID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, SkillID INT NOT NULL, assessment_date DATE NOT NULL,
   proficiency_level INT NOT NULL, `Level` INT NULL, Notes VARCHAR(500) NULL, created_by INT NULL);

@@ -268,6 +268,13 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.False((await c.PostAsJsonAsync("/api/kindergarten/activities", activity with { title = " " })).IsSuccessStatusCode);
         await Ok(await c.DeleteAsync($"/api/kindergarten/activities/{id}"));
         Assert.Equal(0, (await Get(c, $"/api/kindergarten/activities?yearId={s.Year}&date=2030-10-05")).GetArrayLength());
+
+        // The shipped skill catalogue lets a skill be assessed.
+        Assert.NotEqual(0, (await Get(c, "/api/kindergarten/skill-categories")).GetArrayLength());
+        var skill = (await Get(c, "/api/kindergarten/skills"))[0].GetProperty("skillID").GetInt32();
+        var pupil = await PupilAsync(c, s, s.Section1, "kg");
+        await Post(c, $"/api/kindergarten/student/{pupil}/skills", new { skillID = skill, assessDate = "2030-10-05", level = 3, notes = "steady" });
+        Assert.Equal(3, (await Get(c, $"/api/kindergarten/student/{pupil}/skills")).EnumerateArray().Single(x => x.GetProperty("skillID").GetInt32() == skill).GetProperty("level").GetInt32());
     }
 
     [Fact]
