@@ -688,7 +688,7 @@ ALTER TABLE Sections
   ADD COLUMN IF NOT EXISTS grade_level_id INT NULL,
   ADD COLUMN IF NOT EXISTS fiscal_year_id INT NULL,
   ADD COLUMN IF NOT EXISTS section_sex VARCHAR(10) NULL,
-  ADD COLUMN IF NOT EXISTS reference INT NULL;
+  ADD COLUMN IF NOT EXISTS reference INT NOT NULL DEFAULT 4;
 ALTER TABLE subjects ADD COLUMN IF NOT EXISTS item_name VARCHAR(150) AS (SubjectName) VIRTUAL;
 
 -- Promotion: classes, sections and grades by NameAr and StatusCode, a section's year, stages as
@@ -700,8 +700,12 @@ ALTER TABLE Sections
   ADD COLUMN IF NOT EXISTS NameAr VARCHAR(120) AS (Name) VIRTUAL,
   ADD COLUMN IF NOT EXISTS StatusCode VARCHAR(10) AS (IF(Status = 1 AND IsDeleted = 0, 'active', 'inactive')) VIRTUAL,
   ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL;
+-- A new section takes its class's year and grade (the school-info form counts sections by them; every
+-- section the structure saves is a class section, reference 4).
 CREATE OR REPLACE TRIGGER Sections_AcademicYear BEFORE INSERT ON Sections FOR EACH ROW
-  SET NEW.AcademicYearID = COALESCE(NEW.AcademicYearID, (SELECT c.AcademicYearID FROM Classes c WHERE c.ClassID = NEW.ClassID));
+  SET NEW.AcademicYearID = COALESCE(NEW.AcademicYearID, (SELECT c.AcademicYearID FROM Classes c WHERE c.ClassID = NEW.ClassID)),
+      NEW.fiscal_year_id = NEW.AcademicYearID,
+      NEW.grade_level_id = (SELECT c.GradeID FROM Classes c WHERE c.ClassID = NEW.ClassID);
 ALTER TABLE Grades
   ADD COLUMN IF NOT EXISTS NameAr VARCHAR(120) AS (Name) VIRTUAL,
   ADD COLUMN IF NOT EXISTS CurriculumStageID INT AS (StageID) VIRTUAL;

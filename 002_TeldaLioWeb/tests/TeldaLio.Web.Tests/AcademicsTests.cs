@@ -433,6 +433,6 @@ public sealed class AcademicsTests(AppFixture app)
         var s = await NewStructureAsync(c, tag);
         var form = await Get(c, $"/api/school/forms/school-info?yearId={s.Year}");
         Assert.Equal($"Y-{tag}", form.GetProperty("yearName").GetString());
-        Assert.Contains(form.GetProperty("grades").EnumerateArray(), g => g.GetProperty("gradeName").GetString() == $"Fourth {tag}");
+        Assert.Equal(2, form.GetProperty("grades").EnumerateArray().Single(g => g.GetProperty("gradeName").GetString() == $"Fourth {tag}").GetProperty("sections").GetInt32());
     }
 }

@@ -47,7 +47,7 @@ GROUP BY gl.grade_level_order,gl.grade_name ORDER BY gl.grade_level_order"))
             await using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 grades.Add(new GradeCount(DbRows.Text(r, "grade_name"),
-                    Num(r, "classes"), Num(r, "boys"), Num(r, "girls"), Num(r, "total")));
+                    Num(r, "classes"), Num(r, "total"), Num(r, "boys"), Num(r, "girls")));
         }
 
         var staff = new List<StaffBrief>();
