@@ -284,7 +284,7 @@ public sealed class ScheduleController : ControllerBase
             // transaction so its reads belong to the same unit of work.
             await AcademicYearGuard.EnsureOpenAsync(conn, tx, req.AcademicYearID);
 
-            // The period's school must be the one the module is enabled for
+            // The year's school must be the one the module is enabled for
             await using (var pc = conn.CreateCommand(@"
                 SELECT s2.SchoolID FROM school_years y2
                 JOIN school_sections s2 ON s2.ID = y2.SectionID

@@ -73,9 +73,8 @@ public sealed class PromotionService
             ORDER BY cl.NameAr, sec.NameAr, s.FullName
             """);
         DbParameterCollectionExtensions.AddWithValue(cmd.Parameters, "@yearId", yearId);
-        // With no target year the -1 matches no promotion row, so nobody is filtered out as
-        // already moved, and the TargetYearID column reads back as -1, which gives a false "has
-        // target" flag.
+        // With no target year the -1 matches no promotion row and no enrolment, so nobody is
+        // filtered out as already moved and nobody reads as enrolled next year.
         DbParameterCollectionExtensions.AddWithValue(cmd.Parameters, "@targetYearId", targetYearId ?? -1);
         if (gradeId.HasValue) DbParameterCollectionExtensions.AddWithValue(cmd.Parameters, "@gradeId", gradeId.Value);
         if (classId.HasValue) DbParameterCollectionExtensions.AddWithValue(cmd.Parameters, "@classId", classId.Value);
