@@ -111,13 +111,13 @@ CREATE OR REPLACE VIEW sch_enrollment AS
 
 -- ---------------------------------------------------------------- structure listings
 CREATE OR REPLACE VIEW vw_StagesComplete AS
-  SELECT s.StageID, s.Name, s.SortOrder, s.IsHighSchoolDiplomaOption, s.IsBuiltIn, s.FormerName, s.Status,
+  SELECT s.StageID, s.StageCode, s.Name, s.SortOrder, s.IsForSchool, s.IsForInstitute, s.IsHighSchoolDiplomaOption, s.IsBuiltIn, s.FormerName, s.Status,
          s.InstitutionType, s.ParentType,
          (SELECT COUNT(*) FROM Grades g WHERE g.StageID = s.StageID AND g.IsDeleted = 0) AS GradeCount
   FROM Stages s WHERE s.IsDeleted = 0;
 
 CREATE OR REPLACE VIEW vw_ClassesComplete AS
-  SELECT c.ClassID, c.SortOrder, st.Name AS StageName, c.GradeID, g.Name AS GradeName, c.Name, g.GradeTypeKey,
+  SELECT c.ClassID, c.SortOrder, st.Name AS StageName, c.GradeID, g.Name AS GradeName, c.Name, g.GradeTypeKey, c.ClassCode, c.Capacity,
          c.AcademicYearID, ay.year_name AS AcademicYearName, c.Status,
          (SELECT COUNT(*) FROM Sections se WHERE se.ClassID = c.ClassID AND se.IsDeleted = 0) AS SectionCount,
          (SELECT COUNT(*) FROM StudentEnrollments e WHERE e.ClassID = c.ClassID AND e.Status = 'Active') AS StudentCount
@@ -202,9 +202,9 @@ CREATE OR REPLACE VIEW sch_subject_assignment AS
          DisplayOrder AS display_order, Notes AS notes, IsActive AS is_active, IsDeleted AS is_deleted, IsVisible AS is_visible
   FROM class_subjects;
 
--- A section as the bulk assignment looks it up: its id, its class's grade and its year.
+-- A section as the bulk assignment looks it up: its id, its class, its class's grade and its year.
 CREATE OR REPLACE VIEW academic_classes AS
-  SELECT se.SectionID AS CourseID, c.GradeID AS ParentCourseID, c.AcademicYearID AS ClassID
+  SELECT se.SectionID AS CourseID, se.ClassID AS CourseClassID, c.GradeID AS ParentCourseID, c.AcademicYearID AS ClassID
   FROM Sections se JOIN Classes c ON c.ClassID = se.ClassID;
 
 -- Which enrolled students a class subject reaches: those of its section, else of its class, else
@@ -335,7 +335,12 @@ ALTER TABLE staff
   ADD COLUMN IF NOT EXISTS Specialization VARCHAR(150) NULL,
   ADD COLUMN IF NOT EXISTS SubjectID INT NULL,
   ADD COLUMN IF NOT EXISTS IsDeleted TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS TimetableMaxPeriodsPerDay INT NULL;
+  ADD COLUMN IF NOT EXISTS TimetableMaxPeriodsPerDay INT NULL,
+  ADD COLUMN IF NOT EXISTS StaffCode VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS Phone VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS Email VARCHAR(150) NULL,
+  ADD COLUMN IF NOT EXISTS JobTitle VARCHAR(150) NULL,
+  ADD COLUMN IF NOT EXISTS UserID INT NULL;
 
 CREATE TABLE IF NOT EXISTS school_periods (
   Id INT AUTO_INCREMENT PRIMARY KEY,
@@ -360,10 +365,15 @@ CREATE TABLE IF NOT EXISTS school_rooms (
 CREATE TABLE IF NOT EXISTS org_schools (Id INT AUTO_INCREMENT PRIMARY KEY, SchoolName VARCHAR(200) NOT NULL DEFAULT '');
 
 -- The schedule list and entry check name sections, subjects, teachers and years this way.
-CREATE OR REPLACE VIEW school_sections AS SELECT SectionID AS ID, Name AS SectionName, SchoolID, ClassID FROM Sections;
+-- A section saved by the structure pages names no school: it is the institution's one school (1).
+CREATE OR REPLACE VIEW school_sections AS SELECT SectionID AS ID, Name AS SectionName, COALESCE(SchoolID, 1) AS SchoolID, ClassID FROM Sections;
 CREATE OR REPLACE VIEW school_subjects AS SELECT SubjectID AS ID, SubjectName, SubjectCode FROM subjects;
 CREATE OR REPLACE VIEW school_staff AS SELECT StaffID AS ID_Staff, FullName AS StaffName FROM staff;
-CREATE OR REPLACE VIEW school_years AS SELECT id AS Id, year_name AS Name, NULL AS ClassID, NULL AS SectionID FROM sch_academic_year;
+-- A year's school is that of its sections (the entry check reads it through the year's first section).
+CREATE OR REPLACE VIEW school_years AS
+  SELECT y.id AS Id, y.year_name AS Name, NULL AS ClassID,
+         (SELECT MIN(se.SectionID) FROM Sections se JOIN Classes c ON c.ClassID = se.ClassID WHERE c.AcademicYearID = y.id) AS SectionID
+  FROM sch_academic_year y;
 
 -- The timetable generator's names.
 CREATE OR REPLACE VIEW tblPeriods AS
@@ -489,33 +499,40 @@ CREATE TABLE IF NOT EXISTS academic_year_settings (
   DecisionMarks DECIMAL(6,2) NOT NULL DEFAULT 5,
   DecisionRounds INT NOT NULL DEFAULT 1,
   MaxDecisionPerSubject DECIMAL(6,2) NOT NULL DEFAULT 5,
-  Round2Mode VARCHAR(20) NOT NULL DEFAULT 'WithCoursework',
+  Round2Mode VARCHAR(20) NULL DEFAULT 'WithCoursework',
   RoundFinalGrade TINYINT(1) NULL
 );
 CREATE TABLE IF NOT EXISTS configurations (ConfigKey VARCHAR(100) PRIMARY KEY);
 ALTER TABLE configurations ADD COLUMN IF NOT EXISTS ConfigValue TEXT NULL;
 
 -- ---------------------------------------------------------------- class comparison
--- The comparison names the year, its classes, sections and members in Persian; its results
--- chain (exam uploads and their marks) has tables of its own.
+-- The comparison names the year, its classes, sections and members in Persian.
 CREATE OR REPLACE VIEW `دوره_تحصیلی` AS SELECT id AS `شناسه`, year_name AS `اسم`, year_name AS `نام` FROM sch_academic_year;
-CREATE OR REPLACE VIEW `ترم` AS SELECT ExamTermID AS `شناسه`, TermName AS `عنوان` FROM exam_terms;
-CREATE OR REPLACE VIEW `دوره_پایه` AS SELECT ClassID AS `شناسه`, Name AS `نام`, AcademicYearID AS `دوره_تحصیلی_شناسه` FROM Classes;
+CREATE OR REPLACE VIEW `ترم` AS SELECT ExamTermID AS `شناسه`, TermName AS `عنوان`, ExamTermID AS `ترم_شناسه` FROM exam_terms;
+CREATE OR REPLACE VIEW `دوره_پایه` AS
+  SELECT c.ClassID AS `شناسه`, c.Name AS `نام`, c.AcademicYearID AS `دوره_تحصیلی_شناسه`, g.Name AS `پایه`, c.GradeID AS `پایه_شناسه`
+  FROM Classes c LEFT JOIN Grades g ON g.GradeID = c.GradeID;
 CREATE OR REPLACE VIEW `بخش_حوزه` AS SELECT SectionID AS `شناسه`, Name AS `نام`, ClassID AS `دوره_پایه_شناسه` FROM Sections;
 CREATE OR REPLACE VIEW `بخش_مقطع` AS SELECT SectionID AS `شناسه`, Name AS `نام`, ClassID AS `دوره_پایه_شناسه` FROM Sections;
 CREATE OR REPLACE VIEW `عضویت_حوزه` AS
   SELECT e.StudentID AS `شناسه`, s.FullName AS `نام_خانوادگی`, '' AS `نام_اختصاص`, e.SectionID AS `بخش_مقطع_شناسه`
   FROM StudentEnrollments e JOIN students s ON s.StudentID = e.StudentID WHERE e.Status = 'Active';
-CREATE TABLE IF NOT EXISTS `آزمون` (`شناسه` INT AUTO_INCREMENT PRIMARY KEY, `ترم_شناسه` INT NULL, `از` DECIMAL(10,2) NULL, `مرتب_سازی` INT NULL, `آزمون_محور` TINYINT(1) NOT NULL DEFAULT 0);
-CREATE TABLE IF NOT EXISTS `بارگذاری_آزمون` (`شناسه` INT AUTO_INCREMENT PRIMARY KEY, `آزمون_شناسه` INT NOT NULL);
-CREATE TABLE IF NOT EXISTS `م` (`شناسه` INT AUTO_INCREMENT PRIMARY KEY, `دارد` VARCHAR(200) NULL);
-CREATE TABLE IF NOT EXISTS `اطلاعات_بارگزاری_امتحان` (
-  `شناسه` INT AUTO_INCREMENT PRIMARY KEY, `عنوان` VARCHAR(200) NULL, `حد_اعلا` DECIMAL(10,2) NULL, `بارگذاری_آزمون_شناسه` INT NOT NULL,
-  `درس_مجازی_شناسه` INT NULL, `واقعی_شناسه` INT NULL, `ترتیب` INT NOT NULL DEFAULT 0);
-CREATE TABLE IF NOT EXISTS `نتیجه_آزمون_ها` (
-  `شناسه` INT AUTO_INCREMENT PRIMARY KEY, `عضویت_حوزه_شناسه` INT NOT NULL, `مجازی_شناسه` INT NOT NULL, `درصد` DECIMAL(10,2) NULL,
-  `نمره` DECIMAL(10,2) NULL, `وضعیت` VARCHAR(30) NULL, `وضعیت_نهایی_جدول_اصلی` TINYINT(1) NOT NULL DEFAULT 0,
-  `تصدیق_نمرات` INT NOT NULL DEFAULT -1, `ایجاد_از_غیبت` TINYINT(1) NOT NULL DEFAULT 0);
+-- The results chain is the exams and their marks: each exam is its own upload, each mark a result
+-- (as a percentage of the exam's maximum, with the pass mark on the same scale).
+CREATE OR REPLACE VIEW `آزمون` AS SELECT ExamID AS `شناسه`, ExamTermID AS `ترم_شناسه`, 100 AS `از`, 2 AS `مرتب_سازی`, 1 AS `آزمون_محور` FROM exams;
+CREATE OR REPLACE VIEW `بارگذاری_آزمون` AS SELECT ExamID AS `شناسه`, ExamID AS `آزمون_شناسه` FROM exams;
+CREATE OR REPLACE VIEW `م` AS SELECT SubjectID AS `شناسه`, SubjectName AS `دارد` FROM subjects;
+CREATE OR REPLACE VIEW `اطلاعات_بارگزاری_امتحان` AS
+  SELECT ExamID AS `شناسه`, ExamName AS `عنوان`, MaxGrade AS `حد_اعلا`, ExamID AS `بارگذاری_آزمون_شناسه`,
+         SubjectID AS `درس_مجازی_شناسه`, NULL AS `واقعی_شناسه`, ExamRound AS `ترتیب`
+  FROM exams;
+CREATE OR REPLACE VIEW `نتیجه_آزمون_ها` AS
+  SELECT g.ExamGradeID AS `شناسه`, g.StudentID AS `عضویت_حوزه_شناسه`, g.ExamID AS `مجازی_شناسه`,
+         IF(g.IsAbsent = 1, NULL, g.Score * 100 / e.MaxGrade) AS `درصد`, NULL AS `نمره`, e.ExamKind AS `وضعیت`,
+         g.IsExcused AS `وضعیت_نهایی_جدول_اصلی`, -1 AS `تصدیق_نمرات`, 0 AS `ایجاد_از_غیبت`,
+         e.MinPassGrade * 100 / e.MaxGrade AS `درصد_مقسم`, COALESCE(sub.SubjectType, 'Required') AS `فیلد_آزاد`,
+         e.ExamDate AS `تاریخ`, g.IsAbsent AS `غایب`
+  FROM exam_grades g JOIN exams e ON e.ExamID = g.ExamID LEFT JOIN subjects sub ON sub.SubjectID = e.SubjectID;
 
 -- ---------------------------------------------------------------- university
 CREATE TABLE IF NOT EXISTS courseregistrations (
@@ -584,6 +601,12 @@ CREATE TABLE IF NOT EXISTS skill_categories (
 CREATE TABLE IF NOT EXISTS skills (
   SkillID INT AUTO_INCREMENT PRIMARY KEY, CategoryID INT NOT NULL, SkillName VARCHAR(200) NOT NULL,
   MinAge INT NULL, MaxAge INT NULL, DisplayOrder INT NOT NULL DEFAULT 0, IsActive TINYINT(1) NOT NULL DEFAULT 1);
+-- No page edits the skill catalogue, so the schema ships the plainest one an assessment needs.
+INSERT INTO skill_categories (CategoryID, CategoryName, CategoryType, DisplayOrder)
+SELECT 1, 'المهارات الحركية', 'motor', 1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM skill_categories WHERE CategoryID = 1);
+INSERT INTO skills (SkillID, CategoryID, SkillName, MinAge, MaxAge, DisplayOrder)
+SELECT n.id, 1, n.name, 3, 6, n.id FROM (SELECT 1 AS id, 'يمسك القلم بشكل صحيح' AS name UNION ALL SELECT 2, 'يقفز على قدم واحدة'
+  UNION ALL SELECT 3, 'يرمي الكرة ويلتقطها') n WHERE NOT EXISTS (SELECT 1 FROM skills WHERE SkillID = n.id);
 CREATE TABLE IF NOT EXISTS student_skill_assessments (
   AssessmentID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, SkillID INT NOT NULL, assessment_date DATE NOT NULL,
   proficiency_level INT NOT NULL, `Level` INT NULL, Notes VARCHAR(500) NULL, created_by INT NULL);
@@ -665,7 +688,7 @@ ALTER TABLE Sections
   ADD COLUMN IF NOT EXISTS grade_level_id INT NULL,
   ADD COLUMN IF NOT EXISTS fiscal_year_id INT NULL,
   ADD COLUMN IF NOT EXISTS section_sex VARCHAR(10) NULL,
-  ADD COLUMN IF NOT EXISTS reference INT NULL;
+  ADD COLUMN IF NOT EXISTS reference INT NOT NULL DEFAULT 4;
 ALTER TABLE subjects ADD COLUMN IF NOT EXISTS item_name VARCHAR(150) AS (SubjectName) VIRTUAL;
 
 -- Promotion: classes, sections and grades by NameAr and StatusCode, a section's year, stages as
@@ -677,12 +700,16 @@ ALTER TABLE Sections
   ADD COLUMN IF NOT EXISTS NameAr VARCHAR(120) AS (Name) VIRTUAL,
   ADD COLUMN IF NOT EXISTS StatusCode VARCHAR(10) AS (IF(Status = 1 AND IsDeleted = 0, 'active', 'inactive')) VIRTUAL,
   ADD COLUMN IF NOT EXISTS AcademicYearID INT NULL;
+-- A new section takes its class's year and grade (the school-info form counts sections by them; every
+-- section the structure saves is a class section, reference 4).
 CREATE OR REPLACE TRIGGER Sections_AcademicYear BEFORE INSERT ON Sections FOR EACH ROW
-  SET NEW.AcademicYearID = COALESCE(NEW.AcademicYearID, (SELECT c.AcademicYearID FROM Classes c WHERE c.ClassID = NEW.ClassID));
+  SET NEW.AcademicYearID = COALESCE(NEW.AcademicYearID, (SELECT c.AcademicYearID FROM Classes c WHERE c.ClassID = NEW.ClassID)),
+      NEW.fiscal_year_id = NEW.AcademicYearID,
+      NEW.grade_level_id = (SELECT c.GradeID FROM Classes c WHERE c.ClassID = NEW.ClassID);
 ALTER TABLE Grades
   ADD COLUMN IF NOT EXISTS NameAr VARCHAR(120) AS (Name) VIRTUAL,
   ADD COLUMN IF NOT EXISTS CurriculumStageID INT AS (StageID) VIRTUAL;
-CREATE OR REPLACE VIEW curriculum_stages AS SELECT StageID AS ID, SortOrder, InstitutionType, ParentType FROM Stages;
+CREATE OR REPLACE VIEW curriculum_stages AS SELECT StageID AS ID, Name AS NameAr, SortOrder, InstitutionType, ParentType FROM Stages;
 CREATE TABLE IF NOT EXISTS student_promotions (
   ID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, AcademicYearID INT NULL, SourceEnrollmentID INT NULL,
   FromGradeID INT NULL, ToGradeID INT NULL, FromSectionID INT NULL, ToSectionID INT NULL, TransitionCode VARCHAR(20) NOT NULL,
@@ -703,3 +730,37 @@ ALTER TABLE StudentEnrollments
 CREATE OR REPLACE VIEW student_enrollments AS SELECT * FROM StudentEnrollments;
 CREATE OR REPLACE VIEW transport_assignments AS
   SELECT AssignmentID AS ID, StudentID, IsActive, EndedAt AS EndDate, UpdatedByUserID AS UpdatedBy FROM tbl_PassengerAssignment;
+
+-- ---------------------------------------------------------------- teacher dashboard
+-- The teacher dashboard reads staff (and the user each is linked to), their subject assignments,
+-- sections, timetable and pupils under icc_* names.
+CREATE OR REPLACE VIEW icc_staff_user_map AS SELECT StaffID AS staff_id, UserID AS user_entry_id FROM staff WHERE UserID IS NOT NULL;
+CREATE OR REPLACE VIEW icc_staff AS
+  SELECT StaffID AS staffCode, FullName AS staffNameAra, StaffCode AS staffNo, JobTitle AS staffPosition, StaffType AS staffType,
+         Phone AS staffPhone, Email AS staffEmail, Specialization AS staffSpecialization
+  FROM staff WHERE IsDeleted = 0;
+CREATE OR REPLACE VIEW icc_subjects AS SELECT SubjectID AS subjectCode, SubjectCode AS engSubj, SubjectName AS subjectName FROM subjects;
+CREATE OR REPLACE VIEW icc_section_staff AS
+  SELECT ClassSubjectID AS section_assgID, AcademicYearID AS year_id, SubjectID AS subject_id, ClassID AS class_id,
+         SectionID AS section_id, StaffID AS staff_id, IsRequired AS is_required, WeeklyHours AS weekly_hours, GradeID AS grade_id
+  FROM class_subjects WHERE StaffID IS NOT NULL;
+CREATE OR REPLACE VIEW icc_section AS
+  SELECT se.SectionID AS section_id, se.Name AS section_name, c.Name AS className, g.Name AS gradeName
+  FROM Sections se JOIN Classes c ON c.ClassID = se.ClassID LEFT JOIN Grades g ON g.GradeID = c.GradeID;
+CREATE OR REPLACE VIEW icc_section_staff_timetable AS
+  SELECT s.Id AS sst_section_staff_timetableID, NULL AS section_staff_assgID, p.PeriodOrder AS timetable_id,
+         s.DayOfWeekNo AS week_day_code, s.SubjectID AS subject_id, s.StaffID AS staff_id, p.StartTime AS startTime,
+         p.EndTime AS endTime, NULL AS sst_to_date, sub.SubjectName AS subjectName, c.Name AS className,
+         se.Name AS sectionName, r.RoomName AS roomName
+  FROM school_schedule s JOIN school_periods p ON p.Id = s.PeriodID
+  LEFT JOIN subjects sub ON sub.SubjectID = s.SubjectID
+  LEFT JOIN Sections se ON se.SectionID = s.SectionID
+  LEFT JOIN Classes c ON c.ClassID = COALESCE(s.ClassID, se.ClassID)
+  LEFT JOIN school_rooms r ON r.Id = s.RoomID
+  WHERE s.IsDeleted = 0;
+CREATE OR REPLACE VIEW icc_section_student AS
+  SELECT e.EnrollmentID AS enrollment_id, e.StudentID AS student_id, e.AcademicYearID AS student_year, e.ClassID AS class_id,
+         e.SectionID AS section_id, se.Name AS section_name
+  FROM StudentEnrollments e LEFT JOIN Sections se ON se.SectionID = e.SectionID WHERE e.Status = 'Active';
+CREATE OR REPLACE VIEW icc_student AS
+  SELECT id AS studentCode, full_name_ar AS full_name, full_name_en AS full_name_eng, student_code FROM students;

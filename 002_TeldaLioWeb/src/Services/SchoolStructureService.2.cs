@@ -179,7 +179,7 @@ ORDER BY ay.is_active DESC, ay.start_date DESC, ay.id DESC;
         var stages = await SchoolDashboardService.QueryObjectsAsync(connection, """
 SELECT s.id, s.stage_name AS title, CONCAT(s.stage_code,' | ترتیب ',s.stage_order) AS subtitle, ay.year_name,
        (SELECT COUNT(*) FROM sch_grade g WHERE g.stage_id=s.id AND g.is_deleted=0 AND g.is_visible=1 AND g.is_active=1) AS gradeCount
-FROM sch_stage s INNER JOIN sch_academic_year ay ON ay.id=s.academic_year_id
+FROM sch_stage s LEFT JOIN sch_academic_year ay ON ay.id=s.academic_year_id
 WHERE s.is_deleted=0 AND s.is_visible=1 AND s.is_active=1
 """ + InstitutionScope.StageSql("s") + """
  ORDER BY ay.start_date DESC, s.stage_order, s.stage_name;
@@ -189,7 +189,7 @@ WHERE s.is_deleted=0 AND s.is_visible=1 AND s.is_active=1
 SELECT g.id, g.grade_name AS title, CONCAT(g.grade_code,' | ترتیب ',g.grade_order,IF(g.is_terminal=1,' | واحد پایانی','')) AS subtitle,
        s.stage_name, ay.year_name,
        (SELECT COUNT(*) FROM sch_class c WHERE c.grade_id=g.id AND c.is_deleted=0 AND c.is_visible=1 AND c.is_active=1) AS classCount
-FROM sch_grade g LEFT JOIN sch_stage s ON s.id=g.stage_id INNER JOIN sch_academic_year ay ON ay.id=g.academic_year_id
+FROM sch_grade g LEFT JOIN sch_stage s ON s.id=g.stage_id LEFT JOIN sch_academic_year ay ON ay.id=g.academic_year_id
 WHERE g.is_deleted=0 AND g.is_visible=1 AND g.is_active=1
 """ + InstitutionScope.StageSql("s") + """
  ORDER BY ay.start_date DESC, s.stage_order, g.grade_order, g.grade_name;
@@ -304,9 +304,8 @@ SELECT LAST_INSERT_ID();
                 foreach (var row in rows)
                 {
                     await using var insert = connection.CreateCommand("INSERT INTO sch_class (academic_year_id,grade_id,class_code,class_name,capacity) VALUES (@year,@grade,@code,@name,@capacity); SELECT LAST_INSERT_ID();", tx);
-                    // The same rule applies here: a class whose grade was not copied gets a NULL
-                    // grade.
-                    insert.Parameters.AddWithValue("year", newYearId); insert.Parameters.AddWithValue("grade", row.GradeId.HasValue&&gradeMap.TryGetValue(row.GradeId.Value,out var newGrade)?newGrade:DBNull.Value); insert.Parameters.AddWithValue("code", row.Code); insert.Parameters.AddWithValue("name", row.Name); insert.Parameters.AddWithValue("capacity", (object?)row.Capacity ?? DBNull.Value);
+                    // A class whose grade was not copied (grades serve every year) keeps its grade.
+                    insert.Parameters.AddWithValue("year", newYearId); insert.Parameters.AddWithValue("grade", row.GradeId.HasValue&&gradeMap.TryGetValue(row.GradeId.Value,out var newGrade)?newGrade:(object?)row.GradeId??DBNull.Value); insert.Parameters.AddWithValue("code", row.Code); insert.Parameters.AddWithValue("name", row.Name); insert.Parameters.AddWithValue("capacity", (object?)row.Capacity ?? DBNull.Value);
                     classMap[row.Id] = Convert.ToInt32(await insert.ExecuteScalarAsync());
                 }
             }
@@ -356,9 +355,9 @@ WHERE NOT EXISTS (
     AND COALESCE(existing.class_id,0)=COALESCE(@class,0) AND existing.subject_id=@subject
 );
 """, tx);
-                    // Each scope id is swapped for its copy in the new year. Where the old parent
-                    // was not copied, or was NULL, the new row gets NULL for that scope.
-                    insert.Parameters.AddWithValue("year", newYearId); insert.Parameters.AddWithValue("stage", row.StageId.HasValue&&stageMap.TryGetValue(row.StageId.Value,out var newStage)?newStage:DBNull.Value); insert.Parameters.AddWithValue("grade", row.GradeId.HasValue&&gradeMap.TryGetValue(row.GradeId.Value,out var newGrade)?newGrade:DBNull.Value); insert.Parameters.AddWithValue("class", row.ClassId.HasValue&&classMap.TryGetValue(row.ClassId.Value,out var newClass)?newClass:DBNull.Value); insert.Parameters.AddWithValue("subject", row.SubjectId); insert.Parameters.AddWithValue("w", row.Weekly); insert.Parameters.AddWithValue("q", row.Quarterly); insert.Parameters.AddWithValue("s", row.Semester); insert.Parameters.AddWithValue("a", row.Annual); insert.Parameters.AddWithValue("r", row.Required?1:0); insert.Parameters.AddWithValue("order", row.Order);
+                    // Each scope id is swapped for its copy in the new year. A stage or grade that
+                    // was not copied keeps its id; a class that was not copied, or NULL, gives NULL.
+                    insert.Parameters.AddWithValue("year", newYearId); insert.Parameters.AddWithValue("stage", row.StageId.HasValue&&stageMap.TryGetValue(row.StageId.Value,out var newStage)?newStage:(object?)row.StageId??DBNull.Value); insert.Parameters.AddWithValue("grade", row.GradeId.HasValue&&gradeMap.TryGetValue(row.GradeId.Value,out var newGrade)?newGrade:(object?)row.GradeId??DBNull.Value); insert.Parameters.AddWithValue("class", row.ClassId.HasValue&&classMap.TryGetValue(row.ClassId.Value,out var newClass)?newClass:DBNull.Value); insert.Parameters.AddWithValue("subject", row.SubjectId); insert.Parameters.AddWithValue("w", row.Weekly); insert.Parameters.AddWithValue("q", row.Quarterly); insert.Parameters.AddWithValue("s", row.Semester); insert.Parameters.AddWithValue("a", row.Annual); insert.Parameters.AddWithValue("r", row.Required?1:0); insert.Parameters.AddWithValue("order", row.Order);
                     // The insert affects 0 rows when the guard skips it, so this adds only rows
                     // actually written.
                     assignmentCount += await insert.ExecuteNonQueryAsync();
@@ -444,11 +443,11 @@ FROM sch_academic_year ay WHERE ay.id=@id;
 
     private static void FillStageParameters(System.Data.Common.DbCommand command, TeldaLio.Web.Models.SaveStageRequest request)
     {
-        command.Parameters.AddWithValue("code", request.StageCode.Trim());
+        command.Parameters.AddWithValue("@StageCode", request.StageCode.Trim());
         command.Parameters.AddWithValue("@Name", request.StageName.Trim());
         command.Parameters.AddWithValue("@SortOrder", request.StageOrder);
-        command.Parameters.AddWithValue("school", request.IsForSchool == false ? 0 : 1);
-        command.Parameters.AddWithValue("institute", request.IsForInstitute == false ? 0 : 1);
+        command.Parameters.AddWithValue("@IsForSchool", request.IsForSchool == false ? 0 : 1);
+        command.Parameters.AddWithValue("@IsForInstitute", request.IsForInstitute == false ? 0 : 1);
         command.Parameters.AddWithValue("@Status", request.IsActive == false ? 0 : 1);
     }
 
@@ -504,11 +503,11 @@ FROM sch_academic_year ay WHERE ay.id=@id;
 
     private static async Task<TeldaLio.Web.Models.GradeListItem> GetGradeByIdAsync(DbConnection connection, int id)
     {
-        await using var command = connection.CreateCommand("SELECT g.id,g.stage_id,g.academic_year_id,g.grade_code,g.grade_name,s.stage_name,g.grade_order,g.is_active,(SELECT COUNT(*) FROM sch_class c WHERE c.grade_id=g.id AND c.is_deleted=0 AND c.is_visible=1 AND c.is_active=1) AS class_count,g.is_terminal FROM sch_grade g LEFT JOIN sch_stage s ON s.id=g.stage_id WHERE g.id=@id;");
+        await using var command = connection.CreateCommand("SELECT g.id,g.stage_id,g.academic_year_id,g.grade_code,g.grade_name,s.stage_name,g.grade_order,g.is_active,(SELECT COUNT(*) FROM sch_class c WHERE c.grade_id=g.id AND c.is_deleted=0 AND c.is_visible=1 AND c.is_active=1) AS class_count,(SELECT COUNT(*) FROM sch_enrollment e INNER JOIN sch_class c ON c.id=e.class_id WHERE c.grade_id=g.id) AS enrollment_count,g.is_terminal FROM sch_grade g LEFT JOIN sch_stage s ON s.id=g.stage_id WHERE g.id=@id;");
         command.Parameters.AddWithValue("id", id);
         await using var reader = await command.ExecuteReaderAsync();
         if (!await reader.ReadAsync()) throw new InvalidOperationException("مرحله ذخیره شد ولی خوانده نشد.");
-        return new(DbRows.Int(reader, "id"), DbRows.Int(reader, "stage_id"), DbRows.Text(reader, "grade_code"), DbRows.Text(reader, "grade_name"), DbRows.Text(reader, "stage_name"), DbRows.Int(reader, "grade_order"), DbRows.Int(reader, "is_active") == 1, DbRows.Int(reader, "class_count"), DbRows.Int(reader, "academic_year_id"), DbRows.Int(reader, "is_terminal") == 1);
+        return new(DbRows.Int(reader, "id"), DbRows.Int(reader, "stage_id"), DbRows.Text(reader, "stage_name"), DbRows.Text(reader, "grade_code"), DbRows.Text(reader, "grade_name"), DbRows.Int(reader, "grade_order"), DbRows.Int(reader, "is_active") == 1, DbRows.Int(reader, "class_count"), DbRows.Int(reader, "enrollment_count"), DbRows.Int(reader, "is_terminal") == 1);
     }
 
     /// <summary>
@@ -527,10 +526,10 @@ FROM sch_academic_year ay WHERE ay.id=@id;
     private static void FillSectionParameters(System.Data.Common.DbCommand command, TeldaLio.Web.Models.SaveSectionRequest request)
     {
         command.Parameters.AddWithValue("@ClassID", request.ClassID);
-        command.Parameters.AddWithValue("code", request.SectionCode.Trim());
+        command.Parameters.AddWithValue("@SectionCode", request.SectionCode.Trim());
         command.Parameters.AddWithValue("@Name", request.SectionName.Trim());
         // A missing capacity is stored as NULL, not 0.
-        command.Parameters.AddWithValue("capacity", request.Capacity.HasValue ? request.Capacity : DBNull.Value);
+        command.Parameters.AddWithValue("@Capacity", request.Capacity.HasValue ? request.Capacity : DBNull.Value);
         command.Parameters.AddWithValue("@Status", request.IsActive == false ? 0 : 1);
     }
 
@@ -546,12 +545,12 @@ FROM sch_academic_year ay WHERE ay.id=@id;
     private static async Task<TeldaLio.Web.Models.SectionListItem> GetSectionByIdAsync(DbConnection connection, int id)
     {
         // The enrollment count here includes only visible rows with status 'Active'.
-        await using var command = connection.CreateCommand("SELECT sec.id,c.id AS class_id,c.academic_year_id,g.stage_id,sec.section_code,sec.section_name,sec.capacity,sec.is_active,s.stage_name,g.grade_name,c.class_name,(SELECT COUNT(*) FROM sch_enrollment e WHERE e.section_id=sec.id AND e.is_deleted=0 AND e.is_visible=1 AND e.status='Active') AS enrollment_count FROM sch_section sec INNER JOIN sch_class c ON c.id=sec.class_id LEFT JOIN sch_grade g ON g.id=c.grade_id LEFT JOIN sch_stage s ON s.id=g.stage_id WHERE sec.id=@id;");
+        await using var command = connection.CreateCommand("SELECT sec.id,c.id AS class_id,c.academic_year_id,g.stage_id,sec.section_code,sec.section_name,sec.capacity,sec.is_active,s.stage_name,g.grade_name,c.class_name,(SELECT COUNT(*) FROM sch_enrollment e WHERE e.section_id=sec.id AND e.is_deleted=0 AND e.is_visible=1 AND e.status='Active') AS enrollment_count,ay.year_name,(SELECT COUNT(*) FROM attendance_sessions a WHERE a.section_id=sec.id) AS attendance_count FROM sch_section sec INNER JOIN sch_class c ON c.id=sec.class_id LEFT JOIN sch_grade g ON g.id=c.grade_id LEFT JOIN sch_stage s ON s.id=g.stage_id LEFT JOIN sch_academic_year ay ON ay.id=c.academic_year_id WHERE sec.id=@id;");
         command.Parameters.AddWithValue("id", id);
         await using var reader = await command.ExecuteReaderAsync();
         if (!await reader.ReadAsync()) throw new InvalidOperationException("گروه ذخیره شد ولی خوانده نشد.");
         // The final argument is always 0 here.
-        return new(DbRows.Int(reader, "id"), DbRows.Int(reader, "class_id"), DbRows.Text(reader, "section_code"), DbRows.Text(reader, "section_name"), DbRows.Text(reader, "stage_name"), DbRows.Text(reader, "grade_name"), DbRows.Text(reader, "class_name"), reader.IsDBNull(reader.GetOrdinal("capacity"))?null:DbRows.Int(reader, "capacity"), DbRows.Int(reader, "is_active") == 1, DbRows.Int(reader, "enrollment_count"), DbRows.Int(reader, "academic_year_id"), 0);
+        return new(DbRows.Int(reader, "id"), DbRows.Int(reader, "class_id"), DbRows.Text(reader, "class_name"), DbRows.Text(reader, "year_name"), DbRows.Text(reader, "grade_name"), DbRows.Text(reader, "section_code"), DbRows.Text(reader, "section_name"), reader.IsDBNull(reader.GetOrdinal("capacity"))?null:DbRows.Int(reader, "capacity"), DbRows.Int(reader, "is_active") == 1, DbRows.Int(reader, "enrollment_count"), DbRows.Int(reader, "attendance_count"), 0);
     }
 
     /// <summary>
@@ -572,9 +571,9 @@ FROM sch_academic_year ay WHERE ay.id=@id;
         command.Parameters.AddWithValue("@AcademicYearID", request.AcademicYearID);
         // A grade id of zero or less is treated as no grade and stored as NULL.
         command.Parameters.AddWithValue("@GradeID", request.GradeID.HasValue && request.GradeID.Value > 0 ? request.GradeID : DBNull.Value);
-        command.Parameters.AddWithValue("code", request.ClassCode.Trim());
+        command.Parameters.AddWithValue("@ClassCode", request.ClassCode.Trim());
         command.Parameters.AddWithValue("@Name", request.ClassName.Trim());
-        command.Parameters.AddWithValue("capacity", request.Capacity.HasValue ? request.Capacity : DBNull.Value);
+        command.Parameters.AddWithValue("@Capacity", request.Capacity.HasValue ? request.Capacity : DBNull.Value);
         command.Parameters.AddWithValue("@Status", request.IsActive == false ? 0 : 1);
     }
 

@@ -51,14 +51,19 @@ public sealed class AcademicsTests(AppFixture app)
 
         var years = await Get(c, "/api/structure/academic-years");
         Assert.Contains(years.EnumerateArray(), y => y.GetProperty("academicYearID").GetInt32() == s.Year);
-        var classes = await Get(c, $"/api/structure/classes?yearId={s.Year}");
-        Assert.Contains(classes.EnumerateArray(), x => x.GetProperty("classID").GetInt32() == s.Class);
+        var cls = (await Get(c, $"/api/structure/classes?yearId={s.Year}")).EnumerateArray().Single(x => x.GetProperty("classID").GetInt32() == s.Class);
+        Assert.Equal(($"Y-{tag}", "C" + tag, 30), (cls.GetProperty("yearName").GetString(), cls.GetProperty("classCode").GetString(), cls.GetProperty("capacity").GetInt32()));
         var sections = await Get(c, $"/api/structure/sections?classId={s.Class}");
         Assert.Equal(2, sections.GetArrayLength());
+        Assert.Equal(("S1", 15, $"4A {tag}"), (sections[0].GetProperty("sectionCode").GetString(), sections[0].GetProperty("capacity").GetInt32(), sections[0].GetProperty("className").GetString()));
         var summary = await Get(c, "/api/structure");
         Assert.Contains(summary.GetProperty("sections").EnumerateArray(), x => x.GetProperty("id").GetInt32() == s.Section1);
-        Assert.Contains((await Get(c, "/api/structure/grades")).EnumerateArray(), g => g.GetProperty("gradeID").GetInt32() == s.Grade);
-        Assert.Contains((await Get(c, "/api/structure/stages")).EnumerateArray(), g => g.GetProperty("stageID").GetInt32() == s.Stage);
+        Assert.Contains(summary.GetProperty("stages").EnumerateArray(), x => x.GetProperty("id").GetInt32() == s.Stage);
+        Assert.Contains(summary.GetProperty("grades").EnumerateArray(), x => x.GetProperty("id").GetInt32() == s.Grade);
+        var grade = (await Get(c, "/api/structure/grades")).EnumerateArray().Single(g => g.GetProperty("gradeID").GetInt32() == s.Grade);
+        Assert.Equal(($"Fourth {tag}", $"Primary {tag}", 4, 1), (grade.GetProperty("gradeName").GetString(), grade.GetProperty("stageName").GetString(), grade.GetProperty("gradeOrder").GetInt32(), grade.GetProperty("classCount").GetInt32()));
+        var stage = (await Get(c, "/api/structure/stages")).EnumerateArray().Single(g => g.GetProperty("stageID").GetInt32() == s.Stage);
+        Assert.Equal(("P" + tag, $"Primary {tag}", true), (stage.GetProperty("stageCode").GetString(), stage.GetProperty("stageName").GetString(), stage.GetProperty("isForSchool").GetBoolean()));
 
         // A grade needs a stage.
         Assert.False((await c.PostAsJsonAsync("/api/structure/grades", new { stageID = 0, gradeCode = "X", gradeName = "X", gradeOrder = 1, isActive = true })).IsSuccessStatusCode);
@@ -96,7 +101,7 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal(2, copy.GetProperty("sectionsCopied").GetInt32());
         var newYear = copy.GetProperty("newYearID").GetInt32();
         var classes = await Get(c, $"/api/structure/classes?yearId={newYear}");
-        Assert.Single(classes.EnumerateArray());
+        Assert.Equal(s.Grade, classes.EnumerateArray().Single().GetProperty("gradeID").GetInt32());
     }
 
     [Fact]
@@ -159,6 +164,7 @@ public sealed class AcademicsTests(AppFixture app)
             lines = new[] { new { subjectID = subject, staffID = 7001, weeklyHours = 4 } },
         });
         Assert.Equal(2, bulk.GetProperty("created").GetInt32());
+        Assert.Equal(s.Class, (await Get(c, $"/api/school/subjects/class-assignments?yearId={s.Year}&sectionId={s.Section2}")).EnumerateArray().Single().GetProperty("classID").GetInt32());
         var demand = await Get(c, $"/api/school/schedule/generate/demand?yearId={s.Year}");
         Assert.Equal(8, demand.GetProperty("lessons").GetInt32());
         Assert.Equal(2, demand.GetProperty("sections").GetInt32());
@@ -198,6 +204,11 @@ public sealed class AcademicsTests(AppFixture app)
         var noCode = await c.PostAsJsonAsync("/api/school/schedule/periods", new { periodID = (int?)null, periodCode = "", periodName = "x", startTime = "09:00", endTime = "09:45", periodOrder = 2, isActive = true });
         Assert.Equal(System.Net.HttpStatusCode.BadRequest, noCode.StatusCode);
         await Ok(await c.DeleteAsync($"/api/school/schedule/rooms/{room.GetProperty("id").GetInt32()}"));
+
+        // Saving a lesson finds its year (it then stops at the rule book's hidden SQL).
+        var s = await NewStructureAsync(c, tag);
+        var entry = await c.PostAsJsonAsync("/api/school/schedule", new { scheduleID = (int?)null, academicYearID = s.Year, sectionID = s.Section1, subjectID = 1, staffID = (int?)null, roomID = (int?)null, dayOfWeekNo = 1, periodID = period.GetProperty("id").GetInt32() });
+        Assert.DoesNotContain("سال تحصیلی پیدا نشد", await entry.Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -222,8 +233,10 @@ public sealed class AcademicsTests(AppFixture app)
         await Post(c, $"/api/school/schedule/rules/subjects/{subject}", new { maxPerDay = 1, timePreference = "Morning" });
         Assert.False((await c.PostAsJsonAsync($"/api/school/schedule/rules/subjects/{subject}", new { maxPerDay = 1, timePreference = "Noon" })).IsSuccessStatusCode);
 
-        await Post(c, $"/api/school/schedule/rules/study-plan/{s.Section1}", new { lines = new[] { new { subjectID = subject, subjectName = $"Geo {tag}", weeklyPeriods = 1 } } });
+        await Post(c, $"/api/school/schedule/rules/study-plan/{s.Section1}", new { lines = new[] { new { subjectID = subject, subjectName = $"Geo {tag}", weeklyPeriods = 3 } } });
         Assert.Single((await Get(c, $"/api/school/schedule/rules/study-plan?gradeId={s.Section1}")).EnumerateArray());
+        var plan = (await Get(c, $"/api/school/schedule/rules/study-plan/grades?yearId={s.Year}")).EnumerateArray().Single(g => g.GetProperty("gradeID").GetInt32() == s.Section1);
+        Assert.Equal((1, 3), (plan.GetProperty("planLines").GetInt32(), plan.GetProperty("planPeriods").GetInt32()));
         var copied = await Post(c, $"/api/school/schedule/rules/study-plan/copy-from-sections?yearId={s.Year}", new { });
         Assert.Equal(1, copied.GetProperty("copied").GetInt32());
     }
@@ -255,6 +268,13 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.False((await c.PostAsJsonAsync("/api/kindergarten/activities", activity with { title = " " })).IsSuccessStatusCode);
         await Ok(await c.DeleteAsync($"/api/kindergarten/activities/{id}"));
         Assert.Equal(0, (await Get(c, $"/api/kindergarten/activities?yearId={s.Year}&date=2030-10-05")).GetArrayLength());
+
+        // The shipped skill catalogue lets a skill be assessed.
+        Assert.NotEqual(0, (await Get(c, "/api/kindergarten/skill-categories")).GetArrayLength());
+        var skill = (await Get(c, "/api/kindergarten/skills"))[0].GetProperty("skillID").GetInt32();
+        var pupil = await PupilAsync(c, s, s.Section1, "kg");
+        await Post(c, $"/api/kindergarten/student/{pupil}/skills", new { skillID = skill, assessDate = "2030-10-05", level = 3, notes = "steady" });
+        Assert.Equal(3, (await Get(c, $"/api/kindergarten/student/{pupil}/skills")).EnumerateArray().Single(x => x.GetProperty("skillID").GetInt32() == skill).GetProperty("level").GetInt32());
     }
 
     [Fact]
@@ -262,9 +282,13 @@ public sealed class AcademicsTests(AppFixture app)
     {
         var c = await Admin();
         var tag = Tag();
-        var s = await NewStructureAsync(c, tag);
+        var (s, _, good, _) = await MarkedExamAsync(c, tag);
         var comparison = await Get(c, $"/api/school/class-comparison?yearId={s.Year}");
         Assert.Equal($"Y-{tag}", comparison.GetProperty("yearName").GetString());
+        // 36 and 8 of 40: 90 % and 20 %, one of two passes.
+        var section = comparison.GetProperty("sections").EnumerateArray().Single();
+        Assert.Equal(($"Fourth {tag}", 55m, 50m), (section.GetProperty("gradeName").GetString(), section.GetProperty("avgPct").GetDecimal(), section.GetProperty("passRate").GetDecimal()));
+        Assert.Equal(good, comparison.GetProperty("topStudents")[0].GetProperty("studentID").GetInt32());
         var analytics = await Get(c, $"/api/school/analytics?yearId={s.Year}");
         Assert.True(analytics.TryGetProperty("gradePerformance", out _));
         await Get(c, $"/api/school/class-comparison?yearId={s.Year}&gradeId={s.Grade}&termId=1");
@@ -278,9 +302,11 @@ public sealed class AcademicsTests(AppFixture app)
         var s = await NewStructureAsync(c, Tag());
         var before = await Get(c, $"/api/school/transcripts/settings?yearId={s.Year}");
         Assert.Equal(0, before.GetProperty("settingID").GetInt32());
-        await Post(c, "/api/school/transcripts/settings", new { academicYearID = s.Year, passPercent = 60m, gradeScaleJson = "[{\"min\":60,\"label\":\"pass\"},{\"min\":0,\"label\":\"fail\"}]", headerText = "H", footerText = "F", signatureLabel = "Head", showRank = true, showPercent = true, maxExamRounds = 2, maxFailedForCompletion = 3, decisionMarks = 5m, decisionRounds = 1, maxDecisionPerSubject = 5m, round2Mode = "WithCoursework", roundFinalGrade = false });
+        await Post(c, "/api/school/transcripts/settings", new { academicYearID = s.Year, passPercent = 60m, gradeScaleJson = "[{\"min\":60,\"label\":\"pass\"},{\"min\":0,\"label\":\"fail\"}]", headerText = "H", footerText = "F", signatureLabel = "Head", showRank = true, showPercent = true, maxExamRounds = 2, maxFailedForCompletion = 3, decisionMarks = 5m, decisionRounds = 1, maxDecisionPerSubject = 5m, roundFinalGrade = false });
         var after = await Get(c, $"/api/school/transcripts/settings?yearId={s.Year}");
         Assert.Equal(60m, after.GetProperty("passPercent").GetDecimal());
+        // Without a round-2 mode the default one is read back.
+        Assert.Equal("WithCoursework", after.GetProperty("round2Mode").GetString());
     }
 
     private static async Task<int> PupilAsync(HttpClient c, Structure s, int section, string tag)
@@ -336,11 +362,17 @@ public sealed class AcademicsTests(AppFixture app)
     public async Task Transcripts_rank_a_class_by_its_marks_and_promotion_lists_its_final_results()
     {
         var c = await Admin();
-        var (s, _, good, weak) = await MarkedExamAsync(c, Tag());
+        var tag = Tag();
+        var (s, _, good, weak) = await MarkedExamAsync(c, tag);
         var transcript = await Get(c, $"/api/school/transcripts/{good}?yearId={s.Year}");
         Assert.Equal(90m, transcript.GetProperty("grandPercentage").GetDecimal());
+        Assert.StartsWith($"Pupil {tag}", transcript.GetProperty("fullNameAr").GetString());
+        Assert.Equal($"S1 {tag}", transcript.GetProperty("sectionName").GetString());
         var rows = (await Get(c, $"/api/school/transcripts/class?classId={s.Class}&yearId={s.Year}")).GetProperty("rows");
         Assert.Equal(good, rows[0].GetProperty("studentID").GetInt32());
+        var bySection = (await Get(c, $"/api/school/transcripts/class?sectionId={s.Section1}&yearId={s.Year}")).GetProperty("rows");
+        Assert.Equal(2, bySection.GetArrayLength());
+        Assert.StartsWith($"Pupil {tag}", bySection[0].GetProperty("fullNameAr").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync($"/api/school/transcripts/class?yearId={s.Year}")).StatusCode);
 
         var candidates = await Get(c, $"/api/school/promotion/candidates?yearId={s.Year}&classId={s.Class}");
@@ -353,6 +385,47 @@ public sealed class AcademicsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Promotion_offers_the_next_grades_and_moves_a_passed_pupil_into_another_year()
+    {
+        var c = await Admin();
+        var tag = Tag();
+        var (s, _, good, weak) = await MarkedExamAsync(c, tag);
+        var next = (await Post(c, "/api/structure/grades", new { stageID = s.Stage, gradeCode = "N" + tag, gradeName = $"Fifth {tag}", gradeOrder = 5, isActive = true })).GetProperty("gradeID").GetInt32();
+        var options = await Get(c, $"/api/school/promotion/grades?currentGradeId={s.Grade}");
+        Assert.Contains(options.EnumerateArray(), o => o.GetProperty("gradeID").GetInt32() == next && o.GetProperty("stageName").GetString() == $"Primary {tag}");
+        var target = (await Post(c, "/api/structure/academic-years", new { yearName = $"N-{tag}", startDate = "2031-09-01", endDate = "2032-06-30", isActive = false, isClosed = false, notes = "" })).GetProperty("academicYearID").GetInt32();
+
+        var candidate = (await Get(c, $"/api/school/promotion/candidates?yearId={s.Year}&classId={s.Class}&targetYearId={target}")).EnumerateArray().Single(x => x.GetProperty("studentID").GetInt32() == good);
+        Assert.Equal(($"Fourth {tag}", $"4A {tag}", $"S1 {tag}", false), (candidate.GetProperty("gradeName").GetString(), candidate.GetProperty("className").GetString(), candidate.GetProperty("sectionName").GetString(), candidate.GetProperty("alreadyEnrolledNextYear").GetBoolean()));
+        var result = await Post(c, "/api/school/promotion/execute", new { sourceYearID = s.Year, targetYearID = target, targetGradeID = next, studentIDs = new[] { good, weak } });
+        Assert.Equal((1, 1), (result.GetProperty("promoted").GetInt32(), result.GetProperty("skipped").GetInt32()));
+    }
+
+    [Fact]
+    public async Task Teacher_dashboard_and_staff_load_show_a_teachers_assignments()
+    {
+        var c = await Admin();
+        var tag = Tag();
+        var (s, _, good, weak) = await MarkedExamAsync(c, tag);
+        var staff = await StaffTests.AddStaffAsync(c, $"Teacher {tag}");
+        var subject = (await Get(c, $"/api/school/subjects/class-assignments?yearId={s.Year}&sectionId={s.Section1}"))[0].GetProperty("subjectID").GetInt32();
+        await Post(c, "/api/school/subjects/class-assignments/bulk", new { academicYearID = s.Year, sectionIDs = new[] { s.Section1 }, lines = new[] { new { subjectID = subject, staffID = staff, weeklyHours = 5 } } });
+
+        Assert.Contains((await Get(c, "/api/teacher/teachers")).EnumerateArray(), t => t.GetProperty("staffID").GetInt32() == staff);
+        var board = await Get(c, $"/api/teacher/dashboard?yearId={s.Year}&staffId={staff}");
+        var lesson = board.GetProperty("assignments").EnumerateArray().Single();
+        Assert.Equal(($"4A {tag}", $"S1 {tag}", $"Arabic {tag}", 5), (lesson.GetProperty("className").GetString(), lesson.GetProperty("sectionName").GetString(), lesson.GetProperty("subjectName").GetString(), lesson.GetProperty("weeklyHours").GetInt32()));
+        Assert.Equal(2, board.GetProperty("stats").GetProperty("studentCount").GetInt32());
+        var pupils = await Get(c, $"/api/teacher/class-students?yearId={s.Year}&classId={s.Class}&staffId={staff}");
+        Assert.Equal(new[] { good, weak }.Order(), pupils.EnumerateArray().Select(p => p.GetProperty("studentID").GetInt32()).Order());
+
+        // The staff load counts the same assignment in its year.
+        var load = await Get(c, $"/api/school/staff-load?yearId={s.Year}");
+        Assert.Equal($"Y-{tag}", load.GetProperty("yearName").GetString());
+        Assert.Equal(5, load.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("staffID").GetInt32() == staff).GetProperty("plannedHours").GetInt32());
+    }
+
+    [Fact]
     public async Task School_info_form_lists_the_years_grades()
     {
         var c = await Admin();
@@ -360,6 +433,6 @@ public sealed class AcademicsTests(AppFixture app)
         var s = await NewStructureAsync(c, tag);
         var form = await Get(c, $"/api/school/forms/school-info?yearId={s.Year}");
         Assert.Equal($"Y-{tag}", form.GetProperty("yearName").GetString());
-        Assert.Contains(form.GetProperty("grades").EnumerateArray(), g => g.GetProperty("gradeName").GetString() == $"Fourth {tag}");
+        Assert.Equal(2, form.GetProperty("grades").EnumerateArray().Single(g => g.GetProperty("gradeName").GetString() == $"Fourth {tag}").GetProperty("sections").GetInt32());
     }
 }

@@ -284,13 +284,13 @@ public sealed class ScheduleController : ControllerBase
             // transaction so its reads belong to the same unit of work.
             await AcademicYearGuard.EnsureOpenAsync(conn, tx, req.AcademicYearID);
 
-            // The period's school must be the one the module is enabled for
+            // The year's school must be the one the module is enabled for
             await using (var pc = conn.CreateCommand(@"
                 SELECT s2.SchoolID FROM school_years y2
                 JOIN school_sections s2 ON s2.ID = y2.SectionID
                 WHERE y2.Id = @yid;", tx))
             {
-                pc.Parameters.AddWithValue("@yid", req.PeriodID);
+                pc.Parameters.AddWithValue("@yid", req.AcademicYearID);
                 var schoolId = await pc.ExecuteScalarAsync();
                 if (schoolId == null || schoolId is DBNull)
                     throw new InvalidOperationException("سال تحصیلی پیدا نشد.");
