@@ -39,7 +39,7 @@ public sealed partial class ReceiptVoucherService
             $"ss.{SchemaSql.SsCreditAmount.BaseQual()}, " +
             $"({AcctSql.RemainingDocFragment("ss.id")}) AS rem, " +
             $"(ss.{SchemaSql.SsAmount.BaseQual()} + ss.{SchemaSql.SsDefermentAmount.BaseQual()} + ss.{SchemaSql.SsCreditAmount.BaseQual()} - ({AcctSql.RemainingDocFragment("ss.id")})) AS paid, " +
-            $"sh.{SchemaSql.ShSaveDate.BaseQual()} " +
+            $"ss.{SchemaSql.SsStatus.BaseQual()}, sh.{SchemaSql.ShSaveDate.BaseQual()} " +
             $"FROM {SchemaSql.SchoolStudentSlotTable} ss " +
             $"JOIN {SchemaSql.SchoolStudentHeaderTable} sh ON sh.{SchemaSql.ShId.BaseQual()} = ss.{SchemaSql.SsHeaderId.BaseQual()} AND sh.{SchemaSql.ShRemovalDate.BaseQual()} IS NULL " +
             $"WHERE ss.{SchemaSql.SsStudentId.BaseQual()}=@sid AND ss.{SchemaSql.SsRemovalDate.BaseQual()} IS NULL " +
@@ -63,7 +63,7 @@ public sealed partial class ReceiptVoucherService
                 rd.Int(SchemaSql.SsSetNo), rd.DateVal(SchemaSql.SsDueDate),
                 rd.Decimal(SchemaSql.SsAmount), rd.Decimal(SchemaSql.SsDefermentAmount),
                 rd.Decimal(SchemaSql.SsCreditAmount), rd.Decimal("paid") - ownPaid, remaining,
-                rd.Text(SchemaSql.ShSaveDate)));
+                rd.Text(SchemaSql.SsStatus)));
         }
         return list;
     }

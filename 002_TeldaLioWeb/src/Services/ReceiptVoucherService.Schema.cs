@@ -93,6 +93,7 @@ public static class SchemaSql
     public const string SsStudentId = "StudentID";
     public const string SsRemovalDate = "RemovalDate";
     public const string SsIsPassTerm = "IsPassTerm";
+    public const string SsStatus = "Status";
     public const string ShId = "id";
     public const string ShSaveDate = "SaveDate";
     public const string ShRemovalDate = "RemovalDate";

@@ -139,6 +139,7 @@ public sealed class StudentRecordsTests(AppFixture app)
         var due = await c.GetFromJsonAsync<JsonElement>($"/api/finance/receipts/student-summary/{id}");
         Assert.Equal(($"كريم {tag}", 900000m, 0m, 0m, 900000m), (due.GetProperty("studentName").GetString(), due.GetProperty("totalFees").GetDecimal(),
             due.GetProperty("totalDiscount").GetDecimal(), due.GetProperty("paid").GetDecimal(), due.GetProperty("remaining").GetDecimal()));
+        Assert.All(due.GetProperty("installments").EnumerateArray(), i => Assert.Contains(i.GetProperty("status").GetString(), new[] { "Unpaid", "Overdue" }));
         var parent = (await c.GetFromJsonAsync<JsonElement>($"/api/school/parent-report/{id}")).GetProperty("student");
         Assert.Equal((planned.GetProperty("studentCode").GetString(), $"كريم {tag}", $"Grade 1 {tag}", $"1A-S1 {tag}", "أب"), (parent.GetProperty("studentCode").GetString(),
             parent.GetProperty("fullNameAr").GetString(), parent.GetProperty("gradeName").GetString(), parent.GetProperty("sectionName").GetString(), parent.GetProperty("relationType").GetString()));
