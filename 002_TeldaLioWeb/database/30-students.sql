@@ -891,12 +891,12 @@ CREATE TABLE IF NOT EXISTS Invoice (
   MonTotalPrice DECIMAL(18,4) NOT NULL DEFAULT 0, bit_InvoiceStatus TINYINT(1) NOT NULL DEFAULT 0);
 CREATE OR REPLACE VIEW Customer AS SELECT id AS CustomerID, full_name_ar AS FullName FROM students;
 -- The installments that plans write in FeeInstallments, under the receipt's and the notifications' names
--- (deleted ones left out); a contract is their header.
+-- (deleted ones left out; a waived one is removed when it was waived); a contract is their header.
 CREATE OR REPLACE VIEW sch_student_installments AS
   SELECT InstallmentID AS id, InstallmentID, ContractID AS HeaderID, ContractID AS FeeContractID, StudentID, FeeItemID,
          CONCAT('قسط ', InstallmentNo) AS SetName, InstallmentNo AS SetNo, DueDate, PayableAmount AS Amount, PayableAmount AS NetAmount,
          0 AS DefermentAmount, 0 AS CreditAmount, PaidAmount, RemainingAmount, Status,
-         NULL AS RemovalDate, 0 AS IsPassTerm,
+         WaivedAt AS RemovalDate, 0 AS IsPassTerm,
          OriginalAmount AS InstallmentAmount, DiscountAmount, IF(WaivedAt IS NULL, Status, 'WAIVED') AS PaymentStatus
   FROM FeeInstallments WHERE IsDeleted = 0;
 CREATE OR REPLACE VIEW sch_student_installment_headers AS

@@ -97,6 +97,8 @@ public sealed class FeesTests(AppFixture app)
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsJsonAsync("/api/finance/contracts/99999999/cancel", new { reason = "انسحاب" })).StatusCode);
         var cancelled = await JsonAsync(await admin.PostAsJsonAsync($"/api/finance/contracts/{assigned[1].Contract}/cancel", new { reason = "انسحاب" }));
         Assert.Equal(2, cancelled.GetProperty("result").GetProperty("reversedEntries").GetInt32());
+        var left = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/receipts/student-summary/{assigned[1].Student}");
+        Assert.Equal((0, 0m), (left.GetProperty("installments").GetArrayLength(), left.GetProperty("dueNow").GetDecimal()));
 
         var plan = (await admin.GetFromJsonAsync<JsonElement>("/api/finance/fee-plans")).EnumerateArray().Single(p => p.GetProperty("feePlanID").GetInt32() == planId);
         var edit = await admin.PutAsJsonAsync($"/api/finance/fee-plans/{planId}", new { academicYearID = year, startDate = "2026-09-01", stageID = plan.GetProperty("stageID").GetInt32(), gradeID = plan.GetProperty("gradeID").GetInt32(), planName = "x", amount = 1, installmentCount = 1, duePolicy = "MONTHLY", isActive = true });
