@@ -212,14 +212,15 @@ ALTER TABLE attendance
   ADD COLUMN IF NOT EXISTS AttDate DATE NULL;
 ALTER TABLE attendance ADD UNIQUE KEY IF NOT EXISTS ux_attendance_punch (device_id, last_employee_no, punch_at, major_code, minor_code);
 ALTER TABLE attendance ADD KEY IF NOT EXISTS ix_attendance_staff (StaffID, punch_at);
+-- The raw feed and the unmatched queue read the device id; a QR punch's device 'QR' is none.
 CREATE OR REPLACE VIEW staff_attendance_events AS
   SELECT id, StaffID AS last_staff_id, last_employee_no, major_code, minor_code, device_name, camera_ip,
          punch_at AS event_time, attendance_note, source, matched_by_employee_no, major_event_type, list_name,
-         match_reason, received_at, device_id
+         match_reason, received_at, NULLIF(device_id, 'QR') AS device_id
   FROM attendance WHERE manufacturer_id = 55;
 CREATE OR REPLACE VIEW staff_unmatched_events AS
-  SELECT StaffID AS last_staff_id, last_employee_no, MAX(device_name) AS device_name, MAX(camera_ip) AS camera_ip,
-         COUNT(*) AS cnt, MIN(punch_at) AS first_at, MAX(punch_at) AS last_at
+  SELECT StaffID AS last_staff_id, device_id, last_employee_no, MAX(device_name) AS device_name, MAX(camera_ip) AS camera_ip,
+         MAX(list_name) AS list_name, COUNT(*) AS cnt, MIN(punch_at) AS first_at, MAX(punch_at) AS last_at
   FROM attendance
   WHERE manufacturer_id = 55 AND StaffID IS NULL AND last_employee_no IS NOT NULL AND MessageType IN (0, 1)
   GROUP BY device_id, last_employee_no, StaffID;
@@ -532,7 +533,7 @@ CREATE TABLE IF NOT EXISTS letter_templates (
   tpl_id INT AUTO_INCREMENT PRIMARY KEY, tpl_code VARCHAR(50) NOT NULL, tpl_name VARCHAR(150) NOT NULL, category VARCHAR(50) NOT NULL,
   default_subject VARCHAR(300) NULL, default_recipient VARCHAR(300) NULL, default_body TEXT NOT NULL DEFAULT '', design_key VARCHAR(30) NULL,
   short_code VARCHAR(20) NULL, sort_order INT NOT NULL DEFAULT 0, active TINYINT(1) NOT NULL DEFAULT 1, notes VARCHAR(500) NULL,
-  target_kind VARCHAR(20) NOT NULL DEFAULT '', is_builtin TINYINT(1) NOT NULL DEFAULT 0, InstitutionType VARCHAR(30) NULL,
+  target_kind VARCHAR(20) NOT NULL DEFAULT '', is_builtin TINYINT(1) NOT NULL DEFAULT 0, allow_multiple TINYINT(1) NOT NULL DEFAULT 0, InstitutionType VARCHAR(30) NULL,
   updated_by INT NULL);
 CREATE TABLE IF NOT EXISTS letters (
   letterID INT AUTO_INCREMENT PRIMARY KEY, letterNo VARCHAR(50) NULL, seqNo INT NULL, shamsi_year INT NULL, letterDate DATE NOT NULL,

@@ -102,7 +102,7 @@ public sealed class OfficialLetterService
         await conn.OpenAsync();
         var sql = "SELECT tpl_id, tpl_code, tpl_name, category, default_subject, default_recipient, " +
                   "default_body, active, notes, target_kind, sort_order, is_builtin, " +
-                  "short_code FROM letter_templates WHERE 1=1 AND " +
+                  "short_code, allow_multiple, design_key FROM letter_templates WHERE 1=1 AND " +
                   InstitutionScope.Sql("letter_templates");
         if (!string.IsNullOrWhiteSpace(category)) sql += " AND category=@cat";
         if (activeOnly) sql += " AND active=1";
@@ -113,12 +113,12 @@ public sealed class OfficialLetterService
         var list = new List<LetterTemplateDto>();
         while (await r.ReadAsync())
             list.Add(new LetterTemplateDto(
-                r.GetInt32(0), r.GetString(1), r.GetString(2), r.GetString(3),
+                r.GetInt32(0), r.GetString(1), r.GetString(3), r.GetString(2),
                 r.IsDBNull(4) ? null : r.GetString(4),
+                r.GetString(6), r.GetString(9), r.GetInt32(13) == 1,
                 r.IsDBNull(5) ? null : r.GetString(5),
-                r.GetString(6), r.GetInt32(7) == 1,
-                r.IsDBNull(8) ? null : r.GetString(8),
-                r.GetString(9), r.GetInt32(10), r.GetInt32(11) == 1,
+                r.IsDBNull(14) ? null : r.GetString(14),
+                r.GetInt32(10), r.GetInt32(7) == 1,
                 r.IsDBNull(12) ? null : r.GetString(12)));
         return list;
     }

@@ -111,19 +111,19 @@ public sealed class StaffAttendanceBoardService
         await using var conn = _factory.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = conn.CreateCommand(
-            "SELECT last_staff_id, max(last_employee_no) AS last_employee_no, "
-          + "       max(device_name) AS device_name, max(camera_ip) AS camera_ip, "
+            "SELECT last_staff_id, device_id, max(last_employee_no) AS last_employee_no, "
+          + "       max(device_name) AS device_name, max(camera_ip) AS camera_ip, max(list_name) AS list_name, "
           + "       sum(cnt) AS occurrences, min(first_at) AS first_at, max(last_at) AS last_at "
-          + "FROM staff_unmatched_events GROUP BY last_staff_id "
+          + "FROM staff_unmatched_events GROUP BY last_staff_id, device_id, last_employee_no "
           + "ORDER BY last_at DESC");
         await using var r = await cmd.ExecuteReaderAsync();
         var list = new List<UnmatchedGroup>();
         while (await r.ReadAsync())
         {
-            // Rows with a null staff id group together as one entry; column 0 is last_staff_id.
+            // One entry per device and employee number that no staff member matched.
             list.Add(new UnmatchedGroup(
-                r.IsDBNull(0) ? null : r.Int("last_staff_id"), r.TextOrNull("last_employee_no"),
-                r.TextOrNull("device_name"), r.TextOrNull("camera_ip"),
+                r.Int("device_id"), r.TextOrNull("device_name"),
+                r.TextOrNull("last_employee_no"), r.TextOrNull("list_name"),
                 r.Int("occurrences"), r.DateVal("first_at"), r.DateVal("last_at")));
         }
         return list;
@@ -158,7 +158,7 @@ public sealed class StaffAttendanceBoardService
           + "       s.id AS staff_id, t.name AS team, e.major_code, e.minor_code, "
           + "       e.device_name, e.camera_ip, e.event_time, e.attendance_note, "
           + "       e.source, e.matched_by_employee_no, e.major_event_type, e.list_name, "
-          + "       e.match_reason, e.received_at "
+          + "       e.match_reason, e.received_at, e.device_id, s.StaffCode, s.PhotoPath "
           + "FROM staff_attendance_events e"
           + " LEFT JOIN staff s ON s.id = e.last_staff_id"
           + " LEFT JOIN staff_teams t ON t.id = s.team_id "
@@ -174,27 +174,27 @@ public sealed class StaffAttendanceBoardService
                 var minor = r.IsDBNull(r.GetOrdinal("minor_code")) ? (int?)null : r.Int("minor_code");
                 var source = r.Text("source");
                 var matchedStaffId = r.IsDBNull(r.GetOrdinal("last_staff_id")) ? (int?)null : r.Int("last_staff_id");
-                var linkedStaffId = r.IsDBNull(r.GetOrdinal("staff_id")) ? (int?)null : r.Int("staff_id");
+                var device = r.IsDBNull(r.GetOrdinal("device_id")) ? (int?)null : r.Int("device_id");
                 rows.Add(new PunchRow(
                     r.Long("id"),
                     source,
-                    matchedStaffId,
-                    source == DeviceEventSource.Isapi ? null : r.TextOrNull("last_employee_no"),
+                    device,
                     r.TextOrNull("device_name"),
-                    linkedStaffId,
-                    r.TextOrNull("last_name"),
+                    source == DeviceEventSource.Qr ? null : r.TextOrNull("last_employee_no"),
+                    matchedStaffId,
                     r.TextOrNull("first_name"),
-                    r.TextOrNull("team"),
-                    r.TextOrNull("camera_ip"),
+                    r.TextOrNull("StaffCode"),
+                    r.TextOrNull("PhotoPath"),
+                    r.TextOrNull("list_name"),
                     r.DateVal("event_time"),
-                    r.TextOrNull("attendance_note"),
-                    r.Text("list_name"),
-                    r.Int("matched_by_employee_no") != 0,
-                    major,
-                    minor,
-                    source == DeviceEventSource.Isapi ? null : HikvisionEventCodes.Describe(major, minor),
                     r.TextOrNull("major_event_type"),
                     r.TextOrNull("match_reason"),
+                    r.TextOrNull("attendance_note") != "ignored",
+                    major,
+                    minor,
+                    source == DeviceEventSource.Qr ? null : HikvisionEventCodes.Describe(major, minor),
+                    null,
+                    r.TextOrNull("attendance_note"),
                     r.DateVal("received_at")));
             }
         }
