@@ -143,6 +143,22 @@ public sealed class AttendanceTests(AppFixture app)
         Assert.Equal(("Board Teacher", "TEACHER"), (row.GetProperty("fullName").GetString(), row.GetProperty("staffType").GetString()));
         Assert.StartsWith("S-", row.GetProperty("staffCode").GetString());
         Assert.Equal(0, (await client.GetFromJsonAsync<JsonElement>($"{live}/punches?staffId={staffId}")).GetProperty("total").GetInt32());
+
+        // Device punches as the device worker stores them (it waits on the start-up gate): one matched, one unknown.
+        var stranger = Random.Shared.Next(100000, 999999).ToString();
+        await InventorySeed.ScalarAsync(app, """
+            INSERT INTO attendance (StaffID, device_id, punch_at, manufacturer_id, MessageType, last_employee_no, major_code, minor_code, device_name,
+                source, matched_by_employee_no, major_event_type, list_name, match_reason, received_at)
+            VALUES (@s, '7', @at, 55, 0, @s, 5, 75, 'Main gate', 'isapi', 1, 'face', 'Board T', 'device_staff', NOW()),
+                   (NULL, '7', @at, 55, 0, @e, 5, 75, 'Main gate', 'isapi', 0, 'card', 'Visitor', 'employee-no-unknown', NOW())
+            """, ("@s", staffId), ("@at", DateTime.Today.AddHours(7.5)), ("@e", stranger));
+        var punch = (await client.GetFromJsonAsync<JsonElement>($"{live}/punches?staffId={staffId}")).GetProperty("data").EnumerateArray().Single();
+        Assert.Equal((7, "Main gate", staffId.ToString(), "Board Teacher", row.GetProperty("staffCode").GetString(), "Board T", "face", true),
+            (punch.GetProperty("deviceID").GetInt32(), punch.GetProperty("deviceName").GetString(), punch.GetProperty("employeeNo").GetString(), punch.GetProperty("staffName").GetString(),
+             punch.GetProperty("staffCode").GetString(), punch.GetProperty("nameOnDevice").GetString(), punch.GetProperty("verifyMethod").GetString(), punch.GetProperty("isAttendance").GetBoolean()));
+        var queued = (await client.GetFromJsonAsync<JsonElement>($"{live}/unmatched")).EnumerateArray().Single(g => g.GetProperty("employeeNo").GetString() == stranger);
+        Assert.Equal((7, "Main gate", "Visitor", 1), (queued.GetProperty("deviceID").GetInt32(), queued.GetProperty("deviceName").GetString(),
+            queued.GetProperty("nameOnDevice").GetString(), queued.GetProperty("count").GetInt32()));
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"{live}/day?date=2026-13-45")).StatusCode);
     }
 

@@ -313,6 +313,16 @@ public sealed class StaffTests(AppFixture app)
         Assert.Equal("issued", issued.GetProperty("status").GetString());
         Assert.EndsWith($"/{DateTime.Today.Year}", issued.GetProperty("letterNo").GetString());
         Assert.False((await client.PostAsJsonAsync($"/api/letters/{id}/status", new { status = "lost" })).IsSuccessStatusCode);
+
+        // No job creates a template (they are only edited), so one is written straight into the database.
+        var code = Unique("T");
+        await InventorySeed.ScalarAsync(app, """
+            INSERT INTO letter_templates (tpl_code, tpl_name, category, default_subject, default_recipient, default_body, design_key, target_kind, notes, active)
+            VALUES (@c, 'Leave grant', 'outgoing', 'Leave', 'Ministry', 'Dear {name}', 'formal', 'staff', 'a note', 1)
+            """, ("@c", code));
+        var template = (await client.GetFromJsonAsync<JsonElement>("/api/letters/templates")).EnumerateArray().Single(t => t.GetProperty("templateCode").GetString() == code);
+        Assert.Equal(("outgoing", "Leave grant", "Dear {name}", "staff", "Ministry", "formal"), (template.GetProperty("category").GetString(), template.GetProperty("templateName").GetString(),
+            template.GetProperty("bodyTemplate").GetString(), template.GetProperty("targetKind").GetString(), template.GetProperty("defaultRecipient").GetString(), template.GetProperty("designKey").GetString()));
     }
 
     [Fact]
