@@ -85,8 +85,6 @@ CREATE TABLE IF NOT EXISTS settings_branding_file (
   updated_by_user_id INT NULL
 );
 
-CREATE TABLE IF NOT EXISTS settings_session (id INT PRIMARY KEY, logo_url VARCHAR(500) NULL);
-
 -- Backup: retention counts (u6), the server version the dump tool is checked against (q_15), and
 -- the account table whose rows a dump is checked for (n_51).
 CREATE TABLE IF NOT EXISTS u6 (q8 VARCHAR(100) PRIMARY KEY, `Value` VARCHAR(100) NULL);
@@ -118,13 +116,16 @@ ALTER TABLE CompanyInfo
   ADD COLUMN IF NOT EXISTS LogoType VARCHAR(50) NULL,
   ADD COLUMN IF NOT EXISTS LogoFileName VARCHAR(260) NULL,
   ADD COLUMN IF NOT EXISTS LogoMimeType VARCHAR(100) NULL,
-  ADD COLUMN IF NOT EXISTS LogoContent LONGBLOB NULL;
+  ADD COLUMN IF NOT EXISTS LogoContent LONGBLOB NULL,
+  ADD COLUMN IF NOT EXISTS LogoUrl VARCHAR(500) NULL;
+-- The header logo's URL, that a logo upload mirrors here and the company info reads.
+CREATE OR REPLACE VIEW settings_session AS SELECT CompanyID AS id, LogoUrl AS logo_url FROM CompanyInfo;
 
 
 -- The institution profile: the company row that first setup and company-info write (no country is kept).
 CREATE OR REPLACE VIEW CurrentProfileData AS
   SELECT CompanyID AS CurrentProfileID, CompanyName, CAST(NULL AS CHAR(100)) AS Country, BaseCurrencyName AS Currency,
-         DefaultLanguage AS Language, InstitutionType, LogoType, DefaultAcademicYearID AS CurrentAcademicYearID
+         DefaultLanguage AS Language, InstitutionType, LogoType, AddressAr AS Address, Phone, Email, BaseCurrencyID
   FROM CompanyInfo;
 -- The type profile the profile's type matches: the type that setup or company-info wrote.
 CREATE OR REPLACE VIEW InstitutionTypeProfiles AS SELECT DISTINCT InstitutionType AS ProfileKey, LogoType AS DefaultLogoType FROM CompanyInfo;

@@ -35,7 +35,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
                 cp.Country,
                 cp.Currency,
                 cp.Language,
-                cp.CurrentAcademicYearID,
+                cp.Address, cp.Phone, cp.Email, cp.BaseCurrencyID,
                 CASE
                     WHEN tp.ProfileKey IS NULL THEN 'other'
                     WHEN cp.InstitutionType = tp.ProfileKey THEN cp.InstitutionType
@@ -64,13 +64,13 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
         return new InstitutionProfile(
             DbRows.Int(reader, "CurrentProfileID"),
             DbRows.Text(reader, "CompanyName"),
-            DbRows.Text(reader, "Country"),
-            DbRows.Text(reader, "Currency"),
-            DbRows.Text(reader, "Language"),
+            DbRows.Text(reader, "Address"),
+            DbRows.Text(reader, "Phone"),
+            DbRows.Text(reader, "Email"),
             InstitutionProfileRegistry.ActivityLabel(DbRows.Text(reader, "EffectiveInstitutionType"), DbRows.Text(reader, "EffectiveLogoType"), true)
                 ?? "",
-            DbRows.Text(reader, "EffectiveLogoType"),
-            reader.IsDBNull(reader.GetOrdinal("CurrentAcademicYearID")) ? null : DbRows.Int(reader, "CurrentAcademicYearID"),
+            DbRows.Text(reader, "Currency"),
+            reader.IsDBNull(reader.GetOrdinal("BaseCurrencyID")) ? null : DbRows.Int(reader, "BaseCurrencyID"),
             DbRows.Int(reader, "Completed") == 1);
     }
 
@@ -345,7 +345,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
                    DefaultAcademicYearID, DefaultFiscalYearID, BaseCurrencyID,
                    DefaultLanguage, PrintHeaderAr, PrintHeaderEn, PrintFooterAr, PrintFooterEn,
                    Facebook, Instagram, Telegram, WhatsApp, TikTok, YouTube, FooterQrValue,
-                   CommercialRegistrationNumber, InstitutionType, SchoolCustomLabel, LogoType, LogoFileName, LogoMimeType, LogoContent
+                   CommercialRegistrationNumber, LogoUrl, InstitutionType, SchoolCustomLabel, LogoType, LogoFileName, LogoMimeType, LogoContent
             FROM CompanyInfo
             ORDER BY CompanyID
             LIMIT 1
@@ -376,7 +376,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
             reader.IsDBNull(reader.GetOrdinal("PrintHeaderEn")) ? null : DbRows.Text(reader, "PrintHeaderEn"),
             reader.IsDBNull(reader.GetOrdinal("PrintFooterAr")) ? null : DbRows.Text(reader, "PrintFooterAr"),
             reader.IsDBNull(reader.GetOrdinal("PrintFooterEn")) ? null : DbRows.Text(reader, "PrintFooterEn"),
-            reader.IsDBNull(reader.GetOrdinal("CommercialRegistrationNumber")) ? null : DbRows.Text(reader, "CommercialRegistrationNumber"),
+            reader.IsDBNull(reader.GetOrdinal("LogoUrl")) ? null : DbRows.Text(reader, "LogoUrl"),
             DbRows.Text(reader, "InstitutionType"),
             reader.IsDBNull(reader.GetOrdinal("Facebook")) ? null : DbRows.Text(reader, "Facebook"),
             reader.IsDBNull(reader.GetOrdinal("Instagram")) ? null : DbRows.Text(reader, "Instagram"),
