@@ -106,7 +106,7 @@ public sealed class SettingsTests(AppFixture app)
     }
 
     [Fact]
-    public async Task Company_info_is_saved_and_read_back_and_an_unknown_school_level_is_refused()
+    public async Task Company_info_is_saved_and_read_back_with_the_header_logo_and_an_unknown_school_level_is_refused()
     {
         var admin = await app.AdminAsync();
         var saved = await admin.PutAsJsonAsync("/api/settings/company-info", new
@@ -115,8 +115,12 @@ public sealed class SettingsTests(AppFixture app)
             taxNumber = "TX-61", directorName = "Huda Kareem", baseCurrencyID = 1, institutionType = "School",
         });
         Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+        var png = new ByteArrayContent([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3, 4]);
+        png.Headers.ContentType = new("image/png");
+        var logo = await (await admin.PostAsync("/api/settings/logo", new MultipartFormDataContent { { png, "file", "a.png" } })).Content.ReadFromJsonAsync<JsonElement>();
         var info = await admin.GetFromJsonAsync<JsonElement>("/api/settings/company-info");
         Assert.Equal("TX-61", info.GetProperty("taxNumber").GetString());
+        Assert.Equal(logo.GetProperty("url").GetString(), info.GetProperty("logoUrl").GetString());
         Assert.Equal("Huda Kareem", (await admin.GetFromJsonAsync<JsonElement>("/api/settings/branding")).GetProperty("directorName").GetString());
         var profiles = await app.NewClient().GetFromJsonAsync<JsonElement>("/api/settings/institution-profiles");
         Assert.Contains(profiles.EnumerateArray(), p => p.GetProperty("key").GetString() == "kindergarten");
@@ -134,6 +138,12 @@ public sealed class SettingsTests(AppFixture app)
         var profile = await (await app.AdminAsync()).GetFromJsonAsync<JsonElement>("/api/settings/institution/profile");
         Assert.Equal("Al-Noor School", profile.GetProperty("companyName").GetString());
         Assert.NotEqual("other", profile.GetProperty("activity").GetString());
+        Assert.Equal("07700000001", profile.GetProperty("phone").GetString());
+        Assert.Equal("office@school.test", profile.GetProperty("email").GetString());
+        Assert.Equal(1, profile.GetProperty("baseCurrencyID").GetInt32());
+        // Setup's address (company-info may have moved it) and base currency's name.
+        Assert.NotEmpty(profile.GetProperty("address").GetString()!);
+        Assert.NotEmpty(profile.GetProperty("currencyName").GetString()!);
     }
 
     [Fact]
