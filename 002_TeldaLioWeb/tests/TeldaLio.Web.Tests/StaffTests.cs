@@ -230,6 +230,15 @@ public sealed class StaffTests(AppFixture app)
         var student = await AddStudentAsync(client);
         Assert.False((await client.PostAsJsonAsync($"{transport}/assignments", new { studentID = student, routeID = route, direction = "both", isActive = true })).IsSuccessStatusCode);
         Assert.Empty((await client.GetFromJsonAsync<JsonElement>($"{transport}/assignments?routeId={route}")).EnumerateArray());
+
+        // A pupil of a class under the primary stage (its code PRIMARY, as the structure page writes it) rides.
+        var stage = (await PostJson(client, "/api/structure/stages", new { stageCode = "PRIMARY", stageName = Unique("Primary "), stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true })).GetProperty("stageID").GetInt32();
+        var grade = (await PostJson(client, "/api/structure/grades", new { stageID = stage, gradeCode = Unique("G"), gradeName = Unique("First "), gradeOrder = 1, isActive = true })).GetProperty("gradeID").GetInt32();
+        var cls = (await PostJson(client, "/api/structure/classes", new { academicYearID = await YearAsync(client), gradeID = grade, classCode = Unique("C"), className = code + " 1A", capacity = 30, isActive = true })).GetProperty("classID").GetInt32();
+        var rider = await AddStudentAsync(client, grade, cls);
+        await PostJson(client, $"{transport}/assignments", new { studentID = rider, routeID = route, direction = "both", isActive = true });
+        var assigned = Assert.Single((await client.GetFromJsonAsync<JsonElement>($"{transport}/assignments?routeId={route}")).EnumerateArray());
+        Assert.Equal((rider, code + " 1A"), (assigned.GetProperty("studentID").GetInt32(), assigned.GetProperty("className").GetString()));
     }
 
     [Fact]
