@@ -881,7 +881,8 @@ CREATE OR REPLACE VIEW register AS
 SELECT RegHeadID AS registerid, RegHeadCode AS codefat, SourceDocType AS source_doc_type, SourceDocID AS source_doc_id
 FROM RegHead;
 CREATE OR REPLACE VIEW accounting_tree AS
-SELECT AccMainID AS acc_id, AccountName AS acc_name, CreditLimit AS credit_limit, 0 AS RemainingDept FROM tbl_mg_accmain;
+SELECT AccMainID AS acc_id, AccountName AS acc_name, CreditLimit AS credit_limit, 0 AS RemainingDept, Phone AS phone, Address AS address
+FROM tbl_mg_accmain;
 ALTER TABLE accounts
     ADD COLUMN IF NOT EXISTS AcceptsEntry TINYINT(1) AS (1 - IsMainAccount) VIRTUAL,
     ADD COLUMN IF NOT EXISTS AccountTypeKey VARCHAR(40) AS (IF(AccountCatID = 1, 'Asset', AccountType)) VIRTUAL,
@@ -1144,7 +1145,8 @@ LEFT JOIN items it ON it.ItemID = u.ItemID;
 -- take AccountMasterID as the account's invoice count.
 CREATE OR REPLACE VIEW melrolia_account_numbered AS
 SELECT a.AccMainID AS AccountNoID, a.AccountName, COUNT(*) AS AccountMasterID, SUM(h.paid) AS TotalPaid,
-       SUM(h.remained) AS TotalRemaining
+       SUM(h.remained) AS TotalRemaining,
+       SUM(IF(h.invoice_type IN (1, 2), (SELECT SUM(d.totle_avg) FROM invoice_credit_debit_details d WHERE d.fk_invoice_id = h.invoiceID), 0)) AS TotalCost
 FROM tbl_mg_accmain a JOIN invoice_credit_debit h ON h.acc_id = a.AccMainID AND h.sts1_status = 1 AND h.is_draft = 0
 GROUP BY a.AccMainID, a.AccountName;
 CREATE OR REPLACE VIEW melrolia_journal_summary AS

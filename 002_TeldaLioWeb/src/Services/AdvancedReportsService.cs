@@ -212,7 +212,7 @@ LIMIT 50;";
         // The only values interpolated into this SQL are the two integer codes above. The row
         // limit is passed as a parameter.
         var sql = $@"
-SELECT j.AccountID, COALESCE(a.AccountName,'') AS AccName, a.AccountMasterID, a.TotalPaid, a.TotalRemaining,
+SELECT j.AccountID, COALESCE(a.AccountName,'') AS AccName, a.AccountMasterID, a.TotalPaid, a.TotalRemaining, a.TotalCost,
   COALESCE(SUM(CASE WHEN j.JournalType={mainType}   THEN j.Debit  - j.Credit ELSE 0 END),0)
   + COALESCE(SUM(CASE WHEN j.JournalType<>{mainType} THEN j.Credit - j.Debit  ELSE 0 END),0) AS Gross,
   COALESCE(SUM(CASE WHEN j.JournalType={mainType}   THEN j.Debit  + j.Credit ELSE 0 END),0) AS TotalDr,
@@ -236,15 +236,17 @@ LIMIT @limit;";
         while (await r.ReadAsync())
         {
             // Gross is debit-minus-credit on main-type rows plus credit-minus-debit on return
-            // rows. Net then subtracts TotalCr, the total on return rows. For example, gross 1000
-            // and TotalCr 200 give net 800, which is 80%.
+            // rows. The profit then subtracts TotalCr, the total on return rows, and the cost of
+            // the account's invoice lines. For example, gross 1000, TotalCr 200 and cost 300 give
+            // 500, which is 50%.
             var gross = D(r, "Gross");
             var ret   = D(r, "TotalCr");
-            var net   = gross - ret;
+            var cost  = D(r, "TotalCost");
+            var net   = gross - ret - cost;
             list.Add(new TopAccountRow(rank++,
                 r.GetInt32("AccountID"), r.GetString("AccName"),
                 r.IsDBNull(r.GetOrdinal("AccountMasterID")) ? 0 : r.GetInt32("AccountMasterID"),
-                gross, D(r,"TotalPaid"), D(r,"TotalRemaining"), ret, net,
+                gross, D(r,"TotalPaid"), D(r,"TotalRemaining"), cost, net,
                 gross > 0 ? net / gross * 100m : 0m));
         }
         return list;
@@ -302,7 +304,8 @@ SELECT
   COALESCE(SUM(j.Debit - j.Credit),0) AS TotalBalance,
   MIN(CASE WHEN s.AccountID IS NOT NULL THEN s.DMDate END) AS MinInvDate,
   MAX(CASE WHEN s.AccountID IS NOT NULL THEN s.DMDate END) AS MaxInvDate,
-  MAX(CASE WHEN s.AccountID IS NOT NULL THEN s.CreditLimit END) AS CreditLimit
+  MAX(CASE WHEN s.AccountID IS NOT NULL THEN s.CreditLimit END) AS CreditLimit,
+  COALESCE(MAX(a.TotalPaid),0) AS TotalPaid
 FROM melrolia_journal2 j
 JOIN melrolia_account_numbered a ON a.AccountNoID=j.AccountID
 LEFT JOIN melrolia_journal_summary s ON s.JournalID=j.ID AND s.AccountID=j.AccountID
@@ -328,7 +331,7 @@ ORDER BY a.AccountName;";
                 D(r,3), D(r,4), D(r,5), D(r,6), D(r,7),
                 r.IsDBNull(8) ? "" : r.GetDateTime(8).ToString("yyyy-MM-dd"),
                 r.IsDBNull(9) ? "" : r.GetDateTime(9).ToString("yyyy-MM-dd"),
-                D(r,10)));
+                D(r,11)));
         }
 
         // The report totals are summed from the returned rows. They therefore exclude the

@@ -201,6 +201,7 @@ public sealed partial class InventoryMovementService
             "  iis.*, " +
             "  tu.title AS item_name, " +
             "  COALESCE(c.title, '') AS category_name, " +
+            "  COALESCE(un.title, '') AS unit_title, " +
             "  COALESCE(s.title, '') AS store_name, " +
             "  i.from_store_id, i.to_store_id, i.id AS issue_id, i.raw_id, " +
             "  CASE WHEN iis.qty_in > 0 THEN 'IN' ELSE 'OUT' END AS movement_type, " +
@@ -210,6 +211,7 @@ public sealed partial class InventoryMovementService
             "  FROM t_issue_detail_store iis " +
             "  LEFT JOIN tblitems_units tu ON tu.id = iis.item_unit_id " +
             "  LEFT JOIN tblcategories c ON c.id = tu.tblCategory_id " +
+            "  LEFT JOIN tblunits un ON un.id = tu.tblunits_id " +
             "  LEFT JOIN tblstores s ON s.id = iis.store_id " +
             "  LEFT JOIN tblissues i ON i.id = iis.tblissues_id " +
             "  LEFT JOIN tblstores ff ON ff.id = i.from_store_id " +
@@ -237,7 +239,7 @@ public sealed partial class InventoryMovementService
                 DbRows.Int(reader, "id"),
                 DbRows.Int(reader, "item_unit_id"),
                 DbRows.Text(reader, "item_name"),
-                DbRows.Text(reader, "category_name"),
+                DbRows.Text(reader, "unit_title"),
                 DbRows.Int(reader, "store_id"),
                 DbRows.Text(reader, "store_name"),
                 DbRows.Decimal(reader, "qty"),

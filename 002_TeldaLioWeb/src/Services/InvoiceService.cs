@@ -680,7 +680,10 @@ SELECT h.invoiceID,h.invoice_num,h.invoice_type,
         string sql = selectClause + @",
        IFNULL((SELECT t.acc_name FROM invoice_credit_debit q LEFT JOIN accounting_tree t ON t.acc_id=q.acc_id
          WHERE q.invoiceID=h.ParentInvoiceID LIMIT 1),'') AS ParentInvoiceLabel,
-       IFNULL(h.invoice_scope_key,'') AS invoice_scope_key
+       IFNULL(h.invoice_scope_key,'') AS invoice_scope_key,
+       IFNULL((SELECT sl.StoreName FROM accountingstore sl WHERE sl.StoreID=(SELECT MIN(d.tostore_id)
+         FROM invoice_credit_debit_details d WHERE d.fk_invoice_id=h.invoiceID)),'') AS store_name,
+       IFNULL((SELECT us.FullName FROM users us WHERE us.UserID=h.Sts1_user_id),'') AS user_full_name
 FROM invoice_credit_debit h
 LEFT JOIN accounting_tree a ON a.acc_id=h.acc_id" + where + @"
 ORDER BY IF(h.sale_date IS NOT NULL,h.sale_date,h.invoice_date_ar) DESC,
@@ -707,9 +710,8 @@ LIMIT @Offset,@Limit";
                 DbRows.Decimal(reader, "paid"),
                 DbRows.Decimal(reader, "remained"),
                 DbRows.Int(reader, "invoice_paytype"),
-                DbRows.Text(reader, "ParentInvoiceLabel"),
-                DbRows.Text(reader, "invoice_scope_key"),
-                DbRows.Int(reader, "is_draft") == 1
+                DbRows.Text(reader, "store_name"),
+                DbRows.Text(reader, "user_full_name")
             ));
         }
         return (items, totalCount);
@@ -729,7 +731,8 @@ LIMIT @Offset,@Limit";
 SELECT h.invoiceID,
        h.invoice_num,h.invoice_type,h.invoice_date_ar,
        h.sale_date,
-       h.currency_id,h.acc_id,ifnull(a.acc_name,'') acc_name,
+       h.currency_id,h.acc_id,ifnull(a.acc_name,'') acc_name,a.phone,a.address,h.center_id,us.UserName,
+       c.CurrencyCode,c.CurrencyName,ifnull(c.DecimalPlaces,0) DecimalPlaces,
        ifnull(h.sub_total2,0) sub_total2,ifnull(h.sub_all_descpercentage3,0) sub_all_descpercentage3,
        ifnull(h.fees,0) fees,ifnull(h.paid,0) paid,ifnull(h.remained,0) remained,
        ifnull(h.invoice_paytype,0) invoice_paytype,ifnull(h.notes,'') notes,ifnull(h.is_draft,0) is_draft,
@@ -753,6 +756,7 @@ SELECT h.invoiceID,
                FROM invoice_credit_debit_details d WHERE d.fk_invoice_id=h.invoiceID),0) AS returnable_qty
 FROM invoice_credit_debit h
 LEFT JOIN accounting_tree a ON h.acc_id=a.acc_id
+LEFT JOIN tblCurrency c ON c.CurrencyID=h.currency_id LEFT JOIN users us ON us.UserID=h.Sts1_user_id
 WHERE h.invoiceID=@Id AND h.sts1_status=1 LIMIT 1";
 
         await using (MySqlCommand cmd = new MySqlCommand(headerSql, connection))
@@ -781,19 +785,17 @@ WHERE h.invoiceID=@Id AND h.sts1_status=1 LIMIT 1";
                     null,
                     null,
                     [],
-                    reader.IsDBNull(reader.GetOrdinal("pos_id")) ? null : DbRows.Int(reader, "pos_id"),
+                    reader.IsDBNull(reader.GetOrdinal("center_id")) ? null : DbRows.Int(reader, "center_id"),
                     PrintDocumentCatalog.InvoiceDocKey((InvoiceType)type, DbRows.Int(reader, "sale_mode"), DbRows.Int(reader, "is_pos_doc") == 1),
                     DbRows.Int(reader, "sale_mode"),
-                    DbRows.TextOrNull(reader, "invoice_code"),
-                    DbRows.TextOrNull(reader, "ParentInvoiceLabel"),
-                    DbRows.TextOrNull(reader, "parent_type"),
-                    DbRows.Int(reader, "daily_order_no"),
-                    DbRows.Decimal(reader, "returnable_qty"),
-                    DbRows.TextOrNull(reader, "invoice_scope_key"),
-                    DbRows.TextOrNull(reader, "sale_date"),
-                    DbRows.TextOrNull(reader, "invoice_ref"),
-                    DbRows.Int(reader, "is_draft") == 1,
-                    DbRows.TextOrNull(reader, "legacy_inv030")
+                    DbRows.TextOrNull(reader, "CurrencyCode"),
+                    DbRows.TextOrNull(reader, "CurrencyName"),
+                    null,
+                    DbRows.Int(reader, "DecimalPlaces"),
+                    0,
+                    DbRows.TextOrNull(reader, "UserName"),
+                    DbRows.TextOrNull(reader, "phone"),
+                    DbRows.TextOrNull(reader, "address")
                 );
             }
         }
