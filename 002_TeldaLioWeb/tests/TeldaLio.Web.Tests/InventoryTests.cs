@@ -106,6 +106,7 @@ public sealed class InventoryTests(AppFixture app)
         Assert.EndsWith("broken", sheet.GetProperty("lines")[0].GetProperty("notes").GetString());
         var moves = await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/movement/transactions?itemUnitId={itemUnit}");
         Assert.Equal(new[] { 3m, 10m }, moves.GetProperty("transactions").EnumerateArray().Select(t => t.GetProperty("quantity").GetDecimal()).Order());
+        Assert.All(moves.GetProperty("transactions").EnumerateArray(), t => Assert.Equal("Piece", t.GetProperty("unitName").GetString()));
 
         Assert.True((await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, -2))).IsSuccessStatusCode);
         Assert.Equal(5m, await StockListQtyAsync(admin, store, itemUnit));

@@ -23,21 +23,21 @@ public sealed class InvoiceTests(AppFixture app)
         Assert.True(aging.IsSuccessStatusCode, await aging.Content.ReadAsStringAsync());
     }
 
-    /// <summary>A sale of 3 notebooks at 13 on credit to a new customer, with its journal entry.</summary>
+    /// <summary>A sale of 3 notebooks at 13 (cost 2) on credit to a new customer, with its journal entry.</summary>
     private async Task<(int Invoice, int Customer, string Item, int Store)> SaleAsync()
     {
         var item = "notebook-" + Guid.NewGuid().ToString("N")[..6];
         var itemUnit = await InventorySeed.ItemUnitAsync(app, item);
         var store = await InventorySeed.StoreAsync(app);
         var customer = Convert.ToInt32(await InventorySeed.ScalarAsync(app,
-            "INSERT INTO accounts (AccountCode, AccountName, AccLevel) VALUES (@c, @c, 4); SELECT LAST_INSERT_ID();", ("@c", "C-" + item)));
+            "INSERT INTO accounts (AccountCode, AccountName, AccLevel, Phone, Address, CreditLimit) VALUES (@c, @c, 4, '0770', 'Baghdad', 500); SELECT LAST_INSERT_ID();", ("@c", "C-" + item)));
         var invoice = Convert.ToInt32(await InventorySeed.ScalarAsync(app, """
-            INSERT INTO invoice_credit_debit (invoice_num, invoice_code, invoice_type, invoice_date_ar, acc_id, sub_total2, paid, remained, Sts1_user_id)
-            VALUES (@c, @c, 2, '2026-03-10', @a, 39, 0, 39, 1); SELECT LAST_INSERT_ID();
+            INSERT INTO invoice_credit_debit (invoice_num, invoice_code, invoice_type, invoice_date_ar, acc_id, sub_total2, paid, remained, Sts1_user_id, currency_id)
+            VALUES (@c, @c, 2, '2026-03-10', @a, 39, 0, 39, 1, 1); SELECT LAST_INSERT_ID();
             """, ("@c", "PI-" + item), ("@a", customer)));
         await InventorySeed.ScalarAsync(app, """
-            INSERT INTO invoice_credit_debit_details (fk_invoice_id, itemsunit_id, item_qty, dep_qty, cur_price, totle_cost, tostore_id, Sts2_invoice_details_no)
-            VALUES (@i, @iu, 3, 3, 13, 39, @s, 1);
+            INSERT INTO invoice_credit_debit_details (fk_invoice_id, itemsunit_id, item_qty, dep_qty, cur_price, totle_cost, avg_price, totle_avg, tostore_id, Sts2_invoice_details_no)
+            VALUES (@i, @iu, 3, 3, 13, 39, 2, 6, @s, 1);
             INSERT INTO RegHead (RegHeadRef, RegHeadCode, RegHeadDate, RegHeadType, Status, SourceDocType, SourceDocID) VALUES (@i, @c, '2026-03-10', 8, 'Posted', 'Pharm_Sale', @i);
             INSERT INTO RegBody (RegHeadID, AccountID, DebitBC, CreditBC) VALUES (LAST_INSERT_ID(), @a, 39, 0), (LAST_INSERT_ID(), 1, 0, 39);
             """, ("@i", invoice), ("@iu", itemUnit), ("@s", store), ("@c", "RH-" + item), ("@a", customer));
@@ -51,11 +51,16 @@ public sealed class InvoiceTests(AppFixture app)
         var (invoice, customer, item, store) = await SaleAsync();
         var doc = await admin.GetFromJsonAsync<JsonElement>($"/api/invoices/{invoice}");
         Assert.Equal((0m, 0m, 39m), (doc.GetProperty("taxAmount").GetDecimal(), doc.GetProperty("paidAmount").GetDecimal(), doc.GetProperty("rimining").GetDecimal()));
+        var user = await InventorySeed.ScalarAsync(app, "SELECT UserName FROM users WHERE UserID = 1");
+        Assert.Equal(("IQD", (object?)user, "0770", "Baghdad"), (doc.GetProperty("currencyCode").GetString(), (object?)doc.GetProperty("userName").GetString(),
+            doc.GetProperty("phone").GetString(), doc.GetProperty("address").GetString()));
         var line = doc.GetProperty("lines")[0];
         Assert.Equal((item.ToUpperInvariant(), "Piece", 39m), (line.GetProperty("itemCode").GetString(), line.GetProperty("unitName").GetString(), line.GetProperty("total").GetDecimal()));
         Assert.Equal(await InventorySeed.ScalarAsync(app, "SELECT StoreName FROM stores WHERE StoreID = @s", ("@s", store)), line.GetProperty("storeName").GetString());
         var listed = (await admin.GetFromJsonAsync<JsonElement>($"/api/invoices?invoiceType=2&accId={customer}")).GetProperty("items")[0];
         Assert.Equal((0m, 39m), (listed.GetProperty("paidAmount").GetDecimal(), listed.GetProperty("rimining").GetDecimal()));
+        Assert.Equal((line.GetProperty("storeName").GetString(), (object?)await InventorySeed.ScalarAsync(app, "SELECT FullName FROM users WHERE UserID = 1")),
+            (listed.GetProperty("storeName").GetString(), (object?)listed.GetProperty("userFullName").GetString()));
 
         bool Lists(JsonElement rows) => rows.EnumerateArray().Any(r => r.GetProperty("invoiceID").GetInt32() == invoice);
         Assert.True(Lists(await admin.GetFromJsonAsync<JsonElement>("/api/reports/invoices/sales?from=2026-01-01&to=2026-12-31")));
@@ -69,6 +74,10 @@ public sealed class InvoiceTests(AppFixture app)
         Assert.DoesNotContain(top.EnumerateArray(), r => r.GetProperty("accountID").GetInt32() == 1);
         var mine = top.EnumerateArray().Single(r => r.GetProperty("accountID").GetInt32() == customer);
         Assert.Equal((1, 0m, 39m), (mine.GetProperty("invoiceCount").GetInt32(), mine.GetProperty("totalPaid").GetDecimal(), mine.GetProperty("totalRemaining").GetDecimal()));
+        Assert.Equal((6m, 33m), (mine.GetProperty("totalCost").GetDecimal(), mine.GetProperty("profit").GetDecimal()));
+        var owed = (await admin.GetFromJsonAsync<JsonElement>("/api/reports/advanced/receivables-aging?asOf=2026-04-01")).GetProperty("rows").EnumerateArray()
+            .Single(r => r.GetProperty("accountID").GetInt32() == customer);
+        Assert.Equal((39m, 0m), (owed.GetProperty("totalBalance").GetDecimal(), owed.GetProperty("totalPaid").GetDecimal()));
         var comparison = await admin.GetFromJsonAsync<JsonElement>(
             "/api/reports/advanced/period-comparison?p1From=2026-01-01&p1To=2026-06-30&p2From=2026-07-01&p2To=2026-12-31");
         var row = comparison.GetProperty("itemComparison").EnumerateArray().Single(r => r.GetProperty("itemName").GetString() == item);
