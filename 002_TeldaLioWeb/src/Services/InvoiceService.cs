@@ -879,7 +879,7 @@ WHERE d.fk_invoice_id=@Id ORDER BY d.Sts2_invoice_details_no";
         }
 
         const string batchSql = @"
-SELECT b.foid,b.batchno,b.expdate_ar,b.entrydate,b.item_qty,b.batchcost,b.batchtotalcost,ifnull(d.tostore_id,0) tostore_id
+SELECT b.foid,b.batch_id,b.batchno,b.expdate_ar,b.entrydate,b.item_qty,b.batchcost,b.batchtotalcost,ifnull(d.tostore_id,0) tostore_id
 FROM item_batches b
 JOIN invoice_credit_debit_details d ON d.invoicedetails_id=b.invoicedetails_id
 WHERE d.fk_invoice_id=@InvoiceId AND b.invoicedetails_id=@DetailId ORDER BY b.foid";
@@ -905,7 +905,7 @@ FROM item_serial_numbers WHERE invoice_details_id=@DetailId ORDER BY itemSerialI
                         DateTime? exp = DbRows.Date(batchReader, "expdate_ar");
                         batches.Add(new InvoiceLineBatchDto(
                             InvoiceDetailBatchID: DbRows.Int(batchReader, "foid"),
-                            BatchID: DbRows.Int(batchReader, "tostore_id"),
+                            BatchID: DbRows.Int(batchReader, "batch_id"),
                             BatchNo: string.IsNullOrEmpty(batchNo) ? null : batchNo,
                             ExpiryDate: exp.HasValue ? DateOnly.FromDateTime(exp.Value) : null,
                             Qty: DbRows.Decimal(batchReader, "item_qty"),

@@ -38,6 +38,7 @@ public sealed class InvoiceTests(AppFixture app)
         await InventorySeed.ScalarAsync(app, """
             INSERT INTO invoice_credit_debit_details (fk_invoice_id, itemsunit_id, item_qty, dep_qty, cur_price, totle_cost, avg_price, totle_avg, tostore_id, Sts2_invoice_details_no)
             VALUES (@i, @iu, 3, 3, 13, 39, 2, 6, @s, 1);
+            INSERT INTO item_batches (fk_invoice_id, invoicedetails_id, store_id, batch_id, batchno, item_qty) VALUES (@i, LAST_INSERT_ID(), @s, -7, 'LOT-1', 3);
             INSERT INTO RegHead (RegHeadRef, RegHeadCode, RegHeadDate, RegHeadType, Status, SourceDocType, SourceDocID) VALUES (@i, @c, '2026-03-10', 8, 'Posted', 'Pharm_Sale', @i);
             INSERT INTO RegBody (RegHeadID, AccountID, DebitBC, CreditBC) VALUES (LAST_INSERT_ID(), @a, 39, 0), (LAST_INSERT_ID(), 1, 0, 39);
             """, ("@i", invoice), ("@iu", itemUnit), ("@s", store), ("@c", "RH-" + item), ("@a", customer));
@@ -57,6 +58,7 @@ public sealed class InvoiceTests(AppFixture app)
         var line = doc.GetProperty("lines")[0];
         Assert.Equal((item.ToUpperInvariant(), "Piece", 39m), (line.GetProperty("itemCode").GetString(), line.GetProperty("unitName").GetString(), line.GetProperty("total").GetDecimal()));
         Assert.Equal(await InventorySeed.ScalarAsync(app, "SELECT StoreName FROM stores WHERE StoreID = @s", ("@s", store)), line.GetProperty("storeName").GetString());
+        Assert.Equal((-7, "LOT-1"), (line.GetProperty("batches")[0].GetProperty("batchID").GetInt32(), line.GetProperty("batches")[0].GetProperty("batchNo").GetString()));
         var listed = (await admin.GetFromJsonAsync<JsonElement>($"/api/invoices?invoiceType=2&accId={customer}")).GetProperty("items")[0];
         Assert.Equal((0m, 39m), (listed.GetProperty("paidAmount").GetDecimal(), listed.GetProperty("rimining").GetDecimal()));
         Assert.Equal((line.GetProperty("storeName").GetString(), (object?)await InventorySeed.ScalarAsync(app, "SELECT FullName FROM users WHERE UserID = 1")),
