@@ -916,7 +916,7 @@ SELECT h.invoiceID AS InvoiceID, h.invoice_code AS InvoiceCode, h.invoice_type A
        h.Sts1_user_id AS UserID
 FROM invoice_credit_debit h WHERE h.sts1_status = 1 AND h.is_draft = 0;
 CREATE OR REPLACE VIEW invoicedetail AS
-SELECT d.fk_invoice_id AS Master_id, u.ItemID, d.item_qty AS Qty, d.totle_cost AS Price, d.cur_price AS UnitPrice
+SELECT d.fk_invoice_id AS Master_id, u.ItemID, d.item_qty AS Qty, d.totle_cost AS Price, d.cur_price AS UnitPrice, d.totle_avg AS Cost
 FROM invoice_credit_debit_details d JOIN item_units u ON u.ItemUnitID = d.itemsunit_id;
 
 -- ---------------------------------------------------------------- POS

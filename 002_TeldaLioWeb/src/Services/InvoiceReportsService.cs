@@ -61,7 +61,7 @@ public sealed class InvoiceReportsService
         await using var conn = (MySqlConnection)tgc.CreateConnection();
         await conn.OpenAsync();
         var sql = $@"SELECT it.ItemCode, it.ItemName, COALESCE(un.UnitsName, '') AS UnitsName,
-                   SUM(id.Qty) AS Qty, SUM(id.Price) AS Amount
+                   SUM(id.Qty) AS Qty, SUM(id.Price) AS Amount, SUM(id.Cost) AS Cost
             FROM invoicedetail id
             JOIN invoiceheader ih ON ih.InvoiceID = id.Master_id
             JOIN item it ON it.ItemID = id.ItemID
@@ -79,11 +79,11 @@ public sealed class InvoiceReportsService
             // Convert.ToDecimal accepts whichever numeric type the driver returns for a SUM or AVG
             // column.
             var amt = Convert.ToDecimal(r["Amount"]);
-            var profit = Convert.ToDecimal(r["Amount"]);
+            var profit = amt - Convert.ToDecimal(r["Cost"]);
             list.Add(new ItemSalesRow(
                 r.GetString("ItemCode"), r.GetString("ItemName"), r.GetString("UnitsName"),
                 Convert.ToDecimal(r["Qty"]), amt,
-                Convert.ToDecimal(r["Amount"]), profit,
+                Convert.ToDecimal(r["Cost"]), profit,
                 amt != 0 ? Math.Round(profit / amt * 100, 2) : 0
             ));
         }

@@ -67,6 +67,9 @@ public sealed class InvoiceTests(AppFixture app)
         bool Lists(JsonElement rows) => rows.EnumerateArray().Any(r => r.GetProperty("invoiceID").GetInt32() == invoice);
         Assert.True(Lists(await admin.GetFromJsonAsync<JsonElement>("/api/reports/invoices/sales?from=2026-01-01&to=2026-12-31")));
         Assert.False(Lists(await admin.GetFromJsonAsync<JsonElement>("/api/reports/invoices/purchases?from=2026-01-01&to=2026-12-31")));
+        var byItem = (await admin.GetFromJsonAsync<JsonElement>("/api/reports/invoices/sales-by-item?from=2026-01-01&to=2026-12-31")).EnumerateArray()
+            .Single(r => r.GetProperty("itemName").GetString() == item);
+        Assert.Equal((39m, 6m, 33m), (byItem.GetProperty("netSales").GetDecimal(), byItem.GetProperty("netCost").GetDecimal(), byItem.GetProperty("netProfit").GetDecimal()));
         var aging = (await admin.GetFromJsonAsync<JsonElement>("/api/reports/invoices/customer-aging?asOf=2026-04-01")).EnumerateArray()
             .Single(r => r.GetProperty("accName").GetString() == "C-" + item);
         Assert.Equal((1, 39m, 39m, 0m), (aging.GetProperty("invoiceCount").GetInt32(), aging.GetProperty("total").GetDecimal(),
