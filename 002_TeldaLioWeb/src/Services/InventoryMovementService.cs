@@ -387,7 +387,7 @@ public sealed partial class InventoryMovementService
         // Only outgoing rows (type 4) with a positive quantity count as destroyed lines. ORDER BY
         // id keeps the lines in the order they were entered.
         const string linesSql =
-            "SELECT t.id, tu.id AS item_unit_id, tu.title AS item_name, c.title AS category_name, " +
+            "SELECT t.id, tu.id AS item_unit_id, tu.title AS item_name, c.title AS category_name, tu.code AS item_code, " +
             "t.qty_out AS qty, COALESCE(t.price, 0) AS unit_price, COALESCE(t.total_amount, 0) AS total, t.create_date AS create_date, u.title AS unit_name, t.notes " +
             "FROM t_issue_detail_store t " +
             "LEFT JOIN tblitems_units tu ON tu.id = t.item_unit_id " +
@@ -407,7 +407,7 @@ public sealed partial class InventoryMovementService
                 DbRows.Int(lr, "id"),
                 DbRows.Int(lr, "item_unit_id"),
                 DbRows.Text(lr, "item_name"),
-                lr.IsDBNull(lr.GetOrdinal("category_name")) ? null : DbRows.Text(lr, "category_name"),
+                DbRows.Text(lr, "item_code"),
                 DbRows.Text(lr, "unit_name"),
                 DbRows.Decimal(lr, "qty"),
                 DbRows.Decimal(lr, "unit_price"),

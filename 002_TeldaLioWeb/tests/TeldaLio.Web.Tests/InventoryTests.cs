@@ -87,7 +87,8 @@ public sealed class InventoryTests(AppFixture app)
     {
         var admin = await app.AdminAsync();
         var store = await InventorySeed.StoreAsync(app);
-        var itemUnit = await InventorySeed.ItemUnitAsync(app, "pencil-" + Guid.NewGuid().ToString("N")[..6]);
+        var name = "pencil-" + Guid.NewGuid().ToString("N")[..6];
+        var itemUnit = await InventorySeed.ItemUnitAsync(app, name);
 
         var receipt = await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, 10));
         Assert.True(receipt.IsSuccessStatusCode, await receipt.Content.ReadAsStringAsync());
@@ -102,7 +103,7 @@ public sealed class InventoryTests(AppFixture app)
         var id = (await destruction.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt32();
         var sheet = await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/movement/destructions/{id}");
         Assert.Equal(store, sheet.GetProperty("storeID").GetInt32());
-        Assert.Equal("Piece", sheet.GetProperty("lines")[0].GetProperty("unitName").GetString());
+        Assert.Equal((name.ToUpperInvariant(), "Piece"), (sheet.GetProperty("lines")[0].GetProperty("itemCode").GetString(), sheet.GetProperty("lines")[0].GetProperty("unitName").GetString()));
         Assert.EndsWith("broken", sheet.GetProperty("lines")[0].GetProperty("notes").GetString());
         var moves = await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/movement/transactions?itemUnitId={itemUnit}");
         Assert.Equal(new[] { 3m, 10m }, moves.GetProperty("transactions").EnumerateArray().Select(t => t.GetProperty("quantity").GetDecimal()).Order());
