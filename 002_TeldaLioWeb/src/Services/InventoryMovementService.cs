@@ -201,6 +201,7 @@ public sealed partial class InventoryMovementService
             "  iis.*, " +
             "  tu.title AS item_name, " +
             "  COALESCE(c.title, '') AS category_name, " +
+            "  COALESCE(un.title, '') AS unit_title, " +
             "  COALESCE(s.title, '') AS store_name, " +
             "  i.from_store_id, i.to_store_id, i.id AS issue_id, i.raw_id, " +
             "  CASE WHEN iis.qty_in > 0 THEN 'IN' ELSE 'OUT' END AS movement_type, " +
@@ -210,6 +211,7 @@ public sealed partial class InventoryMovementService
             "  FROM t_issue_detail_store iis " +
             "  LEFT JOIN tblitems_units tu ON tu.id = iis.item_unit_id " +
             "  LEFT JOIN tblcategories c ON c.id = tu.tblCategory_id " +
+            "  LEFT JOIN tblunits un ON un.id = tu.tblunits_id " +
             "  LEFT JOIN tblstores s ON s.id = iis.store_id " +
             "  LEFT JOIN tblissues i ON i.id = iis.tblissues_id " +
             "  LEFT JOIN tblstores ff ON ff.id = i.from_store_id " +
@@ -237,7 +239,7 @@ public sealed partial class InventoryMovementService
                 DbRows.Int(reader, "id"),
                 DbRows.Int(reader, "item_unit_id"),
                 DbRows.Text(reader, "item_name"),
-                DbRows.Text(reader, "category_name"),
+                DbRows.Text(reader, "unit_title"),
                 DbRows.Int(reader, "store_id"),
                 DbRows.Text(reader, "store_name"),
                 DbRows.Decimal(reader, "qty"),
@@ -385,7 +387,7 @@ public sealed partial class InventoryMovementService
         // Only outgoing rows (type 4) with a positive quantity count as destroyed lines. ORDER BY
         // id keeps the lines in the order they were entered.
         const string linesSql =
-            "SELECT t.id, tu.id AS item_unit_id, tu.title AS item_name, c.title AS category_name, " +
+            "SELECT t.id, tu.id AS item_unit_id, tu.title AS item_name, c.title AS category_name, tu.code AS item_code, " +
             "t.qty_out AS qty, COALESCE(t.price, 0) AS unit_price, COALESCE(t.total_amount, 0) AS total, t.create_date AS create_date, u.title AS unit_name, t.notes " +
             "FROM t_issue_detail_store t " +
             "LEFT JOIN tblitems_units tu ON tu.id = t.item_unit_id " +
@@ -405,7 +407,7 @@ public sealed partial class InventoryMovementService
                 DbRows.Int(lr, "id"),
                 DbRows.Int(lr, "item_unit_id"),
                 DbRows.Text(lr, "item_name"),
-                lr.IsDBNull(lr.GetOrdinal("category_name")) ? null : DbRows.Text(lr, "category_name"),
+                DbRows.Text(lr, "item_code"),
                 DbRows.Text(lr, "unit_name"),
                 DbRows.Decimal(lr, "qty"),
                 DbRows.Decimal(lr, "unit_price"),
