@@ -1145,8 +1145,7 @@ LEFT JOIN items it ON it.ItemID = u.ItemID;
 -- take AccountMasterID as the account's invoice count.
 CREATE OR REPLACE VIEW melrolia_account_numbered AS
 SELECT a.AccMainID AS AccountNoID, a.AccountName, COUNT(*) AS AccountMasterID, SUM(h.paid) AS TotalPaid,
-       SUM(h.remained) AS TotalRemaining,
-       SUM(IF(h.invoice_type IN (1, 2), (SELECT SUM(d.totle_avg) FROM invoice_credit_debit_details d WHERE d.fk_invoice_id = h.invoiceID), 0)) AS TotalCost
+       SUM(h.remained) AS TotalRemaining
 FROM tbl_mg_accmain a JOIN invoice_credit_debit h ON h.acc_id = a.AccMainID AND h.sts1_status = 1 AND h.is_draft = 0
 GROUP BY a.AccMainID, a.AccountName;
 CREATE OR REPLACE VIEW melrolia_journal_summary AS

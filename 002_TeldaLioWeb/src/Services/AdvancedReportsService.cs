@@ -212,7 +212,7 @@ LIMIT 50;";
         // The only values interpolated into this SQL are the two integer codes above. The row
         // limit is passed as a parameter.
         var sql = $@"
-SELECT j.AccountID, COALESCE(a.AccountName,'') AS AccName, a.AccountMasterID, a.TotalPaid, a.TotalRemaining, a.TotalCost,
+SELECT j.AccountID, COALESCE(a.AccountName,'') AS AccName, a.AccountMasterID, a.TotalPaid, a.TotalRemaining,
   COALESCE(SUM(CASE WHEN j.JournalType={mainType}   THEN j.Debit  - j.Credit ELSE 0 END),0)
   + COALESCE(SUM(CASE WHEN j.JournalType<>{mainType} THEN j.Credit - j.Debit  ELSE 0 END),0) AS Gross,
   COALESCE(SUM(CASE WHEN j.JournalType={mainType}   THEN j.Debit  + j.Credit ELSE 0 END),0) AS TotalDr,
@@ -236,17 +236,15 @@ LIMIT @limit;";
         while (await r.ReadAsync())
         {
             // Gross is debit-minus-credit on main-type rows plus credit-minus-debit on return
-            // rows. The profit then subtracts TotalCr, the total on return rows, and the cost of
-            // the account's invoice lines. For example, gross 1000, TotalCr 200 and cost 300 give
-            // 500, which is 50%.
+            // rows. Net then subtracts TotalCr, the total on return rows. For example, gross 1000
+            // and TotalCr 200 give net 800, which is 80%.
             var gross = D(r, "Gross");
             var ret   = D(r, "TotalCr");
-            var cost  = D(r, "TotalCost");
-            var net   = gross - ret - cost;
+            var net   = gross - ret;
             list.Add(new TopAccountRow(rank++,
                 r.GetInt32("AccountID"), r.GetString("AccName"),
                 r.IsDBNull(r.GetOrdinal("AccountMasterID")) ? 0 : r.GetInt32("AccountMasterID"),
-                gross, D(r,"TotalPaid"), D(r,"TotalRemaining"), cost, net,
+                gross, D(r,"TotalPaid"), D(r,"TotalRemaining"), ret, net,
                 gross > 0 ? net / gross * 100m : 0m));
         }
         return list;

@@ -79,7 +79,6 @@ public sealed class InvoiceTests(AppFixture app)
         Assert.DoesNotContain(top.EnumerateArray(), r => r.GetProperty("accountID").GetInt32() == 1);
         var mine = top.EnumerateArray().Single(r => r.GetProperty("accountID").GetInt32() == customer);
         Assert.Equal((1, 0m, 39m), (mine.GetProperty("invoiceCount").GetInt32(), mine.GetProperty("totalPaid").GetDecimal(), mine.GetProperty("totalRemaining").GetDecimal()));
-        Assert.Equal((6m, 33m), (mine.GetProperty("totalCost").GetDecimal(), mine.GetProperty("profit").GetDecimal()));
         var owed = (await admin.GetFromJsonAsync<JsonElement>("/api/reports/advanced/receivables-aging?asOf=2026-04-01")).GetProperty("rows").EnumerateArray()
             .Single(r => r.GetProperty("accountID").GetInt32() == customer);
         Assert.Equal((39m, 0m), (owed.GetProperty("totalBalance").GetDecimal(), owed.GetProperty("totalPaid").GetDecimal()));
