@@ -793,6 +793,8 @@ WHERE b.ShiftID=@s AND b.IsTotaling=1 AND COALESCE(m.IsCash,0)=0 AND COALESCE(m.
 GROUP BY m.MethodID, m.MethodName, m.RuleKey, m.SettlementAccountID, s.AccountCode, s.AccountName
 HAVING Expected <> 0
 ORDER BY m.SortOrder",
+            // A closing shift's held tickets go with it (their lines cascade).
+            11 => "DELETE FROM pos_heldsale WHERE ShiftID=@s",
             _ => throw new ArgumentOutOfRangeException(nameof(index)),
         };
     }
