@@ -120,7 +120,7 @@ ALTER TABLE roles
 -- The staff job the device roster joins on (staff.STF_Job is 1).
 INSERT INTO roles (TR_Id, TR_Name, RoleName) SELECT 1, 'Staff', 'Staff' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM roles WHERE TR_Id = 1);
 
-ALTER TABLE cost_centers ADD COLUMN IF NOT EXISTS CostCenterLabel VARCHAR(150) NULL;
+ALTER TABLE cost_centers ADD COLUMN IF NOT EXISTS CostCenterLabel VARCHAR(150) AS (Cost_Center_Name) VIRTUAL;
 CREATE TABLE IF NOT EXISTS documentlines (DocumentLineID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE documentlines
   ADD COLUMN IF NOT EXISTS AccountID INT NULL,
@@ -422,7 +422,7 @@ CREATE OR REPLACE VIEW class_sections AS
   SELECT SectionID, ClassID, Name AS Name_Ar, SectionID AS section_id, Name AS section_name, SortOrder AS sort_order,
          NULL AS SupervisorStaffID, IsDeleted
   FROM Sections;
-CREATE OR REPLACE VIEW ref_sections AS SELECT SectionID, SectionCode FROM Sections;
+CREATE OR REPLACE VIEW ref_sections AS SELECT SectionID, SectionCode, SectionName FROM Sections;
 ALTER TABLE Grades ADD COLUMN IF NOT EXISTS ClassName VARCHAR(120) AS (Name) VIRTUAL;
 -- Active enrolments as student attendance reads them.
 CREATE OR REPLACE VIEW enrollments AS

@@ -64,7 +64,7 @@ SELECT s.StaffID, s.StaffCode, s.FullName, s.StaffType,
        s.CostCenterID, cc.CostCenterLabel AS CostCenterLabel,
        s.Status, s.Notes, s.SpecialtySubjectID, sub.SubjectName AS SpecialtySubjectName,
        s.BirthDate, s.Gender, s.SchoolStartDate,
-       s.Address, s.LeftDate, s.ContractEndDate, s.BankName, s.IBAN, s.BankAccountNo,
+       s.Address, s.PhotoPath, s.QrToken, s.LeftDate, s.ContractEndDate, s.BankName, s.IBAN, s.BankAccountNo,
         COALESCE(s.HikvisionEmployeeNo, (SELECT hu.EmployeeNo FROM hikvision_users hu WHERE hu.StaffID = s.StaffID LIMIT 1)) AS HikvisionEmployeeNo,
         (SELECT hd.DeviceName FROM hikvision_users hu JOIN hikvision_devices hd ON hd.DeviceID = hu.DeviceID WHERE hu.StaffID = s.StaffID LIMIT 1) AS HikvisionDeviceName,
         (SELECT hu.FaceDataStatus FROM hikvision_users hu WHERE hu.StaffID = s.StaffID LIMIT 1) AS HikvisionFaceStatus,
@@ -108,6 +108,7 @@ ORDER BY s.FullName LIMIT @take OFFSET @skip");
             r.IsDBNull(r.GetOrdinal("Gender")) ? null : DbRows.Text(r, "Gender"),
             r.IsDBNull(r.GetOrdinal("SchoolStartDate")) ? null : DbRows.DateVal(r, "SchoolStartDate"),
             r.IsDBNull(r.GetOrdinal("Address")) ? null : DbRows.Text(r, "Address"),
+            PhotoPath: DbRows.TextOrNull(r, "PhotoPath"), QrToken: DbRows.TextOrNull(r, "QrToken"),
             BankName: r.IsDBNull(r.GetOrdinal("BankName")) ? null : DbRows.Text(r, "BankName"),
             IBAN: r.IsDBNull(r.GetOrdinal("IBAN")) ? null : DbRows.Text(r, "IBAN"),
             BankAccountNo: DbRows.TextOrNull(r, "BankAccountNo"),
@@ -130,7 +131,7 @@ SELECT s.StaffID, s.StaffCode, s.FullName, s.StaffType,
        s.CostCenterID, cc.CostCenterLabel AS CostCenterLabel,
        s.Status, s.Notes, s.SpecialtySubjectID, sub.SubjectName AS SpecialtySubjectName,
        s.BirthDate, s.Gender, s.SchoolStartDate,
-       s.Address, s.LeftDate, s.ContractEndDate, s.BankName, s.IBAN, s.BankAccountNo,
+       s.Address, s.PhotoPath, s.QrToken, s.LeftDate, s.ContractEndDate, s.BankName, s.IBAN, s.BankAccountNo,
         COALESCE(s.HikvisionEmployeeNo, (SELECT hu.EmployeeNo FROM hikvision_users hu WHERE hu.StaffID = s.StaffID LIMIT 1)) AS HikvisionEmployeeNo,
         (SELECT hd.DeviceName FROM hikvision_users hu JOIN hikvision_devices hd ON hd.DeviceID = hu.DeviceID WHERE hu.StaffID = s.StaffID LIMIT 1) AS HikvisionDeviceName,
         (SELECT hu.FaceDataStatus FROM hikvision_users hu WHERE hu.StaffID = s.StaffID LIMIT 1) AS HikvisionFaceStatus,
@@ -169,6 +170,7 @@ WHERE s.StaffID = @id LIMIT 1");
             r.IsDBNull(r.GetOrdinal("Gender")) ? null : DbRows.Text(r, "Gender"),
             r.IsDBNull(r.GetOrdinal("SchoolStartDate")) ? null : DbRows.DateVal(r, "SchoolStartDate"),
             r.IsDBNull(r.GetOrdinal("Address")) ? null : DbRows.Text(r, "Address"),
+            PhotoPath: DbRows.TextOrNull(r, "PhotoPath"), QrToken: DbRows.TextOrNull(r, "QrToken"),
             BankName: r.IsDBNull(r.GetOrdinal("BankName")) ? null : DbRows.Text(r, "BankName"),
             IBAN: r.IsDBNull(r.GetOrdinal("IBAN")) ? null : DbRows.Text(r, "IBAN"),
             BankAccountNo: DbRows.TextOrNull(r, "BankAccountNo"),
@@ -859,7 +861,7 @@ UPDATE staff SET AccountID=@accountId WHERE StaffID=@staffId;", transaction);
     public async Task<IReadOnlyList<TeacherSubjectItem>> GetTeacherSubjectsAsync(int staffId)
     {
         await using var conn = _db.CreateConnection(); await conn.OpenAsync();
-        await using var cmd = conn.CreateCommand("SELECT ts.TeacherSubjectID, ts.StaffID, ts.SubjectID, s_sub.SubjectCode, s_sub.SubjectName, ts.AcademicYearID, ay.AcademicYearName, ts.GradeID, g.GradeName, ts.ClassID, sc.ClassName, ts.SectionID, sec_sc.SectionCode AS SectionName, ts.IsPrimary FROM staff_subject ts INNER JOIN subjects s_sub ON s_sub.SubjectID=ts.SubjectID LEFT JOIN academic_years ay ON ay.AcademicYearID=ts.AcademicYearID LEFT JOIN grades g ON g.GradeID=ts.GradeID LEFT JOIN school_classes sc ON sc.ClassID=ts.ClassID LEFT JOIN ref_sections sec_sc ON sec_sc.SectionID=ts.SectionID WHERE ts.StaffID=@sid ORDER BY s_sub.SubjectName;");
+        await using var cmd = conn.CreateCommand("SELECT ts.TeacherSubjectID, ts.StaffID, ts.SubjectID, s_sub.SubjectCode, s_sub.SubjectName, ts.AcademicYearID, ay.AcademicYearName, ts.GradeID, g.GradeName, ts.ClassID, sc.ClassName, ts.SectionID, sec_sc.SectionName, ts.IsPrimary FROM staff_subject ts INNER JOIN subjects s_sub ON s_sub.SubjectID=ts.SubjectID LEFT JOIN academic_years ay ON ay.AcademicYearID=ts.AcademicYearID LEFT JOIN grades g ON g.GradeID=ts.GradeID LEFT JOIN school_classes sc ON sc.ClassID=ts.ClassID LEFT JOIN ref_sections sec_sc ON sec_sc.SectionID=ts.SectionID WHERE ts.StaffID=@sid ORDER BY s_sub.SubjectName;");
         cmd.Parameters.AddWithValue("@sid", staffId);
         await using var r = await cmd.ExecuteReaderAsync(); var list = new List<TeacherSubjectItem>();
         while (await r.ReadAsync()) list.Add(new TeacherSubjectItem(DbRows.Int(r, "TeacherSubjectID"), DbRows.Int(r, "StaffID"), DbRows.Int(r, "SubjectID"), DbRows.Text(r, "SubjectCode"), DbRows.Text(r, "SubjectName"), r.IsDBNull(r.GetOrdinal("AcademicYearID")) ? null : DbRows.Int(r, "AcademicYearID"), DbRows.Text(r, "AcademicYearName"), r.IsDBNull(r.GetOrdinal("GradeID")) ? null : DbRows.Int(r, "GradeID"), DbRows.Text(r, "GradeName"), r.IsDBNull(r.GetOrdinal("ClassID")) ? null : DbRows.Int(r, "ClassID"), DbRows.Text(r, "ClassName"), r.IsDBNull(r.GetOrdinal("SectionID")) ? null : DbRows.Int(r, "SectionID"), DbRows.Text(r, "SectionName"), DbRows.Int(r, "IsPrimary") == 1));
