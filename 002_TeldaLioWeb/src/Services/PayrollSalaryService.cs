@@ -139,10 +139,11 @@ public sealed class PayrollSalaryService
             $"""
             SELECT st.StaffID, st.FullName, st.Position, st.Department, st.DefaultBaseSalary,
                    sb.AccountID, a.AcctCode, a.NameEn AS AccountName,
-                   sb.CurrencyID, st.Phone, st.Email, st.StaffCode, st.StaffType, st.Status, st.CostCenterID
+                   sb.CurrencyID, st.Phone, st.Email, st.StaffCode, st.StaffType, st.Status, st.CostCenterID, cc.CostCenterName
             FROM staff st
             LEFT JOIN staff_bank_accounts sb ON sb.StaffID = st.StaffID AND sb.IsDefault = 1 AND sb.IsActive = 1
             LEFT JOIN accounts a ON a.AccountID = sb.AccountID
+            LEFT JOIN cost_centers cc ON cc.CostCenterID = st.CostCenterID
             WHERE 1=1{statusFilter}
             ORDER BY FIELD(st.Status, 'Active','OnLeave','Terminated'), st.FullName
             """);
@@ -162,7 +163,7 @@ public sealed class PayrollSalaryService
                 DbRows.Text(sr, "AcctCode"),
                 DbRows.Text(sr, "AccountName"),
                 sr.IsDBNull(sr.GetOrdinal("CostCenterID")) ? null : DbRows.Int(sr, "CostCenterID"),
-                DbRows.Text(sr, "Phone"),
+                DbRows.Text(sr, "CostCenterName"),
                 DbRows.Text(sr, "Status")));
         // The first reader has to be closed before the second command runs on the same connection,
         // because a connection allows only one open reader.
