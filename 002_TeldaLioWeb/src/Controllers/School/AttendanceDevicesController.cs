@@ -400,12 +400,12 @@ public sealed class AttendanceDevicesController : ControllerBase
     public async Task<IActionResult> Refresh(int id, CancellationToken ct)
     {
         await _permissions.EnsureAsync(Uid(), Form, AppPermissions.View);
-        var (users, cards, faces) = await Guard(id, () => _enrollment.RefreshFromDeviceAsync(id, ct));
-        // Only newly recognised cards start a sync, since those must be sent out to the device.
-        if (cards > 0) _sync.Kick(id);
+        var (users, missing, deviceOnly) = await Guard(id, () => _enrollment.RefreshFromDeviceAsync(id, ct));
+        // Only users gone from the device start a sync.
+        if (missing > 0) _sync.Kick(id);
         var message = $"روی دستگاه {users} کاربر ثبت است.";
-        if (cards > 0) message += $" {cards} کارت شناخته‌شده به فهرست افزوده شد.";
-        if (faces > 0) message += $" {faces} چهرهٔ شناخته‌شده به فهرست افزوده شد.";
+        if (missing > 0) message += $" {missing} کاربر فهرست دیگر روی دستگاه نیست.";
+        if (deviceOnly > 0) message += $" {deviceOnly} کاربر فقط روی دستگاه ثبت است.";
         return Ok(new { message });
     }
 

@@ -282,9 +282,9 @@ public sealed partial class HikvisionIsapiAdapter : IAttendanceDeviceAdapter, ID
                     no.Trim(),
                     u?["name"]?.ToString() ?? "",
                     u?["Valid"]?["enable"]?.GetValueKind() != JsonValueKind.False,   // absent means enabled
-                    TryInt(u?["numOfCard"]) ?? 0,
                     TryInt(u?["numOfFace"]) ?? 0,
-                    TryInt(u?["numOfFingerPrint"]) ?? 0));
+                    TryInt(u?["numOfFingerPrint"]) ?? 0,
+                    TryInt(u?["numOfCard"]) ?? 0));
             }
             var status = block["responseStatusStrg"]?.ToString() ?? "";
             var reported = TryInt(block["numOfMatches"]) ?? returned;
