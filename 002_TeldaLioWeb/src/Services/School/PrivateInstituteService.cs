@@ -160,10 +160,11 @@ SELECT e.LearningEnrollmentID AS EnrollID, e.StudentID, s.StudentName, s.Student
        e.RecordTypeID AS CourseID, c.RecordTitle AS CourseName, c.RecordCode AS CourseCode,
        e.EnrollDate, e.PricingType, e.TraineeID AS TrackingID,
        e.SessionCount, e.TotalAmount, e.RemainingAmount, e.PaidAmount,
-       e.EnrollmentStatus AS Status, e.HoursCompleted, e.FinalGrade, e.Notes, e.CompletedSessions, e.CompletionPct
+       e.EnrollmentStatus AS Status, e.HoursCompleted, e.FinalGrade, e.Notes, e.CompletedSessions, e.CompletionPct, t.FullName AS TeacherName
 FROM LearningEnrollments e
 JOIN Students s ON s.StudentID = e.StudentID
 JOIN ActivityRecordTypes c ON c.RecordTypeID = e.RecordTypeID
+LEFT JOIN staff t ON t.StaffID = e.TeacherID
 WHERE e.RecordCategoryKey = 'Course'";
         var where = "";
         if (studentId is not null) where += " AND e.StudentID = @sid";
@@ -187,7 +188,7 @@ WHERE e.RecordCategoryKey = 'Course'";
                 DbRows.Text(r, "StudentName"),
                 DbRows.Text(r, "StudentCode"),
                 DbRows.Int(r, "CourseID"), DbRows.Text(r, "CourseName"),
-                r.IsDBNull(r.GetOrdinal("CourseCode")) ? null : DbRows.Text(r, "CourseCode"),
+                DbRows.Text(r, "TeacherName"),
                 DateOnly.FromDateTime(DbRows.DateVal(r, "EnrollDate")),
                 DbRows.Text(r, "PricingType"),
                 r.IsDBNull(r.GetOrdinal("SessionCount")) ? null : DbRows.Int(r, "SessionCount"),
