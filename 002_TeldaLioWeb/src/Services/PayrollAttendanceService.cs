@@ -192,7 +192,7 @@ ORDER BY s.FullName;");
                     DbRows.Int(r, "Attended"),
                     DbRows.Int(r, "Absent"),
                     DbRows.Int(r, "Leave"),
-                    DbRows.Int(r, "OM"),
+                    HalfDays: 0,   // no status of this register (ValidStatuses) is a half day
                     DbRows.Int(r, "Recorded")));
             }
             return list;
