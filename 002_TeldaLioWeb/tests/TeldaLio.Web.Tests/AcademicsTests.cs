@@ -410,6 +410,8 @@ public sealed class AcademicsTests(AppFixture app)
         var staff = await StaffTests.AddStaffAsync(c, $"Teacher {tag}");
         var subject = (await Get(c, $"/api/school/subjects/class-assignments?yearId={s.Year}&sectionId={s.Section1}"))[0].GetProperty("subjectID").GetInt32();
         await Post(c, "/api/school/subjects/class-assignments/bulk", new { academicYearID = s.Year, sectionIDs = new[] { s.Section1 }, lines = new[] { new { subjectID = subject, staffID = staff, weeklyHours = 5 } } });
+        await Post(c, $"/api/school/staff/{staff}/subjects", new { subjectID = subject, academicYearID = s.Year, classID = s.Class, sectionID = s.Section1, isPrimaryTeacher = true });
+        Assert.Equal($"S1 {tag}", (await Get(c, $"/api/school/staff/{staff}/subjects")).EnumerateArray().Single().GetProperty("sectionName").GetString());
 
         Assert.Contains((await Get(c, "/api/teacher/teachers")).EnumerateArray(), t => t.GetProperty("staffID").GetInt32() == staff);
         var board = await Get(c, $"/api/teacher/dashboard?yearId={s.Year}&staffId={staff}");

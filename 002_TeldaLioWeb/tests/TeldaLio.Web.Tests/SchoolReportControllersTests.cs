@@ -34,11 +34,13 @@ public sealed class SchoolReportControllersTests(AppFixture app)
         var components = (await Get(client, $"{Payroll}/components")).EnumerateArray().ToList();
         int Id(string code) => components.Single(c => c.GetProperty("componentCode").GetString() == code).GetProperty("componentID").GetInt32();
 
-        var staffId = await StaffTests.AddStaffAsync(client, Unique("Salaried "));
+        var centre = (await PostJson(client, "/api/costcenters", new { centerCode = Unique("CC"), centerName = "Primary wing", isActive = true, centerType = "Sub", notes = "" })).GetProperty("centerID").GetInt32();
+        var staffId = (await PostJson(client, "/api/school/staff", new { staffCode = Unique("S-"), fullName = Unique("Salaried "), staffType = "TEACHER", salaryAmount = 750000, status = "ACTIVE", costCenterID = centre })).GetProperty("staffID").GetInt32();
+        Assert.Equal("Primary wing", (await Get(client, $"/api/school/staff/{staffId}")).GetProperty("costCenterName").GetString());
         await PostJson(client, $"{Payroll}/staff-salary-components", new { staffID = staffId, componentID = Id(housing), amount = 50000, effectiveFrom = "2026-09-01", notes = "rent" });
         Assert.Contains("negative", await Error(await client.PostAsJsonAsync($"{Payroll}/staff-salary-components", new { staffID = staffId, componentID = Id(tax), amount = -1, effectiveFrom = "2026-09-01", notes = "" })));
         var staff = (await Get(client, $"{Payroll}/staff-salaries?status=ACTIVE")).EnumerateArray().Single(s => s.GetProperty("staffID").GetInt32() == staffId);
-        Assert.Equal((750000m, "TEACHER"), (staff.GetProperty("baseSalary").GetDecimal(), staff.GetProperty("staffType").GetString()));
+        Assert.Equal((750000m, "TEACHER", "Primary wing"), (staff.GetProperty("baseSalary").GetDecimal(), staff.GetProperty("staffType").GetString(), staff.GetProperty("costCenterName").GetString()));
         var assigned = Assert.Single(staff.GetProperty("components").EnumerateArray());
         Assert.Equal((housing, 50000m), (assigned.GetProperty("componentCode").GetString(), assigned.GetProperty("amount").GetDecimal()));
 
@@ -56,6 +58,7 @@ public sealed class SchoolReportControllersTests(AppFixture app)
         var (a, b) = (await StaffTests.AddStaffAsync(client, Unique("Present ")), await StaffTests.AddStaffAsync(client, Unique("Away ")));
         await PostJson(client, $"{Payroll}/staff-attendance", new { staffID = a, academicYearID = year, attendanceDate = "2026-11-03", status = "Present" });
         await PostJson(client, $"{Payroll}/staff-attendance/bulk", new { academicYearID = year, attendanceDate = "2026-11-04", defaultStatus = "Leave", staffIds = new[] { a, b } });
+        await PostJson(client, $"{Payroll}/staff-attendance", new { staffID = b, academicYearID = year, attendanceDate = "2026-11-05", status = "OfficialBusiness" });
         Assert.Contains("present", await Error(await client.PostAsJsonAsync($"{Payroll}/staff-attendance", new { staffID = a, academicYearID = year, attendanceDate = "2026-11-05", status = "present" })));
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Payroll}/staff-attendance/bulk", new { academicYearID = year, attendanceDate = "2026-11-05", defaultStatus = "Absent", staffIds = Array.Empty<int>() })).StatusCode);
 
@@ -65,7 +68,7 @@ public sealed class SchoolReportControllersTests(AppFixture app)
         Assert.Equal(("Present", "Leave", 1, 1), (row.GetProperty("days").GetProperty("2026-11-03").GetString(), row.GetProperty("days").GetProperty("2026-11-04").GetString(),
             row.GetProperty("attended").GetInt32(), row.GetProperty("leave").GetInt32()));
         var summary = (await Get(client, $"{Payroll}/staff-attendance/month-summary?yearId={year}&month=11&year=2026")).EnumerateArray().Single(r => r.GetProperty("staffID").GetInt32() == b);
-        Assert.Equal((1, 1), (summary.GetProperty("totalDays").GetInt32(), summary.GetProperty("leaveDays").GetInt32()));
+        Assert.Equal((2, 1, 0), (summary.GetProperty("totalDays").GetInt32(), summary.GetProperty("leaveDays").GetInt32(), summary.GetProperty("halfDays").GetInt32()));
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"{Payroll}/staff-attendance/month-summary?yearId={year}&month=13&year=2026")).StatusCode);
     }
 
@@ -157,7 +160,9 @@ public sealed class SchoolReportControllersTests(AppFixture app)
         })).GetProperty("studentID").GetInt32();
         var (english, math) = (await CourseAsync(client, Unique("English "), Unique("E-"), 10000, null), await CourseAsync(client, Unique("Math "), Unique("M-"), null, 60000));
 
-        object Enrol(int course, string pricing, decimal price, int id = 0) => new { enrollID = id, studentID = student, courseID = course, enrollDate = "2026-09-10", pricingType = pricing, totalSessions = 12, agreedPrice = price };
+        var tutor = Unique("Tutor ");
+        var teacher = await StaffTests.AddStaffAsync(client, tutor);
+        object Enrol(int course, string pricing, decimal price, int id = 0) => new { enrollID = id, studentID = student, courseID = course, teacherID = teacher, enrollDate = "2026-09-10", pricingType = pricing, totalSessions = 12, agreedPrice = price };
         var enrol = (await PostJson(client, $"{Institute}/enrollments", Enrol(english, "Package", 120000))).GetProperty("enrollId").GetInt32();
         var other = (await PostJson(client, $"{Institute}/enrollments", Enrol(math, "PerSession", 60000))).GetProperty("enrollId").GetInt32();
         Assert.Contains($"#{enrol}", await Error(await client.PostAsJsonAsync($"{Institute}/enrollments", Enrol(english, "Package", 1))));
@@ -167,7 +172,8 @@ public sealed class SchoolReportControllersTests(AppFixture app)
         await PostJson(client, $"{Institute}/enrollments", Enrol(english, "Package", 130000, enrol));
         Assert.Equal(190000m, await Billed());
         Assert.Equal(2, (await Get(client, $"{Institute}/student/{student}/courses")).GetArrayLength());
-        Assert.Equal(60000m, Assert.Single((await Get(client, $"{Institute}/enrollments?studentId={student}&courseId={math}&status=Enrolled")).EnumerateArray()).GetProperty("balance").GetDecimal());
+        var row = Assert.Single((await Get(client, $"{Institute}/enrollments?studentId={student}&courseId={math}&status=Enrolled")).EnumerateArray());
+        Assert.Equal((60000m, tutor), (row.GetProperty("balance").GetDecimal(), row.GetProperty("teacherName").GetString()));
 
         object Session(int no, string attendance, decimal fee) => new { sessionID = 0, enrollID = enrol, courseID = 0, sessionNo = no, sessionDate = "2026-09-1" + no, attendance, sessionFee = fee, topicCovered = "Unit " + no };
         var first = (await PostJson(client, $"{Institute}/sessions", Session(1, "Present", 0))).GetProperty("sessionId").GetInt32();

@@ -89,6 +89,7 @@ public sealed class StaffTests(AppFixture app)
         var saved = await PostForm(client, $"{Staff}/{id}/photo", form);
         var served = await client.GetAsync(saved.GetProperty("path").GetString());
         Assert.Equal(Jpeg, await served.Content.ReadAsByteArrayAsync());
+        Assert.Equal(saved.GetProperty("path").GetString(), (await client.GetFromJsonAsync<JsonElement>($"{Staff}/{id}")).GetProperty("photoPath").GetString());
 
         using var empty = new MultipartFormDataContent { { new StringContent("x"), "note" } };
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"{Staff}/{id}/photo", empty)).StatusCode);
@@ -102,7 +103,9 @@ public sealed class StaffTests(AppFixture app)
         string Token(JsonElement e) => e.GetProperty("tokens").GetProperty(id.ToString()).GetString()!;
         var first = Token(await PostJson(client, $"{Staff}/qr-tokens", new { staffIds = new[] { id }, rotate = false }));
         Assert.Equal(first, Token(await PostJson(client, $"{Staff}/qr-tokens", new { staffIds = new[] { id, id }, rotate = false })));
-        Assert.NotEqual(first, Token(await PostJson(client, $"{Staff}/qr-tokens", new { staffIds = new[] { id }, rotate = true })));
+        var rotated = Token(await PostJson(client, $"{Staff}/qr-tokens", new { staffIds = new[] { id }, rotate = true }));
+        Assert.NotEqual(first, rotated);
+        Assert.Equal(rotated, (await client.GetFromJsonAsync<JsonElement>($"{Staff}/{id}")).GetProperty("qrToken").GetString());
 
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Staff}/qr-tokens", new { staffIds = new[] { 0 } })).StatusCode);
         var punch = await client.PostAsJsonAsync($"{Staff}/punch", new { code = $"DQ-STAFF:{id}:{first}", academicYearID = 1 });
