@@ -1037,11 +1037,14 @@ CREATE OR REPLACE VIEW dq_school_sections AS SELECT StageID AS id, Name AS name 
 -- StudentArchiveService reads the student's folder context through these names.
 CREATE OR REPLACE VIEW Student AS SELECT s.*, s.NationalID AS national_id, s.full_name_ar AS name FROM students s;
 ALTER TABLE StudentEnrollments ADD COLUMN IF NOT EXISTS enrolled_on DATETIME AS (EnteredAt) VIRTUAL;
-CREATE OR REPLACE VIEW Enrollment AS SELECT * FROM StudentEnrollments;
+-- Its enrolment's grade is a course grade (stage, grade and section): the enrolment's section, as in part 4's Grade view.
+CREATE OR REPLACE VIEW Enrollment AS
+  SELECT EnrollmentID, AcademicYearID, GradeID, StageID, student_id, enrolled_on, SectionID AS grade_id FROM StudentEnrollments;
 CREATE OR REPLACE VIEW academic_year AS SELECT id, year_name AS name FROM sch_academic_year;
 CREATE OR REPLACE VIEW course_grade AS
-  SELECT g.GradeID AS grade_id, st.Name AS stage, g.Name AS grade, NULL AS section
-  FROM Grades g LEFT JOIN Stages st ON st.StageID = g.StageID;
+  SELECT se.SectionID AS grade_id, st.Name AS stage, g.Name AS grade, se.Name AS section
+  FROM Sections se JOIN Classes c ON c.ClassID = se.ClassID JOIN Grades g ON g.GradeID = c.GradeID
+  LEFT JOIN Stages st ON st.StageID = g.StageID;
 -- The transfer preview (FeeContractActionsService.TransferImpactAsync) reads a plan's total: the sum of its active lines.
 ALTER TABLE FeePlan ADD COLUMN IF NOT EXISTS TotalAmount DECIMAL(18,4) NOT NULL DEFAULT 0;
 CREATE OR REPLACE TRIGGER FeePlanLine_Total_New AFTER INSERT ON FeePlanLine FOR EACH ROW

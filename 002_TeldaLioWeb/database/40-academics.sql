@@ -424,7 +424,7 @@ CREATE OR REPLACE VIEW Stage AS
 CREATE OR REPLACE VIEW Grade AS
   SELECT se.SectionID AS GradeID, g.StageID, g.GradeTypeKey AS GradeCode, g.Name AS GradeName, g.SortOrder AS GradeOrder,
          se.SectionCode, se.IsDeleted, NULL AS GradeRoomID, NULL AS ClassroomTeacher,
-         c.GradeID AS id, c.AcademicYearID AS academic_year_id
+         se.SectionID AS id, c.AcademicYearID AS academic_year_id
   FROM Sections se JOIN Classes c ON c.ClassID = se.ClassID JOIN Grades g ON g.GradeID = c.GradeID;
 CREATE OR REPLACE VIEW TimetableLine AS
   SELECT Id AS TimetableLineID, SectionID AS GradeID, SubjectID, StaffID, RoomID, DayOfWeekNo, PeriodID, IsDeleted

@@ -633,10 +633,9 @@ public sealed class FeeContractActionsService
                 : Convert.ToInt32(r.GetValue(9)) == 1 ? "په مجتمع ایل لند صبرپ صنف فیس لرلو که قرارداد منفی کې بې بې مصرف مسؤل کب مقدور نه لرلو"
                 : paid > 0.0001m ? "د باقي پیسو د قرارداد د لغوه مسؤل لرلو مقدور نه"
                 : Convert.ToInt32(r.GetValue(11)) > 0 ? "مخکې دې د پریاتر یو قرارداد مسؤل لرلو دې بې بې پریاتر پیسو د قرارداد د لغوه"
-                : Convert.ToInt32(r.GetValue(10)) > 0 ? "مخکې دې د پریاتر یو قرارداد مسؤل لرلو دې بې بې پریاتر پیسو د قرارداد د لغوه"
                 : null;
             list.Add(new ContractRow(r.GetInt32(0), r.IsDBNull(1) ? null : r.GetString(1), r.GetString(2), status, r.GetString(4),
-                r.GetDecimal(5), paid, r.GetDecimal(7), Convert.ToInt32(r.GetValue(8)), blockReason is null, blockReason));
+                r.GetDecimal(5), paid, r.GetDecimal(7), Convert.ToInt32(r.GetValue(10)), blockReason is null, blockReason));
         }
         return list;
     }

@@ -288,7 +288,7 @@ public sealed class FeePlanService(MelroliaConnectionFactory db, Settings.AuditL
             DbRows.Int(reader, "InstallmentCount"),
             DbRows.Text(reader, "DuePolicy"),
             DbRows.Int(reader, "ContractCount"),
-            DbRows.Int(reader, "InvoiceCount"));
+            DbRows.Int(reader, "ContractCount"));
 
     /// <summary>
     /// Cheap checks that need no database run before a connection is opened. At least one of stage

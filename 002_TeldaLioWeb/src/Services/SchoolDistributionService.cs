@@ -62,8 +62,8 @@ public sealed class SchoolDistributionService
                 DbRows.Text(r, "DefaultStoreName"),
                 DbRows.Text(r, "AppliesTo"),
                 DbRows.Int(r, "IsActive") == 1,
-                DbRows.Int(r, "UsageCount"),
                 DbRows.Int(r, "ItemCount"),
+                DbRows.Int(r, "UsageCount"),
                 DbRows.DateVal(r, "CreateDate")));
         }
         return list;
@@ -116,7 +116,7 @@ public sealed class SchoolDistributionService
             cmd.CommandText = """
                 SELECT pi.DistributionPlanItemID, iu.ItemID, pi.ItemUnitID,
                        it.ItemCode, it.ItemName, iu.UnitName, pi.QtyPerStudent, pi.UnitPrice,
-                       pi.DisplayName, pi.StoreID, st.StoreName
+                       pi.DisplayName, pi.StoreID, st.StoreName, pi.LineNo
                 FROM schoolitemdistributionplanitem pi
                 JOIN schemaitemunit iu ON iu.ItemUnitID = pi.ItemUnitID
                 JOIN itemmaster it ON it.ItemID = iu.ItemID
@@ -135,7 +135,7 @@ public sealed class SchoolDistributionService
                     r.IsDBNull(r.GetOrdinal("DisplayName")) ? null : DbRows.Text(r, "DisplayName"),
                     r.IsDBNull(r.GetOrdinal("StoreID")) ? null : DbRows.Int(r, "StoreID"),
                     DbRows.Text(r, "StoreName"),
-                    DbRows.Int(r, "ItemUnitID")));
+                    DbRows.Int(r, "LineNo")));
             }
         }
 
@@ -728,7 +728,7 @@ public sealed class SchoolDistributionService
         var inList = string.Join(",", rows.Select(h => h.DistID));
         await using var c2 = conn.CreateCommand();
         c2.CommandText = $"""
-            SELECT dil.ItemDistributionID AS DistributionID, it.ItemCode, it.ItemName,
+            SELECT dil.ItemDistributionID AS DistributionID, it.ItemCode, it.ItemName, iu.UnitName,
                    dil.QtyDistributed, dil.QtyPrepared, dil.UnitPrice
             FROM itemdistributionline dil
             JOIN schemaitemunit iu ON iu.ItemUnitID = dil.ItemUnitID
@@ -744,10 +744,10 @@ public sealed class SchoolDistributionService
                 itemsByDist[distId] = list = [];
             }
             list.Add(new DistributionItemDetail(
-                DbRows.Text(r2, "ItemCode"),
                 DbRows.Text(r2, "ItemName"),
-                DbRows.Decimal(r2, "QtyDistributed"),
+                DbRows.Text(r2, "UnitName"),
                 DbRows.Decimal(r2, "QtyPrepared"),
+                DbRows.Decimal(r2, "QtyDistributed"),
                 DbRows.Decimal(r2, "UnitPrice")));
         }
 

@@ -109,7 +109,7 @@ public sealed partial class StudentService
     {
         await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
-        await using var command = connection.CreateCommand("SELECT id, name, grade_id, academic_year_id, sort_order FROM classes WHERE IsActive = 1 ORDER BY sort_order, name");
+        await using var command = connection.CreateCommand("SELECT id, name, grade_id, academic_year_id, (SELECT stage_id FROM grades g WHERE g.id = classes.grade_id) AS stage_id FROM classes WHERE IsActive = 1 ORDER BY sort_order, name");
         await using var reader = await command.ExecuteReaderAsync();
         var items = new List<StudentClassLookupItem>();
         while (await reader.ReadAsync())
@@ -119,7 +119,7 @@ public sealed partial class StudentService
                 DbRows.Text(reader, "name"),
                 DbRows.Int(reader, "academic_year_id"),
                 reader.IsDBNull(reader.GetOrdinal("grade_id")) ? null : DbRows.Int(reader, "grade_id"),
-                reader.IsDBNull(reader.GetOrdinal("sort_order")) ? null : DbRows.Int(reader, "sort_order")));
+                reader.IsDBNull(reader.GetOrdinal("stage_id")) ? null : DbRows.Int(reader, "stage_id")));
         }
 
         return items;

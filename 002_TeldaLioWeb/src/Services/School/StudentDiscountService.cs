@@ -33,7 +33,7 @@ public sealed class StudentDiscountService
             Bind(count, studentId, status, reason);
             var total = Convert.ToInt32(await count.ExecuteScalarAsync() ?? 0);
             await using var cmd = conn.CreateCommand(
-                "SELECT D.DiscountID, C.StudentID, CONCAT(PS.FirstName, ' ', PS.LastName) AS StudentName, PS.StudentCode, D.FeeContractID, C.FiscalYearID, C.ContractNo, D.Percent, D.Amount, D.Reason, D.Notes, D.Status, D.RequestedDate, D.ApprovedDate, D.RejectReason, D.FeeInstallmentID, U.FullName AS ApprovedByName " +
+                "SELECT D.DiscountID, C.StudentID, CONCAT(PS.FirstName, ' ', PS.LastName) AS StudentName, PS.StudentCode, D.FeeContractID, C.FiscalYearID, C.ContractNo, D.Percent, D.Amount, D.Reason, D.Notes, D.Status, D.RequestedDate, D.ApprovedDate, D.RejectReason, D.FeeInstallmentID, D.JournalID, U.FullName AS ApprovedByName " +
                 "FROM SCH_StudentDiscount D JOIN SCH_FeeContract C ON D.FeeContractID = C.FeeContractID JOIN PRS_Student PS ON C.StudentID = PS.StudentID LEFT JOIN SYS_User U ON D.ApprovedByUserID = U.UserID WHERE " + clause + " ORDER BY D.DiscountID DESC LIMIT @lim OFFSET @off", null);
             Bind(cmd, studentId, status, reason);
             cmd.Parameters.AddWithValue("@lim", Math.Clamp(pageSize, 1, 200));
@@ -52,7 +52,7 @@ public sealed class StudentDiscountService
                     kind, KindLabel(kind), DbRows.Decimal(r, "Percent"), DbRows.Decimal(r, "Amount"), reasonCode,
                     DiscountReasons.Labels.TryGetValue(reasonCode, out var rl) ? rl : reasonCode, DbRows.Text(r, "Notes"),
                     st, StatusLabel(st), DbRows.DateVal(r, "RequestedDate"), r.IsDBNull(r.GetOrdinal("ApprovedDate")) ? null : DbRows.DateVal(r, "ApprovedDate"),
-                    DbRows.Text(r, "ApprovedByName"), null, null));
+                    DbRows.Text(r, "ApprovedByName"), r.IsDBNull(r.GetOrdinal("JournalID")) ? null : DbRows.Int(r, "JournalID"), null));
             }
             return (list, total);
         }
