@@ -95,12 +95,15 @@ public sealed class FeesTests(AppFixture app)
         Assert.Equal(HttpStatusCode.Conflict, (await admin.PutAsJsonAsync($"/api/finance/installments/{installments[0].GetProperty("InstallmentID").GetInt32()}", new { originalAmount = 1, dueDate = "2027-01-01", notes = "" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/finance/contracts/{contract}/cancel", new { reason = " " })).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsJsonAsync("/api/finance/contracts/99999999/cancel", new { reason = "انسحاب" })).StatusCode);
+        var row = (await admin.GetFromJsonAsync<JsonElement>($"/api/finance/contracts?studentId={assigned[1].Student}")).EnumerateArray().Single();
+        Assert.Equal((2, true), (row.GetProperty("installments").GetInt32(), row.GetProperty("canCancel").GetBoolean()));
         var cancelled = await JsonAsync(await admin.PostAsJsonAsync($"/api/finance/contracts/{assigned[1].Contract}/cancel", new { reason = "انسحاب" }));
         Assert.Equal(2, cancelled.GetProperty("result").GetProperty("reversedEntries").GetInt32());
         var left = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/receipts/student-summary/{assigned[1].Student}");
         Assert.Equal((0, 0m), (left.GetProperty("installments").GetArrayLength(), left.GetProperty("dueNow").GetDecimal()));
 
         var plan = (await admin.GetFromJsonAsync<JsonElement>("/api/finance/fee-plans")).EnumerateArray().Single(p => p.GetProperty("feePlanID").GetInt32() == planId);
+        Assert.Equal(2, plan.GetProperty("studentCount").GetInt32());
         var edit = await admin.PutAsJsonAsync($"/api/finance/fee-plans/{planId}", new { academicYearID = year, startDate = "2026-09-01", stageID = plan.GetProperty("stageID").GetInt32(), gradeID = plan.GetProperty("gradeID").GetInt32(), planName = "x", amount = 1, installmentCount = 1, duePolicy = "MONTHLY", isActive = true });
         Assert.Equal(HttpStatusCode.BadRequest, edit.StatusCode);
         Assert.Contains("قبوض", await edit.Content.ReadAsStringAsync());
@@ -142,7 +145,9 @@ public sealed class FeesTests(AppFixture app)
         var listed = await admin.GetFromJsonAsync<JsonElement>($"/api/school/discounts?studentId={student}&status=PENDING");
         Assert.Equal(2, listed.GetProperty("totalCount").GetInt32());
 
-        Assert.True((await JsonAsync(await admin.PostAsJsonAsync($"/api/school/discounts/{percent}/approve", new { }))).GetProperty("journalId").GetInt32() > 0);
+        var journal = (await JsonAsync(await admin.PostAsJsonAsync($"/api/school/discounts/{percent}/approve", new { }))).GetProperty("journalId").GetInt32();
+        Assert.True(journal > 0);
+        Assert.Equal(journal, (await admin.GetFromJsonAsync<JsonElement>($"/api/school/discounts?studentId={student}&status=APPROVED")).GetProperty("items")[0].GetProperty("journalID").GetInt32());
         Assert.Equal([240000m, 300000m], (await InstallmentsAsync(admin, student)).Select(i => i.GetProperty("NetDue").GetDecimal()));
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/school/discounts/{percent}/approve", new { })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/school/discounts/{percent}/cancel", new { reason = "" })).StatusCode);
@@ -270,6 +275,9 @@ public sealed class FeesTests(AppFixture app)
         var plan = await admin.GetFromJsonAsync<JsonElement>($"/api/school/distribution/plans/{id}");
         Assert.Equal("Kit2 " + Tag, plan.GetProperty("planName").GetString());
         Assert.Equal(units.Order(), plan.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("itemUnitID").GetInt32()).Order());
+        Assert.Equal([1, 2], plan.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("lineNo").GetInt32()));
+        var listed = (await admin.GetFromJsonAsync<JsonElement>("/api/school/distribution/plans")).EnumerateArray().Single(p => p.GetProperty("planID").GetInt32() == id);
+        Assert.Equal((2, 0), (listed.GetProperty("itemCount").GetInt32(), listed.GetProperty("totalDistributed").GetInt32()));
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync($"/api/school/distribution/plans/{id}", Plan("Kit3", "Lend", units))).StatusCode);
 
         var pupil = (await StudentAsync(admin, year)).GetProperty("studentID").GetInt32();

@@ -55,7 +55,7 @@ public sealed class StudentRecordsTests(AppFixture app)
 
         var classes = await c.GetFromJsonAsync<JsonElement>("/api/students/lookups/classes");
         var cls = classes.EnumerateArray().Single(x => Id(x, "id") == s.Class2);
-        Assert.Equal((s.Year, s.Grade2), (Id(cls, "academicYearID"), Id(cls, "gradeID")));
+        Assert.Equal((s.Year, s.Grade2, s.Stage), (Id(cls, "academicYearID"), Id(cls, "gradeID"), Id(cls, "stageID")));
         Assert.Contains((await c.GetFromJsonAsync<JsonElement>("/api/students/lookups/grades")).EnumerateArray(), g => Id(g, "id") == s.Grade2);
         var sections = await c.GetFromJsonAsync<JsonElement>($"/api/students/lookups/sections?classId={s.Class1}");
         Assert.Equal([s.Section1], sections.EnumerateArray().Select(x => Id(x, "id")));
@@ -172,7 +172,7 @@ public sealed class StudentRecordsTests(AppFixture app)
         Assert.Equal("FolderReused", (await Ok(await c.PostAsync($"/api/student-archive/students/{id}/folder", null))).GetProperty("status").GetString());
         var folder = await c.GetFromJsonAsync<JsonElement>($"/api/student-archive/students/{id}/folder");
         Assert.True(folder.GetProperty("exists").GetBoolean());
-        Assert.Contains($"Grade 1 {tag}", folder.GetProperty("relativePath").GetString());
+        Assert.Contains(Path.Combine($"Stage {tag}", $"Grade 1 {tag}", $"1A-S1 {tag}"), folder.GetProperty("relativePath").GetString());
 
         async Task<HttpResponseMessage> Upload(string query, string name, byte[] bytes)
         {
