@@ -34,7 +34,7 @@ public sealed class AttendanceManagementService
         using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
-        var where = new List<string>();
+        var where = new List<string> { "1=1" };
         if (yearId.HasValue) { where.Add("s.academic_year_id = @Year"); }
         if (classId.HasValue) { where.Add("s.class_id = @ClassId"); }
         if (sectionId.HasValue) { where.Add("s.section_id = @SectionId"); }
