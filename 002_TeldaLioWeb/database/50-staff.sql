@@ -399,7 +399,8 @@ ALTER TABLE Classes
   ADD COLUMN IF NOT EXISTS class_name VARCHAR(120) AS (Name) VIRTUAL;
 ALTER TABLE Sections
 ADD COLUMN IF NOT EXISTS section_id INT AS (SectionID) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS section_name VARCHAR(120) AS (Name) VIRTUAL;
+  ADD COLUMN IF NOT EXISTS section_name VARCHAR(120) AS (Name) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS academic_year_id INT AS (AcademicYearID) VIRTUAL;
 
 CREATE OR REPLACE VIEW general_prefs AS
   SELECT 'base_currency_id' AS setting_key,
