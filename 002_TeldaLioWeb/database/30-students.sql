@@ -612,7 +612,8 @@ CREATE TABLE IF NOT EXISTS dq_attendance (id INT AUTO_INCREMENT PRIMARY KEY, stu
 CREATE TABLE IF NOT EXISTS dq_evaluations (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
 CREATE TABLE IF NOT EXISTS dq_behavior_alerts (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
 CREATE TABLE IF NOT EXISTS dq_behavior_records (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
-CREATE TABLE IF NOT EXISTS dq_student_class_members (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
+-- A pupil's class memberships are the enrolments (hard delete clears them under this name).
+CREATE OR REPLACE VIEW dq_student_class_members AS SELECT EnrollmentID AS id, StudentID AS student_id FROM StudentEnrollments;
 CREATE TABLE IF NOT EXISTS dq_direct_sale_items (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
 CREATE TABLE IF NOT EXISTS dq_order_headers (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
 CREATE TABLE IF NOT EXISTS dq_financial_actions (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
