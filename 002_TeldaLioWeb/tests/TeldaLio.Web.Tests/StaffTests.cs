@@ -28,14 +28,14 @@ public sealed class StaffTests(AppFixture app)
         => (await PostJson(client, Staff, StaffBody(Unique("S-"), name))).GetProperty("staffID").GetInt32();
 
     /// <summary>A student registered through the students part, in the given class or in none.</summary>
-    private static async Task<int> AddStudentAsync(HttpClient client, int? gradeID = null, int? classID = null)
+    private static async Task<int> AddStudentAsync(HttpClient client, int? gradeID = null, int? classID = null, int? sectionID = null)
     {
         var phone = "0781" + Random.Shared.Next(1000000, 9999999);
         return (await PostJson(client, "/api/students", new
         {
             studentCode = "", fullNameAr = Unique("Pupil "), gender = "Male", birthDate = "2015-03-01", phone, address = "Baghdad",
             guardianName = Unique("Guardian "), guardianPhone = "0770" + phone[^7..], relationType = "Father",
-            academicYearID = await YearAsync(client), gradeID, classID,
+            academicYearID = await YearAsync(client), gradeID, classID, sectionID,
         })).GetProperty("studentID").GetInt32();
     }
 
@@ -249,7 +249,8 @@ public sealed class StaffTests(AppFixture app)
         var stage = (await PostJson(client, "/api/structure/stages", new { stageCode = "P" + tag, stageName = "Primary " + tag, stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true })).GetProperty("stageID").GetInt32();
         var grade = (await PostJson(client, "/api/structure/grades", new { stageID = stage, gradeCode = "G" + tag, gradeName = "First " + tag, gradeOrder = 1, isActive = true })).GetProperty("gradeID").GetInt32();
         var cls = (await PostJson(client, "/api/structure/classes", new { academicYearID = year, gradeID = grade, classCode = "C" + tag, className = "1A " + tag, capacity = 30, isActive = true })).GetProperty("classID").GetInt32();
-        var student = await AddStudentAsync(client, grade, cls);
+        var sec = (await PostJson(client, "/api/structure/sections", new { classID = cls, sectionCode = "S" + tag, sectionName = "1A-S " + tag, capacity = 30, isActive = true })).GetProperty("sectionID").GetInt32();
+        var student = await AddStudentAsync(client, grade, cls, sec);
         const string attendance = "/api/school/attendance";
         var roster = await client.GetFromJsonAsync<JsonElement>($"{attendance}/enrolled-students?yearId={year}&classId={cls}");
         var pupil = Assert.Single(roster.EnumerateArray());
@@ -270,6 +271,11 @@ public sealed class StaffTests(AppFixture app)
         var tab = await client.GetFromJsonAsync<JsonElement>($"/api/student-profile/{student}/details?tab=attendance");
         var line = Assert.Single(tab.GetProperty("items").EnumerateArray());
         Assert.Equal(("Absent", "sick", "1A " + tag), (line.GetProperty("status").GetString(), line.GetProperty("note").GetString(), line.GetProperty("className").GetString()));
+        // A section's session takes the section's class, and the list with no filter shows it.
+        var bySection = await PostJson(client, $"{attendance}/sessions", new { academicYearID = year, sectionID = sec, attendanceDate = "2026-10-06", lines = new[] { new { studentID = student, attendanceStatus = "Present", notes = "" } } });
+        Assert.Equal((cls, 1), (bySection.GetProperty("classID").GetInt32(), bySection.GetProperty("presentCount").GetInt32()));
+        Assert.Contains((await client.GetFromJsonAsync<JsonElement>($"{attendance}/sessions")).GetProperty("items").EnumerateArray(),
+            x => x.GetProperty("attendanceSessionID").GetInt32() == bySection.GetProperty("attendanceSessionID").GetInt32() && x.GetProperty("sectionName").GetString() == "1A-S " + tag);
 
         // The QR scan at the gate records today's attendance, which the day's list shows.
         var qr = await client.GetFromJsonAsync<JsonElement>($"/api/attendance/qr-data/{student}");

@@ -173,6 +173,7 @@ public sealed class StudentsTests(AppFixture app)
         var hard = await admin.DeleteAsync($"/api/students/{id}/hard");
         Assert.True(hard.IsSuccessStatusCode, await hard.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/api/students/{id}")).StatusCode);
+        Assert.Empty((await admin.GetFromJsonAsync<JsonElement>($"/api/students/{id}/movements")).EnumerateArray());
 
         var approve = await admin.PostAsJsonAsync("/api/school/discounts/99999999/approve", new { });
         Assert.DoesNotContain("confirm", await approve.Content.ReadAsStringAsync());
