@@ -445,13 +445,15 @@ CREATE OR REPLACE VIEW tbl_SchoolStudent AS
   FROM students s;
 CREATE OR REPLACE VIEW tbl_SchoolGuardian AS
   SELECT GuardianID, FullName, Phone1 AS PrimaryPhone, Phone2 AS SecondaryPhone, Phone1 AS WhatsAppPhone FROM tbl_GuardianProfiles;
--- The students with dues and their installments as the installment reminders read them.
+-- The students with dues and their installments as the installment reminders read them (they tell an
+-- overdue installment by its date: the 'Overdue' that the fee recalculation writes is an unpaid one to them).
 CREATE OR REPLACE VIEW school_Students AS
   SELECT id AS StudentID, student_code AS StudentCode, full_name_ar AS StudentName, guardian_name AS FatherName,
          guardian_phone AS FatherPhone, CAST(NULL AS CHAR(30)) AS ParentPhone
   FROM students;
 CREATE OR REPLACE VIEW school_Installments AS
-  SELECT InstallmentID, StudentID, PayableAmount AS Amount, PaidAmount, DueDate, Status FROM FeeInstallments WHERE IsDeleted = 0;
+  SELECT InstallmentID, StudentID, PayableAmount AS Amount, PaidAmount, DueDate, IF(Status = 'Overdue', 'Unpaid', Status) AS Status
+  FROM FeeInstallments WHERE IsDeleted = 0;
 CREATE OR REPLACE VIEW tbl_Staff AS SELECT StaffID, FullName FROM staff;
 
 -- ───────────────────────── student attendance (sessions and lines)
