@@ -127,6 +127,8 @@ CREATE OR REPLACE VIEW CurrentProfileData AS
   SELECT CompanyID AS CurrentProfileID, CompanyName, CAST(NULL AS CHAR(100)) AS Country, BaseCurrencyName AS Currency,
          DefaultLanguage AS Language, InstitutionType, LogoType, AddressAr AS Address, Phone, Email, BaseCurrencyID
   FROM CompanyInfo;
+-- The school's name as the installment reminders sign with it: the company name that first setup writes.
+CREATE OR REPLACE VIEW school_SchoolInfo AS SELECT CompanyID AS SchoolInfoID, CompanyName AS SchoolName FROM CompanyInfo;
 -- The type profile the profile's type matches: the type that setup or company-info wrote.
 CREATE OR REPLACE VIEW InstitutionTypeProfiles AS SELECT DISTINCT InstitutionType AS ProfileKey, LogoType AS DefaultLogoType FROM CompanyInfo;
 
