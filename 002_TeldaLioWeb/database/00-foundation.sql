@@ -16,6 +16,10 @@ ALTER TABLE roles
 -- guard knows it as RoleID 1 named Admin.
 INSERT INTO roles (RoleID, RoleName, IsSystem)
 SELECT 1, 'Admin', 1 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM roles WHERE RoleID = 1);
+-- RoleID 7 is the legacy role that the roles list leaves out (UsersManagementService.GetRolesAsync); it is
+-- kept here so that no role a school makes is given that id.
+INSERT INTO roles (RoleID, RoleName)
+SELECT 7, 'Legacy' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM roles WHERE RoleID = 7);
 
 CREATE TABLE IF NOT EXISTS users (UserID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE users
