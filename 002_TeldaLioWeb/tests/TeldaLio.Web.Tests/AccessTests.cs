@@ -157,6 +157,17 @@ public sealed class AccessTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Every_role_a_school_makes_is_listed_the_legacy_role_7_is_not_given_out()
+    {
+        var admin = await app.AdminAsync();
+        var made = new List<int>();
+        do made.Add((await Ok(await admin.PostAsJsonAsync(Roles, new { roleName = Unique("role-") }))).GetProperty("roleID").GetInt32());
+        while (made[^1] < 7);
+        var listed = (await Ok(await admin.GetAsync(Roles))).EnumerateArray().Select(r => r.GetProperty("roleID").GetInt32()).ToList();
+        Assert.All(made, id => Assert.Contains(id, listed));
+    }
+
+    [Fact]
     public async Task A_user_reaches_a_form_only_once_the_role_or_the_user_is_granted_it()
     {
         var admin = await app.AdminAsync();

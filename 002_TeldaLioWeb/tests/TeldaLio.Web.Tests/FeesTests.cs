@@ -74,6 +74,17 @@ public sealed class FeesTests(AppFixture app)
         (await admin.GetFromJsonAsync<JsonElement>($"/api/finance/installments?studentId={student}")).EnumerateArray().OrderBy(i => i.GetProperty("InstallmentOrder").GetInt32()).ToList();
 
     [Fact]
+    public async Task Installment_reminders_list_a_pupil_with_past_due_installments_signed_with_the_school_name()
+    {
+        var admin = await app.AdminAsync();
+        var student = (await OnAPlanAsync(admin, await StudentAsync(admin, await YearAsync(admin))))[0].Student;
+        var target = (await admin.GetFromJsonAsync<JsonElement>("/api/notifications/reminders/installments")).GetProperty("targets").EnumerateArray()
+            .Single(t => t.GetProperty("studentID").GetInt32() == student);
+        Assert.Equal((2, 600000m), (target.GetProperty("dueCount").GetInt32(), target.GetProperty("dueAmount").GetDecimal()));
+        Assert.EndsWith("🏫 Al-Noor School", target.GetProperty("message").GetString());
+    }
+
+    [Fact]
     public async Task A_contracts_remainder_is_rescheduled_only_in_full_an_unpaid_contract_is_cancelled_and_installments_and_plans_with_contracts_are_not_edited_directly()
     {
         var admin = await app.AdminAsync();
