@@ -608,7 +608,6 @@ CREATE OR REPLACE VIEW S_T_STUS AS
   SELECT h.HistoryID, h.StudentID, 1, h.ActionType, h.CreatedAt, h.Remarks, 'student_lifecycle_history', h.HistoryID, NULL, NULL, NULL
   FROM student_lifecycle_history h;
 
-CREATE TABLE IF NOT EXISTS dq_attendance (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
 CREATE TABLE IF NOT EXISTS dq_evaluations (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
 CREATE TABLE IF NOT EXISTS dq_behavior_alerts (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
 CREATE TABLE IF NOT EXISTS dq_behavior_records (id INT AUTO_INCREMENT PRIMARY KEY, student_id INT NOT NULL);
@@ -931,7 +930,7 @@ CREATE OR REPLACE VIEW CostCenters AS SELECT Cost_Center_ID AS CostCenterID, Cos
 CREATE OR REPLACE VIEW schoolstudent AS SELECT id AS StudentID, student_code AS StudentCode, full_name_ar AS StudentName,
     NationalID AS NationalCode, COALESCE(CurrentGradeId, enrolled_grade_id) AS GradeID,
     COALESCE(CurrentSectionId, enrolled_section_id) AS SectionID, COALESCE(CurrentClassId, enrolled_class_id) AS ClassID,
-    COALESCE(IsArchived, 0) AS IsArchived FROM students;
+    COALESCE(IsArchived, 0) AS IsArchived, account_id AS AccountID, full_name_en AS FullNameEn FROM students;
 CREATE OR REPLACE VIEW schoolgrade AS SELECT GradeID, COALESCE(GradeName, Name) AS GradeName FROM Grades;
 CREATE OR REPLACE VIEW schoolsection AS SELECT SectionID, COALESCE(SectionName, Name) AS SectionName FROM Sections;
 CREATE OR REPLACE VIEW schoolstore AS SELECT StoreID, StoreName FROM stores;

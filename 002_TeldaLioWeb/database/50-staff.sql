@@ -485,6 +485,8 @@ CREATE OR REPLACE VIEW students_attendance AS
          c.Name AS ClassName, sc.Name AS SectionName, s.class_teacher_id AS CreatedBy, s.created_at AS CreatedAt, 0 AS IsDeleted
   FROM attendance_lines l JOIN attendance_sessions s ON s.attendance_session_id = l.attendance_session_id
   LEFT JOIN Classes c ON c.ClassID = s.class_id LEFT JOIN Sections sc ON sc.SectionID = s.section_id;
+-- A student's hard delete, its summary and the archived list reach the same lines as dq_attendance.
+CREATE OR REPLACE VIEW dq_attendance AS SELECT attendance_line_id AS id, student_id FROM attendance_lines;
 
 -- ───────────────────────── transportation
 CREATE TABLE IF NOT EXISTS tbl_SchoolBus (

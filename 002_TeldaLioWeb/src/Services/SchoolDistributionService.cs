@@ -616,7 +616,7 @@ public sealed class SchoolDistributionService
         // The report lists every non-archived student matching the filters, including those with
         // no distributions. Grade and section filters are added only when a value is given.
         cmd.CommandText = $"""
-            SELECT s.StudentID, s.StudentCode, s.StudentName, s.NationalCode,
+            SELECT s.StudentID, s.StudentCode, s.StudentName, s.FullNameEn,
                    sg.GradeName, ss.SectionName,
                    (SELECT COUNT(1) FROM itemdistribution di WHERE di.DistributionPlanID=@PlanID AND di.StudentID=s.StudentID) AS DistCount,
                    (SELECT MAX(di.DistributionDate) FROM itemdistribution di WHERE di.DistributionPlanID=@PlanID AND di.StudentID=s.StudentID) AS LastDate,
@@ -668,7 +668,7 @@ public sealed class SchoolDistributionService
 
             rows.Add(new DistributionReportRow(
                 DbRows.Int(r, "StudentID"), DbRows.Text(r, "StudentCode"), DbRows.Text(r, "StudentName"),
-                r.IsDBNull(r.GetOrdinal("NationalCode")) ? null : DbRows.Text(r, "NationalCode"),
+                r.IsDBNull(r.GetOrdinal("FullNameEn")) ? null : DbRows.Text(r, "FullNameEn"),
                 DbRows.Text(r, "GradeName"),
                 DbRows.Text(r, "SectionName"),
                 dc, status, reason, DbRows.Decimal(r, "TotalAmt"), lastDate,
@@ -772,7 +772,7 @@ public sealed class SchoolDistributionService
         var sectionFilter = sectionId.HasValue ? " AND s.SectionID=@SectionID" : "";
 
         cmd.CommandText = $"""
-            SELECT s.StudentID, s.StudentCode, s.StudentName, s.ClassID, sg.GradeName, ss.SectionName, s.GradeID, s.SectionID,
+            SELECT s.StudentID, s.StudentCode, s.StudentName, s.AccountID, sg.GradeName, ss.SectionName, s.GradeID, s.SectionID,
                    (SELECT COUNT(1) FROM itemdistribution di WHERE di.DistributionPlanID=@PlanID AND di.StudentID=s.StudentID) AS DistCount,
                    (SELECT dp.MaxDistributions FROM schoolitemdistributionplan dp WHERE dp.DistributionPlanID=@PlanID) AS MaxDistributions
             FROM schoolstudent s
@@ -793,7 +793,7 @@ public sealed class SchoolDistributionService
             var dc = DbRows.Int(r, "DistCount");
             result.Add(new EligibleStudentDto(
                 DbRows.Int(r, "StudentID"), DbRows.Text(r, "StudentCode"), DbRows.Text(r, "StudentName"),
-                r.IsDBNull(r.GetOrdinal("ClassID")) ? null : DbRows.Int(r, "ClassID"),
+                r.IsDBNull(r.GetOrdinal("AccountID")) ? null : DbRows.Int(r, "AccountID"),
                 DbRows.Text(r, "GradeName"),
                 DbRows.Text(r, "SectionName"),
                 DbRows.Int(r, "GradeID"), DbRows.Int(r, "SectionID"),

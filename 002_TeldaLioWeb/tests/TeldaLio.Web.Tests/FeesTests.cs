@@ -158,7 +158,8 @@ public sealed class FeesTests(AppFixture app)
 
         var journal = (await JsonAsync(await admin.PostAsJsonAsync($"/api/school/discounts/{percent}/approve", new { }))).GetProperty("journalId").GetInt32();
         Assert.True(journal > 0);
-        Assert.Equal(journal, (await admin.GetFromJsonAsync<JsonElement>($"/api/school/discounts?studentId={student}&status=APPROVED")).GetProperty("items")[0].GetProperty("journalID").GetInt32());
+        var approved = (await admin.GetFromJsonAsync<JsonElement>($"/api/school/discounts?studentId={student}&status=APPROVED")).GetProperty("items")[0];
+        Assert.Equal((journal, "2026-2027"), (approved.GetProperty("journalID").GetInt32(), approved.GetProperty("yearName").GetString()));
         Assert.Equal([240000m, 300000m], (await InstallmentsAsync(admin, student)).Select(i => i.GetProperty("NetDue").GetDecimal()));
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/school/discounts/{percent}/approve", new { })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/school/discounts/{percent}/cancel", new { reason = "" })).StatusCode);
@@ -291,8 +292,10 @@ public sealed class FeesTests(AppFixture app)
         Assert.Equal((2, 0), (listed.GetProperty("itemCount").GetInt32(), listed.GetProperty("totalDistributed").GetInt32()));
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync($"/api/school/distribution/plans/{id}", Plan("Kit3", "Lend", units))).StatusCode);
 
-        var pupil = (await StudentAsync(admin, year)).GetProperty("studentID").GetInt32();
-        Assert.Contains((await admin.GetFromJsonAsync<JsonElement>($"/api/school/distribution/plans/{id}/eligible-students")).EnumerateArray(), s => s.GetProperty("studentID").GetInt32() == pupil);
+        var registered = await StudentAsync(admin, year);
+        var pupil = registered.GetProperty("studentID").GetInt32();
+        Assert.Contains((await admin.GetFromJsonAsync<JsonElement>($"/api/school/distribution/plans/{id}/eligible-students")).EnumerateArray(),
+            s => s.GetProperty("studentID").GetInt32() == pupil && s.GetProperty("accountID").GetInt32() == registered.GetProperty("accountID").GetInt32());
         Assert.Empty((await admin.GetFromJsonAsync<JsonElement>("/api/school/distribution/plans/99999999/eligible-students")).EnumerateArray());
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/school/distribution/plans/{id}/execute", new { planID = id + 1, studentIDs = new[] { pupil }, distributionDate = "2026-12-01", ignoreAlerts = false })).StatusCode);
         var run = await JsonAsync(await admin.PostAsJsonAsync($"/api/school/distribution/plans/{id}/execute", new { planID = id, studentIDs = new[] { pupil }, distributionDate = "2026-12-01", ignoreAlerts = false }));

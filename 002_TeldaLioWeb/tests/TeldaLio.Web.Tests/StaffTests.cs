@@ -286,6 +286,10 @@ public sealed class StaffTests(AppFixture app)
         Assert.Contains((await client.GetFromJsonAsync<JsonElement>("/api/attendance/today")).EnumerateArray(),
             a => a.GetProperty("StudentID").GetInt32() == student && a.GetProperty("AttendanceType").GetString() == "Late");
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/attendance/qr-scan", new { studentID = int.MaxValue })).StatusCode);
+        // Deleting the pupil for good takes its class attendance lines with it.
+        Assert.True((await client.DeleteAsync($"/api/students/{student}?reason=left")).IsSuccessStatusCode);
+        Assert.True((await client.DeleteAsync($"/api/students/{student}/hard")).IsSuccessStatusCode);
+        Assert.Empty((await client.GetFromJsonAsync<JsonElement>($"{attendance}/student-report?studentId={student}&yearId={year}")).GetProperty("details").EnumerateArray());
     }
 
     [Fact]

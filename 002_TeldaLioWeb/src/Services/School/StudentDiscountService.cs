@@ -33,8 +33,8 @@ public sealed class StudentDiscountService
             Bind(count, studentId, status, reason);
             var total = Convert.ToInt32(await count.ExecuteScalarAsync() ?? 0);
             await using var cmd = conn.CreateCommand(
-                "SELECT D.DiscountID, C.StudentID, CONCAT(PS.FirstName, ' ', PS.LastName) AS StudentName, PS.StudentCode, D.FeeContractID, C.FiscalYearID, C.ContractNo, D.Percent, D.Amount, D.Reason, D.Notes, D.Status, D.RequestedDate, D.ApprovedDate, D.RejectReason, D.FeeInstallmentID, D.JournalID, U.FullName AS ApprovedByName " +
-                "FROM SCH_StudentDiscount D JOIN SCH_FeeContract C ON D.FeeContractID = C.FeeContractID JOIN PRS_Student PS ON C.StudentID = PS.StudentID LEFT JOIN SYS_User U ON D.ApprovedByUserID = U.UserID WHERE " + clause + " ORDER BY D.DiscountID DESC LIMIT @lim OFFSET @off", null);
+                "SELECT D.DiscountID, C.StudentID, CONCAT(PS.FirstName, ' ', PS.LastName) AS StudentName, PS.StudentCode, D.FeeContractID, C.FiscalYearID, Y.YearName, D.Percent, D.Amount, D.Reason, D.Notes, D.Status, D.RequestedDate, D.ApprovedDate, D.RejectReason, D.FeeInstallmentID, D.JournalID, U.FullName AS ApprovedByName " +
+                "FROM SCH_StudentDiscount D JOIN SCH_FeeContract C ON D.FeeContractID = C.FeeContractID JOIN PRS_Student PS ON C.StudentID = PS.StudentID LEFT JOIN SYS_User U ON D.ApprovedByUserID = U.UserID LEFT JOIN sis_academic_years Y ON Y.AcademicYearID = C.FiscalYearID WHERE " + clause + " ORDER BY D.DiscountID DESC LIMIT @lim OFFSET @off", null);
             Bind(cmd, studentId, status, reason);
             cmd.Parameters.AddWithValue("@lim", Math.Clamp(pageSize, 1, 200));
             // The offset uses the unclamped pageSize. For example, page 3 with pageSize 500 gives
@@ -48,7 +48,7 @@ public sealed class StudentDiscountService
                 var reasonCode = DbRows.Text(r, "Reason");
                 var st = DbRows.Text(r, "Status");
                 list.Add(new DiscountListItem(DbRows.Int(r, "DiscountID"), DbRows.Int(r, "StudentID"), DbRows.Text(r, "StudentName"), DbRows.Text(r, "StudentCode"),
-                    DbRows.Int(r, "FeeContractID"), r.IsDBNull(r.GetOrdinal("FiscalYearID")) ? 0 : DbRows.Int(r, "FiscalYearID"), DbRows.Text(r, "ContractNo"),
+                    DbRows.Int(r, "FeeContractID"), r.IsDBNull(r.GetOrdinal("FiscalYearID")) ? 0 : DbRows.Int(r, "FiscalYearID"), DbRows.Text(r, "YearName"),
                     kind, KindLabel(kind), DbRows.Decimal(r, "Percent"), DbRows.Decimal(r, "Amount"), reasonCode,
                     DiscountReasons.Labels.TryGetValue(reasonCode, out var rl) ? rl : reasonCode, DbRows.Text(r, "Notes"),
                     st, StatusLabel(st), DbRows.DateVal(r, "RequestedDate"), r.IsDBNull(r.GetOrdinal("ApprovedDate")) ? null : DbRows.DateVal(r, "ApprovedDate"),
