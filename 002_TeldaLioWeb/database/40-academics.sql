@@ -734,7 +734,7 @@ CREATE OR REPLACE VIEW transport_assignments AS
 -- ---------------------------------------------------------------- teacher dashboard
 -- The teacher dashboard reads staff (and the user each is linked to), their subject assignments,
 -- sections, timetable and pupils under icc_* names.
-CREATE OR REPLACE VIEW icc_staff_user_map AS SELECT StaffID AS staff_id, UserID AS user_entry_id FROM staff WHERE UserID IS NOT NULL;
+CREATE OR REPLACE VIEW icc_staff_user_map AS SELECT StaffId AS staff_id, UserID AS user_entry_id FROM users WHERE StaffId IS NOT NULL;
 CREATE OR REPLACE VIEW icc_staff AS
   SELECT StaffID AS staffCode, FullName AS staffNameAra, StaffCode AS staffNo, JobTitle AS staffPosition, StaffType AS staffType,
          Phone AS staffPhone, Email AS staffEmail, Specialization AS staffSpecialization

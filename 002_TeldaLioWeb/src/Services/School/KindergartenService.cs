@@ -64,11 +64,11 @@ public sealed class KindergartenService
         // it reports @d itself for every skill, and falls back to today only for skills with no
         // assessment at all.
         await using var cmd = conn.CreateCommand(
-            $@"SELECT a.AssessmentID,a.StudentID,a.SkillID,s.SkillName,c.CategoryName,c.Icon,COALESCE({dateExpr},CURRENT_DATE) AS AssessmentDate,
+            $@"SELECT a.AssessmentID,@s AS StudentID,s.SkillID,s.SkillName,c.CategoryName,c.Icon,COALESCE({dateExpr},CURRENT_DATE) AS AssessmentDate,
                        COALESCE(a.`Level`,a.proficiency_level) AS `Level`,a.Notes
                FROM skill_categories c JOIN skills s ON s.CategoryID=c.CategoryID
                LEFT JOIN (
-                 SELECT * FROM (SELECT a.*, ROW_NUMBER() OVER (PARTITION BY a.SkillID ORDER BY {(onDate is null ? "a.assessment_date" : "ABS(DATEDIFF(a.assessment_date,@d))")} DESC, a.AssessmentID DESC) rn
+                 SELECT * FROM (SELECT a.*, ROW_NUMBER() OVER (PARTITION BY a.SkillID ORDER BY {(onDate is null ? "a.assessment_date" : "-ABS(DATEDIFF(a.assessment_date,@d))")} DESC, a.AssessmentID DESC) rn
                                 FROM student_skill_assessments a WHERE a.StudentID=@s) x WHERE rn=1
                ) a ON a.SkillID=s.SkillID
                WHERE s.IsActive=1 ORDER BY c.CategoryID, s.DisplayOrder;");
