@@ -407,8 +407,8 @@ ALTER TABLE sch_academic_year
   ADD COLUMN IF NOT EXISTS TimetableStatus VARCHAR(20) NULL,
   ADD COLUMN IF NOT EXISTS TimetableApprovalNotes VARCHAR(500) NULL,
   ADD COLUMN IF NOT EXISTS TimetableApprovedAt DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS TimetableApprovedByUser INT NULL,
-  ADD COLUMN IF NOT EXISTS InactivityReason VARCHAR(500) NULL;
+  ADD COLUMN IF NOT EXISTS TimetableApprovedByUser INT NULL;
+ALTER TABLE CompanyInfo ADD COLUMN IF NOT EXISTS DirectorName VARCHAR(200) NULL;
 
 CREATE OR REPLACE VIEW Period AS SELECT Id AS PeriodID, PeriodName, PeriodOrder, StartTime, EndTime FROM school_periods WHERE IsActive = 1;
 CREATE OR REPLACE VIEW Room AS SELECT Id AS RoomID, RoomName FROM school_rooms;
@@ -431,7 +431,9 @@ CREATE OR REPLACE VIEW TimetableLine AS
   FROM school_schedule;
 CREATE OR REPLACE VIEW AcademicYear AS
   SELECT id AS AcademicYearID, TimetableStatus, TimetableApprovalNotes, TimetableApprovedAt, TimetableApprovedByUser,
-         IF(is_active = 1, 'Active', 'Inactive') AS AcademicYearStatus, InactivityReason,
+         -- the timetable approval sheet reads its director and institution in these two slots
+         (SELECT DirectorName FROM CompanyInfo ORDER BY CompanyID LIMIT 1) AS AcademicYearStatus,
+         (SELECT CompanyName FROM CompanyInfo ORDER BY CompanyID LIMIT 1) AS InactivityReason,
          start_date AS StartDate, end_date AS EndDate, start_date AS FromDate, end_date AS ToDate
   FROM sch_academic_year;
 

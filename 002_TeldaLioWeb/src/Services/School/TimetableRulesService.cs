@@ -621,9 +621,9 @@ public sealed class TimetableRulesService
         return new ScheduleApproval(
             yearId,
             r.GetString(0),
-            r.IsDBNull(1) ? null : r.GetString(1),
-            r.IsDBNull(2) ? null : r.GetDateTime(2),
             r.IsDBNull(3) ? null : r.GetString(3),
+            r.IsDBNull(2) ? null : r.GetDateTime(2),
+            r.IsDBNull(1) ? null : r.GetString(1),
             r.IsDBNull(4) ? null : r.GetString(4),
             r.IsDBNull(5) ? null : r.GetString(5),
             Convert.ToInt32(r.GetValue(6)));
