@@ -221,14 +221,21 @@ CREATE OR REPLACE VIEW parent_academic_scope AS
      OR (cs.SectionID IS NULL AND cs.ClassID = e.ClassID)
      OR (cs.SectionID IS NULL AND cs.ClassID IS NULL AND cs.GradeID = c.GradeID);
 
--- The curriculum seed reads a stage's tracks (departments) and writes their subject plans.
-CREATE TABLE IF NOT EXISTS departments (
-  DeptID INT AUTO_INCREMENT PRIMARY KEY,
-  StageID INT NOT NULL,
-  Title VARCHAR(120) NOT NULL,
-  StageNumber INT NOT NULL DEFAULT 0,
-  IsActive TINYINT(1) NOT NULL DEFAULT 1
-);
+-- The curriculum seed reads a stage's tracks (departments: its grades) and writes their subject
+-- plans; the subjects it writes take their name, stage and grade from the columns it fills.
+CREATE OR REPLACE VIEW departments AS
+  SELECT GradeID AS DeptID, StageID, Name AS Title, SortOrder AS StageNumber, IsActive FROM Grades WHERE IsDeleted = 0;
+ALTER TABLE subjects
+  ADD COLUMN IF NOT EXISTS ClassId INT NULL,
+  ADD COLUMN IF NOT EXISTS DeptID INT NULL,
+  ADD COLUMN IF NOT EXISTS AlternateSubjectCode VARCHAR(60) NULL,
+  ADD COLUMN IF NOT EXISTS SubjectNameAr VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS AlternateSubjectNameAr VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS StageNumber INT NULL,
+  ADD COLUMN IF NOT EXISTS PrimaryStageNumber INT NULL,
+  MODIFY SubjectName VARCHAR(200) NULL DEFAULT (SubjectNameAr),
+  MODIFY StageID INT NULL DEFAULT (ClassId),
+  MODIFY GradeID INT NULL DEFAULT (DeptID);
 CREATE TABLE IF NOT EXISTS gradeassignments (
   ClassId INT NOT NULL,
   SubjectID INT NOT NULL,

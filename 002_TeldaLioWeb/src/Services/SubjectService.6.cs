@@ -33,7 +33,7 @@ public sealed partial class SubjectService
             await using (var r = await cmd.ExecuteReaderAsync())
             {
                 while (await r.ReadAsync())
-                    grades.Add((r.GetInt32(0), r.GetString(1), r.GetString(2), r.GetInt32(3), r.GetInt32(4), r.GetString(5), r.GetString(6)));
+                    grades.Add((r.GetInt32(0), r.GetString(1), r.GetString(3), r.GetInt32(4), r.GetInt32(2), "", ""));
             }
 
             foreach (var g in grades)
@@ -111,9 +111,13 @@ public sealed partial class SubjectService
                                 : new[] { t.SubjectCode, suffixedCode, classCode });
 
                         await using var ins = conn.CreateCommand(@"INSERT INTO subjects (ClassId, DeptID, SubjectCode, AlternateSubjectCode, SubjectNameAr, AlternateSubjectNameAr, MaxGrade, MinPassGrade, Notes, IsActive, CreatedBy, SubjectType, StageNumber, PrimaryStageNumber)
-                                 VALUES (@c, @d, @code, @alt, @ar, @alta, @max, @min, @n, 1, @uid, @typ, @st, @prim)", tx);
+                                 VALUES (@c, @d, @code, @alt, @ar, @alta, @max, @min, @n, 1, @uid, @typ, @st, @prim); SELECT LAST_INSERT_ID();", tx);
+                        ins.Parameters.AddWithValue(@"c", g.GradeId);
                         ins.Parameters.AddWithValue(@"code", resolvedCode);
+                        ins.Parameters.AddWithValue("@alt", altCode);
                         ins.Parameters.AddWithValue(@"ar", t.SubjectName);
+                        ins.Parameters.AddWithValue(@"alta", altName);
+                        ins.Parameters.AddWithValue(@"st", g.StageNum);
                         // DeptID and PrimaryStageNumber are set only for primary grades 1 to 3 and
                         // stay NULL otherwise.
                         ins.Parameters.AddWithValue(@"d", isPrimary1To3 ? (object)g.DeptID : DBNull.Value);
@@ -146,6 +150,14 @@ public sealed partial class SubjectService
                                          StageNumber = @st,
                                          PrimaryStageNumber = @prim
                                      WHERE SubjectID = @sid", tx);
+                        up.Parameters.AddWithValue(@"d", isPrimary1To3 ? (object)g.DeptID : DBNull.Value);
+                        up.Parameters.AddWithValue("@code", t.SubjectCode);
+                        up.Parameters.AddWithValue("@alt", altCode);
+                        up.Parameters.AddWithValue("@arName", t.SubjectName);
+                        up.Parameters.AddWithValue("@alta", altName);
+                        up.Parameters.AddWithValue(@"n", (object?)t.Notes ?? DBNull.Value);
+                        up.Parameters.AddWithValue(@"st", g.StageNum);
+                        up.Parameters.AddWithValue(@"prim", isPrimary1To3 ? (object)g.GradeId : DBNull.Value);
                         up.Parameters.AddWithValue("@max", t.MaxGrade);
                         up.Parameters.AddWithValue("@min", t.MinPassGrade);
                         up.Parameters.AddWithValue("@typ", t.SubjectType);
@@ -162,6 +174,7 @@ public sealed partial class SubjectService
                     asn.Parameters.AddWithValue(@"g", g.GradeId);
                     asn.Parameters.AddWithValue(@"s", subjectId);
                     asn.Parameters.AddWithValue(@"p", (object?)t.WeeklyPeriods ?? DBNull.Value);
+                    asn.Parameters.AddWithValue(@"uid", userId);
                     await asn.ExecuteNonQueryAsync();
                     // This counts every attempted assignment, including rows that INSERT IGNORE
                     // skipped, so it can exceed the number of rows actually written.
