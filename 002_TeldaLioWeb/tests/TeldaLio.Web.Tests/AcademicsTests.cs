@@ -193,6 +193,22 @@ public sealed class AcademicsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task The_curriculum_seed_gives_a_grade_the_catalogue_subjects_once()
+    {
+        var c = await Admin();
+        var s = await NewStructureAsync(c, Tag());
+        async Task<int[]> Seed()
+        {
+            var r = await Post(c, "/api/school/subjects/seed-iraqi-curriculum", new { academicYearID = s.Year, gradeID = s.Grade });
+            return [r.GetProperty("gradesSeeded").GetInt32(), r.GetProperty("subjectsCreatedOrUpdated").GetInt32(), r.GetProperty("studyPlansConfigured").GetInt32()];
+        }
+        Assert.Equal(new[] { 1, 9, 9 }, await Seed());
+        Assert.Equal(new[] { 1, 0, 9 }, await Seed());
+        var rules = await Get(c, $"/api/school/schedule/rules?yearId={s.Year}");
+        Assert.Contains(rules.GetProperty("subjects").EnumerateArray(), x => x.GetProperty("subjectName").GetString() == "الاجتماعيات");
+    }
+
+    [Fact]
     public async Task Periods_and_rooms_are_kept_and_a_period_needs_a_code()
     {
         var c = await Admin();
@@ -230,6 +246,11 @@ public sealed class AcademicsTests(AppFixture app)
         var stage = rules.GetProperty("stages").EnumerateArray().Single(x => x.GetProperty("stageID").GetInt32() == s.Stage);
         Assert.Single(stage.GetProperty("days").EnumerateArray());
         var subject = rules.GetProperty("subjects").EnumerateArray().Single(x => x.GetProperty("subjectName").GetString() == $"Geo {tag}").GetProperty("subjectID").GetInt32();
+        // The approval sheet names the institution and its director.
+        var info = await Get(c, "/api/settings/company-info");
+        var approval = await Get(c, $"/api/school/schedule/rules/approval?yearId={s.Year}");
+        Assert.Equal((info.GetProperty("directorName").GetString(), info.GetProperty("companyName").GetString()),
+            (approval.GetProperty("directorName").GetString(), approval.GetProperty("institutionName").GetString()));
         await Post(c, $"/api/school/schedule/rules/subjects/{subject}", new { maxPerDay = 1, timePreference = "Morning" });
         Assert.False((await c.PostAsJsonAsync($"/api/school/schedule/rules/subjects/{subject}", new { maxPerDay = 1, timePreference = "Noon" })).IsSuccessStatusCode);
 
@@ -275,6 +296,11 @@ public sealed class AcademicsTests(AppFixture app)
         var pupil = await PupilAsync(c, s, s.Section1, "kg");
         await Post(c, $"/api/kindergarten/student/{pupil}/skills", new { skillID = skill, assessDate = "2030-10-05", level = 3, notes = "steady" });
         Assert.Equal(3, (await Get(c, $"/api/kindergarten/student/{pupil}/skills")).EnumerateArray().Single(x => x.GetProperty("skillID").GetInt32() == skill).GetProperty("level").GetInt32());
+        // As of a date the nearest assessment counts; a skill never assessed keeps its own ids.
+        await Post(c, $"/api/kindergarten/student/{pupil}/skills", new { skillID = skill, assessDate = "2030-11-05", level = 4, notes = "later" });
+        var asOf = await Get(c, $"/api/kindergarten/student/{pupil}/skills?date=2030-10-06");
+        Assert.Equal(3, asOf.EnumerateArray().Single(x => x.GetProperty("skillID").GetInt32() == skill).GetProperty("level").GetInt32());
+        Assert.All(asOf.EnumerateArray(), x => Assert.True(x.GetProperty("studentID").GetInt32() == pupil && x.GetProperty("skillID").GetInt32() > 0));
     }
 
     [Fact]
@@ -418,6 +444,12 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal(2, board.GetProperty("stats").GetProperty("studentCount").GetInt32());
         var pupils = await Get(c, $"/api/teacher/class-students?yearId={s.Year}&classId={s.Class}&staffId={staff}");
         Assert.Equal(new[] { good, weak }.Order(), pupils.EnumerateArray().Select(p => p.GetProperty("studentID").GetInt32()).Order());
+        // A user linked to the staff record sees the teacher's own dashboard and pupils.
+        var user = (await Post(c, "/api/users-management/users", new { userName = $"t{tag}", fullName = $"Teacher {tag}", password = "Teach#2026xy", roleID = 1, isActive = true })).GetProperty("userID").GetInt32();
+        await Ok(await c.PutAsJsonAsync($"/api/users-management/users/{user}/staff-link", new { staffId = staff }));
+        var teacher = await app.SignInAsync($"t{tag}", "Teach#2026xy");
+        Assert.Equal(staff, (await Get(teacher, "/api/teacher/me")).GetProperty("staffId").GetInt32());
+        Assert.Equal(2, (await Get(teacher, $"/api/teacher/class-students?yearId={s.Year}&classId={s.Class}")).GetArrayLength());
 
         // The staff load counts the same assignment in its year.
         var load = await Get(c, $"/api/school/staff-load?yearId={s.Year}");
