@@ -221,14 +221,21 @@ CREATE OR REPLACE VIEW parent_academic_scope AS
      OR (cs.SectionID IS NULL AND cs.ClassID = e.ClassID)
      OR (cs.SectionID IS NULL AND cs.ClassID IS NULL AND cs.GradeID = c.GradeID);
 
--- The curriculum seed reads a stage's tracks (departments) and writes their subject plans.
-CREATE TABLE IF NOT EXISTS departments (
-  DeptID INT AUTO_INCREMENT PRIMARY KEY,
-  StageID INT NOT NULL,
-  Title VARCHAR(120) NOT NULL,
-  StageNumber INT NOT NULL DEFAULT 0,
-  IsActive TINYINT(1) NOT NULL DEFAULT 1
-);
+-- The curriculum seed reads a stage's tracks (departments: its grades) and writes their subject
+-- plans; the subjects it writes take their name, stage and grade from the columns it fills.
+CREATE OR REPLACE VIEW departments AS
+  SELECT GradeID AS DeptID, StageID, Name AS Title, SortOrder AS StageNumber, IsActive FROM Grades WHERE IsDeleted = 0;
+ALTER TABLE subjects
+  ADD COLUMN IF NOT EXISTS ClassId INT NULL,
+  ADD COLUMN IF NOT EXISTS DeptID INT NULL,
+  ADD COLUMN IF NOT EXISTS AlternateSubjectCode VARCHAR(60) NULL,
+  ADD COLUMN IF NOT EXISTS SubjectNameAr VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS AlternateSubjectNameAr VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS StageNumber INT NULL,
+  ADD COLUMN IF NOT EXISTS PrimaryStageNumber INT NULL,
+  MODIFY SubjectName VARCHAR(200) NULL DEFAULT (SubjectNameAr),
+  MODIFY StageID INT NULL DEFAULT (ClassId),
+  MODIFY GradeID INT NULL DEFAULT (DeptID);
 CREATE TABLE IF NOT EXISTS gradeassignments (
   ClassId INT NOT NULL,
   SubjectID INT NOT NULL,
@@ -407,8 +414,8 @@ ALTER TABLE sch_academic_year
   ADD COLUMN IF NOT EXISTS TimetableStatus VARCHAR(20) NULL,
   ADD COLUMN IF NOT EXISTS TimetableApprovalNotes VARCHAR(500) NULL,
   ADD COLUMN IF NOT EXISTS TimetableApprovedAt DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS TimetableApprovedByUser INT NULL,
-  ADD COLUMN IF NOT EXISTS InactivityReason VARCHAR(500) NULL;
+  ADD COLUMN IF NOT EXISTS TimetableApprovedByUser INT NULL;
+ALTER TABLE CompanyInfo ADD COLUMN IF NOT EXISTS DirectorName VARCHAR(200) NULL;
 
 CREATE OR REPLACE VIEW Period AS SELECT Id AS PeriodID, PeriodName, PeriodOrder, StartTime, EndTime FROM school_periods WHERE IsActive = 1;
 CREATE OR REPLACE VIEW Room AS SELECT Id AS RoomID, RoomName FROM school_rooms;
@@ -431,7 +438,9 @@ CREATE OR REPLACE VIEW TimetableLine AS
   FROM school_schedule;
 CREATE OR REPLACE VIEW AcademicYear AS
   SELECT id AS AcademicYearID, TimetableStatus, TimetableApprovalNotes, TimetableApprovedAt, TimetableApprovedByUser,
-         IF(is_active = 1, 'Active', 'Inactive') AS AcademicYearStatus, InactivityReason,
+         -- the timetable approval sheet reads its director and institution in these two slots
+         (SELECT DirectorName FROM CompanyInfo ORDER BY CompanyID LIMIT 1) AS AcademicYearStatus,
+         (SELECT CompanyName FROM CompanyInfo ORDER BY CompanyID LIMIT 1) AS InactivityReason,
          start_date AS StartDate, end_date AS EndDate, start_date AS FromDate, end_date AS ToDate
   FROM sch_academic_year;
 
@@ -734,7 +743,7 @@ CREATE OR REPLACE VIEW transport_assignments AS
 -- ---------------------------------------------------------------- teacher dashboard
 -- The teacher dashboard reads staff (and the user each is linked to), their subject assignments,
 -- sections, timetable and pupils under icc_* names.
-CREATE OR REPLACE VIEW icc_staff_user_map AS SELECT StaffID AS staff_id, UserID AS user_entry_id FROM staff WHERE UserID IS NOT NULL;
+CREATE OR REPLACE VIEW icc_staff_user_map AS SELECT StaffId AS staff_id, UserID AS user_entry_id FROM users WHERE StaffId IS NOT NULL;
 CREATE OR REPLACE VIEW icc_staff AS
   SELECT StaffID AS staffCode, FullName AS staffNameAra, StaffCode AS staffNo, JobTitle AS staffPosition, StaffType AS staffType,
          Phone AS staffPhone, Email AS staffEmail, Specialization AS staffSpecialization
