@@ -91,6 +91,9 @@ public sealed class AttendanceTests(AppFixture app)
         Assert.Equal(staffId.ToString(), state.GetProperty("cards").GetProperty(card).GetString());
         var refreshed = await PostJson(client, $"{Devices}/{deviceId}/staff/refresh", null);
         Assert.Equal("روی دستگاه 1 کاربر ثبت است. 1 کاربر فقط روی دستگاه ثبت است.", refreshed.GetProperty("message").GetString());
+        // The next read links the recorded user to the enrolled staff member; after it none is only on the device.
+        await PostJson(client, $"{Devices}/{deviceId}/staff/refresh", null);
+        Assert.Equal("روی دستگاه 1 کاربر ثبت است.", (await PostJson(client, $"{Devices}/{deviceId}/staff/refresh", null)).GetProperty("message").GetString());
         var row = (await client.GetFromJsonAsync<JsonElement>($"{Devices}/{deviceId}/staff")).GetProperty("staff").EnumerateArray().Single(r => r.GetProperty("staffID").GetInt32() == staffId);
         Assert.Equal((true, 0, 1), (row.GetProperty("hasFace").GetBoolean(), row.GetProperty("fingerCount").GetInt32(), row.GetProperty("cardCount").GetInt32()));
         Assert.Contains(state.GetProperty("faces").EnumerateArray(), f => f.GetString() == staffId.ToString());

@@ -403,7 +403,7 @@ public sealed class DeviceEnrollmentService
                     + "           AND ds2.SD_EmployeeNo = rsu.RSD_Employee AND ds2.SD_Sync <> 'deleting') = 1)) "
                     + "WHERE rsu.RSD_Id = @id",
                     ("@face", u.FaceCount > 0 ? 1 : 0), ("@fc", u.FingerCount), ("@cards", u.CardCount),
-                    ("@en", u.Enabled ? 1 : 0), ("@nm", u.Name), ("@id", row.Id));
+                    ("@en", u.Enabled ? 1 : 0), ("@nm", u.Name), ("@id", row.Id), ("@d", deviceId));
                 // row.StaffId comes from before the update above, so a record linked during this
                 // pass is still counted as device-only here.
                 if (row.StaffId is null)
