@@ -221,8 +221,8 @@ CREATE OR REPLACE VIEW parent_academic_scope AS
      OR (cs.SectionID IS NULL AND cs.ClassID = e.ClassID)
      OR (cs.SectionID IS NULL AND cs.ClassID IS NULL AND cs.GradeID = c.GradeID);
 
--- The curriculum seed reads a stage's tracks (departments: its grades) and writes their subject
--- plans; the subjects it writes take their name, stage and grade from the columns it fills.
+-- The curriculum seed reads a stage's tracks (departments: its grades) and writes each grade's subjects
+-- and plan under the grade (ClassId); a seeded subject takes its name, grade and the grade's stage from them.
 CREATE OR REPLACE VIEW departments AS
   SELECT GradeID AS DeptID, StageID, Name AS Title, SortOrder AS StageNumber, IsActive FROM Grades WHERE IsDeleted = 0;
 ALTER TABLE subjects
@@ -234,8 +234,9 @@ ALTER TABLE subjects
   ADD COLUMN IF NOT EXISTS StageNumber INT NULL,
   ADD COLUMN IF NOT EXISTS PrimaryStageNumber INT NULL,
   MODIFY SubjectName VARCHAR(200) NULL DEFAULT (SubjectNameAr),
-  MODIFY StageID INT NULL DEFAULT (ClassId),
-  MODIFY GradeID INT NULL DEFAULT (DeptID);
+  MODIFY GradeID INT NULL DEFAULT (ClassId);
+CREATE OR REPLACE TRIGGER subjects_SeedStage BEFORE INSERT ON subjects FOR EACH ROW
+  SET NEW.StageID = COALESCE(NEW.StageID, (SELECT g.StageID FROM Grades g WHERE g.GradeID = NEW.ClassId));
 CREATE TABLE IF NOT EXISTS gradeassignments (
   ClassId INT NOT NULL,
   SubjectID INT NOT NULL,

@@ -33,7 +33,7 @@ public sealed partial class SubjectService
             await using (var r = await cmd.ExecuteReaderAsync())
             {
                 while (await r.ReadAsync())
-                    grades.Add((r.GetInt32(0), r.GetString(1), r.GetString(3), r.GetInt32(4), r.GetInt32(2), r.GetString(5), r.GetString(6)));
+                    grades.Add((r.GetInt32(2), r.GetString(1), r.GetString(3), r.GetInt32(4), r.GetInt32(2), r.GetString(5), r.GetString(6)));
             }
 
             foreach (var g in grades)
@@ -63,10 +63,10 @@ public sealed partial class SubjectService
                     int subjectId = 0;
 
                     // In primary grades 1 to 3, a subject is reused only when its code is the
-                    // exact template code within this class.
+                    // template code, or its stage or class code, within this class.
                     if (isPrimary1To3)
                     {
-                        await using var getSubj = conn.CreateCommand("SELECT SubjectID FROM subjects WHERE ClassId = @c AND SubjectCode = @code", tx);
+                        await using var getSubj = conn.CreateCommand("SELECT SubjectID FROM subjects WHERE ClassId = @c AND SubjectCode IN (@code, @stageCode, @classCode)", tx);
                         getSubj.Parameters.AddWithValue(@"c", g.GradeId);
                         getSubj.Parameters.AddWithValue("@code", t.SubjectCode);
                         getSubj.Parameters.AddWithValue("@alt", altCode);

@@ -196,14 +196,20 @@ public sealed class AcademicsTests(AppFixture app)
     public async Task The_curriculum_seed_gives_a_grade_the_catalogue_subjects_once()
     {
         var c = await Admin();
-        var s = await NewStructureAsync(c, Tag());
-        async Task<int[]> Seed()
+        var (tag, s) = (Tag(), await NewStructureAsync(c, Tag()));
+        async Task<int[]> Seed(int grade)
         {
-            var r = await Post(c, "/api/school/subjects/seed-iraqi-curriculum", new { academicYearID = s.Year, gradeID = s.Grade });
+            var r = await Post(c, "/api/school/subjects/seed-iraqi-curriculum", new { academicYearID = s.Year, gradeID = grade });
             return [r.GetProperty("gradesSeeded").GetInt32(), r.GetProperty("subjectsCreatedOrUpdated").GetInt32(), r.GetProperty("studyPlansConfigured").GetInt32()];
         }
-        Assert.Equal(new[] { 1, 9, 9 }, await Seed());
-        Assert.Equal(new[] { 1, 0, 9 }, await Seed());
+        Assert.Equal(new[] { 1, 9, 9 }, await Seed(s.Grade));
+        Assert.Equal(new[] { 1, 0, 9 }, await Seed(s.Grade));
+        // Another grade of the stage gets subjects of its own, and a first grade's rerun finds its own.
+        async Task<int> Grade(string name, int order) => (await Post(c, "/api/structure/grades", new { stageID = s.Stage, gradeCode = "G" + order + tag, gradeName = name, gradeOrder = order, isActive = true })).GetProperty("gradeID").GetInt32();
+        Assert.Equal(new[] { 1, 9, 9 }, await Seed(await Grade("Fifth " + tag, 5)));
+        var first = await Grade("الصف الأول " + tag, 1);
+        Assert.Equal(new[] { 1, 7, 7 }, await Seed(first));
+        Assert.Equal(new[] { 1, 0, 7 }, await Seed(first));
         var rules = await Get(c, $"/api/school/schedule/rules?yearId={s.Year}");
         Assert.Contains(rules.GetProperty("subjects").EnumerateArray(), x => x.GetProperty("subjectName").GetString() == "الاجتماعيات");
     }
