@@ -616,7 +616,7 @@ CREATE OR REPLACE VIEW staff_day_punches AS
 CREATE OR REPLACE VIEW staffs AS
   SELECT StaffID AS staff_id, FullName AS staff_name, StaffType AS staff_type, JobTitle AS staff_job, Qualification AS staff_qualification,
          SpecialtySubjectID AS staff_specialty_subject_id, Phone AS staff_phone, BirthDate AS staff_birth_date, HireDate AS staff_first_appointment,
-         SchoolStartDate AS staff_school_start_date, COALESCE(PhotoPath, '') AS staff_pic, Address AS staff_address,
+         SchoolStartDate AS staff_school_start_date, COALESCE(PhotoPath, '') AS staff_pic, Address AS staff_address, Gender AS staff_gender,
          (IsDeleted = 0 AND COALESCE(Status, 'Active') = 'Active') AS staff_is_active
   FROM Staff;
 CREATE OR REPLACE VIEW staff_leave AS

@@ -471,8 +471,10 @@ public sealed class AcademicsTests(AppFixture app)
         var c = await Admin();
         var tag = Tag();
         var s = await NewStructureAsync(c, tag);
+        await Post(c, "/api/school/staff", new { staffCode = "F" + tag, fullName = "Lina " + tag, staffType = "TEACHER", gender = "Female", hireDate = "2026-09-01", salaryAmount = 0, status = "ACTIVE" });
         var form = await Get(c, $"/api/school/forms/school-info?yearId={s.Year}");
         Assert.Equal($"Y-{tag}", form.GetProperty("yearName").GetString());
+        Assert.Equal("Female", form.GetProperty("staff").EnumerateArray().Single(x => x.GetProperty("fullName").GetString() == "Lina " + tag).GetProperty("gender").GetString());
         Assert.Equal(2, form.GetProperty("grades").EnumerateArray().Single(g => g.GetProperty("gradeName").GetString() == $"Fourth {tag}").GetProperty("sections").GetInt32());
     }
 }

@@ -54,7 +54,7 @@ GROUP BY gl.grade_level_order,gl.grade_name ORDER BY gl.grade_level_order"))
         // No year filter here: every active staff member is listed, whatever yearId is.
         await using (var cmd = conn.CreateCommand(@"
 SELECT s.staff_name,s.staff_type,ss.item_name AS type_name,s.staff_job,s.staff_qualification,
-       sub.item_name AS specialty,s.staff_id,s.staff_phone,s.staff_birth_date,s.staff_first_appointment,
+       sub.item_name AS specialty,s.staff_gender,s.staff_phone,s.staff_birth_date,s.staff_first_appointment,
        s.staff_school_start_date,s.staff_pic,s.staff_address
 FROM staffs s
 LEFT JOIN system_settings_items ss ON ss.item_id=s.staff_type AND ss.item_group='f'
@@ -70,7 +70,7 @@ ORDER BY s.staff_type,s.staff_id"))
                     DbRows.Text(r, "staff_name"), DbRows.Text(r, "staff_type"),
                     StaffLoadService.TypeNames.GetValueOrDefault(DbRows.Text(r, "staff_type"), DbRows.Text(r, "staff_type")),
                     DbRows.Text(r, "staff_job"), DbRows.Text(r, "staff_qualification"), DbRows.Text(r, "specialty"),
-                    DbRows.Text(r, "staff_id"), DbRows.Text(r, "staff_phone"), DbRows.Text(r, "staff_address"),
+                    DbRows.Text(r, "staff_gender"), DbRows.Text(r, "staff_phone"), DbRows.Text(r, "staff_address"),
                     Date(r, "staff_birth_date"), Date(r, "staff_first_appointment"), Date(r, "staff_school_start_date"),
                     pic.Length > 0, pic));
             }
