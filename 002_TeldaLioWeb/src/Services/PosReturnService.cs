@@ -489,7 +489,7 @@ public sealed class PosReturnService
         SELECT h.InvoiceID
         FROM dlVoucherHead h
         WHERE h.InvoiceCode = @Code
-          AND h.VoucherTypeID = 4 AND h.VoucherIsVoid = 0
+          AND h.VoucherTypeID = 2 AND h.VoucherIsVoid = 0
           AND h.IsFinal = 0 AND h.IsCashInvoice = 0
           AND (h.StatusDetailID IS NULL OR h.StatusDetailID NOT IN (4,5))
           AND NOT EXISTS (
@@ -504,7 +504,7 @@ public sealed class PosReturnService
         SELECT h.InvoiceID
         FROM dlVoucherHead h
         WHERE h.InvoiceNum = @Num
-          AND h.VoucherTypeID = 4 AND h.VoucherIsVoid = 0
+          AND h.VoucherTypeID = 2 AND h.VoucherIsVoid = 0
           AND h.IsFinal = 0 AND h.IsCashInvoice = 0
           AND (h.StatusDetailID IS NULL OR h.StatusDetailID NOT IN (4,5))
           AND NOT EXISTS (
