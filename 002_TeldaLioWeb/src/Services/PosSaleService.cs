@@ -305,7 +305,7 @@ public sealed class PosSaleService
             cmd.Parameters.AddWithValue("@h", heldId);
             await using DbDataReader r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
-                lines.Add(new PosHeldLineDto(DbRows.Int(r, "ItemUnitID"), DbRows.Text(r, "UnitText"), DbRows.Text(r, "ItemName"),
+                lines.Add(new PosHeldLineDto(DbRows.Int(r, "ItemUnitID"), DbRows.Text(r, "ItemName"), DbRows.Text(r, "UnitText"),
                     DbRows.Decimal(r, "Quantity"), DbRows.Decimal(r, "UnitPrice"), DbRows.Decimal(r, "Discount"),
                     DbRows.Decimal(r, "LineTotal"),
                     r.IsDBNull(r.GetOrdinal("Notes")) ? null : DbRows.Text(r, "Notes")));

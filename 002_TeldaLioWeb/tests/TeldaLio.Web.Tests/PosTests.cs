@@ -35,6 +35,8 @@ public sealed class PosTests(AppFixture app)
         Assert.Equal(id, list.EnumerateArray().Single().GetProperty("heldID").GetInt64());
         var cart = await admin.GetFromJsonAsync<JsonElement>($"/api/pos/sales/held/{id}");
         Assert.Equal(itemUnit, cart.GetProperty("lines")[0].GetProperty("itemUnitID").GetInt32());
+        Assert.Equal("Piece", cart.GetProperty("lines")[0].GetProperty("unitName").GetString());
+        Assert.StartsWith("notebook-", cart.GetProperty("lines")[0].GetProperty("name").GetString());
 
         Assert.True((await admin.DeleteAsync($"/api/pos/sales/held/{id}")).IsSuccessStatusCode);
         Assert.Empty((await admin.GetFromJsonAsync<JsonElement>($"/api/pos/sales/held?shiftId={shift}")).EnumerateArray());
