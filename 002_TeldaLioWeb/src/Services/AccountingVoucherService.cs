@@ -750,7 +750,7 @@ WHERE ShCode=@shRef";
         if (from.HasValue) parts.Add("AND sh.MDate >= @from");
         if (to.HasValue)   parts.Add("AND sh.MDate <= @to");
         if (type.HasValue) parts.Add("AND sh.ShType = @type");
-        if (userId.HasValue) parts.Add("AND sh.Enterror = @userId");
+        if (userId.HasValue) parts.Add("AND sh.EnterrorCode = @userId");
         // A blank status or blank search text adds no filter. Null status in the table counts as
         // posted.
         if (!string.IsNullOrWhiteSpace(status))

@@ -165,7 +165,10 @@ public sealed class AccountingTests(AppFixture app)
         };
         var boxes = await JsonAsync(await c.GetAsync("/api/cashboxes/accounts"));
         Assert.Contains(boxes.EnumerateArray(), b => b.GetProperty("accountID").GetInt32() == cash);
-        await JsonAsync(await c.PostAsJsonAsync("/api/accounting/vouchers", Voucher(2, revenue, 1000000)));
+        var receipt = (await JsonAsync(await c.PostAsJsonAsync("/api/accounting/vouchers", Voucher(2, revenue, 1000000)))).GetProperty("header").GetProperty("shID").GetInt32();
+        var me = (await JsonAsync(await c.GetAsync("/api/auth/check"))).GetProperty("userID").GetInt32();
+        Assert.Contains((await JsonAsync(await c.GetAsync($"/api/accounting/vouchers?userId={me}&pageSize=100"))).GetProperty("items").EnumerateArray(),
+            v => v.GetProperty("shID").GetInt32() == receipt);
         var payment = await JsonAsync(await c.PostAsJsonAsync("/api/accounting/vouchers", Voucher(1, expense, 400000)));
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/accounting/vouchers", Voucher(1, expense, 900000))).StatusCode);
         var ledger = await JsonAsync(await c.GetAsync($"/api/accounting/ledger?accountId={cash}"));
