@@ -201,7 +201,7 @@ public sealed class AccountLedgerService
             "SELECT a.DocDate, a.Number, av.Name AS VName, ad.Value, ad.ValueM, ad.Amount, " +
             "IFNULL(REPLACE(IFNULL(a.Tozihat,''),'\\r\\n',' '),'') AS Tozihat, " +
             "dt.Code AS DocTypeCode, dt.Name AS DocTypeName, ifnull(ad.ForeignAmount,0) AS ForeignAmount, " +
-            "ifnull(c.Name,'') AS CurName, vm.ManualAccountingNumber AS ManualNo, " +
+            "ifnull(c.Code,'') AS CurName, vm.ManualAccountingNumber AS ManualNo, " +
             "ifnull(ad.CostCenterId,0) AS CostCenterId, ifnull(cca.Name,'') AS CCName, " +
             "a.ID AS DocId, a.BranchId, a.YearId, a.ReferenceID, a.IsConfirmed, " +
             "(SELECT m.accMainCode FROM Accounts_Main2 m WHERE m.ID = ad.AccountID) AS accMainCode, " +

@@ -173,6 +173,7 @@ public sealed class AccountingTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/accounting/vouchers", Voucher(1, expense, 900000))).StatusCode);
         var ledger = await JsonAsync(await c.GetAsync($"/api/accounting/ledger?accountId={cash}"));
         Assert.Equal(600000m, ledger.GetProperty("closingBalance").GetDecimal());
+        Assert.All(ledger.GetProperty("lines").EnumerateArray(), l => Assert.Equal(ledger.GetProperty("currencyCode").GetString(), l.GetProperty("currencyCode").GetString()));
 
         var id = payment.GetProperty("header").GetProperty("shID").GetInt32();
         Assert.Equal($"صندوق {Tag}", (await JsonAsync(await c.GetAsync($"/api/accounting/vouchers/{id}"))).GetProperty("header").GetProperty("cashBoxName").GetString());
