@@ -38,7 +38,7 @@ private readonly MelroliaConnectionFactory db;
             var sql = @"
     SELECT 
         g.GuardianID, g.FullName, g.Phone1, g.Phone2, g.RelationType, g.JobTitle, g.Address, g.AccountID, g.Notes, 
-        a.Acc_AccountCode, g.f_CDT, g.School_Code,
+        a.Acc_AccountCode, a.Acc_AccountName, g.f_CDT, g.School_Code,
         IFNULL(b.Bal_Carry, 0) as BalCarry, IFNULL(b.Bal_Debit, 0) as BalDebit, IFNULL(b.Bal_Credit, 0) as BalCredit, 
         IFNULL(stu.LinkedStudentsCount, 0) as LinkedStudentsCount
     FROM tbl_GuardianProfiles g
@@ -77,7 +77,7 @@ private readonly MelroliaConnectionFactory db;
                     DbRows.Text(reader, "Address"),
                     reader.IsDBNull(reader.GetOrdinal("AccountID")) ? null : DbRows.Int(reader, "AccountID"),
                     DbRows.Text(reader, "Acc_AccountCode"),
-                    DbRows.Text(reader, "f_CDT"),
+                    DbRows.Text(reader, "Acc_AccountName"),
                     DbRows.Text(reader, "Notes"),
                     DbRows.Decimal(reader, "BalCarry"),
                     DbRows.Int(reader, "LinkedStudentsCount")));
@@ -93,7 +93,7 @@ private readonly MelroliaConnectionFactory db;
             const string sql = @"
 SELECT 
     g.GuardianID, g.FullName, g.Phone1, g.Phone2, g.RelationType, g.JobTitle, g.Address, g.AccountID, g.Notes,
-    a.Acc_AccountCode, g.f_CDT, g.School_Code,
+    a.Acc_AccountCode, a.Acc_AccountName, g.f_CDT, g.School_Code,
     IFNULL(b.Bal_Carry, 0) as BalCarry,
     IFNULL(stu.LinkedStudentsCount, 0) as LinkedStudentsCount
 FROM tbl_GuardianProfiles g
@@ -123,7 +123,7 @@ WHERE g.GuardianID = @id;";
                 DbRows.Text(reader, "Address"),
                 reader.IsDBNull(reader.GetOrdinal("AccountID")) ? null : DbRows.Int(reader, "AccountID"),
                 DbRows.Text(reader, "Acc_AccountCode"),
-                DbRows.Text(reader, "f_CDT"),
+                DbRows.Text(reader, "Acc_AccountName"),
                 DbRows.Text(reader, "Notes"),
                 DbRows.Decimal(reader, "BalCarry"),
                 DbRows.Int(reader, "LinkedStudentsCount"));

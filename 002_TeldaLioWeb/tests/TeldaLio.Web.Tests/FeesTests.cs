@@ -185,7 +185,9 @@ public sealed class FeesTests(AppFixture app)
         object Guardian(string name) => new { fullName = name, phone1 = phone, phone2 = "", relationType = "أم", jobTitle = "معلمة", address = "بغداد", notes = "بعد الرابعة" };
         var second = (await JsonAsync(await admin.PostAsJsonAsync("/api/guardians", Guardian("سعاد " + Tag)))).GetProperty("guardianID").GetInt32();
         Assert.Equal("سعاد كريم", (await JsonAsync(await admin.PutAsJsonAsync($"/api/guardians/{second}", Guardian("سعاد كريم")))).GetProperty("fullName").GetString());
-        Assert.Equal("بعد الرابعة", (await admin.GetFromJsonAsync<JsonElement>($"/api/guardians/{second}")).GetProperty("notes").GetString());
+        var read = await admin.GetFromJsonAsync<JsonElement>($"/api/guardians/{second}");
+        Assert.Equal("بعد الرابعة", read.GetProperty("notes").GetString());
+        Assert.Matches("^(|سرپرست: .*)$", read.GetProperty("accountName").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync($"/api/guardians/{second}", Guardian(""))).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync("/api/guardians/99999999", Guardian("x"))).StatusCode);
 
