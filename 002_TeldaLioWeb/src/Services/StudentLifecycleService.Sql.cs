@@ -190,8 +190,8 @@ public sealed partial class StudentLifecycleService
         public static string ArchivedGuardSuffix() => ")";
         public static string LifecycleHistoryQuery() => """
             SELECT h.HistoryID, h.StudentID, s.full_name_ar AS StudentName, h.ActionType, h.FromDetails, h.ToDetails,
-                   h.Remarks, h.CreatedAt, CAST(h.CreatedBy AS CHAR) AS CreatedByName
-            FROM student_lifecycle_history h JOIN students s ON s.id = h.StudentID
+                   h.Remarks, h.CreatedAt, u.FullName AS CreatedByName
+            FROM student_lifecycle_history h JOIN students s ON s.id = h.StudentID LEFT JOIN users u ON u.UserID = h.CreatedBy
             WHERE @StudentID IS NULL OR h.StudentID = @StudentID
             ORDER BY h.CreatedAt DESC, h.HistoryID DESC
             """;

@@ -73,6 +73,7 @@ public sealed class StudentRecordsTests(AppFixture app)
         var counts = summary.GetProperty("rows").EnumerateArray().Single();
         Assert.Equal((1, 1, 2), (counts.GetProperty("males").GetInt32(), counts.GetProperty("females").GetInt32(), counts.GetProperty("total").GetInt32()));
         await Ok(await c.PostAsJsonAsync("/api/student-lifecycle/action", new { studentIDs = new[] { ali }, request = new { actionType = "Withdraw", remarks = "ترك" } }));
+        Assert.Equal("System Admin", (await c.GetFromJsonAsync<JsonElement>($"/api/student-lifecycle/history?studentId={ali}"))[0].GetProperty("createdByName").GetString());
         var dropped = await Ok(await c.GetAsync($"/api/students/status-report?kind=dropped&yearId={s.Year}&q={tag}"));
         Assert.Equal($"علي {tag}", dropped.GetProperty("rows").EnumerateArray().Single().GetProperty("full_name").GetString());
         Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/api/students/status-report?kind=transferred&yearId={s.Year}&q={tag}")).StatusCode);
