@@ -649,7 +649,7 @@ CREATE TABLE IF NOT EXISTS tbl_PassengerAssignment (
 -- ---------------------------------------------------------------- the student profile's tabs
 CREATE OR REPLACE VIEW studentinstallmentplan AS
   SELECT InstallmentID AS StudentInstallmentID, StudentID, ContractID AS GroupID, PayableAmount + DiscountAmount AS BillAmount,
-         PaidAmount, DiscountAmount, PayableAmount - PaidAmount AS CurrentBalance, Status, CreatedAt, DueDate, IsDeleted
+         PaidAmount, DiscountAmount, PayableAmount - PaidAmount AS CurrentBalance, Status, DueDate AS CreatedAt, DueDate, IsDeleted
   FROM FeeInstallments;
 CREATE OR REPLACE VIEW billinggroups AS
   SELECT c.ContractID AS GroupID, COALESCE(p.PlanName, CONCAT('عقد ', c.ContractID)) AS GroupName

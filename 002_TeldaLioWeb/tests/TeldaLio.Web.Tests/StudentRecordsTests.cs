@@ -132,7 +132,7 @@ public sealed class StudentRecordsTests(AppFixture app)
         Assert.False(impact.EnumerateArray().Single(r => Id(r, "studentID") == plain).GetProperty("mismatch").GetBoolean());
 
         var tab = await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=Installments&pageSize=2"));
-        Assert.Equal((3, 2), (tab.GetProperty("totalCount").GetInt32(), tab.GetProperty("items").GetArrayLength()));
+        Assert.Equal((3, 2, "2026-11-15T00:00:00"), (tab.GetProperty("totalCount").GetInt32(), tab.GetProperty("items").GetArrayLength(), tab.GetProperty("items")[0].GetProperty("dueDate").GetString()));
         await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=receipts"));
         await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=attendance"));
         var header = (await c.GetFromJsonAsync<JsonElement>($"/api/finance/student-account/{id}")).GetProperty("info");
