@@ -73,6 +73,7 @@ public sealed class StudentRecordsTests(AppFixture app)
         var counts = summary.GetProperty("rows").EnumerateArray().Single();
         Assert.Equal((1, 1, 2), (counts.GetProperty("males").GetInt32(), counts.GetProperty("females").GetInt32(), counts.GetProperty("total").GetInt32()));
         await Ok(await c.PostAsJsonAsync("/api/student-lifecycle/action", new { studentIDs = new[] { ali }, request = new { actionType = "Withdraw", remarks = "ترك" } }));
+        Assert.Equal("System Admin", (await c.GetFromJsonAsync<JsonElement>($"/api/student-lifecycle/history?studentId={ali}"))[0].GetProperty("createdByName").GetString());
         var dropped = await Ok(await c.GetAsync($"/api/students/status-report?kind=dropped&yearId={s.Year}&q={tag}"));
         Assert.Equal($"علي {tag}", dropped.GetProperty("rows").EnumerateArray().Single().GetProperty("full_name").GetString());
         Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/api/students/status-report?kind=transferred&yearId={s.Year}&q={tag}")).StatusCode);
@@ -131,7 +132,7 @@ public sealed class StudentRecordsTests(AppFixture app)
         Assert.False(impact.EnumerateArray().Single(r => Id(r, "studentID") == plain).GetProperty("mismatch").GetBoolean());
 
         var tab = await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=Installments&pageSize=2"));
-        Assert.Equal((3, 2), (tab.GetProperty("totalCount").GetInt32(), tab.GetProperty("items").GetArrayLength()));
+        Assert.Equal((3, 2, "2026-11-15T00:00:00"), (tab.GetProperty("totalCount").GetInt32(), tab.GetProperty("items").GetArrayLength(), tab.GetProperty("items")[0].GetProperty("dueDate").GetString()));
         await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=receipts"));
         await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=attendance"));
         var header = (await c.GetFromJsonAsync<JsonElement>($"/api/finance/student-account/{id}")).GetProperty("info");
