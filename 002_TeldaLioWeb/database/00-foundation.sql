@@ -438,7 +438,8 @@ ALTER TABLE CoursesCatalog
 
 -- ---------------------------------------------------------------- a user's accounting defaults
 -- Cost centres, the system cash rule and the accounts it points at, cash boxes and bank accounts
--- as a user's defaults show them, and the vouchers that keep a user from being deleted.
+-- as a user's defaults show them (its cash box is a view over the accounts, in 60-settings.sql), and
+-- the vouchers that keep a user from being deleted.
 CREATE TABLE IF NOT EXISTS Cost_Centers (Cost_Center_ID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE Cost_Centers
   ADD COLUMN IF NOT EXISTS Cost_Center_Code VARCHAR(30) NULL,
@@ -460,7 +461,6 @@ ALTER TABLE posting_account_rule_master
   ADD COLUMN IF NOT EXISTS OverrideAccountID INT NULL,
   ADD COLUMN IF NOT EXISTS IsEnabled TINYINT(1) NOT NULL DEFAULT 1;
 
-CREATE TABLE IF NOT EXISTS cash_boxes (ID INT AUTO_INCREMENT PRIMARY KEY, Title VARCHAR(200) NOT NULL DEFAULT '');
 CREATE TABLE IF NOT EXISTS bank_accounts (
   ID INT AUTO_INCREMENT PRIMARY KEY,
   BankName VARCHAR(200) NOT NULL DEFAULT '',

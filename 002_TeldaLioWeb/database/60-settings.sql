@@ -130,6 +130,8 @@ CREATE OR REPLACE VIEW CurrentProfileData AS
 CREATE OR REPLACE VIEW school_SchoolInfo AS SELECT CompanyID AS SchoolInfoID, CompanyName AS SchoolName FROM CompanyInfo;
 -- The type profile the profile's type matches: the type that setup or company-info wrote.
 CREATE OR REPLACE VIEW InstitutionTypeProfiles AS SELECT DISTINCT InstitutionType AS ProfileKey, LogoType AS DefaultLogoType FROM CompanyInfo;
+-- A user's cash box as the users list names it: the cash account (api/cashboxes) that the user's CashBoxID holds.
+CREATE OR REPLACE VIEW cash_boxes AS SELECT id AS ID, account_name AS Title FROM cash_accounts;
 
 -- Demo data marker.
 CREATE TABLE IF NOT EXISTS sch_system_settings (
