@@ -438,8 +438,8 @@ ALTER TABLE CoursesCatalog
 
 -- ---------------------------------------------------------------- a user's accounting defaults
 -- Cost centres, the system cash rule and the accounts it points at, cash boxes and bank accounts
--- as a user's defaults show them (its cash box is a view over the accounts, in 60-settings.sql), and
--- the vouchers that keep a user from being deleted.
+-- as a user's defaults show them (its cash box, and the vouchers that keep a user from being deleted,
+-- are views over the accounting tables, in 60-settings.sql).
 CREATE TABLE IF NOT EXISTS Cost_Centers (Cost_Center_ID INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE Cost_Centers
   ADD COLUMN IF NOT EXISTS Cost_Center_Code VARCHAR(30) NULL,
@@ -466,5 +466,3 @@ CREATE TABLE IF NOT EXISTS bank_accounts (
   BankName VARCHAR(200) NOT NULL DEFAULT '',
   BranchName VARCHAR(200) NULL
 );
-CREATE TABLE IF NOT EXISTS vouchers (ID INT AUTO_INCREMENT PRIMARY KEY);
-ALTER TABLE vouchers ADD COLUMN IF NOT EXISTS CreatedBy INT NULL;

@@ -132,6 +132,8 @@ CREATE OR REPLACE VIEW school_SchoolInfo AS SELECT CompanyID AS SchoolInfoID, Co
 CREATE OR REPLACE VIEW InstitutionTypeProfiles AS SELECT DISTINCT InstitutionType AS ProfileKey, LogoType AS DefaultLogoType FROM CompanyInfo;
 -- A user's cash box as the users list names it: the cash account (api/cashboxes) that the user's CashBoxID holds.
 CREATE OR REPLACE VIEW cash_boxes AS SELECT id AS ID, account_name AS Title FROM cash_accounts;
+-- The vouchers a user made (api/accounting/vouchers writes its user as EnterrorCode).
+CREATE OR REPLACE VIEW vouchers AS SELECT ShCode AS ID, EnterrorCode AS CreatedBy FROM shomarehhesabdari;
 
 -- Demo data marker.
 CREATE TABLE IF NOT EXISTS sch_system_settings (

@@ -119,17 +119,22 @@ public sealed class AccessTests(AppFixture app)
         var role = await Ok(await admin.PostAsJsonAsync(Roles, new { roleName = Unique("role-") }));
         var roleId = role.GetProperty("roleID").GetInt32();
         var name = Unique("user");
-        object Body(string fullName, string? password) => new { userName = name, fullName, password, roleID = roleId, isActive = true };
+        object Body(string fullName, string? password, int? cashBoxID = null) => new { userName = name, fullName, password, roleID = roleId, isActive = true, cashBoxID };
+        async Task<int> Account(object body) => (await Ok(await admin.PostAsJsonAsync("/api/accounts", body))).GetProperty("accountID").GetInt32();
+        var students = (await Ok(await admin.GetAsync("/api/accounts?type=A"))).EnumerateArray().First(a => a.GetProperty("accountCode").GetString() == "1103");
+        var cash = await Account(new { accountName = "صندوق " + name, parentAccountID = students.GetProperty("accountID").GetInt32(), accountType = "A", dmType = 0, isMainAccount = false });
 
         Assert.False((await admin.PostAsJsonAsync(Users, Body("Weak", "qwerty123"))).IsSuccessStatusCode);
         Assert.Equal(0, (await Ok(await admin.GetAsync($"{Users}?q={name}"))).GetArrayLength());
         var id = (await Ok(await admin.PostAsJsonAsync(Users, Body("First Name", Password)))).GetProperty("userID").GetInt32();
         Assert.Equal(1, (await Ok(await admin.GetAsync($"{Users}?q={name}"))).GetArrayLength());
 
-        await Ok(await admin.PutAsJsonAsync($"{Users}/{id}", Body("Second Name", null)));
+        await Ok(await admin.PutAsJsonAsync($"{Users}/{id}", Body("Second Name", null, cash)));
         var ghost = new { userName = Unique("ghost"), fullName = "Nobody", roleID = roleId, isActive = true };
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PutAsJsonAsync($"{Users}/999999", ghost)).StatusCode);
-        Assert.Equal("Second Name", (await Ok(await admin.GetAsync($"{Users}/{id}"))).GetProperty("fullName").GetString());
+        var edited = await Ok(await admin.GetAsync($"{Users}/{id}"));
+        Assert.Equal("Second Name", edited.GetProperty("fullName").GetString());
+        Assert.Equal("صندوق " + name, edited.GetProperty("cashBoxName").GetString());
         await Ok(await admin.PostAsJsonAsync($"{Users}/{id}/reset-password", new { newPassword = "Reset#2026x" }));
         var user = await app.SignInAsync(name, "Reset#2026x");
         Assert.True((await Ok(await user.GetAsync("/api/auth/check"))).GetProperty("mustChangePassword").GetBoolean());
@@ -145,6 +150,11 @@ public sealed class AccessTests(AppFixture app)
         await Ok(await admin.PostAsJsonAsync($"{Users}/{id}/permissions", new { formName = "System.Users", canView = true }));
         var perms = await Ok(await admin.GetAsync($"{Users}/{id}/permissions"));
         Assert.True(perms.EnumerateArray().Single(p => p.GetProperty("formName").GetString() == "System.Users").GetProperty("effectiveCanView").GetBoolean());
+
+        var revenue = await Account(new { accountName = "Fees " + name, parentAccountID = await Account(new { accountName = "Revenue " + name, accountType = "M", dmType = 1, isMainAccount = true }), accountType = "M", dmType = 1, isMainAccount = false });
+        await Ok(await admin.PostAsJsonAsync("/api/accounting/vouchers", new { voucherDate = "2026-04-10", shType = 2, cashBoxAccountID = cash, currencyID = 1, exchangeRate = 1, notes = name, lines = new[] { new { accountID = revenue, amount = 1000, notes = "x" } } }));
+        var me = (await Ok(await admin.GetAsync("/api/auth/check"))).GetProperty("userID").GetInt32();
+        Assert.True((await Ok(await admin.GetAsync($"{Users}/{me}"))).GetProperty("hasFinancialHistory").GetBoolean());
 
         await Ok(await admin.PutAsJsonAsync($"{Roles}/{roleId}", new { roleName = Unique("renamed-") }));
         Assert.False((await admin.DeleteAsync($"{Roles}/{roleId}")).IsSuccessStatusCode);
