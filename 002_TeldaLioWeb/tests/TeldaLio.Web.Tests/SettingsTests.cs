@@ -92,6 +92,7 @@ public sealed class SettingsTests(AppFixture app)
         Assert.Contains("orphan_installments", codes);
         Assert.Contains("duplicate_active_carry_over", codes);
         Assert.Equal(codes.Count, report.GetProperty("total").GetInt32());
+        Assert.All(report.GetProperty("checks").EnumerateArray(), c => Assert.True(c.GetProperty("evaluated").GetBoolean(), c.GetProperty("sample").GetString()));
         var summary = await admin.GetFromJsonAsync<JsonElement>("/api/settings/integrity/summary");
         Assert.Equal(report.GetProperty("failed").GetInt32(), summary.GetProperty("checks").GetArrayLength());
     }
