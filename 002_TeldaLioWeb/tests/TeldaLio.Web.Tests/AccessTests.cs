@@ -62,6 +62,8 @@ public sealed class AccessTests(AppFixture app)
         status = await client.GetFromJsonAsync<JsonElement>("/api/settings/setup-status");
         Assert.True(status.GetProperty("isSetupCompleted").GetBoolean());
         Assert.True(status.GetProperty("hasFiscalYears").GetBoolean() && status.GetProperty("hasAcademicYears").GetBoolean());
+        var classes = await (await app.AdminAsync()).GetFromJsonAsync<JsonElement>("/api/structure/classes");
+        Assert.Equal(2, classes.EnumerateArray().Single(c => c.GetProperty("className").GetString() == "Setup Class").GetProperty("sectionCount").GetInt32());
         Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("/api/settings/setup", AppFixture.SetupBody("Other School"))).StatusCode);
     }
 

@@ -25,6 +25,8 @@ public sealed class AppFixture : WebApplicationFactory<Program>
         academicYearName = "2026-2027", academicYearStartDate = "2026-09-01", academicYearEndDate = "2027-06-30",
         revenueRecognitionPolicy = "Accrual", institutionType = "School",
         adminUserName = AdminUser, adminPassword = AdminPassword, adminFullName = "System Admin",
+        classes = new[] { new { className = "Setup Class", sectionCount = 2 } },
+        feeItems = new[] { new { feeName = "Setup Fee", amount = 250000, installmentCount = 2 } },
     };
 
     public async Task EnsureSetupAsync()

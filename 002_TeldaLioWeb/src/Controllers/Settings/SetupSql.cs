@@ -83,13 +83,16 @@ internal static class SetupSql
     public const string FindClassByName =
         "SELECT id FROM sch_class WHERE academic_year_id = @ayId AND class_name = @name AND is_deleted = 0 LIMIT 1";
     public const string SelectGradeIdByCode = "SELECT id FROM sch_grade WHERE grade_code = @code AND is_deleted = 0 ORDER BY id LIMIT 1";
-    public const string SelectGradeIdByName = "SELECT g.id FROM sch_grade g WHERE g.grade_name = @name AND g.is_deleted = 0";
+    /// <summary>The grade with its stage's institution type and parent type, which the stage scope reads.</summary>
+    public const string SelectGradeIdByName =
+        "SELECT g.id FROM (SELECT gr.*, st.InstitutionType, st.ParentType FROM sch_grade gr LEFT JOIN sch_stage st ON st.id = gr.stage_id) g " +
+        "WHERE g.grade_name = @name AND g.is_deleted = 0";
     public const string GradeScopeOrder = " ORDER BY g.id LIMIT 1";
     public const string InsertClass =
-        "INSERT INTO sch_class (academic_year_id, grade_id, class_code, class_name, capacity, created_by) VALUES (@ayId, @gradeId, @code, @name, @capacity, @createdby); " +
+        "INSERT INTO Classes (AcademicYearID, GradeID, ClassCode, Name, Capacity, CreatedBy) VALUES (@ayId, @gradeId, @code, @name, @capacity, @createdby); " +
         "SELECT LAST_INSERT_ID();";
     public const string InsertDivision =
-        "INSERT INTO sch_section (class_id, section_code, section_name, capacity, created_by) VALUES (@classId, @code, @name, @capacity, @createdby)";
+        "INSERT INTO Sections (ClassID, SectionCode, Name, Capacity, CreatedBy) VALUES (@classId, @code, @name, @capacity, @createdby)";
 
     public const string SelectFeeItemCodes = "SELECT FeeCode FROM fin_fee_item WHERE FeeCode IS NOT NULL";
     public const string FindFeeItemByName = "SELECT FeeItemID FROM fin_fee_item WHERE FeeName = @name LIMIT 1";
