@@ -366,7 +366,8 @@ ALTER TABLE FeeContracts
 CREATE OR REPLACE VIEW FeeContract AS
   SELECT ContractID AS FeeContractID, StudentID, AcademicYearID, EnrollmentID, RevenuePolicy AS AccrualMode, MainStatus,
          NetAmount AS TotalAmount, PaidAmount, NetAmount - PaidAmount AS RemainingAmount, 1 AS PackageCount, ScheduledTotal,
-         PlanID AS AppliedFeePlanID, PlanID AS AppliedFeePackageID, LastReviewedAt, LastReviewedByUserID, IssueDate, IsDeleted
+         PlanID AS AppliedFeePlanID, PlanID AS AppliedFeePackageID, LastReviewedAt, LastReviewedByUserID, IssueDate,
+         DATE(IssueDate) AS ContractDate, IsDeleted
   FROM FeeContracts;
 -- A contract's plan is its fee package, and the plan's due policy its payment term.
 CREATE OR REPLACE VIEW FeePackage AS

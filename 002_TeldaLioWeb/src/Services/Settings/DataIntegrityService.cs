@@ -28,7 +28,7 @@ public sealed class DataIntegrityService(MelroliaConnectionFactory db)
         new("student_header_mismatch", "fees", "قسط لطالب غير طالب العقد", "الطالب في القسط يخالف الطالب في رأس العقد.", IntegrityCheck.SevError,
             "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.StudentFeeInstallmentID), ',', 5) FROM StudentFeeInstallment i JOIN FeeContract c ON c.FeeContractID = i.FeeContractID WHERE i.StudentID <> c.StudentID"),
         new("preserved_due_dates", "fees", "استحقاق قبل تاريخ العقد", "قسط مفتوح احتفظ بتاريخ استحقاق أقدم من عقده.", IntegrityCheck.SevWarning,
-            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.StudentFeeInstallmentID), ',', 5) FROM StudentFeeInstallment i JOIN FeeContract c ON c.FeeContractID = i.FeeContractID WHERE " + Open + " AND i.DueDate < DATE(c.IssueDate)"),
+            "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.StudentFeeInstallmentID), ',', 5) FROM StudentFeeInstallment i JOIN FeeContract c ON c.FeeContractID = i.FeeContractID WHERE " + Open + " AND i.DueDate < c.ContractDate"),
         new("missing_active_carry_over", "fees", "رصيد لم يُرحَّل إلى عقد نشط", "أقساط مفتوحة على عقد ملغى لا يحملها أي عقد نشط للطالب.", IntegrityCheck.SevWarning,
             "SELECT COUNT(*), SUBSTRING_INDEX(GROUP_CONCAT(i.StudentFeeInstallmentID), ',', 5) FROM StudentFeeInstallment i JOIN FeeContract c ON c.FeeContractID = i.FeeContractID WHERE c.MainStatus = @cancelled AND " + Open + " AND NOT EXISTS (SELECT 1 FROM FeeContract a WHERE a.StudentID = c.StudentID AND a.MainStatus = @active)"),
         new("duplicate_active_carry_over", "fees", "أكثر من عقد نشط للعام نفسه", "طالب له عقدان نشطان أو أكثر في العام الدراسي نفسه فيُحمَّل الرصيد مرتين.", IntegrityCheck.SevError,
