@@ -235,14 +235,14 @@ public sealed class FeeItemService(MelroliaConnectionFactory db)
         DbRows.Int(r, "IsActive") == 1,
         r.IsDBNull(r.GetOrdinal("RevenueAccountID")) ? null : DbRows.Int(r, "RevenueAccountID"),
         NullableStr(r, "rev_code"), NullableStr(r, "rev_name"),
-        r.IsDBNull(r.GetOrdinal("DeferredRevenueAccountID")) ? null : DbRows.Int(r, "DeferredRevenueAccountID"),
-        NullableStr(r, "def_code"), NullableStr(r, "def_name"),
         r.IsDBNull(r.GetOrdinal("ReceivableAccountID")) ? null : DbRows.Int(r, "ReceivableAccountID"),
         NullableStr(r, "rec_code"), NullableStr(r, "rec_name"),
         r.IsDBNull(r.GetOrdinal("DiscountAccountID")) ? null : DbRows.Int(r, "DiscountAccountID"),
-        NullableStr(r, "dis_name"),
+        NullableStr(r, "dis_code"), NullableStr(r, "dis_name"),
+        r.IsDBNull(r.GetOrdinal("DeferredRevenueAccountID")) ? null : DbRows.Int(r, "DeferredRevenueAccountID"),
+        NullableStr(r, "def_code"),
         r.IsDBNull(r.GetOrdinal("FineRevenueAccountID")) ? null : DbRows.Int(r, "FineRevenueAccountID"),
-        NullableStr(r, "fin_name"),
+        NullableStr(r, "fin_code"),
         DbRows.Int(r, "UpdatedByUserID"));
 
     /// <summary>

@@ -136,13 +136,15 @@ public sealed class StudentsTests(AppFixture app)
     {
         var admin = await app.AdminAsync();
         var tag = Guid.NewGuid().ToString("N")[..6];
-        object Item(string code, decimal amount) => new { feeCode = code, feeName = "رسوم " + code, feeType = "شهریه", defaultAmount = amount, isActive = true };
+        object Item(string code, decimal amount, int? rec = null) => new { feeCode = code, feeName = "رسوم " + code, feeType = "شهریه", defaultAmount = amount, isActive = true, receivableAccountID = rec };
         var created = await admin.PostAsJsonAsync("/api/school/fee-items", Item("T" + tag, 900000));
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("feeItemID").GetInt32();
         Assert.False((await admin.PostAsJsonAsync("/api/school/fee-items", Item("T" + tag, 1))).IsSuccessStatusCode);
-        var edited = await admin.PutAsJsonAsync($"/api/school/fee-items/{id}", Item("T" + tag, 750000));
-        Assert.Equal(750000m, (await edited.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("defaultAmount").GetDecimal());
+        var group = (await admin.GetFromJsonAsync<JsonElement>("/api/accounts?type=A")).EnumerateArray().First(a => a.GetProperty("accountCode").GetString() == "1103");
+        var edited = await (await admin.PutAsJsonAsync($"/api/school/fee-items/{id}", Item("T" + tag, 750000, group.GetProperty("accountID").GetInt32()))).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(750000m, edited.GetProperty("defaultAmount").GetDecimal());
+        Assert.Equal(("1103", JsonValueKind.Null), (edited.GetProperty("receivableAccountCode").GetString(), edited.GetProperty("deferredRevenueAccountID").ValueKind));
         var list = await admin.GetFromJsonAsync<JsonElement>($"/api/school/fee-items?q=T{tag}");
         Assert.Single(list.EnumerateArray());
 
