@@ -757,7 +757,7 @@ CREATE OR REPLACE VIEW fee_invoices AS
   WHERE i.IsDeleted = 0 AND i.status_code <> 'withdrawn' AND i.WaivedAt IS NULL;
 CREATE OR REPLACE VIEW fee_invoice_items AS
   SELECT InstallmentID AS InvoiceID, FeeItemID, 1 AS Quantity, PayableAmount + DiscountAmount AS UnitPrice, DiscountAmount
-  FROM FeeInstallments;
+  FROM FeeInstallments WHERE IsDeleted = 0 AND status_code <> 'withdrawn' AND WaivedAt IS NULL;
 CREATE OR REPLACE VIEW fee_items AS
   SELECT FeeItemID, FeeName AS ItemName, FeeCode AS ItemCode, 'Tuition' AS Category FROM fin_fee_item;
 CREATE OR REPLACE VIEW fee_payment_vouchers AS

@@ -112,6 +112,8 @@ public sealed class FeesTests(AppFixture app)
         Assert.Equal(2, cancelled.GetProperty("result").GetProperty("reversedEntries").GetInt32());
         var left = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/receipts/student-summary/{assigned[1].Student}");
         Assert.Equal((0, 0m), (left.GetProperty("installments").GetArrayLength(), left.GetProperty("dueNow").GetDecimal()));
+        var due = (await admin.GetFromJsonAsync<JsonElement>("/api/fees-report/receivables")).GetProperty("summary").GetProperty("totalDue").GetDecimal();
+        Assert.Equal(due, (await admin.GetFromJsonAsync<JsonElement>("/api/fees-report/revenue-by-fee")).EnumerateArray().Sum(r => r.GetProperty("GrossAmount").GetDecimal()));
 
         var plan = (await admin.GetFromJsonAsync<JsonElement>("/api/finance/fee-plans")).EnumerateArray().Single(p => p.GetProperty("feePlanID").GetInt32() == planId);
         Assert.Equal(2, plan.GetProperty("studentCount").GetInt32());
