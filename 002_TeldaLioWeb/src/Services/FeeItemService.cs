@@ -227,8 +227,7 @@ public sealed class FeeItemService(MelroliaConnectionFactory db)
     }
 
     /// <summary>
-    /// Argument order must match the FeeListItem constructor. Only the names are read for the
-    /// discount and fine accounts; their codes are selected but not passed on.
+    /// Argument order must match the FeeItemListItem constructor.
     /// </summary>
     private static FeeItemListItem Read(DbDataReader r) => new(
         DbRows.Int(r, "FeeItemID"), DbRows.Text(r, "FeeCode"), DbRows.Text(r, "FeeName"), DbRows.Text(r, "FeeType"), DbRows.Decimal(r, "DefaultAmount"),
