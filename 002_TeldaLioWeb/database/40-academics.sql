@@ -566,6 +566,9 @@ CREATE TABLE IF NOT EXISTS courseregistrations (
   CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 CREATE OR REPLACE VIEW courses AS SELECT CourseRegID, AcademicYearID, StudentID, SubjectID FROM courseregistrations;
+-- A registration's section, which the section filter and a teacher's load read, is the pupil's section that year.
+CREATE OR REPLACE TRIGGER courseregistrations_Section BEFORE INSERT ON courseregistrations FOR EACH ROW
+  SET NEW.SectionID = (SELECT SectionID FROM `grade year section` g WHERE g.StudentID = NEW.StudentID AND g.AcademicYearID = NEW.AcademicYearID LIMIT 1);
 CREATE TABLE IF NOT EXISTS gpa_scale (
   GpaScaleID INT AUTO_INCREMENT PRIMARY KEY,
   MinScore DECIMAL(6,2) NOT NULL,

@@ -281,6 +281,11 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal(2, (await Get(c, "/api/university/gpa-scale")).GetArrayLength());
         await Post(c, "/api/university/graduation-requirements", new { reqID = 0, stageID = 1, programName = $"BSc {tag}", totalCreditsRequired = 120, minimumGPA = 2m, maxYears = 6, notes = (string?)null });
         Assert.Contains((await Get(c, "/api/university/graduation-requirements")).EnumerateArray(), r => r.GetProperty("programName").GetString() == $"BSc {tag}");
+        // A registration carries its pupil's section, which the section filter reads.
+        var (s, _, good, _) = await MarkedExamAsync(c, tag);
+        var subject = (await Get(c, $"/api/school/subjects/class-assignments?yearId={s.Year}&sectionId={s.Section1}"))[0].GetProperty("subjectID").GetInt32();
+        await Post(c, "/api/university/registrations", new { studentId = good, subjectId = subject, yearId = s.Year, semesterNo = 1 });
+        Assert.Equal(good, (await Get(c, $"/api/university/registrations?sectionId={s.Section1}")).EnumerateArray().Single().GetProperty("studentID").GetInt32());
     }
 
     [Fact]
