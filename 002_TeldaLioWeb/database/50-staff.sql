@@ -92,7 +92,8 @@ CREATE OR REPLACE VIEW dqStaff AS
   SELECT StaffID, StaffCode, FullName, StaffType, DepartmentName AS Department, Phone, SpecialtySubjectID AS SpecialtyID,
          Email, HireDate, LeftDate AS LeaveDate, ContractEndDate AS ContractEnd, Notes, Status = 'ACTIVE' AS IsActive
   FROM staff;
-CREATE TABLE IF NOT EXISTS dqSubcollection (SpecialtyID INT PRIMARY KEY, SpecialtyName VARCHAR(150) NOT NULL);
+-- A staff member's specialty is a subject (the staff record's SpecialtySubjectID).
+CREATE OR REPLACE VIEW dqSubcollection AS SELECT SubjectID AS SpecialtyID, SubjectName AS SpecialtyName FROM subjects;
 -- The staff load reads the subject assignments (per section, a section standing for a grade level
 -- in a year, with its lessons on the timetable), the subjects and the years under dq* names.
 CREATE OR REPLACE VIEW dqStaffAssignment AS

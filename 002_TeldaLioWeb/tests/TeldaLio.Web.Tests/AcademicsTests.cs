@@ -468,6 +468,9 @@ public sealed class AcademicsTests(AppFixture app)
         var load = await Get(c, $"/api/school/staff-load?yearId={s.Year}");
         Assert.Equal($"Y-{tag}", load.GetProperty("yearName").GetString());
         Assert.Equal(5, load.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("staffID").GetInt32() == staff).GetProperty("plannedHours").GetInt32());
+        // A specialty is a subject, named by the subject's name.
+        var expert = (await Post(c, "/api/school/staff", new { staffCode = "X" + tag, fullName = $"Expert {tag}", staffType = "TEACHER", gender = "Male", hireDate = "2026-09-01", salaryAmount = 0, status = "ACTIVE", specialtySubjectID = subject })).GetProperty("staffID").GetInt32();
+        Assert.Equal($"Arabic {tag}", (await Get(c, $"/api/school/staff-load?yearId={s.Year}")).GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("staffID").GetInt32() == expert).GetProperty("specialty").GetString());
     }
 
     [Fact]
