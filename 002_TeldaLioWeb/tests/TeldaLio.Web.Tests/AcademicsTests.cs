@@ -281,6 +281,11 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal(2, (await Get(c, "/api/university/gpa-scale")).GetArrayLength());
         await Post(c, "/api/university/graduation-requirements", new { reqID = 0, stageID = 1, programName = $"BSc {tag}", totalCreditsRequired = 120, minimumGPA = 2m, maxYears = 6, notes = (string?)null });
         Assert.Contains((await Get(c, "/api/university/graduation-requirements")).EnumerateArray(), r => r.GetProperty("programName").GetString() == $"BSc {tag}");
+        // A registration carries its pupil's section, which the section filter reads.
+        var (s, _, good, _) = await MarkedExamAsync(c, tag);
+        var subject = (await Get(c, $"/api/school/subjects/class-assignments?yearId={s.Year}&sectionId={s.Section1}"))[0].GetProperty("subjectID").GetInt32();
+        await Post(c, "/api/university/registrations", new { studentId = good, subjectId = subject, yearId = s.Year, semesterNo = 1 });
+        Assert.Equal(good, (await Get(c, $"/api/university/registrations?sectionId={s.Section1}")).EnumerateArray().Single().GetProperty("studentID").GetInt32());
     }
 
     [Fact]
@@ -463,6 +468,9 @@ public sealed class AcademicsTests(AppFixture app)
         var load = await Get(c, $"/api/school/staff-load?yearId={s.Year}");
         Assert.Equal($"Y-{tag}", load.GetProperty("yearName").GetString());
         Assert.Equal(5, load.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("staffID").GetInt32() == staff).GetProperty("plannedHours").GetInt32());
+        // A specialty is a subject, named by the subject's name.
+        var expert = (await Post(c, "/api/school/staff", new { staffCode = "X" + tag, fullName = $"Expert {tag}", staffType = "TEACHER", gender = "Male", hireDate = "2026-09-01", salaryAmount = 0, status = "ACTIVE", specialtySubjectID = subject })).GetProperty("staffID").GetInt32();
+        Assert.Equal($"Arabic {tag}", (await Get(c, $"/api/school/staff-load?yearId={s.Year}")).GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("staffID").GetInt32() == expert).GetProperty("specialty").GetString());
     }
 
     [Fact]
