@@ -752,12 +752,11 @@ CREATE OR REPLACE VIEW fee_invoices AS
          c.AcademicYearID, i.CreatedAt AS IssueDate, i.DueDate,
          i.PayableAmount + i.DiscountAmount AS AmountDue, i.PayableAmount + i.DiscountAmount AS AmountBeforeDiscount,
          i.DiscountAmount AS DiscountTotal, i.PaidAmount AS TotalPaid, i.PayableAmount - i.PaidAmount AS AmountRemaining,
-         i.Status
+         i.Status, i.FeeItemID
   FROM FeeInstallments i JOIN FeeContracts c ON c.ContractID = i.ContractID
   WHERE i.IsDeleted = 0 AND i.status_code <> 'withdrawn' AND i.WaivedAt IS NULL;
 CREATE OR REPLACE VIEW fee_invoice_items AS
-  SELECT InstallmentID AS InvoiceID, FeeItemID, 1 AS Quantity, PayableAmount + DiscountAmount AS UnitPrice, DiscountAmount
-  FROM FeeInstallments WHERE IsDeleted = 0 AND status_code <> 'withdrawn' AND WaivedAt IS NULL;
+  SELECT InvoiceID, FeeItemID, 1 AS Quantity, AmountDue AS UnitPrice, DiscountTotal AS DiscountAmount FROM fee_invoices;
 CREATE OR REPLACE VIEW fee_items AS
   SELECT FeeItemID, FeeName AS ItemName, FeeCode AS ItemCode, 'Tuition' AS Category FROM fin_fee_item;
 CREATE OR REPLACE VIEW fee_payment_vouchers AS
