@@ -440,10 +440,10 @@ CREATE OR REPLACE VIEW TimetableLine AS
 CREATE OR REPLACE VIEW AcademicYear AS
   SELECT id AS AcademicYearID, TimetableStatus, TimetableApprovalNotes, TimetableApprovedAt, TimetableApprovedByUser,
          -- the timetable approval sheet reads its director and institution in these two slots
-         (SELECT DirectorName FROM CompanyInfo ORDER BY CompanyID LIMIT 1) AS AcademicYearStatus,
-         (SELECT CompanyName FROM CompanyInfo ORDER BY CompanyID LIMIT 1) AS InactivityReason,
+         ci.DirectorName AS AcademicYearStatus, ci.CompanyName AS InactivityReason,
          start_date AS StartDate, end_date AS EndDate, start_date AS FromDate, end_date AS ToDate
-  FROM sch_academic_year;
+  FROM sch_academic_year
+  LEFT JOIN (SELECT DirectorName, CompanyName FROM CompanyInfo ORDER BY CompanyID LIMIT 1) ci ON 1 = 1;
 
 CREATE TABLE IF NOT EXISTS GradeSubject (
   GradeID INT NOT NULL,
