@@ -22,7 +22,7 @@ public sealed partial class SubjectService
         try
         {
             var cmd = conn.CreateCommand(@"SELECT s.StageID, COALESCE(s.Name, CONCAT('الصف ', s.StageNumber)) AS GradeName,
-                                                 d.DeptID, d.Title AS Track, d.StageNumber, s.StageCode, d.Title
+                                                 d.DeptID, d.Title AS Track, d.StageNumber, s.StageCode
                                          FROM stages s
                                          INNER JOIN departments d ON d.StageID = s.StageID AND d.IsActive = 1
                                          WHERE d.DeptID = @g AND s.IsActive = 1", tx);
@@ -33,7 +33,7 @@ public sealed partial class SubjectService
             await using (var r = await cmd.ExecuteReaderAsync())
             {
                 while (await r.ReadAsync())
-                    grades.Add((r.GetInt32(2), r.GetString(1), r.GetString(3), r.GetInt32(4), r.GetInt32(2), r.GetString(5), r.GetString(6)));
+                    grades.Add((r.GetInt32(2), r.GetString(1), r.GetString(3), r.GetInt32(4), r.GetInt32(2), r.GetString(5), r.GetString(3)));
             }
 
             foreach (var g in grades)
