@@ -108,6 +108,7 @@ public sealed partial class KindergartenController : ControllerBase
     public async Task<IActionResult> GetActivities([FromQuery] int yearId, [FromQuery] string date, [FromQuery] int? classId, [FromQuery] int? sectionId)
     {
         await _permissions.EnsureAsync(Uid(), Form, "View");
+        await EnsureSectionAsync(sectionId, classId);
         var d = ParseDate(date);
         return Ok(await _svc.GetActivitiesAsync(yearId, d, classId, sectionId));
     }
