@@ -124,8 +124,8 @@ public sealed class StudentsController : ControllerBase
     [HttpGet("status-report")]
     public async Task<IActionResult> GetStatusReport(
         [FromServices] TeldaLio.Web.Services.School.StudentStatusReportService reports,
-        [FromQuery] string kind, [FromQuery] int yearId,
-        [FromQuery] int? classId, [FromQuery] int? sectionId, [FromQuery] string q)
+        [FromQuery] string? kind, [FromQuery] int yearId,
+        [FromQuery] int? classId, [FromQuery] int? sectionId, [FromQuery] string? q)
     {
         await EnsureAsync(ActionKeys.View);
         var grant = await _userScope.GetAllowedSectionsOrNullAsync(CurrentUserId());
