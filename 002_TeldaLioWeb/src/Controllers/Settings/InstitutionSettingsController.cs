@@ -316,6 +316,7 @@ public sealed class InstitutionSettingsController : ControllerBase
     {
         var userId = permissions.GetUserId(HttpContext);
         if (userId <= 0) return Unauthorized(new { message = "مطلوب تسجيل الدخول" });
+        await permissions.EnsureAsync(userId, PermissionKeys.SettingsWrite, PermissionKeys.Scopes.AdminWrite);
 
         var level = await settingsService.ChangeSchoolLevelAsync(req.Level, userId);
         return Ok(new
