@@ -193,20 +193,22 @@ namespace TeldaLio.Web.Controllers.Settings
                     await using var conn2 = (MySqlConnection)_db.CreateConnection();
                     int activeSection = 0;
                     await conn2.OpenAsync();
-                    // The first query counts every FeePlanInstallment row in the table, not just
-                    // rows for this student, and the check also requires zero active, unfrozen
-                    // accounts. On any database that already holds plans or accounts, this check
-                    // reports a failure.
-                    await using (var cmd1 = new MySqlCommand("SELECT COUNT(*) FROM FeePlanInstallment", conn2))
+                    // Counts installments only for students carrying this test's name, and also
+                    // requires that no student row with that name was left by the rejected creation.
+                    await using (var cmd1 = new MySqlCommand("SELECT StudentID FROM Person WHERE FullName = 'TEST-NO-PLAN-99999' AND StudentID IS NOT NULL", conn2))
                     {
-                        var activeSectionObj = await cmd1.ExecuteScalarAsync();
-                        activeSection = Convert.ToInt32(activeSectionObj ?? 0);
+                        var noPlanIds = new List<int>();
+                        await using (var r1 = await cmd1.ExecuteReaderAsync())
+                        {
+                            while (await r1.ReadAsync()) noPlanIds.Add(r1.GetInt32(0));
+                        }
+                        foreach (var sid in noPlanIds) activeSection += (await GetInstallmentIdsAsync(sid)).Count;
 
-                        await using var cmdAccCheck = new MySqlCommand("SELECT COUNT(*) FROM accountinglist WHERE IsArchived = 0 AND IsFrozen = 0", conn2);
+                        await using var cmdAccCheck = new MySqlCommand("SELECT COUNT(*) FROM studentlist WHERE StudentID IN (SELECT StudentID FROM Person WHERE FullName = 'TEST-NO-PLAN-99999')", conn2);
                         var accCountObj = await cmdAccCheck.ExecuteScalarAsync();
                         var accCount = Convert.ToInt32(accCountObj ?? 0);
                         var noInstallments = activeSection == 0 && accCount == 0;
-                        results.Add(new TestResultItem("student-without-plan-generates-no-installments", noInstallments, noInstallments ? null : $"Expected 0, got {activeSection} (Accounts: {accCount})"));
+                        results.Add(new TestResultItem("student-without-plan-generates-no-installments", noInstallments, noInstallments ? null : $"Expected 0, got {activeSection} (Students: {accCount})"));
                     }
                 }
             }
@@ -687,22 +689,22 @@ namespace TeldaLio.Web.Controllers.Settings
                 await CleanupClosedFiscalYearAsync();
             }
 
-            // No closed year is set up for this check; the earlier setup has already been removed
-            // in finally, so it passes only if the service rejects the entry for another reason
-            // matching the accepted fragments.
+            // The closed year is set up again for this check and removed in finally, and the
+            // entry is balanced so only the closed-year rule can reject it.
             try
             {
+                await SetupClosedFiscalYearAsync();
                 var baseCurrencyId = await GetBaseCurrencyIdAsync();
                 var accountId = await GetActiveAccountIdAsync();
 
                 var lockedJournalRequest = new SaveJournalEntryRequest(
-                    DateTime.Today, 2, "TEST", "Test journal in closed year",
+                    new DateTime(2020, 6, 1), 2, "TEST", "Test journal in closed year",
                     baseCurrencyId, baseCurrencyId, 1.0m, DateTime.Today,
                     "TEST-REF", "TEST-JOURNAL", null, null,
                     new List<SaveJournalLineRequest>
                     {
                         new SaveJournalLineRequest(accountId, 1000m, 0m, 1000m, 0m, "Debit", null, null),
-                        new SaveJournalLineRequest(accountId, 0m, 500m, 0m, 500m, "Credit", null, null)
+                        new SaveJournalLineRequest(accountId, 0m, 1000m, 0m, 1000m, "Credit", null, null)
                     });
 
                 await _journalEntryService.CreateAsync(lockedJournalRequest, 1, false);
@@ -715,6 +717,10 @@ namespace TeldaLio.Web.Controllers.Settings
             catch (Exception ex)
             {
                 results.Add(new TestResultItem("journal-blocked-in-closed-year", false, $"Unexpected exception: {ex.Message}"));
+            }
+            finally
+            {
+                await CleanupClosedFiscalYearAsync();
             }
 
             try
