@@ -20,7 +20,7 @@ public sealed partial class RegressionTestsController : ControllerBase
     {
         var issues = new List<string>();
         var viewsDir = Path.Combine(_env.ContentRootPath, "Views", "Shared", "js");
-        var settingsView = Path.Combine(viewsDir, "Shared", "Settings.cshtml");
+        var settingsView = Path.Combine(_env.ContentRootPath, "Views", "Shared", "Settings.cshtml");
         if (!System.IO.File.Exists(settingsView) || !Directory.Exists(viewsDir)) return issues;
 
         // Panel ids actually looked up by a panel controller script.
@@ -143,7 +143,7 @@ public sealed partial class RegressionTestsController : ControllerBase
         if (!Directory.Exists(viewsDir)) return problems;
 
         var rx = new System.Text.RegularExpressions.Regex(
-            @"Modal\.show\(\s*new\s+(\w+)\(");
+            @"Modal\.show\(\s*new\s+([\w.]+)\(");
         foreach (var file in Directory.EnumerateFiles(viewsDir, "*.js", SearchOption.AllDirectories))
         {
             var src = System.IO.File.ReadAllText(file);
@@ -446,6 +446,7 @@ public sealed partial class RegressionTestsController : ControllerBase
                      title, total_amount, installments_count)
                 VALUES (@e, @s, @ay, @pl, N'رگرسیون شهریه', 1000000, 3)
                 ON DUPLICATE KEY UPDATE
+                    id = LAST_INSERT_ID(id),
                     plan_id = VALUES(plan_id),
                     total_amount = VALUES(total_amount),
                     installments_count = VALUES(installments_count)",
