@@ -109,7 +109,7 @@ public sealed partial class RegressionTestsController : ControllerBase
         await using var conn = (MySqlConnection)_db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
-            "UPDATE fiscal_years SET closed = 1 WHERE year_code <= 1307 AND id = (SELECT id FROM fiscal_years WHERE year_code = 1338 LIMIT 1)",
+            "UPDATE fiscal_years SET closed = 1 WHERE year_code <= 1307",
             conn);
         await cmd.ExecuteNonQueryAsync();
     }
@@ -222,6 +222,8 @@ public sealed partial class RegressionTestsController : ControllerBase
             foreach (var bid in batchIds)
             {
                 await ExecAsync(conn, tx,
+                    "DELETE FROM batch_enrollments WHERE batch_id = @id", bid);
+                await ExecAsync(conn, tx,
                     "DELETE FROM batches WHERE id = @id", bid);
             }
 
@@ -236,9 +238,12 @@ public sealed partial class RegressionTestsController : ControllerBase
             }
 
             // This removes access logs of any student row already gone. The current student is
-            // only deleted in step 7, so its logs fall outside this statement.
+            // only deleted in step 7, so its logs are removed by the next statement.
             await ExecAsync(conn, tx,
                 "DELETE FROM students_guardians_access_logs WHERE student_id NOT IN (SELECT id FROM students)");
+
+            await ExecAsync(conn, tx,
+                "DELETE FROM students_guardians_access_logs WHERE student_id = @id", studentId);
 
             // 4. Attendance and messages
             await ExecAsync(conn, tx,
