@@ -51,10 +51,11 @@ public sealed partial class RegressionTestsController : ControllerBase
             LEFT JOIN financialaccounts fa ON fa.AccountTypeID=3 AND fa.IsDeleted=0 AND fa.EnrollmentID=e.EnrollmentID
             WHERE e.EnrollmentID=@enr AND e.IsDeleted=0
             LIMIT 1", con);
+        accCmd.Parameters.AddWithValue("@enr", enrollmentId);
         // ExecuteScalarAsync yields null only when the query returns no row at all.
         var accId = await accCmd.ExecuteScalarAsync();
         int stAccId;
-        if (accId != null)
+        if (accId != null && accId != DBNull.Value)
         {
             stAccId = Convert.ToInt32(accId);
         }
