@@ -72,8 +72,8 @@ public sealed partial class RegressionTestsController : ControllerBase
       await cmdUpsert.ExecuteNonQueryAsync();
 
       await tx.CommitAsync();
-      // The result is the scalar from the first command, not nextCohortId.
-      return existing;
+      // The result is the cohort id written by the upsert.
+      return nextCohortId;
     }
     catch
     {
