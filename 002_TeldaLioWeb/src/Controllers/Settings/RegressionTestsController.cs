@@ -288,9 +288,9 @@ public sealed partial class RegressionTestsController : ControllerBase
         if (!string.IsNullOrWhiteSpace(nameStr))
         {
             var placeholder = "@nameLike";
-            // The name condition is appended after the existing filter, joined with AND and not
-            // wrapped in its own parentheses.
-            var existing = string.IsNullOrWhiteSpace(whereSql) ? "" : $"{whereSql} AND ";
+            // The name condition is appended after the existing filter, which is wrapped in
+            // parentheses and joined with AND.
+            var existing = string.IsNullOrWhiteSpace(whereSql) ? "" : $"({whereSql}) AND ";
             whereSql = $"{existing}(StudentNumber LIKE {placeholder} OR CONCAT_WS(' ', FirstName, LastName) LIKE {placeholder} OR FirstName LIKE {placeholder})";
             // The query text is rebuilt from scratch here rather than appended, because sql still
             // holds only the bare SELECT at this point.
