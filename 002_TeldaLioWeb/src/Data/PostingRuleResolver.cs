@@ -33,6 +33,7 @@ LIMIT 1;", conn, tx);
 
         // Null, empty and whitespace-only codes are all treated as "no account".
         string? fixedCode = rd.IsDBNull(1) ? null : rd.GetString(1);
+        await rd.CloseAsync();
         if (string.IsNullOrWhiteSpace(fixedCode))
             throw new InvalidOperationException($"قاعدهٔ ارزش‌گذاری «{ruleKey}» هیچ حسابی ندارد.");
 
