@@ -18,7 +18,7 @@ public static class CashBoxGuard
         // A null type becomes empty, which matches no exempt type, so the check runs.
         var t = sourceDocType ?? string.Empty;
         return t.EndsWith("_reversal", StringComparison.Ordinal)
-            || t is "prior_account_reversal" or "year_opening" or "paying_expense" or "void";
+            || t is "prior_account_reversal" or "year_opening" or "void";
     }
 
     /// <summary>依帳戶彙總即將寫入之明細淨額（cash_in − cash_out）；淨流出的現金帳戶若其
