@@ -137,7 +137,7 @@ WHERE ss.EffectiveDateTimeStamp <= @t AND (ss.EndDate IS NULL OR ss.EndDate >= @
 
         var rows = new List<(DateTime From, DateTime To, string Title, bool Recurring)>();
         await using (var cmd = conn.CreateCommand(
-            "SELECT `FromDate`, `ToDate`, `Title`, `Recurring` FROM `Holidays` WHERE `ToDate` >= @f AND `FromDate` <= @t ORDER BY `FromDate`", tx))
+            "SELECT `FromDate`, `ToDate`, `Title`, `Recurring` FROM `Holidays` WHERE (`ToDate` >= @f OR `Recurring` <> 0) AND `FromDate` <= @t ORDER BY `FromDate`", tx))
         {
             cmd.Parameters.AddWithValue("@f", from.Date);
             cmd.Parameters.AddWithValue("@t", to.Date);
