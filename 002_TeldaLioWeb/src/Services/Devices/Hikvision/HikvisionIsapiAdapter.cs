@@ -448,8 +448,8 @@ public sealed partial class HikvisionIsapiAdapter : IAttendanceDeviceAdapter, ID
             var status = rec?["status"]?.ToString() ?? "";
             if (status.Equals("stored", StringComparison.OrdinalIgnoreCase)) return;
             var stored = AsList(rec?["stored"]).Select(s => TryInt(s?["fingerPrintID"])).FirstOrDefault();
-            if (stored == 1) return;
-            if (stored.HasValue && stored.Value > 1)
+            if (stored == fingerNo) return;
+            if (stored.HasValue && stored.Value != fingerNo)
                 throw new DeviceException(DeviceErrorKind.Rejected,
                     $"This terminal already holds finger {stored} for this person. This model keeps one finger per worker — remove the other finger first.");
             if (!status.Equals("reading", StringComparison.OrdinalIgnoreCase) && status.Length > 0 && stored is null)
