@@ -154,7 +154,7 @@ public static class StaffAttendanceDeriver
     private static async Task<DerivedDay> ClearAsync(DbConnection conn, int staffId, DateTime date, int? userId)
     {
         await using (var del = conn.CreateCommand(
-            "DELETE FROM staff_attendance_day WHERE StaffID=@sid AND att_date=@d"))
+            "DELETE FROM staff_attendance_day WHERE staff_id=@sid AND att_date=@d"))
         { del.Parameters.AddWithValue("@sid", staffId); del.Parameters.AddWithValue("@d", date); await del.ExecuteNonQueryAsync(); }
         await using (var log = conn.CreateCommand(
             "INSERT INTO staff_attendance_audit_log(StaffID, att_date, action, updated_by) VALUES(@sid, @d, 'derive-clear', @uid)"))
@@ -206,7 +206,7 @@ public static class StaffAttendanceDeriver
         var fallback = preferred is > 0 ? preferred : await School.AcademicYearResolver.CurrentAsync(conn, null);
         if (fallback is not { } fid) return null;
         await using var cmd2 = conn.CreateCommand(
-            "SELECT AcademicYearID, COALESCE(is_closed,0) FROM academicyears WHERE AcademicYearID=@id");
+            "SELECT COALESCE(is_closed,0) FROM academicyears WHERE AcademicYearID=@id");
         cmd2.Parameters.AddWithValue("@id", fid);
         var closed = await cmd2.ExecuteScalarAsync();
         // A null scalar means no academicyears row matched, so the result is null and the caller
