@@ -72,7 +72,8 @@ public sealed class FeeContractActionsService
         {
             decimal net; decimal outstanding; bool locked;
             await using (var lq = conn.CreateCommand(@"SELECT i.Amount-i.WaivedAmount,
-                i.Amount-i.WaivedAmount-COALESCE((SELECT SUM(r.Amount) FROM StudentFeeInstallmentReceipt r WHERE r.StudentFeeInstallmentID=i.StudentFeeInstallmentID),0),
+                i.Amount-i.WaivedAmount-COALESCE((SELECT SUM(r.Amount) FROM StudentFeeInstallmentReceipt r WHERE r.StudentFeeInstallmentID=i.StudentFeeInstallmentID),0)
+                  -COALESCE((SELECT SUM(a.Amount) FROM StudentFeeInstallmentAdvanceApplication a WHERE a.StudentFeeInstallmentID=i.StudentFeeInstallmentID),0),
                 EXISTS(SELECT 1 FROM StudentFeeInstallmentAdvanceApplication a WHERE a.StudentFeeInstallmentID=i.StudentFeeInstallmentID)
                 FROM StudentFeeInstallment i WHERE i.StudentFeeInstallmentID=@iid", tx))
             {
@@ -207,7 +208,12 @@ public sealed class FeeContractActionsService
                 del.Parameters.AddWithValue("@reason", reason.Trim());
                 await del.ExecuteNonQueryAsync();
             }
-            // Cancelling marks the installments waived but does not update MainStatus itself.
+            // Cancelling marks the installments waived and sets MainStatus to cancelled.
+            await using (var st = conn.CreateCommand("UPDATE FeeContract SET MainStatus='لغوه' WHERE FeeContractID=@cid", tx))
+            {
+                st.Parameters.AddWithValue("@cid", contractId);
+                await st.ExecuteNonQueryAsync();
+            }
             await tx.CommitAsync();
             return new CancelResult(contractId, studentId, studentName, total, heads.Count, "لغوه");
         }
