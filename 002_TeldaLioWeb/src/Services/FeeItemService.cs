@@ -183,10 +183,10 @@ public sealed class FeeItemService(MelroliaConnectionFactory db)
             cmd.Parameters.AddWithValue("@id", id.Value);
             await using var rd = await cmd.ExecuteReaderAsync();
             if (!await rd.ReadAsync()) throw new InvalidOperationException(label + " انتخاب‌شده در جدول حساب‌ها وجود ندارد.");
-            // An account flagged IsPosting = 1 is rejected, so only accounts with IsPosting other
-            // than 1 can be linked here.
-            if (Convert.ToInt32(rd["IsPosting"]) == 1)
-                throw new InvalidOperationException(label + " «" + rd["AccountCode"] + " - " + rd["AccountName"] + "» یک حساب تفصیلی است. حساب‌های تفصیلی با کد پنج رقمی (از ۱۰۰۰۴۹ به بالا) را انتخاب کنید.");
+            // An account not flagged IsPosting = 1 is rejected, so only accounts with IsPosting
+            // equal to 1 can be linked here.
+            if (Convert.ToInt32(rd["IsPosting"]) != 1)
+                throw new InvalidOperationException(label + " «" + rd["AccountCode"] + " - " + rd["AccountName"] + "» یک حساب تفصیلی نیست. حساب‌های تفصیلی با کد پنج رقمی (از ۱۰۰۰۴۹ به بالا) را انتخاب کنید.");
         }
     }
 
