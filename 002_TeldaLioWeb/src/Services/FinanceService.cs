@@ -437,7 +437,8 @@ public sealed class FinanceService
                                 sr.ReceiptAmount AS ReceiptAmount,
                                 sr.ReceiptID AS ReceiptID
                               FROM StudentReceipts sr
-                              WHERE sr.StudentID=@s";
+                              WHERE sr.StudentID=@s AND IFNULL(sr.OpenCredit,0)=0
+                                AND sr.ReceiptState<>'Cancelled' AND sr.Annulled=0";
         await using var cmd = conn.CreateCommand(sql);
         cmd.Parameters.AddWithValue("s", studentId);
         await using var r = await cmd.ExecuteReaderAsync();
