@@ -129,13 +129,17 @@ public sealed class GlobalSearchService
 
         if (access.Receipts)
         {
-            await using var stuCmd = new MySqlCommand("""
+            var rSecFilter = access.AllowedSections != null
+                ? (sectionList != null ? $"AND (CAST(o.course_id AS SIGNED)+2000) IN ({sectionList})" : "AND 1=0")
+                : "";
+            await using var stuCmd = new MySqlCommand($"""
                 SELECT tf.transaction_id, tf.receipt_number, tf.payment_date, st.first_name, st.father_name, st.last_name
                 FROM transaction_fees tf
                 JOIN students st ON tf.student_id=st.user_id
                 LEFT JOIN users o ON st.user_id=o.user_id
                 WHERE CAST(tf.receipt_number AS CHAR) LIKE @like
                   AND tf.payment_date >= @sdate
+                  {rSecFilter}
                 ORDER BY tf.payment_date DESC LIMIT @n
                 """, conn);
             AddMySqlPatterns(stuCmd);
