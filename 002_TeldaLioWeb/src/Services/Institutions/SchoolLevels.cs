@@ -25,6 +25,7 @@ public static class SchoolLevels
         SchoolStageCodes_.Kindergarten,
         SchoolStageCodes_.Primary,
         SchoolStageCodes_.Progressive,
+        SchoolStageCodes_.Preparatory,
     };
 
     /// <summary>
