@@ -35,10 +35,12 @@ FROM AccountingGeneralSettings gs
 INNER JOIN AccUnitGenSetting usv
   ON usv.UnitNo = gs.UnitNo
  AND usv.GSNO = gs.GSNO
-WHERE usv.SettingKey = @key;
+WHERE usv.SettingKey = @key
+  AND usv.UnitNo = @unitNo;
 """;
         await using var cmd = new MySqlCommand(sql, connection, transaction);
         cmd.Parameters.AddWithValue("@key", SettingKey);
+        cmd.Parameters.AddWithValue("@unitNo", UnitContext.DefaultUnit);
         var raw = await cmd.ExecuteScalarAsync() as string;
         // Any missing, non-text or unrecognised stored value (including one with stray whitespace
         // or different casing, since Contains is an exact ordinal match) reads as FIFO, so callers
@@ -83,11 +85,13 @@ INNER JOIN AccUnitGenSetting usv
   ON usv.UnitNo = gs.UnitNo
  AND usv.GSNO = gs.GSNO
 SET gs.SettingValue = @v, gs.ModifiedBy = @uid, gs.Modifiedon = NOW()
-WHERE usv.SettingKey = @key;
+WHERE usv.SettingKey = @key
+  AND usv.UnitNo = @unitNo;
 """,
             connection);
         cmd.Parameters.AddWithValue("@key", SettingKey);
         cmd.Parameters.AddWithValue("@v", trimmed);
+        cmd.Parameters.AddWithValue("@unitNo", UnitContext.DefaultUnit);
         cmd.Parameters.AddWithValue("@uid", userId);
         // The affected row count is ignored: if no setting row matches the key, nothing is
         // written, yet the trimmed method is still returned.
