@@ -354,6 +354,7 @@ public sealed class InventoryCostingService
         var consumed = new List<ConsumedLayerDto>();
         decimal weightedCostSum = 0m;
         decimal totalRequested = 0m;
+        var takenByBatch = new Dictionary<int, decimal>();
 
         // Single query to fetch each requested batch's current available qty, unit cost, and expiry
         const string sql = @"
@@ -363,7 +364,9 @@ public sealed class InventoryCostingService
             FROM daiu_batch b
             INNER JOIN daiu_item_batch s
                 ON s.BatchID = b.BatchID
-            WHERE b.BatchID = @batchId";
+            WHERE b.BatchID = @batchId
+            ORDER BY (s.ItemUnitID = @itemUnitId AND s.StoreID = @storeId) DESC
+            LIMIT 1";
 
         foreach (var req in requestedBatches)
         {
@@ -383,6 +386,8 @@ public sealed class InventoryCostingService
 
             await using var cmd = new MySqlCommand(sql, conn, tx);
             cmd.Parameters.AddWithValue("@batchId", req.ExistingBatchId.Value);
+            cmd.Parameters.AddWithValue("@itemUnitId", itemUnitId);
+            cmd.Parameters.AddWithValue("@storeId", storeId);
 
             int batchId = 0;
             string? batchNo = null;
@@ -422,7 +427,8 @@ public sealed class InventoryCostingService
             // Used only in messages when the batch has no number.
             var displayBatchNo = batchNo ?? $"BATCH-{batchId}";
 
-            if (availableQty < req.Qty)
+            var alreadyTaken = takenByBatch.GetValueOrDefault(batchId);
+            if (availableQty < alreadyTaken + req.Qty)
             {
                 throw new InvalidOperationException(
                     $"موجودی «{itemName}» سری/سند انقضاء «{displayBatchNo}» موجودی کافی ندارد (مورد نیاز {req.Qty:0.####}, موجودی {availableQty:0.####}).");
@@ -434,6 +440,7 @@ public sealed class InventoryCostingService
                     $"موجودی «{itemName}» سری/سند انقضاء «{displayBatchNo}» منقضی شده است (تاریخ انقضا {expiry:yyyy/MM/dd}) و فروش آن طبق تنظیمات مجاز نیست.");
             }
             consumed.Add(new ConsumedLayerDto(batchId, batchNo, expiry, req.Qty, unitCost));
+            takenByBatch[batchId] = alreadyTaken + req.Qty;
             weightedCostSum += req.Qty * unitCost;
             totalRequested += req.Qty;
         }
