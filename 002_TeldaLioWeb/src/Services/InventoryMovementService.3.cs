@@ -50,10 +50,14 @@ public sealed partial class InventoryMovementService
           line.Cost,
           allowNegativeQty: true);
         // Only negative lines remove stock, so only they are checked against availability. The
-        // positive amount -Qty is the quantity to issue.
+        // quantity checked is the total issued for this item unit by this line and earlier lines.
         if (line.Qty < 0m)
         {
-          await StockMovementGuard.EnsureAvailableAsync(conn, tx, i + 1, line.ItemUnitID, request.StoreID, -line.Qty);
+          var issuedQty = request.Lines
+            .Take(i + 1)
+            .Where(l => l.ItemUnitID == line.ItemUnitID && l.Qty < 0m)
+            .Sum(l => -l.Qty);
+          await StockMovementGuard.EnsureAvailableAsync(conn, tx, i + 1, line.ItemUnitID, request.StoreID, issuedQty);
         }
       }
 
