@@ -33,6 +33,7 @@ public sealed partial class InventoryMovementService
         }
 
         // Validate all lines: stock must be available
+        var requestedQty = new Dictionary<(object, string, string, string), decimal>();
         foreach (var line in request.Lines)
         {
             var stockCmd = new MySqlCommand(@"SELECT COALESCE(
@@ -75,10 +76,12 @@ public sealed partial class InventoryMovementService
             // transaction is rolled back when it is disposed.
             if (available <= 0)
                 throw new InvalidOperationException($"موجودی کتاب برای امحا در این مکان موجود نیست.");
-            // Each line is checked on its own against the same stock figure. Two request lines for
-            // the same book and attributes can each pass while their sum exceeds what is
-            // available.
-            if (line.Qty > available)
+            // Each line is checked together with earlier request lines for the same book and
+            // attributes, so their combined quantity cannot exceed what is available.
+            var stockKey = ((object)line.BookId, line.Marks ?? "", line.BindingNum ?? "", line.Categories ?? "");
+            var requestedTotal = requestedQty.GetValueOrDefault(stockKey) + line.Qty;
+            requestedQty[stockKey] = requestedTotal;
+            if (requestedTotal > available)
                 throw new InvalidOperationException($"تعداد درخواستی ({line.Qty}) بیشتر از موجودی ({available:G}) است.");
         }
 
@@ -181,7 +184,7 @@ public sealed partial class InventoryMovementService
         // Validate: status, type, and grab branch/location for the opposite rows
         await using var checkCmd = new MySqlCommand(@"SELECT d.status, d.branch_id, d.location_id,
             d.document_no, dt.code
-            FROM book_inventory_opening_bundles d
+            FROM inventory_documents d
             LEFT JOIN inventory_document_types dt ON dt.id = d.document_type_id
             WHERE d.id=@bd", conn, tx);
         checkCmd.Parameters.AddWithValue("@bd", destructionId);
@@ -217,7 +220,7 @@ public sealed partial class InventoryMovementService
         // movement.
         using (var lineCmd = new MySqlCommand(@"SELECT l.book_id, l.qty, l.wac_unit_cost,
             l.marks, l.binding_num, l.categories
-            FROM book_inventory_opening_bundle_lines l WHERE l.bundle_id=@bd AND l.qty > 0", conn, tx))
+            FROM inventory_document_lines l WHERE l.document_id=@bd AND l.qty > 0", conn, tx))
         {
             lineCmd.Parameters.AddWithValue("@bd", destructionId);
             await using var lr = await lineCmd.ExecuteReaderAsync();
@@ -234,7 +237,7 @@ public sealed partial class InventoryMovementService
 
         // Mark the destruction document as cancelled
         var journalCmd = new MySqlCommand(
-            "UPDATE book_inventory_opening_bundles SET status='cancelled',updated_by=@uid,updated_at=NOW() WHERE id=@bd", conn, tx);
+            "UPDATE inventory_documents SET status='cancelled',updated_by=@uid,updated_at=NOW() WHERE id=@bd", conn, tx);
         journalCmd.Parameters.AddWithValue("@bd", destructionId);
         journalCmd.Parameters.AddWithValue("@uid", userId);
         await journalCmd.ExecuteNonQueryAsync();
