@@ -115,8 +115,8 @@ VALUES(@i,@s,@d,@q,@c,@a,@bc,@bp,'STOCK_DESTRUCTION',@doc,@note,@center,@uid)", 
                 await mov.ExecuteNonQueryAsync();
                 // Each line adds a debit and a credit of the same amount, so the journal balances
                 // per line; a line worth 45.50 adds 45.50 on each side.
-                journalLines.Add((surplusAccount, amount, 0m, $"کنترل موجودی/کسری {lineNote}"));
-                journalLines.Add((shortageAccount, 0m, amount, $"کنترل موجودی/کسری {code}"));
+                journalLines.Add((shortageAccount, amount, 0m, $"کنترل موجودی/کسری {lineNote}"));
+                journalLines.Add((surplusAccount, 0m, amount, $"کنترل موجودی/کسری {code}"));
             }
             // Checked before the journal header is written so an unbalanced posting rolls back
             // everything, including the document and movements.
