@@ -114,11 +114,12 @@ namespace TeldaLio.Web.Services
                 // the entry.
                 if (s.Amount <= 0) continue;
 
-                // The settlement account gets the amount minus its fee, rounded to 7 places, and
-                // the counterparty gets the full amount. For example, Amount 100 and Fee 2.5 post
-                // 97.5 to the settlement account, 2.5 to the fee account and 100 to the
-                // counterparty, so each leg balances by itself.
-                var netAmount = Math.Round(s.Amount - s.FeeAmount, 7);
+                // On receipt the settlement account gets the amount minus its fee, rounded to 7
+                // places, and the counterparty gets the full amount. For example, Amount 100 and
+                // Fee 2.5 post 97.5 to the settlement account, 2.5 to the fee account and 100 to the
+                // counterparty. On payment the settlement account is credited the amount plus the
+                // fee, so each leg balances by itself.
+                var netAmount = Math.Round(reverse ? s.Amount + s.FeeAmount : s.Amount - s.FeeAmount, 7);
                 var method = s.MethodName;
                 var legNote = reverse ? "بازگشت فاکتور — " + method + " — " + invoiceCode
                                       : "تسویه فاکتور — " + method + " — " + invoiceCode;
@@ -137,9 +138,7 @@ namespace TeldaLio.Web.Services
                     // itself.
                     var feeAccount = s.FeeAccountID ?? s.SettlementAccountID;
                     var feeNote = "کارمزد تسویه فاکتور — " + method + " — " + invoiceCode;
-                    lines.Add(reverse
-                        ? new(feeAccount, 0, s.FeeAmount, feeNote)
-                        : new(feeAccount, s.FeeAmount, 0, feeNote));
+                    lines.Add(new(feeAccount, s.FeeAmount, 0, feeNote));
                 }
 
                 lines.Add(reverse
