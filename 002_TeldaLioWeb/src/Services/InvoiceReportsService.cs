@@ -137,11 +137,11 @@ public sealed class InvoiceReportsService
         var sql = $@"SELECT ih.AccID, COALESCE(a.AccName, ih.AccCode, '') AS AccName,
                    MAX(CASE WHEN ih.InvoiceType = {invType} THEN DATEDIFF(@dt, ih.InvoiceDate) ELSE 0 END) AS DaysOverdue,
                    SUM(ih.InvoiceType = {invType}) AS InvoiceCount,
-                   SUM(CASE WHEN DATEDIFF(@dt, ih.InvoiceDate) <= 30 THEN ih.Rimining ELSE 0 END) AS Days0_30,
-                   SUM(CASE WHEN DATEDIFF(@dt, ih.InvoiceDate) BETWEEN 31 AND 60 THEN ih.Rimining ELSE 0 END) AS Days31_60,
-                   SUM(CASE WHEN DATEDIFF(@dt, ih.InvoiceDate) BETWEEN 61 AND 90 THEN ih.Rimining ELSE 0 END) AS Days61_90,
-                   SUM(CASE WHEN DATEDIFF(@dt, ih.InvoiceDate) BETWEEN 91 AND 120 THEN ih.Rimining ELSE 0 END) AS Days91_120,
-                   SUM(CASE WHEN DATEDIFF(@dt, ih.InvoiceDate) > 120 THEN ih.Rimining ELSE 0 END) AS Days120Plus,
+                   SUM(CASE WHEN DATEDIFF(@dt, ih.InvoiceDate) <= 30 THEN (CASE WHEN ih.InvoiceType = {invType} THEN ih.Rimining ELSE -ih.Rimining END) ELSE 0 END) AS Days0_30,
+                   SUM(CASE WHEN DATEDIFF(@dt, ih.InvoiceDate) BETWEEN 31 AND 60 THEN (CASE WHEN ih.InvoiceType = {invType} THEN ih.Rimining ELSE -ih.Rimining END) ELSE 0 END) AS Days31_60,
+                   SUM(CASE WHEN DATEDIFF(@dt, ih.InvoiceDate) BETWEEN 61 AND 90 THEN (CASE WHEN ih.InvoiceType = {invType} THEN ih.Rimining ELSE -ih.Rimining END) ELSE 0 END) AS Days61_90,
+                   SUM(CASE WHEN DATEDIFF(@dt, ih.InvoiceDate) BETWEEN 91 AND 120 THEN (CASE WHEN ih.InvoiceType = {invType} THEN ih.Rimining ELSE -ih.Rimining END) ELSE 0 END) AS Days91_120,
+                   SUM(CASE WHEN DATEDIFF(@dt, ih.InvoiceDate) > 120 THEN (CASE WHEN ih.InvoiceType = {invType} THEN ih.Rimining ELSE -ih.Rimining END) ELSE 0 END) AS Days120Plus,
                    SUM(CASE WHEN ih.InvoiceType = {invType} THEN ih.Rimining ELSE -ih.Rimining END) AS Total
             FROM invoiceheader ih
             LEFT JOIN acc a ON a.AccID = ih.AccID
