@@ -240,7 +240,7 @@ VALUES
         int orderNo = request.Pos is null ? 0 : await NextDailyOrderNoAsync(connection, tx, request.InvoiceDate);
         const string headSql = @"
 INSERT INTO invoice_credit_debit
-(shift_id,pos_id,sale_mode,daily_order_no,sale_date,parent_invoice_id,invoice_num,invoice_code,invoice_ref,invoice_scope_key,invoice_paytype,invoice_type,invoice_date_ar,currency_id,defcurrency_id,save_date,acc_id,center_id,CashID,sub_total2,sub_all_descpercentage3,fees,paid,remained,notes,Sts1_user_id,branch_id)
+(shift_id,pos_id,sale_mode,daily_order_no,sale_date,ParentInvoiceID,invoice_num,invoice_code,invoice_ref,invoice_scope_key,invoice_paytype,invoice_type,invoice_date_ar,currency_id,defcurrency_id,save_date,acc_id,center_id,CashID,sub_total2,sub_all_descpercentage3,fees,paid,remained,notes,Sts1_user_id,branch_id)
 VALUES
 (@ShiftId,@PosId,@SaleMode,@OrderNo,@SaleDate,@ParentInvoiceId,@InvoiceNum,@InvoiceCode,@InvoiceRef,@InvoiceScope,@InvoicePayType,@InvoiceType,@InvoiceDateAr,@CurrencyId,@BaseCurrencyId,@SaveDate,@AccId,@CenterId,@CashId,@SubTotal,@SubDiscount,@TaxAmount,@PaidAmount,@RemainedAmount,@Notes,@CreatedByUserId,@FiscalYearId); SELECT LAST_INSERT_ID();";
         await using var headCmd = new MySqlCommand(headSql, connection, tx);
@@ -485,7 +485,7 @@ VALUES
         int orderNo = request.Pos is null ? 0 : await NextDailyOrderNoAsync(connection, tx, request.InvoiceDate);
         const string headSql = @"
 INSERT INTO invoice_credit_debit
-(shift_id,pos_id,sale_mode,daily_order_no,sale_date,parent_invoice_id,invoice_num,invoice_code,invoice_ref,invoice_scope_key,invoice_paytype,invoice_type,invoice_date_ar,currency_id,defcurrency_id,save_date,acc_id,center_id,CashID,sub_total2,sub_all_descpercentage3,fees,paid,remained,notes,Sts1_user_id,branch_id)
+(shift_id,pos_id,sale_mode,daily_order_no,sale_date,ParentInvoiceID,invoice_num,invoice_code,invoice_ref,invoice_scope_key,invoice_paytype,invoice_type,invoice_date_ar,currency_id,defcurrency_id,save_date,acc_id,center_id,CashID,sub_total2,sub_all_descpercentage3,fees,paid,remained,notes,Sts1_user_id,branch_id)
 VALUES
 (@ShiftId,@PosId,@SaleMode,@OrderNo,@SaleDate,@ParentInvoiceId,@InvoiceNum,@InvoiceCode,@InvoiceRef,@InvoiceScope,@InvoicePayType,@InvoiceType,@InvoiceDateAr,@CurrencyId,@BaseCurrencyId,@SaveDate,@AccId,@CenterId,@CashId,@SubTotal,@SubDiscount,@TaxAmount,@PaidAmount,@RemainedAmount,@Notes,@CreatedByUserId,@FiscalYearId); SELECT LAST_INSERT_ID();";
         await using var headCmd = new MySqlCommand(headSql, connection, tx);
