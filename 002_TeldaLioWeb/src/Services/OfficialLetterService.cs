@@ -601,7 +601,7 @@ public sealed class OfficialLetterService
         await ensure.ExecuteNonQueryAsync();
 
         await using var cmd = new MySqlCommand(
-            "SELECT last_seq FROM letter_sequences WHERE shamsi_year=@yr", conn, tx);
+            "SELECT last_seq FROM letter_sequences WHERE shamsi_year=@yr FOR UPDATE", conn, tx);
         cmd.Parameters.AddWithValue("@yr", year);
         // The read, the +1 and the write all run in the caller's transaction, so a rollback of the
         // letter save also undoes the counter bump.
@@ -654,7 +654,7 @@ public sealed class OfficialLetterService
         }
         int last;
         await using (var c = new MySqlCommand(
-            "SELECT last_seq FROM letter_sequences WHERE shamsi_year=@yr AND term_code=@tc", conn, tx))
+            "SELECT last_seq FROM letter_sequences WHERE shamsi_year=@yr AND term_code=@tc FOR UPDATE", conn, tx))
         {
             c.Parameters.AddWithValue("@yr", year);
             c.Parameters.AddWithValue("@tc", type);
@@ -853,8 +853,8 @@ public sealed class OfficialLetterService
             sb.Append(open).Append('>');
         }
         // Any text after the last tag is appended here; without this the tail of the letter would
-        // be lost.
-        sb.Append(html, pos, html.Length - pos);
+        // be lost. A tag left without its closing ">" can only stand here; its "<" is escaped.
+        sb.Append(Regex.Replace(html.Substring(pos), "<(?=/?[a-zA-Z])", "&lt;"));
         var result = sb.ToString().Trim();
         // Emptiness is judged after removing every tag and &nbsp;. For example,
         // "<p>&nbsp;</p><br>" becomes NULL, while the stored result itself keeps its markup.
