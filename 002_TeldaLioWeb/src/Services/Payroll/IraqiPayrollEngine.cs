@@ -116,12 +116,16 @@ public static class IraqiPayrollEngine
         // earnings (gross before proration) divided by WorkingDaysPerMonth.
         // A half day counts as half an absent day.
         int divisor = Math.Max(0, cfg.WorkingDaysPerMonth);
-        // Dividing gross by prorate restores a full-month figure, so a partial-month hire pays the
+        // Dividing the pro-rated part of gross by prorate, then adding back overtime and bonuses,
+        // restores a full-month figure, so a partial-month hire pays the
         // same daily rate for absence. Example: gross 500,000 at prorate 0.5 over 30 days gives a
         // daily wage of 1,000,000 / 30. When prorate is 0, gross is also 0 for pro-rated lines,
         // and the daily wage falls to 0 to avoid dividing by zero.
+        decimal nonProrated = items
+            .Where(i => i.RuleKey == RuleOvertime || i.RuleKey == RuleBonus)
+            .Sum(i => i.Amount);
         decimal daily = divisor > 0
-            ? (prorate > 0 ? gross / prorate : 0m) / divisor
+            ? (prorate > 0 ? (gross - nonProrated) / prorate + nonProrated : 0m) / divisor
             : 0m;
         decimal absence = 0m;
         if (cfg.AbsenceDeductionEnabled && divisor > 0)
