@@ -47,7 +47,7 @@ public sealed class IraqiPayrollRunService
             SELECT pr.PayrollRunID, pr.PayrollRunTitle, pr.RunYear, pr.RunMonth, pr.Status,
                    pr.TotalLines, pr.TotalEarnings, pr.TotalDeductions, pr.NetToPay,
                    pr.WorkingDaysPerMonth, pr.EntryID, e.EntryNo, pr.PostedDate, pr.CreatedDate,
-                   pr.Warnings
+                   pr.Remarks
             FROM PayrollRun pr
             LEFT JOIN JournalEntryHead e ON e.EntryID = pr.EntryID
             " + where + " ORDER BY pr.RunYear DESC, pr.RunMonth DESC", null);
@@ -532,8 +532,8 @@ public sealed class IraqiPayrollRunService
                 remaining -= toApply;
                 await using var upd = conn.CreateCommand(@"
                     UPDATE StaffAdvance
-                    SET RemainingAmount = RemainingAmount - @p,
-                        Status = CASE WHEN RemainingAmount - @p = 0 THEN 'Settled' ELSE 'Partial' END,
+                    SET Status = CASE WHEN RemainingAmount - @p = 0 THEN 'Settled' ELSE 'Partial' END,
+                        RemainingAmount = RemainingAmount - @p,
                         UpdatedBy = @u, UpdatedDate = UTC_TIMESTAMP()
                     WHERE AdvanceID = @id", tx);
                 upd.Parameters.AddWithValue("@p", toApply);
@@ -712,8 +712,8 @@ public sealed class IraqiPayrollRunService
                 remaining -= toRevert;
                 await using var upd = conn.CreateCommand(@"
                     UPDATE StaffAdvance
-                    SET RemainingAmount = RemainingAmount + @p,
-                        Status = CASE WHEN RemainingAmount + @p = AmountGranted THEN 'Given' ELSE 'Partial' END,
+                    SET Status = CASE WHEN RemainingAmount + @p = AmountGranted THEN 'Given' ELSE 'Partial' END,
+                        RemainingAmount = RemainingAmount + @p,
                         UpdatedBy = @u, UpdatedDate = UTC_TIMESTAMP()
                     WHERE AdvanceID = @id", tx);
                 upd.Parameters.AddWithValue("@p", toRevert);
