@@ -122,17 +122,17 @@ public sealed class PermissionService(MelroliaConnectionFactory db, IWebHostEnvi
             SELECT u.*, r.*
             FROM (
                 SELECT
-                    MAX(CASE WHEN id_form = @primaryForm THEN {UserColumn("allow_show")} END) AS `us`,
-                    MAX(CASE WHEN id_form = @primaryForm THEN {UserColumn("allow_add")} END) AS `ua`,
-                    MAX(CASE WHEN id_form = @primaryForm THEN {UserColumn("allow_edit")} END) AS `ue`,
-                    MAX(CASE WHEN id_form = @primaryForm THEN {UserColumn("allow_del")} END) AS `ud`,
-                    MAX(CASE WHEN id_form = @primaryForm THEN {UserColumn("allow_print")} END) AS `up`,
-                    MAX(CASE WHEN id_form = @primaryForm THEN {UserColumn("allow_all")} END) AS `uall`,
-                    MAX(CASE WHEN id_form = @primaryForm THEN {UserColumn("allow_pay")} END) AS `upay`,
-                    MAX(CASE WHEN id_form = @primaryForm THEN {UserColumn("allow_lock")} END) AS `ulock`,
-                    MAX(CASE WHEN id_form = @primaryForm THEN {UserColumn("allow_year_change")} END) AS `uyear`,
-                    MAX(CASE WHEN id_form = @primaryForm THEN {UserColumn("allow_main_menu")} END) AS `umain`,
-                    MAX(CASE WHEN id_form = @primaryForm THEN {UserColumn("allow_validation")} END) AS `uval`
+                    MIN({UserColumn("allow_show")}) AS `us`,
+                    MIN({UserColumn("allow_add")}) AS `ua`,
+                    MIN({UserColumn("allow_edit")}) AS `ue`,
+                    MIN({UserColumn("allow_del")}) AS `ud`,
+                    MIN({UserColumn("allow_print")}) AS `up`,
+                    MIN({UserColumn("allow_all")}) AS `uall`,
+                    MIN({UserColumn("allow_pay")}) AS `upay`,
+                    MIN({UserColumn("allow_lock")}) AS `ulock`,
+                    MIN({UserColumn("allow_year_change")}) AS `uyear`,
+                    MIN({UserColumn("allow_main_menu")}) AS `umain`,
+                    MIN({UserColumn("allow_validation")}) AS `uval`
                 FROM user_permissions_master
                 WHERE userid = @userId AND id_form IN ({inList})
             ) u
@@ -287,7 +287,7 @@ public sealed class PermissionService(MelroliaConnectionFactory db, IWebHostEnvi
         command.Parameters.AddWithValue("@userId", userId);
         var value = await command.ExecuteScalarAsync();
         // A missing or soft-deleted user yields null, which counts as not an administrator.
-        return Convert.ToInt32(value ?? 0) > 0;
+        return value is not null && value is not DBNull && Convert.ToInt32(value) > 0;
     }
 
     /// <summary>بسته‌های مجوز کاربر (برای منو) — نامی که کاربر در تب Authority دارد.</summary>
