@@ -339,8 +339,8 @@ ORDER BY pm.SortOrder, pm.MethodID"))
             foreach (var c in counts)
             {
                 del = conn.CreateCommand(
-                    @"INSERT INTO pos_shift_counts (ShiftID, MethodID, SettlementAccountID, ExpectedAmount, CountedAmount, Difference, Notes)
-VALUES (@s, @m, @a, @e, @co, @d, @n)", tx);
+                    @"INSERT INTO pos_shift_counts (ShiftID, MethodID, SettlementAccountID, ExpectedAmount, CountedAmount, Difference, Notes, DifferenceEntryID)
+VALUES (@s, @m, @a, @e, @co, @d, @n, @de)", tx);
                 await using (del)
                 {
                     del.Parameters.AddWithValue("@s", shiftId);
@@ -350,6 +350,7 @@ VALUES (@s, @m, @a, @e, @co, @d, @n)", tx);
                     del.Parameters.AddWithValue("@e", c.Expected);
                     del.Parameters.AddWithValue("@co", c.Counted);
                     del.Parameters.AddWithValue("@d", c.Difference);
+                    del.Parameters.AddWithValue("@de", Math.Abs(c.Difference) > Epsilon && entryId.HasValue ? entryId.Value : DBNull.Value);
                     del.Parameters.AddWithValue("@n", string.IsNullOrWhiteSpace(c.Notes) ? DBNull.Value : c.Notes.Trim());
                     await del.ExecuteNonQueryAsync();
                 }
@@ -779,6 +780,7 @@ VALUES (@m, @dn, @c, @u)
 ON DUPLICATE KEY UPDATE DisplayName=VALUES(DisplayName), CashBoxAccountID=VALUES(CashBoxAccountID),
        UserID=VALUES(UserID), LastSeenAt=CURRENT_TIMESTAMP",
             6 => "SELECT PosID FROM pos_terminals WHERE MachineName=@m",
+            11 => "DELETE FROM pos_shift_counts WHERE ShiftID=@s",
             7 => @"SELECT COUNT(*) BillCount, COALESCE(SUM(b.NetPrice),0) BillSum, COALESCE(SUM(b.PaySum),0) PaySum,
        COALESCE(SUM(b.PayCount),0) PayCount, COALESCE(SUM(b.ChangeSum),0) ChangeSum, COALESCE(SUM(b.PaidDirect),0) PaidDirect,
        COALESCE(SUM(b.PaidCard),0) PaidCard, COALESCE(SUM(b.PaidCheque),0) PaidCheque
@@ -793,8 +795,6 @@ WHERE b.ShiftID=@s AND b.IsTotaling=1 AND COALESCE(m.IsCash,0)=0 AND COALESCE(m.
 GROUP BY m.MethodID, m.MethodName, m.RuleKey, m.SettlementAccountID, s.AccountCode, s.AccountName
 HAVING Expected <> 0
 ORDER BY m.SortOrder",
-            // A closing shift's held tickets go with it (their lines cascade).
-            11 => "DELETE FROM pos_heldsale WHERE ShiftID=@s",
             _ => throw new ArgumentOutOfRangeException(nameof(index)),
         };
     }
