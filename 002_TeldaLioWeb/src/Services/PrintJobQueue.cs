@@ -197,7 +197,7 @@ public sealed class PrintJobQueue : IDisposable
                 DeleteFiles(job.Id);
             }
 
-            if (now - job.CreatedAt > JobLifetime)
+            if (job.Status != Printing && now - job.CreatedAt > JobLifetime)
             {
                 if (job.Status is Waiting or Queued)
                 {
