@@ -52,9 +52,9 @@ LEFT  JOIN comboitems CA     ON CA.ComboItemID = P.Status
         while (await r.ReadAsync())
             list.Add(new PoListItem(
                 r.GetInt64(0), r.GetString(1), r.GetInt32(2), r.GetDateTime(3).ToString("yyyy-MM-dd"),
-                r.GetInt32(4), r.IsDBNull(5) ? "" : r.GetString(5),
+                r.GetInt32(4), r.GetString(9),
                 r.IsDBNull(6) ? 0m : Convert.ToDecimal(r[6]),
-                r.IsDBNull(7) ? null : r.GetInt64(7), r.IsDBNull(8) ? "" : r.GetString(8), r.GetInt32(9)));
+                r.IsDBNull(7) ? null : r.GetInt64(7), r.IsDBNull(8) ? "" : r.GetString(8), 0));
         return list;
     }
 
