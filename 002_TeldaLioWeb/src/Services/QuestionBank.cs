@@ -70,7 +70,7 @@ public static class ExamKinds
         // so it takes precedence over them.
         if (GradingCalculator.HalfOfText(term) != 0) return Final;
         if (term.Contains("فصل") || term.Contains("ترم")) return Monthly;
-        if (all.Contains("نهائي") || all.Contains("نهايه") || all.Contains("نهاية")) return MidYear;
+        if (all.Contains("نهائي") || all.Contains("نهايه") || all.Contains("نهاية")) return Final;
         if (all.Contains("فصل") || all.Contains("ترم")) return Monthly;
         // The same test on the exam name runs last, after every keyword rule.
         if (GradingCalculator.HalfOfText(examName) != 0) return Final;
