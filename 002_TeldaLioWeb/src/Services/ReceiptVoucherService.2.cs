@@ -339,7 +339,8 @@ public sealed partial class ReceiptVoucherService
         // Copies the student's total debit, credit and balance from the int_item_mounting row
         // keyed by this receipt. If no such row exists, nothing is updated.
         await using (var chkRefund = conn.CreateCommand(
-            "UPDATE fin_students s JOIN int_item_mounting c ON c.sh_file=@sh SET s.total_debit=c.brdr_sdebt, s.total_credit=c.brdr_scredit, s.balance=c.sdebtor_credit", tx))
+            "UPDATE fin_students s JOIN int_item_mounting c ON c.sh_file=@sh SET s.total_debit=c.brdr_sdebt, s.total_credit=c.brdr_scredit, s.balance=c.sdebtor_credit " +
+            "WHERE s.sm_student IN (SELECT i.sm_student FROM fin_student_installments i JOIN fin_student_receipts fr ON fr.sm_student_installments=i.sm_student_installments WHERE fr.sh_file=@sh)", tx))
         {
             chkRefund.Parameters.AddWithValue("@sh", shId);
             await chkRefund.ExecuteNonQueryAsync();
