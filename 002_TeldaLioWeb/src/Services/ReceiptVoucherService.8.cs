@@ -122,7 +122,7 @@ WHERE ISNULL(s.bit_StudentStatus,0)=1 and s.StudentID=@sid";
     {
         var l = lockRows ? " WITH (UPDLOCK)" : "";
         return $@"SELECT s.StudentID,LTRIM(RTRIM(s.FamilyName)) AS FN,LTRIM(RTRIM(s.GivenName)) AS GN,ISNULL(s.NationalCode,N'') AS NC,LTRIM(RTRIM(c.Title)) AS CT,s.AdmissionYear
-{ClaimantReceiptSummaryCommonSql}{l}";
+{ClaimantReceiptSummaryCommonSql.Replace("FROM Students s", "FROM Students s" + l)}";
     }
 
     private async Task<StudentReceiptSummary> LoadCoreAsync(System.Data.Common.DbConnection conn, System.Data.Common.DbTransaction tx, int studentId, bool lockRows)
