@@ -31,8 +31,9 @@ public static class IraqiCurriculumCatalog
         if (byCode) return true;
 
         // Name matching uses substrings, so any name that contains one of these phrases counts as
-        // grades 1–3, whatever its gradeOrder or stage.
-        if (name.Contains("الصف الأول") || name.Contains("الصف الاول") || name.Contains("الصف الثاني") || name.Contains("الصف الثالث")
+        // grades 1–3, whatever its gradeOrder or stage. The plain grade phrases do not count when
+        // the name also marks a middle, preparatory or teen grade.
+        if (((name.Contains("الصف الأول") || name.Contains("الصف الاول") || name.Contains("الصف الثاني") || name.Contains("الصف الثالث")) && !IsUpperStageName(name))
             || name.Contains("First Grade") || name.Contains("Second Grade") || name.Contains("Third Grade")
             || name.Contains("رياض الأطفال") || name.Contains("الروضة") || name.Contains("رياض أطفال") || name.Contains("رياض الاطفال")
             || name.Contains("KG1") || name.Contains("KG2")
@@ -64,9 +65,10 @@ public static class IraqiCurriculumCatalog
         var name = (gradeName ?? "").Trim();
         if (code is "G4" or "J4" or "ELEM4") return true;
         // A bare name fragment is enough here, with no stage check. Any grade whose name contains
-        // this word is treated as grade 4, whatever its gradeOrder.
-        if (name.Contains("الصف الرابع") || name.Contains("الرابع") || name.Contains("رابع")
-            || name.Contains("Fourth Grade") || name.Contains("الرابع الابتدائي") || name.Contains("4th Grade")) return true;
+        // this word is treated as grade 4, whatever its gradeOrder, unless the name also marks a
+        // middle or preparatory grade.
+        if (!IsUpperStageName(name) && (name.Contains("الصف الرابع") || name.Contains("الرابع") || name.Contains("رابع")
+            || name.Contains("Fourth Grade") || name.Contains("الرابع الابتدائي") || name.Contains("4th Grade"))) return true;
         // Unlike the 1–3 check, "KG" is not in this stage list. A kindergarten stage with order 4
         // does not qualify through this line.
         var early = stage is "ELEM" or "PRIMARY" or "ABTIDAI" or "ELEMENTARY";
@@ -74,6 +76,9 @@ public static class IraqiCurriculumCatalog
         if ((early || isElem) && gradeOrder == 4) return true;
         return false;
     }
+
+    private static bool IsUpperStageName(string name)
+        => name.Contains("متوسط") || name.Contains("إعدادي") || name.Contains("اعدادي") || name.Contains("عشر");
 
     /// <summary>مرادف لـ <see cref="IsPrimaryEarly1To4"/>.</summary>
     public static bool IsPrimary1To3(string stageCode, string gradeName, int gradeOrder, string? gradeCode = null)
