@@ -84,7 +84,7 @@ namespace TeldaLio.Web.Services.School
             // Input with no digits at all, such as "---", ends here as null.
             if (digits.Length == 0) return null;
             // 2. Strip an international call prefix
-            if (digits.StartsWith("+", StringComparison.Ordinal)) digits = digits[2..];
+            if (digits.StartsWith("00", StringComparison.Ordinal)) digits = digits[2..];
             else if (!digits.StartsWith(defaultCountry, StringComparison.Ordinal))
             {
                 // 3. Local number: replace the leading 0 or prepend the default country code
