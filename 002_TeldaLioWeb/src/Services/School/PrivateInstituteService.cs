@@ -49,7 +49,7 @@ SELECT CourseID, CourseName, CourseCode, Level, DurationHours, SessionCount,
        PricePerSession, PricePackage, Description, IsActive
 FROM CoursesCatalog" + where + " ORDER BY CourseName", null);
         if (!string.IsNullOrWhiteSpace(q))
-            cmd.Parameters.AddWithValue("@q", q.Trim());
+            cmd.Parameters.AddWithValue("@q", "%" + q.Trim() + "%");
 
         var list = new List<CourseRow>();
         await using var r = await cmd.ExecuteReaderAsync();
@@ -178,7 +178,7 @@ WHERE e.RecordCategoryKey = 'Course'";
         if (studentId is not null) cmd.Parameters.AddWithValue("@sid", studentId.Value);
         if (courseId is not null) cmd.Parameters.AddWithValue("@cid", courseId.Value);
         if (!string.IsNullOrWhiteSpace(status)) cmd.Parameters.AddWithValue("@st", status);
-        if (!string.IsNullOrWhiteSpace(q)) cmd.Parameters.AddWithValue("@q", q.Trim());
+        if (!string.IsNullOrWhiteSpace(q)) cmd.Parameters.AddWithValue("@q", "%" + q.Trim() + "%");
 
         var list = new List<CourseEnrollRow>();
         await using var r = await cmd.ExecuteReaderAsync();
