@@ -845,8 +845,14 @@ VALUES (@y, @cl, @sec, @subj, @staff, @room, @day, @per, 0, 1, 0, 0, @usr);", tx
                                                        mover.SubjectID, mover.SubjectName,
                                                        mover.StaffID, mover.StaffName, mover.ClassID);
                     Place(moverDemand, ChooseSlot(moverDemand, moverOpts));
-                    Place(l, s);
-                    return true;
+                    // The mover's new seat can use up a daily cap the blocked hour needs, so the
+                    // slot is checked again before the hour is seated.
+                    if (IsFree(l, s))
+                    {
+                        Place(l, s);
+                        return true;
+                    }
+                    Unplace(_placed[^1]);
                 }
 
                 // Otherwise put the mover back unchanged: this slot cannot serve `l`.
