@@ -366,7 +366,7 @@ public sealed class StudentDiscountService
         int contractId;
         decimal amount;
         string status;
-        await using (var q = conn.CreateCommand("SELECT FeeContractID, Amount, Status, JournalID FROM SCH_StudentDiscount WHERE DiscountID = @id FOR UPDATE", tx))
+        await using (var q = conn.CreateCommand("SELECT FeeContractID, AppliedAmount, Status, JournalID FROM SCH_StudentDiscount WHERE DiscountID = @id FOR UPDATE", tx))
         {
             q.Parameters.AddWithValue("@id", discountId);
             // روابط را در داده‌خوان بخوان و ببند.
@@ -374,7 +374,7 @@ public sealed class StudentDiscountService
                 await using var r = await q.ExecuteReaderAsync();
                 if (!await r.ReadAsync()) throw new InvalidOperationException("ردیف تخفیف یافت نشد.");
                 contractId = DbRows.Int(r, "FeeContractID");
-                amount = DbRows.Decimal(r, "Amount");
+                amount = DbRows.Decimal(r, "AppliedAmount");
                 status = DbRows.Text(r, "Status");
                 journalId = DbRows.Int(r, "JournalID");
             }
@@ -416,8 +416,8 @@ public sealed class StudentDiscountService
         // بازگردانی تخفیف قرارداد به اندازهٔ مبلغ تخفیف
         await using (var q = conn.CreateCommand("UPDATE SCH_FeeContract SET DiscountAmount = DiscountAmount - @delta WHERE FeeContractID = @id", tx))
         {
-            // This subtracts the stored discount Amount, whereas approval added the applied figure
-            // to the contract.
+            // This subtracts the stored AppliedAmount, the same figure approval added to the
+            // contract.
             q.Parameters.AddWithValue("@delta", amount);
             q.Parameters.AddWithValue("@id", contractId);
             await q.ExecuteNonQueryAsync();
