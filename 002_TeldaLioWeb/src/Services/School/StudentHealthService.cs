@@ -309,9 +309,8 @@ public sealed class StudentHealthService
         cmd.Parameters.AddWithValue("@vd", req.VaccDate);
         cmd.Parameters.AddWithValue("@dn", req.DoseNumber);
         cmd.Parameters.AddWithValue("@gb", (object?)req.GivenBy ?? DBNull.Value);
-        // A whitespace-only NextDoseDate passes validation above but is not null, so it is sent
-        // as-is rather than as NULL.
-        cmd.Parameters.AddWithValue("@nd", (object?)req.NextDoseDate ?? DBNull.Value);
+        // A blank or whitespace-only NextDoseDate passes validation above and is sent as NULL.
+        cmd.Parameters.AddWithValue("@nd", string.IsNullOrWhiteSpace(req.NextDoseDate) ? DBNull.Value : (object)req.NextDoseDate);
         cmd.Parameters.AddWithValue("@notes", (object?)req.Notes ?? DBNull.Value);
     }
 
