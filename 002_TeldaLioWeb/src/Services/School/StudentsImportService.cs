@@ -1645,19 +1645,20 @@ public sealed class StudentsImportService
 				errors.Add(new ImportError(r.RowNum, r.FullName, r.Messages.FirstOrDefault() ?? daa.hnb.ciR()));
 				continue;
 			}
-			// A row that is valid but has no resolved class, for example because its grade was
-			// left blank, is dropped without being counted as created, failed or skipped.
-			if (!r.ClassId.HasValue)
+			// Outside the mode that skips enrolment, a row that is valid but has no resolved class,
+			// for example because its grade was left blank, is dropped without being counted as
+			// created, failed or skipped.
+			if (!r.ClassId.HasValue && opt.Mode != daa.hnb.agu())
 			{
 				continue;
 			}
 			// First() cannot miss here because validation already rejected rows whose plan name
 			// matched zero or several plans, and rejected a missing fixed plan.
 			FeePlanListItem chosenPlan = ((opt.FeePlanMode == daa.hnb.cJY() && !string.IsNullOrWhiteSpace(row.FeePlan)) ? plans.First((FeePlanListItem p) => StudentService.NormalizeArabicText(p.PlanName) == StudentService.NormalizeArabicText(row.FeePlan) && (!year.HasValue || p.AcademicYearID == year.Value.YearID)) : ((opt.FeePlanMode == daa.hnb.BXv()) ? plans.First((FeePlanListItem p) => p.FeePlanID == opt.FeePlanId) : null));
-			// year.Value is safe because validation blocks every row when no year was loaded in
-			// any mode except the one that skips enrolment. The last bool tells CreateAsync
-			// whether to enrol the student in the class.
-			StudentService.AdmissionInput dto = new StudentService.AdmissionInput(row.FullName, MapGender(row.Gender, out var _), row.BirthDate, row.IssueDate, row.Phone, row.GuardianName, MapRelation(row.Relation, out var _), row.GuardianPhone, row.StudentCode, row.NationalID, year.Value.YearID, r.ClassId.Value, r.SectionId, opt.Mode != daa.hnb.agu(), ParseDate(row.EnrollmentDate), row.MotherName, row.ExamNumber, row.RegistryNumber, row.BirthPlace, ParseDate(row.RegistryIssueDate), row.Stage, row.HealthNotes, chosenPlan?.FeePlanID, chosenPlan?.AcademicYearID, ReceiptMode: false, 0m, null, null, null, null, PendingOnly: false);
+			// Validation blocks every row when no year was loaded in any mode except the one that
+			// skips enrolment, where year and class may be absent and 0 is passed instead. The
+			// last bool tells CreateAsync whether to enrol the student in the class.
+			StudentService.AdmissionInput dto = new StudentService.AdmissionInput(row.FullName, MapGender(row.Gender, out var _), row.BirthDate, row.IssueDate, row.Phone, row.GuardianName, MapRelation(row.Relation, out var _), row.GuardianPhone, row.StudentCode, row.NationalID, year?.YearID ?? 0, r.ClassId ?? 0, r.SectionId, opt.Mode != daa.hnb.agu(), ParseDate(row.EnrollmentDate), row.MotherName, row.ExamNumber, row.RegistryNumber, row.BirthPlace, ParseDate(row.RegistryIssueDate), row.Stage, row.HealthNotes, chosenPlan?.FeePlanID, chosenPlan?.AcademicYearID, ReceiptMode: false, 0m, null, null, null, null, PendingOnly: false);
 			CreateStudentResult res = await _students.CreateAsync(dto);
 			if (res.Success)
 			{
