@@ -252,7 +252,7 @@ public sealed class TimetableRulesService
             return Array.Empty<StudyPlanLine>();
 
         // Primary grades 1–3 get section-scoped subjects: the lookup prefers only the scoped code,
-        // and a created subject is tied to this section and stage. Other grades also accept the
+        // and a created subject is tied to this section. Other grades also accept the
         // plain or alternate code, ranked scoped, plain, alternate, then name match.
         var isP13 = IraqiCurriculumCatalog.IsPrimary1To3(stageCode, gradeName, gradeOrder, gradeCode);
         var tpl = IraqiCurriculumCatalog.GetStandardCurriculumForGrade(stageCode, gradeName, gradeOrder, gradeCode);
@@ -276,7 +276,7 @@ public sealed class TimetableRulesService
                   "ORDER BY CASE WHEN SubjectCode = @scopedCode THEN 0 " +
                   "ELSE 3 END, SubjectID LIMIT 1"
                 : "SELECT SubjectID, SubjectName FROM Subject " +
-                  "WHERE IsDeleted = 0 AND AcademicYearID IS NULL AND SectionGradeID = @g AND " +
+                  "WHERE IsDeleted = 0 AND AcademicYearID IS NULL AND (SectionGradeID = @g OR SectionGradeID IS NULL) AND " +
                   "(" +
                     "SubjectCode = @scopedCode " +
                     "OR SubjectCode = @codeCan OR SubjectCode = @code " +
@@ -320,7 +320,7 @@ public sealed class TimetableRulesService
                     "SELECT LAST_INSERT_ID();");
                 ins.Parameters.AddWithValue("@code", code);
                 ins.Parameters.AddWithValue("@name", t.SubjectName);
-                ins.Parameters.AddWithValue("@cyid", isP13 ? (object)stageId : DBNull.Value);
+                ins.Parameters.AddWithValue("@cyid", DBNull.Value);
                 ins.Parameters.AddWithValue("@sec", isP13 ? (object)gradeId : DBNull.Value);
                 ins.Parameters.AddWithValue("@max", t.MaxGrade);
                 ins.Parameters.AddWithValue("@min", t.MinPassGrade);
