@@ -65,8 +65,8 @@ public sealed class TransportationService
             JOIN tbl_SchoolTransportationRoute r ON r.RouteID=pa.RouteID
             LEFT JOIN tbl_SchoolStudent s ON s.StudentID=pa.StudentID
             WHERE r.BusID=@bus AND pa.IsActive=1
-              AND (s.StudentID IS NULL OR r.AcademicYearID=@yr
-                   OR r.AcademicYearID IS NULL AND @cy IS NOT NULL AND @yr=@cy)
+              AND (s.StudentID IS NULL OR pa.AcademicYearID=@yr
+                   OR pa.AcademicYearID IS NULL AND @cy IS NOT NULL AND @yr=@cy)
               AND (@xa=0 OR pa.AssignmentID<>@xa) AND (@xr=0 OR r.RouteID<>@xr)", tx);
         cmd.Parameters.AddWithValue("@bus", busId);
         cmd.Parameters.AddWithValue("@yr", yearId);
@@ -698,7 +698,7 @@ public sealed class TransportationService
             JOIN tbl_SchoolTransportationRoute r2 ON r2.RouteID=pa.RouteID
             WHERE pa.StudentID=@st AND pa.IsActive=1
               AND (@cy IS NULL OR pa.AcademicYearID=@yr OR pa.AcademicYearID IS NULL AND @yr=@cy)
-              AND pa.AssignmentID<>@xa AND pa.Direction IN ('both',@dir) LIMIT 1", tx))
+              AND pa.AssignmentID<>@xa AND (@dir='both' OR pa.Direction IN ('both',@dir)) LIMIT 1", tx))
         {
             dup.Parameters.AddWithValue("@st", studentId);
             dup.Parameters.AddWithValue("@cy", cy ?? (object)DBNull.Value);
