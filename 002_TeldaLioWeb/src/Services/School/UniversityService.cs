@@ -18,7 +18,7 @@ public sealed class UniversityService
     {
         // The registration id is looked up before the year check, so an unknown id fails here with
         // "not found" before any other check runs.
-        await using var c = conn.CreateCommand("SELECT AcademicYearID FROM courses WHERE CourseRegID=@id");
+        await using var c = conn.CreateCommand("SELECT AcademicYearID FROM courseregistrations WHERE CourseRegID=@id");
         c.Parameters.AddWithValue("@id", regId);
         var ay = await c.ExecuteScalarAsync();
         if (ay is null or DBNull) throw new InvalidOperationException($"course registration #{regId} not found");
