@@ -38,17 +38,17 @@ public sealed class SchoolDashboardService
             "SELECT COUNT(*) FROM attendance WHERE AttDate = CURDATE() AND Status = 'L'");
         var todayExcused    = await ScalarAsync(connection,
             "SELECT COUNT(*) FROM attendance WHERE AttDate = CURDATE() AND Status = 'E'");
-        // Charges with status U or P that are due today or earlier count as overdue. Charges with
+        // Charges with status U that are due today or earlier count as overdue. Charges with
         // no due date are never counted.
         var dueAmount       = await MoneyAsync(connection,
-            "SELECT COALESCE(SUM(Amount),0) FROM tuitioncharge WHERE Status IN ('U','P') AND DueDate IS NOT NULL AND DueDate <= CURDATE()");
+            "SELECT COALESCE(SUM(Amount),0) FROM tuitioncharge WHERE Status = 'U' AND DueDate IS NOT NULL AND DueDate <= CURDATE()");
         var paidAmount      = await MoneyAsync(connection,
             "SELECT COALESCE(SUM(Amount),0) FROM tuitioncharge WHERE Status = 'P'");
         var todayCollection = await MoneyAsync(connection,
             "SELECT COALESCE(SUM(AmountBase),0) FROM tuitionpayment WHERE PaymentDate = CURDATE()");
         // Uses the same filter as the due amount, so the count always matches the summed rows.
         var overdueCount    = await ScalarAsync(connection,
-            "SELECT COUNT(*) FROM tuitioncharge WHERE Status IN ('U','P') AND DueDate IS NOT NULL AND DueDate <= CURDATE()");
+            "SELECT COUNT(*) FROM tuitioncharge WHERE Status = 'U' AND DueDate IS NOT NULL AND DueDate <= CURDATE()");
 
         // Only the four known status codes make up the total. Rows with any other status are left
         // out of the percentage.
@@ -144,8 +144,8 @@ public sealed class SchoolDashboardService
                      SUM(AmountBase) AS Amount
               FROM tuitionpayment
               WHERE PaymentDate >= DATE_FORMAT(CURDATE()-INTERVAL 5 MONTH, '%Y-%m-01')
-              GROUP BY YEAR(PaymentDate), MONTH(PaymentDate)
-              ORDER BY YEAR(PaymentDate), MONTH(PaymentDate)");
+              GROUP BY DATE_FORMAT(PaymentDate, '%Y-%m')
+              ORDER BY DATE_FORMAT(PaymentDate, '%Y-%m')");
         // Falls back to AFN when the row is missing or its code is NULL.
         var baseCurrency = await TextAsync(conn, "SELECT CurrencyCode FROM basecurrency WHERE ID=1") ?? "AFN";
         return new FinancialSummary(monthCollections, lastMonthCollections, totalArrears, cashBalance,
