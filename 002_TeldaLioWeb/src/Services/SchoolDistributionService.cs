@@ -805,10 +805,10 @@ public sealed class SchoolDistributionService
 
     public static IReadOnlyDictionary<string, string> GetPlanTypes() => new Dictionary<string, string>
     {
-        ["Uniform"] = "HR ، توسعه و روابط عمومی",
-        ["Books"]   = "باشگاه مشتریان",
-        ["Supplies"]= "ورزش",
-        ["Other"]   = "ایاب و ذهاب",
+        ["Uniform"] = "لباس فرم",
+        ["Books"]   = "کتاب",
+        ["Supplies"]= "لوازم‌التحریر",
+        ["Other"]   = "سایر",
     };
 
     /// <summary>
