@@ -254,6 +254,7 @@ SELECT LAST_INSERT_ID();
                 FillYearParameters(yearCommand, newYear); yearCommand.Parameters.AddWithValue("user", userId);
                 newYearId = Convert.ToInt32(await yearCommand.ExecuteScalarAsync());
             }
+            if (newYear.IsActive) await DeactivateOtherYearsAsync(connection, tx, newYearId, userId);
 
             // Maps each source stage id to its new id. Its Count is the number of stages copied,
             // and that number is reported in the result.
