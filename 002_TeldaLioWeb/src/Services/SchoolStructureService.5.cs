@@ -81,8 +81,8 @@ namespace TeldaLio.Web.Services
 
             if (await CountStageLinkedAsync(cn, id) > 0)
             {
-                await using var cmdAlloc = cn.CreateCommand(SchoolAllocationFilterSql.TotalStageAllocationCount());
-                cmdAlloc.Parameters.AddWithValue("@sid", id);
+                await using var cmdAlloc = cn.CreateCommand(SchoolStageStructureSql.SoftDeleteStage);
+                cmdAlloc.Parameters.AddWithValue("@id", id);
                 cmdAlloc.Parameters.AddWithValue("@uid", userId);
                 await cmdAlloc.ExecuteNonQueryAsync();
                 return new DeleteStageResult(true, GradeSectionStructureErrorMessages.StageHasActiveAllocationsThisYear());
