@@ -63,20 +63,27 @@ public sealed partial class SchoolStructureService
     }
 
     /// <summary>
-    /// Unlike CreateGradeAsync, this path has no closed-year check and no blank-name check.
+    /// Unlike CreateGradeAsync, this path has no blank-name check.
     /// </summary>
     public async Task<bool> UpdateGradeAsync(int id, string name, int orderIndex, int userId)
     {
         await using var connection = _connectionFactory.CreateConnection();
         await connection.OpenAsync();
+        await using (var yc = connection.CreateCommand(ClassSubjectSqlQueries.GetGradeYearId()))
+        {
+            yc.Parameters.AddWithValue(SchoolDbParameterNames.GradeId, id);
+            var o = await yc.ExecuteScalarAsync();
+            if (o is not null and not DBNull)
+                await EnsureYearNotClosedAsync(connection, Convert.ToInt32(o));
+        }
+
         await using (var chk = connection.CreateCommand(GradeQueries.ChkEditGradeOk()))
         {
             chk.Parameters.AddWithValue(SchoolDbParameterNames.GradeName, name.Trim());
             chk.Parameters.AddWithValue(SchoolDbParameterNames.Id, id);
             var cnt = Convert.ToInt32(await chk.ExecuteScalarAsync() ?? 0);
-            // The threshold is greater than 1 rather than greater than 0, so a count of exactly
-            // one matching row is still allowed through.
-            if (cnt > 1)
+            // Any other grade already using this name makes the update fail.
+            if (cnt > 0)
                 return false;
         }
 
@@ -112,12 +119,12 @@ public sealed partial class SchoolStructureService
                 await EnsureYearNotClosedAsync(connection, Convert.ToInt32(o));
         }
 
-        // The same greater-than-1 rule as for grades applies to class names.
+        // The same duplicate-name rule as for grades applies to class names.
         await using var chk = connection.CreateCommand(ClassSqlQueries.ChkEditClassOk());
         chk.Parameters.AddWithValue(SchoolDbParameterNames.ClassName, name.Trim());
         chk.Parameters.AddWithValue(SchoolDbParameterNames.Id, id);
         var cnt = Convert.ToInt32(await chk.ExecuteScalarAsync() ?? 0);
-        if (cnt > 1)
+        if (cnt > 0)
             return false;
 
         // The counselor is checked only when setNewCounselor is 1. The flag is also passed to
