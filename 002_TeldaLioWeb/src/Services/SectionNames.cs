@@ -5,7 +5,7 @@ namespace TeldaLio.Web.Services;
 public static class SectionNames
 {
     // Грейд, класс и секция склеиваются в одну метку: "9"+"А"→"9А".
-    // Если класс начинается с грейда (дубль префикса), класс отбрасывается.
+    // Если класс начинается с грейда (дубль префикса), грейд отбрасывается.
     public static string Label(string? grade, string? className, string? section)
     {
         var g = Coll(grade);
@@ -15,7 +15,7 @@ public static class SectionNames
         // under grade "1" is also dropped.
         if (g.Length > 0 && c.Length > 0 && c.StartsWith(g, StringComparison.Ordinal))
         {
-            c = "";
+            g = "";
         }
 
         return string.Join("",
