@@ -212,9 +212,9 @@ VALUES
 
             var where = new List<string>();
             if (fromDate.HasValue) where.Add("created_at >= @from");
-            // toDate binds as a yyyy-MM-dd string, which the comparison reads as midnight. Rows
-            // later on that same day fall outside the range.
-            if (toDate.HasValue)   where.Add("created_at <= @to");
+            // toDate binds as a yyyy-MM-dd string, and the comparison runs up to midnight of the
+            // following day, so every row on that same day falls inside the range.
+            if (toDate.HasValue)   where.Add("created_at < DATE_ADD(@to, INTERVAL 1 DAY)");
             if (!string.IsNullOrWhiteSpace(userName))   where.Add("user_name LIKE @userName");
             if (!string.IsNullOrWhiteSpace(actionName)) where.Add("action_name LIKE @action");
             if (!string.IsNullOrWhiteSpace(entityName)) where.Add("entity_name LIKE @entity");
