@@ -14,6 +14,7 @@ public sealed class BackupService
     private readonly IWebHostEnvironment _env;
     private readonly ILogger<BackupService> _logger;
     private readonly MelroliaConnectionFactory _db;
+    private string? _dumpOptionsFile;
 
     private static readonly object SessionGate = new();
     private static DateTime _lastSessionBackupUtc = DateTime.MinValue;
@@ -200,7 +201,12 @@ public sealed class BackupService
 
         _logger.LogInformation("Creating backup: {File}", file);
 
-        var (success, stderr) = await RunProcessAsync(Options.MysqldumpPath, args);
+        bool success; string stderr;
+        try { (success, stderr) = await RunProcessAsync(Options.MysqldumpPath, args); }
+        finally
+        {
+            if (_dumpOptionsFile != null) { try { File.Delete(_dumpOptionsFile); } catch { } _dumpOptionsFile = null; }
+        }
         if (!success)
             throw new InvalidOperationException("خطا در اجرای mysqldump: " + stderr);
 
@@ -281,19 +287,26 @@ public sealed class BackupService
 
     private async Task<string> BuildDumpArgsAsync(DbCredentials cs, string outputFile)
     {
-        var (hasProcs, _) = await ProbeSchemaObjectsAsync(cs.Database);
+        var (hasProcs, hasFuncs) = await ProbeSchemaObjectsAsync(cs.Database);
         
-        var args = $"--host={cs.Host} --port={cs.Port} --user={cs.User}";
-        if (!string.IsNullOrEmpty(cs.Password)) args += $" --password={cs.Password}";
+        var args = "";
+        if (!string.IsNullOrEmpty(cs.Password))
+        {
+            _dumpOptionsFile = Path.GetTempFileName();
+            await File.WriteAllTextAsync(_dumpOptionsFile,
+                "[client]\npassword=\"" + cs.Password.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"\n");
+            args += $"--defaults-extra-file=\"{_dumpOptionsFile}\" ";
+        }
+        args += $"--host={cs.Host} --port={cs.Port} --user={cs.User}";
         
         args += " --default-character-set=utf8mb4";
         // --opt is kept, but table locking is turned off. --no-tablespaces avoids needing
         // tablespace privileges.
         args += " --opt --skip-lock-tables";
         args += " --no-tablespaces";
-        args += hasProcs ? " --routines" : " --skip-routines";
+        args += hasProcs || hasFuncs ? " --routines" : " --skip-routines";
         
-        // Only the output path is quoted. The other values are inserted unquoted, so a value
+        // Only the file paths are quoted. The other values are inserted unquoted, so a value
         // containing spaces would split the argument.
         args += $" --result-file=\"{outputFile}\" {cs.Database}";
         return args;
@@ -436,7 +449,7 @@ public sealed class BackupService
             _logger.LogWarning(ex, "شمارش مجزایر/توابع در نگاشت اطلاعاتی انجام نشد؛ اسکن mysqldump (ناشسته) می‌گردد.");
         }
         // If the probe fails, the method assumes there are no procedures, and the dump uses
-        // --skip-routines. Only the procedure count decides this; the function count does not.
+        // --skip-routines. Either a procedure or a function count above zero selects --routines.
         return (false, false);
     }
 
