@@ -96,16 +96,16 @@ public sealed class LoginAttemptsTracker
         {
             using var conn = (MySqlConnection)_db.CreateConnection();
             conn.Open();
-            // One row per username and address pair; a repeat failure bumps the counter and
-            // restarts firstAttempt once the gap since the last failure passes 900 seconds, the
-            // same 15 minutes as LockoutDuration.
+            // One row per username and address pair; a repeat failure bumps the counter, or
+            // restarts it and firstAttempt once the gap since the last failure passes 900 seconds,
+            // the same 15 minutes as LockoutDuration.
             using var cmd = new MySqlCommand(@"
                 INSERT INTO login_attempts (username, ipAddress, attemptCount, firstAttempt, lastAttempt)
                 VALUES (@user, @ip, 1, NOW(), NOW())
                 ON DUPLICATE KEY UPDATE 
-                    attemptCount = attemptCount + 1,
-                    lastAttempt = NOW(),
-                    firstAttempt = CASE WHEN TIMESTAMPDIFF(SECOND, lastAttempt, NOW()) > 900 THEN NOW() ELSE firstAttempt END", conn);
+                    attemptCount = CASE WHEN TIMESTAMPDIFF(SECOND, lastAttempt, NOW()) > 900 THEN 1 ELSE attemptCount + 1 END,
+                    firstAttempt = CASE WHEN TIMESTAMPDIFF(SECOND, lastAttempt, NOW()) > 900 THEN NOW() ELSE firstAttempt END,
+                    lastAttempt = NOW()", conn);
             cmd.Parameters.AddWithValue("@user", username.Trim().ToLowerInvariant());
             cmd.Parameters.AddWithValue("@ip", ipAddress.Trim());
             cmd.ExecuteNonQuery();
