@@ -64,8 +64,8 @@ public static class SessionGuard
         if (exists)
         {
             // Convert.ToInt32 of a NULL column (no matching class-permission row) throws rather
-            // than returning 0.
-            allowImpl = Convert.ToInt32(rd.GetValue(0)) == 1;
+            // than returning 0, so NULL is read as not set.
+            allowImpl = !rd.IsDBNull(0) && Convert.ToInt32(rd.GetValue(0)) == 1;
             stamp = rd.GetString(1);
             // The password-change policy wins over MustChangePassword when it is not NULL.
             mustChange = Convert.ToInt32(rd.GetValue(2)) == 1;
@@ -73,10 +73,9 @@ public static class SessionGuard
         // Released here so the reader is not held open while signing out or renewing.
         await rd.DisposeAsync();
 
-        // No row, a first column other than 1, a missing stamp or one that
+        // No row, a missing stamp or one that
         // no longer matches the account's current hash → sign out.
         if (!exists
-         || !allowImpl
          || ctx.Principal.FindFirst(StampClaim)?.Value is not { } s
          || !string.Equals(s, StampOf(stamp), StringComparison.Ordinal)) { await RejectAsync(ctx); return; }
 
