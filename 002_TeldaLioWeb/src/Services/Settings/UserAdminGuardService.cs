@@ -80,8 +80,8 @@ WHERE u.XActive = 1 AND r.Name = 'Admin'
     private static async Task<bool> IsSystemAdminAsync(MySqlConnection conn, int userId)
     {
         // When no user row matches, the scalar is null and the method returns false. Any truthy
-        // flag or any RoleID 1 row counts, whether or not that row is active.
-        await using var cmd = new MySqlCommand("SELECT (XActiveSystemAdmin OR EXISTS (SELECT 1 FROM XUserRole WHERE XUserID = @id AND XRoleID = 1)) FROM XUserMaster WHERE ID = @id", conn);
+        // flag or any active RoleID 1 row counts.
+        await using var cmd = new MySqlCommand("SELECT (IFNULL(XActiveSystemAdmin, 0) OR EXISTS (SELECT 1 FROM XUserRole WHERE XUserID = @id AND XRoleID = 1 AND XActive = 1)) FROM XUserMaster WHERE ID = @id", conn);
         cmd.Parameters.AddWithValue("@id", userId);
         object? v = await cmd.ExecuteScalarAsync();
         return Convert.ToInt32(v ?? 0) > 0;
@@ -262,7 +262,7 @@ SELECT IFnull(XActiveSystemAdmin,0), XRoleID FROM XUserMaster WHERE ID = @id", c
     /// </summary>
     public async Task EnsureCanSaveUserPermissionAsync(int actorUserId, int targetUserId, SaveUserPermissionRequest req)
     {
-        await EnsureNotTargetingOwnerAsync(actorUserId, targetUserId, "edit their permissions");
+        await EnsureCanTouchUserAsync(actorUserId, targetUserId, "edit their permissions");
 
         if (await IsSystemAdminAsync(actorUserId)) return;
 
@@ -290,7 +290,7 @@ SELECT IFnull(XActiveSystemAdmin,0), XRoleID FROM XUserMaster WHERE ID = @id", c
     /// </summary>
     public async Task EnsureCanGrantAsync(int actorUserId, int targetUserId, string formName, IDictionary<string, bool?> values)
     {
-        await EnsureNotTargetingOwnerAsync(actorUserId, targetUserId, "edit their permissions");
+        await EnsureCanTouchUserAsync(actorUserId, targetUserId, "edit their permissions");
 
         if (await IsSystemAdminAsync(actorUserId)) return;
         if (values == null || values.Count == 0) return;
