@@ -33,6 +33,28 @@ public sealed class UserPermissionMatrixService
         var cols = PermissionColumns.All.Select(c => c.Key).ToArray();
         var colSelect = string.Join(", ", cols.Select(c => $"fp.`{c}` AS `u_{c}`"));
         var roleSelect = string.Join(", ", cols.Select(c => $"rfp.`{c}` AS `role_{c}`"));
+        // Role rows for the user's role under any spelling, so the role value can be resolved
+        // over a form's equivalent names.
+        var roleRows = new Dictionary<string, Dictionary<string, bool>>(StringComparer.OrdinalIgnoreCase);
+        await using (var rcmd = new MySqlCommand($"""
+            SELECT rfp.FormName, {roleSelect}
+            FROM role_form_permissions rfp
+            JOIN users u ON u.RoleId = rfp.RoleId
+            WHERE u.Id = @u
+            """, conn))
+        {
+            rcmd.Parameters.AddWithValue("@u", userId);
+            await using DbDataReader rrd = await rcmd.ExecuteReaderAsync();
+            while (await rrd.ReadAsync())
+            {
+                var fn = rrd.GetString("FormName");
+                var map = new Dictionary<string, bool>(cols.Length);
+                foreach (var c in cols) map[c] = ReadTri(rrd, "role_" + c).GetValueOrDefault();
+                if (roleRows.TryGetValue(fn, out var prev))
+                    foreach (var c in cols) map[c] |= prev[c];
+                roleRows[fn] = map;
+            }
+        }
         // The role join lets the grid render role-vs-override side by side.
         await using var cmd = new MySqlCommand($"""
             SELECT fp.FormName, {colSelect}, {roleSelect}
@@ -50,6 +72,7 @@ public sealed class UserPermissionMatrixService
             while (await rd.ReadAsync())
             {
                 var form = rd.GetString("FormName");
+                var names = FormCatalog.EquivalentNames(form);
                 var role = new Dictionary<string, bool>(cols.Length);
                 var user = new Dictionary<string, bool?>(cols.Length);
                 var eff = new Dictionary<string, bool>(cols.Length);
@@ -59,7 +82,8 @@ public sealed class UserPermissionMatrixService
                     // role value never hides a user value here: the effective bit is the user's
                     // value when set, else the role's. For example, role 1 with user 0 gives 0,
                     // and role 1 with user NULL gives 1.
-                    bool r = ReadTri(rd, "role_" + c).GetValueOrDefault();
+                    bool r = ReadTri(rd, "role_" + c).GetValueOrDefault()
+                             || names.Any(n => roleRows.TryGetValue(n, out var m) && m[c]);
                     bool? u = ReadTri(rd, "u_" + c);
                     role[c] = r;
                     user[c] = u;
