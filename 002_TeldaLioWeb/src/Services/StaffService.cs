@@ -44,7 +44,7 @@ public sealed class StaffService
         var where = new List<string>();
         // The name is matched after the same Arabic/Persian normalization on the column side; the
         // LIKE value comes from AddParams.
-        if (!string.IsNullOrWhiteSpace(q)) where.Add($"({ArabicSearch.SqlNormalized("s.FullName")} LIKE @q)");
+        if (!string.IsNullOrWhiteSpace(q)) where.Add($"({ArabicSearch.SqlNormalized("s.FullName")} LIKE @norm)");
         if (!string.IsNullOrWhiteSpace(staffType)) where.Add("s.StaffType = @st");
         if (!string.IsNullOrWhiteSpace(status)) where.Add("s.Status = @status");
         // With no filters "1=1" keeps the WHERE clause valid.
@@ -840,8 +840,8 @@ UPDATE staff SET AccountID=@accountId WHERE StaffID=@staffId;", transaction);
     private static void AddParams(DbCommand cmd, string? q, string? staffType, string? status)
     {
         if (!string.IsNullOrWhiteSpace(q)) cmd.Parameters.AddWithValue("@q", "%" + q.Trim() + "%");
-        // @norm is added whenever there is a search text, though the filter built in SearchAsync
-        // refers only to @q.
+        // @norm is added whenever there is a search text, and the filter built in SearchAsync
+        // compares the normalized name against it.
         if (!string.IsNullOrWhiteSpace(q)) cmd.Parameters.AddWithValue("@norm", "%" + ArabicSearch.Normalize(q) + "%");
         if (!string.IsNullOrWhiteSpace(staffType)) cmd.Parameters.AddWithValue("@st", staffType.Trim());
         if (!string.IsNullOrWhiteSpace(status)) cmd.Parameters.AddWithValue("@status", status.Trim());
