@@ -148,7 +148,8 @@ public sealed class StatementsCrossCheckService
         await using var r = await cmd.ExecuteReaderAsync();
         // When the query returns no row, both totals are zero, so the check passes.
         if (!await r.ReadAsync()) return (0m, 0m);
-        return (Convert.ToDecimal(r["Conv"]), Convert.ToDecimal(r["Entered"]));
+        return (r["Conv"] is DBNull ? 0m : Convert.ToDecimal(r["Conv"]),
+            r["Entered"] is DBNull ? 0m : Convert.ToDecimal(r["Entered"]));
     }
 
     /// <summary>POS cash: payment splits and posted journal movement for the period.</summary>
