@@ -41,7 +41,7 @@ public static class StockMovementGuard
             throw new InvalidOperationException($"ردیف {lineNo}: مبلغ خط (مقدار × قیمت) از سقف مجاز ({MaxCost:N0}) بیشتر است.");
 
         await using var cmd = new MySqlCommand(@"
-SELECT iu.is_active, it.is_active
+SELECT iu.is_active AS iu_active, it.is_active AS it_active
 FROM item_units iu
 JOIN items it ON it.id=iu.item_id
 WHERE iu.id=@iu
@@ -50,8 +50,8 @@ FOR UPDATE", conn, tx);
         await using var r = await cmd.ExecuteReaderAsync();
         if (!await r.ReadAsync())
             throw new InvalidOperationException($"ردیف {lineNo}: کالا یافت نشد.");
-        if (Convert.ToInt32(r["is_active"]) != 1)
-            throw new InvalidOperationException($"ردیف {lineNo}: کالا/واحد غیرفعال است ({r["is_active"]}).");
+        if (Convert.ToInt32(r["iu_active"]) != 1 || Convert.ToInt32(r["it_active"]) != 1)
+            throw new InvalidOperationException($"ردیف {lineNo}: کالا/واحد غیرفعال است ({r["it_active"]}/{r["iu_active"]}).");
     }
 
     /// <summary>
