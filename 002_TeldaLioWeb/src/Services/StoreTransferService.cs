@@ -19,11 +19,11 @@ public sealed class StoreTransferService
         await using var conn = (MySqlConnection)_db.CreateConnection();
         await conn.OpenAsync();
         // The count joins one item per transfer, the one with the smallest line ID, so the search
-        // text can match item name or code. The list query filters TransferNo only. This means
-        // Total can be larger than the rows actually paged.
+        // text can match item name or code. The list query applies the same item match, so Total
+        // agrees with the rows actually paged.
         await using (var countCmd = new MySqlCommand(@"
 SELECT COUNT(*) FROM store_transfer st
-LEFT JOIN item_unit iu ON iu.ID=(SELECT MIN(ID) FROM store_transfer_item WHERE TransferID=st.ID)
+LEFT JOIN item_unit iu ON iu.ID=(SELECT ItemUnitID FROM store_transfer_item WHERE TransferID=st.ID ORDER BY ID ASC LIMIT 1)
 LEFT JOIN item i ON iu.ItemID=i.ID
 WHERE (@src IS NULL OR st.SourceStoreID=@src) AND (@dst IS NULL OR st.DestStoreID=@dst)
   AND (@from IS NULL OR st.TransferDate>=@from) AND (@to IS NULL OR st.TransferDate<=@to)
@@ -47,7 +47,9 @@ SELECT st.ID, st.TransferNo, st.TransferDate, st.SourceStoreID,
 FROM store_transfer st
 WHERE (@src IS NULL OR st.SourceStoreID=@src) AND (@dst IS NULL OR st.DestStoreID=@dst)
   AND (@from IS NULL OR st.TransferDate>=@from) AND (@to IS NULL OR st.TransferDate<=@to)
-  AND (@q IS NULL OR st.TransferNo LIKE CONCAT('%',@q,'%'))
+  AND (@q IS NULL OR st.TransferNo LIKE CONCAT('%',@q,'%') OR EXISTS (SELECT 1 FROM item_unit iu2 JOIN item i2 ON iu2.ItemID=i2.ID
+    WHERE iu2.ID=(SELECT ItemUnitID FROM store_transfer_item WHERE TransferID=st.ID ORDER BY ID ASC LIMIT 1)
+      AND (i2.Name LIKE CONCAT('%',@q,'%') OR i2.ItemCode LIKE CONCAT('%',@q,'%'))))
 ORDER BY st.ID DESC LIMIT @off,@ps", conn))
         {
             AddParams(listCmd, sourceStoreId, destStoreId, from, to, q);
@@ -202,7 +204,7 @@ VALUES (@ti,@iu,@ii,@q,@c,@no);";
         // Each line posts two rows here: one with TransType 0 for the source store and one with
         // TransType 1 for the destination. Both rows carry the same cost, so the value leaving one
         // store equals the value arriving at the other. Qty is stored through ABS.
-        const string sql = @"INSERT INTO `transactions` (ItemUnitID,StoreID,Qty,TransType,Expired,JustifyID,FactorID,TransDate,Notes,UserID,FiscalYearID,CreatedAt,IsDeleted,UnitPrice) VALUES (@iu,@sid,ABS(@q),@tt,0,@s,@tr,@td,@no,@uid,1396,NOW(),0,@cost);";
+        const string sql = @"INSERT INTO `transactions` (ItemUnitID,StoreID,Qty,TransType,Expired,JustifyID,FactorID,TransDate,Notes,UserID,FiscalYearID,CreatedAt,IsDeleted,UnitPrice) VALUES (@iu,@sid,ABS(@q),@tt,0,@s,@tr,@td,@no,@uid,@fy,NOW(),0,@cost);";
         await using var cmd = new MySqlCommand(sql, conn, tx);
         cmd.Parameters.AddWithValue("@iu", itemUnitId);
         cmd.Parameters.AddWithValue("@sid", storeId);
@@ -215,6 +217,7 @@ VALUES (@ti,@iu,@ii,@q,@c,@no);";
         cmd.Parameters.AddWithValue("@td", date);
         cmd.Parameters.AddWithValue("@no", notes);
         cmd.Parameters.AddWithValue("@uid", userId);
+        cmd.Parameters.AddWithValue("@fy", await GetFiscalYearIdAsync(conn, tx, date));
         cmd.Parameters.AddWithValue("@fv", transferId);
         await cmd.ExecuteNonQueryAsync();
     }
