@@ -25,9 +25,9 @@ public sealed class StudentArchiveService(MelroliaConnectionFactory db)
     /// <summary>Legacy English → Arabic category mapping (defensive fallback).</summary>
     public static string GetArabicCategory(string? category) => (category ?? "").Trim() switch
     {
-        "admission" or "القرارات" => "القرارات",
+        "decision" or "القرارات" => "القرارات",
         "teacher" or "المعلم" or "المعلمين" => "المعلم",
-        "decision" or "الطلبة" or "طلبة" => "الطلبة",
+        "admission" or "الطلبة" or "طلبة" => "الطلبة",
         "staff" or "الموظفين" => "الموظفين",
         "pass" or "الإداريين" or "administrative" => "الإداريين",
         "termination" or "مستندات عامة" => "مستندات عامة",
@@ -335,9 +335,10 @@ public sealed class StudentArchiveService(MelroliaConnectionFactory db)
                         var fileName = Path.GetFileName(file);
                         var dest = Path.Combine(arabDir, fileName);
 
-                        // Move file (avoid name collisions by leaving dest if it exists)
-                        if (!File.Exists(dest))
-                            File.Move(file, dest);
+                        // Move file (on a name collision, leave both the file and its DB row in place)
+                        if (File.Exists(dest))
+                            continue;
+                        File.Move(file, dest);
 
                         // Update ArchiveFile DB row to the new folder path
                         var newRelPath = Path.Combine(relative, arabCat, fileName).Replace('\\', '/');
