@@ -36,7 +36,7 @@ FROM studentinstallments WHERE Id=@id;";
                     return;
             }
 
-            // Cancelled transactions are excluded. Their amounts are added to the stored
+            // Cancelled transactions are excluded. Their amounts make up the stored
             // PaidAmount, and their discounts reduce the lesson charge.
             const string txSql = @"SELECT IFNULL(SUM(Amount),0), IFNULL(SUM(Discount),0)
 FROM tuitiontransactions
@@ -76,7 +76,7 @@ FROM (
             }
 
             decimal newSpent = totalAccrued - txDiscounts;
-            decimal newPaid = initialPaid + dbPaid;
+            decimal newPaid = dbPaid;
             decimal expectedRemaining = totalAmount - newSpent;
             // Counted installments skip the paid-versus-remaining check. For the others, payments
             // may exceed Amount minus spent by at most 0.001.
