@@ -308,13 +308,13 @@ public sealed partial class StudentLifecycleService
                         }
                     }
 
-                    // A result check is needed only when the target's previous class ranks above
-                    // the student's current class, comparing grade level first and then sort
+                    // A result check is needed only when the target's previous class ranks at or
+                    // above the student's current class, comparing grade level first and then sort
                     // order. For example, source grade 5 against current grade 4 is true, and
                     // grade 5 sort 3 against grade 5 sort 2 is true. int.MinValue marks an unknown
                     // order and turns the check off.
                     bool movesUp = sourceGradeLevel != int.MinValue && currentGradeLevel != int.MinValue &&
-                        (sourceGradeLevel > currentGradeLevel || sourceGradeLevel == currentGradeLevel && sourceSortOrder > currentSortOrder);
+                        (sourceGradeLevel > currentGradeLevel || sourceGradeLevel == currentGradeLevel && sourceSortOrder >= currentSortOrder);
                     if (movesUp && currentYearId.HasValue)
                     {
                         int resultYearId = currentYearId.Value;
