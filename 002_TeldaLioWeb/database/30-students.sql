@@ -451,6 +451,7 @@ CREATE OR REPLACE VIEW StudentFeeExemptionApplication AS SELECT ExemptionID, Con
 CREATE TABLE IF NOT EXISTS StudentReceipts (
   ReceiptID INT AUTO_INCREMENT PRIMARY KEY,
   StudentID INT NOT NULL,
+  StudentInstallmentID INT NULL,
   ReceiptDate DATE NOT NULL,
   ReferenceNumber VARCHAR(50) NULL,
   ReceiptAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
@@ -656,7 +657,7 @@ CREATE OR REPLACE VIEW billinggroups AS
   SELECT c.ContractID AS GroupID, COALESCE(p.PlanName, CONCAT('عقد ', c.ContractID)) AS GroupName
   FROM FeeContracts c LEFT JOIN FeePlan p ON p.FeePlanID = c.PlanID;
 CREATE OR REPLACE VIEW FinancialTransactions AS
-  SELECT ReceiptID AS TransactionID, StudentID, ReceiptAmount AS AmountPaid, ReceiptDate AS CreatedAt, PaymentMethod,
+  SELECT ReceiptID AS TransactionID, StudentInstallmentID, StudentID, ReceiptAmount AS AmountPaid, ReceiptDate AS CreatedAt, PaymentMethod,
          ReferenceNumber AS GroupName, Annulled AS IsDeleted
   FROM StudentReceipts;
 CREATE OR REPLACE VIEW student_accounts AS

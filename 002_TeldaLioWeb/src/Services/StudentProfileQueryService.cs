@@ -148,7 +148,7 @@ public sealed class StudentProfileQueryService
         // The balance is read again with its own query after the header reader is closed; the
         // header's balance column is never read. With no installment rows the sum is null and
         // IFNULL turns it into 0.
-        await using var balanceCmd = connection.CreateCommand("SELECT balance from (select  ifnull(sum(p.BillAmount-p.PaidAmount-p.DiscountAmount),0) balance,studentid from studentinstallmentplan p where p.StudentID=@StudentID)s;");
+        await using var balanceCmd = connection.CreateCommand("SELECT balance from (select  ifnull(sum(p.BillAmount-p.PaidAmount-p.DiscountAmount),0) balance,studentid from studentinstallmentplan p where p.StudentID=@StudentID and p.IsDeleted = 0)s;");
         balanceCmd.Parameters.AddWithValue("@StudentID", studentId);
         // A null scalar falls back to 0, so the header always carries a decimal balance, never
         // null.
@@ -241,11 +241,10 @@ public sealed class StudentProfileQueryService
         await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
-        // The join to studentinstallmentplan is on StudentID only, so each transaction is repeated
-        // once per installment row of that student. Two transactions and three plan rows count as
-        // 6.
+        // The join to studentinstallmentplan is on the transaction's own installment row, so each
+        // transaction appears once.
         await using var countCmd = connection.CreateCommand(
-            "select count(1) from FinancialTransactions f join studentinstallmentplan st ON st.StudentID=f.StudentID join students s on s.StudentID=st.StudentID where f.StudentID=@StudentID and f.IsDeleted = 0 and s.IsDeleted = 0 and s.IsActive = 1");
+            "select count(1) from FinancialTransactions f left join studentinstallmentplan st ON st.StudentInstallmentID=f.StudentInstallmentID join students s on s.StudentID=f.StudentID where f.StudentID=@StudentID and f.IsDeleted = 0 and s.IsDeleted = 0 and s.IsActive = 1");
         countCmd.Parameters.AddWithValue("@StudentID", studentId);
         var totalCount = Convert.ToInt32(await countCmd.ExecuteScalarAsync() ?? 0);
 
@@ -253,7 +252,7 @@ public sealed class StudentProfileQueryService
         // With select *, columns of the same name from the three tables share one result set, and
         // the name lookups below read whichever one the reader resolves.
         await using var itemsCmd = connection.CreateCommand(
-            "select * from FinancialTransactions f join studentinstallmentplan st ON st.StudentID=f.StudentID join students s on s.StudentID=st.StudentID where f.StudentID=@StudentID and f.IsDeleted = 0 and s.IsDeleted = 0 and s.IsActive = 1 order by f.CreatedAt desc limit @PageSize offset @Offset;");
+            "select * from FinancialTransactions f left join studentinstallmentplan st ON st.StudentInstallmentID=f.StudentInstallmentID join students s on s.StudentID=f.StudentID where f.StudentID=@StudentID and f.IsDeleted = 0 and s.IsDeleted = 0 and s.IsActive = 1 order by f.CreatedAt desc limit @PageSize offset @Offset;");
         itemsCmd.Parameters.AddWithValue("@StudentID", studentId);
         itemsCmd.Parameters.AddWithValue("@PageSize", pageSize);
         itemsCmd.Parameters.AddWithValue("@Offset", offset);
@@ -316,8 +315,8 @@ public sealed class StudentProfileQueryService
         await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
-        // The count also requires si.IsActive = 1, but the item query does not. TotalCount can
-        // therefore be lower than the rows that paging returns.
+        // The count and the item query both require si.IsActive = 1, so TotalCount matches the
+        // rows that paging returns.
         await using var countCmd = connection.CreateCommand(
             "SELECT COUNT(*) FROM student_activity sa LEFT JOIN users u ON u.UserID = sa.CreatedBy LEFT JOIN classes c ON c.ClassID = sa.ClassID LEFT JOIN class_sections cs ON cs.SectionID = sa.SectionID LEFT JOIN student_activity_items si ON si.ActivityID = sa.ActivityID WHERE si.StudentID = @StudentID AND sa.IsActive = 1 AND si.IsActive = 1");
         // The student id is bound as a string here; MySQL converts it when comparing with
@@ -330,7 +329,7 @@ public sealed class StudentProfileQueryService
         // has one and the class or section is missing, the name is null and is mapped to an empty
         // string below.
         await using var itemsCmd = connection.CreateCommand(
-            "SELECT sa.ActivityID, u.UserID, CASE WHEN sa.ClassID IS NULL THEN 'غير محدد' ELSE c.Name_Ar END AS ClassName, sa.Title, sa.ActivityDate, CASE WHEN sa.ClassID IS NULL THEN 'غير محدد' ELSE cs.Name_Ar END AS SectionName, u.FullNameAr FROM student_activity sa LEFT JOIN users u ON u.UserID = sa.CreatedBy LEFT JOIN classes c ON c.ClassID = sa.ClassID LEFT JOIN class_sections cs ON cs.SectionID = sa.SectionID LEFT JOIN student_activity_items si ON si.ActivityID = sa.ActivityID WHERE si.StudentID = @StudentID AND sa.IsActive = 1 ORDER BY sa.CreatedAt LIMIT @PageSize OFFSET @Offset;");
+            "SELECT sa.ActivityID, u.UserID, CASE WHEN sa.ClassID IS NULL THEN 'غير محدد' ELSE c.Name_Ar END AS ClassName, sa.Title, sa.ActivityDate, CASE WHEN sa.ClassID IS NULL THEN 'غير محدد' ELSE cs.Name_Ar END AS SectionName, u.FullNameAr FROM student_activity sa LEFT JOIN users u ON u.UserID = sa.CreatedBy LEFT JOIN classes c ON c.ClassID = sa.ClassID LEFT JOIN class_sections cs ON cs.SectionID = sa.SectionID LEFT JOIN student_activity_items si ON si.ActivityID = sa.ActivityID WHERE si.StudentID = @StudentID AND sa.IsActive = 1 AND si.IsActive = 1 ORDER BY sa.CreatedAt LIMIT @PageSize OFFSET @Offset;");
         itemsCmd.Parameters.AddWithValue("@StudentID", studentId.ToString());
         itemsCmd.Parameters.AddWithValue("@PageSize", pageSize);
         itemsCmd.Parameters.AddWithValue("@Offset", offset);
