@@ -299,14 +299,14 @@ public sealed class StudentRefundService
 
         const string insertHeader = @"
             INSERT INTO SchoolStudentRefunds
-              (ShNo, ShCode, RefNo, RefundDate, CurrencyID,
-               ExchangeRate, BaseCurrencyID,
-               CashBoxAccountID, CostCenterID,
+              (ShNo, ShCode, RefNo, RefundDate, StudentID, CurrencyID,
+               ExchangeRate, BaseCurrencyID, TotalAmountFC, TotalAmountBC,
+               CashBoxAccountID, CostCenterID, RefundReasonCode, RefundReasonText,
                Notes, CreatedAt, CreatedBy, FiscalYearID, SourceTable)
             VALUES
-              (@newId, @newCode, @refNo, DATE(@dt), @cur,
-               @rate, @baseCur,
-               @cash, @cost,
+              (@newId, @newCode, @refNo, DATE(@dt), @stu, @cur,
+               @rate, @baseCur, @totFC, @totBC,
+               @cash, @cost, @reason, @rtext,
                @notes, NOW(), @uid, @fy, @src);
             SELECT LAST_INSERT_ID();";
 
@@ -314,6 +314,11 @@ public sealed class StudentRefundService
         hCmd.Parameters.AddWithValue("@newId", newId);
         hCmd.Parameters.AddWithValue("@newCode", newCode);
         hCmd.Parameters.AddWithValue("@dt", request.RefundDate.Date);
+        hCmd.Parameters.AddWithValue("@stu", request.StudentID);
+        hCmd.Parameters.AddWithValue("@totFC", totalFC);
+        hCmd.Parameters.AddWithValue("@totBC", totalBC);
+        hCmd.Parameters.AddWithValue("@reason", request.RefundReasonCode);
+        hCmd.Parameters.AddWithValue("@rtext", (object?)request.RefundReasonText ?? DBNull.Value);
         hCmd.Parameters.AddWithValue("@cur", request.CurrencyID);
         hCmd.Parameters.AddWithValue("@rate", rate);
         hCmd.Parameters.AddWithValue("@baseCur", baseCurId);
@@ -452,8 +457,8 @@ public sealed class StudentRefundService
         var tempLines = new List<JournalLinePosting>();
         foreach (var line in request.Lines)
         {
-            decimal lineAmt = line.RefundAmount;
-            decimal lineAmtFC = isBase ? lineAmt : Math.Round(lineAmt / rate, 6);
+            decimal lineAmtFC = line.RefundAmount;
+            decimal lineAmt = isBase ? lineAmtFC : Math.Round(lineAmtFC / rate, 6);
 
             tempLines.Add(new JournalLinePosting
             {
@@ -469,8 +474,8 @@ public sealed class StudentRefundService
         tempLines.Add(new JournalLinePosting
         {
             AccountID = request.CashBoxAccountID,
-            DebitBC = 0, CreditBC = totalFC,
-            CreditFC = isBase ? null : totalBC,
+            DebitBC = 0, CreditBC = totalBC,
+            CreditFC = isBase ? null : totalFC,
             CostCenterID = request.CostCenterID,
             Notes = request.Notes,
         });
