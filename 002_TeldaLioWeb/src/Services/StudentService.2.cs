@@ -179,10 +179,10 @@ public sealed partial class StudentService
             // The nested derived table lets MySQL read dq_order_headers inside a DELETE on another
             // table, and payments are removed before their order headers so no payment is left
             // pointing at a deleted order.
+            await Exec(connection, transaction, "DELETE FROM dq_payment_allocations WHERE order_id IN (SELECT id FROM (SELECT id FROM dq_order_headers WHERE student_id = @id) AS order_ids)", id);
             await Exec(connection, transaction, "DELETE FROM dq_fee_payments WHERE student_id = @id OR order_id IN (SELECT id FROM (SELECT id FROM dq_order_headers WHERE student_id = @id) AS order_ids)", id);
             await Exec(connection, transaction, "DELETE FROM dq_order_headers WHERE student_id = @id", id);
             await Exec(connection, transaction, "DELETE FROM dq_financial_actions WHERE student_id = @id", id);
-            await Exec(connection, transaction, "DELETE FROM dq_payment_allocations WHERE order_id IN (SELECT id FROM (SELECT id FROM dq_order_headers WHERE student_id = @id) AS order_ids)", id);
             await Exec(connection, transaction, "DELETE FROM dq_fee_charges WHERE student_id = @id", id);
             await Exec(connection, transaction, "DELETE FROM dq_student_scholarships WHERE student_id = @id", id);
             // 4) Bus layer.
@@ -205,8 +205,6 @@ public sealed partial class StudentService
             await Exec(connection, transaction, "DELETE FROM dq_message_recipients WHERE student_id = @id", id);
             await Exec(connection, transaction, "DELETE FROM dq_messaging WHERE student_id = @id", id);
             await Exec(connection, transaction, "DELETE FROM dq_portal_announcement_recipients WHERE student_id = @id", id);
-            // 7) Students profile.
-            await Exec(connection, transaction, "DELETE FROM dq_students WHERE id = @id", id);
             // 8) Optional platform user account deletion.
             if (deleteAccount)
             {
@@ -218,6 +216,8 @@ public sealed partial class StudentService
                 // on dq_users.
                 await Exec(connection, transaction, "DELETE FROM dq_users WHERE user_id IN (SELECT user_id FROM dq_students WHERE id = @id) AND user_id NOT IN (SELECT id FROM (SELECT id FROM dq_users WHERE user_type_code IN ('admin', 'staff')) AS staff)", id);
             }
+            // 7) Students profile.
+            await Exec(connection, transaction, "DELETE FROM dq_students WHERE id = @id", id);
             await transaction.CommitAsync();
 
             await _auditLog.LogAsync("HardDelete", "Student", id.ToString(), studentCode, null, null, "StudentHardDelete",
@@ -376,8 +376,8 @@ public sealed partial class StudentService
         // Persian and Arabic-Indic digits are mapped to ASCII, and all other characters are
         // dropped. For example, "۰۹۱۲-۳۴۵" becomes "0912345".
         var digits = new string(phone.Where(char.IsDigit).Select(AsciiDigit).ToArray());
-        if (digits.StartsWith("98")) digits = digits[3..];
-        else if (digits.StartsWith("0098")) digits = digits[5..];
+        if (digits.StartsWith("98")) digits = digits[2..];
+        else if (digits.StartsWith("0098")) digits = digits[4..];
         // A 10-digit number starting with 7 gets a leading 0, so "7123456789" becomes
         // "07123456789".
         if (digits.Length == 10 && digits[0] == '7') digits = "0" + digits;
