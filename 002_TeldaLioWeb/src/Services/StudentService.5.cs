@@ -136,31 +136,38 @@ DELETE FROM scores
 WHERE user_id = @id
    OR teacher_id = @id;", "@id", id);
 
-			// مدیریت عضویت‌های دانش‌آموز در گروه‌های خودش
-			await ExecuteAsync(@"
-DELETE FROM user_groups
-WHERE user_id = @id;", "@id", id);
-
 			// حذف گروه‌های پشتیبانی که فقط همین دانش‌آموز عضو بوده
 			var supportGroupIds = new List<int>();
 			await using (var groupCmd = conn.CreateCommand())
 			{
 				groupCmd.Transaction = transaction;
-				// Runs after the student's own memberships are removed, so the student no longer
-				// counts. It selects every support group with no member who is neither admin nor
-				// inspector, including groups whose only members are admins or inspectors.
+				// Runs before the student's own memberships are removed, so the student is excluded
+				// explicitly. It selects the support groups the student belongs to that have no other
+				// member who is neither admin nor inspector.
 				groupCmd.CommandText = @"
 SELECT g.id
 FROM groups g
 WHERE g.is_support = 1
+  AND EXISTS (
+    SELECT 1
+    FROM user_groups sg
+    WHERE sg.group_id = g.id
+      AND sg.user_id = @id
+  )
   AND NOT EXISTS (
     SELECT 1
     FROM user_groups ug
     INNER JOIN users u ON u.id = ug.user_id
     WHERE ug.group_id = g.id
+      AND ug.user_id <> @id
       AND u.is_admin = 0
       AND u.is_inspector = 0
   );";
+
+				var studentParameter = groupCmd.CreateParameter();
+				studentParameter.ParameterName = "@id";
+				studentParameter.Value = id;
+				groupCmd.Parameters.Add(studentParameter);
 
 				await using var groupReader = await groupCmd.ExecuteReaderAsync();
 				while (await groupReader.ReadAsync())
@@ -183,6 +190,11 @@ DELETE FROM groups
 WHERE id = @groupId;", "@groupId", groupId);
 				}
 			}
+
+			// مدیریت عضویت‌های دانش‌آموز در گروه‌های خودش
+			await ExecuteAsync(@"
+DELETE FROM user_groups
+WHERE user_id = @id;", "@id", id);
 
 			// حذف حساب کاربر/دانش‌آموز
 			var deleteMode = "deactivate";
