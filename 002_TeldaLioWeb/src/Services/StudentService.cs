@@ -358,7 +358,7 @@ public sealed partial class StudentService
             $"SELECT t.* FROM person_tags t JOIN person_tags p ON p.NormalizedName = t.NormalizedName WHERE p.id = {id}");
         var attachments = await SchoolDashboardService.QueryObjectsAsync(
             connection,
-            $"SELECT * FROM attachments WHERE IsArchived = 0 AND subject_local_ids LIKE CONCAT('%', CAST({id} AS CHAR), '%') ORDER BY subject_type, is_primary DESC, created_at DESC");
+            $"SELECT * FROM attachments WHERE IsArchived = 0 AND subject_local_ids REGEXP CONCAT('(^|[^0-9])', CAST({id} AS CHAR), '([^0-9]|$)') ORDER BY subject_type, is_primary DESC, created_at DESC");
         var enrollments = await SchoolDashboardService.QueryObjectsAsync(
             connection,
             $"SELECT * FROM daily_enrollments WHERE student_id = {id} ORDER BY year_name DESC, updated_at DESC LIMIT 5");
