@@ -40,7 +40,7 @@ public sealed partial class SubjectService
         }
         if (name.Contains("التاريخ"))
         {
-            return "التاريخ";
+            return "الاجتماعيات";
         }
         return name;
     }
