@@ -110,11 +110,11 @@ public sealed partial class SubjectService
             List<string> filters = new List<string> { daa.hnb.CpW() };
             // The filter appended follows the same section, class, grade precedence as the lookup
             // above.
-            if (sectionId.HasValue)
+            if (sectionId.HasValue && sectionId.Value > 0)
             {
                 filters.Add(daa.hnb.Cpw());
             }
-            else if (classId.HasValue)
+            else if (classId.HasValue && classId.Value > 0)
             {
                 filters.Add(daa.hnb.CpX());
             }
