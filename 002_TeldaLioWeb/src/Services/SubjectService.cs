@@ -61,6 +61,7 @@ WHERE TRIM(LOWER(gt.GradeLevel)) = 'primary'
         await using var cmd = conn.CreateCommand(@"
 SELECT s.SubjectID, s.SubjectCode, s.SubjectName, s.StageID, st.StageName, s.GradeID, g.GradeName,
        s.MaxGrade, s.MinPassGrade, s.IsActive, s.Notes, s.SubjectType,
+       (SELECT COUNT(*) FROM class_subjects cs WHERE cs.SubjectID = s.SubjectID) AS AssignmentCount,
        CASE WHEN s.StageID IS NULL AND s.GradeID IS NULL THEN 'عام'
             ELSE COALESCE(g.GradeName, st.StageName, '—')
        END AS ScopeLabel
