@@ -44,13 +44,13 @@ public sealed class UserScopeService
     public async Task<UserScope> GetScopeAsync(int userId)
     {
         if (userId <= 0)
-            return new UserScope(RoleCategoryNames.TeacherUnrestricted, Array.Empty<int>(), null);
+            return new UserScope(RoleCategoryNames.Teacher, Array.Empty<int>(), null);
         if (_cache.TryGetValue(userId, out var cached)) return cached;
 
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
-        string roleCategory = RoleCategoryNames.TeacherUnrestricted;
+        string roleCategory = RoleCategoryNames.Teacher;
         int? staffId = null;
         await using (var cmd = new MySqlCommand(
             "SELECT role_category, staff_id FROM users WHERE id = @id", conn))
