@@ -212,8 +212,8 @@ public sealed partial class RegressionTestsController : ControllerBase
                 "DELETE FROM batch_enrollments WHERE batch_id NOT IN (SELECT id FROM batches)");
 
             // This sweeps allocations from any run whose target batch no longer exists, not only
-            // this student's. It runs before step 3, so the subquery still sees this account's
-            // batches.
+            // this student's. It runs before step 3, so this account's batches have their
+            // allocations removed there.
             await ExecAsync(conn, tx,
                 "DELETE FROM fund_transfer_allocations " +
                 "WHERE allocation_type = 'batch' AND target_batch_id NOT IN (SELECT id FROM batches)");
@@ -223,6 +223,8 @@ public sealed partial class RegressionTestsController : ControllerBase
             {
                 await ExecAsync(conn, tx,
                     "DELETE FROM batch_enrollments WHERE batch_id = @id", bid);
+                await ExecAsync(conn, tx,
+                    "DELETE FROM fund_transfer_allocations WHERE allocation_type = 'batch' AND target_batch_id = @id", bid);
                 await ExecAsync(conn, tx,
                     "DELETE FROM batches WHERE id = @id", bid);
             }
