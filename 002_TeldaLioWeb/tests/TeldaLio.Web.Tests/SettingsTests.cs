@@ -248,6 +248,10 @@ public sealed class SettingsTests(AppFixture app)
         var invalid = await admin.GetFromJsonAsync<JsonElement>("/api/regression-tests/list-students?id=abc");
         Assert.Equal("INVALID_STUDENT_ID", invalid.GetProperty("error_code").GetString());
         Assert.Equal(HttpStatusCode.Forbidden, (await admin.GetAsync("/api/regression-tests/list-students?status=graduated")).StatusCode);
+        await using var fixture = new MySqlCommand("INSERT INTO students (student_code, full_name_ar, status) VALUES ('RT-7002', 'TC_ControlStudent_1', 'Active')", conn);
+        await fixture.ExecuteNonQueryAsync();
+        var none = await admin.GetFromJsonAsync<JsonElement>("/api/regression-tests/list-students?name_like=Nobody-By-This-Name");
+        Assert.Equal(JsonValueKind.Null, none.GetProperty("student").ValueKind);
     }
 
     private sealed record CreatePrintJobRequestBody(string DocType, string Title, string PrinterName, string PaperName, decimal WidthMm,
