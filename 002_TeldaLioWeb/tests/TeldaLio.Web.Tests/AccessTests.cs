@@ -24,9 +24,9 @@ public sealed class AccessTests(AppFixture app)
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    private static object Grant(string form, bool view = true) => new
+    private static object Grant(string form, bool view = true, bool edit = false) => new
     {
-        formName = form, canView = view, canAdd = false, canEdit = false, canDelete = false, canPrint = false,
+        formName = form, canView = view, canAdd = false, canEdit = edit, canDelete = false, canPrint = false,
         canExport = false, canReview = false, canCancel = false, canApprove = false, canPost = false, canVoid = false,
     };
 
@@ -191,6 +191,20 @@ public sealed class AccessTests(AppFixture app)
         Assert.False((await user.GetAsync(Roles)).IsSuccessStatusCode);
         await Ok(await admin.PostAsJsonAsync($"{Users}/{userId}/permissions", new { formName = "System.Roles", canView = true }));
         Assert.Equal(HttpStatusCode.OK, (await user.GetAsync(Roles)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Only_a_system_admin_edits_the_grants_of_another_admin()
+    {
+        var admin = await app.AdminAsync();
+        var (roleId, _, name) = await NewUserAsync(admin);
+        await Ok(await admin.PostAsJsonAsync($"{Roles}/{roleId}/permissions", Grant("System.UserPermissions", edit: true)));
+        var second = (await Ok(await admin.PostAsJsonAsync(Users, new { userName = Unique("admin"), fullName = "Second Admin", password = Password, roleID = 1, isActive = true }))).GetProperty("userID").GetInt32();
+        var user = await app.SignInAsync(name, Password);
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsJsonAsync($"{Users}/{second}/permissions", new { formName = "System.Users", canView = false })).StatusCode);
+        var revoke = new { items = new[] { new { formName = "System.Users", values = new Dictionary<string, bool?> { ["CanEditProfile"] = false } } } };
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsJsonAsync($"/api/permission-matrix/users/{second}", revoke)).StatusCode);
+        await Ok(await admin.PostAsJsonAsync($"{Users}/{second}/permissions", new { formName = "System.Users", canView = false }));
     }
 
     [Fact]
