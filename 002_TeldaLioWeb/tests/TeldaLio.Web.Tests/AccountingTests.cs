@@ -307,6 +307,8 @@ public sealed class AccountingTests(AppFixture app)
             r => r.GetProperty("name").GetString()!.EndsWith(Tag) && r.GetProperty("amount").GetDecimal() == 30000m);
         foreach (var statement in new[] { "balance-sheet", "profit-loss", "equity-changes", "cross-check" })
             Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/api/accounting/financial-statements/{statement}{period}")).StatusCode);
+        // A period without any posted line still gets its cross-check.
+        Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/api/accounting/financial-statements/cross-check?from=2001-01-01&to=2001-01-31")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync("/api/accounting/financial-statements/cash-flow?from=2026-12-31&to=2026-01-01")).StatusCode);
     }
 
