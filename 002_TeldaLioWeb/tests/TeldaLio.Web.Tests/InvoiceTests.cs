@@ -88,6 +88,15 @@ public sealed class InvoiceTests(AppFixture app)
             "/api/reports/advanced/period-comparison?p1From=2026-01-01&p1To=2026-06-30&p2From=2026-07-01&p2To=2026-12-31");
         var row = comparison.GetProperty("itemComparison").EnumerateArray().Single(r => r.GetProperty("itemName").GetString() == item);
         Assert.Equal((3m, 39m, 0m), (row.GetProperty("p1Qty").GetDecimal(), row.GetProperty("p1Amount").GetDecimal(), row.GetProperty("p2Amount").GetDecimal()));
+
+        // An open sale return of 9 in the same month lowers the customer's bucket as it lowers the total.
+        await InventorySeed.ScalarAsync(app, """
+            INSERT INTO invoice_credit_debit (invoice_num, invoice_code, invoice_type, invoice_date_ar, acc_id, sub_total2, paid, remained, Sts1_user_id, currency_id)
+            VALUES (@c, @c, 4, '2026-03-20', @a, 9, 0, 9, 1, 1)
+            """, ("@c", "SR-" + item), ("@a", customer));
+        aging = (await admin.GetFromJsonAsync<JsonElement>("/api/reports/invoices/customer-aging?asOf=2026-04-01")).EnumerateArray()
+            .Single(r => r.GetProperty("accName").GetString() == "C-" + item);
+        Assert.Equal((30m, 30m), (aging.GetProperty("total").GetDecimal(), aging.GetProperty("d30").GetDecimal()));
     }
 
     [Fact]
