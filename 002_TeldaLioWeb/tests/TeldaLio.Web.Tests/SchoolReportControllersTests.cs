@@ -171,6 +171,11 @@ public sealed class SchoolReportControllersTests(AppFixture app)
         Assert.Equal(180000m, await Billed());
         await PostJson(client, $"{Institute}/enrollments", Enrol(english, "Package", 130000, enrol));
         Assert.Equal(190000m, await Billed());
+        // Lowering it reverses the accrual to the course revenue rule, which names its account by code alone.
+        var revenue = await PostJson(client, "/api/accounts", new { accountName = Unique("Course revenue "), parentAccountID = group.GetProperty("accountID").GetInt32(), accountType = "A", dmType = 0, isMainAccount = false });
+        await client.PostAsJsonAsync("/api/accounting/posting-rules", new { ruleKey = "RevenueCourse", moduleCode = "SCH", categoryName = "School", ruleName = "Course revenue", defaultAccountCode = revenue.GetProperty("accountCode").GetString(), isRequired = false, isEnabled = true, sortOrder = 2 });
+        await PostJson(client, $"{Institute}/enrollments", Enrol(english, "Package", 125000, enrol));
+        Assert.Equal(185000m, await Billed());
         Assert.Equal(2, (await Get(client, $"{Institute}/student/{student}/courses")).GetArrayLength());
         var row = Assert.Single((await Get(client, $"{Institute}/enrollments?studentId={student}&courseId={math}&status=Enrolled")).EnumerateArray());
         Assert.Equal((60000m, tutor), (row.GetProperty("balance").GetDecimal(), row.GetProperty("teacherName").GetString()));
