@@ -35,7 +35,8 @@ public sealed partial class InventoryMovementService
                 // The cost supplied by the caller must be non-zero here, yet it is replaced below
                 // by the computed issue cost.
                 await StockMovementGuard.EnsureLineAsync(con, tx, i + 1, l.ItemUnitID, l.Qty, l.Cost, allowNegativeQty: false);
-                await StockMovementGuard.EnsureAvailableAsync(con, tx, i + 1, l.ItemUnitID, request.StoreID, l.Qty);
+                await StockMovementGuard.EnsureAvailableAsync(con, tx, i + 1, l.ItemUnitID, request.StoreID,
+                    request.Lines.Take(i + 1).Where(x => x.ItemUnitID == l.ItemUnitID).Sum(x => x.Qty));
             }
             // Each line is repriced at its issue cost for this store and quantity, so stored
             // costs, movement amounts and journal amounts all come from the same figure.
