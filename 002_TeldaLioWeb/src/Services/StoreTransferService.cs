@@ -138,7 +138,8 @@ WHERE sti.TransferID=@id ORDER BY sti.ID ASC", conn))
             {
                 var ln = req.Lines[i];
                 await StockMovementGuard.EnsureLineAsync(conn, tx, i + 1, ln.ItemUnitID, ln.Qty, ln.Cost, false);
-                await StockMovementGuard.EnsureAvailableAsync(conn, tx, i + 1, ln.ItemUnitID, req.SourceStoreID, ln.Qty);
+                await StockMovementGuard.EnsureAvailableAsync(conn, tx, i + 1, ln.ItemUnitID, req.SourceStoreID,
+                    req.Lines.Take(i + 1).Where(l => l.ItemUnitID == ln.ItemUnitID).Sum(l => l.Qty));
             }
             // بهای هر سطر از گدام مبدا محاسبه و روی سطرها ثبت می‌شود
             var costed = new List<StoreTransferLine>(req.Lines.Count);
