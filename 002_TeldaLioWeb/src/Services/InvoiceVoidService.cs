@@ -222,7 +222,7 @@ public sealed class InvoiceVoidService
             // A small negative tolerance absorbs decimal rounding noise, so a shelf holding
             // exactly the quantity the void takes back out still passes. Only a real shortfall,
             // such as 4.9999 on hand against 5 coming in, blocks the void.
-            if (available - row.Qty < -0.0000001m)
+            if (available - inRows.Where(x => x.ItemId == row.ItemId && x.WhId == row.WhId).Sum(x => x.Qty) < -0.0000001m)
                 throw new InvalidOperationException(daa.hnb.bqg() + row.Code +
                     daa.hnb.bqH() + available.ToString(daa.hnb.bkZ()) + daa.hnb.Db() +
                     daa.hnb.bqh() + row.Qty.ToString(daa.hnb.bkZ()) + daa.hnb.bqI());
