@@ -89,6 +89,7 @@ public sealed class InventoryTests(AppFixture app)
         var store = await InventorySeed.StoreAsync(app);
         var name = "pencil-" + Guid.NewGuid().ToString("N")[..6];
         var itemUnit = await InventorySeed.ItemUnitAsync(app, name);
+        await InventorySeed.ScalarAsync(app, "UPDATE posting_account_rule_master SET OverrideAccountID = DefaultAccountID + 1 WHERE RuleKey = 'INV_WRITE_OFF_SURPLUS'");
 
         var receipt = await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, 10));
         Assert.True(receipt.IsSuccessStatusCode, await receipt.Content.ReadAsStringAsync());
@@ -105,6 +106,10 @@ public sealed class InventoryTests(AppFixture app)
         Assert.Equal(store, sheet.GetProperty("storeID").GetInt32());
         Assert.Equal((name.ToUpperInvariant(), "Piece"), (sheet.GetProperty("lines")[0].GetProperty("itemCode").GetString(), sheet.GetProperty("lines")[0].GetProperty("unitName").GetString()));
         Assert.EndsWith("broken", sheet.GetProperty("lines")[0].GetProperty("notes").GetString());
+        // The write-off is a loss: the shortage account is debited, not the surplus account.
+        Assert.Equal(await InventorySeed.ScalarAsync(app, "SELECT AccountId FROM VoucherAccountRules WHERE RuleKey = 'INV_WRITE_OFF_SHORTAGE'"),
+            await InventorySeed.ScalarAsync(app, "SELECT l.account_id FROM journal_lines l JOIN journals j ON j.id = l.journal_id " +
+                "WHERE j.source_type = 'STOCK_DESTRUCTION' AND j.source_id = @id AND l.debit > 0", ("@id", id)));
         var moves = await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/movement/transactions?itemUnitId={itemUnit}");
         Assert.Equal(new[] { 3m, 10m }, moves.GetProperty("transactions").EnumerateArray().Select(t => t.GetProperty("quantity").GetDecimal()).Order());
         Assert.All(moves.GetProperty("transactions").EnumerateArray(), t => Assert.Equal("Piece", t.GetProperty("unitName").GetString()));
@@ -123,6 +128,11 @@ public sealed class InventoryTests(AppFixture app)
         Assert.True((await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, 4))).IsSuccessStatusCode);
 
         Assert.False((await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, -5))).IsSuccessStatusCode);
+        // Two lines of the same item are held to the stock together.
+        var line = new { itemUnitID = itemUnit, qty = -3m, cost = 2m, notes = "x" };
+        Assert.False((await admin.PostAsJsonAsync("/api/inventory/movement/adjust", new { storeID = store, adjustmentDate = "2026-03-01", notes = "count", lines = new[] { line, line } })).IsSuccessStatusCode);
+        var twice = new[] { new { itemUnitID = itemUnit, qty = 3m, cost = 0m }, new { itemUnitID = itemUnit, qty = 3m, cost = 0m } };
+        Assert.False((await admin.PostAsJsonAsync("/api/inventory/movement/destruction", new { storeID = store, destructionDate = "2026-03-05", reason = "broken", lines = twice })).IsSuccessStatusCode);
         var noReason = await admin.PostAsJsonAsync("/api/inventory/movement/destruction", new
         {
             storeID = store, destructionDate = "2026-03-05", reason = " ", lines = new[] { new { itemUnitID = itemUnit, qty = 1m, cost = 0m } },
