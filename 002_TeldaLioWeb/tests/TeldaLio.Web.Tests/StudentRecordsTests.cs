@@ -181,7 +181,7 @@ public sealed class StudentRecordsTests(AppFixture app)
             return await c.PostAsync($"/api/student-archive/students/{id}/documents?{query}", form);
         }
         var pdf = "%PDF-1.4 decision"u8.ToArray();
-        var first = await Ok(await Upload("category=admission&kind=document&notes=n1", "decision.pdf", pdf));
+        var first = await Ok(await Upload("category=decision&kind=document&notes=n1", "decision.pdf", pdf));
         Assert.Equal("القرارات", first.GetProperty("category").GetString());
         await Task.Delay(1100); // the list orders by the second it was saved
         await Ok(await Upload("category=personal_documents&kind=image", "card.png", [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]));
