@@ -110,6 +110,7 @@ public sealed class FeesTests(AppFixture app)
         Assert.Equal((2, true), (row.GetProperty("installments").GetInt32(), row.GetProperty("canCancel").GetBoolean()));
         var cancelled = await JsonAsync(await admin.PostAsJsonAsync($"/api/finance/contracts/{assigned[1].Contract}/cancel", new { reason = "انسحاب" }));
         Assert.Equal(2, cancelled.GetProperty("result").GetProperty("reversedEntries").GetInt32());
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/finance/contracts/{assigned[1].Contract}/cancel", new { reason = "انسحاب" })).StatusCode);
         var left = await admin.GetFromJsonAsync<JsonElement>($"/api/finance/receipts/student-summary/{assigned[1].Student}");
         Assert.Equal((0, 0m), (left.GetProperty("installments").GetArrayLength(), left.GetProperty("dueNow").GetDecimal()));
         var due = (await admin.GetFromJsonAsync<JsonElement>("/api/fees-report/receivables")).GetProperty("summary").GetProperty("totalDue").GetDecimal();
