@@ -136,7 +136,7 @@ public sealed class StudentsTests(AppFixture app)
     {
         var admin = await app.AdminAsync();
         var tag = Guid.NewGuid().ToString("N")[..6];
-        object Item(string code, decimal amount, int? rec = null) => new { feeCode = code, feeName = "رسوم " + code, feeType = "شهریه", defaultAmount = amount, isActive = true, receivableAccountID = rec };
+        object Item(string code, decimal amount, int? rec = null, int? rev = null) => new { feeCode = code, feeName = "رسوم " + code, feeType = "شهریه", defaultAmount = amount, isActive = true, receivableAccountID = rec, revenueAccountID = rev };
         var created = await admin.PostAsJsonAsync("/api/school/fee-items", Item("T" + tag, 900000));
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("feeItemID").GetInt32();
@@ -145,6 +145,10 @@ public sealed class StudentsTests(AppFixture app)
         var edited = await (await admin.PutAsJsonAsync($"/api/school/fee-items/{id}", Item("T" + tag, 750000, group.GetProperty("accountID").GetInt32()))).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(750000m, edited.GetProperty("defaultAmount").GetDecimal());
         Assert.Equal(("1103", JsonValueKind.Null), (edited.GetProperty("receivableAccountCode").GetString(), edited.GetProperty("deferredRevenueAccountID").ValueKind));
+        // A revenue account must be a posting (leaf) account, not a group.
+        var leaf = (await (await admin.PostAsJsonAsync("/api/accounts", new { accountName = "Fees " + tag, parentAccountID = group.GetProperty("accountID").GetInt32(), accountType = "A", dmType = 0, isMainAccount = false })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("accountID").GetInt32();
+        Assert.True((await admin.PutAsJsonAsync($"/api/school/fee-items/{id}", Item("T" + tag, 750000, rev: leaf))).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync($"/api/school/fee-items/{id}", Item("T" + tag, 750000, rev: group.GetProperty("accountID").GetInt32()))).StatusCode);
         var list = await admin.GetFromJsonAsync<JsonElement>($"/api/school/fee-items?q=T{tag}");
         Assert.Single(list.EnumerateArray());
 
