@@ -133,9 +133,13 @@ public sealed class StudentRecordsTests(AppFixture app)
 
         var tab = await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=Installments&pageSize=2"));
         Assert.Equal((3, 2, "2026-11-15T00:00:00"), (tab.GetProperty("totalCount").GetInt32(), tab.GetProperty("items").GetArrayLength(), tab.GetProperty("items")[0].GetProperty("dueDate").GetString()));
-        await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=receipts"));
+        // A receipt, an open credit and an annulled receipt: each counts once, the annulled one not at all.
+        await InventorySeed.ScalarAsync(app, "INSERT INTO StudentReceipts (StudentID, ReceiptDate, ReceiptAmount, OpenCredit, Annulled) VALUES (@s, '2026-09-20', 50000, 0, 0), (@s, '2026-09-21', 100000, 1, 0), (@s, '2026-09-22', 70000, 0, 1)", ("@s", id));
+        Assert.Equal(2, (await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=receipts"))).GetProperty("totalCount").GetInt32());
         await Ok(await c.GetAsync($"/api/student-profile/{id}/details?tab=attendance"));
-        var header = (await c.GetFromJsonAsync<JsonElement>($"/api/finance/student-account/{id}")).GetProperty("info");
+        var account = await c.GetFromJsonAsync<JsonElement>($"/api/finance/student-account/{id}");
+        Assert.Equal(150000m, account.GetProperty("totalCredit").GetDecimal());
+        var header = account.GetProperty("info");
         Assert.Equal(($"Grade 1 {tag}", $"1A {tag}", $"1A-S1 {tag}"), (header.GetProperty("gradeName").GetString(), header.GetProperty("className").GetString(), header.GetProperty("sectionName").GetString()));
         var due = await c.GetFromJsonAsync<JsonElement>($"/api/finance/receipts/student-summary/{id}");
         Assert.Equal(($"كريم {tag}", 900000m, 0m, 0m, 900000m), (due.GetProperty("studentName").GetString(), due.GetProperty("totalFees").GetDecimal(),
