@@ -625,9 +625,7 @@ public sealed class TransportationService
         if (busId.HasValue) cmd.Parameters.AddWithValue("@bus", busId);
         if (classId.HasValue) cmd.Parameters.AddWithValue("@cls", classId);
         if (direction is "morning" or "afternoon") cmd.Parameters.AddWithValue("@dir", direction);
-        // The search term is trimmed but has no wildcards added, so LIKE matches the whole field
-        // unless the caller includes % itself.
-        if (!string.IsNullOrWhiteSpace(q)) cmd.Parameters.AddWithValue("@q", q.Trim());
+        if (!string.IsNullOrWhiteSpace(q)) cmd.Parameters.AddWithValue("@q", "%" + q.Trim() + "%");
         var list = new List<AssignmentRow>();
         await using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
