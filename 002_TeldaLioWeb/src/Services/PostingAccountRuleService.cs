@@ -67,9 +67,7 @@ public sealed class PostingAccountRuleService
         // Blank filters become NULL, and the query's "@x IS NULL OR ..." guard then skips that
         // condition entirely.
         command.Parameters.AddWithValue("@module", string.IsNullOrWhiteSpace(module) ? DBNull.Value : module.Trim());
-        // No wildcards are added around the search text. LIKE therefore matches the whole column
-        // value unless the caller includes % or _ in q.
-        command.Parameters.AddWithValue("@q", string.IsNullOrWhiteSpace(q) ? DBNull.Value : q.Trim());
+        command.Parameters.AddWithValue("@q", string.IsNullOrWhiteSpace(q) ? DBNull.Value : "%" + q.Trim() + "%");
         // The enabled flag is sent as 1 or 0 to match the IsEnabled column. A null flag returns
         // both enabled and disabled rules.
         command.Parameters.AddWithValue("@enabled", enabled.HasValue ? (enabled.Value ? 1 : 0) : DBNull.Value);
