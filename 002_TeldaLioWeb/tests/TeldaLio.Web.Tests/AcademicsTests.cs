@@ -266,6 +266,16 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal((1, 3), (plan.GetProperty("planLines").GetInt32(), plan.GetProperty("planPeriods").GetInt32()));
         var copied = await Post(c, $"/api/school/schedule/rules/study-plan/copy-from-sections?yearId={s.Year}", new { });
         Assert.Equal(1, copied.GetProperty("copied").GetInt32());
+
+        // The standard template finds the subjects it made before, in a grade 1–3 section too.
+        var firstGrade = (await Post(c, "/api/structure/grades", new { stageID = s.Stage, gradeCode = "F" + tag, gradeName = "الصف الأول " + tag, gradeOrder = 1, isActive = true })).GetProperty("gradeID").GetInt32();
+        var firstClass = (await Post(c, "/api/structure/classes", new { academicYearID = s.Year, gradeID = firstGrade, classCode = "F" + tag, className = $"1A {tag}", capacity = 30, isActive = true })).GetProperty("classID").GetInt32();
+        var firstSection = (await Post(c, "/api/structure/sections", new { classID = firstClass, sectionCode = "S1", sectionName = $"1S1 {tag}", capacity = 15, isActive = true })).GetProperty("sectionID").GetInt32();
+        foreach (var section in new[] { s.Section2, firstSection })
+        {
+            async Task<string> Template() => (await Get(c, $"/api/school/schedule/rules/study-plan/standard-template?gradeId={section}")).ToString();
+            Assert.Equal(await Template(), await Template());
+        }
     }
 
     [Fact]
@@ -388,6 +398,10 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal(36m, marks.EnumerateArray().Single(m => m.GetProperty("studentID").GetInt32() == good).GetProperty("score").GetDecimal());
         Assert.False(marks.EnumerateArray().Single(m => m.GetProperty("studentID").GetInt32() == weak).GetProperty("isPassed").GetBoolean());
         Assert.Equal(1, (await Get(c, $"/api/school/exams?yearId={s.Year}")).GetProperty("total").GetInt32());
+        // An exam named final, given no kind, is a final exam.
+        var listed = (await Get(c, $"/api/school/exams?yearId={s.Year}")).GetProperty("items")[0];
+        var final = await Post(c, "/api/school/exams", new { examTermID = listed.GetProperty("examTermID").GetInt32(), academicYearID = s.Year, classID = s.Class, sectionID = (int?)null, subjectID = listed.GetProperty("subjectID").GetInt32(), examCode = "AR9", examName = "Arabic نهائي", examDate = "2030-12-10", startTime = "08:30:00", durationMinutes = 60, maxGrade = 100, minPassGrade = 50, notes = (string?)null });
+        Assert.Equal("Final", final.GetProperty("examKind").GetString());
         Assert.False((await c.PostAsJsonAsync($"/api/school/exams/{exam}/grades", new { grades = new[] { new { studentID = good, score = 41m, isAbsent = false, notes = "" } } })).IsSuccessStatusCode);
 
         await Post(c, $"/api/school/exams/{exam}/lock", new { @lock = true });
