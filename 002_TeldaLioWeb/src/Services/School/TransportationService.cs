@@ -142,18 +142,18 @@ public sealed class TransportationService
                      JOIN tbl_SchoolTransportationRoute rr ON rr.RouteID=x.RouteID
                      WHERE rr.BusID=b.BusID AND x.IsActive=1
                        AND (x.Direction IN ('morning','both'))
-                       AND (rr.AcademicYearID=@y OR rr.AcademicYearID IS NULL AND @cy IS NOT NULL AND @y=@cy)) AS MorningLoad,
+                       AND (x.AcademicYearID=@y OR x.AcademicYearID IS NULL AND @cy IS NOT NULL AND @y=@cy)) AS MorningLoad,
                    (SELECT COUNT(*) FROM tbl_PassengerAssignment x
                      JOIN tbl_SchoolTransportationRoute rr ON rr.RouteID=x.RouteID
                      WHERE rr.BusID=b.BusID AND x.IsActive=1
                        AND (x.Direction IN ('afternoon','both'))
-                       AND (rr.AcademicYearID=@y OR rr.AcademicYearID IS NULL AND @cy IS NOT NULL AND @y=@cy)) AS AfternoonLoad,
+                       AND (x.AcademicYearID=@y OR x.AcademicYearID IS NULL AND @cy IS NOT NULL AND @y=@cy)) AS AfternoonLoad,
                    (SELECT COUNT(*) FROM tbl_SchoolTransportationRoute rr WHERE rr.BusID=b.BusID
                      AND (rr.AcademicYearID=@y OR rr.AcademicYearID IS NULL AND @cy IS NOT NULL AND @y=@cy)) AS RouteCount,
                    (SELECT COUNT(*) FROM tbl_PassengerAssignment x
                      JOIN tbl_SchoolTransportationRoute rr ON rr.RouteID=x.RouteID
                      WHERE rr.BusID=b.BusID AND x.IsActive=1
-                       AND (rr.AcademicYearID=@y OR rr.AcademicYearID IS NULL AND @cy IS NOT NULL AND @y=@cy)) AS AssignedStudents
+                       AND (x.AcademicYearID=@y OR x.AcademicYearID IS NULL AND @cy IS NOT NULL AND @y=@cy)) AS AssignedStudents
             FROM tbl_SchoolBus b
             LEFT JOIN tbl_Staff d ON d.StaffID=b.DriverStaffID
             WHERE 1=1" + (active.HasValue ? " AND b.IsActive=@a" : "") + " ORDER BY b.BusCode");
