@@ -125,6 +125,11 @@ public sealed class AttendanceTests(AppFixture app)
         var holiday = await PostJson(client, $"{policy}/holidays", new { holidayName = name + " day", fromDate = DateTime.Today.AddDays(10), toDate = DateTime.Today.AddDays(11), holidayType = "Official", isRecurring = false });
         var holidays = await client.GetFromJsonAsync<JsonElement>($"{policy}/holidays");
         Assert.Contains(holidays.EnumerateArray(), h => h.GetProperty("holidayID").GetInt32() == holiday.GetProperty("id").GetInt32());
+        // A yearly holiday entered with last year's date is a holiday this year too.
+        var yearly = new DateTime(DateTime.Today.Year, 1, 20);
+        await PostJson(client, $"{policy}/holidays", new { holidayName = name + " yearly", fromDate = yearly.AddYears(-1), toDate = yearly.AddYears(-1), holidayType = "Official", isRecurring = true });
+        var board = (await client.GetFromJsonAsync<JsonElement>($"/api/school/staff-attendance-live/day?date={yearly:yyyy-MM-dd}")).GetProperty("board");
+        Assert.Equal(name + " yearly", board.GetProperty("holiday").GetString());
 
         await PostJson(client, $"{policy}/time-permissions", new { staffID = staffId, permDate = DateTime.Today, fromTime = "09:00", toTime = "10:30", reason = "clinic" });
         var permissions = await client.GetFromJsonAsync<JsonElement>($"{policy}/time-permissions?staffId={staffId}");
