@@ -53,7 +53,7 @@ public sealed class PosTests(AppFixture app)
         var ret = await admin.PostAsJsonAsync("/api/pos/returns", new { shiftID = shift, storeID = store, parentInvoiceID = 1, lines = new[] { new { itemUnitID = 1, quantity = 1m } } });
         Assert.DoesNotContain("شیفت بسته است", await ret.Content.ReadAsStringAsync());
         Assert.True((await admin.GetAsync("/api/pos/catalog/customers")).IsSuccessStatusCode);
-        // The close gets past its held tickets to the book balance (hidden text).
+        // The close gets past the delete of its counts to the book balance (hidden text).
         var close = await admin.PostAsJsonAsync($"/api/pos/shifts/{shift}/close", new { countedCash = 0m });
         Assert.DoesNotContain("index", await close.Content.ReadAsStringAsync());
     }
