@@ -6,7 +6,7 @@ namespace TeldaLio.Web.Services;
 
 public sealed partial class SchoolStructureService
 {
-#if SCHOOL_STRUCTURE_DUPLICATES // a second DeleteGradeAsync; the one built is in SchoolStructureService.5.cs
+#if SCHOOL_STRUCTURE_DUPLICATES // a second DeleteGradeAsync; the one built is in SchoolStructureService.RetireOrDelete.cs
     /// <summary>
     /// Mirrors the year delete, but for a grade. A grade that still has dependants is only
     /// soft-deleted.

@@ -69,7 +69,7 @@ namespace TeldaLio.Web.Services
             return new DeleteSectionResult("deleted", GradeSectionStructureErrorMessages.SectionDeleted);
         }
 
-#if SCHOOL_STRUCTURE_DUPLICATES // a second DeleteStageAsync; the one built is in SchoolStructureService.2.cs
+#if SCHOOL_STRUCTURE_DUPLICATES // a second DeleteStageAsync; the one built is in SchoolStructureService.Years.cs
         /// <summary>
         /// Both branches return true, so the flag does not tell the caller which branch ran. Only
         /// the message differs.

@@ -10,7 +10,7 @@ namespace TeldaLio.Web.Services;
 
 public sealed partial class SchoolStructureService
 {
-#if SCHOOL_STRUCTURE_DUPLICATES // a third DeleteStageAsync; the one built is in SchoolStructureService.2.cs
+#if SCHOOL_STRUCTURE_DUPLICATES // a third DeleteStageAsync; the one built is in SchoolStructureService.Years.cs
     /// <summary>
     /// A stage that records still refer to is only retired, not removed; only a stage with zero
     /// linked records is removed outright.
