@@ -1,8 +1,8 @@
 -- Foundation: users, roles and their permissions, sign-in attempts, password recovery, the audit
 -- log, settings, and the rows that first setup writes (institution, fiscal year, academic year,
 -- fee items and plans, courses). Where the code reads these under another name, that name is a
--- view of the written table or a generated column of it. Tables that later parts also fill are
--- created here with the columns this part uses; their files add theirs with ADD COLUMN IF NOT EXISTS.
+-- view of the written table or a generated column of it. Tables that later files also fill are
+-- created here with the columns this file uses; their files add theirs with ADD COLUMN IF NOT EXISTS.
 
 -- ---------------------------------------------------------------- roles and users
 CREATE TABLE IF NOT EXISTS roles (RoleID INT AUTO_INCREMENT PRIMARY KEY);

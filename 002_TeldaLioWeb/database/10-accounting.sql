@@ -1,4 +1,4 @@
--- Accounting (part 1): currencies, cost centres, fiscal years, the chart of accounts and the one
+-- Accounting: currencies, cost centres, fiscal years, the chart of accounts and the one
 -- journal (RegHead / RegBody) that every form posts to and every report reads. The forms spell
 -- these tables under many names; each such name is a view of the table here, its columns aliased.
 

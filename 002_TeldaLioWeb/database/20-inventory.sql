@@ -1,4 +1,4 @@
--- Inventory, invoices and POS (part 2). The tables the jobs write, and, where another file reads
+-- Inventory, invoices and POS. The tables the jobs write, and, where another file reads
 -- the same rows under another name, a view of the written table.
 
 -- ---------------------------------------------------------------- units, categories, stores

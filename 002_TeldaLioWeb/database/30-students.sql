@@ -68,7 +68,7 @@ ALTER TABLE Sections
   ADD COLUMN IF NOT EXISTS IsActive TINYINT(1) AS (Status) VIRTUAL;
 
 CREATE OR REPLACE VIEW GradeLevel AS SELECT StageID, Name AS StageName FROM Stages;
--- Fee plans read years and grades through their own views: part 4 redefines AcademicYear (timetable columns)
+-- Fee plans read years and grades through their own views: 40-academics.sql redefines AcademicYear (timetable columns)
 -- and Grade (one row per section), so the fee code keeps the shape it was written for here.
 CREATE OR REPLACE VIEW FeeAcademicYear AS
   SELECT id AS AcademicYearID, year_name AS AcademicYearName, start_date AS StartDate, end_date AS EndDate,
@@ -1038,7 +1038,7 @@ CREATE OR REPLACE VIEW dq_school_sections AS SELECT StageID AS id, Name AS name 
 -- StudentArchiveService reads the student's folder context through these names.
 CREATE OR REPLACE VIEW Student AS SELECT s.*, s.NationalID AS national_id, s.full_name_ar AS name FROM students s;
 ALTER TABLE StudentEnrollments ADD COLUMN IF NOT EXISTS enrolled_on DATETIME AS (EnteredAt) VIRTUAL;
--- Its enrolment's grade is a course grade (stage, grade and section): the enrolment's section, as in part 4's Grade view.
+-- Its enrolment's grade is a course grade (stage, grade and section): the enrolment's section, as in 40-academics.sql's Grade view.
 CREATE OR REPLACE VIEW Enrollment AS
   SELECT EnrollmentID, AcademicYearID, GradeID, StageID, student_id, enrolled_on, SectionID AS grade_id FROM StudentEnrollments;
 CREATE OR REPLACE VIEW academic_year AS SELECT id, year_name AS name FROM sch_academic_year;
@@ -1055,7 +1055,7 @@ CREATE OR REPLACE TRIGGER FeePlanLine_Total AFTER UPDATE ON FeePlanLine FOR EACH
 CREATE OR REPLACE TRIGGER FeePlanLine_Total_Gone AFTER DELETE ON FeePlanLine FOR EACH ROW
   UPDATE FeePlan SET TotalAmount = (SELECT COALESCE(SUM(Amount), 0) FROM FeePlanLine WHERE FeePlanID = OLD.FeePlanID AND IsActive = 1) WHERE FeePlanID = OLD.FeePlanID;
 
--- ---------------------------------------------------------------- discounts, refunds, guardians, contracts (issue 5, helper D)
+-- ---------------------------------------------------------------- discounts, refunds, guardians, contracts
 -- Reschedule writes an installment through StudentFeeInstallment (Amount is PayableAmount); discounts and
 -- the installment list read its original amount (SCH_FeeInstallment.TotalAmount, BaseAmount): it starts as the payable.
 CREATE OR REPLACE TRIGGER trg_fee_installment_original BEFORE INSERT ON FeeInstallments FOR EACH ROW

@@ -336,7 +336,7 @@ CREATE OR REPLACE VIEW exam_instances AS
 
 
 -- ---------------------------------------------------------------- timetable
--- Staff (issue 7 fills it; declared in 30-students.sql); the timetable reads its teachers' names and daily caps.
+-- Staff (50-staff.sql fills it; declared in 30-students.sql); the timetable reads its teachers' names and daily caps.
 ALTER TABLE staff
   ADD COLUMN IF NOT EXISTS FullName VARCHAR(200) NOT NULL DEFAULT '',
   ADD COLUMN IF NOT EXISTS StaffType VARCHAR(30) NOT NULL DEFAULT 'STAFF',
@@ -658,7 +658,7 @@ DELIMITER ;
 CREATE OR REPLACE VIEW student_results AS
   SELECT g.StudentID AS Student_ID, e.GradeID AS Grade_id, g.Score, e.MinPassGrade AS PassThreshold, e.AcademicYearID AS AcademicYear_id
   FROM exam_grades g JOIN exams e ON e.ExamID = g.ExamID;
--- Fee and attendance figures it reads (issues 5 and 7 keep them).
+-- Fee and attendance figures it reads.
 CREATE TABLE IF NOT EXISTS fee_payments (id INT AUTO_INCREMENT PRIMARY KEY);
 ALTER TABLE fee_payments ADD COLUMN IF NOT EXISTS PaymentDate DATE NULL, ADD COLUMN IF NOT EXISTS PaidAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
   ADD COLUMN IF NOT EXISTS Status VARCHAR(20) NULL;

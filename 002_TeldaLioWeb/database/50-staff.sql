@@ -1,5 +1,5 @@
--- Staff, HR, payroll and attendance (part 5).
--- Tables other parts also name are created only if missing and get their columns with
+-- Staff, HR, payroll and attendance.
+-- Tables other files also name are created only if missing and get their columns with
 -- ADD COLUMN IF NOT EXISTS. Where the code reads one table under several column or table names,
 -- generated columns and views join them to the table that is written.
 

@@ -1,8 +1,8 @@
 namespace TeldaLio.Web.Controllers.School;
 
 // The permission actions and fixed texts that the academics controllers name. Actions are the
-// names PermissionService maps to its grant columns. The classes are partial, so controllers of
-// other parts in this namespace can keep their own members beside these.
+// names PermissionService maps to its grant columns. The classes are partial, so other controllers
+// in this namespace can keep their own members beside these.
 
 internal static partial class PermissionCols
 {
