@@ -45,7 +45,7 @@ public sealed record AccountCodeSettings(int RootCodeDigits, int ChildCodeDigits
 public sealed record DeleteAccountResult(string Action, string Message);
 
 /// <summary>Root account types: asset, liability, equity (Q), revenue (M) and expense.</summary>
-public enum GLAccographType { A, L, Q, M, E }
+public enum GLAccountType { A, L, Q, M, E }
 
 /// <summary>How an account takes currencies.</summary>
 public enum AccountCurrencyPolicyType { Free, FollowSegment, Single }

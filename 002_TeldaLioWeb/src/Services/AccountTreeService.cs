@@ -12,7 +12,7 @@ public sealed class AccountTreeService
     /// Type and currency-policy lookups ignore case.
     /// </summary>
     private static readonly HashSet<string> AccountTypes = new(StringComparer.OrdinalIgnoreCase)
-    { nameof(GLAccographType.A), nameof(GLAccographType.L), nameof(GLAccographType.Q), nameof(GLAccographType.M), nameof(GLAccographType.E) };
+    { nameof(GLAccountType.A), nameof(GLAccountType.L), nameof(GLAccountType.Q), nameof(GLAccountType.M), nameof(GLAccountType.E) };
 
     private static readonly HashSet<string> CurrencyPolicies = new(StringComparer.OrdinalIgnoreCase)
     { nameof(AccountCurrencyPolicyType.Free), nameof(AccountCurrencyPolicyType.FollowSegment), nameof(AccountCurrencyPolicyType.Single) };
@@ -286,11 +286,11 @@ public sealed class AccountTreeService
     /// </summary>
     private static int? AccountTypeToRootCatID(string accountType) => accountType switch
     {
-        nameof(GLAccographType.A) => 1,
-        nameof(GLAccographType.L) => 2,
-        nameof(GLAccographType.Q) => 2,
-        nameof(GLAccographType.E) => 3,
-        nameof(GLAccographType.M) => 4,
+        nameof(GLAccountType.A) => 1,
+        nameof(GLAccountType.L) => 2,
+        nameof(GLAccountType.Q) => 2,
+        nameof(GLAccountType.E) => 3,
+        nameof(GLAccountType.M) => 4,
         _ => null
     };
 
