@@ -13,7 +13,7 @@ public sealed partial class SchoolStructureService
     /// </summary>
     public async Task<DeleteStageResult> DeleteStageAsync(int id, int userId)
     {
-        await using var connection = afwf.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         // Counted first so the number reflects grades linked before this call changed anything.
         var linked = await CountStageLinkedAsync(connection, id);
@@ -36,7 +36,7 @@ WHERE id=@id;
     /// </summary>
     public async Task<IReadOnlyList<AcademicYearListItem>> GetAcademicYearsAsync()
     {
-        await using var connection = afwf.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var command = connection.CreateCommand("""
 SELECT ay.id, ay.year_name, ay.start_date, ay.end_date, ay.is_active, ay.is_closed,
@@ -63,7 +63,7 @@ ORDER BY ay.is_active DESC, ay.start_date DESC, ay.id DESC;
     public async Task<AcademicYearListItem> CreateAcademicYearAsync(SaveAcademicYearRequest request, int userId)
     {
         ValidateYear(request);
-        await using var connection = afwf.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var tx = await connection.BeginTransactionAsync();
         int id;
@@ -99,7 +99,7 @@ SELECT LAST_INSERT_ID();
     public async Task<AcademicYearListItem> UpdateAcademicYearAsync(int id, SaveAcademicYearRequest request, int userId)
     {
         ValidateYear(request);
-        await using var connection = afwf.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var command = connection.CreateCommand("""
 UPDATE sch_academic_year SET year_name=@name,start_date=@start,end_date=@end,is_active=@active,is_closed=@closed,notes=@notes WHERE id=@id AND is_deleted=0;
@@ -132,7 +132,7 @@ UPDATE sch_academic_year SET year_name=@name,start_date=@start,end_date=@end,is_
     /// </summary>
     public async Task<DeleteAcademicYearResult> DeleteAcademicYearAsync(int id, int userId)
     {
-        await using var connection = afwf.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         // Counted before the updates, because afterwards every stage of this year would already be
         // flagged deleted.
@@ -160,7 +160,7 @@ UPDATE sch_section SET is_deleted=1, is_visible=0, is_active=0 WHERE class_id IN
     /// </summary>
     public async Task<SchoolStructure> GetStructureAsync()
     {
-        await using var connection = afwf.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         // The stage count covers only school stages. The grade, class and section counts cover
         // visible, active rows.
@@ -238,7 +238,7 @@ ORDER BY ay.start_date DESC, s.stage_order, g.grade_order, c.class_name, sec.sec
     public async Task<CopyYearResult> CopyYearStructureAsync(int fromYearId, SaveAcademicYearRequest newYear, bool copySubjectAssignments, int userId)
     {
         ValidateYear(newYear);
-        await using var connection = afwf.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var tx = await connection.BeginTransactionAsync();
         try

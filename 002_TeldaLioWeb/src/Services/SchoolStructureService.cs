@@ -12,7 +12,6 @@ public sealed partial class SchoolStructureService
     private readonly AuditLogService _auditLog;
     public SchoolStructureService(MelroliaConnectionFactory db, AuditLogService auditLog) { _db = db; _auditLog = auditLog; }
     // The pieces of this class name the one connection factory differently.
-    private MelroliaConnectionFactory afwf => _db;
     private MelroliaConnectionFactory dbFactory => _db;
     private MelroliaConnectionFactory _connectionFactory => _db;
 
