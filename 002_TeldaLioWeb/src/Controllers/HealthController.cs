@@ -43,7 +43,7 @@ public sealed class HealthController : ControllerBase
         if (!await _perm.IsSystemAdminAsync(uid)) return StatusCode(403, new { error = "نیاز به دسترسی مدیر سیستم." });
         try
         {
-            await using var conn = (MySqlConnection)_db.CreateConnection();
+            await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
             await using var cmd = new MySqlCommand("select version();", conn);
             var version = (await cmd.ExecuteScalarAsync())?.ToString() ?? "unknown";

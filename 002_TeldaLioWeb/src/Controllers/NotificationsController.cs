@@ -89,7 +89,7 @@ public sealed class NotificationsController : ControllerBase
         // transfer items are queried at all.
         var showMoney = await CanSeeMoneyAsync(userId);
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         var items = new List<object>();
@@ -219,7 +219,7 @@ public sealed class NotificationsController : ControllerBase
 
         var showMoney = await CanSeeMoneyAsync(userId);
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // Three scalar subqueries in one round trip. Each must mirror the matching bell query so

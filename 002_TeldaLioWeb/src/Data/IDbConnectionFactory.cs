@@ -14,7 +14,7 @@ public sealed class DbSessionFactory(MelroliaConnectionFactory db) : IDbConnecti
 {
     public DbSession Create()
     {
-        var conn = (MySqlConnection)db.CreateConnection();
+        var conn = db.CreateConnection();
         conn.Open();
         return new DbSession(conn);
     }

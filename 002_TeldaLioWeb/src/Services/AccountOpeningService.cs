@@ -15,7 +15,7 @@ public sealed class AccountOpeningService
 
     public async Task<IReadOnlyList<FiscalYearSummary>> GetFiscalYearsAsync()
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand("""
             SELECT FiscalYearID, FiscalYearName, StartDate, EndDate, IsReadOnly, IsClosed, IsCurrent
@@ -38,7 +38,7 @@ public sealed class AccountOpeningService
 
     public async Task<IReadOnlyList<AccountOpeningItem>> GetAccountsForOpeningAsync(int? fiscalYearId = null)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // With no year given, the current year is used only if it is writable, not archived, and
         // either open or closed with a non-blank posting reason. If none qualifies, @fy is NULL
@@ -114,7 +114,7 @@ public sealed class AccountOpeningService
                     MoneyLimits.AmountMessage($"ردیف {i + 1}"));
         }
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // The number of decimals allowed comes from the base currency in the database, so the same
         // amount can pass or fail depending on that setting.

@@ -29,7 +29,7 @@ public sealed class AccountTreeService
 
     public async Task<IReadOnlyList<AccountListItem>> GetAccountsAsync(string? q, string? type)
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var command = new MySqlCommand(@"SELECT a.*, c.CurrencyCode, c.CurrencySymbol, up.PriceLevelNameLst, ct.CatIDNm AS AccountCatName, up2.PersonNameLst AS PartnerPersonName, CONCAT(u2.UserFName,' ',u2.UserLName) AS CreatedBy, CONCAT(u3.UserFName,' ',u3.UserLName) AS ModifiedBy FROM tbl_mg_accmain a LEFT JOIN tbl_mg_currency c ON c.CurrencyID = a.CurrencyID LEFT JOIN tbl_mg_userpricelevels up ON up.PriceLevelID = a.PriceLevelID LEFT JOIN tbl_mg_accmaincat ct ON ct.AccMainCatID = a.AccountCatID LEFT JOIN tbl_mg_userpersons up2 ON up2.PersonID = a.PartnerPersonID LEFT JOIN tbl_mg_users u2 ON u2.UserID = a.CreateUser LEFT JOIN tbl_mg_users u3 ON u3.UserID = a.ModifyUser WHERE (@search IS NULL OR a.AccCode LIKE CONCAT('%', @search, '%') OR a.AccountName LIKE CONCAT('%', @search, '%') OR a.Notes LIKE CONCAT('%', @search, '%')) AND (@type IS NULL OR a.AccountType = @type) ORDER BY a.AccCode", connection);
         // Blank search and type filters are sent as NULL, so the matching "IS NULL" branch in the
@@ -44,7 +44,7 @@ public sealed class AccountTreeService
 
     public async Task<AccountCodeSettings> GetCodeSettingsAsync()
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         return await GetCodeSettingsAsync(connection, null);
     }
@@ -56,7 +56,7 @@ public sealed class AccountTreeService
     /// </summary>
     public async Task<string> PreviewNextAccountCodeAsync(int? parentAccountId)
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
         var parent = await GetParentAsync(connection, transaction, parentAccountId);
@@ -70,7 +70,7 @@ public sealed class AccountTreeService
         // and zero are both allowed.
         if (request.OpeningBalance is not null && request.OpeningBalance != 0)
             throw new InvalidOperationException("account.validation.openingBalance");
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
         try
@@ -112,7 +112,7 @@ public sealed class AccountTreeService
     public async Task<AccountListItem> UpdateAccountAsync(int id, SaveAccountRequest request)
     {
         Validate(request);
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
         try
@@ -197,7 +197,7 @@ public sealed class AccountTreeService
 
     private async Task<AccountListItem> GetAccountByIdAsync(int id)
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var command = new MySqlCommand(@"SELECT a.*, c.CurrencyCode, c.CurrencySymbol, up.PriceLevelNameLst, ct.CatIDNm AS AccountCatName, up2.PersonNameLst AS PartnerPersonName, CONCAT(u2.UserFName,' ',u2.UserLName) AS CreatedBy, CONCAT(u3.UserFName,' ',u3.UserLName) AS ModifiedBy FROM tbl_mg_accmain a LEFT JOIN tbl_mg_currency c ON c.CurrencyID = a.CurrencyID LEFT JOIN tbl_mg_userpricelevels up ON up.PriceLevelID = a.PriceLevelID LEFT JOIN tbl_mg_accmaincat ct ON ct.AccMainCatID = a.AccountCatID LEFT JOIN tbl_mg_userpersons up2 ON up2.PersonID = a.PartnerPersonID LEFT JOIN tbl_mg_users u2 ON u2.UserID = a.CreateUser LEFT JOIN tbl_mg_users u3 ON u3.UserID = a.ModifyUser WHERE a.AccMainID = @id", connection);
         command.Parameters.AddWithValue("@id", id);
@@ -443,7 +443,7 @@ public sealed class AccountTreeService
         if (!string.IsNullOrWhiteSpace(q)) where += " AND (AccountName LIKE @q OR AccCode LIKE @q)";
         if (invoiceType.HasValue) where += " AND AccountType = @AccTp";
         var sql = $"SELECT AccMainID, AccCode, AccountName FROM tbl_mg_accmain {where} ORDER BY AccCode LIMIT @top";
-        await using var cmd = new MySqlCommand(sql, (MySqlConnection)conn);
+        await using var cmd = new MySqlCommand(sql, conn);
         // The search text is wrapped in % for a contains match on either name or code; LIKE
         // wildcards typed by the user are not escaped.
         if (!string.IsNullOrWhiteSpace(q)) cmd.Parameters.AddWithValue("@q", $"%{q}%");

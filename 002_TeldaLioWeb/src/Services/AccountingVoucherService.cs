@@ -50,7 +50,7 @@ public sealed class AccountingVoucherService
         page     = Math.Max(1, page);
         pageSize = Math.Clamp(pageSize, 5, 100);
 
-        await using var conn = (MySqlConnection)db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
 
         // The same filter clause is used by the count and the data queries so that the total
@@ -107,7 +107,7 @@ LIMIT @limit OFFSET @offset", conn);
     /// <summary>سند کامل + ردیف‌ها برای فرم ویرایش.</summary>
     public async Task<VoucherFull?> GetByIdAsync(int shId)
     {
-        await using var conn = (MySqlConnection)db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
 
         await using var hCmd = new MySqlCommand(@"
@@ -216,7 +216,7 @@ WHERE l.Shomareh=@shRef AND l.CentercostID IS NOT NULL LIMIT 1", conn);
         var val = await validator.ValidateGeneralVoucherAsync(request, userId, null);
         if (!val.IsValid) throw new InvalidOperationException(string.Join("؛ ", val.Errors.Select(e => e.Message)));
 
-        await using var conn = (MySqlConnection)db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
 
@@ -435,7 +435,7 @@ VALUES
         var val = await validator.ValidateGeneralVoucherAsync(request, userId, shId);
         if (!val.IsValid) throw new InvalidOperationException(string.Join("؛ ", val.Errors.Select(e => e.Message)));
 
-        await using var conn = (MySqlConnection)db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
 
@@ -597,7 +597,7 @@ VALUES
     /// <summary>ابطال سند دستی: برگشت ثبت‌های دفتر و علامت‌گذاری سربرگ به‌عنوان ابطال‌شده.</summary>
     public async Task CancelAsync(int shId, int userId, string reason)
     {
-        await using var conn = (MySqlConnection)db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
 
         string src;
@@ -658,7 +658,7 @@ WHERE ShCode=@shRef";
     /// <summary>حذف سند دستی ابطال‌نشده — برگشت ثبت‌های دفتر و حذف کامل سربرگ و ردیف‌ها.</summary>
     public async Task DeleteAsync(int shId, int userId)
     {
-        await using var conn = (MySqlConnection)db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
 
         string src;

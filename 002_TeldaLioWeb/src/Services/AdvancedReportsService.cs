@@ -88,7 +88,7 @@ public sealed class AdvancedReportsService
     public async Task<PeriodComparisonResult> GetPeriodComparisonAsync(
         DateTime p1From, DateTime p1To, DateTime p2From, DateTime p2To)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // P1 and P2 totals
@@ -206,7 +206,7 @@ LIMIT 50;";
         int mainType   = isCustomer ? 2 : 1;
         int returnType = isCustomer ? 4 : 3;
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // The only values interpolated into this SQL are the two integer codes above. The row
@@ -277,7 +277,7 @@ LIMIT @limit;";
 
     private async Task<AgingReportResult> GetAgingAsync(DateTime asOf, bool isCustomer)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         int mainType   = isCustomer ? 2 : 1;

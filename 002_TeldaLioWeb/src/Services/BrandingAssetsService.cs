@@ -67,7 +67,7 @@ public sealed class BrandingAssetsService
 
     public async Task<IReadOnlyList<object>> ListAsync()
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT k, content_hash, mime, size_bytes, uploaded_at FROM settings_branding_file",
@@ -102,7 +102,7 @@ public sealed class BrandingAssetsService
             return null;
         }
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT bytes, mime FROM settings_branding_file WHERE k=@k",
@@ -143,7 +143,7 @@ public sealed class BrandingAssetsService
         var hash = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
         var url = UrlOf(key, hash);
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         // Upsert on the key replaces an existing image in place.
@@ -197,7 +197,7 @@ public sealed class BrandingAssetsService
             throw new ArgumentException("Неизвестный набор логотипов.");
         }
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         await using (var cmd = new MySqlCommand(

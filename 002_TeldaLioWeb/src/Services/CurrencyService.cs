@@ -14,7 +14,7 @@ public sealed class CurrencyService(MelroliaConnectionFactory db, IHttpClientFac
 
     public async Task<IReadOnlyList<CurrencyListItem>> GetCurrenciesAsync(bool activeOnly)
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
 
         await using var cmd = new MySqlCommand(hnb.bak(), connection);
@@ -30,7 +30,7 @@ public sealed class CurrencyService(MelroliaConnectionFactory db, IHttpClientFac
     public async Task<CurrencyListItem> SaveCurrencyAsync(int? id, SaveCurrencyRequest request, int userId)
     {
         ValidateCurrency(request);
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
 
@@ -92,7 +92,7 @@ public sealed class CurrencyService(MelroliaConnectionFactory db, IHttpClientFac
 
     public async Task<CurrencyListItem> SetBaseCurrencyAsync(int id, int userId)
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
 
@@ -172,7 +172,7 @@ public sealed class CurrencyService(MelroliaConnectionFactory db, IHttpClientFac
     /// </summary>
     public async Task<DeleteCurrencyResult> DeleteCurrencyAsync(int id)
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
 
         await using (var chk = new MySqlCommand(hnb.baE(), connection))
@@ -208,7 +208,7 @@ public sealed class CurrencyService(MelroliaConnectionFactory db, IHttpClientFac
 
     private async Task<CurrencyListItem> GetCurrencyByIdAsync(int id)
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var cmd = new MySqlCommand(hnb.bal(), connection);
         cmd.Parameters.AddWithValue(hnb.BxT(), id);
@@ -258,7 +258,7 @@ public sealed class CurrencyService(MelroliaConnectionFactory db, IHttpClientFac
     public async Task<IReadOnlyList<ExchangeRateListItem>> GetExchangeRatesAsync(
         int? fromCurrencyId, int? toCurrencyId, DateTime? startDate, DateTime? endDate, int pageSize = 100)
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var cmd = new MySqlCommand(hnb.bam(), connection);
         // Each null filter is passed as DBNull, leaving that filter unset for the query.
@@ -277,7 +277,7 @@ public sealed class CurrencyService(MelroliaConnectionFactory db, IHttpClientFac
     public async Task<ExchangeRateListItem> SaveExchangeRateAsync(SaveExchangeRateRequest req, int userId)
     {
         ValidateRate(req);
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
         try
@@ -305,7 +305,7 @@ public sealed class CurrencyService(MelroliaConnectionFactory db, IHttpClientFac
     public async Task<ExchangeRateListItem> UpdateExchangeRateAsync(long rateId, SaveExchangeRateRequest req, int userId)
     {
         ValidateRate(req);
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
         try
@@ -345,7 +345,7 @@ public sealed class CurrencyService(MelroliaConnectionFactory db, IHttpClientFac
 
     public async Task<DeleteExchangeRateResult> DeleteExchangeRateAsync(long rateId, int userId = 0)
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
         try

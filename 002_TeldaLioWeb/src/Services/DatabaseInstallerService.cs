@@ -25,7 +25,7 @@ public sealed class DatabaseInstallerService
     public async Task InitializeAsync()
     {
         string requiredVersion = await ReadRequiredVersionAsync();
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         // A missing version row or table is not treated as a match, so an uninstalled database
         // fails the version check below rather than starting up.
@@ -77,7 +77,7 @@ public sealed class DatabaseInstallerService
         string? templatePath = FindTemplatePath(_environment.ContentRootPath);
         string templateText = templatePath is null ? daa.hnb.cr() : await File.ReadAllTextAsync(templatePath);
 
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         var liveTables = await ReadLiveSchemaAsync(connection);

@@ -38,7 +38,7 @@ public sealed class DemoDataSeedService
     /// </summary>
     public async Task<DemoDataStatus> GetStatusAsync()
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT SettingValue, UpdatedAt FROM sch_system_settings WHERE SettingKey = @k", conn);
@@ -60,7 +60,7 @@ public sealed class DemoDataSeedService
     /// </summary>
     public async Task<DemoSeedResult> SeedAsync(int userId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // This check runs before the transaction. Student codes are reused on each run (DEMO-0001
@@ -118,7 +118,7 @@ public sealed class DemoDataSeedService
     /// </summary>
     public async Task<DemoSeedResult> ClearAsync(int userId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try

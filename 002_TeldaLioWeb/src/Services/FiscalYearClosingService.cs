@@ -32,7 +32,7 @@ public sealed class FiscalYearClosingService
 
     public async Task<IReadOnlyList<FiscalYearClosingSummary>> GetFiscalYearsAsync()
     {
-        var conn = (MySqlConnection)this._db.CreateConnection();
+        var conn = this._db.CreateConnection();
         try
         {
             await conn.OpenAsync();
@@ -49,7 +49,7 @@ public sealed class FiscalYearClosingService
 
     public async Task<FiscalYearClosingPreview> GetPreviewAsync(int fiscalYearId, YearEndOptions? options = null)
     {
-        var conn = (MySqlConnection)_db.CreateConnection();
+        var conn = _db.CreateConnection();
         try
         {
             await conn.OpenAsync();
@@ -70,7 +70,7 @@ public sealed class FiscalYearClosingService
         // its own connection.
         bool own = existing == null;
         MySqlConnection conn;
-        if (own) { conn = (MySqlConnection)_db.CreateConnection(); await conn.OpenAsync(); }
+        if (own) { conn = _db.CreateConnection(); await conn.OpenAsync(); }
         else conn = existing!;
         try
         {
@@ -90,7 +90,7 @@ public sealed class FiscalYearClosingService
     /// </summary>
     public async Task<FiscalYearClosingResult> ExecuteClosingAsync(int fiscalYearId, int userId, FiscalYearClosingRequest request)
     {
-        var conn = (MySqlConnection)_db.CreateConnection();
+        var conn = _db.CreateConnection();
         FiscalYearClosingResult closeRes;
         try
         {
@@ -243,7 +243,7 @@ public sealed class FiscalYearClosingService
         if (string.IsNullOrWhiteSpace(reason) || reason.Trim().Length < 3)
             throw new InvalidOperationException("برای بازگشایی سال مالی ثبت دلیل بازگشایی الزامی است.");
 
-        var conn = (MySqlConnection)_db.CreateConnection();
+        var conn = _db.CreateConnection();
         try
         {
             await conn.OpenAsync();
@@ -282,7 +282,7 @@ public sealed class FiscalYearClosingService
 
     public async Task<FiscalYearClosingSummary> OpenNextFiscalYearAsync()
     {
-        var conn = (MySqlConnection)this._db.CreateConnection();
+        var conn = this._db.CreateConnection();
         try
         {
             await conn.OpenAsync();

@@ -30,7 +30,7 @@ public sealed class GlobalSearchService
         // letter mapping; raw columns are matched with the trimmed term.
         var norm = ArabicSearch.Normalize(term);
         var results = new List<SearchResultItem>();
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         var allowedSecs = access.AllowedSections;
         // Sections are deduplicated and sorted, then joined into an IN list. A null

@@ -24,7 +24,7 @@ public sealed class InstitutionContextService
 
     public async Task<string> GetInstitutionTypeAsync()
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         await using var cmd = new MySqlCommand(
@@ -77,7 +77,7 @@ public sealed class InstitutionContextService
         // Any failure while reading the setting, including a connection error, counts as disabled.
         try
         {
-            await using var connection = (MySqlConnection)_db.CreateConnection();
+            await using var connection = _db.CreateConnection();
             await connection.OpenAsync();
             await using var cmd = new MySqlCommand(
                 "SELECT value FROM global_settings WHERE name='supplies_enabled'", connection);

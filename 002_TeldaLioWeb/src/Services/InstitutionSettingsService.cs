@@ -25,7 +25,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
 
     public async Task<InstitutionProfile?> GetProfileAsync()
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var command = new MySqlCommand(
             """
@@ -76,7 +76,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
 
     public async Task<IReadOnlyList<SchoolSettingListItem>> GetSchoolSettingsAsync(string? group)
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var command = new MySqlCommand(
             $"""
@@ -108,7 +108,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
     {
         Validate(request);
 
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         // The value is checked against the key's catalog editor before anything is written.
         // Reference kinds run a lookup on this same open connection, outside the transaction
@@ -158,7 +158,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
 
     private async Task<SchoolSettingListItem> GetSchoolSettingByKeyAsync(string settingKey)
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var command = new MySqlCommand(
             """
@@ -336,7 +336,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
 
     public async Task<ExtendedCompanyInfo?> GetExtendedCompanyInfoAsync()
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var command = new MySqlCommand(
             """
@@ -393,7 +393,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
     /// </summary>
     public async Task<bool> HasOperationsAsync()
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var cmd = new MySqlCommand(
             """
@@ -410,7 +410,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
 
     public async Task<string> GetSchoolLevelAsync()
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT SettingValue FROM SchoolSettings WHERE SettingKey = @k LIMIT 1",
@@ -478,7 +478,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
 
         // The level is upserted as a system setting in the 'school_profile' group. On an existing
         // row only SettingValue changes, so its group and IsSystem flag stay as they were.
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var cmd = new MySqlCommand(
             """
@@ -497,7 +497,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
     public async Task<Dictionary<string, string>> GetGradeNamesByCodeAsync()
     {
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var cmd = new MySqlCommand("SELECT GradeCode, GradeNameAr FROM Grades", connection);
         await using var r = await cmd.ExecuteReaderAsync();
@@ -568,7 +568,7 @@ public sealed partial class InstitutionSettingsService(MelroliaConnectionFactory
             }
         }
 
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var cmd = new MySqlCommand(
             """

@@ -18,7 +18,7 @@ public sealed class InventoryCostingPolicyService
 
     public async Task<string> GetCostMethodAsync()
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         return await GetCostMethodAsync(connection, null);
     }
@@ -50,7 +50,7 @@ WHERE usv.SettingKey = @key
 
     public async Task<(bool Allowed, string ReasonAr, string ReasonEn)> CanChangeCostMethodAsync()
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT 1 FROM InvStockLedger WHERE UnitNo = @unitNo LIMIT 1;",
@@ -76,7 +76,7 @@ WHERE usv.SettingKey = @key
         var (allowed, reasonAr, _) = await CanChangeCostMethodAsync();
         if (!allowed) throw new InvalidOperationException(reasonAr);
 
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var cmd = new MySqlCommand(
             """

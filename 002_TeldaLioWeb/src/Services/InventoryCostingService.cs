@@ -26,7 +26,7 @@ public sealed class InventoryCostingService
     /// </summary>
     public async Task<List<BatchSuggestionDto>> GetFefoSuggestionsForApiAsync(int itemUnitId, int storeId, decimal neededQty)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         var expiryWarningDays = await GetExpiryWarningDaysAsync(conn, tx: null);
         return await GetFefoSuggestionsAsync(conn, tx: null, itemUnitId, storeId, neededQty, expiryWarningDays);

@@ -16,7 +16,7 @@ public sealed partial class InventoryMovementService
       throw new InvalidOperationException("At least one transfer line is required.");
     }
 
-    await using var conn = (MySqlConnection)_db.CreateConnection();
+    await using var conn = _db.CreateConnection();
     await conn.OpenAsync();
     await using var tx = await conn.BeginTransactionAsync();
 

@@ -13,7 +13,7 @@ public sealed partial class InventoryMovementService
             throw new InvalidOperationException("آیتم کنترل/کسری حداقل یک سطر لازم دارد.");
         if (string.IsNullOrWhiteSpace(request.Reason))
             throw new InvalidOperationException("علت عدم مصرف/کسری الزامی است.");
-        await using var con = (MySqlConnection)_db.CreateConnection();
+        await using var con = _db.CreateConnection();
         await con.OpenAsync();
         await using var tx = await con.BeginTransactionAsync();
         try

@@ -15,7 +15,7 @@ public sealed partial class InventoryMovementService
             throw new InvalidOperationException("خطوط حواله درست از فاکتور‌های تایید شده خرید خالی است");
         }
 
-        await using var cn = (MySqlConnection)_db.CreateConnection();
+        await using var cn = _db.CreateConnection();
         await cn.OpenAsync();
         await using var tx = await cn.BeginTransactionAsync();
         try

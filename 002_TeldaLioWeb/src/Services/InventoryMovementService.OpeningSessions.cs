@@ -14,7 +14,7 @@ public sealed partial class InventoryMovementService
         int page,
         int pageSize)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         // Only active rows of the opening entry type are listed; the same filter is repeated
@@ -121,7 +121,7 @@ public sealed partial class InventoryMovementService
     /// </summary>
     public async Task<StockOpeningDetails?> GetOpeningDetailsAsync(int id)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         await using var hCmd = new MySqlCommand("""

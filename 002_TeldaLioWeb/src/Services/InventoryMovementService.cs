@@ -35,7 +35,7 @@ public sealed partial class InventoryMovementService
         // gives a negative offset.
         var offset = (page - 1) * pageSize;
 
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         // Balance = SUM(qty_in) - SUM(qty_out).
@@ -159,7 +159,7 @@ public sealed partial class InventoryMovementService
     {
         var offset = (page - 1) * pageSize;
 
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         // Null filters are neutral, as in the balance query. A to value at midnight excludes later
@@ -277,7 +277,7 @@ public sealed partial class InventoryMovementService
     {
         var offset = (page - 1) * pageSize;
 
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         var where =
@@ -348,7 +348,7 @@ public sealed partial class InventoryMovementService
     /// </summary>
     public async Task<StockDestructionDetails?> GetDestructionDetailsAsync(int id)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         const string headerSql =

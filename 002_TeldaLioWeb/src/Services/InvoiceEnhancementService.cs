@@ -18,7 +18,7 @@ public sealed class InvoiceEnhancementService
     public async Task<(int InvoiceType, int? AddUserId)?> GetOwnerAsync(int invoiceId)
     {
         // The cast requires the factory to return a MySqlConnection.
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(daa.hnb.bmr(), conn);
         cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
@@ -183,7 +183,7 @@ public sealed class InvoiceEnhancementService
     // ---------------- convert a quotation into a sale ----------------
     public async Task<int> ConvertQuotationToSaleAsync(int quotationId, int userId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
 
@@ -551,7 +551,7 @@ public sealed class InvoiceEnhancementService
             // The number is drawn inside the transaction, so a rollback also covers the counter
             // work done on this connection.
             var (nextNum, code, serialNumber) =
-                await InvoiceNumberingService.NextDraftNumberAsync((MySqlConnection)conn, (MySqlTransaction)tx, req.SaleMode, req.InvoiceDate);
+                await InvoiceNumberingService.NextDraftNumberAsync(conn, tx, req.SaleMode, req.InvoiceDate);
 
             // The header total equals the line totals, less the header discount, plus tax and
             // shipping. Lines of 2×50−10 and 1×20 give 110; with a discount of 5, tax of 10 and

@@ -16,7 +16,7 @@ public sealed class InvoiceReportsService
     {
         // The cast is needed because MySqlCommand takes a MySqlConnection. The factory must hand
         // out MySqlConnector connections.
-        await using var conn = (MySqlConnection)tgc.CreateConnection();
+        await using var conn = tgc.CreateConnection();
         await conn.OpenAsync();
         var sql = $@"SELECT ih.InvoiceID, ih.InvoiceCode, ih.InvoiceType, ih.InvoiceDate,
                    COALESCE(acc.AccName, '') AS AccName,
@@ -37,7 +37,7 @@ public sealed class InvoiceReportsService
 
     public async Task<IReadOnlyList<InvoiceReportRow>> GetPurchaseReportAsync(InvoiceReportFilter f)
     {
-        await using var conn = (MySqlConnection)tgc.CreateConnection();
+        await using var conn = tgc.CreateConnection();
         await conn.OpenAsync();
         var sql = $@"SELECT ih.InvoiceID, ih.InvoiceCode, ih.InvoiceType, ih.InvoiceDate,
                    COALESCE(acc.AccName, '') AS AccName,
@@ -58,7 +58,7 @@ public sealed class InvoiceReportsService
 
     public async Task<IReadOnlyList<ItemSalesRow>> GetSalesByItemAsync(InvoiceReportFilter f)
     {
-        await using var conn = (MySqlConnection)tgc.CreateConnection();
+        await using var conn = tgc.CreateConnection();
         await conn.OpenAsync();
         var sql = $@"SELECT it.ItemCode, it.ItemName, COALESCE(un.UnitsName, '') AS UnitsName,
                    SUM(id.Qty) AS Qty, SUM(id.Price) AS Amount, SUM(id.Cost) AS Cost
@@ -92,7 +92,7 @@ public sealed class InvoiceReportsService
 
     public async Task<IReadOnlyList<ItemPurchaseRow>> GetPurchasesByItemAsync(InvoiceReportFilter f)
     {
-        await using var conn = (MySqlConnection)tgc.CreateConnection();
+        await using var conn = tgc.CreateConnection();
         await conn.OpenAsync();
         var sql = $@"SELECT it.ItemCode, it.ItemName, COALESCE(un.UnitsName, '') AS UnitsName,
                    SUM(id.Qty) AS Qty, SUM(id.Price) AS Amount,
@@ -125,7 +125,7 @@ public sealed class InvoiceReportsService
 
     private async Task<IReadOnlyList<AgingRow>> GetAgingAsync(DateTime asOf, bool isCustomer)
     {
-        await using var conn = (MySqlConnection)tgc.CreateConnection();
+        await using var conn = tgc.CreateConnection();
         await conn.OpenAsync();
         var invType = isCustomer ? 2 : 1;
         // The second invoice type read for the ageing is always the main type plus 2: 2 and 4 for

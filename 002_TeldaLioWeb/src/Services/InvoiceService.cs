@@ -49,7 +49,7 @@ public sealed class InvoiceService
     /// </summary>
     private async Task<InvoiceSaveResult> RunInTransactionAsync(SaveInvoiceRequest request, int userId, UserAccountingContext? ctx, Func<MySqlConnection, MySqlTransaction, SaveInvoiceRequest, Task<InvoiceSaveResult>> core)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         // Defaults are resolved on the open connection before the transaction begins, so those
         // reads are not part of the invoice transaction.
@@ -628,7 +628,7 @@ VALUES
 
     public async Task<InvoiceInventorySettingsDto> GetInvoiceRelevantSettingsAsync()
     {
-        await using MySqlConnection connection = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection connection = _db.CreateConnection();
         await connection.OpenAsync();
         return await GetInvoiceInventorySettingsAsync(connection, null);
     }
@@ -644,7 +644,7 @@ VALUES
         pageSize = Math.Clamp(pageSize, 5, 100);
         int offset = (page - 1) * pageSize;
 
-        await using MySqlConnection connection = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         // Each filter is disabled by passing NULL, so the same WHERE text serves both the count
@@ -722,7 +722,7 @@ LIMIT @Offset,@Limit";
     // ----------------------------------------------------------------
     public async Task<InvoiceDetails?> GetDetailsAsync(int invoiceId)
     {
-        await using MySqlConnection connection = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         InvoiceDetails? header = null;

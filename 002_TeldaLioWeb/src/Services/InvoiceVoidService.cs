@@ -44,7 +44,7 @@ public sealed class InvoiceVoidService
         if (why.Length < 3)
             throw new InvalidOperationException(daa.hnb.bqs());
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // Every read and write below runs on this one connection and transaction, so the whole
         // void commits or rolls back as a unit.

@@ -20,7 +20,7 @@ public sealed class ItemCategoryService
 
     public async Task<IReadOnlyList<ItemCategory>> GetCategoriesAsync(string q)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         await using var command = new MySqlCommand(
@@ -48,7 +48,7 @@ public sealed class ItemCategoryService
 
     public async Task<ItemCategory> GetCategoryByIdAsync(int id)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         await using var command = new MySqlCommand(
@@ -72,7 +72,7 @@ public sealed class ItemCategoryService
     {
         Validate(request);
 
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         // Uniqueness is checked before the insert on the same connection but without a
@@ -94,7 +94,7 @@ public sealed class ItemCategoryService
     {
         Validate(request);
 
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         await EnsureUniqueNameAsync(connection, excludeId: id, request.CategoryName);
@@ -115,7 +115,7 @@ public sealed class ItemCategoryService
 
     public async Task<bool> DeleteCategoryAsync(int id)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         // Check if in use by items

@@ -12,7 +12,7 @@ public sealed partial class ItemService
     /// </summary>
     public async Task<ItemDetails?> GetItemByIdAsync(int id)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         await using var command = new MySqlCommand(ItemsSql.Details, connection);

@@ -11,7 +11,7 @@ public sealed partial class ItemService
     {
         Validate(request);
 
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
 
@@ -199,7 +199,7 @@ public sealed partial class ItemService
     {
         Validate(request);
 
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
 
@@ -448,7 +448,7 @@ public sealed partial class ItemService
 
     public async Task<bool> DeleteItemAsync(int id)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
 

@@ -21,7 +21,7 @@ public sealed partial class ItemService
         // Page is 1-based. For page 3 with pageSize 25, the offset is 50. Page and pageSize are
         // used as given here, with no clamping.
         var offset = (page - 1) * pageSize;
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         var whereClause = """
@@ -100,7 +100,7 @@ public sealed partial class ItemService
         if (limit < 1) limit = 1;
         if (limit > 50) limit = 50;
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // Ranking query. Names starting with the term sort ahead of names that only contain it,
@@ -217,7 +217,7 @@ public sealed partial class ItemService
         if (pageSize > 100) pageSize = 100;
         var offset = (page - 1) * pageSize;
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // The count and the page query use the same join and the same IsActive filter, so the
@@ -291,7 +291,7 @@ public sealed partial class ItemService
 
     public async Task<IReadOnlyList<ItemUnitForPickerDto>> GetItemUnitsForPickerAsync(int itemId, int? storeId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // Without a store, StockQty is the constant 0, and @storeId is neither referenced nor

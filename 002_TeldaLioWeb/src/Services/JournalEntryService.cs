@@ -82,7 +82,7 @@ public sealed partial class JournalEntryService
         page     = Math.Max(1, page);
         pageSize = Math.Clamp(pageSize, 5, 100);
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         var where = BuildSearchWhere(from, to, entryType, status, accountId, currencyId, userId, centerId, q);
@@ -118,7 +118,7 @@ public sealed partial class JournalEntryService
     // ── 2. Get by ID ──────────────────────────────────────────────────────────
     public async Task<JournalEntryFull?> GetByIdAsync(int regHeadId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         await using var hCmd = new MySqlCommand(ListSingle, conn);
@@ -149,7 +149,7 @@ public sealed partial class JournalEntryService
         ThrowIfInvalid(validation);
         request = request2;
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try
@@ -203,7 +203,7 @@ public sealed partial class JournalEntryService
         ThrowIfInvalid(validation);
         request = request2;
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try
@@ -268,7 +268,7 @@ public sealed partial class JournalEntryService
         // Delete rules are enforced by the validator before any connection is opened.
         await _validator.ValidateDeleteAsync(regHeadId);
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try
@@ -298,7 +298,7 @@ public sealed partial class JournalEntryService
     // ── 6. Reverse ────────────────────────────────────────────────────────────
     public async Task<JournalEntryListItem> ReverseAsync(int regHeadId, int userId, string? reason)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         int reversalId;
@@ -337,7 +337,7 @@ public sealed partial class JournalEntryService
     // ── 7. ChangeStatus ──────────────────────────────────────────────────────
     public async Task<JournalEntryListItem> ChangeStatusAsync(int regHeadId, string newStatus, int userId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         await using var getCmd = new MySqlCommand(
@@ -436,7 +436,7 @@ public sealed partial class JournalEntryService
         // filter applies.
         var scopeFilter = rootCatCode is null ? "" : "AND a.FinanceAccounts_CategoryCode_FK IN (SELECT CatCode FROM scope_cats)";
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // The balance adds debit amounts as positive and credit amounts as negative, grouped per
@@ -513,7 +513,7 @@ public sealed partial class JournalEntryService
     // ── 9. Get fiscal years ───────────────────────────────────────────────────
     public async Task<IReadOnlyList<FiscalYearInfo>> GetFiscalYearsAsync()
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         await using var cmd = new MySqlCommand(
@@ -531,7 +531,7 @@ public sealed partial class JournalEntryService
     // ── 10. Get exchange rate ─────────────────────────────────────────────────
     public async Task<ExchangeRateInfo?> GetLatestRateAsync(int fromCurrencyId, int baseCurrencyId, DateTime date, string rateType = "SPOT")
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT RateID, Rate, RateDate, CurrencyEntitiesPairingKind, RateSource " +

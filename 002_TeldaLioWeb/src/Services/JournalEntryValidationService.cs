@@ -64,7 +64,7 @@ public sealed class JournalEntryValidationService
         if (errors.Any(e => !e.IsWarning))
             return (new JournalValidationResult(false, errors), request);
 
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         var fiscal = await GetFiscalYearForDateAsync(connection, request.EntryDate);
@@ -134,7 +134,7 @@ public sealed class JournalEntryValidationService
     /// <summary>Validates that the journal entry can be deleted.</summary>
     public async Task ValidateDeleteAsync(int regHeadId)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         const string sql = "SELECT Status, IsSystem, SourceDocType, IsAutomatic FROM RegHead WHERE ID = @ID LIMIT 1";

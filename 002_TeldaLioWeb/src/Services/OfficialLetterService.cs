@@ -24,7 +24,7 @@ public sealed class OfficialLetterService
     // ────────────────────────────────────────────────────────
     public async Task<LetterheadInfo> GetLetterheadAsync()
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // The school title is read from the schools row with id 1. If that row is missing, or the
@@ -98,7 +98,7 @@ public sealed class OfficialLetterService
     public async Task<IReadOnlyList<LetterTemplateDto>> GetTemplatesAsync(
         string? category, bool activeOnly = true)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         var sql = "SELECT tpl_id, tpl_code, tpl_name, category, default_subject, default_recipient, " +
                   "default_body, active, notes, target_kind, sort_order, is_builtin, " +
@@ -136,7 +136,7 @@ public sealed class OfficialLetterService
                 throw new InvalidOperationException(
                     "کوتاهه‌ها فقط لندن انگلیسی، ارقام زنگاران، خط بنر، بازو و دورتر می‌باشند.");
         }
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // short_code فقط وقتی مقدار داده شده باشد تغییر می‌کند
         var sql = @"UPDATE letter_templates SET default_subject=@subject, default_body=@body,
@@ -162,7 +162,7 @@ public sealed class OfficialLetterService
     public async Task<IReadOnlyList<LetterListItem>> GetLettersAsync(
         string? category, string? status, int? templateId, DateTime? from, DateTime? to, string? q)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         var sql = @"SELECT l.letterID, l.letterNo, l.letterDate, l.category, l.subject, l.recipient,
                            t.tpl_name, l.status, l.has_paper_attachment,
@@ -204,7 +204,7 @@ public sealed class OfficialLetterService
     // ────────────────────────────────────────────────────────
     public async Task<LetterDetail?> GetLetterAsync(int id)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         {
             LetterDetail? d;
@@ -263,7 +263,7 @@ public sealed class OfficialLetterService
     // ────────────────────────────────────────────────────────
     public async Task<string> PreviewNextNumberAsync(int? templateId = null)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         var year = DateTimeYear();
         var fmt = await GetSettingAsync(conn, "official_letter_number_format") ?? "{N}/{Y}";
@@ -277,7 +277,7 @@ public sealed class OfficialLetterService
     // ────────────────────────────────────────────────────────
     public async Task<int> SaveLetterAsync(SaveLetterRequest req, int userId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try
@@ -437,7 +437,7 @@ public sealed class OfficialLetterService
         if (!AllowedStatuses.Contains(status ?? ""))
             throw new InvalidOperationException("وضعیت نامه نام درست است.");
         status = AllowedStatuses.First(x => string.Equals(x, status, StringComparison.OrdinalIgnoreCase));
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try
@@ -509,7 +509,7 @@ public sealed class OfficialLetterService
     // ────────────────────────────────────────────────────────
     public async Task DeleteLetterAsync(int id)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // The status check runs outside the delete transaction. The DELETE below then reports zero
         // rows if the letter has vanished in between.
@@ -556,7 +556,7 @@ public sealed class OfficialLetterService
         if (term.Length < 2) return Array.Empty<LetterRecipientSuggestion>();
         // The limit is kept to 1–50. Being an int, it can be concatenated into the SQL text.
         limit = Math.Clamp(limit, 1, 50);
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         string sql;
         if (string.Equals(kind, "incoming", StringComparison.OrdinalIgnoreCase))
@@ -864,7 +864,7 @@ public sealed class OfficialLetterService
     public async Task<IReadOnlyList<LetterRecipientSuggestion>> BulkStudentsAsync(
         int? yearId, int? classId, int? sectionId, string? status)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(@"
             SELECT m.memberID, m.name, s.section_name, c.class_name

@@ -19,7 +19,7 @@ public sealed class PartnersService
 
     public async Task<IReadOnlyList<PartnerDto>> GetAllAsync(bool includeInactive = false)
     {
-        await using var conn = (MySqlConnection)db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT p.PartnerID, p.PartnerCode, p.PartnerName, p.SharePercent, p.AccountID, " +
@@ -52,7 +52,7 @@ public sealed class PartnersService
         // to 100.
         if (req.SharePercent < 0m || req.SharePercent > 100m) throw new InvalidOperationException("درصد سهم باید بین ۰ تا ۱۰۰ باشد.");
 
-        await using var conn = (MySqlConnection)db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try
@@ -216,7 +216,7 @@ public sealed class PartnersService
     /// </summary>
     public async Task DeleteAsync(int partnerId)
     {
-        await using var conn = (MySqlConnection)db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
         await using var usageCmd = new MySqlCommand(
             "SELECT COUNT(*) FROM folTransact t JOIN clsPartner p ON p.AccountID = t.AccountID WHERE p.PartnerID=@id;", conn);

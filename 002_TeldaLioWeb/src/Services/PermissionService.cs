@@ -109,7 +109,7 @@ public sealed class PermissionService(MelroliaConnectionFactory db, IWebHostEnvi
     {
         // With no user, every flag is denied without touching the database.
         if (userId <= 0) return new PermissionSet(false, false, false, false, false, false, false, false, false, false, false, false, false);
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         // System administrators get every flag without consulting the permission rows.
         if (await IsSystemAdminAsync(connection, userId)) return new PermissionSet(true, true, true, true, true, true, true, true, true, true, true, true, true);
@@ -222,7 +222,7 @@ public sealed class PermissionService(MelroliaConnectionFactory db, IWebHostEnvi
 
     private async Task<bool> QueryPermissionAsync(int userId, string formName, string permissionColumn)
     {
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
 
         if (await IsSystemAdminAsync(connection, userId))
@@ -268,7 +268,7 @@ public sealed class PermissionService(MelroliaConnectionFactory db, IWebHostEnvi
         ResetCacheIfUserChanged(userId);
         var cached = _isSystemAdminCache;
         if (cached is not null) return cached.Value;
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         var result = await IsSystemAdminAsync(connection, userId);
         _isSystemAdminCache = result;
@@ -297,7 +297,7 @@ public sealed class PermissionService(MelroliaConnectionFactory db, IWebHostEnvi
         // Administrators get only the main-menu name, and every form is then allowed through the
         // admin check.
         if (await IsSystemAdminAsync(userId)) return [FormCatalog.MainMenu];
-        await using var connection = (MySqlConnection)db.CreateConnection();
+        await using var connection = db.CreateConnection();
         await connection.OpenAsync();
         await using var command = new MySqlCommand("SELECT id_form FROM user_permissions_master WHERE userid = @userId", connection);
         command.Parameters.AddWithValue("@userId", userId);

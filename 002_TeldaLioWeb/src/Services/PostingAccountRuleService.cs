@@ -18,7 +18,7 @@ public sealed class PostingAccountRuleService
         string? q,
         bool? enabled)
     {
-        await using MySqlConnection connection = (MySqlConnection)connectionFactory.CreateConnection();
+        await using MySqlConnection connection = connectionFactory.CreateConnection();
         await connection.OpenAsync();
 
         await using MySqlCommand command = new MySqlCommand(
@@ -88,7 +88,7 @@ public sealed class PostingAccountRuleService
     {
         Validate(request);
 
-        await using MySqlConnection connection = (MySqlConnection)connectionFactory.CreateConnection();
+        await using MySqlConnection connection = connectionFactory.CreateConnection();
         await connection.OpenAsync();
 
         await using var transaction = await connection.BeginTransactionAsync();
@@ -165,7 +165,7 @@ public sealed class PostingAccountRuleService
     {
         Validate(request);
 
-        await using MySqlConnection connection = (MySqlConnection)connectionFactory.CreateConnection();
+        await using MySqlConnection connection = connectionFactory.CreateConnection();
         await connection.OpenAsync();
 
         await using var transaction = await connection.BeginTransactionAsync();
@@ -224,7 +224,7 @@ public sealed class PostingAccountRuleService
 
     public async Task<DeletePostingAccountRuleResult> DeleteRuleAsync(int id)
     {
-        await using MySqlConnection connection = (MySqlConnection)connectionFactory.CreateConnection();
+        await using MySqlConnection connection = connectionFactory.CreateConnection();
         await connection.OpenAsync();
 
         await using var transaction = await connection.BeginTransactionAsync();
@@ -295,7 +295,7 @@ public sealed class PostingAccountRuleService
     /// </summary>
     private async Task<PostingAccountRuleListItem> GetRuleByIdAsync(int id)
     {
-        await using MySqlConnection connection = (MySqlConnection)connectionFactory.CreateConnection();
+        await using MySqlConnection connection = connectionFactory.CreateConnection();
         await connection.OpenAsync();
 
         await using MySqlCommand command = new MySqlCommand(

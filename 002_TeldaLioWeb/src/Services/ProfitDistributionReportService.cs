@@ -6,7 +6,7 @@ public sealed class ProfitDistributionReportService(MelroliaConnectionFactory db
     private MelroliaConnectionFactory db = db;
     public async Task<ProfitDistributionReport> GetAsync(int? fiscalYearId = null)
     {
-        await using MySqlConnection conn = (MySqlConnection)db.CreateConnection();
+        await using MySqlConnection conn = db.CreateConnection();
         await conn.OpenAsync();
         List<ClosedYear> years = await GetYearsAsync(conn);
         if (years.Count == 0)

@@ -25,7 +25,7 @@ public sealed class PurchaseOrderService
     /// </summary>
     public async Task<IReadOnlyList<PoListItem>> GetListAsync(int? poType, int? status, string? q, int fiscalYearId)
     {
-        await using MySqlConnection conn = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         string where = " WHERE P.FiscalYearID=@fy";
@@ -60,7 +60,7 @@ LEFT  JOIN comboitems CA     ON CA.ComboItemID = P.Status
 
     public async Task<PoDetail?> GetAsync(long poId)
     {
-        await using MySqlConnection conn = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         await using MySqlCommand headCmd = new(@"
@@ -106,7 +106,7 @@ ORDER BY L.PoLineID", conn);
     /// <returns>The PO id on create, or the edited id when <see cref="SavePoRequest.PoID"/> is non-zero.</returns>
     public async Task<long> SaveAsync(SavePoRequest req, int createdBy)
     {
-        await using MySqlConnection conn = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using MySqlTransaction tx = await conn.BeginTransactionAsync();
 
@@ -232,7 +232,7 @@ VALUES(@po, @iu, @q, @c, @d, @t, @note)", conn, tx);
     /// </summary>
     public async Task ApproveAsync(long poId)
     {
-        await using MySqlConnection conn = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using MySqlCommand cmd = new(
             "UPDATE purchaseorders SET Status=2 WHERE PoID=@id AND PoType=1 AND Status=1", conn);
@@ -247,7 +247,7 @@ VALUES(@po, @iu, @q, @c, @d, @t, @note)", conn, tx);
     /// </summary>
     public async Task CancelAsync(long poId)
     {
-        await using MySqlConnection conn = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using MySqlCommand cmd = new(
             "UPDATE purchaseorders SET Status=4 WHERE PoID=@id AND Status IN (1,2)", conn);
@@ -267,7 +267,7 @@ VALUES(@po, @iu, @q, @c, @d, @t, @note)", conn, tx);
         PoDetail po = await GetAsync(poId) ?? throw new InvalidOperationException("سند مورد نظر یافت نشد.");
         if (po.AccID is null) throw new InvalidOperationException("برای فاکتور، طرف حساب الزامی است.");
 
-        await using MySqlConnection conn = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using MySqlTransaction tx = await conn.BeginTransactionAsync();
         try

@@ -42,7 +42,7 @@ public sealed class QuickAccountService
     public async Task<QuickAccountContext> GetContextAsync(string kind)
     {
         var def = Resolve(kind);
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // The message names both the rule key and the fallback code, since either one can supply
@@ -74,7 +74,7 @@ public sealed class QuickAccountService
         if (name.Length > 150)
             throw new InvalidOperationException("نام بیش از حد طولانی است.");
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // Everything from the parent lookup to the insert runs in this one transaction. Any
         // exception rolls it all back, including the counter increment.
@@ -315,7 +315,7 @@ public sealed class QuickAccountService
     public async Task<IReadOnlyList<QuickAccountRow>> ListAsync(string kind, string? search)
     {
         var def = Resolve(kind);
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         var parent = await GetParentAsync(conn, null, def);

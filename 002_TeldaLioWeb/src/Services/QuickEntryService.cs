@@ -35,7 +35,7 @@ public sealed class QuickEntryService
     }
     public async Task<IReadOnlyList<QuickType>> GetTypesAsync(string kind, bool includeInactive)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand($"""
             SELECT t.TypeID, t.Kind, t.TypeCode, t.NameAr, t.AccountID, a.AccountCode, a.AccountName,
@@ -80,7 +80,7 @@ public sealed class QuickEntryService
         if (icon is { Length: > 16 })
             throw new ArgumentException(nameof(icon));
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // حساب باید وجود داشته باشد، سطح آخر و مطابق با نوع باشد.
         await EnsurePostableAccountAsync(conn, req.AccountID, kind);
@@ -143,7 +143,7 @@ public sealed class QuickEntryService
     }
     public async Task<IReadOnlyList<object>> SearchAccountsAsync(string kind, string? q)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand("""
             SELECT AccountID, AccountCode, AccountName FROM ac_account
@@ -234,7 +234,7 @@ public sealed class QuickEntryService
     }
     private async Task<(int TypeID, string NameAr, int AccountID)> LoadUsableTypeAsync(string kind, int typeId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand("""
             SELECT TypeID, Kind, IsActive, AccountID, NameAr FROM ac_quick_type WHERE TypeID=@id;
@@ -254,7 +254,7 @@ public sealed class QuickEntryService
     }
     private async Task EnsureEntryOfKindAsync(string kind, int shId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand("""
             SELECT qt.Kind FROM ac_voucher v
@@ -271,7 +271,7 @@ public sealed class QuickEntryService
     // واحد پول پایه؛ سند سریع همیشه در این واحد و با نرخ ۱ ثبت می‌شود.
     private async Task<int> GetBaseCurrencyIdAsync()
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // With several base currencies the first one returned is used; with none, saving an entry
         // fails.
@@ -299,7 +299,7 @@ public sealed class QuickEntryService
               AND (@boxId IS NULL OR v.CashBoxAccountID = @boxId)
               AND (@q IS NULL OR v.ShCode LIKE @q OR v.Notes LIKE @q OR v.NoPaper LIKE @q)
             """;
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         var byType = new List<object>();
@@ -417,7 +417,7 @@ public sealed class QuickEntryService
     }
     public async Task<object> GetLookupsAsync(int userId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         var boxes = new List<object>();
         await using (var cmd = new MySqlCommand("SELECT AccountID, AccountCode, AccountName FROM ac_account WHERE IsCashBox = 1 AND IsActive = 1 ORDER BY AccountCode;", conn))

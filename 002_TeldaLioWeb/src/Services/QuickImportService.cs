@@ -158,7 +158,7 @@ public sealed class QuickImportService
         if (rows.Count > 2000) throw new InvalidOperationException($"تعداد ردیف ({rows.Count}) بیش از حد مجاز یک‌بار است (حداکثر ۲۰۰۰ ردیف).");
         // One connection and one transaction cover the whole file, so that the commit or rollback
         // applies to every row together.
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try
@@ -205,7 +205,7 @@ public sealed class QuickImportService
         var rows = ReadRows(file, new[] { "نام کالا" });
         if (rows.Count == 0) return new QuickImportResult(0, 0, Array.Empty<QuickImportError>(), "سطری برای بارگذاری یافت نشد.");
         if (rows.Count > 2000) throw new InvalidOperationException($"تعداد ردیف ({rows.Count}) بیش از حد مجاز یک‌بار است (حداکثر ۲۰۰۰ ردیف).");
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try

@@ -392,7 +392,7 @@ public sealed class SchoolDistributionService
                 // Each student gets their own connection and transaction, so one student's failure
                 // rolls back only that student's invoice and rows while the rest of the batch
                 // continues.
-                await using var conn = (MySqlConnection)_db.CreateConnection();
+                await using var conn = _db.CreateConnection();
                 await conn.OpenAsync();
 
                 await using (var si = conn.CreateCommand())

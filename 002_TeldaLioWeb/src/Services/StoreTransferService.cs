@@ -16,7 +16,7 @@ public sealed class StoreTransferService
         // Page is 1-based. For example, page 3 with pageSize 20 gives offset 40. A page below 1
         // gives a negative offset.
         int offset = (page - 1) * pageSize;
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // The count joins one item per transfer, the one with the smallest line ID, so the search
         // text can match item name or code. The list query applies the same item match, so Total
@@ -72,7 +72,7 @@ ORDER BY st.ID DESC LIMIT @off,@ps", conn))
     }
     public async Task<StoreTransferDetails?> GetDetailsAsync(int transferId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         StoreTransferDetails? header = null;
         await using (var cmd = new MySqlCommand(@"
@@ -118,7 +118,7 @@ WHERE sti.TransferID=@id ORDER BY sti.ID ASC", conn))
         // connection is opened.
         if (req.Lines == null || req.Lines.Count == 0) throw new InvalidOperationException("ارسالی خالی قابل ذخیره نیست");
         if (req.SourceStoreID == req.DestStoreID) throw new InvalidOperationException("گدام مبدا و مقصد نمی‌توانند یکسان باشند");
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try

@@ -246,7 +246,7 @@ public sealed partial class StudentLifecycleService
             var lifecycleCache = new Dictionary<int, Dictionary<int, IraqiFinalResult>>();
             // Savepoints need the provider's own transaction type, so this cast assumes the
             // factory returns MySqlConnector connections.
-            var mysqlTx = (MySqlTransaction)tx;
+            var mysqlTx = tx;
             var blocked = new List<string>();
             int promoted = 0, skipped = 0;
 

@@ -25,7 +25,7 @@ public sealed class SubjectPrintConfigService
     /// rule (if any) for <paramref name="docKey"/>.</summary>
     public async Task<IReadOnlyList<SubjectPrintItem>> GetAsync(string docKey, int? gradeId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // Rules are read into memory before the subject reader opens, since one connection cannot
@@ -70,7 +70,7 @@ public sealed class SubjectPrintConfigService
         // the keys used when reading.
         var docKey = string.IsNullOrWhiteSpace(req.DocKey) ? "report_card" : req.DocKey.Trim();
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // Delete and inserts share one transaction, so a failed insert rolls back the delete and
         // the previous rules survive intact.

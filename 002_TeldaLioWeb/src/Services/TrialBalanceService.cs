@@ -30,7 +30,7 @@ public sealed class TrialBalanceService
         string? accountType, bool includeZeroBalance = false, DateTime? from = null, DateTime? to = null,
         int? costCenterId = null, bool rollup = false)
     {
-        await using MySqlConnection cn = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection cn = _db.CreateConnection();
         await cn.OpenAsync();
 
         BalanceScopeInfo? scope = from.HasValue

@@ -23,7 +23,7 @@ public sealed class UnitService
 
     public async Task<IReadOnlyList<Unit>> GetUnitsAsync(string? q)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         // A null @q disables the filter so every unit is listed; otherwise the trimmed term
@@ -45,7 +45,7 @@ public sealed class UnitService
 
     public async Task<Unit?> GetUnitByIdAsync(int id)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         const string sql = "SELECT UnitID, UnitName FROM Units WHERE UnitID = @id LIMIT 1";
@@ -64,7 +64,7 @@ public sealed class UnitService
     {
         Validate(request);
 
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         // The duplicate check runs on the same connection before the insert, but nothing locks the
@@ -86,7 +86,7 @@ public sealed class UnitService
     {
         Validate(request);
 
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         // Passing the unit's own id lets a rename that keeps the current name pass the duplicate
@@ -108,7 +108,7 @@ public sealed class UnitService
 
     public async Task<bool> DeleteUnitAsync(int id)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         // A unit referenced by any Applications row is refused before the delete is attempted.

@@ -72,7 +72,7 @@ public sealed class VoucherReviewService
         page = Math.Max(1, page);
         pageSize = Math.Clamp(pageSize, 5, 100);
 
-        await using var conn = (MySqlConnection)db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
 
         // This builds the filter text from the same arguments that AddParams gets. Each
@@ -160,7 +160,7 @@ public sealed class VoucherReviewService
     /// سال مالی بسته بازبینی نمی‌شود.</summary>
     public async Task ReviewAsync(int shId, int userId, string? notes)
     {
-        await using var conn = (MySqlConnection)db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
 
         await using var chk = new MySqlCommand(@"
@@ -209,7 +209,7 @@ public sealed class VoucherReviewService
     /// ReceiptVoucherService.VoidAsync؛ تسویه خانواده ابطال نمی‌شود.</summary>
     public async Task CancelAsync(int shId, int userId, string reason)
     {
-        await using var conn = (MySqlConnection)db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT menba FROM treasury_sanad_head WHERE sh_id = @id LIMIT 1", conn);

@@ -31,7 +31,7 @@ public sealed class CashBoxesController : ControllerBase
         _permissions.EnsureAuthenticated(HttpContext);
         // The factory's connection is cast to MySqlConnection so CashAccountCatalog can take it;
         // any other connection type would throw here.
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         var accounts = await CashAccountCatalog.ListAsync(conn, null);
         return Ok(accounts);
@@ -43,7 +43,7 @@ public sealed class CashBoxesController : ControllerBase
         _permissions.EnsureAuthenticated(HttpContext);
         var userId = _permissions.GetUserId(HttpContext);
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         var allAccounts = await CashAccountCatalog.ListAsync(conn, null);
         var boxes = allAccounts.Select(a =>

@@ -54,7 +54,7 @@ public sealed class AuthController : ControllerBase
         if (locked)
             return StatusCode(429, new { message = TeldaLio.Web.Services.Settings.LoginAttemptsTracker.LockoutMessage(lockMinutes) });
 
-        await using var connection = (MySqlConnector.MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         await using var command = new MySqlConnector.MySqlCommand(@"

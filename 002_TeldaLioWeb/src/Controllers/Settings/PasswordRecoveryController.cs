@@ -47,7 +47,7 @@ public sealed class PasswordRecoveryController : ControllerBase
         int uid = permissions.GetUserId(HttpContext);
         if (uid <= 0) return Unauthorized(new { message = "ابتدا وارد شوید." });
 
-        await using MySqlConnection conn = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection conn = _db.CreateConnection();
         await conn.OpenAsync();
         // Ordering by QuestionID keeps the list in the same order as in Start.
         await using MySqlCommand cmd = new("SELECT Question FROM PasswordRecoveryQuestions WHERE UserID = @U ORDER BY QuestionID;", conn);
@@ -80,7 +80,7 @@ public sealed class PasswordRecoveryController : ControllerBase
         if (items.Any(i => Norm(i.Answer).Length < 2))
             return BadRequest(new { message = "پاسخ نباید خالی یا یک‌حرفی باشد." });
 
-        await using MySqlConnection conn = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using MySqlTransaction tx = await conn.BeginTransactionAsync();
         try
@@ -123,7 +123,7 @@ public sealed class PasswordRecoveryController : ControllerBase
         if (string.IsNullOrWhiteSpace(req.UserName))
             return BadRequest(new { message = "نام کاربری را وارد کنید." });
 
-        await using MySqlConnection conn = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         int userId = await GetUserIdByNameAsync(conn, req.UserName.Trim());
@@ -176,7 +176,7 @@ public sealed class PasswordRecoveryController : ControllerBase
         if (locked)
             return StatusCode(429, new { message = $"تلاش زیاد؛ {wait} دقیقه دیگر تلاش کنید." });
 
-        await using MySqlConnection conn = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         int userId = await GetUserIdByNameAsync(conn, req.UserName.Trim());
@@ -266,7 +266,7 @@ public sealed class PasswordRecoveryController : ControllerBase
         if (!tokens.Consume(req.Token))
             return StatusCode(403, new { message = "نشانهٔ بازیابی محلی نامعتبر یا منقضی شده است. دوباره بگیرید و از فایل محلی بخوانید." });
 
-        await using MySqlConnection conn = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // The token has already been consumed at this point. An unknown user name here still needs

@@ -21,7 +21,7 @@ public sealed partial class RegressionTestsController : ControllerBase
 
     private async Task<decimal> GetInstallmentPaidAmountAsync(int installmentId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT COALESCE(amount_paid, 0) FROM installments WHERE id = @id", conn);
@@ -34,7 +34,7 @@ public sealed partial class RegressionTestsController : ControllerBase
 
     private async Task<decimal> GetStudentHeaderBalanceAsync(int studentId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT COALESCE(balance_amount, 0) FROM students WHERE id = @id", conn);
@@ -46,7 +46,7 @@ public sealed partial class RegressionTestsController : ControllerBase
 
     private async Task<int> GetActiveAccountIdAsync()
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT id FROM accounts WHERE active = 1 LIMIT 1", conn);
@@ -59,7 +59,7 @@ public sealed partial class RegressionTestsController : ControllerBase
 
     private async Task<int> GetMainAccountIdAsync()
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT id FROM accounts WHERE is_main = 1 LIMIT 1", conn);
@@ -69,7 +69,7 @@ public sealed partial class RegressionTestsController : ControllerBase
 
     private async Task SetAccountActiveStateAsync(int accountId, bool active)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "UPDATE accounts SET active = @a WHERE id = @id", conn);
@@ -81,7 +81,7 @@ public sealed partial class RegressionTestsController : ControllerBase
 
     private async Task<bool> GetStudentArchivedStateAsync(int studentId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT COALESCE(archived, 0) FROM students WHERE id = @id", conn);
@@ -93,7 +93,7 @@ public sealed partial class RegressionTestsController : ControllerBase
 
     private async Task<int> GetLoginAttemptsCountAsync(string username, string ip)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT COUNT(*) FROM login_attempts WHERE username = @u AND ip_address = @ip", conn);
@@ -106,7 +106,7 @@ public sealed partial class RegressionTestsController : ControllerBase
 
     private async Task SetupClosedFiscalYearAsync()
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "UPDATE fiscal_years SET closed = 1 WHERE year_code <= 1307",
@@ -116,7 +116,7 @@ public sealed partial class RegressionTestsController : ControllerBase
 
     private async Task CleanupClosedFiscalYearAsync()
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // This reopens every year with year_code at or below 1307, whether or not the setup closed
         // it.
@@ -131,7 +131,7 @@ public sealed partial class RegressionTestsController : ControllerBase
     /// </summary>
     private async Task CleanupTestStudentAsync(int studentId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // ── Collect IDs needed for later deletes ──────────────────

@@ -174,7 +174,7 @@ public sealed partial class RegressionTestsController : ControllerBase
             // The due date is read straight from the table before and after payment. Settling an
             // instalment must leave its stored due date unchanged.
             DateTime originalDue;
-            using (var conn = (MySqlConnection)_db.CreateConnection())
+            using (var conn = _db.CreateConnection())
             {
                 await conn.OpenAsync();
                 using (var cmd = new MySqlCommand("SELECT InstallmentDueDate FROM student_installments WHERE ShTafID = @tid", conn))
@@ -201,7 +201,7 @@ public sealed partial class RegressionTestsController : ControllerBase
             var receipt = await _receiptService.CreateAsync(req, userId: 1);
 
             DateTime afterDue;
-            using (var conn = (MySqlConnection)_db.CreateConnection())
+            using (var conn = _db.CreateConnection())
             {
                 await conn.OpenAsync();
                 using (var cmd = new MySqlCommand("SELECT InstallmentDueDate FROM student_installments WHERE ShTafID = @tid", conn))
@@ -411,7 +411,7 @@ public sealed partial class RegressionTestsController : ControllerBase
             ), userId: 1);
 
             decimal inst1RemFinal = 0;
-            using (var conn = (MySqlConnection)_db.CreateConnection())
+            using (var conn = _db.CreateConnection())
             {
                 await conn.OpenAsync();
                 // Sums debit minus credit over the student's receipt rows and clamps the result at

@@ -41,7 +41,7 @@ public sealed partial class RegressionTestsController : ControllerBase
 
         // LAST_INSERT_ID is tracked per connection, so every insert below must share this one
         // connection to read back its own new ID.
-        await using var con = (MySqlConnection)_db.CreateConnection();
+        await using var con = _db.CreateConnection();
         await con.OpenAsync();
 
         // Look up an existing financial account, or create one

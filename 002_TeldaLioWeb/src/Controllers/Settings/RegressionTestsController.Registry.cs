@@ -15,7 +15,7 @@ public sealed partial class RegressionTestsController : ControllerBase
     /// </summary>
     private async Task<int> ResolveRegressionTestIdAsync()
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using (var cmd = new MySqlCommand(RegressionTestDefinitions.Sql.TableExists, conn))
         {
@@ -58,7 +58,7 @@ public sealed partial class RegressionTestsController : ControllerBase
 
         var tests = new List<object>();
         var databaseName = "";
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using (var cmd = new MySqlCommand("SELECT DATABASE()", conn))
         {

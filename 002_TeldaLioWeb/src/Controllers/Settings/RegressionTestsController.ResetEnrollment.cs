@@ -26,7 +26,7 @@ public sealed partial class RegressionTestsController : ControllerBase
             return 0;
         }
 
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
         try

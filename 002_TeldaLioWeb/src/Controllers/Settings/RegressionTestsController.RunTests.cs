@@ -53,7 +53,7 @@ namespace TeldaLio.Web.Controllers.Settings
                 // Removes non-archived students left by earlier interrupted runs, matched by test
                 // name or notes, so that creations below do not hit duplicate data. Its failure is
                 // recorded but does not stop the run.
-                await using var conn0 = (MySqlConnection)_db.CreateConnection();
+                await using var conn0 = _db.CreateConnection();
                 await conn0.OpenAsync();
                 var leftovers = new List<int>();
                 await using (var cmd0 = new MySqlCommand("SELECT StudentID FROM studentlist WHERE IsArchived = 0 AND StudentID IN (SELECT StudentID FROM Person WHERE FullName = 'TEST-STUDENT-XYZ-99999' OR Notes = '__TEST__')", conn0))
@@ -129,7 +129,7 @@ namespace TeldaLio.Web.Controllers.Settings
                 var planInstallmentIds = await GetInstallmentIdsAsync(testStudentIdWithPlan);
 
                 var planInstCount = 0;
-                await using var conn1 = (MySqlConnection)_db.CreateConnection();
+                await using var conn1 = _db.CreateConnection();
                 await conn1.OpenAsync();
                 await using var cmd1 = new MySqlCommand("SELECT COUNT(*) FROM FeePlanInstallment WHERE FeePlanID = @fid", conn1);
                 cmd1.Parameters.AddWithValue("@fid", feePlanId);
@@ -190,7 +190,7 @@ namespace TeldaLio.Web.Controllers.Settings
                 // failure result has already been added and no count is taken.
                 if (installmentCountRaw == 1)
                 {
-                    await using var conn2 = (MySqlConnection)_db.CreateConnection();
+                    await using var conn2 = _db.CreateConnection();
                     int activeSection = 0;
                     await conn2.OpenAsync();
                     // Counts installments only for students carrying this test's name, and also
@@ -283,7 +283,7 @@ namespace TeldaLio.Web.Controllers.Settings
 
                 // Clears any permissions, roles and scopes left on user 999999 before recreating
                 // it, so the forbidden check starts from a user with nothing granted.
-                await using (var connSetup = (MySqlConnection)_db.CreateConnection())
+                await using (var connSetup = _db.CreateConnection())
                 {
                     await connSetup.OpenAsync();
                     await using (var cmdPerms = new MySqlCommand("DELETE FROM UserPermissions WHERE UserID = 999999", connSetup))
@@ -300,7 +300,7 @@ namespace TeldaLio.Web.Controllers.Settings
                     }
                 }
 
-                await using (var connUser = (MySqlConnection)_db.CreateConnection())
+                await using (var connUser = _db.CreateConnection())
                 {
                     await connUser.OpenAsync();
                     await using (var cmdDeleteUser = new MySqlCommand("DELETE FROM Users WHERE UserID = 999999", connUser))
@@ -314,7 +314,7 @@ namespace TeldaLio.Web.Controllers.Settings
                     }
                 }
 
-                await using (var connSettings = (MySqlConnection)_db.CreateConnection())
+                await using (var connSettings = _db.CreateConnection())
                 {
                     await connSettings.OpenAsync();
                     await using (var cmdDeleteSettings = new MySqlCommand("DELETE FROM UserSettings WHERE UserID = 999999", connSettings))
@@ -368,7 +368,7 @@ namespace TeldaLio.Web.Controllers.Settings
             {
                 // Deletes in a different order from the setup and does not clear UserScopes, so
                 // scope rows cleared at setup are not cleared again here.
-                await using var connCleanup = (MySqlConnection)_db.CreateConnection();
+                await using var connCleanup = _db.CreateConnection();
                 await connCleanup.OpenAsync();
                 await using (var cmdDeleteSettings = new MySqlCommand("DELETE FROM UserSettings WHERE UserID = 999999", connCleanup))
                 {

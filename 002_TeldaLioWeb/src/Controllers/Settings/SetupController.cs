@@ -42,7 +42,7 @@ public sealed class SetupController : ControllerBase
     {
         try
         {
-            await using var connection = (MySqlConnection)_db.CreateConnection();
+            await using var connection = _db.CreateConnection();
             await connection.OpenAsync();
 
             var setupCompleted = false;
@@ -112,7 +112,7 @@ public sealed class SetupController : ControllerBase
     [HttpPost("setup")]
     public async Task<IActionResult> RunSetup([FromBody] SetupRequest request)
     {
-        await using var connection = (MySqlConnection)_db.CreateConnection();
+        await using var connection = _db.CreateConnection();
         await connection.OpenAsync();
 
         // Check if already setup

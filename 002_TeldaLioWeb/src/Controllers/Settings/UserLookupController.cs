@@ -19,7 +19,7 @@ public sealed class UserLookupController : ControllerBase
     {
         // Any signed-in user passes; no permission or role check narrows the list.
         permissions.EnsureAuthenticated(HttpContext);
-        await using var conn = (MySqlConnection)db.CreateConnection();
+        await using var conn = db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             "SELECT UserID, IFNULL(UserName, CAST(UserID AS CHAR)) AS Name FROM Users ORDER BY UserID DESC", conn);

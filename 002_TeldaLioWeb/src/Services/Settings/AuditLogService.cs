@@ -92,7 +92,7 @@ namespace TeldaLio.Web.Services.Settings
         {
             // This opens a separate connection, so the row commits on its own regardless of any
             // caller transaction.
-            await using var conn = (MySqlConnection)_db.CreateConnection();
+            await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
             await using var cmd = BuildInsert(conn, null, actionName, entityName, entityId, referenceNo, oldValues, newValues, severity, notes);
             await cmd.ExecuteNonQueryAsync();
@@ -222,7 +222,7 @@ VALUES
 
             var whereClause = where.Count > 0 ? "WHERE " + string.Join(" AND ", where) : "";
 
-            await using var conn = (MySqlConnection)_db.CreateConnection();
+            await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
 
             // The count and the page query share one WHERE clause and one binding routine. This
@@ -273,7 +273,7 @@ LIMIT @offset, @size", conn);
             // what makes interpolating the column name below acceptable.
             if (!allowed.Contains(column)) return Array.Empty<string>();
 
-            await using var conn = (MySqlConnection)_db.CreateConnection();
+            await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
             await using var cmd = new MySqlCommand(
                 $"SELECT DISTINCT {column} FROM audit_logs WHERE {column} IS NOT NULL ORDER BY {column}", conn);
@@ -330,7 +330,7 @@ LIMIT @offset, @size", conn);
             var (scopeClause, _) = BuildScope(scope, beforeDate);
 
             // One round-trip: per-source row counts and date range of the rows the scope covers.
-            await using var conn = (MySqlConnection)_db.CreateConnection();
+            await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
             var sql = @"
 SELECT source_table, COUNT(*), MIN(created_at), MAX(created_at)
@@ -436,7 +436,7 @@ ORDER BY transaction_date DESC LIMIT 6", conn);
             var ipAddress = _httpContextAccessor.HttpContext?.Connection.RemoteIpAddress?.ToString();
             var userAgent = _httpContextAccessor.HttpContext?.Request.Headers.UserAgent.ToString();
 
-            await using var conn = (MySqlConnection)_db.CreateConnection();
+            await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
 
             // 2) Verify admin identity & role. Password is bcrypt.
@@ -534,7 +534,7 @@ CALL audit_purge_execute(@adminId, @scope, @cutoffDate, @reason, @ipAddress, @us
         /// </summary>
         public async Task<PurgeLedgerVerification> VerifyPurgeLedgerAsync()
         {
-            await using var conn = (MySqlConnection)_db.CreateConnection();
+            await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
             await using var cmd = new MySqlCommand(@"
 SELECT id, hash_version, ran_at, user_id,
@@ -609,7 +609,7 @@ ORDER BY id ASC", conn);
             pageSize = Math.Clamp(pageSize, 10, 100);
             var skip = (page - 1) * pageSize;
 
-            await using var conn = (MySqlConnection)_db.CreateConnection();
+            await using var conn = _db.CreateConnection();
             await conn.OpenAsync();
             await using var countCmd = new MySqlCommand("SELECT COUNT(*) FROM audit_purges", conn);
             var total = Convert.ToInt32(await countCmd.ExecuteScalarAsync() ?? 0);

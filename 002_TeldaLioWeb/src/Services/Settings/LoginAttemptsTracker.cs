@@ -42,7 +42,7 @@ public sealed class LoginAttemptsTracker
     {
         try
         {
-            using var conn = (MySqlConnection)_db.CreateConnection();
+            using var conn = _db.CreateConnection();
             conn.Open();
             // Usernames are compared lowercased on both sides, so the case used at login does not
             // split the counts.
@@ -94,7 +94,7 @@ public sealed class LoginAttemptsTracker
     {
         try
         {
-            using var conn = (MySqlConnection)_db.CreateConnection();
+            using var conn = _db.CreateConnection();
             conn.Open();
             // One row per username and address pair; a repeat failure bumps the counter, or
             // restarts it and firstAttempt once the gap since the last failure passes 900 seconds,
@@ -139,7 +139,7 @@ public sealed class LoginAttemptsTracker
     {
         try
         {
-            using var conn = (MySqlConnection)_db.CreateConnection();
+            using var conn = _db.CreateConnection();
             conn.Open();
             // Clears the account's rows from every address, not just ipAddress.
             using var cmd = new MySqlCommand("DELETE FROM login_attempts WHERE LOWER(username) = @user", conn);

@@ -42,7 +42,7 @@ public static class SessionGuard
 
         // A new connection per validated request, disposed when the method returns.
         var factory = ctx.HttpContext.RequestServices.GetRequiredService<MelroliaConnectionFactory>();
-        await using var cn = (MySqlConnection)factory.CreateConnection();
+        await using var cn = factory.CreateConnection();
         await cn.OpenAsync();
         // LEFT JOINs keep the user row even with no permission row for the role; the first column
         // is then NULL.

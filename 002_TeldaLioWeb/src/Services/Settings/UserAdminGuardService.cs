@@ -31,7 +31,7 @@ public sealed class UserAdminGuardService
     public async Task<bool> IsOwnerAsync(int userId)
     {
         if (userId <= 0) return false;
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         return await IsOwnerAsync(conn, userId);
     }
@@ -72,7 +72,7 @@ WHERE u.XActive = 1 AND r.Name = 'Admin'
     public async Task<bool> IsSystemAdminAsync(int userId)
     {
         if (userId <= 0) return false;
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         return await IsSystemAdminAsync(conn, userId);
     }
@@ -134,7 +134,7 @@ WHERE XUserID = @id AND XRoleID = 1 AND XActive = 1", conn);
         // EnsureCanSaveUserAsync.
         if (actorUserId == targetUserId) return;
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // A system-admin actor may act on any non-owner account, including other admins.
         if (await IsSystemAdminAsync(conn, actorUserId)) return;
@@ -154,7 +154,7 @@ WHERE XUserID = @id AND XRoleID = 1 AND XActive = 1", conn);
         if (targetUserId.HasValue)
             await EnsureCanTouchUserAsync(actorUserId, targetUserId.Value, "save");
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // Computed once and reused for both the role-assignment rule and the self-role rule below.
         bool actorIsSystemAdmin = await IsSystemAdminAsync(conn, actorUserId);
@@ -227,7 +227,7 @@ SELECT IFnull(XActiveSystemAdmin,0), XRoleID FROM XUserMaster WHERE ID = @id", c
     /// otherwise they could escalate by stacking extra grants onto a role their own user belongs to.</summary>
     public async Task EnsureCanSaveRolePermissionAsync(int actorUserId, int roleId, SaveRolePermissionsRequest req)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
 
         // System admins bypass both the system-role block and the per-grant ownership check.
@@ -309,7 +309,7 @@ SELECT IFnull(XActiveSystemAdmin,0), XRoleID FROM XUserMaster WHERE ID = @id", c
         // The system-role block runs before the admin shortcut, so even system admins cannot grant
         // to a system role through this path. The connection is closed before the later checks
         // open their own.
-        await using (var conn = (MySqlConnection)_db.CreateConnection())
+        await using (var conn = _db.CreateConnection())
         {
             await conn.OpenAsync();
             if (await IsSystemRoleAsync(conn, roleId))
@@ -327,7 +327,7 @@ SELECT IFnull(XActiveSystemAdmin,0), XRoleID FROM XUserMaster WHERE ID = @id", c
     {
         if (await IsSystemAdminAsync(actorUserId)) return;
 
-        await using MySqlConnection conn = (MySqlConnection)_db.CreateConnection();
+        await using MySqlConnection conn = _db.CreateConnection();
         await conn.OpenAsync();
         if (await IsSystemRoleAsync(conn, sourceRoleId))
             throw new InvalidOperationException(@"Cannot copy from a system / founding role (XRole.XSystemRole = 1 — for example the Admin role, RoleID = 1).");

@@ -26,7 +26,7 @@ public sealed class UserPermissionMatrixService
     /// </summary>
     public async Task<IReadOnlyList<PermissionMatrixRow>> GetAsync(int userId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         // Column keys come from PermissionColumns.All, so every per-column dictionary shares that
         // same key set.
@@ -105,7 +105,7 @@ public sealed class UserPermissionMatrixService
     /// </summary>
     public async Task<IReadOnlyList<PermissionMatrixRow>> GetRoleAsync(int roleId)
     {
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         var cols = PermissionColumns.All.Select(c => c.Key).ToArray();
         var roleSelect = string.Join(", ", cols.Select(c => $"rfp.`{c}` AS `role_{c}`"));
@@ -151,7 +151,7 @@ public sealed class UserPermissionMatrixService
         if (roleId <= 0) throw new InvalidOperationException("شناسهٔ نقش نامعتبر است.");
         if (patches.Count == 0) return 0;
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try
@@ -314,7 +314,7 @@ public sealed class UserPermissionMatrixService
         if (userId <= 0) throw new InvalidOperationException("شناسهٔ کاربر نامعتبر است.");
         if (patches.Count == 0) return 0;
 
-        await using var conn = (MySqlConnection)_db.CreateConnection();
+        await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         try
