@@ -781,9 +781,9 @@ public sealed class ExamService
     {
         cmd.Parameters.AddWithValue("@term", req.ExamTermID);
         cmd.Parameters.AddWithValue("@yid", req.AcademicYearID);
-        cmd.Parameters.AddWithValue("@cls", req.ClassID.HasValue ? (object)req.ClassID.Value : DBNull.Value);
-        cmd.Parameters.AddWithValue("@sec", req.SectionID.HasValue ? (object)req.SectionID.Value : DBNull.Value);
-        cmd.Parameters.AddWithValue("@subj", req.SubjectID.HasValue ? (object)req.SubjectID.Value : DBNull.Value);
+        cmd.Parameters.AddWithValue("@cls", req.ClassID.HasValue ? req.ClassID.Value : DBNull.Value);
+        cmd.Parameters.AddWithValue("@sec", req.SectionID.HasValue ? req.SectionID.Value : DBNull.Value);
+        cmd.Parameters.AddWithValue("@subj", req.SubjectID.HasValue ? req.SubjectID.Value : DBNull.Value);
         cmd.Parameters.AddWithValue("@code", req.ExamCode.Trim());
         cmd.Parameters.AddWithValue("@title", req.ExamName.Trim());
         // Rounds below 1 are stored as 1. ValidateExam already rejects them, so this only matters

@@ -38,7 +38,7 @@ public sealed class FeeItemService(MelroliaConnectionFactory db)
         cmd.Parameters.AddWithValue("@q", string.IsNullOrWhiteSpace(q) ? DBNull.Value : q.Trim());
         // The flag is sent as 1 or 0 to match the IsActive column; NULL turns the active filter
         // off.
-        cmd.Parameters.AddWithValue("@active", active.HasValue ? (object)(active.Value ? 1 : 0) : DBNull.Value);
+        cmd.Parameters.AddWithValue("@active", active.HasValue ? (active.Value ? 1 : 0) : DBNull.Value);
 
         await using var r = await cmd.ExecuteReaderAsync();
         var list = new List<FeeItemListItem>();

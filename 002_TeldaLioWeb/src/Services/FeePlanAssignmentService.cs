@@ -229,7 +229,7 @@ SELECT CAST(SCOPE_IDENTITY() AS INT);";
         contractCmd.AddWithValue("@eid", (object?)enrollmentId ?? DBNull.Value);
         contractCmd.AddWithValue("@ay", plan.AcademicYearID);
         contractCmd.AddWithValue("@orig", plan.Amount);
-        contractCmd.AddWithValue("@cb", userId == 0 ? (object)DBNull.Value : userId);
+        contractCmd.AddWithValue("@cb", userId == 0 ? DBNull.Value : userId);
         contractCmd.AddWithValue("@policy", policy);
         var rawContractId = await contractCmd.ExecuteScalarAsync();
         // The header is inserted first so installments can reference its id. The net amount and
@@ -354,7 +354,7 @@ SELECT CAST(SCOPE_IDENTITY() AS INT);", tx);
         contractCmd.AddWithValue("@orig", amount);
         contractCmd.AddWithValue("@exm", 0m);
         contractCmd.AddWithValue("@net", amount);
-        contractCmd.AddWithValue("@cb", userId > 0 ? (object)userId : DBNull.Value);
+        contractCmd.AddWithValue("@cb", userId > 0 ? userId : DBNull.Value);
         contractCmd.AddWithValue("@policy", policy);
         var contractId = Convert.ToInt32(await contractCmd.ExecuteScalarAsync());
 
@@ -377,7 +377,7 @@ SELECT CAST(SCOPE_IDENTITY() AS INT);", tx);
         insCmd.AddWithValue("@status", "ثبت شده");
         // The pending text embeds the trimmed reason. A null reason leaves only the prefix.
         insCmd.AddWithValue("@xstat", fullExempt ? "ثبت معافیت — در انتظار تصویب: " + exemptionReason?.Trim() : "بدون معافیت");
-        insCmd.AddWithValue("@cb", userId > 0 ? (object)userId : DBNull.Value);
+        insCmd.AddWithValue("@cb", userId > 0 ? userId : DBNull.Value);
         var installmentId = Convert.ToInt32(await insCmd.ExecuteScalarAsync());
 
         if (fullExempt)
@@ -396,7 +396,7 @@ VALUES
             exCmd.AddWithValue("@reason", string.IsNullOrWhiteSpace(exemptionReason)
                 ? "ثبت تخفیف کامل تایید نشده."
                 : exemptionReason!.Trim());
-            exCmd.AddWithValue("@cb", userId > 0 ? (object)userId : DBNull.Value);
+            exCmd.AddWithValue("@cb", userId > 0 ? userId : DBNull.Value);
             await exCmd.ExecuteNonQueryAsync();
         }
 

@@ -179,7 +179,7 @@ public sealed class FinanceService
                 WHERE InstallmentID=@id", tx);
             updateCommand.Parameters.AddWithValue("na", newAmount);
             updateCommand.Parameters.AddWithValue("nd", newDueDate.Date);
-            updateCommand.Parameters.AddWithValue("n", string.IsNullOrWhiteSpace(notes) ? DBNull.Value : (object)notes.Trim());
+            updateCommand.Parameters.AddWithValue("n", string.IsNullOrWhiteSpace(notes) ? DBNull.Value : notes.Trim());
             updateCommand.Parameters.AddWithValue("u", userId);
             updateCommand.Parameters.AddWithValue("id", installmentId);
             await updateCommand.ExecuteNonQueryAsync();

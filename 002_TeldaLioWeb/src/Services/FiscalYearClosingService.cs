@@ -638,7 +638,7 @@ public sealed class FiscalYearClosingService
         ins.Parameters.AddWithValue("@ra2", plan.RetainedAfterDistribution);
         ins.Parameters.AddWithValue("@tax", (object?)taxId ?? DBNull.Value);
         // A closingId of 0 means no closing journal was created, so it is stored as NULL.
-        ins.Parameters.AddWithValue("@close", closingId > 0 ? (object)closingId : DBNull.Value);
+        ins.Parameters.AddWithValue("@close", closingId > 0 ? closingId : DBNull.Value);
         ins.Parameters.AddWithValue("@rsv", (object?)reserveId ?? DBNull.Value);
         ins.Parameters.AddWithValue("@dist", (object?)distId ?? DBNull.Value);
         ins.Parameters.AddWithValue("@open", (object?)openingId ?? DBNull.Value);

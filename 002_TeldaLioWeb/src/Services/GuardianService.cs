@@ -177,7 +177,7 @@ SELECT LAST_INSERT_ID();", transaction);
                     insertAccount.Parameters.AddWithValue("@parentId", guardianParent.AccountID);
                     // اگر ردیف والد کتگوری داشت ارث می‌برد؛ در غیر این صورت NULL.
                     insertAccount.Parameters.AddWithValue("@catId",
-                        guardianParent.AccountCatID.HasValue ? (object)guardianParent.AccountCatID.Value : DBNull.Value);
+                        guardianParent.AccountCatID.HasValue ? guardianParent.AccountCatID.Value : DBNull.Value);
                     insertAccount.Parameters.AddWithValue("@notes", "سرپرست: " + req.FullName);
                     insertAccount.Parameters.AddWithValue("@mobile", DbValue(req.Phone1 ?? req.Phone2));
                     insertAccount.Parameters.AddWithValue("@address", DbValue(req.Address));

@@ -81,11 +81,11 @@ public sealed partial class InventoryMovementService
             connection);
         // A null filter is sent as DBNull so that "@x IS NULL" holds in SQL. A C# null would not
         // satisfy it.
-        countCmd.Parameters.AddWithValue("@storeId", storeId.HasValue ? storeId.Value : (object)DBNull.Value);
-        countCmd.Parameters.AddWithValue("@categoryId", categoryId.HasValue ? categoryId.Value : (object)DBNull.Value);
+        countCmd.Parameters.AddWithValue("@storeId", storeId.HasValue ? storeId.Value : DBNull.Value);
+        countCmd.Parameters.AddWithValue("@categoryId", categoryId.HasValue ? categoryId.Value : DBNull.Value);
         // Whitespace-only search text counts as no filter. Other text is trimmed before the LIKE
         // match.
-        countCmd.Parameters.AddWithValue("@q", string.IsNullOrWhiteSpace(q) ? (object)DBNull.Value : q.Trim());
+        countCmd.Parameters.AddWithValue("@q", string.IsNullOrWhiteSpace(q) ? DBNull.Value : q.Trim());
 
         // COUNT returns a 64-bit value, so it is converted rather than cast to int.
         var totalCount = Convert.ToInt32(await countCmd.ExecuteScalarAsync());
@@ -120,9 +120,9 @@ public sealed partial class InventoryMovementService
         // The page query uses the same filter parameters as the count, plus the offset and page
         // size for LIMIT.
         await using var command = new MySqlCommand(sql, connection);
-        command.Parameters.AddWithValue("@storeId", storeId.HasValue ? storeId.Value : (object)DBNull.Value);
-        command.Parameters.AddWithValue("@categoryId", categoryId.HasValue ? categoryId.Value : (object)DBNull.Value);
-        command.Parameters.AddWithValue("@q", string.IsNullOrWhiteSpace(q) ? (object)DBNull.Value : q.Trim());
+        command.Parameters.AddWithValue("@storeId", storeId.HasValue ? storeId.Value : DBNull.Value);
+        command.Parameters.AddWithValue("@categoryId", categoryId.HasValue ? categoryId.Value : DBNull.Value);
+        command.Parameters.AddWithValue("@q", string.IsNullOrWhiteSpace(q) ? DBNull.Value : q.Trim());
         command.Parameters.AddWithValue("@offset", offset);
         command.Parameters.AddWithValue("@pageSize", pageSize);
 
@@ -185,10 +185,10 @@ public sealed partial class InventoryMovementService
             "  LEFT JOIN users u2 ON u2.id = iis.updated_user_id " +
             whereClause,
             connection);
-        countCmd.Parameters.AddWithValue("@itemUnitId", itemUnitId.HasValue ? itemUnitId.Value : (object)DBNull.Value);
-        countCmd.Parameters.AddWithValue("@storeId", storeId.HasValue ? storeId.Value : (object)DBNull.Value);
-        countCmd.Parameters.AddWithValue("@from", from.HasValue ? from.Value : (object)DBNull.Value);
-        countCmd.Parameters.AddWithValue("@to", to.HasValue ? to.Value : (object)DBNull.Value);
+        countCmd.Parameters.AddWithValue("@itemUnitId", itemUnitId.HasValue ? itemUnitId.Value : DBNull.Value);
+        countCmd.Parameters.AddWithValue("@storeId", storeId.HasValue ? storeId.Value : DBNull.Value);
+        countCmd.Parameters.AddWithValue("@from", from.HasValue ? from.Value : DBNull.Value);
+        countCmd.Parameters.AddWithValue("@to", to.HasValue ? to.Value : DBNull.Value);
 
         var totalCount = Convert.ToInt32(await countCmd.ExecuteScalarAsync());
 
@@ -224,10 +224,10 @@ public sealed partial class InventoryMovementService
             "LIMIT @offset, @pageSize";
 
         await using var command = new MySqlCommand(sql, connection);
-        command.Parameters.AddWithValue("@itemUnitId", itemUnitId.HasValue ? itemUnitId.Value : (object)DBNull.Value);
-        command.Parameters.AddWithValue("@storeId", storeId.HasValue ? storeId.Value : (object)DBNull.Value);
-        command.Parameters.AddWithValue("@from", from.HasValue ? from.Value : (object)DBNull.Value);
-        command.Parameters.AddWithValue("@to", to.HasValue ? to.Value : (object)DBNull.Value);
+        command.Parameters.AddWithValue("@itemUnitId", itemUnitId.HasValue ? itemUnitId.Value : DBNull.Value);
+        command.Parameters.AddWithValue("@storeId", storeId.HasValue ? storeId.Value : DBNull.Value);
+        command.Parameters.AddWithValue("@from", from.HasValue ? from.Value : DBNull.Value);
+        command.Parameters.AddWithValue("@to", to.HasValue ? to.Value : DBNull.Value);
         command.Parameters.AddWithValue("@offset", offset);
         command.Parameters.AddWithValue("@pageSize", pageSize);
 

@@ -21,7 +21,7 @@ public sealed class InvoiceEnhancementService
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(daa.hnb.bmr(), conn);
-        cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+        cmd.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
         await using var r = await cmd.ExecuteReaderAsync();
         if (!await r.ReadAsync()) return null;
         // Null means no row; the creating user may be null.
@@ -70,7 +70,7 @@ public sealed class InvoiceEnhancementService
         decimal credit = 0;
         await using (var cmd = conn.CreateCommand(daa.hnb.bmN(), null))
         {
-            cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)accountId);
+            cmd.Parameters.AddWithValue(daa.hnb.BxT(), accountId);
             await using var r = await cmd.ExecuteReaderAsync();
             if (!await r.ReadAsync()) return null;
             name = DbRows.Text(r, daa.hnb.Eu()); mobile = DbRows.Text(r, daa.hnb.EV());
@@ -81,7 +81,7 @@ public sealed class InvoiceEnhancementService
         var rows = new List<AccountPanelInvoice>();
         await using (var cmd = conn.CreateCommand(daa.hnb.bmn(), null))
         {
-            cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)accountId);
+            cmd.Parameters.AddWithValue(daa.hnb.BxT(), accountId);
             await using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 rows.Add(new AccountPanelInvoice(
@@ -96,7 +96,7 @@ public sealed class InvoiceEnhancementService
     {
         await using (var cmd = conn.CreateCommand(daa.hnb.bNc(), null))
         {
-            cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)accountId);
+            cmd.Parameters.AddWithValue(daa.hnb.BxT(), accountId);
             if (await cmd.ExecuteScalarAsync() is not null) return true;
         }
 
@@ -116,7 +116,7 @@ public sealed class InvoiceEnhancementService
         {
             if (parties.Contains(current)) return true;
             await using var cmd3 = conn.CreateCommand(daa.hnb.bNd(), null);
-            cmd3.Parameters.AddWithValue(daa.hnb.BxT(), (object)current);
+            cmd3.Parameters.AddWithValue(daa.hnb.BxT(), current);
             var v = await cmd3.ExecuteScalarAsync();
             // A missing or null parent means the top of the chain was reached without meeting a
             // party root.
@@ -135,7 +135,7 @@ public sealed class InvoiceEnhancementService
         var lines = new List<InvoiceProfitLine>();
         await using (var cmd = conn.CreateCommand(daa.hnb.bmz(), null))
         {
-            cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+            cmd.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
             await using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
             {
@@ -166,7 +166,7 @@ public sealed class InvoiceEnhancementService
         await conn.OpenAsync();
         await using (var chk = conn.CreateCommand(daa.hnb.bnI(), null))
         {
-            chk.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+            chk.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
             var scalar = await chk.ExecuteScalarAsync();
             // A null result means the invoice was not found; a value of 1 means it is already
             // void.
@@ -174,9 +174,9 @@ public sealed class InvoiceEnhancementService
             if (Convert.ToInt32(scalar) == 1) throw new InvalidOperationException(daa.hnb.bni());
         }
         await using var cmd = conn.CreateCommand(daa.hnb.bnJ(), null);
-        cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+        cmd.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
         cmd.Parameters.AddWithValue(daa.hnb.Bdm(), (object?)reason ?? DBNull.Value);
-        cmd.Parameters.AddWithValue(daa.hnb.XW(), (object)userId);
+        cmd.Parameters.AddWithValue(daa.hnb.XW(), userId);
         await cmd.ExecuteNonQueryAsync();
     }
 
@@ -194,7 +194,7 @@ public sealed class InvoiceEnhancementService
 
             await using (var cmd = new MySqlCommand(daa.hnb.bmD(), conn, tx))
             {
-                cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)quotationId);
+                cmd.Parameters.AddWithValue(daa.hnb.BxT(), quotationId);
                 await using var r = await cmd.ExecuteReaderAsync();
                 if (!await r.ReadAsync()) throw new InvalidOperationException(daa.hnb.bmd());
                 // Only a row whose type column is 4 may be converted; any other value throws.
@@ -222,7 +222,7 @@ public sealed class InvoiceEnhancementService
             var lines = new List<InvoiceLineRequest>();
             await using (var cmd = new MySqlCommand(daa.hnb.bmi(), conn, tx))
             {
-                cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)quotationId);
+                cmd.Parameters.AddWithValue(daa.hnb.BxT(), quotationId);
                 await using var r = await cmd.ExecuteReaderAsync();
                 while (await r.ReadAsync())
                     lines.Add(new InvoiceLineRequest(DbRows.Int(r, daa.hnb.Ql()),
@@ -244,9 +244,9 @@ public sealed class InvoiceEnhancementService
 
             await using (var cmd = new MySqlCommand(daa.hnb.bmL(), conn, tx))
             {
-                cmd.Parameters.AddWithValue(daa.hnb.Bdm(), (object)(daa.hnb.bml() + saved.InvoiceCode));
-                cmd.Parameters.AddWithValue(daa.hnb.XW(), (object)userId);
-                cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)quotationId);
+                cmd.Parameters.AddWithValue(daa.hnb.Bdm(), (daa.hnb.bml() + saved.InvoiceCode));
+                cmd.Parameters.AddWithValue(daa.hnb.XW(), userId);
+                cmd.Parameters.AddWithValue(daa.hnb.BxT(), quotationId);
                 // Zero affected rows means the quotation was not marked, for example because
                 // another request changed it first; throwing rolls back the sale just saved.
                 if (await cmd.ExecuteNonQueryAsync() == 0) throw new InvalidOperationException(daa.hnb.bmM());
@@ -279,7 +279,7 @@ public sealed class InvoiceEnhancementService
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = conn.CreateCommand(daa.hnb.bNB(), null);
-        cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+        cmd.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
         await using var r = await cmd.ExecuteReaderAsync();
         var list = new List<PurchaseCostDto>();
         while (await r.ReadAsync())
@@ -299,7 +299,7 @@ public sealed class InvoiceEnhancementService
         if (costs.Count > 0)
         {
             await using var chk = conn.CreateCommand(daa.hnb.bna(), null);
-            chk.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+            chk.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
             await using (var r = await chk.ExecuteReaderAsync())
             {
                 if (!await r.ReadAsync()) throw new InvalidOperationException(daa.hnb.bNm());
@@ -319,17 +319,17 @@ public sealed class InvoiceEnhancementService
             // list is replaced as a whole.
             await using (var chk = conn.CreateCommand(daa.hnb.bnC(), null))
             {
-                chk.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+                chk.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
                 chk.Transaction = tx; await chk.ExecuteNonQueryAsync();
             }
 
             foreach (var c in costs)
             {
                 await using var cmd = conn.CreateCommand(daa.hnb.bnc(), null);
-                cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+                cmd.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
                 cmd.Parameters.AddWithValue(daa.hnb.Bbj(), c.Description);
                 cmd.Parameters.AddWithValue(daa.hnb.IH(), (object?)c.AccountID ?? DBNull.Value);
-                cmd.Parameters.AddWithValue(daa.hnb.rU(), (object)c.Amount);
+                cmd.Parameters.AddWithValue(daa.hnb.rU(), c.Amount);
                 cmd.Parameters.AddWithValue(daa.hnb.XW(), c.DistributeBy);
                 cmd.Transaction = tx;
                 await cmd.ExecuteNonQueryAsync();
@@ -345,7 +345,7 @@ public sealed class InvoiceEnhancementService
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = conn.CreateCommand(daa.hnb.bmP(), null);
-        cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+        cmd.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
         await using var r = await cmd.ExecuteReaderAsync();
         var list = new List<InstallmentDto>();
         while (await r.ReadAsync())
@@ -368,7 +368,7 @@ public sealed class InvoiceEnhancementService
             decimal remaining; int isVoid;
             await using (var chk = conn.CreateCommand(daa.hnb.bNM(), null))
             {
-                chk.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+                chk.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
                 await using var r = await chk.ExecuteReaderAsync();
                 if (!await r.ReadAsync()) throw new InvalidOperationException(daa.hnb.bNm());
                 remaining = Convert.ToDecimal(r.GetValue(0)); isVoid = Convert.ToInt32(r.GetValue(1));
@@ -390,17 +390,17 @@ public sealed class InvoiceEnhancementService
         {
             await using (var chk = conn.CreateCommand(daa.hnb.bNP(), null))
             {
-                chk.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+                chk.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
                 chk.Transaction = tx; await chk.ExecuteNonQueryAsync();
             }
             foreach (var i in installments)
             {
                 await using var cmd = conn.CreateCommand(daa.hnb.bNp(), null);
-                cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
-                cmd.Parameters.AddWithValue(daa.hnb.uc(), (object)i.InstallNo);
+                cmd.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
+                cmd.Parameters.AddWithValue(daa.hnb.uc(), i.InstallNo);
                 // Only the date part of the due date is stored.
-                cmd.Parameters.AddWithValue(daa.hnb.bNQ(), (object)i.DueDate.Date);
-                cmd.Parameters.AddWithValue(daa.hnb.rU(), (object)i.Amount);
+                cmd.Parameters.AddWithValue(daa.hnb.bNQ(), i.DueDate.Date);
+                cmd.Parameters.AddWithValue(daa.hnb.rU(), i.Amount);
                 cmd.Parameters.AddWithValue(daa.hnb.en(), (object?)i.Notes ?? DBNull.Value);
                 cmd.Transaction = tx;
                 await cmd.ExecuteNonQueryAsync();
@@ -424,7 +424,7 @@ public sealed class InvoiceEnhancementService
             decimal paid; int isVoid; bool isPos;
             await using (var head = conn.CreateCommand(daa.hnb.bNq(), tx))
             {
-                head.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+                head.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
                 await using var r = await head.ExecuteReaderAsync();
                 if (!await r.ReadAsync()) throw new InvalidOperationException(daa.hnb.bNm());
                 paid = Convert.ToDecimal(r.GetValue(0)); isVoid = Convert.ToInt32(r.GetValue(1)); isPos = !r.IsDBNull(2);
@@ -449,7 +449,7 @@ public sealed class InvoiceEnhancementService
             // transaction, so a failed save leaves the old split in place.
             await using (var head = conn.CreateCommand(daa.hnb.bNU(), null))
             {
-                head.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+                head.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
                 head.Transaction = tx; await head.ExecuteNonQueryAsync();
             }
 
@@ -462,18 +462,18 @@ public sealed class InvoiceEnhancementService
                 // timestamp; the others get a different status value and a null timestamp.
                 bool isCash = drawerMethods.Contains(s.PaymentMethodID);
                 await using var cmd = conn.CreateCommand(daa.hnb.bNV(), null);
-                cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
-                cmd.Parameters.AddWithValue(daa.hnb.bNv(), (object)(isCash ? 1 : 0));
+                cmd.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
+                cmd.Parameters.AddWithValue(daa.hnb.bNv(), (isCash ? 1 : 0));
                 cmd.Parameters.AddWithValue(daa.hnb.du(), isCash ? daa.hnb.bNw() : daa.hnb.bNW());
-                cmd.Parameters.AddWithValue(daa.hnb.bNX(), isCash ? (object)DateTime.Now : DBNull.Value);
-                cmd.Parameters.AddWithValue(daa.hnb.bNx(), (object)s.PaymentMethodID);
+                cmd.Parameters.AddWithValue(daa.hnb.bNX(), isCash ? DateTime.Now : DBNull.Value);
+                cmd.Parameters.AddWithValue(daa.hnb.bNx(), s.PaymentMethodID);
                 cmd.Parameters.AddWithValue(daa.hnb.bNY(), (object?)s.CashBoxID ?? DBNull.Value);
-                cmd.Parameters.AddWithValue(daa.hnb.IH(), (object)s.SettlementAccountID);
-                cmd.Parameters.AddWithValue(daa.hnb.rU(), (object)s.Amount);
-                cmd.Parameters.AddWithValue(daa.hnb.Bbq(), (object)s.FeeAmount);
+                cmd.Parameters.AddWithValue(daa.hnb.IH(), s.SettlementAccountID);
+                cmd.Parameters.AddWithValue(daa.hnb.rU(), s.Amount);
+                cmd.Parameters.AddWithValue(daa.hnb.Bbq(), s.FeeAmount);
                 // The credited amount is net of the fee: an amount of 100 with a fee of 2.5 stores
                 // 97.5.
-                cmd.Parameters.AddWithValue(daa.hnb.bNy(), (object)(s.Amount - s.FeeAmount));
+                cmd.Parameters.AddWithValue(daa.hnb.bNy(), (s.Amount - s.FeeAmount));
                 cmd.Parameters.AddWithValue(daa.hnb.KA(), s.MethodKind);
                 cmd.Parameters.AddWithValue(daa.hnb.hG(), (object?)s.ReferenceNo ?? DBNull.Value);
                 cmd.Parameters.AddWithValue(daa.hnb.bNZ(), (object?)s.TerminalNo ?? DBNull.Value);
@@ -494,7 +494,7 @@ public sealed class InvoiceEnhancementService
         await conn.OpenAsync();
         await using (var chk = conn.CreateCommand(daa.hnb.bnD(), null))
         {
-            chk.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
+            chk.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
             await using var r = await chk.ExecuteReaderAsync();
             if (!await r.ReadAsync()) throw new InvalidOperationException(daa.hnb.bNm());
             int st = Convert.ToInt32(r.GetValue(0)); bool v = Convert.ToInt32(r.GetValue(1)) == 1;
@@ -510,16 +510,16 @@ public sealed class InvoiceEnhancementService
         }
 
         await using var cmd = conn.CreateCommand(daa.hnb.bne(), null);
-        cmd.Parameters.AddWithValue(daa.hnb.BxT(), (object)invoiceId);
-        cmd.Parameters.AddWithValue(daa.hnb.bNJ(), (object)req.ShippingFee);
+        cmd.Parameters.AddWithValue(daa.hnb.BxT(), invoiceId);
+        cmd.Parameters.AddWithValue(daa.hnb.bNJ(), req.ShippingFee);
         cmd.Parameters.AddWithValue(daa.hnb.bnF(), (object?)req.ShippingAccID ?? DBNull.Value);
         cmd.Parameters.AddWithValue(daa.hnb.bnf(), (object?)req.TaxAccID ?? DBNull.Value);
         cmd.Parameters.AddWithValue(daa.hnb.bNj(), (object?)req.ExternalRef ?? DBNull.Value);
         // A null discount type or tax type falls back to the same default string.
         cmd.Parameters.AddWithValue(daa.hnb.bnG(), req.DiscountType ?? daa.hnb.bng());
-        cmd.Parameters.AddWithValue(daa.hnb.bnH(), (object)req.DiscountRate);
+        cmd.Parameters.AddWithValue(daa.hnb.bnH(), req.DiscountRate);
         cmd.Parameters.AddWithValue(daa.hnb.bnh(), req.TaxType ?? daa.hnb.bng());
-        cmd.Parameters.AddWithValue(daa.hnb.bDJ(), (object)req.TaxRate);
+        cmd.Parameters.AddWithValue(daa.hnb.bDJ(), req.TaxRate);
         cmd.Parameters.AddWithValue(daa.hnb.pB(), (object?)req.SaleMode ?? DBNull.Value);
         await cmd.ExecuteNonQueryAsync();
     }
@@ -562,25 +562,25 @@ public sealed class InvoiceEnhancementService
             int invId;
             await using (var cmd = conn.CreateCommand(daa.hnb.bNG(), null))
             {
-                cmd.Parameters.AddWithValue(daa.hnb.hG(), (object)nextNum);
+                cmd.Parameters.AddWithValue(daa.hnb.hG(), nextNum);
                 cmd.Parameters.AddWithValue(daa.hnb.fI(), code);
-                cmd.Parameters.AddWithValue(daa.hnb.bNg(), (object)serialNumber);
-                cmd.Parameters.AddWithValue(daa.hnb.bNH(), (object)req.InvoiceType);
-                cmd.Parameters.AddWithValue(daa.hnb.Xs(), (object)req.SaleMode);
-                cmd.Parameters.AddWithValue(daa.hnb.fV(), (object)req.InvoiceDate.Date);
+                cmd.Parameters.AddWithValue(daa.hnb.bNg(), serialNumber);
+                cmd.Parameters.AddWithValue(daa.hnb.bNH(), req.InvoiceType);
+                cmd.Parameters.AddWithValue(daa.hnb.Xs(), req.SaleMode);
+                cmd.Parameters.AddWithValue(daa.hnb.fV(), req.InvoiceDate.Date);
                 // A missing currency is stored as 1.
-                cmd.Parameters.AddWithValue(daa.hnb.bNh(), (object)(req.CurrencyID ?? 1));
+                cmd.Parameters.AddWithValue(daa.hnb.bNh(), (req.CurrencyID ?? 1));
                 cmd.Parameters.AddWithValue(daa.hnb.IH(), (object?)req.AccID ?? DBNull.Value);
                 cmd.Parameters.AddWithValue(daa.hnb.hK(), (object?)req.CenterID ?? DBNull.Value);
                 cmd.Parameters.AddWithValue(daa.hnb.Ll(), (object?)req.CashBoxID ?? DBNull.Value);
-                cmd.Parameters.AddWithValue(daa.hnb.bNI(), (object)totalAmount);
-                cmd.Parameters.AddWithValue(daa.hnb.bNi(), (object)req.TotalDiscount);
-                cmd.Parameters.AddWithValue(daa.hnb.bDj(), (object)req.TaxAmount);
-                cmd.Parameters.AddWithValue(daa.hnb.bNJ(), (object)req.ShippingFee);
+                cmd.Parameters.AddWithValue(daa.hnb.bNI(), totalAmount);
+                cmd.Parameters.AddWithValue(daa.hnb.bNi(), req.TotalDiscount);
+                cmd.Parameters.AddWithValue(daa.hnb.bDj(), req.TaxAmount);
+                cmd.Parameters.AddWithValue(daa.hnb.bNJ(), req.ShippingFee);
                 cmd.Parameters.AddWithValue(daa.hnb.bNj(), (object?)req.ExternalRef ?? DBNull.Value);
                 cmd.Parameters.AddWithValue(daa.hnb.en(), (object?)req.Notes ?? DBNull.Value);
-                cmd.Parameters.AddWithValue(daa.hnb.BZI(), (object)fyId);
-                cmd.Parameters.AddWithValue(daa.hnb.fl(), (object)userId);
+                cmd.Parameters.AddWithValue(daa.hnb.BZI(), fyId);
+                cmd.Parameters.AddWithValue(daa.hnb.fl(), userId);
                 cmd.Transaction = tx;
                 // The insert returns the new invoice id as its scalar result, and the lines use
                 // that id.
@@ -593,16 +593,16 @@ public sealed class InvoiceEnhancementService
             {
                 decimal lineTotal = l.Quantity * l.UnitPrice - l.Discount;
                 await using var lineCmd = conn.CreateCommand(daa.hnb.bNK(), null);
-                lineCmd.Parameters.AddWithValue(daa.hnb.bNk(), (object)invId);
-                lineCmd.Parameters.AddWithValue(daa.hnb.bNL(), (object)l.ItemUnitID);
-                lineCmd.Parameters.AddWithValue(daa.hnb.blY(), (object)l.Quantity);
-                lineCmd.Parameters.AddWithValue(daa.hnb.Bbo(), (object)l.UnitPrice);
-                lineCmd.Parameters.AddWithValue(daa.hnb.bNi(), (object)l.Discount);
-                lineCmd.Parameters.AddWithValue(daa.hnb.bNI(), (object)lineTotal);
+                lineCmd.Parameters.AddWithValue(daa.hnb.bNk(), invId);
+                lineCmd.Parameters.AddWithValue(daa.hnb.bNL(), l.ItemUnitID);
+                lineCmd.Parameters.AddWithValue(daa.hnb.blY(), l.Quantity);
+                lineCmd.Parameters.AddWithValue(daa.hnb.Bbo(), l.UnitPrice);
+                lineCmd.Parameters.AddWithValue(daa.hnb.bNi(), l.Discount);
+                lineCmd.Parameters.AddWithValue(daa.hnb.bNI(), lineTotal);
                 // A line with no store of its own takes the request's store, or null when both are
                 // missing.
                 lineCmd.Parameters.AddWithValue(daa.hnb.Op(), (object?)(l.StoreID ?? req.StoreID) ?? DBNull.Value);
-                lineCmd.Parameters.AddWithValue(daa.hnb.bNl(), (object)lineNo++);
+                lineCmd.Parameters.AddWithValue(daa.hnb.bNl(), lineNo++);
                 lineCmd.Parameters.AddWithValue(daa.hnb.en(), (object?)l.Notes ?? DBNull.Value);
                 lineCmd.Transaction = tx;
                 await lineCmd.ExecuteNonQueryAsync();

@@ -112,7 +112,7 @@ public sealed class InvoiceInventoryService
             insertBatch.Parameters.AddWithValue("@itemUnitID", line.ItemUnitID);
             insertBatch.Parameters.AddWithValue("@storeID", line.StoreID);
             insertBatch.Parameters.AddWithValue("@batchNo", string.IsNullOrWhiteSpace(batch.BatchNo)
-                ? (object)DBNull.Value
+                ? DBNull.Value
                 : batch.BatchNo.Trim());
             insertBatch.Parameters.AddWithValue("@productionDate", (object?)batch.ProductionDate ?? DBNull.Value);
             insertBatch.Parameters.AddWithValue("@expiryDate", (object?)batch.ExpiryDate ?? DBNull.Value);
@@ -158,7 +158,7 @@ public sealed class InvoiceInventoryService
             insertBatch.Parameters.AddWithValue("@storeID", line.StoreID);
             insertBatch.Parameters.AddWithValue("@batchID", batchId);
             insertBatch.Parameters.AddWithValue("@batchNo", string.IsNullOrWhiteSpace(batch.BatchNo)
-                ? (object)DBNull.Value
+                ? DBNull.Value
                 : batch.BatchNo.Trim());
             insertBatch.Parameters.AddWithValue("@expiryDate", (object?)batch.ExpiryDate ?? DBNull.Value);
             insertBatch.Parameters.AddWithValue("@notes", DBNull.Value);

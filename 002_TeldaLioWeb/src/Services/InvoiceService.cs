@@ -167,7 +167,7 @@ VALUES
         headCmd.Parameters.AddWithValue("@TaxAmount", request.TaxAmount);
         headCmd.Parameters.AddWithValue("@PaidAmount", paidAmount);
         headCmd.Parameters.AddWithValue("@RemainedAmount", remaining);
-        headCmd.Parameters.AddWithValue("@Notes", string.IsNullOrWhiteSpace(request.Notes) ? (object)DBNull.Value : request.Notes.Trim());
+        headCmd.Parameters.AddWithValue("@Notes", string.IsNullOrWhiteSpace(request.Notes) ? DBNull.Value : request.Notes.Trim());
         headCmd.Parameters.AddWithValue("@CreatedByUserId", userId);
         // branch_id is filled with the fiscal year id.
         headCmd.Parameters.AddWithValue("@FiscalYearId", fiscalYearId);
@@ -250,7 +250,7 @@ VALUES
         headCmd.Parameters.AddWithValue("@OrderNo", orderNo);
         // sale_date is set only for point-of-sale documents. Listing and detail use it to sort and
         // mark those documents.
-        headCmd.Parameters.AddWithValue("@SaleDate", request.Pos is null ? (object)DBNull.Value : request.InvoiceDate.Date);
+        headCmd.Parameters.AddWithValue("@SaleDate", request.Pos is null ? DBNull.Value : request.InvoiceDate.Date);
         headCmd.Parameters.AddWithValue("@ParentInvoiceId", (object?)request.ParentInvoiceID ?? DBNull.Value);
         headCmd.Parameters.AddWithValue("@InvoiceNum", invoiceRef);
         headCmd.Parameters.AddWithValue("@InvoiceCode", invoiceCode);
@@ -270,7 +270,7 @@ VALUES
         headCmd.Parameters.AddWithValue("@TaxAmount", request.TaxAmount);
         headCmd.Parameters.AddWithValue("@PaidAmount", paidAmount);
         headCmd.Parameters.AddWithValue("@RemainedAmount", remaining);
-        headCmd.Parameters.AddWithValue("@Notes", string.IsNullOrWhiteSpace(request.Notes) ? (object)DBNull.Value : request.Notes.Trim());
+        headCmd.Parameters.AddWithValue("@Notes", string.IsNullOrWhiteSpace(request.Notes) ? DBNull.Value : request.Notes.Trim());
         headCmd.Parameters.AddWithValue("@CreatedByUserId", userId);
         headCmd.Parameters.AddWithValue("@FiscalYearId", fiscalYearId);
 
@@ -379,7 +379,7 @@ VALUES
         headCmd.Parameters.AddWithValue("@TaxAmount", request.TaxAmount);
         headCmd.Parameters.AddWithValue("@PaidAmount", paidAmount);
         headCmd.Parameters.AddWithValue("@RemainedAmount", remaining);
-        headCmd.Parameters.AddWithValue("@Notes", string.IsNullOrWhiteSpace(request.Notes) ? (object)DBNull.Value : request.Notes.Trim());
+        headCmd.Parameters.AddWithValue("@Notes", string.IsNullOrWhiteSpace(request.Notes) ? DBNull.Value : request.Notes.Trim());
         headCmd.Parameters.AddWithValue("@CreatedByUserId", userId);
         headCmd.Parameters.AddWithValue("@FiscalYearId", fiscalYearId);
         headCmd.Parameters.AddWithValue("@ParentInvoiceId", (object?)request.ParentInvoiceID ?? DBNull.Value);
@@ -493,7 +493,7 @@ VALUES
         headCmd.Parameters.AddWithValue("@PosId", (object?)request.Pos?.PosID ?? DBNull.Value);
         headCmd.Parameters.AddWithValue("@SaleMode", request.Pos?.SaleMode ?? 0);
         headCmd.Parameters.AddWithValue("@OrderNo", orderNo);
-        headCmd.Parameters.AddWithValue("@SaleDate", request.Pos is null ? (object)DBNull.Value : request.InvoiceDate.Date);
+        headCmd.Parameters.AddWithValue("@SaleDate", request.Pos is null ? DBNull.Value : request.InvoiceDate.Date);
         headCmd.Parameters.AddWithValue("@ParentInvoiceId", (object?)request.ParentInvoiceID ?? DBNull.Value);
         headCmd.Parameters.AddWithValue("@InvoiceNum", invoiceRef);
         headCmd.Parameters.AddWithValue("@InvoiceCode", invoiceCode);
@@ -513,7 +513,7 @@ VALUES
         headCmd.Parameters.AddWithValue("@TaxAmount", request.TaxAmount);
         headCmd.Parameters.AddWithValue("@PaidAmount", paidAmount);
         headCmd.Parameters.AddWithValue("@RemainedAmount", remaining);
-        headCmd.Parameters.AddWithValue("@Notes", string.IsNullOrWhiteSpace(request.Notes) ? (object)DBNull.Value : request.Notes.Trim());
+        headCmd.Parameters.AddWithValue("@Notes", string.IsNullOrWhiteSpace(request.Notes) ? DBNull.Value : request.Notes.Trim());
         headCmd.Parameters.AddWithValue("@CreatedByUserId", userId);
         headCmd.Parameters.AddWithValue("@FiscalYearId", fiscalYearId);
 
@@ -620,7 +620,7 @@ VALUES
         detailCmd.Parameters.AddWithValue("@CurrencyId", currencyId);
         detailCmd.Parameters.AddWithValue("@BaseCurrencyId", baseCurrencyId);
         detailCmd.Parameters.AddWithValue("@LineNo", lineNo);
-        detailCmd.Parameters.AddWithValue("@Notes", string.IsNullOrWhiteSpace(line.Notes) ? (object)DBNull.Value : line.Notes.Trim());
+        detailCmd.Parameters.AddWithValue("@Notes", string.IsNullOrWhiteSpace(line.Notes) ? DBNull.Value : line.Notes.Trim());
 
         object? result = await detailCmd.ExecuteScalarAsync();
         return Convert.ToInt32(result);
@@ -949,13 +949,13 @@ FROM item_serial_numbers WHERE invoice_details_id=@DetailId ORDER BY itemSerialI
     {
         // A filter value is sent as NULL to turn it off. ExcludeDrafts is sent as 0 or 1.
         cmd.Parameters.AddWithValue("@CreatedByUserId", userId is null ? DBNull.Value : userId.Value);
-        cmd.Parameters.AddWithValue("@InvoiceType", type.HasValue ? (object)(int)type.Value : DBNull.Value);
-        cmd.Parameters.AddWithValue("@From", from.HasValue ? (object)from.Value : DBNull.Value);
-        cmd.Parameters.AddWithValue("@To", to.HasValue ? (object)to.Value : DBNull.Value);
-        cmd.Parameters.AddWithValue("@AccId", accId.HasValue ? (object)accId.Value : DBNull.Value);
-        cmd.Parameters.AddWithValue("@StoreId", storeId.HasValue ? (object)storeId.Value : DBNull.Value);
-        cmd.Parameters.AddWithValue("@Query", string.IsNullOrWhiteSpace(q) ? (object)DBNull.Value : q.Trim());
-        cmd.Parameters.AddWithValue("@SaleMode", saleMode.HasValue ? (object)saleMode.Value : DBNull.Value);
+        cmd.Parameters.AddWithValue("@InvoiceType", type.HasValue ? (int)type.Value : DBNull.Value);
+        cmd.Parameters.AddWithValue("@From", from.HasValue ? from.Value : DBNull.Value);
+        cmd.Parameters.AddWithValue("@To", to.HasValue ? to.Value : DBNull.Value);
+        cmd.Parameters.AddWithValue("@AccId", accId.HasValue ? accId.Value : DBNull.Value);
+        cmd.Parameters.AddWithValue("@StoreId", storeId.HasValue ? storeId.Value : DBNull.Value);
+        cmd.Parameters.AddWithValue("@Query", string.IsNullOrWhiteSpace(q) ? DBNull.Value : q.Trim());
+        cmd.Parameters.AddWithValue("@SaleMode", saleMode.HasValue ? saleMode.Value : DBNull.Value);
         cmd.Parameters.AddWithValue("@ExcludeDrafts", excludeDrafts ? 1 : 0);
     }
 

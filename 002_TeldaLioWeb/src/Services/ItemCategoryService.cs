@@ -31,7 +31,7 @@ public sealed class ItemCategoryService
             connection);
         // A null or blank search becomes DBNull, which makes the WHERE clause match every row;
         // LIKE wildcards typed by the user are passed through unescaped.
-        command.Parameters.AddWithValue("@q", string.IsNullOrWhiteSpace(q) ? (object)DBNull.Value : q.Trim());
+        command.Parameters.AddWithValue("@q", string.IsNullOrWhiteSpace(q) ? DBNull.Value : q.Trim());
 
         await using var reader = await command.ExecuteReaderAsync();
         var result = new List<ItemCategory>();

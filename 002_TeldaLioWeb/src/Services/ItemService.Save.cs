@@ -33,7 +33,7 @@ public sealed partial class ItemService
             insertItem.Parameters.AddWithValue("@itemName",             request.ItemName.Trim());
             insertItem.Parameters.AddWithValue("@itemNameLatin",        string.IsNullOrWhiteSpace(request.ItemNameLatin)  ? DBNull.Value : request.ItemNameLatin.Trim());
             insertItem.Parameters.AddWithValue("@useLatinNameAsDefault",request.UseLatinNameAsDefault ? 1 : 0);
-            insertItem.Parameters.AddWithValue("@categoryID",           request.CategoryID.HasValue      ? (object)request.CategoryID.Value : DBNull.Value);
+            insertItem.Parameters.AddWithValue("@categoryID",           request.CategoryID.HasValue      ? request.CategoryID.Value : DBNull.Value);
             insertItem.Parameters.AddWithValue("@itemType",             request.ItemType);
             insertItem.Parameters.AddWithValue("@isActive",             request.IsActive ? 1 : 0);
             insertItem.Parameters.AddWithValue("@itemImagePath",        string.IsNullOrWhiteSpace(request.ItemImagePath)  ? DBNull.Value : request.ItemImagePath.Trim());
@@ -72,17 +72,17 @@ public sealed partial class ItemService
                 insertUnit.Parameters.AddWithValue("@barcode",               string.IsNullOrWhiteSpace(u.Barcode) ? DBNull.Value : u.Barcode.Trim());
                 insertUnit.Parameters.AddWithValue("@color",                 string.IsNullOrWhiteSpace(u.Color)   ? DBNull.Value : u.Color.Trim());
                 insertUnit.Parameters.AddWithValue("@size",                  string.IsNullOrWhiteSpace(u.Size)    ? DBNull.Value : u.Size.Trim());
-                insertUnit.Parameters.AddWithValue("@salePrice1",            u.SalePrice1.HasValue ? (object)u.SalePrice1.Value : DBNull.Value);
-                insertUnit.Parameters.AddWithValue("@salePrice2",            u.SalePrice2.HasValue ? (object)u.SalePrice2.Value : DBNull.Value);
-                insertUnit.Parameters.AddWithValue("@salePrice3",            u.SalePrice3.HasValue ? (object)u.SalePrice3.Value : DBNull.Value);
-                insertUnit.Parameters.AddWithValue("@salePrice4",            u.SalePrice4.HasValue ? (object)u.SalePrice4.Value : DBNull.Value);
-                insertUnit.Parameters.AddWithValue("@purPrice",              u.PurPrice.HasValue   ? (object)u.PurPrice.Value   : DBNull.Value);
+                insertUnit.Parameters.AddWithValue("@salePrice1",            u.SalePrice1.HasValue ? u.SalePrice1.Value : DBNull.Value);
+                insertUnit.Parameters.AddWithValue("@salePrice2",            u.SalePrice2.HasValue ? u.SalePrice2.Value : DBNull.Value);
+                insertUnit.Parameters.AddWithValue("@salePrice3",            u.SalePrice3.HasValue ? u.SalePrice3.Value : DBNull.Value);
+                insertUnit.Parameters.AddWithValue("@salePrice4",            u.SalePrice4.HasValue ? u.SalePrice4.Value : DBNull.Value);
+                insertUnit.Parameters.AddWithValue("@purPrice",              u.PurPrice.HasValue   ? u.PurPrice.Value   : DBNull.Value);
                 insertUnit.Parameters.AddWithValue("@isDefault",             u.IsDefault ? 1 : 0);
                 insertUnit.Parameters.AddWithValue("@notes",                 string.IsNullOrWhiteSpace(u.Notes) ? DBNull.Value : u.Notes.Trim());
                 insertUnit.Parameters.AddWithValue("@trackExpiry",           u.TrackExpiry    ? 1 : 0);
                 insertUnit.Parameters.AddWithValue("@requireBatchNo",        u.RequireBatchNo ? 1 : 0);
                 insertUnit.Parameters.AddWithValue("@requireSerial",         u.RequireSerial  ? 1 : 0);
-                insertUnit.Parameters.AddWithValue("@defaultShelfLifeDays",  u.DefaultShelfLifeDays.HasValue ? (object)u.DefaultShelfLifeDays.Value : DBNull.Value);
+                insertUnit.Parameters.AddWithValue("@defaultShelfLifeDays",  u.DefaultShelfLifeDays.HasValue ? u.DefaultShelfLifeDays.Value : DBNull.Value);
 
                 var newUnitId = Convert.ToInt32(await insertUnit.ExecuteScalarAsync());
                 // Child rows below find their real unit through this map, so every unit must be
@@ -131,8 +131,8 @@ public sealed partial class ItemService
                 insertPrice.Parameters.AddWithValue("@currencyID",   p.CurrencyID);
                 insertPrice.Parameters.AddWithValue("@priceTier",    p.PriceTier);
                 insertPrice.Parameters.AddWithValue("@unitPrice",    p.UnitPrice);
-                insertPrice.Parameters.AddWithValue("@effectiveFrom",p.EffectiveFrom.HasValue ? (object)p.EffectiveFrom.Value : DBNull.Value);
-                insertPrice.Parameters.AddWithValue("@effectiveTo",  p.EffectiveTo.HasValue   ? (object)p.EffectiveTo.Value   : DBNull.Value);
+                insertPrice.Parameters.AddWithValue("@effectiveFrom",p.EffectiveFrom.HasValue ? p.EffectiveFrom.Value : DBNull.Value);
+                insertPrice.Parameters.AddWithValue("@effectiveTo",  p.EffectiveTo.HasValue   ? p.EffectiveTo.Value   : DBNull.Value);
                 insertPrice.Parameters.AddWithValue("@isDefault",    p.IsDefault ? 1 : 0);
                 insertPrice.Parameters.AddWithValue("@notes",        string.IsNullOrWhiteSpace(p.Notes) ? DBNull.Value : p.Notes.Trim());
                 await insertPrice.ExecuteNonQueryAsync();
@@ -268,7 +268,7 @@ public sealed partial class ItemService
             cmd.Parameters.AddWithValue("@itemName",             request.ItemName.Trim());
             cmd.Parameters.AddWithValue("@itemNameLatin",        string.IsNullOrWhiteSpace(request.ItemNameLatin) ? DBNull.Value : request.ItemNameLatin.Trim());
             cmd.Parameters.AddWithValue("@useLatinNameAsDefault",request.UseLatinNameAsDefault ? 1 : 0);
-            cmd.Parameters.AddWithValue("@categoryID",           request.CategoryID.HasValue      ? (object)request.CategoryID.Value : DBNull.Value);
+            cmd.Parameters.AddWithValue("@categoryID",           request.CategoryID.HasValue      ? request.CategoryID.Value : DBNull.Value);
             cmd.Parameters.AddWithValue("@itemType",             request.ItemType);
             cmd.Parameters.AddWithValue("@isActive",             request.IsActive ? 1 : 0);
             cmd.Parameters.AddWithValue("@itemImagePath",        string.IsNullOrWhiteSpace(request.ItemImagePath) ? DBNull.Value : request.ItemImagePath.Trim());
@@ -315,17 +315,17 @@ public sealed partial class ItemService
                 insertUnit.Parameters.AddWithValue("@barcode",              string.IsNullOrWhiteSpace(u.Barcode) ? DBNull.Value : u.Barcode.Trim());
                 insertUnit.Parameters.AddWithValue("@color",                string.IsNullOrWhiteSpace(u.Color)   ? DBNull.Value : u.Color.Trim());
                 insertUnit.Parameters.AddWithValue("@size",                 string.IsNullOrWhiteSpace(u.Size)    ? DBNull.Value : u.Size.Trim());
-                insertUnit.Parameters.AddWithValue("@salePrice1",           u.SalePrice1.HasValue ? (object)u.SalePrice1.Value : DBNull.Value);
-                insertUnit.Parameters.AddWithValue("@salePrice2",           u.SalePrice2.HasValue ? (object)u.SalePrice2.Value : DBNull.Value);
-                insertUnit.Parameters.AddWithValue("@salePrice3",           u.SalePrice3.HasValue ? (object)u.SalePrice3.Value : DBNull.Value);
-                insertUnit.Parameters.AddWithValue("@salePrice4",           u.SalePrice4.HasValue ? (object)u.SalePrice4.Value : DBNull.Value);
-                insertUnit.Parameters.AddWithValue("@purPrice",             u.PurPrice.HasValue   ? (object)u.PurPrice.Value   : DBNull.Value);
+                insertUnit.Parameters.AddWithValue("@salePrice1",           u.SalePrice1.HasValue ? u.SalePrice1.Value : DBNull.Value);
+                insertUnit.Parameters.AddWithValue("@salePrice2",           u.SalePrice2.HasValue ? u.SalePrice2.Value : DBNull.Value);
+                insertUnit.Parameters.AddWithValue("@salePrice3",           u.SalePrice3.HasValue ? u.SalePrice3.Value : DBNull.Value);
+                insertUnit.Parameters.AddWithValue("@salePrice4",           u.SalePrice4.HasValue ? u.SalePrice4.Value : DBNull.Value);
+                insertUnit.Parameters.AddWithValue("@purPrice",             u.PurPrice.HasValue   ? u.PurPrice.Value   : DBNull.Value);
                 insertUnit.Parameters.AddWithValue("@isDefault",            u.IsDefault ? 1 : 0);
                 insertUnit.Parameters.AddWithValue("@notes",                string.IsNullOrWhiteSpace(u.Notes) ? DBNull.Value : u.Notes.Trim());
                 insertUnit.Parameters.AddWithValue("@trackExpiry",          u.TrackExpiry    ? 1 : 0);
                 insertUnit.Parameters.AddWithValue("@requireBatchNo",       u.RequireBatchNo ? 1 : 0);
                 insertUnit.Parameters.AddWithValue("@requireSerial",        u.RequireSerial  ? 1 : 0);
-                insertUnit.Parameters.AddWithValue("@defaultShelfLifeDays", u.DefaultShelfLifeDays.HasValue ? (object)u.DefaultShelfLifeDays.Value : DBNull.Value);
+                insertUnit.Parameters.AddWithValue("@defaultShelfLifeDays", u.DefaultShelfLifeDays.HasValue ? u.DefaultShelfLifeDays.Value : DBNull.Value);
 
                 // Keyed by the request's ItemUnitID, this map both links the re-inserted child
                 // rows and drives the document remap at the end.
@@ -368,8 +368,8 @@ public sealed partial class ItemService
                 insertPrice.Parameters.AddWithValue("@currencyID",    p.CurrencyID);
                 insertPrice.Parameters.AddWithValue("@priceTier",     p.PriceTier);
                 insertPrice.Parameters.AddWithValue("@unitPrice",     p.UnitPrice);
-                insertPrice.Parameters.AddWithValue("@effectiveFrom", p.EffectiveFrom.HasValue ? (object)p.EffectiveFrom.Value : DBNull.Value);
-                insertPrice.Parameters.AddWithValue("@effectiveTo",   p.EffectiveTo.HasValue   ? (object)p.EffectiveTo.Value   : DBNull.Value);
+                insertPrice.Parameters.AddWithValue("@effectiveFrom", p.EffectiveFrom.HasValue ? p.EffectiveFrom.Value : DBNull.Value);
+                insertPrice.Parameters.AddWithValue("@effectiveTo",   p.EffectiveTo.HasValue   ? p.EffectiveTo.Value   : DBNull.Value);
                 insertPrice.Parameters.AddWithValue("@isDefault",     p.IsDefault ? 1 : 0);
                 insertPrice.Parameters.AddWithValue("@notes",         string.IsNullOrWhiteSpace(p.Notes) ? DBNull.Value : p.Notes.Trim());
                 await insertPrice.ExecuteNonQueryAsync();

@@ -644,8 +644,8 @@ public sealed partial class JournalEntryService
             cmd.Parameters.AddWithValue("@exchangeRate",    exchangeRate);
             cmd.Parameters.AddWithValue("@debitBC",  line.DebitBC);
             cmd.Parameters.AddWithValue("@creditBC", line.CreditBC);
-            cmd.Parameters.AddWithValue("@debitFC",  isBase ? (object)DBNull.Value : line.DebitFC);
-            cmd.Parameters.AddWithValue("@creditFC", isBase ? (object)DBNull.Value : line.CreditFC);
+            cmd.Parameters.AddWithValue("@debitFC",  isBase ? DBNull.Value : line.DebitFC);
+            cmd.Parameters.AddWithValue("@creditFC", isBase ? DBNull.Value : line.CreditFC);
             cmd.Parameters.AddWithValue("@kindCode",  "1");
             cmd.Parameters.AddWithValue("@rowNo",     rowIndex++);
             // A line with no cost center of its own falls back to the header center, and then to

@@ -268,7 +268,7 @@ public sealed class NotificationService
         ins.Parameters.AddWithValue("@em", (object?)errorMsg ?? DBNull.Value);
         ins.Parameters.AddWithValue("@ref", (object?)referenceId ?? DBNull.Value);
         // Zero or negative createdBy is stored as NULL, not as a user id.
-        ins.Parameters.AddWithValue("@by", createdBy > 0 ? createdBy : (object)DBNull.Value);
+        ins.Parameters.AddWithValue("@by", createdBy > 0 ? createdBy : DBNull.Value);
         await ins.ExecuteNonQueryAsync();
     }
 

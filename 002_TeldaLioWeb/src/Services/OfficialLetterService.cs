@@ -145,7 +145,7 @@ public sealed class OfficialLetterService
                 WHERE tpl_id=@id";
         await using var cmd = new MySqlCommand(sql, conn);
         if (shortCode != null)
-            cmd.Parameters.AddWithValue("@sc", string.IsNullOrEmpty(code) ? (object)DBNull.Value : code);
+            cmd.Parameters.AddWithValue("@sc", string.IsNullOrEmpty(code) ? DBNull.Value : code);
         cmd.Parameters.AddWithValue("@subject", subject ?? (object)DBNull.Value);
         cmd.Parameters.AddWithValue("@body", body ?? (object)DBNull.Value);
         cmd.Parameters.AddWithValue("@recipient", defaultRecipient ?? (object)DBNull.Value);
@@ -882,7 +882,7 @@ public sealed class OfficialLetterService
         cmd.Parameters.AddWithValue("@y", yearId ?? (object)DBNull.Value);
         cmd.Parameters.AddWithValue("@c", classId ?? (object)DBNull.Value);
         cmd.Parameters.AddWithValue("@s", sectionId ?? (object)DBNull.Value);
-        cmd.Parameters.AddWithValue("@st", string.IsNullOrWhiteSpace(status) ? (object)DBNull.Value : status.Trim());
+        cmd.Parameters.AddWithValue("@st", string.IsNullOrWhiteSpace(status) ? DBNull.Value : status.Trim());
         var list = new List<LetterRecipientSuggestion>();
         await using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())

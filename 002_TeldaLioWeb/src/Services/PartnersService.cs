@@ -243,5 +243,5 @@ public sealed class PartnersService
     /// <summary>
     /// A blank or whitespace-only value is stored as NULL, and anything else is stored trimmed.
     /// </summary>
-    private static object Db(string? s) => string.IsNullOrWhiteSpace(s) ? DBNull.Value : (object)s.Trim();
+    private static object Db(string? s) => string.IsNullOrWhiteSpace(s) ? DBNull.Value : s.Trim();
 }

@@ -173,8 +173,8 @@ public sealed partial class ReceiptVoucherService
         cmd.Parameters.AddWithValue(hnb.BYB(), crBC);
         // The foreign-currency columns stay null when no foreign amount applies. The base-currency
         // amounts are always written.
-        cmd.Parameters.AddWithValue(hnb.BYb(), drFC.HasValue ? (object)drFC.Value : DBNull.Value);
-        cmd.Parameters.AddWithValue(hnb.BYC(), crFC.HasValue ? (object)crFC.Value : DBNull.Value);
+        cmd.Parameters.AddWithValue(hnb.BYb(), drFC.HasValue ? drFC.Value : DBNull.Value);
+        cmd.Parameters.AddWithValue(hnb.BYC(), crFC.HasValue ? crFC.Value : DBNull.Value);
         cmd.Parameters.AddWithValue(hnb.BYc(), hnb.CFQ());
         cmd.Parameters.AddWithValue(hnb.uc(), lineNo);
         await cmd.ExecuteNonQueryAsync();

@@ -56,7 +56,7 @@ public sealed partial class ReceiptVoucherService
         var dec = await BaseCurrency.DecimalsAsync(conn);
         try
         {
-            await auditLog.LogAsync("DeleteReceipt", "Finance.Receipt", shId.ToString(), before?.Header.ShCode, (object?)null, (object?)null, "ریسیت پنداری حذف گردید",
+            await auditLog.LogAsync("DeleteReceipt", "Finance.Receipt", shId.ToString(), before?.Header.ShCode, null, null, "ریسیت پنداری حذف گردید",
                 before is null ? $"حذف رسید (بازگردانی اثر مالی) #{shId}" :
                 $"حذف رسید پنداری {before.Header.ShCode} — دانش‌آموز {before.Header.StudentName} / {before.Header.StudentCode} — مبلغ {BaseCurrency.Format(before.Header.TotalAmountBC, dec)}");
         }

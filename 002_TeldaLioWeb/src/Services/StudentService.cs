@@ -131,7 +131,7 @@ public sealed partial class StudentService
         await connection.OpenAsync();
         // Passing a null classId returns active sections of every class.
         await using var command = connection.CreateCommand("SELECT id, name_ar AS name FROM sections WHERE IsActive = 1 AND (@classId IS NULL OR class_id = @classId) ORDER BY sort_order, name_ar");
-        command.Parameters.AddWithValue("@classId", classId is null ? DBNull.Value : (object)classId);
+        command.Parameters.AddWithValue("@classId", classId is null ? DBNull.Value : classId);
         return await ReadLookupAsync(command);
     }
 

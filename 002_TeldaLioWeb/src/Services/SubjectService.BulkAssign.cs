@@ -104,7 +104,7 @@ public sealed partial class SubjectService
                     // The flag is written as 1 or 0 so the column receives an integer.
                     cmd.Parameters.AddWithValue("@req", line.IsRequired ? 1 : 0);
                     // A userId of 0 is stored as NULL rather than as a user reference.
-                    cmd.Parameters.AddWithValue("@u", userId == 0 ? (object)DBNull.Value : userId);
+                    cmd.Parameters.AddWithValue("@u", userId == 0 ? DBNull.Value : userId);
                     await cmd.ExecuteNonQueryAsync();
                     // Counts attempted writes, not rows changed; MySQL reports 1 for an insert and
                     // 2 for an update, so the affected-row value is ignored here.

@@ -120,8 +120,8 @@ public sealed partial class SubjectService
                         ins.Parameters.AddWithValue(@"st", g.StageNum);
                         // DeptID and PrimaryStageNumber are set only for primary grades 1 to 3 and
                         // stay NULL otherwise.
-                        ins.Parameters.AddWithValue(@"d", isPrimary1To3 ? (object)g.DeptID : DBNull.Value);
-                        ins.Parameters.AddWithValue(@"prim", isPrimary1To3 ? (object)g.GradeId : DBNull.Value);
+                        ins.Parameters.AddWithValue(@"d", isPrimary1To3 ? g.DeptID : DBNull.Value);
+                        ins.Parameters.AddWithValue(@"prim", isPrimary1To3 ? g.GradeId : DBNull.Value);
                         ins.Parameters.AddWithValue("@max", t.MaxGrade);
                         ins.Parameters.AddWithValue("@min", t.MinPassGrade);
                         ins.Parameters.AddWithValue(@"n", (object?)t.Notes ?? DBNull.Value);
@@ -150,14 +150,14 @@ public sealed partial class SubjectService
                                          StageNumber = @st,
                                          PrimaryStageNumber = @prim
                                      WHERE SubjectID = @sid", tx);
-                        up.Parameters.AddWithValue(@"d", isPrimary1To3 ? (object)g.DeptID : DBNull.Value);
+                        up.Parameters.AddWithValue(@"d", isPrimary1To3 ? g.DeptID : DBNull.Value);
                         up.Parameters.AddWithValue("@code", t.SubjectCode);
                         up.Parameters.AddWithValue("@alt", altCode);
                         up.Parameters.AddWithValue("@arName", t.SubjectName);
                         up.Parameters.AddWithValue("@alta", altName);
                         up.Parameters.AddWithValue(@"n", (object?)t.Notes ?? DBNull.Value);
                         up.Parameters.AddWithValue(@"st", g.StageNum);
-                        up.Parameters.AddWithValue(@"prim", isPrimary1To3 ? (object)g.GradeId : DBNull.Value);
+                        up.Parameters.AddWithValue(@"prim", isPrimary1To3 ? g.GradeId : DBNull.Value);
                         up.Parameters.AddWithValue("@max", t.MaxGrade);
                         up.Parameters.AddWithValue("@min", t.MinPassGrade);
                         up.Parameters.AddWithValue("@typ", t.SubjectType);

@@ -464,7 +464,7 @@ public sealed class TranscriptService
         // A null mode is stored as NULL and reads back as WithCoursework.
         cmd.Parameters.AddWithValue("@round2Mode", (object?)req.Round2Mode ?? DBNull.Value);
         // A null RoundFinalGrade is stored as NULL, so reads fall back to the site default.
-        cmd.Parameters.AddWithValue("@roundFinal", req.RoundFinalGrade.HasValue ? (req.RoundFinalGrade.Value ? 1 : 0) : (object)DBNull.Value);
+        cmd.Parameters.AddWithValue("@roundFinal", req.RoundFinalGrade.HasValue ? (req.RoundFinalGrade.Value ? 1 : 0) : DBNull.Value);
         await cmd.ExecuteNonQueryAsync();
         // Re-reads the saved row so the caller sees the values as stored and normalized.
         return await GetSettingAsync(req.AcademicYearID);

@@ -75,7 +75,7 @@ public sealed class TrialBalanceService
         // The end bound is exclusive, so adding one day makes the whole "to" day count; for
         // example, to = 10th gives DocumentDate < 11th 00:00.
         cmd.Parameters.AddWithValue("@endDate", to is null ? DBNull.Value : to.Value.Date.AddDays(1));
-        cmd.Parameters.AddWithValue("@costCenterId", costCenterId.HasValue ? (object)costCenterId.Value : DBNull.Value);
+        cmd.Parameters.AddWithValue("@costCenterId", costCenterId.HasValue ? costCenterId.Value : DBNull.Value);
         // The start date is surely set whenever scope is non-null, since scope is only resolved
         // when "from" has a value.
         scope?.BindBefore(cmd, from!.Value);

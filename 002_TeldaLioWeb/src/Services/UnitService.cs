@@ -32,7 +32,7 @@ public sealed class UnitService
         await using var command = new MySqlCommand(sql, connection);
         // Blank or whitespace-only input is sent as NULL so it lists everything instead of
         // matching on spaces.
-        command.Parameters.AddWithValue("@q", string.IsNullOrWhiteSpace(q) ? DBNull.Value : (object)q.Trim());
+        command.Parameters.AddWithValue("@q", string.IsNullOrWhiteSpace(q) ? DBNull.Value : q.Trim());
 
         await using var reader = await command.ExecuteReaderAsync();
         var list = new List<Unit>();
@@ -152,7 +152,7 @@ public sealed class UnitService
 
         await using var cmd = new MySqlCommand(sql, connection);
         cmd.Parameters.AddWithValue("@UnitName", name.Trim());
-        cmd.Parameters.AddWithValue("@excludeId", excludeId.HasValue ? (object)excludeId.Value : DBNull.Value);
+        cmd.Parameters.AddWithValue("@excludeId", excludeId.HasValue ? excludeId.Value : DBNull.Value);
 
         if (Convert.ToInt32(await cmd.ExecuteScalarAsync()) > 0)
         {

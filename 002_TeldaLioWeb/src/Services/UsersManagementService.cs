@@ -47,7 +47,7 @@ ORDER BY u.IsActive DESC, u.FullName;
 await using var cmd = new MySqlCommand(sql, conn);
 // A blank search becomes NULL, so every user is returned. Otherwise the trimmed text is matched as
 // a substring of the user name or the full name.
-cmd.Parameters.AddWithValue("@q", string.IsNullOrWhiteSpace(q) ? (object)DBNull.Value : q.Trim());
+cmd.Parameters.AddWithValue("@q", string.IsNullOrWhiteSpace(q) ? DBNull.Value : q.Trim());
 await using var reader = await cmd.ExecuteReaderAsync();
 var users = new List<UserListItem>();
 while (await reader.ReadAsync())
@@ -159,10 +159,10 @@ cmd.Parameters.AddWithValue("@un", req.UserName.Trim());
 cmd.Parameters.AddWithValue("@fn", req.FullName.Trim());
 cmd.Parameters.AddWithValue("@ph", passwordHash);
 cmd.Parameters.AddWithValue("@active", req.IsActive == false ? 0 : 1);
-cmd.Parameters.AddWithValue("@role", req.RoleID.HasValue ? (object)req.RoleID.Value : DBNull.Value);
-cmd.Parameters.AddWithValue("@cashbox", req.CashBoxID.HasValue ? (object)req.CashBoxID.Value : DBNull.Value);
-cmd.Parameters.AddWithValue("@cc", req.DefaultCostCenterID.HasValue ? (object)req.DefaultCostCenterID.Value : DBNull.Value);
-cmd.Parameters.AddWithValue("@bank", req.DefaultBankAccountId.HasValue ? (object)req.DefaultBankAccountId.Value : DBNull.Value);
+cmd.Parameters.AddWithValue("@role", req.RoleID.HasValue ? req.RoleID.Value : DBNull.Value);
+cmd.Parameters.AddWithValue("@cashbox", req.CashBoxID.HasValue ? req.CashBoxID.Value : DBNull.Value);
+cmd.Parameters.AddWithValue("@cc", req.DefaultCostCenterID.HasValue ? req.DefaultCostCenterID.Value : DBNull.Value);
+cmd.Parameters.AddWithValue("@bank", req.DefaultBankAccountId.HasValue ? req.DefaultBankAccountId.Value : DBNull.Value);
 var idObj = await cmd.ExecuteScalarAsync();
 var newId = Convert.ToInt32(idObj);
 await tx.CommitAsync();
@@ -236,10 +236,10 @@ cmd.Parameters.AddWithValue("@ph", hash);
 // of 0 always counts as someone else.
 cmd.Parameters.AddWithValue("@logout", actorUserId == id ? 0 : 1);
 cmd.Parameters.AddWithValue("@active", req.IsActive == false ? 0 : 1);
-cmd.Parameters.AddWithValue("@role", req.RoleID.HasValue ? (object)req.RoleID.Value : DBNull.Value);
-cmd.Parameters.AddWithValue("@cashbox", req.CashBoxID.HasValue ? (object)req.CashBoxID.Value : DBNull.Value);
-cmd.Parameters.AddWithValue("@cc", req.DefaultCostCenterID.HasValue ? (object)req.DefaultCostCenterID.Value : DBNull.Value);
-cmd.Parameters.AddWithValue("@bank", req.DefaultBankAccountId.HasValue ? (object)req.DefaultBankAccountId.Value : DBNull.Value);
+cmd.Parameters.AddWithValue("@role", req.RoleID.HasValue ? req.RoleID.Value : DBNull.Value);
+cmd.Parameters.AddWithValue("@cashbox", req.CashBoxID.HasValue ? req.CashBoxID.Value : DBNull.Value);
+cmd.Parameters.AddWithValue("@cc", req.DefaultCostCenterID.HasValue ? req.DefaultCostCenterID.Value : DBNull.Value);
+cmd.Parameters.AddWithValue("@bank", req.DefaultBankAccountId.HasValue ? req.DefaultBankAccountId.Value : DBNull.Value);
 await cmd.ExecuteNonQueryAsync();
 // This runs inside the same transaction as the password update, so a later failure rolls back the
 // cleared login attempts as well.
@@ -265,10 +265,10 @@ cmd.Parameters.AddWithValue("@id", id);
 cmd.Parameters.AddWithValue("@un", req.UserName.Trim());
 cmd.Parameters.AddWithValue("@fn", req.FullName.Trim());
 cmd.Parameters.AddWithValue("@active", req.IsActive == false ? 0 : 1);
-cmd.Parameters.AddWithValue("@role", req.RoleID.HasValue ? (object)req.RoleID.Value : DBNull.Value);
-cmd.Parameters.AddWithValue("@cashbox", req.CashBoxID.HasValue ? (object)req.CashBoxID.Value : DBNull.Value);
-cmd.Parameters.AddWithValue("@cc", req.DefaultCostCenterID.HasValue ? (object)req.DefaultCostCenterID.Value : DBNull.Value);
-cmd.Parameters.AddWithValue("@bank", req.DefaultBankAccountId.HasValue ? (object)req.DefaultBankAccountId.Value : DBNull.Value);
+cmd.Parameters.AddWithValue("@role", req.RoleID.HasValue ? req.RoleID.Value : DBNull.Value);
+cmd.Parameters.AddWithValue("@cashbox", req.CashBoxID.HasValue ? req.CashBoxID.Value : DBNull.Value);
+cmd.Parameters.AddWithValue("@cc", req.DefaultCostCenterID.HasValue ? req.DefaultCostCenterID.Value : DBNull.Value);
+cmd.Parameters.AddWithValue("@bank", req.DefaultBankAccountId.HasValue ? req.DefaultBankAccountId.Value : DBNull.Value);
 await cmd.ExecuteNonQueryAsync();
 }
 await tx.CommitAsync();

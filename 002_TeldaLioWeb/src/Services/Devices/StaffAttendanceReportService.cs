@@ -140,7 +140,7 @@ ORDER BY st.FirstName, st.LastName"))
         {
             // The cast to object lets a null staffId be bound, so the @sid IS NULL branch selects
             // everyone.
-            cmd.Parameters.AddWithValue("sid", (object?)staffId);
+            cmd.Parameters.AddWithValue("sid", staffId);
             cmd.Parameters.AddWithValue("from", from);
             cmd.Parameters.AddWithValue("to", to);
             await using var r = await cmd.ExecuteReaderAsync();
@@ -157,7 +157,7 @@ SELECT StaffID, `Date`, `Status`, StatusSource, `In`, `Out`, `LateMinutes`, `Ear
 FROM staff_attendance_daily
 WHERE (@sid IS NULL OR StaffID=@sid) AND `Date`>=@from AND `Date`<=@to"))
         {
-            cmd.Parameters.AddWithValue("sid", (object?)staffId);
+            cmd.Parameters.AddWithValue("sid", staffId);
             cmd.Parameters.AddWithValue("from", from);
             cmd.Parameters.AddWithValue("to", to);
             await using var r = await cmd.ExecuteReaderAsync();
@@ -181,7 +181,7 @@ WHERE (@sid IS NULL OR StaffID=@sid) AND `Date`>=@from AND `Date`<=@to"))
 SELECT StaffID, DateFrom, DateTo, LeaveType FROM staff_leaves
 WHERE (@sid IS NULL OR StaffID=@sid) AND DateTo>=@from AND DateFrom<=@to"))
         {
-            cmd.Parameters.AddWithValue("sid", (object?)staffId);
+            cmd.Parameters.AddWithValue("sid", staffId);
             cmd.Parameters.AddWithValue("from", from);
             cmd.Parameters.AddWithValue("to", to);
             await using var r = await cmd.ExecuteReaderAsync();
@@ -196,7 +196,7 @@ SELECT StaffID, COUNT(*) AS N FROM staff_day_punches
 WHERE (@sid IS NULL OR StaffID=@sid) AND `Date`>=@from AND `Date`<=@to AND MatchGroup IS NULL AND KindCode=0
 GROUP BY StaffID"))
         {
-            cmd.Parameters.AddWithValue("sid", (object?)staffId);
+            cmd.Parameters.AddWithValue("sid", staffId);
             cmd.Parameters.AddWithValue("from", from);
             cmd.Parameters.AddWithValue("to", to);
             await using var r = await cmd.ExecuteReaderAsync();

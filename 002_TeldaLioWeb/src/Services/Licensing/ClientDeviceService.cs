@@ -200,7 +200,7 @@ public sealed class ClientDeviceService
             await using (var upd = conn.CreateCommand(SqlText.UpdateDeviceApprove, tx))
             {
                 // A blank name is stored as NULL; otherwise it is trimmed.
-                upd.Parameters.AddWithValue("@name", string.IsNullOrWhiteSpace(deviceName) ? DBNull.Value : (object)deviceName.Trim());
+                upd.Parameters.AddWithValue("@name", string.IsNullOrWhiteSpace(deviceName) ? DBNull.Value : deviceName.Trim());
                 upd.Parameters.AddWithValue("@uid", userId);
                 upd.Parameters.AddWithValue("@id", deviceId);
                 await upd.ExecuteNonQueryAsync();
@@ -563,7 +563,7 @@ public sealed class ClientDeviceService
     /// string keeps its first 400.
     /// </summary>
     private static object Trim(string? v, int max) =>
-        string.IsNullOrWhiteSpace(v) ? DBNull.Value : (object)(v.Length > max ? v[..max] : v);
+        string.IsNullOrWhiteSpace(v) ? DBNull.Value : (v.Length > max ? v[..max] : v);
 
     private sealed class ActivePairingTicket
     {

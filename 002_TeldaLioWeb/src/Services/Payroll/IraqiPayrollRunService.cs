@@ -212,7 +212,7 @@ public sealed class IraqiPayrollRunService
                 cmd.Parameters.AddWithValue("@wd", settings.WorkingDaysPerMonth);
                 // ExpenseAccountID is taken from the SALARY_EXPENSE rule and is null when that
                 // rule has no account.
-                cmd.Parameters.AddWithValue("@exp", ruleAcc.TryGetValue(SalaryExpenseRuleKey, out int expAcc) ? (object)expAcc : DBNull.Value);
+                cmd.Parameters.AddWithValue("@exp", ruleAcc.TryGetValue(SalaryExpenseRuleKey, out int expAcc) ? expAcc : DBNull.Value);
                 cmd.Parameters.AddWithValue("@n", warnings.Count > 0 ? string.Join('\n', warnings) : DBNull.Value);
                 cmd.Parameters.AddWithValue("@u", userId);
                 runId = Convert.ToInt32(await cmd.ExecuteScalarAsync());
@@ -271,7 +271,7 @@ public sealed class IraqiPayrollRunService
                         itemCmd.Parameters.AddWithValue("@key", item.RuleKey);
                         itemCmd.Parameters.AddWithValue("@n", item.Name);
                         itemCmd.Parameters.AddWithValue("@amt", item.Amount);
-                        itemCmd.Parameters.AddWithValue("@acc", ruleAcc.TryGetValue(item.RuleKey, out int iacc) ? (object)iacc : DBNull.Value);
+                        itemCmd.Parameters.AddWithValue("@acc", ruleAcc.TryGetValue(item.RuleKey, out int iacc) ? iacc : DBNull.Value);
                         itemCmd.Parameters.AddWithValue("@sid", item.SortOrder);
                         await itemCmd.ExecuteNonQueryAsync();
                         // An item with no mapped account is still saved with a null account. It

@@ -161,9 +161,9 @@ WHERE StaffId=@id");
         upd.Parameters.AddWithValue("@g", (object?)req.GradeNo ?? DBNull.Value);
         upd.Parameters.AddWithValue("@s", (object?)req.StepNo ?? DBNull.Value);
         upd.Parameters.AddWithValue("@c", string.IsNullOrWhiteSpace(req.CertCode)
-            ? (object)DBNull.Value : req.CertCode);
+            ? DBNull.Value : req.CertCode);
         upd.Parameters.AddWithValue("@m", string.IsNullOrWhiteSpace(req.MaritalStatus)
-            ? (object)DBNull.Value : req.MaritalStatus);
+            ? DBNull.Value : req.MaritalStatus);
         upd.Parameters.AddWithValue("@ch", req.ChildrenCount);
         upd.Parameters.AddWithValue("@pa", req.PositionAllowance);
         upd.Parameters.AddWithValue("@pp", req.ProfessionalAllowancePercent);

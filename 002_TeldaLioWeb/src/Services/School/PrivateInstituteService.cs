@@ -1173,7 +1173,7 @@ SELECT LAST_INSERT_ID();", tx))
             cmd.Parameters.AddWithValue("@a", amount);
             cmd.Parameters.AddWithValue("@t", paymentType);
             cmd.Parameters.AddWithValue("@code", shCode);
-            cmd.Parameters.AddWithValue("@n", details.Length == 0 ? (object)DBNull.Value : details);
+            cmd.Parameters.AddWithValue("@n", details.Length == 0 ? DBNull.Value : details);
             cmd.Parameters.AddWithValue("@uid", userId);
             payId = Convert.ToInt32(await cmd.ExecuteScalarAsync());
         }

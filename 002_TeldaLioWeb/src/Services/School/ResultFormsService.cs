@@ -59,7 +59,7 @@ public sealed class ResultFormsService
             await using (cmd)
             {
                 cmd.Parameters.AddWithValue(
-                    daa.hnb.BgN(), (object)yearId);
+                    daa.hnb.BgN(), yearId);
                 List<int> ids = new List<int>();
                 DbDataReader reader = await cmd.ExecuteReaderAsync();
                 await using (reader)
@@ -264,9 +264,9 @@ public sealed class ResultFormsService
             await using (cmd)
             {
                 cmd.Parameters.AddWithValue(
-                    daa.hnb.aGq(), (object)studentId);
+                    daa.hnb.aGq(), studentId);
                 cmd.Parameters.AddWithValue(
-                    daa.hnb.BgN(), (object)yearId);
+                    daa.hnb.BgN(), yearId);
 
                 DbDataReader r = await cmd.ExecuteReaderAsync();
                 await using (r)
@@ -361,11 +361,11 @@ public sealed class ResultFormsService
             await using (cmd)
             {
                 cmd.Parameters.AddWithValue(
-                    daa.hnb.BgN(), (object)yearId);
+                    daa.hnb.BgN(), yearId);
                 for (int j = 0; j < ids.Count; j++)
                 {
                     cmd.Parameters.AddWithValue(
-                        daa.hnb.cgd() + j, (object)ids[j]);
+                        daa.hnb.cgd() + j, ids[j]);
                 }
 
                 DbDataReader r = await cmd.ExecuteReaderAsync();
@@ -543,11 +543,11 @@ public sealed class ResultFormsService
         await using (DbCommand cmd = conn.CreateCommand(daa.hnb.cgH() + Ids(ids) + daa.hnb.fb()))
         {
             cmd.Parameters.AddWithValue(
-                daa.hnb.BgN(), (object)yearId);
+                daa.hnb.BgN(), yearId);
             cmd.Parameters.AddWithValue(
                 daa.hnb.bhT(), documentType);
             cmd.Parameters.AddWithValue(
-                daa.hnb.bGw(), (object)round);
+                daa.hnb.bGw(), round);
             await using DbDataReader r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
             {

@@ -361,14 +361,14 @@ INSERT INTO tblSchool_timetable
 VALUES (@y, @cl, @sec, @subj, @staff, @room, @day, @per, 0, 1, 0, 0, @usr);", tx);
                 ins.Parameters.AddWithValue("@y", yearId);
                 // A class id of 0 is saved as NULL, and a user id of 0 is saved as NULL below.
-                ins.Parameters.AddWithValue("@cl", p.ClassID == 0 ? (object)DBNull.Value : p.ClassID);
+                ins.Parameters.AddWithValue("@cl", p.ClassID == 0 ? DBNull.Value : p.ClassID);
                 ins.Parameters.AddWithValue("@sec", p.SectionID);
                 ins.Parameters.AddWithValue("@subj", p.SubjectID);
                 ins.Parameters.AddWithValue("@staff", p.StaffID);
                 ins.Parameters.AddWithValue("@room", p.RoomID ?? (object)DBNull.Value);
                 ins.Parameters.AddWithValue("@day", p.DayOfWeekNo);
                 ins.Parameters.AddWithValue("@per", p.PeriodID);
-                ins.Parameters.AddWithValue("@usr", userId == 0 ? (object)DBNull.Value : userId);
+                ins.Parameters.AddWithValue("@usr", userId == 0 ? DBNull.Value : userId);
                 await ins.ExecuteNonQueryAsync();
                 saved++;
             }

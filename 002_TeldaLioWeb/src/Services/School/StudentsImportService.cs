@@ -956,7 +956,7 @@ public sealed class StudentsImportService
 		(int YearID, string Name)? year;
 		await using (DbCommand cmd = cn.CreateCommand(daa.hnb.cja()))
 		{
-			cmd.Parameters.AddWithValue(daa.hnb.BgN(), yearId.HasValue ? (object)yearId.Value : DBNull.Value);
+			cmd.Parameters.AddWithValue(daa.hnb.BgN(), yearId.HasValue ? yearId.Value : DBNull.Value);
 			await using DbDataReader reader = await cmd.ExecuteReaderAsync();
 			year = (await reader.ReadAsync()) ? (DbRows.Int(reader, daa.hnb.Sv()), DbRows.Text(reader, daa.hnb.SW())) : null;
 		}
@@ -1111,7 +1111,7 @@ public sealed class StudentsImportService
 					await using DbCommand cmdY = yc.CreateCommand(daa.hnb.cjC());
 					cmdY.Parameters.AddWithValue(daa.hnb.BgN(), yy.YearID);
 					// A scalar of 1 blocks the import for this year. A null result counts as 0.
-					if (Convert.ToInt32(await cmdY.ExecuteScalarAsync() ?? ((object)0)) == 1)
+					if (Convert.ToInt32(await cmdY.ExecuteScalarAsync() ?? (0)) == 1)
 					{
 						blocking.Add(daa.hnb.bvX() + yy.Name + daa.hnb.cjc());
 					}

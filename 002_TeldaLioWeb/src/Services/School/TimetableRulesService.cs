@@ -144,7 +144,7 @@ public sealed class TimetableRulesService
         await conn.OpenAsync();
         await Exec(conn, null,
             "UPDATE Subject SET TimetableMaxPerDay=@m, TimetableTimePreference=@p WHERE SubjectID=@id",
-            ("@id", subjectId), ("@m", (object?)req.MaxPerDay), ("@p", pref));
+            ("@id", subjectId), ("@m", req.MaxPerDay), ("@p", pref));
     }
 
     public async Task SaveStaffRuleAsync(int staffId, SaveStaffRuleRequest req)
@@ -168,7 +168,7 @@ public sealed class TimetableRulesService
         await conn.OpenAsync();
         await using var tx = await conn.BeginTransactionAsync();
         await Exec(conn, tx, "UPDATE Staff SET TimetableMaxPeriodsPerDay=@m WHERE StaffID=@s",
-            ("@s", staffId), ("@m", (object?)req.MaxPeriodsPerDay));
+            ("@s", staffId), ("@m", req.MaxPeriodsPerDay));
         await Exec(conn, tx, "DELETE FROM StaffUnavailable WHERE StaffID=@s", ("@s", staffId));
         foreach (var u in items)
             await Exec(conn, tx,
@@ -649,7 +649,7 @@ public sealed class TimetableRulesService
         await Exec(conn, null,
             "UPDATE AcademicYear SET TimetableStatus='Approved', TimetableApprovedAt=NOW(), " +
             "TimetableApprovedByUser=@u, TimetableApprovalNotes=@n WHERE AcademicYearID=@y",
-            ("@y", req.AcademicYearID), ("@u", userId == 0 ? null : (object)userId),
+            ("@y", req.AcademicYearID), ("@u", userId == 0 ? null : userId),
             ("@n", string.IsNullOrWhiteSpace(req.Notes) ? null : req.Notes.Trim()));
         return await GetApprovalAsync(req.AcademicYearID);
     }

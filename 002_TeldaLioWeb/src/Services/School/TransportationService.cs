@@ -441,8 +441,8 @@ public sealed class TransportationService
         cmd.Parameters.AddWithValue("@b", req.BusID);
         cmd.Parameters.AddWithValue("@n", name);
         cmd.Parameters.AddWithValue("@dir", dir);
-        cmd.Parameters.AddWithValue("@d", string.IsNullOrWhiteSpace(req.DepartureTime) ? (object)DBNull.Value : req.DepartureTime);
-        cmd.Parameters.AddWithValue("@a", string.IsNullOrWhiteSpace(req.ArrivalTime) ? (object)DBNull.Value : req.ArrivalTime);
+        cmd.Parameters.AddWithValue("@d", string.IsNullOrWhiteSpace(req.DepartureTime) ? DBNull.Value : req.DepartureTime);
+        cmd.Parameters.AddWithValue("@a", string.IsNullOrWhiteSpace(req.ArrivalTime) ? DBNull.Value : req.ArrivalTime);
         cmd.Parameters.AddWithValue("@f", req.MonthlyFee);
         cmd.Parameters.AddWithValue("@act", req.IsActive ? 1 : 0);
         cmd.Parameters.AddWithValue("@no", (object?)req.Notes ?? DBNull.Value);
@@ -549,7 +549,7 @@ public sealed class TransportationService
         cmd.Parameters.AddWithValue("@n", name);
         cmd.Parameters.AddWithValue("@o", req.StopOrder);
         cmd.Parameters.AddWithValue("@nb", (object?)req.Neighborhood?.Trim() ?? DBNull.Value);
-        cmd.Parameters.AddWithValue("@t", string.IsNullOrWhiteSpace(req.EstimatedTime) ? (object)DBNull.Value : req.EstimatedTime);
+        cmd.Parameters.AddWithValue("@t", string.IsNullOrWhiteSpace(req.EstimatedTime) ? DBNull.Value : req.EstimatedTime);
     }
 
     public async Task DeleteStopAsync(int stopId)
@@ -771,7 +771,7 @@ public sealed class TransportationService
                 WHERE AssignmentID=@x", tx);
             cmd.Parameters.AddWithValue("@x", req.AssignmentID);
             cmd.Parameters.AddWithValue("@r", req.RouteID);
-            cmd.Parameters.AddWithValue("@s", req.StopID is > 0 ? (object)req.StopID : DBNull.Value);
+            cmd.Parameters.AddWithValue("@s", req.StopID is > 0 ? req.StopID : DBNull.Value);
             cmd.Parameters.AddWithValue("@yr", year);
             cmd.Parameters.AddWithValue("@dir", dir);
             // When no fee is given, the route's fee is copied into the assignment.
@@ -834,7 +834,7 @@ public sealed class TransportationService
                         Notes=@n, UpdatedByUserID=@u
                     WHERE AssignmentID=@x", tx);
                 upd.Parameters.AddWithValue("@x", existingId);
-                upd.Parameters.AddWithValue("@s", stopId is > 0 ? (object)stopId : DBNull.Value);
+                upd.Parameters.AddWithValue("@s", stopId is > 0 ? stopId : DBNull.Value);
                 upd.Parameters.AddWithValue("@dir", dir);
                 upd.Parameters.AddWithValue("@f", fee);
                 upd.Parameters.AddWithValue("@n", (object?)notes ?? DBNull.Value);
@@ -850,7 +850,7 @@ public sealed class TransportationService
             SELECT LAST_INSERT_ID();", tx);
         ins.Parameters.AddWithValue("@st", studentId);
         ins.Parameters.AddWithValue("@r", routeId);
-        ins.Parameters.AddWithValue("@s", stopId is > 0 ? (object)stopId : DBNull.Value);
+        ins.Parameters.AddWithValue("@s", stopId is > 0 ? stopId : DBNull.Value);
         ins.Parameters.AddWithValue("@yr", year);
         ins.Parameters.AddWithValue("@dir", dir);
         ins.Parameters.AddWithValue("@f", fee);

@@ -388,9 +388,9 @@ public sealed class UserPermissionMatrixService
         cmd.Parameters.AddWithValue("@f", form);
         for (int i = 0; i < allKeys.Length; i++)
             cmd.Parameters.AddWithValue($"@v{i}",
-                set.TryGetValue(allKeys[i], out bool? v) && v.HasValue ? (object)(v.Value ? 1 : 0) : DBNull.Value);
+                set.TryGetValue(allKeys[i], out bool? v) && v.HasValue ? (v.Value ? 1 : 0) : DBNull.Value);
         foreach (var kv in set)
-            cmd.Parameters.AddWithValue($"@u_{kv.Key}", kv.Value.HasValue ? (object)(kv.Value.Value ? 1 : 0) : DBNull.Value);
+            cmd.Parameters.AddWithValue($"@u_{kv.Key}", kv.Value.HasValue ? (kv.Value.Value ? 1 : 0) : DBNull.Value);
         await cmd.ExecuteNonQueryAsync();
     }
 
