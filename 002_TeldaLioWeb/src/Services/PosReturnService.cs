@@ -203,7 +203,7 @@ public sealed class PosReturnService
                 var q = g.Sum(l => l.Quantity);
                 // The 0.0000001 tolerance lets decimal rounding noise pass. A request can go over
                 // the remainder by at most that much.
-                if (q > item.Returnable + 0.0000001m)
+                if (q > item.Returnable + Epsilon)
                     throw new InvalidOperationException(
                         $"مرجع‌گیری «{item.Name}» بیشتر از مازاد است. مانده: {Fmt(item.Returnable)}، "
                         + $"فروخته: {Fmt(item.Sold)}، قبلاً مرجع: {Fmt(item.Returned)}، درخواست: {Fmt(q)}.");
@@ -293,7 +293,7 @@ public sealed class PosReturnService
                 {
                     // The loop stops once the remainder is within the tolerance. Batches come in
                     // detail and batch order, so earlier batches are filled first.
-                    if (remaining <= 0.0000001m) break;
+                    if (remaining <= Epsilon) break;
                     // A batch takes at most its original quantity. Example: 5 returned over
                     // batches of 3 and 4 gives 3, then 2.
                     var qtyFromBatch = Math.Min(remaining, b.Qty);
@@ -309,7 +309,7 @@ public sealed class PosReturnService
                 // Any quantity the batches cannot cover is added to the first batch, which may
                 // take it above that batch's original quantity. Example: 5 returned over batches
                 // of 2 and 2 gives 4 + 2, then 2.
-                if (remaining > 0.0000001m && batchInputs.Count > 0)
+                if (remaining > Epsilon && batchInputs.Count > 0)
                 {
                     var last = batchInputs[0];
                     batchInputs[0] = last with { Qty = last.Qty + remaining };
