@@ -329,7 +329,7 @@ ORDER BY pm.SortOrder, pm.MethodID"))
                 var currencyId = await PosLedger.BaseCurrencyIdAsync(conn, tx);
                 // The fiscal year is chosen by the close timestamp, not by the opening date.
                 var fiscalId = await PosLedger.FiscalYearIdAsync(conn, tx, now);
-                (entryId, entryCode) = await PosLedger.PostEntryAsync(conn, tx, 76, VocabUi.PosDocTypeFromBack,
+                (entryId, entryCode) = await PosLedger.PostEntryAsync(conn, tx, PosLedger.CashDifferenceRegHeadType, VocabUi.PosDocTypeFromBack,
                     DocTypeCloseDiff, shiftId, now,
                     $"تفاوت شمارش قطع شیفت فروش ف.پ.{shiftId} {shift.UserName}",
                     lines, userId, fiscalId, currencyId, null);
@@ -695,7 +695,7 @@ WHERE s.ShiftID=@id";
 
         var currencyId = await PosLedger.BaseCurrencyIdAsync(conn, tx);
         var fiscalId = await PosLedger.FiscalYearIdAsync(conn, tx, date);
-        await PosLedger.PostEntryAsync(conn, tx, 76, VocabUi.PosDocTypeFromBack, docType, shiftId, date,
+        await PosLedger.PostEntryAsync(conn, tx, PosLedger.CashDifferenceRegHeadType, VocabUi.PosDocTypeFromBack, docType, shiftId, date,
             headNotes, lines, userId, fiscalId, currencyId, null);
     }
 

@@ -167,7 +167,7 @@ public sealed class AttendanceDevicesController : ControllerBase
                     count = g.Count(),
                     meaning = HikvisionEventCodes.Describe(g.Key.Major, g.Key.Minor),
                     hasStaff = g.Count(e => !string.IsNullOrWhiteSpace(e.EmployeeNo)),
-                    recorded = g.Key.Major == 5 && accepted.Contains(g.Key.Minor)
+                    recorded = g.Key.Major == HikvisionEventCodes.MajorAccess && accepted.Contains(g.Key.Minor)
                 })
                 .OrderByDescending(x => x.count).ToList();
             steps.Add(new

@@ -122,7 +122,7 @@ public sealed partial class HikvisionIsapiAdapter : IAttendanceDeviceAdapter, ID
                 searchID = searchId,
                 searchResultPosition = position,
                 maxResults = PageSize,
-                major = 5, minor = 0,
+                major = HikvisionEventCodes.MajorAccess, minor = 0,
                 startTime = Iso(fromWall, offset),
                 endTime = Iso(toWall, offset),
             }};
