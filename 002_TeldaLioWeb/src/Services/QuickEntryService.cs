@@ -108,8 +108,7 @@ public sealed class QuickEntryService
                 SELECT LAST_INSERT_ID();
                 """, conn);
             AddTypeParams(cmd, kind, name, req, icon);
-            var id = Convert.ToInt32(await cmd.ExecuteScalarAsync());
-            return id;
+            return Convert.ToInt32(await cmd.ExecuteScalarAsync());
         }
     }
 

@@ -940,9 +940,8 @@ UPDATE staff SET AccountID=@accountId WHERE StaffID=@staffId;", transaction);
             }
 
             await tx.CommitAsync();
-            var result = (await GetTeacherSubjectsAsync(staffId)).FirstOrDefault(x => x.TeacherSubjectID == newId)
+            return (await GetTeacherSubjectsAsync(staffId)).FirstOrDefault(x => x.TeacherSubjectID == newId)
                 ?? throw new InvalidOperationException("انتساب ثبت‌شده یافت نشد.");
-            return result;
         }
         catch { await tx.RollbackAsync(); throw; }
     }

@@ -273,8 +273,7 @@ await cmd.ExecuteNonQueryAsync();
 }
 await tx.CommitAsync();
 // خواندن کامل کاربر ویرایش‌شده برای بازگشت به فرانت‌اند
-var updated = await GetUserByIdAsync(id);
-return updated;
+return await GetUserByIdAsync(id);
                                         }
 catch
 {

@@ -199,8 +199,7 @@ public sealed class AttendancePolicyService
         cmd.Parameters.AddWithValue(Q.P.Notes, Nz(req.Notes));
         cmd.Parameters.AddWithValue(Q.P.UBy, userId);
         cmd.Parameters.AddWithValue(Q.P.Id, id ?? 0);
-        var newId = Convert.ToInt32(await cmd.ExecuteScalarAsync());
-        return newId;
+        return Convert.ToInt32(await cmd.ExecuteScalarAsync());
     }
 
     /// <summary>Delete a holiday.</summary>
