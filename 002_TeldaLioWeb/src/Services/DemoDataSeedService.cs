@@ -834,7 +834,7 @@ public sealed class DemoDataSeedService
             while (await rdr.ReadAsync())
                 studentList.Add((rdr.GetInt32("GradeID"),
                                  rdr.GetInt32("StudentID"),
-                                 rdr.IsDBNull(rdr.GetOrdinal("AccountID")) ? (int?)null : rdr.GetInt32("AccountID")));
+                                 rdr.IsDBNull(rdr.GetOrdinal("AccountID")) ? null : rdr.GetInt32("AccountID")));
         }
 
         var receiptCounter = 0;

@@ -405,7 +405,7 @@ public sealed class ExamService
                     // Last is used so that, for duplicate entries, the comparison uses the same
                     // entry that the upsert loop would write last.
                     var s = grades.Last(x => x.StudentID == id);
-                    var old = stored.TryGetValue(id, out var o) ? o : (Score: (decimal?)null, Absent: false, Excused: false);
+                    var old = stored.TryGetValue(id, out var o) ? o : (Score: null, Absent: false, Excused: false);
                     var score = s.IsAbsent ? null : s.Score;
                     // The excused flag is compared as "absent and excused", because only that
                     // combination is ever stored. An excused flag on a present student is ignored,
@@ -448,7 +448,7 @@ public sealed class ExamService
                 var revert = outsiders.Where(id =>
                 {
                     var s = grades.Last(x => x.StudentID == id);
-                    var old = stored.TryGetValue(id, out var o) ? o : (Score: (decimal?)null, Absent: false, Excused: false);
+                    var old = stored.TryGetValue(id, out var o) ? o : (Score: null, Absent: false, Excused: false);
                     var score = s.IsAbsent ? null : s.Score;
                     return score != old.Score || s.IsAbsent != old.Absent
                         || (s.IsAbsent && s.IsExcused) != old.Excused;

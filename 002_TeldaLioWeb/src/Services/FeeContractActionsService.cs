@@ -443,8 +443,8 @@ public sealed class FeeContractActionsService
             var contractId = r.IsDBNull(1) ? (int?)null : Convert.ToInt32(r.GetValue(1));
             var oldPlanId = r.IsDBNull(2) ? (int?)null : Convert.ToInt32(r.GetValue(2));
             var oldPlanName = r.IsDBNull(3) ? null : r.GetString(3);
-            int? eGradeId = r.IsDBNull(4) ? (int?)null : Convert.ToInt32(r.GetValue(4));
-            int? eStageId = r.IsDBNull(5) ? (int?)null : Convert.ToInt32(r.GetValue(5));
+            int? eGradeId = r.IsDBNull(4) ? null : Convert.ToInt32(r.GetValue(4));
+            int? eStageId = r.IsDBNull(5) ? null : Convert.ToInt32(r.GetValue(5));
             // A mismatch is flagged only for an active contract with a plan. The enrollment's
             // grade is compared first, and its stage only when there is no grade.
             var mismatch = contractId is not null && oldPlanId is not null &&

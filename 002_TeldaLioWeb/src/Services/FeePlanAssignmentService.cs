@@ -148,7 +148,7 @@ public sealed class FeePlanAssignmentService
                 {
                     enrollAyId = DbRows.Int(reader, "AcademicYearID");
                     enrollGradeId = reader.IsDBNull(reader.GetOrdinal("GradeID"))
-                        ? (int?)null : DbRows.Int(reader, "GradeID");
+                        ? null : DbRows.Int(reader, "GradeID");
                 }
             }
             // If no enrollment row exists for the id, enrollAyId stays null. The year check is
@@ -518,7 +518,7 @@ WHERE fip.FeePlanID = @pid
             DbRows.Decimal(r, "Amount"),
             DbRows.Int(r, "InstallmentCount"),
             DbRows.Text(r, "DuePolicy"),
-            r.IsDBNull(r.GetOrdinal("GradeID")) ? (int?)null : DbRows.Int(r, "GradeID"),
-            r.IsDBNull(r.GetOrdinal("StageID")) ? (int?)null : DbRows.Int(r, "StageID"));
+            r.IsDBNull(r.GetOrdinal("GradeID")) ? null : DbRows.Int(r, "GradeID"),
+            r.IsDBNull(r.GetOrdinal("StageID")) ? null : DbRows.Int(r, "StageID"));
     }
 }

@@ -114,7 +114,7 @@ public static class GradingCalculator
                     : weightedAvg;
 
                 // If the student missed the final exam, score it 0.
-                decimal? finalScore = bestFoot == null ? (decimal?)null : Scale(bestFoot);
+                decimal? finalScore = bestFoot == null ? null : Scale(bestFoot);
                 // A missing final is scored 0 only when some term average exists, the final was
                 // not excused, and some row of the deciding round is marked absent; otherwise it
                 // stays null.

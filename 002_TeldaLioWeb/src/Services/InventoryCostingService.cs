@@ -70,7 +70,7 @@ public sealed class InventoryCostingService
         while (await reader.ReadAsync())
         {
             var expiryRaw = DbRows.Date(reader, "ExpiryDate");
-            DateOnly? expiryDate = expiryRaw.HasValue ? DateOnly.FromDateTime(expiryRaw.Value) : (DateOnly?)null;
+            DateOnly? expiryDate = expiryRaw.HasValue ? DateOnly.FromDateTime(expiryRaw.Value) : null;
             // strictly past today => expired; within expiryWarningDays window => near-expired
             var isExpired = expiryDate.HasValue && expiryDate.Value < today;
             // Negative once the date has passed, zero on the expiry day itself, null when the
@@ -412,7 +412,7 @@ public sealed class InventoryCostingService
                     var bn = DbRows.Text(reader, "BatchNo");
                     batchNo = bn is { Length: > 0 } ? bn : null;
                     var expiryRaw = DbRows.Date(reader, "ExpiryDate");
-                    expiry = expiryRaw.HasValue ? DateOnly.FromDateTime(expiryRaw.Value) : (DateOnly?)null;
+                    expiry = expiryRaw.HasValue ? DateOnly.FromDateTime(expiryRaw.Value) : null;
                     unitCost = DbRows.Decimal(reader, "UnitCost");
                     availableQty = DbRows.Decimal(reader, "AvailableQty");
                 }

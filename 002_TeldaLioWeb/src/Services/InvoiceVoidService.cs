@@ -76,8 +76,8 @@ public sealed class InvoiceVoidService
                 invoiceDate  = DbRows.DateVal(r, daa.hnb.bkG());
                 invoiceCode  = DbRows.Text(r, daa.hnb.bkf());
                 fiscalYearId = DbRows.Int(r, daa.hnb.hT());
-                centerId     = r.IsDBNull(r.GetOrdinal(daa.hnb.FP())) ? (int?)null : DbRows.Int(r, daa.hnb.FP());
-                shiftId      = r.IsDBNull(r.GetOrdinal(daa.hnb.Qu())) ? (long?)null : DbRows.Long(r, daa.hnb.Qu());
+                centerId     = r.IsDBNull(r.GetOrdinal(daa.hnb.FP())) ? null : DbRows.Int(r, daa.hnb.FP());
+                shiftId      = r.IsDBNull(r.GetOrdinal(daa.hnb.Qu())) ? null : DbRows.Long(r, daa.hnb.Qu());
             }
 
             // ---- 2. Rails ----
@@ -288,7 +288,7 @@ public sealed class InvoiceVoidService
                     DbRows.Decimal(r, daa.hnb.hx()),
                     DbRows.Decimal(r, daa.hnb.hY()),
                     r.IsDBNull(r.GetOrdinal(daa.hnb.hw())) ? daa.hnb.cr() : DbRows.Text(r, daa.hnb.hw()),
-                    r.IsDBNull(r.GetOrdinal(daa.hnb.hz())) ? (int?)null : DbRows.Int(r, daa.hnb.hz())));
+                    r.IsDBNull(r.GetOrdinal(daa.hnb.hz())) ? null : DbRows.Int(r, daa.hnb.hz())));
             }
         }
         // When the invoice never posted ledger lines, no head is created. Id 0 tells the caller to
@@ -372,8 +372,8 @@ public sealed class InvoiceVoidService
                     DbRows.Int(r, daa.hnb.blL()),
                     DbRows.Int(r, daa.hnb.blM()),
                     DbRows.Long(r, daa.hnb.blm()),
-                    (r.IsDBNull(r.GetOrdinal(daa.hnb.bqP())) ? (int?)null : DbRows.Int(r, daa.hnb.bqP()),
-                     r.IsDBNull(r.GetOrdinal(daa.hnb.FP())) ? (int?)null : DbRows.Int(r, daa.hnb.FP()))));
+                    (r.IsDBNull(r.GetOrdinal(daa.hnb.bqP())) ? null : DbRows.Int(r, daa.hnb.bqP()),
+                     r.IsDBNull(r.GetOrdinal(daa.hnb.FP())) ? null : DbRows.Int(r, daa.hnb.FP()))));
             }
         }
 

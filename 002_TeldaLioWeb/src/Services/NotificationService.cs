@@ -178,7 +178,7 @@ public sealed class NotificationService
         {
             cmd.Parameters.AddWithValue("@e", examId);
             await using var r = await cmd.ExecuteReaderAsync();
-            if (await r.ReadAsync()) { examName = DbRows.Text(r, "name"); yearId = r.IsDBNull(r.GetOrdinal("academic_year_id")) ? (int?)null : DbRows.Int(r, "academic_year_id"); }
+            if (await r.ReadAsync()) { examName = DbRows.Text(r, "name"); yearId = r.IsDBNull(r.GetOrdinal("academic_year_id")) ? null : DbRows.Int(r, "academic_year_id"); }
         }
         // Returns quietly when the exam does not exist or has no academic year.
         if (!yearId.HasValue) return;

@@ -457,7 +457,7 @@ public sealed class PosCatalogService
         // The default store must parse as a positive int. Zero, negatives or text leave it null so
         // the store fallback chain applies.
         int? storeId = values.TryGetValue(daa.hnb.aVx(), out string? rawStore) && int.TryParse(rawStore, out int s) && s > 0
-            ? s : (int?)null;
+            ? s : null;
         return new PosSettings(
             ServerSearchThreshold: ReadInt(daa.hnb.aWd(), 3000, 100, 1000000),
             PageSize: ReadInt(daa.hnb.aWb(), 100, MinPageSize, MaxPageSize),

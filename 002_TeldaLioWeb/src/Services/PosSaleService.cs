@@ -455,7 +455,7 @@ public sealed class PosSaleService
 
     private static async Task<int?> ScalarIntAsync(DbConnection conn, string sql,
         params (string Name, object? Value)[] ps)
-        => await ScalarIntAsync(conn, (DbTransaction?)null, sql, ps);
+        => await ScalarIntAsync(conn, null, sql, ps);
 
     private static async Task<int?> ScalarIntAsync(DbConnection conn, DbTransaction? tx, string sql,
         params (string Name, object? Value)[] ps)

@@ -26,7 +26,7 @@ public sealed class ProfitDistributionReportService(MelroliaConnectionFactory db
             return ProfitDistributionReport.Empty(daa.hnb.BZL() + year.Name + daa.hnb.bFY(), years);
 
         List<LineRow> lines = await GetLinesAsync(conn, appr.AppropriationID);
-        var settled = await GetSettlementAsync(conn, lines.Select(l => (int?)l.AccountID).ToList());
+        var settled = await GetSettlementAsync(conn, lines.Select(l => l.AccountID).ToList());
         string currencyCode = await GetCurrencyCodeAsync(conn);
 
         var rows = lines.Select(l =>

@@ -271,7 +271,7 @@ public sealed partial class ReceiptVoucherService
                 AccountID = req.CashBoxAccountID,
                 DebitBC = amount,
                 CreditBC = 0,
-                DebitFC = isBase ? (decimal?)null : baseCash,
+                DebitFC = isBase ? null : baseCash,
                 CreditFC = null,
                 Notes = req.Notes
             });
@@ -283,8 +283,8 @@ public sealed partial class ReceiptVoucherService
                 AccountID = lineAccId,
                 DebitBC = lineAmt >0 ? 0 : -lineAmt,
                 CreditBC = lineAmt >0 ? lineAmt : 0,
-                DebitFC = isBase ? (decimal?)null : lineAmt >0 ? (decimal?)null : Math.Round(Math.Abs(lineAmt) / exRate, 6),
-                CreditFC = isBase ? (decimal?)null : lineAmt >0 ? Math.Round(Math.Abs(lineAmt) / exRate, 6) : (decimal?)null,
+                DebitFC = isBase ? null : lineAmt >0 ? null : Math.Round(Math.Abs(lineAmt) / exRate, 6),
+                CreditFC = isBase ? null : lineAmt >0 ? Math.Round(Math.Abs(lineAmt) / exRate, 6) : null,
                 Notes = req.Notes
             });
         }

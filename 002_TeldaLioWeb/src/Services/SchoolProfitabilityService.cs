@@ -108,7 +108,7 @@ ORDER BY {dim.Name}", null);
                 var paid  = DbRows.Decimal(r, "Collected");
 
                 rows.Add(new CategoryRevenueRow(
-                    CatID:          r["CatID"] == DBNull.Value ? (int?)null : Convert.ToInt32(r["CatID"]),
+                    CatID:          r["CatID"] == DBNull.Value ? null : Convert.ToInt32(r["CatID"]),
                     CatName:        DbRows.Text(r, "CatName"),
                     Students:       Convert.ToInt32(r["Students"]),
                     Installments:   Convert.ToInt32(r["Installments"]),
@@ -258,7 +258,7 @@ ORDER BY {dim.Name}", null);
             while (await r.ReadAsync())
             {
                 rows.Add(new AgeingRow(
-                    CatID:        r["CatID"] == DBNull.Value ? (int?)null : Convert.ToInt32(r["CatID"]),
+                    CatID:        r["CatID"] == DBNull.Value ? null : Convert.ToInt32(r["CatID"]),
                     CatName:      DbRows.Text(r, "CatName"),
                     Students:     Convert.ToInt32(r["Students"]),
                     NotDue:       DbRows.Decimal(r, "NotDue"),
@@ -669,7 +669,7 @@ GROUP BY Cat ORDER BY CatName
                 var students = Convert.ToInt32(r["Students"]);
                 var capacity = Convert.ToInt32(r["Capacity"]);
                 rows.Add(new StatisticsRow(
-                    CatID:          r["CatID"] == DBNull.Value ? (int?)null : Convert.ToInt32(r["CatID"]),
+                    CatID:          r["CatID"] == DBNull.Value ? null : Convert.ToInt32(r["CatID"]),
                     CatName:        DbRows.Text(r, "CatName"),
                     Students:       students,
                     Capacity:       capacity,

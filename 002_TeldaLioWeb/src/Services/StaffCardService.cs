@@ -114,7 +114,7 @@ public sealed class StaffCardService
         await using var r = await cmd.ExecuteReaderAsync();
         if (!await r.ReadAsync()) return null;
         return new StaffCardRow(r.GetInt32(0), r.GetString(1), r.GetString(2), r.GetString(3),
-            r.GetString(4), r.IsDBNull(5) ? (int?)null : r.GetInt32(5),
+            r.GetString(4), r.IsDBNull(5) ? null : r.GetInt32(5),
             r.IsDBNull(6) ? null : r.GetString(6), r.IsDBNull(7) ? null : r.GetString(7));
     }
 

@@ -554,7 +554,7 @@ public sealed class StudentArchiveService(MelroliaConnectionFactory db)
                 DbRows.Int(r, "id"), DbRows.Int(r, "student_id"), DbRows.Text(r, "storage_category"),
                 DbRows.Text(r, "document_type"), DbRows.Text(r, "file_name"), DbRows.Text(r, "relative_path"),
                 r.IsDBNull(r.GetOrdinal("source_doc_type")) ? null : DbRows.Text(r, "source_doc_type"),
-                r.IsDBNull(r.GetOrdinal("source_doc_id")) ? (long?)null : Convert.ToInt64(r["source_doc_id"]),
+                r.IsDBNull(r.GetOrdinal("source_doc_id")) ? null : Convert.ToInt64(r["source_doc_id"]),
                 Convert.ToInt64(r["file_size"]),
                 r.IsDBNull(r.GetOrdinal("notes")) ? null : DbRows.Text(r, "notes"),
                 Convert.ToDateTime(r["created_at"]),

@@ -123,7 +123,7 @@ public sealed class StudentProfileQueryService
         var isArchived = DbRows.Int(reader, "IsArchived");
         var archivedAt = !reader.IsDBNull(reader.GetOrdinal("ArchivedAt")) ? new DateTime?(DbRows.DateVal(reader, "ArchivedAt")) : null;
         var archiveReason = DbRows.Text(reader, "ArchiveReason");
-        var accountId = !reader.IsDBNull(reader.GetOrdinal("AccountID")) ? new int?(DbRows.Int(reader, "AccountID")) : (int?)null;
+        var accountId = !reader.IsDBNull(reader.GetOrdinal("AccountID")) ? new int?(DbRows.Int(reader, "AccountID")) : null;
         var accountCode = DbRows.Text(reader, "AccountCode");
         var guardianName = DbRows.Text(reader, "GuardianName");
         var guardianPhone = DbRows.Text(reader, "GuardianPhone");
@@ -264,8 +264,8 @@ public sealed class StudentProfileQueryService
             items.Add(new
             {
                 TransactionID = DbRows.Int(reader, "TransactionID"),
-                StudentInstallmentID = !reader.IsDBNull(reader.GetOrdinal("StudentInstallmentID")) ? new int?(DbRows.Int(reader, "StudentInstallmentID")) : (int?)null,
-                StudentID = !reader.IsDBNull(reader.GetOrdinal("StudentID")) ? new int?(DbRows.Int(reader, "StudentID")) : (int?)null,
+                StudentInstallmentID = !reader.IsDBNull(reader.GetOrdinal("StudentInstallmentID")) ? new int?(DbRows.Int(reader, "StudentInstallmentID")) : null,
+                StudentID = !reader.IsDBNull(reader.GetOrdinal("StudentID")) ? new int?(DbRows.Int(reader, "StudentID")) : null,
                 AmountPaid = DbRows.Decimal(reader, "AmountPaid"),
                 CreatedAt = DbRows.DateVal(reader, "CreatedAt"),
                 PaymentMethod = DbRows.Text(reader, "PaymentMethod"),
@@ -341,7 +341,7 @@ public sealed class StudentProfileQueryService
             items.Add(new
             {
                 ActivityID = DbRows.Int(reader, "ActivityID"),
-                UserID = !reader.IsDBNull(reader.GetOrdinal("UserID")) ? new int?(DbRows.Int(reader, "UserID")) : (int?)null,
+                UserID = !reader.IsDBNull(reader.GetOrdinal("UserID")) ? new int?(DbRows.Int(reader, "UserID")) : null,
                 ClassName = reader.IsDBNull(reader.GetOrdinal("ClassName")) ? string.Empty : DbRows.Text(reader, "ClassName"),
                 Title = DbRows.Text(reader, "Title"),
                 ActivityDate = DbRows.DateVal(reader, "ActivityDate"),

@@ -177,7 +177,7 @@ public sealed class StudentRefundService
                 treatment,
                 TreatmentLabels.GetValueOrDefault(treatment, treatment),
                 lr.IsDBNull(lr.GetOrdinal("OriginalReceiptID"))
-                    ? (int?)null : DbRows.Int(lr, "OriginalReceiptID"),
+                    ? null : DbRows.Int(lr, "OriginalReceiptID"),
                 DbRows.Text(lr, "ReceiptNumber")));
         }
         await lr.CloseAsync();

@@ -38,9 +38,9 @@ public sealed partial class StudentService
                 }
                 recordId = reader.Int(daa.hnb.CMl());
                 schoolId = reader.Int(daa.hnb.Sv());
-                currentLevelId = reader.IsDBNull(reader.GetOrdinal(daa.hnb.SY())) ? null : (int?)reader.Int(daa.hnb.SY());
-                currentClassId = reader.IsDBNull(reader.GetOrdinal(daa.hnb.BaW())) ? null : (int?)reader.Int(daa.hnb.BaW());
-                currentSectionId = reader.IsDBNull(reader.GetOrdinal(daa.hnb.Baw())) ? null : (int?)reader.Int(daa.hnb.Baw());
+                currentLevelId = reader.IsDBNull(reader.GetOrdinal(daa.hnb.SY())) ? null : reader.Int(daa.hnb.SY());
+                currentClassId = reader.IsDBNull(reader.GetOrdinal(daa.hnb.BaW())) ? null : reader.Int(daa.hnb.BaW());
+                currentSectionId = reader.IsDBNull(reader.GetOrdinal(daa.hnb.Baw())) ? null : reader.Int(daa.hnb.Baw());
             }
 
             // When a section is given, its owning class wins: a conflicting classId throws, and a
@@ -66,7 +66,7 @@ public sealed partial class StudentService
                 if (!await classReader.ReadAsync()) throw new InvalidOperationException(daa.hnb.CON());
                 if (classReader.Int(daa.hnb.hu()) == 1) throw new InvalidOperationException(daa.hnb.CAk() + classReader.Text(daa.hnb.SW()) + daa.hnb.Con());
                 if (classReader.Int(daa.hnb.Sv()) != schoolId) throw new InvalidOperationException(daa.hnb.CoO() + classReader.Text(daa.hnb.SW()) + daa.hnb.Coo());
-                targetLevelId = classReader.IsDBNull(classReader.GetOrdinal(daa.hnb.SY())) ? null : (int?)classReader.Int(daa.hnb.SY());
+                targetLevelId = classReader.IsDBNull(classReader.GetOrdinal(daa.hnb.SY())) ? null : classReader.Int(daa.hnb.SY());
             }
 
             // A class-only change keeps the current section only if the class is unchanged; moving

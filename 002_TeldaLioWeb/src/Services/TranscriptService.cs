@@ -371,7 +371,7 @@ public sealed class TranscriptService
                     studentRaw[sid] = (DbRows.Text(r, "FullNameAr"), DbRows.Text(r, "StudentCode"), new List<RawExamResult>());
                 studentRaw[sid].Subjects.Add(new RawExamResult(
                     DbRows.Int(r, "SubjectID"), subjName,
-                    r.IsDBNull(r.GetOrdinal("Score")) ? (decimal?)null : DbRows.Decimal(r, "Score"),
+                    r.IsDBNull(r.GetOrdinal("Score")) ? null : DbRows.Decimal(r, "Score"),
                     DbRows.Decimal(r, "ManualMaxGrade"),
                     DbRows.Decimal(r, "MinPassGrade"),
                     DbRows.Int(r, "IsAbsent") == 1,
@@ -541,7 +541,7 @@ public sealed class TranscriptService
             var kindOrd = r.GetOrdinal("ExamKind");
             raw.Add(new RawExamResult(
                 DbRows.Int(r, "SubjectID"), DbRows.Text(r, "SubjectName"),
-                r.IsDBNull(scoreOrd) ? (decimal?)null : DbRows.Decimal(r, "Score"),
+                r.IsDBNull(scoreOrd) ? null : DbRows.Decimal(r, "Score"),
                 DbRows.Decimal(r, "ManualMaxGrade"),
                 DbRows.Decimal(r, "MinPassGrade"),
                 DbRows.Int(r, "IsAbsent") == 1,

@@ -89,7 +89,7 @@ public sealed class TrialBalanceService
                     AccountID: DbRows.Int(reader, "AccountID"),
                     AccountCode: DbRows.Text(reader, "AccountCode"),
                     AccountName: DbRows.Text(reader, "AccountName"),
-                    ParentAccountID: reader.IsDBNull(reader.GetOrdinal("ParentAccountID")) ? (int?)null : DbRows.Int(reader, "ParentAccountID"),
+                    ParentAccountID: reader.IsDBNull(reader.GetOrdinal("ParentAccountID")) ? null : DbRows.Int(reader, "ParentAccountID"),
                     AccLevel: DbRows.Int(reader, "AccLevel"),
                     AccountType: DbRows.Text(reader, "AccountType"),
                     DMType: DbRows.Int(reader, "DMType"),

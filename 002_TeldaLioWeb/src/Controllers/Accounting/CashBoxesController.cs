@@ -64,7 +64,7 @@ public sealed class CashBoxesController : ControllerBase
         return Ok(new
         {
             boxes,
-            defaultCashAccountId = ctx.CashSource == "default" ? ctx.CashAccountID : (int?)null,
+            defaultCashAccountId = ctx.CashSource == "default" ? ctx.CashAccountID : null,
             cashAccountId = ctx.CashAccountID,
             cashAccountLocked = ctx.CashAccountID.HasValue && !ctx.CanChangeCashAccount,
             canChangeCashAccount = ctx.CanChangeCashAccount

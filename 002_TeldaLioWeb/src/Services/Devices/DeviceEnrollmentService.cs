@@ -463,7 +463,7 @@ public sealed class DeviceEnrollmentService
             await adapter.UploadFaceAsync(emp, jpeg, ct);
             // The row is updated only after the reader accepts the face, so a failed upload leaves
             // SD_PushHasFace as it was.
-            await UpdateRowAsync(deviceId, staffId, "SD_PushHasFace = 1", (string?)null);
+            await UpdateRowAsync(deviceId, staffId, "SD_PushHasFace = 1", null);
             // The face file is saved last, so a later replacement push can reload exactly what the
             // reader was given.
             await _files.SaveDeviceFaceAsync(staffId, jpeg);
@@ -515,7 +515,7 @@ public sealed class DeviceEnrollmentService
         {
             jpeg = await adapter.CaptureFaceAsync(ct);
             await adapter.UploadFaceAsync(emp, jpeg, ct);
-            await UpdateRowAsync(deviceId, staffId, "SD_PushHasFace = 1", (string?)null);
+            await UpdateRowAsync(deviceId, staffId, "SD_PushHasFace = 1", null);
             await _files.SaveDeviceFaceAsync(staffId, jpeg);
         }));
         return jpeg;

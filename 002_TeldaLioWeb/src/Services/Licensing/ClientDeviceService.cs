@@ -128,8 +128,8 @@ public sealed class ClientDeviceService
                 r.IsDBNull(r.GetOrdinal(DbColumns.User.Ip)) ? null : DbRows.Text(r, DbColumns.User.Ip),
                 DbRows.Int(r, DbColumns.User.IsConsole) == 1,
                 DbRows.DateVal(r, DbColumns.User.CreatedAt),
-                r.IsDBNull(r.GetOrdinal(DbColumns.User.LastSeenAt)) ? (DateTime?)null : DbRows.DateVal(r, DbColumns.User.LastSeenAt),
-                r.IsDBNull(r.GetOrdinal(DbColumns.User.ApprovedAt)) ? (DateTime?)null : DbRows.DateVal(r, DbColumns.User.ApprovedAt),
+                r.IsDBNull(r.GetOrdinal(DbColumns.User.LastSeenAt)) ? null : DbRows.DateVal(r, DbColumns.User.LastSeenAt),
+                r.IsDBNull(r.GetOrdinal(DbColumns.User.ApprovedAt)) ? null : DbRows.DateVal(r, DbColumns.User.ApprovedAt),
                 r.IsDBNull(r.GetOrdinal(DbColumns.User.Note)) ? null : DbRows.Text(r, DbColumns.User.Note)));
         }
 

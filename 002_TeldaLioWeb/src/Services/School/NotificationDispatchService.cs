@@ -152,7 +152,7 @@ namespace TeldaLio.Web.Services.School
                     "email"    => await SendEmailAsync(req, s),
                     "sms"      => await SendSmsAsync(req, s),
                     "whatsapp" => await SendWhatsAppAsync(req, s),
-                    _          => (ok: false, error: "Unknown channel: " + req.Channel, providerRef: (string?)null),
+                    _          => (ok: false, error: "Unknown channel: " + req.Channel, providerRef: null),
                 };
                 await UpdateLogAsync(logId2, result.ok ? "sent" : "failed", result.error, result.providerRef);
                 return result;

@@ -94,7 +94,7 @@ public sealed class PromotionService
             list.Add(new PromotionCandidate(
                 sid, DbRows.Text(r, "FullName"), DbRows.Text(r, "GradeName"), DbRows.Text(r, "ClassName"),
                 DbRows.Text(r, "SectionName"), DbRows.Int(r, "EnrollID"), DbRows.Text(r, "FinalStatusCode"),
-                hasFinal ? final.Item2 : (decimal?)null,
+                hasFinal ? final.Item2 : null,
                 !hasFinal || final.Item3.Status == FinalStatus.Passed,
                 DbRows.Int(r, "AbsenceDays"), DbRows.Int(r, "NextYearEnrolled") > 0,
                 hasFinal ? final.Item3.Status.ToString() : null,
@@ -236,8 +236,8 @@ public sealed class PromotionService
                 if (!await er.ReadAsync())
                 { skipped++; await tx.RollbackAsync(); continue; }
                 var existEnrollId = DbRows.Int(er, "ID");
-                int? fromGrade = er.IsDBNull(er.GetOrdinal("GradeID")) ? (int?)null : DbRows.Int(er, "GradeID");
-                int? fromSection = er.IsDBNull(er.GetOrdinal("SectionID")) ? (int?)null : DbRows.Int(er, "SectionID");
+                int? fromGrade = er.IsDBNull(er.GetOrdinal("GradeID")) ? null : DbRows.Int(er, "GradeID");
+                int? fromSection = er.IsDBNull(er.GetOrdinal("SectionID")) ? null : DbRows.Int(er, "SectionID");
                 var studentName = DbRows.Text(er, "FullName");
                 // The reader must be closed before another command runs on the same connection.
                 await er.CloseAsync();
@@ -454,7 +454,7 @@ public sealed class PromotionService
             if (!await r.ReadAsync())
                 throw new InvalidOperationException("الطالبة غير مقيدة في سنة حالية");
             var enrollId = DbRows.Int(r, "ID");
-            int? fromSection = r.IsDBNull(r.GetOrdinal("SectionID")) ? (int?)null : DbRows.Int(r, "SectionID");
+            int? fromSection = r.IsDBNull(r.GetOrdinal("SectionID")) ? null : DbRows.Int(r, "SectionID");
             var yearId = DbRows.Int(r, "AcademicYearID");
             await r.CloseAsync();
 
@@ -486,7 +486,7 @@ public sealed class PromotionService
             if (!await sr.ReadAsync()) throw new InvalidOperationException("الفصل الجديد غير موجود");
             var newClassId = DbRows.Int(sr, "ClassID");
             var secYearId = DbRows.Int(sr, "AcademicYearID");
-            int? secGradeId = sr.IsDBNull(sr.GetOrdinal("GradeID")) ? (int?)null : DbRows.Int(sr, "GradeID");
+            int? secGradeId = sr.IsDBNull(sr.GetOrdinal("GradeID")) ? null : DbRows.Int(sr, "GradeID");
             var secYearName = sr.GetString(sr.GetOrdinal("AcademicYearName"));
             await sr.CloseAsync();
 

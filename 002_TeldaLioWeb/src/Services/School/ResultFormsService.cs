@@ -80,7 +80,7 @@ public sealed class ResultFormsService
         // A round of zero or less means no round limit and is passed on as null. The same maxRound
         // is given to both the transcript and the final-result calls so they cover the same
         // rounds.
-        int? maxRound = round > 0 ? round : (int?)null;
+        int? maxRound = round > 0 ? round : null;
         ClassTranscript sheet = await _transcripts.GetClassTranscriptAsync(null, sectionId, yearId,
             null, gradeId, daa.hnb.aaz(), maxRound);
         if (sheet == null)
@@ -282,7 +282,7 @@ public sealed class ResultFormsService
                         string guardianName = NullIfEmpty(r.Text(daa.hnb.BFb()));
                         string guardianPhone = NullIfEmpty(r.Text(daa.hnb.BeI()));
                         DateTime? gradeDate =
-                            r.IsDBNull(gradeDateOrd) ? (DateTime?)null : r.GetDateTime(gradeDateOrd);
+                            r.IsDBNull(gradeDateOrd) ? null : r.GetDateTime(gradeDateOrd);
                         meta = new ResultStudentMeta(
                             studentId2,
                             exam,
@@ -381,7 +381,7 @@ public sealed class ResultFormsService
                             NullIfEmpty(r.Text(daa.hnb.BFB())),
                             NullIfEmpty(r.Text(daa.hnb.BFb())),
                             NullIfEmpty(r.Text(daa.hnb.BeI())),
-                            r.IsDBNull(gradeDateOrd) ? (DateTime?)null : r.GetDateTime(gradeDateOrd),
+                            r.IsDBNull(gradeDateOrd) ? null : r.GetDateTime(gradeDateOrd),
                             NullIfEmpty(r.Text(daa.hnb.BFa())), r.Text(daa.hnb.Sy()),
                             r.Text(daa.hnb.bJk()), r.Text(daa.hnb.SW())), r.Int(daa.hnb.SY()));
                     }
@@ -421,7 +421,7 @@ public sealed class ResultFormsService
                 // with the number of ids, up to the 2000 cap.
                 docs.Add(new BulkStudentDocument(meta,
                     await _transcripts.GetStudentTranscriptAsync(sid, yearId, null,
-                        round > 0 ? round : (int?)null)));
+                        round > 0 ? round : null)));
             }
 
             return docs;

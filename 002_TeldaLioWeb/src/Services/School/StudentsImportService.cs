@@ -971,7 +971,7 @@ public sealed class StudentsImportService
 			await using DbDataReader reader = await cmd2.ExecuteReaderAsync();
 			while (await reader.ReadAsync())
 			{
-				rows.Add((Stage: DbRows.Int(reader, daa.hnb.SX()), StageName: DbRows.Text(reader, daa.hnb.Sx()), Grade: DbRows.Int(reader, daa.hnb.SY()), GradeName: DbRows.Text(reader, daa.hnb.Sy()), Class: DbRows.Int(reader, daa.hnb.BaW()), ClassName: DbRows.Text(reader, daa.hnb.bWX()), Section: reader.IsDBNull(reader.GetOrdinal(daa.hnb.Baw())) ? ((int?)null) : new int?(DbRows.Int(reader, daa.hnb.Baw())), SectionName: reader.IsDBNull(reader.GetOrdinal(daa.hnb.bJk())) ? null : DbRows.Text(reader, daa.hnb.bJk()), SectionCode: reader.IsDBNull(reader.GetOrdinal(daa.hnb.CiJ())) ? null : DbRows.Text(reader, daa.hnb.CiJ())));
+				rows.Add((Stage: DbRows.Int(reader, daa.hnb.SX()), StageName: DbRows.Text(reader, daa.hnb.Sx()), Grade: DbRows.Int(reader, daa.hnb.SY()), GradeName: DbRows.Text(reader, daa.hnb.Sy()), Class: DbRows.Int(reader, daa.hnb.BaW()), ClassName: DbRows.Text(reader, daa.hnb.bWX()), Section: reader.IsDBNull(reader.GetOrdinal(daa.hnb.Baw())) ? (null) : new int?(DbRows.Int(reader, daa.hnb.Baw())), SectionName: reader.IsDBNull(reader.GetOrdinal(daa.hnb.bJk())) ? null : DbRows.Text(reader, daa.hnb.bJk()), SectionCode: reader.IsDBNull(reader.GetOrdinal(daa.hnb.CiJ())) ? null : DbRows.Text(reader, daa.hnb.CiJ())));
 			}
 		}
 		List<ImportStructureStage> stages = rows

@@ -241,7 +241,7 @@ public sealed class UserPermissionMatrixService
         var o = rd.GetOrdinal(col);
         // Any non-zero stored value reads as true. NULL stays null, so the caller can tell "use
         // role" apart.
-        return rd.IsDBNull(o) ? (bool?)null : Convert.ToInt32(rd.GetValue(o)) > 0;
+        return rd.IsDBNull(o) ? null : Convert.ToInt32(rd.GetValue(o)) > 0;
     }
 
     /// <summary>Build one matrix row with no stored user values: role cells from <paramref name="value"/>, effective = role.</summary>
