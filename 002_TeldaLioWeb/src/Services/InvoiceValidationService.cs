@@ -276,7 +276,7 @@ public sealed class InvoiceValidationService
                 int serialCount = l.Serials?.Count ?? 0;
                 if (serialCount == 0)
                     errors.Add($"سطر {rowNo}{daa.hnb.bQI()}");
-                else if (Math.Abs((decimal)serialCount - l.Quantity) > 0.0000005m)
+                else if (Math.Abs(serialCount - l.Quantity) > 0.0000005m)
                     errors.Add($"{daa.hnb.bQi()}{itemName}{daa.hnb.bQJ()}{l.Quantity.ToString(daa.hnb.bkZ())}{daa.hnb.bQj()}{serialCount}{daa.hnb.iF()}");
                 else
                 {

@@ -253,7 +253,7 @@ SELECT LAST_INSERT_ID();");
                 // half an absence. Example: base 3000 over 30 days with 2 absent days and 1 half
                 // day gives 3000/30 × 2.5 = 250.
                 var absentDeduction = st.BaseSalary > 0 && req.WorkingDays > 0
-                    ? Math.Round(st.BaseSalary / req.WorkingDays * (absent + (decimal)half * 0.5m), 4) : 0m;
+                    ? Math.Round(st.BaseSalary / req.WorkingDays * (absent + half * 0.5m), 4) : 0m;
                 var gross = st.BaseSalary + accruals - absentDeduction;
                 var net = gross - deductions;
                 // A negative net aborts the whole run, and the rollback removes the header row

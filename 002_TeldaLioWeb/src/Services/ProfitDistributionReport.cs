@@ -36,5 +36,5 @@ public sealed record ProfitDistributionReport(
     public static ProfitDistributionReport Empty(string message, IReadOnlyList<ClosedYear>? years = null)
         => new(0, "", default, default, Array.Empty<WaterfallStep>(), Array.Empty<PartnerDistributionRow>(),
             null, null, null, null, null, 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, 0m, "",
-            years ?? (IReadOnlyList<ClosedYear>)Array.Empty<ClosedYear>(), message);
+            years ?? Array.Empty<ClosedYear>(), message);
 }

@@ -1024,10 +1024,10 @@ namespace TeldaLio.Web.Controllers.Settings
                     ("0098 912 345 6789", "09123456789"),
                     ("۰۹۱۲۳۴۵۶۷۸۹", "09123456789"),
                     ("٠٩١٢٣٤٥٦٧٨٩", "09123456789"),
-                    ("١٢٣٤٥٦٧٨٩", (string)null),
-                    ("09001234567", (string)null),
-                    ("", (string)null),
-                    ("12345678901", (string)null),
+                    ("١٢٣٤٥٦٧٨٩", null),
+                    ("09001234567", null),
+                    ("", null),
+                    ("12345678901", null),
                 })
                 {
                     var got = NotificationDispatchService.NormalizePhone(raw);

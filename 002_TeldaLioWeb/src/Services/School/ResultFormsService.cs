@@ -223,7 +223,7 @@ public sealed class ResultFormsService
             // deferred. For example, 20 counted with 3 failed gives 85.00. With nobody counted it
             // is 0, so no division by zero happens.
             decimal percentagePassed = num > 0
-                ? Math.Round((decimal)(num - num2) * 100m / (decimal)num, 2)
+                ? Math.Round((num - num2) * 100m / num, 2)
                 : 0m;
             return new SubjectStat(name, num, num2, percentagePassed);
         }).ToList();
@@ -241,7 +241,7 @@ public sealed class ResultFormsService
         int femalePostponed = postponedAll.Count(female);
         return new ResultStats(count, maleEntered, femaleEntered, passedCount, maleAbsorbed, femaleAbsorbed, failedCount,
             maleFailed, femaleFailed, postponedCount, malePostponed, femalePostponed,
-            count > 0 ? Math.Round((decimal)passedAll.Count * 100m / (decimal)count, 2) : 0m, subjectStats,
+            count > 0 ? Math.Round(passedAll.Count * 100m / count, 2) : 0m, subjectStats,
             rows.Count(r => r.Delivered), rows.Count(r => !r.Delivered),
             rows.Sum<ResultSheetStudent>(r => r.Balance),
             rows.Count(r => r.Balance > 0.0001m),
