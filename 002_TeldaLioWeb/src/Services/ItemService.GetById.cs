@@ -25,18 +25,18 @@ public sealed partial class ItemService
         var itemId = DbRows.Int(reader, ItemsSql.ColId);
         var code = DbRows.Text(reader, ItemsSql.ColCode);
         var name = DbRows.Text(reader, ItemsSql.ColName);
-        var type = DbRows.Text(reader, ItemsSql.ColType);
+        var type = DbRows.Text(reader, ItemsSql.ColNameLatin);
         // Flag columns count as true only when they hold exactly 1; any other value reads as
         // false.
-        var hideCost = DbRows.Int(reader, ItemsSql.ColHideCost) == 1;
+        var hideCost = DbRows.Int(reader, ItemsSql.ColUseLatinNameAsDefault) == 1;
         // A NULL discount rate stays null instead of becoming 0, so "no rate" and a rate of zero
         // stay distinct.
-        var discRate = reader.IsDBNull(reader.GetOrdinal(ItemsSql.ColDiscRate))
+        var discRate = reader.IsDBNull(reader.GetOrdinal(ItemsSql.ColCategoryId))
             ? (int?)null
-            : DbRows.Int(reader, ItemsSql.ColDiscRate);
-        var creatorId = DbRows.Int(reader, ItemsSql.ColCreatorId);
-        var deleted = DbRows.Int(reader, ItemsSql.ColDeleted) == 1;
-        var macroLink = DbRows.Text(reader, ItemsSql.ColMacroLink);
+            : DbRows.Int(reader, ItemsSql.ColCategoryId);
+        var creatorId = DbRows.Int(reader, ItemsSql.ColItemType);
+        var deleted = DbRows.Int(reader, ItemsSql.ColIsActive) == 1;
+        var macroLink = DbRows.Text(reader, ItemsSql.ColImagePath);
         // The header reader must be closed before the next command runs, because a MySqlConnection
         // allows only one open data reader at a time.
         await reader.CloseAsync();
@@ -52,25 +52,25 @@ public sealed partial class ItemService
             {
                 units.Add(new ItemUnitDto(
                     DbRows.Int(r, ItemsSql.ColUnitId),
-                    r.GetInt64(r.GetOrdinal(ItemsSql.ColUnitVersion)),
+                    r.GetInt64(r.GetOrdinal(ItemsSql.ColUnitRef)),
                     DbRows.Int(r, ItemsSql.ColId),
                     DbRows.Int(r, ItemsSql.ColUnitUnitId),
                     DbRows.Text(r, ItemsSql.ColUnitTitle),
                     DbRows.Decimal(r, ItemsSql.ColUnitFactor),
-                    DbRows.Text(r, ItemsSql.ColUnitCode),
-                    DbRows.Text(r, ItemsSql.ColUnitBarcodeDisp),
-                    DbRows.Text(r, ItemsSql.ColUnitBarcodeHidden),
-                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitPrice1)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitPrice1),
-                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitWholeSalePrice)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitWholeSalePrice),
-                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitWeight)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitWeight),
-                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitSize)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitSize),
-                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitVolume)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitVolume),
-                    DbRows.Int(r, ItemsSql.ColUnitDirection) == 1,
+                    DbRows.Text(r, ItemsSql.ColUnitBarcode),
+                    DbRows.Text(r, ItemsSql.ColUnitColor),
+                    DbRows.Text(r, ItemsSql.ColUnitSize),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitSalePrice1)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitSalePrice1),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitSalePrice2)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitSalePrice2),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitSalePrice3)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitSalePrice3),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitSalePrice4)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitSalePrice4),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitPurPrice)) ? null : DbRows.Decimal(r, ItemsSql.ColUnitPurPrice),
+                    DbRows.Int(r, ItemsSql.ColUnitIsDefault) == 1,
                     DbRows.Text(r, ItemsSql.ColUnitDesc),
-                    DbRows.Int(r, ItemsSql.ColUnitIsPublic) == 1,
-                    DbRows.Int(r, ItemsSql.ColUnitIndecator) == 1,
-                    DbRows.Int(r, ItemsSql.ColUnitIof) == 1,
-                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitWebPrice)) ? null : DbRows.Int(r, ItemsSql.ColUnitWebPrice)));
+                    DbRows.Int(r, ItemsSql.ColUnitTrackExpiry) == 1,
+                    DbRows.Int(r, ItemsSql.ColUnitRequireBatchNo) == 1,
+                    DbRows.Int(r, ItemsSql.ColUnitRequireSerial) == 1,
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitDefaultShelfLifeDays)) ? null : DbRows.Int(r, ItemsSql.ColUnitDefaultShelfLifeDays)));
             }
         }
 
@@ -89,9 +89,9 @@ public sealed partial class ItemService
                 barcodes.Add(new ItemBarcodeDto(
                     DbRows.Int(r, ItemsSql.ColBarcodeId),
                     DbRows.Int(r, ItemsSql.ColUnitId),
-                    DbRows.Text(r, ItemsSql.ColUnitCode),
-                    DbRows.Int(r, ItemsSql.ColBarcodeDirection) == 1,
-                    DbRows.Int(r, ItemsSql.ColDeleted) == 1,
+                    DbRows.Text(r, ItemsSql.ColUnitBarcode),
+                    DbRows.Int(r, ItemsSql.ColBarcodeIsPrimary) == 1,
+                    DbRows.Int(r, ItemsSql.ColIsActive) == 1,
                     DbRows.Text(r, ItemsSql.ColUnitDesc)));
             }
         }
@@ -107,13 +107,13 @@ public sealed partial class ItemService
                 unitPrices.Add(new ItemUnitPriceDto(
                     r.GetInt64(r.GetOrdinal(ItemsSql.ColUnitPriceId)),
                     DbRows.Int(r, ItemsSql.ColUnitId),
-                    DbRows.Int(r, ItemsSql.ColUnitPriceTargetId),
-                    DbRows.Text(r, ItemsSql.ColTargetDescription),
-                    DbRows.Int(r, ItemsSql.ColTargetType),
+                    DbRows.Int(r, ItemsSql.ColUnitPriceCurrencyId),
+                    DbRows.Text(r, ItemsSql.ColCurrencyCode),
+                    DbRows.Int(r, ItemsSql.ColPriceTier),
                     DbRows.Decimal(r, ItemsSql.ColUnitPriceValue),
                     r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitPriceFromDate)) ? null : r.GetDateTime(r.GetOrdinal(ItemsSql.ColUnitPriceFromDate)),
                     r.IsDBNull(r.GetOrdinal(ItemsSql.ColUnitPriceToDate)) ? null : r.GetDateTime(r.GetOrdinal(ItemsSql.ColUnitPriceToDate)),
-                    DbRows.Int(r, ItemsSql.ColUnitDirection) == 1,
+                    DbRows.Int(r, ItemsSql.ColUnitIsDefault) == 1,
                     DbRows.Text(r, ItemsSql.ColUnitDesc)));
             }
         }
@@ -133,14 +133,14 @@ public sealed partial class ItemService
                     r.IsDBNull(r.GetOrdinal(ItemsSql.ColItemAccSetSalesAccId)) ? null : DbRows.Int(r, ItemsSql.ColItemAccSetSalesAccId),
                     DbRows.Text(r, ItemsSql.ColItemAccSetSalesAccCode),
                     DbRows.Text(r, ItemsSql.ColItemAccSetSalesAccName),
-                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColItemAccSetSalesReturnAccId)) ? null : DbRows.Int(r, ItemsSql.ColItemAccSetSalesReturnAccId),
-                    DbRows.Text(r, ItemsSql.ColItemAccSetSalesReturnAccCode),
-                    DbRows.Text(r, ItemsSql.ColItemAccSetSalesReturnAccName),
-                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColItemAccSetPurchaseAccId)) ? null : DbRows.Int(r, ItemsSql.ColItemAccSetPurchaseAccId),
-                    DbRows.Text(r, ItemsSql.ColItemAccSetPurchaseAccCode),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColItemAccSetExpenseAccId)) ? null : DbRows.Int(r, ItemsSql.ColItemAccSetExpenseAccId),
+                    DbRows.Text(r, ItemsSql.ColItemAccSetExpenseAccCode),
+                    DbRows.Text(r, ItemsSql.ColItemAccSetExpenseAccName),
+                    r.IsDBNull(r.GetOrdinal(ItemsSql.ColItemAccSetCostCenterId)) ? null : DbRows.Int(r, ItemsSql.ColItemAccSetCostCenterId),
+                    DbRows.Text(r, ItemsSql.ColItemAccSetCostCenterName),
                     DbRows.Text(r, ItemsSql.ColUnitDesc),
-                    DbRows.Int(r, ItemsSql.ColDeleted) == 1,
-                    DbRows.Int(r, ItemsSql.ColItemAccSetPrintCustomer) == 1);
+                    DbRows.Int(r, ItemsSql.ColIsActive) == 1,
+                    DbRows.Int(r, ItemsSql.ColItemAccSetUseDirectExpenseOnPurchase) == 1);
             }
         }
 
