@@ -25,18 +25,18 @@ public sealed partial class ItemService
         var itemId = DbRows.Int(reader, ItemsSql.ColId);
         var code = DbRows.Text(reader, ItemsSql.ColCode);
         var name = DbRows.Text(reader, ItemsSql.ColName);
-        var type = DbRows.Text(reader, ItemsSql.ColNameLatin);
+        var nameLatin = DbRows.Text(reader, ItemsSql.ColNameLatin);
         // Flag columns count as true only when they hold exactly 1; any other value reads as
         // false.
-        var hideCost = DbRows.Int(reader, ItemsSql.ColUseLatinNameAsDefault) == 1;
+        var useLatinNameAsDefault = DbRows.Int(reader, ItemsSql.ColUseLatinNameAsDefault) == 1;
         // A NULL discount rate stays null instead of becoming 0, so "no rate" and a rate of zero
         // stay distinct.
-        var discRate = reader.IsDBNull(reader.GetOrdinal(ItemsSql.ColCategoryId))
+        var categoryId = reader.IsDBNull(reader.GetOrdinal(ItemsSql.ColCategoryId))
             ? (int?)null
             : DbRows.Int(reader, ItemsSql.ColCategoryId);
-        var creatorId = DbRows.Int(reader, ItemsSql.ColItemType);
-        var deleted = DbRows.Int(reader, ItemsSql.ColIsActive) == 1;
-        var macroLink = DbRows.Text(reader, ItemsSql.ColImagePath);
+        var itemType = DbRows.Int(reader, ItemsSql.ColItemType);
+        var isActive = DbRows.Int(reader, ItemsSql.ColIsActive) == 1;
+        var imagePath = DbRows.Text(reader, ItemsSql.ColImagePath);
         // The header reader must be closed before the next command runs, because a MySqlConnection
         // allows only one open data reader at a time.
         await reader.CloseAsync();
@@ -168,12 +168,12 @@ public sealed partial class ItemService
             itemId,
             code,
             name,
-            type,
-            hideCost,
-            discRate,
-            creatorId,
-            deleted,
-            macroLink,
+            nameLatin,
+            useLatinNameAsDefault,
+            categoryId,
+            itemType,
+            isActive,
+            imagePath,
             units,
             barcodes,
             unitPrices,
