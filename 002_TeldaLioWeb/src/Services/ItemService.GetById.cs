@@ -29,7 +29,7 @@ public sealed partial class ItemService
         // Flag columns count as true only when they hold exactly 1; any other value reads as
         // false.
         var useLatinNameAsDefault = DbRows.Int(reader, ItemsSql.ColUseLatinNameAsDefault) == 1;
-        // A NULL discount rate stays null instead of becoming 0, so "no rate" and a rate of zero
+        // A NULL category stays null instead of becoming 0, so "no category" and category 0
         // stay distinct.
         var categoryId = reader.IsDBNull(reader.GetOrdinal(ItemsSql.ColCategoryId))
             ? (int?)null
