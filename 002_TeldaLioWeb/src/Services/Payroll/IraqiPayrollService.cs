@@ -31,20 +31,20 @@ public sealed class IraqiPayrollService
         // applies only when the key is missing.
         bool   B(string k, bool dflt)    => map.TryGetValue(PayrollLimits.SettingsKeyPrefix + k, out var s) ? (s == "1" || s == "true" || s == "True") : dflt;
 
-        var basic = D(PayrollLimits.KeyMinBasic, 30000m);
-        var food  = D(PayrollLimits.KeyFoodAllowance, 10000m);
-        var wdm   = I(PayrollLimits.KeyWorkingDaysPerMonth, 4);
-        var ot    = D(PayrollLimits.KeyOvertimeMultiplier, 10m);
-        var sock  = D(PayrollLimits.KeySocialSecurityPct, 0m);
-        var agree = B(PayrollLimits.KeyEmployerAgreement, true);
-        var eligW = D(PayrollLimits.KeyMinSocialWage, 2500000m);
-        var tax   = D(PayrollLimits.KeyIncomeTaxRate, 4500000m);
-        var exemp = D(PayrollLimits.KeyIncomeTaxExemption, 200000m);
-        var dn    = I(PayrollLimits.KeyDailyHourNormal, 30);
-        var da    = I(PayrollLimits.KeyDailyHourAboveNormal, 12);
-        var hn    = I(PayrollLimits.KeyHalfHourNormal, 4);
-        var ha    = I(PayrollLimits.KeyHalfHourAboveNormal, 11);
-        var strict = B(PayrollLimits.KeyStrictLaaw, true);
+        var basic = D(PayrollLimits.KeyMarriageAllowance, 30000m);
+        var food  = D(PayrollLimits.KeyChildAllowance, 10000m);
+        var wdm   = I(PayrollLimits.KeyMaxChildrenForAllowance, 4);
+        var ot    = D(PayrollLimits.KeyRetirementPercent, 10m);
+        var sock  = D(PayrollLimits.KeySocialSecurityPercent, 0m);
+        var agree = B(PayrollLimits.KeyIncomeTaxEnabled, true);
+        var eligW = D(PayrollLimits.KeyTaxExemptionAnnual, 2500000m);
+        var tax   = D(PayrollLimits.KeyTaxExemptionMarried, 4500000m);
+        var exemp = D(PayrollLimits.KeyTaxExemptionPerChild, 200000m);
+        var dn    = I(PayrollLimits.KeyWorkingDaysPerMonth, 30);
+        var da    = I(PayrollLimits.KeyAnnualIncrementMonths, 12);
+        var hn    = I(PayrollLimits.KeyPromotionYears, 4);
+        var ha    = I(PayrollLimits.KeyMaxSteps, 11);
+        var strict = B(PayrollLimits.KeyAbsenceDeductionEnabled, true);
 
         // The number of currency decimals comes from the base currency, not from the payroll
         // settings table.

@@ -32,20 +32,20 @@ public static class PaymentChannel
 public static class PayrollLimits
 {
     public const string SettingsKeyPrefix = "payroll.";
-    public const string KeyMinBasic = "MarriageAllowance";
-    public const string KeyFoodAllowance = "ChildAllowance";
-    public const string KeyWorkingDaysPerMonth = "MaxChildrenForAllowance";
-    public const string KeyOvertimeMultiplier = "RetirementPercent";
-    public const string KeySocialSecurityPct = "SocialSecurityPercent";
-    public const string KeyEmployerAgreement = "IncomeTaxEnabled";
-    public const string KeyMinSocialWage = "TaxExemptionAnnual";
-    public const string KeyIncomeTaxRate = "TaxExemptionMarried";
-    public const string KeyIncomeTaxExemption = "TaxExemptionPerChild";
-    public const string KeyDailyHourNormal = "WorkingDaysPerMonth";
-    public const string KeyDailyHourAboveNormal = "AnnualIncrementMonths";
-    public const string KeyHalfHourNormal = "PromotionYears";
-    public const string KeyHalfHourAboveNormal = "MaxSteps";
-    public const string KeyStrictLaaw = "AbsenceDeductionEnabled";
+    public const string KeyMarriageAllowance = "MarriageAllowance";
+    public const string KeyChildAllowance = "ChildAllowance";
+    public const string KeyMaxChildrenForAllowance = "MaxChildrenForAllowance";
+    public const string KeyRetirementPercent = "RetirementPercent";
+    public const string KeySocialSecurityPercent = "SocialSecurityPercent";
+    public const string KeyIncomeTaxEnabled = "IncomeTaxEnabled";
+    public const string KeyTaxExemptionAnnual = "TaxExemptionAnnual";
+    public const string KeyTaxExemptionMarried = "TaxExemptionMarried";
+    public const string KeyTaxExemptionPerChild = "TaxExemptionPerChild";
+    public const string KeyWorkingDaysPerMonth = "WorkingDaysPerMonth";
+    public const string KeyAnnualIncrementMonths = "AnnualIncrementMonths";
+    public const string KeyPromotionYears = "PromotionYears";
+    public const string KeyMaxSteps = "MaxSteps";
+    public const string KeyAbsenceDeductionEnabled = "AbsenceDeductionEnabled";
 }
 
 /// <summary>
