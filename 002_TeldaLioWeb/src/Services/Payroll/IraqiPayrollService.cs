@@ -31,26 +31,26 @@ public sealed class IraqiPayrollService
         // applies only when the key is missing.
         bool   B(string k, bool dflt)    => map.TryGetValue(PayrollLimits.SettingsKeyPrefix + k, out var s) ? (s == "1" || s == "true" || s == "True") : dflt;
 
-        var basic = D(PayrollLimits.KeyMarriageAllowance, 30000m);
-        var food  = D(PayrollLimits.KeyChildAllowance, 10000m);
-        var wdm   = I(PayrollLimits.KeyMaxChildrenForAllowance, 4);
-        var ot    = D(PayrollLimits.KeyRetirementPercent, 10m);
-        var sock  = D(PayrollLimits.KeySocialSecurityPercent, 0m);
-        var agree = B(PayrollLimits.KeyIncomeTaxEnabled, true);
-        var eligW = D(PayrollLimits.KeyTaxExemptionAnnual, 2500000m);
-        var tax   = D(PayrollLimits.KeyTaxExemptionMarried, 4500000m);
-        var exemp = D(PayrollLimits.KeyTaxExemptionPerChild, 200000m);
-        var dn    = I(PayrollLimits.KeyWorkingDaysPerMonth, 30);
-        var da    = I(PayrollLimits.KeyAnnualIncrementMonths, 12);
-        var hn    = I(PayrollLimits.KeyPromotionYears, 4);
-        var ha    = I(PayrollLimits.KeyMaxSteps, 11);
-        var strict = B(PayrollLimits.KeyAbsenceDeductionEnabled, true);
+        var marriageAllowance = D(PayrollLimits.KeyMarriageAllowance, 30000m);
+        var childAllowance = D(PayrollLimits.KeyChildAllowance, 10000m);
+        var maxChildren = I(PayrollLimits.KeyMaxChildrenForAllowance, 4);
+        var retirementPercent = D(PayrollLimits.KeyRetirementPercent, 10m);
+        var socialSecurityPercent = D(PayrollLimits.KeySocialSecurityPercent, 0m);
+        var incomeTaxEnabled = B(PayrollLimits.KeyIncomeTaxEnabled, true);
+        var taxExemptionAnnual = D(PayrollLimits.KeyTaxExemptionAnnual, 2500000m);
+        var taxExemptionMarried = D(PayrollLimits.KeyTaxExemptionMarried, 4500000m);
+        var taxExemptionPerChild = D(PayrollLimits.KeyTaxExemptionPerChild, 200000m);
+        var workingDaysPerMonth = I(PayrollLimits.KeyWorkingDaysPerMonth, 30);
+        var annualIncrementMonths = I(PayrollLimits.KeyAnnualIncrementMonths, 12);
+        var promotionYears = I(PayrollLimits.KeyPromotionYears, 4);
+        var maxSteps = I(PayrollLimits.KeyMaxSteps, 11);
+        var absenceDeductionEnabled = B(PayrollLimits.KeyAbsenceDeductionEnabled, true);
 
         // The number of currency decimals comes from the base currency, not from the payroll
         // settings table.
         var decimals = await BaseCurrency.DecimalsAsync(conn, tx);
-        return new PayrollSettings(basic, food, wdm, ot, sock, agree, eligW, tax, exemp,
-            dn, da, hn, ha, strict, decimals);
+        return new PayrollSettings(marriageAllowance, childAllowance, maxChildren, retirementPercent, socialSecurityPercent, incomeTaxEnabled, taxExemptionAnnual, taxExemptionMarried, taxExemptionPerChild,
+            workingDaysPerMonth, annualIncrementMonths, promotionYears, maxSteps, absenceDeductionEnabled, decimals);
     }
 
     // ---- preview ----------------------------------------------------------
