@@ -40,8 +40,8 @@ public static class VoucherStatuses
 /// <summary>Entry sources of the vouchers the general voucher form writes (and may edit).</summary>
 public static class SourceForms
 {
-    public const string GeneralVoucher = "MANUAL_RECEIPT";
-    public const string Accounting = "MANUAL_PAYMENT";
+    public const string ManualReceipt = "MANUAL_RECEIPT";
+    public const string ManualPayment = "MANUAL_PAYMENT";
 }
 
 /// <summary>How a refund line is settled in the books.</summary>

@@ -279,7 +279,7 @@ public sealed class VoucherValidationService
     }
 
     private static readonly string[] GeneralVoucherSources =
-        { SourceForms.GeneralVoucher, SourceForms.Accounting };
+        { SourceForms.ManualReceipt, SourceForms.ManualPayment };
 
     /// <summary>
     /// Sub-type matching ignores case, while prefix matching in ValidateAccountAsync is ordinal and
