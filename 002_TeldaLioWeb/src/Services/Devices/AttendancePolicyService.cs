@@ -110,7 +110,7 @@ public sealed class AttendancePolicyService
         var list = new List<AssignmentRow>();
         await using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
-            list.Add(new(DbRows.Int(r, GQ.Id), DbRows.Int(r, GQ.StaffID), DbRows.Text(r, GQ.StaffName), DbRows.Text(r, GQ.ACnum),
+            list.Add(new(DbRows.Int(r, GQ.Id), DbRows.Int(r, GQ.StaffID), DbRows.Text(r, GQ.StaffCode), DbRows.Text(r, GQ.FullName),
                 DbRows.Int(r, Q.Id), DbRows.Text(r, Q.Name), DbRows.DateVal(r, GQ.FromDate), DbRows.Date(r, GQ.ToDate), DbRows.TextOrNull(r, Q.Notes)));
         return list;
     }
@@ -269,8 +269,8 @@ public sealed class AttendancePolicyService
         var list = new List<TimePermissionRow>();
         await using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
-            list.Add(new(DbRows.Int(r, GQ.PermissionID), DbRows.Int(r, GQ.StaffID), DbRows.Text(r, GQ.StaffName), DbRows.Text(r, GQ.ACnum),
-                DbRows.DateVal(r, GQ.Day), Hm(DbRows.Time(r, GQ.FromTime)), Hm(DbRows.Time(r, GQ.ToTime)), DbRows.TextOrNull(r, GQ.Reason),
+            list.Add(new(DbRows.Int(r, GQ.PermissionID), DbRows.Int(r, GQ.StaffID), DbRows.Text(r, GQ.StaffCode), DbRows.Text(r, GQ.FullName),
+                DbRows.DateVal(r, GQ.PermDate), Hm(DbRows.Time(r, GQ.FromTime)), Hm(DbRows.Time(r, GQ.ToTime)), DbRows.TextOrNull(r, GQ.Reason),
                 DbRows.Text(r, GQ.CreatedAt), DbRows.DateVal(r, GQ.UpdatedAt)));
         return list;
     }
@@ -324,8 +324,8 @@ public sealed class AttendancePolicyService
         var list = new List<AbsenceReviewRow>();
         await using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
-            list.Add(new(DbRows.Int(r, GQ.ReviewID), DbRows.Int(r, GQ.StaffID), DbRows.Text(r, GQ.StaffName), DbRows.Text(r, GQ.ACnum),
-                DbRows.TextOrNull(r, GQ.Comment), DbRows.DateVal(r, GQ.WorkDate), DbRows.Text(r, GQ.CreatedAt), DbRows.TextOrNull(r, GQ.DecisionNote)));
+            list.Add(new(DbRows.Int(r, GQ.ReviewID), DbRows.Int(r, GQ.StaffID), DbRows.Text(r, GQ.StaffCode), DbRows.Text(r, GQ.FullName),
+                DbRows.TextOrNull(r, GQ.Comment), DbRows.DateVal(r, GQ.AbsenceDate), DbRows.Text(r, GQ.CreatedAt), DbRows.TextOrNull(r, GQ.DecisionNote)));
         return list;
     }
 
@@ -396,8 +396,8 @@ public sealed class AttendancePolicyService
         var list = new List<DayClosureRow>();
         await using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync())
-            list.Add(new(DbRows.DateVal(r, GQ.ClosureDay), DbRows.DateVal(r, GQ.ClosedOn), DbRows.TextOrNull(r, GQ.ClosureReason),
-                DbRows.Int(r, GQ.ClosureStaffCount), DbRows.Int(r, GQ.ClosureRecordCount), DbRows.TextOrNull(r, GQ.ClosedByName), DbRows.TextOrNull(r, Q.Notes)));
+            list.Add(new(DbRows.DateVal(r, GQ.ClosureDay), DbRows.DateVal(r, GQ.ClosedOn), DbRows.TextOrNull(r, GQ.ClosureMode),
+                DbRows.Int(r, GQ.ClosureAbsentCount), DbRows.Int(r, GQ.ClosurePendingCount), DbRows.TextOrNull(r, GQ.ClosedByName), DbRows.TextOrNull(r, Q.Notes)));
         return list;
     }
 
@@ -432,9 +432,9 @@ public sealed class AttendancePolicyService
                     ?? throw new ArgumentException(GQ.InvalidAll + key + GQ.FromFieldSep + v);
             else if (key == GQ.TimeKey)
             { if (!TimeSpan.TryParse(v, CultureInfo.InvariantCulture, out var t) || t < TimeSpan.Zero || t >= TimeSpan.FromDays(1)) throw new ArgumentException(GQ.InvalidClock); v = $"{t.Hours:00}:{t.Minutes:00}"; }
-            else if (key == GQ.MonthBoundaryKey)
+            else if (key == GQ.AutoCloseStartDateKey)
             { if (!DateTime.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)) throw new ArgumentException(GQ.InvalidBoundary); v = d.ToString(GQ.IsoDate, CultureInfo.InvariantCulture); }
-            else if (key == GQ.MoneyKey)
+            else if (key == GQ.PerMinuteAmountKey)
             { if (!decimal.TryParse(v, NumberStyles.Number, CultureInfo.InvariantCulture, out var a) || a < 0 || a > 1_000_000) throw new ArgumentException(GQ.InvalidMoney); v = a.ToString(CultureInfo.InvariantCulture); }
             else
             {
@@ -477,7 +477,7 @@ public sealed class AttendancePolicyService
         // The money amount compares numerically, so "10" and "10.00" count as the same value.
         // Other keys compare as text, ignoring case.
         static bool Same(string k, string a, string b) =>
-            k == GQ.MoneyKey ? decimal.TryParse(a, NumberStyles.Number, CultureInfo.InvariantCulture, out var x)
+            k == GQ.PerMinuteAmountKey ? decimal.TryParse(a, NumberStyles.Number, CultureInfo.InvariantCulture, out var x)
                 && decimal.TryParse(b, NumberStyles.Number, CultureInfo.InvariantCulture, out var y) && x == y
                 : string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 

@@ -82,8 +82,8 @@ internal static class GQ
     public const string Id = "AssignmentID";
     public const string StaffID = "StaffID";
     /// <summary>The two staff columns of a row, in the order the rows take them (code, then name).</summary>
-    public const string StaffName = "StaffCode";
-    public const string ACnum = "FullName";
+    public const string StaffCode = "StaffCode";
+    public const string FullName = "FullName";
     public const string FromDate = "FromDate";
     public const string ToDate = "ToDate";
     public const string GraceMinutes = "GraceMinutes";
@@ -93,7 +93,7 @@ internal static class GQ
     public const string HolidayName = "HolidayName";
     public const string HolidayType = "HolidayType";
     public const string PermissionID = "PermissionID";
-    public const string Day = "PermDate";
+    public const string PermDate = "PermDate";
     public const string FromTime = "FromTime";
     public const string ToTime = "ToTime";
     public const string Reason = "Reason";
@@ -101,13 +101,13 @@ internal static class GQ
     public const string UpdatedAt = "UpdatedAt";
     public const string ReviewID = "ReviewID";
     public const string Comment = "Comment";
-    public const string WorkDate = "AbsenceDate";
+    public const string AbsenceDate = "AbsenceDate";
     public const string DecisionNote = "DecisionNote";
     public const string ClosureDay = "close_date";
     public const string ClosedOn = "closed_at";
-    public const string ClosureReason = "mode";
-    public const string ClosureStaffCount = "absent_count";
-    public const string ClosureRecordCount = "pending_count";
+    public const string ClosureMode = "mode";
+    public const string ClosureAbsentCount = "absent_count";
+    public const string ClosurePendingCount = "pending_count";
     public const string ClosedByName = "ClosedByName";
 
     // ── parameter names ──
@@ -242,8 +242,8 @@ internal static class GQ
     // ── settings (tblSetting) ──
     public const string AttSettingPrefix = "Attendance.";
     public const string TimeKey = "DayCloseTime";
-    public const string MonthBoundaryKey = "AutoCloseStartDate";
-    public const string MoneyKey = "PerMinuteAmount";
+    public const string AutoCloseStartDateKey = "AutoCloseStartDate";
+    public const string PerMinuteAmountKey = "PerMinuteAmount";
     public const string PercentKey = "HalfDayBelowPercent";
     public const string SettingUpsert = """
         INSERT INTO tblSetting (SettingKey, SettingValue, ValueType, CreatedBy, ModifiedBy)
