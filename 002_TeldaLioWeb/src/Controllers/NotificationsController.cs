@@ -163,7 +163,7 @@ public sealed class NotificationsController : ControllerBase
                         {
                             title = "تأیید انتقال بین مالی",
                             subtitle = "بررسی و پیگیری",
-                            form = FormCodes.BalinceTransfer,
+                            form = FormCodes.BalanceTransfer,
                             message = $"{count} حوالهٔ هزینهٔ مشترک منتظر تأیید است.",
                             count,
                         });

@@ -39,6 +39,6 @@ public static partial class FormCodes
     public const string FinancialDebtors = "FrmFinancialDebtors";
     public const string HrPayrollRunView = "FrmPayrollRunView";
     public const string DashboardPayroll = "FrmDashboardPayroll";
-    public const string BalinceTransfer = "FrmBalanceTransfer";
+    public const string BalanceTransfer = "FrmBalanceTransfer";
     public const string Admissions = "FrmAdmissions";
 }

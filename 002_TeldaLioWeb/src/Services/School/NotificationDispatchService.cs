@@ -202,7 +202,7 @@ namespace TeldaLio.Web.Services.School
                 var port       = int.Parse(s.GetValueOrDefault("smtp_port", "587") ?? "587");
                 var user       = s.GetValueOrDefault("smtp_user", "");
                 var pass       = s.GetValueOrDefault("smtp_pass", "");
-                var fromEmai   = s.GetValueOrDefault("smtp_from_email", user);
+                var fromEmail  = s.GetValueOrDefault("smtp_from_email", user);
                 var fromName   = s.GetValueOrDefault("smtp_from_name", "TeldaLio");
                 using var client = new SmtpClient(host, port)
                 {
@@ -210,7 +210,7 @@ namespace TeldaLio.Web.Services.School
                     EnableSsl      = port == 465 || port == 587,
                     DeliveryMethod = SmtpDeliveryMethod.Network,
                 };
-                using var msg = new MailMessage { From = new MailAddress(fromEmai!, fromName) };
+                using var msg = new MailMessage { From = new MailAddress(fromEmail!, fromName) };
                 msg.To.Add(req.Recipient);
                 msg.Subject            = req.Subject ?? "TeldaLio";
                 msg.Body               = req.Body;
