@@ -46,10 +46,10 @@ FROM staff s
             // missing-data cases; null = no blocking reason.
             string? blocking = null;
             // An inactive card keeps this reason even when its pay data is complete.
-            if (!isActive) blocking = ApplicationText.GhairfaaalPardaakht;
-            else if (nominal <= 0 && certPct <= 0) blocking = ApplicationText.MasterEstekhdaamNadaarad;
-            else if (nominal <= 0) blocking = ApplicationText.PaayehEstekhdaamNadaarad;
-            else if (r.IsDBNull(r.GetOrdinal("CertGrade"))) blocking = ApplicationText.GerayehEstekhdaamNadaarad;
+            if (!isActive) blocking = ApplicationText.PayrollOff;
+            else if (nominal <= 0 && certPct <= 0) blocking = ApplicationText.NoNominalSalaryOrCertificateAllowance;
+            else if (nominal <= 0) blocking = ApplicationText.NoNominalSalaryForGradeStep;
+            else if (r.IsDBNull(r.GetOrdinal("CertGrade"))) blocking = ApplicationText.CertificateWithoutMinGrade;
 
             list.Add(new StaffServiceCard(
                 DbRows.Int(r, "StaffId"),
@@ -119,14 +119,14 @@ FROM staff s
     {
         // Zero and 30 children are both accepted.
         if (req.ChildrenCount is < 0 or > 30)
-            throw new InvalidOperationException(ApplicationText.ThedaadFarzandaanBayaadBayinSefrVaS);
+            throw new InvalidOperationException(ApplicationText.ChildrenOutOfRange);
         if (req.PositionAllowance < 0 || req.ProfessionalAllowancePercent < 0)
-            throw new InvalidOperationException(ApplicationText.MeqdarHayeeMonfiBayaadMonfiBashad);
+            throw new InvalidOperationException(ApplicationText.NegativeAllowances);
         if (req.ProfessionalAllowancePercent > 200)
-            throw new InvalidOperationException(ApplicationText.DaraajehMehaarataaHerfehaaeiBayadBeinSerXb);
+            throw new InvalidOperationException(ApplicationText.ProfessionalPercentOutOfRange);
         // The check ignores case, but the status is stored exactly as the caller sent it.
         if (req.MaritalStatus != null && !ValidMarital.Contains(req.MaritalStatus))
-            throw new InvalidOperationException(ApplicationText.VaaziyateTaahelNaameshEghtebaariNadaarad);
+            throw new InvalidOperationException(ApplicationText.UnknownMaritalStatus);
         await using var conn = Db.CreateConnection();
         await conn.OpenAsync();
         // Grade and step are checked as a pair against the active scale, because a nominal exists
@@ -138,10 +138,10 @@ FROM staff s
             chk.Parameters.AddWithValue("@g", req.GradeNo.Value);
             chk.Parameters.AddWithValue("@s", req.StepNo.Value);
             if (Convert.ToInt32(await chk.ExecuteScalarAsync()) == 0)
-                throw new InvalidOperationException($"{ApplicationText.RadDerjeh}{req.GradeNo}{ApplicationText.PayeUweG}{req.StepNo}{ApplicationText.DarJadvalNominalFaalNistadanNashodeAs}");
+                throw new InvalidOperationException($"{ApplicationText.GradePrefix}{req.GradeNo}{ApplicationText.StepSeparator}{req.StepNo}{ApplicationText.NotInActiveScale}");
         }
         else if ((req.GradeNo == null) != (req.StepNo == null))
-            throw new InvalidOperationException(ApplicationText.DederjehUPayeTowanNewKubei);
+            throw new InvalidOperationException(ApplicationText.GradeAndStepTogether);
         // A whitespace-only code counts as blank. It skips the lookup and is stored as NULL.
         if (!string.IsNullOrWhiteSpace(req.CertCode))
         {
@@ -149,7 +149,7 @@ FROM staff s
                 "SELECT COUNT(1) FROM certificate_types WHERE Code=@c AND IsActive=1");
             chk.Parameters.AddWithValue("@c", req.CertCode);
             if (Convert.ToInt32(await chk.ExecuteScalarAsync()) == 0)
-                throw new InvalidOperationException(ApplicationText.KadeMadrekNamoatbarYafteNashodAsDarJa);
+                throw new InvalidOperationException(ApplicationText.UnknownCertificateCode);
         }
 
         await using var upd = conn.CreateCommand(
@@ -176,11 +176,11 @@ WHERE StaffId=@id");
         upd.Parameters.AddWithValue("@id", req.StaffID);
         // Zero affected rows is taken to mean that no staff row has this id.
         if (await upd.ExecuteNonQueryAsync() == 0)
-            throw new InvalidOperationException(ApplicationText.PersonelYafteNashod);
+            throw new InvalidOperationException(ApplicationText.StaffNotFound);
     }
 
     private static readonly HashSet<string> ValidMarital =
-        new(StringComparer.OrdinalIgnoreCase) { ApplicationText.Mojarrad, ApplicationText.Mote, ApplicationText.Moteel, ApplicationText.Taalagh };
+        new(StringComparer.OrdinalIgnoreCase) { ApplicationText.MaritalSingle, ApplicationText.MaritalMarried, ApplicationText.MaritalWidowed, ApplicationText.MaritalDivorced };
 
     /// <summary>Save parameter values.
     /// Each value is validated against its setting's kind before anything is
@@ -193,26 +193,26 @@ WHERE StaffId=@id");
             // Stored keys carry the TasviyeBandH prefix. Stripping it here lets callers send
             // either the prefixed or the bare key, and both resolve to the same entry in
             // SettingKinds.
-            var key = raw.StartsWith(ApplicationText.TasviyeBandH, StringComparison.OrdinalIgnoreCase)
-                ? raw[ApplicationText.TasviyeBandH.Length..] : raw;
+            var key = raw.StartsWith(ApplicationText.SettingsKeyPrefix, StringComparison.OrdinalIgnoreCase)
+                ? raw[ApplicationText.SettingsKeyPrefix.Length..] : raw;
             if (!SettingKinds.TryGetValue(key, out var kind))
-                throw new InvalidOperationException(ApplicationText.KilideTanzimNaSazgarAst + raw);
+                throw new InvalidOperationException(ApplicationText.UnknownSetting + raw);
             var t = (val ?? string.Empty).Trim();
             switch (kind)
             {
                 case ApplicationText.Yes:
                     // A yes/no value never fails validation. Only the listed truthy spellings
                     // store as the one value, and anything else, including blank, stores as zero.
-                    validated[key] = (t == ApplicationText.Yek || t == ApplicationText.True2 || t == ApplicationText.True || t == ApplicationText.Buli) ? ApplicationText.Yek : ApplicationText.Zero; break;
+                    validated[key] = (t == ApplicationText.One || t == ApplicationText.TrueCapitalized || t == ApplicationText.True || t == ApplicationText.TruthyYes) ? ApplicationText.One : ApplicationText.Zero; break;
                 case ApplicationText.Int:
                     // Whole-number settings must fall in 1..1000 inclusive. Zero and negative
                     // values are rejected.
                     if (!int.TryParse(t, out var i) || i < 1 || i > 1000)
-                        throw new InvalidOperationException(ApplicationText.PaarameteNaameknonBayadASaidB + key + ApplicationText.BazeMohaasebeHokmiBayadAdadeSehrgamBa);
+                        throw new InvalidOperationException(ApplicationText.SettingPrefix + key + ApplicationText.MustBeWholeNumber1To1000);
                     validated[key] = i.ToString(); break;
                 case ApplicationText.Rate:
                     if (!decimal.TryParse(t, out var d) || d < 0 || d > 100)
-                        throw new InvalidOperationException(ApplicationText.PaarameteNaameknonBayadASaidB + key + ApplicationText.DarsadBayadADarbazehSedBaas);
+                        throw new InvalidOperationException(ApplicationText.SettingPrefix + key + ApplicationText.MustBePercent0To100);
                     // Values are written with the invariant culture, so the stored decimal
                     // separator does not depend on the server's locale.
                     validated[key] = d.ToString(System.Globalization.CultureInfo.InvariantCulture); break;
@@ -220,7 +220,7 @@ WHERE StaffId=@id");
                     // This branch covers every kind other than yes/no, whole number and percent.
                     // It accepts any non-negative decimal with no upper bound.
                     if (!decimal.TryParse(t, out var n) || n < 0)
-                        throw new InvalidOperationException(ApplicationText.PaarameteNaameknonBayadASaidB + key + ApplicationText.BayadAdadeMonfiBashad);
+                        throw new InvalidOperationException(ApplicationText.SettingPrefix + key + ApplicationText.MustBeNonNegative);
                     validated[key] = n.ToString(System.Globalization.CultureInfo.InvariantCulture); break;
             }
         }
@@ -239,7 +239,7 @@ WHERE StaffId=@id");
 VALUES(@k,@v,@u) ON DUPLICATE KEY UPDATE SettingValue=@v, ChangedByUserId=@u", tx);
                 // The prefix is always added back, so a key saves under the same name whether or
                 // not the caller sent it with the prefix.
-                cmd.Parameters.AddWithValue("@k", ApplicationText.TasviyeBandH + key);
+                cmd.Parameters.AddWithValue("@k", ApplicationText.SettingsKeyPrefix + key);
                 cmd.Parameters.AddWithValue("@v", val);
                 cmd.Parameters.AddWithValue("@u", userId);
                 // With MySQL's ON DUPLICATE KEY UPDATE, an insert reports 1 row and a changed
@@ -258,20 +258,20 @@ VALUES(@k,@v,@u) ON DUPLICATE KEY UPDATE SettingValue=@v, ChangedByUserId=@u", t
     /// amounts as a non-negative decimal.</summary>
     private static readonly Dictionary<string, string> SettingKinds = new(StringComparer.OrdinalIgnoreCase)
     {
-        [ApplicationText.CalendarBasedTaateel] = ApplicationText.Amount,
-        [ApplicationText.YeksaansaazibShodeAstT] = ApplicationText.Amount,
-        [ApplicationText.ParOhdeTatbiee] = ApplicationText.Int,
-        [ApplicationText.Bardariaazaaayeonishnaaraay] = ApplicationText.Rate,
-        [ApplicationText.pazRio] = ApplicationText.Rate,
-        [ApplicationText.VaziatTatbiee] = ApplicationText.Yes,
-        [ApplicationText.TayeedOlovaae] = ApplicationText.Amount,
-        [ApplicationText.TayeedTaammoem] = ApplicationText.Amount,
-        [ApplicationText.ZaribAyandeNaqdiTaahosneh] = ApplicationText.Amount,
-        [ApplicationText.PeyvandeBoon] = ApplicationText.Int,
-        [ApplicationText.Kaarmonya] = ApplicationText.Int,
-        [ApplicationText.PaayenehKaarmonya] = ApplicationText.Int,
-        [ApplicationText.HadaakseemizKomakhizezine] = ApplicationText.Int,
-        [ApplicationText.duOvom] = ApplicationText.Yes,
+        [ApplicationText.KeyMarriageAllowance] = ApplicationText.Amount,
+        [ApplicationText.KeyChildAllowance] = ApplicationText.Amount,
+        [ApplicationText.KeyWorkingDaysPerMonth] = ApplicationText.Int,
+        [ApplicationText.KeyRetirementPercent] = ApplicationText.Rate,
+        [ApplicationText.KeySocialSecurityPercent] = ApplicationText.Rate,
+        [ApplicationText.KeyIncomeTaxEnabled] = ApplicationText.Yes,
+        [ApplicationText.KeyTaxExemptionAnnual] = ApplicationText.Amount,
+        [ApplicationText.KeyTaxExemptionMarried] = ApplicationText.Amount,
+        [ApplicationText.KeyTaxExemptionPerChild] = ApplicationText.Amount,
+        [ApplicationText.KeyAnnualIncrementMonths] = ApplicationText.Int,
+        [ApplicationText.KeyPromotionYears] = ApplicationText.Int,
+        [ApplicationText.KeyMaxSteps] = ApplicationText.Int,
+        [ApplicationText.KeyMaxChildrenForAllowance] = ApplicationText.Int,
+        [ApplicationText.KeyAbsenceDeductionEnabled] = ApplicationText.Yes,
     };
 
     /// <summary>
@@ -285,18 +285,18 @@ VALUES(@k,@v,@u) ON DUPLICATE KEY UPDATE SettingValue=@v, ChangedByUserId=@u", t
             ? DBNull.Value
             : System.DateTime.TryParse(s, out var d)
                 ? d.Date
-                : throw new InvalidOperationException(ApplicationText.TarikhNaameknonBaseMosaAs + s);
+                : throw new InvalidOperationException(ApplicationText.InvalidDate + s);
     }
 
     /// <summary>Insert or update one grade×step nominal in salary_scale.</summary>
     public async Task SaveScaleRowAsync(int gradeNo, int stepNo, decimal nominal, int userId)
     {
         // Grades must be 1..20 and steps 1..30 inclusive.
-        if (gradeNo is < 1 or > 20) throw new InvalidOperationException(ApplicationText.DerjehBayadBeinYekDoTaBisst);
-        if (stepNo is < 1 or > 30) throw new InvalidOperationException(ApplicationText.PayeBayadBeinYekTaSiYek);
+        if (gradeNo is < 1 or > 20) throw new InvalidOperationException(ApplicationText.GradeOutOfRange);
+        if (stepNo is < 1 or > 30) throw new InvalidOperationException(ApplicationText.StepOutOfRange);
         // A zero nominal is allowed. A card pointing at it gets a blocking reason in
         // GetCardsAsync.
-        if (nominal < 0) throw new InvalidOperationException(ApplicationText.NominalNaameknonBayadASaidBashad);
+        if (nominal < 0) throw new InvalidOperationException(ApplicationText.NegativeNominalSalary);
         await using var conn = Db.CreateConnection();
         await conn.OpenAsync();
         // Saving an existing grade×step overwrites its nominal and also marks it active again. A
@@ -312,10 +312,10 @@ ON DUPLICATE KEY UPDATE Nominal=@n, IsActive=1");
 
     public async Task SaveCertificateAsync(string certCode, decimal percent, int userId)
     {
-        if (string.IsNullOrWhiteSpace(certCode)) throw new InvalidOperationException(ApplicationText.KadeMadrekBayadMoeienShavad);
+        if (string.IsNullOrWhiteSpace(certCode)) throw new InvalidOperationException(ApplicationText.CertificateCodeRequired);
         // The certificate percent may go up to 300, a wider range than the professional allowance
         // percent accepts on a card.
-        if (percent < 0 || percent > 300) throw new InvalidOperationException(ApplicationText.DarsadMadrekBayadBeinSefrTaSeiSdad);
+        if (percent < 0 || percent > 300) throw new InvalidOperationException(ApplicationText.CertificatePercentOutOfRange);
         await using var conn = Db.CreateConnection();
         await conn.OpenAsync();
         // This only updates an existing code and never inserts one. Its IsActive flag is left as
@@ -325,6 +325,6 @@ ON DUPLICATE KEY UPDATE Nominal=@n, IsActive=1");
         cmd.Parameters.AddWithValue("@c", certCode);
         // Zero affected rows is taken to mean that the code is unknown.
         if (await cmd.ExecuteNonQueryAsync() == 0)
-            throw new InvalidOperationException(ApplicationText.MadrekYafteNashod);
+            throw new InvalidOperationException(ApplicationText.CertificateNotFound);
     }
 }
