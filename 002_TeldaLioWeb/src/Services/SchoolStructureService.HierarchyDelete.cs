@@ -51,13 +51,13 @@ public sealed partial class SchoolStructureService
             cmd.Parameters.AddWithValue(SchoolDbParameterNames.ClassId, id);
             cmd.Parameters.AddWithValue(SchoolDbParameterNames.UpdatedByUserId, userId);
             var rows = await cmd.ExecuteNonQueryAsync();
-            return new DeleteClassResult(rows > 0 ? "soft_deleted" : "not_found", ClassDataMessages.SKTF10);
+            return new DeleteClassResult(rows > 0 ? "soft_deleted" : "not_found", ClassDataMessages.ClassDeactivatedWithSections);
         }
 
         await using var delCmd = connection.CreateCommand(ClassSqlQueries.DeleteClassById());
         delCmd.Parameters.AddWithValue(SchoolDbParameterNames.ClassId, id);
         var rows2 = await delCmd.ExecuteNonQueryAsync();
-        return new DeleteClassResult(rows2 > 0 ? "deleted" : "not_found", ClassDataMessages.SKTF11);
+        return new DeleteClassResult(rows2 > 0 ? "deleted" : "not_found", ClassDataMessages.ClassDeleted);
     }
 
     /// <summary>
@@ -75,13 +75,13 @@ public sealed partial class SchoolStructureService
             // running any update.
             var cid = Convert.ToInt32(await yc.ExecuteScalarAsync() ?? 0);
             if (cid <= 0)
-                return new DeleteClassSubjectResult(false, ClassDataMessages.SKTF18);
+                return new DeleteClassSubjectResult(false, ClassDataMessages.ClassSubjectNotFound);
         }
 
         await using var cmd = connection.CreateCommand(ClassSubjectSqlQueries.SoftDeleteClassSubject());
         cmd.Parameters.AddWithValue(SchoolDbParameterNames.Id, id);
         cmd.Parameters.AddWithValue(SchoolDbParameterNames.UpdatedByUserId, userId);
         var rows = await cmd.ExecuteNonQueryAsync();
-        return new DeleteClassSubjectResult(rows > 0, ClassDataMessages.SKTF19);
+        return new DeleteClassSubjectResult(rows > 0, ClassDataMessages.ClassSubjectRemoved);
     }
 }

@@ -63,10 +63,10 @@ internal static class ClassSubjectSqlQueries
 
 internal static class ClassDataMessages
 {
-    public const string SKTF10 = "The class still has sections, so it was deactivated instead of deleted.";
-    public const string SKTF11 = "Class deleted.";
-    public const string SKTF18 = "Class subject not found.";
-    public const string SKTF19 = "Class subject removed.";
+    public const string ClassDeactivatedWithSections = "The class still has sections, so it was deactivated instead of deleted.";
+    public const string ClassDeleted = "Class deleted.";
+    public const string ClassSubjectNotFound = "Class subject not found.";
+    public const string ClassSubjectRemoved = "Class subject removed.";
 }
 
 /// <summary>Outcome of removing a subject from a class.</summary>
