@@ -3,7 +3,7 @@ namespace daa;
 /// <summary>
 /// Stand-in for the hidden text store: the store behind bpoo and bpop is not part of this
 /// source, so every slot stays null and bpop returns the empty string. Nothing is decoded here.
-/// The accessors below are the ones the program calls, one per index, in the shape of hnb.2.cs.
+/// The accessors below are the ones the program calls, one per index, in the shape of hnb.GetString.cs.
 /// </summary>
 internal partial class hnb
 {
