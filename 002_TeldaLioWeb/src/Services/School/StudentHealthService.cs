@@ -310,7 +310,7 @@ public sealed class StudentHealthService
         cmd.Parameters.AddWithValue("@dn", req.DoseNumber);
         cmd.Parameters.AddWithValue("@gb", (object?)req.GivenBy ?? DBNull.Value);
         // A blank or whitespace-only NextDoseDate passes validation above and is sent as NULL.
-        cmd.Parameters.AddWithValue("@nd", string.IsNullOrWhiteSpace(req.NextDoseDate) ? DBNull.Value : (object)req.NextDoseDate);
+        cmd.Parameters.AddWithValue("@nd", string.IsNullOrWhiteSpace(req.NextDoseDate) ? DBNull.Value : req.NextDoseDate);
         cmd.Parameters.AddWithValue("@notes", (object?)req.Notes ?? DBNull.Value);
     }
 

@@ -321,7 +321,7 @@ public sealed class TimetableRulesService
                 ins.Parameters.AddWithValue("@code", code);
                 ins.Parameters.AddWithValue("@name", t.SubjectName);
                 ins.Parameters.AddWithValue("@cyid", DBNull.Value);
-                ins.Parameters.AddWithValue("@sec", isP13 ? (object)gradeId : DBNull.Value);
+                ins.Parameters.AddWithValue("@sec", isP13 ? gradeId : DBNull.Value);
                 ins.Parameters.AddWithValue("@max", t.MaxGrade);
                 ins.Parameters.AddWithValue("@min", t.MinPassGrade);
                 ins.Parameters.AddWithValue("@type", t.SubjectType);
