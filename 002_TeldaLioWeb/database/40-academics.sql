@@ -565,7 +565,6 @@ CREATE TABLE IF NOT EXISTS courseregistrations (
   UpdatedBy INT NULL,
   CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
-CREATE OR REPLACE VIEW courses AS SELECT CourseRegID, AcademicYearID, StudentID, SubjectID FROM courseregistrations;
 -- A registration's section, which the section filter and a teacher's load read, is the pupil's section that year.
 CREATE OR REPLACE TRIGGER courseregistrations_Section BEFORE INSERT ON courseregistrations FOR EACH ROW
   SET NEW.SectionID = (SELECT SectionID FROM `grade year section` g WHERE g.StudentID = NEW.StudentID AND g.AcademicYearID = NEW.AcademicYearID LIMIT 1);
