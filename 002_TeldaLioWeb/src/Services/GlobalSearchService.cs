@@ -54,14 +54,15 @@ public sealed class GlobalSearchService
             cmd.Parameters.AddWithValue("@n", MaxPerCategory);
         }
 
+        // The section number is course_id plus 2000, so course 5 matches section 2005.
+        // Students with no enrollment row have a NULL course and never pass this filter when
+        // sections are restricted. Student and receipt searches share it.
+        var secFilter = access.AllowedSections != null
+            ? (sectionList != null ? $"AND (CAST(o.course_id AS SIGNED)+2000) IN ({sectionList})" : "AND 1=0")
+            : "";
+
         if (access.Students)
         {
-            // The section number is course_id plus 2000, so course 5 matches section 2005.
-            // Students with no enrollment row have a NULL course and never pass this filter when
-            // sections are restricted.
-            var secFilter = access.AllowedSections != null
-                ? (sectionList != null ? $"AND (CAST(o.course_id AS SIGNED)+2000) IN ({sectionList})" : "AND 1=0")
-                : "";
             // The LEFT JOINs can yield one row per enrollment, so the same student may appear more
             // than once and use up several of the LIMIT slots.
             await using var stuCmd = new MySqlCommand($"""
@@ -129,9 +130,6 @@ public sealed class GlobalSearchService
 
         if (access.Receipts)
         {
-            var rSecFilter = access.AllowedSections != null
-                ? (sectionList != null ? $"AND (CAST(o.course_id AS SIGNED)+2000) IN ({sectionList})" : "AND 1=0")
-                : "";
             await using var stuCmd = new MySqlCommand($"""
                 SELECT tf.transaction_id, tf.receipt_number, tf.payment_date, st.first_name, st.father_name, st.last_name
                 FROM transaction_fees tf
@@ -139,7 +137,7 @@ public sealed class GlobalSearchService
                 LEFT JOIN users o ON st.user_id=o.user_id
                 WHERE CAST(tf.receipt_number AS CHAR) LIKE @like
                   AND tf.payment_date >= @sdate
-                  {rSecFilter}
+                  {secFilter}
                 ORDER BY tf.payment_date DESC LIMIT @n
                 """, conn);
             AddMySqlPatterns(stuCmd);
