@@ -169,7 +169,7 @@ public sealed class StudentsImportController : ControllerBase
     private async Task EnsureFeesAsync(ImportOptions opt)
     {
         if (opt.FeePlanMode == ImportOptions.FeeInvoice || opt.FeePlanMode == ImportOptions.FeeAuto)
-            await _permissions.EnsureAsync(Uid(), Form, PermissionCatalog.InsertAction);
+            await _permissions.EnsureAsync(Uid(), ModuleForms.Fees, PermissionCatalog.InsertAction);
     }
 
     private int Uid() => _permissions.GetUserId(HttpContext);
