@@ -105,6 +105,21 @@ public sealed class StudentRecordsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Promotion_moves_a_pupil_into_another_year_once_and_a_second_run_skips_it_quietly()
+    {
+        var c = await app.AdminAsync();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var s = await SchoolAsync(c, tag);
+        var id = Id(await PupilAsync(c, s, $"نور {tag}", "Female"), "studentID");
+        var target = Id(await Ok(await c.PostAsJsonAsync("/api/structure/academic-years", new { yearName = $"P-{tag}", startDate = "2031-09-01", endDate = "2032-06-30", isActive = false, isClosed = false, notes = "" })), "academicYearID");
+        var request = new { sourceYearID = s.Year, targetYearID = target, targetGradeID = s.Grade1, studentIDs = new[] { id } };
+        Assert.Equal(1, (await Ok(await c.PostAsJsonAsync("/api/school/promotion/execute", request))).GetProperty("promoted").GetInt32());
+        // The pupil has no current enrolment in the source year any more.
+        var again = await Ok(await c.PostAsJsonAsync("/api/school/promotion/execute", request));
+        Assert.Equal((0, 1, 0), (again.GetProperty("promoted").GetInt32(), again.GetProperty("skipped").GetInt32(), again.GetProperty("errors").GetArrayLength()));
+    }
+
+    [Fact]
     public async Task Transfer_preview_offers_the_target_grades_plan_profile_tabs_page_and_graduation_is_logged()
     {
         var c = await app.AdminAsync();

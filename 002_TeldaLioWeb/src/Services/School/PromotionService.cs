@@ -234,7 +234,7 @@ public sealed class PromotionService
                 eCmd.Parameters.AddWithValue("@yearId", req.SourceYearID);
                 await using var er = await eCmd.ExecuteReaderAsync();
                 if (!await er.ReadAsync())
-                { skipped++; await tx.RollbackAsync(); continue; }
+                { skipped++; await er.CloseAsync(); await tx.RollbackAsync(); continue; }
                 var existEnrollId = DbRows.Int(er, "ID");
                 int? fromGrade = er.IsDBNull(er.GetOrdinal("GradeID")) ? null : DbRows.Int(er, "GradeID");
                 int? fromSection = er.IsDBNull(er.GetOrdinal("SectionID")) ? null : DbRows.Int(er, "SectionID");
