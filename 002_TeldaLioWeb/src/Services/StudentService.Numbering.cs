@@ -213,8 +213,10 @@ public sealed partial class StudentService
         var width = match.Groups[1].Success ? int.Parse(match.Groups[1].Value) : 1;
         var sequenceText = sequence.ToString($"D{width}", System.Globalization.CultureInfo.InvariantCulture);
         var value = SequenceToken.Replace(template, sequenceText, 1)
-            .Replace("{COMPANY}", date.ToString("yyyy"), StringComparison.OrdinalIgnoreCase)
-            .Replace("{BRANCH}", date.ToString("yy"), StringComparison.OrdinalIgnoreCase)
+            .Replace("{COMPANY}", "MELROLIA", StringComparison.OrdinalIgnoreCase)
+            .Replace("{المؤسسة}", "MELROLIA", StringComparison.OrdinalIgnoreCase)
+            .Replace("{BRANCH}", "BR", StringComparison.OrdinalIgnoreCase)
+            .Replace("{الفرع}", "BR", StringComparison.OrdinalIgnoreCase)
             .Replace("{YEAR}", date.ToString("yyyy"), StringComparison.OrdinalIgnoreCase);
         return NormalizeAndValidateStudentCode(value);
     }

@@ -65,6 +65,11 @@ public sealed class StudentRecordsTests(AppFixture app)
         var card = await c.GetFromJsonAsync<JsonElement>("/api/students/card-identity");
         Assert.Equal((JsonValueKind.String, "Al-Noor School"), (card.GetProperty("paper").ValueKind, card.GetProperty("schoolName").GetString()));
         Assert.StartsWith("STU-", (await c.GetFromJsonAsync<JsonElement>("/api/students/numbering-policy")).GetProperty("preview").GetString());
+        // The company and branch tokens, in either spelling, give the codes the template check previews.
+        await InventorySeed.ScalarAsync(app, "INSERT INTO SchoolSettings (SettingKey, SettingValue) VALUES ('student_number_template', '{COMPANY}-{BRANCH}/{المؤسسة}{الفرع}-{SEQ:2}')");
+        var branded = await c.GetAsync("/api/students/numbering-policy");
+        await InventorySeed.ScalarAsync(app, "DELETE FROM SchoolSettings WHERE SettingKey = 'student_number_template'");
+        Assert.Matches("^MELROLIA-BR/MELROLIABR-[0-9]{2,}$", (await Ok(branded)).GetProperty("preview").GetString());
 
         var created = await Ok(await c.GetAsync($"/api/students/status-report?kind=created&yearId={s.Year}&classId={s.Class1}&q={tag}"));
         Assert.Equal(2, created.GetProperty("rows").GetArrayLength());
