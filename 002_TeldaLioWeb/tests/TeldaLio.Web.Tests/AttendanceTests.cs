@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 
 namespace TeldaLio.Web.Tests;
@@ -28,6 +31,11 @@ public sealed class AttendanceTests(AppFixture app)
 
         var wrong = await PostJson(client, $"{Devices}/test", DeviceBody(device, "not-it"));
         Assert.False(wrong.GetProperty("success").GetBoolean());
+        // Over HTTPS the device must show a certificate this machine trusts; a self-signed one is refused.
+        var front = SelfSignedFront(device.Port);
+        var https = await PostJson(client, $"{Devices}/test", new { host = "127.0.0.1", port = ((IPEndPoint)front.LocalEndpoint).Port, useHttps = true, userName = StandIn.User, password = "pw-1" });
+        front.Stop();
+        Assert.False(https.GetProperty("success").GetBoolean(), https.ToString());
 
         var id = await RegisterAsync(client, device);
         var listed = await client.GetFromJsonAsync<JsonElement>(Devices);
@@ -179,6 +187,35 @@ public sealed class AttendanceTests(AppFixture app)
         deviceName = "Gate " + device.Port, location = "Main gate", host = "127.0.0.1", port = device.Port, useHttps = false,
         userName = StandIn.User, password, isEnabled = true, autoSyncClock = true, pollMinutes = 1,
     };
+
+    /// <summary>A TLS front with a fresh self-signed certificate that passes each connection on to the stand-in.</summary>
+    private static TcpListener SelfSignedFront(int port)
+    {
+        var cert = new CertificateRequest("CN=127.0.0.1", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var inbound = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(async () =>
+                {
+                    using var tls = new SslStream(inbound.GetStream());
+                    using var outbound = new TcpClient();
+                    try
+                    {
+                        await tls.AuthenticateAsServerAsync(cert);
+                        await outbound.ConnectAsync(IPAddress.Loopback, port);
+                        await Task.WhenAny(tls.CopyToAsync(outbound.GetStream()), outbound.GetStream().CopyToAsync(tls));
+                    }
+                    catch (Exception) { }
+                });
+            }
+        });
+        return listener;
+    }
 
     private static async Task<int> RegisterAsync(HttpClient client, StandIn device)
         => (await PostJson(client, Devices, DeviceBody(device, device.Password))).GetProperty("deviceID").GetInt32();

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Security;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
@@ -46,7 +47,7 @@ public sealed partial class HikvisionIsapiAdapter : IAttendanceDeviceAdapter, ID
             AllowAutoRedirect = false,
         };
         if (cn.UseHttps)
-            _handler.SslOptions.RemoteCertificateValidationCallback = (_, _, _, _) => true;  // LAN appliances ship self-signed certs
+            _handler.SslOptions.RemoteCertificateValidationCallback = (_, _, _, errors) => errors == SslPolicyErrors.None;  // only a certificate this machine trusts for this host
         _http = new HttpClient(_handler, disposeHandler: false)
         {
             BaseAddress = _base,
