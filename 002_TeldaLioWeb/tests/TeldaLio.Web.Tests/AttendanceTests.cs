@@ -6,6 +6,8 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using TeldaLio.Web.Services.Devices;
 
 namespace TeldaLio.Web.Tests;
 
@@ -106,6 +108,10 @@ public sealed class AttendanceTests(AppFixture app)
         Assert.Equal((true, 0, 1), (row.GetProperty("hasFace").GetBoolean(), row.GetProperty("fingerCount").GetInt32(), row.GetProperty("cardCount").GetInt32()));
         Assert.Contains(state.GetProperty("faces").EnumerateArray(), f => f.GetString() == staffId.ToString());
         Assert.False((await client.PostAsJsonAsync($"{Devices}/{deviceId}/staff/{staffId}/card", new { cardNo = "not a card!" })).IsSuccessStatusCode);
+        // A replaced reader is given its roster again, the captured face with it.
+        using var scope = app.Services.CreateScope();
+        var (persons, _, faces, _, _) = await scope.ServiceProvider.GetRequiredService<DeviceEnrollmentService>().QueueReplacementRepushAsync(deviceId);
+        Assert.Equal((1, 1), (persons, faces));
     }
 
     [Fact]

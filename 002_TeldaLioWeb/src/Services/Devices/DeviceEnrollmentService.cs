@@ -38,7 +38,7 @@ public sealed class DeviceEnrollmentService
         var rows = new List<(int SdId, int StaffId, bool HasCard, bool HasPhoto,
             int FingerCount, string? Photo)>();
         await using (var q = conn.CreateCommand(
-            "SELECT ds.SD_Id, ds.SD_Staff, s.STF_CardCode, s.STF_Photo, s.STF_FingerCount "
+            "SELECT ds.SD_Id, ds.SD_Staff, s.STF_CardCode, s.STF_Photo, s.STF_FingerCount, s.PhotoPath "
             + "FROM device_staff ds JOIN staff s ON s.STF_Id=ds.SD_Staff WHERE ds.SD_Device=@d"))
         {
             q.Parameters.AddWithValue("@d", deviceId);
@@ -48,7 +48,7 @@ public sealed class DeviceEnrollmentService
                 rows.Add((r.Int("SD_Id"), r.Int("SD_Staff"),
                     !r.IsDBNull(2) && r.Text("STF_CardCode").Length > 0,
                     r.Int("STF_Photo") != 0 || !r.IsDBNull(4), r.Int("STF_FingerCount"),
-                    r.TextOrNull("Photo")));
+                    r.TextOrNull("PhotoPath")));
             }
         }
 
