@@ -307,7 +307,7 @@ public sealed class AttendancePolicyController : ControllerBase
     /// <summary>
     /// بازمحاسبهٔ هر نمونهٔ بازهٔ تعطیل (برای تعطیلی مکرر، هر سال) در محدودهٔ مجاز بازمحاسبه.
     /// افزودن: پاک‌کردن غیبت‌های ثبت‌شده در روزهای تعطیل و بازمحاسبهٔ بازه.
-    /// حذف: بستن دوبارهٔ روزهای بستهٔ بازه و بازمحاسبهٔ آن.
+    /// حذف: بازمحاسبهٔ بازه و بستن دوبارهٔ روزهای بستهٔ آن.
     /// </summary>
     private async Task<string> AfterHolidayChangeAsync(
         DateTime from, DateTime to, bool recurring, bool removed)
@@ -339,9 +339,9 @@ public sealed class AttendancePolicyController : ControllerBase
                 // On removal the closed days are read before rederiving, and closed days are
                 // closed again so the rebuilt records regain their closed state.
                 var closed = await _policy.ClosedDaysAsync(f, t);
+                await _ingestor.RederiveAsync(f, t, null, Uid());
                 foreach (var day in closed)
                     await _closer.CloseDayAsync(day, Uid(), force: true);
-                await _ingestor.RederiveAsync(f, t, null, Uid());
                 reclosed += closed.Count;
             }
         }
