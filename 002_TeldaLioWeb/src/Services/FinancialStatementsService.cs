@@ -271,7 +271,7 @@ JOIN  cat_tree ct                 ON ct.leaf_id = o.catid
 LEFT  JOIN categoriestable l1     ON l1.catid   = ct.parentid
 JOIN  categoriestable root        ON root.catid = ct._root
                                  AND root.catid IN ({roots})
-JOIN (
+LEFT  JOIN (
     SELECT fdt.tafsilid AS AccountID,
            SUM(COALESCE(fdt.creditor_value, fdt.amount, 0)) AS debit,
            SUM(COALESCE(fdt.debtor_value,   0))            AS credit
@@ -282,6 +282,7 @@ JOIN (
       AND  fdt.tafsilid IS NOT NULL AND fdt.tafsilid > 0
     GROUP BY fdt.tafsilid
 ) d ON d.AccountID = o.id
+WHERE d.AccountID IS NOT NULL OR ({openingAddSql}) <> 0
 """;
 
         await using var cmd = conn.CreateCommand(sql);

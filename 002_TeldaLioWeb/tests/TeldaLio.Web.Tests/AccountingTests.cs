@@ -277,6 +277,10 @@ public sealed class AccountingTests(AppFixture app)
         Assert.Equal((0, false), (box.GetProperty("dmType").GetInt32(), box.GetProperty("isHeader").GetBoolean()));
         Assert.True(box.GetProperty("accLevel").GetInt32() > 1);
         Assert.True(sheet.Single(a => a.GetProperty("accountID").GetInt32() == _cashGroup).GetProperty("isHeader").GetBoolean());
+        // A year without its own opening entry takes the stored openings, also of an account with no other lines.
+        var balance = await JsonAsync(await c.GetAsync("/api/accounting/financial-statements/balance-sheet?asOf=2027-03-31&comparative=false"));
+        Assert.Equal(300000m, balance.GetProperty("liabilityEquitySections").EnumerateArray().SelectMany(s => s.GetProperty("lines").EnumerateArray())
+            .Single(l => l.GetProperty("accountID").GetInt32() == equity).GetProperty("closingBalance").GetDecimal());
         var unbalanced = await c.PostAsJsonAsync("/api/accounting/opening", new
         {
             openingDate = "2026-01-01", lines = new[] { new { accountID = cash, netAmount = 500000m } },
