@@ -222,7 +222,7 @@ CREATE TABLE IF NOT EXISTS sch_reg_lines_parties (RegLinePartyID INT AUTO_INCREM
 CREATE TABLE IF NOT EXISTS sch_invoices (InvoiceID INT AUTO_INCREMENT PRIMARY KEY, ContractID INT NULL);
 CREATE TABLE IF NOT EXISTS sch_invoice_lines (InvoiceLineID INT AUTO_INCREMENT PRIMARY KEY, InvoiceID INT NOT NULL);
 CREATE TABLE IF NOT EXISTS sch_timetable_periods (PeriodID INT AUTO_INCREMENT PRIMARY KEY, StaffID INT NULL);
-CREATE TABLE IF NOT EXISTS sch_audit_log (AuditID INT AUTO_INCREMENT PRIMARY KEY, UserID INT NULL);
+CREATE TABLE IF NOT EXISTS sch_audit_log (AuditID INT AUTO_INCREMENT PRIMARY KEY, UserID INT NULL, Details VARCHAR(500) NULL);
 
 -- Institution settings: the operations that HasOperationsAsync counts before a type or level change
 -- (invoice kinds 1 purchase, 2 sale; an invoice whose status is not 1 is deleted).

@@ -228,8 +228,8 @@ public sealed class DemoDataSeedService
             // Dropping the marker makes GetStatusAsync report "not seeded" again.
             await ExecAsync(conn, tx, "DELETE FROM sch_system_settings WHERE SettingKey = '" + DemoSettingKey + "'");
 
-            // Deletes every audit row of the calling user, not just those about sample data.
-            await ExecAsync(conn, tx, "DELETE FROM sch_audit_log WHERE UserID = @u", ("@u", userId));
+            // Only the calling user's audit rows about sample data go; the rest of the trail stays.
+            await ExecAsync(conn, tx, "DELETE FROM sch_audit_log WHERE UserID = @u AND Details LIKE '%DEMO-%'", ("@u", userId));
 
             // The account tree flags are recomputed after the party accounts were removed.
             await AccountTreeFlags.RefreshAllAsync(conn, tx);
