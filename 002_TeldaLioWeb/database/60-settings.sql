@@ -169,7 +169,7 @@ CREATE TABLE IF NOT EXISTS sch_academic_years (AcademicYearID INT AUTO_INCREMENT
 -- (G01-G12, the grade code the structure keeps) and writes its classes and sections through these views.
 CREATE OR REPLACE VIEW sch_grades AS SELECT GradeID, GradeTypeKey AS GradeCode, Name AS GradeName, StageID FROM Grades;
 CREATE OR REPLACE VIEW sch_classes AS
-  SELECT ClassID, ClassCode, Name AS ClassName, GradeID, AcademicYearID, Status AS IsActive, CreatedBy, NULL AS SectionID
+  SELECT ClassID, ClassCode, Name AS ClassName, GradeID, AcademicYearID, Status AS IsActive, CreatedBy, NULL AS SectionID, Capacity
   FROM Classes;
 CREATE OR REPLACE VIEW sch_sections AS SELECT SectionID, SectionCode, Name AS SectionName, ClassID, CreatedBy FROM Sections;
 CREATE TABLE IF NOT EXISTS sch_subjects (SubjectID INT AUTO_INCREMENT PRIMARY KEY, SubjectCode VARCHAR(20) NOT NULL UNIQUE,

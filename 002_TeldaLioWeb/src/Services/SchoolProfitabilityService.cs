@@ -633,15 +633,15 @@ GROUP BY g.StageID", null);
         await conn.OpenAsync();
         var currency = await GetCurrencyAsync(conn);
 
-        // Student and capacity rows are counted in one pass through UNION ALL, so a category with
-        // classes but no active enrolments still appears with 0 students. A student's fee category
-        // is that of the first fee item on the enrolment's contracts; a class has none.
+        // Student rows are counted and class seats summed in one pass through UNION ALL, so a
+        // category with classes but no active enrolments still appears with 0 students. A student's
+        // fee category is that of the first fee item on the enrolment's contracts; a class has none.
         await using DbCommand sizeCmd = conn.CreateCommand($@"
 SELECT Cat AS CatID, MAX(CatName) AS CatName,
        SUM(CASE WHEN type = 'student' THEN 1 ELSE 0 END) AS Students,
-       SUM(CASE WHEN type = 'capacity' THEN 1 ELSE 0 END) AS Capacity
+       SUM(CASE WHEN type = 'capacity' THEN Seats ELSE 0 END) AS Capacity
 FROM (
-    SELECT {dim.Id} AS Cat, {dim.Name} AS CatName, 'student' AS type
+    SELECT {dim.Id} AS Cat, {dim.Name} AS CatName, 'student' AS type, 0 AS Seats
     FROM sch_enrollments e
     JOIN sch_classes c ON c.ClassID = e.ClassID
     JOIN sch_grades  g ON g.GradeID = COALESCE(e.GradeID, c.GradeID)
@@ -651,7 +651,7 @@ FROM (
         JOIN sch_student_installments i ON i.FeeContractID = fc.FeeContractID WHERE fc.EnrollmentID = e.EnrollmentID)
     WHERE e.EnrollmentStatus = 'active'
     UNION ALL
-    SELECT {dim.Id.Replace("e.", "c.")} AS Cat, NULL AS CatName, 'capacity' AS type
+    SELECT {dim.Id.Replace("e.", "c.")} AS Cat, NULL AS CatName, 'capacity' AS type, COALESCE(c.Capacity, 0) AS Seats
     FROM sch_classes c
     JOIN sch_grades  g ON g.GradeID = c.GradeID
     JOIN sch_stages  st ON st.StageID = g.StageID

@@ -103,7 +103,8 @@ public sealed class SchoolReportsTests(AppFixture app)
         var aged = ageing.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("catID").ToString() == s.Section2.ToString());
         Assert.Equal((300000m, 300000m, 600000m), (aged.GetProperty("days60").GetDecimal(), aged.GetProperty("days90").GetDecimal(), aged.GetProperty("total").GetDecimal()));
         var stats = await admin.GetFromJsonAsync<JsonElement>("/api/school/reports/statistics");
-        Assert.Equal(2, stats.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("catID").ToString() == s.Grade.ToString()).GetProperty("students").GetInt32());
+        var gradeRow = stats.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("catID").ToString() == s.Grade.ToString());
+        Assert.Equal((2, 30), (gradeRow.GetProperty("students").GetInt32(), gradeRow.GetProperty("capacity").GetInt32()));
 
         foreach (var url in new[] { "contribution-margin?from=2026-01-01", "statistics?dimension=section", "statistics?dimension=class", "statistics?dimension=feeCategory" })
         {
