@@ -67,11 +67,10 @@ public sealed partial class InventoryMovementService
             "AND (@categoryId IS NULL OR tu.tblCategory_id = @categoryId) " +
             "AND (@q IS NULL OR tu.title LIKE CONCAT('%', @q, '%') OR c.title LIKE CONCAT('%', @q, '%') OR s.title LIKE CONCAT('%', @q, '%'))";
 
-        // With no category or text filter, the count skips the joins and counts grouped balance
-        // rows directly. The store filter is not applied in that branch.
+        // With no filter, the count skips the joins and counts grouped balance rows directly.
         await using var countCmd = new MySqlCommand(
-            (categoryId.HasValue || !string.IsNullOrWhiteSpace(q))
-                ? "SELECT COUNT(DISTINCT iis.store_id, COALESCE(tu.tblCategory_id, -1)) " +
+            (storeId.HasValue || categoryId.HasValue || !string.IsNullOrWhiteSpace(q))
+                ? "SELECT COUNT(*) " +
                   "FROM (" + balanceSubquery + ") iis " +
                   "LEFT JOIN tblitems_units tu ON tu.id = iis.item_unit_id " +
                   "LEFT JOIN tblcategories c ON c.id = tu.tblCategory_id " +

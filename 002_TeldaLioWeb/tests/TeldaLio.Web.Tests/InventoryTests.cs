@@ -120,6 +120,23 @@ public sealed class InventoryTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Stock_list_total_counts_the_balance_rows_its_filter_keeps()
+    {
+        var admin = await app.AdminAsync();
+        var store = Convert.ToInt32(await InventorySeed.ScalarAsync(app, "INSERT INTO stores (StoreName) VALUES ('Paper store'); SELECT LAST_INSERT_ID();"));
+        var category = await InventorySeed.ScalarAsync(app, "INSERT INTO item_categories (category_name) VALUES ('Paper'); SELECT LAST_INSERT_ID();");
+        foreach (var name in new[] { "sheet-a", "sheet-b" })
+        {
+            var itemUnit = await InventorySeed.ItemUnitAsync(app, name + Guid.NewGuid().ToString("N")[..6]);
+            await InventorySeed.ScalarAsync(app, "UPDATE items i JOIN item_units u ON u.ItemID = i.ItemID SET i.CategoryID = @c WHERE u.ItemUnitID = @iu",
+                ("@c", category!), ("@iu", itemUnit));
+            Assert.True((await admin.PostAsJsonAsync("/api/inventory/movement/adjust", Adjust(store, itemUnit, 4))).IsSuccessStatusCode);
+        }
+        foreach (var filter in new[] { $"categoryId={category}", $"storeId={store}" })
+            Assert.Equal(2, (await admin.GetFromJsonAsync<JsonElement>($"/api/inventory/movement/balance?{filter}&pageSize=1")).GetProperty("totalCount").GetInt32());
+    }
+
+    [Fact]
     public async Task Issues_beyond_the_stock_and_write_offs_without_a_reason_are_refused()
     {
         var admin = await app.AdminAsync();
