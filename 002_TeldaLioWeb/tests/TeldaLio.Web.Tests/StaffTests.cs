@@ -194,6 +194,10 @@ public sealed class StaffTests(AppFixture app)
         // Preview and run stop on the hidden attendance-settings SQL; their checks and the run lookups answer.
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"{Payroll}/preview?year=2026&month=13")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"{Payroll}/runs/{int.MaxValue}/bank-transfer")).StatusCode);
+        // A posted run locks its month: generating the month again is refused and the run stays.
+        var posted = await InventorySeed.ScalarAsync(app, "INSERT INTO PayrollRun (PayrollRunTitle, RunYear, RunMonth, Status) VALUES ('Locked', 2031, 7, 'Posted'); SELECT LAST_INSERT_ID();");
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Payroll}/runs", new { year = 2031, month = 7, replaceExisting = true })).StatusCode);
+        Assert.Equal(1L, await InventorySeed.ScalarAsync(app, "SELECT COUNT(*) FROM PayrollRun WHERE PayrollRunID = @id", ("@id", posted!)));
     }
 
     [Fact]
