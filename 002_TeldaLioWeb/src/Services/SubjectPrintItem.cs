@@ -8,7 +8,7 @@ namespace TeldaLio.Web.Services;
 public sealed record SubjectPrintItem(
     int SubjectID,
     string SubjectName,
-    string? GradeName,
+    string? DisplayNameAr,
     bool IsVisible,
     int? SortOrder,
     string? CaptionAr,

@@ -183,11 +183,14 @@ public sealed class AcademicsTests(AppFixture app)
         });
         var url = $"/api/school/subject-print?docKey=class_report&gradeId={s.Grade}";
         var subject = (await Get(c, url)).GetProperty("items").EnumerateArray().Single(i => i.GetProperty("subjectName").GetString() == $"History {tag}").GetProperty("subjectID").GetInt32();
+        // No screen writes a subject's Arabic display name; the list carries it under its own name.
+        await InventorySeed.ScalarAsync(app, "UPDATE subjects SET DisplayNameAr = 'تاريخ' WHERE SubjectID = @s", ("@s", subject));
         var save = await c.PutAsJsonAsync("/api/school/subject-print", new { docKey = "class_report", gradeID = s.Grade, rows = new[] { new { subjectID = subject, isVisible = false, sortOrder = (int?)null, captionAr = (string?)null } } });
         await Ok(save);
         var item = (await Get(c, url)).GetProperty("items").EnumerateArray().Single(i => i.GetProperty("subjectID").GetInt32() == subject);
         Assert.False(item.GetProperty("isVisible").GetBoolean());
         Assert.True(item.GetProperty("hasRule").GetBoolean());
+        Assert.Equal("تاريخ", item.GetProperty("displayNameAr").GetString());
         var unknown = await c.PutAsJsonAsync("/api/school/subject-print", new { docKey = "nope", gradeID = s.Grade, rows = Array.Empty<object>() });
         Assert.Equal(System.Net.HttpStatusCode.BadRequest, unknown.StatusCode);
     }
