@@ -263,17 +263,9 @@ public sealed class SettingsTests(AppFixture app)
         var admin = await app.AdminAsync();
         var user = (await admin.GetFromJsonAsync<JsonElement>("/api/auth/check")).GetProperty("userID").GetInt32();
         var note = "Edited student STU-" + Guid.NewGuid().ToString("N")[..6];
-        await using var conn = await InventorySeed.OpenAsync(app);
-        await using (var cmd = new MySqlCommand("INSERT INTO sch_audit_log (UserID, Details) VALUES (@u, @d)", conn))
-        {
-            cmd.Parameters.AddWithValue("@u", user);
-            cmd.Parameters.AddWithValue("@d", note);
-            await cmd.ExecuteNonQueryAsync();
-        }
+        await InventorySeed.ScalarAsync(app, "INSERT INTO sch_audit_log (UserID, Details) VALUES (@u, @d)", ("@u", user), ("@d", note));
         var clear = await admin.PostAsync("/api/settings/demo-data/clear", null);
         Assert.True((await clear.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("success").GetBoolean());
-        await using var kept = new MySqlCommand("SELECT COUNT(*) FROM sch_audit_log WHERE Details = @d", conn);
-        kept.Parameters.AddWithValue("@d", note);
-        Assert.Equal(1L, Convert.ToInt64(await kept.ExecuteScalarAsync()));
+        Assert.Equal(1L, await InventorySeed.ScalarAsync(app, "SELECT COUNT(*) FROM sch_audit_log WHERE Details = @d", ("@d", note)));
     }
 }
