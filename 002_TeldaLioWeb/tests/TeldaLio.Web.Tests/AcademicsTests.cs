@@ -339,8 +339,11 @@ public sealed class AcademicsTests(AppFixture app)
         var section = comparison.GetProperty("sections").EnumerateArray().Single();
         Assert.Equal(($"Fourth {tag}", 55m, 50m), (section.GetProperty("gradeName").GetString(), section.GetProperty("avgPct").GetDecimal(), section.GetProperty("passRate").GetDecimal()));
         Assert.Equal(good, comparison.GetProperty("topStudents")[0].GetProperty("studentID").GetInt32());
+        // Only the payment dated within the year counts against its fees: 400 of 1000.
+        await InventorySeed.ScalarAsync(app, "INSERT INTO fee_structures (AcademicYear_id, AmountDue) VALUES (@y, 1000); INSERT INTO fee_payments (PaymentDate, PaidAmount, Status) VALUES ('2030-10-01', 400, 'paid'), ('2020-10-01', 900, 'paid')", ("@y", s.Year));
         var analytics = await Get(c, $"/api/school/analytics?yearId={s.Year}");
         Assert.True(analytics.TryGetProperty("gradePerformance", out _));
+        Assert.Equal((400m, 40m), (analytics.GetProperty("feeKpi").GetProperty("totalCollected").GetDecimal(), analytics.GetProperty("feeKpi").GetProperty("collectionRate").GetDecimal()));
         await Get(c, $"/api/school/class-comparison?yearId={s.Year}&gradeId={s.Grade}&termId=1");
         Assert.Equal(System.Net.HttpStatusCode.NotFound, (await c.GetAsync("/api/school/class-comparison?yearId=999999")).StatusCode);
     }

@@ -197,11 +197,14 @@ public sealed class AnalyticsService
     private static async Task<FeeCollectionKpi> FeeKpiAsync(DbConnection conn, int? yearId)
     {
         string filter = yearId is not null ? "AND ay.ID = @YearId" : "";
+        // Collected counts the payments dated within the year, as expected counts its fees.
+        string paidFilter = yearId is not null
+            ? "AND EXISTS (SELECT 1 FROM academic_years y WHERE y.ID = @YearId AND fp2.PaymentDate BETWEEN y.start_date AND y.end_date)" : "";
 
         await using var cmd = conn.CreateCommand(@"
             SELECT COALESCE(SUM(fs.AmountDue), 0) AS TotalExpected,
                    COALESCE((SELECT SUM(fp2.PaidAmount) FROM fee_payments fp2
-                             WHERE fp2.Status = 'paid'), 0) AS TotalCollected
+                             WHERE fp2.Status = 'paid' " + paidFilter + @"), 0) AS TotalCollected
             FROM fee_structures fs
             JOIN academic_years ay ON ay.ID = fs.AcademicYear_id
             WHERE fs.IsActive = 1 " + filter);
