@@ -621,7 +621,7 @@ CREATE OR REPLACE VIEW staffs AS
   FROM Staff;
 CREATE OR REPLACE VIEW staff_leave AS
   SELECT l.StaffID AS staff_id, l.DateFrom AS leave_date_from, l.DateTo AS leave_date_to, l.DaysCount AS leave_days, l.LeaveTypeID AS leave_type_id,
-         IF(l.Status = 'Approved', 4, 0) AS leave_status,
+         IF(l.Status = 'Approved', 4, 0) AS leave_status, l.Reason AS leave_reason,
          (SELECT y.AcademicYearID FROM AcademicYears y WHERE l.DateFrom BETWEEN y.StartDate AND y.EndDate LIMIT 1) AS fiscal_year_id
   FROM staff_leaves l;
 CREATE OR REPLACE VIEW system_settings_items AS SELECT LeaveTypeID AS item_id, 't' AS item_group, LeaveName AS item_name FROM staff_leave_types;

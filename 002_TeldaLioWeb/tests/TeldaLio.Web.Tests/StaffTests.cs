@@ -81,7 +81,8 @@ public sealed class StaffTests(AppFixture app)
     public async Task Photo_is_stored_and_served_and_an_empty_upload_refused()
     {
         var client = await Admin(app);
-        var id = await AddStaffAsync(client, "Photo Teacher");
+        var name = Unique("Photo Teacher ");
+        var id = await AddStaffAsync(client, name);
         using var form = new MultipartFormDataContent();
         var file = new ByteArrayContent(Jpeg);
         file.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
@@ -90,6 +91,11 @@ public sealed class StaffTests(AppFixture app)
         var served = await client.GetAsync(saved.GetProperty("path").GetString());
         Assert.Equal(Jpeg, await served.Content.ReadAsByteArrayAsync());
         Assert.Equal(saved.GetProperty("path").GetString(), (await client.GetFromJsonAsync<JsonElement>($"{Staff}/{id}")).GetProperty("photoPath").GetString());
+        await PostJson(client, $"{Affairs}/leaves", new { staffID = id, leaveTypeID = 2, reason = "flu", fromDate = "2026-10-05", toDate = "2026-10-06" });
+        var info = await client.GetFromJsonAsync<JsonElement>($"/api/school/forms/school-info?yearId={await YearAsync(client)}");
+        JsonElement Row(string list) => info.GetProperty(list).EnumerateArray().Single(x => x.GetProperty("fullName").GetString() == name);
+        Assert.Equal((false, null), (Row("staff").GetProperty("onLeave").GetBoolean(), Row("staff").GetProperty("leaveName").GetString()));
+        Assert.Equal(("Sick leave", "flu"), (Row("leaves").GetProperty("leaveName").GetString(), Row("leaves").GetProperty("reason").GetString()));
 
         using var empty = new MultipartFormDataContent { { new StringContent("x"), "note" } };
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"{Staff}/{id}/photo", empty)).StatusCode);

@@ -55,7 +55,9 @@ GROUP BY gl.grade_level_order,gl.grade_name ORDER BY gl.grade_level_order"))
         await using (var cmd = conn.CreateCommand(@"
 SELECT s.staff_name,s.staff_type,ss.item_name AS type_name,s.staff_job,s.staff_qualification,
        sub.item_name AS specialty,s.staff_gender,s.staff_phone,s.staff_birth_date,s.staff_first_appointment,
-       s.staff_school_start_date,s.staff_pic,s.staff_address
+       s.staff_school_start_date,s.staff_address,
+       (SELECT COALESCE(t.item_name,'') FROM staff_leave ls LEFT JOIN system_settings_items t ON t.item_id=ls.leave_type_id AND t.item_group='t'
+        WHERE ls.staff_id=s.staff_id AND ls.leave_status=4 AND CURDATE() BETWEEN ls.leave_date_from AND ls.leave_date_to LIMIT 1) AS leave_name
 FROM staffs s
 LEFT JOIN system_settings_items ss ON ss.item_id=s.staff_type AND ss.item_group='f'
 LEFT JOIN subjects sub ON sub.subject_id=s.staff_specialty_subject_id
@@ -65,14 +67,14 @@ ORDER BY s.staff_type,s.staff_id"))
             await using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
             {
-                var pic = DbRows.Text(r, "staff_pic");
+                var leave = r.IsDBNull(r.GetOrdinal("leave_name")) ? null : DbRows.Text(r, "leave_name");
                 staff.Add(new StaffBrief(
                     DbRows.Text(r, "staff_name"), DbRows.Text(r, "staff_type"),
                     StaffLoadService.TypeNames.GetValueOrDefault(DbRows.Text(r, "staff_type"), DbRows.Text(r, "staff_type")),
                     DbRows.Text(r, "staff_job"), DbRows.Text(r, "staff_qualification"), DbRows.Text(r, "specialty"),
                     DbRows.Text(r, "staff_gender"), DbRows.Text(r, "staff_phone"), DbRows.Text(r, "staff_address"),
                     Date(r, "staff_birth_date"), Date(r, "staff_first_appointment"), Date(r, "staff_school_start_date"),
-                    pic.Length > 0, pic));
+                    leave != null, leave));
             }
         }
 
@@ -80,7 +82,7 @@ ORDER BY s.staff_type,s.staff_id"))
         // Only leaves with status 4 are included. The inner join drops leaves whose staff row is
         // missing.
         await using (var cmd = conn.CreateCommand(@"
-SELECT s.staff_name,s.staff_pic,ls.leave_date_from,ls.leave_date_to,ls.leave_days,t.item_name AS leave_type
+SELECT s.staff_name,ls.leave_reason,ls.leave_date_from,ls.leave_date_to,ls.leave_days,t.item_name AS leave_type
 FROM staff_leave ls
 JOIN staffs s ON s.staff_id=ls.staff_id
 LEFT JOIN system_settings_items t ON t.item_id=ls.leave_type_id AND t.item_group='t'
@@ -91,9 +93,9 @@ ORDER BY ls.leave_date_from"))
             await using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 leaves.Add(new LeaveBrief(
-                    DbRows.Text(r, "staff_name"), DbRows.Text(r, "staff_pic"),
+                    DbRows.Text(r, "staff_name"), DbRows.Text(r, "leave_type"),
                     DbRows.DateVal(r, "leave_date_from"), DbRows.DateVal(r, "leave_date_to"),
-                    DbRows.Int(r, "leave_days"), DbRows.Text(r, "leave_type")));
+                    DbRows.Int(r, "leave_days"), DbRows.Text(r, "leave_reason")));
         }
 
         return new SchoolInfoForm(yearName, grades, staff, leaves);
