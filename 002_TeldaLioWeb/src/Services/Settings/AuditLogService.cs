@@ -310,7 +310,7 @@ LIMIT @offset, @size", conn);
         private static (string WhereClause, string DescriptionKey) BuildScope(string? scope, DateOnly? beforeDate) =>
             scope?.Trim().ToLowerInvariant() switch
             {
-                "audit"   => ("1=1",                                                   "audit"),
+                "audit"   => ("source_table = 'audit_logs'",                          "audit"),
                 "bank"    => ("source_table = 'bank_transactions'",                   "bank"),
                 "matched" => ("source_table = 'bank_transactions' AND is_matched = 1", "matched"),
                 "before" when beforeDate.HasValue
