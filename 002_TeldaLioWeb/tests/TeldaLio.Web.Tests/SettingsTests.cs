@@ -123,8 +123,14 @@ public sealed class SettingsTests(AppFixture app)
         Assert.Equal("TX-61", info.GetProperty("taxNumber").GetString());
         Assert.Equal(logo.GetProperty("url").GetString(), info.GetProperty("logoUrl").GetString());
         Assert.Equal("Huda Kareem", (await admin.GetFromJsonAsync<JsonElement>("/api/settings/branding")).GetProperty("directorName").GetString());
+        // The wizard seeds a kindergarten-only school's kindergarten grades, and no intermediate ones for a kindergarten and primary school.
+        var stage = (await (await admin.PostAsJsonAsync("/api/structure/stages", new { stageCode = "K" + Guid.NewGuid().ToString("N")[..6], stageName = "Kindergarten", stageOrder = 0, isForSchool = true, isForInstitute = false, isActive = true })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("stageID").GetInt32();
+        foreach (var code in new[] { "KG", "PRIMARY", "INTERMEDIATE" })
+            Assert.True((await admin.PostAsJsonAsync("/api/structure/grades", new { stageID = stage, gradeCode = code, gradeName = code, gradeOrder = 1, isActive = true })).IsSuccessStatusCode);
         var profiles = await app.NewClient().GetFromJsonAsync<JsonElement>("/api/settings/institution-profiles");
         Assert.Contains(profiles.EnumerateArray(), p => p.GetProperty("key").GetString() == "kindergarten");
+        var levels = profiles.EnumerateArray().Single(p => p.GetProperty("key").GetString() == "School").GetProperty("schoolLevels").EnumerateArray();
+        Assert.Equal(["KG", "PRIMARY"], levels.Take(2).Select(l => string.Join(",", l.GetProperty("grades").EnumerateArray().Select(g => g.GetProperty("code").GetString()))));
         var level = await admin.PutAsJsonAsync("/api/settings/school-level", new { level = "Grade13" });
         Assert.Equal(HttpStatusCode.BadRequest, level.StatusCode);
         // A known level passes the approval grant and the operations count, and is read back.

@@ -45,13 +45,13 @@ public static class SchoolLevels
             "روضة أطفال",
             "للأطفال في مرحلة ما قبل المدرسة فقط، من الحضانة وحتى سنّ ما فوق الرَّوضة 3 سنوات",
             new[] { SchoolStageCodes_.Kindergarten },
-            Primary),
+            new[] { SchoolStageCodes_.Kindergarten }),
         new(
             SchoolLevelKeys.KindergartenWithPrimary,
             "روضة أطفال مدمجة بابتدائية",
             "الحضانة حتى ما فوق روضة 3 سنوات، والمنهج حتى السادس الابتدائي",
             new[] { SchoolStageCodes_.Kindergarten, SchoolStageCodes_.Primary },
-            Primary.Concat(Intermediate).ToArray()),
+            Primary),
         new(
             SchoolLevelKeys.IntermediateOnly,
             "مدرسة إعدادية",
