@@ -113,6 +113,7 @@ public sealed class TranscriptService
             WHERE er.StudentID = @sid AND ei.AcademicYearID = @yearId
             {filters}
             AND {InScopeOrFilled("er")}
+            AND er.IsAccounted = 1
             AND ei.ExamName NOT LIKE 'MOCK_%'
             ORDER BY s.SubjectName, er.ExamRound, ei.TermName DESC
             """;
