@@ -200,7 +200,7 @@ public static class IraqiGradingEngine
             LabelOf(status),
             total,
             failedAfter,
-            roundBudget - remaining,
+            grants.Sum(g => g.Granted),
             roundBudget,
             grants,
             adjustedGraded.Where(s => !s.IsPassed && !s.IsDeferred).Select(s => s.SubjectName).ToList(),
