@@ -1085,7 +1085,7 @@ SELECT h.invoiceID AS InvoiceID, h.invoiceID AS VoucherID, h.invoice_code AS Inv
 FROM invoice_credit_debit h;
 CREATE OR REPLACE VIEW dlVoucherDetail AS
 SELECT d.invoicedetails_id AS VoucherDetailID, d.invoicedetails_id AS InvoiceDetailID, d.fk_invoice_id AS VoucherID,
-       d.itemsunit_id AS ItemUnitID, d.item_qty AS QtyIn, 0 AS QtyOut, d.cur_price AS CostPrice,
+       d.itemsunit_id AS ItemUnitID, d.item_qty AS QtyIn, 0 AS QtyOut, d.cur_price AS UnitPrice,
        d.item_descpercentage AS Discount, _utf8mb4'' COLLATE utf8mb4_unicode_ci AS CloseStatus, NULL AS Tag,
        NULL AS AccountID, 0 AS Debit, 0 AS Credit
 FROM invoice_credit_debit_details d;

@@ -527,7 +527,7 @@ public sealed class PosReturnService
     private const string LinesSql = """
         SELECT d.VoucherDetailID AS StockGuardID, d.InvoiceDetailID,
                d.ItemUnitID, it.Name AS ItemName, u.UnitName AS UnitName,
-               d.QtyIn AS SoldQuantity, d.CostPrice AS UnitPrice,
+               d.QtyIn AS SoldQuantity, d.UnitPrice,
                d.Discount * (d.QtyIn / NULLIF(
                     (SELECT SUM(sd.QtyIn) FROM dlVoucherDetail sd
                      WHERE sd.VoucherID = d.VoucherID AND sd.ItemUnitID = d.ItemUnitID),0)) AS DiscountPerUnit,

@@ -60,7 +60,8 @@ public sealed class InvoiceTests(AppFixture app)
         Assert.Equal(await InventorySeed.ScalarAsync(app, "SELECT StoreName FROM stores WHERE StoreID = @s", ("@s", store)), line.GetProperty("storeName").GetString());
         Assert.Equal((-7, "LOT-1"), (line.GetProperty("batches")[0].GetProperty("batchID").GetInt32(), line.GetProperty("batches")[0].GetProperty("batchNo").GetString()));
         var source = await admin.GetFromJsonAsync<JsonElement>($"/api/pos/returns/find?code=PI-{item}");
-        Assert.Equal((invoice, 3m), (source.GetProperty("invoiceID").GetInt32(), source.GetProperty("lines")[0].GetProperty("returnable").GetDecimal()));
+        Assert.Equal((invoice, 3m, 13m), (source.GetProperty("invoiceID").GetInt32(), source.GetProperty("lines")[0].GetProperty("returnable").GetDecimal(),
+            source.GetProperty("lines")[0].GetProperty("unitPrice").GetDecimal()));
         var listed = (await admin.GetFromJsonAsync<JsonElement>($"/api/invoices?invoiceType=2&accId={customer}")).GetProperty("items")[0];
         Assert.Equal((0m, 39m), (listed.GetProperty("paidAmount").GetDecimal(), listed.GetProperty("rimining").GetDecimal()));
         Assert.Equal((line.GetProperty("storeName").GetString(), (object?)await InventorySeed.ScalarAsync(app, "SELECT FullName FROM users WHERE UserID = 1")),
