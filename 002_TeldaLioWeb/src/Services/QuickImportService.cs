@@ -140,7 +140,7 @@ public sealed class QuickImportService
             }
             // سطر توضیحات/مثال الگو
             bool instructionOrSample = d.TryGetValue(wanted[0], out var first)
-                && (first == "الزامی" || (first.StartsWith("نمونه") && first.Contains("مثال")));
+                && (first.StartsWith("الزامی") || first.StartsWith("«تکراری‌ها") || (first.StartsWith("نمونه") && first.Contains("مثال")));
             // Fully blank rows are dropped silently. They never reach the import loop, so they
             // count in neither the totals nor the errors.
             if (!empty && !instructionOrSample) rows.Add(d);

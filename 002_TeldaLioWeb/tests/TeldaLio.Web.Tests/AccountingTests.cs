@@ -221,16 +221,16 @@ public sealed class AccountingTests(AppFixture app)
         Assert.NotEqual(first.GetProperty("accountCode").GetString(), second.GetProperty("accountCode").GetString());
         var regulators = await JsonAsync(await c.GetAsync($"/api/accounting/quick/tanzim?search=Reg A {Tag}"));
         Assert.Equal("Street " + Tag, regulators.EnumerateArray().Single().GetProperty("address").GetString());
-        foreach (var key in new[] { "specimens", "items" })
-            Assert.Equal(HttpStatusCode.OK, (await c.GetAsync($"/api/accounting/quick/template/{key}")).StatusCode);
-        using var book = new XLWorkbook();
-        var sheet = book.Worksheets.Add("items");
-        sheet.Cell(1, 1).Value = "نام کالا";
-        sheet.Cell(2, 1).Value = "Microscope " + Tag;
-        using var xlsx = new MemoryStream();
-        book.SaveAs(xlsx);
-        var form = new MultipartFormDataContent { { new ByteArrayContent(xlsx.ToArray()), "file", "items.xlsx" } };
-        Assert.Equal(1, (await JsonAsync(await c.PostAsync("/api/accounting/quick/import/items", form))).GetProperty("imported").GetInt32());
+        // Each template filled in its first data row imports that row alone, not its hint or note rows.
+        foreach (var (key, kind) in new[] { ("specimens", "shobe"), ("items", "items") })
+        {
+            using var book = new XLWorkbook(new MemoryStream(await c.GetByteArrayAsync($"/api/accounting/quick/template/{key}")));
+            book.Worksheet(1).Cell(3, 1).Value = $"{key} {Tag}";
+            using var xlsx = new MemoryStream();
+            book.SaveAs(xlsx);
+            var form = new MultipartFormDataContent { { new ByteArrayContent(xlsx.ToArray()), "file", key + ".xlsx" } };
+            Assert.Equal(1, (await JsonAsync(await c.PostAsync($"/api/accounting/quick/import/{kind}", form))).GetProperty("imported").GetInt32());
+        }
         var partner = await JsonAsync(await c.PostAsJsonAsync("/api/accounting/partners", new { partnerName = "Partner " + Tag, sharePercent = 10, isActive = true }));
         var partners = await JsonAsync(await c.GetAsync("/api/accounting/partners"));
         var saved = partners.GetProperty("partners").EnumerateArray().Single(p => p.GetProperty("partnerID").GetInt32() == partner.GetProperty("partnerId").GetInt32());
