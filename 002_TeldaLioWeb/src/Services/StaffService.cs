@@ -849,7 +849,7 @@ UPDATE staff SET AccountID=@accountId WHERE StaffID=@staffId;", transaction);
 
     private static async Task<string> GenerateCodeAsync(DbConnection conn, DbTransaction tx, string? type)
     {
-        var prefix = type switch { "TEACHER" => "TH", "DRIVER" => "DR", "DM" => "DM", "GUARD" => "GD", "CLEANER" => "CL", _ => "ST" };
+        var prefix = type switch { "TEACHER" => "TH", "DRIVER" => "DR", "DM" => "DM", "GUARD" => "GD", "CLEANER" => "CL", "OWNER" => "OW", _ => "ST" };
         // Each staff type has its own sequence, so TH-0001 and DR-0001 can both exist; numbers
         // above 9999 grow past four digits.
         var seq = await TeldaLio.Web.Data.AppSequence.NextIntAsync(conn, tx, $"staff:{type}");

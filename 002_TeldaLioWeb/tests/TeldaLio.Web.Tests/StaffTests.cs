@@ -64,6 +64,9 @@ public sealed class StaffTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsJsonAsync($"{Staff}/{id}", Edit("IQ99 NBIQ 8501 2345 6789 012"))).StatusCode);
 
         Assert.False((await client.PostAsJsonAsync(Staff, StaffBody(code, "Someone Else"))).IsSuccessStatusCode);
+        // An owner and an other with a blank code are each given a code of their own.
+        foreach (var type in new[] { "OWNER", "OTHER" })
+            await PostJson(client, Staff, new { staffCode = "", fullName = Unique(type), staffType = type, status = "ACTIVE" });
     }
 
     [Fact]
