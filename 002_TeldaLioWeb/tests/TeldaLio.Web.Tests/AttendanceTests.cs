@@ -110,8 +110,12 @@ public sealed class AttendanceTests(AppFixture app)
         Assert.False((await client.PostAsJsonAsync($"{Devices}/{deviceId}/staff/{staffId}/card", new { cardNo = "not a card!" })).IsSuccessStatusCode);
         // A replaced reader is given its roster again, the captured face with it.
         using var scope = app.Services.CreateScope();
-        var (persons, _, faces, _, _) = await scope.ServiceProvider.GetRequiredService<DeviceEnrollmentService>().QueueReplacementRepushAsync(deviceId);
+        var repush = scope.ServiceProvider.GetRequiredService<DeviceEnrollmentService>();
+        var (persons, _, faces, _, _) = await repush.QueueReplacementRepushAsync(deviceId);
         Assert.Equal((1, 1), (persons, faces));
+        // A member with no photo has no face missing.
+        await PostJson(client, $"{Devices}/{deviceId}/staff/enroll", new { staffIds = new[] { await StaffTests.AddStaffAsync(client, "No Photo") } });
+        Assert.Equal(0, (await repush.QueueReplacementRepushAsync(deviceId)).FacesMissing);
     }
 
     [Fact]

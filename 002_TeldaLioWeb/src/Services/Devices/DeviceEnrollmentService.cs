@@ -47,7 +47,7 @@ public sealed class DeviceEnrollmentService
             {
                 rows.Add((r.Int("SD_Id"), r.Int("SD_Staff"),
                     !r.IsDBNull(2) && r.Text("STF_CardCode").Length > 0,
-                    r.Int("STF_Photo") != 0 || !r.IsDBNull(4), r.Int("STF_FingerCount"),
+                    r.Int("STF_Photo") != 0 || !r.IsDBNull(5), r.Int("STF_FingerCount"),
                     r.TextOrNull("PhotoPath")));
             }
         }
@@ -63,7 +63,7 @@ public sealed class DeviceEnrollmentService
         {
             // A face counts only when the stored device face file can still be loaded. A staff
             // member with a photo flag but no file is counted in FacesMissing instead.
-            bool hasFace = row.HasPhoto && await _files.LoadDeviceFaceAsync(row.StaffId, row.Photo) is not null;
+            bool hasFace = await _files.LoadDeviceFaceAsync(row.StaffId, row.Photo) is not null;
             if (row.HasPhoto && !hasFace) facesMissing++;
             if (hasFace) faces++;
             if (row.HasCard) cards++;
