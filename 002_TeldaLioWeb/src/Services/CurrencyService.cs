@@ -85,7 +85,7 @@ public sealed class CurrencyService(MelroliaConnectionFactory db, IHttpClientFac
         }
         catch
         {
-            await transaction.RollbackAsync();
+            if (transaction.Connection is not null) await transaction.RollbackAsync();
             throw;
         }
     }
@@ -161,7 +161,7 @@ public sealed class CurrencyService(MelroliaConnectionFactory db, IHttpClientFac
         }
         catch
         {
-            await transaction.RollbackAsync();
+            if (transaction.Connection is not null) await transaction.RollbackAsync();
             throw;
         }
     }
@@ -297,7 +297,7 @@ public sealed class CurrencyService(MelroliaConnectionFactory db, IHttpClientFac
         }
         catch
         {
-            await transaction.RollbackAsync();
+            if (transaction.Connection is not null) await transaction.RollbackAsync();
             throw;
         }
     }
@@ -338,7 +338,7 @@ public sealed class CurrencyService(MelroliaConnectionFactory db, IHttpClientFac
         }
         catch
         {
-            await transaction.RollbackAsync();
+            if (transaction.Connection is not null) await transaction.RollbackAsync();
             throw;
         }
     }
