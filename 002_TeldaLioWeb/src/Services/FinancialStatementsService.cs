@@ -195,7 +195,7 @@ public sealed class FinancialStatementsService
             FROM   categoriestable p
             JOIN   cat_tree ct ON ct.parentid = p.catid AND ct.node_id != p.catid
             WHERE  p.level IN (0, 1)
-              AND  ct.node_id != ct._root
+              AND  ct._root IS NULL
         )
         """;
 

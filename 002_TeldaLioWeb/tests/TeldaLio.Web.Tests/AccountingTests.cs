@@ -303,6 +303,12 @@ public sealed class AccountingTests(AppFixture app)
         var line = income.GetProperty("revenueSections").EnumerateArray().SelectMany(s => s.GetProperty("lines").EnumerateArray())
             .Single(l => l.GetProperty("accountID").GetInt32() == revenue);
         Assert.Equal(90000m, line.GetProperty("closingBalance").GetDecimal());
+        // An account in a level-1 category still reaches its root.
+        await InventorySeed.ScalarAsync(app, "INSERT INTO tbl_mg_accmaincat (CatIDNm, ParentCatID, CatLevel, CatCode) VALUES ('Tuition', 4, 1, 41); "
+            + "UPDATE accounts SET AccountCatID = LAST_INSERT_ID() WHERE AccountID = @a", ("@a", revenue));
+        income = await JsonAsync(await c.GetAsync("/api/accounting/financial-statements/income-statement" + period));
+        Assert.Contains(income.GetProperty("revenueSections").EnumerateArray().SelectMany(s => s.GetProperty("lines").EnumerateArray()),
+            l => l.GetProperty("accountID").GetInt32() == revenue);
         var cashFlow = await JsonAsync(await c.GetAsync("/api/accounting/financial-statements/cash-flow" + period));
         var box = cashFlow.GetProperty("accounts").EnumerateArray().Single(a => a.GetProperty("accountID").GetInt32() == cash);
         Assert.Equal(60000m, box.GetProperty("closing").GetDecimal());
