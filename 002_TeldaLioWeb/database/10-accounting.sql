@@ -489,7 +489,7 @@ CREATE OR REPLACE VIEW acc_accountdoc AS
     FROM RegHead;
 CREATE OR REPLACE VIEW acc_accountdoclines AS
     SELECT RegBodyID AS LineID, RegHeadID AS DocID, AccountID AS AccID, LineAccountID AS AccountID,
-           Notes AS LineDesc, ExchangeRate AS ExRate, DebitBC AS DrAmount, CreditBC AS CrAmount, LineNo AS LineOrder
+           Notes AS LineDesc, CurrencyID AS CurrID, ExchangeRate AS ExRate, DebitBC AS DrAmount, CreditBC AS CrAmount, LineNo AS LineOrder
     FROM RegBody;
 CREATE OR REPLACE VIEW acc_accountdoclog AS
     SELECT RegHeadID AS DocID, IF(IsPosted = 1, 'P', 'D') AS DocStatus FROM RegHead;

@@ -357,6 +357,9 @@ public sealed class AccountingTests(AppFixture app)
         }
         var closed = (await JsonAsync(await c.GetAsync("/api/accounting/closing/fiscal-years"))).EnumerateArray().Single(y => y.GetProperty("fiscalYearID").GetInt32() == id);
         Assert.True(closed.GetProperty("hasClosingEntry").GetBoolean());
+        // The year's lines carry their entry's currency at rate 1.
+        Assert.Equal(0L, Convert.ToInt64(await InventorySeed.ScalarAsync(app, "SELECT COUNT(*) FROM acc_accountdoclines l JOIN acc_accountdoc d ON d.DocID = l.DocID "
+            + "WHERE d.FiscalYearID = @f AND NOT (l.ExRate = 1 AND l.CurrID <=> d.CurrID)", ("@f", id))));
         var sheetYear = (await JsonAsync(await c.GetAsync("/api/accounting/opening/fiscal-years"))).EnumerateArray().Single(y => y.GetProperty("fiscalYearID").GetInt32() == id);
         Assert.True(sheetYear.GetProperty("isClosed").GetBoolean());
     }
