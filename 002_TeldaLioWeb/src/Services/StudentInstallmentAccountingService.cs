@@ -95,7 +95,7 @@ FROM (
             string status;
             if (newRemaining <= 0.001m)
                 status = "Paid";                 
-            else if (newSpent > 0.001m)
+            else if (newPaid > 0.001m)
                 status = "Partial";              
             else if (dueDate.Date < DateTime.Today)
                 status = "Overdue";              

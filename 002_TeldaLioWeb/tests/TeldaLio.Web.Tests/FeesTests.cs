@@ -121,6 +121,14 @@ public sealed class FeesTests(AppFixture app)
         var edit = await admin.PutAsJsonAsync($"/api/finance/fee-plans/{planId}", new { academicYearID = year, startDate = "2026-09-01", stageID = plan.GetProperty("stageID").GetInt32(), gradeID = plan.GetProperty("gradeID").GetInt32(), planName = "x", amount = 1, installmentCount = 1, duePolicy = "MONTHLY", isActive = true });
         Assert.Equal(HttpStatusCode.BadRequest, edit.StatusCode);
         Assert.Contains("قبوض", await edit.Content.ReadAsStringAsync());
+
+        // Expelling with the future installments waived keeps a partly paid one, as partial.
+        var paid = installments[2].GetProperty("InstallmentID").GetInt32();
+        await InventorySeed.ScalarAsync(app, "INSERT INTO StudentFeeInstallmentReceipt (StudentFeeInstallmentID, Amount) VALUES (@i, 50000); "
+            + "INSERT INTO tuitiontransactions (StudentInstallmentId, Amount) VALUES (@i, 50000)", ("@i", paid));
+        await RuleAsync(admin, "StudentFeeAccrual");
+        await JsonAsync(await admin.PostAsJsonAsync("/api/student-lifecycle/action", new { studentIDs = new[] { student }, waiveFutureInstallments = true, request = new { actionType = "Withdraw", remarks = "طرد" } }));
+        Assert.Equal("Partial", await InventorySeed.ScalarAsync(app, "SELECT Status FROM FeeInstallments WHERE InstallmentID = @i", ("@i", paid)));
     }
 
     [Fact]
