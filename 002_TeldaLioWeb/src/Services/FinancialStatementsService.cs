@@ -219,7 +219,7 @@ SELECT
     d.credit   AS TotalCredit
 FROM  accountingtafsilitable tf
 JOIN  cat_tree ct                 ON ct.leaf_id = tf.catid
-LEFT  JOIN categoriestable l1     ON l1.catid   = ct.parentid
+LEFT  JOIN categoriestable l1     ON l1.catid   = ct.leaf_id AND l1.level = 1
 JOIN  categoriestable root        ON root.catid = ct._root
                                  AND root.catid IN ({rootList})
 JOIN (
@@ -268,7 +268,7 @@ SELECT
     d.credit   AS TotalCredit
 FROM  accountingtafsilitable o
 JOIN  cat_tree ct                 ON ct.leaf_id = o.catid
-LEFT  JOIN categoriestable l1     ON l1.catid   = ct.parentid
+LEFT  JOIN categoriestable l1     ON l1.catid   = ct.leaf_id AND l1.level = 1
 JOIN  categoriestable root        ON root.catid = ct._root
                                  AND root.catid IN ({roots})
 LEFT  JOIN (
@@ -384,7 +384,7 @@ FROM (
 ) d
 JOIN  accountingtafsilitable tf  ON tf.id = d.AccountID
 LEFT  JOIN cat_tree ct            ON ct.leaf_id = tf.catid
-LEFT  JOIN categoriestable l1     ON l1.catid   = ct.parentid
+LEFT  JOIN categoriestable l1     ON l1.catid   = ct.leaf_id AND l1.level = 1
 LEFT  JOIN categoriestable root   ON root.catid = ct._root
 WHERE root.catid IN (4, 3)
 """;

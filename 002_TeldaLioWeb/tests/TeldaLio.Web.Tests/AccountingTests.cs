@@ -307,8 +307,8 @@ public sealed class AccountingTests(AppFixture app)
         await InventorySeed.ScalarAsync(app, "INSERT INTO tbl_mg_accmaincat (CatIDNm, ParentCatID, CatLevel, CatCode) VALUES ('Tuition', 4, 1, 41); "
             + "UPDATE accounts SET AccountCatID = LAST_INSERT_ID() WHERE AccountID = @a", ("@a", revenue));
         income = await JsonAsync(await c.GetAsync("/api/accounting/financial-statements/income-statement" + period));
-        Assert.Contains(income.GetProperty("revenueSections").EnumerateArray().SelectMany(s => s.GetProperty("lines").EnumerateArray()),
-            l => l.GetProperty("accountID").GetInt32() == revenue);
+        Assert.Contains(income.GetProperty("revenueSections").EnumerateArray().Where(s => s.GetProperty("catName").GetString() == "Tuition")
+            .SelectMany(s => s.GetProperty("lines").EnumerateArray()), l => l.GetProperty("accountID").GetInt32() == revenue);
         var cashFlow = await JsonAsync(await c.GetAsync("/api/accounting/financial-statements/cash-flow" + period));
         var box = cashFlow.GetProperty("accounts").EnumerateArray().Single(a => a.GetProperty("accountID").GetInt32() == cash);
         Assert.Equal(60000m, box.GetProperty("closing").GetDecimal());
