@@ -128,7 +128,7 @@ SELECT LAST_INSERT_ID();",
         }
         catch
         {
-            await tx.RollbackAsync();
+            if (tx.Connection is not null) await tx.RollbackAsync();
             throw;
         }
     }
@@ -168,7 +168,7 @@ WHERE SubjectID=@id",
         }
         catch
         {
-            await tx.RollbackAsync();
+            if (tx.Connection is not null) await tx.RollbackAsync();
             throw;
         }
     }
@@ -385,7 +385,7 @@ LIMIT 1", tx);
         }
         catch
         {
-            await tx.RollbackAsync();
+            if (tx.Connection is not null) await tx.RollbackAsync();
             throw;
         }
     }
