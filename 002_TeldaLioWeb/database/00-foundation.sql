@@ -348,12 +348,6 @@ CREATE TABLE IF NOT EXISTS global_settings (
   UNIQUE KEY ux_global_settings_name (name)
 );
 
-CREATE TABLE IF NOT EXISTS sch_school_settings (
-  SettingKey VARCHAR(120) PRIMARY KEY,
-  SettingValue TEXT NULL,
-  UpdatedBy INT NULL
-);
-
 -- The forms that have a settings row; start-up lists the catalogue aliases missing from it.
 CREATE TABLE IF NOT EXISTS `form-settings` (FormName VARCHAR(150) PRIMARY KEY);
 

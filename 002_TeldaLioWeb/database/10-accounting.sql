@@ -11,7 +11,10 @@ ALTER TABLE SchoolSettings
   ADD COLUMN IF NOT EXISTS SettingValue TEXT NULL,
   ADD COLUMN IF NOT EXISTS SettingGroup VARCHAR(60) NULL,
   ADD COLUMN IF NOT EXISTS Description VARCHAR(500) NULL,
-  ADD COLUMN IF NOT EXISTS IsSystem TINYINT(1) NOT NULL DEFAULT 0;
+  ADD COLUMN IF NOT EXISTS IsSystem TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS UpdatedBy INT NULL;
+-- The setup wizard and the stage scope keep the school level under this name, the settings page in SchoolSettings.
+CREATE OR REPLACE VIEW sch_school_settings AS SELECT SettingKey, SettingValue, UpdatedBy FROM SchoolSettings;
 
 -- ── Currencies and exchange rates ───────────────────────────────────────────────────────────
 CREATE TABLE IF NOT EXISTS currency (CurrencyID INT AUTO_INCREMENT PRIMARY KEY);

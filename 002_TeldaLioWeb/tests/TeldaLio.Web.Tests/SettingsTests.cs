@@ -136,6 +136,9 @@ public sealed class SettingsTests(AppFixture app)
         // A known level passes the approval grant and the operations count, and is read back.
         var changed = await admin.PutAsJsonAsync("/api/settings/school-level", new { level = "IntermediateOnly" });
         Assert.True(changed.IsSuccessStatusCode, await changed.Content.ReadAsStringAsync());
+        // The stage scope reads the changed level: an intermediate school lists no primary grades.
+        await InventorySeed.ScalarAsync(app, "UPDATE Stages SET ParentType = 'PRIMARY' WHERE StageID = @s", ("@s", stage));
+        Assert.DoesNotContain((await admin.GetFromJsonAsync<JsonElement>("/api/structure/grades")).EnumerateArray(), g => g.GetProperty("stageID").GetInt32() == stage);
         Assert.True((await admin.PutAsJsonAsync("/api/settings/school-level", new { level = "Comprehensive" })).IsSuccessStatusCode);
     }
 
