@@ -742,9 +742,8 @@ GROUP BY {d.Id}", null);
     {
         await using DbCommand cmd = conn.CreateCommand(@"
 SELECT
-  (SELECT COUNT(*) FROM sch_enrollments cur
-   JOIN sch_academic_years cy ON cy.YearID = cur.AcademicYearID
-   WHERE cur.EnrollmentStatus = 'active' AND cy.IsCurrent = 1) AS CurrentYear,
+  (SELECT COUNT(*) FROM sch_enrollments old
+   WHERE old.EnrollmentStatus IN ('waiting','logout')) AS PriorYear,
   (SELECT COUNT(*) FROM sch_enrollments old
    WHERE old.EnrollmentStatus IN ('waiting','logout')
      AND EXISTS (SELECT 1 FROM sch_enrollments cur2
@@ -757,7 +756,7 @@ SELECT
         // An empty result gives (0, 0), which the caller reports as retention that cannot be
         // measured.
         if (!await r.ReadAsync()) return (0, 0);
-        return (Convert.ToInt32(r["RetainedFromPrior"]), Convert.ToInt32(r["CurrentYear"]));
+        return (Convert.ToInt32(r["RetainedFromPrior"]), Convert.ToInt32(r["PriorYear"]));
     }
 
     private static async Task<string> GetCurrencyAsync(DbConnection conn)
