@@ -18,7 +18,7 @@ public sealed class AttendanceManagementService
     public async Task<(IReadOnlyList<AttendanceSessionItem> Items, int Total)> SearchSessionsAsync(
         int? yearId, int? classId, int? sectionId, int? subjectId,
         DateTime? from, DateTime? to, int page = 1, int pageSize = 30,
-        IReadOnlyList<int>? allowedSectionIds = null)
+        IReadOnlyList<int>? allowedSectionIds = null, int? sessionId = null)
     {
         // An empty allowed list means "no sections permitted" and returns nothing. Null means
         // unrestricted.
@@ -41,6 +41,7 @@ public sealed class AttendanceManagementService
         if (subjectId.HasValue) { where.Add("s.subject_id = @SubjectId"); }
         if (from.HasValue) { where.Add("s.attendance_date >= @From"); }
         if (to.HasValue) { where.Add("s.attendance_date <= @To"); }
+        if (sessionId.HasValue) { where.Add("s.attendance_session_id = @SessionId"); }
         if (allowedSectionIds is not null)
         {
             where.Add(ScopeClause("s.section_id", allowedSectionIds));
@@ -49,7 +50,7 @@ public sealed class AttendanceManagementService
 
         using (var cntCmd = conn.CreateCommand("SELECT COUNT(*) FROM attendance_sessions s WHERE " + whereStr, null))
         {
-            AddSessionParams(cntCmd, yearId, classId, sectionId, subjectId, from, to);
+            AddSessionParams(cntCmd, yearId, classId, sectionId, subjectId, from, to, sessionId);
             // The total counts every matching session, not just this page, so callers can compute
             // the page count. A null scalar counts as 0.
             var total = Convert.ToInt32(await cntCmd.ExecuteScalarAsync() ?? 0);
@@ -84,7 +85,7 @@ SELECT s.attendance_session_id, s.academic_year_id, y.name AS year_name,
  LIMIT @Limit OFFSET @Off", null);
             // The page query uses the same parameter set as the count query, so both apply
             // identical filters.
-            AddSessionParams(cmd, yearId, classId, sectionId, subjectId, from, to);
+            AddSessionParams(cmd, yearId, classId, sectionId, subjectId, from, to, sessionId);
             cmd.Parameters.AddWithValue("@Limit", pageSize);
             cmd.Parameters.AddWithValue("@Off", (page - 1) * pageSize);
 
@@ -242,6 +243,7 @@ SELECT l.attendance_line_id, st.student_id, st.full_name, st.admission_number,
         // This throws if the lock is not obtained within GET_LOCK's 10-second wait. In that case
         // no transaction has been opened and nothing has been written.
         await AcquireSessionLockAsync(conn, lockName);
+        int sessionId;
         try
         {
             using var tx = await conn.BeginTransactionAsync();
@@ -351,7 +353,6 @@ SELECT DISTINCT st.student_id
                 find.Parameters.AddWithValue("@Date", req.AttendanceDate.Date);
 
                 var found = await find.ExecuteScalarAsync();
-                int sessionId;
                 if (found is null || found is DBNull)
                 {
                     using var ins = conn.CreateCommand(
@@ -403,11 +404,11 @@ SELECT DISTINCT st.student_id
             await ReleaseSessionLockAsync(conn, lockName);
         }
         // The read-back runs after the lock is released and the transaction committed, on a fresh
-        // connection. pageSize 1 is clamped to 5. First() takes the newest row by date and then
-        // id, and throws if nothing matches.
+        // connection, filtered to the saved session's id too: a null class, section or subject
+        // filter alone also matches the day's other sessions.
         var result = await SearchSessionsAsync(
             req.AcademicYearID, req.ClassID, req.SectionID, req.SubjectID,
-            req.AttendanceDate.Date, req.AttendanceDate.Date, 1, 1);
+            req.AttendanceDate.Date, req.AttendanceDate.Date, 1, 1, null, sessionId);
         return result.Items.First();
     }
 
@@ -792,7 +793,7 @@ SELECT s.student_id, s.full_name, s.admission_number, ses.class_id, c.class_name
     /// the caller.
     /// </summary>
     private static void AddSessionParams(System.Data.Common.DbCommand cmd, int? yearId,
-        int? classId, int? sectionId, int? subjectId, DateTime? from, DateTime? to)
+        int? classId, int? sectionId, int? subjectId, DateTime? from, DateTime? to, int? sessionId)
     {
         if (yearId.HasValue) { cmd.Parameters.AddWithValue("@Year", yearId.Value); }
         if (classId.HasValue) { cmd.Parameters.AddWithValue("@ClassId", classId.Value); }
@@ -800,6 +801,7 @@ SELECT s.student_id, s.full_name, s.admission_number, ses.class_id, c.class_name
         if (subjectId.HasValue) { cmd.Parameters.AddWithValue("@SubjectId", subjectId.Value); }
         if (from.HasValue) { cmd.Parameters.AddWithValue("@From", from.Value.Date); }
         if (to.HasValue) { cmd.Parameters.AddWithValue("@To", to.Value.Date); }
+        if (sessionId.HasValue) { cmd.Parameters.AddWithValue("@SessionId", sessionId.Value); }
     }
 
     private static async Task<IReadOnlyList<object>> ReadObjectsAsync(System.Data.Common.DbCommand cmd)

@@ -288,10 +288,12 @@ public sealed class StaffTests(AppFixture app)
         var line = Assert.Single(tab.GetProperty("items").EnumerateArray());
         Assert.Equal(("Absent", "sick", "1A " + tag), (line.GetProperty("status").GetString(), line.GetProperty("note").GetString(), line.GetProperty("className").GetString()));
         // A section's session takes the section's class, and the list with no filter shows it.
-        var bySection = await PostJson(client, $"{attendance}/sessions", new { academicYearID = year, sectionID = sec, attendanceDate = "2026-10-06", lines = new[] { new { studentID = student, attendanceStatus = "Present", notes = "" } } });
+        var bySection = await PostJson(client, $"{attendance}/sessions", new { academicYearID = year, sectionID = sec, attendanceDate = "2026-10-05", lines = new[] { new { studentID = student, attendanceStatus = "Present", notes = "" } } });
         Assert.Equal((cls, 1), (bySection.GetProperty("classID").GetInt32(), bySection.GetProperty("presentCount").GetInt32()));
         Assert.Contains((await client.GetFromJsonAsync<JsonElement>($"{attendance}/sessions")).GetProperty("items").EnumerateArray(),
             x => x.GetProperty("attendanceSessionID").GetInt32() == bySection.GetProperty("attendanceSessionID").GetInt32() && x.GetProperty("sectionName").GetString() == "1A-S " + tag);
+        // The class's session saved again is given back, not the section's later one of that day.
+        Assert.Equal(session.GetProperty("attendanceSessionID").GetInt32(), (await PostJson(client, $"{attendance}/sessions", Session("Absent"))).GetProperty("attendanceSessionID").GetInt32());
 
         // The QR scan at the gate records today's attendance, which the day's list shows.
         var qr = await client.GetFromJsonAsync<JsonElement>($"/api/attendance/qr-data/{student}");
