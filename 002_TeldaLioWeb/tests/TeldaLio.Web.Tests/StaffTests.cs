@@ -136,6 +136,12 @@ public sealed class StaffTests(AppFixture app)
 
         var wrong = await client.PostAsJsonAsync($"{Affairs}/day-sheet", new { date, entries = new[] { new { staffID = id, status = "dancing", notes = "" } } });
         Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
+        // A day of a closed year is not entered by hand.
+        var year = await YearAsync(client);
+        await PostJson(client, $"/api/structure/academic-years/{year}/close", new { reason = "year ended" });
+        var closed = await client.PostAsJsonAsync($"{Affairs}/day-sheet", new { date, entries = new[] { new { staffID = id, status = "absent", notes = "" } } });
+        await PostJson(client, $"/api/structure/academic-years/{year}/reopen", new { reason = "sheet test" });
+        Assert.Equal(HttpStatusCode.BadRequest, closed.StatusCode);
     }
 
     [Fact]

@@ -216,7 +216,7 @@ public static class StaffAttendanceDeriver
 
     /// <summary>
     /// Manual edits bypass the deriver, so they are refused for a locked month or for
-    /// a day that falls in a closed academic year.
+    /// a day that falls in a closed academic year (unless an edit-window row covers the range).
     /// Returns a message when the edit of [from,to] is refused, else null.
     /// </summary>
     public static async Task<string?> ManualEditLockAsync(DbConnection conn, DateTime from, DateTime to)
@@ -233,15 +233,14 @@ public static class StaffAttendanceDeriver
             if (await r.ReadAsync())
                 return $"ماه {r.GetInt32(0)}/{r.GetInt32(1):00} قفل شده — قبل از ویرایش دستی، آن را باز کنید.";
         }
-        // The per-day closed-year scan below runs only when both ends of the range fall inside one
-        // attendance_edit_window row. With no such row, the edit passes after the month-lock check
-        // alone.
+        // A range that falls inside one attendance_edit_window row passes after the month-lock
+        // check alone. Any other range goes through the per-day closed-year scan below.
         await using (var winCmd = conn.CreateCommand(
             "SELECT 1 FROM attendance_edit_window WHERE @f BETWEEN date_from AND date_to AND @t BETWEEN date_from AND date_to LIMIT 1"))
         {
             winCmd.Parameters.AddWithValue("@f", from); winCmd.Parameters.AddWithValue("@t", to);
             var found = await winCmd.ExecuteScalarAsync();
-            if (found is null or DBNull)
+            if (found is not null and not DBNull)
                 return null;
         }
         // Each day is resolved one at a time, because a range can straddle two academic years. The
