@@ -195,9 +195,8 @@ WHERE l.PayrollRunID = @RunId ORDER BY s.FullName;");
 
         var accrualsByStaff = new Dictionary<int, decimal>();
         var deductionsByStaff = new Dictionary<int, decimal>();
-        // Each staff member holds one accrual total and one deduction total. If several rows of
-        // the same kind exist, the last one read overwrites the others rather than being added.
-        // Any type other than the addition type counts as a deduction.
+        // Each staff member holds one accrual total and one deduction total; several rows of the
+        // same kind are added up. Any type other than the addition type counts as a deduction.
         await using (var ar = conn.CreateCommand(@"
 SELECT s.StaffID, ea.AccrualType, ea.Amount
 FROM employeeaccruals ea JOIN staff s ON s.StaffID = ea.StaffID
@@ -209,8 +208,8 @@ WHERE s.IsActive=1 AND s.IsResigned=0;"))
                 var sid = DbRows.Int(rr, "StaffID");
                 var acType = DbRows.Text(rr, "AccrualType");
                 var amount = DbRows.Decimal(rr, "Amount");
-                if (acType == "تێچوو") accrualsByStaff[sid] = amount;
-                else deductionsByStaff[sid] = amount;
+                if (acType == "تێچوو") accrualsByStaff[sid] = accrualsByStaff.GetValueOrDefault(sid) + amount;
+                else deductionsByStaff[sid] = deductionsByStaff.GetValueOrDefault(sid) + amount;
             }
         }
 
