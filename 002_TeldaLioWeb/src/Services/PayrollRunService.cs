@@ -181,15 +181,16 @@ WHERE l.PayrollRunID = @RunId ORDER BY s.FullName;");
 
         // Only active staff who have not resigned and have a RowNumber above zero get a line. An
         // empty result stops generation before a header is written.
-        await using var cmd = conn.CreateCommand("SELECT StaffID, BaseSalary, DepartmentID, PaymentMethod FROM staff WHERE IsActive=1 AND IsResigned=0 AND RowNumber > 0 ORDER BY FullName;");
+        await using var cmd = conn.CreateCommand("SELECT StaffID, BaseSalary, DepartmentID, PaymentMethod, AccountID FROM staff WHERE IsActive=1 AND IsResigned=0 AND RowNumber > 0 ORDER BY FullName;");
         await using var r = await cmd.ExecuteReaderAsync();
-        var staff = new List<(int StaffId, decimal BaseSalary, int? DepartmentId, int? PaymentMethod)>();
+        var staff = new List<(int StaffId, decimal BaseSalary, int? DepartmentId, int? PaymentMethod, int? AccountId)>();
         while (await r.ReadAsync())
             staff.Add((
                 DbRows.Int(r, "StaffID"),
                 DbRows.Decimal(r, "BaseSalary"),
                 r.IsDBNull(r.GetOrdinal("DepartmentID")) ? null : DbRows.Int(r, "DepartmentID"),
-                r.IsDBNull(r.GetOrdinal("PaymentMethod")) ? null : DbRows.Int(r, "PaymentMethod")));
+                r.IsDBNull(r.GetOrdinal("PaymentMethod")) ? null : DbRows.Int(r, "PaymentMethod"),
+                r.IsDBNull(r.GetOrdinal("AccountID")) ? null : DbRows.Int(r, "AccountID")));
         await r.DisposeAsync();
         if (!staff.Any()) throw new InvalidOperationException("هیچ فەرمانبەرێکی چالاک نەدۆزرایەوە.");
 
@@ -265,8 +266,8 @@ SELECT LAST_INSERT_ID();");
 
                 await using var line = conn.CreateCommand(@"
 INSERT INTO payrolllines (PayrollRunID, StaffID, DepartmentID, WorkingDays, PresentDays, AbsentDays, HalfDays,
-                          BaseSalary, AccrualsTotal, GrossSalary, AbsentDeductionTotal, DeductionsTotal, ManualAdjustment, NetSalary)
-VALUES (@RunId, @StaffId, @DeptId, @Working, @Present, @Absent, @Half, @Base, @Acc, @Gross, @AbsDed, @Ded, 0, @Net);");
+                          BaseSalary, AccrualsTotal, GrossSalary, AbsentDeductionTotal, DeductionsTotal, ManualAdjustment, NetSalary, AccountID)
+VALUES (@RunId, @StaffId, @DeptId, @Working, @Present, @Absent, @Half, @Base, @Acc, @Gross, @AbsDed, @Ded, 0, @Net, @AccountId);");
                 line.Transaction = tx;
                 line.Parameters.AddWithValue("@RunId", runId);
                 line.Parameters.AddWithValue("@StaffId", st.StaffId);
@@ -281,6 +282,7 @@ VALUES (@RunId, @StaffId, @DeptId, @Working, @Present, @Absent, @Half, @Base, @A
                 line.Parameters.AddWithValue("@AbsDed", absentDeduction);
                 line.Parameters.AddWithValue("@Ded", deductions);
                 line.Parameters.AddWithValue("@Net", net);
+                line.Parameters.AddWithValue("@AccountId", st.AccountId.HasValue ? st.AccountId.Value : DBNull.Value);
                 await line.ExecuteNonQueryAsync();
 
                 totalGross += gross;
