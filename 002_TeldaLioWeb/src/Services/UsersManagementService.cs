@@ -408,9 +408,9 @@ await copyCmd.ExecuteNonQueryAsync();
 }
 {
 // This runs whether or not a source role was copied, and inserts a form_name row for every menu
-// whose menu_key equals its form_name. When a copy already produced that RoleID and form_name
-// pair, the outcome depends on the keys of role_permissions.
-const string sqlStub = "INSERT INTO role_permissions (RoleID, form_name) SELECT @rid, form_name FROM menus WHERE menu_key = form_name AND form_name IS NOT NULL;";
+// whose menu_key equals its form_name. A RoleID and form_name pair that the copy already produced
+// keeps its copied grants; IGNORE skips the stub row that the unique key refuses.
+const string sqlStub = "INSERT IGNORE INTO role_permissions (RoleID, form_name) SELECT @rid, form_name FROM menus WHERE menu_key = form_name AND form_name IS NOT NULL;";
 await using var stubCmd = new MySqlCommand(sqlStub, conn, tx);
 stubCmd.Parameters.AddWithValue("@rid", newId);
 await stubCmd.ExecuteNonQueryAsync();

@@ -149,6 +149,12 @@ public sealed class AccessTests(AppFixture app)
 
         await Ok(await admin.PostAsJsonAsync($"{Roles}/{roleId}/permissions", Grant("System.Users")));
         Assert.True((await Ok(await admin.GetAsync($"{Roles}/{roleId}/permissions")))[0].GetProperty("canView").GetBoolean());
+        // A role copied from this one keeps the grant of a form that the menu also lists.
+        await InventorySeed.ScalarAsync(app, "INSERT INTO menus (menu_key, form_name) VALUES ('System.Users', 'System.Users')");
+        var copied = await admin.PostAsJsonAsync(Roles, new { roleName = Unique("copy-"), copyFromRoleId = roleId });
+        await InventorySeed.ScalarAsync(app, "DELETE FROM menus");
+        var copy = (await Ok(copied)).GetProperty("roleID").GetInt32();
+        Assert.True((await Ok(await admin.GetAsync($"{Roles}/{copy}/permissions")))[0].GetProperty("canView").GetBoolean());
         await Ok(await admin.PostAsJsonAsync($"{Users}/{id}/permissions", new { formName = "System.Users", canView = true }));
         var perms = await Ok(await admin.GetAsync($"{Users}/{id}/permissions"));
         Assert.True(perms.EnumerateArray().Single(p => p.GetProperty("formName").GetString() == "System.Users").GetProperty("effectiveCanView").GetBoolean());
