@@ -173,7 +173,7 @@ await tx.CommitAsync();
                                         }
 catch
 {
-await tx.RollbackAsync();
+if (tx.Connection is not null) await tx.RollbackAsync();
 throw;
 }
 }
@@ -277,7 +277,7 @@ return await GetUserByIdAsync(id);
                                         }
 catch
 {
-await tx.RollbackAsync();
+if (tx.Connection is not null) await tx.RollbackAsync();
 throw;
 }
 }
