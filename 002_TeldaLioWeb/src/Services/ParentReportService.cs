@@ -88,10 +88,10 @@ namespace TeldaLio.Web.Services
                 await using var r = await cmd.ExecuteReaderAsync();
                 while (await r.ReadAsync())
                 {
-                    // A null percentage stays null and is not read as zero. Only an IsAbsent value
+                    // A null score stays null and is not read as zero. Only an IsAbsent value
                     // of 1 marks the student absent.
                     exams.Add(new ExamResultRow(r.Text(ParentReportSql.TermName), r.Text(ParentReportSql.CourseName), r.Text(ParentReportSql.ExamTypeName),
-                        r.Decimal(ParentReportSql.Score), r.Decimal(ParentReportSql.MaxScore), r.IsDBNull(r.GetOrdinal(ParentReportSql.Percentage)) ? null : r.Decimal(ParentReportSql.Percentage), r.Int(ParentReportSql.IsAbsent) == 1));
+                        r.Decimal(ParentReportSql.MaxScore), r.Decimal(ParentReportSql.MinPassGrade), r.IsDBNull(r.GetOrdinal(ParentReportSql.Score)) ? null : r.Decimal(ParentReportSql.Score), r.Int(ParentReportSql.IsAbsent) == 1));
                 }
             }
             // GroupBy keeps terms in the order they first appear and rows in their read order, so

@@ -64,7 +64,7 @@ internal static class ParentReportSql
 
     public const string GetExamResults = """
         SELECT ei.TermName, sub.SubjectName AS CourseName, ei.ExamName AS ExamTypeName, er.Score,
-               er.ManualMaxGrade AS MaxScore, er.Score * 100 / NULLIF(er.ManualMaxGrade, 0) AS Percentage, er.IsAbsent
+               er.ManualMaxGrade AS MaxScore, er.MinPassGrade, er.IsAbsent
         FROM exam_results er
         JOIN exam_instances ei ON ei.ExamID = er.ExamID
         JOIN student_enrollments e ON e.StudentID = er.StudentID AND e.AcademicYearID = ei.AcademicYearID AND e.ClassID = @ClassId
@@ -77,7 +77,7 @@ internal static class ParentReportSql
     public const string ExamTypeName = "ExamTypeName";
     public const string Score = "Score";
     public const string MaxScore = "MaxScore";
-    public const string Percentage = "Percentage";
+    public const string MinPassGrade = "MinPassGrade";
     public const string IsAbsent = "IsAbsent";
 
     public const string GetFinancialStatus = """

@@ -404,6 +404,9 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal(36m, marks.EnumerateArray().Single(m => m.GetProperty("studentID").GetInt32() == good).GetProperty("score").GetDecimal());
         Assert.False(marks.EnumerateArray().Single(m => m.GetProperty("studentID").GetInt32() == weak).GetProperty("isPassed").GetBoolean());
         Assert.Equal(1, (await Get(c, $"/api/school/exams?yearId={s.Year}")).GetProperty("total").GetInt32());
+        // The parent report shows the mark against the exam's maximum and pass mark.
+        var result = (await Get(c, $"/api/school/parent-report/{good}?yearId={s.Year}")).GetProperty("examTerms")[0].GetProperty("results")[0];
+        Assert.Equal((40m, 20m, 36m), (result.GetProperty("maxGrade").GetDecimal(), result.GetProperty("minPassGrade").GetDecimal(), result.GetProperty("score").GetDecimal()));
         // An exam named final, given no kind, is a final exam.
         var listed = (await Get(c, $"/api/school/exams?yearId={s.Year}")).GetProperty("items")[0];
         var final = await Post(c, "/api/school/exams", new { examTermID = listed.GetProperty("examTermID").GetInt32(), academicYearID = s.Year, classID = s.Class, sectionID = (int?)null, subjectID = listed.GetProperty("subjectID").GetInt32(), examCode = "AR9", examName = "Arabic نهائي", examDate = "2030-12-10", startTime = "08:30:00", durationMinutes = 60, maxGrade = 100, minPassGrade = 50, notes = (string?)null });
