@@ -45,7 +45,7 @@ public sealed class ClassComparisonService
             : "";
 
         // Preload sections & students
-        var sectionInfo = new Dictionary<int, (string Name, string GradeName, string YearName)>();
+        var sectionInfo = new Dictionary<int, (string Name, string ClassName, string GradeName)>();
         var studentSection = new Dictionary<int, (int SectionID, string FullName)>();
         await using (var c = cn.CreateCommand($@"
             SELECT ش.شناسه, ش.نام, g.نام AS sectionName, g.پایه AS gradeName,
@@ -149,7 +149,7 @@ public sealed class ClassComparisonService
         }
 
         var sectionSummaries = new List<SectionSummary>();
-        foreach (var (secId, (name, gradeN, yearN)) in sectionInfo)
+        foreach (var (secId, (name, classN, gradeN)) in sectionInfo)
         {
             var cnt = studentSection.Count(kv => kv.Value.SectionID == secId);
             // Sections with no enrolled students are dropped. Sections whose students have no
@@ -165,7 +165,7 @@ public sealed class ClassComparisonService
             var pr = outs is { Count: > 0 }
                 ? Math.Round((decimal)outs.Count(o => o.IsPassed) * 100 / outs.Count, 1)
                 : (decimal?)null;
-            sectionSummaries.Add(new SectionSummary(secId, name, gradeN, yearN, cnt, sumAvg, pr, 0));
+            sectionSummaries.Add(new SectionSummary(secId, name, classN, gradeN, cnt, sumAvg, pr, 0));
         }
 
         // Sections with no averaged results sort as -1, so they land after every section that has
