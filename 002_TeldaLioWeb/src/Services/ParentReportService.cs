@@ -103,11 +103,11 @@ namespace TeldaLio.Web.Services
             {
                 cmd.Parameters.AddWithValue(ParentReportSql.StudentIdParameter, studentId);
                 await using var r = await cmd.ExecuteReaderAsync();
-                // With no billing row, the status is zeros and no last payment date.
+                // With no billing row, the status is zeros and no next due date.
                 if (await r.ReadAsync())
                     fin = new FinancialStatus(r.Int(ParentReportSql.ActiveInvoices), r.Decimal(ParentReportSql.TotalBilled),
-                        r.Decimal(ParentReportSql.TotalPaidAmount), r.Decimal(ParentReportSql.TotalOutstanding), r.Int(ParentReportSql.ReceiptCount),
-                        r.IsDBNull(r.GetOrdinal(ParentReportSql.LastPaymentDate)) ? null : r.DateVal(ParentReportSql.LastPaymentDate));
+                        r.Decimal(ParentReportSql.TotalPaidAmount), r.Decimal(ParentReportSql.TotalOutstanding), r.Int(ParentReportSql.OverdueCount),
+                        r.IsDBNull(r.GetOrdinal(ParentReportSql.NextDueDate)) ? null : r.DateVal(ParentReportSql.NextDueDate));
                 else fin = new FinancialStatus(0, 0, 0, 0, 0, null);
             }
 

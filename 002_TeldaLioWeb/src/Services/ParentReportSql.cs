@@ -81,11 +81,11 @@ internal static class ParentReportSql
     public const string IsAbsent = "IsAbsent";
 
     public const string GetFinancialStatus = """
-        SELECT SUM(CASE WHEN i.PayableAmount > i.PaidAmount THEN 1 ELSE 0 END) AS ActiveInvoices,
+        SELECT COUNT(*) AS ActiveInvoices,
                SUM(i.PayableAmount) AS TotalBilled, SUM(i.PaidAmount) AS TotalPaidAmount,
                SUM(i.PayableAmount - i.PaidAmount) AS TotalOutstanding,
-               (SELECT COUNT(*) FROM StudentReceipts r WHERE r.StudentID = @StudentId AND r.Annulled = 0) AS ReceiptCount,
-               (SELECT MAX(r.ReceiptDate) FROM StudentReceipts r WHERE r.StudentID = @StudentId AND r.Annulled = 0) AS LastPaymentDate
+               SUM(CASE WHEN i.PayableAmount > i.PaidAmount AND i.DueDate < CURDATE() THEN 1 ELSE 0 END) AS OverdueCount,
+               MIN(CASE WHEN i.PayableAmount > i.PaidAmount THEN i.DueDate END) AS NextDueDate
         FROM FeeInstallments i
         WHERE i.StudentID = @StudentId AND i.IsDeleted = 0
         HAVING COUNT(*) > 0
@@ -94,8 +94,8 @@ internal static class ParentReportSql
     public const string TotalBilled = "TotalBilled";
     public const string TotalPaidAmount = "TotalPaidAmount";
     public const string TotalOutstanding = "TotalOutstanding";
-    public const string ReceiptCount = "ReceiptCount";
-    public const string LastPaymentDate = "LastPaymentDate";
+    public const string OverdueCount = "OverdueCount";
+    public const string NextDueDate = "NextDueDate";
 
     public const string GetStudentPaymentReceipts = """
         SELECT r.ReceiptID AS Id, r.ReceiptDate AS PaymentDate, r.ReceiptAmount AS Amount, r.PaymentMethod

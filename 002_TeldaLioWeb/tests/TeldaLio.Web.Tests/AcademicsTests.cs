@@ -404,9 +404,14 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal(36m, marks.EnumerateArray().Single(m => m.GetProperty("studentID").GetInt32() == good).GetProperty("score").GetDecimal());
         Assert.False(marks.EnumerateArray().Single(m => m.GetProperty("studentID").GetInt32() == weak).GetProperty("isPassed").GetBoolean());
         Assert.Equal(1, (await Get(c, $"/api/school/exams?yearId={s.Year}")).GetProperty("total").GetInt32());
-        // The parent report shows the mark against the exam's maximum and pass mark.
-        var result = (await Get(c, $"/api/school/parent-report/{good}?yearId={s.Year}")).GetProperty("examTerms")[0].GetProperty("results")[0];
+        // The parent report shows the mark against the exam's maximum and pass mark, and of three
+        // installments the one past due and unpaid as overdue and due next.
+        await InventorySeed.ScalarAsync(app, "INSERT INTO FeeInstallments (StudentID, DueDate, PayableAmount, PaidAmount) VALUES (@s, '2020-01-05', 100, 100), (@s, '2020-01-10', 100, 0), (@s, '2099-01-10', 100, 0)", ("@s", good));
+        var report = await Get(c, $"/api/school/parent-report/{good}?yearId={s.Year}");
+        var result = report.GetProperty("examTerms")[0].GetProperty("results")[0];
         Assert.Equal((40m, 20m, 36m), (result.GetProperty("maxGrade").GetDecimal(), result.GetProperty("minPassGrade").GetDecimal(), result.GetProperty("score").GetDecimal()));
+        var fees = report.GetProperty("financial");
+        Assert.Equal((3, 1, "2020-01-10T00:00:00"), (fees.GetProperty("totalInstallments").GetInt32(), fees.GetProperty("overdueCount").GetInt32(), fees.GetProperty("nextDueDate").GetString()));
         // An exam named final, given no kind, is a final exam.
         var listed = (await Get(c, $"/api/school/exams?yearId={s.Year}")).GetProperty("items")[0];
         var final = await Post(c, "/api/school/exams", new { examTermID = listed.GetProperty("examTermID").GetInt32(), academicYearID = s.Year, classID = s.Class, sectionID = (int?)null, subjectID = listed.GetProperty("subjectID").GetInt32(), examCode = "AR9", examName = "Arabic نهائي", examDate = "2030-12-10", startTime = "08:30:00", durationMinutes = 60, maxGrade = 100, minPassGrade = 50, notes = (string?)null });
