@@ -1142,10 +1142,11 @@ JOIN invoice_credit_debit_details d ON d.fk_invoice_id = r.SourceDocID
 LEFT JOIN item_units u ON u.ItemUnitID = d.itemsunit_id
 LEFT JOIN items it ON it.ItemID = u.ItemID;
 -- The accounts that invoices name (customers and suppliers); the top-accounts and ageing readers
--- take AccountMasterID as the account's invoice count.
+-- take AccountMasterID as the account's invoice count. A return's remainder (types 3 and 4) lowers
+-- the account's, as in the customer ageing.
 CREATE OR REPLACE VIEW melrolia_account_numbered AS
 SELECT a.AccMainID AS AccountNoID, a.AccountName, COUNT(*) AS AccountMasterID, SUM(h.paid) AS TotalPaid,
-       SUM(h.remained) AS TotalRemaining
+       SUM(IF(h.invoice_type IN (3, 4), -h.remained, h.remained)) AS TotalRemaining
 FROM tbl_mg_accmain a JOIN invoice_credit_debit h ON h.acc_id = a.AccMainID AND h.sts1_status = 1 AND h.is_draft = 0
 GROUP BY a.AccMainID, a.AccountName;
 CREATE OR REPLACE VIEW melrolia_journal_summary AS

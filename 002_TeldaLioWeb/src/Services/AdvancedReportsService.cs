@@ -213,8 +213,7 @@ LIMIT 50;";
         // limit is passed as a parameter.
         var sql = $@"
 SELECT j.AccountID, COALESCE(a.AccountName,'') AS AccName, a.AccountMasterID, a.TotalPaid, a.TotalRemaining,
-  COALESCE(SUM(CASE WHEN j.JournalType={mainType}   THEN j.Debit  - j.Credit ELSE 0 END),0)
-  + COALESCE(SUM(CASE WHEN j.JournalType<>{mainType} THEN j.Credit - j.Debit  ELSE 0 END),0) AS Gross,
+  COALESCE(SUM(CASE WHEN j.JournalType={mainType}   THEN j.Debit  - j.Credit ELSE 0 END),0) AS Gross,
   COALESCE(SUM(CASE WHEN j.JournalType={mainType}   THEN j.Debit  + j.Credit ELSE 0 END),0) AS TotalDr,
   COALESCE(SUM(CASE WHEN j.JournalType<>{mainType} THEN j.Credit + j.Debit  ELSE 0 END),0) AS TotalCr,
   COALESCE(SUM(CASE WHEN j.JournalType={mainType}   THEN j.Debit  - j.Credit ELSE 0 END),0) AS NetDr
@@ -235,9 +234,8 @@ LIMIT @limit;";
         int rank = 1;
         while (await r.ReadAsync())
         {
-            // Gross is debit-minus-credit on main-type rows plus credit-minus-debit on return
-            // rows. Net then subtracts TotalCr, the total on return rows. For example, gross 1000
-            // and TotalCr 200 give net 800, which is 80%.
+            // Gross is debit-minus-credit on main-type rows. Net then subtracts TotalCr, the total
+            // on return rows. For example, gross 1000 and TotalCr 200 give net 800, which is 80%.
             var gross = D(r, "Gross");
             var ret   = D(r, "TotalCr");
             var net   = gross - ret;

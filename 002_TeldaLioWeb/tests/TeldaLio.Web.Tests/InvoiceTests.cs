@@ -93,11 +93,18 @@ public sealed class InvoiceTests(AppFixture app)
         // An open sale return of 9 in the same month lowers the customer's bucket as it lowers the total.
         await InventorySeed.ScalarAsync(app, """
             INSERT INTO invoice_credit_debit (invoice_num, invoice_code, invoice_type, invoice_date_ar, acc_id, sub_total2, paid, remained, Sts1_user_id, currency_id)
-            VALUES (@c, @c, 4, '2026-03-20', @a, 9, 0, 9, 1, 1)
+            VALUES (@c, @c, 4, '2026-03-20', @a, 9, 0, 9, 1, 1);
+            INSERT INTO RegHead (RegHeadRef, RegHeadCode, RegHeadDate, RegHeadType, Status, SourceDocType, SourceDocID) VALUES (LAST_INSERT_ID(), @c, '2026-03-20', 9, 'Posted', 'Pharm_Sale_Return', LAST_INSERT_ID());
+            INSERT INTO RegBody (RegHeadID, AccountID, DebitBC, CreditBC) VALUES (LAST_INSERT_ID(), 1, 9, 0), (LAST_INSERT_ID(), @a, 0, 9);
             """, ("@c", "SR-" + item), ("@a", customer));
         aging = (await admin.GetFromJsonAsync<JsonElement>("/api/reports/invoices/customer-aging?asOf=2026-04-01")).EnumerateArray()
             .Single(r => r.GetProperty("accName").GetString() == "C-" + item);
         Assert.Equal((30m, 30m), (aging.GetProperty("total").GetDecimal(), aging.GetProperty("d30").GetDecimal()));
+        // Among top customers the sale stays the gross, the return is taken off once, and so is its remainder.
+        mine = (await admin.GetFromJsonAsync<JsonElement>("/api/reports/advanced/top-customers?from=2026-01-01&to=2026-12-31&limit=500")).EnumerateArray()
+            .Single(r => r.GetProperty("accountID").GetInt32() == customer);
+        Assert.Equal((39m, 9m, 30m, 30m), (mine.GetProperty("netAmount").GetDecimal(), mine.GetProperty("totalCost").GetDecimal(),
+            mine.GetProperty("profit").GetDecimal(), mine.GetProperty("totalRemaining").GetDecimal()));
     }
 
     [Fact]
