@@ -352,7 +352,7 @@ public sealed class PosReturnService
             Math.Round(l.Quantity * l.UnitPrice - l.Discount, 7))).ToList();
 
         // A missing balance shows as 0 on the receipt.
-        var newBalance = await ScalarIntAsync(conn, BalanceSql, ("@AccID", save.InvoiceID));
+        var newBalance = await ScalarIntAsync(conn, BalanceSql, ("@AccID", accId));
         var hostname = await ScalarTextAsync(conn, TerminalSql, ("@StoreG", req.StoreID));
 
         return new PosSaleResultDto(
