@@ -578,14 +578,14 @@ WHERE s.ShiftID=@id";
         await using var cmd = tx is null ? conn.CreateCommand(sql) : conn.CreateCommand(sql, tx);
         cmd.Parameters.AddWithValue("@a", accountId);
         await using var r = await cmd.ExecuteReaderAsync();
-        // A missing account, a non-asset account or a non-detail account are each rejected with
-        // their own message.
+        // A missing account, a non-asset account, a non-detail account or one that is not an active
+        // POS cash box (the boxes the list offers) are each rejected with their own message.
         if (!await r.ReadAsync()) throw new InvalidOperationException(VocabUi.PosErrCashBoxNotFound);
         if (DbRows.Text(r, "AccountTypeKey") != VocabUi.AccKindAsset)
             throw new InvalidOperationException(VocabUi.PosErrAccountPrefix + DbRows.Text(r, "AccountName") + VocabUi.PosErrNotAssetSuffix);
         if (DbRows.Int(r, "AcceptsEntry") != 1)
             throw new InvalidOperationException(VocabUi.PosErrAccountPrefix + DbRows.Text(r, "AccountName") + VocabUi.PosErrNotDetailSuffix);
-        if (DbRows.Int(r, "CashBoxCount") > 0)
+        if (DbRows.Int(r, "CashBoxCount") == 0)
             throw new InvalidOperationException(VocabUi.PosErrAccountPrefix + DbRows.Text(r, "AccountName") + VocabUi.PosErrIsCashIncomeSuffix);
     }
 

@@ -36,7 +36,7 @@ public static class VocabUi
     public const string PosErrAccountPrefix = "حساب «";
     public const string PosErrNotAssetSuffix = "» از نوع دارایی نیست.";
     public const string PosErrNotDetailSuffix = "» حساب تفصیلی نیست.";
-    public const string PosErrIsCashIncomeSuffix = "» صندوق پایانه فروش است.";
+    public const string PosErrIsCashIncomeSuffix = "» صندوق پایانه فروش نیست.";
     public const string PosRuleMissingPrefix = "حساب قاعده «";
     public const string PosRuleMissingSuffix = "» در تنظیمات پایانه تعیین نشده است.";
 

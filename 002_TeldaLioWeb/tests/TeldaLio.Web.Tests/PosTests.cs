@@ -46,6 +46,15 @@ public sealed class PosTests(AppFixture app)
     public async Task Open_shift_reports_its_totals_takes_returns_and_lists_pos_customers()
     {
         var admin = await app.AdminAsync();
+        // A box the shift screen offers (an active POS cash source) is not refused as the shift's box.
+        var box = "Till-" + Guid.NewGuid().ToString("N")[..6];
+        var boxId = Convert.ToInt32(await InventorySeed.ScalarAsync(app, """
+            INSERT INTO accounts (AccountCode, AccountName, AccountCatID, IsMainAccount, AccLevel) VALUES (@c, @c, 1, 0, 4);
+            INSERT INTO pos_cash_sources (CashBoxAccountID) VALUES (LAST_INSERT_ID());
+            SELECT CashBoxAccountID FROM pos_cash_sources WHERE PosCashSourceID = LAST_INSERT_ID();
+            """, ("@c", box)));
+        var open = await admin.PostAsJsonAsync("/api/pos/shifts/open", new { cashBoxAccountID = boxId, openingCash = 0m });
+        Assert.DoesNotContain(box, await open.Content.ReadAsStringAsync());
         var shift = await OpenShiftAsync();
         var report = await admin.GetFromJsonAsync<JsonElement>($"/api/pos/shifts/{shift}/report");
         Assert.Equal(0, report.GetProperty("totals").GetProperty("invoiceCount").GetInt32());
