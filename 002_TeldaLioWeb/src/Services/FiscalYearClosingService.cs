@@ -650,9 +650,10 @@ public sealed class FiscalYearClosingService
         {
             await using var d = new MySqlCommand(
                 "INSERT INTO fiscal_year_profit_distribution_lines " +
-                "(AppropriationID, PartnerID, PartnerName, SharePercent, Amount, DistributionAccountID) " +
-                "VALUES (@a, @p, @n, @sp, @am, @acc)", conn, tx);
+                "(AppropriationID, FiscalYearID, PartnerID, PartnerName, SharePercent, Amount, DistributionAccountID) " +
+                "VALUES (@a, @f, @p, @n, @sp, @am, @acc)", conn, tx);
             d.Parameters.AddWithValue("@a", apprId);
+            d.Parameters.AddWithValue("@f", fy.FiscalYearID);
             d.Parameters.AddWithValue("@p", line.PartnerID);
             d.Parameters.AddWithValue("@n", line.PartnerName);
             d.Parameters.AddWithValue("@sp", line.SharePercent);

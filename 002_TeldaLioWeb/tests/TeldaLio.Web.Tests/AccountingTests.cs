@@ -353,8 +353,11 @@ public sealed class AccountingTests(AppFixture app)
                 ruleKey = "CLS_RETAINED_EARNINGS", moduleCode = "ACC", categoryName = "Closing", ruleName = "Retained earnings",
                 defaultAccountID = equity, isRequired = false, isEnabled = true, sortOrder = 1,
             });
-            await JsonAsync(await c.PostAsJsonAsync($"/api/accounting/closing/{id}/execute", new { notes = "close " + Tag }));
+            var partner = (await JsonAsync(await c.PostAsJsonAsync("/api/accounting/partners", new { partnerName = "Holder " + Tag, sharePercent = 10, isActive = true }))).GetProperty("partnerId").GetInt32();
+            await JsonAsync(await c.PostAsJsonAsync($"/api/accounting/closing/{id}/execute", new { notes = "close " + Tag, distributions = new[] { new { partnerID = partner, amount = 1000 } } }));
         }
+        // Its profit-distribution line carries the year, which reopening or closing it again deletes by.
+        Assert.Equal(1L, Convert.ToInt64(await InventorySeed.ScalarAsync(app, "SELECT COUNT(*) FROM fiscal_year_profit_distribution_lines WHERE FiscalYearID = @f", ("@f", id))));
         var closed = (await JsonAsync(await c.GetAsync("/api/accounting/closing/fiscal-years"))).EnumerateArray().Single(y => y.GetProperty("fiscalYearID").GetInt32() == id);
         Assert.True(closed.GetProperty("hasClosingEntry").GetBoolean());
         // The year's lines carry their entry's currency at rate 1.
