@@ -403,7 +403,6 @@ ALTER TABLE RegBody
   ADD COLUMN IF NOT EXISTS ContraAccountID INT NULL,
   ADD COLUMN IF NOT EXISTS FiscalYearID INT NULL,
   ADD COLUMN IF NOT EXISTS IsVoided TINYINT(1) NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS LineAccountID INT AS (AccountID) VIRTUAL,
   ADD KEY IF NOT EXISTS (RegHeadID),
   ADD KEY IF NOT EXISTS (AccountID);
 -- A line carries its entry's fiscal year, whatever form wrote it.
@@ -491,7 +490,7 @@ CREATE OR REPLACE VIEW acc_accountdoc AS
            SourceDocType AS DocType, ParentDocID, SourceDocID
     FROM RegHead;
 CREATE OR REPLACE VIEW acc_accountdoclines AS
-    SELECT RegBodyID AS LineID, RegHeadID AS DocID, AccountID AS AccID, LineAccountID AS AccountID,
+    SELECT RegBodyID AS LineID, RegHeadID AS DocID, AccountID,
            Notes AS LineDesc, CurrencyID AS CurrID, ExchangeRate AS ExRate, DebitBC AS DrAmount, CreditBC AS CrAmount, LineNo AS LineOrder
     FROM RegBody;
 CREATE OR REPLACE VIEW acc_accountdoclog AS

@@ -819,7 +819,7 @@ public sealed class FiscalYearClosingService
     {
         await using var cmd = new MySqlCommand(
             "INSERT INTO acc_accountdoclines " +
-            "(DocID, AccID, LineDesc, CurrID, DrAmount, CrAmount, LineOrder) " +
+            "(DocID, AccountID, LineDesc, CurrID, DrAmount, CrAmount, LineOrder) " +
             "VALUES (@did, @acc, @note, @curr, @dr, @cr, @lo)", conn, tx);
         cmd.Parameters.AddWithValue("@did", headId);
         cmd.Parameters.AddWithValue("@acc", accId);
