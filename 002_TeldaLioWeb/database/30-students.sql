@@ -885,7 +885,11 @@ CREATE TABLE IF NOT EXISTS sch_receipt_invoice_allocations (
   AllocationID INT AUTO_INCREMENT PRIMARY KEY, ShID INT NOT NULL, InvoiceID INT NOT NULL, Amount DECIMAL(18,4) NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS student_credits (
   sm_student_credit INT AUTO_INCREMENT PRIMARY KEY, sm_student INT NOT NULL, credit_date DATE NOT NULL,
-  amount DECIMAL(18,4) NOT NULL DEFAULT 0, remaining_amount DECIMAL(18,4) NOT NULL DEFAULT 0, is_deleted TINYINT(1) NOT NULL DEFAULT 0);
+  amount DECIMAL(18,4) NOT NULL DEFAULT 0, remaining_amount DECIMAL(18,4) NOT NULL DEFAULT 0, is_deleted TINYINT(1) NOT NULL DEFAULT 0,
+  sh_file INT NULL);
+CREATE TABLE IF NOT EXISTS credit_usages (
+  id INT AUTO_INCREMENT PRIMARY KEY, sm_student_credit INT NOT NULL, int_receipt_ref INT NOT NULL, used_amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  used_ref VARCHAR(100) NULL, used_at DATETIME NULL, is_deleted TINYINT(1) NOT NULL DEFAULT 0);
 -- Student invoices that receipts may also settle.
 CREATE TABLE IF NOT EXISTS Invoice (
   InvoiceID INT AUTO_INCREMENT PRIMARY KEY, StudentID INT NOT NULL, PaymentTitle VARCHAR(200) NULL, DatCreateDat DATE NOT NULL,

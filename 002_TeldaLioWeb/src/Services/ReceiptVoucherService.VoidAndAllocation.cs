@@ -278,13 +278,14 @@ public sealed partial class ReceiptVoucherService
         // اعتبار مرتبط با این رسید؛ اگر بخشی از آن مصرف شده باشد، بازگردانی ممنوع است.
         int? creditId = null;
         await using (var chkRefund = conn.CreateCommand(
-            "SELECT u.sm_student_credit, u.used_amount, u.used_ref FROM credit_usages u WHERE sh_file=@sh AND is_deleted=0", tx))
+            "SELECT c.sm_student_credit, COALESCE(SUM(u.used_amount),0), MAX(u.used_ref) FROM student_credits c LEFT JOIN credit_usages u ON u.sm_student_credit=c.sm_student_credit AND u.is_deleted=0 " +
+            "WHERE c.sh_file=@sh AND c.is_deleted=0 GROUP BY c.sm_student_credit", tx))
         {
             chkRefund.Parameters.AddWithValue("@sh", shId);
             decimal used = 0; string? usedBy = null;
             await using var ar = await chkRefund.ExecuteReaderAsync();
-            // Only the first usage row for this receipt is read. Reversal is refused when that row
-            // shows more than 0.005 already used.
+            // The credit this receipt created is read with what other receipts have used of it.
+            // Reversal is refused when more than 0.005 of it is already used.
             if (await ar.ReadAsync())
             {
                 creditId = ar.GetInt32(0); used = ar.GetDecimal(1); usedBy = ar.IsDBNull(2) ? null : ar.GetString(2);
@@ -295,10 +296,11 @@ public sealed partial class ReceiptVoucherService
 
         if (mode == ReverseMode.Cancel)
         {
-            // Cancel soft-deletes the allocation rows and marks the payment lines cancelled with
-            // reason, user and time. The payments stay as rows so the void remains traceable.
+            // Cancel soft-deletes the allocation rows and the credit usages and marks the payment
+            // lines cancelled with reason, user and time. The payments stay as rows so the void remains traceable.
             await using var cmd = conn.CreateCommand(
                 "UPDATE fin_student_receipts SET is_deleted=1 WHERE sh_file=@sh; " +
+                "UPDATE credit_usages SET is_deleted=1 WHERE int_receipt_ref=@sh; " +
                 "UPDATE fin_payments SET is_cancelled=1, cancellation_reason=@r, cancelled_by=@u, cancelled_at=now() WHERE sh_file=@sh", tx);
             cmd.Parameters.AddWithValue("@sh", shId);
             cmd.Parameters.AddWithValue("@u", userId);
@@ -316,10 +318,11 @@ public sealed partial class ReceiptVoucherService
         }
         else
         {
-            // Edit removes only the allocations. Payment lines are left uncancelled because the
-            // caller re-applies the receipt afterwards.
+            // Edit removes only the allocations and the credit usages. Payment lines are left
+            // uncancelled because the caller re-applies the receipt afterwards.
             await using var cmd = conn.CreateCommand(
-                "UPDATE fin_student_receipts SET is_deleted=1 WHERE sh_file=@sh", tx);
+                "UPDATE fin_student_receipts SET is_deleted=1 WHERE sh_file=@sh; " +
+                "UPDATE credit_usages SET is_deleted=1 WHERE int_receipt_ref=@sh", tx);
             cmd.Parameters.AddWithValue("@sh", shId);
             await cmd.ExecuteNonQueryAsync();
             if (creditId is int cid)
