@@ -576,10 +576,10 @@ public sealed class FeeContractActionsService
             await ich.ExecuteNonQueryAsync();
         }
 
-        // TotalAmount was already reduced inside the waive step. This update records only the new
-        // scheduled amount, and that amount is also what gets posted as the positive adjustment
-        // below.
-        await using (var uc = conn.CreateCommand("UPDATE FeeContract SET AppliedFeePlanID=@plan, ScheduledTotal=@tot, LastReviewedByUserID=@uid WHERE FeeContractID=@cid", tx))
+        // TotalAmount was already reduced inside the waive step. This update adds the new
+        // scheduled amount back to it, and that amount is also what gets posted as the positive
+        // adjustment below.
+        await using (var uc = conn.CreateCommand("UPDATE FeeContract SET AppliedFeePlanID=@plan, TotalAmount=TotalAmount+@tot, ScheduledTotal=@tot, LastReviewedByUserID=@uid WHERE FeeContractID=@cid", tx))
         {
             uc.Parameters.AddWithValue("@plan", newPlanId);
             uc.Parameters.AddWithValue("@tot", amount);
