@@ -725,7 +725,7 @@ CREATE TABLE IF NOT EXISTS SchoolStudentRefunds (
   TotalAmountFC DECIMAL(18,4) NOT NULL DEFAULT 0, TotalAmountBC DECIMAL(18,4) NOT NULL DEFAULT 0,
   CashBoxAccountID INT NULL, CostCenterID INT NULL, FiscalYearID INT NULL,
   RefundReasonCode VARCHAR(50) NULL, RefundReasonText VARCHAR(500) NULL, Notes VARCHAR(1000) NULL,
-  IsCancelled TINYINT(1) NOT NULL DEFAULT 0, CancelReason VARCHAR(500) NULL, CancelledAt DATETIME NULL, CancelledBy INT NULL,
+  IsCancelled CHAR(1) NOT NULL DEFAULT 'N', CancelReason VARCHAR(500) NULL, CancelledAt DATETIME NULL, CancelledBy INT NULL,
   ApprovedAt DATETIME NULL, ApprovedBy INT NULL, EntryNumber VARCHAR(50) NULL,
   SourceTable VARCHAR(60) NULL, CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP, CreatedBy INT NULL);
 CREATE TABLE IF NOT EXISTS SchoolStudentRefundLines (
@@ -741,7 +741,19 @@ CREATE TABLE IF NOT EXISTS SchoolStudentRefundAccounts (
 CREATE OR REPLACE VIEW StudentRefunds AS
   SELECT ShID AS RefundID, StudentID, RefundDate, TotalAmountBC AS NetRefundAmount,
          CASE WHEN RefundReasonCode = 'Withdrawal' THEN 'Full' ELSE 'Partial' END AS RefundType
-  FROM SchoolStudentRefunds WHERE IsCancelled = 0;
+  FROM SchoolStudentRefunds WHERE IsCancelled = 'N';
+-- A refund reads its installments, the receipts' allocations to them, fee types and journal under these names;
+-- receipts are StudentReceipts, not (inventory) transactions, so a line's receipt number reads empty.
+CREATE OR REPLACE VIEW SchoolInstallments AS
+  SELECT i.InstallmentID, IF(i.WaivedAt IS NULL AND i.IsDeleted = 0, 0, 1) AS IsCancelled, f.FeeCode AS FeeTypeCode,
+         i.InstallmentNo, i.DueDate AS InstallmentDate, i.PayableAmount AS InstallmentPrice
+  FROM FeeInstallments i LEFT JOIN fin_fee_item f ON f.FeeItemID = i.FeeItemID;
+CREATE OR REPLACE VIEW SchoolReceiptAllocations AS
+  SELECT StudentFeeInstallmentID AS InstallmentID, ReceiptID FROM StudentFeeInstallmentReceipt;
+CREATE OR REPLACE VIEW SchoolFeeTypes AS SELECT FeeCode, FeeName AS ElementName FROM fin_fee_item;
+CREATE OR REPLACE VIEW JournalEntries AS
+  SELECT RegHeadID AS EntryID, RegHeadCode AS EntryNumber, SourceDocType AS SourceType, SourceDocID AS SourceID FROM RegHead;
+ALTER TABLE transactions ADD COLUMN IF NOT EXISTS TransID INT NULL;
 CREATE OR REPLACE VIEW BaseCurrency AS SELECT BaseCurrencyName AS Code FROM CompanyInfo WHERE BaseCurrencyName IS NOT NULL;
 
 -- ---------------------------------------------------------------- the fees report's names
@@ -1072,7 +1084,7 @@ CREATE OR REPLACE VIEW StudentPayment_Schedule AS
 CREATE OR REPLACE VIEW SchoolStudentRefundable AS
   SELECT i.InstallmentID, i.StudentID,
          i.PaidAmount - COALESCE((SELECT SUM(l.RefundAmount) FROM SchoolStudentRefundLines l JOIN SchoolStudentRefunds x ON x.ShID = l.ShID
-                                  WHERE l.InstallmentID = i.InstallmentID AND x.IsCancelled = 0), 0) AS RefundableAmount
+                                  WHERE l.InstallmentID = i.InstallmentID AND x.IsCancelled = 'N'), 0) AS RefundableAmount
   FROM FeeInstallments i WHERE i.IsDeleted = 0 AND i.WaivedAt IS NULL;
 -- Refunds post discount lines to the school's discount head: the account the discount posting rule names.
 CREATE OR REPLACE VIEW SchoolOptions AS

@@ -486,7 +486,7 @@ public sealed class StudentRefundService
             "SchoolStudentRefund", request.RefundDate,
             request.CurrencyID, baseCurId, rate,
             request.CostCenterID, request.Notes, userId,
-            fy.FiscalYearID, tempLines, "HND.Student_Refund");
+            fy.FiscalYearID, tempLines);
 
         return shId;
     }
