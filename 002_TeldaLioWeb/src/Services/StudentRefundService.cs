@@ -526,9 +526,9 @@ public sealed class StudentRefundService
             // A missing fiscal year row reads as open (0).
             if (isClosed == 1) throw new InvalidOperationException("سال مالی مرتبط بسته شده است. قبل از لغو سند، سال مالی را باز کنید.");
 
-            // Any receipt allocation on an installment of this refund blocks cancellation,
-            // whichever document created it.
-            await using var ayCmd = conn.CreateCommand("SELECT COUNT(*) FROM SchoolReceiptAllocations WHERE InstallmentID IN (SELECT InstallmentID FROM SchoolStudentRefundLines WHERE ShID = @id)", tx);
+            // A receipt allocation on an installment of this refund blocks cancellation, unless it
+            // is the original allocation that a line of this refund was refunded from.
+            await using var ayCmd = conn.CreateCommand("SELECT COUNT(*) FROM SchoolReceiptAllocations a WHERE a.InstallmentID IN (SELECT InstallmentID FROM SchoolStudentRefundLines WHERE ShID = @id) AND NOT EXISTS (SELECT 1 FROM SchoolStudentRefundLines l WHERE l.ShID = @id AND l.InstallmentID = a.InstallmentID AND l.OriginalReceiptID = a.ReceiptID)", tx);
             ayCmd.Parameters.AddWithValue("@id", shId);
             if (Convert.ToInt32(await ayCmd.ExecuteScalarAsync() ?? 0) > 0)
             {

@@ -236,26 +236,43 @@ public sealed class FeesTests(AppFixture app)
     }
 
     [Fact]
-    public async Task A_refund_is_checked_against_what_was_paid_on_the_students_own_installment()
+    public async Task A_refund_is_checked_against_what_was_paid_on_the_students_own_installment_and_is_cancelled_back()
     {
         var admin = await app.AdminAsync();
         var year = await YearAsync(admin);
-        var plans = await OnAPlanAsync(admin, await StudentAsync(admin, year), await StudentAsync(admin, year));
+        var payer = await StudentAsync(admin, year);
+        var plans = await OnAPlanAsync(admin, payer, await StudentAsync(admin, year));
+        await RuleAsync(admin, "300-تخفیفات-کاهنده-فروش");
+        await RuleAsync(admin, "STUDENT_REFUND_REVENUE");
         var installment = (await InstallmentsAsync(admin, plans[0].Student))[0].GetProperty("InstallmentID").GetInt32();
         var cash = await CashBoxAsync(admin);
         var center = await CenterAsync(admin);
         Assert.True((await JsonAsync(await admin.GetAsync("/api/school/student-refunds/permissions"))).GetProperty("canView").GetBoolean());
 
-        async Task<string> Refund(int student, string treatment) => await (await admin.PostAsJsonAsync("/api/school/student-refunds", new
+        async Task<string> Refund(int student, string treatment, decimal amount = 10000, int? receipt = null) => await (await admin.PostAsJsonAsync("/api/school/student-refunds", new
         {
             studentID = student, refundDate = "2026-12-01", cashBoxAccountID = cash, costCenterID = center, currencyID = 1, exchangeRate = 1, refundReasonCode = "OVER_PAYMENT",
-            lines = new[] { new { installmentID = installment, refundAmount = 10000, accountingTreatment = treatment } },
+            lines = new[] { new { installmentID = installment, originalReceiptID = receipt, refundAmount = amount, accountingTreatment = treatment } },
         })).Content.ReadAsStringAsync();
         Assert.Contains("(0)", await Refund(plans[0].Student, "CreditStudentBalance"));
         Assert.Contains("ردیف 1", await Refund(plans[1].Student, "CreditStudentBalance"));
         Assert.Contains("ردیف 1", await Refund(plans[0].Student, "Bogus"));
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/school/student-refunds/99999999/cancel", new { reason = "خطأ" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/school/student-refunds/99999999/cancel", new { reason = "" })).StatusCode);
+
+        // Paid by a receipt (its allocation) with the cash in the box, the installment is refunded in full; the refund is
+        // cancelled despite that allocation, and then counts no more.
+        var receipt = Convert.ToInt32(await InventorySeed.ScalarAsync(app, "INSERT INTO StudentReceipts (StudentID, ReceiptDate, ReceiptAmount) VALUES (@s, '2026-11-01', 300000); SELECT LAST_INSERT_ID();", ("@s", plans[0].Student)));
+        await InventorySeed.ScalarAsync(app, "INSERT INTO StudentFeeInstallmentReceipt (StudentFeeInstallmentID, ReceiptID, Amount) VALUES (@i, @r, 300000); "
+            + "INSERT INTO tuitiontransactions (StudentInstallmentId, Amount) VALUES (@i, 300000); UPDATE FeeInstallments SET PaidAmount = 300000 WHERE InstallmentID = @i", ("@i", installment), ("@r", receipt));
+        await JsonAsync(await admin.PostAsJsonAsync("/api/accounting/journal-entries", new
+        {
+            entryDate = "2026-11-01", entryType = 2, status = "Final", notes = "receipt " + Tag, currencyID = 1, baseCurrencyID = 1, exchangeRate = 1,
+            lines = new[] { (cash, 300000, 0), (payer.GetProperty("accountID").GetInt32(), 0, 300000) }.Select(l => new { accountID = l.Item1, debitBC = l.Item2, creditBC = l.Item3, debitFC = 0, creditFC = 0, notes = "", noPaper = "" }),
+        }));
+        var refund = JsonDocument.Parse(await Refund(plans[0].Student, "CreditStudentBalance", 300000, receipt)).RootElement.GetProperty("header").GetProperty("shID").GetInt32();
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync($"/api/school/student-refunds/{refund}/cancel", new { reason = "خطأ" })).StatusCode);
+        Assert.Contains("\"shID\"", await Refund(plans[0].Student, "CreditStudentBalance", 300000, receipt));
     }
 
     [Fact]
