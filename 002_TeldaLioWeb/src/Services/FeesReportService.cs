@@ -384,7 +384,7 @@ ORDER BY SUM(i.AmountRemaining) DESC, s.FullName";
             // "paid" means the student has invoices, nothing remains, and something was actually
             // paid. Fully discounted students with zero paid are excluded.
             case "paid": where.Add("t.NumberOfInvoices > 0"); where.Add("t.TotalRemaining = 0"); where.Add("t.TotalAmountPaid > 0"); break;
-            case "overdue": where.Add("t.HasOverdue = 1"); break;
+            case "overdue": where.Add("t.HasOverdue > 0"); break;
             default: where.Add("(t.NumberOfInvoices > 0 OR t.TotalAmountDue > 0)"); break;
         }
         var whereClause = string.Join(" AND ", where);
@@ -408,10 +408,10 @@ FROM (
          IFNULL(SUM(i.AmountDue),0) - IFNULL(SUM(i.DiscountTotal),0)         AS NetFeesDue,
          IFNULL(SUM(i.TotalPaid),0)                                          AS TotalAmountPaid,
          IFNULL(SUM(i.AmountRemaining),0)                                     AS TotalRemaining,
-         SUM(CASE WHEN i.Status='Unpaid' AND i.DueDate < CURDATE() THEN i.AmountRemaining ELSE 0 END) AS TotalOverdueAmount,
+         SUM(CASE WHEN i.Status IN ('Unpaid','Overdue') AND i.DueDate < CURDATE() THEN i.AmountRemaining ELSE 0 END) AS TotalOverdueAmount,
          COUNT(DISTINCT i.InvoiceID)                                         AS NumberOfInvoices,
          MAX(i.DueDate)                                                      AS LatestDueDate,
-         SUM(CASE WHEN i.Status='Unpaid' AND i.DueDate < CURDATE() THEN 1 ELSE 0 END) AS HasOverdue,
+         SUM(CASE WHEN i.Status IN ('Unpaid','Overdue') AND i.DueDate < CURDATE() THEN 1 ELSE 0 END) AS HasOverdue,
          SUM(CASE WHEN i.Status IN ('Unpaid','Partial','Overdue') THEN 1 ELSE 0 END) AS ActiveOverdue,
          0 AS PerformanceTotal,
          '' AS LastPaymentStatus

@@ -172,8 +172,9 @@ public sealed class FeesTests(AppFixture app)
         var approved = (await admin.GetFromJsonAsync<JsonElement>($"/api/school/discounts?studentId={student}&status=APPROVED")).GetProperty("items")[0];
         Assert.Equal((journal, "2026-2027"), (approved.GetProperty("journalID").GetInt32(), approved.GetProperty("yearName").GetString()));
         Assert.Equal([240000m, 300000m], (await InstallmentsAsync(admin, student)).Select(i => i.GetProperty("NetDue").GetDecimal()));
-        var summary = (await admin.GetFromJsonAsync<JsonElement>("/api/fees-report/students-summary")).GetProperty("items").EnumerateArray().Single(i => i.GetProperty("studentID").GetInt32() == student);
-        Assert.Equal((600000m, 60000m, 540000m), (summary.GetProperty("originalFees").GetDecimal(), summary.GetProperty("discountAmount").GetDecimal(), summary.GetProperty("netFees").GetDecimal()));
+        var summary = (await admin.GetFromJsonAsync<JsonElement>("/api/fees-report/students-summary?reportType=overdue")).GetProperty("items").EnumerateArray().Single(i => i.GetProperty("studentID").GetInt32() == student);
+        Assert.Equal((600000m, 60000m, 540000m, 540000m), (summary.GetProperty("originalFees").GetDecimal(), summary.GetProperty("discountAmount").GetDecimal(),
+            summary.GetProperty("netFees").GetDecimal(), summary.GetProperty("overdueAmount").GetDecimal()));
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/school/discounts/{percent}/approve", new { })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/school/discounts/{percent}/cancel", new { reason = "" })).StatusCode);
         Assert.True((await admin.PostAsJsonAsync($"/api/school/discounts/{percent}/cancel", new { reason = "خطأ" })).IsSuccessStatusCode);
