@@ -571,9 +571,9 @@ SELECT st.student_id, st.full_name, st.admission_number, c.class_name, sec.secti
        SUM(CASE WHEN l.attendance_status = 'Late' THEN 1 ELSE 0 END) AS late_count,
        SUM(CASE WHEN l.attendance_status = 'Excused' THEN 1 ELSE 0 END) AS excused_count
   FROM students st
-  LEFT JOIN attendance_lines l ON l.student_id = st.student_id
-  LEFT JOIN attendance_sessions s ON s.attendance_session_id = l.attendance_session_id
-       AND s.academic_year_id = @Year
+  LEFT JOIN (attendance_lines l
+  JOIN attendance_sessions s ON s.attendance_session_id = l.attendance_session_id
+       AND s.academic_year_id = @Year) ON l.student_id = st.student_id
   LEFT JOIN classes c ON c.class_id = st.class_id
   LEFT JOIN sections sec ON sec.section_id = st.section_id
  WHERE st.academic_year_id = @Year " + (whereStr.Length > 0 ? "AND " + whereStr : "") + @"
@@ -616,7 +616,7 @@ SELECT s.student_id, s.full_name, s.admission_number, c.class_name, sec.section_
        SUM(CASE WHEN l.attendance_status = 'Absent' THEN 1 ELSE 0 END) AS absent_days
   FROM students s
   JOIN attendance_lines l ON l.student_id = s.student_id
-  JOIN attendance_sessions ses ON ses.attendance_session_id = l.attendance_session_id
+  JOIN attendance_sessions ses ON ses.attendance_session_id = l.attendance_session_id AND ses.academic_year_id = @Year
   LEFT JOIN classes c ON c.class_id = s.class_id
   LEFT JOIN sections sec ON sec.section_id = s.section_id
  WHERE s.academic_year_id = @Year

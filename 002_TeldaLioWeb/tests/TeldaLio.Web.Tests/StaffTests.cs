@@ -28,14 +28,14 @@ public sealed class StaffTests(AppFixture app)
         => (await PostJson(client, Staff, StaffBody(Unique("S-"), name))).GetProperty("staffID").GetInt32();
 
     /// <summary>A student registered through the students part, in the given class or in none.</summary>
-    private static async Task<int> AddStudentAsync(HttpClient client, int? gradeID = null, int? classID = null, int? sectionID = null)
+    private static async Task<int> AddStudentAsync(HttpClient client, int? gradeID = null, int? classID = null, int? sectionID = null, int? yearID = null)
     {
         var phone = "0781" + Random.Shared.Next(1000000, 9999999);
         return (await PostJson(client, "/api/students", new
         {
             studentCode = "", fullNameAr = Unique("Pupil "), gender = "Male", birthDate = "2015-03-01", phone, address = "Baghdad",
             guardianName = Unique("Guardian "), guardianPhone = "0770" + phone[^7..], relationType = "Father",
-            academicYearID = await YearAsync(client), gradeID, classID, sectionID,
+            academicYearID = yearID ?? await YearAsync(client), gradeID, classID, sectionID,
         })).GetProperty("studentID").GetInt32();
     }
 
@@ -307,6 +307,15 @@ public sealed class StaffTests(AppFixture app)
         Assert.Contains((await client.GetFromJsonAsync<JsonElement>("/api/attendance/today")).EnumerateArray(),
             a => a.GetProperty("StudentID").GetInt32() == student && a.GetProperty("AttendanceType").GetString() == "Late");
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/attendance/qr-scan", new { studentID = int.MaxValue })).StatusCode);
+        // A past year's pupil promoted into this one: that year's absence report counts only its own session, not today's scan.
+        var old = (await PostJson(client, "/api/structure/academic-years", new { yearName = "O-" + tag, startDate = "2025-09-01", endDate = "2026-06-30", isActive = false, isClosed = false, notes = "" })).GetProperty("academicYearID").GetInt32();
+        var oldCls = (await PostJson(client, "/api/structure/classes", new { academicYearID = old, gradeID = grade, classCode = "O" + tag, className = "0A " + tag, capacity = 30, isActive = true })).GetProperty("classID").GetInt32();
+        var elder = await AddStudentAsync(client, grade, oldCls, yearID: old);
+        await PostJson(client, $"{attendance}/sessions", new { academicYearID = old, classID = oldCls, attendanceDate = "2026-03-01", lines = new[] { new { studentID = elder, attendanceStatus = "Absent", notes = "" } } });
+        Assert.Equal(1, (await PostJson(client, "/api/school/promotion/execute", new { sourceYearID = old, targetYearID = year, targetGradeID = grade, targetClassID = cls, studentIDs = new[] { elder } })).GetProperty("promoted").GetInt32());
+        await PostJson(client, "/api/attendance/qr-scan", new { studentID = elder, status = "Present" });
+        var past = Assert.Single((await client.GetFromJsonAsync<JsonElement>($"{attendance}/report/absences?yearId={old}")).EnumerateArray());
+        Assert.Equal((1, 1, 0), (past.GetProperty("totalSessions").GetInt32(), past.GetProperty("absentCount").GetInt32(), past.GetProperty("presentCount").GetInt32()));
         // Deleting the pupil for good takes its class attendance lines with it.
         Assert.True((await client.DeleteAsync($"/api/students/{student}?reason=left")).IsSuccessStatusCode);
         Assert.True((await client.DeleteAsync($"/api/students/{student}/hard")).IsSuccessStatusCode);
