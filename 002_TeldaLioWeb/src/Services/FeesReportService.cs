@@ -396,12 +396,12 @@ ORDER BY SUM(i.AmountRemaining) DESC, s.FullName";
         cmd.CommandText = $@"SELECT
     t.StudentID, t.StudentCode, t.FullName AS StudentName,
     sy.YearName, sty.StageName, g.GradeID, g.GradeName,
-    ss.SectionID, ss.SectionName, t.LastUpdatedDate,
+    ss.SectionID, ss.SectionName, t.LastUpdatedDate, t.GuardianName, t.GuardianPhone,
     t.TotalAmountDue, t.TotalDiscount, t.NetFeesDue,
     t.TotalAmountPaid, t.TotalRemaining, t.TotalOverdueAmount,
-    t.NumberOfInvoices, t.LatestDueDate, t.PerformanceTotal, t.LastPaymentStatus
+    t.NumberOfInvoices, t.HasOverdue, t.EarliestDueDate, t.PerformanceTotal, t.LastPaymentStatus
 FROM (
-  SELECT s.StudentID, s.StudentCode, s.FullName,
+  SELECT s.StudentID, s.StudentCode, s.FullName, s.GuardianName, s.GuardianMobile AS GuardianPhone,
          e.EnrollmentID, e.AcademicYearID, e.GradeID, e.SectionID, e.UpdatedAt AS LastUpdatedDate,
          IFNULL(SUM(i.AmountDue),0)                                          AS TotalAmountDue,
          IFNULL(SUM(i.DiscountTotal),0)                                      AS TotalDiscount,
@@ -410,7 +410,7 @@ FROM (
          IFNULL(SUM(i.AmountRemaining),0)                                     AS TotalRemaining,
          SUM(CASE WHEN i.Status IN ('Unpaid','Overdue') AND i.DueDate < CURDATE() THEN i.AmountRemaining ELSE 0 END) AS TotalOverdueAmount,
          COUNT(DISTINCT i.InvoiceID)                                         AS NumberOfInvoices,
-         MAX(i.DueDate)                                                      AS LatestDueDate,
+         MIN(i.DueDate)                                                      AS EarliestDueDate,
          SUM(CASE WHEN i.Status IN ('Unpaid','Overdue') AND i.DueDate < CURDATE() THEN 1 ELSE 0 END) AS HasOverdue,
          SUM(CASE WHEN i.Status IN ('Unpaid','Partial','Overdue') THEN 1 ELSE 0 END) AS ActiveOverdue,
          0 AS PerformanceTotal,
@@ -418,7 +418,7 @@ FROM (
   FROM fee_invoices i
   INNER JOIN sis_students s ON s.StudentID = i.StudentID AND s.IsDeleted = 0
   LEFT  JOIN sis_enrollments e ON e.EnrollmentID = i.EnrollmentID{yearJoin}
-  GROUP BY s.StudentID, s.StudentCode, s.FullName, e.EnrollmentID, e.AcademicYearID, e.GradeID, e.SectionID, e.UpdatedAt
+  GROUP BY s.StudentID, s.StudentCode, s.FullName, s.GuardianName, s.GuardianMobile, e.EnrollmentID, e.AcademicYearID, e.GradeID, e.SectionID, e.UpdatedAt
 ) t
 LEFT  JOIN sis_academic_years sy   ON sy.AcademicYearID = t.AcademicYearID
 LEFT  JOIN sis_grades         g    ON g.GradeID          = t.GradeID
@@ -449,9 +449,9 @@ ORDER BY g.GradeOrder, ss.SectionName, t.FullName";
             sumRem     += remaining;
             sumOverdue += overdueAmt;
 
-            var latestDueOrd = reader.GetOrdinal("LatestDueDate");
-            // LatestDueDate is null only when the group has no due dates.
-            DateTime? latestDue = reader.IsDBNull(latestDueOrd) ? null : reader.GetDateTime(latestDueOrd);
+            var earliestDueOrd = reader.GetOrdinal("EarliestDueDate");
+            // EarliestDueDate is null only when the group has no due dates.
+            DateTime? earliestDue = reader.IsDBNull(earliestDueOrd) ? null : reader.GetDateTime(earliestDueOrd);
 
             var lastPayOrd = reader.GetOrdinal("LastPaymentStatus");
             var lastPay    = reader.IsDBNull(lastPayOrd) ? null : reader.GetString(lastPayOrd);
@@ -464,11 +464,11 @@ ORDER BY g.GradeOrder, ss.SectionName, t.FullName";
                 DbRows.Text(reader, "GradeName"),
                 DbRows.Text(reader, "SectionName"),
                 DbRows.Text(reader, "YearName"),
-                DbRows.Text(reader, "LastUpdatedDate"),
-                DbRows.Text(reader, "LastUpdatedDate"),
+                DbRows.Text(reader, "GuardianName"),
+                DbRows.Text(reader, "GuardianPhone"),
                 totalDue, discount, net, paid, remaining, overdueAmt,
-                Convert.ToInt32(reader.GetValue(reader.GetOrdinal("NumberOfInvoices")) ?? 0),
-                latestDue,
+                Convert.ToInt32(reader.GetValue(reader.GetOrdinal("HasOverdue")) ?? 0),
+                earliestDue,
                 DbRows.Decimal(reader, "PerformanceTotal"),
                 reader.GetString(reader.GetOrdinal("LastPaymentStatus")),
                 lastPay));

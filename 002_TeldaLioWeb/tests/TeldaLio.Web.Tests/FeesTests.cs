@@ -154,7 +154,7 @@ public sealed class FeesTests(AppFixture app)
     {
         var admin = await app.AdminAsync();
         await RuleAsync(admin, "300-تخفیفات-کاهنده-فروش");
-        var (student, _, _) = (await OnAPlanAsync(admin, await StudentAsync(admin, await YearAsync(admin))))[0];
+        var (student, _, _) = (await OnAPlanAsync(admin, await StudentAsync(admin, await YearAsync(admin), guardian: "ولي " + Tag)))[0];
         Assert.True((await JsonAsync(await admin.GetAsync("/api/school/discounts/permissions"))).GetProperty("canApprove").GetBoolean());
         Assert.Contains((await admin.GetFromJsonAsync<JsonElement>("/api/school/discounts/reasons")).EnumerateArray(), r => r.GetProperty("key").GetString() == "Sibling");
 
@@ -175,6 +175,8 @@ public sealed class FeesTests(AppFixture app)
         var summary = (await admin.GetFromJsonAsync<JsonElement>("/api/fees-report/students-summary?reportType=overdue")).GetProperty("items").EnumerateArray().Single(i => i.GetProperty("studentID").GetInt32() == student);
         Assert.Equal((600000m, 60000m, 540000m, 540000m), (summary.GetProperty("originalFees").GetDecimal(), summary.GetProperty("discountAmount").GetDecimal(),
             summary.GetProperty("netFees").GetDecimal(), summary.GetProperty("overdueAmount").GetDecimal()));
+        Assert.Equal(("ولي " + Tag, "2026-09-15T00:00:00"), (summary.GetProperty("guardianName").GetString(), summary.GetProperty("earliestDueDate").GetString()));
+        Assert.Matches("^0772[0-9]{7}$", summary.GetProperty("guardianPhone").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/school/discounts/{percent}/approve", new { })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/school/discounts/{percent}/cancel", new { reason = "" })).StatusCode);
         Assert.True((await admin.PostAsJsonAsync($"/api/school/discounts/{percent}/cancel", new { reason = "خطأ" })).IsSuccessStatusCode);
@@ -276,6 +278,8 @@ public sealed class FeesTests(AppFixture app)
         var refund = JsonDocument.Parse(await Refund(plans[0].Student, "CreditStudentBalance", 300000, receipt)).RootElement.GetProperty("header").GetProperty("shID").GetInt32();
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync($"/api/school/student-refunds/{refund}/cancel", new { reason = "خطأ" })).StatusCode);
         Assert.Contains("\"shID\"", await Refund(plans[0].Student, "CreditStudentBalance", 300000, receipt));
+        // With its first installment paid, only the pupil's second one is overdue.
+        Assert.Equal(1, (await admin.GetFromJsonAsync<JsonElement>("/api/fees-report/students-summary")).GetProperty("items").EnumerateArray().Single(i => i.GetProperty("studentID").GetInt32() == plans[0].Student).GetProperty("overdueCount").GetInt32());
     }
 
     [Fact]
