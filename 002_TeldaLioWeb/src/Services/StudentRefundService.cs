@@ -67,6 +67,7 @@ public sealed class StudentRefundService
             $@"SELECT x.ShID, x.ShNo, x.ShCode, x.RefundDate, x.StudentID,
                       s.StudentCode, s.FullName AS StudentName,
                       x.ExchangeRate, x.TotalAmountFC, x.TotalAmountBC,
+                      x.CashBoxAccountID, cb.AccountName AS CashBoxName, x.CurrencyID, cu.CurrencyCode, x.Notes, u.UserName,
                       x.FiscalYearID, fy.FiscalYearName, x.CostCenterID,
                       cc.CostCenterName, x.RefundReasonCode, x.RefundReasonText,
                       x.IsCancelled, x.CancelReason, x.CreatedAt, x.CreatedBy
@@ -74,6 +75,9 @@ public sealed class StudentRefundService
                LEFT JOIN Students s ON s.StudentID=x.StudentID
                LEFT JOIN FiscalYears fy ON fy.FiscalYearID=x.FiscalYearID
                LEFT JOIN CostCenters cc ON cc.CostCenterID=x.CostCenterID
+               LEFT JOIN accounts cb ON cb.AccountID=x.CashBoxAccountID
+               LEFT JOIN currency cu ON cu.CurrencyID=x.CurrencyID
+               LEFT JOIN users u ON u.UserID=x.CreatedBy
                WHERE x.SourceTable='{EntrySourceRefund}'{where}
                ORDER BY x.ShID DESC LIMIT @p OFFSET @o");
         AddParams(dataCmd, studentId, from, to, q);
@@ -95,14 +99,14 @@ public sealed class StudentRefundService
                 DbRows.Int(r, "ShID"), DbRows.Long(r, "ShNo"), DbRows.Text(r, "ShCode"), DbRows.DateVal(r, "RefundDate"),
                 DbRows.Int(r, "StudentID"),
                 DbRows.Text(r, "StudentCode"), DbRows.Text(r, "StudentName"),
-                amountBC, totalFC,
-                DbRows.Int(r, "FiscalYearID"), DbRows.Text(r, "FiscalYearName"),
-                DbRows.Int(r, "CostCenterID"), DbRows.Text(r, "CostCenterName"),
+                totalFC, amountBC,
+                DbRows.Int(r, "CashBoxAccountID"), DbRows.Text(r, "CashBoxName"),
+                DbRows.Int(r, "CurrencyID"), DbRows.Text(r, "CurrencyCode"),
                 rate, reasonCode,
                 ReasonLabels.GetValueOrDefault(reasonCode, reasonCode),
-                "",
-                DbRows.Text(r, "CancelReason"), DbRows.Text(r, "IsCancelled"), DbRows.Text(r, "CreatedBy"),
-                null, null));
+                DbRows.Text(r, "RefundReasonText"),
+                DbRows.Text(r, "Notes"), DbRows.Text(r, "IsCancelled"), DbRows.Text(r, "UserName"),
+                DbRows.Text(r, "CostCenterName"), null));
         }
         return (items, total);
     }
@@ -116,6 +120,7 @@ public sealed class StudentRefundService
             @"SELECT x.ShID, x.ShNo, x.ShCode, x.RefundDate, x.StudentID,
                      s.StudentCode, s.FullName AS StudentName,
                      x.ExchangeRate, x.TotalAmountFC, x.TotalAmountBC,
+                     x.CashBoxAccountID, cb.AccountName AS CashBoxName, x.CurrencyID, cu.CurrencyCode, x.Notes, u.UserName,
                      x.FiscalYearID, fy.FiscalYearName, x.CostCenterID,
                      cc.CostCenterName, x.RefundReasonCode, x.RefundReasonText,
                      x.IsCancelled, x.CancelReason, x.CreatedAt, x.CreatedBy,
@@ -124,6 +129,9 @@ public sealed class StudentRefundService
               LEFT JOIN Students s ON s.StudentID=x.StudentID
               LEFT JOIN FiscalYears fy ON fy.FiscalYearID=x.FiscalYearID
               LEFT JOIN CostCenters cc ON cc.CostCenterID=x.CostCenterID
+              LEFT JOIN accounts cb ON cb.AccountID=x.CashBoxAccountID
+              LEFT JOIN currency cu ON cu.CurrencyID=x.CurrencyID
+              LEFT JOIN users u ON u.UserID=x.CreatedBy
               WHERE x.ShID=@id";
         await using var hCmd = conn.CreateCommand(hSql);
         hCmd.Parameters.AddWithValue("@id", shId);
@@ -140,15 +148,14 @@ public sealed class StudentRefundService
             DbRows.Int(hr, "ShID"), DbRows.Long(hr, "ShNo"), DbRows.Text(hr, "ShCode"), DbRows.DateVal(hr, "RefundDate"),
             DbRows.Int(hr, "StudentID"),
             DbRows.Text(hr, "StudentCode"), DbRows.Text(hr, "StudentName"),
-            amountBC2, totalFC2,
-            DbRows.Int(hr, "FiscalYearID"), DbRows.Text(hr, "FiscalYearName"),
-            DbRows.Int(hr, "CostCenterID"), DbRows.Text(hr, "CostCenterName"),
+            totalFC2, amountBC2,
+            DbRows.Int(hr, "CashBoxAccountID"), DbRows.Text(hr, "CashBoxName"),
+            DbRows.Int(hr, "CurrencyID"), DbRows.Text(hr, "CurrencyCode"),
             rate2, reasonCode,
             ReasonLabels.GetValueOrDefault(reasonCode, reasonCode),
             hr.IsDBNull(hr.GetOrdinal("RefundReasonText")) ? null : DbRows.Text(hr, "RefundReasonText"),
-            DbRows.Text(hr, "CancelReason"), DbRows.Text(hr, "IsCancelled"), DbRows.Text(hr, "CreatedBy"),
-            hr.IsDBNull(hr.GetOrdinal("ApprovedAt")) ? null : DbRows.Text(hr, "ApprovedAt"),
-            hr.IsDBNull(hr.GetOrdinal("ApprovedBy")) ? null : DbRows.Text(hr, "ApprovedBy"));
+            DbRows.Text(hr, "Notes"), DbRows.Text(hr, "IsCancelled"), DbRows.Text(hr, "UserName"),
+            DbRows.Text(hr, "CostCenterName"), null);
         await hr.CloseAsync();
 
         const string lSql =

@@ -254,9 +254,9 @@ public sealed class FeesTests(AppFixture app)
         var center = await CenterAsync(admin);
         Assert.True((await JsonAsync(await admin.GetAsync("/api/school/student-refunds/permissions"))).GetProperty("canView").GetBoolean());
 
-        async Task<string> Refund(int student, string treatment, decimal amount = 10000, int? receipt = null) => await (await admin.PostAsJsonAsync("/api/school/student-refunds", new
+        async Task<string> Refund(int student, string treatment, decimal amount = 10000, int? receipt = null, int currency = 1) => await (await admin.PostAsJsonAsync("/api/school/student-refunds", new
         {
-            studentID = student, refundDate = "2026-12-01", cashBoxAccountID = cash, costCenterID = center, currencyID = 1, exchangeRate = 1, refundReasonCode = "OVER_PAYMENT",
+            studentID = student, refundDate = "2026-12-01", cashBoxAccountID = cash, costCenterID = center, currencyID = currency, exchangeRate = currency == 1 ? 1 : 2, refundReasonCode = "OVER_PAYMENT",
             lines = new[] { new { installmentID = installment, originalReceiptID = receipt, refundAmount = amount, accountingTreatment = treatment } },
         })).Content.ReadAsStringAsync();
         Assert.Contains("(0)", await Refund(plans[0].Student, "CreditStudentBalance"));
@@ -277,9 +277,21 @@ public sealed class FeesTests(AppFixture app)
         }));
         var refund = JsonDocument.Parse(await Refund(plans[0].Student, "CreditStudentBalance", 300000, receipt)).RootElement.GetProperty("header").GetProperty("shID").GetInt32();
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync($"/api/school/student-refunds/{refund}/cancel", new { reason = "خطأ" })).StatusCode);
-        Assert.Contains("\"shID\"", await Refund(plans[0].Student, "CreditStudentBalance", 300000, receipt));
+        var again = JsonDocument.Parse(await Refund(plans[0].Student, "CreditStudentBalance", 300000, receipt)).RootElement.GetProperty("header").GetProperty("shID").GetInt32();
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync($"/api/school/student-refunds/{again}/cancel", new { reason = "خطأ" })).StatusCode);
         // With its first installment paid, only the pupil's second one is overdue.
         Assert.Equal(1, (await admin.GetFromJsonAsync<JsonElement>("/api/fees-report/students-summary")).GetProperty("items").EnumerateArray().Single(i => i.GetProperty("studentID").GetInt32() == plans[0].Student).GetProperty("overdueCount").GetInt32());
+        // A refund in a currency at rate 2 reads back its own total, half of it in base, its cash box, currency, centre and
+        // user; a cancelled one its own notes, not the cancel reason.
+        var dollar = Convert.ToInt32(await InventorySeed.ScalarAsync(app, "INSERT INTO currency (CurrencyCode, CurrencyName, RateToBase) VALUES (@c, 'Test', 2); SELECT LAST_INSERT_ID();", ("@c", "R" + Tag)));
+        var foreign = JsonDocument.Parse(await Refund(plans[0].Student, "CreditStudentBalance", 1000, receipt, dollar)).RootElement.GetProperty("header");
+        object Read(JsonElement h) => (h.GetProperty("totalAmountFC").GetDecimal(), h.GetProperty("totalAmountBC").GetDecimal(), h.GetProperty("cashBoxAccountID").GetInt32(),
+            h.GetProperty("cashBoxName").GetString(), h.GetProperty("currencyCode").GetString(), h.GetProperty("centerName").GetString(), h.GetProperty("userName").GetString());
+        Assert.Equal((1000m, 500m, cash, "صندوق " + Tag, "R" + Tag, "Centre " + Tag, AppFixture.AdminUser), Read(foreign));
+        var listed = (await admin.GetFromJsonAsync<JsonElement>($"/api/school/student-refunds?studentId={plans[0].Student}")).GetProperty("items").EnumerateArray().ToList();
+        Assert.Equal(Read(foreign), Read(listed[0]));
+        var cancelled = listed.Single(i => i.GetProperty("shID").GetInt32() == refund);
+        Assert.Equal(("", "Y"), (cancelled.GetProperty("notes").GetString(), cancelled.GetProperty("shStatus").GetString()));
     }
 
     [Fact]
