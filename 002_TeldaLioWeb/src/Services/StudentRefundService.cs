@@ -179,7 +179,7 @@ public sealed class StudentRefundService
             var treatment = DbRows.Text(lr, "TreatmentMode");
             allocs.Add(new StudentRefundDetail(
                 DbRows.Int(lr, "SHLID"), DbRows.Int(lr, "InstallmentID"),
-                DbRows.Text(lr, "FeeTypeCode"), DbRows.Int(lr, "InstallmentNo"),
+                DbRows.Text(lr, "FeeTypeName"), DbRows.Int(lr, "InstallmentNo"),
                 DbRows.DateVal(lr, "InstallmentDate"), DbRows.Decimal(lr, "RefundAmount"),
                 treatment,
                 TreatmentLabels.GetValueOrDefault(treatment, treatment),

@@ -292,6 +292,8 @@ public sealed class FeesTests(AppFixture app)
         Assert.Equal(Read(foreign), Read(listed[0]));
         var cancelled = listed.Single(i => i.GetProperty("shID").GetInt32() == refund);
         Assert.Equal(("", "Y"), (cancelled.GetProperty("notes").GetString(), cancelled.GetProperty("shStatus").GetString()));
+        Assert.Equal(await InventorySeed.ScalarAsync(app, "SELECT f.FeeName FROM FeeInstallments i JOIN fin_fee_item f ON f.FeeItemID = i.FeeItemID WHERE i.InstallmentID = @i", ("@i", installment)),
+            (await admin.GetFromJsonAsync<JsonElement>($"/api/school/student-refunds/{refund}")).GetProperty("allocations")[0].GetProperty("feeName").GetString());
     }
 
     [Fact]
