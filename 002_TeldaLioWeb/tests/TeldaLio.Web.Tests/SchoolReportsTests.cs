@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using MySqlConnector;
 
 namespace TeldaLio.Web.Tests;
 
@@ -108,16 +107,11 @@ public sealed class SchoolReportsTests(AppFixture app)
         Assert.Equal((2, 30), (gradeRow.GetProperty("students").GetInt32(), gradeRow.GetProperty("capacity").GetInt32()));
         // Retention: three enrolments closed in a prior year, one of whose pupils is active again in the
         // current year (the year table the demo data writes) beside a new pupil.
-        await using (var conn = await InventorySeed.OpenAsync(app))
-        await using (var cmd = new MySqlCommand("""
+        await InventorySeed.ScalarAsync(app, """
             INSERT INTO sch_academic_years (AcademicYearID, AcademicYearName, StartDate, EndDate, IsCurrent) VALUES (@y, 'R', '2026-09-01', '2027-06-30', 1);
             INSERT INTO StudentEnrollments (StudentID, AcademicYearID, Status) VALUES (@y, @y, 'Active'), (@y + 1, @y, 'Active'),
               (@y, @y - 1, 'logout'), (@y + 2, @y - 1, 'logout'), (@y + 3, @y - 1, 'waiting')
-            """, conn))
-        {
-            cmd.Parameters.AddWithValue("@y", Random.Shared.Next(1_000_000, 2_000_000));
-            await cmd.ExecuteNonQueryAsync();
-        }
+            """, ("@y", Random.Shared.Next(1_000_000, 2_000_000)));
         var later = await admin.GetFromJsonAsync<JsonElement>("/api/school/reports/statistics");
         int Gain(string p) => later.GetProperty(p).GetInt32() - stats.GetProperty(p).GetInt32();
         Assert.Equal((3, 1), (Gain("previousYearStudents"), Gain("retainedStudents")));
