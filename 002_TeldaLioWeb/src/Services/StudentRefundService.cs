@@ -68,12 +68,11 @@ public sealed class StudentRefundService
                       s.StudentCode, s.FullName AS StudentName,
                       x.ExchangeRate, x.TotalAmountFC, x.TotalAmountBC,
                       x.CashBoxAccountID, cb.AccountName AS CashBoxName, x.CurrencyID, cu.CurrencyCode, x.Notes, u.UserName,
-                      x.FiscalYearID, fy.FiscalYearName, x.CostCenterID,
+                      x.CostCenterID,
                       cc.CostCenterName, x.RefundReasonCode, x.RefundReasonText,
                       x.IsCancelled, x.CancelReason, x.CreatedAt, x.CreatedBy
                FROM SchoolStudentRefunds x
                LEFT JOIN Students s ON s.StudentID=x.StudentID
-               LEFT JOIN FiscalYears fy ON fy.FiscalYearID=x.FiscalYearID
                LEFT JOIN CostCenters cc ON cc.CostCenterID=x.CostCenterID
                LEFT JOIN accounts cb ON cb.AccountID=x.CashBoxAccountID
                LEFT JOIN currency cu ON cu.CurrencyID=x.CurrencyID
@@ -121,13 +120,12 @@ public sealed class StudentRefundService
                      s.StudentCode, s.FullName AS StudentName,
                      x.ExchangeRate, x.TotalAmountFC, x.TotalAmountBC,
                      x.CashBoxAccountID, cb.AccountName AS CashBoxName, x.CurrencyID, cu.CurrencyCode, x.Notes, u.UserName,
-                     x.FiscalYearID, fy.FiscalYearName, x.CostCenterID,
+                     x.CostCenterID,
                      cc.CostCenterName, x.RefundReasonCode, x.RefundReasonText,
                      x.IsCancelled, x.CancelReason, x.CreatedAt, x.CreatedBy,
                      x.ApprovedAt, x.ApprovedBy, x.EntryNumber
               FROM SchoolStudentRefunds x
               LEFT JOIN Students s ON s.StudentID=x.StudentID
-              LEFT JOIN FiscalYears fy ON fy.FiscalYearID=x.FiscalYearID
               LEFT JOIN CostCenters cc ON cc.CostCenterID=x.CostCenterID
               LEFT JOIN accounts cb ON cb.AccountID=x.CashBoxAccountID
               LEFT JOIN currency cu ON cu.CurrencyID=x.CurrencyID
