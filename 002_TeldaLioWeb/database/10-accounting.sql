@@ -816,7 +816,7 @@ CREATE OR REPLACE VIEW v_voucher_review_all AS
            'OperationsVoucher' AS menba, COALESCE(sh.ShNoCash, 0) AS tedad_menba, sh.ReviewStatus AS status,
            (SELECT SUM(l.Bed) FROM shomarehhesabdarilist l WHERE l.Shomareh = sh.ShCode) AS rec_bed,
            (SELECT SUM(l.Bes) FROM shomarehhesabdarilist l WHERE l.Shomareh = sh.ShCode) AS rec_bes,
-           COALESCE(sh.ISBASECURRENCY, 0) AS moein_id, COALESCE(c.CurrencyCode, '') AS moein_name, sh.EXCHANGE AS mablagh,
+           COALESCE(c.CurrencyID, 0) AS moein_id, COALESCE(c.CurrencyCode, '') AS moein_name, sh.EXCHANGE AS mablagh,
            COALESCE(sh.Narr, '') AS toz_comp_name, CAST(NULL AS SIGNED) AS people_id, COALESCE(sh.NoPaper, '') AS people_name,
            COALESCE(u.UserName, '') AS hs_title, CAST(NULL AS SIGNED) AS hs_no,
            CAST(NULL AS SIGNED) AS so_id, CAST(NULL AS CHAR(100)) AS so_name, CAST(NULL AS CHAR(100)) AS origin_vi_name,
@@ -826,7 +826,7 @@ CREATE OR REPLACE VIEW v_voucher_review_all AS
            sh.ShNoCash AS cash_box_id, sh.CentercostID AS origin_vi_id, sh.CentercostID AS cr_sa_in, sh.EnterrorCode AS cr_user
     FROM shomarehhesabdari sh
     LEFT JOIN accounts cb ON cb.AccountID = sh.ShNoCash
-    LEFT JOIN tblCurrency c ON c.CurrencyID = sh.ISBASECURRENCY
+    LEFT JOIN tblCurrency c ON c.CurrencyID = (SELECT MAX(l.VAHED) FROM shomarehhesabdarilist l WHERE l.Shomareh = sh.ShCode)
     LEFT JOIN users u ON u.UserID = sh.EnterrorCode
     LEFT JOIN users ru ON ru.UserID = sh.ReviewedBy;
 

@@ -189,6 +189,12 @@ public sealed class AccountingTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync($"/api/accounting/voucher-review/{id}/review", new { notes = "again" })).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await c.PostAsJsonAsync($"/api/accounting/voucher-review/{id}/cancel", new { reason = "wrong amount" })).StatusCode);
         Assert.Equal(1000000m, (await JsonAsync(await c.GetAsync($"/api/accounting/ledger?accountId={cash}"))).GetProperty("closingBalance").GetDecimal());
+
+        // A voucher in another currency is stored as not in the base currency, and review still shows its currency.
+        var usd = Convert.ToInt32(await InventorySeed.ScalarAsync(app, "INSERT INTO currency (CurrencyCode, CurrencyName, RateToBase) VALUES (@c, 'Test', 1300); SELECT LAST_INSERT_ID();", ("@c", "V" + Tag)));
+        var foreign = (await JsonAsync(await c.PostAsJsonAsync("/api/accounting/vouchers", new { voucherDate = "2026-04-12", shType = 2, cashBoxAccountID = cash, currencyID = usd, exchangeRate = 1300, notes = "usd " + Tag, lines = new[] { new { accountID = revenue, amount = 10, notes = "x" } } }))).GetProperty("header").GetProperty("shID").GetInt32();
+        Assert.Equal(0, Convert.ToInt32(await InventorySeed.ScalarAsync(app, "SELECT ISBASECURRENCY FROM shomarehhesabdari WHERE ShCode = @i", ("@i", foreign))));
+        Assert.Equal("V" + Tag, (await JsonAsync(await c.GetAsync($"/api/accounting/voucher-review?cashBoxId={cash}"))).GetProperty("items").EnumerateArray().Single(v => v.GetProperty("shID").GetInt32() == foreign).GetProperty("currencyCode").GetString());
     }
 
     [Fact]
