@@ -479,7 +479,7 @@ WHERE l.PayrollLineID = @LId AND (@RId IS NULL OR pr.PayrollRunID = @RId);"))
             // The status is checked again inside the transaction so that two concurrent posts do
             // not both create entries. The status, the journal entry and the run update commit or
             // roll back together.
-            await using (var status = conn.CreateCommand("SELECT Status FROM payrollrun WHERE PayrollRunID=@RunId;"))
+            await using (var status = conn.CreateCommand("SELECT Status FROM payrollrun WHERE PayrollRunID=@RunId FOR UPDATE;"))
             {
                 status.Transaction = tx;
                 status.Parameters.AddWithValue("@RunId", runId);
