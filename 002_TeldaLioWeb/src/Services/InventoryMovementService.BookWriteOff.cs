@@ -95,12 +95,12 @@ public sealed partial class InventoryMovementService
         var journalCmd = new MySqlCommand(@"INSERT INTO journal_documents (document_no,document_date,doc_type,branch_id,created_by,
             period_id,is_manual,description,status,status_date,updated_by,updated_at,posted_at,
             total_debit,total_credit,print_count,is_batch)
-            VALUES (@no,CURDATE(),@dt,@br,@uid,1,0,'اسقاط موجودی','posted',NOW(),@uid,NOW(),NOW(),@td,@tc,0,0)", conn, tx);
+            VALUES (@no,CURDATE(),@dt,@br,@uid,@pid,0,'اسقاط موجودی','posted',NOW(),@uid,NOW(),NOW(),@td,@tc,0,0)", conn, tx);
         journalCmd.Parameters.AddWithValue("@no", journalNo); journalCmd.Parameters.AddWithValue("@dt", DocumentTypes.JournalDisposal);
         journalCmd.Parameters.AddWithValue("@br", request.BranchId);
         // Debit and credit totals are the same figure, so the journal document stays balanced.
         journalCmd.Parameters.AddWithValue("@td", sumCosts); journalCmd.Parameters.AddWithValue("@tc", sumCosts);
-        journalCmd.Parameters.AddWithValue("@uid", userId);
+        journalCmd.Parameters.AddWithValue("@uid", userId); journalCmd.Parameters.AddWithValue("@pid", countPeriodId);
         await journalCmd.ExecuteNonQueryAsync();
         var journalId = journalCmd.LastInsertedId;
 
