@@ -240,8 +240,9 @@ public sealed partial class StudentService
                 resolvedEnrollmentNumber = existing.EnrollmentNumber;
             }
 
-            // Grade, class and section links are always cleared and archive fields reset, so
-            // saving also unarchives the student; the academic year is kept when none resolves.
+            // The requested grade is stored, and the grade and academic year are kept when none is
+            // given; class and section links stay. Archive fields are reset, so saving also
+            // unarchives the student.
             const string updateSql = """
                 UPDATE students_students
                 SET
@@ -260,11 +261,9 @@ public sealed partial class StudentService
                     EnrollmentSerial = @enrollmentSerial,
                     EnrollmentNumberSuffix = @enrollmentNumberSuffix,
                     EnrollmentSequence = @enrollmentSequence,
-                    AdmissionGradeId = NULL,
+                    AdmissionGradeId = COALESCE(@currentGradeId, AdmissionGradeId),
                     CurrentAcademicYearId = COALESCE(@yearIdResolved, CurrentAcademicYearId),
-                    CurrentGradeId = NULL,
-                    CurrentClassId = NULL,
-                    CurrentSectionId = NULL,
+                    CurrentGradeId = COALESCE(@currentGradeId, CurrentGradeId),
                     Status = @status,
                     IsArchived = 0,
                     ArchivedAt = NULL,
@@ -310,7 +309,7 @@ public sealed partial class StudentService
             command.Parameters.AddWithValue("@enrollmentSequence", normalizedEnrollmentNumberSuffix.Length > 0
                 ? int.Parse(normalizedEnrollmentNumberSuffix, CultureInfo.InvariantCulture)
                 : 0);
-            command.Parameters.AddWithValue("@currentGradeId", null);
+            command.Parameters.AddWithValue("@currentGradeId", request.CurrentGradeId);
             command.Parameters.AddWithValue("@yearIdResolved", resolvedCurrentAcademicYearId);
             command.Parameters.AddWithValue("@status", request.Status ?? StudentStatus.Active);
             command.Parameters.AddWithValue("@examNumber", request.ExamNumber ?? string.Empty);

@@ -43,13 +43,16 @@ public sealed class StudentsTests(AppFixture app)
         var profile = await admin.GetFromJsonAsync<JsonElement>($"/api/students/{id}");
         Assert.Equal(name, profile.GetProperty("student").GetProperty("full_name_ar").GetString());
 
+        // The edit stores the grade it is given.
+        var stage = await (await admin.PostAsJsonAsync("/api/structure/stages", new { stageCode = "E" + code[^5..], stageName = "Stage " + code, stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
+        var grade = (await (await admin.PostAsJsonAsync("/api/structure/grades", new { stageID = stage.GetProperty("stageID").GetInt32(), gradeCode = "E" + code[^5..], gradeName = "Grade " + code, gradeOrder = 1, isActive = true })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("gradeID").GetInt32();
         var edited = await admin.PutAsJsonAsync($"/api/students/{id}", new
         {
-            studentCode = code, fullNameAr = name + " الجبوري", gender = "Male", phone = "07700000000",
+            studentCode = code, fullNameAr = name + " الجبوري", gender = "Male", phone = "07700000000", currentGradeId = grade,
         });
         Assert.True(edited.IsSuccessStatusCode, await edited.Content.ReadAsStringAsync());
         var after = await edited.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.Equal((name + " الجبوري", "Active"), (after.GetProperty("student").GetProperty("full_name_ar").GetString(), after.GetProperty("student").GetProperty("status").GetString()));
+        Assert.Equal((name + " الجبوري", "Active", grade), (after.GetProperty("student").GetProperty("full_name_ar").GetString(), after.GetProperty("student").GetProperty("status").GetString(), after.GetProperty("student").GetProperty("CurrentGradeId").GetInt32()));
         var renamed = await admin.GetFromJsonAsync<JsonElement>($"/api/students?q={Uri.EscapeDataString(name + " الجبوري")}");
         Assert.Contains(renamed.GetProperty("items").EnumerateArray(), s => s.GetProperty("studentID").GetInt32() == id);
 
