@@ -132,12 +132,12 @@ public sealed partial class SubjectService
                     }
                     else
                     {
-                        // COALESCE keeps a department that is already set and fills it only when
-                        // it is NULL. Grade limits, type and notes are overwritten from the
+                        // COALESCE keeps a department and a code that are already set and fills
+                        // them only when NULL. Grade limits, type and notes are overwritten from the
                         // template, and the subject is reactivated.
                         await using var up = conn.CreateCommand(@"UPDATE subjects
                                      SET DeptID = COALESCE(DeptID, @d),
-                                         SubjectCode = @code,
+                                         SubjectCode = COALESCE(SubjectCode, @code),
                                          AlternateSubjectCode = @alt,
                                          SubjectNameAr = @arName,
                                          AlternateSubjectNameAr = @alta,

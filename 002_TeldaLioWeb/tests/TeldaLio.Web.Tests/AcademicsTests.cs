@@ -209,7 +209,11 @@ public sealed class AcademicsTests(AppFixture app)
         Assert.Equal(new[] { 1, 0, 9 }, await Seed(s.Grade));
         // Another grade of the stage gets subjects of its own, and a first grade's rerun finds its own.
         async Task<int> Grade(string name, int order) => (await Post(c, "/api/structure/grades", new { stageID = s.Stage, gradeCode = "G" + order + tag, gradeName = name, gradeOrder = order, isActive = true })).GetProperty("gradeID").GetInt32();
-        Assert.Equal(new[] { 1, 9, 9 }, await Seed(await Grade("Fifth " + tag, 5)));
+        var fifth = await Grade("Fifth " + tag, 5);
+        Assert.Equal(new[] { 1, 9, 9 }, await Seed(fifth));
+        // Its rerun keeps the codes it was given, so no other subject shares one.
+        Assert.Equal(new[] { 1, 0, 9 }, await Seed(fifth));
+        Assert.Equal(0L, await InventorySeed.ScalarAsync(app, "SELECT COUNT(*) FROM subjects a JOIN subjects b ON b.SubjectCode = a.SubjectCode AND b.SubjectID <> a.SubjectID WHERE a.ClassId = @g", ("@g", fifth)));
         var first = await Grade("الصف الأول " + tag, 1);
         Assert.Equal(new[] { 1, 7, 7 }, await Seed(first));
         Assert.Equal(new[] { 1, 0, 7 }, await Seed(first));
