@@ -320,7 +320,7 @@ ORDER BY {dim.Name}", null);
   JOIN acc_vouchers v ON v.VoucherID = l.VoucherID
   JOIN acc_accounts a ON a.AccountID = l.AccountID
   WHERE v.Status IN ('POSTED','reconciled','closed')
-    AND a.AccountType = 'asset'
+    AND a.AccountCode = '1-050'
     AND v.VoucherDate <= @pDate
 ),0)
 FROM acc_account_balances_monthly m
