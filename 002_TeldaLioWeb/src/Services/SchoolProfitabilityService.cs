@@ -304,13 +304,13 @@ ORDER BY {dim.Name}", null);
 
     private static async Task<decimal> GetStudentReceivableFromLedgerAsync(DbConnection conn, DateTime asOf)
     {
-        // Opening balance from the monthly balances (when the scope calls for
-        // it) plus the posted movement up to the date.
+        // Opening balance from the monthly balances before the fiscal year (when the scope calls
+        // for it) plus the fiscal year's posted movement up to the date.
         BalanceScopeInfo scope = await BalanceScope.ResolveAsync(conn, asOf, null);
         // The opening balance from the monthly table is added only when the balance scope asks for
         // it; otherwise the posted movement up to the date stands alone.
         var bal = scope.AddOpeningBalanceField
-            ? "COALESCE(SUM(CASE WHEN a.AccountType = 'asset' THEN (m.DebitAmount - m.CreditAmount) ELSE 0 END),0)"
+            ? "COALESCE(SUM(CASE WHEN a.AccountType = 'asset' AND m.EntryDate < @fyStart THEN (m.DebitAmount - m.CreditAmount) ELSE 0 END),0)"
             : "0";
 
         await using DbCommand cmd = conn.CreateCommand($@"
@@ -321,7 +321,7 @@ ORDER BY {dim.Name}", null);
   JOIN acc_accounts a ON a.AccountID = l.AccountID
   WHERE v.Status IN ('POSTED','reconciled','closed')
     AND a.AccountCode = '1-050'
-    AND v.VoucherDate <= @pDate
+    AND v.VoucherDate >= @fyStart AND v.VoucherDate <= @pDate
 ),0)
 FROM acc_account_balances_monthly m
 JOIN acc_accounts a ON a.AccountID = m.AccountID
