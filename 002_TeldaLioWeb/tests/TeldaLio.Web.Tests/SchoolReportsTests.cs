@@ -102,6 +102,15 @@ public sealed class SchoolReportsTests(AppFixture app)
         var ageing = await admin.GetFromJsonAsync<JsonElement>("/api/school/reports/receivables-ageing?dimension=section&asOf=2026-11-30");
         var aged = ageing.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("catID").ToString() == s.Section2.ToString());
         Assert.Equal((300000m, 300000m, 600000m), (aged.GetProperty("days60").GetDecimal(), aged.GetProperty("days90").GetDecimal(), aged.GetProperty("total").GetDecimal()));
+        // The ledger figure counts a posting to the receivable account (1-050) once and leaves a cash posting out.
+        async Task<decimal> LedgerAsync() => (await admin.GetFromJsonAsync<JsonElement>("/api/school/reports/receivables-ageing?asOf=2030-06-30")).GetProperty("ledgerReceivable").GetDecimal();
+        var ledger = await LedgerAsync();
+        await InventorySeed.ScalarAsync(app, """
+            INSERT INTO accounts (AccountID, AccountCode, AccountName, AccountType) VALUES (@a, '1-050', 'R', 'asset'), (@a + 1, 'C', 'C', 'asset'), (@a + 2, 'F', 'F', 'liability');
+            INSERT INTO RegHead (RegHeadID, RegHeadDate, Status) VALUES (@a, '2030-03-15', 'Posted');
+            INSERT INTO RegBody (RegHeadID, AccountID, DebitBC, CreditBC) VALUES (@a, @a, 600000, 0), (@a, @a + 1, 500000, 0), (@a, @a + 2, 0, 1100000);
+            """, ("@a", Random.Shared.Next(1_000_000, 2_000_000)));
+        Assert.Equal(600000m, await LedgerAsync() - ledger);
         var stats = await admin.GetFromJsonAsync<JsonElement>("/api/school/reports/statistics");
         var gradeRow = stats.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("catID").ToString() == s.Grade.ToString());
         Assert.Equal((2, 30), (gradeRow.GetProperty("students").GetInt32(), gradeRow.GetProperty("capacity").GetInt32()));
