@@ -561,7 +561,7 @@ public sealed class DeviceEnrollmentService
         await using var conn = _db.CreateConnection();
         await conn.OpenAsync();
         await using var cmd = conn.CreateCommand(
-            "SELECT F_FullName FROM device_staff JOIN staff ON staff.F_Id=device_staff.SD_Staff "
+            "SELECT STF_FullName FROM device_staff JOIN staff ON staff.STF_Id=device_staff.SD_Staff "
             + "WHERE SD_Device=@d AND SD_CardNo=@c AND SD_Staff<>@s LIMIT 1");
         cmd.Parameters.AddWithValue("@d", deviceId);
         cmd.Parameters.AddWithValue("@c", cardNo);
