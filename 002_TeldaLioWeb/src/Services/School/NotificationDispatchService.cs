@@ -1,6 +1,8 @@
 using System.Net.Mail;
 using System.Text;
 using System.Text.Json;
+using MailKit.Security;
+using MimeKit;
 using TeldaLio.Web.Data;
 
 namespace TeldaLio.Web.Services.School
@@ -204,12 +206,9 @@ namespace TeldaLio.Web.Services.School
                 var pass       = s.GetValueOrDefault("smtp_pass", "");
                 var fromEmail  = s.GetValueOrDefault("smtp_from_email", user);
                 var fromName   = s.GetValueOrDefault("smtp_from_name", "TeldaLio");
-                using var client = new SmtpClient(host, port)
-                {
-                    Credentials    = new System.Net.NetworkCredential(user, pass),
-                    EnableSsl      = port == 465 || port == 587,
-                    DeliveryMethod = SmtpDeliveryMethod.Network,
-                };
+                // The server certificate is checked as before, by its chain and name, with no
+                // revocation lookup.
+                using var client = new MailKit.Net.Smtp.SmtpClient { CheckCertificateRevocation = false };
                 using var msg = new MailMessage { From = new MailAddress(fromEmail!, fromName) };
                 msg.To.Add(req.Recipient);
                 msg.Subject            = req.Subject ?? "TeldaLio";
@@ -218,7 +217,13 @@ namespace TeldaLio.Web.Services.School
                 // goes as plain text.
                 msg.IsBodyHtml         = req.Body.TrimStart().StartsWith('<');
                 msg.BodyEncoding       = Encoding.UTF8;
-                await client.SendMailAsync(msg);
+                // Port 465 speaks TLS from the first byte and 587 upgrades with STARTTLS; any other
+                // port stays plain. The credentials go only to a server that offers AUTH.
+                await client.ConnectAsync(host!, port, port == 465 ? SecureSocketOptions.SslOnConnect
+                    : port == 587 ? SecureSocketOptions.StartTls : SecureSocketOptions.None);
+                if (client.Capabilities.HasFlag(MailKit.Net.Smtp.SmtpCapabilities.Authentication)) await client.AuthenticateAsync(user!, pass!);
+                await client.SendAsync(MimeMessage.CreateFromMailMessage(msg));
+                await client.DisconnectAsync(true);
                 return (true, null, null);
             }
             else if (provider == "sendgrid")
