@@ -113,6 +113,13 @@ public sealed class AttendanceTests(AppFixture app)
         var repush = scope.ServiceProvider.GetRequiredService<DeviceEnrollmentService>();
         var (persons, _, faces, _, _) = await repush.QueueReplacementRepushAsync(deviceId);
         Assert.Equal((1, 1), (persons, faces));
+        // The new reader holds nobody yet: the push writes the person back, then the card and face.
+        using (var reader = (await scope.ServiceProvider.GetRequiredService<DeviceRegistryService>().OpenAdapterAsync(deviceId)).Adapter)
+        {
+            await reader.DeleteUserAsync(staffId.ToString(), default);
+            Assert.Equal(0, await repush.DrainPendingAsync(deviceId, reader, default));
+        }
+        Assert.Equal(staffId.ToString(), (await device.StateAsync()).GetProperty("cards").GetProperty(card).GetString());
         // A member with no photo has no face missing.
         await PostJson(client, $"{Devices}/{deviceId}/staff/enroll", new { staffIds = new[] { await StaffTests.AddStaffAsync(client, "No Photo") } });
         Assert.Equal(0, (await repush.QueueReplacementRepushAsync(deviceId)).FacesMissing);

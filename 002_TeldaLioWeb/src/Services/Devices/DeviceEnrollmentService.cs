@@ -290,9 +290,9 @@ public sealed class DeviceEnrollmentService
     /// <summary>
     /// The push job the device worker runs on each pass: roster rows marked 'new' are written to
     /// the reader as users (enabled while the staff member is working) with their card and face,
-    /// 'mediaPending' rows get their card and face again, and 'deleting' rows are removed from the
-    /// reader and from the roster. A row the reader refuses keeps its state with the error; an
-    /// unreachable reader ends the pass. Returns how many rows still wait.
+    /// 'mediaPending' rows (a replaced reader) get their user, card and face again, and 'deleting'
+    /// rows are removed from the reader and from the roster. A row the reader refuses keeps its
+    /// state with the error; an unreachable reader ends the pass. Returns how many rows still wait.
     /// </summary>
     public async Task<int> DrainPendingAsync(int deviceId, IAttendanceDeviceAdapter adapter, CancellationToken ct)
     {
@@ -323,7 +323,7 @@ public sealed class DeviceEnrollmentService
                     await ExecAsync(conn, "DELETE FROM device_staff WHERE SD_Id=@id", ("@id", row.Id));
                     continue;
                 }
-                if (row.Sync == "new")
+                if (row.Sync is "new" or "mediaPending")
                     await adapter.UpsertUserAsync(new DeviceUserSpec(row.Emp, row.Name ?? row.Emp,
                         row.Status == AttendanceWorkflowService.Working), ct);
                 var hasFace = await _files.LoadDeviceFaceAsync(row.StaffId, row.Photo) is not null;
