@@ -14,7 +14,7 @@ public sealed class FeesTests(AppFixture app)
     private static async Task<int> YearAsync(HttpClient admin) =>
         (await admin.GetFromJsonAsync<JsonElement>("/api/students/lookups/years")).EnumerateArray().First().GetProperty("id").GetInt32();
 
-    private static async Task<(int Stage, int Grade)> GradeAsync(HttpClient admin, string code)
+    internal static async Task<(int Stage, int Grade)> GradeAsync(HttpClient admin, string code)
     {
         var stage = await JsonAsync(await admin.PostAsJsonAsync("/api/structure/stages", new { stageCode = code, stageName = "Stage " + code, stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true }));
         var grade = await JsonAsync(await admin.PostAsJsonAsync("/api/structure/grades", new { stageID = stage.GetProperty("stageID").GetInt32(), gradeCode = code, gradeName = "Grade " + code, gradeOrder = 1, isActive = true }));

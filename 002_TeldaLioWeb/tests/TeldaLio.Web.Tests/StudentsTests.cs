@@ -44,8 +44,7 @@ public sealed class StudentsTests(AppFixture app)
         Assert.Equal(name, profile.GetProperty("student").GetProperty("full_name_ar").GetString());
 
         // The edit stores the grade it is given.
-        var stage = await (await admin.PostAsJsonAsync("/api/structure/stages", new { stageCode = "E" + code[^5..], stageName = "Stage " + code, stageOrder = 1, isForSchool = true, isForInstitute = false, isActive = true })).Content.ReadFromJsonAsync<JsonElement>();
-        var grade = (await (await admin.PostAsJsonAsync("/api/structure/grades", new { stageID = stage.GetProperty("stageID").GetInt32(), gradeCode = "E" + code[^5..], gradeName = "Grade " + code, gradeOrder = 1, isActive = true })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("gradeID").GetInt32();
+        var grade = (await FeesTests.GradeAsync(admin, "E" + code[^5..])).Grade;
         var edited = await admin.PutAsJsonAsync($"/api/students/{id}", new
         {
             studentCode = code, fullNameAr = name + " الجبوري", gender = "Male", phone = "07700000000", currentGradeId = grade,
